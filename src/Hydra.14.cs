@@ -1,0 +1,535 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace FennoVio;
+internal partial class Hydra : MonoBehaviour, IKaiju
+{
+    private sealed partial class hx
+    {
+        internal void cxy(float q, float h)
+        {
+            g.OfferHold(cxt.u);
+            // A titan is held just beyond its girth. Smaller victims are held at a fixed 0.7*S and
+            // scattered around that point.
+            Vector3 hold = g.BuzzsawFront + g.Forward * (titan ? KaijuOps.Girth(v) + 0.3f * cxt.S : 0.7f * cxt.S);
+            if (titan)
+            {
+                KaijuOps.Hold(v, hold, 6f * Mathf.Sin(Time.time * 34f), -20f);
+            }
+            else
+            {
+                for (int i = 0; i < small.Count; i++)
+                {
+                    Carry(small[i], hold + UnityEngine.Random.insideUnitSphere * (0.5f * cxt.S));
+                }
+            }
+            cxt.pitchAdd = -20f;
+            // Fires at most once per frame, about every 0.06 s. That is roughly 16 spark bursts a
+            // second, with 60 damage each to every live small victim.
+            tick = tick - h;
+            if (tick <= 0f)
+            {
+                tick = 0.06f;
+                Vector3 a = g.BuzzsawFront + g.Forward * (0.6f * cxt.S) + UnityEngine.Random.insideUnitSphere * (0.6f * cxt.S);
+                Fx3D.Sparks(a, UnityEngine.Random.onUnitSphere + Vector3.up, 8, 16f, Color.white, GiPal.CrimsonHot, 0.05f);
+                if (KaijuOps.Bleeds(v) && UnityEngine.Random.value < 0.5f)
+                {
+                    Chunks.Emit(ChunkKind.Blood, a, g.Forward * 6f + UnityEngine.Random.insideUnitSphere * 6f + Vector3.up * 5f, Bleeding.Hue(Bleeding.BloodOf(v), GiPal.Blood), Bleeding.Hue(Bleeding.BloodOf(v), GiPal.BloodDark), 0.26f * cxt.S, 0.06f, 0.9f, 18f, 0.5f, cxt.groundY);
+                }
+                ScreenFx.Shake(0.5f, 0.06f);
+                if (!titan)
+                {
+                    for (int j = 0; j < small.Count; j++)
+                    {
+                        // Victims may die or lose their unit while held; those are skipped.
+                        if (small[j].unit != null && !small[j].Dead)
+                        {
+                            small[j].Damage(60f, Vector3.down, cxt.u);
+                        }
+                    }
+                }
+            }
+        }
+        internal void cxz(float q, float h)
+        {
+            cxt.flapBoost = 1f;
+            cxt.MoveToward(cxt.pos + away * (20f * cxt.S), 16f * cxt.S, 0.1f, h, 0f);
+            // Pitch sweeps from -20 to 360 degrees, a full loop and more, while flinging.
+            cxt.pitchAdd = Mathf.Lerp(-20f, 360f, Fx.SS(0f, 1f, q));
+            for (int i = 0; i < 3; i++)
+            {
+                HyHead v = cxt.heads[i];
+                if (v.alive && !v.solo && v.beamT < 0f)
+                {
+                    v.busy = true;
+                    v.look = v.basePos + away * (10f * cxt.S) + Vector3.up * (6f * cxt.S);
+                    v.jawWant = 0.8f;
+                }
+            }
+            Vector3 v2 = cxt.OnGround(cxt.pos) + Vector3.up * (cxt.alt - 0.6f * cxt.S);
+            // A negative value means the victim is still carried. Past q 0.55 the progress and
+            // position of release are recorded once, and carrying stops.
+            if (released < 0f)
+            {
+                if (titan)
+                {
+                    KaijuOps.Hold(v, v2, 0f, cxt.pitch);
+                }
+                else
+                {
+                    for (int j = 0; j < small.Count; j++)
+                    {
+                        Carry(small[j], v2);
+                    }
+                }
+                if (q > 0.55f)
+                {
+                    released = q;
+                    relAt = v2;
+                }
+            }
+        }
+    }
+    private sealed class ig
+    {
+        internal void cyn()
+        {
+            Vector3 v = KaijuHull.Centre(t);
+            for (int i = 0; i < 3; i++)
+            {
+                // Side heads splay ±68 degrees and bite low on the flank. The middle head bites
+                // steeply upward.
+                Vector3 v2 = (Quaternion.AngleAxis((float)(i - 1) * 68f, Vector3.up) * bodyFwd * ((i == 1) ? 0.35f : 0.75f) + Vector3.up * ((i == 1) ? 0.95f : 0.55f)).normalized;
+                Vector3 v3 = v + Vector3.up * (girth * 0.25f);
+                if (!KaijuHull.Along(t, v3, v2, out Vector3 v4))
+                {
+                    // When the hull probe finds nothing, the bite sits 0.85 girth out from the
+                    // raised centre.
+                    v4 = v3 + v2 * (girth * 0.85f);
+                }
+                bite[i] = v4;
+                biteN[i] = v2;
+            }
+        }
+        internal void cyo(float q, float h)
+        {
+            if (!corpse)
+            {
+                KaijuOps.Hold(t, body, 6f * Mathf.Sin(Time.time * 9f), 80f);
+            }
+            // Stands 1.5*S behind P horizontally and keeps its own height.
+            cyk.pos = new Vector3(P.x, cyk.pos.y, P.z) - bodyFwd * (1.5f * cyk.S);
+            cyk.CanStand(cyk.pos);
+            cyk.crouch = 0.9f;
+            cyk.talon = 1f;
+            cyk.wingAct = 0.6f;
+            cyk.wingSweep = 0.2f;
+            findBites();
+            for (int i = 0; i < 3; i++)
+            {
+                HyHead v = cyk.heads[i];
+                if (v.alive && !v.solo)
+                {
+                    // Heads start swung 120 degrees off their slot, the middle one and the sides
+                    // in opposite senses, and close in as q rises.
+                    float num = (float)(i - 1) * 70f + (1f - q) * 120f * ((i == 1) ? 1f : (-1f));
+                    Vector3 v2 = body + Quaternion.AngleAxis(num, Vector3.up) * bodyFwd * (girth * 0.9f + 1.2f * cyk.S) + Vector3.up * ((1.2f + 1.5f * (1f - q)) * cyk.S);
+                    v.busy = true;
+                    v.aim = Vector3.Lerp(v2, bite[i] + biteN[i] * (1.6f * cyk.S), Fx.SS(0.3f, 1f, q));
+                    v.look = bite[i];
+                    v.jawWant = 1f;
+                    v.latch = t;
+                    // Latches only after a quarter of the phase. From q 0.5 the latch point slides
+                    // from 1.2*S out onto the surface.
+                    v.latchOn = q > 0.25f;
+                    v.latchAt = Vector3.Lerp(bite[i] + biteN[i] * (1.2f * cyk.S), bite[i], Fx.SS(0.5f, 1f, q));
+                    v.latchN = biteN[i];
+                }
+            }
+        }
+        internal void cyp(float q, float h)
+        {
+            cyk.crouch = 0.9f * (1f - q);
+            for (int i = 0; i < 3; i++)
+            {
+                HyHead v = cyk.heads[i];
+                if (v.alive && !v.solo)
+                {
+                    v.busy = true;
+                    v.aim = v.basePos + Vector3.up * (5f * cyk.S * q) + cyk.fwd * (2f * cyk.S) + cyk.right * ((float)(i - 1) * 2.4f * cyk.S);
+                    v.look = v.aim + cyk.fwd * (6f * cyk.S) + Vector3.up * (3f * cyk.S);
+                    v.jawWant = q;
+                }
+            }
+            // The glow fades to 40% of siphoned at q = 1.
+            cyk.BodyGlow(cyk.siphoned * (1f - 0.6f * q), 1.5f);
+            for (int j = 0; j < 3; j++)
+            {
+                cyk.NeckGlow(j, cyk.siphoned * (1f - 0.6f * q), 1f);
+            }
+        }
+        public UnitRef t;
+        public Vector3 bodyFwd;
+        public float girth;
+        public Vector3[] bite;
+        public Vector3[] biteN;
+        public bool corpse;
+        public Vector3 body;
+        public Hydra cyk;
+        public Vector3 P;
+        public Action findBites;
+    }
+    private IEnumerator DropOfGhidorah(UnitRef lead)
+    {
+        Behemoth g = lead.beast;
+        if (g == null || !g.Fighting)
+        {
+            yield break;
+        }
+        // Stamped before any check can abort, so an attempt that fails later still counts as a
+        // drop.
+        lastTitanDrop = Time.time;
+        float gs = g.Scale;
+        talon = 0f;
+        altRate = 2.2f;
+        float t = 0f;
+        while (t < 3.2f)
+        {
+            float dt = Time.deltaTime;
+            t += dt;
+            if (!g.Fighting)
+            {
+                altWant = 9f * S;
+                yield break;
+            }
+            Vector3 v = g.BodyCenter;
+            Vector3 vector = pos - v;
+            vector.y = 0f;
+            // Falls back to the reverse of the current facing when directly above the foe, so a
+            // zero vector is never normalised.
+            vector = ((vector.sqrMagnitude > 0.001f) ? vector.normalized : (-fwd));
+            altWant = v.y - groundY + 7f * gs;
+            FlyTo(v + vector * (20f * S), 18f * S, dt);
+            Turn(v, dt);
+            for (int h = 0; h < 3; h++)
+            {
+                HyHead v2 = heads[h];
+                if (!v2.alive || v2.solo || v2.beamT >= 0f)
+                {
+                    continue;
+                }
+                v2.busy = true;
+                v2.look = g.HeadPoint;
+                v2.aim = v2.basePos + (g.HeadPoint - v2.basePos).normalized * (2.5f * S) + Vector3.up * S;
+                v2.jawWant = 0.3f;
+            }
+            // Leaves the approach early only after 1.2 s, once within 26*S horizontally and more
+            // than 4*gs above the foe's body. Otherwise it dives anyway when 3.2 s run out.
+            if (t > 1.2f && Flat(pos, v) < 26f * S && alt > v.y - groundY + 4f * gs)
+            {
+                break;
+            }
+            yield return null;
+        }
+        Roar(0.9f);
+        Sfx.Play(Sfx.Whoosh, chest, 1f, 0.45f);
+        // The dive start is frozen here, while the target above the foe is re-read every frame.
+        Vector3 dest = new Vector3(pos.x, groundY + alt, pos.z);
+        t = 0f;
+        while (t < 0.55f)
+        {
+            float dt2 = Time.deltaTime;
+            t += dt2;
+            if (!g.Fighting)
+            {
+                altWant = 9f * S;
+                yield break;
+            }
+            float value = Mathf.Clamp01(t / 0.55f);
+            float a = value * value * (3f - 2f * value);
+            // Smoothstep blended half-and-half with an ease-in square, so the dive speeds up late.
+            // At value 0.5 the ease is (0.5+0.25)/2 = 0.375.
+            a = Mathf.Lerp(a, value * value, 0.5f);
+            Vector3 v3 = g.BodyCenter;
+            Vector3 vector2 = dest - v3;
+            vector2.y = 0f;
+            vector2 = ((vector2.sqrMagnitude > 0.001f) ? vector2.normalized : (-fwd));
+            Vector3 v4 = v3 + vector2 * (2.2f * gs) + Vector3.up * (2.6f * gs);
+            // sin(value*pi)*(1-value) is zero at both ends and arcs up mid-dive. At value 0.5 it
+            // adds 0.5*2.5*S = 1.25*S.
+            Vector3 v5 = Vector3.Lerp(dest, v4, a) + Vector3.up * (Mathf.Sin(value * Mathf.PI) * 2.5f * S * (1f - value));
+            pos = new Vector3(v5.x, pos.y, v5.z);
+            // Keeps at least 1*S of altitude, even when the point above the foe sits low.
+            alt = Mathf.Max(1f * S, v5.y - groundY);
+            altWant = alt;
+            Turn(v3, dt2 * 3f);
+            talon = Mathf.Clamp01(value * 1.6f);
+            pitchAdd = Mathf.Lerp(0f, -26f, value);
+            wingAct = 1f;
+            wingSweep = Mathf.Lerp(0f, -0.9f, value);
+            flapBoost = 0f;
+            flapRate = 2f;
+            for (int i = 0; i < 3; i++)
+            {
+                HyHead v6 = heads[i];
+                if (!v6.alive || v6.solo || v6.beamT >= 0f)
+                {
+                    continue;
+                }
+                v6.busy = true;
+                v6.look = g.HeadPoint;
+                v6.aim = v6.basePos + (g.HeadPoint - v6.basePos).normalized * ((2f + 2f * value) * S) + right * ((float)(i - 1) * 1.6f * S);
+                v6.jawWant = value;
+            }
+            yield return null;
+        }
+        // Seizing can be refused. The pose is reset and the monster climbs away without gripping.
+        if (!g.Fighting || !g.SeizeBy())
+        {
+            talon = 0f;
+            pitchAdd = 0f;
+            wingSweep = 0f;
+            altWant = 12f * S;
+            yield break;
+        }
+        Vector3 v7 = g.BodyCenter + Vector3.up * (1.6f * gs);
+        Sfx.Play(Sfx.Thump, v7, 1f, 0.55f);
+        Sfx.Play(Sfx.Crunch, v7, 1f, 0.7f);
+        ScreenFx.Hitstop(0.12f, 0.04f);
+        ScreenFx.Shake(1.4f, 0.4f);
+        ScreenFx.Impact(v7, Element.Steel, 1.2f, includeShock: true, HyPal.BoltCore, 1f);
+        Fx3D.Sparks(v7, Vector3.up, BoxN, 9f, HyPal.Bone, HyPal.BoneDark, 0.06f);
+        Fx3D.DustBlast(OnGround(v7), 2.8f * gs);
+        KaijuOps.ShareOfMax(u, lead, 0.03f);
+        Vector3 face = pos - g.BodyCenter;
+        face.y = 0f;
+        face = ((face.sqrMagnitude > 0.001f) ? face.normalized : (-fwd));
+        // Reads pos and alt on every call, so the held foe follows the monster. The facing is
+        // fixed at the moment of seizing.
+        Func<Vector3> chestAt = () => new Vector3(pos.x, groundY + alt, pos.z) - face * (2f * gs) - Vector3.up * (2.4f * gs);
+        // The grip bob oscillates ±0.2*S around this altitude, and the climb later starts from it.
+        float climb = alt;
+        wrapR = 1.35f * gs;
+        t = 0f;
+        while (t < 1.1f)
+        {
+            float dt3 = Time.deltaTime;
+            t += dt3;
+            if (!g.Fighting)
+            {
+                break;
+            }
+            wrapAt = g.ThroatPoint;
+            wrapUp = g.NeckUp;
+            wrapW = 1f;
+            alt = climb + Mathf.Sin(t * 10f) * 0.2f * S;
+            altWant = alt;
+            g.SeizedPose(chestAt(), Mathf.Sin(t * 9f) * 14f);
+            talon = 1f;
+            pitchAdd = Mathf.Lerp(-26f, -8f, t / 1.1f);
+            wingSweep = Mathf.Lerp(-0.9f, 0f, t / 1.1f);
+            flapBoost = 1f;
+            flapRate = 10f;
+            for (int j = 0; j < 3; j++)
+            {
+                HyHead v8 = heads[j];
+                if (!v8.alive || v8.solo || v8.beamT >= 0f)
+                {
+                    continue;
+                }
+                v8.busy = true;
+                if (j == 1)
+                {
+                    v8.aim = Vector3.Lerp(v8.basePos, g.HeadPoint, 0.6f) + Vector3.up * S;
+                    v8.look = g.HeadPoint;
+                    v8.jawWant = 1f;
+                    continue;
+                }
+                Vector3 v9 = g.BodyCenter + Vector3.up * (1.8f * gs) + right * ((float)(j - 1) * 1.6f * gs);
+                // Each side head has its own phase, offset by 0.4, with a period of 1/2.2 ≈ 0.45
+                // s. Early in the cycle the head lunges closer (0.85) with its jaw shut; then it
+                // pulls back open.
+                float num5 = Mathf.Repeat(t * 2.2f + (float)j * 0.4f, 1f);
+                v8.aim = Vector3.Lerp(v8.basePos, v9, (num5 < 0.35f) ? 0.85f : 0.55f);
+                v8.look = v9;
+                v8.jawWant = ((num5 < 0.3f) ? 0f : 1f);
+            }
+            yield return null;
+        }
+        if (!g.Fighting)
+        {
+            wrapW = 0f;
+            talon = 0f;
+            altWant = 12f * S;
+            yield break;
+        }
+        Roar(1f);
+        // Held until the gloat ends. No path after this point exits early, so it is always cleared
+        // below.
+        beamsLocked = true;
+        // Climbs to at least 60*S. More siphon holds raise the top only once climb + SiphonHolds*S
+        // exceeds that.
+        float climbEnd = Mathf.Max(60f * S, climb + SiphonHolds * S);
+        float cut = alt;
+        t = 0f;
+        while (t < 3.6f)
+        {
+            float dt4 = Time.deltaTime;
+            t += dt4;
+            if (!g.Fighting)
+            {
+                break;
+            }
+            float value2 = Mathf.Clamp01(t / 3.6f);
+            alt = Mathf.Lerp(cut, climbEnd, value2 * value2 * (3f - 2f * value2));
+            altWant = alt;
+            wrapAt = g.ThroatPoint;
+            wrapUp = g.NeckUp;
+            wrapW = 1f;
+            g.SeizedPose(chestAt(), Mathf.Sin(t * 2.4f) * 12f);
+            talon = 1f;
+            pitchAdd = 18f;
+            flapBoost = 1f;
+            flapRate = 11f;
+            wingAct = 0f;
+            wingSweep = 0f;
+            // A per-frame chance of dt*3 gives about three ground puffs a second, shrinking as the
+            // climb finishes.
+            if (UnityEngine.Random.value < dt4 * 3f)
+            {
+                Fx3D.DustPuff(OnGround(pos), 3f * S * (1f - value2));
+            }
+            for (int k = 0; k < 3; k++)
+            {
+                HyHead v10 = heads[k];
+                if (!v10.alive || v10.solo || v10.beamT >= 0f)
+                {
+                    continue;
+                }
+                v10.busy = true;
+                if (k == 1)
+                {
+                    v10.aim = v10.basePos + Vector3.up * (5f * S) + fwd * (1.5f * S);
+                    v10.look = v10.aim + Vector3.up * 10f + fwd * 4f;
+                    v10.jawWant = 0.6f;
+                }
+                else
+                {
+                    v10.aim = v10.basePos + right * ((float)(k - 1) * 2.2f * S) + Vector3.down * (1.5f * S);
+                    v10.look = g.HeadPoint;
+                    v10.jawWant = 0.4f;
+                }
+            }
+            yield return null;
+        }
+        if (g.Fighting)
+        {
+            // Over is stepped by hand, with one yield per step, so its callback runs inside this
+            // coroutine's frames.
+            IEnumerator letGo = Over(0.35f, delegate(float q, float h)
+            {
+                wrapW = 0f;
+                g.SeizedPose(chestAt(), Mathf.Sin(q * 12f) * 18f);
+                talon = 1f - q;
+                pitchAdd = 18f - 30f * q;
+            });
+            while (letGo.MoveNext())
+            {
+                yield return null;
+            }
+            Roar(1f);
+            if (Sfx.RoarClip != null)
+            {
+                Sfx.HydraSound(Sfx.RoarClip, chest, root, 1f);
+            }
+            // First argument is 0.3 of the lead's max health plus 200. For example, 1000 max
+            // health gives 500.
+            g.SeizeDrop(0.3f * lead.MaxHealth + 200f, 2f);
+            Sfx.Play(Sfx.Whoosh, chest, 1f, 0.4f);
+        }
+        // Reached both after a drop and when the foe stopped fighting mid-climb, so the grip
+        // always ends here.
+        wrapW = 0f;
+        talon = 0f;
+        float end = alt;
+        t = 0f;
+        while (t < 6f)
+        {
+            float dt5 = Time.deltaTime;
+            t += dt5;
+            // Rises 3*S over the first 0.6 s with an eased curve, then bobs ±0.3*S.
+            alt = end + 3f * S * Fx.Out(Mathf.Clamp01(t / 0.6f)) + Mathf.Sin(t * 3f) * 0.3f * S;
+            altWant = alt;
+            pitchAdd = -34f;
+            flapBoost = 0.5f;
+            flapRate = 6f;
+            // Once the foe neither fights nor has a unit, the heads look at the ground below
+            // instead.
+            Vector3 v11 = (g.Fighting || lead.unit != null) ? g.BodyCenter : OnGround(pos);
+            Turn(v11, dt5);
+            for (int l = 0; l < 3; l++)
+            {
+                HyHead v12 = heads[l];
+                if (v12.alive && !v12.solo && v12.beamT < 0f)
+                {
+                    v12.busy = true;
+                    Vector3 v13 = v11 - v12.basePos;
+                    Vector3 normalized = v13.normalized;
+                    v12.aim = v12.basePos + normalized * (3.2f * S) + right * ((float)(l - 1) * 1.8f * S);
+                    v12.look = v11;
+                    v12.jawWant = 0.25f + 0.15f * Mathf.Sin(t * 4f + (float)l);
+                }
+            }
+            // Watches for at least 0.6 s, and leaves as soon as the foe is no longer falling. Six
+            // seconds is the cap.
+            if (!g.Falling && t > 0.6f)
+            {
+                break;
+            }
+            yield return null;
+        }
+        Roar(1f);
+        IEnumerator gloat = Over(0.9f, delegate(float q, float h)
+        {
+            for (int n = 0; n < 3; n++)
+            {
+                HyHead v14 = heads[n];
+                if (v14.alive && !v14.solo && v14.beamT < 0f)
+                {
+                    Vector3 v15 = g.BodyCenter;
+                    v14.aim = v14.basePos + (v15 - v14.basePos).normalized * (2.6f * S) + Vector3.up * ((1.2f + Mathf.Sin(q * 20f + (float)n) * 0.3f) * S) + right * ((float)(n - 1) * 2.2f * S);
+                    v14.look = v15;
+                    v14.jawWant = 1f;
+                }
+            }
+            pitchAdd = -20f;
+        });
+        while (gloat.MoveNext())
+        {
+            yield return null;
+        }
+        beamsLocked = false;
+        // Solo heads keep their own busy state.
+        for (int m = 0; m < 3; m++)
+        {
+            if (!heads[m].solo)
+            {
+                heads[m].busy = false;
+            }
+        }
+        pitchAdd = -12f;
+        altWant = 12f * S;
+        altRate = 1.1f;
+        t = 0f;
+        // Descends at the slower rate for at most 2.5 s, stopping early once below 16*S.
+        while (t < 2.5f && alt > 16f * S)
+        {
+            t += Time.deltaTime;
+            flapBoost = 0.3f;
+            yield return null;
+        }
+        pitchAdd = 0f;
+    }
+}

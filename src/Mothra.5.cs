@@ -1,0 +1,488 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace FennoVio
+{
+    internal partial class Mothra : MonoBehaviour, IKaiju, IBeamEvader
+    {
+        private sealed partial class ael
+        {
+            internal void hkn(float q, float h)
+            {
+                // Stops the orbit as soon as the target is gone. ang does not advance.
+                if (t.unit == null) { return; }
+                // One full sweep takes 2.6 s per turn. For example, turns = 2 and h = 0.02 advance
+                // ang by about 5.5 degrees.
+                ang += dirS * turns * 360f / 2.6f * h;
+                Vector3 f = Mothra.Foot(t);
+                float fh = baseH + Mathf.Sin(q * Mathf.PI * 2.2f) * 3.4f * sc;
+                Vector3 d = Quaternion.Euler(0f, ang, 0f) * Vector3.forward;
+                Vector3 p = f + d * R + Vector3.up * fh;
+                hkk.Place(p);
+                // Adding 90 degrees in the direction of travel makes the body face along the orbit
+                // tangent rather than at the target.
+                hkk.yaw = ang + dirS * 90f;
+                hkk.poseOwn = true;
+                hkk.pitchAdd = 10f;
+                hkk.bankAdd = dirS * 48f;
+                hkk.flapRate = 3f;
+                hkk.flapAmp = 40f;
+                hkk.headLook = Mothra.Aim(t);
+                hkk.jawWant = 1f;
+                laid += h;
+                // laid is reset to zero rather than reduced by 0.07, so any overshoot is dropped
+                // and points are spaced at least 0.07 s apart.
+                if (laid > 0.07f)
+                {
+                    laid = 0f;
+                    hkk.wrapOff.Add(d * (g * 0.95f) + Vector3.up * (fh - 0.5f * sc));
+                    // The count % 9 == 4 check fires on the 4th, 13th, 22nd and 31st wrap points,
+                    // and never more than 4 coats exist. A null result from Coat leaves no entry.
+                    if (hkk.wrapOff.Count % 9 == 4 && coats.Count < 4)
+                    {
+                        object iv = Bleeding.Coat(t, f + d * (g * 0.9f) + Vector3.up * fh,
+                            3.2f * sc, MoPal.Silk, MoPal.SilkShade, 9f);
+                        if (iv != null) { coats.Add(iv); }
+                    }
+                }
+                if (Random.value < 0.4f) { Fx.Star(hkk.Mouth, 0.6f * hkk.S, Color.white, 0.06f); }
+                KaijuOps.Shift(t, Random.insideUnitSphere * (0.25f * sc));
+            }
+
+            internal Vector3 hko()
+            {
+                return Mothra.Foot(t) + Vector3.up * (2.2f * KaijuOps.ScaleOf(t));
+            }
+
+            internal void hkp(float q, float h)
+            {
+                // q * q starts slowly and accelerates into near.
+                float kd = q * q;
+                hkk.Place(Vector3.Lerp(from2, near, kd));
+                hkk.poseOwn = true;
+                hkk.pitchAdd = -30f * q;
+                hkk.bankAdd = 70f * Mathf.Sin(q * 9f);
+                hkk.flapRate = 5f;
+                hkk.flapAmp = 26f;
+                if (bid) { KaijuOps.BidPose(t, hkk.T3, true, hkk.T3, 0.3f); }
+            }
+        }
+
+        private sealed class aem
+        {
+            public Vector3 hold, away; public Mothra.ael hkq;
+            public System.Action<float, float> hkr;
+
+            internal void hks(float q, float h)
+            {
+                hkq.hkk.FlyTo(hold, 30f * hkq.hkk.S, h, false);
+                hkq.hkk.TurnTo(Mothra.Foot(hkq.t), 500f, h);
+            }
+        }
+
+        private sealed class aen
+        {
+            public Vector3 from; public Mothra.aem hkt;
+            public System.Action<float, float> hku;
+
+            internal void hkv(float q, float h)
+            {
+                // kx is sin(q·π): 0 at both ends and 1 at the midpoint, so the dart returns
+                // exactly to from. The push on the target peaks at 2.2·sc per second.
+                float kx = Mathf.Sin(q * Mathf.PI);
+                hkt.hkq.hkk.Place(from + hkt.away * (3.2f * hkt.hkq.hkk.S * kx) + Vector3.up * (1f * hkt.hkq.hkk.S * kx));
+                hkt.hkq.hkk.poseOwn = true;
+                hkt.hkq.hkk.pitchAdd = 34f + 26f * kx; hkt.hkq.hkk.bankAdd = 0f;
+                hkt.hkq.hkk.flapRate = 3.4f; hkt.hkq.hkk.flapAmp = 58f;
+                for (int j = 0; j < 2; j++)
+                {
+                    hkt.hkq.hkk.legAim[j] = hkt.hkq.hkk.Mouth + hkt.hkq.hkk.fwd * (1.4f * hkt.hkq.hkk.S)
+                        + Vector3.down * (0.6f * hkt.hkq.hkk.S);
+                    hkt.hkq.hkk.legDir[j] = hkt.hkq.hkk.fwd; hkt.hkq.hkk.legW[j] = 1f;
+                }
+                if (hkt.hkq.t.unit != null) { KaijuOps.Shift(hkt.hkq.t, hkt.away * (2.2f * hkt.hkq.sc * h * kx)); }
+            }
+        }
+
+        private sealed class aeo
+        {
+            public Mothra hkw; public Vector3 p0, end, line; public float dropT;
+            public UnitRef prev; public Vector3 exit;
+            public System.Action<float, float> hkx, hky;
+
+            internal void hkz(float q, float h)
+            {
+                hkw.Place(Vector3.Lerp(p0, end, q));
+                hkw.yaw = Mathf.Atan2(line.x, line.z) * Mathf.Rad2Deg;
+                hkw.abdCurl = 16f;
+                hkw.jawWant = 1f;
+                dropT -= h;
+                // At most 18 units are ever tagged. Each tick runs only once dropT has counted
+                // down by 0.07 s.
+                if (dropT > 0f || hkw.struck.Count >= 18) { return; }
+                dropT = 0.07f;
+                hkw.SmallIn(hkw.OnGround(hkw.T3), 9f * hkw.S, hkw.scratch, 40);
+                for (int j = 0; j < hkw.scratch.Count; j++)
+                {
+                    UnitRef r = hkw.scratch[j];
+                    if (hkw.struck.Contains(r)) { continue; }
+                    hkw.struck.Add(r);
+                    SilkThread th = Silk.NewThread(0.05f * hkw.S, 8);
+                    // k / 7 makes point 0 land exactly on the mouth and point 7 exactly on the
+                    // unit centre.
+                    for (int k = 0; k < 8; k++) { th.SetPosition(k, Vector3.Lerp(hkw.Mouth, r.Center, k / 7f)); }
+                    Silk.Drop(th);
+                    Fx.Star(r.Center, 1f * hkw.S, Color.white, 0.08f);
+                    Silk.Tangle(hkw.u, r, 6f);
+                    if (prev != null && prev.unit != null) { Silk.Link(r, prev, 6f); }
+                    // Only the first unit not already tagged is threaded per tick, so one new unit
+                    // is added every 0.07 s at most. prev chains each new unit to the one before
+                    // it.
+                    prev = r; return;
+                }
+            }
+
+            internal void hla(float q, float h)
+            {
+                hkw.FlyTo(exit, 30f * hkw.S, h, true);
+            }
+        }
+
+        private sealed class aep
+        {
+            public Mothra hlb; public UnitRef t;
+            public float g, sc; public Vector3 lat;
+            public System.Func<Vector3> perch;
+            public bool bid;
+            public System.Action<float> cling;
+            public Vector3 wound, exit;
+            public System.Action<float, float> hlc, hld, hle, hlf, hlg;
+
+            internal Vector3 hlh()
+            {
+                // The point sits beside the target on Mothra's side, g + 0.9·S out from the aim
+                // point and 0.8·sc up.
+                return Mothra.Aim(t) + Mothra.Flat(hlb.pos - Mothra.Foot(t)) * (g + 0.9f * hlb.S) + Vector3.up * (0.8f * sc);
+            }
+
+            internal void hli(float k)
+            {
+                Vector3 c = Mothra.Aim(t);
+                Vector3 k2 = Mothra.Flat(Mothra.Foot(t) - hlb.pos);
+                Vector3 lt = Vector3.Cross(Vector3.up, k2);
+                // k scales the jitter and the bank wobble. With k = 0 the hold is steady.
+                hlb.Place(perch() + Random.insideUnitSphere * (0.12f * hlb.S * k));
+                hlb.yaw = Mathf.Atan2(k2.x, k2.z) * Mathf.Rad2Deg; hlb.poseOwn = true;
+                hlb.pitchAdd = 72f; hlb.bankAdd = 6f * Mathf.Sin(Time.time * 17f) * k;
+                hlb.flapRate = 3.6f; hlb.flapAmp = 30f; hlb.flapMid = 16f;
+                hlb.frontFree = true;
+                for (int j = 0; j < 6; j++)
+                {
+                    float sd = j % 2 == 0 ? -1f : 1f;
+                    // j / 2 is integer division, so the three leg pairs sit at heights 1.6, 0.1
+                    // and -1.4 times sc. Even and odd legs go on opposite sides.
+                    hlb.legAim[j] = c - k2 * (g * 0.9f) + lt * (sd * g * 0.75f) + Vector3.up * ((1.6f - 1.5f * (j / 2)) * sc);
+                    hlb.legDir[j] = k2; hlb.legW[j] = 1f;
+                }
+                hlb.headLook = c + Vector3.up * (3f * sc);
+                if (bid) { KaijuOps.BidPose(t, hlb.T3, true, hlb.T3 + Random.insideUnitSphere * hlb.S, Crit); }
+                else { KaijuOps.Shift(t, Random.insideUnitSphere * (0.5f * sc * k)); }
+            }
+
+            internal void hlj(float q, float h)
+            {
+                // perch() is evaluated every frame, so the end point follows a moving target.
+                // cling(0) keeps the grip pose without shaking during the approach.
+                Vector3 q2 = Vector3.Lerp(lat, perch(), q);
+                cling(0f);
+                hlb.Place(q2);
+            }
+
+            internal void hlk(float q, float h)
+            {
+                cling(1f);
+                hlb.abdCurl = 30f * Fx.SS(0f, 0.6f, q);
+                hlb.stingK = Fx.SS(0.35f, 0.9f, q);
+                hlb.bodyGlow = 0.4f * q;
+                if (q > 0.5f && Random.value < 0.3f) { Fx.Star(hlb.StingTip, 0.9f * hlb.S, MoPal.GoldHot, 0.08f); }
+            }
+
+            internal void hll(float q, float h)
+            {
+                cling(0.3f);
+                hlb.abdCurl = Mathf.Lerp(30f, 43f, q);
+                hlb.stingK = 1f;
+            }
+
+            internal void hlm(float q, float h)
+            {
+                cling(0.5f);
+                hlb.abdCurl = 43f;
+                hlb.stingK = 1f;
+                hlb.bodyGlow = 1f - q;
+                // Pose values above are still applied when the target is gone. Only the effects
+                // are skipped.
+                if (t.unit == null) { return; }
+                Vector3 c = Mothra.Aim(t) + Random.insideUnitSphere * (g * 0.8f);
+                Fx.Line(wound, Vector3.Lerp(wound, c, q), 0.3f * hlb.S,
+                    Pal.A(MoPal.GoldHot, 0.8f), 0.12f, true);
+                if (Random.value < 0.5f)
+                {
+                    Glyphs.Bolt(wound, Mothra.Aim(t) + Random.onUnitSphere * (g * 1.1f), 0.12f * hlb.S,
+                        MoPal.Gold, Color.white, 0.6f, 1, 0.1f, 0);
+                }
+                Fx.Ring(Mothra.Aim(t), Fx.Rot(Vector3.up, Vector3.forward), g * q, g * (1.2f + q),
+                    Crit, Pal.A(MoPal.Gold, 0.4f * (1f - q)), true, true);
+            }
+
+            internal void hln(float q, float h)
+            {
+                hlb.FlyTo(exit, 40f * hlb.S, h, false);
+                // Unwinds the curl from the 43 held in hlm down to zero as the legs release.
+                hlb.abdCurl = 43f * (1f - q);
+                hlb.stingK = 1f - Fx.SS(0f, 0.5f, q);
+                for (int j = 0; j < 6; j++) { hlb.legW[j] = 1f - q; }
+                if (t.unit != null) { hlb.headLook = Mothra.Aim(t); }
+            }
+        }
+
+        private sealed class aeq
+        {
+            public Vector3 from, grip, slam; public bool bid0;
+            public Mothra.aep hlo;
+            public System.Action<float, float> hlp, hlq;
+
+            internal void hlr(float q, float h)
+            {
+                hlo.hlb.Place(Vector3.Lerp(from, grip, q));
+                hlo.hlb.poseOwn = true;
+                hlo.hlb.pitchAdd = 40f; hlo.hlb.bankAdd = 20f * Mathf.Sin(q * 30f);
+                hlo.hlb.flapRate = 5f; hlo.hlb.flapAmp = 24f;
+                if (bid0) { KaijuOps.BidPose(hlo.t, hlo.hlb.T3, true, hlo.hlb.T3, Crit); }
+            }
+
+            internal void hls(float q, float h)
+            {
+                float kx = q * q;
+                // The sine term arcs the path up by up to 3·S at the midpoint while q * q speeds
+                // up the drop.
+                hlo.hlb.Place(Vector3.Lerp(grip, slam, kx) + Vector3.up * (Mathf.Sin(q * Mathf.PI) * 3f * hlo.hlb.S));
+                hlo.hlb.poseOwn = true;
+                hlo.hlb.pitchAdd = Mathf.Lerp(40f, -40f, q);
+                hlo.hlb.bankAdd = 140f * q;
+                if (bid0) { KaijuOps.BidPose(hlo.t, hlo.hlb.T3, true, hlo.hlb.T3, Crit + 0.7f * q); }
+            }
+        }
+
+        private sealed class aer
+        {
+            public Mothra hlt; public float ang; public Vector3 mid, m0, r0;
+            public float clashT; public Phoenix ph; public Vector3 pr0, prAway, apart;
+            public float yawM; public float curl, sting; public System.Action lying;
+            public Vector3 pm0, lie; public float dodge, dodgeWant; public Vector3 headWay, from0, over;
+            public float standH, yawR, ps; public Vector3 chestR;
+            public System.Action<float, float> hlu, hlv, hlw, hlx, hly, hlz, hma;
+
+            internal void hmb(float q, float h)
+            {
+                // kd blends both flyers from their start points onto the shared orbit over the
+                // first 35% of the phase. The rival is placed 180 degrees opposite.
+                float kd = Fx.SS(0f, 0.35f, q);
+                // The angular speed rises from 140 to 300 degrees per second across the phase.
+                ang += Mathf.Lerp(140f, 300f, q) * h;
+                float e6 = Mathf.Lerp(12f, 5f, q) * hlt.S, e7 = Mathf.Lerp(8f, 26f, Fx.SS(0f, 0.6f, q)) * hlt.S;
+                Vector3 m9 = Vector3.Lerp(m0, Mothra.SkyOn(mid, ang, e6, e7), kd);
+                Vector3 m10 = Vector3.Lerp(r0, Mothra.SkyOn(mid, ang + 180f, e6, e7), kd);
+                hlt.Place(m9);
+                hlt.yaw = ang + 180f; hlt.poseOwn = true; hlt.pitchAdd = 26f;
+                hlt.bankAdd = 20f * Mathf.Sin(q * 20f);
+                hlt.flapRate = 3f; hlt.flapAmp = 50f;
+                hlt.headLook = m10;
+                hlt.frontFree = true;
+                // m11 is 1 - clashT / 0.12 clamped, so the forelegs stay near the body and only
+                // reach toward the midpoint in the last 0.12 s before a clash. For example, clashT
+                // = 0.06 gives 0.5, and clashT ≤ 0 gives 1.
+                float m11 = Mathf.Clamp01(1f - clashT / 0.12f);
+                for (int j = 0; j < 2; j++)
+                {
+                    hlt.legAim[j] = Vector3.Lerp(hlt.joint[0] + hlt.bodyQ * (new Vector3(j == 0 ? -1.8f : 1.8f, 1.2f, 1.5f) * hlt.S),
+                        Vector3.Lerp(m9, m10, 0.5f), m11);
+                    hlt.legW[j] = 1f; hlt.legSnap[j] = m11;
+                }
+                ph.SkyPose(m10, ang, 20f * Mathf.Sin(q * 20f + 1f), 14f, 0.3f, 1f, m11, m9);
+                clashT -= h;
+                // No clash fires before q passes 0.3. If clashT has already dropped to zero by
+                // then, m11 stays at 1 until the first clash resets it to 0.4.
+                if (clashT <= 0f && q > 0.3f)
+                {   clashT = 0.4f;
+                    Vector3 m12 = (m9 + m10) * 0.5f + Random.insideUnitSphere * hlt.S;
+                    Fx.Clash(m12, (m10 - m9).normalized, false);
+                    Fx3D.Sparks(m12, Random.onUnitSphere, 10, 12f, Color.white, MoPal.Gold, 0.05f);
+                    Fx.Star(m12, 3f * hlt.S, Color.white, 0.1f);
+                    ScreenFx.Shake(0.5f, 0.15f); ScreenFx.Hitstop(0.04f, 0.06f);
+                }
+            }
+
+            internal void hmc(float q, float h)
+            {
+                Vector3 sp = Vector3.Lerp(pr0, prAway, Fx.Out(q));
+                ph.SkyPose(sp, Mathf.Atan2(-apart.x, -apart.z) * Mathf.Rad2Deg, 0f,
+                    30f * q, Crit, 0.3f, 0f, pm0);
+                hlt.FlyTo(pm0, 4f * hlt.S, h, false);
+                hlt.TurnTo(sp, 400f, h);
+                hlt.headLook = sp;
+            }
+
+            internal void hmd(float q, float h)
+            {
+                // q * q eases into the dive. The sine term lifts the path by up to 2·S at the
+                // midpoint. The bank reaches 178 degrees by 80% of the phase.
+                hlt.Place(Vector3.Lerp(pm0, lie, q * q) + Vector3.up * (Mathf.Sin(q * Mathf.PI) * 2f * hlt.S));
+                hlt.poseOwn = true; hlt.pitchAdd = Mathf.Lerp(26f, -8f, q);
+                hlt.bankAdd = Mathf.Lerp(0f, 178f, Fx.SS(0f, 0.8f, q));
+                hlt.wingHold = q; hlt.wingHoldAng = 10f; hlt.flapRate = 0f;
+                ph.SkyPose(prAway, Mathf.Atan2(-apart.x, -apart.z) * Mathf.Rad2Deg, 0f, 10f, Crit, 0.4f,
+                    0f, hlt.T3);
+            }
+
+            internal void hme()
+            {
+                // Runs without q or h and uses Time.deltaTime directly. dodge eases toward
+                // dodgeWant, and the sideways offset is perpendicular to headWay.
+                dodge = Mathf.Lerp(dodge, dodgeWant, Mothra.Damp(16f, Time.deltaTime));
+                Vector3 m21 = lie + Vector3.Cross(Vector3.up, headWay) * (dodge * 2.2f * hlt.S);
+                hlt.Place(m21);
+                hlt.yaw = yawM + dodge * 16f;
+                // The 178 degree bank matches where hmd ends, so the hand-over from the dive has
+                // no jump.
+                hlt.poseOwn = true; hlt.pitchAdd = -8f; hlt.bankAdd = 178f + dodge * 22f;
+                hlt.wingHold = 1f; hlt.wingHoldAng = -30f + 2f * Mathf.Sin(Time.time * 4f);
+                hlt.flapRate = 0f;
+                hlt.abdCurl = curl; hlt.stingK = sting;
+                for (int j = 0; j < 6; j++)
+                {   hlt.legW[j] = 0.5f;
+                    hlt.legAim[j] = hlt.ClawTip(j) + Vector3.up * (Crit * hlt.S * Mathf.Sin(Time.time * 7f + j));
+                }
+                hlt.headBusy = true;
+                hlt.headLook = ph.BeakPoint;
+            }
+
+            internal Vector3 hmf()
+            {
+                return hlt.HeadPos;
+            }
+
+            internal void hmg(float q, float h)
+            {
+                lying();
+                float kd = Fx.SS(0f, 1f, q);
+                Vector3 m22 = Vector3.Lerp(from0, over + Vector3.up * standH, kd)
+                    + Vector3.up * (Mathf.Sin(q * Mathf.PI) * 4f * hlt.S);
+                ph.SkyPose(m22, yawR, 0f, Mathf.Lerp(10f, 0f, kd), Mathf.Lerp(0.3f, 0f, kd), 1f - kd, 0f,
+                    hmf());
+            }
+
+            internal void hmh(float q, float h)
+            {
+                lying();
+                // lying() reads curl and sting, so these values take effect from the next call.
+                sting = 1f; curl = 52f;
+                hlt.bodyGlow = 1f - q;
+                Vector3 jd = Random.insideUnitSphere * (0.06f * ps);
+                ph.SkyPose(over + Vector3.up * (standH * 0.8f) + jd, yawR, 0f, -22f, 0f, 0f, 1f,
+                    over + headWay * (6f * hlt.S) + Vector3.up * (5f * ps));
+                if (Random.value < 0.3f)
+                {
+                    Glyphs.Bolt(chestR, chestR + Random.onUnitSphere * (3f * ps), 0.1f * hlt.S,
+                        MoPal.Gold, Color.white, 0.6f, 1, 0.08f, 0);
+                }
+            }
+
+            internal void hmi(float q, float h)
+            {
+                lying();
+                sting = 1f - q; curl = Mathf.Lerp(52f, 10f, q);
+                for (int j = 0; j < 6; j++)
+                {
+                    hlt.legW[j] = 1f; hlt.legAim[j] = chestR + Random.insideUnitSphere * (0.6f * hlt.S);
+                    hlt.legSnap[j] = 1f;
+                }
+                ph.SkyPose(over + Vector3.up * (standH * 0.8f) - headWay * (2f * hlt.S * q) + Vector3.up * (2f * hlt.S * q),
+                    yawR, 0f, -22f + 50f * q, 0f, 0f, 1f, over + Vector3.up * (20f * ps));
+            }
+
+            internal void hmj(float q, float h)
+            {
+                float kd = Fx.SS(0f, 1f, q);
+                hlt.poseOwn = true;
+                hlt.pitchAdd = Mathf.Lerp(-8f, 20f, kd);
+                hlt.bankAdd = 178f * (1f - kd);
+                // Rises from 70% of standing height to hover height while rolling back upright
+                // from 178 degrees.
+                hlt.alt = Mathf.Lerp(hlt.StandH * 0.7f, hlt.HoverH, kd);
+                hlt.wingHold = 1f - kd; hlt.wingHoldAng = Mathf.Lerp(-30f, 30f, kd);
+                hlt.flapRate = 2.4f; hlt.flapAmp = 56f;
+                for (int j = 0; j < 6; j++) { hlt.legW[j] = 0.5f * (1f - kd); }
+            }
+        }
+
+        private sealed class aes
+        {
+            public bool last; public Vector3 target0; public bool landed;
+            public Mothra.aer hmk;
+            public System.Action<float, float> hml, hmm, hmn;
+
+            internal void hmo(float q, float h)
+            {
+                hmk.lying();
+                float kd = Fx.SS(0f, 1f, q);
+                // last gives a larger wind-up and a fuller pose weight than the earlier strikes.
+                hmk.ph.SkyPose(hmk.over + Vector3.up * hmk.standH, hmk.yawR, 0f,
+                    (last ? 22f : 14f) * kd, 0f, 0f, last ? kd : 0.4f * kd,
+                    hmk.over + hmk.headWay * (2f * hmk.hlt.S) + Vector3.up * ((last ? 14f : 10f) * hmk.ps));
+                if (last) { hmk.curl = 30f * kd; }
+            }
+
+            internal void hmp(float q, float h)
+            {
+                hmk.lying();
+                hmk.ph.SkyPose(hmk.over + Vector3.up * (hmk.standH * (1f - 0.25f * q)), hmk.yawR, 0f,
+                    Mathf.Lerp(last ? 22f : 14f, -34f, Fx.Out(q)), 0f, 0f, 1f,
+                    Vector3.Lerp(hmk.over + Vector3.up * (10f * hmk.ps), last ? hmk.hlt.C : target0, q));
+                // (q - 0.45) / 0.55 maps q from 0.45..1 onto 0..1, so the curl continues from the
+                // 30 that hmo leaves and finishes at 52.
+                if (last && q > 0.45f) { hmk.sting = 1f; hmk.curl = Mathf.Lerp(30f, 52f, (q - 0.45f) / 0.55f); }
+                // landed makes the ground impact fire only once per strike. The last strike aims
+                // at the body instead, so it skips the impact.
+                if (!landed && q > 0.9f && !last)
+                {
+                    landed = true;
+                    Vector3 m23 = hmk.hlt.OnGround(target0);
+                    Fx3D.DustBlast(m23, 2.6f * hmk.hlt.S * Titans.Smoke);
+                    Fx.GroundCrack(m23, Vector3.up, 2.4f * hmk.hlt.S, false, false, false);
+                    Fx.Debris(m23 + Vector3.up * 0.4f, 6, 8f);
+                    ScreenFx.Shake(0.9f, Crit);
+                    hmk.hlt.Ghost(0.3f, Pal.A(Color.white, 0.3f));
+                }
+            }
+
+            internal void hmq(float q, float h)
+            {
+                hmk.lying();
+                hmk.ph.SkyPose(hmk.over + Vector3.up * hmk.standH * 0.75f, hmk.yawR, 0f, -34f, 0f, 0f,
+                    0.3f, target0);
+            }
+        }
+
+        private sealed partial class aet
+        {
+            public float total;
+            public Mothra hmr; public Vector3 station, eye; public float swirl, spinS, fxT, R;
+            public float boltT;
+            public UnitRef titan; public float liftT;
+            public List<UnitRef> caught;
+            public bool bid, win;
+            public System.Action<float, float> hms, hmt, hmu, hmv;
+        }
+    }
+}
