@@ -393,7 +393,7 @@ namespace FennoVio {
       // Clearing the gait makes the leg plant a fresh step once it is whole.
       L.set = false; L.stepT = -1f;                 // the limb gait restarts fresh
       Vector3 down = (Vector3.down * .85f + fwd * GzHandDrop + right * (sd * .15f)).normalized;
-      var r1 = legSeg[side * 3 + 1].GetComponent<Renderer>(), r2 = legSeg[side * 3 + 2].GetComponent<Renderer>();
+      Renderer r1 = legSeg[side * 3 + 1].GetComponent<Renderer>(), r2 = legSeg[side * 3 + 2].GetComponent<Renderer>();
       // At .02 or below the leg is only a thigh stump. The shin and foot are hidden and parked at
       // its end.
       if (g <= .02f) {
@@ -427,7 +427,7 @@ namespace FennoVio {
       float sdn = side == 0 ? -1f : 1f;
       int ls = side;                          // regen part id of this arm
       Vector3 down = (Vector3.down * .8f + fwd * .35f + bRight * (sdn * GzHandDrop)).normalized;  // hangs down, a little forward and out
-      var r1 = armSeg[side * 3 + 1].GetComponent<Renderer>(), r2 = armSeg[side * 3 + 2].GetComponent<Renderer>();
+      Renderer r1 = armSeg[side * 3 + 1].GetComponent<Renderer>(), r2 = armSeg[side * 3 + 2].GetComponent<Renderer>();
       if (g <= .02f) {
         Vector3 wrist = sh + down * (1.1f * S);
         Seg(armSeg[side * 3], sh, wrist, 1.05f * S);

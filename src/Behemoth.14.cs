@@ -139,6 +139,8 @@ namespace FennoVio {
     private readonly int[] limbStage = new int[4];
     private float downSide = 1f;
     private float lastPin = -100f;
+    // Set once the stare-down with a hydra has played.
+    private bool staredDown;
 
     /// <summary>
     /// Nine entries, each below 12, so every value is a valid index into the twelve-slot spine and

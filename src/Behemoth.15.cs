@@ -61,7 +61,7 @@ internal partial class Behemoth : MonoBehaviour, IKaiju
                 Glyphs.Ring(center, Fx.Rot(Vector3.up, Vector3.forward), (13f - 3f * q) * cgd.S, 5.5f * cgd.S, 0.22f, Pal.A(Color.Lerp(BePal.RayCore, Color.white, q), 0.18f + 0.2f * q), true, 0.95f, 0.25f, 1);
                 if (Vfx.Rich)
                 {
-                    Chunks.EmitX(ChunkKind.Haze, center + (Random.insideUnitSphere * (3f * cgd.S)), Vector3.up * 2f, new Color(1f, 1f, 1f, 0.07f), Color.white, 3f * cgd.S, 5f * cgd.S, 0.6f, 0f, 1f, float.NaN, 0f, ChunkEmit.BloomLight);
+                    Chunks.EmitX(ChunkKind.Haze, center + (Random.insideUnitSphere * (3f * cgd.S)), Vector3.up * 2f, new Color(1f, 1f, 1f, 0.07f), Color.white, 3f * cgd.S, 5f * cgd.S, 0.6f, 0f, 1f, float.NaN, 0f, Chunks.Glowing);
                 }
             }
             ScreenFx.Shake(0.35f + 0.5f * q, 0.1f);
@@ -174,7 +174,7 @@ internal partial class Behemoth : MonoBehaviour, IKaiju
                 Vector3 point = cgd.BodyPoint(out n);
                 if (Vfx.Rich)
                 {
-                    Chunks.EmitX(ChunkKind.Haze, point, Vector3.up * (3f * cgd.S), new Color(1f, 1f, 1f, 0.06f), Color.white, 1.5f * cgd.S, 4f * cgd.S, 1.2f, 0f, 0.5f, float.NaN, 0f, ChunkEmit.BloomLight);
+                    Chunks.EmitX(ChunkKind.Haze, point, Vector3.up * (3f * cgd.S), new Color(1f, 1f, 1f, 0.06f), Color.white, 1.5f * cgd.S, 4f * cgd.S, 1.2f, 0f, 0.5f, float.NaN, 0f, Chunks.Glowing);
                 }
                 Fx3D.Puff(point, Vector3.up * (2.5f * cgd.S), 0.4f * cgd.S, 1.6f * cgd.S, 1f, new Color(0.85f, 0.9f, 0.95f, 0.35f), new Color(0.5f, 0.5f, 0.55f, 0f), false);
                 if (Random.value < 0.5f)
@@ -183,6 +183,15 @@ internal partial class Behemoth : MonoBehaviour, IKaiju
                 }
             }
         }
+    }
+    // The state the nuclear pulse shares with its steps: the hold, the dome's edge and the
+    // after-blast pieces run from it.
+    private sealed partial class ez
+    {
+        public Behemoth cgd;
+        public Vector3 g0, c0;
+        public float d1, s1, lastHitR, ringT, crackT, hazeT;
+        public VfxDome aura;
     }
     private sealed class fa
     {
@@ -198,7 +207,7 @@ internal partial class Behemoth : MonoBehaviour, IKaiju
                 if (titan)
                 {
                     Vector3 c = Ultimate.Mid(o) - (away * KaijuOps.Girth(o));
-                    Glyphs.Ring(c, Fx.Rot(away, Vector3.up), 1f * cgm.cgd.S, 9f * cgm.cgd.S, GzHandDrop, Pal.A(BePal.RayCore, 0.8f), filled: true, 0.85f, 0f, 0);
+                    Glyphs.Ring(c, Fx.Rot(away, Vector3.up), 1f * cgm.cgd.S, 9f * cgm.cgd.S, GzHandDrop, Pal.A(BePal.RayCore, 0.8f), additive: true, 0.85f, 0f, 0);
                     Fx3D.AtomicEmbers(c, 16, 3f * cgm.cgd.S);
                     for (int i = 0; i < 4; i++)
                     {

@@ -162,62 +162,19 @@ namespace FennoVio
             Combat.Steadfast(u, 7f);
             ScreenFx.Wash(new Color(0.01f, 0.03f, 0.10f), 0.42f, 0.01f, 1.1f, 0.35f);
             Roar(1f);
-            float ringT = 0f, crackT = 0f;
-            yield return UOver(1.1f, (bz, a) =>
+            // The hold and everything after the detonation run as steps of one shared state.
+            var cl = new ez { cgd = this, g0 = g0, aura = aura, s1 = S };
+            yield return UOver(1.1f, (q, h) =>
             {
-                heat = Mathf.Lerp(0.05f, 1f, a); // the fire in him running to the top of the gauge
-                headAim = chest + fwd * 6f - Vector3.up * 0.2f; pitchAdd = -7f; // throat up
-                for (int i = 0; i < Q; i++) if (lt[i] < 1f)
-                    { var tg = lsp[i] < 0 ? chest : spineTip[lsp[i]]; lbz[i] = Vector3.Lerp(lbz[i], tg, 2f * Time.deltaTime); }
-                jawWant = 1f; eyeWant = 1f;
-                var c0f = Vector3.Lerp(hips, chest, 0.6f); // the throat-glow's socket
-                Mouth(c0f, fwd, BePal.Ray, BePal.RayCore, 0);
-                // mouthGlow rises 2.5 per second and holds at 1.6.
-                mouthGlow += Time.deltaTime * 2.5f; if (mouthGlow > 1.6f) mouthGlow = 1.6f;
-                Sz(Fx.Wobble(1f, 9f, Time.deltaTime * 2.5f), 3f);
-                for (int i = 0; i < 4; i++) spWant[i] = 1f;
-                // heat writhing out of the mouth and up over his head, and
-                // the ember-haze around him, building through the hold before
-                // this goes nuclear
-                mouthFx += Time.deltaTime;
-                if (mouthFx >= 0.09f)
-                {
-                    // Subtracting rather than resetting keeps one burst per 0.09 s on average at
-                    // any frame rate.
-                    mouthFx -= 0.09f;
-                    MouthFx(c0f, fwd, new[] { BePal.Ray, BePal.RayCore, BePal.Hot, Color.white }, 1f, 1f, 9f,
-                        1.3f, 0.11f, -10f, -22f, 2.6f);
-                }
-                // haze adds 0.45 per second, capped at 1. The detonation fade below drives it back
-                // down.
-                haze += Time.deltaTime * 0.45f; if (haze > 1f) haze = 1f;
-                AmbCol("fire", Color.white);
-                AmbParam("glow", haze, Color.clear);
-                AmbParam("flare", haze * 0.5f, Color.clear);
-                ringT -= Time.deltaTime;
-                if (ringT <= 0f)
-                {
-                    ringT = Mathf.Lerp(0.45f, 0.12f, a);
-                    Glyphs.Ring(g0 + Vector3.up * 0.25f, Fx.Rot(Vector3.up, Vector3.forward), 16f * S, 9f * S, 0.4f,
-                        Pal.A(BePal.Hot, 0.5f + 0.35f * a), true, 0.6f, 0.08f, 0);
-                    Anime.Embers(chest + fwd * (2f * S) - Vector3.up * (0.3f * S), BePal.Ray, 2 + (int)(3 * a));
-                }
-                crackT -= Time.deltaTime;
-                if (crackT <= 0f)
-                {
-                    // Crack bursts speed up from every 0.8 s to every 0.15 s across the hold.
-                    crackT = Mathf.Lerp(0.8f, 0.15f, a);
-                    for (int i = 0; i < 7; i++)
-                        Fx.GroundCrack(OnGround(g0 + Quaternion.Euler(0f, i * 51f + UnityEngine.Random.value * 20f, 0f) * Vector3.forward * (UnityEngine.Random.Range(8f, 26f) * S)),
-                            Vector3.up, UnityEngine.Random.Range(3f, 7f) * S, true, false, true);
-                }
-                ScreenFx.Shake(0.25f + 1.1f * a, 0.2f); // the charge brewing
+                heat = Mathf.Lerp(0.05f, 1f, q); // the fire in him running to the top of the gauge
+                cl.cgg(q, h);
             });
             // Singularity. Collapse into white, detonate, ride it out.
             if (aura != null) aura.Release(0.15f);
             // This is the same throat socket used during the hold, so the blast comes from where
             // the glow was.
             var c0 = Vector3.Lerp(hips, chest, 0.6f); var g0b = OnGround(pos);
+            cl.c0 = c0; cl.g0 = g0b;
             ScreenFx.Hitstop(0.22f, 0.02f);
             ScreenFx.Wash(BePal.RayCore, 0.5f, 0.01f, 0.1f, 0.9f);
             ScreenFx.Shake(2.2f, 1.2f);
@@ -248,48 +205,14 @@ namespace FennoVio
             Glyphs.Line(c0, c0 + Vector3.up * (140f * S), 1.8f * S, Pal.A(BePal.RayCore, 0.9f), 0.6f, true);
             // d1 is the dome radius at detonation. The edge callback compares the live DomeR
             // against it.
-            float d1 = DomeR; float lifeP = 1.25f;
+            float d1 = DomeR; float lifeP = 1.25f; cl.d1 = d1;
             var dome = VfxDome.Spawn(g0b, 3f * S, d1, lifeP, 0.55f, 0.9f, BePal.Ray, BePal.RayCore, 1f, 1.2f, 0.82f, false);
             VfxDome.Spawn(g0b, 3f * S, d1 * 0.55f, lifeP * 0.6f, 0.35f, 0.6f, BePal.RayCore, Color.white, 0.8f, 0f, 0.9f, false);
             // a shaken camera only just finds its feet when the wall goes by
-            Vfx.After(0.12f, () =>
-            {
-                AmbParam("flare", 0f, Color.clear);
-                ScreenFx.Wash(new Color(0.01f, 0.03f, 0.10f), 0.6f, 0.02f, 0.15f, 1f);
-                ScreenFx.Shake(2f, 1.2f);
-            });
-            float lastHitR = 0f, s1 = S;
-            // With no dome there is no edge callback, so u takes no ring damage or topple.
-            if (dome != null) dome.edge = (j, sp) =>
-            {
-                var o1 = c0 + (pos - c0) * Mathf.Max(0, DomeR / d1);
-                Cam.Punch(Vector3.SignedAngle(pos - chest, dome.c1 - chest, right),
-                    Vector3.SignedAngle(Vector3.up, o1 - chest, right), Mathf.Min(0.6f, 0.6f * j / (s1 / 7.5f)));
-                float r = Flat(dome.center, g0b);
-                if (j * DomeR >= r - 1.6f * s1 && r <= DomeR + 1.6f * s1 &&
-                    48f * (Singletons.Num.Flat2(Ultimate.Mid(u) - dome.center) - j * j * d1 * d1) < 12f * 12f) Matk.Promo(u);
-                // Nothing happens to u until the dome's edge is within 2·s1 of u's flat distance.
-                if (u == null || r - 2f * s1 > j * DomeR) return;
-                // A hit needs u to be more than 8·s1 further out than at the last hit. Since
-                // lastHitR starts at 0, the ring never hits within 8·s1 of the centre.
-                if (r > lastHitR + 8f * s1)
-                {
-                    // n counts 6·s1 bands out from s1. At r = 13·s1, n = 3, which gives 32 fire
-                    // damage, topple force 2.7 and angle 37 (capped at 50). Outside the banded
-                    // range n is 9.
-                    lastHitR = r; int n = Singletons.System.Range.Contains((r - s1) / (6f * s1), 0, 8) ? 1 + (int)((r - s1) / (6f * s1)) : 9;
-                    if (Ultimate.Hit(u, null, Harm.Fire, 20f + 4f * n, (o1 - c0).normalized))
-                        Facts.Topple(u, 1.8f + 0.3f * n, (u.F.root.position - c0).normalized, 0.85f, false, Mathf.Min(25f + 4f * n, 50f), 1.5f);
-                    if (u.Ragdolled && UnityEngine.Object.FindObjectOfType<SongEngine>() != null &&
-                        ((SongEngine)typeof(SongEngine).GetMethod("Zone", Any).Invoke(UnityEngine.Object.FindObjectOfType<SongEngine>(), new object[] { u.F.root.position })) != u.F.section)
-                    {
-                        (bool, CritterSong) pair = SongNoop.FindCritterSong();
-                        // Item1 reports whether a CritterSong was found, so Item2 is only used
-                        // when it was.
-                        if (pair.Item1) pair.Item2.Knockaway(u);
-                    }
-                }
-            };
+            Vfx.After(0.12f, cl.cgh);
+            // With no dome there is no edge callback, so the ring breaks nothing as it spreads.
+            if (dome != null) dome.edge = cl.cgi;
+            Vfx.After(lifeP * 0.5f, cl.cgj);
             KaijuWorld.Hit(g0b, PulseR * 0.35f, 220f, Vector3.down, Harm.Fire, Blow.Crush);
             KaijuWorld.Scar(g0b, DomeR * 0.7f, true);
             Fx3D.DustBlast(g0b, 10f * S * Titans.Smoke);
@@ -297,11 +220,10 @@ namespace FennoVio
             for (int i = 0; i < 24; i++)
                 Fx.GroundCrack(OnGround(g0b + Quaternion.Euler(0f, i * 15f + UnityEngine.Random.value * 10f, 0f) * Vector3.forward * (UnityEngine.Random.Range(6f, 22f) * S)), Vector3.up,
                     UnityEngine.Random.Range(3f, 7f) * S, true, false, true);
-            // After 0.4 s the mouth glow is cleared and heat drops to 0.35.
-            Vfx.After(0.4f, () => { mouthGlow = 0f; heat = 0.35f; }); // the fire goes out when it does
-            // When the dome's life ends, a wider second scar (half of PulseR) is laid under the
-            // blast point.
-            Vfx.After(lifeP, () => { var gx = KaijuWorld.Ground(c0); KaijuWorld.Scar(gx, PulseR * 0.5f, true); Fx3D.DustBlast(gx, 2f * S); });
+            // After 0.4 s heat drops to 0.35.
+            Vfx.After(0.4f, () => { heat = 0.35f; }); // the fire goes out when it does
+            // When the dome's life ends, dust rises along its rim.
+            Vfx.After(lifeP, cl.cgk);
             // "at first just getting up": outside the pulse when it was thrown,
             // then pushed clear of the dome's edge. Actual damage rides the ring.
             var hits = Ultimate.Around(u, c0, PulseR);
@@ -315,32 +237,11 @@ namespace FennoVio
                 // Each target is hit as the dome reaches it. Titans are measured to their near
                 // side by subtracting girth, so the wall strikes when it touches them, not their
                 // centre.
-                Vfx.After(VfxDome.Reach(Mathf.Max(0f, Flat(Ultimate.Mid(o), c0) - (titan ? KaijuOps.Girth(o) : 0f)), 3f * S, d1, lifeP), () =>
-                {
-                    Ultimate.Kill(o);
-                    if (titan) KaijuOps.Flung(o, away, UnityEngine.Random.Range(50f, 68f), -30f, 0f);
-                    else
-                    {
-                        // Non-titans are set down 22 units out along their line. This distance is
-                        // not scaled by S, unlike the radii above.
-                        o.F.root.position = OnGround(c0 + away * 22f) + Vector3.up * 0.3f;
-                    }
-                    Fx3D.DustBlast(o.F.root.position + Vector3.up, 12f);
-                    Anime.Flare(o.F.root.position + Vector3.up * (o.F.S * o.C.ph), BePal.RayCore, 11f, 0.3f);
-                });
+                var hit = new fa { o = o, titan = titan, away = away, cgm = cl };
+                Vfx.After(VfxDome.Reach(Mathf.Max(0f, Flat(Ultimate.Mid(o), c0) - (titan ? KaijuOps.Girth(o) : 0f)), 3f * S, d1, lifeP), hit.cgn);
             }
-            // AMBIENCE — he is radiating, rather than being something nearby that
-            // radiates. The haze builds through the charge; the flare is the
-            // detonation and dies with it.
-            float hazeT = 0f;
-            yield return UOver(2f, (bz, a) =>
-            {
-                // Over the 2 s fade, hazeT runs from 1 down to 0, taking the haze and fire
-                // ambience out with it.
-                hazeT = 1f - a;
-                AmbParam("haze", hazeT, BePal.RayCore);
-                AmbParam("fire", hazeT * 0.6f, Color.Lerp(BePal.RayCore, Color.white, hazeT));
-            });
+            // He rides it out: the pose eases back while the heat steams off him.
+            yield return UOver(2f, cl.cgl);
             EndPulse();
         }
     }

@@ -506,7 +506,7 @@ internal partial class Behemoth : MonoBehaviour, IKaiju
         Sfx.Play(Sfx.FireBurst, c, 1f, 0.35f); Sfx.HydraSound(Sfx.BeBlast != null ? Sfx.BeBlast : Sfx.Boom, c);
     }
 
-    private void Detonate(Vector3 at, UnitRef direct, bool inAir)
+    private void Detonate(Vector3 at, UnitRef direct = null, bool inAir = false)
     {
         // ONE detonation at ONE point, on the ground found straight below it.
         Vector3 n; Vector3 gp = Fx.Ground(new Vector3(at.x, at.y + 3f, at.z), 200f, out n);

@@ -254,6 +254,17 @@ namespace FennoVio
                 }
                 lastFoeDist = d;
 
+                // THE STARE-DOWN: the first time he and a hydra see each other, close-ups of both
+                // pairs of eyes, then both roar.
+                if (!staredDown && meet && target.hydra != null && d < 90f * S && Combat.CinemaFree)
+                {
+                    staredDown = true;
+                    Hydra hy = target.hydra;
+                    EyeCinema.Begin(() => { CinemaEye(out Vector3 e, out _); return e; }, () => { CinemaEye(out _, out Vector3 o); return o; },
+                        () => { hy.EyeView(out Vector3 e, out _); return e; }, () => { hy.EyeView(out _, out Vector3 o); return o; }, 2.2f, S);
+                    Vfx.After(2.2f, () => { if (Fighting) CinemaRoar(); if (hy != null && hy.Fighting) hy.CinematicRoar(); });
+                }
+
                 // Squaring up needs all of these: closing faster than 3.5*S per second, and
                 // between 8*S and 26*S away. It halts the walk completely.
                 if (meet && foeClosing > 3.5f * S && d < 26f * S && d > 8f * S)

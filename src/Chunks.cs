@@ -24,7 +24,7 @@ sealed class Chunks : MonoBehaviour {
     /// A NaN floor means none. s0/s1 and c0/c1 are blended from birth to death by age/life.
     /// </summary>
     struct C {
-        public ChunkKind kind; public Vector3 pos, vel, c0, c1;
+        public ChunkKind kind; public Vector3 pos, vel; public Color c0, c1;
         public float s0, s1, age, life, grav, drag, floor, seed;
         public bool bounced;
         public float turb;
@@ -99,12 +99,12 @@ sealed class Chunks : MonoBehaviour {
 
     /// <summary>All of these are eye candy — the session slider scales the smoke.</summary>
     public static void Emit(ChunkKind kind, Vector3 pos, Vector3 vel,
-                            Color c0, Color c1, float s0, float s1, float life, float grav, float drag, float floor) =>
+                            Color c0, Color c1, float s0, float s1, float life, float grav = 0f, float drag = 0f, float floor = float.NaN) =>
         EmitX(kind, pos, vel, c0, c1, s0, s1, life, grav, drag, floor,
               kind == ChunkKind.Smoke ? .8f : kind == ChunkKind.Fire ? .9f : 0f, 0);
     public static void EmitX(ChunkKind kind, Vector3 pos, Vector3 vel,
-                             Color c0, Color c1, float s0, float s1, float life, float grav, float drag, float floor,
-                             float turb, byte flags) {
+                             Color c0, Color c1, float s0, float s1, float life, float grav = 0f, float drag = 0f, float floor = float.NaN,
+                             float turb = 0f, byte flags = 0) {
         if (!Plugin.Effects3D.Value) return;
         if (kind == ChunkKind.Smoke) {
             var sm = Mathf.Clamp(Plugin.Smoke.Value, 0f, 1.5f) * Titans.Smoke;

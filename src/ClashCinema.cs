@@ -61,6 +61,9 @@ namespace FennoVio
                 return null;
             }
             active = cg;
+            // Both faces in the close-ups scowl at each other for as long as the close-ups can last.
+            Fury.Add(a, b.Center - a.Center, 6f);
+            Fury.Add(b, a.Center - b.Center, 6f);
             return cg;
         }
 

@@ -113,7 +113,7 @@ namespace FennoVio
             // who may then hit back.
             return !IsActor(target) || (byTarget.TryGetValue(who.id, out theirs) && theirs.actor == target);
         }
-        internal static void Bind(UnitRef target, Kind kind)
+        internal static void Bind(UnitRef target, Kind kind = Kind.Direct)
         {
             var who = Actor;
             if (who == null || target == null || who == target) return;

@@ -20,7 +20,7 @@ namespace FennoVio
         private bool up;     // phase: true once the body has gone airborne
 
         /// <summary>Start watching this unit's next fall. No-op if one is already running for it.</summary>
-        public static void Track(UnitRef who, float size)
+        public static void Track(UnitRef who, float size = 1f)
         {
             if (who == null || who.unit == null || who.rigs == null) return;
             // A destroyed Unity object compares equal to null, so a stale entry left by a finished
@@ -88,7 +88,7 @@ namespace FennoVio
             Vector3 flat = new Vector3(v.x, 0f, v.z);
             // Example: v = (10, -8, 0) gives 10 > 9.6, so it ploughs; at v.y = -9 it craters.
             VfxKit.Impact(g, v, 0.8f * size,
-                flat.magnitude > Mathf.Abs(v.y) * 1.2f ? GroundHit.Plough : GroundHit.Crater);
+                flat.magnitude > Mathf.Abs(v.y) * 1.2f ? GroundHit.Plough : GroundHit.Fall);
             Fx.Blast(g, 3.5f * spd, 6f);
             ScreenFx.Shake(0.5f, 0.2f);
             Sfx.Play(Sfx.Thump, g, 0.9f, 0.7f);

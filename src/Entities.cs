@@ -337,10 +337,10 @@ namespace FennoVio
                             Flash(0.5f);
                         });
                     }
-                    Fx.GroundCrack(g, Vector3.up, 2.5f, scorch: true, impact: true, showFog: false);
+                    Fx.GroundCrack(g, Vector3.up, 2.5f, glow: true);
                     Fx3D.Sparks(g, Vector3.up, 16, 12f, PaleGold, GoldBolt, 0.06f);
                     Fx3D.Puff(g, Vector3.up * 3f, 1f, 4f, 2f, new Color(0.5f, 0.48f, 0.45f, 0.6f), new Color(0.3f, 0.3f, 0.3f, 0f), false);
-                    KaijuWorld.Scar(g, 2f, scorched: true);
+                    KaijuWorld.Scar(g, 2f, thermal: true);
                     // A brief light at the strike.
                     Vfx.Light(g, GoldBolt, 80f, 8f, 0.3f, 0f);
                     Thunder(eye, g, 1f);

@@ -35,7 +35,7 @@ namespace FennoVio
 
         /// <summary>LookRotation that never degenerates: geometry fans away from
         /// a reference so triangles never end up back-facing.</summary>
-        public static Quaternion Rot(Vector3 fwd, Vector3 up)
+        public static Quaternion Rot(Vector3 fwd, Vector3 up = default)
         {
             // A zero-length forward falls back to world forward, so LookRotation always gets a
             // direction.
@@ -60,7 +60,7 @@ namespace FennoVio
         // ------------------------------------------------------------ core spawn
         public static FxObj Make(string name, Mesh mesh, Material mat, Vector3 pos,
                                  Quaternion rot, float scale, float life,
-                                 Action<FxObj, float> tick)
+                                 Action<FxObj, float> tick = null)
         {
             Mats.Init();
             var go = new GameObject(name);
@@ -572,7 +572,7 @@ namespace FennoVio
         }
 
         /// <summary>Straight line as a thin wide quad (pillars, laser-ish bolts).</summary>
-        public static FxObj Line(Vector3 a, Vector3 b, float width, Color col, float life, bool additive)
+        public static FxObj Line(Vector3 a, Vector3 b, float width, Color col, float life, bool additive = true)
         {
             // Always returns null.
             Glyphs.Line(a, b, width, col, life, additive);
@@ -586,7 +586,7 @@ namespace FennoVio
             Sparks(pos, dir, 10, 8f, Pal.FlameCore, Pal.FlameOrange);
         }
 
-        public static void Clash(Vector3 pos, Vector3 dir, bool big)
+        public static void Clash(Vector3 pos, Vector3 dir, bool big = false)
         {
             // Big clashes scale sizes, reach and speeds by 1.6.
             float m = big ? 1.6f : 1f;
@@ -878,7 +878,7 @@ namespace FennoVio
             lines.Add(line);
         }
 
-        public static void GroundCrack(Vector3 pos, Vector3 normal, float radius, bool glow,
+        public static void GroundCrack(Vector3 pos, Vector3 normal, float radius, bool glow = false,
                                        bool golden = false, bool atomic = false)
         {
             // When scarring is on, the world records the scar and nothing is drawn here. Any of

@@ -77,7 +77,7 @@ namespace FennoVio
 
         // ---------------------------------------------------------------- API
 
-        public static void Line(Vector3 a, Vector3 b, float width, Color col, float life, bool additive)
+        public static void Line(Vector3 a, Vector3 b, float width, Color col, float life = 0f, bool additive = true)
         {
             Vector3 mid = (a + b) * 0.5f;
             // Culling happens only at creation. A primitive rejected here is never drawn, even if
@@ -91,7 +91,7 @@ namespace FennoVio
         /// Flat ring lying in the plane of rot (its +right/+up). turb &gt; 0 wobbles radius for
         /// a liquid/reality-tear edge. inner: inner edge as a fraction of the radius.
         /// </summary>
-        public static void Ring(Vector3 p, Quaternion rot, float r0, float r1, float life, Color col, bool additive, float inner, float turb = 0f, byte ease = 0)
+        public static void Ring(Vector3 p, Quaternion rot, float r0, float r1, float life, Color col, bool additive = true, float inner = 0f, float turb = 0f, byte ease = 0)
         {
             if (!Vfx.Seen(p, Mathf.Max(r0, r1))) return;
             // Overlapping additive rings blow out to white. A new ADDITIVE ring started within
@@ -123,7 +123,7 @@ namespace FennoVio
         }
 
         /// <summary>4-point star (two crossed diamonds) facing the camera — catch lightning.</summary>
-        public static void Star(Vector3 p, float size, Color col, float life)
+        public static void Star(Vector3 p, float size, Color col, float life = 0f)
         {
             if (!Vfx.Seen(p, size)) return; float _t = Time.time;
             for (int i = 0; i < starP.Length; i++)
@@ -133,7 +133,7 @@ namespace FennoVio
             Push(ref g);
         }
 
-        public static void Glow(Vector3 p, float r0, float r1, Color col, float life, bool additive = true)
+        public static void Glow(Vector3 p, float r0, float r1, Color col, float life = 0f, bool additive = true)
         {
             if (!Vfx.Seen(p, Mathf.Max(r0, r1))) return;
             var g = new G { kind = K.Glow, add = additive, p = p, r0 = r0, r1 = r1, col = col, life = life };
@@ -150,7 +150,7 @@ namespace FennoVio
             pts[pHead] = p; pws[pHead] = w; pas[pHead] = a;
             pHead = (pHead + 1) % PMax;
         }
-        public static void RibbonEnd(int start, Color col, float life, bool additive, float flicker = 0f)
+        public static void RibbonEnd(int start, Color col, float life = 0f, bool additive = true, float flicker = 0f)
         {
             // The count wraps with the shared buffer. For example, start 65530 with pHead 4 gives
             // 4 - 65530 + 65536 = 10 points.
@@ -176,7 +176,7 @@ namespace FennoVio
         /// Purely a ribbon: the bolt and its forks are sampled into the shared trail buffer and
         /// rendered through the same pipeline as banners.
         /// </summary>
-        public static void Bolt(Vector3 a, Vector3 b, float width, Color glow, Color core, float jag, int forks, float life, int depth = 0)
+        public static void Bolt(Vector3 a, Vector3 b, float width, Color glow, Color core, float jag, int forks = 0, float life = 0f, int depth = 0)
         {
             Vector3 d = b - a;
             float len = d.magnitude;

@@ -256,7 +256,7 @@ namespace FennoVio
             for (int i = 0; i < 3; i++) if (heads[i].beamT < 0f && heads[i].bolt != null) heads[i].bolt.Off();
             EndMove();
         }
-        void RoarPose(Vector3 look, float since, float w)
+        void RoarPose(Vector3 look, float since, float w = 1f)
         {
             Vector3 d = look - chest;
             d.y = 0f;

@@ -92,6 +92,21 @@ internal partial class Hydra : MonoBehaviour, IKaiju
             }
         }
     }
+    // The saw slam's grind and fling steps. Their state is the slam's own SawCarry, read here
+    // under these names, so the carry, the grind and the fling share one record.
+    private sealed partial class hx
+    {
+        public SawCarry sc;
+        Hydra cxt => sc.owner;
+        Gigan g => sc.gigan;
+        bool titan => sc.titan;
+        UnitRef v => sc.victim;
+        List<UnitRef> small => sc.small;
+        float tick { get => sc.tick; set => sc.tick = value; }
+        float released { get => sc.released; set => sc.released = value; }
+        Vector3 away => sc.away;
+        Vector3 relAt { get => sc.relAt; set => sc.relAt = value; }
+    }
     private sealed class ig
     {
         internal void cyn()
@@ -299,7 +314,7 @@ internal partial class Hydra : MonoBehaviour, IKaiju
         Sfx.Play(Sfx.Crunch, v7, 1f, 0.7f);
         ScreenFx.Hitstop(0.12f, 0.04f);
         ScreenFx.Shake(1.4f, 0.4f);
-        ScreenFx.Impact(v7, Element.Steel, 1.2f, includeShock: true, HyPal.BoltCore, 1f);
+        ScreenFx.Impact(v7, Element.Steel, 1.2f, true, HyPal.BoltCore, 1f);
         Fx3D.Sparks(v7, Vector3.up, BoxN, 9f, HyPal.Bone, HyPal.BoneDark, 0.06f);
         Fx3D.DustBlast(OnGround(v7), 2.8f * gs);
         KaijuOps.ShareOfMax(u, lead, 0.03f);

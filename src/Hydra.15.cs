@@ -82,8 +82,8 @@ namespace FennoVio
                 if (!g.Fighting) break;
                 // OfferSaw is retried each frame until it returns true. After that, OfferHold
                 // keeps the hold going.
-                if (!sawHolding) sawHolding = g.OfferSaw(unit);
-                else g.OfferHold(unit);
+                if (!sawHolding) sawHolding = g.OfferSaw(u);
+                else g.OfferHold(u);
                 Vector3 gf = g.Forward;
                 // This aims one victim-girth plus 9*S in front of the Gigan.
                 Vector3 want = g.GroundPos + gf * (KaijuOps.Girth(v) + 9f * S);
@@ -107,90 +107,53 @@ namespace FennoVio
             Vector3 impact = aim + gfw * (titan ? KaijuOps.Girth(v) + 0.4f * S : 0.8f * S);
             Vector3 from = titan ? Behemoth.Aim(v) : v.Center;
             grabbed.Clear();
+            // The carry to the saw, the grind and the fling share one record; the grind and the
+            // fling are its hx steps.
+            var sc = new SawCarry { gigan = g, owner = this, from = from, gfw = gfw, titan = titan, victim = v, small = small };
+            var cl = new hx { sc = sc };
+            sc.phaseA = sc.CarryStep; sc.phaseB = cl.cxy; sc.phaseC = cl.cxz;
             IEnumerator run = Over(0.35f, delegate (float p, float q)
             {
-                foreach (Gigan o in FindObjectsOfType<Gigan>())
-                {
-                    if (o.unit != unit) o.StopLines();
-                }
-                Glyphs.Spike(from, aim - from, 0.2f * S, 4f * S, 1f, Glyphs.SteelVeiled, true);
-                Glyphs.Glow(aim, 0.4f * S, q * 3f * S, Pal.A(GiPal.Crimson, 0.9f), 0f);
+                sc.phaseA(p, q);
+                Glyphs.Glow(aim, 0.4f * S, p * 3f * S, Pal.A(GiPal.Crimson, 0.9f), 0f);
             });
             while (run.MoveNext()) yield return null;
             ScreenFx.Impact(impact, Element.Steel, 1.2f, true, GiPal.Crimson, 0.9f);
             ScreenFx.Shake(1.4f, 0.3f);
-            float tick = 0f;
-            run = Over(1.1f, delegate (float p, float q)
-            {
-                // With a 1.1 s span, this dust and shake fires once, at about 0.7 s.
-                tick += Time.deltaTime;
-                if (tick >= 0.7f)
-                {
-                    tick = 0f;
-                    Fx3D.DustBlast(OnGround(aim), 2f * S);
-                    ScreenFx.Shake(0.7f, 0.2f);
-                }
-                float lap = Mathf.Repeat(q * 7.5f, 1f);
-                for (int i = 0; i < g.stump.Length; i++)
-                {
-                    Glyphs.Spike(g.stump[i], g.Upward(i), 0.05f * S, 0.55f * S, 1f - lap,
-                        Glyphs.RustCore, true);
-                    Glyphs.Spike(aim, gfw, 0.22f * S, 1.2f * S, 0.25f + q, Glyphs.Furnace, true);
-                }
-            });
+            run = Over(1.1f, sc.phaseB);
             while (run.MoveNext()) yield return null;
             if (titan && v.unit != null && !v.Dead)
             {
                 // Damage sharing and bleeding apply only to a giant that is still alive after the
                 // grind.
-                KaijuOps.Share(unit, v, 0.12f);
-                Bleeding.Inflict(v, g != null ? g.Unit : unit, impact, Vector3.up,
+                KaijuOps.Share(u, v, 0.12f);
+                Bleeding.Inflict(v, g != null ? g.Unit : u, impact, Vector3.up,
                     1.4f, 5f);
             }
             g.OfferEnd();
             talon = 0f;
             altWant = alt + 14f * S; altRate = 3f; flapRate = 12f;
-            Vector3 away = g.Forward;
-            Vector3 rag = OnGround(pos) + Vector3.up * alt;
-            // A negative value marks that no grabbed foe has touched ground yet, so the dust and
-            // shake below fire once.
-            float rest = -1f;
-            Vector3 relAt = rag;
-            run = Over(1f, delegate (float p, float q)
-            {
-                for (int i = 0; i < grabbed.Count; i++)
-                {
-                    UnitRef w = grabbed[i];
-                    if (w.unit == null) continue;
-                    relAt = Vector3.Lerp(relAt, rag, (0.1f + 1.5f * q) * Time.deltaTime);
-                    if (KaijuOps.Giant(w)) KaijuOps.Hold(w, relAt, 0f, 0f);
-                    else w.Force = Vector3.zero;
-                    w.Shaken = Mathf.Max(w.Shaken, 0.4f);
-                    Fx3D.Sparks(w.Center, Vector3.up, 4, 7f, Pal.Robe, Pal.Crimson, 0.04f);
-                    if (rest < 0f && KaijuOps.Ground(w) < 0.04f)
-                    {
-                        rest = 0f;
-                        Fx3D.DustBlast(w.Foot, 1.4f * S);
-                        ScreenFx.Shake(0.8f, 0.25f);
-                    }
-                }
-                if (rest >= 0f) rest += Time.deltaTime;
-            });
+            sc.away = g.Forward;
+            // A negative released means the victims are still carried; the fling records when and
+            // where they are let go.
+            sc.released = -1f;
+            sc.relAt = OnGround(pos) + Vector3.up * alt;
+            run = Over(1f, sc.phaseC);
             while (run.MoveNext()) yield return null;
             pitch -= 360f; pitchAdd = 0f;
             Roar(0.8f);
             // The landing point is 60*S along the Gigan's forward from the release point.
-            Vector3 land = OnGround(relAt + away * (60f * S));
+            Vector3 land = OnGround(sc.relAt + sc.away * (60f * S));
             if (titan && v.unit != null)
             {
-                StartCoroutine(ThrownFar(v, relAt, land, 18f * S, 1.4f));
+                StartCoroutine(ThrownFar(v, sc.relAt, land, 18f * S, 1.4f));
             }
             else
             {
                 for (int i = 0; i < small.Count; i++)
                 {
                     if (small[i].unit != null)
-                        Fling(small[i], away * 46f + Vector3.up * 26f + Random.insideUnitSphere * 6f);
+                        Fling(small[i], sc.away * 46f + Vector3.up * 26f + Random.insideUnitSphere * 6f);
                 }
             }
             altWant = 9f * S; altRate = 1.6f;
@@ -263,39 +226,17 @@ namespace FennoVio
             Vector3 bodyFwd = fwd;
             Vector3[] bite = new Vector3[3];
             Vector3[] biteN = new Vector3[3];
-            System.Action findBites = delegate ()
-            {
-                for (int i = 0; i < 3; i++)
-                {
-                    HyHead h = heads[i];
-                    if (!h.alive || h.solo) continue;
-                    Vector3 m = Mouth(h);
-                    Vector3 nrm = m - body;
-                    // Removing the component along bodyFwd puts each bite point on a ring around
-                    // the body. If a mouth lies almost straight ahead or behind, the bite falls
-                    // back to the top of the body.
-                    nrm = (nrm - bodyFwd * Vector3.Dot(nrm, bodyFwd)).normalized;
-                    if (nrm.sqrMagnitude < 0.01f) nrm = (body - P).normalized;
-                    bite[i] = body + nrm * (0.45f * S);
-                    biteN[i] = (bite[i] - body).normalized;
-                }
-            };
+            // The bites, the latch and the release run as steps of one shared state. Bite points are
+            // found on the target's hull.
+            var cl = new ig { t = t, bodyFwd = bodyFwd, girth = girth, bite = bite, biteN = biteN, corpse = corpse, body = body, cyk = this, P = P };
+            System.Action findBites = cl.findBites = cl.cyn;
             findBites();
             Roar(0.9f);
             if (!corpse) KaijuOps.Cry(t, body, 1f);
             IEnumerator run = HOver(0.85f, delegate (float p, float q)
             {
                 if (Lost(t, corpse)) return;
-                findBites();
-                float sh = q * 0.5f;
-                for (int i = 0; i < 3; i++)
-                {
-                    HyHead h = heads[i];
-                    if (!h.alive || h.solo) continue;
-                    Glyphs.Glow(bite[i], 3f * sh, 0.4f * sh * S, Pal.Robe, 0f);
-                    Glyphs.Spike(NeckAt(i, 1f), biteN[i], (0.2f + 0.08f * sh) * S,
-                        (0.8f + 7f * sh) * S, sh, bolt, true);
-                }
+                cl.cyo(p, q);
             });
             while (run.MoveNext())
             {
@@ -386,7 +327,7 @@ namespace FennoVio
             {
                 if (!corpse)
                 {
-                    KaijuOps.ShareOfMax(unit, t, 0.1f);
+                    KaijuOps.ShareOfMax(u, t, 0.1f);
                     KaijuOps.Drain(t, 0.5f);
                 }
                 Fx.Star(chest, 3f * S, ec, 0.2f);
@@ -399,18 +340,7 @@ namespace FennoVio
             for (int i = 0; i < 3; i++) heads[i].latchOn = false;
             if (t.unit != null && !corpse) KaijuOps.Let(t, Vector3.zero, true);
             Roar(1f);
-            run = HOver(0.8f, delegate (float p, float q)
-            {
-                for (int i = 0; i < 3; i++)
-                {
-                    HyHead h = heads[i];
-                    if (!h.alive || h.solo) continue;
-                    NeckGlow(i, ec * (2.5f * (1f - p)), (1f - p) * 0.5f);
-                    Glyphs.Glow(body, (0.6f * S) * (1f - p), 0.8f * S,
-                        Pal.A(ec, 0.3f * (1f - p)), 0f, true);
-                }
-                BodyGlow(ec * (1f - p), 2f);
-            });
+            run = HOver(0.8f, cl.cyp);
             while (run.MoveNext()) yield return null;
             EndSiphon(mode);
         }

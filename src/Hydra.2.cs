@@ -221,7 +221,7 @@ namespace FennoVio
             }
         }
 
-        void Roar(float volume)
+        void Roar(float volume = 1f)
         {
             // The intimidate cue plays at most once per 1.6 s, while the fire burst and shake play
             // on every call.

@@ -330,6 +330,86 @@ namespace FennoVio
         }
 
         /// <summary>
+        /// What the heads do of their own accord while he is free: gaze and cackle at a giant that
+        /// fell near him, lord it over a giant in view, bicker among themselves when nothing is
+        /// close, and take turns peering at the nearest foe and snapping at it, spitting sparks.
+        /// </summary>
+        void MoodTick(float dt)
+        {
+            float now = Time.time;
+            WatchFallenH(now);
+            MoodClear();
+            UnitRef big = null;
+            float bd = 70f * S;
+            for (int i = 0; i < foes.Count; i++)
+            {
+                UnitRef f = foes[i];
+                if (f == null || f.unit == null || f.Dead || !f.Giant) continue;
+                float d = Flat(Behemoth.Foot(f), pos);
+                if (d < bd) { bd = d; big = f; }
+            }
+            // The displays claim the heads themselves, so the body goes on moving under them.
+            if (big != null && now >= nextDominionAt)
+            {
+                nextDominionAt = now + UnityEngine.Random.Range(18f, 28f);
+                StartCoroutine(Dominion(big, Behemoth.Aim(big)));
+                return;
+            }
+            if (now >= nextSquabbleAt && Nearest(pos, 30f * S) == null)
+            {
+                nextSquabbleAt = now + UnityEngine.Random.Range(20f, 35f);
+                StartCoroutine(Squabble());
+                return;
+            }
+            if (now >= nextPeerAt)
+            {
+                nextPeerAt = now + UnityEngine.Random.Range(3f, 7f);
+                peerUntil = now + UnityEngine.Random.Range(1.2f, 2.2f);
+                UnitRef n = Nearest(pos, 40f * S);
+                curious = n != null ? n.Center : pos + fwd * (12f * S) + right * (UnityEngine.Random.Range(-8f, 8f) * S);
+                curiousUntil = peerUntil;
+            }
+            if (now >= nextSnapAt)
+            {
+                nextSnapAt = now + UnityEngine.Random.Range(2.5f, 6f);
+                snapUntil = now + 0.3f;
+            }
+            // The head that peers and the one that snaps follow from when each began.
+            int peer = Mathf.Abs((int)(peerUntil * 10f)) % 3, snap = Mathf.Abs((int)(nextSnapAt * 10f)) % 3;
+            for (int i = 0; i < 3; i++)
+            {
+                HyHead h = heads[i];
+                if (!h.alive || h.busy || h.solo) continue;
+                if (now < victoryUntilH)
+                {
+                    moodLook[i] = victoryAtH; moodLookOn[i] = true;
+                    moodOff[i] = Vector3.up * (1.5f * S);
+                }
+                else if (now < curiousUntil && i == peer)
+                {
+                    Vector3 to = curious - h.basePos;
+                    moodLook[i] = curious; moodLookOn[i] = true;
+                    moodOff[i] = (to.sqrMagnitude > 1e-4f ? to.normalized : fwd) * (1.5f * S);
+                }
+                if (now < cackleUntil)
+                {
+                    moodJawOn[i] = true;
+                    moodJaw[i] = 0.35f + 0.45f * Mathf.Abs(Mathf.Sin(now * 16f + i * 1.3f));
+                    moodOff[i] += Vector3.up * (Mathf.Sin(now * 12f + i) * 0.4f * S);
+                }
+                else if (now < snapUntil && i == snap)
+                {
+                    Vector3 to = focus - h.basePos;
+                    moodJawOn[i] = true;
+                    moodJaw[i] = Mathf.Sin((snapUntil - now) / 0.3f * Mathf.PI);
+                    moodOff[i] += (to.sqrMagnitude > 1e-4f ? to.normalized : fwd) * (1.2f * S);
+                    if (UnityEngine.Random.value < dt * 20f)
+                        Fork(Mouth(h), Mouth(h) + h.dir * (3f * S) + UnityEngine.Random.insideUnitSphere * S, 0.05f * S);
+                }
+            }
+        }
+
+        /// <summary>
         /// Max keeps a longer cackle already running from being cut short.
         /// </summary>
         internal void Gloat() => cackleUntil = Mathf.Max(cackleUntil, Time.time + 1.4f);

@@ -11,7 +11,7 @@ namespace FennoVio
         // the lightning: a star, a face-on ring and a few forks, with sparks and
         // a puff in the bolt colours. A big one adds an electric blast and
         // late bolts running down and out from it.
-        private void Zap(Vector3 p, float size, bool big)
+        private void Zap(Vector3 p, float size, bool big = false)
         {
             Fx.Star(p, size * (big ? 2.4f : 1.4f), HyPal.BoltCore, 0.1f);
             Fx.Ring(p, Fx.Face(p, Vector3.up), 0.2f * size, size * (big ? 3f : 1.8f),

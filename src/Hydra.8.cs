@@ -230,7 +230,7 @@ namespace FennoVio
                 flapBoost = 0f;
                 yield return null;
             }
-            Vector3 c = Fx.Ground(OnGround(pos + fwd * (1.2f * S)) + Vector3.up * 2f, 30f, out RaycastHit hit);
+            Vector3 c = Fx.Ground(OnGround(pos + fwd * (1.2f * S)) + Vector3.up * 2f, 30f, out Vector3 hit);
             // The list is copied before grabbed is cleared and the talons open, so the slam still
             // knows who was carried. Damage is 380 + 15% of max health, so a 1000-HP foe takes
             // 530.

@@ -639,7 +639,7 @@ namespace FennoVio
 
 
         // Set down or thrown. A body that is not a kaiju is flung, and leaves a crater when set down.
-        internal static void Let(UnitRef t, Vector3 vel, bool down)
+        internal static void Let(UnitRef t, Vector3 vel, bool down = false)
         {
             // Let has no Giant test, so a body with a front is always released through that front.
             if (t == null || t.unit == null)

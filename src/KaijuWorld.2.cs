@@ -535,9 +535,9 @@ sealed partial class KaijuWorld : MonoBehaviour
         {
             // fixed props break apart instead of tipping over
             if (p.st != null)
-                Strike(p.st, p.b.center, p.b.center, p.size, 3f, dir, burn ? Harm.Fire : Harm.Normal, Blow.Crush);
+                Strike(p.st, p.b.center, p.b.center, p.size, 3f, dir, burn ? Harm.Fire : Harm.Blunt, Blow.Crush);
             else
-                Pop(p, p.b.center, dir, 3f, burn ? Harm.Fire : Harm.Normal);
+                Pop(p, p.b.center, dir, 3f, burn ? Harm.Fire : Harm.Blunt);
             return;
         }
         Transform t = p.lod != null ? p.lod.transform : p.t;

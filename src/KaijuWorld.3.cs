@@ -282,7 +282,7 @@ namespace FennoVio
             }
             catch (Exception e) { Fail(e); }
         }
-        void AddBurn(Vector3 at, float size, float life, Transform follow)
+        void AddBurn(Vector3 at, float size, float life, Transform follow = null)
         {
             // Only fixed fires merge. A fire on a felled tree always gets its own entry, because
             // it moves with the tree.

@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using BepInEx.Logging;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -511,6 +513,171 @@ namespace FennoVio
             if (g.failed || g.ready || groundPrep != null) return;
             groundPrep = g;
             groundIt = BuildGround(g);
+        }
+
+        // Makes a map ground diggable: its surface is sampled on a grid from its own colliders,
+        // rebuilt as chunks of mesh with colliders of their own under KW_Ground, and swapped in
+        // for the original, which is hidden until the world is put back. Spread over frames.
+        // Steep, cliff-heavy ground is left alone.
+        private IEnumerator BuildGround(Ground g)
+        {
+            Renderer r = g.r;
+            if (r == null) { g.failed = true; yield break; }
+            Bounds b = r.bounds;
+            g.b = b;
+            // At most 384 cells across, and no cell under a metre.
+            g.s = Mathf.Max(1f, Mathf.Max(b.size.x, b.size.z) / 384f);
+            g.ox = b.min.x; g.oz = b.min.z;
+            g.nx = Mathf.CeilToInt(b.size.x / g.s) + 1; g.nz = Mathf.CeilToInt(b.size.z / g.s) + 1;
+            g.cx = (g.nx - 2) / GC + 1; g.cz = (g.nz - 2) / GC + 1;
+            int n = g.nx * g.nz;
+            g.h = new float[n]; g.h0 = new float[n]; g.edge = new float[n];
+            float top = b.max.y + 2f, span = b.size.y + 4f;
+            for (int z = 0; z < g.nz; z++)
+            {
+                for (int x = 0; x < g.nx; x++)
+                {
+                    // Only the ground's own colliders count, whatever stands on it.
+                    int hn = Physics.RaycastNonAlloc(new Vector3(g.ox + x * g.s, top, g.oz + z * g.s), Vector3.down, gHits, span, ~0, QueryTriggerInteraction.Ignore);
+                    float best = float.MaxValue;
+                    for (int c = 0; c < hn; c++)
+                        if (gHits[c].collider != null && g.ids.Contains(gHits[c].collider.GetInstanceID()) && gHits[c].distance < best) best = gHits[c].distance;
+                    g.h0[x + g.nx * z] = best < float.MaxValue ? top - best : float.NaN;
+                }
+                // Sixteen rows a frame, so a big ground does not stall the fight.
+                if (z % 16 == 15) yield return null;
+                if (r == null) { g.failed = true; yield break; }
+            }
+            int steep = 0, cells = 0;
+            for (int z = 0; z + 1 < g.nz; z++)
+                for (int x = 0; x + 1 < g.nx; x++)
+                {
+                    float h = g.h0[x + g.nx * z], hx = g.h0[x + 1 + g.nx * z], hz = g.h0[x + g.nx * (z + 1)];
+                    if (float.IsNaN(h) || float.IsNaN(hx) || float.IsNaN(hz)) continue;
+                    cells++;
+                    // Steeper than 45 degrees.
+                    if (Mathf.Abs(hx - h) > g.s || Mathf.Abs(hz - h) > g.s) steep++;
+                }
+            if (cells == 0 || steep > cells / 4) { g.failed = true; yield break; }
+            System.Array.Copy(g.h0, g.h, n);
+            // edge runs from 0 on the rim of the surface (the grid's border or beside a gap) to 1
+            // four cells in, so a dig fades out before it could tear the ground from what it meets.
+            const float Far = 1e6f;
+            for (int i = 0; i < n; i++)
+            {
+                int x = i % g.nx, z = i / g.nx;
+                g.edge[i] = float.IsNaN(g.h0[i]) || x == 0 || z == 0 || x == g.nx - 1 || z == g.nz - 1 ? 0f : Far;
+            }
+            for (int i = 0; i < n; i++)
+            {
+                int x = i % g.nx;
+                if (x > 0) g.edge[i] = Mathf.Min(g.edge[i], g.edge[i - 1] + 1f);
+                if (i >= g.nx) g.edge[i] = Mathf.Min(g.edge[i], g.edge[i - g.nx] + 1f);
+            }
+            for (int i = n - 1; i >= 0; i--)
+            {
+                int x = i % g.nx;
+                if (x < g.nx - 1) g.edge[i] = Mathf.Min(g.edge[i], g.edge[i + 1] + 1f);
+                if (i + g.nx < n) g.edge[i] = Mathf.Min(g.edge[i], g.edge[i + g.nx] + 1f);
+                g.edge[i] = Mathf.Clamp01(g.edge[i] / 4f);
+            }
+            g.mat = r.sharedMaterial;
+            yield return null;
+            if (r == null) { g.failed = true; yield break; }
+            // Named so the footing code knows this ground for a dug one.
+            g.root = new GameObject("KW_Ground");
+            g.root.layer = g.layer;
+            Track(g.root);
+            g.chunks = new GChunk[g.cx * g.cz];
+            for (int cz = 0; cz < g.cz; cz++)
+                for (int cx = 0; cx < g.cx; cx++)
+                {
+                    GChunk ch = new GChunk { x0 = cx * GC, z0 = cz * GC };
+                    ch.x1 = Mathf.Min(ch.x0 + GC, g.nx - 1); ch.z1 = Mathf.Min(ch.z0 + GC, g.nz - 1);
+                    GameObject go = new GameObject("c");
+                    go.layer = g.layer;
+                    go.transform.SetParent(g.root.transform, false);
+                    ch.mesh = new Mesh { name = "tae_ground" };
+                    ch.mesh.MarkDynamic();
+                    TrackAsset(ch.mesh);
+                    go.AddComponent<MeshFilter>().sharedMesh = ch.mesh;
+                    MeshRenderer mr = go.AddComponent<MeshRenderer>();
+                    mr.sharedMaterial = g.mat;
+                    ch.mc = go.AddComponent<MeshCollider>();
+                    g.chunks[cx + g.cx * cz] = ch;
+                    GBuild(g, ch);
+                    // The patch's collider is this same ground when a later hit finds it.
+                    int id = ch.mc.GetInstanceID();
+                    g.ids.Add(id); groundOf[id] = g;
+                }
+            // The swap: the copy is shown and carries everything, the original is put away.
+            Hide(r);
+            if (g.lod != null)
+            {
+                foreach (Renderer lr in g.lod.GetComponentsInChildren<Renderer>()) Hide(lr);
+                if (g.lod.enabled) { g.lod.enabled = false; offL.Add(g.lod); }
+            }
+            for (int i = 0; i < g.cols.Count; i++)
+                if (g.cols[i] != null && g.cols[i].enabled) { g.cols[i].enabled = false; offC.Add(g.cols[i]); }
+            dirty = true;
+            g.ready = true;
+            g.shown = true;
+        }
+
+        // Carves a dig into every terrain under it, on the terrain's own copy: the original data
+        // is never written, and is what the depth is measured from. Steep ground is left alone.
+        private void DentTerrain(Dig d)
+        {
+            if (Plugin.WdTerrain != null && !Plugin.WdTerrain.Value) return;
+            Terrain[] active = Terrain.activeTerrains;
+            if (active == null) return;
+            float reach = Mathf.Max(0.3f, d.R) * (d.kind == 1 ? 1.4f : 1.15f);
+            bool any = false;
+            for (int ti = 0; ti < active.Length; ti++)
+            {
+                Terrain tr = active[ti];
+                if (tr == null || tr.terrainData == null) continue;
+                Vector3 o = tr.GetPosition(), sz = tr.terrainData.size;
+                if (Mathf.Max(d.a.x, d.b.x) + reach < o.x || Mathf.Min(d.a.x, d.b.x) - reach > o.x + sz.x
+                    || Mathf.Max(d.a.z, d.b.z) + reach < o.z || Mathf.Min(d.a.z, d.b.z) - reach > o.z + sz.z) continue;
+                // A dig well above the terrain's surface there is not on it.
+                if (d.b.y - (o.y + tr.SampleHeight(d.b)) > Mathf.Max(1f, d.R * 1.5f)) continue;
+                float u = Mathf.Clamp01((d.b.x - o.x) / sz.x), v = Mathf.Clamp01((d.b.z - o.z) / sz.z), du = d.R / sz.x, dv = d.R / sz.z;
+                TerrainData cur0 = tr.terrainData;
+                float slopeX = Mathf.Abs(cur0.GetInterpolatedHeight(Mathf.Clamp01(u + du), v) - cur0.GetInterpolatedHeight(Mathf.Clamp01(u - du), v));
+                float slopeZ = Mathf.Abs(cur0.GetInterpolatedHeight(u, Mathf.Clamp01(v + dv)) - cur0.GetInterpolatedHeight(u, Mathf.Clamp01(v - dv)));
+                // Steeper than 45 degrees across the dig.
+                if (Mathf.Max(slopeX, slopeZ) > 2f * d.R) continue;
+                Own(tr);
+                TerrainData td = tr.terrainData, orig = null;
+                for (int i = 0; i < swaps.Count; i++) if (swaps[i].t == tr) orig = swaps[i].orig;
+                if (orig == null) continue;
+                int res = td.heightmapResolution;
+                float cx = sz.x / (res - 1), cz = sz.z / (res - 1);
+                int x0 = Mathf.Clamp(Mathf.FloorToInt((Mathf.Min(d.a.x, d.b.x) - reach - o.x) / cx), 0, res - 1);
+                int x1 = Mathf.Clamp(Mathf.CeilToInt((Mathf.Max(d.a.x, d.b.x) + reach - o.x) / cx), 0, res - 1);
+                int z0 = Mathf.Clamp(Mathf.FloorToInt((Mathf.Min(d.a.z, d.b.z) - reach - o.z) / cz), 0, res - 1);
+                int z1 = Mathf.Clamp(Mathf.CeilToInt((Mathf.Max(d.a.z, d.b.z) + reach - o.z) / cz), 0, res - 1);
+                int w = x1 - x0 + 1, hgt = z1 - z0 + 1;
+                if (w <= 0 || hgt <= 0) continue;
+                // Heights are 0..1 of the terrain's height, indexed [z, x].
+                float[,] now = td.GetHeights(x0, z0, w, hgt), was = orig.GetHeights(x0, z0, w, hgt);
+                bool changed = false;
+                for (int j = 0; j < hgt; j++)
+                    for (int i = 0; i < w; i++)
+                    {
+                        float c = Carve(d, o.x + (x0 + i) * cx, o.z + (z0 + j) * cz) / Mathf.Max(0.01f, sz.y);
+                        if (c < 0f && was[j, i] + c < now[j, i]) { now[j, i] = Mathf.Max(0f, was[j, i] + c); changed = true; }
+                        else if (c > 0f && now[j, i] >= was[j, i] - 0.05f / Mathf.Max(0.01f, sz.y) && was[j, i] + c > now[j, i]) { now[j, i] = Mathf.Min(1f, was[j, i] + c); changed = true; }
+                    }
+                if (!changed) continue;
+                td.SetHeights(x0, z0, now);
+                any = true;
+            }
+            if (!any) return;
+            Vector3 at = (d.a + d.b) * 0.5f;
+            regrounds.Add(new Later { at = at, R = reach, time = Time.time + 0.25f });
+            if (d.power > 0f && !Scarred(at, d.R)) cracks.Add(new Later { at = at, R = d.R, time = Time.time + 0.1f });
         }
     }
 }

@@ -40,6 +40,145 @@ namespace FennoVio
             return Mathf.Lerp(Mathf.Lerp(h00, h10, tx), Mathf.Lerp(h01, h11, tx), tz);
         }
 
+        // The height of one ground grid point; NaN where the ground has no surface there.
+        float H(Ground g, int ix, int iz) { return g.h[ix + g.nx * iz]; }
+
+        // How far a dig moves the ground at (x, z), against the original surface: below zero
+        // inside a bowl (kind 0), a steep-sided pit (1) or a trench from a to b that deepens toward
+        // b (2); above zero on the lip a pit throws up round itself; zero beyond.
+        static float Carve(Dig d, float x, float z)
+        {
+            float R = Mathf.Max(0.3f, d.R);
+            Vector2 p = new Vector2(x, z), a = new Vector2(d.a.x, d.a.z), ab = new Vector2(d.b.x, d.b.z) - a;
+            float q = ab.sqrMagnitude > 1e-6f ? Mathf.Clamp01(((p.x - a.x) * ab.x + (p.y - a.y) * ab.y) / ab.sqrMagnitude) : 1f;
+            // A ragged edge: the radius wanders by up to 15% with the dig's seed.
+            float rough = 0.85f + 0.3f * Mathf.PerlinNoise(x * 0.35f + d.seed, z * 0.35f - d.seed);
+            float t = (p - (a + ab * q)).magnitude / (R * rough);
+            if (t < 1f)
+            {
+                float f = d.kind == 1 ? 1f - t * t * t : 1f - t * t;
+                if (d.kind == 2) f *= Mathf.Lerp(0.4f, 1f, q);
+                return -d.depth * f;
+            }
+            // The lip: up to 18% of the depth, highest halfway across the band from R to 1.4 R.
+            if (d.kind == 1 && t < 1.4f) return d.depth * 0.18f * Mathf.Sin((t - 1f) / 0.4f * Mathf.PI);
+            return 0f;
+        }
+
+        // Carves a dig into a ready ground's grid. A point only ever goes as deep as the dig
+        // reaches below the original surface, so the same blow twice digs no deeper; the lip only
+        // rises on ground not already dug. The chunks it touches are rebuilt a few a frame, and
+        // what stands there is settled onto the new ground once they are.
+        void Apply(Ground g, Dig d)
+        {
+            float reach = Mathf.Max(0.3f, d.R) * (d.kind == 1 ? 1.4f : 1.15f);
+            int x0 = Mathf.Max(0, Mathf.FloorToInt((Mathf.Min(d.a.x, d.b.x) - reach - g.ox) / g.s));
+            int x1 = Mathf.Min(g.nx - 1, Mathf.CeilToInt((Mathf.Max(d.a.x, d.b.x) + reach - g.ox) / g.s));
+            int z0 = Mathf.Max(0, Mathf.FloorToInt((Mathf.Min(d.a.z, d.b.z) - reach - g.oz) / g.s));
+            int z1 = Mathf.Min(g.nz - 1, Mathf.CeilToInt((Mathf.Max(d.a.z, d.b.z) + reach - g.oz) / g.s));
+            if (x0 > x1 || z0 > z1) return;
+            bool any = false;
+            for (int z = z0; z <= z1; z++)
+                for (int x = x0; x <= x1; x++)
+                {
+                    int i = x + g.nx * z;
+                    float h = g.h[i], h0 = g.h0[i];
+                    if (float.IsNaN(h) || float.IsNaN(h0)) continue;
+                    float c = Carve(d, g.ox + x * g.s, g.oz + z * g.s) * g.edge[i];
+                    if (c < 0f && h0 + c < h) { g.h[i] = h0 + c; any = true; }
+                    else if (c > 0f && h >= h0 - 0.05f && h0 + c > h) { g.h[i] = h0 + c; any = true; }
+                }
+            if (!any) return;
+            // A grid point on a chunk's border belongs to both chunks beside it.
+            for (int cz = Mathf.Max(0, (z0 - 1) / GC); cz <= Mathf.Min(g.cz - 1, z1 / GC); cz++)
+                for (int cx = Mathf.Max(0, (x0 - 1) / GC); cx <= Mathf.Min(g.cx - 1, x1 / GC); cx++)
+                    g.chunks[cx + g.cx * cz].dirty = true;
+            Vector3 at = (d.a + d.b) * 0.5f;
+            regrounds.Add(new Later { at = at, R = reach, time = Time.time + 0.25f });
+            // A footprint (no power) leaves no fractured ground, and a site already scarred as
+            // widely takes no second scar.
+            if (d.power > 0f && !Scarred(at, d.R)) cracks.Add(new Later { at = at, R = d.R, time = Time.time + 0.1f });
+            if (d.kind == 1 && d.depth >= 1f) RimSlabs(g, d);
+        }
+
+        // Slabs of the ground forced up and tilted outward round the rim of a deep pit; each site
+        // takes them only once.
+        void RimSlabs(Ground g, Dig d)
+        {
+            for (int i = 0; i < slabSites.Count; i++)
+                if ((slabSites[i] - d.a).sqrMagnitude < d.R * d.R) return;
+            slabSites.Add(d.a);
+            if (g.slabRoot == null) { g.slabRoot = new GameObject("KW_Slabs"); Track(g.slabRoot); }
+            int n = Mathf.Clamp(Mathf.RoundToInt(d.R * 0.8f), 3, 8);
+            float turn = UnityEngine.Random.value * 360f;
+            for (int k = 0; k < n; k++)
+            {
+                Vector3 dir = Quaternion.Euler(0f, turn + k * 360f / n + UnityEngine.Random.Range(-12f, 12f), 0f) * Vector3.forward;
+                Vector3 at = d.a + dir * (d.R * UnityEngine.Random.Range(0.95f, 1.15f));
+                float y = SampleH(g, at.x, at.z);
+                if (float.IsNaN(y)) continue;
+                float L = d.R * UnityEngine.Random.Range(0.35f, 0.55f), W = L * UnityEngine.Random.Range(0.6f, 1f), T = Mathf.Clamp(d.depth * 0.25f, 0.2f, 1f);
+                at.y = y;
+                Mesh m = SlabMesh(g, L, W, T, at);
+                TrackAsset(m);
+                GameObject go = new GameObject("slab");
+                go.layer = g.layer;
+                go.transform.SetParent(g.slabRoot.transform, false);
+                // Tipped up on its outer edge, half buried.
+                go.transform.SetPositionAndRotation(at + Vector3.up * (T * 0.2f),
+                    Quaternion.AngleAxis(UnityEngine.Random.Range(20f, 40f), Vector3.Cross(Vector3.up, dir)) * Quaternion.LookRotation(dir));
+                go.AddComponent<MeshFilter>().sharedMesh = m;
+                MeshRenderer mr = go.AddComponent<MeshRenderer>();
+                mr.sharedMaterial = g.mat;
+                go.AddComponent<BoxCollider>().size = new Vector3(W, T, L);
+                slabs.Add(go);
+                slabFloor[go] = y;
+            }
+        }
+
+        // Rebuilds one chunk's surface mesh and collider from the grid. Triangles with a corner
+        // off the surface are left out; normals come from the neighbouring heights.
+        void GBuild(Ground g, GChunk ch)
+        {
+            gv3.Clear(); gn3.Clear(); guv.Clear(); gtri.Clear();
+            int w = ch.x1 - ch.x0 + 1;
+            for (int z = ch.z0; z <= ch.z1; z++)
+                for (int x = ch.x0; x <= ch.x1; x++)
+                {
+                    float y = H(g, x, z);
+                    if (float.IsNaN(y)) y = g.b.min.y;
+                    gv3.Add(new Vector3(g.ox + x * g.s, y, g.oz + z * g.s));
+                    float l = Near(g, x - 1, z, y), r = Near(g, x + 1, z, y), dn = Near(g, x, z - 1, y), up = Near(g, x, z + 1, y);
+                    gn3.Add(new Vector3(l - r, 2f * g.s, dn - up).normalized);
+                    guv.Add(new Vector2(x * g.s / Mathf.Max(0.01f, g.b.size.x), z * g.s / Mathf.Max(0.01f, g.b.size.z)));
+                }
+            for (int z = ch.z0; z < ch.z1; z++)
+                for (int x = ch.x0; x < ch.x1; x++)
+                {
+                    if (float.IsNaN(H(g, x, z)) || float.IsNaN(H(g, x + 1, z)) || float.IsNaN(H(g, x, z + 1)) || float.IsNaN(H(g, x + 1, z + 1))) continue;
+                    int a = (x - ch.x0) + w * (z - ch.z0), b = a + w;
+                    // Clockwise seen from above, so the faces look up.
+                    gtri.Add(a); gtri.Add(b); gtri.Add(b + 1);
+                    gtri.Add(a); gtri.Add(b + 1); gtri.Add(a + 1);
+                }
+            ch.mesh.Clear();
+            ch.mesh.SetVertices(gv3); ch.mesh.SetNormals(gn3); ch.mesh.SetUVs(0, guv); ch.mesh.SetTriangles(gtri, 0);
+            ch.mesh.RecalculateBounds();
+            // Clearing first makes the collider re-read the mesh.
+            ch.mc.sharedMesh = null;
+            if (gtri.Count > 0) { ch.mc.sharedMesh = ch.mesh; ch.mc.enabled = true; }
+            else ch.mc.enabled = false;
+            ch.dirty = false;
+        }
+
+        // A neighbour's height for a normal: the point's own height off the grid or off the surface.
+        float Near(Ground g, int x, int z, float own)
+        {
+            if (x < 0 || z < 0 || x >= g.nx || z >= g.nz) return own;
+            float h = H(g, x, z);
+            return float.IsNaN(h) ? own : h;
+        }
+
         // A box of W x T x L whose top face maps onto the ground's texture at `at`.
         Mesh SlabMesh(Ground g, float L, float W, float T, Vector3 at)
         {

@@ -405,7 +405,7 @@ namespace FennoVio
         }
 
 
-        private void Strike(Struct st, Vector3 a, Vector3 b, float R, float power, Vector3 dir, Harm harm, Blow blow, float squash)
+        private void Strike(Struct st, Vector3 a, Vector3 b, float R, float power, Vector3 dir, Harm harm, Blow blow, float squash = 1f)
         {
             if (st.failed)
             {

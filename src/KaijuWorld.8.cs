@@ -209,7 +209,7 @@ namespace FennoVio
         {
             // Frost maps to Cold, Water and Air to Blunt, and every other kind to Fire, including
             // Electric, which is then kept out of the flame spawn below.
-            Harm harm = ((kind != BlastKind.Frost) ? ((kind != BlastKind.Water) ? ((kind == BlastKind.Air) ? Harm.Blunt : Harm.Fire) : Harm.Blunt) : Harm.Cold);
+            Harm harm = ((kind != BlastKind.Frost) ? ((kind != BlastKind.Water) ? ((kind == BlastKind.Air) ? Harm.Blunt : Harm.Fire) : Harm.Blunt) : Harm.Ice);
             // With size 4 this gives radius 2.2 and power 12; the radius stays within 0.5..30.
             float radius = Mathf.Clamp(size * 0.55f, 0.5f, 30f);
             KaijuWorld.Hit(at, radius, 4f + 2f * size, push, harm, Blow.Blast);
@@ -281,7 +281,7 @@ namespace FennoVio
                 }
                 kaijuWorld.beamNext[key] = Time.time + 0.08f;
                 float num2 = Mathf.Clamp(width * 0.6f, 0.4f, 12f);
-                kaijuWorld.DoHit(a, b, num2, 8f, (b - a).normalized, (style == BeamStyle.Frost) ? Harm.Cold : Harm.Fire, Blow.Beam);
+                kaijuWorld.DoHit(a, b, num2, 8f, (b - a).normalized, (style == BeamStyle.Frost) ? Harm.Ice : Harm.Fire, Blow.Beam);
                 Vector3 vector;
                 Vector3 vector2;
                 // One beam tick in four leaves a burn patch, and only when a floor lies within

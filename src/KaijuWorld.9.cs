@@ -172,6 +172,10 @@ namespace FennoVio {
             public bool dirty;
         }
 
+        // A cell's state in Vox.s: 1 solid, 2 hollow inside, 3 to 5 wounded (struck, burnt,
+        // frozen), 6 solid but failing (it falls once its delay is over), 7 fallen away as dust.
+        private enum S : byte { Solid = 1, FAlt = 6, Dust = 7 }
+
         private sealed class Vox {
             public Struct st;
             public Quaternion q;

@@ -22,7 +22,7 @@ namespace FennoVio
                 crouch = 0.12f * a;
                 tailW = -0.04f * a;
                 pitchAdd = -8f * a;
-                headAim = (Head() - Prey(t)) * 0.3f + Vector3.up * 0.1f;
+                headAim = Head() + (Prey(t) - Head()) * 0.3f + Vector3.up * (0.1f * S);
                 headLook = Prey(t) + Vector3.up * 0.2f;
                 jawWant = 0.17f * a;
                 AmbientLegs(headAim, headLook);
@@ -54,7 +54,8 @@ namespace FennoVio
                 var parry = titan && !win;
                 yield return ArmArc(sd, poses[s], goal, prep[s], 0.16f, 0.6f * S, () =>
                 {
-                    // Per-frame step. Over the 0.16 s arc it totals about 0.9*S of forward travel.
+                    // A titan that is winning meets the strike head-on.
+                    if (parry) Parried(sd, t);
                     MoveBy(fwd * (0.9f * S * Time.deltaTime / 0.16f));
                 });
                 yield return Wait(0.1f);
@@ -85,9 +86,9 @@ namespace FennoVio
                     // cc runs 0.5 to 1 and back to 0.5, so the head sweeps up to 1.1*S to one side
                     // and returns.
                     var cc = 0.5f + 0.5f * Mathf.Sin(pr * 3.14f);
-                    headAim = NeckBase + fwd * (2.6f * S) - up * (2.2f * S) + right
+                    headAim = NeckBase + fwd * (2.6f * S) - Vector3.up * (2.2f * S) + right
                               * (2.2f * S * (cc - 0.5f));
-                    headLook = headAim - up * (3f * S);
+                    headLook = headAim - Vector3.up * (3f * S);
                     jawWant = 0.3f + 0.7f * Fx.SS(0.6f, 0.9f, pr);
                 }
             });
@@ -100,8 +101,8 @@ namespace FennoVio
                     var k = Anim01(pr, 0.15f, 0.55f);
                     rear = 0.55f + 0.45f * k;
                     pitchAdd = 9f - 25f * k;
-                    headAim = t.Pos + up * (3.1f * S);
-                    headLook = t.Pos;
+                    headAim = t.Center + Vector3.up * (3.1f * S);
+                    headLook = t.Center;
                     jawWant = Mathf.Max(jawWant, 1.35f * k);
                     tailW = -0.08f * k;
                     AmbientLegs(headAim, headLook);
@@ -129,7 +130,7 @@ namespace FennoVio
                     crouch = 0.12f * (1f - k);
                     // The same side is passed to Down, so the sprawl continues the roll direction.
                     roll = side * 105f * k;
-                    air = 2f * Fx.Bump01(pr);
+                    air = 2f * Mathf.Sin(pr * Mathf.PI);
                     tailW = 0.06f * k * (1f - pr);
                     spin = 2f + 12f * Fx.SS(0.3f, 0.8f, pr);
                     headAim = Prey(t);
@@ -145,8 +146,8 @@ namespace FennoVio
                 rear = 1f - 0.7f * k;
                 crouch = 0.12f * (1f - k);
                 jawWant = 1f + 0.3f * k;
-                headAim = t.Pos - fwd * 1.5f;
-                headLook = t.Pos;
+                headAim = t.Center - fwd * 1.5f;
+                headLook = t.Center;
                 AmbientLegs(headAim, headLook);
                 move *= 0.4f * (1f - k);
             });
@@ -167,7 +168,7 @@ namespace FennoVio
                     {
                         return;
                     }
-                    var d = t.Pos - Foot(t);
+                    var d = t.Center - Foot(t);
                     d.y = 0f;
                     // 9*S*S is the squared form of a 3*S radius, so the pin applies only while the
                     // prey stays within 3*S horizontally.
@@ -183,7 +184,7 @@ namespace FennoVio
                     {
                         return;
                     }
-                    var d = t.Pos - Foot(t);
+                    var d = t.Center - Foot(t);
                     d.y = 0f;
                     if (d.sqrMagnitude < 9f * S * S)
                     {
@@ -198,9 +199,9 @@ namespace FennoVio
                 rear = Mathf.Lerp(0.3f, 1f, a);
                 crouch = 0.12f * (1f - a);
                 jawWant = 1.05f * (1f - a);
-                headAim = t.Pos + Vector3.up * (2f * S);
-                headLook = t.Pos;
-                ScreenFx.Tremor(0.12f * (1f - pr));
+                headAim = t.Center + Vector3.up * (2f * S);
+                headLook = t.Center;
+                ScreenFx.Shake(0.12f * (1f - pr), 0.1f);
             });
         }
 
@@ -227,8 +228,8 @@ namespace FennoVio
             yield return Over(0.36f, (pr, dt) =>
             {
                 // Hop speed scales with the foe kind's speed, at 1.9 times that speed.
-                var d = MoveBy(away * (SpeedOf(foe.Kind) * 1.9f * dt), false);
-                moved += d.magnitude;
+                var d = away * (SpeedOf(foe) * 1.9f * dt);
+                if (MoveBy(d, false)) moved += d.magnitude;
             });
             air = 0f;
             fly = 0f;
@@ -379,7 +380,7 @@ namespace FennoVio
                         {
                             snapHit = true;
                             var p = Gullet() + chestFwd * (1.2f * S);
-                            Fx.Clash(p, chestFwd);
+                            Fx.Clash(p, chestFwd, true);
                             Fx3D.Sparks(p, Vector3.up, 12, 11f, Color.white, LePal.Keel, 0.06f);
                             ScreenFx.Shake(0.8f, 0.15f);
                             Share(t, 0.027f);
@@ -415,7 +416,7 @@ namespace FennoVio
                     {
                         snapOut = true;
                         var p = Mouth();
-                        Fx.Clash(p, -chestFwd);
+                        Fx.Clash(p, -chestFwd, true);
                         Fx.Ring(p, Fx.Rot(chestFwd, Vector3.up), 0.5f * S, 7f * S, 0.25f,
                             Pal.A(Color.white, 0.7f));
                         Fx3D.Sparks(p, Vector3.up, 14, 12f, Color.white, LePal.Tooth, 0.06f);
@@ -448,7 +449,7 @@ namespace FennoVio
                     }
                 }
                 Spit(fwd * 8f + Vector3.up * 6f, 5f, true);
-                Smash(at, 5f * S, 260f, Vector3.up * 10f, true);
+                Smash(at, 5f * S, 260f, Vector3.up * 10f, true, null);
                 // Captures the current spin so it can ease to zero from there.
                 var n0 = spin;
                 yield return Over(AgFrontDrop, (pr, _) =>
@@ -484,13 +485,9 @@ namespace FennoVio
                 sagFv -= 3f * S;
                 sagRv -= 3f * S;
                 Bellow(0.8f);
-                yield return Over(0.7f, (pr, _) =>
-                {
-                    if (t.unit && t.voice)
-                    {
-                        t.voice.Utter(Vo.Quiet, Vo.Beat, pr);
-                    }
-                });
+                // The pinned prey cries out under him.
+                if (t.unit && !t.Dead) KaijuOps.Cry(t, Aim(t), 0.6f);
+                yield return Wait(0.7f);
                 yield break;
             }
             // Lost grapple: the beast faces about and lands flipped. The Now values are assigned

@@ -28,11 +28,13 @@ namespace FennoVio
             var yawWant = Mathf.Atan2(away.x, away.z) * Mathf.Rad2Deg + side * 90f;
             shielded = true;
             rollRate = 12f;
-            var e = Over(0.5f, (at, dt) => { });
+            var shield = new Shield { owner = this, yawWant = yawWant, side = side, b = b, t = t };
+            var e = Over(0.5f, shield.Grab);
             while (e.MoveNext()) yield return null;
-            e = Over(0.12f, (at, dt) => { });
+            e = Over(0.12f, shield.Kick);
             while (e.MoveNext()) yield return null;
             var from = Aim(t);
+            shield.from = from;
             Fx.Clash(from, (ShieldPoint - from).normalized, true);
             Fx.Star(from, 4f * S, Color.white, 0.12f);
             ScreenFx.Shake(1.5f, AgFrontDrop);
@@ -44,11 +46,11 @@ namespace FennoVio
             if (!seized)
             {
                 shielded = false;
-                e = Over(0.5f, (at, dt) => { });
+                e = Over(0.5f, shield.Release);
                 while (e.MoveNext()) yield return null;
                 yield break;
             }
-            e = Over(0.45f, (at, dt) => { });
+            e = Over(0.45f, shield.Lift);
             while (e.MoveNext()) yield return null;
             var sp = ShieldPoint;
             Fx.Star(sp + bodyUp * S, 4f * S, Color.white, 0.12f);
@@ -58,20 +60,20 @@ namespace FennoVio
             Share(t, 0.12f);
             sagFv -= 3f * S;
             sagRv -= 3f * S;
-            e = Over(0.7f, (at, dt) => { });
+            e = Over(0.7f, shield.Hold);
             while (e.MoveNext()) yield return null;
             var toss = bodyUp; toss.y = 0f;
             // When the body is upright, bodyUp has no flat part, so the toss falls back to -away,
             // the side the foe came from.
             toss = toss.sqrMagnitude > 1e-4f ? toss.normalized : -away;
-            e = Over(0.14f, (at, dt) => { });
+            e = Over(0.14f, shield.Press);
             while (e.MoveNext()) yield return null;
             // The launch velocity is 16 along the flat toss plus 9 straight up.
             Drop(t, toss * 16f + Vector3.up * 9f, true);
             Thud(pos, 1.4f);
             shielded = false;
             rollRate = 6f;
-            e = Over(0.6f, (at, dt) => { });
+            e = Over(0.6f, shield.Settle);
             while (e.MoveNext()) yield return null;
         }
 
@@ -90,6 +92,7 @@ namespace FennoVio
             ultUsed = true;
             predator = false;
             var cast = Ultimate.Begin(u, this, SpineCol, Color.white, "Spine Storm", StormClashPose);
+            var storm = new bq { bqm = this };
             cast.place = StormPlace;
             headBusy = true;
             var e = Over(0.4f, (at, dt) => { });
@@ -122,7 +125,7 @@ namespace FennoVio
                 var away = FlatDir(Foot(o) - pos);
                 // The delay is flat distance over 60*S, so the effect reaches each foe like a wave
                 // moving outward at 60*S per second.
-                Vfx.After(Hydra.Flat(Foot(o), pos) / (60f * S), () => { });
+                Vfx.After(Hydra.Flat(Foot(o), pos) / (60f * S), new ShoveHit { other = o, away = away, spin = storm }.Apply);
             }
             e = Over(0.6f, (at, dt) => { });
             while (e.MoveNext())
@@ -149,9 +152,9 @@ namespace FennoVio
             ScreenFx.Shake(0.8f, 0.25f);
             // The spin direction is picked once and steers yaw, roll, the arcs and the final
             // drift.
-            var sd = Random.value < 0.5f ? -1f : 1f;
-            var orbit = 0f;
-            e = Over(0.7f, (at, dt) => { });
+            storm.sd = Random.value < 0.5f ? -1f : 1f;
+            var sd = storm.sd;
+            e = Over(0.7f, storm.SpinUp);
             while (e.MoveNext())
             {
                 if (cast.clash != null) break;
@@ -182,7 +185,6 @@ namespace FennoVio
             var gear = -1;
             var volley = 0;
             var lastTip = TailTip();
-            var struck = new HashSet<int>();
             while (elapsed < 4.3f && !dying && !dead)
             {
                 var dt = Time.deltaTime;
@@ -232,8 +234,8 @@ namespace FennoVio
                     ghostIn = Mathf.Lerp(0.2f, 0.09f, k);
                     Ghost(0.12f);
                 }
-                orbit += dt * (220f + spin * 0.4f);
-                StoneRing(orbit, (6f + 4f * k) * S, 1f, sd, dt);
+                storm.orbit += dt * (220f + spin * 0.4f);
+                StoneRing(storm.orbit, (6f + 4f * k) * S, 1f, sd, dt);
                 volleyIn -= dt;
                 if (volleyIn <= 0f && gear >= 1)
                 {
@@ -290,7 +292,7 @@ namespace FennoVio
                             var tier = gear;
                             // Delaying by distance over speed lands the hit when the spines would
                             // arrive.
-                            Vfx.After(Hydra.Flat(Foot(o), pos) / speed, () => { });
+                            Vfx.After(Hydra.Flat(Foot(o), pos) / speed, new StrikeHit { other = o, away = away, rank = tier, spin = storm }.Apply);
                         }
                     }
                 }
@@ -301,14 +303,14 @@ namespace FennoVio
             for (var i = 0; i < last.Count; i++)
                 if (last[i].Giant) Ultimate.Strike(this, u, last[i], 0f, Vector3.zero);
             ScreenFx.Shake(0.8f, 0.3f);
-            var drift = right * sd;
-            var furrowT = 0f;
-            e = Over(1.2f, (at, dt) => { });
+            storm.drift = right * sd;
+            storm.furrowT = 0f;
+            e = Over(1.2f, storm.SpinOut);
             while (e.MoveNext()) yield return null;
             Fx.GroundCrack(OnGround(pos), Vector3.up, 4f * S, false, false, false);
             ScreenFx.Shake(0.6f, 0.2f);
             calls.Play(KaijuCue.AnguirusRoar, Mouth(), 0.3f, 0.9f);
-            e = Over(0.5f, (at, dt) => { });
+            e = Over(0.5f, storm.SpinEnd);
             while (e.MoveNext()) yield return null;
             EndStorm();
         }
@@ -335,10 +337,10 @@ namespace FennoVio
             var e = Over(0.6f, (at, dt) =>
             {
                 // The base rate is 9 per second, scaled by the foe's weight and size resistance.
-                var d = 9f * dt * Hydra.Heavy(t) * SizeRes(t);
-                t.unit.Nudge(push.normalized * d);
+                var d = 9f * dt * Hydra.Weight(t) * SizeRes(t);
+                KaijuOps.Shift(t, push.normalized * d);
                 moved += d;
-                trench = Mathf.Max(trench, Mathf.Clamp(Grounder.Sink(t.unit) * 0.6f, 0f, 1f));
+                trench = Mathf.Max(trench, Mathf.Clamp(moved / (6f * S), 0f, 1f));
             });
             while (e.MoveNext()) yield return null;
             // the spines bite as they sweep
@@ -355,12 +357,13 @@ namespace FennoVio
                 // At 40° per second over 1.2 s, the sweep covers 48°.
                 swept += 40f * dt;
                 var rim = Leviathan.Foot(t) + Quaternion.Euler(0f, a0 + swept + 90f * sd, 0f) * Vector3.forward * rad;
-                Fx.Ray(mouth, rim, SpineCol, 0.06f, 2f, 10f * S);
+                Fx.Line(Mouth(), rim, 0.06f * S, Pal.A(SpineCol, 0.8f), 0.1f, true);
                 // A new impact is placed only once the rim's distance from him grows 0.2*S past
                 // the last one.
                 if (Hydra.Flat(rim, pos) > cut + 0.2f * S)
                 {
-                    Fx.Hit(OnGround(rim), 1.2f * S, 5f * S, 0.6f + 0.1f * S * cut, false);
+                    Fx.GroundCrack(OnGround(rim), Vector3.up, 1.2f * S, false);
+                    Fx.Blast(OnGround(rim), 5f * S, 0.6f + 0.1f * S * cut);
                     cut = Hydra.Flat(rim, pos);
                 }
             });

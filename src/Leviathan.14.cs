@@ -105,8 +105,8 @@ namespace FennoVio
                 }
                 if (!snapped)
                 {
-                    Fx.Line(tip0, tip, 2.2f * S, Pal.A(Color.white, 0.85f), 0.55f);
-                    Fx.Line(pt0, p10, 1.3f * S, Pal.A(Color.white, 0.55f), 0.4f);
+                    Fx.Line(tip0, tip, 2.2f * S, Pal.A(Color.white, 0.85f), 0.55f, true);
+                    Fx.Line(pt0, p10, 1.3f * S, Pal.A(Color.white, 0.55f), 0.4f, true);
                     // wind streaks at the tip once it's whipping
                     Vector3 motion = tip - tip0;
                     if (spin > 70f && motion.sqrMagnitude > 1e-6f)
@@ -117,7 +117,7 @@ namespace FennoVio
                             Vector3 q = tailPts[UnityEngine.Random.Range(6, TailN)]
                                 + UnityEngine.Random.insideUnitSphere * (0.8f * S);
                             Fx.Line(q, q - motion * (UnityEngine.Random.Range(3f, 6f) * S), 0.2f * S,
-                                Pal.A(Color.white, 0.55f), 0.16f);
+                                Pal.A(Color.white, 0.55f), 0.16f, true);
                         }
                     }
                 }
@@ -183,7 +183,8 @@ namespace FennoVio
                     Vector3 back = pos - Foot(t);
                     back.y = 0f;
                     back = back.sqrMagnitude > 1e-4f ? back.normalized : -fwd;
-                    head.position = Vector3.Lerp(head.position, midP - back * (5f * S) - Vector3.up * (3f * S), k);
+                    headBusy = true;
+                    headAim = Vector3.Lerp(headAim, midP - back * (5f * S) - Vector3.up * (3f * S), k);
                 });
                 while (run.MoveNext())
                     yield return null;
@@ -278,8 +279,8 @@ namespace FennoVio
                 Vector3 tipNow = TailTip(), ptNow = tailPts[10];
                 Vector3 seg = tipNow - tip0,
                     heading = seg.sqrMagnitude > 1e-6f ? seg.normalized : right * sd;
-                Fx.Line(tip0, tipNow, (0.8f + 1f * u) * S, Pal.A(Color.white, 0.75f), 0.16f + 0.1f * u);
-                Fx.Line(pt0, ptNow, (0.5f + 0.6f * u) * S, Pal.A(Color.white, 0.5f), 0.14f);
+                Fx.Line(tip0, tipNow, (0.8f + 1f * u) * S, Pal.A(Color.white, 0.75f), 0.16f + 0.1f * u, true);
+                Fx.Line(pt0, ptNow, (0.5f + 0.6f * u) * S, Pal.A(Color.white, 0.5f), 0.14f, true);
                 tip0 = tipNow;
                 pt0 = ptNow;
                 if (u > 0.3f)
@@ -289,7 +290,7 @@ namespace FennoVio
                         Vector3 q = tailPts[UnityEngine.Random.Range(5, TailN)]
                             + Vector3.up * (UnityEngine.Random.Range(-0.5f, 1.2f) * S);
                         Fx.Line(q, q - heading * (UnityEngine.Random.Range(3f, 6f) * S * u), 0.16f * S,
-                            Pal.A(Color.white, 0.5f), 0.1f);
+                            Pal.A(Color.white, 0.5f), 0.1f, true);
                     }
                     if (UnityEngine.Random.value < 0.7f)
                         Arc(midP + Vector3.up * (UnityEngine.Random.Range(-0.8f, 1.6f) * S),
@@ -362,7 +363,7 @@ namespace FennoVio
                     { // the tip kicks it clear
                         Share(f, 0.2f);
                         ScreenFx.Hitstop(0.1f, 0.05f);
-                        Fx.Line(at, at + heading * (26f * S), 1f * S, Pal.A(Color.white, 0.45f), 0.3f);
+                        Fx.Line(at, at + heading * (26f * S), 1f * S, Pal.A(Color.white, 0.45f), 0.3f, true);
                         Hurl(f, heading, 26f * S); // and carries on spinning
                         continue;
                     }
@@ -409,7 +410,7 @@ namespace FennoVio
             Fx.Star(headPos + headT.right * (side * 0.8f * S) + headT.up * (0.5f * S), 2.2f * S, LePal.Eye, 0.2f);
             ScreenFx.Hitstop(0.12f, 0.05f);
             Ghost(0.6f);
-            Fx.Line(chestP - kb * (6f * S), chestP + kb * (6f * S), 0.7f * S, Pal.A(Color.white, 0.5f), 0.3f);
+            Fx.Line(chestP - kb * (6f * S), chestP + kb * (6f * S), 0.7f * S, Pal.A(Color.white, 0.5f), 0.3f, true);
             // The head stays busy through the dash and the recovery, and is cleared after them.
             headBusy = true;
             float moved = 0f;
@@ -421,7 +422,7 @@ namespace FennoVio
                 // Cross with up drops the height and turns the direction 90° to the right. It is
                 // recomputed every frame as the target moves.
                 toS = Vector3.Cross(Vector3.up, toS.sqrMagnitude > 1e-4f ? toS : fwd).normalized;
-                head.position = Vector3.Lerp(head.position, Aim(a), 0.2f);
+                headAim = Vector3.Lerp(headAim, Aim(a), 0.2f);
                 BodyDir(B.Mid, toS, 6f * p);
                 BodyDir(B.Fwd, toS, 15f * p);
                 BodyDir(B.Aft, -toS, 9f * p);

@@ -62,7 +62,8 @@ private IEnumerator WrestleAnswer(UnitRef t)
                 yield break;
             }
             // Shoulder to shoulder.
-            step = Over(0.3f, (k, _) => Push = 3.5f * S * Mathf.Sin(k * Mathf.PI));
+            var wrestle = new TitanWrestle { owner = this, t = t, meet = meet, line = line };
+            step = Over(0.3f, wrestle.Close);
             while (step.MoveNext()) yield return null;
             Vector3 clp = chestP + line*2.4f*S;
             Fx.Clash(clp, line, true);
@@ -75,47 +76,13 @@ private IEnumerator WrestleAnswer(UnitRef t)
             // The outcome is fixed once, before the shove, so the shove and the wind-down both
             // play the same result.
             bool win = Wins(t);
-            float push = 0f; float stompT = 0.4f;
-            step = Over(BallR, (k, _) => {
-                if (win) {
-                    // I set my weight on it - an arm braced through to the
-                    // ground, the other free to strike. Meta plants his
-                    // legs; she drives.
-                    Push = Mathf.Lerp(8f*S, 12f*S, k) * (0.6f + 0.4f*Mathf.Sin(k*Mathf.PI*2.5f));
-                    armW[0] = Mathf.Lerp(armW[0], 1f, Time.deltaTime*5f);
-                    if (k < 0.2f) { headAim = NeckJawL() + s*4f*S - w*2.6f*S - up*0.8f*S; headLook = Aim(t); }
-                } else {
-                    // No more standing off. I come in WITH my weight,
-                    // my neck dragging me - and on instinct try to fell
-                    // her. She is held still for a moment when it
-                    // counts.
-                    push = (k < 0.55f ? -1f : 1f) * 8f*S * (1f - Mathf.Abs(k*2f - 1f));
-                    // Push is negative up to k = 0.55, then positive, peaking at mid-run. At k =
-                    // 0.25 it is -4*S, and at k = 0.75 it is +4*S.
-                    MoveBy(fwd*(push*0.9f*Time.deltaTime), false);
-                    crouch = 0.7f;
-                    headAim = NeckBase + fwd*4.5f*S - w*1.5f*S - up*0.8f*S;
-                    headLook = Aim(t);
-                    headDir = Vector3.RotateTowards(headDir, (headAim - NeckBase).normalized,
-                        Time.deltaTime * 7f, 0f);
-                    if (k < BallR*0.55f) {
-                        if (stompT > 0f) stompT -= Time.deltaTime;
-                        armW[0] = Mathf.Lerp(armW[0], 1f, Time.deltaTime*8f);
-                        armW[1] = Mathf.Lerp(armW[1], 1f, Time.deltaTime*8f);
-                    }
-                }
-            });
+            wrestle.win = win;
+            wrestle.push = 0f;
+            wrestle.stompT = 0.4f;
+            step = Over(BallR, wrestle.Struggle);
             while (step.MoveNext()) yield return null;
-            float way = win ? 1f : -1f;
-            // Wind-down: push eases to zero, and on a loss the arm weights fall with it, reaching
-            // 0 at k = 1.
-            step = Over(0.4f, (k, _) => {
-                if (way > 0f) push = Mathf.Lerp(8f*S, 0f, k);
-                else {
-                    push = Mathf.Lerp(12f*S, 0f, k);
-                    armW[0] *= 1f - k; armW[1] *= 1f - k;
-                }
-            });
+            wrestle.way = win ? 1f : -1f;
+            step = Over(0.4f, wrestle.Shove);
             while (step.MoveNext()) yield return null;
             ScreenFx.Hitstop(0.1f, 0.05f);
 
@@ -147,28 +114,12 @@ private IEnumerator WrestleAnswer(UnitRef t)
             {
                 // A beast: her hand closes over his neck and holds him.
                 var grip = chestP + line*2.4f*S + Vector3.up*0.6f*S;
-                // This ensures WrestleTorn fires exactly once. It fires inside the grip if the
-                // target stirs after 15% of it, otherwise right after.
-                bool torn = false;
-                step = Over(0.55f, (k, _) => {
-                    Push = Mathf.Lerp(push, 2f*S, k);
-                    FaceAim(Aim(t), 220f);
-                    headDir = Vector3.RotateTowards(headDir,
-                        ((grip + line*0.5f) - NeckBase).normalized,
-                        Time.deltaTime * 5f, 0f);
-                    headAim = grip + line*0.5f;
-                    headLook = grip + fwd*S;
-                    crouch = 0.3f;
-                    // She may try to wrench free at this.
-                    if (!torn && k > 0.15f && t.bio.WrestleStirring)
-                    {
-                        torn = true;
-                        t.bio.WrestleTorn(grip, u);
-                    }
-                });
+                // TearOff fires WrestleTorn exactly once, halfway through the grip; if the grip is
+                // cut short it fires right after.
+                var tear = new TearOff { grip = grip, wrestle = wrestle };
+                step = Over(0.55f, tear.Tear);
                 while (step.MoveNext()) yield return null;
-                // He may still be in it.
-                if (!torn) t.bio.WrestleTorn(grip, u);
+                if (!tear.torn) t.bio.WrestleTorn(grip, u);
                 Share(t, 0.12f);
             }
             else if (t.sgod != null)
@@ -200,7 +151,7 @@ private IEnumerator WrestleAnswer(UnitRef t)
                 Fx.Clash(to, fwd, true);
                 Thud(to, 3f);
                 t.sgod.WrestleStruck(chestP, u);
-                step = Over(0.25f, (_, __) => { });
+                step = Over(0.25f, wrestle.Sway);
                 while (step.MoveNext()) yield return null;
             }
 
@@ -210,11 +161,12 @@ private IEnumerator WrestleAnswer(UnitRef t)
             armW[0] = armW[1] = 0f;
             twist = 0f;
             headBusy = false;
-            // The jaw is closed before the bellow.
-            step = Over(0.4f, (k, _) => jawWant = 0f);
+            // The jaw is closed and he rears back before the bellow.
+            jawWant = 0f;
+            step = Over(0.4f, wrestle.Rear);
             while (step.MoveNext()) yield return null;
             Bellow(1f);
-            step = Over(1f, (_, __) => { });
+            step = Over(1f, wrestle.Roar);
             while (step.MoveNext()) yield return null;
         }
     }

@@ -96,7 +96,7 @@ namespace FennoVio {
             focus = target != null ? Aim(target) : pos + fwd * 20f;
         }
 
-        public void Hurt(UnitRef t, float dmg, Vector3 vel) {
+        public void Hurt(UnitRef t, float dmg, Vector3 vel = default) {
             if (t == null || t.unit == null || t.Dead) return;
             // A near-zero velocity hits straight down. Damage is scaled by the setting, and a
             // negative setting counts as zero.
@@ -533,13 +533,17 @@ namespace FennoVio {
         // Steps a move once per frame, with this unit as the combat actor.
         IEnumerator Run(IEnumerator move) {
             busy = true;
+            // A move may yield another routine (yield return Over(...)); that one is stepped in
+            // its place until it ends, and then the move goes on.
+            var stack = new Stack<IEnumerator>();
+            stack.Push(move);
             for (;;) {
                 bool stepped;
                 UnitRef saved = Combat.Actor;
                 Combat.Actor = u;
                 // Combat.Actor is this unit only while the move steps, and it is restored even
                 // when the step throws. A throw ends the move.
-                try { stepped = !dying && !dead && move.MoveNext(); }
+                try { stepped = !dying && !dead && Step(stack); }
                 catch (Exception e) { Plugin.WarnOnce("lemove", "Leviathan move error: " + e); stepped = false; }
                 finally { Combat.Actor = saved; }
                 if (!stepped) break;
@@ -548,6 +552,17 @@ namespace FennoVio {
             // After death, BeginDeath has already run EndMove and keeps busy set, so it is not
             // undone here.
             if (!dying && !dead) EndMove();
+        }
+
+        // One frame of a move and of the routines it waits on: false once all have ended.
+        static bool Step(Stack<IEnumerator> stack) {
+            while (stack.Count > 0) {
+                IEnumerator top = stack.Peek();
+                if (!top.MoveNext()) { stack.Pop(); continue; }
+                if (top.Current is IEnumerator inner) { stack.Push(inner); continue; }
+                return true;
+            }
+            return false;
         }
 
         // The only place a finishing move hands back control.

@@ -62,7 +62,7 @@ namespace FennoVio
                 {
                     // Tent weight: 1 at ph 0.53, falling to 0 at ph 0.31 and 0.75.
                     float h = (1f - Mathf.Abs(ph - 0.53f) / 0.22f) * dt;
-                    moved += 0.14f * S * h; pos += away.normalized * 0.14f * S * h; move(away, dt);
+                    moved += 0.14f * S * h; MoveBy(away.normalized * (0.14f * S * h), true);
                     pitchAdd = 18f * (1f - Mathf.Abs(ph - 0.53f) / 0.22f);
                     jawWant = 0.6f; twist += sgn * 2.6f * dt;
                 }
@@ -418,7 +418,7 @@ namespace FennoVio
             Fx3D.DustPuff(p + Vector3.up * 0.3f, (heavy ? 2.2f : 1.3f) * S);
             if (heavy || UnityEngine.Random.value < .4f) Fx3D.Pebbles(p + Vector3.up * .1f, Vector3.up, heavy ? 5 : 2, heavy ? 6f :3.5f, S);
             Fx.Blast(p, (heavy ? 3.8f : 2.4f) * S, heavy ? 6f : 2.5f);
-            if (heavy && UnityEngine.Random.value < .6f) Fx.GroundCrack(p, Vector3.up, 1.7f * S);
+            if (heavy && UnityEngine.Random.value < .6f) Fx.GroundCrack(p, Vector3.up, 1.7f * S, false);
             ScreenFx.Shake(heavy ? .3f : .14f, .1f);
         }
 

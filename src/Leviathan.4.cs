@@ -54,7 +54,7 @@ namespace FennoVio
             if (to.sqrMagnitude > 0.25f) yaw = Mathf.MoveTowardsAngle(yaw, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg, rate * dt);
         }
         /// <summary>Body move in world units — planted legs come along. False (and no move) if the way is unwalkable.</summary>
-        bool MoveBy(Vector3 delta, bool drag)
+        bool MoveBy(Vector3 delta, bool drag = false)
         {
             delta.y = 0;
             // A negligible move counts as success and leaves everything untouched.
@@ -97,7 +97,7 @@ namespace FennoVio
         {
             Vector3 o = OnGround(at);
             // Only hits with k above 0.8 use the Block ground hit.
-            VfxKit.Impact(o, Vector3.down * (12 + 6 * k), (1.4f + 1f * k) * S, k > 0.8f ? GroundHit.Block : GroundHit.DirtBig);
+            VfxKit.Impact(o, Vector3.down * (12 + 6 * k), (1.4f + 1f * k) * S, k > 0.8f ? GroundHit.Crash : GroundHit.Drop);
             Fx.Blast(o, (5f + 3f * k) * S, 5f + 3.5f * k);
             ScreenFx.Shake(0.5f + 0.6f * k, 0.25f + 0.1f * k);
         }
@@ -332,7 +332,7 @@ namespace FennoVio
             ScreenFx.Hitstop(0.06f, 0.05f);
         }
 
-        void BiteHit(float pow, UnitRef spare)
+        void BiteHit(float pow, UnitRef spare = null)
         {
             jawWant = 0; jaw = 0.1f;
             Vector3 m = Mouth() - headDir * (0.8f * S);     // across the front teeth
@@ -394,12 +394,12 @@ namespace FennoVio
                 spin += 720f * sp * Time.deltaTime;
                 // D is 2.64·S per unit of dist.
                 float D = 0.22f * 12f * S * dist;
-                Step(dir * (D * sp * Time.deltaTime), 10f);
+                MoveBy(dir * (D * sp * Time.deltaTime), false);
                 air = Mathf.Lerp(air, height, 0.3f * 2.4f * Time.deltaTime);   // settle at the requested height
                 chestP = Vector3.Lerp(chestP, pos, 0.5f);
                 // The slerp factor is frame-rate independent: at 60 fps it is about 0.81 per
                 // frame.
-                FaceDir(Vector3.Slerp(fwd, dir, 1f - Mathf.Exp(-2f * 50f * Time.deltaTime)), 0.45f * Time.deltaTime);
+                TurnTo(pos + Vector3.Slerp(fwd, dir, 1f - Mathf.Exp(-2f * 50f * Time.deltaTime)) * (10f * S), 360f, Time.deltaTime);
                 if (VfxKit.Every(GetInstanceID() * 8 + 1, 0.05f))
                 { Fx.Ring(OnGround(pos), Fx.Rot(dir, Vector3.up), 1.6f * S, 5f * S, 0.2f, Pal.A(Color.white, 0.4f), true, true); Fx3D.DustPuff(OnGround(pos) + Vector3.up * 0.3f, 2.6f * S); }
             });

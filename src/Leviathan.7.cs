@@ -1,4 +1,5 @@
 using System.Collections; // IEnumerator coroutines
+using System.Collections.Generic;
 using UnityEngine; // Unity engine API
 
 namespace FennoVio {
@@ -6,6 +7,12 @@ namespace FennoVio {
 internal partial class Leviathan : MonoBehaviour, IKaiju, IBeamEvader {
 
   private sealed partial class bq {
+    // The spine storm's own state: its owner, the spin side, the stone ring's angle, the drift
+    // of the spin-out and its furrow timer, and the ids its volleys have already struck.
+    internal Leviathan bqm;
+    internal float sd, orbit, furrowT;
+    internal Vector3 drift;
+    internal readonly HashSet<int> struck = new HashSet<int>();
     internal void SpinUp(float q, float h) {
       bqm.crouch = 0.7f + 0.25f * q;
       bqm.pitchAdd = -8f - 4f * q;
@@ -91,7 +98,7 @@ internal partial class Leviathan : MonoBehaviour, IKaiju, IBeamEvader {
     }
   }
 
-  private sealed class Tumble {
+  private sealed class TumbleRise {
     public Leviathan owner;
     public float side;
     internal void Rise(float q, float h) {

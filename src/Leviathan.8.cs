@@ -21,7 +21,7 @@ namespace FennoVio
                 TurnTo(plant, 300f, Time.deltaTime);
                 Vector3 v = plant - pos; v.y = 0f;
                 MoveBy(v.normalized * Mathf.Min(v.magnitude, 13f * S * Time.deltaTime));
-                b.DirectPose(aim, false, aim, 0.2f);
+                b.DirectPose(aim, false, aim, 0.2f, 0f);
                 yield return null;
             }
             // Every exit after a successful Direct() has to call b.Undirect(); here the plant
@@ -29,11 +29,12 @@ namespace FennoVio
             if (Hydra.Flat(plant, pos) > 3f * S) { b.Undirect(); yield break; }
 
             fly = 1f; ball = 1f;   // "curls" — tuck into the sphere
-            yield return Over(0.5f, (p, e) => { TurnTo(t.unit.pos, 900f, Time.deltaTime); fwd = Slope(fwd); pitchAdd = p * 70f; });
-            yield return Over(0.1f, (p, e) => { TurnTo(t.unit.pos, 2700f, Time.deltaTime); fwd = Slope(fwd); pitchAdd = 70f - p * 36f; });
+            var toss = new Throw { owner = this, aim = aim, b = b, t = t, dir = dir };
+            yield return Over(0.5f, toss.Wind);
+            yield return Over(0.1f, toss.Hurl);
 
             Vector3 from = pos;
-            Fx.Clash(midP, dir);
+            Fx.Clash(midP, dir, true);
             Fx.Ring(midP, Fx.Rot(dir, Vector3.up), 1f * S, 12f * S, 0.3f, Pal.A(Color.white, .7f));
             ScreenFx.Shake(1.6f, .4f); ScreenFx.Hitstop(.12f, .05f);
 
@@ -43,28 +44,17 @@ namespace FennoVio
             float t2 = Mathf.Clamp(dist / (48f * S), .45f, 1.5f);
             // Arc height is 18% of distance: 50*S gives 9*S, kept between 3*S and 14*S.
             float high = Mathf.Clamp(dist * .18f, 3f * S, 14f * S);
-            bool freed = false;
-            yield return Over(t2, (p, e) =>
-            {
-                Vector3 flat = Vector3.Slerp(from, aim, p); flat.y = 0f;
-                // A parabola that is zero at p = 0 and 1 and reaches high at p = .5.
-                float h = 4f * high * p * (1f - p);
-                Vector3 cur = OnGround(flat);
-                MoveTo(OnGround(flat, h) - cur);
-                fwd = (OnGround(flat, h) - cur).normalized;
-                pitchAdd = Mathf.Lerp(36f, -60f, p) - h / Mathf.Max(high, .01f) * 25f;
-                // The kick is a collision — it can be turned aside.
-                if (!freed && p > .3f && p < .9f && b.Caught())
-                { freed = true; b.Undirect(); }
-            });
-            // Skipped when the flight was already turned aside, so Undirect runs exactly once.
-            if (!freed) b.Undirect();
+            toss.from = from;
+            toss.high = high;
+            yield return Over(t2, toss.Fly);
+            // Skipped when the flight already let the kicker go, so Undirect runs exactly once.
+            if (!toss.freed) b.Undirect();
             air = 0f;
             Vector3 land = OnGround(pos);
             SlamFx(land, dir);
             Fx.Ring(land + Vector3.up * .4f, Fx.Rot(Vector3.up, Vector3.forward), 2f * S, 22f * S, .5f, Pal.A(Color.white, .6f));
             Fx.Blast(land, 20f * S, 16f); Fx3D.DustBlast(land, 6f * S);
-            Smash(land, 9f * S, 500f, Vector3.up * 14f, dmg: t);
+            Smash(land, 9f * S, 500f, Vector3.up * 14f, true, t);
             // The target may have died or gone during the flight.
             if (t.unit && !t.Dead && Hydra.Flat(Foot(t), pos) < 9f * S)
             {
@@ -103,7 +93,8 @@ namespace FennoVio
                 yield return null;
             }
             // One spin-up beat so the roll appears (plant + tuck), then go in.
-            yield return Over(0.2f, (p, e) => { fwd = Slope(fwd); pitchAdd = p * 70f; });
+            var roll = new Roll { owner = this, speed = speed, dir = fwd, target = a };
+            yield return Over(0.2f, roll.Launch);
             fly = 1f; ball = 1f; crouch = 0f; pitchAdd = 0f;
 
             // The true "I don't want to get touched!" ball: if it can't win,
@@ -140,7 +131,7 @@ namespace FennoVio
                     if (!CanStand(pos + next * (12f * S))) bYaw += 180f;
                     Vector3 c2 = OnGround(pos);
                     Fx.Ring(c2 + Vector3.up * .4f, Fx.Rot(Vector3.up, Vector3.forward), 1f * S, 7f * S, .2f, Pal.A(Color.white, .5f));
-                    Fx.GroundCrack(c2, Vector3.up, 3.5f * S); Fx3D.Pebbles(c2 + Vector3.up * .2f, (bDir + Vector3.up).normalized, 10, 12f, S); for (int k = 1; k <= 3; k++) Fx3D.DustPuff(c2 + bDir * (k * 1.6f * S) + Vector3.up * .4f, BallR * S);
+                    Fx.GroundCrack(c2, Vector3.up, 3.5f * S, false); Fx3D.Pebbles(c2 + Vector3.up * .2f, (bDir + Vector3.up).normalized, 10, 12f, S); for (int k = 1; k <= 3; k++) Fx3D.DustPuff(c2 + bDir * (k * 1.6f * S) + Vector3.up * .4f, BallR * S);
                     Arc(midP, 4f * S, yaw, Mathf.DeltaAngle(yaw, bYaw) * 0.6f, 0.2f * S);      // swerve arc
                 }
                 yaw = Mathf.MoveTowardsAngle(yaw, bYaw, 900f * d);
@@ -185,49 +176,24 @@ namespace FennoVio
                 hurtT = .4f; invulnUntil = Time.time + 2.5f; evading = false;
 
                 // ...and it speeds off.
-                float moved = 0f, sgn = Vector3.Dot(blast, fwd) >= 0f ? 1f : -1f; int bounces = 0;
-                yield return Over(1.6f, (p, e) =>
-                {
-                    float spd = Mathf.Lerp(6f * S, 30f * S, p), d = Time.deltaTime;
-                    if (Random.value < .3f) Wake(spd);   // coming up for air
-                    absorbCharge = AbsorbWindow(absorbCharge, 1.6f, 4.5f, d, Behemoth.BallTime * S);
-                    // 57.29578 turns radians into degrees; the 0.4 floor caps the turn at 1.76/0.4
-                    // = 4.4 rad/s (about 252°/s) while absorbCharge * curScale is small.
-                    yaw += sgn * d * 1.76f / Mathf.Max(0.4f, absorbCharge * curScale) * 57.29578f;   // radius grows as it absorbs: wider still
-                    fwd = Slope(Quaternion.Euler(0f, yaw, 0f) * Vector3.forward);
-                    Vector3 h = pos + fwd * (spd * d);
-                    bool free = CanStand(h) && Ground.H(h) > -3f;   // open terrain, or all the way around the world
-                    if (free) MoveTo(OnGround(h) - pos);
-                    else
-                    {
-                        // into a ruin / over a cliff → swerve along it ("living" ball)
-                        float w = 110f * Mathf.Deg2Rad * Mathf.PI * 2f;
-                        yaw += Mathf.Cos(released + sgn) * d * w;
-                        if (!CanStand(pos + Quaternion.Euler(0f, yaw, 0f) * Vector3.forward * (8f * S))) yaw += 90f * w * d / (2f * Mathf.PI);
-                    }
-                    float bump = BallBump(d);
-                    spin += spd * d / (BallR * S) * Mathf.Rad2Deg + bump * 2e5f * d;
-                    BallFx(fwd, spd, Mathf.Clamp01(moved / (8f * S)), d);
-                    decoy = OnGround(pos - fwd * (5f * S));
-                    moved += spd * d;
-                    // At most four eruptions, only after 14*S of travel, at about 0.9 a second
-                    // while blocked.
-                    if (!free && (bounces < 4 && moved > 14f * S && Random.value < d * .9f))
-                    { bounces++; Eruption(decoy, fwd); ScreenFx.Shake(1.4f, .35f); }
-                });
+                var bounce = new Ricochet { blast = blast, sgn = Vector3.Dot(blast, fwd) >= 0f ? 1f : -1f, roll = roll };
+                yield return Over(1.6f, bounce.Bounce);
                 // Then uncurls and lands.
                 yield return Uncurl(0.5f);
                 Thud(pos, 1.6f);   // a proper landing: the spire is over
-                yield return Over(1.1f, (p, e) => { absorbCharge = BallFade(p, absorbCharge, Behemoth.BallTime * S); });
+                yield return Over(1.1f, roll.Unfurl);
                 yield break;
             }
 
             evading = false; invulnUntil = Time.time + 1.2f;
-            yield return Over(0.5f, (p, e) => { pitchAdd = 0f; crouch = .3f * (1f - p); });
+            // The ball coasts to a stop along its last heading before it uncurls.
+            roll.speed = speed; roll.dir = bDir;
+            yield return Over(0.5f, roll.Coast);
             yield return Uncurl(0.4f);
             // Clearing invulnUntil here ends the 1.2s of immunity from the calm exit once the
             // uncurl is done.
-            yield return Over(0.5f, (p, e) => { invulnUntil = 0f; spin = 0f; barrelRoll = 0f; crouch = 0f; });
+            invulnUntil = 0f;
+            yield return Over(0.5f, roll.Face);
         }
 
         private IEnumerator Bite(UnitRef t, float c)
@@ -240,7 +206,7 @@ namespace FennoVio
             // Damage scales faster than charge: c = 2 gives about 2.46, c = .5 about .41.
             float dmgM = Mathf.Pow(c, 1.3f);
             yield return Over(.3f + .2f * c, (p, e) =>
-                SnapAt(Vector3.Lerp(Foot(t), t.unit.pos + t.unit.up * .8f * t.unit.Scale, p), t.unit, up, UnityEngine.Color.white));
+                SnapAt(Vector3.Lerp(Foot(t), Aim(t), p), t.unit, up, UnityEngine.Color.white));
             // The flash marks only bites charged to 1.25 or more.
             if (c >= 1.25f) Fx.Star(Mouth(), 1.6f * S, UnityEngine.Color.white, .12f);
             Vector3 start = headPos;

@@ -23,7 +23,7 @@ namespace FennoVio
                 Vector3 gunLine = fwd;
                 // The approach stops at 9.5*S flat distance or after 2.4 s, whichever comes first,
                 // so the clash can start from farther out.
-                while (gun < 2.4f && Flat(follower.GroundPos, pos) > 9.5f * S)
+                while (gun < 2.4f && Hydra.Flat(follower.GroundPos, pos) > 9.5f * S)
                 {
                     float dt = Time.deltaTime;
                     gun += dt;
@@ -34,7 +34,7 @@ namespace FennoVio
                     // fwd to avoid normalizing a near-zero vector.
                     gunLine = gunLine.sqrMagnitude > 0.0001f ? gunLine.normalized : fwd;
                     MoveBy(gunLine * (14f * S * dt), false);
-                    float gd = Flat(follower.GroundPos, pos);
+                    float gd = Hydra.Flat(follower.GroundPos, pos);
                     // The rival's speed ramps as 5+9*gun and caps at 13 (reached near gun 0.89).
                     // Its weight goes from 0 at 23.5*S to 1 at 9.5*S, clamped.
                     follower.DirectRun(pos,
@@ -48,7 +48,8 @@ namespace FennoVio
                 }
                 // gunLine keeps its last loop value, or fwd if the loop never ran, and fixes the
                 // shove axis for the rest of the clash.
-                yield return Over(0.3f, (z, _) => headAim = Vector3.Lerp(headAim, chestP + gunLine * (3f * S) + Vector3.up * (0.5f * S), z * 0.3f));
+                var wrestle = new BehemothWrestle { owner = this, b = follower, line = gunLine };
+                yield return Over(0.3f, wrestle.Close);
                 Vector3 where = (chestP + follower.BodyCenter) * 0.5f;
                 Fx.Clash(where, gunLine, true);
                 Sfx.GrappleMeet(where, u, t);
@@ -57,36 +58,13 @@ namespace FennoVio
                 ScreenFx.Hitstop(0.14f, 0.05f);
                 // The outcome is decided once here; every later phase branches on this value.
                 bool win = Wins(t);
-                float push = 0f;
-                float stompT = 0.4f;
-                yield return Over(BallR, (z, _) =>
-                {
-                    push = Mathf.Max(push, z);
-                    MoveBy(-gunLine * 5f * S * Time.deltaTime, false);
-                    crouch = AgFrontDrop - 0.1f * z;
-                    headAim = chestP + fwd * (2.8f * S) - Vector3.up * (1.2f * S);
-                    headLook = follower.BodyCenter;
-                    if (Random.value < 0.5f) Wake(14f * S);
-                    if (win) { follower.DirectRun(pos, SwimRunCap * follower.Scale); follower.Knock(gunLine, PushSpeed * pushK(), 0.14f); }
-                    else { follower.DirectPull(pos, 12f * S); follower.Knock(-gunLine, PushSpeed * 0.09f * pushK(), z * 0.14f); }
-                    // stompT only counts down in the win branch, so stomps and their hitstops
-                    // happen only on a win. The stomp interval shortens as push grows.
-                    while (stompT <= 0f) { stompT += AgSpit0 / (0.85f + 0.35f * push) - DeflectTime; Thud(chestP, StompThud); ScreenFx.Hitstop(0.1f, push * 0.08f); }
-                    if (win) { stompT -= Time.deltaTime; if (Random.value < AgSpitCool / (0.002f * S)) Sfx.WaveHit(FightHandler.MeetPoint(u, t), 0.5f); }
-                });
+                wrestle.win = win;
+                wrestle.push = 0f;
+                wrestle.stompT = 0.4f;
+                yield return Over(BallR, wrestle.Struggle);
                 // The winner keeps advancing along gunLine; the loser slides back along it.
-                float way = win ? 1f : -1f;
-                yield return Over(0.4f, (z, _) =>
-                {
-                    MoveBy(gunLine * way * (8f + 14f * push) * S * Time.deltaTime, false);
-                    jawWant = Mathf.Max(jawWant, z * 0.6f);
-                    headAim = chestP + fwd * 2.6f - Vector3.up * (0.8f * S);
-                    headLook = follower.BodyCenter;
-                    if (win) follower.DirectRun(pos, (SwimRunCap + 4f * push) * follower.Scale);
-                    else follower.DirectPull(pos, 13f);
-                    follower.Knock(gunLine * way, PushSpeed * pushK() * 0.55f, 0.15f);
-                    if (Random.value < 0.4f) Wake(6f);
-                });
+                wrestle.way = win ? 1f : -1f;
+                yield return Over(0.4f, wrestle.Shove);
                 // The rival is released and the pose is reset before the branch, because both
                 // branches end the coroutine.
                 follower.Undirect();
@@ -97,9 +75,9 @@ namespace FennoVio
                     Share(t, 0.12f);
                     follower.Knock(gunLine, 5f, 3.2f);
                     Thud(follower.GroundPos, 3f);
-                    yield return Over(0.4f, (z, _) => { MoveBy(gunLine * 8f * S * Time.deltaTime, false); crouch = 0.7f * z; headAim = chestP + fwd * (2.6f * S) - Vector3.up * (0.8f * S); headLook = follower.BodyCenter; Claws((chestP + hipL) * 0.5f, pelvis + Vector3.down * (0.4f * S), 0.5f, 0.08f); if (Random.value < AgSpit0 / (0.002f * S)) Sfx.WaveHit(FightHandler.MeetPoint(u, t), 0.7f); });
+                    yield return Over(0.4f, wrestle.Rear);
                     Bellow(1f);
-                    yield return Over(1f, (z, e) => Roar(z * 8f, 5.2f - 0.32f * e));
+                    yield return Over(1f, wrestle.Roar);
                     yield break;
                 }
                 LoseShare(0.12f);
@@ -179,7 +157,7 @@ namespace FennoVio
             yield return Wait(0.1f + 0.1f * c);
             yield return Over(0.32f + 0.45f * c, (z, _) =>
             {
-                rear = Mathf.Lerp(low, 1f, Fx.In((z - 0.6f) / 0.4f));
+                rear = Mathf.Lerp(low, 1f, 1f - Fx.Out(1f - (z - 0.6f) / 0.4f));
                 pitchAdd = Mathf.Lerp(-dip, 2f, z);
                 crouch = Mathf.Lerp(AgFrontDrop * c, 0f, z);
                 weave = Mathf.Lerp(-sg * 1f, sg * 0.2f, z) * S;
@@ -232,13 +210,7 @@ namespace FennoVio
             deflecting = false;
             shielded = false;
             rollRate = 6f;
-            yield return Over(0.6f, (z, _) =>
-            {
-                tuck = 1f - z;
-                crouch = Mathf.Lerp(LegB, 0f, z);
-                roll = -side * 30f * (1f - z);
-                tailCurl = side * 0.9f * (1f - z);
-            });
+            yield return Over(0.6f, new TumbleRise { owner = this, side = side }.Rise);
         }
     }
 }

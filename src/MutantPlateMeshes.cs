@@ -6,6 +6,25 @@ namespace FennoVio
     internal static partial class MutantPlateMeshes
     {
         private static readonly Dictionary<string, Mesh> cache = new Dictionary<string, Mesh>();
+
+        /// <summary>
+        /// A dorsal plate, built once per name and shared: a thin blade rising along +y, long
+        /// along z at its root and narrowing to a point. "dorsal" is the tallest; "dorsal_1" and
+        /// "dorsal_2" are shorter and broader.
+        /// </summary>
+        public static Mesh Get(string name)
+        {
+            Mesh m;
+            if (cache.TryGetValue(name, out m) && m != null) return m;
+            int k = name == "dorsal_1" ? 1 : name == "dorsal_2" ? 2 : 0;
+            var b = new MB(); b.Begin();
+            b.PrismY(0f, 1f - 0.2f * k, 0.07f, 0.4f + 0.08f * k, 0.015f, 0.04f, 4,
+                BePal.Plate, BePal.PlateLight, true, 0.85f);
+            b.End(true);
+            m = b.ToMesh("tae_mutant_" + name);
+            cache[name] = m;
+            return m;
+        }
     }
 
     internal sealed class MutantSkin
@@ -278,7 +297,7 @@ namespace FennoVio
 
         // soft: the particle fades to an invisible rim instead of ending in a hard edge.
         public static void Emit(bool additive, Vector3 pos, Vector3 vel, Color c0, Color c1, float s0, float s1, float life,
-            float grav, float drag, float stretch, bool soft)
+            float grav, float drag, float stretch, bool soft = false)
         {
             Particles p = Get(additive);
             // Beyond Max, new particles are dropped silently.

@@ -708,6 +708,15 @@ namespace FennoVio
             while (t < seconds) { t += Time.deltaTime; yield return null; }
         }
 
+        // Eases the pose from where the move left it back to neutral over the given seconds.
+        private System.Collections.IEnumerator Recover(float seconds)
+        {
+            var m = new EaseMove { owner = this, l0 = lean, c0 = crouch, t0 = twist, r0 = roll, a0 = armW[0], a1 = armW[1] };
+            m.easeStep = m.Ease;
+            System.Collections.IEnumerator run = Over(seconds, m.easeStep);
+            while (run.MoveNext()) yield return null;
+        }
+
         private System.Collections.IEnumerator Over(float seconds, System.Action<float, float> step)
         {
             float t = 0f;

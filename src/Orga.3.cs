@@ -53,10 +53,10 @@ namespace FennoVio
         // Closes the gape over the given seconds.
         private IEnumerator CloseGape(float seconds)
         {
-            bool eng = engulf;
+            var sc = new CloseGapeScope { orga = this, e0 = engulf };
+            sc.closeStep = sc.Close;
             {
-                IEnumerator e = Over(seconds, (_, q) =>
-                    SetGape(0f, 0f));
+                IEnumerator e = Over(seconds, sc.closeStep);
                 while (e.MoveNext()) yield return null;
             }
             SetGape(0f, 0f);

@@ -79,8 +79,8 @@ namespace FennoVio {
       // The gaze glides from target to target; while busy the head turns faster.
       headLookNow = Vector3.Lerp(headLookNow, look, Damp(headBusy ? 8f : 4f, dt));
       Vector3 rel = Quaternion.Inverse(world[1]) * (headLookNow - hj);
-      float wantY = Neck.Yaw(rel, headYawS.x, 62f);
-      float wantP = Neck.Pitch(rel, 42f, 46f);
+      float wantY = FennoVio.Neck.Yaw(rel, headYawS.x, 62f);
+      float wantP = FennoVio.Neck.Pitch(rel, 42f, 46f);
       float snp = headBusy ? 3.2f : 2f;
       headYawS.To(wantY, snp, 0.82f, dt);
       headPitchS.To(wantP, snp, 0.82f, dt);
@@ -485,6 +485,51 @@ namespace FennoVio {
         }
       }
       blinkAt = Time.time + Random.Range(2f, 5f);
+    }
+
+    /// <summary>
+    /// Sets the eye halos and lids on the skull each frame. A blink comes every 2 to 5 s and
+    /// lasts 0.18 s; now and then only one eye blinks. A lost eye (part 0 or 1) or skull shows
+    /// nothing, and the lids shut in death.
+    /// </summary>
+    void PoseEyes(float dt) {
+      if (eyeHalo[0] == null) return;
+      float now = Time.time;
+      if (blinkT < 0f && now >= blinkAt) {
+        blinkT = 0f;
+        blinkOne = Random.value < 0.2f;
+        blinkAt = now + Random.Range(2f, 5f);
+      }
+      float shut = 0f;
+      if (blinkT >= 0f) {
+        blinkT += dt;
+        shut = Mathf.Sin(Mathf.Clamp01(blinkT / 0.18f) * Mathf.PI);
+        if (blinkT >= 0.18f) blinkT = -1f;
+      }
+      eyeGlow = Mathf.MoveTowards(eyeGlow, dead || dying ? 0f : 1f + 0.8f * roarK, dt * 3f);
+      Quaternion head = world[Skull];
+      Vector3 up = head * Vector3.up;
+      for (int e = 0; e < 2; e++) {
+        bool shown = eyeShown[e] && !partGone[e] && boneK[Skull] > 0.5f;
+        float lid = dead || dying ? 1f : (blinkOne && e == 1 ? 0f : shut);
+        Vector3 p = joint[Skull] + head * ((eyeC[e] - restHead[Skull]) * S);
+        Vector3 outw = head * eyeOut[e];
+        Quaternion face = Quaternion.LookRotation(outw, up);
+        float r = eyeR[e] * S;
+        eyeHalo[e].gameObject.SetActive(shown && eyeGlow > 0.01f);
+        eyeHalo[e].position = p + outw * (0.2f * r);
+        eyeHalo[e].rotation = face;
+        eyeHalo[e].localScale = Vector3.one * (r * 2.2f * eyeGlow * (1f - 0.9f * lid));
+        // The upper lid swings down over the eye and the lower one up to meet it.
+        lidUp[e].gameObject.SetActive(shown);
+        lidLo[e].gameObject.SetActive(shown);
+        lidUp[e].position = p;
+        lidLo[e].position = p;
+        lidUp[e].rotation = face * Quaternion.Euler(Mathf.Lerp(-70f, 10f, lid), 0f, 0f);
+        lidLo[e].rotation = face * Quaternion.Euler(180f + Mathf.Lerp(70f, -10f, lid), 0f, 0f);
+        lidUp[e].localScale = Vector3.one * (r * 1.08f);
+        lidLo[e].localScale = Vector3.one * (r * 1.05f);
+      }
     }
 
     // ---------------- gape life ----------------

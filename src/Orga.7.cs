@@ -161,6 +161,22 @@ namespace FennoVio
             }
         }
 
+        /// <summary>
+        /// The skin keys on boneK: a gone part's bones shrivel and a regrowing one swells back
+        /// with its growth. Every bone is reset first, so the result follows the current parts.
+        /// </summary>
+        private void ApplyBoneK()
+        {
+            for (int b = 0; b < BoneN; b++) boneK[b] = 1f;
+            for (int p = 0; p < 13; p++)
+            {
+                float k = partGone[p] ? 0.0001f : Mathf.Max(0.0001f, partGrow[p]);
+                if (k >= 1f) continue;
+                int[] bones = PartBones[p];
+                for (int i = 0; i < bones.Length; i++) boneK[bones[i]] = Mathf.Min(boneK[bones[i]], k);
+            }
+        }
+
         // --- Being hit ---------------------------------------------------------
 
         private static int FirstBone(int p)

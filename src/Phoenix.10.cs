@@ -171,11 +171,11 @@ namespace FennoVio
             // Bearing of the bird around the target in degrees, with 0 along +z.
             float a0 = Mathf.Atan2(rel.x, rel.z) * Mathf.Rad2Deg;
             float sd = Random.value < 0.5f ? -1f : 1f;
-            float ghostT = 0f;
+            var orbit = new OrbitScope { self = this, t = t, c0 = c0, rel = rel, a0 = a0, sd = sd, ghostT = 0f };
             SonicBoom(Centre, fwd, 0.9f);
             Flap(2.4f, 40f);
             tuck = 1f;
-            for (IEnumerator e = Over(1.5f, (k, dt) => { }); e.MoveNext();)
+            for (IEnumerator e = Over(1.5f, orbit.Orbit); e.MoveNext();)
                 yield return null;
 
             barrel = 0f;
@@ -186,7 +186,8 @@ namespace FennoVio
 
             // Hover point 3.6*S above the target, pulled 2*S back toward the bird.
             Vector3 station = Aim(t) + Vector3.up * (3.6f * S) - (Aim(t) - Centre).normalized * (2f * S);
-            for (IEnumerator e = Over(0.2f, (k, dt) => { }); e.MoveNext();)
+            orbit.station = station;
+            for (IEnumerator e = Over(0.2f, orbit.Rear); e.MoveNext();)
                 yield return null;
             for (IEnumerator e = Rake(t, 2, 1.3f, station); e.MoveNext();)
                 yield return null;

@@ -17,26 +17,19 @@ namespace FennoVio
             var hy = t.hydra;
             if (hy == null || !hy.SkyHold()) yield break;
             inDuel = true;
-            Vector3 hyC = hy.Chest;
+            var duel = new DuelScope { self = this, hy = hy, hyC = hy.Chest };
             // Flatten to the horizontal. Fall back to fwd when the two are within one unit
             // sideways, rather than normalizing a near-zero vector.
-            Vector3 away = Centre - hyC; away.y = 0f; away = away.sqrMagnitude > 1f ? away.normalized : fwd;
+            Vector3 away = Centre - duel.hyC; away.y = 0f; away = away.sqrMagnitude > 1f ? away.normalized : fwd;
             Vector3 lateral = Vector3.Cross(Vector3.up, away);
             float sky = groundY + 44f * S;
-            Vector3 p0 = Centre, h0 = hyC;
-            var pTop = new Vector3(p0.x, sky, p0.z) + away * (8f * S);
-            var hTop = new Vector3(h0.x, sky - 5f * S, h0.z);
+            duel.away = away;
+            duel.p0 = Centre;
+            duel.h0 = duel.hyC;
+            duel.pTop = new Vector3(duel.p0.x, sky, duel.p0.z) + away * (8f * S);
+            duel.hTop = new Vector3(duel.h0.x, sky - 5f * S, duel.h0.z);
             Flap(2.4f, 58f);
-            IEnumerator step = Over(1.5f, (a, e) =>
-            {
-                Vector3 hcA = hy.Chest, hcB = p0;
-                float dC = Vector3.Distance(hcA, hcB);
-                hy.DirectHeads(hcA, 0f);
-                // The floor on the distance keeps dir finite if the two chests coincide.
-                var dir = (hcA - hcB) / Mathf.Max(dC, 0.001f);
-                Ground(p0, dir * (14f * S), 0.2f, 0.5f, 0f, true);
-                Stripe(hcA + dir * ((1f - e) * S * 6f), hcA + dir * ((1f - e) * S * 6f) + dir * (S * 0.8f), 1.4f * S * (1f - e * 0.8f), 0.05f);
-            });
+            IEnumerator step = Over(1.5f, duel.Climb);
             while (step.MoveNext()) yield return null;
             if (!Alive(hy)) { End(hy); yield break; }
             // THE CLIMB: accelerate away, weaving, with the rival trailing and charging a bolt
@@ -62,11 +55,11 @@ namespace FennoVio
                 Vector3 want = Centre - away * (17f * S) - Vector3.up * (1.5f * S);
                 // Exponential chase scaled by dt, so it is frame-rate independent. At 60 fps each
                 // frame closes about 4% of the gap.
-                hyC = Vector3.Lerp(hyC, want, 1f - Mathf.Exp(-2.4f * dt));
+                duel.hyC = Vector3.Lerp(duel.hyC, want, 1f - Mathf.Exp(-2.4f * dt));
                 // Leash: the rival is never more than 34S from the phoenix.
-                if ((hyC - Centre).magnitude > 34f * S)
-                    hyC = Centre + (hyC - Centre).normalized * (34f * S);
-                HyFly(hy, hyC, Centre, -Mathf.Cos(bt * 2.3f) * 25f, 0f, 1f, 0f);
+                if ((duel.hyC - Centre).magnitude > 34f * S)
+                    duel.hyC = Centre + (duel.hyC - Centre).normalized * (34f * S);
+                HyFly(hy, duel.hyC, Centre, -Mathf.Cos(bt * 2.3f) * 25f, 0f, 1f, 0f);
                 hy.DirectHeads(Centre, bt > 2.7f ? 0.9f : 0.3f, true);
                 mouth = hy.NeckPoint(1, 1f);
                 // A boom for every 11S of speed gained. The first frame fires at 18S, and later
@@ -105,6 +98,7 @@ namespace FennoVio
             Vector3 from = mouth;
             Vector3 meet = Centre;
             Vector3 line = (meet - from).normalized;
+            duel.line = line;
             ScreenFx.Hitstop(0.14f, 0.05f);
             if (fall)
             {
@@ -114,25 +108,24 @@ namespace FennoVio
                 SonicBoom(meet, jink, 1.3f);
                 Bolt(from, meet + line * (45f * S), 0.9f * S, 0.35f);
                 Bolt(from, meet + line * (45f * S) + Random.insideUnitSphere * (3f * S), 0.5f * S, 0.3f);
-                Vector3 j0 = Centre;
-                step = Over(0.12f, (a, e) => { });
+                var pass = new PassScope { duel = duel, j0 = Centre, jink = jink };
+                step = Over(0.12f, pass.Jink);
                 while (step.MoveNext()) yield return null;
                 Streak(meet, Centre, 2.4f * S, Pal.A(Color.white, 0.7f));
-                Vector3 s0 = Centre;
-                Vector3 s1 = hyC + (hyC - s0).normalized * (22f * S) + Vector3.up * (3f * S);
-                bool passed = false;
-                step = Over(0.26f, (a, e) => { });
+                pass.s0 = Centre;
+                pass.s1 = duel.hyC + (duel.hyC - pass.s0).normalized * (22f * S) + Vector3.up * (3f * S);
+                step = Over(0.26f, pass.Strafe);
                 while (step.MoveNext()) yield return null;
                 barrel = 0f;
                 wingSweep = 0f;
-                Vector3 hs = hyC;
-                step = Over(0.9f, (a, e) => { });
+                pass.hs = duel.hyC;
+                step = Over(0.9f, pass.Gloat);
                 while (step.MoveNext()) yield return null;
                 // Sampled before TakeShare so Hit can compare against the pre-damage value.
                 float before = KaijuMusic.Before(u, hy.MusicUnit);
                 hy.TakeShare(0.12f);
                 KaijuMusic.Hit(u, hy.MusicUnit, before);
-                Struck(hyC, Vector3.down, 1.5f);
+                Struck(duel.hyC, Vector3.down, 1.5f);
             }
             else
             {
@@ -147,30 +140,30 @@ namespace FennoVio
                 ScreenFx.Shake(2f, 0.5f);
                 LoseShare(0.12f);
                 hurtT = 0.4f;
-                Vector3 s0 = Centre;
-                step = Over(0.8f, (a, e) => { });
+                step = Over(0.8f, new StallScope { duel = duel, s0 = Centre }.Stall);
                 while (step.MoveNext()) yield return null;
                 glow = 1f;
                 Fx.Star(eyeT[0].position, 3f * S, PhPal.FireCore, 0.3f);
                 Fx.Star(eyeT[1].position, 3f * S, PhPal.FireCore, 0.3f);
-                SonicBoom(Centre, (hyC - Centre).normalized, 1.4f);
+                SonicBoom(Centre, (duel.hyC - Centre).normalized, 1.4f);
             }
             if (!Alive(hy)) { End(hy); yield break; }
-            Vector3 pa = Centre, ha = hyC;
-            Vector3 M = Vector3.Lerp(pa, ha, 0.55f);
+            duel.pa = Centre;
+            duel.ha = duel.hyC;
+            duel.M = Vector3.Lerp(duel.pa, duel.ha, 0.55f);
             // The meeting point is held at least 30S above ground so the spiral has room to drop.
-            M.y = Mathf.Max(M.y, groundY + 30f * S);
+            duel.M.y = Mathf.Max(duel.M.y, groundY + 30f * S);
             Flap(2f, 30f);
-            step = Over(0.42f, (a, e) => { });
+            step = Over(0.42f, duel.Ram);
             while (step.MoveNext()) yield return null;
             wingSweep = 0f;
             // the clash
-            Vector3 clash = Vector3.Lerp(Centre, hyC, 0.5f);
+            Vector3 clash = Vector3.Lerp(Centre, duel.hyC, 0.5f);
             Fx.Clash(clash, Vector3.up, true);
             for (int i = 0; i < 3; i++)
             {
                 // The middle ring lies flat. The other two face along the line to the rival.
-                Quaternion rot = i != 1 ? Fx.Rot((hyC - Centre).normalized, Vector3.up) : Fx.Rot(Vector3.up, Vector3.forward);
+                Quaternion rot = i != 1 ? Fx.Rot((duel.hyC - Centre).normalized, Vector3.up) : Fx.Rot(Vector3.up, Vector3.forward);
                 Fx.Ring(clash, rot, (1f + i) * S, (12f + 5f * i) * S, 0.3f + 0.1f * i, Pal.A(i == 1 ? HyPal.Bolt : PhPal.Fire, 0.8f - 0.2f * i), true, true);
             }
             Fx3D.Sparks(clash, Vector3.up, 30, 16f, Color.white, PhPal.Fire, 0.08f);
@@ -195,7 +188,7 @@ namespace FennoVio
                 yaw += (90f + 60f * Mathf.Sin(bt * 3f)) * dt;
                 Locked(hy, clash - Vector3.up * drop, yaw, bt, ref lockT, ref lockN, dt);
                 // Locked moves the rival, so the cached chest must be refreshed every frame.
-                hyC = hy.Chest;
+                duel.hyC = hy.Chest;
                 yield return null;
             }
             if (!Alive(hy)) { End(hy); yield break; }
@@ -266,7 +259,7 @@ namespace FennoVio
             nextStrikeAt = Time.time + 2.2f + Random.Range(0f, 1.5f) + (kind == 2 ? 1.5f : 0f);
             var c = Commit(t);
             // The perch is recomputed on every call, so it follows the current position.
-            System.Func<Vector3> perch = () => { var r = C - c * (R * 0.95f); r.y = C.y + 22f * S; return r; };
+            System.Func<Vector3> perch = () => { var r = C - c * ((C - Aim(t)) * 0.95f); r.y = C.y + 22f * S; return r; };
             Flap(1.2f, 40f);
             tuck = 1f;
             IEnumerator step = FlyTo(perch, 24f * S, 2.6f, 3f * S);
@@ -275,10 +268,8 @@ namespace FennoVio
             if (t.unit == null || t.Dead) yield break;
             step = Over(0.25f, (a, e) =>
             {
-                // The floor on bodyRate avoids division by zero.
-                float snap = 1f / Mathf.Max(bodyRate, 1e-3f);
-                Vector3 lf = C - bodyFwd * (L * 0.18f) + Vector3.up * (0.12f * S), lg = t.unit.pos + Vector3.up * S;
-                FlyThrough(Vector3.Lerp(lf, lg, Fx.SS(a)),                         Time.deltaTime, 72f * S, snap);
+                Vector3 lf = C - bodyFwd * (L * 0.18f) + Vector3.up * (0.12f * S), lg = Aim(t) + Vector3.up * S;
+                FlyThrough(Vector3.Lerp(lf, lg, Fx.SS(0f, 1f, a)), Time.deltaTime);
             });
             while (step.MoveNext()) yield return null;
             if (kind == 0)

@@ -10,12 +10,16 @@ namespace FennoVio
         {
             // The cooldown grows with charge. For example, c = 1 blocks the next strike for 3.1 s.
             nextStrikeAt = Time.time + 1.1f + 2f * c;
-            side = Random.value < 0.5f ? 0 : 1;
+            int side = Random.value < 0.5f ? 0 : 1;
             // Damage scales as c^1.3, so c = 2 gives about 2.46 times the base 260 (about 640 on a
             // normal unit).
             float fp = Mathf.Pow(c, 1.3f);
             float hide = 0.28f + 0.2f * c;
-            yield return Over(hide, (_, __) => transform.position = Vector3.Lerp(Sanctum.DutyPos, new Vector3(Sanctum.DutyPos.x, inDuel ? Pulse.Size + 0.5f * S : 0.05f, Sanctum.DutyPos.z), Pow2(_)));
+            // In a sky duel he strikes from the height he holds; on the ground he settles back
+            // to standing height.
+            float rest = inDuel ? alt : StandH * S, lift0 = alt;
+            // He rises clear with the talon drawn up under him.
+            yield return Over(hide, (q, _) => { alt = Mathf.Lerp(lift0, rest + 2.5f * S, Pow2(q)); TurnTo(Foot(t), 300f, Time.deltaTime); Plant(side, C + bodyFwd * (1.2f * S) - Vector3.up * (0.5f * S)); });
             Vector3 g = Foot(t) - pos; g.y = 0;
             // Reach is capped at 5.5*S, so a distant target gets the talon short of its foot.
             g = OnGround(pos + Vector3.ClampMagnitude(g, 5.5f * S));
@@ -24,7 +28,7 @@ namespace FennoVio
             float a0 = alt;
             // Casts only the stretch the talon covered since the previous frame, then advances
             // last to the new foot point.
-            yield return Over(0.13f, (_, __) => { alt = Mathf.Lerp(a0, 9.5f * S, Pow3(_)); Plant(side, Vector3.Lerp(up0, g, Pow2(_))); Cast(last, footPos[side]); last = footPos[side]; });
+            yield return Over(0.13f, (_, __) => { alt = Mathf.Lerp(a0, rest, Pow3(_)); Plant(side, Vector3.Lerp(up0, g, Pow2(_))); Cast(last, footPos[side]); last = footPos[side]; });
             Thud(g, 0.7f + c);
             if (c >= 1.25f) ScreenFx.Hitstop(0.07f, 0.05f);
             Smash(g, (2.6f + 1f * c) * S, 260f * fp, Vector3.up * 10f, true, t);
@@ -33,25 +37,27 @@ namespace FennoVio
             // knockback.
             if (t.unit != null && !t.Dead && Hydra.Flat(Foot(t), g) < (t.Giant ? 6f : 3f) * S)
                 Hurt(t, (IsTitan(t) ? 300f + 0.02f * t.MaxHealth : 260f) * fp, IsTitan(t) ? Vector3.zero : Vector3.up * 9f);
-            yield return Over(0.3f + 0.4f * c, (_, __) => { alt = Mathf.Lerp(9.5f * S, inDuel ? Pulse.Size + 0.5f * S : -12f * S, Pow3(_)); Plant(side, g); });
+            yield return Over(0.3f + 0.4f * c, (_, __) => { alt = Mathf.Lerp(alt, rest, Pow3(_)); Plant(side, g); });
         }
 
         /// <summary>The Hydra's thunderbolt: she is held in place, struck from its mouth,
         /// flung down in a blast, and the Hydra triumphs.</summary>
         IEnumerator Thunderbolt(Hydra hy, Vector3 mid, float ang)
         {
-            Vector3 n = Quaternion.Euler(0, ang, 0) * Vector3.forward, m0 = mid, me = mid + n * (3f * S), it = mid - n * (3f * S);
+            Vector3 n = Quaternion.Euler(0, ang, 0) * Vector3.forward;
+            var grip = new GrappleScope { self = this, hy = hy, n = n, m0 = mid, mid = mid, me = mid + n * (3f * S), it = mid - n * (3f * S) };
             ScreenFx.Hitstop(0.5f, 0.35f);
-            yield return Over(0.8f, (_, __) => { pos = Vector3.Lerp(m0, mid, Snap(_)); FaceDir(n); spin = Mathf.Lerp(360f + 120f * (m0 - mid).magnitude / S, 0, _); });
+            yield return Over(0.8f, grip.Lift);
             ScreenFx.EndHitstopNow();
-            Fx.Ring(it, Fx.Rot(n, Vector3.up), 2f * S, 16f * S, 0.4f, Pal.A(Color.white, 0.5f), true, true);
+            Fx.Ring(grip.it, Fx.Rot(n, Vector3.up), 2f * S, 16f * S, 0.4f, Pal.A(Color.white, 0.5f), true, true);
             flapRate = 0f;
-            yield return Over(0.4f, (_, __) => { wingAimW[0] = Snap(_) * FW; wingAimW[1] = Snap(_) * FW; });
+            yield return Over(0.4f, grip.Pin);
             Fx3D.Sparks(wrist[0], Vector3.up, PrimN, 9f, Color.white, PhPal.Fire, 0.05f);
             Fx3D.Sparks(wrist[1], Vector3.up, PrimN, 9f, Color.white, PhPal.Fire, 0.05f);
             ScreenFx.Shake(0.8f, 0.2f);
-            Vector3 mouth = hy.NeckPoint(1, 1f);
-            yield return Over(1.1f, (_, __) => { wingAimW[0] = FW; wingAimW[1] = FW; });
+            grip.mouth = hy.NeckPoint(1, 1f);
+            yield return Over(1.1f, grip.Charge);
+            Vector3 me = grip.me, it = grip.it, mouth = grip.mouth;
             Vector3 dir = (me - mouth).normalized;
             for (int i = 0; i < 5; i++) Bolt(mouth, me + Random.insideUnitSphere * (1f * S), (1.6f - 0.25f * i) * S, 0.35f);
             Fx3D.Flash(me, HyPal.Bolt, 60f * S, 8f, 0.35f);
@@ -60,11 +66,12 @@ namespace FennoVio
             Fx3D.Sparks(me, dir, 40, 20f, HyPal.BoltCore, HyPal.Bolt, 0.08f);
             ScreenFx.Shake(2.6f, 0.6f); ScreenFx.Hitstop(0.14f, 0.05f);
             wingAimW[0] = 0; wingAimW[1] = 0;
-            Vector3 f0 = Centre, land = OnGround(f0 + new Vector3(dir.x, 0, dir.z) * (8f * S)) + Vector3.up * (1.3f * S), last = Centre;
+            grip.f0 = Centre;
+            grip.land = OnGround(grip.f0 + new Vector3(dir.x, 0, dir.z) * (8f * S)) + Vector3.up * (1.3f * S);
+            grip.last = Centre;
             wingOpen = 0.5f; // a fixed spread the arc is keyframed to — the flaps would fight it
-            // The arc term is zero at both ends, so she leaves exactly from f0 and comes to rest
-            // on land.
-            yield return Over(0.45f, (_, __) => { pos = Vector3.Lerp(f0, land, Snap(_)) + Vector3.up * (7f * S) * 4f * Pow2(_) * (1 - _); Cast(last, Centre); last = Centre; spin = 100f; });
+            yield return Over(0.45f, grip.Spiral);
+            Vector3 land = grip.land;
             barrel = 0f;
             Vector3 ground = OnGround(land);
             Fx3D.Flash(ground, HyPal.Bolt, 70f * S, 9f, 0.4f);
@@ -76,7 +83,7 @@ namespace FennoVio
                 Bolt(ground + Vector3.up * S, sp + Vector3.up * 0.5f, 0.5f * S, 0.4f);
                 Fx.GroundCrack(sp, Vector3.up, 2.5f * S, true);
             }
-            SlamFx(ground, dir); Smash(ground, 13f * S, 0f, Vector3.zero, false);
+            SlamFx(ground, dir); Smash(ground, 13f * S, 0f, Vector3.zero, false, null);
             // Uses the same 13*S radius as the Smash above, and dead units and titans are never
             // pushed.
             for (int i = 0; i < foes.Count; i++)

@@ -18,20 +18,14 @@ namespace FennoVio
         {
             ultUsed = true;
             UltCast cc = null;
+            var dive = new ro { eyd = this, t = t };
             if (aloft)
             {
                 // Already overhead: come down to standing height first.
                 Vector3 from = Centre;
                 Vector3 to = OnGround(pos + fwd * (4f * S)) + Vector3.up * (StandH * S);
                 tuck = 1f;
-                yield return Over(0.45f, (k, _) =>
-                {
-                    Wings(130f - 30f * k);
-                    flapRate = 0f;
-                    tailSpread = 1f;
-                    headAim = Vector3.Lerp(from, to, k) + fwd * 12f * S;
-                    Pitch(Mathf.Lerp(20f, 28f, k), Mathf.SmoothStep(0.1f, 0.4f, k));
-                });
+                yield return Over(0.45f, new FallScope { from = from, to = to, scope = dive }.Fall);
                 aloft = false;
                 modeSince = Time.time;
                 alt = StandH * S;
@@ -41,11 +35,10 @@ namespace FennoVio
                 // From the ground: the wings gather.
                 yield return Over(0.3f, (k, _) =>
                 {
-                    Crouch(Mathf.Lerp(0f, 0.7f, k));
+                    crouch = Mathf.Lerp(0f, 0.7f, k);
                     Wings(30f + 100f * k);
                     LegSpread((StandH + 0.2f) * S, 2f * S, 12f * k);
                     tuck = 0.6f * k;
-                    flapHeight = 14f * S * k;
                     headAim = C + fwd * (10f * S);
                 });
             }
@@ -53,7 +46,7 @@ namespace FennoVio
             Vector3 site = OnGround(pos);
             Thud(pos, 1.2f);
             Fx3D.DustBlast(site, 4f * S * Titans.Smoke);
-            Fx.GroundCrack(site, Vector3.up, 6f * S);
+            Fx.GroundCrack(site, Vector3.up, 6f * S, false);
             Glyphs.Ring(site + Vector3.up * 0.3f, Fx.Rot(Vector3.up, Vector3.forward), 2f * S, 14f * S, 0.4f, Pal.A(Vfx.Dust(site), 0.6f), false, 0.5f, 0.2f, 1);
             KaijuWorld.Hit(site, 4f * S, 40f, Vector3.down, Harm.Fire, Blow.Crush);
             ScreenFx.Shake(1f, 0.35f);
@@ -102,11 +95,11 @@ namespace FennoVio
                     // velocity points from the ground back at this source.
                     Vector3 from = Random.value < 0.5f ? C : Vector3.Lerp(wrist[Random.Range(0, 2)], wingTip[Random.Range(0, 2)], Random.value);
                     Chunks.Emit(ChunkKind.Ember, ash + Vector3.up * 0.3f, (from - ash) * 1.2f,
-                        PhPal.Pale, Magma, 0.25f * S, 0.06f * S, 0.8f, 0f, 0.4f);
+                        PhPal.Pale, Magma, 0.25f * S, 0.06f * S, 0.8f, 0f, 0.4f, float.NaN);
                 }
                 if (Vfx.Rich && Random.value < dt * 14f) Chunks.EmitX(ChunkKind.Haze, C
                     + Random.insideUnitSphere * 4f * S, Vector3.up * 3f * S,
-                    new Color(1f, 1f, 1f, 0.07f), Color.white, 2f * S, 5f * S, 0.9f);
+                    new Color(1f, 1f, 1f, 0.07f), Color.white, 2f * S, 5f * S, 0.9f, 0f, 0.5f, float.NaN, 0f, 0);
 
                 // Cracks and puffs around it, faster as the charge builds.
                 swishT -= dt;
@@ -129,14 +122,14 @@ namespace FennoVio
                 {
                     // Same scheme as the cracks, with the interval going from 0.5 s to 0.22 s.
                     heatT = Mathf.Lerp(0.5f, 0.22f, k);
-                    VfxKit.Skirt(site, 3f * S, (8f + 10f * k) * S, Vfx.Dust(site), Vfx.N(14f, site, 4));
+                    VfxKit.Skirt(site, 3f * S, (8f + 10f * k) * S, Vfx.Dust(site), Vfx.N(14f, site, 4), Vector3.zero, 0f);
                     for (int b = 0; b < 4; b++)
                     {
                         Vector3 rn = Quaternion.Euler(0f, Random.value * 360f, 0f) * Vector3.forward;
                         Chunks.Emit(ChunkKind.Rock, site + rn * 3f * S + Vector3.up * 0.3f,
                             (rn * Random.Range(6f, 12f) + Vector3.up * 2f) * S * 0.6f,
                             Vfx.Dust(site), new Color(0.3f, 0.27f, 0.25f),
-                            Random.Range(0.2f, 0.5f) * S, 0.1f * S, 1.6f, 16f, 0.4f);
+                            Random.Range(0.2f, 0.5f) * S, 0.1f * S, 1.6f, 16f, 0.4f, float.NaN);
                     }
                 }
                 yield return null;
@@ -156,27 +149,23 @@ namespace FennoVio
             Vector3 b0 = Centre;
             Vector3 top = OnGround(pos) + Vector3.up * 170f * S + fwd * 6f * S;
             Fx3D.DustBlast(site, 6f * S * Titans.Smoke);
-            VfxKit.Skirt(site, 3f * S, 26f * S, Vfx.Dust(site), Vfx.N(30f, site, 8));
+            VfxKit.Skirt(site, 3f * S, 26f * S, Vfx.Dust(site), Vfx.N(30f, site, 8), Vector3.zero, 0f);
             Glyphs.Ring(site + Vector3.up * 0.4f, Fx.Rot(Vector3.up, Vector3.forward), 2f * S, 24f * S, 0.5f, Pal.A(Color.white, 0.5f), true, 0.9f, 0.1f, 1);
 
             // The climb.
             const float climb = 1.15f;
-            // lastC is shared by the climb, plunge and dive lambdas. Each phase starts from where
+            // lastC is shared by the climb, plunge and dive phases. Each phase starts from where
             // the last one left it.
-            Vector3 lastC = b0;
-            float spinA = 0f; float tunnel = 0f;
+            dive.lastC = b0;
             // Two helix stops, at heights 6 S and 150 S. The height lerp divides by stops - 1, so
             // this needs at least two entries.
             Vector3[] lastHelix = new[] { b0, b0 };
             bool boomed = false;
-            yield return Over(climb, (k, _) =>
+            yield return Over(climb, (k, h) =>
             {
-                crouch = Mathf.Lerp(crouch, 0.3f, 0.1f);
-                pitch = Mathf.Lerp(pitch, 40f, 0.12f);
-                wingOpen = 1f;
-                Wings(82f);
-                flapRate = 0f;
-                tailSpread = 1f;
+                // The launch pose, carried up from the site to the top of the climb.
+                dive.Launch(k, h);
+                SetCentre(Vector3.Lerp(b0, top, Fx.SS(0f, 1f, k)));
                 headAim = Centre + fwd * 4f * S;
 
                 Vector3 c = Centre;
@@ -195,17 +184,15 @@ namespace FennoVio
                         Vector3 p0 = b0 + new Vector3((fy - 0.5f) * span * S,
                             Mathf.Lerp(6f, 150f, j / (float)(stops - 1)) * S, 0f);
                         Vector3 seg = p0 - lastHelix[j];
-                        if (seg.sqrMagnitude > 1e-4f) Vfx.Bolt(lastHelix[j], p0, 0f,
-                            3.5f * S, 0.25f, 0.1f, new Color(PhPal.Ember.r, PhPal.Ember.g, PhPal.Ember.b, 0.5f),
-                            PhPal.Pale, PalM.Hdr(PhPal.Ember * 3.5f));
+                        if (seg.sqrMagnitude > 1e-4f) Bolt(lastHelix[j], p0, 0.25f * S, 0.1f);
                         lastHelix[j] = p0;
                     }
                     // Unity's normalized returns zero for a near-zero vector, so a frame with no
                     // movement emits an ember with no drift.
-                    Chunks.Emit(ChunkKind.Ember, c, (c - lastC).normalized * 1.4f,
-                        PhPal.Magma, new Color(0.18f, 0.13f, 0.07f), 0.22f * S, 0.1f * S, 2f, 10f, 0.35f);
+                    Chunks.Emit(ChunkKind.Ember, c, (c - dive.lastC).normalized * 1.4f,
+                        Magma, new Color(0.18f, 0.13f, 0.07f), 0.22f * S, 0.1f * S, 2f, 10f, 0.35f, float.NaN);
                 }
-                lastC = c;
+                dive.lastC = c;
             });
 
             // The strike point: where the target stands once the climb is done, else ahead of it.
@@ -232,47 +219,38 @@ namespace FennoVio
                 // The visible line grows from 20% to 100% of the ground-to-mark distance,
                 // quadratic in k. At k=0.5 it covers 0.2+0.8*0.25 = 40%.
                 float seen = seg.magnitude * (0.2f + 0.8f * (k * k));
-                Color lineC = new Color(PhPal.Ember.r, PhPal.Ember.g, PhPal.Ember.b, 0.55f);
+                Color lineC = new Color(Magma.r, Magma.g, Magma.b, 0.55f);
                 // This also skips normalizing a near-zero segment when the mark is almost
                 // underfoot.
                 if (seen > 0.6f)
                 {
                     Vector3 head = ground + seg.normalized * seen;
-                    Vfx.Bolt(ground, head, 0.25f * S, 0.6f * S, 0.15f, 0.07f, lineC, PhPal.Pale, PalM.Hdr(PhPal.Ember * 2.2f));
+                    Bolt(ground, head, 0.25f * S, 0.07f);
+                    Fx.Line(ground, head, 0.6f * S, lineC, 0.15f, true);
                     // A ground flare at the head of the line.
                     Glyphs.Ring(head + Vector3.up * 0.2f, Fx.Rot(Vector3.up, Vector3.forward), 0.8f * S, 1.2f * S, 0.02f, Pal.A(PhPal.Pale, 0.8f), false, 0.4f, 0.12f, 5);
                     Vfx.Light(head + Vector3.up * S, PhPal.Flame, 20f * S, 0.8f, 0.3f);
                 }
-                lastC = c;
+                dive.lastC = c;
             });
 
             // The dive itself: a curve from where it is, through a bend, down onto the mark.
-            Vector3 d0 = Centre;
-            Vector3 flat = aim - d0;
+            dive.aim = aim;
+            dive.d0 = Centre;
+            Vector3 flat = aim - dive.d0;
             flat.y = 0f;
             // The bend sits 35% of the flat way to the mark and is dropped by 20% of the height to
             // lose. A start 100 units above the mark puts it 20 lower.
-            Vector3 bend = d0 + flat * 0.35f + Vector3.down * ((d0.y - aim.y) * 0.2f);
-            lastC = d0;
-            Vector3[] trailP = new Vector3[20];
-            for (int q = 0; q < trailP.Length; q++) trailP[q] = d0;
-            float cones = 0f;
-            yield return Over(1.05f, (k, _) =>
-            {
-                float e = k * k;
-                // A quadratic Bezier evaluated at e = k². The dive accelerates: at k=0.5 it is
-                // only at e=0.25. At k=1 it lands exactly on aim.
-                Vector3 p = Vector3.Lerp(Vector3.Lerp(d0, bend, e), Vector3.Lerp(bend, aim, e), e);
-                SetCentre(p);
-                for (int j = trailP.Length - 1; j > 0; j--) trailP[j] = trailP[j - 1];
-                trailP[0] = p;
-                headAim = aim;
-                lastC = p;
-            });
+            dive.bend = dive.d0 + flat * 0.35f + Vector3.down * ((dive.d0.y - aim.y) * 0.2f);
+            dive.lastC = dive.d0;
+            for (int q = 0; q < dive.trailP.Length; q++) dive.trailP[q] = dive.d0;
+            dive.cones = 0f;
+            yield return Over(1.05f, dive.Dive);
+            headAim = aim;
 
             // Impact.
             Vector3 g = OnGround(aim);
-            Vector3 dir = (g - lastC).normalized;
+            Vector3 dir = (g - dive.lastC).normalized;
             SetCentre(g + Vector3.up * 1.5894f * S);
             ScreenFx.Hitstop(0.14f, 0.03f);
             Sfx.Cue(KaijuCue.PowerBlast, g);
@@ -284,45 +262,30 @@ namespace FennoVio
             VfxKit.Impact(g, dir * 70f, 6f * S, GroundHit.Crash);
             KaijuWorld.Hit(g, BlastR * 0.35f, 160f, Vector3.down, Harm.Fire, Blow.Crush);
 
-            // The callbacks capture waveV as a variable, not a value. They read whatever it holds
-            // when they run, not the 0 it holds here.
-            float s1 = S, br = BlastR, waveV = 0f;
+            // The blast's callbacks read waveV from the dive when they run, not the 0 it holds
+            // here.
+            float s1 = S, br = BlastR;
+            dive.g = g;
+            dive.s1 = s1;
+            dive.br = br;
+            dive.waveV = 0f;
+            dive.Impact();
             Vfx.After(0.05f, () =>
             {
-                Sfx.Cue(KaijuCue.Detonation, g);
                 Sfx.Play(Sfx.FireBurst, g, 1.2f, 0.8f);
-                NoiseWave.Ring(g, br * 0.3f, waveV * 1.4f, 3f * s1, 0.009f, 2.8f * s1, 0.2f, PhPal.Flame, true);
-                Fx3D.Flash(g, PalM.Hdr(new Color(1f, 0.9f, 0.55f) * 4.6f), 80f * s1, 7f, 0.3f);
-                NoiseWave.Ring(g, br * 0.4f, waveV, 3.5f * s1, 0.008f, 2.6f * s1, 0.22f, WhiteHot, true);
-                ScreenFx.Wash(WhiteHot, 0.5f, 0.02f, 0.1f, 0.5f);
-                ScreenFx.Shake(1.6f, 0.5f);
+                dive.Blast();
             });
-            waveV = 80f * S;
-            Vfx.After(0.16f, () =>
-            {
-                Sfx.Play(Sfx.Ripple, g, 0.8f, 1.1f);
-                NoiseWave.Ring(g, br * 0.08f, waveV * 0.7f, 3f * s1, 0.013f, 2.4f * s1, 0.16f, Vfx.Dust(g), true);
-                NoiseWave.Ring(g, br * 0.1f, waveV * 0.6f, 4.5f * s1, 0.012f, 2.2f * s1, 0.2f,
-                    g + Vector3.up * 0.3f, PhPal.Magma, PhPal.Ember, PalM.H("BD3300"), null, false, true);
-            });
+            dive.waveV = 80f * S;
+            Vfx.After(0.16f, dive.Billow);
             Vfx.After(0.38f, () => Fx.GroundCrack(g, Vector3.up, br * 0.5f, true, false, false));
             // wt and ll are declared inside the loops, so each callback keeps its own delay. Rings
-            // come at 0.5, 0.8, 1.1 and 1.4 s, and bolts from 0.6 s to 4.35 s.
+            // come at 0.5, 0.8, 1.1 and 1.4 s, and cinders fall from 0.6 s to 4.35 s.
             for (int w = 0; w < 4; w++) { float wt = 0.5f + 0.3f * w;
-                Vfx.After(wt, () => Glyphs.Ring(g + Vector3.up * 0.2f, Fx.Rot(Vector3.up, Quaternion.Euler(0f, Random.value * 360f, 0f)), 3f * s1, br * 0.2f, 0.5f, WhiteHot, false, 1f, 0.12f, 5)); }
+                Vfx.After(wt, () => Glyphs.Ring(g + Vector3.up * 0.2f, Fx.Rot(Vector3.up, Quaternion.Euler(0f, Random.value * 360f, 0f) * Vector3.forward), 3f * s1, br * 0.2f, 0.5f, WhiteHot, false, 1f, 0.12f, 5)); }
             for (int w = 0; w < 16; w++)
             {
                 float ll = 0.6f + 0.25f * w;
-                Vfx.After(ll, () =>
-                {
-                    // Taking the square root of the random radius spreads bolt ends evenly over
-                    // the blast disc's area instead of bunching them at the centre.
-                    float a = Random.value * Mathf.PI * 2f, rr = br * Mathf.Sqrt(Random.value);
-                    Vector3 p0 = g + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * rr;
-                    Vfx.Bolt(g + Vector3.up * (25f * s1), OnGround(p0), 0f, 1.8f * s1,
-                        (br * 0.05f) / waveV, 0.1f, new Color(PhPal.Ember.r, PhPal.Ember.g, PhPal.Ember.b, 0.55f),
-                        PhPal.Pale, PalM.Hdr(PhPal.Ember * 3f));
-                });
+                Vfx.After(ll, dive.Cinder);
             }
 
             List<UnitRef> around = Ultimate.Around(u, g + Vector3.up * 3f * S, br);
@@ -333,18 +296,8 @@ namespace FennoVio
                 // The delay is timed to the wave front: 0.16 s plus flat distance over waveV, less
                 // a giant's girth. At 40 units with waveV 80, that is 0.16+0.5 = 0.66 s. The Max
                 // keeps units inside the girth at 0.16 s.
-                float at = 0.16f + Mathf.Max(0f, away.magnitude - (o.Giant ? KaijuOps.Girth(o) : 0f)) / waveV;
-                Vfx.After(at, () =>
-                {
-                    // The unit is re-read when the wave arrives. away keeps the direction from
-                    // impact time and falls back to up within 0.1 units of centre.
-                    Vector3 m = Ultimate.Mid(o);
-                    Ultimate.LaunchStruck(o, away.sqrMagnitude > 0.01f ? away.normalized : Vector3.up, m, o.Giant);
-                    Vector3 i = g + (away.sqrMagnitude > 0.01f ? away.normalized : Vector3.up) * (o.Radius + 1f);
-                    Vector3 tm = Ultimate.Truth(o, m) - m;
-                    Vfx.Bolt(i - tm * 0.2f, m - tm * 0.2f, 0.5f * S, 1.5f * S, 0.1f, 0.08f, WhiteHot, PhPal.Flame, WhiteHot);
-                    Vfx.Light(i, PhPal.Flame, 22f * S, 1f, 0.2f);
-                });
+                float at = 0.16f + Mathf.Max(0f, away.magnitude - (o.Giant ? KaijuOps.Girth(o) : 0f)) / dive.waveV;
+                Vfx.After(at, new HitScope { o = o, away = away, scope = dive }.Hit);
             }
 
             // Down: a long recovery on the ground.
@@ -354,7 +307,9 @@ namespace FennoVio
             SetCentre(g + Vector3.up * StandH * S);
             yield return Over(1.6f, (k, _) =>
             {
-                Crouch(0.4f);
+                crouch = 0.4f;
+                // Ash settles over the blast site while he recovers.
+                if (Random.value < 0.25f) dive.Ash();
                 Wings(Mathf.Lerp(20f, 70f, k));
                 flapRate = 0f;
                 tailSpread = 1f - k;
@@ -454,12 +409,12 @@ namespace FennoVio
                     // Cuts along the segment swept since last frame, so a fast wing leaves no
                     // gaps. Once the target is hit, cutting and branding stop for the rest of the
                     // swing.
-                    KaijuWorld.CutLine(last, cur, Ultimate.Scaled(u, arm * 200f), Harm.Burn | Harm.Poison, Mathf.RoundToInt(arm * 3f));
-                    VfxKit.Brand(last, cur, 2.2f * S, new Color(1f, 1f, 1f, 0.55f * arm), 0.05f, Vfx.Ground(last) + Vector3.up * 0.05f);
+                    KaijuWorld.Hit(Vector3.Lerp(last, cur, 0.5f), 2.2f * S, arm * 200f, cur - last, Harm.Fire, Blow.Swipe);
+                    Fx.Scorch(Fx.Ground(Vector3.Lerp(last, cur, 0.5f)), Vector3.up, 1.1f * S);
                     // Only one Hit per strike. The test uses the middle of the swept segment
                     // against a point 1.8 S above the target's foot.
                     if (t.unit != null && Vector3.Distance(Foot(t) + Vector3.up * 1.8f * S, Vector3.Lerp(last, cur, 0.5f)) < 6f * S)
-                    { hit = true; Hit(t, 0f, 1f + 4f * arm, fwd * 2.4f + Vector3.up, arm, 0.5f, PhPal.FireCore, 0.25f); }
+                    { hit = true; WingHit(side, c, t, fwd * 2.4f + Vector3.up); }
                 }
                 last = cur;
             });

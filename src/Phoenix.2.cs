@@ -711,6 +711,10 @@ namespace FennoVio
         private System.Collections.IEnumerator Run(System.Collections.IEnumerator move)
         {
             busy = true;
+            // A move may yield another routine (yield return Over(...)); that one is stepped in
+            // its place until it ends, and then the move goes on.
+            var stack = new System.Collections.Generic.Stack<System.Collections.IEnumerator>();
+            stack.Push(move);
             while (true)
             {
                 bool more;
@@ -718,7 +722,7 @@ namespace FennoVio
                 Combat.Actor = u;
                 // Combat.Actor is this unit only while the move steps. It is restored in finally
                 // even if the step throws, and a throwing move simply ends.
-                try { more = !dying && !dead && move.MoveNext(); }
+                try { more = !dying && !dead && Step(stack); }
                 catch (Exception e) { Plugin.WarnOnce("phmove", "Phoenix move error: " + e); more = false; }
                 finally { Combat.Actor = prev; }
                 if (!more) break;
@@ -731,6 +735,19 @@ namespace FennoVio
                 ReleaseAll();
                 EndMove();
             }
+        }
+
+        // One frame of a move and of the routines it waits on: false once all have ended.
+        private static bool Step(System.Collections.Generic.Stack<System.Collections.IEnumerator> stack)
+        {
+            while (stack.Count > 0)
+            {
+                System.Collections.IEnumerator top = stack.Peek();
+                if (!top.MoveNext()) { stack.Pop(); continue; }
+                if (top.Current is System.Collections.IEnumerator inner) { stack.Push(inner); continue; }
+                return true;
+            }
+            return false;
         }
 
         // Back to a flying pose when a move ends aloft; otherwise standing.

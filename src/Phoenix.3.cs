@@ -291,10 +291,10 @@ namespace FennoVio
             headBobS = Mathf.Lerp(headBobS, headAmp, 1f - Mathf.Exp(-((stP >= 0f && stP < 0.15f) ? 34f : 14f) * dt));
 
             // DeltaAngle maps to (-180, 180], so the unwind takes the short way home at 500°/s.
-            if (!busy) { barrel = Mathf.MoveTowards(Mathf.DeltaAngle(0f, barrel), 0f, 500f * dt); flip = Mathf.MoveTowards(Mathf.DeltaAngle(0f, flip), 0f, 500f * dt); }
+            if (!busy) { barrel = Mathf.MoveTowards(Mathf.DeltaAngle(0f, barrel), 0f, 500f * dt); flip = Mathf.MoveTowards(Mathf.DeltaAngle(0f, flip), 0f, 500f * dt); turn = Mathf.MoveTowards(turn, 0f, 3f * dt); }
             // Applied as yaw, then pitch, then roll. Walk lean subtracts from pitch, and flip adds
             // a pitch turn on top.
-            Quaternion bodyQ = Quaternion.Euler(0f, yaw + walkTwistS, 0f) * Quaternion.Euler(flip - (pitchNow - walkLeanS), 0f, 0f) * Quaternion.Euler(0f, 0f, -(bankNow + barrel + walkRollS));
+            Quaternion bodyQ = Quaternion.Euler(0f, yaw + walkTwistS + turn * TurnDeg, 0f) * Quaternion.Euler(flip - (pitchNow - walkLeanS), 0f, 0f) * Quaternion.Euler(0f, 0f, -(bankNow + barrel + walkRollS));
             bodyFwd = bodyQ * Vector3.forward; bodyUp = bodyQ * Vector3.up; bodyRight = bodyQ * Vector3.right;
             // Scaled by airNow so the flap bob vanishes on the ground.
             float bob = -Mathf.Sin(flapPhase) * 0.004f * ampNow * S * airNow * Mathf.Clamp01(flapRate);
@@ -395,6 +395,12 @@ namespace FennoVio
             // Falls back to bodyUp if span and trailing line up.
             Vector3 plane = Vector3.Cross(span, trail) * sg; plane = plane.sqrMagnitude > 1e-6f ? plane.normalized : bodyUp;
             elbow[i] = elb; wrist[i] = wst; wingTip[i] = tip;
+            // The wing's points run evenly along shoulder, elbow, wrist and tip.
+            for (int j = 0; j < wingPts[i].Length; j++)
+            {
+                float f = j * 3f / (wingPts[i].Length - 1);
+                wingPts[i][j] = f < 1f ? Vector3.Lerp(sh, elb, f) : f < 2f ? Vector3.Lerp(elb, wst, f - 1f) : Vector3.Lerp(wst, tip, f - 2f);
+            }
             Seg(armT[i * 3], sh, elb, 0.62f * S, plane);
             Seg(armT[i * 3 + 1], elb, wst, 0.5f * S, plane);
             Seg(armT[i * 3 + 2], wst, wst + d3 * (4.36032f * S), 0.34f * S, plane);

@@ -98,7 +98,8 @@ namespace FennoVio
 			SetCentre(Vector3.Lerp(Centre, p, 1f - Mathf.Exp(-6f * dt)));
 		}
 
-		void Steer(Vector3 goal, float speed, float dt, float agility)
+		/// <summary>A negative agility turns without a limit; exact follows the goal's height at once.</summary>
+		void Steer(Vector3 goal, float speed, float dt, float agility, bool exact = false)
 		{
 			Vector3 d = goal - Centre;
 			Vector3 flat = d;
@@ -109,7 +110,8 @@ namespace FennoVio
 				// Turn rate is 3.5× the heading error, capped at agility degrees per second. Bank
 				// is 0.4× that, capped at 55. Example: a 40° error gives 140°/s and bank 56,
 				// clamped to 55.
-				float delta = Mathf.Clamp(Mathf.DeltaAngle(yaw, Mathf.Atan2(flat.x, flat.z) * Mathf.Rad2Deg) * 3.5f, -agility, agility);
+				float delta = Mathf.DeltaAngle(yaw, Mathf.Atan2(flat.x, flat.z) * Mathf.Rad2Deg) * 3.5f;
+				if (agility >= 0f) delta = Mathf.Clamp(delta, -agility, agility);
 				yaw += delta * dt;
 				bank = Mathf.Clamp(delta * 0.4f, -55f, 55f);
 			}
@@ -121,7 +123,7 @@ namespace FennoVio
 			MoveBy(fwd * Mathf.Min(airSpeed * dt, dist));
 			// Climb or dive per frame is limited to 0.8× airSpeed, and altitude never drops below
 			// 1.6·S.
-			float vy = Mathf.Clamp(d.y, -airSpeed * 0.8f * dt, airSpeed * 0.8f * dt);
+			float vy = exact ? d.y : Mathf.Clamp(d.y, -airSpeed * 0.8f * dt, airSpeed * 0.8f * dt);
 			alt = Mathf.Max(1.6f * S, alt + vy);
 			// The dt and airSpeed floors keep the pitch angle finite when both are tiny.
 			pitch = Mathf.Clamp(Mathf.Atan2(vy / Mathf.Max(1e-4f, dt), Mathf.Max(1f, airSpeed)) * Mathf.Rad2Deg * 0.8f, -45f, 45f);

@@ -77,7 +77,7 @@ namespace FennoVio
                     {
                         Blaze(Aim(o), 1.2f);
                         Share(o, 0.08f);
-                        Shove(o, push, 10f * S, 0.9f);
+                        Shove(o, push, 10f * S, 0.9f, false, false);
                     }
                 }
                 yield return null;
@@ -425,7 +425,7 @@ namespace FennoVio
             SlamFx(target, dir);
             HeatScar(target, 6f * S);
             Blaze(target + Vector3.up * S, 1.6f);
-            Smash(target, 5.5f * S, 420f, Vector3.up * 13f, true);
+            Smash(target, 5.5f * S, 420f, Vector3.up * 13f, true, null);
             Flap(2f, 40f);
 
             float cut = 0;

@@ -51,7 +51,7 @@ namespace FennoVio
                     // cone's axis.
                     rn = Vector3.ProjectOnPlane(rn, vfxDir).normalized;
                     Chunks.EmitX(ChunkKind.Streak, C + rn * (Random.Range(1.5f, 3f) * S), -vfxDir * (vfxSpeed * 0.4f),
-                        new Color(1f, 1f, 1f, 0.35f * c7), new Color(1f, 1f, 1f, 0f), 0.35f * S, 0.1f * S, 0.3f, 0f, 2f);
+                        new Color(1f, 1f, 1f, 0.35f * c7), new Color(1f, 1f, 1f, 0f), 0.35f * S, 0.1f * S, 0.3f, 0f, 2f, float.NaN, 0f, 0);
                 }
             }
             // SONIC BOOM: on crossing the speed threshold, at most every 2.5 s.
@@ -249,7 +249,7 @@ namespace FennoVio
                 {
                     trench = 0f;
                     Vector3 gp = OnGround(Foot(t));
-                    Fx.GroundCrack(gp, Vector3.up, 3f * S);
+                    Fx.GroundCrack(gp, Vector3.up, 3f * S, false);
                     for (int s = -1; s <= 1; s += 2) Fx3D.DustPuff(gp + side * (s * 2.2f * S) + Vector3.up * 0.4f, 2.4f * S);
                 }
                 yield return null;
@@ -339,8 +339,8 @@ namespace FennoVio
         void BidPose(UnitRef t, Vector3 face, bool hands, Vector3 handsAt, float crouchK)
         {
             if (t == null || t.unit == null) return;
-            if (t.hydra != null) { t.hydra.Face(face); t.hydra.DirectHeads(handsAt, hands ? 0.8f : 0.2f); }
-            else if (t.beast != null) t.beast.DirectPose(face, hands, handsAt, crouchK);
+            if (t.hydra != null) { t.hydra.Face(face); t.hydra.DirectHeads(handsAt, hands ? 0.8f : 0.2f, false); }
+            else if (t.beast != null) t.beast.DirectPose(face, hands, handsAt, crouchK, 0f);
         }
 
         void BidMove(UnitRef t, Vector3 delta)

@@ -27,8 +27,8 @@ namespace FennoVio
             float floor = alt;
             // h/0.5 turns each frame slice into a fraction of the half-second phase, so with the
             // (1-q) falloff the drive-out covers about 2.5*S.
-            yield return Anim(0.5f, (q, h) => { MoveBy((away * (5f * S * (1f - q) * h / 0.5f))); if (Random.value < 0.5f) Fx3D.DustPuff(OnGround(pos) + Vector3.up * 0.3f, 2.2f * S); });    // drive out
-            yield return Anim(0.6f, (q, h) =>      // burst out and up
+            yield return Over(0.5f, (q, h) => { MoveBy((away * (5f * S * (1f - q) * h / 0.5f))); if (Random.value < 0.5f) Fx3D.DustPuff(OnGround(pos) + Vector3.up * 0.3f, 2.2f * S); });    // drive out
+            yield return Over(0.6f, (q, h) =>      // burst out and up
             {
                 float u = Fx.SS(0f, 1f, q);
                 bank = 78f * (1f - u);
@@ -42,7 +42,7 @@ namespace FennoVio
             // This is captured after the burst so the drop starts from wherever the burst ended.
             // q*q makes the fall accelerate.
             float a0 = alt;
-            yield return Anim(0.22f, (q, h) =>     // drop back to the floor
+            yield return Over(0.22f, (q, h) =>     // drop back to the floor
             {
                 alt = Mathf.Lerp(a0, floor, q * q);
                 bank = 78f * q;
@@ -56,8 +56,8 @@ namespace FennoVio
             Vector3 side = right * sgn;
             float moved = 0f;
             bool second = false;
-            yield return Anim(0.15f, (q, h) => { Wings(74f * q); pitch = 10f * q; tailSpread = q; });      // wings up
-            yield return Anim(0.2f, (q, h) =>      // the dash
+            yield return Over(0.15f, (q, h) => { Wings(74f * q); pitch = 10f * q; tailSpread = q; });      // wings up
+            yield return Over(0.2f, (q, h) =>      // the dash
             {
                 // The dash moves by the change in eased cumulative distance rather than a
                 // per-frame speed, so its total is 15*S times Fx.Out at the final q, however many
@@ -75,7 +75,7 @@ namespace FennoVio
                 if (!second && q > 0.4f) { second = true; Ghost(0.45f, Pal.A(Color.white, 0.4f)); }
                 if (q > 0.15f && q < 0.3f) Ghost(0.3f, Pal.A(Color.white, 0.3f));
             });
-            yield return Anim(0.4f, (q, h) =>      // coast out and turn back
+            yield return Over(0.4f, (q, h) =>      // coast out and turn back
             {
                 Wings(-60f * (1f - q));
                 bank = 0f;
@@ -88,7 +88,7 @@ namespace FennoVio
         // JAW — chomp the player in the great beak.
         private IEnumerator JawSnap(UnitRef t, float c)
         {
-            yield return Anim(0.3f, (q, h) =>      // wind back: beak wide
+            yield return Over(0.3f, (q, h) =>      // wind back: beak wide
             {
                 float u = Fx.SS(0f, 1f, q);
                 TurnTo(Foot(t), 200f, h);
@@ -99,7 +99,7 @@ namespace FennoVio
                 wingOpen = 0.2f * c * u;
                 Wings(20f * u);
             });
-            yield return Anim(0.11f, (q, h) =>      // STRIKE
+            yield return Over(0.11f, (q, h) =>      // STRIKE
             {
                 MoveBy(fwd * ((0.6f + 1.2f * c) * S * h / 0.11f));
                 pitch = Mathf.Lerp(32f + 8f * c, 10f, q);
@@ -114,7 +114,7 @@ namespace FennoVio
                 headLook = inCry + under;
                 beakWant = 1f;
             });
-            yield return Anim(0.24f, (q, h) =>      // snap shut, recover
+            yield return Over(0.24f, (q, h) =>      // snap shut, recover
             {
                 float u = 1f - Fx.SS(0f, 1f, q);
                 pitch = Mathf.Lerp(32f, 10f, u);
@@ -127,8 +127,8 @@ namespace FennoVio
         // STOMP — rear up on one leg with the wings thrown open, then stamp it down and settle.
         private IEnumerator FootStomp(UnitRef t, float c)
         {
-            int side = Mechanics.Chance01(0.5f) ? 0 : 1;
-            yield return Anim(0.3f, (q, h) =>       // coil: up on the draw leg, wings out
+            int side = Random.value < 0.5f ? 0 : 1;
+            yield return Over(0.3f, (q, h) =>       // coil: up on the draw leg, wings out
             {
                 float u = Fx.SS(0f, 1f, q);
                 TurnTo(Foot(t), 200f, h);
@@ -146,8 +146,8 @@ namespace FennoVio
             Vector3 g;
             // If no ground is found under the stamp point within 5*S, the foot stamps 2*S straight
             // ahead instead.
-            if (!TryGround(pos + fwd * (1.5f * S) + right * ((side == 0 ? -0.9f : 0.9f) * S), out g, 5f * S)) g = OnGround(pos + fwd * (2f * S));
-            yield return Anim(0.13f, (q, h) =>      // STAMP
+            if (!Fx.TryGround(pos + fwd * (1.5f * S) + right * ((side == 0 ? -0.9f : 0.9f) * S) + Vector3.up * (5f * S), 10f * S, out g, out _)) g = OnGround(pos + fwd * (2f * S));
+            yield return Over(0.13f, (q, h) =>      // STAMP
             {
                 // q*q makes the foot accelerate onto the ground.
                 footAim[side] = Vector3.Lerp(up0, g, q * q);      // accelerates onto it
@@ -159,7 +159,7 @@ namespace FennoVio
                 // last must be updated after each call.
                 Claws(last, footPos[side], 0.4f * S); last = footPos[side];
             });
-            yield return Anim(0.32f, (q, h) =>      // back to base, wings settle
+            yield return Over(0.32f, (q, h) =>      // back to base, wings settle
             {
                 float u = 1f - Fx.SS(0f, 1f, q);
                 footW[side] = u; wingOpen = 0.75f * u; Wings(-30f * u); alt = StandH * S - 0.3f * S * u; tailSpread = u;
@@ -172,7 +172,7 @@ namespace FennoVio
             // A positive side steps along -right. The cumulative step below totals 2.6*S.
             Vector3 sideV = -right * side;
             float moved = 0f;
-            yield return Anim(0.45f, (q, h) =>      // step across, settle
+            yield return Over(0.45f, (q, h) =>      // step across, settle
             {
                 float u = Fx.Out(q);
                 float st = 2.6f * S * u - moved; moved += st;
@@ -183,7 +183,7 @@ namespace FennoVio
                 headLook = Aim(t);
                 Rush(sideV, 4f);
             });
-            yield return Anim(0.3f, (q, h) =>       // recover
+            yield return Over(0.3f, (q, h) =>       // recover
             {
                 bank = side * 26f * (1f - q);
                 TurnTo(Foot(t), 160f, h);
@@ -198,7 +198,7 @@ namespace FennoVio
             float turned = 0f, back = 0f;
             Vector3 high = C;
             bool hit = false;
-            yield return Anim(0.35f, (q, h) =>      // raise the wing, twist away
+            yield return Over(0.35f, (q, h) =>      // raise the wing, twist away
             {
                 float u = Fx.SS(0f, 1f, q);
                 // Yaw gets only the increment, so the twist totals sg*(25+20c) degrees.
@@ -217,7 +217,7 @@ namespace FennoVio
             // This seeds back with the twist so the first sweep frame adds no yaw. Without it, the
             // sweep would jump by the whole twist.
             back = turned;
-            yield return Anim(0.2f, (q, h) =>       // the sweep
+            yield return Over(0.2f, (q, h) =>       // the sweep
             {
                 float u = Fx.SS(0f, 1f, q);
                 // b runs from turned at u=0 to -sg*(20+10c) at u=1, and only the change d is added
@@ -247,7 +247,7 @@ namespace FennoVio
                     WingHit(side, c, t, swing.sqrMagnitude > 1e-06f ? swing.normalized : -right * sg);
                 }
             });
-            yield return Anim(0.3f, (q, h) =>       // recover
+            yield return Over(0.3f, (q, h) =>       // recover
             {
                 float u = 1f - Fx.SS(0f, 1f, q);
                 float b = -sg * (20f + 10f * c) * u;
@@ -267,7 +267,7 @@ namespace FennoVio
             Vector3 station = C;
             Vector3 at = Aim(t);
             Vector3 through = OnGround(at);
-            yield return Anim(0.3f, (q, h) =>       // talons forward
+            yield return Over(0.3f, (q, h) =>       // talons forward
             {
                 Hover(station, h);
                 Vector3 reach = C + bodyFwd * (1.3f * S) - bodyUp * (0.5f * S);
@@ -279,7 +279,7 @@ namespace FennoVio
             // The rake start points are taken after the talons have come forward.
             Vector3 s0 = footPos[0], s1 = footPos[1];
             Vector3 l0 = s0, l1 = s1;
-            yield return Anim(0.18f, (q, h) =>      // the rake
+            yield return Over(0.18f, (q, h) =>      // the rake
             {
                 // During the rake the body drifts up to 18% of the way toward the target, scaled
                 // by c.
@@ -299,7 +299,7 @@ namespace FennoVio
                 Wings(Mathf.Lerp(45f, -40f, q));
                 pitch = Mathf.Lerp(42f + 6f * c, 30f, q);
             });
-            yield return Anim(0.3f, (q, h) =>       // release
+            yield return Over(0.3f, (q, h) =>       // release
             {
                 Hover(station, h);
                 if (l) footW[0] = 1f - q;
@@ -322,7 +322,7 @@ namespace FennoVio
                 d = d.sqrMagnitude > 1f ? d.normalized : -fwd;
                 return a + d * (4.2f * S) + Vector3.up * (3.4f * S);
             };
-            yield return Anim(0.5f, (q, h) =>       // settle into the hover
+            yield return Over(0.5f, (q, h) =>       // settle into the hover
             {
                 Hover(perch(), h);
                 TurnTo(Foot(t), 300f, h);
@@ -335,14 +335,14 @@ namespace FennoVio
                 tailSpread = 1f;
                 tailLift = -12f;
             });
-            yield return Anim(0.3f, (q, h) =>       // gape
+            yield return Over(0.3f, (q, h) =>       // gape
             {
                 Hover(perch(), h);
                 headAim = C + bodyFwd * (1.2f * S) + bodyUp * (2.6f * S);
                 headLook = Aim(t);
                 beakWant = 0.7f * q;
             });
-            yield return Anim(0.15f, (q, h) =>      // the lunge
+            yield return Over(0.15f, (q, h) =>      // the lunge
             {
                 Vector3 a = Aim(t);
                 Vector3 gul = C + bodyFwd * (1.75f * S);
@@ -353,7 +353,7 @@ namespace FennoVio
                 beakWant = 1f;
                 pitch = Mathf.Lerp(42f, 20f, q);
             });
-            yield return Anim(0.6f, (q, h) =>       // climb away
+            yield return Over(0.6f, (q, h) =>       // climb away
             {
                 // The altitude gains 9*S per second, about 5.4*S over the phase.
                 alt = alt + 9f * S * h;
@@ -375,12 +375,12 @@ namespace FennoVio
             // Roll away horizontally from the target. If the target is missing, or within one unit
             // horizontally, roll straight back along the facing instead.
             Vector3 away = t.unit != null
-                ? ((C - Aim(t)) is var d && (d.x * d.x + d.z * d.z) > 1f ? Mechanics.Flatten(d).normalized
-                                                                         : -Mechanics.Flatten(Forward))
-                : -Mechanics.Flatten(Forward);
+                ? ((C - Aim(t)) is var d && (d.x * d.x + d.z * d.z) > 1f ? new Vector3(d.x, 0f, d.z).normalized
+                                                                         : -fwd)
+                : -fwd;
             float moved = 0f;
-            yield return Anim(0.25f, (q, h) => { crouch = 0.9f * q; wingOpen = 0.5f * q; Wings(45f * q); });      // crouch
-            yield return Anim(0.45f, (q, h) =>      // the evasive step
+            yield return Over(0.25f, (q, h) => { crouch = 0.9f * q; wingOpen = 0.5f * q; Wings(45f * q); });      // crouch
+            yield return Over(0.45f, (q, h) =>      // the evasive step
             {
                 // The cumulative step makes the hop total 8*S however many frames the phase takes.
                 float st = 8f * S * q - moved; moved += st;
@@ -393,13 +393,13 @@ namespace FennoVio
                 TurnTo(Foot(t), 220f, h);
                 Rush(away, 4f);
             });
-            yield return Anim(0.35f, (q, h) => { crouch = 0.6f * (1f - q); wingOpen = 1f - q; flapRate = 0f; TurnTo(Foot(t), 220f, h); });      // recover
+            yield return Over(0.35f, (q, h) => { crouch = 0.6f * (1f - q); wingOpen = 1f - q; flapRate = 0f; TurnTo(Foot(t), 220f, h); });      // recover
         }
 
         // FLIP — coil, a full flip that leaves a ring of fire on the ground, then settle.
         private IEnumerator FlipRing(UnitRef t)
         {
-            yield return Anim(0.3f, (q, h) =>       // coil
+            yield return Over(0.3f, (q, h) =>       // coil
             {
                 float u = Fx.SS(0f, 1f, q);
                 TurnTo(Foot(t), 200f, h);
@@ -415,7 +415,7 @@ namespace FennoVio
             // The flag starts the ring only once, at the top of the flip. It runs as its own
             // coroutine and outlives this pose.
             bool cut = false;
-            yield return Anim(0.6f, (q, h) =>       // the flip
+            yield return Over(0.6f, (q, h) =>       // the flip
             {
                 alt = StandH * S + 5.5f * S * Mathf.Sin(q * Mathf.PI);
                 flip = 360f * Fx.SS(0f, 1f, q);
@@ -437,13 +437,13 @@ namespace FennoVio
                     StartCoroutine(FireRing(OnGround(pos), t));
                 }
             });
-            yield return Anim(0.35f, (q, h) => { float u = 1f - Fx.SS(0f, 1f, q); crouch = 0.9f * u; wingOpen = u; Wings(50f * u); tailSpread = u; });      // settle
+            yield return Over(0.35f, (q, h) => { float u = 1f - Fx.SS(0f, 1f, q); crouch = 0.9f * u; wingOpen = u; Wings(50f * u); tailSpread = u; });      // settle
         }
 
         // BLAST — rear back drawing in the fire, then throw the wings forward in a blast.
         private IEnumerator FlareBlast(UnitRef t)
         {
-            yield return Anim(0.8f, (q, h) =>       // draw in the fire
+            yield return Over(0.8f, (q, h) =>       // draw in the fire
             {
                 float u = Fx.SS(0f, 0.5f, q);
                 TurnTo(Foot(t), 120f, h);
@@ -466,7 +466,7 @@ namespace FennoVio
             });
             // The facing is captured before the blast so the recoil keeps one direction.
             Vector3 dir = fwd;
-            yield return Anim(0.16f, (q, h) =>      // the blast
+            yield return Over(0.16f, (q, h) =>      // the blast
             {
                 Wings(Mathf.Lerp(62f, -58f, Fx.SS(0f, 1f, q)));
                 wingSweep = Mathf.Lerp(22f, -18f, q);
@@ -476,7 +476,7 @@ namespace FennoVio
                 MoveBy(-dir * (1.5f * S * h / 0.16f));
                 beakWant = 1f;
             });
-            yield return Anim(0.4f, (q, h) =>       // recover
+            yield return Over(0.4f, (q, h) =>       // recover
             {
                 float u = 1f - Fx.SS(0f, 1f, q);
                 Wings(-58f * u);
@@ -495,7 +495,7 @@ namespace FennoVio
         {
             // The starting speed is captured once so the lerp runs from it to glide speed 19*S.
             float sp = airSpeed;
-            yield return Anim(seconds, (q, h) =>
+            yield return Over(seconds, (q, h) =>
             {
                 barrel = Mathf.Lerp(b0, b1, Fx.Out(q));
                 // Lerping from the current value each frame eases the sweep out faster than
@@ -515,7 +515,7 @@ namespace FennoVio
         {
             float a0 = alt, top = alt + 9f * S, sp = airSpeed;
             bool bid = false;
-            yield return Anim(1.0f, (q, h) =>       // climb
+            yield return Over(1.0f, (q, h) =>       // climb
             {
                 alt = Mathf.Lerp(a0, top, Fx.Out(q));
                 // The nose rises to 80 degrees over the first 20% and levels off over the last
@@ -526,7 +526,7 @@ namespace FennoVio
                 bank = 0f;
                 Rush(Vector3.up, 9f);
             });
-            yield return Anim(0.35f, (q, h) =>      // look down on the quarry
+            yield return Over(0.35f, (q, h) =>      // look down on the quarry
             {
                 pitch = -12f * q;
                 headAim = C + bodyFwd * (2f * S) - Vector3.up * (1.6f * S);
@@ -537,7 +537,7 @@ namespace FennoVio
             Vector3 from = C, lastC = C;
             // The dive keeps the last known aim point if the target dies or is gone mid-plummet.
             Vector3 lastAim = t.unit != null ? Aim(t) : OnGround(pos);
-            yield return Anim(0.45f, (q, h) =>      // the plummet
+            yield return Over(0.45f, (q, h) =>      // the plummet
             {
                 if (t.unit != null && !t.Dead) lastAim = Aim(t);
                 // q*q makes the plummet accelerate. It bottoms out 2.8*S above the aim point.
@@ -565,7 +565,7 @@ namespace FennoVio
             Vector3 f0 = C;
             Vector3 away = -fwd; away.y = 0f; away = away.normalized;
             Vector3 land = f0 + away * (10f * S);
-            yield return Anim(0.6f, (q, h) =>       // roll away from the impact
+            yield return Over(0.6f, (q, h) =>       // roll away from the impact
             {
                 // The roll-away arcs 9*S high and lands 10*S behind the impact point.
                 SetCentre(Vector3.Lerp(f0, land, q) + Vector3.up * (9f * S * Mathf.Sin(q * Mathf.PI)));
@@ -582,7 +582,7 @@ namespace FennoVio
         {
             Vector3 l0 = footPos[0], l1 = footPos[1];
             float cut = 0f;
-            yield return Anim(0.8f, (q, h) =>
+            yield return Over(0.8f, (q, h) =>
             {
                 // The ground speed falls from 30*S to 12*S per second across the charge.
                 float st = 30f * S * (1f - 0.6f * q) * h;

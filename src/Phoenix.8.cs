@@ -10,6 +10,14 @@ namespace FennoVio
     {
         private sealed partial class ro
         {
+            // The volcanic dive's own state: its owner and target, the dive's mark, start, bend
+            // and last centre, the cone timer and trail, and, from the impact on, the ground
+            // point, the scale, the blast radius and the wave's speed.
+            internal Phoenix eyd;
+            internal UnitRef t;
+            internal Vector3 aim, d0, bend, lastC, g;
+            internal float cones, s1, br, waveV;
+            internal readonly Vector3[] trailP = new Vector3[20];
             internal void Dive(float q, float h)
             {
                 // The aim is re-read every frame while the target lives. Once it dies, the dive

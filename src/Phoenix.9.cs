@@ -32,9 +32,10 @@ namespace FennoVio
                 yield return null;
             }
             headBusy = false; beakWant = 0f;
-            // Steps the nested routine once per frame. Anything it yields is replaced by a
-            // single-frame wait.
-            for (IEnumerator run = Over(0.4f, (dt, f) => hy.DragTo(Vector3.Lerp(mid, mid - Vector3.up * 2.2f * S, Fx.SS(0f, 1f, f)))); run.MoveNext(); ) yield return null;
+            // Sinks with the seized rival hanging below, then plunges with it.
+            var seize = new SeizeScope { self = this, hy = hy, mid = mid };
+            for (IEnumerator run = Over(0.4f, seize.Sink); run.MoveNext(); ) yield return null;
+            mid = seize.mid;
             Blaze(Centre, 3.4f);
             // Ring 1 lies flat. The other two get random tilts.
             for (int i = 0; i < 3; i++) Fx.Ring(Centre, i == 1 ? Fx.Rot(Vector3.up, Vector3.forward) : Fx.Rot(Random.onUnitSphere, Vector3.up), (1f + i) * S, (14f + 5f * i) * S, 0.35f + 0.1f * i, Pal.A(PhPal.Fire, 0.85f - 0.2f * i), true, true);
@@ -44,20 +45,10 @@ namespace FennoVio
             // floored at 0.3 so a near-level direction cannot blow up. For want = (down +
             // 0.25·fwd).normalized, -want.y ≈ 0.970, so a 20-unit drop lands about 5 units ahead
             // along fwd.
-            Vector3 f0 = mid, land = OnGround(mid + want * ((mid.y - groundY) / Mathf.Max(0.3f, -want.y))), last = Centre; float fxT = 0f;
+            Vector3 f0 = mid, land = OnGround(mid + want * ((mid.y - groundY) / Mathf.Max(0.3f, -want.y)));
+            seize.f0 = f0; seize.land = land; seize.last = Centre; seize.fxT = 0f;
             wingOpen = 0.2f; wingSweep = 30f; flapRate = 0f; Wings(0f);
-            for (IEnumerator run = Over(2f, (dt, f) =>
-            {
-                fxT += dt; float e = Fx.SS(0f, 1f, f);
-                mid = Vector3.Lerp(f0, land, Fx.Smooth(e));
-                // The Hydra.Ne offset shrinks from 8·S to zero as e reaches 1, so the body ends
-                // over the landing point.
-                SetCentre(OnGround(mid) + Hydra.Ne * (8f * S * (1f - e)) + Vector3.up * (3f * S + 5f * Mathf.Sin(f * 20f)) * Fx.BellE(e, 1f));
-                yaw = Phoenix.YawTo(Centre, land + Hydra.Ne * 3f * S); pitch = Mathf.Lerp(35f, 85f, Fx.Smooth(e));
-                hy.DragTo(Vector3.Lerp(mid, mid + Vector3.up * 2.6f * S, Fx.BellE(e, 1f)));
-                // Trail segments are throttled to one pair every 0.25 s.
-                if (fxT > 0.25f) { Fx.TrailSeg("phfire", last, Centre); Fx.TrailSeg("phfire", last, Centre); fxT = 0f; } last = Centre;
-            }); run.MoveNext(); ) yield return null;
+            for (IEnumerator run = Over(2f, seize.Plunge); run.MoveNext(); ) yield return null;
             Vector3 g = OnGround(land); Firework(g + Vector3.up * (2f * S)); SlamFx(g, (land - f0).normalized);
             HeatScar(g, 14f * S);
             // Twelve fireballs at 30° steps, each at a random 4–11·S radius.
@@ -101,7 +92,7 @@ namespace FennoVio
             int ws = Random.value < 0.5f ? 0 : 1; float sg = ws == 0 ? -1f : 1f;
             // Atan2(sg, 0) is ±90°, so yaw turns toward one fixed world side, not toward the
             // target.
-            for (IEnumerator run = Over(0.35f, (_, f) => { footW[0] = 1f - f; footW[1] = 1f - f; wingOpen = 0.6f + 0.3f * Fx.Smooth(f); wingSweep = 30f * (1f - 0.6f * Fx.Smooth(f)); bank = Mathf.MoveTowards(bank, ws == 0 ? -25f : 25f, 75f * Time.deltaTime); pos = OnGround(pos) + Vector3.up * StandH * S; alt = Mathf.MoveTowards(alt, 0f, 4f * Time.deltaTime); yaw = Mathf.MoveTowardsAngle(yaw, Mathf.Atan2(sg, 0f) * Mathf.Rad2Deg, 120f * Time.deltaTime); }); run.MoveNext(); ) yield return null;
+            for (IEnumerator run = Over(0.35f, (_, f) => { footW[0] = 1f - f; footW[1] = 1f - f; wingOpen = 0.6f + 0.3f * Fx.SS(0f, 1f, f); wingSweep = 30f * (1f - 0.6f * Fx.SS(0f, 1f, f)); bank = Mathf.MoveTowards(bank, ws == 0 ? -25f : 25f, 75f * Time.deltaTime); pos = OnGround(pos) + Vector3.up * StandH * S; alt = Mathf.MoveTowards(alt, 0f, 4f * Time.deltaTime); yaw = Mathf.MoveTowardsAngle(yaw, Mathf.Atan2(sg, 0f) * Mathf.Rad2Deg, 120f * Time.deltaTime); }); run.MoveNext(); ) yield return null;
             // Falls back to fwd when the target sits almost straight below (under about 0.01 units
             // flat).
             Vector3 over = Foot(t) - pos; over.y = 0f; over = over.sqrMagnitude > 1e-4f ? over.normalized : fwd;
@@ -110,7 +101,7 @@ namespace FennoVio
             footW[0] = 0f; footW[1] = 0f; flapRate = 0f; wingOpen = 0.6f;
             for (IEnumerator run = Over(0.55f, (_, f) => {
                 // Swings 55° round the pivot over the arc, against the chosen side.
-                float a = Mathf.Atan2(over.x, over.z) * Mathf.Rad2Deg - 55f * sg * Fx.Smooth(f), r = Mathf.Deg2Rad * a;
+                float a = Mathf.Atan2(over.x, over.z) * Mathf.Rad2Deg - 55f * sg * Fx.SS(0f, 1f, f), r = Mathf.Deg2Rad * a;
                 // The vertical share drops from 0.8 to 0.45 of rad, so the body sinks as it
                 // swings.
                 pos = OnGround(pivot - new Vector3(Mathf.Sin(r), Mathf.Lerp(0.8f, 0.45f, f), Mathf.Cos(r)) * rad);

@@ -484,8 +484,8 @@ namespace FennoVio
                 hy.HeadHeld(j, target, headPos, j == held ? 0.9f : 0.4f);
             }
             if (UnityEngine.Random.value < 0.3f) Fx3D.Embers(ours, 2, 2f * S);
-            if (UnityEngine.Random.value < 0.2f) Bolt(hy.NeckPoint(held), headPos, 0.15f * S, 0.05f);
-            if (UnityEngine.Random.value < 0.25f) Rush(Vector3.down);
+            if (UnityEngine.Random.value < 0.2f) Bolt(hy.NeckPoint(held, 1f), headPos, 0.15f * S, 0.05f);
+            if (UnityEngine.Random.value < 0.25f) Rush(Vector3.down, 5f);
 
             strikeT -= dtt;
             if (strikeT > 0) return;
@@ -504,7 +504,7 @@ namespace FennoVio
                 wingAim[s] = at; wingAimW[s] = 1f;
                 Claws(wrist[s], at, 0.4f * S);
             }
-            Fx.Clash(at, (at - ours).normalized);
+            Fx.Clash(at, (at - ours).normalized, false);
             Fx3D.Sparks(at, Vector3.up, 10, 11f, Color.white, PhPal.Fire, 0.05f);
             ScreenFx.Shake(0.6f, 0.12f);
             StartCoroutine(UnStrike(move));

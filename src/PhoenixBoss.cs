@@ -33,7 +33,7 @@ namespace FennoVio
                 if (k > 0.6f)
                 {
                     Vector3 aim = Aim(t);
-                    Ring(Centre, aim - Centre, (fxSeed + 186f) / 1000000f + 0.2f, 2.8f * S - 0.3f, 0.1f, 0.12f, CbPal.White, false);
+                    Fx.Ring(Centre, Fx.Rot((aim - Centre).normalized, Vector3.up), 0.2f * S, 2.8f * S, 0.12f, Pal.A(Color.white, 0.6f), true, true);
                 }
                 headBusy = true;
             });
@@ -98,7 +98,7 @@ namespace FennoVio
                 aloft = false;
                 float a0 = alt;
                 // The start height is captured first, because alt changes as the lerp runs.
-                run = Over(0.22f, delegate (float k, float e) { alt = Mathf.Lerp(a0, floor, Fx3D.Spring(k)); });
+                run = Over(0.22f, delegate (float k, float e) { alt = Mathf.Lerp(a0, floor, Fx.Back(k)); });
                 while (run.MoveNext()) yield return null;
                 Thud(pos, 2.4f);
                 Fx.GroundCrack(OnGround(pos), Vector3.up, 7f * S, false, false, false);
@@ -117,7 +117,7 @@ namespace FennoVio
             while (run.MoveNext()) yield return null;
             limp = 0f;
             Fx3D.DustBlast(OnGround(pos), 2.5f * S);
-            run = Over(0.8f, delegate (float k, float e) { bank = Mathf.Lerp(78f, 0f, Fx3D.Spring(k)); });
+            run = Over(0.8f, delegate (float k, float e) { bank = Mathf.Lerp(78f, 0f, Fx.Back(k)); });
             while (run.MoveNext()) yield return null;
         }
 
@@ -168,7 +168,7 @@ namespace FennoVio
             float top = 40f * S, a0 = alt, sp = airSpeed;
             run = Over(0.75f, delegate (float k, float e)
             {
-                float r = Fx3D.Spring(k); alt = Mathf.Lerp(a0, top, r); airSpeed = Mathf.Lerp(sp, 4f, r); wingOpen = Mathf.Lerp(0.12f, 0.75f, r);
+                float r = Fx.Back(k); alt = Mathf.Lerp(a0, top, r); airSpeed = Mathf.Lerp(sp, 4f, r); wingOpen = Mathf.Lerp(0.12f, 0.75f, r);
             });
             while (run.MoveNext()) yield return null;
             // the cast — one aimed flare with the head announce
@@ -192,7 +192,7 @@ namespace FennoVio
             {
                 if (t.unit != null) { lastC = Centre; lastAim = Aim(t); }
                 Vector3 c = Centre;
-                Tail(c, from - c, (fxSeed + 186f) / 1000000f, 200, 30f, 5f * S, false, 0.75f);
+                Streak(c, c + Vector3.ClampMagnitude(from - c, 5f * S), 0.6f * S, Pal.A(PhPal.Fire, 0.75f));
             });
             while (run.MoveNext()) yield return null;
             Vector3 dir0 = fwd;
@@ -221,7 +221,7 @@ namespace FennoVio
                     Vector3 c = Vector3.Lerp(f0, land, k);
                     // The lift is a triangle peaking at k=0.5, where it is 0.5·0.5·6S = 1.5S.
                     float h = (k < 0.5f ? k : 1f - k) * 0.5f * 6f * S;
-                    Tail(c + Vector3.up * (alt / endH) * h, -away, 3.5f * S, 280, 55f, 10f * S, false, 0.7f, 6);
+                    Streak(c + Vector3.up * h, c + Vector3.up * h - away * (10f * S), 0.7f * S, Pal.A(PhPal.Fire, 0.7f));
                     alt = Mathf.Lerp(alt, (k < 0.5f ? 16f : groundY + 13f) * S, k < 0.5f ? 0.21f : 0.18f);
                     bank = 45f + 10f * Mathf.Sin(k * 12f);
                 });

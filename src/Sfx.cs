@@ -448,7 +448,7 @@ namespace FennoVio
                 try { mechClips[(int)cue] = LoadWav(Path.Combine(mechDir, cue + ".wav")); }
                 catch (Exception e) { Plugin.Log.LogWarning("Mechanoid sound " + cue + ": " + e.Message); }
         }
-        internal static void MechSound(MechCue cue, Vector3 at, float gain) => HydraSound(mechClips[(int)cue], at, gain: gain);
+        internal static void MechSound(MechCue cue, Vector3 at, float gain = 1f) => HydraSound(mechClips[(int)cue], at, gain: gain);
 
         // ---- Pilot voice: short synthesised syllables in three moods ----------------------
         // Harmonics shaped by two vowel formants, with vibrato, tremolo and a pitch arc

@@ -15,6 +15,8 @@ internal sealed class UltimateClash : UnityEngine.MonoBehaviour {
     private UnityEngine.Vector3 axis, meet, posA, posB, front, frontS;
     private bool frontSet;
     private VfxDome domeA, domeB;
+    // The close-ups of the two faces while they strain; null when they could not be shown.
+    private ClashCinema cine;
 
     internal bool Over => over;
 
@@ -78,6 +80,7 @@ internal sealed class UltimateClash : UnityEngine.MonoBehaviour {
         // the meeting point is lifted above the ground by the larger girth
         float lo = Ground(meet).y + UnityEngine.Mathf.Max(G(a), G(b)) * 2.5f;
         if (meet.y < lo) meet.y = lo;
+        cine = ClashCinema.Begin(a.who, b.who, a.col, b.col);
     }
 
     // ----- the struggle over time: build, strain, climax, then resolve -----
@@ -124,6 +127,7 @@ internal sealed class UltimateClash : UnityEngine.MonoBehaviour {
         // grow is taken over the first Build seconds. The thresholds 0.3, 0.5, 0.55 and 0.9 used
         // below are all measured on it.
         float grow = Fx.SS(0f, Build, age);
+        if (cine != null) { cine.push = push; cine.heat = grow; }
 
         Tick(grow, dt);
         if (!resolving) crossfire.Tick(a, b, grow, dt);
@@ -549,6 +553,7 @@ internal sealed class UltimateClash : UnityEngine.MonoBehaviour {
         // The roles of winner and loser come from aWins, set in Start.
         UltCast win = aWins ? a : b, lose = aWins ? b : a;
         Who ww = Of(win);
+        if (cine != null) cine.Resolve(aWins);
         bool winMoves = win == a ? moverA : moverB, loseMoves = lose == a ? moverA : moverB;
 
         ScreenFx.EndFrenzy();
@@ -627,7 +632,7 @@ internal sealed class UltimateClash : UnityEngine.MonoBehaviour {
                 Burst(ww, co, Ground(co), Sc(win), win);
             }
             Ultimate.Strike(win.kaiju, win.who, lose.who, 3000f, UnityEngine.Vector3.zero);
-            Afire.On(win.who, lose.who, 6f, ww == Who.Godzilla ? BlastKind.Atomic : ww == Who.Ghidorah ? BlastKind.Gravity : BlastKind.Kenning, 0f, 0f);
+            Afire.On(win.who, lose.who, 6f, ww == Who.Godzilla ? BlastKind.Atomic : ww == Who.Ghidorah ? BlastKind.Electric : BlastKind.Fire, 0f, 0f);
             UnitRef lw2 = lose.who; UnityEngine.Vector3 aw = away;
             fling = () => { if (lw2 != null && lw2.unit != null && !lw2.Dead) Flung.Send(lw2, aw, 65f, 22f, 1.6f); };
         } else {                                            // situation (c): the mover drives into the loser
@@ -767,6 +772,9 @@ internal sealed class UltimateClash : UnityEngine.MonoBehaviour {
         if (domeA != null) domeA.Release(0.4f);
         if (domeB != null) domeB.Release(0.4f);
         ScreenFx.EndFrenzy();
+        // The close-ups stay a moment so the winner's panel is seen taking the frame.
+        ClashCinema cc = cine;
+        if (cc != null) Vfx.After(0.5f, () => { if (cc != null) cc.End(); });
         if (a.who != null) Combat.Unsteadfast(a.who);
         if (b.who != null) Combat.Unsteadfast(b.who);
         Ultimate.End(a); Ultimate.End(b);

@@ -454,7 +454,7 @@ namespace FennoVio
         /// <summary>A wash/flow skirt: shreds of ground dust flung radially
         /// (speed rises toward an optional bias axis).</summary>
         public static void Skirt(Vector3 g, float radius, float speed, Color dust,
-            int n, Vector3 bias, float biasK)
+            int n, Vector3 bias = default, float biasK = 0f)
         {
             // horizontal unit bias
             Vector3 horBias = bias; horBias.y = 0f;
@@ -718,6 +718,8 @@ namespace FennoVio
             KaijuWorld.Remember(mark, g, len * 0.6f);
         }
 
+        /// <summary>An untinted hit landing.</summary>
+        public static void Strike(Vector3 at, Vector3 dir, float size) { Strike(at, dir, size, Color.white); }
         /// <summary>A hit landing: flash, star, two rings along the blow,
         /// sparks fanned around it, a few bright streaks and a short light.</summary>
         public static void Strike(Vector3 at, Vector3 dir, float size, Color tint)

@@ -6,12 +6,11 @@ namespace FennoVio
 {
     // Shared enums and the interfaces other parts of the mod target.
 
-    internal enum BlastKind { Fire, Atomic, Electric, Plasma, Ordnance, Crimson, Frost, Water, Air }
+    internal enum BlastKind { Fire, Atomic, Electric, Plasma, Ordnance, Crimson, Frost, Water, Air, Golden }
     internal enum Blow { Crush, Swipe, Blast, Beam, Press }
-    internal enum ChunkKind { Spark, Ember, Fire, Dome, Drop, Smoke, Rock, Streak, Haze, Blood }
     internal enum DeForm { Perfect, Flying, Aggregate, Crawl }
     internal enum Element { Steel, Water, Flame, Still, Divine }
-    internal enum GroundHit { Drop, Stomp, Fall, Plough, Crash, Sweep }
+    internal enum GroundHit { Drop, Stomp, Fall, Plough, Crash, Sweep, Leap }
     internal enum Harm { Blunt, Fire, Ice }
 
     // What a giant exposes to the fight.

@@ -7,6 +7,7 @@ namespace FennoVio.Tests
     public class ReflectTests
     {
         class Root { private float health = 5f; public int Level { get; set; } }
+        public class ContentDatabase { }
         class Leaf : Root { public float maxHealth = 9f; internal int Twice(int a, int b) => 2 * (a + b); int Twice(int a) => 2 * a; }
 
         [Fact]
@@ -28,6 +29,15 @@ namespace FennoVio.Tests
             Assert.Equal(10, Reflect.Call(leaf, "Twice", 2, 3));
             Assert.Equal(4, Reflect.Call(leaf, "Twice", 2));
             Assert.Null(Reflect.Call(leaf, "Twice", 1, 2, 3));
+        }
+
+        [Fact]
+        public void FindTypePrefersTheGameAssembly()
+        {
+            var game = typeof(Landfall.TABS.ContentDatabase);
+            Reflect.ResetTypeScan();
+            Assert.Same(game, Reflect.FindType(null, "ContentDatabase"));
+            Assert.Same(typeof(Leaf), Reflect.FindType(typeof(Root), "Nowhere.Leaf", "Leaf"));
         }
     }
 }

@@ -12,7 +12,7 @@ namespace UnityEngine
 
         public static Quaternion identity { get { return new Quaternion(0f, 0f, 0f, 1f); } }
 
-        public static float Dot(Quaternion a, Quaternion b) { return a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w; }
+        static float Dot(Quaternion a, Quaternion b) { return a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w; }
 
         static Quaternion Normalized(Quaternion q)
         {
@@ -67,7 +67,6 @@ namespace UnityEngine
                 }
                 return new Vector3(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
             }
-            set { this = Euler(value); }
         }
 
         static float Wrap(float a)
@@ -120,8 +119,6 @@ namespace UnityEngine
             }
             return Normalized(q);
         }
-
-        internal static Quaternion FromMatrixColumns(Vector3 r, Vector3 u, Vector3 f) { return FromBasis(r, u, f); }
 
         /// <summary>The shortest rotation that turns fromDirection onto toDirection.</summary>
         public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
@@ -203,10 +200,6 @@ namespace UnityEngine
                 v.y + q.w * ty + (q.z * tx - q.x * tz),
                 v.z + q.w * tz + (q.x * ty - q.y * tx));
         }
-
-        // The same rotation when the dot product is above 0.999999, as the engine documents.
-        public static bool operator ==(Quaternion a, Quaternion b) { return Dot(a, b) > 0.999999f; }
-        public static bool operator !=(Quaternion a, Quaternion b) { return !(a == b); }
 
         public bool Equals(Quaternion other) { return x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w); }
         public override bool Equals(object other) { return other is Quaternion && Equals((Quaternion)other); }

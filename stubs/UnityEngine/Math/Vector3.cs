@@ -8,7 +8,6 @@ namespace UnityEngine
         public float x, y, z;
 
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
 
         public static Vector3 zero { get { return new Vector3(0f, 0f, 0f); } }
         public static Vector3 one { get { return new Vector3(1f, 1f, 1f); } }
@@ -51,14 +50,12 @@ namespace UnityEngine
 
         public void Normalize() { this = Normalize(this); }
 
-        public static Vector3 Normalize(Vector3 value)
+        static Vector3 Normalize(Vector3 value)
         {
             float m = value.magnitude;
             if (m > 1e-5f) return value / m;
             return zero;
         }
-
-        public void Set(float newX, float newY, float newZ) { x = newX; y = newY; z = newZ; }
 
         public static float Dot(Vector3 a, Vector3 b) { return a.x * b.x + a.y * b.y + a.z * b.z; }
 
@@ -95,7 +92,7 @@ namespace UnityEngine
             return vector;
         }
 
-        public static Vector3 Project(Vector3 vector, Vector3 onNormal)
+        static Vector3 Project(Vector3 vector, Vector3 onNormal)
         {
             float sq = Dot(onNormal, onNormal);
             if (sq < 1e-15f) return zero;
@@ -176,9 +173,6 @@ namespace UnityEngine
         // Equal when closer than 1e-5, as the engine documents.
         public static bool operator ==(Vector3 a, Vector3 b) { return (a - b).sqrMagnitude < 1e-10f; }
         public static bool operator !=(Vector3 a, Vector3 b) { return !(a == b); }
-
-        public static implicit operator Vector2(Vector3 v) { return new Vector2(v.x, v.y); }
-        public static implicit operator Vector3(Vector2 v) { return new Vector3(v.x, v.y, 0f); }
 
         public bool Equals(Vector3 other) { return x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z); }
         public override bool Equals(object other) { return other is Vector3 && Equals((Vector3)other); }

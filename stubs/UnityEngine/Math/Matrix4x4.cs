@@ -1,0 +1,202 @@
+// Stand-in for the Unity engine: Matrix4x4 (column vectors: a point p maps to M * (p, 1)).
+using System;
+
+namespace UnityEngine
+{
+    public struct Matrix4x4 : IEquatable<Matrix4x4>
+    {
+        // m<row><column>
+        public float m00, m10, m20, m30;
+        public float m01, m11, m21, m31;
+        public float m02, m12, m22, m32;
+        public float m03, m13, m23, m33;
+
+        Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
+        {
+            m00 = column0.x; m10 = column0.y; m20 = column0.z; m30 = column0.w;
+            m01 = column1.x; m11 = column1.y; m21 = column1.z; m31 = column1.w;
+            m02 = column2.x; m12 = column2.y; m22 = column2.z; m32 = column2.w;
+            m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
+        }
+
+        public static Matrix4x4 identity
+        {
+            get
+            {
+                return new Matrix4x4(new Vector4(1f, 0f, 0f, 0f), new Vector4(0f, 1f, 0f, 0f),
+                    new Vector4(0f, 0f, 1f, 0f), new Vector4(0f, 0f, 0f, 1f));
+            }
+        }
+
+        /// <summary>Element at row, column.</summary>
+        public float this[int row, int column]
+        {
+            get { return this[row + column * 4]; }
+            set { this[row + column * 4] = value; }
+        }
+
+        /// <summary>Element at index = row + column * 4 (column-major order).</summary>
+        float this[int index]
+        {
+            get
+            {
+                switch (index)
+                {
+                    case 0: return m00; case 1: return m10; case 2: return m20; case 3: return m30;
+                    case 4: return m01; case 5: return m11; case 6: return m21; case 7: return m31;
+                    case 8: return m02; case 9: return m12; case 10: return m22; case 11: return m32;
+                    case 12: return m03; case 13: return m13; case 14: return m23; case 15: return m33;
+                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
+                }
+            }
+            set
+            {
+                switch (index)
+                {
+                    case 0: m00 = value; break; case 1: m10 = value; break; case 2: m20 = value; break; case 3: m30 = value; break;
+                    case 4: m01 = value; break; case 5: m11 = value; break; case 6: m21 = value; break; case 7: m31 = value; break;
+                    case 8: m02 = value; break; case 9: m12 = value; break; case 10: m22 = value; break; case 11: m32 = value; break;
+                    case 12: m03 = value; break; case 13: m13 = value; break; case 14: m23 = value; break; case 15: m33 = value; break;
+                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
+                }
+            }
+        }
+
+        public Vector4 GetColumn(int index)
+        {
+            return new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
+        }
+
+        /// <summary>The rotation part: +z along the third column, +y as near the second as it can be.</summary>
+        public Quaternion rotation
+        {
+            get
+            {
+                return Quaternion.LookRotation(new Vector3(m02, m12, m22), new Vector3(m01, m11, m21));
+            }
+        }
+
+        public Vector3 GetPosition() { return new Vector3(m03, m13, m23); }
+
+        /// <summary>Translation, then rotation, then scale: M = T * R * S.</summary>
+        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
+        {
+            Vector3 c0 = q * new Vector3(s.x, 0f, 0f), c1 = q * new Vector3(0f, s.y, 0f), c2 = q * new Vector3(0f, 0f, s.z);
+            return new Matrix4x4(new Vector4(c0.x, c0.y, c0.z, 0f), new Vector4(c1.x, c1.y, c1.z, 0f),
+                new Vector4(c2.x, c2.y, c2.z, 0f), new Vector4(pos.x, pos.y, pos.z, 1f));
+        }
+
+        public static Matrix4x4 Translate(Vector3 vector)
+        {
+            Matrix4x4 m = identity;
+            m.m03 = vector.x; m.m13 = vector.y; m.m23 = vector.z;
+            return m;
+        }
+
+        /// <summary>The inverse matrix, or all zeros when the matrix cannot be inverted.</summary>
+        public Matrix4x4 inverse
+        {
+            get
+            {
+                var a = new double[16];
+                for (int i = 0; i < 16; i++) a[i] = this[i / 4, i % 4];
+                // Cofactors of the row-major array a.
+                var inv = new double[16];
+                inv[0] = a[5] * a[10] * a[15] - a[5] * a[11] * a[14] - a[9] * a[6] * a[15] + a[9] * a[7] * a[14] + a[13] * a[6] * a[11] - a[13] * a[7] * a[10];
+                inv[4] = -a[4] * a[10] * a[15] + a[4] * a[11] * a[14] + a[8] * a[6] * a[15] - a[8] * a[7] * a[14] - a[12] * a[6] * a[11] + a[12] * a[7] * a[10];
+                inv[8] = a[4] * a[9] * a[15] - a[4] * a[11] * a[13] - a[8] * a[5] * a[15] + a[8] * a[7] * a[13] + a[12] * a[5] * a[11] - a[12] * a[7] * a[9];
+                inv[12] = -a[4] * a[9] * a[14] + a[4] * a[10] * a[13] + a[8] * a[5] * a[14] - a[8] * a[6] * a[13] - a[12] * a[5] * a[10] + a[12] * a[6] * a[9];
+                inv[1] = -a[1] * a[10] * a[15] + a[1] * a[11] * a[14] + a[9] * a[2] * a[15] - a[9] * a[3] * a[14] - a[13] * a[2] * a[11] + a[13] * a[3] * a[10];
+                inv[5] = a[0] * a[10] * a[15] - a[0] * a[11] * a[14] - a[8] * a[2] * a[15] + a[8] * a[3] * a[14] + a[12] * a[2] * a[11] - a[12] * a[3] * a[10];
+                inv[9] = -a[0] * a[9] * a[15] + a[0] * a[11] * a[13] + a[8] * a[1] * a[15] - a[8] * a[3] * a[13] - a[12] * a[1] * a[11] + a[12] * a[3] * a[9];
+                inv[13] = a[0] * a[9] * a[14] - a[0] * a[10] * a[13] - a[8] * a[1] * a[14] + a[8] * a[2] * a[13] + a[12] * a[1] * a[10] - a[12] * a[2] * a[9];
+                inv[2] = a[1] * a[6] * a[15] - a[1] * a[7] * a[14] - a[5] * a[2] * a[15] + a[5] * a[3] * a[14] + a[13] * a[2] * a[7] - a[13] * a[3] * a[6];
+                inv[6] = -a[0] * a[6] * a[15] + a[0] * a[7] * a[14] + a[4] * a[2] * a[15] - a[4] * a[3] * a[14] - a[12] * a[2] * a[7] + a[12] * a[3] * a[6];
+                inv[10] = a[0] * a[5] * a[15] - a[0] * a[7] * a[13] - a[4] * a[1] * a[15] + a[4] * a[3] * a[13] + a[12] * a[1] * a[7] - a[12] * a[3] * a[5];
+                inv[14] = -a[0] * a[5] * a[14] + a[0] * a[6] * a[13] + a[4] * a[1] * a[14] - a[4] * a[2] * a[13] - a[12] * a[1] * a[6] + a[12] * a[2] * a[5];
+                inv[3] = -a[1] * a[6] * a[11] + a[1] * a[7] * a[10] + a[5] * a[2] * a[11] - a[5] * a[3] * a[10] - a[9] * a[2] * a[7] + a[9] * a[3] * a[6];
+                inv[7] = a[0] * a[6] * a[11] - a[0] * a[7] * a[10] - a[4] * a[2] * a[11] + a[4] * a[3] * a[10] + a[8] * a[2] * a[7] - a[8] * a[3] * a[6];
+                inv[11] = -a[0] * a[5] * a[11] + a[0] * a[7] * a[9] + a[4] * a[1] * a[11] - a[4] * a[3] * a[9] - a[8] * a[1] * a[7] + a[8] * a[3] * a[5];
+                inv[15] = a[0] * a[5] * a[10] - a[0] * a[6] * a[9] - a[4] * a[1] * a[10] + a[4] * a[2] * a[9] + a[8] * a[1] * a[6] - a[8] * a[2] * a[5];
+                double det = a[0] * inv[0] + a[1] * inv[4] + a[2] * inv[8] + a[3] * inv[12];
+                var m = new Matrix4x4();
+                if (det == 0.0 || double.IsNaN(det)) return m;
+                for (int i = 0; i < 16; i++) m[i / 4, i % 4] = (float)(inv[i] / det);
+                return m;
+            }
+        }
+
+        /// <summary>The point through the full matrix, divided by the resulting w.</summary>
+        public Vector3 MultiplyPoint(Vector3 p)
+        {
+            float x = m00 * p.x + m01 * p.y + m02 * p.z + m03;
+            float y = m10 * p.x + m11 * p.y + m12 * p.z + m13;
+            float z = m20 * p.x + m21 * p.y + m22 * p.z + m23;
+            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
+            w = 1f / w;
+            return new Vector3(x * w, y * w, z * w);
+        }
+
+        /// <summary>The point through the rotation, scale and translation part only.</summary>
+        public Vector3 MultiplyPoint3x4(Vector3 p)
+        {
+            return new Vector3(
+                m00 * p.x + m01 * p.y + m02 * p.z + m03,
+                m10 * p.x + m11 * p.y + m12 * p.z + m13,
+                m20 * p.x + m21 * p.y + m22 * p.z + m23);
+        }
+
+        /// <summary>The direction through the rotation and scale part only (no translation).</summary>
+        public Vector3 MultiplyVector(Vector3 v)
+        {
+            return new Vector3(
+                m00 * v.x + m01 * v.y + m02 * v.z,
+                m10 * v.x + m11 * v.y + m12 * v.z,
+                m20 * v.x + m21 * v.y + m22 * v.z);
+        }
+
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        {
+            var m = new Matrix4x4();
+            for (int r = 0; r < 4; r++)
+                for (int c = 0; c < 4; c++)
+                    m[r, c] = a[r, 0] * b[0, c] + a[r, 1] * b[1, c] + a[r, 2] * b[2, c] + a[r, 3] * b[3, c];
+            return m;
+        }
+
+        public static Vector4 operator *(Matrix4x4 m, Vector4 v)
+        {
+            return new Vector4(
+                m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
+                m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
+                m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
+                m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
+        }
+
+        public static bool operator ==(Matrix4x4 a, Matrix4x4 b)
+        {
+            for (int i = 0; i < 16; i++) if (a[i] != b[i]) return false;
+            return true;
+        }
+
+        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) { return !(a == b); }
+
+        public bool Equals(Matrix4x4 other) { return this == other; }
+        public override bool Equals(object other) { return other is Matrix4x4 && Equals((Matrix4x4)other); }
+        public override int GetHashCode()
+        {
+            int h = 0;
+            for (int i = 0; i < 16; i++) h = h * 31 + this[i].GetHashCode();
+            return h;
+        }
+
+        public override string ToString()
+        {
+            var c = System.Globalization.CultureInfo.InvariantCulture;
+            var sb = new System.Text.StringBuilder();
+            for (int r = 0; r < 4; r++)
+                sb.AppendFormat(c, "{0:F5}\t{1:F5}\t{2:F5}\t{3:F5}\n", this[r, 0], this[r, 1], this[r, 2], this[r, 3]);
+            return sb.ToString();
+        }
+    }
+}
