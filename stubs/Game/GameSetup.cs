@@ -64,6 +64,12 @@ namespace Landfall.TABS
             box.size = new Vector3(500f, 1f, 500f);
             box.center = new Vector3(0f, -0.5f, 0f);
 
+            // A little village on the flanks of the field, for the map to lose.
+            Building("Stone House", new Vector3(-30f, 0f, 0f), new Vector3(8f, 6f, 8f));
+            Building("Wood Barn", new Vector3(30f, 0f, 6f), new Vector3(10f, 5f, 7f));
+            Building("Church Tower", new Vector3(34f, 0f, -14f), new Vector3(4f, 14f, 4f));
+            Building("Pine Tree", new Vector3(-24f, 0f, 14f), new Vector3(1f, 8f, 1f));
+
             var eye = new GameObject("Main Camera");
             eye.tag = "MainCamera";
             eye.AddComponent<Camera>();
@@ -81,6 +87,23 @@ namespace Landfall.TABS
             bar.transform.SetParent(ui.transform, false);
             bar.AddComponent<PlacementFactionBar>().Spawn();
             return state;
+        }
+
+        private static void Building(string name, Vector3 foot, Vector3 size)
+        {
+            var b = new GameObject(name);
+            b.transform.position = foot + new Vector3(0f, size.y * 0.5f, 0f);
+            b.transform.localScale = size;
+            var cube = new Mesh { name = "Cube" };
+            var v = new Vector3[8];
+            for (int i = 0; i < 8; i++) v[i] = new Vector3((i & 1) - 0.5f, ((i >> 1) & 1) - 0.5f, ((i >> 2) & 1) - 0.5f);
+            cube.vertices = v;
+            cube.triangles = new[] { 0, 2, 3, 0, 3, 1, 4, 5, 7, 4, 7, 6, 0, 4, 6, 0, 6, 2, 1, 3, 7, 1, 7, 5, 0, 1, 5, 0, 5, 4, 2, 6, 7, 2, 7, 3 };
+            cube.RecalculateNormals();
+            cube.RecalculateBounds();
+            b.AddComponent<MeshFilter>().sharedMesh = cube;
+            b.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+            b.AddComponent<BoxCollider>();
         }
     }
 }

@@ -5,7 +5,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public sealed class GameObject : Object
+    public sealed partial class GameObject : Object
     {
         // Every live GameObject by instance id (creation order).
         internal static readonly SortedDictionary<int, GameObject> s_all = new SortedDictionary<int, GameObject>();

@@ -20,8 +20,6 @@ namespace UnityEngine
 
         public Vector3 Point(Vector3 local) { return p + r * Vector3.Scale(s, local); }
 
-        public Vector3 ToLocal(Vector3 world) { return Quaternion.Inverse(r) * (world - p); }
-
         public static float MaxAbs(Vector3 v) { return Math.Max(Math.Abs(v.x), Math.Max(Math.Abs(v.y), Math.Abs(v.z))); }
     }
 

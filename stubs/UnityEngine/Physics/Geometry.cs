@@ -5,8 +5,6 @@ namespace UnityEngine
 {
     internal static class Geo
     {
-        internal const float Epsilon = 1e-6f;
-
         // Parameter in [0, 1] of the point of segment ab closest to p.
         internal static float SegmentParam(Vector3 a, Vector3 b, Vector3 p)
         {
