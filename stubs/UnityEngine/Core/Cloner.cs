@@ -32,17 +32,16 @@ namespace UnityEngine
         static readonly Assembly s_engine = typeof(Object).Assembly;
         static readonly Dictionary<Type, FieldInfo[]> s_fields = new Dictionary<Type, FieldInfo[]>();
 
-        public static Object Clone(Object original, Transform parent, bool worldStays, Object.PlaceAt? at)
+        public static Object Clone(Object original, Object.PlaceAt? at)
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
-            if (parent != null && parent.m_destroyed) parent = null;
             var go = original as GameObject;
             var comp = original as Component;
             if (go != null || comp != null)
             {
                 var ctx = new Ctx();
                 var src = go ?? comp.gameObject;
-                var clone = CloneHierarchy(src, parent, worldStays, at, ctx);
+                var clone = CloneHierarchy(src, at, ctx);
                 return go != null ? (Object)clone : (Object)ctx.map[comp];
             }
             var copy = NewBlank(original.GetType());
@@ -68,30 +67,16 @@ namespace UnityEngine
             return o;
         }
 
-        static GameObject CloneHierarchy(GameObject src, Transform parent, bool worldStays, Object.PlaceAt? at, Ctx ctx)
+        static GameObject CloneHierarchy(GameObject src, Object.PlaceAt? at, Ctx ctx)
         {
             var root = CloneStructure(src, ctx);
             root.m_name = src.m_name + "(Clone)";
             foreach (var pair in ctx.comps) CopyComponent(pair.Key, pair.Value, ctx);
 
-            var st = src.m_transform;
+            // The copy is a root object, at the given place or where the original is in the world.
             var rt = root.m_transform;
-            if (parent != null)
-            {
-                rt.m_parent = parent;
-                parent.m_children.Add(rt);
-                rt.MarkDirty();
-            }
-            if (at.HasValue)
-            {
-                rt.position = at.Value.position;
-                rt.rotation = at.Value.rotation;
-            }
-            else if (parent == null || worldStays)
-            {
-                rt.position = st.position;
-                rt.rotation = st.rotation;
-            }
+            rt.position = at.HasValue ? at.Value.position : src.m_transform.position;
+            rt.rotation = at.HasValue ? at.Value.rotation : src.m_transform.rotation;
             root.UpdateActive();
             return root;
         }

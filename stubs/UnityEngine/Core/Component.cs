@@ -107,13 +107,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() { return (T)(object)FindOn(m_gameObject, typeof(T)); }
 
-        public Component[] GetComponents(Type type)
-        {
-            var list = new List<Component>();
-            AllOn(m_gameObject, type, list);
-            return list.ToArray();
-        }
-
         public T[] GetComponents<T>()
         {
             var list = new List<Component>();
@@ -121,28 +114,11 @@ namespace UnityEngine
             return ToArray<T>(list);
         }
 
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            AllOn(m_gameObject, typeof(T), results);
-        }
-
         public Component GetComponentInChildren(Type t) { return FirstInChildren(m_gameObject, t, false); }
 
         public Component GetComponentInChildren(Type t, bool includeInactive) { return FirstInChildren(m_gameObject, t, includeInactive); }
 
-        public T GetComponentInChildren<T>() { return (T)(object)FirstInChildren(m_gameObject, typeof(T), false); }
-
         public T GetComponentInChildren<T>(bool includeInactive) { return (T)(object)FirstInChildren(m_gameObject, typeof(T), includeInactive); }
-
-        public Component[] GetComponentsInChildren(Type t) { return GetComponentsInChildren(t, false); }
-
-        public Component[] GetComponentsInChildren(Type t, bool includeInactive)
-        {
-            var list = new List<Component>();
-            AllInChildren(m_gameObject, t, includeInactive, list);
-            return list.ToArray();
-        }
 
         public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
 
@@ -159,24 +135,19 @@ namespace UnityEngine
             AllInChildren(m_gameObject, typeof(T), includeInactive, result);
         }
 
-        public void GetComponentsInChildren<T>(List<T> results) { GetComponentsInChildren(false, results); }
-
-        public Component GetComponentInParent(Type t) { return GetComponentInParent(t, false); }
-
-        public Component GetComponentInParent(Type t, bool includeInactive)
+        // The first component of the type on this GameObject or a parent, active GameObjects only.
+        public Component GetComponentInParent(Type t)
         {
             for (var tr = transform; tr != null; tr = tr.m_parent)
             {
-                if (!includeInactive && !tr.m_gameObject.activeInHierarchy) continue;
+                if (!tr.m_gameObject.activeInHierarchy) continue;
                 var c = FindOn(tr.m_gameObject, t);
                 if (c != null) return c;
             }
             return null;
         }
 
-        public T GetComponentInParent<T>() { return (T)(object)GetComponentInParent(typeof(T), false); }
-
-        public T GetComponentInParent<T>(bool includeInactive) { return (T)(object)GetComponentInParent(typeof(T), includeInactive); }
+        public T GetComponentInParent<T>() { return (T)(object)GetComponentInParent(typeof(T)); }
     }
 
     public class Behaviour : Component
@@ -210,8 +181,6 @@ namespace UnityEngine
         internal bool m_awoken, m_started, m_enableSent;
         internal Messages m_messages;
         internal readonly List<Coroutine> m_coroutines = new List<Coroutine>();
-
-        public bool useGUILayout { get; set; } = true;
 
         internal Messages Msg { get { return m_messages ?? (m_messages = Messages.For(GetType())); } }
 

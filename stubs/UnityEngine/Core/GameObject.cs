@@ -130,23 +130,13 @@ namespace UnityEngine
 
         public T GetComponent<T>() { return (T)(object)Component.FindOn(this, typeof(T)); }
 
-        public Component[] GetComponents(Type type) { return m_transform.GetComponents(type); }
-
         public T[] GetComponents<T>() { return m_transform.GetComponents<T>(); }
-
-        public void GetComponents<T>(List<T> results) { m_transform.GetComponents(results); }
 
         public Component GetComponentInChildren(Type type) { return m_transform.GetComponentInChildren(type, false); }
 
         public Component GetComponentInChildren(Type type, bool includeInactive) { return m_transform.GetComponentInChildren(type, includeInactive); }
 
-        public T GetComponentInChildren<T>() { return m_transform.GetComponentInChildren<T>(false); }
-
         public T GetComponentInChildren<T>(bool includeInactive) { return m_transform.GetComponentInChildren<T>(includeInactive); }
-
-        public Component[] GetComponentsInChildren(Type type) { return m_transform.GetComponentsInChildren(type, false); }
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive) { return m_transform.GetComponentsInChildren(type, includeInactive); }
 
         public T[] GetComponentsInChildren<T>() { return m_transform.GetComponentsInChildren<T>(false); }
 
@@ -154,15 +144,9 @@ namespace UnityEngine
 
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { m_transform.GetComponentsInChildren(includeInactive, results); }
 
-        public void GetComponentsInChildren<T>(List<T> results) { m_transform.GetComponentsInChildren(false, results); }
+        public Component GetComponentInParent(Type type) { return m_transform.GetComponentInParent(type); }
 
-        public Component GetComponentInParent(Type type) { return m_transform.GetComponentInParent(type, false); }
-
-        public Component GetComponentInParent(Type type, bool includeInactive) { return m_transform.GetComponentInParent(type, includeInactive); }
-
-        public T GetComponentInParent<T>() { return m_transform.GetComponentInParent<T>(false); }
-
-        public T GetComponentInParent<T>(bool includeInactive) { return m_transform.GetComponentInParent<T>(includeInactive); }
+        public T GetComponentInParent<T>() { return m_transform.GetComponentInParent<T>(); }
 
         // ---- destruction ----
 

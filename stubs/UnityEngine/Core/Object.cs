@@ -81,9 +81,7 @@ namespace UnityEngine
             Engine.QueueDestroy(obj, t);
         }
 
-        public static void DestroyImmediate(Object obj) { DestroyImmediate(obj, false); }
-
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
+        public static void DestroyImmediate(Object obj)
         {
             if (IsNull(obj)) return;
             if (obj is Transform) { Debug.LogError("Destroying the Transform component is not allowed: destroy its GameObject instead."); return; }
@@ -113,38 +111,30 @@ namespace UnityEngine
 
         // ---- finding ----
 
-        public static Object[] FindObjectsOfType(Type type) { return FindObjectsOfType(type, false); }
-
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive)
+        public static Object[] FindObjectsOfType(Type type)
         {
             var result = new List<Object>();
-            Collect(type, includeInactive, result, false);
+            Collect(type, false, result, false);
             return result.ToArray();
         }
 
-        public static T[] FindObjectsOfType<T>() where T : Object { return FindObjectsOfType<T>(false); }
-
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
+        public static T[] FindObjectsOfType<T>() where T : Object
         {
             var result = new List<Object>();
-            Collect(typeof(T), includeInactive, result, false);
+            Collect(typeof(T), false, result, false);
             var arr = new T[result.Count];
             for (int i = 0; i < arr.Length; i++) arr[i] = (T)result[i];
             return arr;
         }
 
-        public static Object FindObjectOfType(Type type) { return FindObjectOfType(type, false); }
-
-        public static Object FindObjectOfType(Type type, bool includeInactive)
+        public static Object FindObjectOfType(Type type)
         {
             var result = new List<Object>();
-            Collect(type, includeInactive, result, true);
+            Collect(type, false, result, true);
             return result.Count > 0 ? result[0] : null;
         }
 
-        public static T FindObjectOfType<T>() where T : Object { return (T)FindObjectOfType(typeof(T), false); }
-
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object { return (T)FindObjectOfType(typeof(T), includeInactive); }
+        public static T FindObjectOfType<T>() where T : Object { return (T)FindObjectOfType(typeof(T)); }
 
         // Scene objects: components of GameObjects (active ones unless includeInactive) and the GameObjects
         // themselves; other loaded objects (ScriptableObjects...) are not assets here and are included too.
@@ -187,48 +177,18 @@ namespace UnityEngine
 
         // ---- instantiation ----
 
-        public static Object Instantiate(Object original)
-        {
-            return Cloner.Clone(original, null, false, null);
-        }
-
-        public static Object Instantiate(Object original, Transform parent)
-        {
-            return Instantiate(original, parent, false);
-        }
-
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
-        {
-            return Cloner.Clone(original, parent, instantiateInWorldSpace, null);
-        }
+        public static Object Instantiate(Object original) { return Cloner.Clone(original, null); }
 
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
         {
-            return Cloner.Clone(original, null, true, new PlaceAt(position, rotation));
-        }
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-        {
-            return Cloner.Clone(original, parent, true, new PlaceAt(position, rotation));
+            return Cloner.Clone(original, new PlaceAt(position, rotation));
         }
 
         public static T Instantiate<T>(T original) where T : Object { return (T)Instantiate((Object)original); }
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Instantiate((Object)original, parent, false); }
-
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-        {
-            return (T)Instantiate((Object)original, parent, worldPositionStays);
-        }
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             return (T)Instantiate((Object)original, position, rotation);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            return (T)Instantiate((Object)original, position, rotation, parent);
         }
 
         internal struct PlaceAt

@@ -61,15 +61,15 @@ namespace UnityEngine
                     Face(v, t, Vector3.zero, Vector3.up, Vector3.right, 0.5f, 0.5f, 0f, Vector3.back);
                     break;
                 case PrimitiveType.Sphere:
-                    Lathe(v, t, 16, 24, a => new Vector2(0.5f * Mathf.Sin(a * Mathf.PI), -0.5f * Mathf.Cos(a * Mathf.PI)));
+                    Lathe(v, t, Arc(0f, 0f, 1f));
                     break;
                 case PrimitiveType.Capsule:
-                    Lathe(v, t, 16, 24, a => a < 0.5f
-                        ? new Vector2(0.5f * Mathf.Sin(a * Mathf.PI), -0.5f - 0.5f * Mathf.Cos(a * Mathf.PI))
-                        : new Vector2(0.5f * Mathf.Sin(a * Mathf.PI), 0.5f - 0.5f * Mathf.Cos(a * Mathf.PI)));
+                    var caps = new List<Vector2>(Arc(-0.5f, 0f, 0.5f));
+                    caps.AddRange(Arc(0.5f, 0.5f, 1f));
+                    Lathe(v, t, caps.ToArray());
                     break;
                 case PrimitiveType.Cylinder:
-                    Lathe(v, t, 3, 24, a => a == 0f || a == 1f ? new Vector2(0f, a * 2f - 1f) : new Vector2(0.5f, a < 0.5f ? -1f : 1f));
+                    Lathe(v, t, new[] { new Vector2(0f, -1f), new Vector2(0.5f, -1f), new Vector2(0.5f, 1f), new Vector2(0f, 1f) });
                     break;
             }
             m = new Mesh { name = type.ToString() };
@@ -92,17 +92,33 @@ namespace UnityEngine
             v.Add(c + u * a - w * b);
             v.Add(c + u * a + w * b);
             v.Add(c - u * a + w * b);
-            bool flip = Vector3.Dot(Vector3.Cross(v[i + 1] - v[i], v[i + 2] - v[i]), n) > 0f;
-            if (flip) t.AddRange(new[] { i, i + 2, i + 1, i, i + 3, i + 2 });
-            else t.AddRange(new[] { i, i + 1, i + 2, i, i + 2, i + 3 });
+            bool front = Vector3.Dot(Vector3.Cross(v[i + 1] - v[i], v[i + 2] - v[i]), n) > 0f;
+            if (front) t.AddRange(new[] { i, i + 1, i + 2, i, i + 2, i + 3 });
+            else t.AddRange(new[] { i, i + 2, i + 1, i, i + 3, i + 2 });
         }
 
-        // A surface of revolution around Y: profile(a) gives (radius, height) for a from 0 (bottom) to 1 (top).
-        static void Lathe(List<Vector3> v, List<int> t, int rings, int sides, System.Func<float, Vector2> profile)
+        // Points (radius, height) of a half circle of radius 0.5 centred at height y, from a to b (0 = bottom pole,
+        // 1 = top pole), in steps of 1/16.
+        static Vector2[] Arc(float y, float a, float b)
         {
+            int n = (int)Mathf.Round((b - a) * 16f);
+            var pts = new Vector2[n + 1];
+            for (int i = 0; i <= n; i++)
+            {
+                float k = (a + (b - a) * i / n) * Mathf.PI;
+                pts[i] = new Vector2(0.5f * Mathf.Sin(k), y - 0.5f * Mathf.Cos(k));
+            }
+            return pts;
+        }
+
+        // A surface of revolution around Y through the profile points (radius, height), bottom to top.
+        static void Lathe(List<Vector3> v, List<int> t, Vector2[] profile)
+        {
+            const int sides = 24;
+            int rings = profile.Length - 1;
             for (int r = 0; r <= rings; r++)
             {
-                var p = profile((float)r / rings);
+                var p = profile[r];
                 for (int s = 0; s < sides; s++)
                 {
                     float ang = 2f * Mathf.PI * s / sides;

@@ -153,38 +153,19 @@ namespace UnityEngine
             this.rotation = rotation;
         }
 
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-        {
-            m_localPosition = localPosition;
-            m_localRotation = Normalized(localRotation);
-            MarkDirty();
-        }
-
         // ---- conversions ----
 
         public Vector3 TransformPoint(Vector3 position) { Refresh(); return m_world.MultiplyPoint3x4(position); }
 
-        public Vector3 TransformPoint(float x, float y, float z) { return TransformPoint(new Vector3(x, y, z)); }
-
         public Vector3 InverseTransformPoint(Vector3 position) { return worldToLocalMatrix.MultiplyPoint3x4(position); }
-
-        public Vector3 InverseTransformPoint(float x, float y, float z) { return InverseTransformPoint(new Vector3(x, y, z)); }
 
         public Vector3 TransformDirection(Vector3 direction) { return rotation * direction; }
 
-        public Vector3 TransformDirection(float x, float y, float z) { return TransformDirection(new Vector3(x, y, z)); }
-
         public Vector3 InverseTransformDirection(Vector3 direction) { return Quaternion.Inverse(rotation) * direction; }
-
-        public Vector3 InverseTransformDirection(float x, float y, float z) { return InverseTransformDirection(new Vector3(x, y, z)); }
 
         public Vector3 TransformVector(Vector3 vector) { Refresh(); return m_world.MultiplyVector(vector); }
 
-        public Vector3 TransformVector(float x, float y, float z) { return TransformVector(new Vector3(x, y, z)); }
-
         public Vector3 InverseTransformVector(Vector3 vector) { return worldToLocalMatrix.MultiplyVector(vector); }
-
-        public Vector3 InverseTransformVector(float x, float y, float z) { return InverseTransformVector(new Vector3(x, y, z)); }
 
         // ---- motion ----
 
@@ -196,16 +177,6 @@ namespace UnityEngine
             else position += TransformDirection(translation);
         }
 
-        public void Translate(float x, float y, float z) { Translate(new Vector3(x, y, z), Space.Self); }
-
-        public void Translate(float x, float y, float z, Space relativeTo) { Translate(new Vector3(x, y, z), relativeTo); }
-
-        public void Translate(Vector3 translation, Transform relativeTo)
-        {
-            if (relativeTo != null) position += relativeTo.TransformDirection(translation);
-            else position += translation;
-        }
-
         public void Rotate(Vector3 eulers) { Rotate(eulers, Space.Self); }
 
         public void Rotate(Vector3 eulers, Space relativeTo)
@@ -213,18 +184,6 @@ namespace UnityEngine
             var q = Quaternion.Euler(eulers);
             if (relativeTo == Space.Self) localRotation = m_localRotation * q;
             else rotation = q * rotation;
-        }
-
-        public void Rotate(float xAngle, float yAngle, float zAngle) { Rotate(new Vector3(xAngle, yAngle, zAngle), Space.Self); }
-
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo) { Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo); }
-
-        public void Rotate(Vector3 axis, float angle) { Rotate(axis, angle, Space.Self); }
-
-        public void Rotate(Vector3 axis, float angle, Space relativeTo)
-        {
-            if (relativeTo == Space.Self) localRotation = m_localRotation * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
         }
 
         public void RotateAround(Vector3 point, Vector3 axis, float angle)
@@ -235,8 +194,6 @@ namespace UnityEngine
         }
 
         public void LookAt(Transform target) { if (target != null) LookAt(target.position, Vector3.up); }
-
-        public void LookAt(Transform target, Vector3 worldUp) { if (target != null) LookAt(target.position, worldUp); }
 
         public void LookAt(Vector3 worldPosition) { LookAt(worldPosition, Vector3.up); }
 
