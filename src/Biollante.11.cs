@@ -728,6 +728,45 @@ namespace FennoVio
             public int key;
             public Biollante ftv;
             public Action<float, float> ftw;
+
+            // One frame of the foe's beam pouring into her: drawn from its face onto the point
+            // onto gives, jolting her and bursting sap where it lands.
+            internal void Pour(float q, float h)
+            {
+                if (!Alive(t)) return;
+                // With no face point, the beam starts above the aim point by 3 times the scale;
+                // scale 2 gives 6 up.
+                Vector3 from = face != null ? face() : Aim(t) + Vector3.up * (3f * KaijuOps.ScaleOf(t));
+                Vector3 to = onto();
+                KaijuWorld.Beam(style, from, to, width, key);
+                ftv.Jolt(Flat(to - from), 0.05f);
+                // Burst chance rises with h and becomes certain once h reaches 1/12.
+                if (UnityEngine.Random.value < h * 12f) ftv.SapBurst(to, from - to, 3);
+            }
+        }
+
+        // The thorned carousel's shared state: its owner, the prey and the line to it, where
+        // each vine set out from, the grip, the contest, the ring it is swung on and the fling.
+        private sealed partial class wh
+        {
+            public Biollante fqt;
+            public UnitRef t;
+            public Vector3 line;
+            public Vector3[] from;
+            public bool held;
+            public Vector3 anchor;
+            public bool win;
+            public float crack;
+            public float radius;
+            public float girth;
+            public Vector3 start;
+            public Func<float, float, Vector3> ring;
+            public float ang0;
+            public Action<Vector3, float> vinesOn;
+            public Vector3 top;
+            public float hitT;
+            public float dealt;
+            public Flung f;
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace FennoVio
@@ -7,21 +8,12 @@ namespace FennoVio
     {
         private IEnumerator BeamInto(UnitRef t, BeamStyle style, float seconds, System.Func<Vector3> onto, float width)
         {
-            System.Func<Vector3> face = KaijuOps.Face(t, C);
-            int key = VfxBeam.NewKey();
+            var beam = new wx { t = t, style = style, onto = onto, width = width, ftv = this };
+            beam.face = KaijuOps.Face(t, C);
+            beam.key = VfxBeam.NewKey();
             KaijuStatus.NoteBeam(t);
-            IEnumerator run = Over(seconds, (q, h) =>
-            {
-                if (!Alive(t)) return;
-                // With no face point, the beam starts above the aim point by 3 times the scale;
-                // scale 2 gives 6 up.
-                Vector3 from = face != null ? face() : Aim(t) + Vector3.up * (3f * KaijuOps.ScaleOf(t));
-                Vector3 to = onto();
-                KaijuWorld.Beam(style, from, to, width, key);
-                Jolt(Flat(to - from), 0.05f);
-                // Burst chance rises with h and becomes certain once h reaches 1/12.
-                if (Random.value < h * 12f) SapBurst(to, from - to, 3);
-            });
+            beam.ftw = beam.Pour;
+            IEnumerator run = Over(seconds, beam.ftw);
             while (run.MoveNext())
             {
                 // A dead target ends the beam here, which skips the closing explosion and shake.
@@ -30,6 +22,52 @@ namespace FennoVio
             }
             VfxKit.Explosion(onto(), 2.2f * S, VfxKit.BlastOf(style));
             ScreenFx.Shake(1.4f, 0.4f);
+        }
+
+        // torrent: the head charges the bulb, hoses the foe with acid for as long as the bulb
+        // lasts and closes; a small target is swept across rather than tracked
+        private IEnumerator AcidTorrent(UnitRef t)
+        {
+            // The cooldown counts from the start of the torrent, even if it is cut short.
+            lastTorrent = Time.time;
+            if (!Alive(t) || headGone) yield break;
+            float have = headAcid;
+            // A full bulb sprays for 2.5 s and deals a tenth of a giant's health over the spray;
+            // a bulb at 0.35 sprays for about 1.5 s.
+            var spray = new SprayRun { t = t, at = Aim(t), bio = this, have = have,
+                dur = 1f + 1.5f * have, total = 0.1f * have, wet = new List<UnitRef>(),
+                sweep = !t.Giant, sweepDir = UnityEngine.Random.value < 0.5f ? -1f : 1f };
+            calls.Play(KaijuCue.BioAcidRoar, C, 0.5f, 1f);
+            IEnumerator run = Over(0.6f, spray.Charge);
+            while (run.MoveNext()) yield return null;
+            if (headGone) yield break;
+            Sfx.Cue(KaijuCue.BioAcidImpact, Mouth, 0.8f);
+            run = Over(spray.dur, spray.Spray);
+            // Losing the head ends the spray at once.
+            while (run.MoveNext())
+            {
+                if (headGone) yield break;
+                yield return null;
+            }
+            run = Over(0.4f, spray.Close);
+            while (run.MoveNext()) yield return null;
+        }
+
+        // advance: she strides on the foe for a while, her head low and hungry when it is
+        // small or worn down
+        private IEnumerator Advance(UnitRef t)
+        {
+            bool prey = !t.Giant || Health01(t) < 0.4f;
+            var chase = new ChaseRun { t = t, bio = this, prey = prey,
+                speed = (prey ? 6.5f : (Desperate ? 4.6f : 3.4f)) * S };
+            chase.step = chase.Chase;
+            // She walks about as long as the gap takes, between 0.8 and 2.5 s.
+            IEnumerator run = Over(Mathf.Clamp(Gap(t) / chase.speed, 0.8f, 2.5f), chase.step);
+            while (run.MoveNext())
+            {
+                if (!Alive(t)) yield break;
+                yield return null;
+            }
         }
 
         private IEnumerator BlowInto(UnitRef t, Color tint)

@@ -23,16 +23,9 @@ namespace FennoVio
             }
             if (this.Wins(t))
             {
-                run = this.Over(0.4f, delegate (float _, float k)
-                {
-                    // Only targets in a cloud or beyond reach are yanked toward a point 100 units
-                    // ahead.
-                    if ((Corrosion.Cloud(t.stats.transform.position) || Corrosion.BeyondReach(t.stats.transform, this.C)) && Biollante.Alive(t))
-                    {
-                        t.stats.LoseControl();
-                        t.stats.AddForce(this.pos + this.fwd * 100f - t.stats.transform.position, 300f * this.S);
-                    }
-                });
+                // The held prey is reeled in against her.
+                var grab = new GrabRun { bio = this, t = t };
+                run = this.Over(0.4f, grab.Pull);
                 // Stops at once if the target dies during the pull.
                 while (run.MoveNext())
                 {
@@ -82,7 +75,7 @@ namespace FennoVio
             {
                 for (int j = 0; j < this.crew.Count; j++)
                 {
-                    Crew c = this.crew[j];
+                    Vine c = this.crew[j];
                     if (!c.severed)
                     {
                         Fx.SteelHit(c.p[7], this.right);
@@ -90,25 +83,26 @@ namespace FennoVio
                 }
                 this.CrewTorn(2, 1.05f, Biollante.Aim(t), t);
                 this.LetGo();
-                run = this.Over(0.5f, delegate (float _, float k)
+                run = this.Over(0.5f, delegate (float k, float h)
                 {
-                    t.stats.LoseControl();
-                    // Force fades to zero by the end of the span through the 1 - k factor.
-                    t.stats.AddForce(this.pos + this.fwd * 100f - t.stats.transform.position, 400f * this.S * (1f - k));
+                    // Torn free, it surges in against her; the push fades to zero by the end of
+                    // the span through the 1 - k factor.
+                    if (Biollante.Alive(t) && this.Gap(t) > 2f * this.S)
+                        KaijuOps.Shift(t, Flat(this.pos - Foot(t)) * (7f * this.S * h * (1f - k)));
                 });
                 while (run.MoveNext())
                 {
                     yield return null;
                 }
                 Vector3 front = this.C + this.fwd * (4.4728003f * this.S) + Vector3.up * (4f * this.S);
-                run = this.Over(0.7f, delegate (float _, float k)
+                run = this.Over(0.7f, delegate (float k, float h)
                 {
+                    // Its blades saw across her front from side to side, spraying bark dust.
                     if (Biollante.Alive(t))
                     {
-                        t.stats.transform.position = t.stats.transform.position + (this.C - t.stats.transform.position + this.fwd * (23.8f * this.S) + new Vector3(0f, 1.5f * this.S, 0f) + this.right * this.S * Mathf.Sin(k * 64.6f) * 3.8f - t.stats.transform.position) * (Time.deltaTime * 10f * k);
-                        t.stats.transform.rotation = Quaternion.Slerp(t.stats.transform.rotation, Quaternion.LookRotation(this.C - t.stats.transform.position + this.fwd * 10f, Vector3.up), 6f * Time.deltaTime * k);
+                        KaijuOps.Shift(t, this.right * (Mathf.Sin(k * 64.6f) * 3.8f * this.S * h));
                     }
-                    Fx3D.Puff(front, (this.right + this.fwd * 0.8f + Vector3.up).normalized * (4f + k * 14f) * this.S, 0.55f * this.S, Color.gray, 0.6f);
+                    Fx3D.Puff(front, (this.right + this.fwd * 0.8f + Vector3.up).normalized * ((4f + k * 14f) * this.S), 0.55f * this.S, 1.6f * this.S, 0.6f, Color.gray, Pal.A(Color.gray, 0f), false);
                 });
                 while (run.MoveNext())
                 {
@@ -145,15 +139,11 @@ namespace FennoVio
                 this.Claim(this.vines[k]);
             }
             Vector3 g0 = this.GroundPos;
+            // The dive and the burst back out run from one shared step state.
+            var dig = new BurrowDive { owner = this, g0 = g0 };
             Fx.GroundCrack(g0, Vector3.up, 11.591f * this.S, false, false, false);
             this.calls.Play(KaijuCue.Stomp, this.C, 0.5f, 0.9f);
-            IEnumerator run = this.Over(1.3f, delegate (float _, float k)
-            {
-                // Sinking: depth grows to 8 while the ground buffet widens and its shake fades
-                // out.
-                this.under = 8f * k;
-                Fx.SurfaceBuffet(g0, (1.5f * this.S) * k, (10f * this.S) * k, (1f - k) * 0.08f * Titans.Shake);
-            });
+            IEnumerator run = this.Over(1.3f, dig.Dive);
             while (run.MoveNext())
             {
                 yield return null;
@@ -227,14 +217,9 @@ namespace FennoVio
                     this.yaw = Mathf.Atan2(look.x, look.z) * 57.29578f;
                 }
             }
-            bool burst = false;
-            run = this.Over(1.2f, delegate (float _, float k)
-            {
-                // Surfacing reverses the sink: depth falls from 8 to 0 as cracks spread to 13 * S.
-                this.under = 8f * (1f - k);
-                Fx.GroundCrack(g, 4f * this.S, (13f * this.S) * k, true, false, false);
-                Fx.SurfaceBuffet(g, (0.8f * this.S) * (1f - k), (12f * this.S) * (1f - k), (1f - k) * 0.16f * Titans.Shake);
-            });
+            // She bursts back out where the swim ended.
+            dig.g1 = g;
+            run = this.Over(1.2f, dig.Surface);
             while (run.MoveNext())
             {
                 yield return null;
@@ -258,21 +243,9 @@ namespace FennoVio
             // Aim is fixed once here; every spit in both volleys flies at where the target stood
             // at the start.
             Vector3 at = Aim(t);
-            IEnumerator run = this.Over(0.7f, delegate (float _, float k)
-            {
-                for (int i = 0; i < this.crew.Count; i++)
-                {
-                    Vector3 f = this.crew[i].MouthAt + this.crew[i].mouthDir * (8f * k * this.S);
-                    Fx3D.Sparks(f, this.crew[i].mouthDir, 2, (2f + k * 5f) * this.S, new Color(0.85f, 1f, 0.9f), new Color(0.4f, 1f, 0.5f), k * 0.06f);
-                    Fx3D.Puff(this.crew[i].MouthAt + this.crew[i].mouthDir * (6f * k * this.S), this.crew[i].mouthDir * 2f * this.S, k * 0.5f * this.S, new Color(0.5f, 1f, 0.6f), 0.55f);
-                }
-                if (head)
-                {
-                    Vector3 mf = this.Mouth + Quaternion.Euler(Mathf.Sin(k * 9f) * 4f, 0f, Mathf.Cos(k * 7f) * 4f) * this.fwd * (22f * k * this.S);
-                    Fx3D.Puff(mf, this.fwd * 3f * this.S, k * this.S, new Color(0.4f, 1f, 0.3f), 0.6f);
-                    VfxKit.Throat(mf, this.fwd, k, 1f, new Color(0.4f, 1f, 0.3f), "SproutToxin", 0.5f);
-                }
-            });
+            // The crew cross before the strike; the head rears with them when it joins.
+            var aim = new CrossAim { prey = t, at = at, owner = this, head = head };
+            IEnumerator run = this.Over(0.7f, aim.Aim);
             while (run.MoveNext())
             {
                 yield return null;
@@ -283,16 +256,14 @@ namespace FennoVio
             {
                 for (int j = 0; j < this.crew.Count; j++)
                 {
-                    Crew v = this.crew[j];
+                    Vine v = this.crew[j];
                     if (v.Whole && v.acid >= 0.15f)
                     {
-                        // Staggers each puff along the mouth direction by volley and vine, e.g.
-                        // second volley of vine 2 is 1.3 + 0.8 = 2.1 units times S.
+                        // Each vine's cross swings the crew on by its own shift, by volley and
+                        // vine, e.g. second volley of vine 2 is 1.3 + 0.8 = 2.1.
                         float shift = (float)sh * 1.3f + (float)j * 0.4f;
-                        run = this.Over(0.3f, delegate (float _, float k)
-                        {
-                            Fx3D.Puff(v.MouthAt + v.mouthDir * shift * this.S, v.mouthDir * 2f * this.S, k * this.S, new Color(0.4f, 1f, 0.3f) * 0.5f, 0.3f);
-                        });
+                        var strike = new CrossStrike { shift = shift, vine = v, aim = aim };
+                        run = this.Over(0.3f, strike.Strike);
                         while (run.MoveNext())
                         {
                             yield return null;
@@ -353,13 +324,9 @@ namespace FennoVio
                 zone = 2;
                 place = 0;
             }
-            IEnumerator run = this.Over(0.6f, delegate (float _, float k)
-            {
-                if (Alive(t))
-                {
-                    this.Around(t, 13.591f * this.S, zone, place, k * 30f * this.S, 0.8f * this.S, 0.05f, 3f * this.S, 1f);
-                }
-            });
+            // The crew coil around the prey and then digest it, sharing one step state.
+            var wrap = new AcidWrap { prey = t, owner = this, place = place, zone = zone };
+            IEnumerator run = this.Over(0.6f, wrap.Coil);
             while (run.MoveNext())
             {
                 if (!Alive(t))
@@ -376,34 +343,15 @@ namespace FennoVio
             // Total vine acid is capped at 2 before scaling, e.g. acids 0.6 and 0.4 give 0.08 *
             // 0.5 = 0.04 per burn tick.
             total = 0.08f * Mathf.Clamp01(total / 2f);
-            float tick = 0f;
             bool machine = KaijuAid.Machine(t);
+            wrap.total = total;
+            wrap.machine = machine;
             for (int n = 0; n < this.crew.Count; n++)
             {
                 this.ForceShare(t, 0.004f);
                 VfxKit.Strike(this.crew[n].headAt, this.crew[n].mouthDir, 0.8f * this.S, BiPal.Tooth);
             }
-            run = this.Over(1.3f, delegate (float _, float k)
-            {
-                if (Alive(t))
-                {
-                    this.Hold(t, place, zone, k * 30f * this.S, 0.8f * this.S, 0.05f, 0.05f * k);
-                    tick += this.Dt;
-                    // Burns are paced by accumulated Dt rather than per frame, so a 1.3 s hold
-                    // gives about 23 ticks whatever the frame rate.
-                    if (tick >= 0.055f)
-                    {
-                        tick = 0f;
-                        this.Burn(t, total, false);
-                        if (machine)
-                        {
-                            KaijuStatus.Weaken(t, 4f, 0.2f);
-                            Machine.Short(3f, 0.15f);
-                        }
-                        Fx3D.Sparks(Aim(t), UnityEngine.Random.insideUnitSphere, 8, 12f, Color.white, Color.yellow, 0.06f);
-                    }
-                }
-            });
+            run = this.Over(1.3f, wrap.Digest);
             while (run.MoveNext())
             {
                 if (!Alive(t))
@@ -449,7 +397,7 @@ namespace FennoVio
             {
                 for (int j = 0; j < this.crew.Count; j++)
                 {
-                    Crew c = this.crew[j];
+                    Vine c = this.crew[j];
                     if (!c.severed)
                     {
                         Fx.SteelHit(c.p[7], this.right);
@@ -458,7 +406,7 @@ namespace FennoVio
                 }
                 this.CrewTorn(2, 1.05f, Biollante.Aim(t), t);
                 this.LetGo();
-                run = this.BeamInto(t, BeamStyle.Arc, 0.8f, () => this.Mouth, 0.9f * this.S);
+                run = this.BeamInto(t, BeamStyle.Electric, 0.8f, () => this.Mouth, 0.9f * this.S);
                 while (run.MoveNext())
                 {
                     yield return null;
@@ -485,22 +433,9 @@ namespace FennoVio
                 this.Skid(this.pos - ((!Alive(t)) ? (this.pos - this.fwd) : Foot(t)), 0.7f);
                 yield break;
             }
-            float tick = 0f;
-            run = this.Over(1.2f, delegate (float _, float k)
-            {
-                if (Alive(t))
-                {
-                    this.Crush(t, 0.18f, 34f * this.S, 2.3f * this.S);
-                    tick += this.Dt;
-                    if (tick >= 0.1f)
-                    {
-                        tick = 0f;
-                        // Sap every 0.1 s, scaled from 0.4 to 1.0 of 330 * S as k goes from 0 to
-                        // 1.
-                        KaijuOps.Sap(t, 330f * this.S * (k * 0.6f + 0.4f));
-                    }
-                }
-            });
+            // She keeps the machine crushed in her coils.
+            var hold = new HoldRun { bio = this, t = t };
+            run = this.Over(1.2f, hold.Hold);
             while (run.MoveNext())
             {
                 if (!Alive(t))

@@ -11,68 +11,33 @@ namespace FennoVio
         {
             // head is captured once, so losing the head mid-drain does not change the rates or the
             // jaw for the rest of this call.
-            bool head = !headGone, paid = false;
-            yield return Over(seconds, (tt, h) =>
-            {
-                jawWant = head && tt > 0.35f ? 1f : 0f;
-                // per / bellyRate is therefore 1.5 with a head and 0.75 without, scaling both the
-                // one-time points and the drain accrual.
-                float per = bellyRate * (head ? 1.5f : 0.75f);
-                if (head && tt > 0.2f) { headAim = Aim(t); MouthbestGrip(head: true); KaijuAid.Hinder(t, 5f * tt); }
-                // When the target cannot be swallowed, gate falls back to 2, which skips both the
-                // absorption and the drain accrual below.
-                bool go = Alive(t) && Swallows(t, Virtue.Sap);
-                float gate = go ? GateAt(t) : 2f;
-                // Gate under 0.8 uses zone A and its points, 0.8 up to 1.5 uses zone B, and 1.5 or
-                // more does nothing.
-                if (gate < 1.5f)
-                {
-                    int z = gate < 0.8f ? zoneA : zoneB;
-                    float pts = gate < 0.8f ? ptsA : ptsB;
-                    // The points are added only on the first qualifying frame; later frames only
-                    // re-apply H(t, z), and the result is always capped at AbsorptionCap.
-                    t.core.Absorbed[Virtue.Sap] = Mathf.Min(t.core.AbsorptionCap[Virtue.Sap],
-                        H(t, z) + (paid ? 0f : pts) * share * (per / bellyRate) * h);
-                    paid = true;
-                    if (go && gate < 0.8f) Corrosion.Add(t, 2, 9f);
-                }
-                if (Alive(t))
-                {
-                    KaijuOps.Floor(t, Flat(Foot(t) - pos), 7f * (head ? 2f : 1f));
-                    // Unlike the one-time points, this accrues every frame while the gate holds,
-                    // at 55% of the same rate.
-                    if (gate < 1.5f) t.core.DrainAccrued[Virtue.Sap] += (gate < 0.8f ? ptsA : ptsB) * share * (per / bellyRate) * h * 0.55f;
-                }
-            });
+            var soak = new SoakRun { bio = this, t = t, head = !headGone, seconds = seconds, share = share,
+                zoneA = zoneA, ptsA = ptsA, zoneB = zoneB, ptsB = ptsB };
+            soak.step = soak.Soak;
+            // Stepped by hand, since it is also run from moves that step it themselves.
+            IEnumerator run = Over(seconds, soak.step);
+            while (run.MoveNext()) yield return null;
             // Reopen the jaw state even when the target died partway through.
             jawWant = 0f;
         }
 
         private IEnumerator EarthDevours(UnitRef t)
         {
-            calls.Play(KaijuCue.BioRoar, C, gap: 2.0f, vol: 0.9f);
+            calls.Play(KaijuCue.BioRoar, C, 2.0f, 0.9f);
             lastDevour = UnityEngine.Time.time;
             // Severed vines are left unclaimed.
             for (int i = 0; i < 4; i++) if (!vines[i].severed) Claim(vines[i]);
             var g0 = GroundPos;
 
-            yield return Over(1.0f, (tt, h) =>
-            {
-                Vector3 gp = Alive(t) ? Vector3.Lerp(g0, Foot(t), 0.4f) : g0;
-                BeginField(gp, 28f * S, 12f, 1f / 240f);
-                for (int i = 0; i < 4; i++)
-                    vines[i].want = pos + UnityEngine.Random.onUnitSphere * (15f * S + 20f * Mathf.Sin(tt * Mathf.PI * 2f + i * 1.6f));
-                // True on the frame where tt crosses a multiple of 1/8 within the last 1/240 step,
-                // so the burst fires about eight times across the phase.
-                if (Mathf.FloorToInt((tt - 1f / 240f) * 8) != Mathf.FloorToInt(tt * 8))
-                    VfxKit.Burst(gp + Vector3.up * 2f, Vector3.up, 7, 10f, 0.9f, BiPal.Tooth, 0.3f, 0.7f, 5f, 0.25f);
-            });
+            // She hunkers down and drives the claimed vines into the ground.
+            var hunker = new Hunker { owner = this, g0 = g0 };
+            yield return Over(1.0f, hunker.Settle);
 
             // Recomputed because the target may have moved during the windup.
             Vector3 g = Alive(t) ? Vector3.Lerp(g0, Foot(t), 0.4f) : g0;
             BeginField(g, 28f * S, 12f, 1f / 240f);
             ScreenFx.Shake(0.9f, 0.5f);
-            calls.Play(KaijuCue.Stomp, C, gap: 0.5f, vol: 0.9f);
+            calls.Play(KaijuCue.Stomp, C, 0.5f, 0.9f);
             for (int i = 0; i < 8; i++)
             {
                 // The first four sprouts aim at foes in the field; the last four land at random
@@ -84,8 +49,8 @@ namespace FennoVio
                 // Sprouts too close to the body are moved outward.
                 if (Hydra.Flat(want, pos) < 8.591f * S) want = pos + Flat(want - pos) * (9.591f * S);
                 // Each sprout starts 0.1 s after the last and lives 0.1 s less, so all eight
-                // expire together; sprouts 2 and 5 are hazards.
-                Sprout(OnGround(want), 12f - 0.1f * i, hazard: i % 3 == 2);
+                // expire together; sprouts 2 and 5 are crawlers.
+                Sprout(OnGround(want), 12f - 0.1f * i, i % 3 == 2);
                 yield return Wait(0.1f);
             }
             yield return Wait(0.3f);
@@ -97,33 +62,20 @@ namespace FennoVio
             lastEntangle = UnityEngine.Time.time;
             if (Muster(false, 0f, 4) < 2) yield break;
 
-            yield return Over(0.9f, (tt, h) =>
-            {
-                if (!Alive(t)) return;
-                Vector3 foot = Foot(t), aim = Aim(t);
-                Vector3 wr = vines[vineRope.Length - 1].tipWorld;
-                // Skipped when the target stands farther than S + 12 on the flat from the last
-                // vine tip.
-                if (h < 0.1f || Flat(foot - wr).magnitude > (S + 12f)) return;
-                Vector3 tg = Vector3.Lerp(S * 1.4f * C, wr, 0.2f);
-                for (int f = 1; f <= 4; f++)
-                {
-                    Vector3 p = Vector3.Lerp(tg, wr, f / 4f);
-                    if (Vector3.Distance(p, foot) < 1.8f * S || Vector3.Distance(p, aim) < 1.8f * S)
-                        VfxKit.Strike(p, C - tg, 0.7f * S, BiPal.Ember);
-                }
-            });
+            // The crew close on the prey, grip it, and then either lose it or chew it.
+            var coil = new Constrict { prey = t, owner = this };
+            yield return Over(0.9f, coil.Close);
             if (!Alive(t)) yield break;
             if (!Restrain(t)) yield break;
 
-            yield return Over(1f, (tt, h) => { if (!Alive(t)) return; Restrain(t); });
+            yield return Over(1f, coil.Grip);
             if (!Alive(t)) yield break;
             if (!Wins(t))
             {
                 Vector3 aim = Aim(t);
                 CrewTorn(2, 0.6f, aim, t);
                 LetGo();
-                yield return Over(0.45f, (tt, h) => { if (Alive(t)) Drag(t, Vector3.up, 4.5f, 0.25f); });
+                yield return Over(0.45f, coil.Pull);
                 VfxKit.Strike(C + Flat(aim - C) * (4.4728f * S) + Vector3.up * (4f * S), Flat(C - aim), 2.2f * S, BiPal.Sap);
                 ScreenFx.Shake(1f, 0.3f);
                 Suffer(0.09f, aim, t);
@@ -131,25 +83,10 @@ namespace FennoVio
                 yield break;
             }
 
-            float tick = 0f;
-            yield return Over(1f, (tt, h) =>
-            {
-                if (!Alive(t)) return;
-                Vector3 foot = Foot(t);
-                Drag(t, Vector3.up, 4.5f, 0.25f);
-                tick -= UnityEngine.Time.deltaTime;
-                // tick starts at 0 and resets to 2.5 s, which outlasts the 1 s phase, so this
-                // fires on the first frame only.
-                if (tick <= 0f)
-                {
-                    tick = 2.5f;
-                    VfxKit.Impact(foot, Vector3.down * 2f, 1f * S, GroundHit.Stomp);
-                    if (tick > 1.5f)
-                        VfxKit.Bolt(Aim(t), new Vector3((int)(tt * 8f) % 3 - 1, 0f, (int)tt % 3 - 1), 5, 0.08f, 0.03f, 0.4f, Glow.Ember);
-                }
-            });
+            coil.tick = 0f;
+            yield return Over(1f, coil.Chew);
             vel = Vector3.zero;
-            yield return Over(0.16f, (tt, h) => { if (Alive(t)) Restrain(t); });
+            yield return Over(0.16f, coil.Lunge);
             if (Alive(t))
             {
                 jawWant = 0f;
@@ -157,7 +94,7 @@ namespace FennoVio
                 VfxKit.Strike(Aim(t), HeadDir, 2.2f * S, BiPal.Tooth);
                 ScreenFx.Shake(1.2f, 0.35f);
                 ScreenFx.Hitstop(0.10f, 0.05f);
-                calls.Play(KaijuCue.Smack, Aim(t), gap: 0.5f, vol: 0.9f);
+                calls.Play(KaijuCue.Smack, Aim(t), 0.5f, 0.9f);
             }
             // Crew members are released one at a time, 0.12 s apart.
             for (int i = 0; i < crew.Count; i++)
@@ -167,14 +104,16 @@ namespace FennoVio
             }
             LetGo();
             if (Alive(t)) KaijuOps.Floor(t, Flat(Foot(t) - pos), 7f);
-            yield return Over(0.4f);
+            yield return Over(0.4f, coil.Release);
         }
 
         private IEnumerator GeneticAbomination(UnitRef t)
         {
             yield return SeizeWith(t);
             if (!seized) yield break;
-            yield return Over(0.7f, (tt, h) => { if (Alive(t)) Restrain(t, 0.6f, 11f); });
+            // She keeps it bound in the crew's coils.
+            var hold = new HoldRun { bio = this, t = t };
+            yield return Over(0.7f, hold.Hold);
             if (!Alive(t)) yield break;
             if (!Wins(t))
             {
@@ -182,7 +121,8 @@ namespace FennoVio
                 LetGo();
                 headBusy = true; jawWant = 1f;
                 headAim = Aim(t);
-                yield return BeamInto(t, BeamStyle.Sap, 0.9f, () => Aim(t), 1.1f * S);
+                // Its atomic breath pours into the side of her that faces it.
+                yield return BeamInto(t, BeamStyle.Atomic, 0.9f, () => C + Flat(Aim(t) - C) * (4.4728003f * S) + Vector3.up * (4f * S), 1.1f * S);
                 Vector3 g2 = Alive(t) ? Aim(t) : C + fwd * (8f * S);
                 HeadWound(0.6f, g2);
                 contract = 1f;
@@ -224,21 +164,17 @@ namespace FennoVio
             lastSpecial = UnityEngine.Time.time;
             if (Muster(false, 0f, 4) < 2) yield break;
 
-            yield return Over(0.6f, (tt, h) =>
-            {
-                if (!Alive(t)) return;
-                // Assumes Clear returns at least FAN points.
-                List<Vector3> ls = KaijuOps.Clear(t.Foot, pos, t.Adrift);
-                for (int i = 0; i < FAN; i++)
-                    vines[i].want = ls[i];
-            });
+            // The crew reach up and wrap the flier before the contest.
+            var grab = new GrabRun { bio = this, t = t };
+            yield return Over(0.6f, grab.Reach);
             if (!Alive(t)) yield break;
             // Restrain is tried only after Wins succeeds.
             if (!(Wins(t) && Restrain(t)))
             {
                 CrewTorn(3, 0.35f, Aim(t), t);
                 LetGo();
-                yield return Over(0.7f, (tt, h) => { if (Alive(t)) Drag(t, Vector3.up, 6f * S, 0.5f, 20f); });
+                // It tears free and climbs away before it strikes down at her.
+                yield return Wait(0.7f);
                 Vector3 g = (Alive(t) ? Aim(t) : C) + Vector3.up * (6f * S);
                 if (!headGone) VfxKit.Strike(headPos, Vector3.down, 2f * S, new Color(1f, 0.6f, 0.2f));
                 HeadWound(0.35f, g);
@@ -251,7 +187,8 @@ namespace FennoVio
 
             // The spear rises at least 4 * S even against a low target.
             SpearUp(OnGround(Foot(t)), Vector3.up, Mathf.Max(4f * S, Aim(t).y - GroundAt(Foot(t))), 0.5f, true);
-            yield return Over(0.7f, (tt, h) => { if (Alive(t)) Drag(t, Vector3.up, 6f * S, 0.5f, 20f); });
+            // The crew haul it down out of the sky and in to her.
+            yield return Over(0.7f, grab.Pull);
             LetGo();
             if (Alive(t)) KaijuOps.Floor(t, Flat(pos - Foot(t)), 5f);
             yield return Wait(0.25f);

@@ -10,24 +10,15 @@ internal partial class Biollante : MonoBehaviour, IKaiju, IClashRole {
     private IEnumerator HeadBite(UnitRef t) {
       // The cooldown counts from the start of the bite, even if it is cut short.
       lastBite = Time.time;
-      Vector3 at = Aim(t);
-      bool hissed = false;
-      // wind-up: the head rears UP above the body, with a hiss at a machine
-      IEnumerator step = Over(0.55f, (prog, dt) => {
-        headWant = KaijuAid.Ease(prog) * HeadReach;
-        if (!headGone && !hissed && KaijuAid.Machine(t) && HS(prog, 0.1f) > 0.5f) {
-          hissed = true;
-          calls.Play(KaijuCue.Hiss, Mouth, 10f, 1.1f);
-          VfxKit.Warn(Mouth, Up, 2.5f * S);
-        }
-      });
+      // The bite's phases share one step state, which follows the target through the wind-up.
+      var bite = new BiteRun { t = t, at = Aim(t), bio = this };
+      // wind-up: the head draws back and the jaw opens, with a hiss of vapor halfway
+      IEnumerator step = Over(0.55f, bite.WindUp);
       while (step.MoveNext()) {
         yield return null;
       }
       squashVel = squashVel + 1.2f;
-      step = Over(0.13f, (prog, dt) => {
-        headWant = (1f - prog) * HeadReach;
-      });
+      step = Over(0.13f, bite.Lunge);
       while (step.MoveNext()) {
         yield return null;
       }
@@ -59,25 +50,9 @@ internal partial class Biollante : MonoBehaviour, IKaiju, IClashRole {
       // Small units near the mouth are hit even when no giant was struck.
       HitSmall(hit, 4.5f * S, 420f * cut, Vector3.up * 9f, 20);
       if (struck && !jawGone) {
-        // a fighter in the jaws is bitten up to three more times
-        bool machine = KaijuAid.Machine(t);
-        float tick = 0f;
-        int ticks = 0;
-        step = Over(0.75f, (prog, dt) => {
-          // The tick starts at zero, so the first extra bite lands on the first frame, then every
-          // 0.25s; ticks < 3 caps it at three within the 0.75s hold.
-          tick -= Time.deltaTime;
-          if (tick <= 0f && Alive(t) && t.Giant && ticks < 3 && (Aim(t) - Mouth).magnitude < KaijuOps.Girth(t) + 5f * S) {
-            tick = 0.25f;
-            ticks++;
-            ForceShare(t, 0.03f);
-            if (machine) {
-              Fx.SteelHit(Aim(t), HeadDir);
-            } else {
-              VfxKit.Strike(Aim(t), HeadDir, 1.2f * S, BiPal.Tooth);
-            }
-          }
-        });
+        // a fighter in the jaws is gnawed up to three more times, its body shaken side to side
+        var gnaw = new GnawRun { bite = bite, machine = KaijuAid.Machine(t) };
+        step = Over(0.75f, gnaw.Gnaw);
         // If the head is lost mid-hold, the bite ends at once and skips the 0.4s recovery.
         while (step.MoveNext()) {
           if (headGone) {
@@ -86,25 +61,24 @@ internal partial class Biollante : MonoBehaviour, IKaiju, IClashRole {
           yield return null;
         }
       }
-      step = Over(0.4f, (prog, dt) => {});
+      step = Over(0.4f, bite.Recover);
       while (step.MoveNext()) {
         yield return null;
       }
     }
 
   private IEnumerator HeadInto(UnitRef t, bool slam, float share) {
-    IEnumerator step = Over(0.45f, (prog, dt) => {
-      headWant = KaijuAid.Ease(prog) * HeadReach;
-      jawWant = Mathf.Lerp(0f, slam ? 0.2f : 0f, prog);
-    });
+    // The head winds up over the held target and drives into it.
+    var crush = new CrushRun { bio = this, t = t, slam = slam };
+    IEnumerator step = Over(0.45f, crush.WindUp);
     while (step.MoveNext()) {
       if (!Alive(t)) {
         yield break;
       }
       yield return null;
     }
-    // This pause does not check the target, so liveness is checked again after it.
-    step = Over(0.15f, (prog, dt) => {});
+    // This strike does not check the target, so liveness is checked again after it.
+    step = Over(0.15f, crush.Strike);
     while (step.MoveNext()) {
       yield return null;
     }
@@ -138,11 +112,9 @@ internal partial class Biollante : MonoBehaviour, IKaiju, IClashRole {
   }
 
   private IEnumerator HoldFor(UnitRef t, float seconds) {
-    IEnumerator step = Over(seconds, (prog, dt) => {
-      if (Alive(t)) {
-        ForceShare(t, 0f);
-      }
-    });
+    // The crew keep the target wrapped while it is held.
+    var hold = new HoldRun { bio = this, t = t };
+    IEnumerator step = Over(seconds, hold.Hold);
     while (step.MoveNext()) {
       if (!Alive(t)) {
         yield break;
@@ -156,10 +128,10 @@ internal partial class Biollante : MonoBehaviour, IKaiju, IClashRole {
   private IEnumerator HeadSlam(UnitRef t) {
     calls.Play(KaijuCue.BioRoar, C, 4f, 0.7f);
     lastSlam = Time.time;
-    // The stomp lands where the target's feet were at the roar, not where they end up after the
-    // 0.6s wind-up.
-    Vector3 at = Foot(t);
-    IEnumerator step = Over(0.6f, (prog, dt) => {});
+    // The rear follows the target's feet while it lives, so the stomp lands where they stand at
+    // the end of the 0.6s wind-up.
+    var slamRun = new HeadSlamRun { t = t, at = Foot(t), bio = this };
+    IEnumerator step = Over(0.6f, slamRun.Rear);
     while (step.MoveNext()) {
       yield return null;
     }
@@ -169,10 +141,9 @@ internal partial class Biollante : MonoBehaviour, IKaiju, IClashRole {
         Fx3D.DustPuff(roots[i].tip, 0.8f * S * Titans.Smoke);
       }
     }
-    Vector3 hit = OnGround(at) + Vector3.up * (1.5f * S);
-    step = Over(0.2f, (prog, dt) => {
-      KaijuOps.Ring(hit, Up, 4.5f * S - 60f * prog, 12f * S, 12f, new Color(0.35f, 0.85f, 0.3f, 0.5f * (1f - prog)), 8, 5f * S, 0.06f, 0.08f);
-    });
+    Vector3 hit = OnGround(slamRun.at) + Vector3.up * (1.5f * S);
+    slamRun.hit = hit;
+    step = Over(0.2f, slamRun.Strike);
     while (step.MoveNext()) {
       yield return null;
     }
@@ -205,7 +176,7 @@ internal partial class Biollante : MonoBehaviour, IKaiju, IClashRole {
     }
     HitSmall(c, 6f * S, 380f, Vector3.up * 14f, 28);
     // Recovery is 0.5s when a giant was caught and 1.0s on a whiff.
-    step = Over(clear ? 0.5f : 1.0f, (prog, dt) => {});
+    step = Over(clear ? 0.5f : 1.0f, slamRun.Recover);
     while (step.MoveNext()) {
       yield return null;
     }

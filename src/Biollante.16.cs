@@ -24,38 +24,25 @@ namespace FennoVio
             // Severed vines are not claimed.
             for (int i = 0; i < 4; i++) if (!vines[i].severed) Claim(vines[i]);
             Vector3 g0 = GroundPos;
+            // Every phase of the awakening runs from one shared state.
+            var wake = new Awakening { kaiju = this, g0 = g0 };
 
-            // The howl.
-            yield return Over(1.6f, (t, _) =>
-            {
-                // This is a triangle envelope: 0 at t=0, 1 at t=0.5, 0 at t=1. At t=0.25, f is
-                // 0.5.
-                float f = t < 0.5f ? t * 2f : 1f - (t - 0.5f) * 2f;
-                VfxKit.Ring(g0 + Vector3.up * 0.1f, 14f * S * f + 1f, 16f * f,
-                    BiPal.Spore, S, t);
-                StirDust(g0, 8f * S * f, (0.5f + t * 2.5f) * S,
-                    j => (j.shrubD - (j.landM - Flat(g0 - j.Center))
-                        .normalized) * (3.5f * f));
-            });
+            // The howl: she gathers herself while the ground cracks out around her.
+            yield return Over(1.6f, wake.Gather);
 
             // The stamp.
             Fx3D.Flash(CorePos, BiPal.Amber, 80f * S, 6f, 0.6f);
             ScreenFx.Shake(1.6f, 1.2f);
             calls.Play(KaijuCue.Stomp, C, 0.5f);
-            yield return Over(1f, (t, _) =>
-            {
-                // s rises linearly to reach the smooth phase at t=0.4. At t=0.2, s is 0.5.
-                float s = t < 0.4f ? t / 0.4f : (float)Smooth01((t - 0.4f) / 0.6f);
-                VfxKit.Ring(g0 + Vector3.up * 0.1f, 4f, 60f * s, BiPal.Amber,
-                    S, t / 0.4f);
-                StirDust(g0, 5f * S, 40f * S * s, j => j.shrubD * t);
-            });
+            yield return Over(1f, wake.Rise);
 
             // The seizure: up to four giants on her ground. The ones she
             // out-wrestles are held and the rest break free.
             float R = 45f * S;
             List<UnitRef> caught = new List<UnitRef>(), broke =
                 new List<UnitRef>();
+            wake.caught = caught;
+            wake.broke = broke;
             // Only giants that pass every filter count toward the cap of four. Winners and losers
             // share that cap.
             for (int n = 0; n < foes.Count
@@ -122,9 +109,8 @@ namespace FennoVio
             // and make her bleed sap for it.
             if (broke.Count > 0)
             {
-                yield return Over(0.5f, (t, _) => VfxKit.Strike(
-                    C + fwd * (8f * S) + Vector3.up * 4f, -fwd, 3.5f, BiPal.Sap,
-                    t));
+                // They are dragged in across her ground as they tear loose.
+                yield return Over(0.5f, wake.DragIn);
                 Vector3 to = C + fwd * (8f * S);
                 UnitRef took = null;
                 // took and to end up as the last living giant that broke free. If none lives,
@@ -155,8 +141,7 @@ namespace FennoVio
             // The held ones are speared from three sides.
             if (caught.Count > 0 && !dying)
             {
-                yield return Over(0.8f, (t, _) =>
-                    StirDust(g0, 6 * S, (2 + 8 * t) * S, j => j.shrubD * t));
+                yield return Over(0.8f, wake.Bind);
                 for (int i = 0; i < caught.Count; i++)
                 {
                     UnitRef whose = caught[i];
@@ -213,14 +198,9 @@ namespace FennoVio
                 {
                     UnitRef t = caught[i];
                     if (!Alive(t)) continue;
-                    bool paid = false;
-                    IEnumerator eating = Over(Mathf.Max(0.6f, eat), (a, _) =>
-                    {
-                        // paid makes the digest land only once, at three quarters of the way
-                        // through or as soon as the head is gone.
-                        if (!paid && (a > 0.75f || headGone))
-                        { paid = true; Digest(t, 0.1f); }
-                    });
+                    // Her head sprays it down; the feed pays out once, past halfway.
+                    var feed = new AcidFeed { o = t, parent = wake };
+                    IEnumerator eating = Over(Mathf.Max(0.6f, eat), feed.Spray);
                     while (eating.MoveNext() && !headGone) yield return null;
                 }
             }
@@ -244,8 +224,7 @@ namespace FennoVio
             for (int i = 0; i < 4; i++) vines[i].acid = 0;
             aftermathUntil = Time.time + 15f; noBurrowUntil = Time.time + 10;
             cineHeld = false;
-            yield return Over(0.8f, (t, _) => VfxKit.Ring(CorePos + Vector3.up * 0.1f,
-                2f, 70f * t, BiPal.Sap, S, t));
+            yield return Over(0.8f, wake.Settle);
         }
 
         /// <summary>
@@ -256,21 +235,27 @@ namespace FennoVio
         {
             for (int i = 0; i < 4; i++) Claim(vines[i]);
             contract = 1f;
-            yield return Over(1.3f, (t, _) => { });
+            // The throes share one state: each vine's next twitch and where it lashes, and the
+            // cap on what her bursting acid deals.
+            var throes = new DeathThroes { kaiju = this, next = new float[4], wild = new Vector3[4], cap = 1f };
+            yield return Over(1.3f, throes.Thrash);
             ScreenFx.Shake(1.2f, 1.4f);
-            yield return Over(1.7f, (t, _) => { });
+            yield return Over(1.7f, throes.Lift);
             coreWant = 0.03f;
             for (int i = 0; i < 4; i++)
             {
-                yield return Over(0.55f, (t, _) => { });
+                // Each vine falls in turn, out along its own side, onto the ground.
+                var fall = new VineFall { v = vines[i], k = i, parent = throes,
+                    land = OnGround(VineBase(i) + VineFlatOut(i) * (VineReach(vines[i]) * 0.8f)) };
+                yield return Over(0.55f, fall.Drop);
                 yield return Wait(UnityEngine.Random.Range(0.1f, 0.3f));
             }
             TearRoots(6);
             rooted = false;
-            yield return Over(1.4f, (t, _) => { });
+            yield return Over(1.4f, throes.Slam);
             yield return Wait(0.6f);
             Fx3D.Flash(CorePos, BiPal.Spore, 50f * S, 3f, 1.2f);
-            yield return Over(3.2f, (t, _) => { });
+            yield return Over(3.2f, throes.Sink);
         }
 
         /// <summary>
@@ -285,8 +270,9 @@ namespace FennoVio
             // A failed seizure ends the move with her roots left intact.
             if (!seized) yield break;
             this.TearRoots(2);
-            IEnumerator tear = Over(0.8f, (T, L) => StirDust(C, 3 * S, 8 * S,
-                j => j.shrubD * T));
+            // She keeps it wrapped while her roots tear.
+            var hold = new HoldRun { bio = this, t = t };
+            IEnumerator tear = Over(0.8f, hold.Hold);
             // The tear is stepped by hand so that a dead target ends the move mid-tear. The roots
             // are already torn by then.
             while (tear.MoveNext())
@@ -299,11 +285,11 @@ namespace FennoVio
             {
                 CrewTorn(3, 0.7f, Aim(t), t);
                 LetGo();
-                yield return BeamInto(t, BeamStyle.Sap, 0.6f,
-                    () => Alive(t) ? Aim(t) : C + fwd * (8f * S), 0.8f * S);
+                yield return BeamInto(t, BeamStyle.Electric, 0.6f,
+                    () => C + Flat(Aim(t) - C) * (4.4728003f * S) + Vector3.up * (4f * S), 0.8f * S);
                 HurtCore(coreMax * 0.35f, Alive(t) ? Aim(t) : C + fwd * (8f * S));
-                yield return BeamInto(t, BeamStyle.Sap, 0.8f,
-                    () => Alive(t) ? Aim(t) : C + fwd * (8f * S), 1.3f * S);
+                yield return BeamInto(t, BeamStyle.Electric, 0.8f,
+                    () => C + Flat(Aim(t) - C) * (4.4728003f * S) + Vector3.up * (4f * S), 1.3f * S);
                 Vector3 from = Alive(t) ? Aim(t) : C + fwd * (8f * S);
                 Suffer(0.15f, from, t);
                 // If t is dead, this works out to fwd.
@@ -311,8 +297,8 @@ namespace FennoVio
                 yield break;
             }
 
-            IEnumerator hold = Over(0.7f, (T, L) => { });
-            while (hold.MoveNext())
+            IEnumerator held = Over(0.7f, hold.Hold);
+            while (held.MoveNext())
             {
                 if (!Alive(t)) yield break;
                 yield return null;

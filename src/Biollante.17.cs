@@ -12,70 +12,39 @@ namespace FennoVio
             // the cooldown.
             lastClamp = Time.time;
             if (!Alive(t) || headGone || jawGone) yield break;
-            float girth = KaijuOps.Girth(t);
-            Vector3 line = Flat(Foot(t) - pos);
+            // Every phase of the maul runs from one shared state.
+            var maul = new Maul { t = t, kaiju = this, girth = KaijuOps.Girth(t), line = Flat(Foot(t) - pos) };
+            float girth = maul.girth;
             KaijuMusic.Moment(u, false);
             calls.Play(KaijuCue.BioRoar, C, 1f, 1f);
             // Each pass steps the nested timeline once and yields a frame. Leaving the loop
             // abandons the rest of that timeline.
-            for (var run = Over(1.0f, (w, _) =>
-            {
-                float body = Mathf.Lerp(1.0f, 1.035f, Mathf.Sin(w * Mathf.PI));
-                transform.localScale += transform.localScale * body;
-                Shaking(t, 0.009f);
-                float a = w * mW * GenLarge;
-                transform.rotation = Quaternion.Euler(0, a, 0)
-                    * Quaternion.AngleAxis(Mathf.Sin(w * Mathf.PI) * 1.4f, Vector3.right)
-                    * hang;
-            }); run.MoveNext();)
+            for (var run = Over(1.0f, maul.WindUp); run.MoveNext();)
             {
                 if (!Alive(t)) yield break;
                 yield return null;
             }
             squashVel = squashVel + 1.6f;
-            Vector3 trailFrom = Mouth;
-            for (var run = Over(0.24f, (w, dt) =>
-            {
-                transform.rotation = Quaternion.Lerp(transform.rotation, rootRot, dt * 4.5f);
-                spread = Mathf.Lerp(spread, 1f, dt * 4f);
-                jawWant = Mathf.MoveTowards(jawWant, 0.8f, dt * 2.0f);
-                collar = Mathf.MoveTowards(collar, 1f, dt * 2.4f);
-                Vector3 c2 = Vector3.Lerp(HeadDir, Flat(Aim(t) - Mouth).normalized, dt * 3.0f)
-                    .normalized;
-                headMuzzle.forward = c2;
-                Vector3 bob = stride * Mathf.Sin(phase * 0.035f * GenLarge) * stripeYaw
-                    * (GenLarge / (115.485f * S));
-                Quaternion want = Quaternion.LookRotation(c2);
-                headTip = Vector3.Lerp(headTip, Mouth + c2 * (53.591f * S) + bob,
-                    1f - Mathf.Pow(0.0001f, dt));
-                // Each second leaves one millionth of the gap, about 20% per frame at 60 fps, so
-                // the rotation settles faster than the position.
-                headRot = Quaternion.Slerp(headRot, want, 1f - Mathf.Pow(0.000001f, dt));
-                float d = Smooth01(w);
-                // `reachIn` only grows during the lunge.
-                reachIn = Mathf.Max(reachIn, d);
-                ScreenFx.Vignette(BiPal.Hide, 0.4f * d, 0.06f);
-            }); run.MoveNext();)
+            maul.trailFrom = Mouth;
+            for (var run = Over(0.24f, maul.Lunge); run.MoveNext();)
                 yield return null;
             vel = Vector3.zero;
             if (!Alive(t) || headGone) yield break;
+            // The wind-up and the lunge kept the line on the target as she closed.
+            Vector3 line = maul.line;
             Vector3 aim0 = Aim(t);
             // Short-circuit order matters: `Restrain` is only attempted when the mouth is within
-            // `girth + 16 * S` of the aim point. A miss presses the target with a small wobble for
-            // 0.6 s and ends the attack.
+            // `girth + 16 * S` of the aim point. A miss snaps shut on nothing and draws the head
+            // back over 0.6 s, ending the attack.
             if ((aim0 - Mouth).magnitude > girth + 16f * S || !Restrain(t))
             {
                 jawWant = 0f;
                 calls.Play(KaijuCue.Smack, Mouth, 0.1f, 0.6f);
-                for (var run = Over(0.6f, (w, _) =>
-                {
-                    Vector3 q = aim0 + Vector3.up * (Mathf.Sin(w * 16f) * 0.4f * S);
-                    if (Alive(t)) KaijuOps.Press(t, q, 0.25f);
-                }); run.MoveNext();)
+                for (var run = Over(0.6f, maul.Recover); run.MoveNext();)
                     yield return null;
                 yield break;
             }
-            bool held = KaijuOps.Take(t);
+            bool held = maul.held = KaijuOps.Take(t);
             jawWant = 0.12f;
             Vector3 grip = Aim(t);
             VfxKit.Strike(grip, HeadDir, 3f * S, BiPal.Tooth);
@@ -91,38 +60,10 @@ namespace FennoVio
             ForceShare(t, 0.03f);
             // The outcome and the anchor are fixed once, at the moment of the bite. The crush pins
             // toward this point even if the target's aim point drifts.
-            bool win = Wins(t);
-            Vector3 anchor = Aim(t);
-            crack = 0.3f;
-            for (var run = Over(2.4f, (_, dt) =>
-            {
-                if (!Alive(t) || headGone) return;
-                jawWant = 0.12f;
-                // Going from 0.3 to 1 at 0.72 per second takes about 0.97 s, so the crack is
-                // complete well before the 2.4 s phase ends.
-                crack = Mathf.MoveTowards(crack, 1f, dt * 0.72f);
-                float shear = Smooth01(crack);
-                jowl = Mathf.Lerp(0.14f, 0.11f, shear);
-                Vector3 nom = anchor - HeadDir * (girth * 0.2f) + Vector3.down * (0.25f * S);
-                if (held)
-                {
-                    if (canShare)
-                    {
-                        KaijuOps.Tighten(t, nom + actor.head * (-8f * S));
-                        KaijuOps.Stuck(t, 0.22f);
-                    }
-                    else
-                    {
-                        KaijuOps.Press(t, nom, 0.8f);
-                        KaijuOps.Hold(t, 0.55f);
-                    }
-                }
-                float rip = shear * 2.4f * S;
-                KaijuOps.Raked(t, anchor + Vector3.up * (rip * 2.4f), pos,
-                    rip * (0.35f + shear) + 0.6f * S * Mathf.Max(0f, crack - 0.3f) * 1.4f, BiPal.Crimson);
-                KaijuOps.Tired(t, 14f * dt);
-                Fx3D.Sparks(Mouth, Vector3.up, 3, 8f, BiPal.Tooth, BiPal.Crimson, 0.06f * dt);
-            }); run.MoveNext();)
+            bool win = maul.win = Wins(t);
+            maul.anchor = Aim(t);
+            maul.crack = 0.3f;
+            for (var run = Over(2.4f, maul.Struggle); run.MoveNext();)
             {
                 // Breaking here on a lost head skips the throw, because `win && !headGone` then
                 // fails and control falls through to the release-and-recoil branch below.
@@ -148,15 +89,10 @@ namespace FennoVio
                 ForceShare(t, 0.03f);
                 // If the first grip failed, a second one is tried before the toss. `held` then
                 // decides whether the target is carried or shoved.
-                if (!held) held = KaijuOps.Take(t);
-                Vector3 whoosh = Aim(t);
+                if (!held) held = maul.held = KaijuOps.Take(t);
+                maul.whoosh = Aim(t);
                 calls.Play(KaijuCue.BioRoar, C, 0.1f, 1f);
-                for (var run = Over(0.85f, (w, _) =>
-                {
-                    if (!Alive(t)) return;
-                    KaijuOps.Press(t, whoosh + Vector3.up * (26f * S) * Mathf.Sin(w * Mathf.PI),
-                        0.8f);
-                }); run.MoveNext();)
+                for (var run = Over(0.85f, maul.Hoist); run.MoveNext();)
                 {
                     if (!Alive(t)) break;
                     yield return null;
@@ -167,14 +103,9 @@ namespace FennoVio
                     LetGo();
                     yield break;
                 }
-                // The throw follows the flat line captured when the attack began, not the current
-                // facing.
-                Vector3 dir = line;
-                for (var run = Over(0.26f, (w, _) =>
-                {
-                    KaijuOps.Press(t, Aim(t) + dir * (120f * Ease.Out(w)), 1.4f);
-                    KaijuOps.Floor(t, dir, 28f * Time.deltaTime);
-                }); run.MoveNext();)
+                // The throw follows the flat line the lunge ended on, not the current facing.
+                Vector3 dir = maul.dir = line;
+                for (var run = Over(0.26f, maul.Swing); run.MoveNext();)
                     yield return null;
                 LetGo();
                 squashVel = squashVel - 1.5f;
@@ -183,6 +114,7 @@ namespace FennoVio
                     to = OnGround(pos + dir * (53.591f * S)), len = 1.25f, h = 18f * S,
                     spin = new Vector3(1f, 0f, 0.6f), held = held };
                 leapFlung.Add(f);
+                maul.f = f;
                 // A target that is not held is knocked down and shoved along the throw line
                 // instead of being carried.
                 if (!held)
@@ -190,10 +122,7 @@ namespace FennoVio
                     KaijuOps.Floor(t, dir, GlobG);
                     ShoveAway(t, dir, 40f * S, 0.8f);
                 }
-                for (var run = Over(1.3f, (_, dt) =>
-                {
-                    if (Alive(t) && !f.held) KaijuOps.Floor(t, dir, 16f * Time.deltaTime);
-                }); run.MoveNext();)
+                for (var run = Over(1.3f, maul.Fling); run.MoveNext();)
                     yield return null;
                 if (f.held) FlingEnd(f);
                 // The entry is removed after the landing wait whether or not `FlingEnd` ran.
@@ -239,28 +168,23 @@ namespace FennoVio
                         yield return null;
                 }
                 calls.Play(KaijuCue.BioRoar, C, 0.1f, 1f);
-                for (var run = Over(1.2f, (w, _) =>
-                {
-                    if (!Alive(t)) return;
-                    KaijuOps.Press(t, Aim(t) + Vector3.up * (3f * S) * Mathf.Sin(w * Mathf.PI),
-                        0.4f + 0.4f * (1f - w));
-                    if (w > 0.1f) KaijuOps.Floor(t, line, 22f * Time.deltaTime);
-                }); run.MoveNext();)
+                for (var run = Over(1.2f, maul.Gloat); run.MoveNext();)
                     yield return null;
                 yield break;
             }
-            Vector3 from = Aim(t);
-            // An empty body turns `Over` into a plain 0.22 s wait.
-            for (var run = Over(0.22f, (w, dt) => { }); run.MoveNext();)
+            // Beaten, she lowers it back down to where it stood before it throws her off.
+            var slam = new MaulSlam { maul = maul, from = Aim(t) };
+            Vector3 from = slam.from;
+            for (var run = Over(0.22f, slam.Lower); run.MoveNext();)
                 yield return null;
             if (held) KaijuOps.Let(t, -line * 2f, false);
             ScreenFx.Shake(1f, 0.25f);
             // `Grapple.Begin` is only tried on a living target that passes `Can`. `posed` makes
             // sure `End` is called only after a successful `Begin`.
-            bool posed = Alive(t) && Grapple.Can(t) && Grapple.Begin(t);
+            bool posed = slam.posed = Alive(t) && Grapple.Can(t) && Grapple.Begin(t);
             // Falls back to `C` when there is no head to take the blow.
-            Vector3 struck = headGone ? C : headPos;
-            for (var run = Over(0.3f, (w, dt) => { }); run.MoveNext();)
+            Vector3 struck = slam.struck = headGone ? C : headPos;
+            for (var run = Over(0.3f, slam.Pin); run.MoveNext();)
                 yield return null;
             if (posed) Grapple.End(t);
             LetGo();
@@ -274,7 +198,7 @@ namespace FennoVio
             Suffer(0.15f, from, t);
             Jolt(Flat(C - from), 1.5f);
             calls.Play(KaijuCue.BioPain, C, 0.1f, 1f);
-            for (var run = Over(1.6f, (w, dt) => { }); run.MoveNext();)
+            for (var run = Over(1.6f, maul.Rear); run.MoveNext();)
                 yield return null;
         }
 
@@ -286,22 +210,15 @@ namespace FennoVio
             lastSpecial = Time.time;
             // At least two crew members must answer, or nothing happens.
             if (Muster(false, 0f, 4) < 2) yield break;
-            for (var run = Over(0.8f, (_, dt) =>
-            {
-                if (!Alive(t)) return;
-                KaijuOps.Press(t, WrapPoint(t, 0, 4, 0f), 0.3f);
-                KaijuOps.Stuck(t, 0.4f);
-            }); run.MoveNext();)
+            // The crew reach out and wrap it, then reel it in once the hold is set.
+            var grab = new GrabRun { t = t, bio = this };
+            for (var run = Over(0.8f, grab.Reach); run.MoveNext();)
             {
                 if (!Alive(t)) yield break;
                 yield return null;
             }
             if (!Restrain(t)) yield break;
-            for (var run = Over(0.8f, (_, dt) =>
-            {
-                if (!Alive(t)) return;
-                KaijuOps.Press(t, WrapPoint(t, 0, 4, 0f), 0.6f);
-            }); run.MoveNext();)
+            for (var run = Over(0.8f, grab.Pull); run.MoveNext();)
             {
                 if (!Alive(t)) yield break;
                 yield return null;
@@ -313,12 +230,8 @@ namespace FennoVio
         {
             lastSpecial = Time.time;
             if (Muster(false, 0f, 4) < 2) yield break;
-            for (var run = Over(0.8f, (_, dt) =>
-            {
-                if (!Alive(t)) return;
-                KaijuOps.Press(t, WrapPoint(t, 0, 4, 0f), 0.3f);
-                KaijuOps.Stuck(t, 0.4f);
-            }); run.MoveNext();)
+            var grab = new GrabRun { t = t, bio = this };
+            for (var run = Over(0.8f, grab.Reach); run.MoveNext();)
             {
                 if (!Alive(t)) yield break;
                 yield return null;
@@ -335,8 +248,8 @@ namespace FennoVio
                     // ±1 * S sideways.
                     Vector3 pulse = (from - Vector3.up * ((1.8f + 1.6f * (1f - w)) * S))
                         + Vector3.right * (Mathf.Sin(w * 40f) * 1f * S);
-                    Fx3D.Flash(pulse, BiPal.Crimson, 30f * S, 3f);
-                    Fx3D.Bolt(pulse + Vector3.up * (5f * S), pulse, BiPal.Hide, 0.5f * S, 0.05f);
+                    Fx3D.Flash(pulse, BiPal.Crimson, 30f * S, 3f, 0.05f);
+                    Glyphs.Bolt(pulse + Vector3.up * (5f * S), pulse, 0.1f * S, Pal.A(BiPal.Hide, 0.8f), Color.white, 0.5f * S, 0, 0.05f);
                 }); run.MoveNext();)
                     yield return null;
                 Fx3D.Flash(from, new Color(1f, 0.95f, 0.7f), 90f * S, 8f, 0.6f);
@@ -352,7 +265,9 @@ namespace FennoVio
             }
             SpearUp(OnGround(Foot(t)), Vector3.up,
                 Mathf.Max(4f * S, Aim(t).y - GroundAt(Foot(t)) - 1f * S), 0.4f, true);
-            for (var run = Over(0.6f, (w, dt) => { }); run.MoveNext();)
+            // The crew keep it wrapped while the spear holds it.
+            var hold = new HoldRun { bio = this, t = t };
+            for (var run = Over(0.6f, hold.Hold); run.MoveNext();)
             {
                 if (!Alive(t)) yield break;
                 yield return null;

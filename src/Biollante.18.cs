@@ -18,22 +18,15 @@ namespace FennoVio
             lastAmbush = Time.time;
             var at = Foot(t);
             var from = GroundPos;
+            // She braces her tendrils in the ground, then a furrow runs under it from her to its
+            // feet; the haul's state carries on into the losing branch.
+            var haul = new Haul { prey = t, owner = this, at = at, from = from };
 
-            yield return Over(0.5f, (k, _) => {
-                var p = Vector3.Lerp(from, OnGround(Foot(t)), k);
-                pos = p;
-                transform.position = p;
-                pose = Pose.Hold;
-                gaze = Flat(Aim(t) - Mouth);
-            });
-            yield return Over(0.8f, (k, _) => {
-                pose = Pose.Summon;
-                gaze = Flat(Aim(t) - Mouth);
-                Glyphs.Meshes(MouthPoint + fwd * (3.5f * S) + up * (3f * S), BiPal.Sap, 2f * S, 0.4f * S * k);
-            });
+            yield return Over(0.5f, haul.Brace);
+            yield return Over(0.8f, haul.Furrow);
             if (!Alive(t)) yield break;
             // Re-read after the wind-up, because the target may have moved during the 1.3 s of
-            // approach and summon.
+            // bracing and the furrow.
             at = OnGround(Foot(t));
 
             if (!t.Giant)
@@ -67,9 +60,9 @@ namespace FennoVio
                         (Vector3.up + UnityEngine.Random.insideUnitSphere * 0.3f).normalized,
                         8f * S, 0.25f);
                 var aside = Vector3.Cross(Vector3.up, run) * (UnityEngine.Random.value < 0.5f ? -1f : 1f);
-                // Lerping from the current pos by k*0.4 each step eases toward the side point
-                // rather than reaching it exactly.
-                yield return Over(0.35f, (k, _) => pos = Vector3.Lerp(pos, OnGround(at + aside * (giR * 0.8f)), k * 0.4f));
+                // It is thrown aside by the spears coming up its flank.
+                var shove = new HaulAside { aside = aside, haul = haul };
+                yield return Over(0.35f, shove.Push);
                 // Through the flanks: both throws land, then the root rips
                 // up from under her and a tendril is spent.
                 if (!Alive(t)) yield break;
@@ -88,7 +81,8 @@ namespace FennoVio
                     // regrowth timer.
                     if (tendrilsLeft > 0) { tendrilsLeft -= 1; tendrilRegen = 0f; }
                 }
-                yield return Over(0.4f, (k, _) => pos = Vector3.Lerp(pos, OnGround(at - run * 0.5f), k * 0.3f));
+                // It comes back at her along the furrow.
+                yield return Over(0.4f, haul.Reel);
                 // If the target has died, the blow comes from a point 8*S ahead of her instead.
                 var blow = Alive(t) ? Aim(t) : C + fwd * (8f * S);
                 VfxKit.Strike(C + Flat(blow - C) * (4.4728003f * S) + Vector3.up * (4f * S), Flat(C - blow),
@@ -152,31 +146,11 @@ namespace FennoVio
             // done holds three flags, so tendrilsLeft must not exceed 3 here.
             int n = tendrilsLeft;
             var done = new bool[3];
-            yield return Over(0.3f, (k, _) => { pos = Vector3.Lerp(pos, OnGround(pos - fwd * (3f * S)), k); pose = Pose.Hold; });
-            var reach = GlobG * S;
-            // The telegraph lengthens with the count; three tendrils give 0.25 + 0.27 = 0.52 s.
-            yield return Over(0.25f + 0.09f * n, (k, _) =>
-            {
-                for (int i = 0; i < n; i++)
-                {
-                    // (i - 1) spreads the bases at -3.5*S, 0 and +3.5*S across her head.
-                    var b = OnGround(GlobHead + Right * ((i - 1) * 3.5f * S));
-                    tendrils[i].at = b;
-                    // The blend (0.15 + 0.85k)k is 0 at k = 0, about 0.29 at k = 0.5 and 1 at k =
-                    // 1, so aim turns late.
-                    tendrils[i].d = Vector3.Slerp(fwd, (Aim(t) - b).normalized, (0.15f + 0.85f * k) * k);
-                    tendrils[i].w = k;
-                    tendrils[i].telePh = 0f;
-                    // Each tendril fires once, the first time k passes 0.6.
-                    if (!done[i] && k > 0.6f && tendrils[i].w > 0f)
-                    {
-                        done[i] = true;
-                        var o = b + Vector3.up * (3.2f * S) + fwd * (3f * S);
-                        Glyphs.Claw(o, tendrils[i].d, 3f * S, 0.6f * S * (1f - k), 8);
-                        SpearUp(b, tendrils[i].d, reach, 0.25f);
-                    }
-                }
-            });
+            // The tendrils coil back, then lash out one after another within their reach.
+            var lash = new LashRun { t = t, bio = this, n = n, done = done, reach = GlobG * S };
+            yield return Over(0.3f, lash.Coil);
+            // The lash lengthens with the count; three tendrils give 0.25 + 0.27 = 0.52 s.
+            yield return Over(0.25f + 0.09f * n, lash.Lash);
             yield return Wait(0.3f);
             // Sap drips only where a spear actually fired.
             for (int i = 0; i < n; i++) { tendrils[i].w = 0f; if (done[i]) SapDrip(tendrils[i].at, 1f); }
@@ -191,13 +165,9 @@ namespace FennoVio
         {
             lastSpecial = Time.time;
             if (Muster(false, 0f, 4) < 2) yield break;
-            var gather = Over(0.9f, (k, _) =>
-            {
-                if (!Alive(t)) return;
-                pos = Vector3.Lerp(pos, OnGround(Foot(t) - fwd * (5f * S)), k);
-                pose = Summoning ? Pose.Hold : Pose.Summon;
-                gaze = Flat(Aim(t) - Mouth);
-            });
+            // The crew plunge toward the ground at its feet, summoning what lies under him.
+            var summon = new Summon { kaiju = this, g = OnGround(Foot(t)) };
+            var gather = Over(0.9f, summon.Reach);
             // Stepped by hand so the move stops on the first frame the target dies.
             while (gather.MoveNext()) { if (!Alive(t)) yield break; yield return null; }
             if (!Restrain(t)) yield break;
@@ -212,13 +182,13 @@ namespace FennoVio
                     var h = c.Mid;
                     var a = C + UnityEngine.Random.insideUnitSphere * (3f * S);
                     Glyphs.Line(h, a, 0.5f * S, Pal.A(SgPal.Psy, 0.8f), 0.3f);
-                    SpaceCrystal.Fragments(a, (a - h).normalized, 2f * S);
+                    SpaceCrystal.Fragments(a, (a - h).normalized, 2f * S, 6);
                     c.Consume();
                 }
                 CrewTorn(3, 0.5f, Aim(t), t);   // the crew breaks up with it
                 for (int q = 0; q < crew.Count; q++) crew[q].Stun(2.5f);
                 LetGo();
-                yield return BeamInto(t, BeamStyle.Crystal, 0.9f, () => C + Flat(Aim(t) - C) * (S * 1.6f + 0.4f) + Vector3.up * (4f * S), 1f * S);
+                yield return BeamInto(t, BeamStyle.Electric, 0.9f, () => C + Flat(Aim(t) - C) * (S * 1.6f + 0.4f) + Vector3.up * (4f * S), 1f * S);
                 var blow = Alive(t) ? Aim(t) : C + fwd * (8f * S);
                 Suffer(0.15f, blow, t);
                 Skid(pos - (Alive(t) ? Foot(t) : pos - fwd), 1.2f);
@@ -236,8 +206,8 @@ namespace FennoVio
                 // The hold is kept through each burst, not only after.
                 yield return HoldFor(t, 0.2f);   // held THROUGH the burst, not after
             }
-            // The 0.08 factor makes this a slow drift back, not a full move.
-            var close = Over(0.7f, (k, _) => { if (Alive(t)) { pos = Vector3.Lerp(pos, OnGround(Foot(t) - fwd * (10f * S)), k * 0.08f); pose = Pose.Hold; gaze = Flat(Aim(t) - Mouth); } });
+            // She roars over him while he is held.
+            var close = Over(0.7f, summon.Roar);
             while (close.MoveNext()) { if (!Alive(t)) yield break; yield return null; }
             // ACID IN THE WOUNDS: her jaws spray it into the gouges and the
             // wound keeps burning.
@@ -249,7 +219,9 @@ namespace FennoVio
             }
             // Head-first slam, then the release.
             yield return HeadInto(t, false, 0.1f);
-            var back = Over(0.6f, (k, _) => { if (Alive(t)) { pos = Vector3.Lerp(pos, OnGround(Foot(t) - fwd * (11f * S)), k * 0.08f); pose = Pose.Hold; gaze = Flat(Aim(t) - Mouth); } });
+            // The crew keep him wrapped before he is let down.
+            var hold = new HoldRun { bio = this, t = t };
+            var back = Over(0.6f, hold.Hold);
             while (back.MoveNext()) { if (!Alive(t)) yield break; yield return null; }
             yield return ReleaseDown(t, true);
         }

@@ -6,7 +6,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using UnityEngine;
 using HarmonyLib;
-using KaijuOps = Kaiju.Kaiju;
 
 namespace FennoVio
 {
@@ -779,6 +778,10 @@ namespace FennoVio
         private IEnumerator Run(IEnumerator move)
         {
             busy = true;
+            // A move may yield another routine (yield return Over(...)); that one is stepped in
+            // its place until it ends, and then the move goes on.
+            var stack = new Stack<IEnumerator>();
+            stack.Push(move);
             while (true)
             {
                 bool go;
@@ -786,7 +789,7 @@ namespace FennoVio
                 // The actor is set only around each step. Between frames other units act under
                 // their own actor.
                 Combat.Actor = u;     // every sweep she makes is hers
-                try { go = !dying && !dead && move.MoveNext(); }
+                try { go = !dying && !dead && Step(stack); }
                 catch (Exception e)
                 {
                     // A throwing move ends like a finished one and still goes through ReleaseAll
@@ -802,6 +805,19 @@ namespace FennoVio
             if (dying || dead) yield break;
             ReleaseAll();
             EndMove();
+        }
+
+        // One frame of a move and of the routines it waits on: false once all have ended.
+        private static bool Step(Stack<IEnumerator> stack)
+        {
+            while (stack.Count > 0)
+            {
+                IEnumerator top = stack.Peek();
+                if (!top.MoveNext()) { stack.Pop(); continue; }
+                if (top.Current is IEnumerator inner) { stack.Push(inner); continue; }
+                return true;
+            }
+            return false;
         }
 
         private void ReleaseAll()

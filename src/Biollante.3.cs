@@ -277,12 +277,9 @@ namespace FennoVio
             lastBloom = Time.time;
             if (!rooted) TakeRoot();
             blooming = true; bloomBroken = false;
-            float wave = 0f;
-            IEnumerator e = Over(6f, (tCur, Fd) =>
-            {
-                wave -= Time.deltaTime * 3.2f;
-                if (wave <= 0f) wave = 0.34f;
-            });
+            // Rooted, she heals and regrows, pulsing from her core.
+            var bloom = new Bloom { owner = this };
+            IEnumerator e = Over(6f, bloom.Grow);
             while (e.MoveNext())
             {
                 // The break is checked before each yield, and blooming is cleared on both the

@@ -349,6 +349,9 @@ namespace FennoVio
         }
         private IEnumerator DeathRun(IEnumerator seq)
         {
+            // The sequence may yield routines of its own; Step runs them in its place.
+            var stack = new Stack<IEnumerator>();
+            stack.Push(seq);
             for (; ; )
             {
                 bool more;
@@ -358,7 +361,7 @@ namespace FennoVio
                 Combat.Actor = u;
                 try
                 {
-                    more = seq.MoveNext();
+                    more = Step(stack);
                 }
                 catch (System.Exception e)
                 {

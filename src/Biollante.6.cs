@@ -41,7 +41,7 @@ namespace FennoVio
                 case 3:
                     for (int j = 0; j < 2; j++)
                         Anime.Bolt(at, at + (Vector3.up * Random.Range(-1f, 1f) + Vector3.Cross(Vector3.up, wallDir) * Random.Range(-1f, 1f)).normalized
-                            * Random.Range(4f, 9f) * S, 0.12f * S, Pal.A(new Color(1f, .8f, .3f)), Color.white, S, 1, 0.1f);
+                            * Random.Range(4f, 9f) * S, 0.12f * S, Pal.A(new Color(1f, .8f, .3f), 0.9f), Color.white, S, 1, 0.1f);
                     break;
                 case 4:
                     var cut = Quaternion.AngleAxis(Random.Range(-70f, 70f), dir) * Vector3.Cross(dir, Vector3.up).normalized;
@@ -296,7 +296,7 @@ namespace FennoVio
             float now = Time.time;
             for (int i = 0; i < wheads.Length; i++)
             {
-                if (wheads[i] == null) wheads[i] = new WallHead { limb = new BiLimb(root), phase = Random.value * 6f };
+                if (wheads[i] == null) wheads[i] = new WallHead { limb = new BiLimb(root, false), phase = Random.value * 6f };
                 var h = wheads[i];
                 if (!h.on)
                 {

@@ -313,7 +313,7 @@ namespace FennoVio
                     // Quadratic Bézier from `from` to `to`. Mid pulls the curve toward it, but the
                     // path does not pass through mid.
                     float q = p * p;
-                    var a = Vector3.Lerp(v.from, v.mid, q), b = Vector3.Lerp(v.mid, v.to, q);
+                    Vector3 a = Vector3.Lerp(v.from, v.mid, q), b = Vector3.Lerp(v.mid, v.to, q);
                     v.tipWant = Vector3.Lerp(a, b, q);
                     v.low = v.slapKind == 3; v.stiff = 5f; v.slither = 0.05f; v.jawWant = 0.1f;
                     var Slapdir = (v.to - v.from).sqrMagnitude > 1e-4f ? (v.to - v.from).normalized : outD;

@@ -191,7 +191,7 @@ namespace FennoVio
 
         // ---- scripted steps ----
         // Sinks at g0 and bursts back out of the ground at g1.
-        private sealed class Burrow
+        private sealed class BurrowDive
         {
             public Biollante owner;
             public Vector3 g0, g1;

@@ -30,8 +30,9 @@ internal partial class Biollante
 	/// </summary>
 	private IEnumerator Leap(UnitRef t)
 	{
-		LeapState state = new LeapState();
-		state.owner = this;
+		// The dig and the rise after the landing run from the burrow's shared step state.
+		BurrowRun state = new BurrowRun();
+		state.bio = this;
 		state.t = t;
 		calls.Play(KaijuCue.BioDig, C, 0.5f, 1f);
 		// Stamped before the alive check, so an aborted leap still updates lastLeap.
@@ -40,19 +41,19 @@ internal partial class Biollante
 		{
 			yield break;
 		}
-		state.start = GroundPos;
-		Fx.GroundCrack(state.start, Vector3.up, 11.591f * S, false, false, false);
+		state.g0 = GroundPos;
+		Fx.GroundCrack(state.g0, Vector3.up, 11.591f * S, false, false, false);
 		calls.Play(KaijuCue.Stomp, C, 0.5f, 0.9f);
 		TearRoots(6);
 		rooted = false;
 		stillT = 0f;
-		IEnumerator sink = Over(0.75f, state.frv);
+		IEnumerator sink = Over(0.75f, state.Dig);
 		while (sink.MoveNext())
 		{
 			yield return null;
 		}
 		under = 1f;
-		Fx3D.DustBlast(state.start, 3f * S * Titans.Smoke);
+		Fx3D.DustBlast(state.g0, 3f * S * Titans.Smoke);
 		for (int i = 0; i < tendrilsLeft; i++)
 		{
 			tendrils[i].w = 0f;
@@ -274,7 +275,7 @@ internal partial class Biollante
 				VfxKit.Strike(Aim(foe), throwDir + Vector3.up, 2.8f * S, BiPal.Tooth);
 			}
 		}
-		IEnumerator settle = Over(1.6f, state.frw);
+		IEnumerator settle = Over(1.6f, state.Rise);
 		while (settle.MoveNext())
 		{
 			yield return null;
@@ -293,7 +294,8 @@ internal partial class Biollante
 
 	private IEnumerator LivingBulwark(UnitRef a)
 	{
-		BulwarkState state = new BulwarkState();
+		// The wall is lowered by the unbracing step.
+		Unbrace state = new Unbrace();
 		state.owner = this;
 		// Stamped even when Muster returns fewer than two and the shield is never raised.
 		lastBulwark = Time.time;
@@ -344,7 +346,7 @@ internal partial class Biollante
 			yield return null;
 		}
 		bulwarkUp = false;
-		IEnumerator lower = Over(0.3f, state.fob);
+		IEnumerator lower = Over(0.3f, state.Step);
 		while (lower.MoveNext())
 		{
 			yield return null;

@@ -11,19 +11,9 @@ namespace FennoVio
         /// <summary>Attacks the target's feet for 0.7 s.</summary>
         private IEnumerator LegAssault(UnitRef t)
         {
-            IEnumerator stomp = Over(0.7f, (raw, _) =>
-            {
-                if (!Alive(t)) return;
-                FaceGuide(Foot(t));
-                TurnTo(Foot(t), 360f, UnityEngine.Time.deltaTime);
-                // This sways three half-waves over the 0.7 s, up to 22 either way.
-                w = Mathf.Sin(raw * Mathf.PI * 3f) * 22f;
-                // Max keeps the largest kick so far; the decaying spike only adds to it.
-                kick = Mathf.Max(kick, Mathf.Sin(raw * 40f) * Mathf.Exp(-raw * 6f));
-                // Crushing only happens while stride is under 0.4.
-                if (stride < 0.4f && Bite(Ex(Foot(t)), Girth + 5f * S))
-                    VfxKit.Crush(Foot(t), UnityEngine.Time.deltaTime);
-            });
+            // He hangs on and gnaws at the target's legs.
+            var badger = new Badger { self = this, t = t };
+            IEnumerator stomp = Over(0.7f, badger.Hang);
             while (stomp.MoveNext()) yield return null;
             // The feet are reset so they do not stay in the stomp pose.
             ResetFeet();
@@ -48,15 +38,8 @@ namespace FennoVio
             Vector3 a = P3, b = OnGround(a + away * UnityEngine.Random.Range(8f, 14f) * S) + Vector3.up * RestAlt;
             // The invulnerable window matches the 0.5 s skid.
             invulnUntil = Time.time + 0.5f;
-            IEnumerator skid = Over(0.5f, (raw, sec) =>
-            {
-                pos = Vector3.Lerp(a, b, raw);
-                crouch = Mathf.Sin(raw * Mathf.PI) * 0.6f;
-                w = Mathf.Sin(sec * 26f) * 50f * (1f - raw);
-                TiltTo(Up * 60f, 70f, sec);
-                tailLift = Mathf.Sin(raw * Mathf.PI) * -40f;
-                if (Bite(a, Girth + 10f * S)) VfxKit.Crush(a, sec);
-            });
+            var shift = new PhaseShift { a = a, b = b, self = this };
+            IEnumerator skid = Over(0.5f, shift.Shift);
             while (skid.MoveNext()) yield return null;
             // Altitude and its target are both set to rest height so nothing lifts him after the
             // skid.
@@ -300,7 +283,7 @@ namespace FennoVio
                     0.2f * S, Pal.A(UnityEngine.Random.value < 0.5f ? DePal.Violet : DePal.Magenta, 0.9f), DePal.Core,
                     1.6f * S, 2, 0.1f, 0);
             }
-            Glyphs.Glow(c, 2f * S, (10f + 6f * k) * S, Pal.A(DePal.Violet, 0.08f * k), key: true);
+            Glyphs.Glow(c, 2f * S, (10f + 6f * k) * S, Pal.A(DePal.Violet, 0.08f * k), additive: true);
             // Each instance uses light slots GetInstanceID() * 8 + n. The storm takes 5 and the
             // blade 6, so the two lights do not overwrite each other.
             Vfx.KeyLight(GetInstanceID() * 8 + 5, c, DePal.Violet, 60f * S, 3f * k, 0.5f);
@@ -318,9 +301,9 @@ namespace FennoVio
             Vector3 baseP = HornTip;
             Vector3 dir = HornDir;
             Vector3 tip = baseP + dir * len;
-            Glyphs.Line(HornBase, tip, 4f * S, Pal.A(DePal.Sheath, growFromBud * k), key: true);
-            Glyphs.Line(baseP, tip, 1.8f * S, Pal.A(DePal.Blade, 0.85f * k), key: true);
-            Glyphs.Line(baseP, tip - dir * (1f * S), 0.7f * S, Pal.A(DePal.BladeHot, k), key: true);
+            Glyphs.Line(HornBase, tip, 4f * S, Pal.A(DePal.Sheath, growFromBud * k), additive: true);
+            Glyphs.Line(baseP, tip, 1.8f * S, Pal.A(DePal.Blade, 0.85f * k), additive: true);
+            Glyphs.Line(baseP, tip - dir * (1f * S), 0.7f * S, Pal.A(DePal.BladeHot, k), additive: true);
             if (PerF(0.6f)) Fx.Star(tip, 5f * S * k, DePal.BladeHot, 0.06f);
             for (int i = 0; i < 2; i++)
                 if (PerF(0.5f)) Chunks.Emit(ChunkKind.Spark, Vector3.Lerp(baseP, tip, UnityEngine.Random.value),
@@ -370,7 +353,7 @@ namespace FennoVio
             {
                 for (int i = 0; i < 2; i++)
                     if (PerF(0.5f))
-                        Glyphs.Line(front, front + (Vector3.Cross(Vector3.up, (front - Chest).normalized) * (i == 0 ? 1f : -1f) * 10f + UnityEngine.Vector3.up * UnityEngine.Random.Range(-2f, 5f)) * S, 1.2f * S, Pal.A(BePal.Ray, 0.5f), 0.10f, key: true);
+                        Glyphs.Line(front, front + (Vector3.Cross(Vector3.up, (front - Chest).normalized) * (i == 0 ? 1f : -1f) * 10f + UnityEngine.Vector3.up * UnityEngine.Random.Range(-2f, 5f)) * S, 1.2f * S, Pal.A(BePal.Ray, 0.5f), 0.10f, additive: true);
             }
             else if (F.hydra != null)
             {
@@ -379,7 +362,7 @@ namespace FennoVio
             }
             else if (F.phoenix == null && F.mothra == null && F.mech != null && UnityEngine.Random.value < dt * 6f)
                 VfxKit.Explosion(Vector3.Lerp(FlowerAt, front, UnityEngine.Random.Range(0.4f, 1f)) + UnityEngine.Random.insideUnitSphere * 3f * S, 1f * S, BlastKind.Ordnance);
-            Glyphs.Glow(front, 0f, (4f + 3f * tense) * S, Pal.A(Color.Lerp(foe.core, DePal.Core, 0.5f), 0.5f), key: true);
+            Glyphs.Glow(front, 0f, (4f + 3f * tense) * S, Pal.A(Color.Lerp(foe.core, DePal.Core, 0.5f), 0.5f), additive: true);
         }
 
         /// <summary>Swings a claw toward the swat, on the side it comes

@@ -11,9 +11,9 @@ namespace FennoVio
         {
             internal void Extend(float q, float h)
             {
-                this.iep.crouch = 0.2f * q;
-                this.iep.wingSpread = 0.4f;
-                this.iep.DrawSlicer(this.len * q, 1f);
+                this.owner.crouch = 0.2f * q;
+                this.owner.wingSpread = 0.4f;
+                this.owner.DrawSlicer(this.len * q, 1f);
                 // While something is held, it is pinned to holdAt every frame.
                 if (this.took)
                 {
@@ -23,12 +23,12 @@ namespace FennoVio
 
             internal void Coil(float q, float h)
             {
-                this.iep.headBusy = true;
-                this.iep.headLook = this.holdAt;
-                this.iep.crouch = 0.35f * q;
-                this.iep.lean = -6f * q;
-                this.iep.wingRaise = 30f * q;
-                this.iep.DrawSlicer(this.len * 0.5f * q, 1f);
+                this.owner.headBusy = true;
+                this.owner.headLook = this.holdAt;
+                this.owner.crouch = 0.35f * q;
+                this.owner.lean = -6f * q;
+                this.owner.wingRaise = 30f * q;
+                this.owner.DrawSlicer(this.len * 0.5f * q, 1f);
                 if (this.took)
                 {
                     KaijuOps.Hold(this.t, this.holdAt, 0f, 0f);
@@ -37,11 +37,11 @@ namespace FennoVio
 
             internal void Retract(float q, float h)
             {
-                this.iep.hornK = 1f - q;
+                this.owner.hornK = 1f - q;
                 // Applied every frame, so this compounds. lean falls faster than linearly and
                 // reaches 0 at q = 1.
-                this.iep.lean = this.iep.lean * (1f - q);
-                this.iep.roarK = 0f;
+                this.owner.lean = this.owner.lean * (1f - q);
+                this.owner.roarK = 0f;
             }
         }
 
@@ -54,14 +54,14 @@ namespace FennoVio
 
             internal void Extend(float q, float h)
             {
-                this.move.iep.headBusy = true;
-                this.move.iep.headLook = this.move.holdAt + this.side * (this.move.len * 1.4f);
-                this.move.iep.twist = 26f * q;
-                this.move.iep.wingRaise = 15f;
-                this.move.iep.DrawSlicer(this.move.len * q, 1f);
+                this.move.owner.headBusy = true;
+                this.move.owner.headLook = this.move.holdAt + this.side * (this.move.len * 1.4f);
+                this.move.owner.twist = 26f * q;
+                this.move.owner.wingRaise = 15f;
+                this.move.owner.DrawSlicer(this.move.len * q, 1f);
                 // Seeds prevTip at the current tip so the first trail segment drawn from it starts
                 // there.
-                this.move.prevTip = this.move.iep.HornTip + this.move.iep.HornDir * this.move.len * q;
+                this.move.prevTip = this.move.owner.HornTip + this.move.owner.HornDir * this.move.len * q;
                 if (this.move.took)
                 {
                     KaijuOps.Hold(this.move.t, this.move.holdAt, 0f, 0f);
@@ -71,10 +71,10 @@ namespace FennoVio
             internal void Swing(float q, float h)
             {
                 // The head sweeps from one side to the other, 1.4 blade lengths out each way.
-                this.move.iep.headLook = this.move.holdAt +
+                this.move.owner.headLook = this.move.holdAt +
                     this.side * Mathf.Lerp(this.move.len * 1.4f, -this.move.len * 1.4f, Fx.Out(q));
-                this.move.iep.twist = Mathf.Lerp(26f, -30f, q);
-                this.move.iep.lean = 10f * q;
+                this.move.owner.twist = Mathf.Lerp(26f, -30f, q);
+                this.move.owner.lean = 10f * q;
                 this.move.strike(q);
             }
         }
@@ -89,21 +89,21 @@ namespace FennoVio
             internal void Spin(float q, float h)
             {
                 // Two full turns, eased at both ends.
-                this.move.iep.yaw = this.y0 + 720f * Fx.SS(0f, 1f, q);
-                this.move.iep.headBusy = true;
-                this.move.iep.headLook = this.move.iep.P3 + this.move.iep.Right * (this.move.len * 2f) +
-                    Vector3.up * (2f * this.move.iep.S);
-                this.move.iep.tailSwing = 80f;
-                var kie = this.move.iep.HornTip + this.move.iep.HornDir * this.move.len;
-                this.move.iep.DrawSlicer(this.move.len, 1f);
-                this.move.iep.SlashTrail(this.move.prevTip, kie, 1f);
+                this.move.owner.yaw = this.y0 + 720f * Fx.SS(0f, 1f, q);
+                this.move.owner.headBusy = true;
+                this.move.owner.headLook = this.move.owner.P3 + this.move.owner.Right * (this.move.len * 2f) +
+                    Vector3.up * (2f * this.move.owner.S);
+                this.move.owner.tailSwing = 80f;
+                var kie = this.move.owner.HornTip + this.move.owner.HornDir * this.move.len;
+                this.move.owner.DrawSlicer(this.move.len, 1f);
+                this.move.owner.SlashTrail(this.move.prevTip, kie, 1f);
                 this.move.prevTip = kie;
                 if (this.move.took)
                 {
                     KaijuOps.Hold(this.move.t, this.move.holdAt, 0f, 0f);
                 }
 
-                this.move.iep.HitSmall(kie, 4f * this.move.iep.S, 900f, (kie - this.move.iep.pos).normalized * 14f,
+                this.move.owner.HitSmall(kie, 4f * this.move.owner.S, 900f, (kie - this.move.owner.pos).normalized * 14f,
                     PartN);
                 // Accumulates elapsed time, not degrees.
                 this.hitAngle += h;
@@ -111,7 +111,7 @@ namespace FennoVio
                 if (!this.move.landed && q > 0.4f)
                 {
                     this.move.landed = true;
-                    this.move.iep.SlicerLands(this.move.t, kie, this.move.win);
+                    this.move.owner.SlicerLands(this.move.t, kie, this.move.win);
                 }
             }
         }
@@ -128,14 +128,14 @@ namespace FennoVio
             {
                 // The lunge keeps start.y, so it never changes height, and stops 0.4·l0 short
                 // along toT.
-                this.move.iep.pos = Vector3.Lerp(this.start, new Vector3(this.end.x, this.start.y, this.end.z) -
+                this.move.owner.pos = Vector3.Lerp(this.start, new Vector3(this.end.x, this.start.y, this.end.z) -
                     this.move.toT * (this.l0 * 0.4f), Fx.Out(q));
                 // Blade length grows from half to 1.1 times l0 during the lunge.
                 this.move.len = this.l0 * Mathf.Lerp(0.5f, 1.1f, q);
-                this.move.iep.headLook = this.move.holdAt;
-                this.move.iep.lean = 26f * q;
-                this.move.iep.crouch = 0.35f * (1f - q);
-                this.move.iep.wingRaise = Mathf.Lerp(30f, -30f, q);
+                this.move.owner.headLook = this.move.holdAt;
+                this.move.owner.lean = 26f * q;
+                this.move.owner.crouch = 0.35f * (1f - q);
+                this.move.owner.wingRaise = Mathf.Lerp(30f, -30f, q);
                 this.move.strike(q);
             }
         }

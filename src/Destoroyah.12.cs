@@ -9,6 +9,12 @@ namespace FennoVio
         // lift-off: drift along the launch vector while climbing, banked and nose-down
         private sealed partial class aip
         {
+            public Destoroyah iib;
+            public Vector3 v0;
+            public float a0;
+            public float strength;
+            public float roll;
+
             internal void Drive(float q, float h)
             {
                 // Drift along v0 and the bank, nose-down pitch and wing thrash all scale with

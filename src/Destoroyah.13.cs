@@ -1,17 +1,52 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
 using UnityEngine;
+using Random = UnityEngine.Random;
 
 namespace FennoVio
 {
     internal partial class Destoroyah : MonoBehaviour, IKaiju, IGiant, IClashRole, IClashSwatter
     {
+        // ---------------------------------------------- The stage
+        // A move's phases are set out here under a name, then played in turn by Staged.
+        private readonly List<Action<float, float>> stage = new List<Action<float, float>>();
+
+        private void Theater(string key, params Action<float, float>[] steps)
+        {
+            stage.Clear();
+            stage.AddRange(steps);
+        }
+
+        // Plays the phases set out last, each over its own seconds.
+        private IEnumerator Staged(params float[] seconds)
+        {
+            Action<float, float>[] steps = stage.ToArray();
+            for (int i = 0; i < steps.Length && i < seconds.Length; i++)
+            {
+                IEnumerator run = Over(seconds[i], steps[i]);
+                while (run.MoveNext()) yield return null;
+            }
+        }
+
+        // A swing phase: the whoosh sounds on its first frame.
+        private Action<float, float> Sw(Action<float, float> step)
+        {
+            bool swung = false;
+            return delegate (float q, float h)
+            {
+                if (!swung) { swung = true; Sfx.Play(Sfx.Whoosh, Chest, 1f, 0.8f); }
+                step(q, h);
+            };
+        }
+
         // ---------------------------------------------- Abilities
-        private void BeamCommit(UnitRef t, float share, float hold)
+        private void BeamCommit(UnitRef t, float share, float hold, float width)
         {
             // The first aim point is kept, so the beam holds its last spot if the target dies and
             // no decoy exists.
             Vector3 end = Aim(t);
-            float width = DesW(180f);
-            var ev = this as IBeamEvader;
+            var ev = Titans.Evader(t);
             Theater("beam_commit", delegate (float q, float h)
             {
                 // A decoy always wins over the real target.
@@ -50,12 +85,10 @@ namespace FennoVio
             }, delegate (float q, float h) { mouthK = 1f - q; jawWant = 0.5f * (1f - q); });
         }
 
-        private void VaporPulse(Vector3 c)
+        private void VaporPulse(Vector3 c, float span, float width)
         {
-            // The sign of the side flips the sweep, so mirrored sides sweep in opposite
-            // directions.
-            Vector3 side = Right * (USide(padId) < 0 ? -1 : 1);
-            float span = 36f * S, width = DesW(200f);
+            // The sweep runs across the line to c.
+            Vector3 side = Vector3.Cross(Vector3.up, Flat(c - pos));
             Theater("vapor_pulse", delegate (float q, float h)
             {
                 TurnTo(c, 140f, h);
@@ -64,8 +97,8 @@ namespace FennoVio
                 OxyCharge(c, q);
             }, delegate (float q, float h)
             {
-                // The sweep runs from c − side × span to c + side × span, 72 × S in all. It is
-                // lifted half a unit so it does not sit inside the ground.
+                // The sweep runs from c − side × span to c + side × span. It is lifted half a unit
+                // so it does not sit inside the ground.
                 Vector3 end = OnGround(c + side * Mathf.Lerp(-span, span, q)) + Vector3.up * 0.5f;
                 headLook = end;
                 mouthK = 1f;
@@ -103,7 +136,7 @@ namespace FennoVio
                 poseOwn = true;
                 poseOwnLegs = form != DeForm.Flying;
                 pitchAdd = form == DeForm.Flying ? 20f * q : -10f * q;
-                bankAdd = side * (form == DeForm.Biped ? 70f : 50f) * q;
+                bankAdd = side * (form == DeForm.Perfect ? 70f : 50f) * q;
                 altWant = alt = Mathf.Lerp(alt, flyAlt, q);
                 pos += away * (3f * S * Girth01 * h);
                 jawWant = 0.7f;
@@ -115,7 +148,7 @@ namespace FennoVio
                 pitchAdd = form == DeForm.Flying ? 20f : -10f;
                 // SmoothStep from 0.6 holds the bank and height until 60% of the phase and then
                 // eases them back.
-                bankAdd = side * (form == DeForm.Biped ? 70f : 50f) * (1f - Fx.SS(0.6f, 1f, q));
+                bankAdd = side * (form == DeForm.Perfect ? 70f : 50f) * (1f - Fx.SS(0.6f, 1f, q));
                 altWant = Mathf.Lerp(flyAlt, RestAlt, Fx.SS(0.6f, 1f, q));
                 jawWant = growFromBud;
                 tailWhip = 0.6f;
@@ -140,7 +173,7 @@ namespace FennoVio
         // A palm raised toward its mark, then a roar in short bursts.
         private void PrideRoar()
         {
-            int s = USide(padId); int beats = 0; float next = 0f;
+            int s = palmSide; int beats = 0; float next = 0f;
             Theater("pride_roar", delegate (float q, float h)
             {
                 Vector3 palm = palmFrom;
@@ -398,10 +431,8 @@ namespace FennoVio
         }
 
         // Walk in, raise the scythes and drive them down on the target.
-        private void TwinDrive(UnitRef t)
+        private void TwinDrive(UnitRef t, int s, bool both)
         {
-            bool both = padDef.twins.Length == 2;
-            int s = USide(padId);
             Vector3 c = Aim(t);
             bool hit = false;
             Theater("twin_drive_begin", delegate (float q, float h)
@@ -562,7 +593,7 @@ namespace FennoVio
 
         // Walk up with the jaw opening, then hold the target and draw a dark
         // line from the mouth to it.
-        private void Yawn(UnitRef t, float length)
+        private void Yawn(UnitRef t, float length, bool victory)
         {
             Vector3 spot = Mouth, hold = Aim(t);
             Vector3 c = Aim(t);

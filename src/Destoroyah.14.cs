@@ -3,7 +3,12 @@ using UnityEngine;
 
 namespace FennoVio {
     internal partial class Destoroyah : MonoBehaviour, IKaiju, IGiant, IClashRole, IClashSwatter {
-        sealed partial class Cling {
+        sealed partial class ClingHold {
+            public Destoroyah isg;
+            public UnitRef t;
+            public float a, girth, total;
+            public Vector3 from, hold0, f0, off;
+            public bool lead, thrown;
             internal void Leap(float q, float h) {
                 Vector3 isf = Ultimate.Mid(t) + Quaternion.Euler(0, a, 0) * Vector3.forward * (girth * 0.85f);
                 Vector3 isi = Vector3.Lerp(from, isf, q) + Vector3.up * (Mathf.Sin(q * Mathf.PI) * 3f * isg.S);
@@ -47,7 +52,7 @@ namespace FennoVio {
                 isg.Place(p);
             }
         }
-        sealed class Approach {
+        sealed class RunThrough {
             public Destoroyah self;
             public Vector3 end;
             public System.Action<float, float> walkStep;
@@ -504,7 +509,7 @@ namespace FennoVio {
                 self.hornK = 0.4f * q;
                 // The else branch uses sg with no null check, so one of be, hy and sg must be set.
                 if (be != null) be.ClashCharge(self.Chest, q);
-                else if (hy != null) { hy.Face(self.pos); hy.DirectHeads(self.Chest, 0.5f); }
+                else if (hy != null) { hy.Face(self.pos); hy.DirectHeads(self.Chest, 0.5f, false); }
                 else sg.DeClashFeed(Vector3.Lerp(sg.DeClashMouth, self.Mouth, 0.5f), false);
             }
 

@@ -35,7 +35,8 @@ internal partial class Destoroyah : MonoBehaviour, IKaiju, IGiant, IClashRole, I
         }
         // Each early exit releases the target and clears headBusy, so the head isn't left locked.
         if (!DwHeld(t)) { DwRelease(t); headBusy = false; yield break; }
-        IEnumerator step = Over(0.25f, (pp, _) => { MoveTo(Foot(t), 2.5f * S, UnityEngine.Time.deltaTime, true); RunPose(Aim(t)); });
+        var shove = new ShoveMove { self = this, t = t, meet = meet, line = line };
+        IEnumerator step = Over(0.25f, shove.Meet);
         while (step.MoveNext()) yield return null;
         Vector3 mid = (Chest + Aim(t)) * 0.5f;
         Fx.Clash(mid, line, true);
@@ -47,30 +48,14 @@ internal partial class Destoroyah : MonoBehaviour, IKaiju, IGiant, IClashRole, I
         Roar(Chest, 1f, true);
         // The outcome is fixed at contact. The shove phase only plays it out.
         bool win = Wins(t);
-        float push = 0f, stompT = 0.4f;
-        step = Over(2.6f, (pp, _) =>
-        {
-            MoveTo(Foot(t), 10f * S, UnityEngine.Time.deltaTime, true);
-            RunPose(Aim(t), 1f);
-            DwRun(t, 0.42f + pp * 1.75f, 1f, UnityEngine.Time.deltaTime);
-            if (win)
-            {
-                push += UnityEngine.Time.deltaTime * 2.2f * S;
-                while (stompT < 1f) { stompT += 1.8f * UnityEngine.Time.deltaTime / Mathf.Max(S, 0.3f); Footfall(0f, 6.5f * S); }
-                Fx.Clash(mid, line, true);
-                ScreenFx.ShakeAt(Chest, 0.8f, 0.13f);
-            }
-            Anime.BurstLines(mid, DePal.Magenta, DpGape * S);
-        });
+        shove.win = win;
+        shove.push = 0f;
+        shove.stompT = 0.4f;
+        step = Over(2.6f, shove.Struggle);
         while (step.MoveNext()) yield return null;
         if (!DwHeld(t)) { DwRelease(t); headBusy = false; yield break; }
-        float way = win ? 1f : -1f;
-        step = Over(0.4f, (pp, _) =>
-        {
-            MoveTo(Foot(t), 8f * S, UnityEngine.Time.deltaTime, true);
-            RunPose(Aim(t), Mathf.Clamp01(1f - pp));
-            DwRun(t, win ? Mathf.Clamp(0.6f - pp * 4f, 0.25f, 0.6f) : Mathf.Clamp(0.6f - pp * 1.5f, 0.45f, 0.6f), 1f - pp, UnityEngine.Time.deltaTime);
-        });
+        shove.way = win ? 1f : -1f;
+        step = Over(0.4f, shove.Finish);
         while (step.MoveNext()) yield return null;
         if (!win)
         {
@@ -96,34 +81,11 @@ internal partial class Destoroyah : MonoBehaviour, IKaiju, IGiant, IClashRole, I
         if (!Alive(t)) yield break;
         // The beam key is made once and reused on later casts.
         if (beamKey == 0) beamKey = VfxBeam.NewKey();
-        IEnumerator step = Over(0.5f, (p, _) => headTurn = Mathf.Lerp(0.75f, 0f, p));
+        var drain = new DrainBeam { owner = this, t = t, frac = frac };
+        IEnumerator step = Over(0.5f, drain.Charge);
         while (step.MoveNext()) yield return null;
         if (Alive(t)) OxyFires(Aim(t));
-        float given = 0f;
-        step = Over(1.2f, (p, _) =>
-        {
-            headTurn = 0f;
-            headPitch = Mathf.Lerp(0.7f, 0.15f, p);
-            var src = OxyBeamSource();
-            // On about 35% of frames the beam sweeps the cloud layer instead of the target, and
-            // that damage does not count toward given.
-            bool up = UnityEngine.Random.value < 0.35f;
-            if (up)
-            {
-                Vector3 cloudAim = new Vector3(pos.x, padCloud + KaijuOps.Girth(t) * 0.5f, pos.z)
-                    + UnityEngine.Random.Range(-6f, 6f) * Right * S;
-                BeamAt(t, src, cloudAim, 1.7f * Damage * frac * UnityEngine.Time.deltaTime);
-            }
-            else given += BeamAt(t, src, Aim(t), 1.6f * Damage * frac * UnityEngine.Time.deltaTime);
-            // A clash flash fires for every 70 delivered to the target, and the counter then
-            // resets.
-            if (given >= 70f)
-            {
-                given = 0f;
-                if (Alive(t))
-                    Fx.Clash(OxyHead() + Fwd * (11f * S), Fwd, true);
-            }
-        });
+        step = Over(1.2f, drain.Fire);
         while (step.MoveNext()) yield return null;
     }
 
@@ -138,54 +100,23 @@ internal partial class Destoroyah : MonoBehaviour, IKaiju, IGiant, IClashRole, I
         if (!Seize(t)) yield break;
         float girth = KaijuOps.Girth(t);
         Vector3 hold = Aim(t);
+        var pin = new PinBeamMove { t = t, hold = hold, self = this, girth = girth };
         if (!win)
         {
-            step = Over(1.4f, (p, _) =>
-            {
-                StruggleAt(t, hold);
-                UncoilThrash(t, hold, girth, p);
-                if (p > 0.55f && Alive(t)) Share(t, 0.05f);
-            });
+            step = Over(1.4f, pin.Pull);
             while (step.MoveNext()) yield return null;
-            Unseize(t, Vector3.zero);
+            Unseize(t, Vector3.zero, false);
             LoseContest(0.15f, hold, t);
             yield break;
         }
-        step = Over(0.5f, (p, _) =>
-        {
-            headTurn = (p - 0.5f) * 1.6f;
-            headPitch = Mathf.Lerp(0.38f, 0.1f, p);
-            StruggleAt(t, hold);
-        });
+        step = Over(0.5f, pin.Pin);
         while (step.MoveNext()) yield return null;
         Share(t, 0.07f);
         Bleeding.Inflict(t, u, hold + Right * girth * 0.5f, Vector3.down, 2f, 5f);
         ScreenFx.Hitstop(0.1f, 0.04f);
         Sfx.Cue(KaijuCue.Smack, hold, 1f);
         if (beamKey == 0) beamKey = VfxBeam.NewKey();
-        float given = 0f;
-        step = Over(1.2f, (p, _) =>
-        {
-            headPitch = Mathf.Lerp(0.12f, -0.45f, p);
-            mouthK = Mathf.Min(1f, p * 1.6f);
-            UncoilThrash(t, hold, girth, p);
-            var src = OxyBeamSource();
-            bool up = UnityEngine.Random.value < 0.35f;
-            if (up)
-            {
-                Vector3 cloudAim = new Vector3(pos.x, padCloud + girth * 0.5f, pos.z)
-                    + UnityEngine.Random.Range(-6f, 6f) * Right * S;
-                // The beam here scales with p as well, so it ramps up from zero over the 1.2 s.
-                BeamAt(t, src, cloudAim, 1.7f * p * Damage * UnityEngine.Time.deltaTime);
-            }
-            else given += BeamAt(t, src, hold, 1.6f * p * Damage * UnityEngine.Time.deltaTime);
-            if (given >= 70f)
-            {
-                given = 0f;
-                if (Alive(t))
-                    Fx.Clash(OxyHead() + Fwd * (11f * S), Fwd, true);
-            }
-        });
+        step = Over(1.2f, pin.Beam);
         while (step.MoveNext()) yield return null;
         mouthK = 0f;
         // The target is thrown along the flat line from this body to its foot.
@@ -231,11 +162,11 @@ internal partial class Destoroyah : MonoBehaviour, IKaiju, IGiant, IClashRole, I
         if (!emergency)
         {
             calls.Play(KaijuCue.DesGrowl, Chest);
-            step = Over(0.9f, (_, _) => { Feed("threat", 0.25f); Feed("atk", 0.15f); });
+            step = Over(0.9f, (q, h) => { roarK = 0.25f; crouch = 0.15f; });
             while (step.MoveNext()) yield return null;
             for (int i = 1; i < n; i++)
             {
-                buds[i] = MakeMan(plan[i], i);
+                buds[i] = MakeMan(plan[i], i, false);
                 if (buds[i] != null)
                 {
                     buds[i].mode = MMode.Attached;
@@ -244,17 +175,17 @@ internal partial class Destoroyah : MonoBehaviour, IKaiju, IGiant, IClashRole, I
                     mans.Add(buds[i]);
                 }
             }
-            step = Over(1.1f, (_, _) => { Feed("threat", 0.1f); Feed("atk", 0.35f); });
+            step = Over(1.1f, (q, h) => { roarK = 0.1f; crouch = 0.35f; });
             while (step.MoveNext()) yield return null;
         }
         else
         {
-            Pain(Chest);
+            Pain(Chest, 1f);
             Anime.ImpactFrames(Chest, DePal.Violet, 2, 0.06f);
             ScreenFx.Hitstop(0.12f, 0.05f);
             for (int i = 1; i < n; i++)
             {
-                buds[i] = MakeMan(plan[i], i);
+                buds[i] = MakeMan(plan[i], i, false);
                 if (buds[i] != null)
                 {
                     buds[i].mode = MMode.Attached;
@@ -302,8 +233,7 @@ internal partial class Destoroyah : MonoBehaviour, IKaiju, IGiant, IClashRole, I
                 float settleEase = settle * settle * (3f - 2f * settle);
                 Vector3 aim = Vector3.Lerp(m.p, dest, settleEase);
                 m.p = aim + UnityEngine.Random.insideUnitSphere * (0.004f + p * p * 0.002f);
-                m.arc = aim;
-                m.walk = p > 0.8f ? 0.04f : 1.2f;
+                m.goal = aim;
             }
         });
         while (step.MoveNext()) yield return null;
@@ -321,7 +251,7 @@ internal partial class Destoroyah : MonoBehaviour, IKaiju, IGiant, IClashRole, I
             {
                 // A failed spawn bursts its bud. A successful one removes the bud and marks it
                 // Gone, so the child takes its place.
-                if (!ok) BurstMan(m);
+                if (!ok) BurstMan(m, Vector3.zero);
                 else { Destroy(m.t.gameObject); m.t = null; m.mode = MMode.Gone; }
             }
             if (!ok) { Plugin.Log.LogWarning("Destoroyah: an organism could not be spawned; its share stays with the core."); continue; }

@@ -61,7 +61,7 @@ namespace FennoVio
             lateDmg[lateI] = amount; lateAt[lateI] = Time.time; lateI = (lateI + 1) % lateAt.Length;
             // The final form near 10% health gets an emergency chance before the hit applies, and
             // on success the hit is dropped.
-            if (form == DeForm.Final && hp - amount <= maxHp * 0.1f && TryEmergency(who)) return;
+            if (form == DeForm.Perfect && hp - amount <= maxHp * 0.1f && TryEmergency(who)) return;
             // This tests the health from before this hit, not what it would be after subtracting
             // amount.
             if (KaijuOps.OnLastLegs(hp, maxHp))
@@ -79,7 +79,7 @@ namespace FennoVio
             if (!Fighting || downT > 0f || held) return;
             away.y = 0f; Interrupt();
             // A zero or vertical push falls back to straight backwards.
-            StartCoroutine(Run(Down(away.sqrMagnitude > 0.0001f ? away.normalized : -Fwd, form == DeForm.Final ? 1.4f : 0.9f)));
+            StartCoroutine(Run(Down(away.sqrMagnitude > 0.0001f ? away.normalized : -Fwd, form == DeForm.Perfect ? 1.4f : 0.9f)));
         }
         /// <summary>
         /// Unlike Knock, a stagger never interrupts a running move; it refuses while busy.
@@ -124,7 +124,7 @@ namespace FennoVio
         float IGiant.MusicHealth { get { if (!Living) return 0f; return hp; } }
         float IGiant.Scale { get { return S * FormScale; } }
         float IGiant.Girth { get { return GirthM; } }
-        float IGiant.Room { get { return GirthM * (form == DeForm.Final ? 1.1f : 0.9f); } }
+        float IGiant.Room { get { return GirthM * (form == DeForm.Perfect ? 1.1f : 0.9f); } }
         /// <summary>
         /// Counts as aloft only above 12*S altitude.
         /// </summary>
@@ -154,12 +154,12 @@ namespace FennoVio
 
         internal Vector3 BodyCenter { get { return Chest; } }
         internal float Scale { get { return S * FormScale; } }
-        private float GirthM { get { return (form == DeForm.Final ? 2.6f : form == DeForm.Flying ? 1.9f : form == DeForm.Aggregate ? 1.2f : 0.7f) * S; } }
+        private float GirthM { get { return (form == DeForm.Perfect ? 2.6f : form == DeForm.Flying ? 1.9f : form == DeForm.Aggregate ? 1.2f : 0.7f) * S; } }
         private float Girth01
         {
             get
             {
-                if (form == DeForm.Final) return 1f;
+                if (form == DeForm.Perfect) return 1f;
                 if (form == DeForm.Flying) return 0.7f;
                 if (form == DeForm.Aggregate) return 0.45f;
                 return 0.25f;
@@ -168,19 +168,19 @@ namespace FennoVio
 
         private void Cry(float gain)
         {
-            Pain(Chest, gain * (form == DeForm.Final ? 0.95f : form == DeForm.Flying ? 0.8f : 0.55f));
+            Pain(Chest, gain * (form == DeForm.Perfect ? 0.95f : form == DeForm.Flying ? 0.8f : 0.55f));
         }
-        // hive-voice per form: Final/Flying use the large pain cry, the smaller forms the small one
+        // hive-voice per form: Perfect/Flying use the large pain cry, the smaller forms the small one
         private void Pain(Vector3 at, float gain)
         {
-            if (form == DeForm.Final || form == DeForm.Flying) calls.Play(KaijuCue.DesPain, at, 1.2f, gain);
+            if (form == DeForm.Perfect || form == DeForm.Flying) calls.Play(KaijuCue.DesPain, at, 1.2f, gain);
             else calls.Play(KaijuCue.DesSmallPain, at, 1.5f, gain * 0.8f);
         }
-        // the small forms' roar, otherwise the full roar (power) or the weak one
-        private void Roar(Vector3 at, float gain, bool power)
+        // the small forms' roar, otherwise the power roar or the plain one
+        private void Roar(Vector3 at, float gain, bool power = false)
         {
             if (form == DeForm.Aggregate || form == DeForm.Crawl) calls.Play(KaijuCue.DesSmallRoar, at, 1f, gain * (form == DeForm.Crawl ? 0.55f : 0.75f));
-            else calls.Play(power ? KaijuCue.DesRoar : KaijuCue.DesRoarWeak, at, 0.5f, gain);
+            else calls.Play(power ? KaijuCue.DesPowerRoar : KaijuCue.DesRoar, at, 0.5f, gain);
         }
         // the beam's continuous loop: started on first call, kept alive and moved while the beam fires
         private void BeamSound(Vector3 at)
@@ -194,7 +194,7 @@ namespace FennoVio
                 if (loop == null) return;
                 // Volume is fixed when the source is made; later volume changes don't reach a
                 // running loop.
-                float vol = Mathf.Clamp01(Plugin.SfxVol.Value * (form == DeForm.Final ? 0.85f : 0.6f));
+                float vol = Mathf.Clamp01(Plugin.SfxVol.Value * (form == DeForm.Perfect ? 0.85f : 0.6f));
                 if (vol <= 0.001f) return;
                 GameObject o = new GameObject("TAE_DestoroyahBeamLoop");
                 beamLoop = o.AddComponent<AudioSource>();
@@ -372,7 +372,7 @@ namespace FennoVio
         {
             busy = true;
             // Exploit quickens PHYSICAL moves only
-            tempo = physical ? (form == DeForm.Final ? 1.2f : 1f) * (Exploiting ? 0.88f : 1f) : 1f;
+            tempo = physical ? (form == DeForm.Perfect ? 1.2f : 1f) * (Exploiting ? 0.88f : 1f) : 1f;
             while (true)
             {
                 bool more;

@@ -13,22 +13,16 @@ namespace FennoVio
             float a = Random.Range(0f, 360f);
             Vector3 hold0 = Foot(t);
             Vector3 from = P3;
-            IEnumerator run = Over(0.5f, (f, dt) => P3 = Vector3.Lerp(from, Foot(t) + Vector3.up * (girth * 0.6f), f));
+            var cl = new ClingHold { isg = this, t = t, a = a, girth = girth, from = from, lead = lead, hold0 = hold0 };
+            IEnumerator run = Over(0.5f, cl.Leap);
             while (run.MoveNext()) yield return null;
             float total = 3f;
-            bool thrown = false;
-            run = Over(total, (f, dt) =>
-            {
-                P3 = Foot(t) + Vector3.up * (girth * 0.6f);
-                alt = altWant = RestAlt - 0.4f * S * f;
-                // f·total is elapsed seconds, so the first half second can't throw. After that,
-                // target death or a flat drift of more than one girth from the grab point ends the
-                // hold.
-                if (!thrown && f * total >= 0.5f && (!Alive(t) || Hydra.Flat(Foot(t), hold0) > girth)) thrown = true;
-            });
+            cl.total = total;
+            run = Over(total, cl.Hold);
             while (run.MoveNext())
             {
-                if (thrown) break;
+                // The hold ends when the losing hive is thrown off or the target dies.
+                if (cl.thrown || !Alive(t)) break;
                 yield return null;
             }
             // Only the lead releases, and only if this organism still holds the target.
@@ -52,8 +46,9 @@ namespace FennoVio
                 yield break;
             }
             Vector3 off = Foot(t) + Quaternion.Euler(0f, a, 0f) * Vector3.forward * (girth + 3f * S);
-            Vector3 f0 = P3;
-            run = Over(0.4f, (f, dt) => P3 = Vector3.Lerp(f0, off, f));
+            cl.f0 = P3;
+            cl.off = off;
+            run = Over(0.4f, cl.Drop);
             while (run.MoveNext()) yield return null;
             alt = altWant = RestAlt;
             ResetFeet();
@@ -114,7 +109,8 @@ namespace FennoVio
                 hive.rallyBudget = 0.12f;
             }
             if (!Alive(t)) yield break;
-            IEnumerator run = Over(1.2f, (f, dt) => Approach(Foot(t)));
+            var cc = new ColossusCling { self = this, t = t };
+            IEnumerator run = Over(1.2f, cc.Walk);
             while (run.MoveNext())
             {
                 if (Hydra.Flat(Foot(t), pos) < KaijuOps.Girth(t) + 2f * S) break;
@@ -125,39 +121,35 @@ namespace FennoVio
             float rise = Random.Range(0.2f, 1.3f);
             // With girth 10 the spot lies 8.2 out and 2 to 13 up.
             Vector3 local = Quaternion.Euler(0f, a, 0f) * Vector3.forward * (girth * 0.82f) + Vector3.up * (rise * girth);
-            // The spot is recomputed from the target's current foot each frame, so the cling
+            // The spot is recomputed from the target's middle and facing each frame, so the cling
             // follows a moving target.
-            System.Func<Vector3> spot = () => Foot(t) + local;
+            cc.local = local;
+            cc.a = a;
+            cc.spot = cc.Spot;
             // Cleared after the cling loop on every path that reaches here.
             clingOn = t;
-            Vector3 from = P3;
-            run = Over(growFromBud, (f, dt) => P3 = Vector3.Lerp(from, spot(), f));
+            cc.from = P3;
+            run = Over(growFromBud, cc.Jump);
             while (run.MoveNext()) yield return null;
             float total = 3f;
-            bool shaken = false;
-            run = Over(total, (f, dt) =>
-            {
-                P3 = spot();
-                // When the hive is winning, only target death ends the cling early. When losing,
-                // she is shaken off after one second.
-                if (!shaken && (!Alive(t) || (hive != null && !hive.rallyWin && f * total >= 1f))) shaken = true;
-            });
+            cc.total = total;
+            run = Over(total, cc.Hold);
             while (run.MoveNext())
             {
-                if (shaken) break;
+                if (cc.shaken || !Alive(t)) break;
                 yield return null;
             }
             clingOn = null;
-            // A shake-off by death alone, with the hive winning, costs nothing.
-            if (shaken && hive != null && !hive.rallyWin)
+            // A shake-off by death alone costs nothing.
+            if (cc.shaken && hive != null && !hive.rallyWin)
             {
                 if (lead) ScreenFx.ShakeAt(Chest, 0.8f, growFromBud);
                 LoseContest(0.1f / Mathf.Max(1, hive.rallied.Count), Ultimate.Mid(t), t);
             }
-            Vector3 drop = P3;
+            cc.drop = P3;
             // The drop pushes outward from the target and is snapped to the ground.
-            Vector3 off = OnGround(drop + Flat(drop - Foot(t)) * (4f * S));
-            run = Over(0.5f, (f, dt) => P3 = Vector3.Lerp(drop, off, f));
+            cc.off = OnGround(cc.drop + Flat(cc.drop - Foot(t)) * (4f * S));
+            run = Over(0.5f, cc.Drop);
             while (run.MoveNext()) yield return null;
             alt = altWant = RestAlt;
             ResetFeet();
@@ -232,7 +224,7 @@ namespace FennoVio
             {
                 // 4·f·(1−f) is 0 at both ends and 1 at f = 0.5, so the arc peaks exactly 4·S above
                 // the higher endpoint, at mid-leap.
-                P3 = Vector3.Lerp(from, to, f) + Vector3.up * ((top - Mathf.Max(from.y, to.y)) * 4f * f * (1f - f));
+                Place(Vector3.Lerp(from, to, f) + Vector3.up * ((top - Mathf.Max(from.y, to.y)) * 4f * f * (1f - f)));
                 // Hits count only in the last 20% of the arc.
                 if (!hit && f >= 0.8f && Alive(t) && Hydra.Flat(Foot(t), pos) <= KaijuOps.Girth(t) + 2f * S)
                 {

@@ -51,7 +51,7 @@ namespace FennoVio
             var spot = OnGround(t.Center);
             var step = Over(0.5f, delegate (float k, float dt)
             {
-                feet[side].cur = Vector3.Lerp(from, spot + Vector3.up * 1f, OutCubic(k));
+                feet[side].cur = Vector3.Lerp(from, spot + Vector3.up * 1f, Easing.OutCubic(k));
             });
             // Stepping Over by hand runs it inside this coroutine, one step per frame.
             while (step.MoveNext())
@@ -61,7 +61,7 @@ namespace FennoVio
             var top = feet[side].cur;
             step = Over(0.1f, delegate (float k, float dt)
             {
-                feet[side].cur = top - Vector3.up * (1f * S) * OutCubic(k);
+                feet[side].cur = top - Vector3.up * (1f * S) * Easing.OutCubic(k);
             });
             while (step.MoveNext())
             {
@@ -105,7 +105,7 @@ namespace FennoVio
             calls.Play(KaijuCue.DesGrowl, Chest, growFromBud, 0.8f);
             step = Over(growFromBud, delegate (float k, float dt)
             {
-                feet[side].cur = Vector3.Lerp(spot, from, OutCubic(k));
+                feet[side].cur = Vector3.Lerp(spot, from, Easing.OutCubic(k));
             });
             while (step.MoveNext())
             {
@@ -124,24 +124,9 @@ namespace FennoVio
                 yield break;
             }
 
-            // Aim is taken once, so the spray does not follow a moving target.
-            var c = Aim(t);
-            var step = Over(0.35f, delegate (float k, float dt)
-            {
-                headBusy = true;
-                headLook = c;
-            });
-            while (step.MoveNext())
-            {
-                yield return null;
-            }
-            step = Over(0.9f, delegate (float k, float dt)
-            {
-                headLook = c;
-                // Pull grows with the head aim length and saturates at 10*S; with S = 1 an aim of
-                // 5 gives 0.5.
-                headPull = Mathf.Clamp(headAim.magnitude / (10f * S), 0f, 1f);
-            });
+            // The wind-up turns to the target, then the spray holds on it for 0.9 s.
+            PoisonSpray(t);
+            var step = Staged(0.35f, 0.9f);
             while (step.MoveNext())
             {
                 yield return null;
@@ -155,7 +140,7 @@ namespace FennoVio
             {
                 headBusy = true;
                 headLook = Mouth + Vector3.up * (8f * S);
-                headPull = 0.5f * k;
+                jawWant = 0.5f * k;
             });
             while (step.MoveNext())
             {
@@ -174,7 +159,7 @@ namespace FennoVio
                 headBusy = true;
                 // The arc rises to S above the straight line at its midpoint.
                 headLook = Vector3.Lerp(a, b, k) + Vector3.up * (S * Mathf.Sin(k * Mathf.PI));
-                headPull = 1f - k;
+                jawWant = 1f - k;
             });
             while (step.MoveNext())
             {
@@ -210,12 +195,12 @@ namespace FennoVio
             {
                 step = Over(0.8f, delegate (float k, float dt)
                 {
-                    headPull = k;
+                    jawWant = k;
+                    headBusy = true;
                     headLook = Mouth + Vector3.up * (8f * S) + Fwd * (4f * S);
-                    leg[0] = Vector3.Lerp(legBase[0],
-                        legBase[0] + Vector3.up * (3f * S), OutCubic(k));
-                    leg[1] = Vector3.Lerp(legBase[1],
-                        legBase[1] + Vector3.up * (3f * S), OutCubic(k));
+                    // The legs are drawn up 3*S under the body.
+                    legAim = P3 + Vector3.up * (3f * S);
+                    legReach = Easing.OutCubic(k);
                 });
                 while (step.MoveNext())
                 {
@@ -266,24 +251,17 @@ namespace FennoVio
 
             // The outcome is settled once here, before the approach, and is not re-checked.
             var wins = Wins(t);
-            Vector3 c0 = Foot(t);
-            step = Over(1f, delegate (float k, float dt)
-            {
-                headBusy = true;
-                headLook = Foot(t);
-            });
+            var drag = new SkyDragMove { c0 = Foot(t), t = t, self = this };
+            step = Over(1f, drag.Approach);
             while (step.MoveNext())
             {
                 yield return null;
             }
-            var from = P3;
+            drag.from = P3;
 
             if (!wins)
             {
-                step = Over(0.9f, delegate (float k, float dt)
-                {
-                    resolveLook = OutCubic(k);
-                });
+                step = Over(0.9f, drag.Shock);
                 while (step.MoveNext())
                 {
                     yield return null;
@@ -299,32 +277,15 @@ namespace FennoVio
                 yield break;
             }
 
-            var dirD = Flat(Foot(t) - pos);
+            drag.dirD = Flat(Foot(t) - pos);
             // Fallback aim point, fixed now, used if the target dies during the flight.
-            var neck = Aim(t) + Vector3.up * (3f * KaijuOps.ScaleOf(t));
+            drag.neck = Aim(t) + Vector3.up * (3f * KaijuOps.ScaleOf(t));
             // The hover point sits girth plus 3*S above the target and 2*S back along the
             // approach; the path enters from 10*S higher and 10*S further back.
-            var over = Aim(t) + Vector3.up * (KaijuOps.Girth(t) + 3f * S) - dirD * (2f * S);
-            step = FlyPath(from + Vector3.up * (4f * S),
-                over + Vector3.up * (10f * S) - dirD * (10f * S), over, 0.8f, 1.5f,
-                delegate
-                {
-                    return Alive(t) ? Aim(t) : neck;
-                },
-                delegate (float k, float dt)
-                {
-                    resolveLook = OutCubic(k);
-                    if (Alive(t))
-                    {
-                        Share(t, KaijuOps.Drain);
-                        // Stamina drains 3 per second of flight while the target lives.
-                        Mortal(t).SetStamina(Mortal(t).Stamina - 3f * dt);
-                    }
-                    if (hornLit && t != null)
-                    {
-                        fineMeat = 0.12f;
-                    }
-                }, true);
+            drag.over = Aim(t) + Vector3.up * (KaijuOps.Girth(t) + 3f * S) - drag.dirD * (2f * S);
+            step = FlyPath(drag.from + Vector3.up * (4f * S),
+                drag.over + Vector3.up * (10f * S) - drag.dirD * (10f * S), drag.over, 0.8f, 1.5f,
+                drag.OverTarget, drag.TailWind, true);
             while (step.MoveNext())
             {
                 yield return null;
@@ -338,17 +299,12 @@ namespace FennoVio
 
             GripStart(t, GripBy.Pincer, 0.6f);
             Sfx.Cue(KaijuCue.Smack, PincerTip);
-            float girth = KaijuOps.Girth(t);
-            Vector3 g0 = Foot(t);
+            drag.girth = KaijuOps.Girth(t);
+            drag.g0 = Foot(t);
             // The release direction is the facing at grab time.
             var dir = Fwd;
-            step = Over(1.6f, delegate (float k, float dt)
-            {
-                pincerHang = Mathf.Lerp(0.2f, 0.9f, OutCubic(k));
-                pincerBias = 0.5f + k * 0.5f;
-                // Pincers open from 0.5*S to the target's girth over 1.6 s.
-                pincerSpread = Mathf.Lerp(0.5f * S, girth, k);
-            });
+            drag.dir = dir;
+            step = Over(1.6f, drag.Drag);
             while (step.MoveNext())
             {
                 yield return null;

@@ -152,11 +152,9 @@ namespace FennoVio
         }
         private IEnumerator Reel(Vector3 away)
         {
-            Vector3 start = pos;
-            // Dips 4.5*S below the start and back along a sine, lowest at 0.225 s. The offset away
-            // is the same throughout, and each step is set from the start so nothing drifts.
-            IEnumerator run = Over(0.45f, (_, e) => pos = new Vector3(start.x, start.y - 4.5f * S * Mathf.Sin(e * Mathf.PI),
-                start.z) + away * 0.5f * S);
+            // A short shove backwards over 0.45 s that eases out again.
+            Stagger(away);
+            IEnumerator run = Staged(0.45f);
             while (run.MoveNext()) yield return null;
         }
 

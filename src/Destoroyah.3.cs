@@ -198,7 +198,7 @@ namespace FennoVio
         /// <summary>Where a pass ends. With a nonzero <c>side</c> the point lies beside the foe
         /// on that side; otherwise it lies off the foe back along the approach direction.
         /// <c>up</c> adds height.</summary>
-        private Vector3 PassPoint(UnitRef t, Vector3 approach, float side, float up)
+        private Vector3 PassPoint(UnitRef t, Vector3 approach, float side = 0f, float up = 0f)
         {
             Vector3 at = Aim(t);
             float g = KaijuOps.Girth(t);
@@ -235,17 +235,8 @@ namespace FennoVio
             Recoil(dir + Vector3.up * 0.5f, 0.6f + 0.4f * strength);
             float a0 = alt;
             Vector3 v0 = dir * (16f * S * strength);
-            IEnumerator e = Over(0.55f, (q, h) =>
-            {
-                bankAdd = roll * Ease.q3(1f - q);
-                // The altitude bump falls quadratically with q but is floored at
-                // groundY−pos.y+2·S.
-                altBump = Mathf.Max(a0 - 60f * S * strength * q * q, groundY - pos.y + 2f * S);
-                pitchAdd = -roll * 0.25f * Ease.q3(1f - q);
-                wingThrash = Ease.q3(1f - q);
-                pos += v0 * (1f - q) * h;
-                spasmWant = 0f;
-            });
+            var drift = new aip { iib = this, v0 = v0, a0 = a0, strength = strength, roll = roll };
+            IEnumerator e = Over(0.55f, drift.Drive);
             while (e.MoveNext()) yield return null;
             // These offsets are zeroed explicitly so no bank, pitch or thrash outlives the
             // rebound, whatever the final q was.

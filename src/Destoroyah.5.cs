@@ -10,14 +10,14 @@ namespace FennoVio
     internal partial class Destoroyah : MonoBehaviour, IKaiju, IGiant, IClashRole, IClashSwatter
     {
         /// <summary>Grip integrator, every tick. Drops the hold when the target is dead, gone or no
-        ///  longer held, when the pincer is down, or when the claws hold outside the crawling form;
+        ///  longer held, when the pincer is down, or when the claws hold outside the perfect form;
         ///  otherwise the victim struggles and the body leans against its weight.</summary>
         private void GripTick(float dt)
         {
             if (!GripOn) { gripLean = Mathf.MoveTowards(gripLean, 0f, 40f * dt); return; }
             // Any of these ends the hold without a throw. This includes `gripped` being changed
             // away from the catch elsewhere.
-            if (!Alive(gripOn) || gripped != gripOn || dying || dead || gone || (gripBy == GripBy.Pincer && !PincerUp) || (gripBy == GripBy.Claws && form != DeForm.Crawler)) { DropGrip(); return; }
+            if (!Alive(gripOn) || gripped != gripOn || dying || dead || gone || (gripBy == GripBy.Pincer && !PincerUp) || (gripBy == GripBy.Claws && form != DeForm.Perfect)) { DropGrip(); return; }
             gripStruggleT -= dt;
             if (gripStruggleT <= 0f)
             {
@@ -436,14 +436,14 @@ namespace FennoVio
             var to = goal - P3; to.y = 0f; float d = to.magnitude;
             if (!Airborne)
             {
-                float tr = form == DeForm.Crawler ? 80f : (form == DeForm.Aggregate ? 200f : 320f);
+                float tr = form == DeForm.Crawl ? 80f : (form == DeForm.Aggregate ? 200f : 320f);
                 if (face) TurnTo(goal, tr, dt);
                 // Full pace holds up to 10.5° off the goal for the crawler and 16.5° otherwise.
                 // Pace reaches zero at 80.5° and 126.5°.
-                float align = Mathf.Clamp01(1.15f - Vector3.Angle(Fwd, Flat(to)) / (form == DeForm.Crawler ? 70f : 110f));
+                float align = Mathf.Clamp01(1.15f - Vector3.Angle(Fwd, Flat(to)) / (form == DeForm.Crawl ? 70f : 110f));
                 // Pace eases off inside 2·S·Girth01 + 0.3 of the goal.
                 var wv = d > 0.05f ? Fwd * (Mathf.Min(speed, WalkSpeed) * align * Mathf.Clamp01(d / (2f * S * Girth01 + 0.3f))) : Vector3.zero;
-                vel = Vector3.MoveTowards(vel, wv, (form == DeForm.Crawler ? 7f : 20f) * S * dt);
+                vel = Vector3.MoveTowards(vel, wv, (form == DeForm.Crawl ? 7f : 20f) * S * dt);
             }
             else
             {

@@ -73,7 +73,7 @@ namespace FennoVio
                                 Vector3.up * UnityEngine.Random.Range(12f, 24f) + UnityEngine.Random.insideUnitSphere * 10f,
                                 Vfx.Dust(g), Pal.Ink, UnityEngine.Random.Range(growFromBud, 0.9f) * S, 0.2f, 2.4f, 16f, growFromBud);
                         KaijuWorld.Hit(g, sz * 1.4f, 90f, Vector3.down, Harm.Blunt, Blow.Crush);
-                        KaijuWorld.Scar(g, sz);
+                        KaijuWorld.Scar(g, sz, false);
                     }
                     // Unity's null check is false once the monster has been destroyed during the
                     // delay, so the hit on small units is skipped then.

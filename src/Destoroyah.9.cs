@@ -88,10 +88,10 @@ namespace FennoVio {
         void Footfall(Vector3 at, int s, float k) {
             // The body dips even for unseen footfalls. Only the dust and blast are skipped.
             offS.v += Vector3.down * (1.4f * S * (0.5f + walkK) * k * Girth01);
-            if (form == DeForm.Biped) weightSide = Side(s);
+            if (form == DeForm.Perfect) weightSide = Side(s);
             if (!Vfx.Seen(at, 8f * S * Girth01)) return;
             Fx3D.DustPuff(at + Vector3.up * 0.2f, 1.1f * S * k * Titans.Smoke * Girth01);
-            if (form == DeForm.Biped) {
+            if (form == DeForm.Perfect) {
                 // the biped's stomp blasts the ground under the foot
                 Fx.Blast(at, 2.6f * S, 6f);
                 // The stomp window is only renewed once the previous one has passed.
@@ -259,7 +259,7 @@ namespace FennoVio {
 
         Vector3 TailTipRest {
             get {
-                if (form == DeForm.Biped) return DpPincer;
+                if (form == DeForm.Perfect) return DpPincer;
                 if (form == DeForm.Flying) return DfPincer;
                 if (form == DeForm.Aggregate) return DaTailTip;
                 return DcTailTip;
@@ -307,7 +307,7 @@ namespace FennoVio {
             // targets.
             for (int i = 0; i < n; i++) tLen[i] = (tpTarget[i + 1] - tpTarget[i]).magnitude;
             // A flying biped trails the tail behind and a little below the body.
-            if (fly > 0.01f && form == DeForm.Biped && tailAimS.x < 0.5f) {
+            if (fly > 0.01f && form == DeForm.Perfect && tailAimS.x < 0.5f) {
                 Vector3 behind = -(bodyQ * Vector3.forward);
                 // Trail points back and down at about 20 degrees below the horizontal (atan of
                 // 0.34/0.94), before normalizing.
@@ -341,7 +341,7 @@ namespace FennoVio {
             // Each frame runs two substeps of half the frame time, capped at 0.04 s in total. A
             // long frame therefore advances the tail by at most 0.04 s.
             float dtT = Mathf.Min(dt, 0.04f) * 0.5f;
-            float tailS = (form == DeForm.Biped ? 0.7f : form == DeForm.Flying ? 0.35f : form == DeForm.Aggregate ? 0.25f : 0.1f) * S;
+            float tailS = (form == DeForm.Perfect ? 0.7f : form == DeForm.Flying ? 0.35f : form == DeForm.Aggregate ? 0.25f : 0.1f) * S;
             // Verlet velocity is the position difference over the last step. When the substep
             // length changes, the first substep rescales it by new/old (clamped 0.5..2), so a
             // frame-time change neither adds nor drains motion.
@@ -381,7 +381,7 @@ namespace FennoVio {
                         float vy = (tpPrev[i].y - tp[i].y) / Mathf.Max(0.0001f, dtT);
                         // Only a biped slams, with a fall faster than 9*S per second on the fourth
                         // point onward, and at most once per 0.25 s.
-                        if (form == DeForm.Biped && i >= 3 && vy > 9f * S && Time.time > tailThudAt) {
+                        if (form == DeForm.Perfect && i >= 3 && vy > 9f * S && Time.time > tailThudAt) {
                             // a fast-falling tail slams the ground
                             tailThudAt = Time.time + 0.25f;
                             var hit = new Vector3(tp[i].x, tGround[i], tp[i].z);
@@ -534,10 +534,8 @@ namespace FennoVio {
             Vector3 dir = Flat(foot - pos);
             // dir is fixed at the start, and the run ends 12*S past where the target stood.
             Vector3 end = foot + dir * (12f * S);
-            var run = Over(2f, (u, smooth) => {
-                Vector3 p = Vector3.Lerp(pos, end, smooth);
-                SetGround(p);
-            });
+            var rush = new RunThrough { self = this, end = end };
+            var run = Over(2f, rush.Walk);
             while (run.MoveNext()) yield return null;
         }
 

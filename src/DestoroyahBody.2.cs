@@ -127,7 +127,7 @@ internal partial class Destoroyah
     {
         // Grappling needs the Meltdown form, being on the ground, at least one claw up, working
         // legs and a free target.
-        if (t == null || t.unit == null || t.Dead || form != DeForm.Meltdown || aloft) return false;
+        if (t == null || t.unit == null || t.Dead || form != DeForm.Perfect || aloft) return false;
         if (!ClawUp(0) && !ClawUp(1)) return false;
         if (LegsCrippled || !Combat.Free(t)) return false;
         if (t.beast != null) return t.beast.Ready;

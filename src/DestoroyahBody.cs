@@ -487,11 +487,11 @@ namespace FennoVio
         // on anything small nearby.
         private void Crater(Vector3 g, float r)
         {
-            Fx.GroundCrack(g, Vector3.up, r * 1.4f, dark: true);
+            Fx.GroundCrack(g, Vector3.up, r * 1.4f);
             Fx3D.DustBlast(g, r * 0.9f * Titans.Smoke);
-            Fx.Blast(g, r * 2f);
+            Fx.Blast(g, r * 2f, 12f);
             KaijuWorld.Hit(g, r * 1.3f, 120f, Vector3.down, Harm.Blunt, Blow.Crush);
-            KaijuWorld.Scar(g, r);
+            KaijuWorld.Scar(g, r, false);
             for (int i = 0; i < 12; i++)
                 Chunks.Emit(ChunkKind.Rock, g + Vector3.up * 0.5f, Vector3.up * Random.Range(10f, DpGape) + Random.insideUnitSphere * 10f, Vfx.Dust(g), Pal.Ink, Random.Range(growFromBud, 1f) * S, 0.2f, 2.2f, 16f, growFromBud);
             Fx.Ring(g + Vector3.up * growFromBud, Fx.Rot(Vector3.up, Vector3.forward), r * 0.5f, r * 3f, 0.4f, Pal.A(Vfx.Dust(g), 0.6f), false, true);
@@ -502,16 +502,9 @@ namespace FennoVio
         // laughs now and then for the given seconds, then drops the roar.
         private IEnumerator Laugh(float seconds, Vector3 at)
         {
-            float next = 0f;
-            // The first laugh fires on the first step because next starts at 0. After that one
-            // comes every 0.4 to 0.75 s.
-            var run = Over(seconds, (q, dt) => {
-                next -= dt;
-                if (next > 0f)
-                    return;
-                next = Random.Range(0.4f, 0.75f);
-                LaughOne(at);
-            });
+            // The chatter starts on the first step because next starts at 0.
+            var laugh = new RoarStep { body = this, at = at };
+            var run = Over(seconds, laugh.Chatter);
             while (run.MoveNext())
                 yield return null;
             // This is reached only if the coroutine runs to its end. Stopping it early leaves
@@ -555,7 +548,7 @@ namespace FennoVio
                     Shove.Send(t, d, 3f * S);
                 }
                 else
-                    Flung.Send(t, d.normalized, 38f * S, 20f * S);
+                    Flung.Send(t, d.normalized, 38f * S, 20f * S, 1.4f);
                 Anime.Hit(p, KaijuOps.Girth(t), DePal.Crimson, DePal.Core);
                 Fx3D.Flash(p, DePal.Magenta, 40f * S, 6f, growFromBud);
                 // The impact effects play at the last foe struck, or at the fist when nobody was

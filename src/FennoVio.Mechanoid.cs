@@ -12,7 +12,8 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
 		lastThrow = Time.time;
 		Say("We'll hit 'em where it hurts!", 0);
 		var titan = IsTitan(t);
-		run = Over(0.35f, (dt, p) => { });
+		var whirl = new Cyclone { owner = this, t = t, titan = titan };
+		run = Over(0.35f, whirl.Gather);
 		while (run.MoveNext()) yield return null;
 		if (titan)
 		{
@@ -36,7 +37,7 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
 		}
 		if (carry.Count == 0)
 		{
-			run = Over(UltBefore, (dt, p) => { });
+			run = Over(UltBefore, whirl.LetGo);
 			while (run.MoveNext()) yield return null;
 			yield break;
 		}
@@ -44,9 +45,9 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
 		Fx.Blast(OnGround(pos), 9f * S, 6f);
 		crouch = 0f;
 		lean = 0f;
-		var l0 = handPos[0];
-		var l1 = handPos[1];
-		run = Over(1.25f, (dt, p) => { });
+		whirl.l0 = handPos[0];
+		whirl.l1 = handPos[1];
+		run = Over(1.25f, whirl.Whirl);
 		while (run.MoveNext()) yield return null;
 		var ang = Random.Range(0f, 360f);
 		for (var i = 0; i < carry.Count; i++)
@@ -66,11 +67,11 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
 		carry.Clear();
 		Fx.Ring(chest, Fx.Rot(Vector3.up, Vector3.forward), 2f * S, 14f * S, UltBefore, Pal.A(Color.white, 0.6f), true, true);
 		ScreenFx.Shake(0.9f, UltBefore);
-		run = Over(0.6f, (dt, p) => { });
+		run = Over(0.6f, whirl.Descend);
 		while (run.MoveNext()) yield return null;
 		air = 0f;
 		Thud(pos, 1.6f);
-		run = Over(0.35f, (dt, p) => { });
+		run = Over(0.35f, whirl.Settle);
 		while (run.MoveNext()) yield return null;
 	}
 
@@ -82,21 +83,23 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
 		// The next strike is gated before the wind-up, so it is blocked even if the stomp is cut
 		// short.
 		nextStrikeAt = Time.time + 1.5f * tempo;
-		run = Over(UltBefore * tempo, (dt, p) => { });
+		var stomp = new StompStep { owner = this, t = t, leg = leg, sg = sg };
+		run = Over(UltBefore * tempo, stomp.Raise);
 		while (run.MoveNext()) yield return null;
 		var g = Foot(t) - pos;
 		g.y = 0f;
 		// The stomp lands at most 4.2*S from the body horizontally, on the ground.
 		g = OnGround(pos + Vector3.ClampMagnitude(g, 4.2f * S));
-		var up0 = footPos[leg];
-		run = Over(0.1f * tempo, (dt, p) => { });
+		stomp.up0 = footPos[leg];
+		stomp.g = g;
+		run = Over(0.1f * tempo, stomp.Drop);
 		while (run.MoveNext()) yield return null;
 		Thud(g, 1.6f);
 		Smash(g, 3.2f * S, 300f, Vector3.up * 11f, true, t);
 		// Giants are caught by a wider footprint, 6*S instead of 3.2*S.
 		if (t.unit && !t.Dead && Hydra.Flat(Foot(t), g) < (t.Giant ? 6f : 3.2f) * S)
 			Hurt(t, 300f, IsTitan(t) ? Vector3.zero : Vector3.up * 10f);
-		run = Over(0.35f * tempo, (dt, p) => { });
+		run = Over(0.35f * tempo, stomp.Recover);
 		while (run.MoveNext()) yield return null;
 		legs[leg].set = false;
 		boosted = false;
@@ -146,45 +149,13 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
 		// The bonus scales with the parts committed: one part gives -0.09, two give 0 and three
 		// give +0.09.
 		var win = Wins(att, 0.09f * (q - 2));
-		var k = 0.5f;
-		var mis = 0f;
-		var fxT = 0f;
-		var fired = 0;
+		var hold = new DecoyScope { mech = this, win = win, m = m, a = a, g = g, k = 0.5f };
 		Fx.Ring(decoy, Fx.Rot(Vector3.up, Vector3.forward), S * 1.0f, S * 16f, 0.4f, Pal.A(Color.white, 0.7f), true, true);
 		ScreenFx.Hitstop(0.12f, 0.05f);
-		run = Over(1f, (dt, p) =>
-		{
-			// Animation speed decays faster as the clash goes on but never drops below 0.04.
-			k = Mathf.Max(0.04f, k - (0.12f + 0.55f * p) * dt);
-			GetComponent<Cine>().speed = k;
-			if ((fxT -= dt) <= 0f)
-			{
-				fxT = 0.033f;
-				var c = m && a ? Color.Lerp(beamCol, armCol, 0.5f) : m ? beamCol : a ? armCol : bladeCol;
-				if (m)
-				{
-					Fx3D.Beam(beamFrom, decoy, 0.5f * S, Pal.A(Color.white, 0.8f));
-					Fx3D.Beam(decoy, beamFrom, 0.5f * S, Pal.A(c, k));
-					Fx3D.Flash(decoy, c, 2.2f * S, 10f, 0.04f);
-				}
-				if (a) for (var i = 0; i < 2; i++) Fx3D.Beam(handPos[i], decoy, 0.78f * S, Pal.A(Color.white, k + 0.15f));
-				if (g)
-				{
-					for (var i = 0; i < 2; i++) Fx3D.Beam(muzzle[i], decoy, 0.42f * S, Pal.A(Color.white, 0.7f));
-					Fx3D.Flash((muzzle[0] + muzzle[1]) * 0.5f, Color.white, 3f * S, 12f, 0.04f);
-				}
-			}
-		});
+		run = Over(1f, hold.Hold);
 		while (run.MoveNext()) yield return null;
-		var k0 = k;
-		run = Over(0.18f, (dt, p) =>
-		{
-			var w = 1f - p;
-			// This eases speed back from 0.04 to k0 with a cubic ease-out, reaching k0 at p = 1.
-			GetComponent<Cine>().speed = Mathf.Lerp(0.04f, k0, 1f - w * w * w);
-			// The flash radius peaks mid-ramp: 8*S at the ends and 24*S at p = 0.5.
-			Fx3D.Flash(win ? decoy : chestFront, Color.white, (8f + 16f * (0.5f - Mathf.Abs(0.5f - p) * 2f)) * S, 12f, 0.02f);
-		});
+		hold.k0 = hold.k;
+		run = Over(0.18f, hold.Resolve);
 		while (run.MoveNext()) yield return null;
 		var c2 = win ? beamFrom : chestFront;
 		var away = Foot(att) - pos;
@@ -213,7 +184,7 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
 		{
 			Share(att, 0.18f);
 			Floor(att, away, 12f);
-			run = Over(0.5f, (dt, p) => Ground(decoy, S * 5f, 0.8f * S * (p - 0.4f) / 0.6f, p > 0.4f));
+			run = Over(0.5f, hold.Recover);
 			while (run.MoveNext()) yield return null;
 			clashing = false;
 			yield break;
@@ -233,10 +204,8 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
 		StormHold(g);
 		// If the target is gone, this aims 20*S straight ahead.
 		var at = t.unit ? Aim(t) : chest + fwd * (20f * S);
-		run = Over(0.6f, (dt, p) =>
-		{
-			decoy = Vector3.Lerp(chestFront, at, EaseOutCubic.Ease(p));
-		});
+		var storm = new StormScope { mech = this, t = t, at = at, m = m, a = a, g = g };
+		run = Over(0.6f, storm.WindUp);
 		while (run.MoveNext()) yield return null;
 		if (m || g)
 		{
@@ -244,15 +213,9 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
 			ScreenFx.Shake(0.8f + UltBefore * n, 0.4f);
 		}
 		if (g) Sfx.MechSound(MechCue.Cannon, (muzzle[0] + muzzle[1]) * 0.5f, 1f);
-		var tick = 0f;
-		var mis = 0f;
-		var fired = 0;
-		run = Over(1.2f, (dt, p) =>
-		{
-			Fx3D.Beam(beamFrom, decoy, S * 0.5f, Pal.A(Color.white, 0.8f));
-			Fx3D.Beam(decoy, beamFrom, S * 0.42f, Pal.A(beamCol, 0.9f));
-		});
+		run = Over(1.2f, storm.Fire);
 		while (run.MoveNext()) yield return null;
+		at = storm.at;
 		if (m) Sfx.MechSound(MechCue.BeamImpact, at, 1f);
 		Blast(at, 1.5f + 0.7f * n, MePal.Beam);
 		for (var i = 0; i < n; i++)
@@ -271,7 +234,7 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
 		Smash(at, (4f + 1.6f * n) * S, 110f * n, Vector3.up * 10f, true, null);
 		if (t.unit && !t.Dead && IsTitan(t) && (Aim(t) - at).magnitude < 7 * S) Share(t, 0.03f * n);
 		StormEnd();
-		run = Over(0.4f, (dt, p) => { });
+		run = Over(0.4f, storm.Recover);
 		while (run.MoveNext()) yield return null;
 		headBusy = false;
 	}
@@ -283,29 +246,15 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
 		if (!ArmOk(side)) side = 1 - side;
 		if (!ArmOk(side)) yield break;
 		var sg = side == 0 ? -1f : 1f;
-		run = Over(0.16f, (dt, p) =>
-		{
-			var c = boosted ? wonbrun.baked : wonbrun.toes * (4f * reach[0] * TWO_WING);
-			armW[side] = Mathf.Max(armW[side], 0.8f * p);
-			hands[side] = Vector3.Lerp(hands[side], chest + CH_FORWARD * (2f * S) + right * (sg * (2.4f * reach[0] * TWO_WING * (1f + (TakesTwo ? c : 0)))) + Vector3.up * CH_DOWN, 6f * dt);
-		});
+		var swipe = new SwipeStep { owner = this, t = t, side = side, sg = sg };
+		run = Over(0.16f, swipe.Cock);
 		while (run.MoveNext()) yield return null;
-		var last = handPos[side];
-		run = Over(0.12f, (dt, p) =>
-		{
-			var c = boosted ? wonbrun.baked : wonbrun.toes * (4f * reach[0] * TWO_WING);
-			armW[side] = 0.8f;
-			hands[side] = Vector3.Lerp(hands[side], chest + CH_FORWARD * (2f * S) + right * (-sg * (2f * reach[0] * TWO_WING * (1f + (TakesTwo ? c : 0)))) + Vector3.up * CH_DOWN, 16f * dt);
-			last = handPos[side];
-		});
+		swipe.last = handPos[side];
+		run = Over(0.12f, swipe.Rake);
 		while (run.MoveNext()) yield return null;
 		if (hit) Struck(Aim(t), fwd, 2f);
 		else Fx.Line(handPos[side] - right * (sg * 4f * S), handPos[side] + right * (sg * 2f * S), 1.5f * S, Pal.A(Color.white, 0.5f), 0.2f, true);
-		run = Over(0.12f, (dt, p) =>
-		{
-			armW[side] = 0.8f * (1f - p);
-			hands[side] = Vector3.Lerp(hands[side], chest + CH_FORWARD * (2f * S) + right * (sg * (6f * reach[1] * TWO_WING * (1f + (TakesTwo ? wonbrun.baked : 0)))) + Vector3.up * CH_DOWN, 10f * dt);
-		});
+		run = Over(0.12f, swipe.Recover);
 		while (run.MoveNext()) yield return null;
 	}
 }

@@ -7,6 +7,14 @@ namespace FennoVio
         // Leap: glide across in a flight pose, then touch down and skid.
         private sealed partial class zx
         {
+            public Gigan gld;
+            public Vector3 start;
+            public Vector3 end;
+            public Vector3 dir;
+            public float fly;
+            public int ghosts;
+            public float moved;
+
             internal void Flight(float q, float h)
             {
                 // Only x and z follow the path. Height stays with gld.pos.y.
@@ -682,7 +690,7 @@ namespace FennoVio
         private sealed partial class aai
         {
             public UnitRef t;
-            public Gigan self;
+            public Gigan gnw;
             public bool both;
             public float sg;
             public int kind;

@@ -5,7 +5,7 @@ namespace FennoVio
 {
     internal partial class Gigan : MonoBehaviour, IKaiju, IBeamEvader, IClashRole
     {
-        private sealed partial class VisorBeamRun
+        private sealed partial class aau
         {
             internal void Charge(float q, float h)
             {

@@ -461,6 +461,92 @@ namespace FennoVio
             ReleaseAll();
             EndMove();
         }
+        /// <summary>He rocks back and cackles at what he looks at, the pose fading in and out.</summary>
+        private IEnumerator Laugh(float seconds, Vector3 at)
+        {
+            calls.Play(KaijuCue.GiganGrunt, C, 1f, 0.9f);
+            headBusy = true;
+            for (IEnumerator e = Over(seconds, (q, h) =>
+            {
+                TurnTo(at, 120f, h);
+                float k = Fx.SS(0f, 0.15f, q) * (1f - Fx.SS(0.85f, 1f, q));
+                laughK = k;
+                lean = -8f * k;
+                headTilt = 12f * k;
+                headLook = at + Vector3.up * (2f * S);
+                visorK = Mathf.Max(visorK, 0.4f * k);
+                for (int i = 0; i < 2; i++)
+                {
+                    armAim[i] = Shoulder(i) + (right * (i == 0 ? -2.2f : 2.2f) - Vector3.up * 1.8f + fwd * 0.8f) * S;
+                    armW[i] = 0.6f * k;
+                    bladeRoll[i] = (i == 0 ? -1f : 1f) * 30f * k;
+                }
+            }); e.MoveNext();) yield return null;
+            laughK = 0f;
+        }
+
+        /// <summary>A roar at a point: the visor flares, the sails and arms spread.</summary>
+        private IEnumerator Roar(float seconds, Vector3 at)
+        {
+            calls.Play(KaijuCue.GiganRoar, C, 2f, 1f);
+            headBusy = true;
+            for (IEnumerator e = Over(seconds, (q, h) =>
+            {
+                TurnTo(at, 160f, h);
+                float k = Fx.SS(0f, 0.2f, q) * (1f - Fx.SS(0.85f, 1f, q));
+                roarK = k;
+                jawWant = 0.06f + k;
+                sailWant = k;
+                visorK = Mathf.Max(visorK, k);
+                lean = -10f * k;
+                headLook = at + Vector3.up * (6f * S * k);
+                for (int i = 0; i < 2; i++)
+                {
+                    armAim[i] = Shoulder(i) + (right * (i == 0 ? -3.6f : 3.6f) + Vector3.up * 1.2f) * S;
+                    armW[i] = k;
+                    bladeRoll[i] = (i == 0 ? -1f : 1f) * 50f * k;
+                }
+            }); e.MoveNext();) yield return null;
+            roarK = 0f;
+        }
+
+        /// <summary>Staggered: he reels 3*S along away, leaning back and to a random side.</summary>
+        private IEnumerator Reel(Vector3 away)
+        {
+            calls.Play(KaijuCue.GiganPain, C, 1.5f, 0.9f);
+            headBusy = true;
+            float side = UnityEngine.Random.value < 0.5f ? -1f : 1f;
+            spasmPitch -= 10f;
+            sagVel -= 1.2f * S;
+            float moved = 0f;
+            for (IEnumerator e = Over(1.2f, (q, h) =>
+            {
+                // Only the growth of the eased distance is added, so the total is 3*S at any
+                // frame rate.
+                float step = 3f * S * Fx.Out(q) - moved;
+                moved += step;
+                MoveBy(away * step, false);
+                float k = Mathf.Sin(q * Mathf.PI);
+                lean = -18f * k;
+                roll = side * 10f * k;
+                crouch = 0.3f * k;
+                jawWant = 0.06f + 0.3f * k;
+                headLook = C + away * (6f * S) + right * (side * 6f * S) + Vector3.up * (4f * S);
+                for (int i = 0; i < 2; i++)
+                {
+                    armAim[i] = Shoulder(i) + (right * (i == 0 ? -3f : 3f) + Vector3.up * 0.5f + away * 1.5f) * S;
+                    armW[i] = 0.6f * k;
+                }
+            }); e.MoveNext();) yield return null;
+        }
+
+        /// <summary>A step back from a giant to measure him again.</summary>
+        private IEnumerator Backstep(UnitRef t)
+        {
+            var b = new BackstepState { owner = this, t = t };
+            for (IEnumerator e = Over(Dur(0.45f), b.Retreat); e.MoveNext();) yield return null;
+        }
+
         private IEnumerator Wait(float seconds)
         {
             float t = 0f;

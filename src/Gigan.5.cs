@@ -198,15 +198,15 @@ internal partial class Gigan : MonoBehaviour, IKaiju, IBeamEvader, IClashRole
         }
         // blades or saw, whichever he's still using
         int side = WeaponOk(1) ? 1 : 0;
+        var ts = new TauntState { owner = this, t = t, look = look, kind = kind, side = side };
         e = Over(1.2f, (w, p) =>
         {
             // While weapon 1 works the current side is kept. When it fails the arm falls back to
             // 0, or to -1 if neither works, and nothing is posed.
             side = WeaponOk(1) ? side : (WeaponOk(0) ? 0 : -1);
             if (side < 0) return;
-            armAim[side] = KaijuPose.JointArm(JointNow(7), JointNow(8), JointNow(4), look, 48f, 1.3f);
-            // Max keeps any higher arm weight already set this frame.
-            armW[side] = Mathf.Max(armW[side], w);
+            ts.side = side;
+            ts.Taunt(w, p);
         });
         while (e.MoveNext()) yield return null;
         headTilt = 0f;

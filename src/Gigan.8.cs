@@ -118,7 +118,7 @@ namespace FennoVio
                 float rout = Mathf.Min(frac, Mathf.Max(0f, room - 0.05f));
                 if (rout > 0f)
                 {
-                    Ultimate.Wound(this, u, t, rout, 0f, Vector3.zero);
+                    Ultimate.Wound(this, u, t, rout, 0f, Vector3.zero, false);
                     ultDealt[t.id] = Dealt(t) + rout;
                 }
                 BodyFlex rb = BodyFlex.On(t, 1.4f);
@@ -178,7 +178,7 @@ namespace FennoVio
                     float rout = Mathf.Min(0.02f * (0.1f / 0.1f), Mathf.Max(0f, room - 0.05f));
                     if (rout > 0f)
                     {
-                        Ultimate.Wound(this, u, t, rout, 0f, Vector3.zero);
+                        Ultimate.Wound(this, u, t, rout, 0f, Vector3.zero, false);
                         ultDealt[t.id] = Dealt(t) + rout;
                     }
                     BodyFlex rb = BodyFlex.On(t, 0.8f);
@@ -195,21 +195,9 @@ namespace FennoVio
         {
             Vector3 p0 = Root;
             Vector3 dir = fwd;
-            yield return Over(dur, delegate (float q, float h)
-            {
-                if (!ultAir)
-                {
-                    // The sideways drift fades to zero as q reaches 1. dT is floored at 0.001 so
-                    // the division is safe.
-                    Vector3 v = Vector3.Cross(Vector3.up, dir) * (2.6f * S * (1f - q));
-                    float want = v.magnitude / Mathf.Max(0.001f, dT);
-                    speed = Mathf.MoveTowards(speed, want, (40f * S + 80f * S * (1f - q)) * Time.deltaTime);
-                    pos = GroundSnapped(p0 + dir * (speed * q) + v * dT);
-                }
-                // Facing starts turning from the travel direction only after q passes 0.1.
-                facing = Vector3.Lerp(dir, LookFrom(Root), Mathf.SmoothStep(0.1f, 1f, q));
-                PlantFeet(); Stride();
-            });
+            // He comes down out of the run in a short hop and slide, turning onto who he looks at.
+            var land = new Landing { owner = this, p0 = p0, dir = dir, look = look };
+            yield return Over(dur, land.Settle);
         }
 
         private void Launch(Vector3 at, Vector3 dir)
@@ -427,7 +415,7 @@ namespace FennoVio
                 float lt = Mathf.Sin(q * Mathf.PI);
                 Vector3 ta = Vector3.Lerp(Root, look, 0.6f) + Vector3.up * (9f * S * lt);
                 for (int i = 0; i < 2; i++)
-                    armAim[i] = Vector3.Lerp(Point(i) + (right * (i == 0 ? -5f : 5f) + Vector3.up * 6f) * S, ta, 0.9f * lt);
+                    armAim[i] = Vector3.Lerp(Shoulder(i) + (right * (i == 0 ? -5f : 5f) + Vector3.up * 6f) * S, ta, 0.9f * lt);
             });
         }
 
@@ -594,7 +582,7 @@ namespace FennoVio
                 Vector3 v = (lat * (i % 2 == 0 ? 1f : -1f) + out_ * UnityEngine.Random.Range(-0.3f, 0.3f) +
                     Vector3.up * UnityEngine.Random.Range(-0.4f, 0.4f)).normalized;
                 Particles.Emit(true, front, v * UnityEngine.Random.Range(20f, 40f) * S, Color.white, foe.col,
-                    UnityEngine.Random.Range(1.5f, 3f) * S, 0.3f * S, UnityEngine.Random.Range(0.3f, 0.5f), 0f, 2f);
+                    UnityEngine.Random.Range(1.5f, 3f) * S, 0.3f * S, UnityEngine.Random.Range(0.3f, 0.5f), 0f, 2f, 1f);
             }
             ScreenFx.Hitstop(0.2f, 0.05f);
             yield return Phase(u);
@@ -616,12 +604,13 @@ namespace FennoVio
             Fx3D.Sparks(C, back + Vector3.up, 20, 18f, Color.white, GiPal.CrimsonHot, 0.05f);
             ScreenFx.Hitstop(0.15f, 0.05f);
             calls.Play(KaijuCue.GiganPain, C, 0.1f, 1f);
+            float speed = 0f;
             yield return Over(0.45f, delegate (float q, float h)
             {
                 Vector3 v = Vector3.Cross(Vector3.up, back) * (2.8f * S * (1f - q));
-                speed = Mathf.MoveTowards(speed, v.magnitude / Mathf.Max(1e-4f, dT), 55f * S * Time.deltaTime);
-                pos = GroundSnapped(p0 + back * (speed * q) + v * dT);
-                PlantFeet(); Stride();
+                speed = Mathf.MoveTowards(speed, v.magnitude / Mathf.Max(1e-4f, h), 55f * S * Time.deltaTime);
+                pos = OnGround(p0 + back * (speed * q) + v * h);
+                ResetFeet();
             });
             roll = 0f;
             // Turns off the eye trail that ClashTick turned on.

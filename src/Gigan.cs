@@ -131,6 +131,107 @@ namespace FennoVio
         bool skyHeld;
         float skyAt;
 
+        // ---- the damage hook finds him by the host's health instance id ----
+        public static readonly Dictionary<int, Gigan> ByHealth = new Dictionary<int, Gigan>();
+
+        float S = 1f;
+        readonly List<UnitRef> foes = new List<UnitRef>(64);
+        readonly List<UnitRef> scratch = new List<UnitRef>(64);
+        readonly List<UnitRef> struck = new List<UnitRef>(32);
+        readonly KaijuTerrain terrain = new KaijuTerrain();
+        readonly KaijuNav nav = new KaijuNav(1.6f, 8f);
+        readonly Sfx.Calls calls = new Sfx.Calls();
+        float circleDir = 1f, lastTD = -1f;
+        Vector3 headDir = Vector3.forward;
+        Quaternion bodyQ = Quaternion.identity;
+        float headPitchMin = -45f;
+        float cineRoar = -1f;
+        float lastHurtAt = -100f, lastStagger = -100f, lastWeave = -100f, lastCounter = -100f;
+        float lastTeleport = -100f, lastTeleportStrike = -100f, lastDash = -100f, lastCable = -100f;
+        float lastSpin = -100f, lastCombo = -100f, lastGrapple = -100f, lastSweep = -100f, lastStomp = -100f;
+        float lastSkyDuel = -100f, lastSwap = -100f, sawSince = -100f;
+        float lastBeamOn = -100f, beamWarnAt = -100f;
+        int hitPart = 1;
+        float hitPartAt = -100f;
+
+        // ---- bones: BoneName order, each parent before its children ----
+        static readonly string[] BoneName = { "Pelvis", "Chest", "Neck", "Head", "Jaw", "SailL", "SailM", "SailR",
+            "ArmL", "ForearmL", "ArmR", "ForearmR", "ThighL", "ShinL", "FootL", "ThighR", "ShinR", "FootR",
+            "Tail0", "Tail1", "Tail2", "Tail3", "Tail4", "Tail5", "Tail6", "Tail7", "Tail8" };
+        static readonly int[] Parent = { -1, 0, 1, 2, 3, 1, 1, 1, 1, 8, 1, 10, 0, 12, 13, 0, 15, 16,
+            0, 18, 19, 20, 21, 22, 23, 24, 25 };
+        readonly Transform[] boneT = new Transform[BoneN], sawT = new Transform[BoneN];
+        readonly Vector3[] restHead = new Vector3[BoneN], restOff = new Vector3[BoneN], restAxis = new Vector3[BoneN];
+        readonly Quaternion[] restRot = new Quaternion[BoneN];
+        readonly Quaternion[] local = new Quaternion[BoneN], world = new Quaternion[BoneN];
+        readonly Vector3[] joint = new Vector3[BoneN];
+        readonly float[] stretch = new float[BoneN], boneK = new float[BoneN];
+        // Rest-space offsets from their bones: visor and head centre on the head, the mouth on
+        // the jaw, the buzz saw's front on the chest; and the arms' strike-ready place in his
+        // heading frame, from the shoulder.
+        static readonly Vector3 GiVisorOff = new Vector3(0f, 0.3f, 0.9f);
+        static readonly Vector3 GiHeadOff = new Vector3(0f, 0.2f, 0.4f);
+        static readonly Vector3 GiMouthOff = new Vector3(0f, -0.3f, 1.1f);
+        static readonly Vector3 GiSawFront = new Vector3(0f, 1.4f, 1.9f);
+        static readonly Vector3 GiReady = new Vector3(0.9f, -2.4f, 1.8f);
+        internal static readonly Color CinemaColor = new Color(0.55f, 0.05f, 0.10f);
+
+        // ---- arms, legs and tail ----
+        readonly Vector3[] armAim = new Vector3[2], footAim = new Vector3[2];
+        readonly float[] armW = new float[2], armSnap = new float[2], bladeRoll = new float[2], footW = new float[2];
+        readonly OrSpring[] armWS = new OrSpring[2], bladeRollS = new OrSpring[2], footWS = new OrSpring[2];
+        readonly OrSpring3[] armS = new OrSpring3[2];
+        readonly bool[] armSet = new bool[2];
+        readonly Limb[] feet = { new Limb(), new Limb() };
+        readonly Quaternion[] footPoint = { Quaternion.identity, Quaternion.identity };
+        readonly Vector3[] tailP = new Vector3[10], tailPrev = new Vector3[10], tailFk = new Vector3[10], tailGrip = new Vector3[10];
+        readonly Quaternion[] tailFkRot = new Quaternion[9];
+        readonly float[] tailGround = new float[10];
+        readonly List<UnitRef> tailHits = new List<UnitRef>(16);
+
+        // ---- weapons, cables, parts ----
+        readonly Ribbon[] trail = new Ribbon[2];
+        readonly Cable[] cables = { new Cable(), new Cable() };
+        readonly Vector3[] sawTipRest = new Vector3[2], bladeTipRest = new Vector3[2];
+        readonly List<Loop> loops = new List<Loop>();
+        readonly List<Frag> swapOld = new List<Frag>(), swapNew = new List<Frag>();
+        // Part shares of max health: visor, head, tail tip, left blade, right blade, buzz saw.
+        static readonly float[] PartShare = { 0.05f, 0.18f, 0.12f, 0.10f, 0.10f, 0.08f };
+        // The metal parts take 70% (the head is flesh under its plates).
+        static readonly bool[] Mechanical = { true, false, false, true, true, true };
+        readonly float[] partHp = new float[PartN], partMax = new float[PartN];
+        readonly bool[] partGone = new bool[PartN];
+        readonly float[] sawHp = new float[2];
+        readonly bool[] sawGone = new bool[2], bladeGone = new bool[2];
+        // Crack sets by key: parts 0..5, then the two saw halves.
+        readonly CrackSet[] cracks = new CrackSet[8];
+        readonly List<StumpFx> stumps = new List<StumpFx>();
+        readonly List<Transform> debris = new List<Transform>();
+        readonly List<LineRenderer> headCables = new List<LineRenderer>();
+        Quaternion headCapRot = Quaternion.identity;
+        float headLostAt = -100f;
+
+        // ---- holds, the ultimate's tallies ----
+        readonly List<UnitRef> reeled = new List<UnitRef>(8);
+        readonly List<Vector3> reelAt = new List<Vector3>(8);
+        readonly List<UnitRef> ultStruck = new List<UnitRef>(64);
+        readonly Dictionary<int, float> ultDealt = new Dictionary<int, float>();
+        readonly List<Vector3> eyeTrail = new List<Vector3>(64);
+        readonly List<float> eyeTrailT = new List<float>(64);
+        float ultK;
+        readonly Rigidbody[] boxRb = new Rigidbody[BoxN];
+        readonly SphereCollider[] boxCol = new SphereCollider[BoxN];
+        // Time since the last blade slash, and the ultimate's clash segment clock.
+        float slashT, clT;
+
+        /// <summary>A foot: where it stands, where a step goes from and to, and how it is timed.</summary>
+        private sealed class Limb
+        {
+            public Vector3 cur, from, to;
+            public bool set;
+            public float stepT = -1f, still, dur = 0.5f, yawOff;
+        }
+
         public void Init(UnitRef unit)
         {
             u = unit;

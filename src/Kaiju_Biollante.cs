@@ -15,14 +15,12 @@ namespace FennoVio
             // Aborts unless the target is alive and Muster returns at least 3; nothing has been
             // grabbed yet, so no release is needed.
             if (!Alive(t) || Muster(false, 0f, 4) < 3) { yield break; }
-            float girth = KaijuOps.Girth(t);
-            Vector3 line = Flat(Foot(t) - pos);
+            // Every step of the carousel runs from one shared state; the charge in is its own.
+            var cl = new wh { fqt = this, t = t, girth = KaijuOps.Girth(t), line = Flat(Foot(t) - pos) };
+            var charge = new Charge { kaiju = this, t = t, line = cl.line };
             KaijuMusic.Moment(u, false);
             calls.Play(KaijuCue.BioRoar, C, 1f, 1f);
-            IEnumerator run = Over(0.9f, delegate(float k, float e)
-            {
-                if (e > 0.25f) { StayClear(0.6f * S, 0.08f); }
-            });
+            IEnumerator run = Over(0.9f, charge.Approach);
             while (run.MoveNext())
             {
                 // Leaving here is clean because the target has not been taken until the
@@ -30,23 +28,24 @@ namespace FennoVio
                 if (!Alive(t)) { yield break; }
                 yield return null;
             }
-            Vector3[] from = new Vector3[crew.Count];
-            for (int i = 0; i < crew.Count; i = i + 1) { from[i] = crew[i].headAt; }
-            run = Over(0.3f, delegate(float k, float e)
-            {
-                if (k < 0.8f) { StayClear(0.9f * S, 0.09f); }
-            });
+            // The charge turned the line toward the prey as it closed in.
+            cl.line = charge.line;
+            cl.from = new Vector3[crew.Count];
+            for (int i = 0; i < crew.Count; i = i + 1) { cl.from[i] = crew[i].headAt; }
+            run = Over(0.3f, cl.Reach);
             while (run.MoveNext()) { yield return null; }
             if (!Alive(t) || !Restrain(t)) { yield break; }
             // Take can fail; held records whether it succeeded, so every later exit calls
             // KaijuOps.Let only when something was taken.
-            bool held = KaijuOps.Take(t);
-            Vector3 anchor = Aim(t);
+            bool held = cl.held = KaijuOps.Take(t);
+            Vector3 anchor = cl.anchor = Aim(t);
+            Vector3 line = cl.line;
+            float girth = cl.girth;
             for (int i = 0; i < crew.Count; i++) { if (!crew[i].severed) { Fx3D.Sparks(crew[i].headAt, Vector3.up, 5, 8f, BiPal.Tooth, BiPal.Crimson, 0.05f); crew[i].flash = 1f; } }
             ScreenFx.Hitstop(0.1f, 0.05f); ScreenFx.Shake(1.4f, 0.4f);
             calls.Play(KaijuCue.Smack, anchor, 0.1f, 1f); KaijuOps.Cry(t, anchor, 0.9f);
             ForceShare(t, 0.02f);
-            run = Over(0.6f, delegate(float k, float e) { });
+            run = Over(0.6f, cl.Squeeze);
             while (run.MoveNext())
             {
                 // Breaks rather than exits so the check after the loop can release the target and
@@ -55,16 +54,10 @@ namespace FennoVio
                 yield return null;
             }
             if (!Alive(t)) { if (held) { KaijuOps.Let(t, Vector3.zero, false); } LetGo(); yield break; }
-            // The outcome is fixed here, before the 2.4 s struggle; ForceShare then ramps from 0
-            // to 0.07 whichever side wins.
-            bool win = Wins(t);
-            float crack = 0.3f;
-            run = Over(2.4f, delegate(float k, float e)
-            {
-                if (k < 0.08f) { StayClear(0.9f * S, 0.09f); }
-                if (!Alive(t)) { return; }
-                ForceShare(t, k * 0.07f);
-            });
+            // The outcome is fixed here, before the 2.4 s struggle, which plays it out.
+            bool win = cl.win = Wins(t);
+            cl.crack = 0.3f;
+            run = Over(2.4f, cl.Struggle);
             while (run.MoveNext())
             {
                 if (!Alive(t)) { break; }
@@ -74,7 +67,7 @@ namespace FennoVio
             if (!win)
             {
                 Vector3 at = Aim(t);
-                run = Over(0.3f, delegate(float k, float e) { });
+                run = Over(0.3f, cl.Lift);
                 while (run.MoveNext()) { yield return null; }
                 // Both RipOne calls share this one copy of crew, so whatever the first call does
                 // to the list carries into the second.
@@ -92,51 +85,39 @@ namespace FennoVio
                 Suffer(0.15f, at, t);
                 Jolt(-line, 1.4f);
                 calls.Play(KaijuCue.BioPain, C, 0.1f, 1f);
-                run = Over(1.6f, delegate(float k, float e) { });
+                run = Over(1.6f, cl.Roar);
                 while (run.MoveNext()) { yield return null; }
                 yield break;
             }
             // Take is tried once more; if it still fails, the target is floored and shoved along
             // line instead of spun.
-            if (!held) { held = KaijuOps.Take(t); }
+            if (!held) { held = cl.held = KaijuOps.Take(t); }
             if (!held) {
                 ForceShare(t, 0.13f);
                 KaijuOps.Floor(t, line, 20f);
                 ShoveAway(t, line, 30f * S, 0.7f);
                 yield break;
             }
-            float radius;
             // Example: BiGirth 20, S 1, girth 5 gives a radius of 20 + 5 + 10 = 35.
-            radius = BiGirth * S + girth + 10f * S;
-            float ang0;
+            cl.radius = BiGirth * S + girth + 10f * S;
             // Atan2(x, z) gives the yaw in degrees measured from +Z, the same convention as
             // Quaternion.Euler(0, ang, 0) * Vector3.forward, so ring(ang0, …) lies along line.
             // Example: line (1,0,0) gives 90.
-            ang0 = Mathf.Atan2(line.x, line.z) * Mathf.Rad2Deg;
-            Func<float, float, Vector3> ring;
-            ring = delegate(float ang, float lean)
-            {
-                return pos + Quaternion.Euler(0f, ang, 0f) * Vector3.forward * radius;
-            };
-            Vector3 start;
-            start = Aim(t);
+            float ang0 = cl.ang0 = Mathf.Atan2(line.x, line.z) * Mathf.Rad2Deg;
+            // The ring point at an angle and a height, and the vines closing on a point.
+            Func<float, float, Vector3> ring = cl.ring = cl.RingPoint;
+            cl.vinesOn = cl.WrapVines;
+            cl.start = Aim(t);
             calls.Play(KaijuCue.BioRoar, C, 0.1f, 1f);
-            run = Over(0.85f, delegate(float k, float e)
-            {
-                if (e > 0.35f) { StayClear(0.8f * S, 0.09f); }
-            });
+            run = Over(0.85f, cl.Raise);
             while (run.MoveNext())
             {
                 if (!Alive(t)) { break; }
                 yield return null;
             }
             if (!Alive(t)) { KaijuOps.Let(t, Vector3.zero, true); LetGo(); yield break; }
-            Vector3 top;
-            top = Aim(t);
-            run = Over(0.2f, delegate(float k, float e)
-            {
-                if (k > 0.25f) { StayClear(0.8f * S, 0.09f); }
-            });
+            cl.top = Aim(t);
+            run = Over(0.2f, cl.Slam);
             while (run.MoveNext()) { yield return null; }
             Vector3 hit;
             hit = OnGround(ring(ang0, 0f));
@@ -146,11 +127,9 @@ namespace FennoVio
             ScreenFx.Shake(1.8f, 0.45f); ScreenFx.Hitstop(0.14f, 0.05f); calls.Play(KaijuCue.Stomp, hit, 0.1f, 1f); KaijuOps.Cry(t, hit, 1f);
             ForceShare(t, 0.03f);
             calls.Play(KaijuCue.BioRoar, C, 0.1f, 1f);
-            float hitT;
-            hitT = 0f;
-            float dealt;
-            dealt = 0f;
-            run = Over(2.8f, delegate(float k, float e) { });
+            cl.hitT = 0f;
+            cl.dealt = 0f;
+            run = Over(2.8f, cl.Spin);
             while (run.MoveNext())
             {
                 if (!Alive(t)) { break; }
@@ -177,12 +156,10 @@ namespace FennoVio
             // FlingEnd after the flight runs only if f.held is still true then.
             f.held = true;
             leapFlung.Add(f);
+            cl.f = f;
             squashVel = squashVel - 1.2f;
             ScreenFx.Shake(1f, 0.25f);
-            run = Over(1.45f, delegate(float k, float e)
-            {
-                ForceShare(t, k * 0.12f);
-            });
+            run = Over(1.45f, cl.Toss);
             while (run.MoveNext()) { yield return null; }
             if (f.held) { FlingEnd(f); }
             // The entry is removed after every flight, whether or not FlingEnd ran.
@@ -196,7 +173,7 @@ namespace FennoVio
             KaijuOps.Cry(t, land, 1f);
             ForceShare(t, 0.05f);
             calls.Play(KaijuCue.BioRoar, C, 0.1f, 1f);
-            run = Over(1.1f, delegate(float k, float e) { });
+            run = Over(1.1f, cl.Bellow);
             while (run.MoveNext()) { yield return null; }
             yield break;
         }

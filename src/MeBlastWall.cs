@@ -47,8 +47,8 @@ namespace FennoVio
                 float spin = 2.0f;
                 float r2 = radius * (1f - 0.15f * k), thick = 1.5f + 0.3f * k;
                 Color tint = k == 0 ? Color.white : (k == 1 ? MePal.Rage : BePal.Dust);
-                Fx.Ring(at, ring_rot, spin, r2, thick, Pal.A(tint, 0.6f),
-                    useIco: k < 2, prismPuffs: k == 0);       // white band = the cloud body
+                // The white and red bands glow additive; the dust sheet is drawn opaque.
+                Fx.Ring(at, ring_rot, spin, r2, thick, Pal.A(tint, 0.6f), k < 2);       // white band = the cloud body
             }
         }
 

@@ -65,7 +65,7 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
         IEnumerator push = Over(0.5f, delegate (float a, float k)
         {
             // The lift factor grows from 1.6 to 3.8 as the Remap term goes from 0 to 1.
-            HurlClimb(a, back, 1.6f + 2.2f * Remap(k, 0f, 0.08f, 0f, 1f));
+            HurlClimb(a, back, 1.6f + 2.2f * Remap(a, 0f, 0.08f, 0f, 1f));
         });
         // The push is stepped by hand, one step per frame, so ClashLose ends only when the push
         // has run its 0.5 s.
@@ -179,7 +179,7 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
         }
         // The first matching kind wins. A unit with none falls through to a generic skid.
         if (t.hydra != null) { t.hydra.Knock(away); return; }
-        if (t.beast != null) { t.beast.Knock(away, speed); return; }
+        if (t.beast != null) { t.beast.Knock(away, speed, 2.5f); return; }
         if (t.levi != null) { t.levi.Knock(away); return; }
         if (t.phoenix != null) { t.phoenix.Knock(away); return; }
         if (t.orga != null) { t.orga.Knock(away); return; }
@@ -261,7 +261,7 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
             t.hydra.DirectHeads(handsAt, hands ? 0.8f : 0.2f, false);
             return;
         }
-        if (t.beast != null) t.beast.DirectPose(face, hands, handsAt, crouchK);
+        if (t.beast != null) t.beast.DirectPose(face, hands, handsAt, crouchK, 0f);
     }
     // moves a unit by the given delta, each kind by its own means
     private void BidMove(UnitRef t, Vector3 delta)

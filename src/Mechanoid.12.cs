@@ -7,6 +7,12 @@ namespace FennoVio
         /// <summary>Throwing what it carries in its mouth: wind up to one side, whip across, settle.</summary>
         private sealed partial class kj
         {
+            // The throw's own state: its owner, the side it winds up to, and the way the mouthful
+            // is thrown.
+            internal Mechanoid dnz;
+            internal float sd;
+            internal Vector3 throwDir;
+
             internal void WindUp(float q, float h)
             {
                 dnz.quad = 1f - q;
@@ -368,7 +374,7 @@ namespace FennoVio
         }
 
         /// <summary>Swipe with the free arm: cock across the body, then rake through the target.</summary>
-        private sealed class Swipe
+        private sealed class SwipeStep
         {
             public Mechanoid owner;
             public UnitRef t;
@@ -657,6 +663,9 @@ namespace FennoVio
             public Vector3 grip;
             public int arm;
             public Vector3 c0;
+
+            /// <summary>The owner, as the spin's recovery and its inner scopes call it.</summary>
+            internal Mechanoid dre => owner;
 
             internal void Stand(float q, float h)
             {

@@ -7,7 +7,7 @@ namespace FennoVio
     internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRole
     {
         // eight wires hooked into the target, swung round the body and, when held, set down at the landing point
-        private sealed partial class WireSweep
+        private sealed partial class lg
         {
             internal void Sweep(float q, float h)
             {
@@ -101,7 +101,7 @@ namespace FennoVio
         private sealed class WireBackstep
         {
             public float moved;
-            public WireSweep sweep;
+            public lg sweep;
 
             internal void StepBack(float q, float h)
             {
@@ -152,7 +152,7 @@ namespace FennoVio
         }
 
         // a punch or a blade swing with one arm
-        private sealed class ArmStrike
+        private sealed class ArmStrikeStep
         {
             public Mechanoid owner;
             public UnitRef t;
@@ -273,7 +273,7 @@ namespace FennoVio
         /// <summary>
         /// Lifts a foot forward and drives it down onto g.
         /// </summary>
-        private sealed class Stomp
+        private sealed class StompStep
         {
             public Mechanoid owner;
             public UnitRef t;

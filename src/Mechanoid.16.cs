@@ -19,37 +19,18 @@ namespace FennoVio
             float sg = (side == 0 ? -1f : 1f) * Savage;
             float tm = Tempo; nextStrikeAt = Time.time + (0.8f + 0.5f * power) * tm; // Haste gaps
             bool blade = bladesOn && bladeOut[side] > .5f;
+            var strike = new ArmStrikeStep { owner = this, t = t, sg = sg, side = side, punch = punch, blade = blade, power = power };
             // WIND-UP — glows hot, draws back
-            yield return Over(0.24f * tm, (p, dt) => {
-                seg[side].localScale = Vector3.one * (1f + 0.6f * p);
-                eyeM[side].color = Pal.A(Color.white, (eyeCol.a * 2.5f + .1f) * p);
-            });
+            yield return Over(0.24f * tm, strike.WindUp);
             if (power > 1.2f) Fx.Star(handPos[side], 1.6f * S, eyeCol, 0.12f);
             // Seeded with the start tip so the first frame's hit test sweeps from where the arm
             // actually began.
-            Vector3 last = BladeTip(side)  ; bool hit = false; float swing = 0.13f * tm;
+            strike.last = BladeTip(side); strike.hit = false; strike.swing = 0.13f * tm;
             // SLAM
-            yield return Over(swing, (p, dt) =>
-            {
-                if (t.Dead) return;
-                Vector3 cur = BladeTip(side);
-                // The hit flag keeps damage to the first contact, however many frames the tip
-                // overlaps the target.
-                if (t.Struck(cur, 1.5f * S * power, last) && !hit)
-                {
-                    hit = true;
-                    t.Hurt(u, DmgVs(t, 85f * power, 35f * power), blade ? DmgKind.Blade : DmgKind.Normal, last + Vector3.up * (1.2f * S), u); t.RageOnHit(u);
-                    if (blade) ScreenFx.Hitstop(0.04f, 0.05f);
-                    if (!t.Giant) t.Slow(0.5f, 0.8f);
-                    Rest(t, true);
-                }
-                // Each frame tests only the stretch swept since the previous frame.
-                last = cur;
-            });
+            yield return Over(strike.swing, strike.Strike);
             sagVel -= 1.2f * S;   // the arm swings down
             jet = 0f;
-            // Undoes the wind-up swell, 1.6 back to 1.
-            yield return Over(UltBefore * tm, (p, dt) => seg[side].localScale = Vector3.one * (1.6f - 0.6f * p));
+            yield return Over(UltBefore * tm, strike.Recover);
             boosted = false;
         }
 
@@ -62,7 +43,7 @@ namespace FennoVio
             Vector3 at = mark != null ? Aim(mark) : SmallKnot(Foot(t), 14f * S);
             if (mark != null && mark.hydra != null) mark.hydra.RayWarning();
             Titans.Warn(mark, u, mouthPos);
-            yield return LightSpines(0.13f, () => at); // eyes first
+            yield return LightSpines(0.13f, new TargetPoint { mark = mark, at = at }.Get); // eyes first
             // Re-aims after the charge-up only while the titan still has a unit; otherwise the
             // earlier point stands.
             if (mark != null && mark.unit != null) at = Aim(mark);
@@ -74,7 +55,8 @@ namespace FennoVio
         {
             lastBCharge = Time.time;
             bool gt = IsTitan(t);
-            yield return Over(UltBefore, (p, dt) => { });
+            var pounce = new Pounce { owner = this, t = t };
+            yield return Over(UltBefore, pounce.Crouch);
             yield return QuadRush(t, (t.Giant ? 13f : 10f) * S, 2.6f, 28f * S);
             // The target can die or lose its unit during the rush, and Foot(t) is needed next.
             if (t.unit == null || t.Dead) yield break;
@@ -101,22 +83,14 @@ namespace FennoVio
             // the white flash is the warning to move - the same beat as the lightning
             Vector3 start = pos, land = hitAt - (hitAt - pos).normalized * ((t.Giant ? 5f : 2.5f) * S);
             land.y = pos.y;
-            yield return Over(0.45f, (p, dt) => {
-                pos = Vector3.Lerp(start, land, p);
-                seg[arm].localScale = Vector3.one * (1f + 0.6f * p);
-                eyeM[arm].color = Pal.A(Color.white, (eyeCol.a * 2.5f + .1f) * p);
-                Pose();
-            });
-            Vector3 high = handPos[arm];
+            pounce.arm = arm; pounce.sg = sg; pounce.start = start; pounce.land = land; pounce.hitAt = hitAt;
+            yield return Over(0.45f, pounce.Leap);
+            pounce.high = handPos[arm];
             // Only a caught titan is re-sampled here; otherwise the hand lands where the target
             // stood before the leap.
             hitAt = gt && win ? OnGround(Foot(t)) + Vector3.up * (1.5f * S) : OnGround(hitAt);
-            yield return Over(0.1f, (p, dt) =>
-            {
-                handPos[arm] = Vector3.Lerp(high, hitAt, p);
-                seg[arm].localScale = Vector3.one * (1.6f - 0.6f * p);
-                Pose();
-            });
+            pounce.hitAt = hitAt;
+            yield return Over(0.1f, pounce.Slam);
             // SMASH — an earthquake, not a swing.
             Vector3 g = OnGround(hitAt);
             // Falls back to fwd when the hand is straight over pos, so a zero vector is never
@@ -129,18 +103,12 @@ namespace FennoVio
                 ClawQuake(g, dir, 1.1f);
                 bool held = Seize(t);
                 if (!held) Floor(t, dir, 2f);
-                float crater = 4f * S, ct = 0; // a HELD titan is being dragged through it every frame
-                yield return Over(GrowTime, (p, dt) => {
-                    ct += Time.deltaTime;
-                    // Re-quakes every 0.05 s under the held titan's feet, pointing back toward the
-                    // impact point.
-                    if (ct > 0.05f && held) { ct = 0; ClawQuake(OnGround(Foot(t)), -Flat(Aim(t) - g), 1.1f); }
-                    seg[arm].localScale = Vector3.one * (1f + 0.35f * p);
-                    Pose();
-                });
+                // A HELD titan is dragged through the growing crater every frame.
+                pounce.held = held; pounce.g = g; pounce.ct = 0f; pounce.crater = 4f * S;
+                yield return Over(GrowTime, pounce.Pin);
                 Sfx.MechSound(MechCue.BerserkRoar, mouthPos, 1f);
-                yield return Over(0.35f, (p, dt) => eyeM[arm].color = Pal.A(Color.white, (eyeCol.a * 2.5f + .1f) * p));
-                yield return Over(0.12f, (p, dt) => crater = Mathf.Lerp(4f * S, 16f * S, p));
+                yield return Over(0.35f, pounce.Roar);
+                yield return Over(0.12f, pounce.Lift);
                 // 16 * 22.5 = 360, so the bolts ring the impact with up to 8 degrees of jitter
                 // each.
                 for (int i = 0; i < 16; i++)   // sixteen lightning BOLTS that fork as they run - the ground cracks where each ends
@@ -166,21 +134,14 @@ namespace FennoVio
                 Share(t, 0.16f);
                 Smash(g, 16f * S, 320f, Vector3.up * 14f, true, t);
                 // THROWN - so it lands MOVING
-                yield return Over(0.2f, (p, dt) => {
-                    // An unheld titan keeps the arm at 1.35 here.
-                    if (held) seg[arm].localScale = Vector3.one * (1f + 0.35f * (1f - p));
-                    Pose();
-                });  // a SLAM lowers the limb, so the throw READS as a slam
-                yield return Over(0.1f, (p, dt) => {
-                    seg[arm].localScale = Vector3.one * (1.35f + 0.3f * p);
-                    Pose();
-                });
+                yield return Over(0.2f, pounce.Drop);
+                yield return Over(0.1f, pounce.Reach);
                 Struck(Aim(t), dir, 2f);
                 // A held titan leaves with dir * 18 as velocity; a loose one is floored along dir
                 // instead.
                 if (held) Drop(t, dir * 18f, true); else Floor(t, dir, 18f);
                 Share(t, .03f);
-                yield return Over(0.5f, (p, dt) => seg[arm].localScale = Vector3.one * (1.6f - 0.6f * p));
+                yield return Over(0.5f, pounce.ReachRecover);
             }
             else if (gt)
             {
@@ -196,7 +157,7 @@ namespace FennoVio
                 // anything smaller than a titan just takes the quake
                 ClawQuake(g, dir, 1f);
                 Smash(g, 14f * S, 420f * Savage, Vector3.up * 16f + dir * 6f, true, null);
-                yield return Over(0.5f, (p, dt) => seg[arm].localScale = Vector3.one * (1.6f - 0.6f * p));
+                yield return Over(0.5f, pounce.SlamRecover);
                 headBusy = false;
                 yield break;
             }
@@ -208,21 +169,22 @@ namespace FennoVio
         // The arm did NOT stop at the floor: it came down THROUGH it.
         IEnumerator BerserkMiss(UnitRef t, Vector3 dir, int arm)
         {
-            Vector3 away; float moved = 0f;
-            yield return Over(0.65f, (p, dt) => { });
+            var retreat = new Retreat { owner = this, t = t, dir = dir, arm = arm };
+            yield return Over(0.65f, retreat.Scramble);
             yield return QuadRush(t, (t.Giant ? 9f : 6f) * S, 1.6f, 24f * S);
             if (t.unit == null || t.Dead) yield break;
-            yield return Over(0.25f, (p, dt) => { });
-            away = Foot(t) - pos;
+            yield return Over(0.25f, retreat.Rise);
+            Vector3 away = Foot(t) - pos;
             away.y = 0f; away = away.sqrMagnitude > 1e-4f ? away.normalized : fwd;
+            retreat.away = away;
             Leap(t, away * (4f * S), UltBefore);
             yield return Swipe(t, 0, false);
             MoveBy(away * (2f * S), false); yield return Swipe(t, 1, true); Share(t, 0.02f);
             Shove(t, away, 8f * S, 0.5f, false, true);
-            yield return Over(0.25f, (p, dt) => { });
+            yield return Over(0.25f, retreat.BackOff);
             yield return Swipe(t, 0, true); Share(t, 0.03f);
             Hurl(t, away, 12f * S);
-            yield return Over(0.4f, (p, dt) => { });
+            yield return Over(0.4f, retreat.Settle);
             headBusy = false;
         }
     }

@@ -72,28 +72,9 @@ namespace FennoVio
             bool win = Wins(t, 0f);
             Vector3 c = Foot(t);
             Vector3 sideV = Vector3.Cross(Vector3.up, dir);
-            // Air at contact. It rises to a peak of 1 at k=0.5 and returns to a0 at k=1, so with
-            // a0=0.2 the peak is 1.0 and the end is 0.2.
-            float a0 = air;
-            yield return Over(UltBefore, (k, _) =>
-            {
-                Vector3 off = Foot(t) - c; off.y = 0f;
-                // A free win slides forward, then back. Otherwise the body slides sideways, on the
-                // side the target drifted to, and reverses after k=0.45. The whole push fades by
-                // (1-k).
-                Rush((win && !held
-                          ? dir * (1.6f - 2.3f * k) + off * (-2.0f * k)
-                          : sideV * (off.sqrMagnitude > 1e-4f
-                                         ? Mathf.Sign(Vector3.Dot(
-                                               Vector3.Cross(off.normalized, sideV), Vector3.up)) * 3.2f
-                                         : 3.2f) * (1f - 2f * Fx.SS(0.45f, 1f, k))
-                          + Vector3.up * (7f + 0.1f * maxHealth * k)) * (1f - k), 40f);
-                lean = -24f * (1f - k);
-                air = Mathf.Max(0f, a0 + (1f - a0) * 4f * k * (1f - k));
-                quad = TackleHold * (1f - 0.45f * k);
-                // The fall angle is gone by the first quarter of the window.
-                down = FallAngle * (1f - Mathf.Clamp01(k / 0.25f));
-            });
+            // The dive starts from the air at contact and comes down onto the target.
+            var tackle = new Tackle { owner = this, t = t, a0 = air, held = held, win = win, c = c, sideV = sideV, dir = dir };
+            yield return Over(UltBefore, tackle.Dive);
             air = 0f;
             // A held target rides along, so c stays at contact. A floored one has moved, so its
             // new foot is taken.
@@ -102,20 +83,14 @@ namespace FennoVio
             SlamFx(OnGround(c), dir);
             ScreenFx.Hitstop(0.14f, 0.05f);
 
-            Vector3 heading = dir; float ploughed = 0f; float furrow = 0f;
+            tackle.c = c;
+            tackle.heading = dir; tackle.ploughed = 0f; tackle.furrow = 0f;
             headBusy = true;
-            yield return Over(0.6f, (k, dt) =>
-            {
-                quad = Mathf.Lerp(0f, 0.3f, k);
-                air = 0f;
-                TurnTo(Aim(t), 200f, dt);
-            });
-            float press = 0f, beat = 0f, lastSign = 1f;
-            yield return Over(2.4f, (k, dt) =>
-            {
-                float amp = 1f - 3f * (1f - 2f * Fx.SS(0f, 0.5f, k));
-                spasmHead = heading * (-amp * Mathf.PI * Mathf.Abs(amp) * Mathf.Min(10f, maxHealth * 0.25f) * S);
-            });
+            yield return Over(0.6f, tackle.Plough);
+            tackle.press = 0f; tackle.beat = 0f; tackle.lastSign = 1f;
+            yield return Over(2.4f, tackle.Wrestle);
+            c = tackle.c;
+            Vector3 heading = tackle.heading;
             spasmHead = Vector3.zero; headReach = 0f;
 
             if (win)
@@ -126,20 +101,7 @@ namespace FennoVio
                 Fx.GroundCrack(OnGround(c), Vector3.up, 6f * S, false, false, false);
                 ScreenFx.Hitstop(0.1f, 0.05f);
                 Sfx.MechSound(MechCue.BerserkRoar, mouthPos, 1f);
-                yield return Over(0.35f, (k, dt) =>
-                {
-                    headBusy = true;
-                    headLook = Aim(t);
-                    mouthOpen = 1f - k;
-                    for (int i = 0; i < 2; i++)
-                    {
-                        armAim[i] = chest + (fwd * 4f + right * ((i == 0 ? -2f : 2f) * S * (1f - k))
-                                            + Vector3.up * (4f + 2f * maxHealth * 0.75f * S * k)) * S;
-                        armW[i] = k;
-                    }
-                    quad = (1f - k) * 0.4f;
-                    TurnTo(Aim(t), 200f, dt);
-                });
+                yield return Over(0.35f, tackle.Rise);
             }
 
             // Posture is reset before branching so both the flurry and the knock-back start
@@ -158,38 +120,17 @@ namespace FennoVio
             // thrown back off the target
             if (held) Drop(t, Vector3.zero, false);
             Struck(chest, -toFoe, 2.5f);
-            Vector3 from = pos;
             // Thrown back 17*S straight away from the target.
-            Vector3 to = pos - toFoe * (17f * S);
-            yield return Over(0.75f, (k, dt) =>
-            {
-                MoveBy(Vector3.Lerp(from, to, k) - pos, false);
-                // The arc peaks at S at k=0.5 and is back on the ground at k=1.
-                air = 4f * S * k * (1f - k);
-            });
+            var exit = new TackleExit { tackle = tackle, from = pos, to = pos - toFoe * (17f * S) };
+            yield return Over(0.75f, exit.Vault);
             flip = 0f; air = 0f;
             Thud(pos, 1.5f);
-            float moved = 0f;
-            yield return Over(0.7f, (k, dt) =>
-            {
-                quad = k * 0.4f;
-                TurnTo(Aim(t), 200f, dt);
-            });
+            yield return Over(0.7f, exit.Skid);
             // Losing the tackle costs 0.06 share.
             LoseShare(0.06f);
             Sfx.MechSound(MechCue.BerserkRoar, mouthPos, 1f);
-            yield return Over(1.3f, (k, dt) =>
-            {
-                headBusy = true;
-                headLook = Aim(t);
-                mouthOpen = 1f - k;
-                TurnTo(Aim(t), 200f, dt);
-            });
-            yield return Over(UltBefore, (k, dt) =>
-            {
-                quad = 0.4f * (1f - k);
-                TurnTo(Aim(t), 200f, dt);
-            });
+            yield return Over(1.3f, tackle.Roar);
+            yield return Over(UltBefore, tackle.Recover);
             headBusy = false;
         }
 
@@ -203,12 +144,12 @@ namespace FennoVio
             headBusy = true;
             yield return Over(0.2f * Tempo, (k, dt) =>
             {
-                float e = Ease.OutCubic(k);
+                float e = Easing.OutCubic(k);
                 air = Mathf.Max(air, 0.35f * S * e);
                 quad = Mathf.Max(quad, 0.55f * e);
                 Vector3 gap = Aim(t) - mouthPos;
                 // Drops the part of the gap along up so the turn stays in the body's plane.
-                gap -= up * Vector3.Dot(gap, up);
+                gap -= Vector3.up * Vector3.Dot(gap, Vector3.up);
                 // A near-zero gap would normalize to nothing, so the turn is skipped.
                 if (gap.sqrMagnitude > 1e-4f)
                     TurnTo(pos + (gap + fwd * 3.5f * S).normalized * 10f, BiteTurn, dt);
@@ -258,12 +199,11 @@ namespace FennoVio
                 // The recovery runs whether or not anything was caught.
                 yield return Over(0.25f * Tempo, (k, dt) =>
                 {
-                    down = -0.1f * (1f - ease(k));
+                    down = -0.1f * (1f - Easing.OutCubic(k));
                     quad = Mathf.Lerp(0.25f, 0.4f, k);
                     air = Mathf.Lerp(air, 0.35f * S, k);
                     TurnTo(Aim(t), BiteTurn, dt);
                     MouthTo(Aim(t), 2.4f * (1f - k), (1.6f + 0.8f * k) * (1f - k));
-                    headReach = Mathf.Max(headReach, pos.magnitude / S);
                 });
                 mouthOpen = 0f;
             }
@@ -305,43 +245,15 @@ namespace FennoVio
             // Built once and reused by later clashes.
             if (blastBeam == null) blastBeam = new BeBeam(root, Pal.A(MePal.Crimson, 0.6f),
                 Pal.A(MePal.Rage, 0.85f), new Color(1f, 0.85f, 0.8f)) { style = BeamStyle.Crimson };
+            // The clash point holds at prime through the push, then runs out to its end.
             const float prime = 0.5f;
-            // k holds at prime through the wind-up, so tracer alpha stays 0.25+0.7*0.5 = 0.6. It
-            // ramps to 1 afterwards.
-            float k = prime, fxT = 0;
+            var clash = new BeamClash { owner = this, att = att, win = win, k = prime, fxT = 0f };
             Fx.Ring(decoy, Fx.Rot(Vector3.up, Vector3.forward), 1f * S, 18f * S, 0.4f,
                 Pal.A(Color.white, 0.7f), true, true);
             ScreenFx.Hitstop(0.12f, 0.05f);
-            yield return Over(1.1f, (q, dt) =>
-            {
-                decoy = Vector3.Lerp(mouthPos, beamFrom, 0.5f);
-                TurnTo(beamFrom, 140f, dt);
-                headLook = beamFrom;
-                headBusy = true;
-                mouthOpen = 0.15f;
-                // Throttled to one tracer pair per 0.04 of progress, about 25 pairs over the
-                // wind-up.
-                if (q > fxT + 0.04f)
-                {
-                    fxT = q;
-                    Fx3D.Tracer(mouthPos - right * (0.04f * S), decoy, Pal.A(MePal.Spine, 0.25f + 0.7f * k), 0.14f, 0.06f * S);
-                    Fx3D.Tracer(mouthPos + right * (0.04f * S), decoy, Pal.A(MePal.Spine, 0.25f + 0.7f * k), 0.14f, 0.06f * S);
-                }
-                for (int i = 0; i < 2; i++)
-                {
-                    armAim[i] = Vector3.Lerp(
-                        chest + (fwd * (10.5f + maxHealth * 0.75f * 1.5f)
-                               + right * ((i == 0 ? -0.32f : 0.32f) * S + 0.32f * q * S)
-                               + Vector3.up * S) * S,
-                        mouthPos + fwd * 3.5f * S
-                                 + right * ((i == 0 ? -0.32f : 0.32f) * S + 0.32f * q * S) * 1.1f
-                                 + fwd * (0.32f * q * S),
-                        q);
-                    armW[i] = 1f;
-                }
-            });
-            float k0 = k;
-            yield return Over(0.18f, (u, _) => k = k0 + (1f - k0) * u);
+            yield return Over(1.1f, clash.Push);
+            clash.k0 = clash.k;
+            yield return Over(0.18f, clash.Resolve);
             blastBeam.Off();
             SpinesOff();
             // A winner fires from the beam point, a loser from the chest front.
@@ -366,7 +278,7 @@ namespace FennoVio
                 // A win takes 0.18 share, mirrored by the 0.18 lost below.
                 Share(att, 0.18f);
                 Floor(att, dirR, 12f);
-                yield return Over(0.5f, (u, _) => down = -Mathf.Lerp(0f, FallAngle, u));
+                yield return Over(0.5f, clash.Settle);
                 // Cleared only after the fall pose has played.
                 clashing = false;
                 yield break;

@@ -15,7 +15,9 @@ namespace FennoVio
                 int _i = i;
                 Fx.Star(this.visor + this.right * ((_i == 0 ? -0.5f : 0.5f) * this.S), 2.4f * this.S, MePal.RageHot, 0.16f);
             }
-            w = Over(0.45f, delegate { });
+            // The mouth charges while it tracks the mark, then fires.
+            var charge = new MouthCharge { owner = this, mark = mark, at = at };
+            w = Over(0.45f, charge.Charge);
             while (w.MoveNext()) yield return null;
             Vector3 m0 = this.mouthPos;
             // Only a target whose dodge check succeeds from the current mouth position takes the
@@ -125,7 +127,7 @@ namespace FennoVio
             this.blastBeam.Off();
             SpinesOff();
             for (int i = 0; i < 5; i++) Fx3D.Puff(this.mouthPos + UnityEngine.Random.insideUnitSphere * (0.5f * S), this.headDir * 3f + Vector3.up * 2f, 0.6f * S, 2.4f * S, UnityEngine.Random.Range(0.8f, GrowTime), new Color(0.6f, 0.4f, 0.38f, 0.6f), new Color(UltBefore, 0.25f, 0.25f, 0), false);
-            w = Over(0.6f, delegate { });
+            w = Over(0.6f, charge.Release);
             while (w.MoveNext()) yield return null;
             this.headBusy = false;
             this.headReach = 0f;
@@ -142,69 +144,47 @@ namespace FennoVio
             Sfx.MechSound(MechCue.Feint, this.chest, 1f);
             // Arm 0 swings on the left side (-1), any other arm on the right.
             float sg = arm == 0 ? -1f : 1f;
-            int bid = Bid(t);
-            w = Over(0.26f, delegate { this.guns[arm] = Mathf.SmoothStep(0.10f, -0.28f * bid, this.wf); });
+            var kick = new OrbitKick { owner = this, t = t, sg = sg, arm = arm, leg = leg, bid = Bid(t) };
+            w = Over(0.26f, kick.WindUp);
             while (w.MoveNext()) yield return null;
-            w = Over(0.1f, delegate
-            {
-                this.guns[arm] = Mathf.Lerp(-0.28f * bid, -0.06f * bid, this.wf);
-                Vector3 fp = this.footPos[leg], root = OnGround(this.pos + right * (sg * 0.8f * this.S)) + Vector3.up * (2f * this.S);
-                // Sine of wf times pi lifts the foot to a 2.4*S peak halfway through and back to
-                // zero at the end.
-                float raise = Mathf.Sin(this.wf * Mathf.PI) * 2.4f * this.S;
-                this.walkPos[leg] = Vector3.Lerp(fp, root, 0.3f) + Vector3.up * raise;
-                this.legs[leg].Reach(this.walkPos[leg], 0.08f);
-                this.legs[leg].lift = 1f;
-                // The leg stays held until the final release, so ordinary stepping cannot move it
-                // mid-feint.
-                this.legs[leg].@set = true;
-                this.footTarget[leg] = root + right * (sg * 1.2f * this.S);
-            });
+            w = Over(0.1f, kick.Reach);
             while (w.MoveNext()) yield return null;
             Fx.Star(this.visor, 2.2f * this.S, this.eyeCol, 0.16f);
             Ghost(0.5f, Pal.A(Color.white, 0.5f));
             Vector3 c0 = Foot(t);
             Vector3 off = this.pos - c0;
             off.y = 0f;
-            float r0 = Mathf.Max(5f * this.S, off.magnitude);
-            float a0 = Mathf.Atan2(off.x, off.z) * Mathf.Rad2Deg;
-            float ghostT = 0f;
+            kick.c0 = c0;
+            kick.r0 = Mathf.Max(5f * this.S, off.magnitude);
+            kick.a0 = Mathf.Atan2(off.x, off.z) * Mathf.Rad2Deg;
+            kick.ghostT = 0f;
             this.glide = true;
-            w = Over(0.28f, delegate
-            {
-                this.guns[arm] = Mathf.Lerp(-0.06f * bid, 0.10f, this.wf);
-                Vector3 root = this.OnGround(this.pos + right * (sg * 0.8f * this.S)) + Vector3.up * (2f * this.S);
-                Vector3 fw = root + right * (sg * 1.2f * this.S) + fwd * (1f * this.S);
-                this.walkPos[leg] = Vector3.Lerp(fw, root, this.wf);
-                this.legs[leg].Reach(this.walkPos[leg], 0.08f);
-                this.legs[leg].lift = 0f;
-                this.footTarget[leg] = fw;
-            });
+            w = Over(0.28f, kick.Circle);
             while (w.MoveNext()) yield return null;
             this.glide = false;
             this.roll = 0f;
-            bool win = Reachable(t) && Wins(t, 0f);
-            bool hit = false;
-            bool met = false;
-            float y0 = this.yaw;
-            Vector3 last = this.footPos[leg];
+            kick.win = Reachable(t) && Wins(t, 0f);
+            kick.hit = false;
+            kick.met = false;
+            kick.y0 = this.yaw;
+            kick.last = this.footPos[leg];
             Vector3 dir = Foot(t) - this.pos;
             dir.y = 0f;
-            dir = dir.sqrMagnitude > 0.0001f ? dir.normalized : this.fwd;
-            w = Over(UltBefore, delegate { });
+            kick.dir = dir.sqrMagnitude > 0.0001f ? dir.normalized : this.fwd;
+            w = Over(UltBefore, kick.Kick);
             while (w.MoveNext()) yield return null;
             // The yaw saved before the kick is restored so the feint leaves the facing unchanged.
-            this.yaw = y0;
+            this.yaw = kick.y0;
             this.jet = 0f;
-            if (met)
+            if (kick.met)
             {
+                // A lost exchange skids the planted foot back along the push.
                 this.glide = true;
-                float moved = 0f;
-                w = Over(0.6f, delegate { });
+                w = Over(0.6f, new ma { dxm = kick }.Skid);
                 while (w.MoveNext()) yield return null;
                 this.glide = false;
             }
-            w = Over(0.35f, delegate { });
+            w = Over(0.35f, kick.Recover);
             while (w.MoveNext()) yield return null;
             legs[leg].@set = false;
         }
@@ -229,7 +209,7 @@ namespace FennoVio
                     // go out at a steady 0.16-second rate, about six in all.
                     mis -= 0.16f;
                     fired++;
-                    this.FireMore(MechMore.Missile, Aim(t), null, false);
+                    Fire(Hatch(fired % 2), Vector3.up * 1.2f + UnityEngine.Random.insideUnitSphere * 0.5f, Aim(t), t, 20f);
                 }
             });
             while (w.MoveNext()) yield return null;
@@ -277,18 +257,14 @@ namespace FennoVio
             this.bigMove = true;
             GunsOff();
             BladesIn();
-            float moved = 0f;
             // A caller that already has the body down skips the fall and its push.
             if (already) this.down = 1f;
             else
             {
                 w = Over(0.55f, delegate
                 {
-                    this.down = Mathf.MoveTowards(this.down, 1f, Time.deltaTime / Fx.T(0.55f, 1f));
-                    float sy = (1f - this.down) * this.roll;
+                    this.down = Mathf.MoveTowards(this.down, 1f, Time.deltaTime / 0.55f);
                     MoveBy(away * ((0.55f + 1f) * this.S * Time.deltaTime), false);
-                    planted = this.OnGround(this.pos);
-                    this.sag = moved - this.pos.y - (2f + (1f - Mathf.Cos(sy * 1.2f)) * 5f) * this.S - Terrain.GroundHeight(this.pos);
                 });
                 while (w.MoveNext()) yield return null;
             }
@@ -303,16 +279,14 @@ namespace FennoVio
             w = Over(lie, delegate
             {
                 MoveBy(away * (1.1f * this.S * Time.deltaTime), true);
-                planted = this.OnGround(this.pos);
                 // While lying, sag eases back to zero at 10*S per second.
                 this.sag = Mathf.MoveTowards(this.sag, 0f, 10f * this.S * Time.deltaTime);
             });
             while (w.MoveNext()) yield return null;
             w = Over(0.9f, delegate
             {
-                this.down = Mathf.MoveTowards(this.down, 0f, Time.deltaTime / Fx.T(0.9f, 1f));
+                this.down = Mathf.MoveTowards(this.down, 0f, Time.deltaTime / 0.9f);
                 MoveBy(away * (0.4f * this.S * Time.deltaTime), true);
-                planted = this.OnGround(this.pos);
             });
             while (w.MoveNext()) yield return null;
             this.jet = 0f;

@@ -18,21 +18,10 @@ namespace FennoVio {
             freezeUses++;
             BladesIn();
             headBusy = true;
-            IEnumerator run = Over(0.45f, (k, ik) => {
-                itsoOut = Mathf.MoveTowards(itsoOut, 1f, k * 3f);
-                flameT = Mathf.MoveTowards(flameT, 1f, k * 2f);
-                radA = Mathf.MoveTowards(radA, 1.5f, k);
-                mouthOpen = Mathf.MoveTowards(mouthOpen, 0.8f, k * 2f);
-                jaw = Mathf.MoveTowards(jaw, -18f, k * 70f);
-            });
+            var frost = new FrostScope { mech = this, t = t, fxT = 0f, ring = 0f };
+            IEnumerator run = Over(0.45f, frost.Open);
             while (run.MoveNext()) yield return null;
-            var fxT = 0f;
-            var ring = 0f;
-            run = Over(1.25f, (k, ik) => {
-                flameT = Mathf.MoveTowards(flameT, 0f, ik * 1.5f);
-                itsoOut = Mathf.MoveTowards(itsoOut, 0f, ik * 0.8f);
-                mouthOpen = 0.8f;
-            });
+            run = Over(1.25f, frost.Charge);
             while (run.MoveNext()) yield return null;
             // Direction and origin are captured once after the wind-up, so the blast does not
             // track later turning.
@@ -55,18 +44,12 @@ namespace FennoVio {
             }
             ScreenFx.Shake(2f, 0.6f);
             StartCoroutine(FrostWave(mo, dir));
-            run = Over(0.25f, (k, ik) => {
-                flameT = Mathf.MoveTowards(flameT, 0f, ik);
-                radA = Mathf.MoveTowards(radA, 0f, ik * 0.6f);
-                itsoOut = Mathf.MoveTowards(itsoOut, 0f, ik * 0.8f);
-            });
+            frost.dir = dir;
+            run = Over(0.25f, frost.Recoil);
             while (run.MoveNext()) yield return null;
             run = Wait(0.35f);
             while (run.MoveNext()) yield return null;
-            run = Over(0.6f, (k, ik) => {
-                mouthOpen = Mathf.MoveTowards(mouthOpen, 0f, ik);
-                jaw = Mathf.MoveTowards(jaw, 0f, ik * 8f);
-            });
+            run = Over(0.6f, frost.Close);
             while (run.MoveNext()) yield return null;
             headBusy = false;
         }
@@ -126,14 +109,12 @@ namespace FennoVio {
                 yield break;
             }
             var throwSide = UnityEngine.Random.value < 0.5f ? -1f : 1f;
-            run = Over(0.4f, (k, ik) => {
-                headLift = Body.Sm(0f, 1.1f, k);
-                headYaw = Mathf.MoveTowards(headYaw, 68f * throwSide, ik * 300f);
-            });
-            while (run.MoveNext()) yield return null;
             // Sideways plus 0.4 forward normalizes to about 22 degrees forward of the side.
-            var throwDir = (right * throwSide + fwd * 0.4f).normalized;
-            run = Over(0.12f, (k, ik) => { headLift = 1.1f; mouthOpen = Mathf.MoveTowards(mouthOpen, 0.3f, ik * 8f); });
+            var fling = new kj { dnz = this, sd = throwSide, throwDir = (right * throwSide + fwd * 0.4f).normalized };
+            run = Over(0.4f, fling.WindUp);
+            while (run.MoveNext()) yield return null;
+            var throwDir = fling.throwDir;
+            run = Over(0.12f, fling.Fling);
             while (run.MoveNext()) yield return null;
             // The carry list is copied before Clear because the copy is handed to every
             // HyFall.Throw call below.
@@ -148,10 +129,7 @@ namespace FennoVio {
                 HyFall.Throw(this, f, 220f + 0.25f * f.MaxHealth, taken, 2f);
             }
             ScreenFx.Shake(0.8f, 0.2f);
-            run = Over(0.4f, (k, ik) => {
-                headLift = Mathf.MoveTowards(headLift, 0f, ik * 4.4f);
-                headYaw = Mathf.MoveTowards(headYaw, 0f, ik * 170f);
-            });
+            run = Over(0.4f, fling.Recover);
             while (run.MoveNext()) yield return null;
             headBusy = false;
         }
@@ -190,24 +168,14 @@ namespace FennoVio {
             var ends = new Vector3[8];
             var offs = new Vector3[8];
             var radAt = new float[8];
-            var yaws = new float[8];
             for (var i = 0; i < n; i++)
                 offs[i] = titan ? UnityEngine.Random.insideUnitSphere * (UltBefore * Hydra.SizeOf(t)) : Vector3.zero;
-            IEnumerator run = Over(UltBefore, (k, ik) => {
-                mouthOpen = Mathf.MoveTowards(mouthOpen, 0.3f, ik * 5f);
-                for (var i = 0; i < n; i++) {
-                    var d = (marks[i].Center - Foot(t));
-                    d.y = 0f;
-                    var len = Mathf.Min(8f * S, d.magnitude * 0.25f);
-                    var ip = offs[i];
-                    // A wire flies from its muzzle, raised by len, to the target. For example, a
-                    // target 20 S from the aim foot gives len = min(8 S, 5 S) = 5 S.
-                    ends[i] = Vector3.Lerp(Muzzle(ks[i]) + new Vector3(0f, len, 0f), marks[i].Center + ip, k);
-                }
-            });
+            var harvest = new HarvestScope { mech = this, t = t, marks = marks, titan = titan, offs = offs, ends = ends, ks = ks, n = n };
+            // The arms reach out, and the wires fly from their slots to the marks.
+            IEnumerator run = Over(UltBefore, harvest.Reach);
             while (run.MoveNext()) yield return null;
             Sfx.MechSound(MechCue.CableLaunch, WireFrom(ks[0]), 1f);
-            run = Over(0.16f, (k, ik) => mouthOpen = Mathf.MoveTowards(mouthOpen, 1f, ik * 10f));
+            run = Over(0.16f, harvest.Cast);
             while (run.MoveNext()) yield return null;
             for (var i = 0; i < n; i++) {
                 // Every wire that fired is locked for 10 s.
@@ -228,20 +196,16 @@ namespace FennoVio {
                 var dim = marks[i].Center - pos;
                 dim.y = 0f;
                 radAt[i] = Mathf.Max(6f * S, dim.magnitude);
-                yaws[i] = Mathf.Atan2(dim.x, dim.z) * Mathf.Rad2Deg;
                 Hurt(marks[i], 40f, Vector3.zero);
             }
             var start = new Vector3[n];
             for (var i = 0; i < n; i++) start[i] = carryAt[i];
-            run = Over(0.24f, (k, ik) => {
-                mouthOpen = Mathf.MoveTowards(mouthOpen, 0.25f, ik * 4f);
-                for (var i = 0; i < n; i++) carryAt[i] = Vector3.Lerp(start[i], start[i] + Vector3.up * 3f * S, k);
-            });
+            harvest.start = start;
+            run = Over(0.24f, harvest.Reel);
             while (run.MoveNext()) yield return null;
             sagVel -= 2f * S;
             Fx3D.DustBlast(OnGround(pos), 2.2f * S);
             var throwSide = UnityEngine.Random.value < 0.5f ? -1f : 1f;
-            var y0 = yaw;
             var lift = new float[n];
             for (var i = 0; i < n; i++) {
                 var d = carryAt[i] - pos;
@@ -249,22 +213,10 @@ namespace FennoVio {
                 lift[i] = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
                 radAt[i] = Mathf.Max(5f * S, d.magnitude);
             }
-            run = Over(0.7f, (k, ik) => {
-                mouthOpen = Mathf.MoveTowards(mouthOpen, 0.2f, ik * 4f);
-                yaw = Mathf.DeltaAngle(yaw, y0 + throwSide * 130f * k);
-                var vel = 9.5f * S * 3.6f * throwSide * (1f + k);
-                for (var i = 0; i < n; i++) {
-                    var off = carryAt[i] - pos;
-                    off.y = 0f;
-                    // The 3 S floor on the radius keeps the angular step bounded for foes held
-                    // close to the body.
-                    var a = (lift[i] + vel / Mathf.Max(3f * S, off.magnitude) * Mathf.Rad2Deg * 0.6f) * Mathf.Deg2Rad;
-                    carryAt[i] = pos + new Vector3(Mathf.Sin(a), 0f, Mathf.Cos(a)) * off.magnitude;
-                }
-            });
+            harvest.y0 = yaw; harvest.sd = throwSide; harvest.lift = lift; harvest.rad = radAt;
+            run = Over(0.7f, harvest.Swing);
             while (run.MoveNext()) yield return null;
             var downAt = new Vector3[n];
-            var hitAt = new bool[n];
             for (var i = 0; i < n; i++) {
                 var d = carryAt[i] - pos;
                 d.y = 0f;
@@ -273,32 +225,16 @@ namespace FennoVio {
                 downAt[i] = OnGround(pos + (d.sqrMagnitude > 1e-4f ? d.normalized : fwd) * Mathf.Max(6f * S, d.magnitude));
                 start[i] = carryAt[i];
             }
-            var stopped = false;
+            harvest.downAt = downAt; harvest.hitDone = new bool[n]; harvest.stopped = false;
             // The slam lengthens by 0.025 s per target, so 8 targets take 0.36 s.
-            run = Over(0.16f + 0.025f * n, (k, ik) => {
-                Body.smVel = Mathf.MoveTowards(Body.smVel, 0f, ik * 30f * S);
-                for (var i = 0; i < n; i++) {
-                    carryAt[i] = Vector3.Lerp(start[i], downAt[i], k);
-                    var f = marks[i];
-                    if (hitAt[i] || f.unit == null || f.Dead || !f.grounded) continue;
-                    var th = Vector3.Dot(carryAt[i] - downAt[i], fwd);
-                    // The !stopped test lets only the first grounded target that passes 1.5 S
-                    // behind its landing point along fwd take the Rim hit; every later target in
-                    // the same slam is skipped.
-                    if (th <= -1.5f * S && !stopped) {
-                        hitAt[i] = true;
-                        Rim(f, 320f, -1f, true);
-                        if (!stopped) { stopped = true; ram = Mathf.Min(ram, 6e-4f); }
-                    }
-                }
-            });
+            run = Over(0.16f + 0.025f * n, harvest.Slam);
             while (run.MoveNext()) yield return null;
             carry.Clear();
             weave = 0f;
             sagVel -= 2.4f * S;
-            run = Over(UltBefore, (k, ik) => jaw = Mathf.MoveTowards(jaw, 0f, ik * 8f));
+            run = Over(UltBefore, harvest.Release);
             while (run.MoveNext()) yield return null;
-            run = Over(0.35f, (k, ik) => mouthOpen = Mathf.MoveTowards(mouthOpen, 0f, ik));
+            run = Over(0.35f, harvest.Settle);
             while (run.MoveNext()) yield return null;
         }
 
@@ -315,26 +251,14 @@ namespace FennoVio {
             }
             // Arm 1 is preferred, then arm 0. With neither, the hand-follow step is skipped.
             var arm = ArmOk(1) ? 1 : ArmOk(0) ? 0 : -1;
-            var from = curlC;
-            IEnumerator run = Over(0.4f, (k, ik) => {
-                closeG = Mathf.MoveTowards(closeG, 1f, k * 2.5f);
-                reach = Mathf.MoveTowards(reach, 0.2f, ik * 4f);
-                for (var i = 0; i < 2; i++) curlC = Vector3.Lerp(from, from + Vector3.up * 1.4f * S, k);
-                tailLift = 0f;
-            });
+            var hold = new CarryMove { self = this, from = curlC, arm = arm };
+            IEnumerator run = Over(0.4f, hold.Lift);
             while (run.MoveNext()) yield return null;
             var g = OnGround(curlC);
+            hold.g = g;
             if (arm >= 0) {
                 var high = handPos[arm];
-                var lastHand = high;
-                run = Over(0.13f, (k, ik) => {
-                    var hp = handPos[arm];
-                    var frame = hp - lastHand;
-                    lastHand = hp;
-                    curlC = high + Vector3.up * (1.1f * S);
-                    // curlD is turned toward the hand's per-frame motion, scaled by 3.
-                    curlD = Vector3.RotateTowards(curlD, curlD + frame * 3f, ik * 14f, 0f);
-                });
+                run = Over(0.13f, new CarrySlamMove { carry = hold, high = high, lastHand = high }.Slam);
                 while (run.MoveNext()) yield return null;
             }
             Thud(g, 2f);
@@ -350,10 +274,7 @@ namespace FennoVio {
                 Crater.Track(f, Hydra.SizeOf(f));
             }
             carry.Clear();
-            run = Over(0.45f, (k, ik) => {
-                closeG = Mathf.MoveTowards(closeG, 0f, ik * 3f);
-                curlC = Vector3.MoveTowards(curlC, g, ik * 3f);
-            });
+            run = Over(0.45f, hold.Settle);
             while (run.MoveNext()) yield return null;
         }
     }

@@ -424,7 +424,7 @@ namespace FennoVio
             bool wantClose = reach && (berserk || d < 15f * S || crowd >= 2 || energy < 18f);   // only when he can actually get there
             // Mode changes only after 1.5 s in a mode. Going Far needs 30 energy; going Close does
             // not.
-            if (pick == null && wantClose != (mode == Mode.Close) && now - modeSince > 1.5f) { if (wantClose || energy >= 30f) { SetMode(wantClose ? Mode.Close : Mode.Far); } }
+            if (pick == null && wantClose != (mode == Mode.Close) && now - modeSince > 1.5f) { if (wantClose || energy >= 30f) { SetMode(wantClose ? Mode.Close : Mode.Energy); } }
             if (pick == null && mode == Mode.Close)
             {
                 if (!bladesOn && AnyMechArm && now >= bladesCd && energy >= 35f && d < 10f * S) { pick = BladesOut(); small = true; }   // spinning blades while an arm still serves

@@ -17,19 +17,15 @@ namespace FennoVio
             Say("Thrusters at 100%! Full speed ahead!", 0);
             bool giant = IsTitan(t);
             float side = UnityEngine.Random.value < 0.5f ? -1f : 1f;
-            // powering up: burn brighter, lean low, swing the arms wide as if gathering speed
-            step = Over(0.55f, (u, s) =>
-            {
-                jet = 0.55f + 0.45f * s;
-                lean = 30f * s;
-                crouch = 0.16f * s;
-                armW[0] = 0.85f * s; armW[1] = 0.85f * (1f - s);
-            });
+            // powering up: burn brighter, crouch low and coil to one side as if gathering speed
+            var dash = new JetDash { owner = this, t = t, sd = side };
+            step = Over(0.55f, dash.Charge);
             while (step.MoveNext()) yield return null;
             // The direction is flattened to the ground plane. When the target sits almost directly
             // above, fall back to the facing so normalizing never divides by near zero.
             Vector3 dir = (Foot(t) - pos); dir.y = 0f; dir = dir.sqrMagnitude > 1e-4f ? dir.normalized : fwd;
             yaw = Mathf.Atan2(dir.x, dir.z) * Mathf.Rad2Deg;
+            dash.dir = dir;
             // Overshoot the target by 14*S so the rush carries through it, capped at 78*S. With S
             // = 1, a target 30 away gives 44 and one 70 away gives 78.
             float goal = Mathf.Min(Hydra.Flat(Foot(t), pos) + 14f * S, 78f * S), gone = 0f;
@@ -96,7 +92,7 @@ namespace FennoVio
                 ScreenFx.Hitstop(0.14f, 0.04f);
                 Share(t, 0.15f);
                 Hurl(t, dir, 34f * S);
-                step = Over(0.5f, (u, s) => Arch(s, dir, 34f, 15.5f * S));
+                step = Over(0.5f, dash.Hop);
                 while (step.MoveNext()) yield return null;
             }
             else if (giant && engaged && !run && t.unit != null && !t.Dead)
@@ -107,8 +103,7 @@ namespace FennoVio
                 // it is pushed back along the charge line.
                 away.y = 0f; away = away.sqrMagnitude > 1e-4f ? away.normalized : dir;
                 Struck(chest, away, 2f); LoseShare(0.1f);                                         // the clash visibly costs it
-                float moved = 0f;
-                step = Over(0.9f, (u, s) => { float st = 74f * S * Time.deltaTime; if (!MoveBy(away * st, false)) return; moved += st; });
+                step = Over(0.9f, new JetSpinAway { dash = dash, away = away }.SpinAway);
                 while (step.MoveNext()) yield return null;
                 step = Wait(0.5f);
                 while (step.MoveNext()) yield return null;
@@ -117,13 +112,13 @@ namespace FennoVio
             {
                 // Plain ease-out, used when the distance ran out, terrain stopped the rush, or the
                 // target was lost.
-                step = Over(0.45f, (u, s) => { jet = 0.3f + 0.7f * (1f - s); lean = 26f * (1f - s); crouch = 0.1f + 0.1f * (1f - s); });
+                step = Over(0.45f, dash.Slide);
                 while (step.MoveNext()) yield return null;
             }
             // Every outcome reaches this point, so gliding is always cleared before the final
             // straighten-up.
             glide = false;
-            step = Over(0.35f, (u, s) => lean = 13f * (1f - s));
+            step = Over(0.35f, dash.Settle);
             while (step.MoveNext()) yield return null;
         }
 
@@ -139,11 +134,11 @@ namespace FennoVio
             // scale with their size, and small victims scale with size plus a 0.4 margin.
             curlR = titan ? (t.Giant ? 0.95f * S : 0.25f * Hydra.SizeOf(t) + UltBefore) : UltBefore * Hydra.SizeOf(t) + 0.4f;
             curlW = 0f; tipOpen = 0f; headBusy = true;
-            Vector3 coil = chest;
-            step = Over(0.38f, (u, s) => { curlW = 0.45f * s; tailAim = Vector3.Lerp(chest, coil, 0.45f); });
+            var grab = new TailGrabMove { self = this, t = t };
+            step = Over(0.38f, grab.WindUp);
             while (step.MoveNext()) yield return null;
-            Vector3 from = TailTip(), lastTip = from;
-            step = Over(0.17f, (u, s) => { curlW = Mathf.Clamp01(0.45f + s); lastTip = TailTip(); tailAim = lastTip; });
+            grab.from = TailTip(); grab.lastTip = grab.from;
+            step = Over(0.17f, grab.Lash);
             while (step.MoveNext()) yield return null;
             curlC = LimbOf(t);                          // lock the grasp on the limb, and hold it
             tailAim = curlC;
@@ -151,7 +146,7 @@ namespace FennoVio
             Fx.Ring(curlC, Fx.Rot((curlC - chest).normalized, Vector3.up), UltBefore * S, 4f * S, 0.18f, Pal.A(Color.white, 0.8f), true, true);
             Fx3D.Sparks(curlC, Vector3.up, TailN, 11f, Color.white, MePal.Hazard, 0.05f);
             ScreenFx.Shake(0.6f, 0.15f);
-            step = Over(UltBefore, (u, s) => { curlW = 1f; tailAim = curlC + Vector3.up * (3.5f * S * s); });
+            step = Over(UltBefore, grab.Wrap);
             while (step.MoveNext()) yield return null;
             curlW = 1f; tipOpen = 0f;
             // Only the head is released. The claw weight set just above still holds.
@@ -167,7 +162,8 @@ namespace FennoVio
             bool win = Reachable(t) && Wins(t, 0f);
             bool bid = Bid(t);
             Vector3 away = (Foot(t) - pos); away.y = 0f; away = away.sqrMagnitude > 1e-4f ? away.normalized : fwd;
-            step = Over(win ? 0.55f : 1.3f, (u, s) => { tailAim = Vector3.Lerp(curlC, curlC + Vector3.up * (3.5f * S), 0.35f * s) + away * (14f * S * s); });
+            grab.win = win; grab.bid = bid; grab.away = away;
+            step = Over(win ? 0.55f : 1.3f, grab.Struggle);
             while (step.MoveNext()) yield return null;
             if (!win)
             { // the titan wins the swing — the mech is thrown down
@@ -176,10 +172,8 @@ namespace FennoVio
                 Vector3 addr = LimbOf(t); float R = Mathf.Max(5f * S, Hydra.Flat(addr, pos));
                 ScreenFx.Hitstop(0.08f, 0.05f);
                 Fx.Star(addr, 2.5f * S, Color.white, 0.12f);
-                float y0 = yaw, lastAir = 0f;
-                // Dust puffs are throttled to one per 0.05 s and stop during the last 7% of the
-                // swing.
-                step = Over(0.85f, (u, s) => { if (u - lastAir > 0.05f && s < 0.93f) { lastAir = u; Fx3D.DustPuff(OnGround(pos), (1f + 1f * s) * S); } tailAim = curlC + new Vector3(Mathf.Sin(y0 * Mathf.Deg2Rad), 0f, Mathf.Cos(y0 * Mathf.Deg2Rad)) * (R - 1.2f * S * s) + Vector3.up * (3.5f * S * (1f - s)); });
+                var vault = new TailVaultMove { grab = grab, R = R, y0 = yaw, lastAir = 0f };
+                step = Over(0.85f, vault.Vault);
                 while (step.MoveNext()) yield return null;
                 air = 0f; flip = 0f; down = 1f; tailW = 0f; curlW = 0f; armW[0] = 0f; armW[1] = 0f;
                 // Unbid only when Bid succeeded above, so each bid is released exactly once.
@@ -188,7 +182,7 @@ namespace FennoVio
                 SlamFx(G, away);
                 Fx.Ring(G + Vector3.up * UltBefore, Fx.Rot(Vector3.up, Vector3.forward), 1f * S, 13f * S, 0.35f, Pal.A(Color.white, 0.6f), true, true);
                 ScreenFx.Hitstop(0.1f, 0.05f);
-                step = Over(UltBefore, (u, s) => tailAim = curlC + away * (2f * S * s));
+                step = Over(UltBefore, grab.Hop);
                 while (step.MoveNext()) yield return null;
                 air = 0f; Fx3D.DustBlast(OnGround(pos), 2.6f * S); LoseShare(0.15f);
                 step = Down(away, 2.2f, true);
@@ -199,63 +193,44 @@ namespace FennoVio
             // sideways arc for arm 0.
             int arm = ArmOk(1) ? 1 : (ArmOk(0) ? 0 : -1);
             float sg = arm == 0 ? -1f : 1f;
-            float stop = (t.Giant ? 9f : 6f) * S;
-            step = Over(0.55f, (u, s) =>
-            {
-                air = 1f; flip = 1f;
-                if (arm >= 0) { Vector3 a0 = Aim(t), dg = away + new Vector3(0f, 1.5f * S, 0f); Vector3 dgn = dg.normalized; armW[arm] = 2f; armAim[arm] = handPos[arm] + dgn * (9f * S * s) + new Vector3(-dgn.z, 0f, dgn.x) * sg * (3.5f * S) * Mathf.Sin(s * Mathf.PI); }
-                tailAim = Vector3.Lerp(curlC, curlC + Vector3.up * (3.5f * S) + away * 7f * S, s);
-            });
+            grab.arm = arm; grab.sg = sg; grab.stop = (t.Giant ? 9f : 6f) * S;
+            step = Over(0.55f, grab.Haul);
             while (step.MoveNext()) yield return null;
-            Vector3 lastHand = arm >= 0 ? handPos[arm] : chest;
-            step = Over(0.12f, (u, s) => { if (arm >= 0) armAim[arm] = Vector3.Lerp(lastHand, handPos[arm] + away * 16f * S, s); tailAim = Vector3.Lerp(curlC + Vector3.up * 3.5f * S, curlC - away * 9f * S, s); });
+            grab.lastHand = arm >= 0 ? handPos[arm] : chest;
+            step = Over(0.12f, grab.Swing);
             while (step.MoveNext()) yield return null;
             Struck(Vector3.Lerp(chest, Aim(t), 0.6f), away, 2.5f);
             Fx.Ring(Aim(t), Fx.Rot(away, Vector3.up), 1f * S, 10f * S, UltBefore, Pal.A(Color.white, 0.7f), true, true);
             Share(t, 0.1f);
             // the fist keeps moving on through until the body's own weight stops it
-            float moved = 0f;
-            step = Over(0.5f, (u, s) =>
-            {
-                Vector3 carry = fwd; carry.y = 0f; if (carry.sqrMagnitude > 1e-4f) t.unit.transform.position += (carry.normalized * 20f * S * s) * Time.deltaTime;
-                Vector3 fist = handPos[arm] + away * 5f * S;
-                // The push speed falls linearly from 22*S per second to zero over the step.
-                float sp = 22f * S * (1f - s) * Time.deltaTime;
-                // The target is dragged toward the fist only while Display(t) stays under the
-                // distance already moved plus 1*S.
-                bool moving = Display(t) < moved + 1f * S;
-                if (moving) { Pull(t, fist, 3.5f * S); moved += sp; if (t.unit != null) ClampTo(t); }
-                // A target lifted more than 0.5*S above its foot is pushed down at 9*S per second,
-                // so the carry does not leave it floating.
-                if (t.unit != null && t.unit.transform.position.y > Foot(t).y + 0.5f * S) t.unit.transform.position += Vector3.down * (9f * S * Time.deltaTime);
-                if (MoveBy(away * sp, false)) moved += sp;
-                tailAim = curlC - away * (6f + 3f * s) * S;
-            });
+            grab.moved = 0f;
+            step = Over(0.5f, grab.Fling);
             while (step.MoveNext()) yield return null;
             Say("I'll destroy you!", 1);
-            step = Over(0.4f, (u, s) => tailAim = Vector3.Lerp(curlC - away * 9f * S, chest + Vector3.up * (4f * S) - away * (5f * S), s));
+            step = Over(0.4f, grab.Reel);
             while (step.MoveNext()) yield return null;
             curlW = 0f;
-            step = Over(UltBefore, (u, s) => tailAim = chest + Vector3.up * (4f * S) - away * (5f * S));
+            step = Over(UltBefore, grab.SpinUp);
             while (step.MoveNext()) yield return null;
             // Aim 3.5*S past the body along the push line, so the tail drives through rather than
             // stopping at the surface.
-            Vector3 thru = Aim(t) + away * (3.5f * S);
-            lastTip = TailTip();
-            step = Over(0.1f, (u, s) => tailAim = Vector3.Lerp(lastTip, thru, s));
+            grab.thru = Aim(t) + away * (3.5f * S);
+            grab.lastTip = TailTip();
+            step = Over(0.1f, grab.Thrust);
             while (step.MoveNext()) yield return null;
             Vector3 hitAt = Aim(t);
+            grab.hitAt = hitAt;
             Struck(hitAt, away, 3f);
             for (int k = 0; k < 3; k++) Fx.Ring(hitAt, Fx.Rot(away, Vector3.up), (0.5f + k) * S, (8f + 5f * k) * S, 0.22f + 0.1f * k, Pal.A(Color.white, 0.75f - 0.2f * k), true, true);
             Fx3D.Sparks(hitAt, away, 30, 18f, Color.white, MePal.Gold, 0.07f);
             ScreenFx.Hitstop(0.16f, 0.04f);
             Share(t, 0.15f);
-            step = Over(0.25f, (u, s) => tailAim = hitAt + away * (2f * S * s));
+            step = Over(0.25f, grab.Grind);
             while (step.MoveNext()) yield return null;
             // Release the bid before flooring the titan.
             if (bid) Unbid(t);
             Floor(t, away, 10f);
-            step = Over(0.45f, (u, s) => tailAim = curlC - away * 8f * S);
+            step = Over(0.45f, grab.Release);
             while (step.MoveNext()) yield return null;
         }
     }

@@ -31,38 +31,34 @@ namespace FennoVio
 
             yield return Over(0.08f, (t, d) => air = 0.4f * S);
             Fx3D.DustBlast(OnGround(pos), 2.5f * S);
-            Fx.GroundCrack(OnGround(pos), Vector3.up, 3f * S);
+            Fx.GroundCrack(OnGround(pos), Vector3.up, 3f * S, false);
 
             float moved = 0f, gt = 0f;
             float dist = UnityEngine.Random.Range(8f, 11f) * S;
             yield return Over(0.34f, (t, d) =>
             {
-                float steps = d / (dist * 0.34f / 0.42f);
-                gt -= steps;
-                float p = t / 0.42f;
-                // Arc height peaks at p = 0.5: 0.25 * 26 = 6.5 * S. It is divided by 0.42 while
-                // the phase lasts 0.34, so air is reset on the next line rather than by the arc.
-                air = p * (1f - p) * 26f * S;
+                // The leap covers dist over the phase; its arc peaks at 6.5*S halfway.
+                air = t * (1f - t) * 26f * S;
+                gt -= d;
                 if (gt <= 0f)
                 {
                     gt += 0.07f;
-                    Fx3D.Streak(OnGround(pos), Quaternion.LookRotation(dir), 2.2f * S, 0.16f, Pal.A(MePal.Rage, 0.45f));
+                    Fx.Line(OnGround(pos), OnGround(pos) - dir * (2.2f * S), 0.16f * S, Pal.A(MePal.Rage, 0.45f), 0.2f, true);
                 }
                 moved += d;
-                Place(dir * d);
-                Rise(0.32f);
+                MoveBy(dir * (dist * d / 0.34f), false);
+                crouch = 0.6f;
             });
             air = 0f;
             Fx3D.DustBlast(OnGround(pos), 2.6f * S);
             sagVel -= 2f * S;
             ScreenFx.Shake(0.7f, 0.2f);
 
-            moved = 0f;
+            // It slides on a little as it lands.
             yield return Over(0.32f, (t, d) =>
             {
-                moved += d;
-                Place(dir * d);
-                Rise(0.26f);
+                MoveBy(dir * (3f * S * (1f - t) * d / 0.32f), false);
+                crouch = 0.7f * (1f - t);
             });
 
             // Counter only on a live, reachable target, and then 60% of the time.
@@ -84,11 +80,10 @@ namespace FennoVio
                     // range.
                     if (not > want + 0.5f * S)
                     {
-                        Turn(mv);
-                        Place(Clear(mv * (d / (36f * S))));
-                        run += d;
+                        TurnTo(target, 720f, d);
+                        // The run closes at 36*S per second.
+                        if (MoveBy(mv.normalized * (36f * S * d), false)) run += 36f * S * d;
                     }
-                    Rise(1f);
                     // Four-legged blend reaches full after 6.5*S of running and is cleared after
                     // the run.
                     quad = Mathf.Clamp01(run / (6.5f * S));
@@ -100,11 +95,11 @@ namespace FennoVio
                 if (arm >= 0 && Hydra.Flat(Foot(a), pos) < want + 3f * S)
                 {
                     boosted = true;
-                    yield return ArmStrike(arm, a, UnityEngine.Random.value < 0.4f);
+                    yield return ArmStrike(arm, a, UnityEngine.Random.value < 0.4f, 1f);
                 }
             }
 
-            yield return Over(0.2f, (t, d) => Rise(1f));
+            yield return Over(0.2f, (t, d) => crouch = 0f);
         }
 
         private System.Collections.IEnumerator RageRush(UnitRef t, bool dodge)
@@ -112,32 +107,19 @@ namespace FennoVio
             lastRush = Time.time;
             // Every exit below clears headBusy; any new yield break must do the same.
             headBusy = true;
+            var rush = new ku { owner = this, t = t };
             if (dodge)
             {
                 Vector3 away = pos - Foot(t);
                 away.y = 0f;
                 away = away.sqrMagnitude > 0.0001f ? away.normalized : -fwd;
                 Ghost(0.5f, Pal.A(MePal.Rage, 0.45f));
-                float moved = 0f;
-                yield return Over(0.32f, (time, d) =>
-                {
-                    float prog = time / 0.32f;
-                    air = 0.45f * S * prog;
-                    Place(away * d);
-                    Rise(0.45f);
-                });
+                var hop = new HopBackScope { outer = rush, away = away };
+                yield return Over(0.32f, hop.HopBack);
                 air = 0f;
                 Fx3D.DustBlast(OnGround(pos), 2.4f * S);
-                moved = 0f;
-                yield return Over(0.35f, (time, d) =>
-                {
-                    moved += d;
-                    air = Mathf.Sin(time / 0.35f * Mathf.PI) * 30f * S;
-                    Place(away * d);
-                    // The ramp on moved keeps rise low at takeoff. At moved = 7*S: (0.5 + 0.315) *
-                    // 1 = 0.815.
-                    Rise((0.5f + moved / (10f * S) * 0.45f) * Mathf.Clamp01(moved / (7f * S)));
-                });
+                hop.moved = 0f;
+                yield return Over(0.35f, hop.Scramble);
             }
             // The target may have died or gone during the dodge.
             if (t.unit == null || t.Dead) { headBusy = false; yield break; }
@@ -151,30 +133,22 @@ namespace FennoVio
             Vector3 dir = Foot(t) - pos;
             dir.y = 0f;
             dir = dir.sqrMagnitude > 0.0001f ? dir.normalized : fwd;
+            rush.dir = dir;
 
             if (!titan)
             {
                 Vector3 g = OnGround(SmallKnot(Foot(t), 6f * S));
-                Vector3 from = pos;
                 // First usable leg plants on the slam point; -1 skips foot placement.
                 int leg = LegOk(0) ? 0 : (LegOk(1) ? 1 : -1);
-                yield return Over(0.42f, (time, d) =>
-                {
-                    Vector3 tar = g + Vector3.up * UltBefore;
-                    // Closes 30% of the remaining gap each call instead of jumping.
-                    pos = Vector3.Lerp(pos, tar, 0.3f);
-                    air = 0f;
-                    Land(pos);
-                    if (leg >= 0) footAim[leg] = Vector3.Lerp(from, g, Mathf.SmoothStep(0f, 1f, time / 0.42f));
-                    Turn(dir);
-                });
+                var pounce = new PounceScope { outer = rush, from = pos, g = g, leg = leg };
+                yield return Over(0.42f, pounce.Pounce);
                 air = 0f;
                 // Pins the foot exactly on g once the eased move ends.
                 if (leg >= 0) footAim[leg] = g;
                 Fx.Ring(g + Vector3.up * UltBefore, Fx.Rot(Vector3.up, Vector3.forward), 1f * S, 13f * S, 0.35f, Pal.A(MePal.Rage, 0.6f), true);
                 ClawQuake(g, dir, 0.9f);
                 Smash(g, 12f * S, 380f * Savage, Vector3.up * 15f + dir * 4f, true, null);
-                yield return Over(0.4f, (time, d) => Rise(1f - Mathf.SmoothStep(0f, 1f, time / 0.4f)));
+                yield return Over(0.4f, pounce.Land);
                 headBusy = false;
                 yield break;
             }
@@ -184,26 +158,22 @@ namespace FennoVio
             {
                 Vector3 side = Vector3.Cross(Vector3.up, dir) * (UnityEngine.Random.value < 0.5f ? -1f : 1f);
                 Leap(t, side * (7f * S), UltBefore);
-                float moved = 0f;
-                yield return Over(0.7f, (time, d) =>
-                {
-                    moved += d;
-                    Place(side * d * 0.35f);
-                    Land(pos);
-                    Turn(dir);
-                });
-                yield return Over(UltBefore, (time, d) => t.LandAt(t.pos, Time.deltaTime));
+                // It charges on past, then rises off all fours facing back.
+                yield return Over(0.7f, new ChargeScope { outer = rush }.Charge);
+                yield return Over(UltBefore, rush.Stand);
                 headBusy = false;
                 yield break;
             }
 
-            float y0 = yaw, sd = UnityEngine.Random.value < 0.5f ? -1f : 1f;
-            yield return Over(0.32f, (time, d) => Place(Clear(fwd * (d * 0.4f * sd))));
+            rush.y0 = yaw; rush.sd = UnityEngine.Random.value < 0.5f ? -1f : 1f;
+            float y0 = rush.y0;
+            // A full spin with the tail sweeping low, ending on the heading it started from.
+            yield return Over(0.32f, rush.Spin);
             // Restores the heading captured before the shuffle, so the grab uses it.
             yaw = y0;
             tailW = 0f;
 
-            Struck(Foot(t) + Vector3.up * (2f * S), dir);
+            Struck(Foot(t) + Vector3.up * (2f * S), dir, 2f);
             Share(t, 0.04f);
             if (Seize(t))
             {
@@ -211,21 +181,12 @@ namespace FennoVio
                 // With no usable arm it regrows and takes arm 1, so arms[arm] is never indexed
                 // with -1.
                 if (arm < 0) { Regrow(3); growK[3] = 1f; arm = 1; }
-                Vector3 grip = pos + dir * ((t.Giant ? 5f : 3f) * S) + Vector3.up * (3f * S);
-                yield return Over(0.35f, (time, d) =>
-                {
-                    Place(dir * d);
-                    Rise(0f);
-                    Hook(t, grip);
-                    Turn(dir);
-                });
-                // Taken once, so the pull-in target stays fixed while it runs.
-                Vector3 c0 = pos;
-                yield return Over(0.6f, (time, d) =>
-                {
-                    Hook(t, Vector3.Lerp(grip, c0 + dir * ((t.Giant ? 2f : 1f) * S), Mathf.SmoothStep(0f, 1f, time / 0.6f)));
-                    arms[arm].SetPosition(2, MechArmLocal(arm, true));
-                });
+                rush.arm = arm;
+                rush.grip = pos + dir * ((t.Giant ? 5f : 3f) * S) + Vector3.up * (3f * S);
+                yield return Over(0.35f, rush.Grab);
+                // Taken once, so the throw's path stays fixed while it runs.
+                rush.c0 = pos;
+                yield return Over(0.6f, rush.Hurl);
                 air = 0f;
                 flip = 0f;
                 Vector3 g = OnGround(pos + dir * (6f * S));
@@ -237,7 +198,7 @@ namespace FennoVio
                 Share(t, 0.16f);
                 Smash(g, 10f * S, 300f, Vector3.up * 12f, true, t);
                 Drop(t, dir * 16f + Vector3.up * 8f, true);
-                yield return Over(0.5f, (time, d) => { Rise(time / 0.5f); Act(); });
+                yield return Over(0.5f, rush.RecoverArm);
                 headBusy = false;
                 yield break;
             }
@@ -255,16 +216,15 @@ namespace FennoVio
 
             Say("What's going on?!", 2);
             Sfx.MechSound(MechCue.Rage, chest);
+            // The awakening: it shudders as the ghost's eyes light.
+            var wake = new mp { eaf = this };
             yield return Over(1.1f, (t, d) =>
             {
+                wake.Shudder(t, d);
                 float w = t < 0.4f ? Mathf.SmoothStep(0f, 1f, t / 0.4f) : 1f;
-                appGlow = 1f + w * 2.2f;
-                appFlash = w;
-                appEyeOpen = w;
-                appEyeWant = 1f;
                 // Flash never drops below 0.5 during the charge.
-                appFlash = Mathf.Max(appFlash, 0.5f);
-                if (coil != null && t < 0.4f) coil.fire[1] = Mathf.Max(coil.fire[1], 0.6f);
+                appFlash = Mathf.Max(w, 0.5f);
+                appEyeOpen = w;
             });
 
             // Brief eye close before the full open below.
@@ -274,7 +234,7 @@ namespace FennoVio
             appEyeOpen = 1f;
             appFlash = 1f;
             for (int k = 0; k < 2; k++) if (appEye[k] != null) Fx.Star(appEye[k].position, 4f * S, MePal.RageHot, 0.25f);
-            Fx3D.Flash(visor, MePal.Rage, 40f * S, 6f);
+            Fx3D.Flash(visor, MePal.Rage, 40f * S, 6f, 0.25f);
             Fx.Star(visor, 3f * S, MePal.RageHot, 0.25f);
             ScreenFx.Hitstop(0.22f, 0.04f);
             ScreenFx.Shake(1.2f, 0.4f);
@@ -286,17 +246,16 @@ namespace FennoVio
             {
                 float w = 1f - Mathf.SmoothStep(0f, 1f, t);
                 appWant = w;
-                appJaw = Mathf.Sin(Mathf.PI * t) * 0.55f;
+                appJawWant = Mathf.Sin(Mathf.PI * t) * 0.55f;
             });
             RegularRoar(mouthPos);
             RoarBlast(34f * S);
-            float rt = 0f;
-            // Rise reaches 1 once rt hits 1.8.
-            yield return Over(GrowTime, (t, d) => { rt += d; BeamMode(); Rise(rt / 1.8f); });
+            // Then the roar to the sky.
+            yield return Over(GrowTime, wake.RoarUp);
             appWant = 0;
             appJawWant = 0;
             appRoar = 0;
-            yield return Over(0.4f, (t, d) => { BeamMode(); Rise(1f); });
+            yield return Over(0.4f, (t, d) => { lean = -22f * (1f - t); crouch = 1f - t; mouthOpen = 1f - t; });
             headBusy = false;
             BeginRageState();
         }

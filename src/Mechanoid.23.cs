@@ -18,38 +18,18 @@ namespace FennoVio
             float tempo = Tempo;
             // Tempo is read once, so the whole cycle keeps one length; at tempo 1 it runs 0.26 +
             // 0.34 + 0.35 = 0.95 s.
-            IEnumerator run = Over(0.26f * tempo, (k, e) => { cock = side; lean = -0.18f * k; });   // wind up
+            var sweep = new TailSweep { owner = this, sd = side };
+            IEnumerator run = Over(0.26f * tempo, sweep.Coil);   // wind up
             while (run.MoveNext()) yield return null;
-            // The done set holds ring indices, so each wire strings up at most one foe per sweep.
-            // Last is the previous frame's tail tip.
-            var done = new HashSet<int>(); Vector3 last = TailTip(); float y0 = yaw;
-            run = Over(0.34f * tempo, (k, e) =>                            // sweep 360
-            {
-                yaw = y0 + side * 360f * k; lean = 0.15f;
-                Vector3 now = TailTip();
-                foreach (var r in FindRing(0.55f * S))
-                {
-                    if (!r.wire || done.Contains(r.idx)) continue;
-                    int idx = r.idx;
-                    foreach (var vt in Vitals(target))
-                        if (CanSee(vt) && !done.Contains(idx)
-                            && DistSegPoint(last, now, vt.transform.position) < 0.8f * S)
-                        {
-                            done.Add(idx);
-                            DoTail(vt, y0);
-                            target = vt;                               // the strung foe becomes the target
-                            break;
-                        }
-                }
-                // Hits are tested against the segment between consecutive tail tips, so a fast
-                // sweep cannot pass over a foe between frames.
-                last = now;
-            });
+            // The done set holds the ids already struck, so each foe is hit at most once per
+            // sweep. last is the previous frame's tail tip.
+            sweep.done = new HashSet<int>(); sweep.last = TailTip(); sweep.y0 = yaw;
+            run = Over(0.34f * tempo, sweep.Spin);                            // sweep 360
             while (run.MoveNext()) yield return null;
             // The sweep ends a full turn from y0, so resetting yaw leaves the heading unchanged.
-            yaw = y0; jet = 0f;
+            yaw = sweep.y0; jet = 0f;
             ScreenFx.Shake(0.5f, 0.2f);
-            run = Over(0.35f * tempo, (k, e) => cock = side * (1f - k));   // recover
+            run = Over(0.35f * tempo, sweep.Recover);   // recover
             while (run.MoveNext()) yield return null;
             boosted = false;
         }
@@ -59,12 +39,13 @@ namespace FennoVio
         private IEnumerator ThrowTitan(UnitRef t)
         {
             IEnumerator run;
+            var drop = new SkyDrop { owner = this, t = t };
             if (!Reachable(t) || !Seize(t))                 // it broke before the catch — whiff
             {
                 Struck(Aim(t), fwd, 1.5f);
                 Hurt(t, 420f, Vector3.zero);
                 if (Wins(t)) { Share(t, 0.1f); Floor(t, fwd, 8f); }
-                run = Over(0.4f, (k, e) => lean = -0.22f * (1f - k));    // recover
+                run = Over(0.4f, drop.Unwind);    // recover
                 while (run.MoveNext()) yield return null;
                 yield break;
             }
@@ -75,7 +56,7 @@ namespace FennoVio
             Fx.Ring(OnGround(pos) + Vector3.up * 0.4f, Fx.Rot(Vector3.up, Vector3.forward),
                     2f * S, 14f * S, 0.4f, Pal.A(Color.white, 0.5f));
             crouch = 0f; lean = 0f;
-            run = Over(1.5f, (k, e) => lock1 = Mathf.Lerp(1f, block, k));  // windup
+            run = Over(1.5f, drop.Lift);  // carried high
             while (run.MoveNext()) yield return null;
             if (!won)
             {
@@ -83,14 +64,14 @@ namespace FennoVio
                 Struck(chest + fwd * (2f * S), -off, 2.5f);
                 LoseShare(0.12f); Share(t, 0.04f); Drop(t, off * 14f + Vector3.down * 10f, true);
                 armW[0] = 0f; armW[1] = 0f;
-                run = Over(0.75f, (k, e) => lock1 = block);                        // release
+                run = Over(0.75f, new SkyDropDrift { drop = drop, off = off }.Drift);   // release
                 while (run.MoveNext()) yield return null;
                 air = 0f; roll = 0f;
                 run = Down(-off, 0.9f, false);                                     // a slight kneel
                 while (run.MoveNext()) yield return null;
                 yield break;
             }
-            run = Over(0.8f, (k, e) => lock1 = block);                             // hold
+            run = Over(0.8f, drop.Plunge);                             // driven down
             while (run.MoveNext()) yield return null;
             // the hurl: a blast where the foe lands
             Vector3 w = OnGround(pos + fwd * (1.5f * S));
@@ -102,11 +83,11 @@ namespace FennoVio
             Share(t, 0.2f); Drop(t, fwd * 4f, true);
             Smash(w, 8f * S, 300f, Vector3.up * 12f, true, t);
             armW[0] = 0f; armW[1] = 0f; lean = 0f;
-            run = Over(0.6f, (k, e) => lock1 = block);                             // hurling -> down
+            run = Over(0.6f, drop.Flip);                             // flips clear
             while (run.MoveNext()) yield return null;
             flip = 0f; air = 0f; jet = 0f;
             Thud(pos, GrowTime);
-            run = Over(0.35f, (k, e) => lock1 = Mathf.Lerp(block, 1f, k));         // up
+            run = Over(0.35f, drop.Settle);         // up
             while (run.MoveNext()) yield return null;
         }
 
@@ -127,11 +108,10 @@ namespace FennoVio
             float moved = 0f; int ghosts = 0;
             IEnumerator run = Over(0.28f, (k, e) =>
             {
-                lockB = block;
                 // The speed is 6·S / 0.28 per second, which covers about 6·S over the dash; at S =
                 // 1 that is about 21.4 units per second.
                 pos += sideV * (6f * S / 0.28f * Time.deltaTime);
-                lean = 0.34f; cock = side;
+                lean = 0.34f; twist = side * 20f;
                 // One afterimage is left every 1.8·S travelled, so a 6·S dash leaves three, at
                 // 1.8, 3.6 and 5.4·S.
                 if ((moved += 6f * S / 0.28f * Time.deltaTime) > (ghosts + 1) * 1.8f * S)
@@ -147,7 +127,7 @@ namespace FennoVio
             Fx.Ring(OnGround(pos) + Vector3.up * UltBefore, Fx.Rot(Vector3.up, Vector3.forward),
                     1f * S, 7f * S, 0.25f, Pal.A(Color.white, 0.4f));
             sagVel -= 2.4f * S; ScreenFx.Shake(0.5f, 0.15f); jet = 0f;
-            run = Over(UltBefore, (k, e) => lockB = block);
+            run = Over(UltBefore, (k, e) => twist = side * 20f * (1f - k));
             while (run.MoveNext()) yield return null;
             int e2 = side > 0 ? 1 : 0;
             // If neither arm is usable, the ArmOk check below fails and the counter is used.
@@ -172,13 +152,14 @@ namespace FennoVio
             Vector3 toward = Foot(t) - pos; toward.y = 0f;
             // A foe directly above or below gives no flat direction, so forward is used.
             toward = toward.sqrMagnitude > 0.0001f ? toward.normalized : fwd;
+            var net = new lg { dtq = this, t = t, bid = bid, toward = toward, ks = ks, ends = ends, offs = offs };
             IEnumerator run;
             if (!gone)
             {
                 // glitch-bloom along the straining wires
                 run = Over(GrowTime, (k, e) =>
                 {
-                    lockW = block;
+                    net.Heave(k, e);
                     for (int i = 0; i < 8; i++)
                     {
                         Vector3 tap = WireFrom(ks[i]), fr = Vector3.Lerp(tap, ends[i], Random.Range(UltBefore, 0.7f));
@@ -193,9 +174,9 @@ namespace FennoVio
                     Fx.Star(fr, 1.5f * S, Color.white, 0.1f);
                     Fx3D.Sparks(fr, Vector3.up, 6, 9f, Color.white, MePal.Hazard);
                     Fx.Line(tap, fr + Vector3.up * (2f * S) + Random.insideUnitSphere * (2f * S), 0.1f * S,
-                        new Color(0.2f, 0.22f, 0.25f, 0.9f), 0.25f);
+                        new Color(0.2f, 0.22f, 0.25f, 0.9f), 0.25f, false);
                     Fx.Line(ends[i], fr - Vector3.up * (1f * S) + Random.insideUnitSphere * (2f * S), 0.1f * S,
-                        new Color(0.2f, 0.22f, 0.25f, 0.9f), 0.25f);
+                        new Color(0.2f, 0.22f, 0.25f, 0.9f), 0.25f, false);
                 }
                 Sfx.MechSound(MechCue.CableSnap, Vector3.Lerp(chest, Aim(t), 0.5f), 1f);
                 wiresBroken = true;
@@ -203,33 +184,12 @@ namespace FennoVio
                 ScreenFx.Hitstop(0.08f, 0.05f);
                 Say("Cable system compromised!", 0);
                 if (bid) Unbid(t);
-                float moved = 0f;
-                run = Over(0.55f, (k, e) =>                                 // the snap knocks it back a step
-                {
-                    lockW = Mathf.Lerp(block, 1f, k);
-                    // The knock-back stops once 2·S has been covered. The last step may pass that
-                    // slightly.
-                    if (moved < 2f * S) { float step = 2f * S / 0.55f * e; pos -= toward * step; moved += step; }
-                });
+                run = Over(0.55f, new WireBackstep { sweep = net }.StepBack);                                 // the snap knocks it back a step
                 while (run.MoveNext()) yield return null;
                 yield break;
             }
-            float tick = 0f;
-            run = Over(1.1f, (k, e) =>                      // the wires reach out toward the foe
-            {
-                lockW = block;
-                for (int i = 0; i < 8; i++)
-                {
-                    // Tick is lowered once per wire per frame and is never raised.
-                    tick -= e;
-                    Vector3 tap = WireFrom(ks[i]);
-                    // Each wire is pushed 1.4·S further along the line to the foe than the one
-                    // before, fanning the net outward.
-                    Vector3 sh = tap + toward * (1.4f * i * S), sg = ends[i] + toward * (1.4f * i * S);
-                    if (tick <= 0f) ballistic(sh, sg, true); else Fx.Line(tap, sh, 1.6f * S, MePal.HydraOrange, 0.1f);
-                    Fx.Line(sh - toward * (2f * i * S), sg - toward * (2f * i * S), 1.6f * S, MePal.HydraOrange, 0.1f);
-                }
-            });
+            net.tick = 0f;
+            run = Over(1.1f, net.Shock);                      // the current runs down the wires into the foe
             while (run.MoveNext()) yield return null;
             // The bid is released in both branches before the landing is chosen.
             if (bid) Unbid(t);
@@ -249,7 +209,7 @@ namespace FennoVio
             Vector3 at = Aim(t);
             Vector3 land = pass != null ? Aim(pass)
                 : OnGround(pos + Quaternion.Euler(0f, sd * 150f, 0f) * toward * (12f * S)) + Vector3.up * (2f * S);
-            run = Over(0.35f, (k, e) => lockW = block);             // the other arm cocks
+            run = Over(0.35f, net.Drag);             // it hauls on the net
             while (run.MoveNext()) yield return null;
             bool held = Seize(t);
             float ang0 = Mathf.Atan2((land - pos).x, (land - pos).z) * Mathf.Rad2Deg;
@@ -265,38 +225,15 @@ namespace FennoVio
             if (Mathf.Abs(span) < 90f) span = (span >= 0f ? 1f : -1f) * (360f - Mathf.Abs(span));
             Vector3 relL = land - pos; relL.y = 0f;
             float rL = Mathf.Max(6f * S, relL.magnitude);
-            float trench = 0f; Vector3 lastAt = at;
-            run = Over(held ? 1.15f : 0.8f, (k, e) =>       // the sweep round to the landing
-            {
-                lockW = block; lockL = block;
-                pitch = Mathf.SmoothStep(0f, -40f, k);
-                yaw = y0 + span * k;
-                Vector3 cur = Aim(t);
-                // Within one unit of the mech the flat direction is unstable, so forward is used
-                // instead.
-                Vector3 gA = lastAt - pos; gA.y = 0f; if (gA.sqrMagnitude < 1f) gA = fwd;
-                Vector3 gB = cur - pos; gB.y = 0f; if (gB.sqrMagnitude < 1f) gB = fwd;
-                for (int i = 0; i < 8; i++)
-                {
-                    // Wire i's radius runs from r0 toward rL at (i+1)/8, so only the last wire
-                    // reaches rL.
-                    float ri = r0 + (rL - r0) * ((i + 1f) / 8f);
-                    // Trench grows eight times per frame, about 8 × 0.525·S per second, so the
-                    // wire tips sink steadily below the foe's height.
-                    trench += (0.35f * S * 1.5f) * e;
-                    Vector3 sh = pos + Vector3.Lerp(gA, gB, (i + 1f) / 8f) * ri;
-                    Vector3 sg = pos
-                        + Quaternion.Euler(0f, b0 + (span - 70f) * ((i + 1f) / 8f), 0f)
-                        * Vector3.forward * ri + Vector3.up * (cur.y - trench);
-                    ballistic(sh, sg, true);
-                }
-                lastAt = cur;
-            });
+            net.held = held; net.y0 = y0; net.r0 = r0; net.b0 = b0; net.span = span; net.rL = rL;
+            net.sd = sd; net.at = at; net.land = land; net.trench = 0f; net.lastAt = at;
+            run = Over(held ? 1.15f : 0.8f, net.Sweep);       // the sweep round to the landing
             while (run.MoveNext()) yield return null;
             // A held foe lands at the chosen point; one that slipped is struck where it stands.
             Vector3 g = held ? OnGround(land) : OnGround(Foot(t));
             // A zero-length throw line falls back to pointing away from the foe.
             Vector3 dir = land - at; dir.y = 0f; dir = dir.sqrMagnitude > 0.0001f ? dir.normalized : -toward;
+            net.g = g; net.dir = dir;
             Vector3 c = g + Vector3.up * (2f * S);
             if (held) Drop(t, dir * 10f + Vector3.down * 12f, true);
             else Floor(t, -toward, 8f);
@@ -307,12 +244,12 @@ namespace FennoVio
                 Vector3 p = OnGround(g + Quaternion.Euler(0f, i * 36f + Random.Range(-12f, 12f), 0f)
                     * Vector3.forward * Random.Range(6f, 13f) * S);
                 Zap(g + Vector3.up * S, p + Vector3.up * 0.4f, 0.4f * S, 0.35f, MePal.Beam);
-                Fx.GroundCrack(p, Vector3.up, 2f * S);
+                Fx.GroundCrack(p, Vector3.up, 2f * S, false);
             }
             for (int i = 0; i < 3; i++)
                 Fx.Ring(g + Vector3.up * 0.5f, Fx.Rot(Vector3.up, Vector3.forward),
                         (1f + i) * S, (11f + i * 5f) * S, 0.35f + i * 0.1f,
-                        Pal.A(i == 1 ? MePal.BeamCore : MePal.Beam, 0.8f - i * 0.2f));
+                        Pal.A(i == 1 ? MePal.BeamCore : MePal.Beam, 0.8f - i * 0.2f), true, true);
             SlamFx(g, dir);
             ScreenFx.Hitstop(0.12f, 0.05f);
             Share(t, 0.1f);
@@ -320,9 +257,9 @@ namespace FennoVio
             // The second foe is knocked down only when the throw was held and that foe is a titan.
             if (held && pass != null && pass.unit != null && IsTitan(pass)) { Share(pass, 0.08f); Floor(pass, dir, 8f); }
             sagVel -= 2.6f * S;
-            run = Over(0.35f, (k, e) => lockW = Mathf.Lerp(block, 1f, k));
+            run = Over(0.35f, net.Recoil);
             while (run.MoveNext()) yield return null;
-            run = Over(0.4f, (k, e) => lockL = Mathf.Lerp(block, 1f, k));
+            run = Over(0.4f, net.Retract);
             while (run.MoveNext()) yield return null;
         }
     }

@@ -63,7 +63,7 @@ namespace FennoVio
             if (k > 5 && UnityEngine.Random.value < 0.6f) {
                 Fx.Debris(g, 6 + k, 9f);
             }
-            ScreenFx.Shake(0.7f + 0.12f * k);
+            ScreenFx.Shake(0.7f + 0.12f * k, 0.2f);
             // Hitstop stops growing at k=8: 0.03 + 0.064 = 0.094 s.
             ScreenFx.Hitstop(0.03f + 0.008f * Mathf.Min(k, 8));
             sagVel -= (0.9f + 0.1f * k) * S;
@@ -73,7 +73,8 @@ namespace FennoVio
             if (!held && k % 4 == 0) {
                 Floor(t, dir, 0.5f);
             }
-            Share(t);
+            // Each punch takes a small share, the last ones of the combo twice the first.
+            Share(t, 0.01f + 0.01f * f);
         }
         private bool MechArm(int i) {
             // Arms are parts 2 and 3 in the organic flags.
@@ -128,14 +129,14 @@ namespace FennoVio
             oMetaM = Behemoth.BLimb(0.36f, 0.26f, BePal.Plate, BePal.HideDark, BePal.BellyDark);
             oUpperM = Behemoth.BLimb(0.55f, 0.38f, BePal.Plate, BePal.Hide, BePal.BellyDark);
             oForeM = Behemoth.BLimb(0.42f, UltBefore, BePal.Plate, BePal.HideDark, BePal.BellyDark);
-            oPawM = Behemoth.PawMesh();
+            oPawM = Behemoth.PawMesh(false);
             oHandM = Behemoth.PawMesh(true);
             oVeinA = VeinMesh(0.6f, 0.4f, 7);
             oVeinB = VeinMesh(0.42f, UltBefore, 13);
             oQuillM = Behemoth.QuillMesh();
             oHeadM = Behemoth.HeadMesh();
             oJawM = Behemoth.JawMesh();
-            oEyeM = Behemoth.EyeMesh();
+            oEyeM = Behemoth.EyeMesh(1f);
             oClubM = Behemoth.ClubMesh();
         }
         /// <summary>Spawn and register an opaque fleshform piece on a part, return the transform.</summary>

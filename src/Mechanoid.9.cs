@@ -112,7 +112,7 @@ namespace FennoVio
             ScreenFx.Shake(3f, 0.9f);
             // The explosion always shows, but it deals no damage once he is dying or dead.
             if (dying || dead) return;
-            Smash(imp, 11f * S, 450f, Vector3.up * 14f, true);
+            Smash(imp, 11f * S, 450f, Vector3.up * 14f, true, packMark);
             // A titan mark takes a share only if it is still within 9*S of the impact point.
             if (packMark != null && packMark.unit != null && !packMark.Dead && IsTitan(packMark)
                 && (Aim(packMark) - imp).magnitude < 9f * S)

@@ -15,7 +15,11 @@ namespace FennoVio
             calls.Play(KaijuCue.MothraRoar, C, 3f, 0.8f);
             lastSting = Time.time;
             headBusy = true;
-            float g = KaijuOps.Girth(t), s = KaijuOps.ScaleOf(t);
+            Mothra.aep st = new Mothra.aep();
+            st.hlb = this;
+            st.t = t;
+            st.g = KaijuOps.Girth(t); st.sc = KaijuOps.ScaleOf(t);
+            float g = st.g, s = st.sc;
             float a = 0f;
             // A random phase keeps successive stings from weaving along the same path.
             float p = UnityEngine.Random.value * 10f;
@@ -56,17 +60,21 @@ namespace FennoVio
             {
                 // The bid is undone before she goes down, so the target is never left bidden while
                 // she lies on the ground.
-                bool bid0 = KaijuOps.Bid(t);
-                if (bid0) bidden = t;
-                Vector3 from = T3;
-                Vector3 grip = Aim(t) + inward * (g + 1.5f * S) + Vector3.up * (1f * s);
-                Vector3 slam = OnGround(Foot(t) + inward * (g + 6f * S)) + Vector3.up * StandH;
+                Mothra.aeq thrown = new Mothra.aeq();
+                thrown.hlo = st;
+                thrown.bid0 = KaijuOps.Bid(t);
+                if (thrown.bid0) bidden = t;
+                thrown.from = T3;
+                thrown.grip = Aim(t) + inward * (g + 1.5f * S) + Vector3.up * (1f * s);
+                thrown.slam = OnGround(Foot(t) + inward * (g + 6f * S)) + Vector3.up * StandH;
                 staying = true;
-                run = Over(0.25f, (q, k) => { bodyRaw = Vector3.Slerp(from, slam, k); });
+                // In to the grip, then swung over and down into the ground.
+                run = Over(0.25f, thrown.hlp ?? (thrown.hlp = thrown.hlr));
                 while (run.MoveNext()) yield return null;
                 Fx.Ring(C, Fx.Rot(inward, Vector3.up), 0.5f * S, 6f * S, 0.25f, Pal.A(Color.white, 0.7f), true, true);
-                run = Over(0.3f, (q, k) => { bodyRaw = Vector3.Slerp(slam, grip, k); });
+                run = Over(0.3f, thrown.hlq ?? (thrown.hlq = thrown.hls));
                 while (run.MoveNext()) yield return null;
+                bool bid0 = thrown.bid0;
                 if (bid0) { KaijuOps.Unbid(t); bidden = null; }
                 poseOwn = false;
                 staying = false;
@@ -88,56 +96,21 @@ namespace FennoVio
             staying = true;
             // The target is bidden for the grip when it can be, otherwise hindered for as long.
             invulnUntil = Time.time + 2.6f;
-            bool bid = KaijuOps.Bid(t);
+            st.bid = KaijuOps.Bid(t);
+            bool bid = st.bid;
             if (bid) bidden = t; else KaijuAid.Hinder(t, 2.6f);
-            Func<Vector3> perch = () => Aim(t) + Flat(C.transform.position - Foot(t)) * (g + 0.7f) + Vector3.up * (1f * s);
-            Action<float> cling = k =>
-            {
-                Vector3 p2;
-                // If the PullAimTo lookup or call throws, the result is zero. A result within one
-                // unit of the world origin counts as no result and leaves the position alone.
-                try { p2 = (Vector3)AccessTools.Method(typeof(KaijuOps), "PullAimTo")
-                    .Invoke(null, new object[] { t, g + 0.7f, 1f, k }); }
-                catch { p2 = Vector3.zero; }
-                // If the map blocks the line to a point just above the pulled spot, she clings at
-                // Aim(t) instead, so she is not pulled through terrain.
-                if (p2.sqrMagnitude > 1f && Physics.Linecast(C.transform.position, p2 + Vector3.up * (s * 1.2f), G.Map))
-                    p2 = Aim(t);
-                if (p2.sqrMagnitude > 1f) C.transform.position = p2;
-            };
+            // The perch beside him on her side, and the grip that holds her to it (bidden, or
+            // shaking him in place).
+            st.perch = st.hlh;
+            st.cling = st.hli;
             // Her start point is latched so the approach blends from where she was toward a perch
             // that moves with the target.
-            Vector3 lat = T3;
-            run = Over(Crit, (q, k) =>
-            {
-                // Each frame rewrites the scale, so she stays at C.bake whatever scaled her
-                // before.
-                C.transform.localScale = C.bake;
-                Vector3 held = Vector3.Lerp(lat, perch(), k);
-                C.Position(held, random: false);
-                C.transform.LookAt(Aim(t));
-            });
+            st.lat = T3;
+            run = Over(Crit, st.hlc ?? (st.hlc = st.hlj));
             while (run.MoveNext()) yield return null;
             Fx3D.Sparks(C, inward, 8, 8f, Color.white, MoPal.Gold, 0.04f);
-            run = Over(0.6f, (q, k) =>
-            {
-                C.transform.localScale = C.bake;
-                Vector3 held = perch();
-                C.Position(held, random: false);
-                cling(k);
-                frontFree = true;
-                for (int j = 0; j < 2; j++)
-                {
-                    float side = j == 0 ? -1f : 1f;
-                    legAim[j] = joint[0] + bodyQ * (new Vector3(side * 1.8f, 1.2f, 1.6f) * S);
-                    legDir[j] = bodyQ * new Vector3(0f, 0.8f, 0.6f);
-                    legW[j] = 1f;
-                }
-                flapRate = 2.4f;
-                // The flap amplitude eases to zero as she settles, for example 25.5 at halfway.
-                flapAmp = 34f * (1f - k * k);
-                C.transform.LookAt(Aim(t));
-            });
+            // She clings on, the abdomen curling under and the sting sliding out.
+            run = Over(0.6f, st.hld ?? (st.hld = st.hlk));
             while (run.MoveNext()) yield return null;
             if (t.unit == null || t.Dead)
             {
@@ -145,27 +118,19 @@ namespace FennoVio
                 frontFree = false;
                 yield break;
             }
-            run = Over(0.09f, (q, k) =>
-            {
-                C.transform.localScale = C.bake;
-                C.Position(perch(), random: false);
-                cling(1f);
-            });
+            run = Over(0.09f, st.hle ?? (st.hle = st.hll));
             while (run.MoveNext()) yield return null;
             // The wound lands where she is holding him, on his arm.
-            Vector3 wound = Aim(t) - Vector3.up * (1.6f * s) + inward * (g * 0.7f);
+            st.wound = Aim(t) - Vector3.up * (1.6f * s) + inward * (g * 0.7f);
+            Vector3 wound = st.wound;
             KaijuMusic.Moment(u, false);
             Fx.Star(wound, 5f * S, MoPal.GoldHot, 0.18f);
             Fx3D.Flash(wound, MoPal.Gold, 40f * S, 6f, 0.3f);
             Fx.Ring(wound, Fx.Rot(-inward, Vector3.up), 0.4f * S, 9f * S, 0.35f, Pal.A(MoPal.Gold, 0.85f), true, true);
             ScreenFx.Hitstop(Crit, 0.03f);
             ScreenFx.Impact(wound, Element.Still, 1.3f, true, MoPal.Gold, 1f);
-            run = Over(0.5f, (q, k) =>
-            {
-                C.transform.localScale = C.bake;
-                C.Position(perch(), random: false);
-                cling(1f);
-            });
+            // The venom runs from the wound through him.
+            run = Over(0.5f, st.hlf ?? (st.hlf = st.hlm));
             while (run.MoveNext()) yield return null;
             if (bid) { KaijuOps.Unbid(t); bidden = null; }
             frontFree = false;
@@ -182,17 +147,9 @@ namespace FennoVio
                 if (KaijuAid.Machine(t))
                     Silk.Host.StartCoroutine(Shorted(t, wound - Aim(t), 5f));
             }
-            // The arc adds up to 4S on top of n's own 4S, so she ends 8S above her start height
-            // and 15S out.
-            Vector3 n = T3 + inward * (15f * S) + Vector3.up * (4f * S);
-            run = Over(0.6f, (q, k) =>
-            {
-                Vector3 at = Vector3.Lerp(wound, n, k);
-                at.y += (4f * S) * Mathf.Sin(k * Mathf.PI * 0.5f);
-                C.transform.position = at;
-                C.transform.localScale = C.bake;
-                C.transform.rotation = Quaternion.LookRotation(Flat(n - Foot(t)), Vector3.up);
-            });
+            // She lets go and flies out 15S and up 4S, folding the sting away.
+            st.exit = T3 + inward * (15f * S) + Vector3.up * (4f * S);
+            run = Over(0.6f, st.hlg ?? (st.hlg = st.hln));
             while (run.MoveNext()) yield return null;
         }
 
@@ -206,8 +163,11 @@ namespace FennoVio
             int sec = UnityEngine.Random.Range(0, 4);
             Vector3 line = Flat(Foot(t) - pos);
             Vector3 off = Vector3.Cross(Vector3.up, line) * side;
-            Func<Vector3> mark = () => Aim(t) + off * (KaijuOps.Girth(t) * 0.8f)
-                + Vector3.up * (1.6f * KaijuOps.ScaleOf(t));
+            Mothra.DashScope ds = new Mothra.DashScope();
+            ds.moth = this; ds.t = t; ds.titan = titan; ds.sec = sec; ds.off = off; ds.line = line;
+            // The mark follows the target: a titan's chosen section, or a small unit's body.
+            ds.mark = ds.MarkPoint;
+            Func<Vector3> mark = ds.mark;
             Func<Vector3> perch = () => Aim(t) - line * 0.1f + off * (KaijuOps.Girth(t) * 0.8f)
                 + Vector3.up * (25f * S);
             headBusy = true;
@@ -259,7 +219,7 @@ namespace FennoVio
                     struced = true;
                     int end = side > 0f ? 0 : 1;
                     int v3 = UnityEngine.Random.Range(0, 3);
-                    IEnumerator claw = Claw(v3, end, mark, (x, y) => Slice(t, x, off, 1.3f), 1.3f);
+                    IEnumerator claw = Claw(v3, end, ds.AimPoint, ds.hitCall ?? (ds.hitCall = ds.OnHit), 1.3f);
                     while (claw.MoveNext())
                     {
                         FlyTo(perch() + line * (30f * S), 58f * S, Time.deltaTime, true);
@@ -271,26 +231,14 @@ namespace FennoVio
             }
             StopTrails();
             frontFree = false;
-            Vector3 exit = T3 + line * (20f * S) + off * (8f * S);
-            // The exit height does not depend on where the pass ended. The arc then adds up to 5S
-            // before she heads off to FarOff.
-            exit.y = groundY + HoverH + 3f * S;
-            IEnumerator run = Over(0.55f, (q, k) =>
-            {
-                legW[0] = legW[1] = 0f;
-                Vector3 at = Vector3.Lerp(T3, exit, k);
-                at.y += (5f * S) * Mathf.Sin(k * Mathf.PI * 0.5f);
-                C.transform.position = at;
-                C.transform.localScale = C.bake;
-                C.transform.rotation = Quaternion.LookRotation(line, Vector3.up);
-            });
+            ds.exit = T3 + line * (20f * S) + off * (8f * S);
+            // The exit height does not depend on where the pass ended: she climbs away on through
+            // the pass, then turns back to face the target.
+            ds.exit.y = groundY + HoverH + 3f * S;
+            legW[0] = legW[1] = 0f;
+            IEnumerator run = Over(0.55f, ds.passStep ?? (ds.passStep = ds.Pass));
             while (run.MoveNext()) yield return null;
-            run = Over(0.35f, (q, k) =>
-            {
-                legW[0] = legW[1] = 0f;
-                C.transform.position = Vector3.Lerp(exit, FarOff + Vector3.up * 220f, k);
-                C.transform.localScale = C.bake;
-            });
+            run = Over(0.35f, ds.turnStep ?? (ds.turnStep = ds.TurnBack));
             while (run.MoveNext()) yield return null;
         }
 
@@ -300,9 +248,12 @@ namespace FennoVio
         {
             IEnumerator run = Over(0.45f, (q, k) =>
             {
-                // The crouch swells her to 1.6× scale, and the climb below sets it back to C.bake.
-                C.transform.localScale = C.bake * (1f + 0.6f * k);
-                for (int z = 0; z < 6; z++) legW[z] = 0f;
+                // The crouch: she sinks on her legs with the wings raised for the first beat.
+                poseOwn = true;
+                pitchAdd = -8f * q;
+                sinkVel -= 4f * S * k;
+                wingHold = q;
+                wingHoldAng = -30f * q;
             });
             while (run.MoveNext()) yield return null;
             calls.Play(KaijuCue.Takeoff, C, 1.6f, 0.85f);
@@ -325,8 +276,9 @@ namespace FennoVio
             float a0 = alt;
             run = Over(0.9f, (q, k) =>
             {
-                C.transform.localScale = C.bake;
-                alt = Mathf.Lerp(a0, HoverH, k);
+                poseOwn = false;
+                wingHold = 0f;
+                alt = Mathf.Lerp(a0, HoverH, q);
             });
             while (run.MoveNext()) yield return null;
             for (int i = 0; i < 6; i++) legW[i] = 0f;

@@ -81,16 +81,18 @@ namespace FennoVio
             Vector3 from = T3, to = from + right * (side * 7f * S) + Vector3.up * (3f * S) - Flat(Foot(t) - pos) * (3f * S);
             Ghost(0.4f, Pal.A(MoPal.Sky, 0.45f)); Fx.Star(HeadPos, 1.6f * S, Color.white, 0.12f);
             // Spin peaks mid-dodge and is 0 at both ends.
-            yield return Over(0.32f, (x, k) => { BendTo(Vector3.Lerp(from, to, k), 60f * S); spin = side * Mathf.Sin(k * Mathf.PI); });
+            yield return Over(0.32f, (q, dt) => { FlyTo(Vector3.Lerp(from, to, q), 60f * S, dt, false); spin = side * Mathf.Sin(q * Mathf.PI); });
             spin = 0f;
-            yield return Over(Crit, (x, k) => { BendTo(to, 52f * S); Drive(Flat(Foot(t) - pos), Wings, 30f * S, 0f, 0.2f); });
+            yield return Over(Crit, (q, dt) => { FlyTo(to, 52f * S, dt, false); if (t.unit != null) TurnTo(Foot(t), 500f, dt); });
         }
 
         private IEnumerator WingGust(UnitRef t)
         {
-            lastGust = Time.time; headBusy = true; Vector3 dir = Flat(Foot(t) - pos);
-            yield return Over(0.55f, (x, k) => { BendTo(Pos + dir * 14f + Up * (2f + Mathf.Sin(x * Mathf.PI) * 4f), 34f * S); Drive(dir, Wings, 30f * S, 0f, 0.2f); });
-            yield return Over(0.12f, (x, k) => { foldZ = Mathf.Lerp(32, 0, k); });
+            lastGust = Time.time; headBusy = true; Vector3 dir = Flat(Foot(t) - pos), p0 = T3;
+            // The wind-up: she rises in on the target with big, slow strokes, then sweeps the wings
+            // forward into the gust.
+            yield return Over(0.55f, (q, dt) => { FlyTo(p0 + dir * 14f + Vector3.up * (2f + Mathf.Sin(q * Mathf.PI) * 4f), 34f * S, dt, false); TurnTo(pos + dir, 400f, dt); flapRate = 2.6f; flapAmp = 64f; });
+            yield return Over(0.12f, (q, dt) => { wingSweep = Mathf.Lerp(32, 0, q); });
             Vector3 c = C + dir * (3f * S); Wind(c, dir, 34f * S, 1f); ScreenFx.Shake(1.2f, 0.4f);
             // Cone half-angle is 38 degrees, so cos is about 0.788.
             float cos = Mathf.Cos(38f * Mathf.Deg2Rad);
@@ -106,8 +108,8 @@ namespace FennoVio
                 if (f.Giant) { ShareMax(f, 0.02f); Shove(f, dir, 16f * S * fall, 1.3f, false); } else Hurt(f, Dmg(120f), (dir * 34f + Vector3.up * 14f + UnityEngine.Random.insideUnitSphere * 6f) * fall);
             }
             Vector3 back = T3 - dir * (11f * S) + Vector3.up * (2f * S);
-            // tt stays 0 until x passes 0.12 and reaches 1 at x = 0.37.
-            yield return Over(0.6f, (x, k) => { float tt = Mathf.Clamp01((x - 0.12f) * 4f); BendTo(back, 52f * S); foldZ = Mathf.Lerp(-12f, 4f, tt); Drive(Flat(pos - Foot(t)), 0f, R + 5f * S, 2f); });
+            // tt stays 0 until q passes 0.12 and reaches 1 at q = 0.37.
+            yield return Over(0.6f, (q, dt) => { float tt = Mathf.Clamp01((q - 0.12f) * 4f); FlyTo(back, 52f * S, dt, false); wingSweep = Mathf.Lerp(-12f, 4f, tt); if (t.unit != null) TurnTo(Foot(t), 300f, dt); });
         }
     }
 }

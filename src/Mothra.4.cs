@@ -121,7 +121,7 @@ namespace FennoVio
                     + dir * (Random.Range(0f, 0.4f) * range);
                 var d = (dir + side * Random.Range(-0.3f, 0.3f)).normalized;
                 Fx.Line(p, p + d * (Random.Range(6f, 14f) * S), Random.Range(0.06f, 0.18f) * S,
-                    Pal.A(Random.value < 0.25f ? MoPal.Gold : Color.white, 0.5f), Random.Range(0.25f, 0.5f), depthTest: true);
+                    Pal.A(Random.value < 0.25f ? MoPal.Gold : Color.white, 0.5f), Random.Range(0.25f, 0.5f), true);
                 // Sparks on every other streak: 13 of the 26.
                 if (i % 2 == 0)
                     Chunks.Emit(ChunkKind.Spark, p, d * Random.Range(20f, 40f), MoPal.Any(), MoPal.Gold, 0.12f * S, 0.02f, 1.1f, 1f, 0.5f, groundY);
@@ -306,9 +306,10 @@ namespace FennoVio
                 var hold = C;
                 for (var e = Over(1.5f, (q, h) =>
                 {
-                    Vfx.Beam(hold, hold + fwd * (20f * S), 3.2f * S,
-                        Pal.A(new Color(1f, 0.5f, 0.12f), Fx.Pulse(10f, q)));
-                    Vfx.Beam(hold, hold + fwd * (18f * S), 1.3f * S, Pal.A(Color.white, 0.85f));
+                    // The beam she takes, pulsing along her as she holds it.
+                    Glyphs.Line(hold, hold + fwd * (20f * S), 3.2f * S,
+                        Pal.A(new Color(1f, 0.5f, 0.12f), 0.7f + 0.3f * Mathf.Sin(q * 10f * Mathf.PI)));
+                    Glyphs.Line(hold, hold + fwd * (18f * S), 1.3f * S, Pal.A(Color.white, 0.85f));
                     Vfx.Light(hold, MoPal.GoldHot, 26f * S, 3f, 0f, 0f);
                     ScreenFx.Shake(0.1f + 0.3f * q, 0.1f);
                 }); e.MoveNext();)
@@ -430,7 +431,7 @@ namespace FennoVio
                 }
                 // A fighter caught in the nova: struck, burned, thrown.
                 Ultimate.Strike(this, u, f, 4000f, Ultimate.Throw(at, f, 40f, 24f));
-                Afire.On(u, f, 5f, BlastKind.Plasma, 0f, burn: 30f);
+                Afire.On(u, f, 5f, BlastKind.Plasma, 0f, 30f);
             }
 
             // The burst is her end.
@@ -456,7 +457,7 @@ namespace FennoVio
                         Pal.A(MoPal.Gold, 0.4f), 0.06f);
             if (burning && Random.value < 0.8f)
             {
-                Fx3D.Embers(C + Random.insideUnitSphere * (2f * S), 3, 2f * S, wide: false);
+                Fx3D.Embers(C + Random.insideUnitSphere * (2f * S), 3, 2f * S, false);
                 Fx3D.Puff(C + Random.insideUnitSphere * (1.5f * S), Vector3.up * (3f * S), 1f * S,
                     2.6f * S, 0.4f,
                     new Color(1f, 0.5f, 0.15f),

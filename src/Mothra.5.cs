@@ -7,6 +7,12 @@ namespace FennoVio
     {
         private sealed partial class ael
         {
+            public Mothra hkk; public UnitRef t;
+            public float g, sc, R, ang, dirS, turns, laid, baseH;
+            public List<object> coats;
+            public bool bid; public Vector3 from2, near;
+            public System.Action<float, float> hkl, hkm;
+
             internal void hkn(float q, float h)
             {
                 // Stops the orbit as soon as the target is gone. ang does not advance.

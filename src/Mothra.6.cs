@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using static FennoVio.Ops;
+using static FennoVio.KaijuOps;
 using Random = UnityEngine.Random;
 
 namespace FennoVio
@@ -750,6 +750,63 @@ namespace FennoVio
             internal Vector3 MarkPoint()
             {
                 return round.scope.moth.Section(round.scope.t, sec0);
+            }
+
+            // Each cut of the flurry; the paired last one cuts deeper.
+            internal void OnHit(Vector3 at, Vector3 push)
+            {
+                round.scope.moth.ClawHit(round.scope.t, at, push, kind == 2 ? 170f : 120f, kind == 2 ? 1.1f : 0.8f);
+            }
+        }
+
+        // the silk shot: she rears back with the jaws opening, spits, and follows through
+        private sealed class afk
+        {
+            public Mothra hqa; public UnitRef t;
+            public System.Action<float, float> hqb, hqc;
+
+            internal void hqd(float q, float h)
+            {
+                hqa.FlyTo(hqa.T3, 4f * hqa.S, h, false);
+                if (t.unit != null)
+                {
+                    hqa.TurnTo(Mothra.Foot(t), 400f, h);
+                    hqa.headLook = Mothra.Aim(t);
+                }
+                hqa.poseOwn = true;
+                hqa.pitchAdd = 18f * q;
+                hqa.bankAdd = 0f;
+                hqa.jawWant = q;
+            }
+
+            // The strand leaves from her mouth wherever she is while it flies.
+            internal Vector3 hqe()
+            {
+                return hqa.Mouth;
+            }
+
+            internal void hqf(float q, float h)
+            {
+                hqa.FlyTo(hqa.T3, 4f * hqa.S, h, false);
+                if (t.unit != null) hqa.headLook = Mothra.Aim(t);
+                hqa.poseOwn = true;
+                hqa.pitchAdd = 18f * (1f - q);
+                hqa.jawWant = 1f - q;
+            }
+        }
+
+        // the slip out of a beam's line: a fast rolling sidestep to the dodge point
+        private sealed class afj
+        {
+            public Mothra hpx; public Vector3 to;
+            public System.Action<float, float> hpy;
+
+            internal void hpz(float q, float h)
+            {
+                hpx.FlyTo(to, 60f * hpx.S, h, false);
+                hpx.flapRate = 3.4f;
+                hpx.flapAmp = 56f;
+                hpx.spin = 40f * Mathf.Sin(q * Mathf.PI);
             }
         }
     }

@@ -19,177 +19,116 @@ namespace FennoVio
             float side = Vector3.Dot(pos - Foot(a), Vector3.Cross(Vector3.up, KaijuOps.Facing(a))) >= 0f ? 1f : -1f;
             // This is a delegate, so the limb point is re-read every frame and follows the foe as
             // it moves or turns.
-            Func<Vector3> limb = () => Foot(a) + KaijuOps.Facing(a) * (KaijuOps.Girth(a) + 1.6f * S)
-                                                + Vector3.up * (KaijuOps.Height(a) * 0.65f);
+            Func<Vector3> limb = () => Aim(a) + KaijuOps.Facing(a) * (KaijuOps.Girth(a) + 1.6f * S);
             Vector3 from = T3;
             Ghost(0.3f, Pal.A(Color.white, 0.4f));
             Fx.Star(HeadPos, 2f * S, MoPal.Sky, 0.15f);
             // a deliberate climb up the lee of the body, toward the trailing limb
-            yield return Over(0.3f, (k, e) =>
+            yield return Over(0.3f, (q, dt) =>
             {
-                T3 = Vector3.Lerp(from, limb() + Vector3.up * (4f * S), Shape(k, 1.35f));
-                facing = Mathf.LerpAngle(facing, Mathf.Atan2(limb().x - pos.x, limb().z - pos.z) * Mathf.Rad2Deg, 6f * e);
-                alt = Mathf.Lerp(alt0, RideTop() + 2f * S, Shape(k));
-                pos = new Vector3(T3.x, alt, T3.z);
-                AeroPose(0.6f * k, alt0);
-                FlyBody(e);
+                Place(Vector3.Lerp(from, limb() + Vector3.up * (4f * S), Fx.SS(0f, 1f, q)));
+                TurnTo(limb(), 600f, dt);
+                poseOwn = true; pitchAdd = 24f * q; bankAdd = 0f;
+                flapRate = 3.2f; flapAmp = 44f;
+                headLook = limb();
             });
             spin = 0f;
             // Stop before the wind if the target was removed or died during the climb.
             if (a.unit == null || a.Dead) yield break;
             // a committed pause while the spiral winds
             staying = true;
-            yield return Over(0.3f, (k, e) =>
+            Vector3 hold = T3;
+            yield return Over(0.3f, (q, dt) =>
             {
                 Vector3 f = KaijuOps.Facing(a);
                 Vector3 r = Vector3.Cross(Vector3.up, f);
                 Vector3 head = HeadPos;
-                Vector3 want = head + r * ((side > 0f ? 1f : -1f) * 5f * S);
-                T3 = Vector3.Lerp(from, want, Shape(k)) + Vector3.up * (6f * S);
-                sSpeedMul = Mathf.Min(sSpeedMul, 0.04f);
-                LookAt(a);
-                SpawnMote(head + (r * (side > 0f ? 1f : -1f)) * (0.5f * S),
-                          r * ((side > 0f ? 1f : -1f) * 9f * S));
-                AeroBank((side > 0f ? -34f : 34f) * Mathf.Min(0.6f, k));
-                AeroPose(0.6f, alt0);
-                spin = 6f + 22f * k;
+                Place(Vector3.Lerp(hold, limb() + r * (side * 5f * S) + Vector3.up * (6f * S), Fx.SS(0f, 1f, q)));
+                TurnTo(limb(), 600f, dt);
+                headLook = Aim(a);
+                // Motes stream off her head along the way she will spin.
+                Chunks.Emit(ChunkKind.Spark, head + r * (side * 0.5f * S), r * (side * 9f * S),
+                    MoPal.Any(), MoPal.Gold, 0.12f * S, 0.02f, 0.5f, 0f, 0.3f, groundY);
+                poseOwn = true; pitchAdd = 24f;
+                bankAdd = (side > 0f ? -34f : 34f) * Mathf.Min(0.6f, q);
+                spin = 6f + 22f * q;
             });
             if (a.unit == null || a.Dead) yield break;
             Fx.Ring(limb(), Fx.Rot(Vector3.up, fwd), 0.5f * S, 5f * S, 0.25f, Pal.A(Color.white, 0.7f), true, true);
-            // THE DIVE: a full body loop over the limb, the whole 3D attitude driven by hand
+            // THE DIVE: a spiral round the limb and down past it, banked hard into the turn
             Vector3 pivot = Foot(a);
-            Vector3 r0 = Hydra.Flat(pos, pivot);
+            float r0 = Mathf.Max(Hydra.Flat(pos, pivot), KaijuOps.Girth(a) + 3f * S);
             float a0 = Mathf.Atan2(pos.x - pivot.x, pos.z - pivot.z) * Mathf.Rad2Deg, h0 = alt;
             bool floored = false;
             Vector3 fall = Vector3.zero;
-            yield return Over(0.5f, (k, e) =>
+            yield return Over(0.5f, (q, dt) =>
             {
-                // The swing radius is kept between 0.5 and (S + 4) * S; with S = 1 the upper bound
-                // is 5.
-                float rr = Mathf.Clamp(RadialExit(foodLoop, pivot, r0, a0 * Mathf.Deg2Rad, 35f * S), 0.5f, (S + 4f) * S);
-                Vector3 ang = r0 - pivot; ang.y = 0f;
-                // The yaw runs from -360 to +440 degrees times side, a sweep of 800 degrees over
-                // the phase.
-                Quaternion yaw = Quaternion.Euler(0f, side * (800f * k - 360f), 0f);
-                // When she sits almost on the pivot, there is no usable direction to normalize, so
-                // fwd is used instead.
-                Vector3 adir = ang.sqrMagnitude > 1e-4f ? yaw * ang.normalized * rr : yaw * fwd * rr;
-                float hh = h0 - (GroundSeal + 0.5f - h0) * k * k;
-                Vector3 want = (floored ? T3 : pivot + adir) + Vector3.up * hh;
-                // the attitude is computed in the PLANE of the swing radius, then carried round the yaw
-                float ang2 = (270f - side * 360f * k) * Mathf.Deg2Rad;
-                Vector3 rd = new Vector3(Mathf.Cos(ang2), 0f, Mathf.Sin(ang2));
-                Vector3 fw = Vector3.Cross(Vector3.up, rd) * side; fw.y = -0.2f;
-                Quaternion att = yaw * Quaternion.Euler(0f, 90f, 0f) * Quaternion.LookRotation(fw.normalized, rd);
-                // This probe point trails behind the body along the attitude's back axis. When it
-                // dips under the ground seal, the loop latches into a flat slide.
-                Vector3 zb = pos + (att * Vector3.back) * (MothS * S * 12f);
-                if (!floored && zb.y < groundY + GroundSeal)
-                {
-                    floored = true; fall = want - T3;
-                    Vector3 e0 = pos - zb; e0.y = 0f;
-                    float d0 = e0.magnitude, v0 = Mathf.Max(0f, zb.y - (groundY + GroundSeal));
-                    // The slide is shortened by how far the probe is still above the seal. For
-                    // example, d0 = 4 and v0 = 1 scale fall by 0.75. d1 is never under 0.1, and
-                    // the factor is capped at 1.6.
-                    if (d0 > 1e-4f) { float d1 = Mathf.Max(0.1f, d0 - v0); fall *= Mathf.Clamp(d1 / d0, 0f, 1.6f); }
-                    // The slide stays horizontal. Height is still set from alt below.
-                    fall.y = 0f;
-                }
-                // Once floored, the scaled slide offset is added to T3 on every frame rather than
-                // lerped.
-                T3 = floored ? T3 + fall * Shape(k) : want;
-                pos = new Vector3(T3.x, alt, T3.z);
-                Airborne(true);
-                DoPivot = false; sPitch = 0f; sFlatten = 0f;
-                pitchAdd = 0f;
-                facing = att.eulerAngles.y;
-                // The bank is the tilt of the attitude's right axis toward the radial direction.
-                // The clamp keeps Asin from returning NaN on rounding just past ±1.
-                sBankAdd = bankAdd = Mathf.Asin(Mathf.Clamp(Vector3.Dot(att * Vector3.right, rd), -1f, 1f)) * Mathf.Rad2Deg;
-                // Tiny residual banks snap to zero.
-                if (Mathf.Abs(bankAdd) < 0.1f) sBankAdd = bankAdd = 0f;
-                sFlap = flap;
-                Body.localRotation = pose;
-                Body.localPosition = PoseRoot(pitchAmp);
-                Vector3 ahead = Hydra.Flat(Foot(a) + (floored ? Vector3.zero : fall * 0.5f), pos);
-                headDir = Vector3.Slerp(headDir, Quaternion.Euler(0f, facing + side * 20f * (1f - e), 0f) * Vector3.forward,
-                    10f * e).normalized;
-                if (ahead.sqrMagnitude > 1e-4f) HeadTo(ahead, 3f * e);
-                spin = 3f + 15f * k;
+                // The angle about the pivot sweeps 800 degrees times side over the phase, and the
+                // height drops toward standing height on a square curve.
+                float ang = (a0 + side * 800f * q) * Mathf.Deg2Rad;
+                Vector3 want = pivot + new Vector3(Mathf.Sin(ang), 0f, Mathf.Cos(ang)) * r0;
+                float hh = Mathf.Lerp(h0, StandH, q * q);
+                // Once she is within reach of the ground the loop latches into a flat slide along
+                // the way she was going.
+                if (!floored && hh < StandH * 1.5f) { floored = true; fall = Flat(want - T3) * (r0 * 0.5f); }
+                if (floored) Place(T3 + fall * dt);
+                else Place(new Vector3(want.x, groundY + hh, want.z));
+                alt = hh;
+                // Facing along the tangent of the loop.
+                yaw = (ang * Mathf.Rad2Deg) + side * 90f;
+                poseOwn = true;
+                pitchAdd = -20f;
+                bankAdd = side * 70f;
+                headLook = Aim(a);
+                spin = 3f + 15f * q;
             });
             staying = false;
             frontFree = false;
             bankAdd = 0f;
+            spin = 0f;
             // If she never touched the ground, fall is zero and the exit is straight up by 5 * S.
-            Vector3 exit = T3 + fall * (16f * S) + Vector3.up * (5f * S);
-            yield return Over(0.6f, (k, e) =>
+            Vector3 exit = T3 + fall * 0.6f + Vector3.up * (5f * S);
+            yield return Over(0.6f, (q, dt) =>
             {
-                // Lerping from the current T3 each frame makes the exit close in faster than
-                // Shape(k) alone would.
-                T3 = Vector3.Lerp(T3, exit, Shape(k));
-                alt = T3.y;
-                pos = new Vector3(T3.x, alt, T3.z);
-                FlyBody(e);
+                FlyTo(exit, 30f * S, dt, true);
+                poseOwn = false;
             });
         }
 
         private IEnumerator Claw(int kind, int side, Func<Vector3> at,
                                  Action<Vector3, Vector3> hit, float speedK = 1f)
         {
+            Mothra.ClawScope cl = new Mothra.ClawScope();
+            cl.moth = this;
+            cl.kind = kind;
+            cl.side = side;
+            cl.at = at;
+            cl.hit = hit;
             frontFree = true;
-            bool both = kind == 2;
+            cl.both = kind == 2;
             // Side 0 bends the limb with a negative sign, and any other side with a positive one.
-            float sg = side == 0 ? -1f : 1f;
+            cl.sg = side == 0 ? -1f : 1f;
 
-            // the limb comes OUT, whether or not it is about to cut
-            yield return Over(0.14f / speedK, (k, e) =>
-            {
-                // Every phase length is divided by speedK. The flurry's 1.2 turns 0.14 s into
-                // about 0.117 s.
-                T3 = Vector3.Lerp(pos, at() + Vector3.up * ((2.8f + 1.2f * k) * S), Shape(k)) + Vector3.up * (7f * S);
-                ClawArm(-20f * k, 30f * k, sg * 12f * k, both, 1f);
-                LookAt(Vector3.Lerp(at(), FootPos(game.unitG), k));
-            });
+            // the limb comes OUT, whether or not it is about to cut. Every phase length is divided
+            // by speedK. The flurry's 1.2 turns 0.14 s into about 0.117 s.
+            yield return Over(0.14f / speedK, cl.reachStep ?? (cl.reachStep = cl.Reach));
             TrailOn(side);
-            if (both) TrailOn(1 - side);
-            bool done = false;
-            // Tips are sampled before the strike, so the first swept segment runs from the wind-up
-            // pose.
-            Vector3 p0 = ClawTip(side), p1 = ClawTip(1 - side);
-            // THE STRIKE: a committed hop INTO the cut, scaled with speedK.
-            yield return Over(0.09f / speedK, (k, e) =>
-            {
-                T3 = Vector3.Lerp(pos, at() + Vector3.up * (3.5f * S), Shape(k)) + Vector3.up * (7f * S);
-                ClawArm(-20f + 95f * k, 30f - 70f * k, sg * (12f - 26f * k), both,
-                    1.3f * (1f - k) + 0.25f * k);
-                // The segment test runs only on the first strike frame, so each limb can call hit
-                // at most once per claw.
-                if (!done)
-                {
-                    ClawSeg(side, p0, ClawTip(side), out bool a0);
-                    if (a0) hit(p0, ClawTip(side));
-                    if (both)
-                    {
-                        ClawSeg(1 - side, p1, ClawTip(1 - side), out bool a1);
-                        if (a1) hit(p1, ClawTip(1 - side));
-                    }
-                    p0 = ClawTip(side); p1 = ClawTip(1 - side);
-                    done = true;
-                }
-            });
-            yield return Over(0.12f / speedK, (k, e) =>
-            {
-                T3 = Vector3.Lerp(pos, at() + Vector3.up * (3.5f * S), Shape(k)) + Vector3.up * (7f * S);
-                ClawArm(Mathf.Lerp(35f, 4f, k), Mathf.Lerp(-40f, 12f, k), sg * 10f, both,
-                    Mathf.Lerp(0.3f, 1f, k));
-            });
+            if (cl.both) TrailOn(1 - side);
+            cl.done = false;
+            // Tips are sampled before the strike, so the strike runs from the wind-up pose.
+            cl.p0 = ClawTip(side); cl.p1 = ClawTip(1 - side);
+            // THE STRIKE: the limb cuts through; hit is called once per claw.
+            yield return Over(0.09f / speedK, cl.strikeStep ?? (cl.strikeStep = cl.Strike));
+            yield return Over(0.12f / speedK, cl.releaseStep ?? (cl.releaseStep = cl.Release));
             StopTrails();
             frontFree = false;
         }
 
         private IEnumerator ClawFlurry(UnitRef t)
         {
+            Mothra.HopScope hs = new Mothra.HopScope();
+            hs.moth = this;
+            hs.t = t;
             lastFlurry = Time.time;
             // The integer Range excludes its upper bound, so this gives 3 or 4 hits.
             int hits = UnityEngine.Random.Range(3, 5);
@@ -198,48 +137,39 @@ namespace FennoVio
             for (int k = 0; k < hits; k++)
             {
                 if (t.unit == null || t.Dead) break;
+                Mothra.HopRound round = new Mothra.HopRound();
+                round.scope = hs;
+                round.k = k;
+                Mothra.aff hop = new Mothra.aff();
+                hop.round = round;
                 // Adding 1 to 3 modulo 4 never lands on the same section again. For example, 2 + 3
                 // gives 1.
                 sec0 = (sec0 + UnityEngine.Random.Range(1, 4)) % 4;          // the wounds are NOT adjacent
-                UnityEngine.Vector3 mark = Section(t, sec0);
+                hop.sec0 = sec0;
+                hop.mark = hop.MarkPoint();
                 // each cut kicks out a bit from the side and around — a SPREAD over the
                 // whole back, not a stack over one spot
                 float ang = (k % 2 == 0 ? 1f : -1f) * UnityEngine.Random.Range(30f, 110f);
                 Vector3 kick = Quaternion.Euler(0f, ang, 0f) * Flat(pos - Foot(t));
-                Vector3 spot = Aim(t) + kick * (KaijuOps.Girth(t) + 4.2f * S);
+                hop.spot = Aim(t) + kick * (KaijuOps.Girth(t) + 4.2f * S);
                 // The landing spot is never lower than 3.5 * S above the ground.
-                spot.y = Mathf.Max(groundY + 3.5f * S, mark.y + 0.8f * S);
-                Vector3 from = T3;
+                hop.spot.y = Mathf.Max(groundY + 3.5f * S, hop.mark.y + 0.8f * S);
+                hop.from = T3;
                 Ghost(0.3f, Pal.A(MoPal.Sky, 0.4f));
                 // a leap, not a teleport: she lifts, shifts, and drops onto the cut
-                yield return Over(Crit, (k2, e) =>
-                {
-                    // The sine adds an arc that is 0 at both ends and peaks at 7 * S halfway.
-                    T3 = Vector3.Lerp(from, spot, Shape(k2, 1.35f)) + Vector3.up * (7f * S * Mathf.Sin(k2 * Mathf.PI));
-                    facing = Mathf.LerpAngle(facing, Mathf.Atan2(mark.x - pos.x, mark.z - pos.z) * Mathf.Rad2Deg, 8f * e);
-                    alt = RideTop();
-                    pos = new Vector3(T3.x, alt, T3.z);
-                    Body.localRotation = Quaternion.Euler(0f, facing, 0f);
-                    Body.localPosition = Vector3.zero;
-                });
+                yield return Over(Crit, hop.hopStep ?? (hop.hopStep = hop.Hop));
                 bankAdd = 0f;
                 if (t.unit == null || t.Dead) break;
                 // singles alternate with paired; the final hit always uses both limbs
-                int kind = (k == hits - 1) ? 2 : UnityEngine.Random.Range(0, 2);
-                // The limb alternates with k, and the target point stays fixed at this hit's spot.
-                yield return Claw(kind, k % 2, () => spot, (pa, pb) => DrawStrike(t, mark, pa, pb, kind), 1.2f);
+                hop.kind = (k == hits - 1) ? 2 : UnityEngine.Random.Range(0, 2);
+                // The limb alternates with k, and the claw follows the section as the target moves.
+                yield return Claw(hop.kind, k % 2, hop.markCall ?? (hop.markCall = hop.MarkPoint),
+                    hop.hitCall ?? (hop.hitCall = hop.OnHit), 1.2f);
             }
             // If the target is gone, she backs off along her own reverse heading.
             Vector3 back3 = t.unit != null ? Flat(pos - Foot(t)) : -fwd;
-            Vector3 exit = T3 + back3 * (12f * S) + Vector3.up * (2f * S);
-            yield return Over(0.45f, (k, e) =>
-            {
-                T3 = Vector3.Lerp(pos, exit, Shape(k)) + UnityEngine.Vector3.up * (7f * S * Mathf.Sin(k * Mathf.PI));
-                alt = RideTop() + 2.5f * S;
-                pos = new Vector3(T3.x, alt, T3.z);
-                Body.localRotation = Quaternion.Euler(0f, facing, 0f);
-                Body.localPosition = Vector3.zero;
-            });
+            hs.exit = T3 + back3 * (12f * S) + Vector3.up * (2f * S);
+            yield return Over(0.45f, hs.leaveStep ?? (hs.leaveStep = hs.Leave));
         }
 
         private IEnumerator Down(Vector3 away, float lie)
@@ -260,17 +190,20 @@ namespace FennoVio
             // This is read before grounded is cleared, so the tilt knows where she started.
             bool wasGround = grounded;
             grounded = false;
-            yield return Over(fall, (k, e) =>
+            yield return Over(fall, (q, dt) =>
             {
-                float hgt = Mathf.LerpUnclamped(a0, StandH, k);
-                Vector3 p = Vector3.Lerp(from, to, k);
-                pos = new Vector3(p.x, hgt, p.z);
+                float hgt = Mathf.LerpUnclamped(a0, StandH, q);
+                Vector3 p = Vector3.Lerp(from, to, q);
+                pos = new Vector3(p.x, pos.y, p.z);
                 alt = hgt;
-                float arc = Mathf.Max(pos.y - groundY - GroundSeal, 0f);
-                // The loop strength shrinks as she nears the ground and is capped at 2.4 * S.
-                SpecialLoop(from.x, from.z, side, Mathf.Min(S * 2.4f, arc / PivotR));
-                // a hard tilt reads as a real fall instead of a sleek flyby
-                TiltDown(from, to, wasGround, fall, 0.86f, e);
+                // a hard tilt reads as a real fall instead of a sleek flyby: the nose drops and she
+                // rolls away to one side while the wings beat out of time
+                poseOwn = true;
+                pitchAdd = Mathf.Lerp(wasGround ? 0f : 16f, -34f, q);
+                bankAdd = side * 70f * q;
+                flapRate = 3.5f;
+                flapAmp = 34f * (1f - 0.6f * q);
+                flapMid = 0f;
             });
             // the hit itself: a ground slam
             Vector3 land = OnGround(pos);
@@ -283,23 +216,29 @@ namespace FennoVio
             ScreenFx.Shake(1.4f, 0.4f);
             sinkVel -= 3f * S;
             // she comes to a stop: the torso flops onto its side, as if winded
-            yield return Over(lie, (k, e) =>
+            float lieYaw = Mathf.Atan2(away.x, away.z) * Mathf.Rad2Deg;
+            yield return Over(lie, (q, dt) =>
             {
-                OnGround(pos);
-                pitchAmp = Mathf.Lerp(pitchAmp, 0f, 5f * e);
-                Body.localRotation = Quaternion.Euler(-4f * e, facing, 88f * e);
-                sHeading = Mathf.DeltaAngle(facing, Mathf.Atan2(away.x, away.z) * Mathf.Rad2Deg) * 0.4f * e;
-                FlapDown(0.5f * e, 0, false);
-                WingMode(true);
-                FlapAmp = Mathf.Lerp(FlapAmp, refCycle * 0.4f, 4f * e);
-                bFaceAdd = 15f * e; ClawWhip(10f * e); bankAdd = 2f * e;
-                Flutter(e);
+                // On the ground, flopped over onto one side, the wings spread flat and fluttering,
+                // her heading drifting a little along the blow.
+                alt = Mathf.Lerp(alt, StandH * 0.6f, Damp(6f, dt));
+                yaw = Mathf.MoveTowardsAngle(yaw, lieYaw, 20f * dt);
+                poseOwn = true;
+                pitchAdd = -4f;
+                bankAdd = side * 80f;
+                flapRate = 0.6f;
+                flapAmp = 12f;
+                wingHold = 1f;
+                wingHoldAng = 6f + 3f * Mathf.Sin(Time.time * 9f);
+                headBusy = false;
             });
-            yield return Over(0.7f, (k, e) =>
+            yield return Over(0.7f, (q, dt) =>
             {
-                pitchAmp = Mathf.Lerp(pitchAmp, -4f * e, 6f * e);
-                Body.localRotation = Quaternion.Euler(-4f, facing, 88f);
-                Flutter(1f);
+                // She rolls back onto her feet.
+                poseOwn = true;
+                pitchAdd = -4f * (1f - q);
+                bankAdd = side * 80f * (1f - Fx.SS(0f, 1f, q));
+                wingHold = 1f - q;
             });
             poseOwn = false;
             grounded = true;
@@ -322,59 +261,34 @@ namespace FennoVio
             }
             UnitRef soul = GodzillaBeside();
             if (soul != null) { yield return Sacrifice(soul); yield break; }
-            float a0 = alt, pitch0 = pitchAdd;
+            Mothra.FadeScope fade = new Mothra.FadeScope();
+            fade.moth = this;
+            fade.alt0 = alt; fade.pitch0 = pitchAdd;
             // Glide length is the height above 0.55 of stand height over 9 * S, held to 0.8–3.2 s.
             // With S = 1 and 18 units, it is 2 s.
-            float glideT = Mathf.Clamp((a0 - StandH * 0.55f) / (9f * S), 0.8f, 3.2f);
+            float glideT = Mathf.Clamp((fade.alt0 - StandH * 0.55f) / (9f * S), 0.8f, 3.2f);
             // Only 40% of her horizontal speed carries into the glide. The stored velocity is
             // cleared.
-            Vector3 glide = flyVel * 0.4f; glide.y = 0f; flyVel = Vector3.zero;
-            List<Vector3> motes = new List<Vector3>(48);
-            yield return Over(glideT, (k, e) =>
-            {
-                // a clear slowdown: the gliding edge eases off toward the end of the
-                // phase, while the pitch-down stays at full rate through the same window
-                float g = e * Hydra.Ease(k, 0.7f);
-                T3 = pos + glide * g;
-                alt = Mathf.Lerp(a0, StandH * 0.55f, Shape(k)); pos = new Vector3(T3.x, alt, T3.z);
-                facing += 16f * k * Time.deltaTime;
-                pitchAdd = Mathf.LerpAngle(pitch0, 52f, Shape(k, 1.3f) * Hydra.Ease(k, 0.9f));
-                Body.localRotation = Quaternion.Euler(0f, facing, 0f);
-                Body.localPosition = PoseRoot(pitchAmp);
-                float wig = (1f - k) * Mathf.Sin(k * 26f) * 4f;
-                WingMode(true); sAmp = 0f;
-                sFlap = lieT * 0.05f + wig; sSplay = Mathf.Max(0f, 50f - k * 55f);
-                wingLife = 1f - k;
-                // The head turns only toward a target with a jaw and a body.
-                if (KaijuOps.HasJaw(game.unitG) && game.unitG.Body != null)
-                    HeadTo(game.unitG.Body.position + Vector3.up * (12f * S) - HeadPos, 3f * k, game.unitG.Body.position);
-            });
+            fade.glide = flyVel * 0.4f; fade.glide.y = 0f; flyVel = Vector3.zero;
+            fade.motes = new List<Vector3>(48);
+            // a clear slowdown: the glide eases off toward the end, while the wings lose their life
+            yield return Over(glideT, fade.glideStep ?? (fade.glideStep = fade.Glide));
             Fx3D.DustPuff(OnGround(pos), 3f * S * Titans.Smoke);
-            yield return Over(1.6f, (k, e) =>
-            {
-                dim = Colr.Lerp(BePal.LatexDead, BePal.LatexDeadD, k);
-                pitchAmp = Mathf.Lerp(pitchAdd, 0f, e); pitchAdd = pitchAmp;
-                Body.localRotation = Quaternion.Euler(0f, facing, 90f * e);
-                Body.localPosition = Vector3.up * (MelthY * e);
-                // motes rub from the body
-                if (UnityEngine.Random.value < 0.5f)
-                    motes.Add(OnGround(pos + UnityEngine.Random.insideUnitSphere * (4f * S)) + Vector3.up * (0.4f * S));
-            });
+            // motes rub from the wings as they go dark
+            yield return Over(1.6f, fade.fadeStep ?? (fade.fadeStep = fade.Fade));
             wingLife = 0f;
             // Started on Silk.Host, so the legacy is not tied to this component's coroutines.
-            Silk.Host.StartCoroutine(Legacy(u, motes, C + Vector3.up * (5f * S), S, null));
+            Silk.Host.StartCoroutine(Legacy(u, fade.motes, C + Vector3.up * (5f * S), S, null));
         }
 
         // The final melt on the spot, without the glide.
         private IEnumerator DyingAlone()
         {
-            List<Vector3> motes = new List<Vector3>(48);
-            yield return Over(1.6f, (k, e) =>
-            {
-                Body.localRotation = Quaternion.Euler(0f, facing, 90f * e);
-                if (UnityEngine.Random.value < 0.5f)
-                    motes.Add(OnGround(pos + UnityEngine.Random.insideUnitSphere * (4f * S)) + Vector3.up * (0.4f * S));
-            });
+            Mothra.DimScope dim = new Mothra.DimScope();
+            dim.moth = this;
+            dim.motes = new List<Vector3>(48);
+            yield return Over(1.6f, dim.dimStep ?? (dim.dimStep = dim.Dim));
+            List<Vector3> motes = dim.motes;
             wingLife = 0f;
             Silk.Host.StartCoroutine(Legacy(u, motes, C + Vector3.up * (5f * S), S, null));
         }

@@ -152,6 +152,9 @@ namespace FennoVio
             Fx3D.DustPuff(OnGround(pos) + Vector3.up * 0.3f, 2f * S * Titans.Smoke);
             // lifted up ahead and above
             Vector3 top = T3 + fwd * (10f * S) + Vector3.up * (11f * S);
+            // The hold points rise from where each was grabbed; FixedUpdate carries each unit to its
+            // point.
+            var grabbedAt = new List<Vector3>(carryAt);
             yield return Over(0.8f, (p, _) =>
             {
                 headLook = t.Center;
@@ -161,7 +164,7 @@ namespace FennoVio
                     if (u.unit == null) continue;
                     // Each carried unit sits 1.2 higher than the one before it, so they don't
                     // overlap at the top.
-                    u.pos = Vector3.Lerp(carryAt[i], top, p) + new Vector3(0f, i * 1.2f, 0f);
+                    carryAt[i] = Vector3.Lerp(grabbedAt[i], top, p) + new Vector3(0f, i * 1.2f, 0f);
                 }
             });
             // HURL — the spot with the most small foes within range of it
@@ -214,31 +217,17 @@ namespace FennoVio
             }
             if (o.unit == null || o.Dead) yield break;
             staying = true;
+            Mothra.HealScope heal = new Mothra.HealScope();
+            heal.o = o; heal.self = self; heal.moth = this;
             // A self-heal runs 4 s at 0.06; healing a sibling runs 6 s at 0.12.
-            float dur = self ? 4f : 6f;
-            float total = self ? 0.06f : 0.12f;
-            float rain = 0f;
-            bool machine = !self && KaijuAid.Machine(o);
+            heal.dur = self ? 4f : 6f;
+            heal.total = self ? 0.06f : 0.12f;
+            heal.rain = 0f;
+            heal.machine = !self && KaijuAid.Machine(o);
             Bleeding.Stop(o);
-            if (machine) KaijuStatus.Resist(o, 12f, Crit);
-            yield return Over(dur, (p, dt) =>
-            {
-                rain += total * dt / dur;
-                if (!o.Dead) KaijuAid.Mend(o, total * dt, true);
-                // p*dur is elapsed seconds. This refresh fires on frames where the count of 1/60 s
-                // ticks is a multiple of 30, about every half second.
-                if (machine && ((int)(p * dur * 60f) % 30 == 0))
-                    KaijuStatus.Resist(o, 10f, Crit);
-                // the gentle cocoon rain is where they stand — Mothra magic, not Titan welding
-                if (!o.Dead && ((int)(p * dur * 4f) != (int)((p - dt / dur) * dur * 4f)))
-                {
-                    // A burst fires when the elapsed quarter-second count changes since the last
-                    // frame, about four per second whatever the frame rate.
-                    Vfx.Burst(o.Center, 2f * KaijuOps.ScaleOf(o),
-                        new Color(0.8f, 1f, 0.9f), 9, 0f, 0.5f, 0.6f, 2f, 5f, 25f * S);
-                }
-                if (p > 0.6f) poseOwn = false; // lower as the rain tapers
-            });
+            if (heal.machine) KaijuStatus.Resist(o, 12f, Crit);
+            // the gentle golden rain falls where they stand — Mothra magic, not Titan welding
+            yield return Over(heal.dur, heal.healStep ?? (heal.healStep = heal.Heal));
             poseOwn = false;
             staying = false;
         }
@@ -267,7 +256,7 @@ namespace FennoVio
                     // A titan gets 8; otherwise the offset is 5 + (slot%3)*3, so slots 0..3 give
                     // 5, 8, 11, 5.
                     float off = titan ? 8f : 5f + (sec0 % 3) * 3f;
-                    return OnGround(a + spot[sec0] * side * S + fwd * off * S)
+                    return OnGround(a + right * (spot[sec0] * S) + fwd * off * S)
                         + Vector3.up * 0.3f * S;
                 };
                 yield return Over(0.12f, (p, _) =>
@@ -282,12 +271,13 @@ namespace FennoVio
                     ImpactAt(a, titan ? 9f : 6.5f + (sec0 % 3) * 1.2f, 22f);
                     if (titan)
                     {
-                        Crater.Cut(a, 9f * S, 16f * S);
-                        Crater.EdgeBlock(a, OnGround(a), 900f);
+                        // A titan's blow cuts into the ground and breaks what stands there.
+                        KaijuWorld.Hit(OnGround(a), 9f * S, 900f, Vector3.down, Harm.Blunt, Blow.Swipe);
+                        if (t.unit != null && !t.Dead) ClawHit(t, a, b, 160f, 1f);
                     }
                     else
                     {
-                        Crater.Mark(a, 6.5f * S, 12f * S, 0f);
+                        Fx.Scorch(OnGround(a) + Vector3.up * 0.05f, Vector3.up, 6.5f * S * 0.5f);
                     }
                 });
                 // Claw is stepped by hand so pitchAdd can be reapplied every frame of the swing.
@@ -299,6 +289,24 @@ namespace FennoVio
             }
             pitchAdd = 0f;
             nextMoveAt = Time.time + 0.4f;
+        }
+
+        // A claw driven into the ground at `at`: small foes within r (times S) are struck and thrown
+        // out from it at `force`, and the ground cracks and puffs there.
+        private void ImpactAt(Vector3 at, float r, float force)
+        {
+            r *= S;
+            SmallIn(at, r, scratch, 24);
+            for (int i = 0; i < scratch.Count; i++)
+            {
+                UnitRef o = scratch[i];
+                Hurt(o, Dmg(180f), Flat(o.Center - at) * force + Vector3.up * (force * 0.6f));
+                Crater.Track(o, Hydra.SizeOf(o));
+            }
+            Vector3 g = OnGround(at);
+            Fx.GroundCrack(g, Vector3.up, r * 0.5f, false, false, false);
+            Fx3D.DustPuff(g + Vector3.up * 0.3f, r * 0.3f * Titans.Smoke);
+            ScreenFx.Shake(0.6f, 0.2f);
         }
 
 

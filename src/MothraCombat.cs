@@ -155,10 +155,12 @@ namespace FennoVio
             // A try block that has a catch clause cannot contain a yield return in C#, so the
             // sequence is stepped by hand. An exception in it ends the sequence, and the host is
             // still finished below.
+            var nest = new Stack<IEnumerator>();
+            nest.Push(seq);
             while (true)
             {
                 bool go;
-                try { go = seq.MoveNext(); }
+                try { go = Step(nest); }
                 catch (Exception e) { Plugin.WarnOnce("modeath", "Mothra error (death): " + e); go = false; }   // the true death must always be claimed
                 if (!go) break;
                 yield return null;

@@ -814,6 +814,55 @@ namespace FennoVio
             public bool burst;
             public Action<float, float> firstStep;
             public Action<float, float> secondStep;
+
+            // The borrowed atomic breath gathers in the mouth while the head follows the target.
+            internal void Charge(float q, float h)
+            {
+                if (t.unit != null && !t.Dead) at = Orga.Aim(t);
+                owner.TurnTo(at, 90f, h);
+                owner.headLook = at;
+                owner.jawWant = 0.2f + 0.3f * q;
+                owner.lean = -8f * Fx.SS(0f, 0.6f, q);
+                VfxKit.Charge(owner.Mouth, owner.headDir, q, 0.8f * owner.S, BeamStyle.Atomic, owner.GetInstanceID() * 8 + 6);
+                if (Random.value < 0.3f) Fx3D.AtomicEmbers(owner.Mouth, 2, 1.5f * owner.S);
+            }
+
+            // The breath runs from the mouth to the fixed aim, bent onto a decoy or a shield. The
+            // first time it reaches full length it bursts at the far end, once.
+            internal void Fire(float q, float h)
+            {
+                Vector3 from = owner.Mouth;
+                Vector3 aim = at;
+                if (evader != null) { evader.BeamOn(from, BePal.Ray); aim = evader.Decoy; }
+                // A turner is checked second, so its shield point wins over a decoy.
+                if (turner != null) { turner.TurnBeam(owner.u, from); aim = turner.ShieldPoint; }
+                // The tip reaches the aim at 15% of the phase.
+                float reach = Mathf.Clamp01(q / 0.15f);
+                Vector3 tip = Vector3.Lerp(from, aim, reach);
+                owner.breathBeam.Set(from, tip, 1.4f * owner.S * (1f - 0.4f * q));
+                owner.headLook = aim;
+                owner.jawWant = 1f;
+                owner.lean = -12f;
+                owner.MoveBy(-owner.fwd * (1.5f * owner.S * h), false);
+                ScreenFx.Shake(0.9f, 0.1f);
+                if (turner != null && reach >= 1f) turner.Turned(BePal.Ray, BePal.RayCore, 1.2f * owner.S, 0f);
+                if (burst || reach < 1f) return;
+                burst = true;
+                Vector3 c = turner != null ? turner.TurnedTo : aim;
+                VfxKit.Explosion(c, 2f * owner.S, BlastKind.Atomic, Vector3.zero);
+                Fx3D.Flash(c, BePal.Ray, 50f * owner.S, 7f, 0.3f);
+                Fx.Blast(c, 14f * owner.S, 18f);
+                owner.SmallHit(c, 9f * owner.S, 600f, Vector3.up * 20f, 50);
+                if (turner != null)
+                {
+                    if (turner.TurnedBack) owner.LoseShare(0.12f);
+                }
+                else if (evader == null && t.unit != null && !t.Dead)
+                {
+                    if (t.Giant) { owner.Share(t, 0.1f); owner.AddDna(t, 0); }
+                    else owner.Hurt(t, owner.Dmg(500f), (t.Center - from).normalized * 20f + Vector3.up * 10f);
+                }
+            }
         }
     }
 }

@@ -7,6 +7,13 @@ namespace FennoVio
     {
         private sealed partial class awq
         {
+            public Orga lfq;
+            public UnitRef t;
+            public Vector3 at;
+            public IBeamEvader evader;
+            public Leviathan turner;
+            public bool burst;
+
             public void Charge(float q, float h)
             {
                 at = Orga.Aim(this.t);

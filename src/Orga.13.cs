@@ -29,7 +29,10 @@ namespace FennoVio
             lastAbsorb = Time.time;
             striking = true;
             headBusy = true;
-            IEnumerator run = Over(0.5f, (q, h) => { });
+            // Wind up, leap onto the foe with the gape open, then land on it and maul.
+            var lb = new LeapBiteScope { orga = this, t = t };
+            lb.windUpStep = lb.WindUp; lb.leapStep = lb.Leap; lb.missStep = lb.Miss; lb.landStep = lb.Land; lb.maulStep = lb.Maul;
+            IEnumerator run = Over(0.5f, lb.windUpStep);
             while (run.MoveNext()) yield return null;
             if (t.unit == null || t.Dead || !Reachable(t)) yield break;
             Vector3 start = pos;
@@ -40,7 +43,8 @@ namespace FennoVio
             Fx3D.DustBlast(OnGround(pos), 4f * S * Titans.Smoke);
             ScreenFx.Shake(1f, 0.2f);
             bool took = false;
-            run = Over(0.6f, (q, h) => { });
+            lb.start = start; lb.dist = dist; lb.dir = dir;
+            run = Over(0.6f, lb.leapStep);
             while (run.MoveNext()) yield return null;
             lift = 0f;
             // The grab needs the target alive and within 12*S after the lunge. Non-giants are
@@ -49,7 +53,7 @@ namespace FennoVio
                 took = t.Giant ? Take(t) : true;
             if (!took)
             {
-                run = Over(0.4f, (q, h) => { });
+                run = Over(0.4f, lb.missStep);
                 while (run.MoveNext()) yield return null;
                 SetGape(0f, 0f);
                 run = Recover(0.6f);
@@ -60,13 +64,14 @@ namespace FennoVio
             Chunks.Emit(ChunkKind.Blood, Mouth, dir * 6f + Vector3.up * 4f, OrPal.Flesh, OrPal.Tissue, 0.3f * S, 0.06f, 0.9f, 18f, 0.5f, groundY);
             ScreenFx.Hitstop(0.12f, 0.05f);
             ScreenFx.Shake(1.6f, 0.3f);
-            float fxT = 0f;
-            run = Over(0.7f, (q, h) => { });
+            lb.fxT = 0f;
+            run = Over(0.7f, lb.landStep);
             while (run.MoveNext()) yield return null;
             // The outcome is fixed here, before the 1.8 s hold. Non-giants always lose, and giants
             // lose only when Wins returns true.
             bool win = !t.Giant || Wins(t);
-            run = Over(1.8f, (q, h) => { });
+            lb.win = win;
+            run = Over(1.8f, lb.maulStep);
             while (run.MoveNext()) yield return null;
             if (t.unit == null || t.Dead)
             {
@@ -130,14 +135,15 @@ namespace FennoVio
                 while (run.MoveNext()) yield return null;
                 yield break;
             }
+            var tear = new TearScope { orga = this, t = t, line = line };
             if (t.bio != null)
             {
                 // The tear point sits 2.8*S ahead along the hold line and 0.4*S up.
                 Vector3 grip = C + line * (2.8f * S) + Vector3.up * (0.4f * S);
-                bool torn = false;
-                run = Over(0.55f, (q, h) => { });
+                var tg = new TearGripScope { tear = tear, grip = grip };
+                run = Over(0.55f, tg.Tear);
                 while (run.MoveNext()) yield return null;
-                if (!torn) t.bio.WrestleTorn(grip, u);
+                if (!tg.torn) t.bio.WrestleTorn(grip, u);
                 Share(t, 0.12f);
             }
             else
@@ -170,7 +176,8 @@ namespace FennoVio
                 // Arm 1 is preferred when ArmOk allows it.
                 int arm = ArmOk(1) ? 1 : 0;
                 float sgA = arm == 0 ? -1f : 1f;
-                run = Over(0.34f, (q, h) => { });
+                var ts = new TearShoveScope { tear = tear, arm = arm, sgA = sgA };
+                run = Over(0.34f, ts.Shove);
                 while (run.MoveNext()) yield return null;
                 if (t.sgod != null) t.sgod.WrestleStruck(C + fwd * (4f * S), u);
             }

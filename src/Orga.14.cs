@@ -33,15 +33,19 @@ namespace FennoVio
             calls.Play(KaijuCue.OrgaRoar, C, 3f, 0.8f); lastBreath = Time.time; headBusy = true;
             if (breathBeam == null) breathBeam = new BeBeam(root);
             Titans.Warn(t, u, Mouth);
-            yield return Over(2.2f, (k, w) => { headLook = Aim(t); });
+            // The breath gathers, then runs to where the target stood at the flash.
+            var bm = new BeamMove { owner = this, t = t, at = Aim(t) };
+            bm.firstStep = bm.Charge; bm.secondStep = bm.Fire;
+            yield return Over(2.2f, (k, w) => { bm.firstStep(k, w); headLook = Aim(t); });
             if (t.unit == null || t.Dead) yield break;
             // Aim is fixed here; a target that moves after the flash is not followed by the head.
             var at = Aim(t);
             var evader = Titans.Evader(t);
             var turner = evader == null && t.levi != null && t.levi.TurnBeam(u, Mouth) ? t.levi : null;
+            bm.at = at; bm.evader = evader; bm.turner = turner; bm.burst = false;
             ScreenFx.Hitstop(0.07f, 0.05f);
             Fx.Star(Mouth, 6f * S, BePal.RayCore, 0.14f);
-            yield return Over(1.2f, (k, w) => { headLook = at; });
+            yield return Over(1.2f, (k, w) => { bm.secondStep(k, w); headLook = at; });
             breathBeam.Off();
             yield return Recover(0.8f);
         }
@@ -62,7 +66,7 @@ namespace FennoVio
                 SmallIn(C + fwd * (3 * S), 4 * S, caught, 30); // so whatever stands where she turns takes it
                 // The hit list keeps a unit that stays in the sweep for several frames from being
                 // hurt and flung again.
-                for (int i = 0; i < caught.Count; i++) if (!hit.Contains(caught[i])) { hit.Add(caught[i]); Hurt(caught[i], Dmg(220f)); Hydra.Fling(caught[i], fwd * 24f + right * Random.Range(-10f, 10f) + Vector3.up * 12f); }
+                for (int i = 0; i < caught.Count; i++) if (!hit.Contains(caught[i])) { hit.Add(caught[i]); Hurt(caught[i], Dmg(220f), Vector3.zero); Hydra.Fling(caught[i], fwd * 24f + right * Random.Range(-10f, 10f) + Vector3.up * 12f); }
                 if (Random.value < 0.4f) Fx3D.DustPuff(OnGround(pos) + Vector3.up * 0.3f, 2.2f * S * Titans.Smoke);
                 yield return null;
             }
@@ -84,22 +88,25 @@ namespace FennoVio
         private System.Collections.IEnumerator Bite(UnitRef t) // once she is into you it is her teeth
         {
             lastBite = Time.time; striking = true; headBusy = true;
-            yield return Over(0.45f, (k, w) => { crouch = -0.8f * k; fist[0] = fist[1] = 0f; });
-            bitAt = Aim(t);
+            // Rear back, snap forward, chew, let go.
+            var bm = new BiteMove { owner = this, t = t };
+            bm.aimStep = bm.Aim; bm.lungeStep = bm.Lunge; bm.chewStep = bm.Chew; bm.releaseStep = bm.Release;
+            yield return Over(0.45f, (k, w) => { bm.aimStep(k, w); crouch = -0.8f * k; fist[0] = fist[1] = 0f; });
+            bm.bitAt = Aim(t);
             // Gap left after her girth, the target's girth and 7*S, clamped to 1.5*S..10*S. With
             // S=1, 20 away and girth 3: 20-3.2-7 = 9.8. No unit falls back to 1.5*S.
-            closeBy = t.unit != null ? Mathf.Clamp(Hydra.Flat(Foot(t), pos) - Mathf.Max(3.2f * S, KaijuOps.Girth(t)) - 7f * S, 1.5f * S, 10f * S) : 1.5f * S;
+            bm.closeBy = t.unit != null ? Mathf.Clamp(Hydra.Flat(Foot(t), pos) - Mathf.Max(3.2f * S, KaijuOps.Girth(t)) - 7f * S, 1.5f * S, 10f * S) : 1.5f * S;
             // The clamp keeps this jaw close between 0.18s and 0.35s, so a far target is not given
             // a slow bite.
-            yield return Over(0.15f + 0.02f * closeBy / S, (k, w) => { crouch = -0.2f * k; jawWant = k; });
+            yield return Over(0.15f + 0.02f * bm.closeBy / S, (k, w) => { bm.lungeStep(k, w); crouch = -0.2f * k; jawWant = k; });
             jawWant = 0f; Vector3 mouth = Mouth;
-            if (t.Giant && Connects(t, 13f * S)) { Hurt(t, Dmg(200f)); Smack(mouth, fwd, 1.3f);
+            if (t.Giant && Connects(t, 13f * S)) { Hurt(t, Dmg(200f), Vector3.zero); Smack(mouth, fwd, 1.3f);
                 AddDna(t, 1);
                 // Take is tried last, so only after the type check, the free check and the 45%
                 // roll have passed.
                 if ((t.levi != null || t.phoenix != null || t.hydra != null) && Combat.Free(t) && Random.value < 0.45f && Take(t))
                     yield return ShakeTitan(t);
-                else { yield return Over(0.35f, (k, w) => { crouch = -0.2f * k; }); }
+                else { yield return Over(0.35f, (k, w) => { bm.chewStep(k, w); crouch = -0.2f * k; }); }
             }
             else if (!t.Giant && t.unit != null && !t.Dead && (Mouth - Aim(t)).magnitude < 5f * S + 0.5f * Hydra.SizeOf(t))
             {
@@ -108,8 +115,33 @@ namespace FennoVio
                     yield return Devour(t);
                 else yield return ShakeAndFling(t); // clamp and pitch it so it never touches her again
             }
-            yield return Over(0.45f, (k, w) => { crouch = -0.2f * (1 - k); jawWant = 0f; });
+            yield return Over(0.45f, (k, w) => { bm.releaseStep(k, w); crouch = -0.2f * (1 - k); jawWant = 0f; });
             nextStrikeAt = Time.time + Random.Range(0.3f, 0.8f);
+        }
+
+        /// <summary>
+        /// A small one caught in the teeth: lifted, shaken and thrashed, then pitched away so it
+        /// never lands on her.
+        /// </summary>
+        private System.Collections.IEnumerator ShakeAndFling(UnitRef t)
+        {
+            float rad = VictimRad(t);
+            // The one in the teeth is carried at the mouth through every phase.
+            System.Action carry = () => { if (t.unit != null && !t.Dead) Hydra.Carry(t, Mouth + headDir * (rad * 0.8f) - Vector3.up * (rad * 0.5f)); };
+            var sh = new ShakeMove { owner = this, t = t, rad = rad };
+            sh.liftStep = (k, w) => { sh.Lift(k, w); carry(); };
+            sh.shakeStep = (k, w) => { sh.Shake(k, w); carry(); };
+            yield return Over(0.3f, sh.liftStep);
+            yield return Over(0.6f, sh.shakeStep);
+            var th = new ThrashMove { owner = this };
+            th.thrashStep = (k, w) => { th.Thrash(k, w); carry(); };
+            yield return Over(0.4f, th.thrashStep);
+            if (t.unit == null || t.Dead) yield break;
+            // Pitched out ahead, up and away, within 70 degrees either side.
+            Vector3 away = Quaternion.Euler(0f, Random.Range(-70f, 70f), 0f) * fwd;
+            Hurt(t, Dmg(160f), Vector3.zero);
+            Hydra.Fling(t, away * 26f + Vector3.up * 14f);
+            Crater.Track(t, Hydra.SizeOf(t));
         }
 
         private System.Collections.IEnumerator ChargedPunch(UnitRef t)

@@ -30,8 +30,8 @@ internal partial class Orga : MonoBehaviour, IKaiju, IBeamEvader, IClashRole, IC
             for (int i = 0; i < 2; i++)
             {
                 armW[i] = 0.6f;
-                armAim[i] = Util.Bezier(hip(i), hip(i) + (-side * 8f + UnityEngine.Random.Range(-2, 2)) * -right + Vector3.down * 5f,
-                    C + Vector3.down * 12f, grip(i) + Vector3.down * 3f, k);
+                armAim[i] = Bezier(hip(i), hip(i) + (-side * 8f + UnityEngine.Random.Range(-2, 2)) * -right + Vector3.down * 5f,
+                    C + Vector3.down * 12f, Shoulder(i) + Vector3.down * 3f, k);
             }
         });
         // The thud and dust land once the 0.6 s topple has finished, on the frame she reaches the
@@ -120,10 +120,10 @@ internal partial class Orga : MonoBehaviour, IKaiju, IBeamEvader, IClashRole, IC
             float dur = Mathf.Lerp(0.55f, 0.3f, t / 4f);
             yield return Over(dur, (k, _) =>
             {
-                float ay = AngleLerp(yaw, to, k);
-                Vector3 d = Yaw(fwd, ay);
+                float ay = Mathf.LerpAngle(yaw, to, k);
+                Vector3 d = Quaternion.Euler(0f, ay, 0f) * fwd;
                 armW[hs] = 0.85f;
-                armAim[hs] = HandPos(hs) + d * 16f * S - up * (3f * S) * Mathf.Sin(k * Mathf.PI);
+                armAim[hs] = HandPos(hs) + d * 16f * S - Vector3.up * (3f * S) * Mathf.Sin(k * Mathf.PI);
                 tailLift = (k < 0.15f ? -Mathf.Lerp(0f, 45f, k / 0.15f) : Mathf.Lerp(45f, 0f, (k - 0.15f) / 0.85f)) + 20f;
                 pitch = 6f;
                 sagVel += Mathf.Lerp(-1f, 1f, Mathf.Abs(k - 0.5f) * 2f) * S * 0.8f * Time.deltaTime;
@@ -191,7 +191,7 @@ internal partial class Orga : MonoBehaviour, IKaiju, IBeamEvader, IClashRole, IC
             for (int i = 0; i < 2; i++)
             {
                 armW[i] = 0.6f;
-                armAim[i] = grip(i) + (fwd * 2f - Vector3.up * 3f + right * (i == 0 ? -2f : 2f)) * S;
+                armAim[i] = Shoulder(i) + (fwd * 2f - Vector3.up * 3f + right * (i == 0 ? -2f : 2f)) * S;
             }
         });
         float T = 0f;
@@ -388,7 +388,7 @@ internal partial class Orga : MonoBehaviour, IKaiju, IBeamEvader, IClashRole, IC
             for (int i = 0; i < 2; i++)
             {
                 armW[i] = 0.75f;
-                armAim[i] = grip(i) + (fwd * 4f - Vector3.up * 2f + right * (i == 0 ? -2f : 2f)) * S;
+                armAim[i] = Shoulder(i) + (fwd * 4f - Vector3.up * 2f + right * (i == 0 ? -2f : 2f)) * S;
             }
         });
         sagVel -= 2f * S;
@@ -405,5 +405,25 @@ internal partial class Orga : MonoBehaviour, IKaiju, IBeamEvader, IClashRole, IC
             KaijuStatus.Blind(f, 5f);
         }
         yield return Over(1.6f, (k, _) => armW[0] = armW[1] = 0.75f * (1f - k));
+    }
+
+    /// <summary>A point on the cubic curve from a to d, pulled toward b and c, at t in 0..1.</summary>
+    private static Vector3 Bezier(Vector3 a, Vector3 b, Vector3 c, Vector3 d, float t)
+    {
+        t = Mathf.Clamp01(t);
+        float u = 1f - t;
+        return u * u * u * a + 3f * u * u * t * b + 3f * u * t * t * c + t * t * t * d;
+    }
+
+    /// <summary>The hip of leg i (0 left, 1 right); before the first pose, an estimate from pos.</summary>
+    private Vector3 hip(int i)
+    {
+        return poseSet ? joint[i == 0 ? ThighL : ThighR] : pos + right * ((i == 0 ? -2f : 2f) * S) + Vector3.up * (6f * S);
+    }
+
+    /// <summary>Where arm i hangs at rest: low beside the body, a little forward.</summary>
+    private Vector3 RestAim(int i)
+    {
+        return Shoulder(i) + (fwd * 0.8f - Vector3.up * 3.8f + right * (i == 0 ? -1.2f : 1.2f)) * S;
     }
 }

@@ -25,10 +25,14 @@ namespace FennoVio
             // giant can get the glide, on a coin flip.
             bool halt = !big || Wins(t);
             bool glide = big && halt && UnityEngine.Random.value < 0.5f;
+            // Crouch, leap, slide to a stop: the pounce's shared state.
+            var pm = new PounceMove { owner = this, t = t };
+            pm.crouchStep = pm.Crouch; pm.leapStep = pm.Leap; pm.slideStep = pm.Slide; pm.pinStep = pm.Pin;
             yield return Over(0.75f, (tw, k) =>
             {
+                pm.crouchStep(tw, k);
                 roarK = Fx.SS(0.22f, 0.4f, tw);
-                visorK = Mathf.Max(visorK, Fx.SS(0.2f, 0.45f, tw));
+                eyeGlow = Mathf.Max(eyeGlow, 1f + Fx.SS(0.2f, 0.45f, tw));
             });
             Vector3 from = pos;
             // The landing stops short of the target: 2 times S for small units, 5.5 for a giant, 8
@@ -50,6 +54,7 @@ namespace FennoVio
             // over it makes the landing fall at the planned point.
             float air = 2f * vz / grav;
             float across = d / air;
+            pm.jumpDir = jumpDir; pm.across = across;
             Fx3D.DustBlast(OnGround(pos), 4.5f * S * Titans.Smoke);
             Fx.GroundCrack(OnGround(pos), Vector3.up, 5f * S);
             Fx3D.Pebbles(OnGround(pos), -jumpDir + Vector3.up, 12, 10f, 0.35f * S);
@@ -146,16 +151,10 @@ namespace FennoVio
             Sfx.Cue(KaijuCue.HugeImpact, ground, 1f);
             ScreenFx.Shake(3f, 0.6f);
             ScreenFx.Hitstop(0.16f, 0.05f);
-            float slid = 0f;
-            // The slide starts at half the airborne speed. Carry shrinks every step and stays at
-            // zero once a step's k reaches 1/3.
-            float carry = across * 0.5f;
-            yield return Over(0.45f, (tw, k) =>
-            {
-                slid += k * carry;
-                carry *= Mathf.Max(0f, 1f - k * 3f);
-                MoveBy(jumpDir * (k * slid));
-            });
+            // The slide starts at half the airborne speed and dies away to rest.
+            pm.carry = across * 0.5f;
+            pm.slid = 0f;
+            yield return Over(0.45f, pm.slideStep);
             Vector3 slam = ground;
             if (mutated[3])
                 RodanBlaze(slam + Vector3.up * S, 1.6f);
@@ -185,7 +184,7 @@ namespace FennoVio
                 yield return Over(0.35f, (tw, k) =>
                 {
                     roarK = 1f * (1f - tw);
-                    visorK = 0.6f * (1f - tw);
+                    eyeGlow = 1f + 0.6f * (1f - tw);
                 });
                 foreach (UnitRef other in Game.Units)
                 {
@@ -197,7 +196,7 @@ namespace FennoVio
                         || Hydra.Flat(Foot(other), slam) > 20f * S) continue;
                     Vector3 away = Flat(Foot(other) - slam);
                     Floor(other, away, 14f);
-                    Shove(other, away, 10f * S, 0.8f);
+                    Shove(other, away, 10f * S, 0.8f, false);
                 }
                 Hurl(t, OnGround(Foot(t) + toT * (16f * S)), 12f * S, 1.1f, 720f);
                 StartCoroutine(KeepDown(t, 1.2f, 4.5f));
@@ -219,7 +218,7 @@ namespace FennoVio
                 armAim[side] = C + (Vector3.up * 7.5f + right * (sg * 1.8f)
                     - fwd * 2.5f) * S;
                 armW[side] = 1f;
-                btrSit += 0.5f * k;
+                crouch += 0.5f * k;
             });
             yield return Over(0.2f, (tw, k) =>
             {
@@ -227,8 +226,8 @@ namespace FennoVio
                 armAim[side] = C + (Vector3.up * (7.5f + 3.5f * tw)
                     + right * (sg * (1.8f + 0.3f * tw)) - fwd * 1.5f) * S;
                 armW[side] = 1f;
-                if (tw > 0.7f) fingersUp += k * 3f;
-                btrSit += 0.5f * k;
+                if (tw > 0.7f) crouch -= k * 3f;
+                crouch += 0.5f * k;
             });
             Vector3 pit = HandPos(side);
             //everyone in the hand is thrown
@@ -273,7 +272,7 @@ namespace FennoVio
             yield return Over(0.5f, (tw, k) =>
             {
                 roarK = Fx.SS(0.22f, 0.4f, tw);
-                visorK = Mathf.Max(visorK, Fx.SS(0.2f, 0.45f, tw));
+                eyeGlow = Mathf.Max(eyeGlow, 1f + Fx.SS(0.2f, 0.45f, tw));
                 lean = Mathf.Lerp(5f, 34f, tw);
                 tuck = Fx.SS(0.5f, 1f, tw);
                 tailLift = Mathf.Lerp(-20f, 25f, tw);
@@ -304,7 +303,7 @@ namespace FennoVio
             if (t.Giant && Connects(t, 11f * S))
             {
                 //a giant in reach takes the full blow
-                Hurt(t, Dmg(150f));
+                Hurt(t, Dmg(150f), Vector3.zero);
                 Nudge(t, Flat(Foot(t) - pos) * (3.2f * S));
                 Smack(grip, fwd, 1.4f);
                 RodanBurst(t, grip);
@@ -316,12 +315,12 @@ namespace FennoVio
             yield return Over(0.55f, (tw, k) =>
             {
                 roarK = Fx.SS(0.4f, 0.55f, tw) * (1f - tw);
-                visorK = roarK;
+                eyeGlow = 1f + roarK;
                 lean = Mathf.Lerp(30f, 0f, Fx.SS(0f, 0.7f, tw));
                 tuck = 0f;
                 tailStiff = 0.15f;
                 tailLift = 0f;
-                armAim[side] = thrash - right * (sg * 1.5f * S);
+                armAim[side] = at - right * (sg * 1.5f * S);
             });
             // A random 0.4 to 0.9 s gap keeps the next strike from coming on a fixed beat.
             nextStrikeAt = Time.time + UnityEngine.Random.Range(0.4f, 0.9f);
@@ -337,37 +336,16 @@ namespace FennoVio
             Ultimate.Ward(u, 30f);
             headBusy = true;
             ultCast = Ultimate.Begin(u, this, OrPal.Gold, OrPal.GoldHot,
-                "Primal Rampage");
+                "Primal Rampage", null);
             ultCast.role = this;
             //freeze look target: the victim who was there when it started
             Vector3 lookAt = v != null && v.unit != null
                 ? Aim(v) : C + fwd * (20f * S);
-            bool pounded = false;
-            // The roar is stepped by hand rather than yielded, so the clash check runs between
-            // every frame of it.
-            IEnumerator roar = Over(1.2f, (tw, k) =>
-            {
-                roarK = Fx.SS(0.25f, 0.4f, tw) * (1f - tw * 0.5f);
-                lean = Mathf.Lerp(2f, 30f, Fx.SS(0.25f, 0.5f, tw));
-                for (int i = 0; i < 2; i++)
-                {
-                    float sg = i == 0 ? -1f : 1f;
-                    fist[i] = 0f;
-                    armAim[i] = C + (Vector3.up * 8.5f + right * (sg * 2.2f)
-                        - fwd * 1.5f) * S;
-                    armW[i] = 1f;
-                }
-                headLook = Vector3.Lerp(lookAt, Aim(v), tw);
-                // The ground burst fires once, early in the roar.
-                if (!pounded && tw > 0.05f)
-                {
-                    pounded = true;
-                    Fx.Blast(C + Vector3.up * 0.5f * S, 30f * S, 120f);
-                    Fx.GroundCrack(OnGround(C), Vector3.up, 14f * S, true);
-                    Fx3D.DustBlast(OnGround(C), 16f * S * Titans.Smoke);
-                    ScreenFx.Shake(5f, 0.8f);
-                }
-            });
+            // The fists pound the ground once, then the body rises into the roar. The roar is
+            // stepped by hand rather than yielded, so the clash check runs between every frame of
+            // it.
+            var pd = new PoundScope { orga = this, v = v, lookAt = lookAt };
+            IEnumerator roar = Over(1.2f, pd.Pound);
             //a clash cuts the roar short and takes over the rest of the move
             while (roar.MoveNext())
             {

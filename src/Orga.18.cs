@@ -19,8 +19,8 @@ namespace FennoVio
                 // The blend sin(ep·π/2) + 0.1·ep reaches 1 before ep does (0.757 at ep = 0.5), and
                 // Lerp clamps it, so the hand reaches the far end early and holds. The vertical
                 // term peaks at 6·S halfway.
-                for (IEnumerator run = Over(0.4f, (a, ep) =>
-                    SetArm(side, Vector3.Lerp(t.body, t.body + sg * right * (14f * S),
+                for (IEnumerator run = Over(0.4f, (ep, a) =>
+                    SetArm(side, Vector3.Lerp(Aim(t), Aim(t) + sg * right * (14f * S),
                         Mathf.Sin(ep * Mathf.PI * 0.5f) + ep * 0.1f) + Vector3.up * (6f * S * Mathf.Sin(ep * Mathf.PI)))); run.MoveNext();)
                     yield return null;
                 Sfx.Cue(KaijuCue.SwordSwing, HandPos(side), 1f);
@@ -34,11 +34,11 @@ namespace FennoVio
                     // Testing the segment from last frame's hand to this frame's catches a fast
                     // hand that passes through the target between frames. Swung is only evaluated
                     // when Evade.Chance passes.
-                    if (!hit && Evade.Chance(t) && Swung(t, prev, hd, 7f * S))
+                    if (!hit && Titans.Evader(t) == null && Swung(t, prev, hd, 7f * S))
                     {
                         hit = true;
-                        Swing(side, 7.5f, 1.4f, new Vector3(Rng.Between(-0.3f, 0.3f), 0f, Rng.Between(-1f, -0.5f)), 0.3f, false);
-                        Titans.Swatted(t, 6.5f * S, 0.85f);
+                        Swing(side, 7.5f, 1.4f, new Vector3(Random.Range(-0.3f, 0.3f), 0f, Random.Range(-1f, -0.5f)), 0.3f, false);
+                        Shove(t, Flat(Foot(t) - pos), 6.5f * S, 0.85f, false);
                     }
                     prev = hd;
                 }); run.MoveNext();)
@@ -64,10 +64,9 @@ namespace FennoVio
             // The lunge covers the gap beyond girth + 3.5·S and is capped at 8·S. Example: S = 1,
             // distance 20, girth 5 gives 11.5, clamped to 8.
             float lunge = Mathf.Clamp(Hydra.Flat(Foot(v), pos) - (KaijuOps.Girth(v) + 3.5f * S), 0f, 8f * S);
-            float moved = 0f;
-            for (IEnumerator run = Over(0.38f, (a, ep) => SetArm(side, Vector3.Lerp(
-                Vector3.Lerp(Aim(v) + dir * 26f * S, Foot(v), Mathf.Sin(ep * Mathf.PI * 0.5f)), Aim(v),
-                ep * ep) + dir * (lunge - moved))); run.MoveNext();)
+            // The lunge closes the gap while the hand reaches for the grip.
+            var gs = new GrabScope { orga = this, v = v, dir = dir, lunge = lunge, sg = sg, kind = kind, side = side };
+            for (IEnumerator run = Over(0.38f, gs.Lunge); run.MoveNext();)
                 yield return null;
             // Every exit path calls done exactly once, so the caller always learns the outcome.
             if (v.unit == null || v.Dead) { done(false); yield break; }
@@ -102,23 +101,13 @@ namespace FennoVio
         private IEnumerator ShakeTitan(UnitRef t)
         {
             float rad = VictimRad(t);
-            for (IEnumerator run = Over(0.4f, (a, ep) =>
-            {
-                SetArm(0, t.body + new Vector3(0.3f, 0.6f, 0f) * rad + Sway(a, 1.7f, 1.5f * S));
-                Vector3 top = t.body + new Vector3(0.3f, 0.6f * rad, 0f) + Sway(a, 1.7f, 1.5f * S);
-                SetArm(1, Vector3.Lerp(top, t.body + new Vector3(0.9f, 0.95f, 0.25f) * rad, Mathf.Sin(ep * Mathf.PI * 0.5f)) + Sway(a, 1.3f, 1.1f * S));
-            }); run.MoveNext();)
+            // Lifted in the jaws, then shaken side to side.
+            var sh = new ShakeMove { owner = this, t = t, rad = rad };
+            sh.liftStep = sh.Lift; sh.shakeStep = sh.Shake;
+            for (IEnumerator run = Over(0.4f, sh.liftStep); run.MoveNext();)
                 yield return null;
             Share(t, 0.06f);
-            float fx = 0f;
-            for (IEnumerator run = Over(1.2f, (a, ep) =>
-            {
-                // The sin(ep·π) envelope starts and ends the shake at zero, with a peak of
-                // 0.95·rad midway. The same offset goes to both arms so they move together.
-                Vector3 shake = Sway(a, 29f, rad * 0.95f * Mathf.Sin(ep * Mathf.PI));
-                SetArm(0, t.body + new Vector3(0.3f, 0.6f, 0f) * rad + shake);
-                SetArm(1, t.body + new Vector3(0.9f, 0.95f, 0.25f) * rad + shake);
-            }); run.MoveNext();)
+            for (IEnumerator run = Over(1.2f, sh.shakeStep); run.MoveNext();)
                 yield return null;
             twist = 0f;
             roll = 0f;
@@ -142,9 +131,10 @@ namespace FennoVio
                 cannonBeam = new BeBeam(root, Pal.A(OrPal.GoldDeep, 0.55f), Pal.A(OrPal.Gold, 0.85f), OrPal.GoldHot);
                 cannonBeam.style = BeamStyle.Electric;
             }
-            Vector3 at = Aim(t);
             Titans.Warn(t, u, CannonPos);
-            for (IEnumerator run = Over(1.5f, (a, ep) => { Aim(t); }); run.MoveNext();)
+            // The charge tracks the target; the shot then runs from the cannon to it.
+            var shot = new awq { lfq = this, t = t, at = Aim(t) };
+            for (IEnumerator run = Over(1.5f, shot.Charge); run.MoveNext();)
                 yield return null;
             for (int i = 0; i < 3; i++)
             {
@@ -158,20 +148,15 @@ namespace FennoVio
             if (t.unit == null || t.Dead) yield break;
             // Re-aim after the charge. The earlier value becomes the reference for how far the
             // target moved.
-            at = Aim(t);
-            IBeamEvader evader = Titans.Evader(t);
+            shot.at = Aim(t);
+            shot.evader = Titans.Evader(t);
             // Turning the beam is used only when no evader exists and the target accepts TurnBeam.
-            Beamable turner = (evader == null && t.levi != null && t.levi.TurnBeam(u, CannonPos)) ? t.levi : null;
+            shot.turner = (shot.evader == null && t.levi != null && t.levi.TurnBeam(u, CannonPos)) ? t.levi : null;
             roarK = 1f;
             ScreenFx.Hitstop(0.07f, 0.05f);
             Fx.Star(CannonPos, 7f * S, OrPal.GoldHot, 0.16f);
-            bool burst = false;
-            for (IEnumerator run = Over(0.7f, (a, ep) =>
-            {
-                Vector3 aim = Aim(t);
-                if (evader != null) evader.Evade(u, at, CannonPos, 30f * S);
-                else turner?.MusteredEvade(burst ? CannonPos : CannonPos + (aim - at), aim);
-            }); run.MoveNext();)
+            shot.burst = false;
+            for (IEnumerator run = Over(0.7f, shot.Fire); run.MoveNext();)
                 yield return null;
             cannonBeam.Off();
             roarK = 0f;
@@ -185,9 +170,9 @@ namespace FennoVio
             float sideS = side == 0 ? -1f : 1f;
             float spinRate = Random.Range(-60f, 60f);
             Vector3 h0 = HandPos(side);
-            for (IEnumerator run = Over(0.5f,
-                (a, ep) => SetArm(side, Vector3.Lerp(h0, v.body - v.up * (v.R * 0.8f), ep * ep),
-                    Mathf.Sin(ep * Mathf.PI) * 1.2f, spinRate * S)); run.MoveNext();)
+            // The held one is raised overhead, then swung down from side to side.
+            var sw = new SwingScope { orga = this, side = side, h0 = h0, sideS = sideS, v = v, spinRate = spinRate, dir = sideS };
+            for (IEnumerator run = Over(0.5f, sw.Raise); run.MoveNext();)
             {
                 // The grab can end mid-motion, so each frame first checks that the victim is still
                 // held and alive.
@@ -208,15 +193,9 @@ namespace FennoVio
                 // ended.
                 float to = dir * 108f;
                 float f0 = trav;
-                for (IEnumerator run = Over(t, (a, ep) =>
-                {
-                    float cur = Mathf.Lerp(f0, to, Mathf.Sin(ep * Mathf.PI * 0.5f));
-                    float mount = Mathf.Clamp01(ep * 2.5f);
-                    SetArm(side, HandPos(side) + fwd * (cur - cur * 0.6f * ep * mount),
-                        -(1f - ep * ep) * 4.5f,
-                        spinRate * S * (1f - mount * 0.8f),
-                        Mathf.Lerp(2.4f, 1.8f, ep * mount));
-                }); run.MoveNext();)
+                sw.dir = dir; sw.spinRate = spinRate;
+                var arc = new SwingArcScope { swing = sw, f0 = f0, to = to };
+                for (IEnumerator run = Over(t, arc.Arc); run.MoveNext();)
                 {
                     if (v.unit == null || v.Dead || held != v) yield break;
                     yield return null;
@@ -226,9 +205,7 @@ namespace FennoVio
                 SlamImpact(v, side, 0.6f + 0.5f * frac, Mathf.Min(0.06f, 0.3f - ultDealt), i == n - 1);
                 // The roar plays on the third slam, so it is heard only when n ≥ 3.
                 if (i == 2) calls.Play(KaijuCue.OrgaRoar, C, 0.1f, 0.9f);
-                for (IEnumerator run = Over(Mathf.Lerp(0.16f, 0.08f, frac), (a, ep) =>
-                    SetArm(side, HandPos(side) + fwd * to, Mathf.Lerp(-6.1f, 1.2f, ep * ep),
-                        spinRate * S * (1f - ep))); run.MoveNext();)
+                for (IEnumerator run = Over(Mathf.Lerp(0.16f, 0.08f, frac), arc.Hold); run.MoveNext();)
                     yield return null;
                 trav = to;
                 dir = -dir;
@@ -239,9 +216,12 @@ namespace FennoVio
 
         private IEnumerator Spat(UnitRef t, Vector3 dir)
         {
+            var rc = new RecoilScope { orga = this, t = t, dir = dir };
+            Vector3 followH = GapePoint(new Vector3(0f, 6.4f, 7.2f));
             for (int side = 0; side < 2; side++)
             {
-                for (IEnumerator run = Over(0.3f, (a, ep) => SetArm(side, Vector3.Lerp(pose, followH,
+                Vector3 pose = HandPos(side);
+                for (IEnumerator run = Over(0.3f, (ep, a) => SetArm(side, Vector3.Lerp(pose, followH,
                     Mathf.Sin(ep * Mathf.PI * 0.5f)) + right * ((side == 0 ? -1f : 1f) * 2.4f * S) + fwd * (0.8f * S), 0f)); run.MoveNext();)
                     yield return null;
                 Smack(HandPos(side), side == 0 ? -right : right, 1.1f);
@@ -254,9 +234,10 @@ namespace FennoVio
                 0.3f * S, 0.06f, 0.9f, 18f, 0.5f, groundY);
             ScreenFx.Shake(1.2f, 0.25f);
             AddDna(t, 2);
-            for (IEnumerator run = Over(0.45f, (a, ep) => SetArm(0, HandPos(0) + fwd * (2.4f * S * ep), -(1f - ep * ep) * 20f)); run.MoveNext();)
+            // She backs off with the jaw closing, then charges back in.
+            for (IEnumerator run = Over(0.45f, rc.Retreat); run.MoveNext();)
                 yield return null;
-            for (IEnumerator run = Over(0.4f, (a, ep) => SetArm(0, HandPos(0) + fwd * (2.4f * S * (1f - ep) * (1f - ep)), -(1f - ep) * 4.5f)); run.MoveNext();)
+            for (IEnumerator run = Over(0.4f, rc.Charge); run.MoveNext();)
                 yield return null;
             // The follow-up smack and pose run only while the victim still exists and is alive.
             if (t.unit != null && !t.Dead)
@@ -273,21 +254,52 @@ namespace FennoVio
             }
             SetGape(0f, 0f);
             LoseShare(0.1f);
-            float moved = 0f;
-            float fx = 0f;
-            Vector3 back = -Flat(Foot(t) - pos);
-            for (IEnumerator run = Over(1.1f, (a, ep) =>
-            {
-                Vector3 w = t.body + back * (2f * t.R * Mathf.Sin(ep * Mathf.PI * 0.5f));
-                // The lift rises from 0.8·R to 2.0·R above the ground at midpoint, but never goes
-                // above pos.y + 8·S − 0.3·R.
-                w.y = Mathf.Min(OnGround(w).y + t.R * (0.8f + Mathf.Sin(ep * Mathf.PI) * 1.2f),
-                    pos.y + 8f * S - t.R * 0.3f);
-                Wrestle(t, w, t.uprightRot);
-            }); run.MoveNext();)
+            rc.moved = 0f;
+            rc.fx = 0f;
+            rc.back = -Flat(Foot(t) - pos);
+            // The recoil of the blow skids her back.
+            for (IEnumerator run = Over(1.1f, rc.Skid); run.MoveNext();)
                 yield return null;
             for (IEnumerator run = Recover(0.7f); run.MoveNext();)
                 yield return null;
         }
-    }
+    
+        /// <summary>Puts hand `side` on a point at full weight, the body twisted by twistDeg.</summary>
+        private void SetArm(int side, Vector3 at, float twistDeg = 0f)
+        {
+            armAim[side] = at;
+            armW[side] = ArmOk(side) ? 1f : 0f;
+            armSnap[side] = 1f;
+            twist = twistDeg;
+        }
+
+        /// <summary>
+        /// Whether the hand's path from a to b this frame passed within reach of the target's
+        /// body (plus half its girth), so a fast swing cannot skip through it between frames.
+        /// </summary>
+        private bool Swung(UnitRef t, Vector3 a, Vector3 b, float reach)
+        {
+            if (t == null || t.unit == null || t.Dead) return false;
+            Vector3 c = Aim(t);
+            Vector3 ab = b - a;
+            float k = ab.sqrMagnitude > 1e-6f ? Mathf.Clamp01(Vector3.Dot(c - a, ab) / ab.sqrMagnitude) : 0f;
+            return (a + ab * k - c).magnitude < reach + 0.5f * KaijuOps.Girth(t);
+        }
+
+        /// <summary>
+        /// A swing of hand `side` landing: a smack of strength k at the hand with a ring reach*S
+        /// wide, the body kicked back along kick (x right, z forward, in her own frame), a
+        /// hit-stop of `stop` seconds, and an impact frame when big.
+        /// </summary>
+        private void Swing(int side, float reach, float k, Vector3 kick, float stop, bool big)
+        {
+            Vector3 hand = HandPos(side);
+            Vector3 worldKick = Quaternion.Euler(0f, yaw, 0f) * kick;
+            Smack(hand, worldKick.sqrMagnitude > 1e-6f ? -worldKick.normalized : fwd, k);
+            Fx.Ring(hand, Fx.Rot(fwd, Vector3.up), 0.5f * S, reach * S, 0.3f, Pal.A(Color.white, 0.7f), true, true);
+            Kick(worldKick, k * 0.6f);
+            ScreenFx.Hitstop(stop * 0.3f, 0.05f);
+            ScreenFx.Impact(hand, Element.Still, 0.6f * k, big);
+        }
+}
 }

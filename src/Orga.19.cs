@@ -16,21 +16,22 @@ namespace FennoVio
             int side = Random.value < 0.5f ? 0 : 1;
             // If the chosen leg's part is gone, the stomp switches to the other leg.
             if (partGone[side == 0 ? 10 : 11]) side = 1 - side;
-            OrgaLimb L = limbs[side];
+            Limb L = limbs[side];
             // legHold stays set while L.cur is driven here, and is cleared only after the foot
             // returns.
             legHold[side] = true;
             Vector3 from = L.cur;
             Vector3 down = OnGround(pos + fwd * 3.5f * S + right * (side == 0 ? -1.6f : 1.6f) * S);
-            yield return Over(0.5f, (u, h) => { L.cur = Vector3.Lerp(from, down + Vector3.up * (5.2f * S * h), h); });
-            yield return Over(0.12f, (u, h) => { L.cur = Vector3.Lerp(from, down, h); });
+            var m = new StompMove { owner = this, limb = L, from = from, down = down, side = side };
+            yield return Over(0.5f, m.Raise);
+            yield return Over(0.12f, m.Stomp);
             L.cur = down;
             sagVel -= 2.2f * S;
             Thud(down, 2.6f);
             Fx3D.DustBlast(down, 4f * S * Titans.Smoke);
             if (mutated[3]) RodanBlaze(down + Vector3.up * 0.6f * S, 0.8f);
             SmallHit(down, 5f * S, 380f, Vector3.up * 14f, 40);
-            yield return Over(0.4f, (u, h) => { L.cur = Vector3.Lerp(down, from, h); });
+            yield return Over(0.4f, (h, u) => { m.Settle(h, u); L.cur = Vector3.Lerp(down, from, h); });
             legHold[side] = false;
         }
 
@@ -45,31 +46,25 @@ namespace FennoVio
             // Only the distance beyond 5.5*S is closed. For example, with S = 1 and a target 20
             // away, want is 14.5.
             float want = Mathf.Max(0f, Hydra.Flat(g, pos) - 5.5f * S); // land a foothold within a leg's reach
-            float moved = 0f;
             Vector3 dir = Flat(g - pos);
-            yield return Over(0.3f, delegate (float u, float h)
-            {
-                moved += 7f * S * u;
-                pos = Vector3.Lerp(pos, g, 7f * S * u);
-                fwd = Vector3.Slerp(fwd, dir, 3f * u);
-                roarK = Mathf.Lerp(roarK, 1f - h, 3f * u);
-                // The extra push is capped by what remains of want, so the added travel stops at
-                // the foothold distance.
-                if (moved < want) pos += dir * Mathf.Min(7f * S * u, want - moved);
-            });
+            var st = new StompScope { orga = this, want = want, dir = dir, g = g, at = at, v = v };
+            yield return Over(0.3f, st.Approach);
             // no front leg: hammer instead, capped at 0.5 hp
             if (side < 0) { yield return Hammer(v, 1.4f, 0.5f - ultDealt); yield break; }
             // a rearing slam: claw lifts, up, then down on the foothold
-            OrgaLimb L = limbs[side];
+            Limb L = limbs[side];
             legHold[side] = true;
             Vector3 from = L.cur;
-            Vector3 top = g + Vector3.up * 8.5f * S - dir * 1f * S;
-            float sg = side == 0 ? -1f : 1f;
-            // The claw rises above the peak and to its own side, by sg*3*S.
-            yield return Over(0.5f, (u, h) => { L.cur = Vector3.Lerp(from, Vector3.up * 5f * S + Vector3.right * (sg * 3f * S) + top, h); });
+            st.top = g + Vector3.up * 8.5f * S - dir * 1f * S;
+            st.sg = side == 0 ? -1f : 1f;
+            st.limb = L; st.from = from;
+            // The claw rises to the peak over the target, pulled back along the approach.
+            yield return Over(0.5f, st.Raise);
             ScreenFx.Hitstop(0.1f, 0.25f);
+            g = st.g;
             Vector3 down = g;
-            yield return Over(0.11f, (u, h) => { L.cur = Vector3.Lerp(top, down, h); });
+            st.down = down;
+            yield return Over(0.11f, st.Stamp);
             L.cur = down;
             roarK = 0f;
             sagVel -= 3.5f * S;
@@ -93,11 +88,11 @@ namespace FennoVio
                 // Example: if ultDealt is 0.3, o is 0.2 and ultDealt becomes 0.5. After that, o is
                 // 0 on every later leap.
                 float o = Mathf.Max(0f, 0.5f - ultDealt); // cap the lifetime at 0.5 hp
-                Ultimate.Wound(this, u, v, o);
+                Ultimate.Wound(this, u, v, o, 0f, Vector3.zero, true);
                 ultDealt += o;
                 KaijuOps.Cry(v, Aim(v));
                 // The fling happens only if the unit survives the wound.
-                if (!v.Dead) Flung.Send(v, dir, 72f * S, 22f * S);
+                if (!v.Dead) Flung.Send(v, dir, 72f * S, 22f * S, 1.4f);
             }
             // knock back every unit hurt
             SmallIn(down, 20f * S, caught, 60);
@@ -107,7 +102,7 @@ namespace FennoVio
                 Vector3 kb = Flat(caught[i].Center - down);
                 Hurt(caught[i], Dmg(900f), kb * 26f + Vector3.up * 22f);
             }
-            yield return Over(0.5f, (u, h) => { L.cur = Vector3.Lerp(down, from, h); });
+            yield return Over(0.5f, (h, u) => { st.Settle(h, u); L.cur = Vector3.Lerp(down, from, h); });
             legHold[side] = false;
         }
 
@@ -115,26 +110,15 @@ namespace FennoVio
         private System.Collections.IEnumerator Swallow(UnitRef t, Vector3 dir)
         {
             calls.Play(KaijuCue.OrgaMutate, C, 0.5f, 0.9f);
-            yield return Over(1f, (u, h) =>
-            {
-                pos = Vector3.Lerp(pos, MouthTo(t), 10f * u);
-                fwd = Vector3.Slerp(fwd, dir, 5f * u);
-                // This is not clamped, so a mouth farther than 48*S away pushes roarK above 1.
-                roarK = Mathf.Lerp(roarK, MouthDist(t) / (48f * S), 6f * u);
-            });
-            yield return Over(1.1f, (u, h) =>
-            {
-                GapeTo(Mathf.Lerp(GapeK, 0.5f, 10f * u));
-                // The hold is reapplied every step and stops once the unit dies.
-                if (!t.Dead) { Vector3 mp = Mouth; t.Hold(mp, 0.6f); t.Torque(Vector3.up * 50f); }
-            });
+            // Lifted in the gape, tossed back, chewed, then slammed down and let go.
+            var sw = new SwallowScope { orga = this, t = t };
+            sw.liftStep = sw.Lift; sw.tossStep = sw.Toss; sw.chewStep = sw.Chew; sw.slamStep = sw.Slam;
+            yield return Over(1f, sw.liftStep);
+            yield return Over(1.1f, sw.tossStep);
             if (t.Giant) Pool(t);
-            yield return Over(0.9f, (u, h) =>
-            {
-                if (!t.Dead) { Vector3 mp = Mouth; t.Hold(mp, 0.6f); t.Torque(Vector3.up * 50f); }
-            });
+            yield return Over(0.9f, sw.chewStep);
             Vector3 spat = OnGround(pos + dir * 20f * S);
-            yield return Over(0.28f, (u, h) => pos = Vector3.Lerp(pos, spat, 12f * u));
+            yield return Over(0.28f, sw.slamStep);
             wrapOn = false;
             if (t.Giant)
             {
@@ -170,28 +154,18 @@ namespace FennoVio
             float a0 = Mathf.Atan2(pos.x - c.x, pos.z - c.z) * Mathf.Rad2Deg; // where the body starts in the arc
             Fx.Clash(HandPos(side), fwd, true);
             ScreenFx.Hitstop(0.1f, 0.05f);
-            float sweep = 0f;
-            yield return Over(1f, (u, h) =>
-            {
-                if (bid) t.Pin(c, 0.25f, 0.1f, h >= 1f);
-                // The sweep advances by at most 62*u per step and stops at 82 degrees. Side 0
-                // turns the other way.
-                sweep = Mathf.MoveTowards(sweep, 82f, 62f * u);
-                float a = a0 + sweep * (side == 0 ? -1f : 1f);
-                pos = c + new Vector3(Mathf.Sin(a * Mathf.Deg2Rad) * r, 0f, Mathf.Cos(a * Mathf.Deg2Rad) * r);
-                // The body keeps facing the pivot as it circles.
-                fwd = Vector3.Slerp(fwd, Flat(c - pos), 7f * u);
-                // yaw is kept in step with fwd.
-                yaw = Quaternion.LookRotation(fwd).eulerAngles.y;
-                roarK = Mathf.Lerp(roarK, Mathf.Clamp01(Mathf.Abs(HeadFrac(t) - 0.5f) * 2f), 10f * u);
-            });
+            // Circles the pivot with the foe held, then vaults off.
+            var cm = new CircleMove { owner = this, t = t, side = side, bid = bid, c = c, r = r, a0 = a0 };
+            cm.circleStep = cm.Circle; cm.vaultStep = cm.Vault;
+            yield return Over(1f, cm.circleStep);
             if (bid) Unbid(t);
             // release: drop the body and slide out — the unit goes with the swing a few more steps
             Vector3 sd = Flat(pos - c);
             Vector3 from = pos;
             // The body slides 18*S outward along the radius it ended on.
             Vector3 to = from + sd * 18f * S;
-            yield return Over(0.8f, (u, h) => pos = Vector3.Lerp(from, to, h));
+            cm.from = from; cm.to = to;
+            yield return Over(0.8f, cm.vaultStep);
             lift = 0f;
             pitch = 0f;
             Thud(C, 3.6f);
@@ -208,14 +182,14 @@ namespace FennoVio
             List<UnitRef> hit = new List<UnitRef>();
             float y0 = yaw;
             float dir = Random.value < 0.5f ? -1f : 1f;
-            yield return Over(0.35f, (u, h) => { tailBend = Mathf.Min(1f, tailBend + 5f * u); });
-            yield return Over(1.3f, (u, h) =>
+            yield return Over(0.35f, (h, u) => { tailCurl = Mathf.Min(1f, tailCurl + 5f * u); });
+            yield return Over(1.3f, (h, u) =>
             {
                 // The angle is taken from y0 rather than added each step. 540 degrees is one and a
                 // half turns, so the spin ends facing opposite to where it started.
                 yaw = y0 + 540f * dir * h;
             });
-            yield return Over(0.5f, (u, h) => { tailBend = Mathf.Max(0f, tailBend - 4f * u); });
+            yield return Over(0.5f, (h, u) => { tailCurl = Mathf.Max(0f, tailCurl - 4f * u); });
         }
 
         // TAIL SWEEP — low tail swing to one side
@@ -224,14 +198,14 @@ namespace FennoVio
             lastSweep = Time.time;
             striking = true;
             float sg = Random.value < 0.5f ? -1f : 1f;
-            yield return Over(0.4f, (u, h) => { tailBend = Mathf.Min(1f, tailBend + 5f * u); });
             caught.Clear();
             List<UnitRef> hit = new List<UnitRef>();
-            // Sin(h*PI) runs 0, then 14, then back to 0, so the tail returns to centre. sg picks
-            // the side.
-            yield return Over(0.55f, (u, h) => { tailSway = Mathf.Sin(h * Mathf.PI) * 14f * sg; });
+            var ts = new TailSweepMove { owner = this, sg = sg, hit = hit };
+            ts.coilStep = ts.Coil; ts.sweepStep = ts.Sweep; ts.returnStep = ts.Return;
+            yield return Over(0.4f, ts.coilStep);
+            yield return Over(0.55f, ts.sweepStep);
             if (hit.Count > 0) ScreenFx.Shake(0.8f, 0.2f);
-            yield return Over(0.45f, (u, h) => { tailBend = Mathf.Max(0f, tailBend - 3f * u); });
+            yield return Over(0.45f, ts.returnStep);
         }
     }
 

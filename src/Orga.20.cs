@@ -70,45 +70,15 @@ namespace FennoVio {
             Thud(meet2, 2.5f); ScreenFx.Hitstop(0.14f, 0.05f);
             // The outcome is settled once, at contact. stompT starts at 0.4, so the first stomp
             // comes 0.05 s in.
-            bool win = Wins(t); float push = 0f, stompT = 0.4f;
-            yield return Over(2.8f, (tt, dt) => {
-                Tick(dt);
-                // winner plants and drives forward; loser braced under the weight
-                push = Mathf.MoveTowards(push, win ? 1f : -1f, dt * 0.45f);
-                twist = 0f; roll = 0f; stompT += dt;
-                jawWant = 1f;
-                float k = Mathf.Clamp01(Mathf.Abs(push));
-                for (int i = 0; i < 2; i++) {
-                    // At push +1 the arms reach 6.6 forward and close to 1.7 apart; at -1 they
-                    // fold to 2.2 and open to 2.3.
-                    Vector3 fSh = fwd * (4.4f + 2.2f * push), rSh = right * ((i == 0 ? -1f : 1f) * (2f - 0.3f * push));
-                    armAim[i] = C + (fSh * (1f + 0.1f * Mathf.Sin(tt * 22f)) + rSh + Vector3.up * 0.6f) * S;
-                    armW[i] = Mathf.Max(k, 0.7f);
-                }
-                if (win) {
-                    float k2 = Mathf.Min(1f, tt / 2.0f);
-                    crouch = 0.5f - 0.4f * k2; lean = 20f + 10f * k2;
-                    // One stomp every 0.45 s; between stomps the feet stay where they are.
-                    bool sf = stompT > 0.45f;
-                    if (sf) stompT = 0f;
-                    for (int i = 0; i < 2; i++) {
-                        if (!sf) { footTargetL[i] = footL[i]; continue; }
-                        Vector3 p = C + fwd * 3.2f + right * ((i == 0 ? -1f : 1f) * 1.4f) - Vector3.up * (gear.CsLeg[i] + 0.05f);
-                        footTargetL[i] = Utility.RaycastLocation(p, new Vector3(0, -1, 0),
-                            new Vector3(0, 1, 0), 1.4f * S, LayerManager.Instance.barrierLayer);
-                    }
-                    if (sf) Fx.SmashPuff(powerArm.position + fwd * (8.88f * S), Vector3.up, 1.1f * S, 1f * S);
-                } else {
-                    float k2 = Mathf.Min(1f, tt / 1.5f);
-                    crouch = 0.5f + 0.35f * k2; lean = 20f + 10f * k2;
-                }
-                // The other side gets the size of the shove, not its sign.
-                WrestleQuarter(t, 2.6f + tt * 0.3f, Mathf.Abs(push), dt);
-            });
+            bool win = Wins(t);
+            // The strain rocks the pair back and forth, drifting to the winner, then the winner
+            // drives through.
+            var ws = new WrestleScope { orga = this, t = t, meet = meet, line = line, win = win, push = 0f, stompT = 0.4f };
+            yield return Over(2.8f, ws.Strain);
             // The hold is long, so the lock is checked again before anything is decided.
             if (!StillLocked(t)) { WrestleRelease(t); yield break; }
-            way = win ? 1f : -1f;
-            yield return Over(0.4f, (tt, _) => { Tick(Time.deltaTime); WrestleQuarter(t, 2.9f, 1f, Time.deltaTime); });
+            ws.way = win ? 1f : -1f;
+            yield return Over(0.4f, ws.Finish);
             // These targets end the exchange through AnswerEnd, skipping the release and outcomes
             // below.
             if (t.bio != null || t.sgod != null) {
@@ -123,10 +93,10 @@ namespace FennoVio {
                 yield break;
             }
             if (win) {
-                Share(t); Smack(Aim(t), line, 2f); Floor(t, line, 5f); yield return Roar(1.1f, Aim(t));
+                Share(t, 0.12f); Smack(Aim(t), line, 2f); Floor(t, line, 5f); yield return Roar(1.1f, Aim(t));
             } else {
                 // Only the losing branch clears striking.
-                LoseShare(); Smack(C, -line, 2f); striking = false;
+                LoseShare(0.12f); Smack(C, -line, 2f); striking = false;
                 if (t.dest != null) t.dest.WrestleWon(C);
                 yield return Down(-line, 1.4f);
             }

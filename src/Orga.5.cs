@@ -113,7 +113,7 @@ internal partial class Orga : MonoBehaviour, IKaiju, IBeamEvader, IClashRole, IC
     private void Mutate(int i)
     {
         mutated[i] = true;
-        KaijuMusic.Moment(u, friendly: true);
+        KaijuMusic.Moment(u, true);
         // Not zero: every show test asks for grow above zero, so this makes the organ appear at
         // once and grow from there.
         grow[i] = 0.001f;                       // the organ starts
@@ -121,7 +121,7 @@ internal partial class Orga : MonoBehaviour, IKaiju, IBeamEvader, IClashRole, IC
         spasmPitch -= 12f;
         Fx3D.Flash(C, DnaColor(i), 40f * S, 6f, 0.5f);
         Fx.Star(C, 10f * S, Color.white, 0.2f);
-        Fx.Ring(C, Fx.Rot(UnityEngine.Vector3.up, fwd), 1f * S, 16f * S, 0.5f, Pal.A(DnaColor(i), 0.8f), ground: true, showSky: false);
+        Fx.Ring(C, Fx.Rot(UnityEngine.Vector3.up, fwd), 1f * S, 16f * S, 0.5f, Pal.A(DnaColor(i), 0.8f), true, false);
         Fx3D.Steam(C, ThighR, 3f * S);
         Chunks.Emit(ChunkKind.Blood, C + UnityEngine.Vector3.up * (2f * S), UnityEngine.Vector3.up * 6f, OrPal.Flesh, OrPal.Tissue, 0.3f * S, 0.05f, 1f, 18f, 0.5f, groundY);
         ScreenFx.Shake(1.2f, 0.4f);

@@ -163,7 +163,7 @@ namespace FennoVio
             RodanBlaze(at, 1.1f);
             Vector3 awayDir = Flat(Foot(t) - pos);
             Hurt(t, Dmg(180f), Vector3.zero);
-            if (t.Giant) this.Shove(t, awayDir, 9f * S, 0.6f);
+            if (t.Giant) this.Shove(t, awayDir, 9f * S, 0.6f, false);
             else Hydra.Fling(t, awayDir * 34f + Vector3.up * 16f);
         }
         private void RodanBlaze(Vector3 at, float scale)
@@ -451,7 +451,7 @@ namespace FennoVio
                 v.skin.Pose("T_" + i, v.p[i], Quaternion.LookRotation(sdir, prevN),
                     new Vector3(girth, girth, Mathf.Max(0.02f, slen / ovSeg[i])));
             }
-            v.skin.Relative("T_10", "T_9");
+            v.skin.Relative("T_10", "T_9", 1f);
             v.skin.Bone("T_10").localScale = Vector3.one * girth;
             v.skin.Bounds(v.p[5], 40f * S);
         }

@@ -314,7 +314,7 @@ namespace FennoVio
                 Vector3 dv = (dir + UnityEngine.Random.insideUnitSphere * 0.8f).normalized
                              * UnityEngine.Random.Range(5f, 11f) + Vector3.up * 4f;
                 bool bone = (i % 2) == 0;
-                Chunks.Emit(bone ? ChunkKind.Bone : ChunkKind.Flesh, at, dv,
+                Chunks.Emit(bone ? ChunkKind.Rock : ChunkKind.Blood, at, dv,
                     bone ? OrPal.Hide : OrPal.Flesh, bone ? OrPal.HideDark : OrPal.Tissue,
                     (bone ? 0.35f : 0.22f) * S * k, 0.08f * S, 1.4f, 20f, 0.3f, groundY);
             }

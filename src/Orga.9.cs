@@ -228,22 +228,22 @@ namespace FennoVio
                 if (bid)
                 {
                     // The crouch eases from 0.9 to 0.5 over the shove.
-                    this.BidPose(t, this.Foot(t) - dir * 10f, true, this.Aim(t) - dir * (4f * this.S), 0.9f - 0.4f * u);
+                    this.BidPose(t, Foot(t) - dir * 10f, true, Aim(t) - dir * (4f * this.S), 0.9f - 0.4f * u);
                 }
                 if (UnityEngine.Random.value < 0.6f)
                 {
-                    Fx3D.Steam(this.Aim(t) - dir * (2f * this.S) + UnityEngine.Random.insideUnitSphere * (2f * this.S), 2, 2.6f * this.S);
+                    Fx3D.Steam(Aim(t) - dir * (2f * this.S) + UnityEngine.Random.insideUnitSphere * (2f * this.S), 2, 2.6f * this.S);
                 }
                 // trench counts the distance moved since the last crack. Every 2.2 * S of travel
                 // it leaves one crack and two dust puffs, 2.2 * S to either side.
                 if (trench > 2.2f * this.S)
                 {
                     trench = 0f;
-                    Vector3 at = this.OnGround(this.Foot(t));
+                    Vector3 at = this.OnGround(Foot(t));
                     Fx.GroundCrack(at, Vector3.up, 3f * this.S, false, false, false);
                     for (int i = -1; i <= 1; i += 2)
                     {
-                        Fx3D.DustPuff(at + side * ((float)i * 2.2f * this.S) + Vector3.up * 0.4f, 2.4f * this.S * Titans.Smoke, null);
+                        Fx3D.DustPuff(at + side * ((float)i * 2.2f * this.S) + Vector3.up * 0.4f, 2.4f * this.S * Titans.Smoke);
                     }
                 }
                 yield return null;
@@ -281,7 +281,7 @@ namespace FennoVio
             // shoved without a fall for 40% of the distance over 0.8 s.
             if (this.held != t && !this.Take(t))
             {
-                Vector3 d2 = to - this.Foot(t);
+                Vector3 d2 = to - Foot(t);
                 Floor(t, d2, 14f);
                 this.Shove(t, d2, d2.magnitude * 0.4f, 0.8f, false);
                 return;
@@ -294,7 +294,7 @@ namespace FennoVio
         }
         private IEnumerator HurlOn(UnitRef t, Vector3 to, float height, float seconds, float spin)
         {
-            Vector3 from = this.Aim(t);
+            Vector3 from = Aim(t);
             float time = 0f, fx = 0f;
             Vector3 dir = to - from;
             dir.y = 0f;
@@ -312,7 +312,7 @@ namespace FennoVio
                 if (fx <= 0f)
                 {
                     fx = 0.05f;
-                    Fx3D.Puff(p, UnityEngine.Random.insideUnitSphere * 2f, 1.2f * this.S, 3.2f * this.S, 0.9f, Pal.A(BePal.Dust, 0.5f), Pal.A(BePal.DustDark, 0f), false, null);
+                    Fx3D.Puff(p, UnityEngine.Random.insideUnitSphere * 2f, 1.2f * this.S, 3.2f * this.S, 0.9f, Pal.A(BePal.Dust, 0.5f), Pal.A(BePal.DustDark, 0f), false);
                 }
                 yield return null;
             }
@@ -470,7 +470,7 @@ namespace FennoVio
         private bool CanWrestle(UnitRef t)
         {
             // Orga needs both arms and no lost legs. The target must be reachable and free.
-            if (t == null || t.unit == null || t.Dead || !this.ArmOk(0) || !this.ArmOk(1) || this.LegsLost > 0 || !this.Reachable(t) || !Combat.Free(t))
+            if (t == null || t.unit == null || t.Dead || !this.ArmOk(0) || !this.ArmOk(1) || this.LegsLost > 0 || !Reachable(t) || !Combat.Free(t))
             {
                 return false;
             }
@@ -495,7 +495,7 @@ namespace FennoVio
             }
             if (t.mech != null)
             {
-                return t.mech.WrestleReady;
+                return t.mech.GrappleReady;
             }
             return t.dest != null && t.dest.WrestleReady;
         }
@@ -521,7 +521,7 @@ namespace FennoVio
             }
             if (t.mech != null)
             {
-                return t.mech.WrestleBy();
+                return t.mech.GrappleBy();
             }
             return t.dest != null && t.dest.WrestleBy();
         }
@@ -545,7 +545,7 @@ namespace FennoVio
             }
             if (t.mech != null)
             {
-                return t.mech.Wrestled;
+                return t.mech.Grappled;
             }
             if (t.dest != null)
             {
@@ -580,7 +580,7 @@ namespace FennoVio
             }
             if (t.mech != null)
             {
-                t.mech.WrestleRun(this.pos, near, dt);
+                t.mech.GrappleRun(this.pos, Mathf.Min(13f, 5f + 9f * tt) * t.mech.Scale, near, dt);
                 return;
             }
             if (t.dest != null)
@@ -612,7 +612,7 @@ namespace FennoVio
             }
             if (t.mech != null)
             {
-                t.mech.WrestleMove(delta);
+                t.mech.GrappleMove(delta);
                 return;
             }
             if (t.dest != null)
@@ -648,7 +648,7 @@ namespace FennoVio
             }
             if (t.mech != null)
             {
-                t.mech.WrestleEnd();
+                t.mech.GrappleEnd();
                 return;
             }
             if (t.dest != null)
@@ -662,7 +662,7 @@ namespace FennoVio
             // the target, with firmer fists. Sgod's pose point sits a further 1.5 * S out.
             if (t.bio != null || t.sgod != null)
             {
-                Vector3 a = this.Aim(t) - this.C;
+                Vector3 a = Aim(t) - this.C;
                 a.y = 0f;
                 // If the target sits on Orga's center, forward stands in for the direction.
                 a = ((a.sqrMagnitude > 0.0001f) ? a.normalized : this.fwd);
@@ -678,7 +678,7 @@ namespace FennoVio
                 this.twist = shake * 5f;
                 this.roll = shake * 2f;
                 this.headBusy = true;
-                this.headLook = this.Aim(t) + Vector3.up * (2f * this.S);
+                this.headLook = Aim(t) + Vector3.up * (2f * this.S);
                 this.jawWant = 0.5f + 0.4f * Mathf.Abs(shake);
                 if (t.bio != null)
                 {
@@ -688,7 +688,7 @@ namespace FennoVio
                 t.sgod.WrestlePose(this.C, p + a * (1.5f * this.S), shake);
                 return;
             }
-            Vector3 vector = this.Aim(t);
+            Vector3 vector = Aim(t);
             // Every other kind is gripped at the midpoint between Orga's center and the target,
             // raised 0.4 * S.
             Vector3 vector2 = (this.C + vector) * 0.5f + Vector3.up * (0.4f * this.S);
@@ -717,7 +717,7 @@ namespace FennoVio
             }
             if (t.mech != null)
             {
-                t.mech.WrestlePose(this.C, vector2, shake);
+                t.mech.GrapplePose(this.C, vector2, shake);
                 return;
             }
             if (t.dest != null)
@@ -742,11 +742,11 @@ namespace FennoVio
                 this.jawWant = u;
                 if (UnityEngine.Random.value < dt * 4f)
                 {
-                    Fx.Pop(new Vector3(at.x - this.S * 5f, at.y + this.S * 2f - this.S * 5f * 1f * u, at.z), UnityEngine.Random.insideUnitSphere * 4f * this.S, 2.4f * this.S);
+                    Fx3D.Puff(new Vector3(at.x - this.S * 5f, at.y + this.S * 2f - this.S * 5f * 1f * u, at.z), UnityEngine.Random.insideUnitSphere * 4f * this.S, 0.8f * this.S, 2.4f * this.S, 0.5f, Pal.A(BePal.Dust, 0.4f), Pal.A(BePal.DustDark, 0f), false);
                 }
                 if (UnityEngine.Random.value < dt * 6f)
                 {
-                    Fx.Pop(new Vector3(at.x + this.S * 5f, at.y + this.S * 2f - this.S * 5f * 1f * u, at.z), UnityEngine.Random.insideUnitSphere * 4f * this.S, 2.4f * this.S);
+                    Fx3D.Puff(new Vector3(at.x + this.S * 5f, at.y + this.S * 2f - this.S * 5f * 1f * u, at.z), UnityEngine.Random.insideUnitSphere * 4f * this.S, 0.8f * this.S, 2.4f * this.S, 0.5f, Pal.A(BePal.Dust, 0.4f), Pal.A(BePal.DustDark, 0f), false);
                 }
             });
             // Over is stepped by hand, so each of its yields lasts exactly one frame and whatever
@@ -767,7 +767,7 @@ namespace FennoVio
             float sg = (side == 0) ? -1f : 1f;
             this.armSnap[side] = 1f;
             this.headBusy = true;
-            Vector3 toward = this.Flat(this.Foot(att) - this.pos);
+            Vector3 toward = Flat(Foot(att) - this.pos);
             bool hit = false;
             float moved = 0f;
             IEnumerator e = this.Over(0.6f, delegate (float u, float dt)
@@ -778,19 +778,19 @@ namespace FennoVio
                 }
                 if (u < 0.15f)
                 {
-                    this.headLook = Vector3.Lerp(this.headLook, this.Aim(att), 0.2f);
+                    this.headLook = Vector3.Lerp(this.headLook, Aim(att), 0.2f);
                 }
                 // From 35% on, the hit is tried on every frame until one lands. If the attacker
                 // never comes into reach, no hit lands.
                 if (u >= 0.35f)
                 {
-                    if (!hit && this.Reachable(att))
+                    if (!hit && Reachable(att))
                     {
                         hit = true;
                         Vector3 handPos = new Vector3(this.C.x + this.transform.right.x * sg * 4.5f * this.S, this.C.y + 6f * this.S * 0.35f, this.C.z + this.transform.right.z * sg * 4.5f * this.S);
                         // The impact value is mapped into 0.3 to 1, and that factor scales the
                         // force and the pause of the hit.
-                        float spong = Mathf.Lerp(0.3f, 1f, Combat.ImpactAgainst(att, (this.Center - att.Center).normalized));
+                        float spong = Mathf.Lerp(0.3f, 1f, Hydra.Weight(att));
                         this.Land(att, handPos, 3.6f * spong, 850f * spong, 0.012f * spong, 925f);
                     }
                     // The push peaks at 3 per frame at u = 0.66 and is 1.14 at u = 0.35. It is
@@ -812,6 +812,26 @@ namespace FennoVio
             }
             yield break;
         }
+        /// <summary>
+        /// A blocking arm's counter landing on t at `at`: a smack of strength k, dmg damage, a
+        /// pause of `stop` seconds, and a push of `push`: speed for small ones, a shove for giants.
+        /// </summary>
+        private void Land(UnitRef t, Vector3 at, float k, float dmg, float stop, float push)
+        {
+            if (t == null || t.unit == null || t.Dead) return;
+            Vector3 dir = Flat(Foot(t) - this.pos);
+            this.Smack(at, dir, Mathf.Min(k, 4f) * 0.5f);
+            this.Hurt(t, this.Dmg(dmg), t.Giant ? Vector3.zero : dir * (push * 0.02f) + Vector3.up * 6f);
+            if (t.Giant) this.Shove(t, dir, push * 0.004f * this.S, 0.4f, false);
+            ScreenFx.Hitstop(stop, 0.05f);
+        }
+
+        /// <summary>A point he may step to: where the ground holds him, else where he stands.</summary>
+        private Vector3 Pin(Vector3 p)
+        {
+            return this.CanStand(p) ? new Vector3(p.x, this.pos.y, p.z) : this.pos;
+        }
+
         private void Spent()
         {
             Fx3D.Steam(this.C, FootR, 3f * this.S);

@@ -151,7 +151,7 @@ namespace FennoVio
 
         const int OVN = 4;
         float ovModelLen;
-        readonly float[] ovSeg = new float[OVN];
+        float[] ovSeg = new float[OVN];
         bool ovBuilt, ovFailed;
 
         int punchSide;

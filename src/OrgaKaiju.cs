@@ -89,11 +89,11 @@ namespace FennoVio
                 d.y = Mathf.Abs(d.y) + 0.6f;
                 Chunks.Emit(ChunkKind.Rock, gp + Vector3.up * 0.5f, d * UnityEngine.Random.Range(8f, 18f + 10f * k),
                     Vfx.Dust(gp), new Color(0.27f, 0.24f, 0.22f), UnityEngine.Random.Range(0.4f, 1.3f) * S,
-                    0.2f, 2.6f, 16f, 0.3f);
+                    0.2f, 2.6f, 16f, 0.3f, groundY);
             }
             KaijuWorld.Hit(gp, (4f + 4f * k) * S, 60f + 80f * k,
                 Vector3.down, Harm.Blunt, Blow.Crush);
-            KaijuWorld.Scar(gp, (3f + 3f * k) * S);
+            KaijuWorld.Scar(gp, (3f + 3f * k) * S, false);
             SmallHit(gp, (5f + 4f * k) * S, 300f, Vector3.up * 16f, 40);
             Kick(Vector3.down + (gp - pos).normalized * 0.3f, 0.8f + 0.6f * k);
             sagVel -= (1.2f + 1.5f * k) * S;
@@ -109,7 +109,7 @@ namespace FennoVio
                 // A share of zero or less skips the damage but keeps the cry and effects.
                 if (share > 0f)
                 {
-                    Ultimate.Wound(this, u, v, share, 0f, Vector3.zero);
+                    Ultimate.Wound(this, u, v, share, 0f, Vector3.zero, big);
                     ultDealt += share;
                 }
                 KaijuOps.Cry(v, Aim(v), 0.8f);
@@ -274,7 +274,7 @@ namespace FennoVio
                             + Vector3.up * UnityEngine.Random.Range(0f, 0.8f) - ax * 0.4f;
                 Particles.Emit(true, p, v.normalized * UnityEngine.Random.Range(10f, 22f) * S,
                     Color.Lerp(foe.col, Color.white, 0.4f), foe.col,
-                    UnityEngine.Random.Range(0.8f, 1.8f) * S, 0.2f * S, UnityEngine.Random.Range(0.2f, 0.35f));
+                    UnityEngine.Random.Range(0.8f, 1.8f) * S, 0.2f * S, UnityEngine.Random.Range(0.2f, 0.35f), 0f, 2f, 1f);
             }
             if (UnityEngine.Random.value < dt * 8f * grow)
                 Fx3D.Puff(C + UnityEngine.Random.insideUnitSphere * (3f * S),
@@ -331,7 +331,7 @@ namespace FennoVio
             {
                 Vector3 v = (ax + UnityEngine.Random.insideUnitSphere * 0.9f).normalized;
                 Particles.Emit(true, front, v * UnityEngine.Random.Range(14f, 28f) * S, Color.white, foe.col,
-                    UnityEngine.Random.Range(1f, 2.2f) * S, 0.2f * S, 0.3f);
+                    UnityEngine.Random.Range(1f, 2.2f) * S, 0.2f * S, 0.3f, 0f, 2f, 1f);
             }
             Kick(-ax, 0.7f);
             ScreenFx.Hitstop(0.06f, 0.06f);
@@ -572,7 +572,7 @@ namespace FennoVio
             if (t.hydra != null)
                 t.hydra.Knock(away);
             else if (t.beast != null)
-                t.beast.Knock(away, speed);
+                t.beast.Knock(away, speed, 3f);
             else if (t.levi != null)
                 t.levi.Knock(away);
             else if (t.phoenix != null)

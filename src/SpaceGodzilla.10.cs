@@ -7,6 +7,9 @@ namespace FennoVio
     {
         private sealed partial class Hunter
         {
+            public SpaceGodzilla jso; public UnitRef t;
+            public Vector3 c0; public float girth, spin;
+
             internal void Stage(float q, float h)
             {
                 // The spin rate ramps from 200 to 720 degrees per second across the stage.
@@ -192,7 +195,7 @@ namespace FennoVio
             }
         }
 
-        private sealed class Recoil
+        private sealed class RecoilScope
         {
             public SpaceGodzilla sg;
             public Vector3 at;

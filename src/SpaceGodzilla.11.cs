@@ -9,6 +9,10 @@ namespace FennoVio
         // ---- carried foe: arcs it to its landing point, then breaks the spears ---
         private sealed partial class apu
         {
+            public SpaceGodzilla jur; public UnitRef t;
+            public Vector3 from, land, line; public float girth, spin;
+            public System.Collections.Generic.List<SpaceCrystal> spears;
+
             internal void Carry(float q, float h)
             {
                 if (t.unit == null || t.Dead)
@@ -642,6 +646,53 @@ namespace FennoVio
                 owner.jawWant = 0.3f * k;
                 if (Random.value < 0.4f)
                     Glyphs.Bolt(owner.Hand(s), owner.Hand(s) + Random.onUnitSphere * (1.4f * owner.S), 0.06f * owner.S, Pal.A(SgPal.Corona, 0.8f), SgPal.Tip, 0.25f * owner.S, 0, 0.05f, 0);
+            }
+
+            // ---- the swing: the arm lashes through the target and the twist unwinds ---
+            internal void Swing(float q, float h)
+            {
+                SpaceGodzilla owner = strike.owner;
+                if (strike.t.unit != null) at = Aim(strike.t);
+                float k = Fx.Out(q);
+                owner.twist = Mathf.Lerp(-sg * 28f, sg * 20f, k);
+                owner.tailSwing = Mathf.Lerp(sg * 40f, -sg * 30f, k);
+                owner.lean = Mathf.Lerp(-8f, 10f, k);
+                // The hand runs from where the wind-up left it through the target and 1.5S past.
+                Vector3 through = at + (at - from).normalized * (1.5f * owner.S);
+                owner.armAim[s] = Vector3.Lerp(from, through, k);
+                owner.armW[s] = 1f;
+                owner.armSnap[s] = 1f;
+                Glyphs.Line(owner.Hand(s), Vector3.Lerp(owner.Hand(s), from, 0.3f), 0.3f * owner.S, Pal.A(SgPal.Psy, 0.5f), 0.12f, true);
+                // One hit per swing, the first frame past halfway.
+                if (landed || q < 0.5f) return;
+                landed = true;
+                Vector3 hit = owner.Hand(s);
+                UnitRef t = strike.t;
+                if (strike.giant)
+                {
+                    if (t.unit != null && !t.Dead && (Aim(t) - hit).magnitude < KaijuOps.Girth(t) + 4f * owner.S)
+                    {
+                        owner.ForceShare(t, 0.03f);
+                        KaijuOps.Reel(t, Flat(Foot(t) - owner.pos));
+                        Fx.Clash(hit, (Aim(t) - owner.C).normalized, true);
+                        ScreenFx.Hitstop(0.06f, 0.05f);
+                    }
+                }
+                else owner.HitSmall(hit, 4f * owner.S, 320f, Flat(hit - owner.pos) * 16f + Vector3.up * 8f, 12);
+                ScreenFx.Shake(0.5f, 0.15f);
+            }
+
+            // ---- the settle: twist, tail and arm ease back from the swing ---
+            internal void Settle(float q, float h)
+            {
+                SpaceGodzilla owner = strike.owner;
+                owner.twist = sg * 20f * (1f - q);
+                owner.tailSwing = -sg * 30f * (1f - q);
+                owner.lean = 10f * (1f - q);
+                owner.crouch = 0.3f * (1f - q);
+                owner.armW[s] = 1f - q;
+                owner.charge = 0.5f * (1f - q);
+                owner.jawWant = 0.3f * (1f - q);
             }
         }
     }

@@ -7,6 +7,9 @@ namespace FennoVio
     {
         private sealed partial class aqq
         {
+            public SpaceGodzilla jzz; public UnitRef t;
+            public Vector3 at, dir;
+
             /// <summary>
             /// Each frame this bleeds velocity toward zero at 40*S per second, so the charge brakes
             /// rather than drifts. Pitch eases from 60 to 15 with a tremor that grows with q. The
@@ -299,6 +302,16 @@ namespace FennoVio
             public LiftScope lift;
             public System.Action<float, float> liftStep;
             public System.Action<float, float> dropStep;
+
+            /// <summary>
+            /// A blast gathers at the top of the hold and drives him down onto the ground, faster
+            /// toward the end (q*q).
+            /// </summary>
+            internal void Drop(float q, float h) { SpaceGodzilla o = lift.owner; Vector3 a = Vector3.Lerp(top, lift.g0 + Vector3.up * lift.girth, q * q); KaijuOps.Hold(lift.t, a, 0f, 20f * q); Fx.Ring(top, Fx.Rot(Vector3.down, Vector3.right), 1.4f * o.S, 18f * o.S * (1f - q) + 2f * o.S, 0.12f, Pal.A(SgPal.Psy, 0.6f), true, true); o.Tether(0, a, 1f); o.Tether(1, a, 1f); o.psyK = 1f; }
+            /// <summary>
+            /// He is hauled back up to the top of the hold for the next blast.
+            /// </summary>
+            internal void Lift(float q, float h) { SpaceGodzilla o = lift.owner; Vector3 a = Vector3.Lerp(lift.g0 + Vector3.up * lift.girth, top, Fx.SS(0f, 1f, q)); KaijuOps.Hold(lift.t, a, 6f * Mathf.Sin(q * 12f), 0f); o.TeleFx(a, lift.girth * 1.8f, 1f); o.Tether(0, a, 1f); o.Tether(1, a, 1f); }
         }
     }
 }

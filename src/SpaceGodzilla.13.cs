@@ -25,19 +25,14 @@ namespace FennoVio
             }
             if (t.unit == null || t.Dead) yield break;
 
-            yield return Over(1.5f, delegate(float q, float h)
-            {
-                TurnTo(at, 120f, h);
-                headBusy = true; headLook = at;
-                psyK = q;
-            });
+            // The charge builds: he brakes to a hover, nose up, power gathering on the target.
+            var cq = new aqq { jzz = this, t = t, at = at };
+            yield return Over(1.5f, cq.ChargeTick);
 
             Vector3 dir = (Aim(t) - C).normalized;
-            yield return Over(0.22f, delegate(float q, float h)
-            {
-                TurnTo(C + dir, 360f, h);
-                charge = q;
-            });
+            // A short draw back before the launch.
+            cq.dir = dir;
+            yield return Over(0.22f, cq.RecoilTick);
             Fx.Ring(C, Fx.Rot(dir, Vector3.up), 1f * S, 14f * S, 0.35f,
                 Pal.A(Color.white, 0.8f), true, true);
             Fx3D.Flash(C, SgPal.Psy, 40f * S, 5f, 0.25f);
@@ -154,68 +149,14 @@ namespace FennoVio
             // The fly-in is capped at 2 s or ends within 8*S of the point.
             for (float e = 0f; e < 2f && MoveTo(a, 34f * S, Time.deltaTime, true) > 8f * S; e += Time.deltaTime)
             { yield return null; }
-            float boltT = 0f, share = 0f;
-            int key = GetInstanceID() * LegR0 + 6;
-            yield return Over(1.6f, delegate (float q, float h)
-            {
-                bool hold = t.hydra != null ? t.hydra.SeizedInto(tgt) : KaijuOps.Hold(t, tgt);
-                int snap = boltT > 0f ? t.hydra.LastCraterCount : 0;
-                if (snap > 0)
-                {
-                    boltT -= snap * 99f;
-                    for (int i = 0; i < snap; i++)
-                    {
-                        int n = Bio.Count + 1;
-                        t.unit.InvokeMethod("AddToBiomatterStockpile", Bio.FlingValue(t));
-                        share += Bio.FlingValue(t);
-                        ArcTo(Mouth, t.WrithePoint(), (UnityEngine.Random.insideUnitSphere + Vector3.up * 0.5f)
-                            * 12f * S, 0.5f * S, 0.2f, 1f);
-                        Gib(t.WrithePoint());
-                        Fx.Ring(t.WrithePoint(), Fx.Rot(Vector3.up, Vector3.up), 1f * S, 5f * S, 0.5f,
-                            Pal.A(new Color(0.6f, 0.85f, 1f), 0.75f), true, true);
-                        Popup("Energium freed  " + n + "/" + MaxBio, t.WrithePoint() + Vector3.up * girth * 0.7f,
-                            Pal.Ice);
-                        // The index is capped, so every energium after the sixth reuses the last
-                        // key.
-                        Track.Bio(key + Mathf.Min(n - 1, 5));
-                    }
-                    ScreenFx.Shake(1f, 0.2f);
-                    USound.Crumble.at(tgt, 1f);
-                    if (Count >= MaxBio) { TargetMemory.Committed(); }
-                }
-                else if (boltT <= 0f && !hold && t.unit != null)
-                {
-                    TargetMemory.Late("SpaceGodzilla");
-                }
-                float want = Count >= MaxBio ? Mathf.Min(0.4f, boltT) : boltT;
-                // Each bolt adds 0.32, so a deeply negative timer fires several bolts in the same
-                // frame.
-                while (want <= 0f)
-                {
-                    want += 0.32f;
-                    calls.Play(KaijuCue.BoltFlick, C, 0.9f, 1.1f - S * 0.4f);
-                    ArcTo(Mouth, tgt + UnityEngine.Random.insideUnitSphere * girth, UnityEngine.Random.insideUnitSphere * 3f * S,
-                        0.34f * S, 0.12f, 1f);
-                }
-                boltT = want;
-                bool wing = breath.Intensity(0, 0.35f, 1f, 1f);
-                mouthK = Mathf.MoveTowards(mouthK, wing ? 1f : 0.2f, h * 3f);
-                // Each frame has a 12% chance of a random jaw opening from 0.25 to 0.65.
-                jawWant = UnityEngine.Random.value < 0.12f ? (0.25f + UnityEngine.Random.value * 0.4f) : 0f;
-                eyeK = wing ? 0.9f : 0.3f;
-                charge = Mathf.MoveTowards(charge, wing ? 1f : 0.4f, h * 2f);
-                psyK = 1f;
-                TurnTo(tgt, 120f, h);
-                headBusy = true; headLook = tgt;
-                for (int i = 0; i < 2; i++)
-                {
-                    armAim[i] = C + Flat(tgt - C).normalized * 4f * S
-                        + right * (Side(i) * 2f * S) + Vector3.up * 1f * S;
-                    armW[i] = 1f;
-                }
-            });
+            // The run: he sweeps from the fly-in point across the target, raining corona bolts
+            // from his shoulders and mouth onto the ground along the line.
+            var sweep = new CoronaSweepScope { owner = this, t = t, a = a, b = b, boltT = 0f, share = 0f };
+            sweep.key = GetInstanceID() * LegR0 + 6;
+            yield return Over(1.6f, sweep.sweepStep ?? (sweep.sweepStep = sweep.Sweep));
+            float share = sweep.share;
             mouthK = 0f;
-            // Only giant targets get a share, capped at 0.06 however much was freed.
+            // Only giant targets get a share, capped at 0.06 however many bolts landed near them.
             if (t.Giant && t.unit != null && share > 0f) EnergyShare(t, Mathf.Min(0.06f, share));
         }
     }

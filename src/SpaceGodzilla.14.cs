@@ -19,16 +19,11 @@ namespace FennoVio {
       if (hy != null) { hy.ClashSpend(); hy.RoarNow(); }
       if (stance == Stance.Flight) SetStance(Stance.Levitate);
       staying = true;
-      var helpers = new List<SpaceCrystal>();
-      for (int i = 0; i < crystals.Count && helpers.Count < 4; i++)
-        if (crystals[i] != null && !crystals[i].broken && Hydra.Flat(crystals[i].Base, pos) < 60f * S) helpers.Add(crystals[i]);
-      Vector3 tAim = Aim(t);
-      yield return Over(1.3f, (u, e) => {
-        pos += fwd * (3f * S * Time.deltaTime);
-        float a = 3f * Time.deltaTime;
-        if (be != null) { be.ClashMouth = Vector3.Lerp(be.ClashMouth, Mouth + fwd * 5f * S, a); be.ClashTarget = tAim; be.ClashKind = 1; }
-        if (hy != null) { hy.ClashDock = Vector3.Lerp(hy.ClashDock, tAim + Ground(Mouth) * KaijuOps.Girth(t), a); hy.ClashAt = Mouth; hy.ClashKind = 1; }
-      });
+      var bc = new BeamClash { t = t, sg = this, be = be, hy = hy, helpers = new List<SpaceCrystal>() };
+      for (int i = 0; i < crystals.Count && bc.helpers.Count < 4; i++)
+        if (crystals[i] != null && !crystals[i].broken && Hydra.Flat(crystals[i].Base, pos) < 60f * S) bc.helpers.Add(crystals[i]);
+      // The charge: both sides gather power facing each other; his crystals crackle.
+      yield return Over(1.3f, bc.Charge);
       // If the target is gone after the wind-up, the clash ends as a loss with no direction and no
       // penalty.
       if (t.unit == null || t.Dead) { EndClash(be, hy, false, Vector3.zero); yield break; }
@@ -39,26 +34,12 @@ namespace FennoVio {
       // be 0.75 and stays there.
       bool win = UnityEngine.Random.value < Mathf.Clamp(sc / (sc + sg), 0.25f, 0.75f);
       if (be != null) be.ClashFire();
-      float wob = UnityEngine.Random.value * 10f, fxT = 0f, crackT = 0f; int keyA = GetInstanceID() * LegR0 + 13;
-      Color theirCol = be != null ? BePal.Ray : HyPal.Bolt;
-      Vector3 meet = Vector3.Lerp(Mouth, tAim, 0.5f);
-      yield return Over(3.6f, (u, e) => {
-        pos += fwd * (3f * S * Time.deltaTime); SwayPolo();
-        if (wob > 0f) KaijuOps.MeetWob(u, ref wob, 3.2f); SixArms();
-        if (c != null) {
-          c.Power = Mathf.Max(c.Power, 5.5f); c.Tighten(Time.deltaTime, 0.6f);
-          // At is stored relative to the target's transform, here 4·S above the beam midpoint.
-          c.At = meet + Vector3.up * (4f * S) - t.unit.transform.position;
-          c.Twin = t.unit; c.TwinPower = t.beamPower;
-          c.TwinColA = theirCol; c.TwinColB = SgPal.CoronaHot;
-        }
-        FracTurb(t.Center, girth, ref fxT, Time.deltaTime, 0.6f);
-        Crack(t.Center, Mathf.Max(2.5f, girth * 0.16f), 0.045f * Time.deltaTime, ref crackT, 0.4f, keyA);
-        float a = 3f * Time.deltaTime;
-        mouthK = Mathf.Lerp(mouthK, 1f, a);
-        if (be != null) { be.ClashMouth = Vector3.Lerp(be.ClashMouth, Mouth + fwd * 5f * S + UnityEngine.Random.insideUnitSphere * u, a); be.ClashTarget = tAim; be.ClashKind = 1; }
-        if (hy != null) { hy.ClashDock = Vector3.Lerp(hy.ClashDock, tAim + Flat(Mouth - tAim).normalized * (KaijuOps.Girth(t) + 1.5f * S), a); hy.ClashAt = Mouth; hy.ClashKind = 1; }
-      });
+      bc.win = win;
+      bc.wob = UnityEngine.Random.value * 10f; bc.fxT = 0f; bc.crackT = 0f; bc.keyA = GetInstanceID() * LegR0 + 13;
+      bc.theirCol = be != null ? BePal.Ray : HyPal.Bolt;
+      bc.meet = Vector3.Lerp(Mouth, Aim(t), 0.5f);
+      // The struggle: the beams meet and the meeting point drifts, then locks toward the loser.
+      yield return Over(3.6f, bc.Struggle);
       // mouthK was eased toward 1 during the struggle and must be reset by hand.
       mouthK = 0f;
       Vector3 dir = Flat(Foot(t) - pos);
@@ -78,25 +59,9 @@ namespace FennoVio {
       Combat.TryCinematic(4f);
       // The shatter loop walks this snapshot, so clearing crystals afterwards does not affect it.
       var all = new List<SpaceCrystal>(crystals);
-      yield return Over(1.8f, (u, e) => {
-        WearCrystal(false, u);
-        Vector3 a = C + Ground(C) * LwA(0.3f);
-        if (c != null) {
-          if (u > 0.95f) m.TravelToo(a);
-          c.Travel = true; c.CollapseK = Mathf.SmoothStep(0f, 1f, u / 0.75f);
-          c.Power = Mathf.Max(c.Power, 2f * u); c.At = a - Particulator(false);
-        }
-        if (u > 0.9f) Structures.Fire(a, Vector3.up);
-        float s = 1f - Mathf.SmoothStep(0f, 1f, u);
-        for (int p = 0; p < 3; p++) {
-          // As s falls from 1 to 0, each arm switches to j = 1 once s < (2.5 − p)/3: arm 0 below
-          // 0.83, arm 1 below 0.5, arm 2 below 0.17.
-          int j = s < (2 - p + 0.5f) / 3f ? 1 : 0;
-          // The middle arm is pushed the opposite way to the outer two.
-          armAim[p] = Spring(armAim[p], armRest[p] + (j == 1 ? 14f * S * (p == 1 ? -1f : 1f) : 4f * S) * s, ref armPull[p], Time.deltaTime * 5f);
-          HarmHand(p, j, j == 1 && s > 0.15f ? s : 0f).FreeAxes().Curl(s * 0.7f).Wob(s, 1f + p * 0.4f).FingerSpread(100f * s).Wrist(70f + 12f * s).Archetype(HandType.Chromatic);
-        }
-      });
+      // The gathering: every crystal pours into him while the roar swells.
+      var hm = new Harmony { sg = this, all = all };
+      yield return Over(1.8f, hm.Stage);
       Fx3D.Flash(C, SgPal.Psy, 140f * S, 9f, 1f);
       ScreenFx.Wash(Color.white, 0.75f, 0.03f, 0.25f, 1.2f);
       ScreenFx.Shake(2.4f, 1f);
@@ -132,32 +97,26 @@ namespace FennoVio {
       // Both the combat check and the grab must succeed, or nothing happens.
       if (!Combat.May(t) || !KaijuOps.Take(t)) yield break;
       gripped = t; calls.Play(KaijuCue.SgodRoar, C, 0.1f);
-      Vector3 start = Aim(t), ground0 = OnGround(Foot(t)), high = ground0 + Vector3.up * (girth + 13f * S);
-      yield return Over(1f, (u, e) => { var s = Travel(startingPoint: start, endingPoint: high, t: e); DandelionRibs(0.72f, 0.72f, 5f * S); Grip(t, TelluricGrip); });
+      var pb = new PsyBallMove { t = t, owner = this };
+      pb.start = Aim(t); pb.ground0 = OnGround(Foot(t)); pb.high = pb.ground0 + Vector3.up * (girth + 13f * S);
+      // The lift: both hands raise him up over his own feet.
+      yield return Over(1f, pb.riseStep ?? (pb.riseStep = pb.Rise));
       if (t.unit == null || t.Dead) { EndGauntlet(); yield break; }
       ballRoot = new GameObject("TAE_SgCrystalBall").transform;
-      ballRoot.position = high;
-      // shell is the target's girth plus a margin. It sets both the tube scatter and the landing
+      ballRoot.position = pb.high;
+      // shell is the target's girth plus a margin. It sets both the ball's radius and the landing
       // height.
-      float shell = girth * 1.05f + 1.2f * S, made = 0f; // made: seconds the shell has been growing
-      yield return Over(1.7f, (u, e) => {
-        // the shell grows in as it closes
-        ballRoot.localScale = Vector3.one * bob * S * (0.35f + 0.65f * e);
-        made += Time.deltaTime;
-        // The corolla ramps up over the first 1.1 s of growth, then holds.
-        ZoomCorolla(0.72f + 0.25f * Mathf.Min(1f, made / 1.1f), 6.4f * S * Mathf.Min(1f, made / 1.1f));
-        KaijuOps.Fx(t, u, girth * (0.25f + 0.45f * u));
-        Grip(t, TelluricGrip);
-        for (int i = 0; i < 2; i++)
-          DrawTube(start, ballRoot.position + UnityEngine.Random.insideUnitSphere * (shell * 0.5f),
-                   3f * S, 0.9f * S, fx.ChromaticImpact, 0.12f, true, 10f * Mathf.Sin(u * 18f));
-      });
+      pb.shell = girth * 1.05f + 1.2f * S; pb.made = 0f;
+      // the shell grows in round him, fed by crystal threads drawn up from the ground
+      yield return Over(1.7f, pb.chargeStep ?? (pb.chargeStep = pb.Charge));
       if (t.unit == null || t.Dead) { EndGauntlet(); yield break; }
       // The shell comes to rest shell units above the ground point under the target.
-      Vector3 hold = ballRoot.position, hit = ground0 + Vector3.up * shell;
-      yield return Over(0.3f, (u, e) => ballRoot.position = Vector3.Lerp(hold, hit, e));
+      pb.hold = ballRoot.position; pb.hit = pb.ground0 + Vector3.up * pb.shell;
+      yield return Over(0.3f, pb.hurlStep ?? (pb.hurlStep = pb.Hurl));
+      Vector3 hit = pb.hit;
+      float shell = pb.shell;
       // The impact effects and damage centre on the ground point, not on the shell.
-      Vector3 ball = ground0;
+      Vector3 ball = pb.ground0;
       ScreenFx.Hitstop(0.18f, 0.03f);
       ScreenFx.Wash(Color.white, 0.75f, 0.02f, 0.08f, 0.4f);
       ScreenFx.Wash(SgPal.Psy, 0.4f, 0.1f, 0.6f, 1f);
@@ -183,8 +142,8 @@ namespace FennoVio {
       // scratch is a shared buffer, so it is filled and used at once.
       SmallIn(ball, 18f * S, scratch, ShR);
       for (int i = 0; i < scratch.Count; i++) Hurt(scratch[i], Dmg(420f), Flat(scratch[i].Center - ball) * 24f + Vector3.up * 18f);
-      yield return Over(0.5f, (u, e) => { if (c != null) c.Mark(ball + Vector3.up * (0.6f * S), u); PosturePoint(7, ball, 8f * S * u, 0.1f * (1f - u)); });
-      yield return Over(1.2f, (u, e) => { m.TravelToo(ball); if (c != null) c.CollapseK = 1f - e; });
+      yield return Over(0.5f, pb.recoverStep ?? (pb.recoverStep = pb.Recover));
+      yield return Over(1.2f, pb.laughStep ?? (pb.laughStep = pb.Laugh));
     }
 
     // === CRYSTAL CLUB ===
@@ -203,7 +162,9 @@ namespace FennoVio {
       var mpb = new MaterialPropertyBlock(); mpb.SetColor(KaijuLighting.Emission, SgPal.Psy * 0.8f); mr.SetPropertyBlock(mpb);
       clubHp = 1f;
       int s = clubSide;
-      yield return Over(0.5f, TelluricGrip);
+      var sw = new ClubSwingScope { owner = this, s = s, t = t };
+      // The club grows out of his hand.
+      yield return Over(0.5f, sw.growStep ?? (sw.growStep = sw.Grow));
       // Reach for a giant is 10·S plus its girth; for anything else it is a flat 6·S.
       var baseGirthC = (t.Giant ? 10f : 6f) * S + (t.Giant ? KaijuOps.Girth(t) : 0f);
       for (int i = 0; i < 3; i++) {
@@ -219,27 +180,19 @@ namespace FennoVio {
           yield return null;
         }
         if (t.unit == null || t.Dead) break;
-        Vector3 at = Aim(t);
-        bool over = i == 1;                                  // the middle swing comes from overhead
-        yield return Over(0.35f, (u, e) => {
-          armW[s] = 1f;
-          armBrace[1 - s] = Mathf.Max(armBrace[1 - s], u * 0.8f);
-          club.position = Arms.Tip(s) + Vector3.up * ((over ? 8f : 4f) * S * e);
-          club.rotation = Quaternion.LookRotation(Flat(at - pos));
-        });
-        float a0 = armAim[s];
-        bool landed = false;
-        yield return Over(0.22f, (u, e) => {
-          armAim[s] = Mathf.Lerp(a0, a0 - 6f * S, e);
-          club.position = Vector3.Lerp(Arms.Tip(s), at, e * 0.5f);
-          // The landed flag gives one hit per swing, at 60% of the swing.
-          if (!landed && e >= 0.6f) { landed = true; HitSmall(club.position, 1.9f * S, 140f, Vector3.up * 6f, 12); ScreenFx.Shake(1.4f, 0.25f); }
-        });
-        yield return Over(0.25f, (u, e) => { armBrace[1 - s] = Mathf.Lerp(armBrace[1 - s], 0f, e); GrabGrip(s, TelluricGrip); });
+        // the middle swing comes from overhead
+        var st = new ClubStrikeScope { swing = sw, at = Aim(t), over = i == 1, landed = false };
+        yield return Over(0.35f, st.windStep ?? (st.windStep = st.WindUp));
+        // The swing starts from where the wind-up left the arm; one hit per swing.
+        st.a0 = armAim[s];
+        yield return Over(0.22f, st.strikeStep ?? (st.strikeStep = st.Strike));
+        yield return Over(0.25f, sw.settleStep ?? (sw.settleStep = sw.Settle));
       }
       if (club == null || t.unit == null || t.Dead) { DropClub(); yield break; }
-      Vector3 to = Aim(t);
-      yield return Over(0.3f, (u, e) => { armW[s] = 1f; club.position = Arms.Tip(s) - Flat(to - pos).normalized * (3f * S * e); });
+      // He brandishes it overhead, eyes on the target, then throws.
+      sw.to = Aim(t);
+      yield return Over(0.3f, sw.brandishStep ?? (sw.brandishStep = sw.Brandish));
+      Vector3 to = sw.to;
       // the throw: the club leaves his hand and arcs onto the target
       Transform thrown = club; club = null;
       Vector3 from = thrown.position;

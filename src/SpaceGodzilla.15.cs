@@ -21,8 +21,9 @@ namespace FennoVio
             calls.Play(KaijuCue.SgodRoar, C);
             KaijuMusic.Moment(u);
             // The 0.75 s windup checks the target every frame and leaves before Bind or Take if it
-            // dies or vanishes.
-            IEnumerator step = Over(0.75f, (k, dt) => u.Freeze(u.IsGrounded() ? 0.45f : 0.25f));
+            // dies or vanishes. He crouches, arms low, the power drawing in.
+            var wind = new Pierce { t = t, sg = this, girth = girth };
+            IEnumerator step = Over(0.75f, wind.Wind);
             while (step.MoveNext())
             {
                 if (t.unit == null || t.Dead) yield break;
@@ -38,30 +39,14 @@ namespace FennoVio
             // target.
             gripped = t;
             KaijuOps.Cry(t, Aim(t));
-            Vector3 from = Aim(t);
-            Vector3 land = OnGround(Foot(t) + line * (22f * S));
-            float spin = UnityEngine.Random.value < 0.5f ? -1f : 1f;
-            step = Over(0.8f, (k, dt) =>
-            {
-                float rk = k * k;
-                Vector3 along = Vector3.Slerp(from - pos, land - pos, k).normalized;
-                // The direction slerps over the whole throw, but the radius reaches the landing
-                // distance at k = 1/1.6 = 0.625. With a start of 10 and a landing of 30, at k =
-                // 0.3125 the smoothstep of 0.5 gives a radius of 20.
-                KaijuOps.Set(t, pos + along * ((from - pos).magnitude + ((land - pos).magnitude - (from - pos).magnitude) * Mathf.SmoothStep(0f, 1f, Mathf.Min(1f, k * 1.6f))));
-                // 4k(1-k) rises from 0 to 1 and back to 0, peaking at k = 0.5, so the arc is
-                // highest mid-throw.
-                KaijuOps.Shift(t, Vector3.up * (50f * S) * 4f * k * (1f - k) + Vector3.up * (10f * S) * dt);
-                // Spin rate in degrees per second: ±880 at k = 0, ending at 900 or 180 depending
-                // on the random sign.
-                t.unit.Spin(Vector3.up, (spin * (360f + (1f - k) * 520f) + 540f * k) * dt, t.unit.transform.position);
-                t.unit.Posture(Mathf.Sin(rk * Mathf.PI) * 0.9f, Vector3.down + fwd * 0.25f);
-                KaijuOps.Hold(t, false, true);
-                KaijuOps.GrabFx(t, t.facing);
-                Combat.Bind(t);
-                Combat.Trail(t, Color.Lerp(Birth.Hot, GiPal.CrimsonHot, k));
-                Combat.Glint(t, k * 28f);
-            });
+            // The throw: he hurls the foe in a spinning arc to land 22*S beyond where it stood.
+            var carry = new apu { jur = this, t = t, girth = girth, line = line };
+            carry.from = Aim(t);
+            carry.land = OnGround(Foot(t) + line * (22f * S));
+            carry.spin = UnityEngine.Random.value < 0.5f ? -1f : 1f;
+            carry.spears = new List<SpaceCrystal>();
+            wind.from = carry.from; wind.land = carry.land; wind.line = line; wind.spin = carry.spin; wind.spears = carry.spears;
+            step = Over(0.8f, carry.Carry);
             while (step.MoveNext()) yield return null;
             // Cleared before the death check, so it never survives past the throw.
             gripped = null;
@@ -89,7 +74,7 @@ namespace FennoVio
             float guard = 0f;
             float dir = 1f, dirT = 0f;
             const int cuts = 4;
-            List<SpaceCrystal> spears = new List<SpaceCrystal>();
+            List<SpaceCrystal> spears = carry.spears;
             // guard caps the spear phase at 7 s even if the spears never finish.
             while (t.unit != null && !t.Dead && guard < 7f)
             {
@@ -157,11 +142,7 @@ namespace FennoVio
             }
             // Spears shatter on a delay that doesn't depend on this coroutine. The null and broken
             // checks cover spears already destroyed.
-            Vfx.After(1.6f, () =>
-            {
-                for (int i = 0; i < spears.Count; i++)
-                    if (spears[i] != null && !spears[i].broken) spears[i].Shatter(null, false);
-            });
+            Vfx.After(1.6f, carry.ShatterSpears);
             if (t.unit == null || t.Dead) { EndGauntlet(); yield break; }
             if (win) step = CrystalBall(t, girth);
             else step = Overwhelmed(t, girth);
@@ -180,7 +161,7 @@ namespace FennoVio
             IEnumerator step = Over(0.4f, (k, dt) =>
             {
                 mouthK = Mathf.Clamp01(k * 1.2f);
-                Glyphs.Jitter(GardenPal.Twin, 0.08f * Glyphs.Settle(k, 0f), 60f);
+                charge = k; eyeK = k;
             });
             while (step.MoveNext()) yield return null;
             for (int i = 0; i < count; i++)
@@ -212,12 +193,9 @@ namespace FennoVio
             Vector3 side = Vector3.Cross(Vector3.up, toT);
             float g = Hydra.Flat(tf, pos);
             Vector3 mid = pos + toT * (g * 0.5f);
-            IEnumerator step = Over(0.35f, (k, dt) =>
-            {
-                ChargeAiming(mid);
-                Charge(k);
-                Glyphs.Jitter(GardenPal.Twin, 0.22f * Glyphs.Settle(k, 0f));
-            });
+            // He reaches out toward the target, then raises the wall between them.
+            var reach = new ReachBack { owner = this, tf = tf, toT = toT };
+            IEnumerator step = Over(0.35f, reach.Extend);
             while (step.MoveNext()) yield return null;
             // Keeps the total at 12 crystals. At 12 or more, n is zero or negative and nothing
             // spawns.
@@ -236,14 +214,10 @@ namespace FennoVio
                 }
             }
             bool afoot = stance == Stance.Ground;
-            Vector3 back = pos - toT * ((afoot ? 5f : 8f) * S);
-            step = Over(afoot ? 0.8f : 0.6f, (k, dt) =>
-            {
-                Cast(k);
-                R.localPosition = Asympt.Spring(toT, fwd, k, 0.9f, 0.55f, 7f);
-                if (afoot) Glyphs.Jitter(GardenPal.Twin, 0.35f * Glyphs.Settle(k, 0.3f));
-                u.Freeze(afoot ? 0.55f : 0.35f);
-            });
+            // Then he draws back behind it, afoot or levitating.
+            reach.afoot = afoot;
+            reach.back = pos - toT * ((afoot ? 5f : 8f) * S);
+            step = Over(afoot ? 0.8f : 0.6f, reach.Withdraw);
             while (step.MoveNext()) yield return null;
         }
         #endregion
@@ -253,23 +227,11 @@ namespace FennoVio
         {
             // With no living attacker, aims 20 S ahead of the chest.
             Vector3 at = by != null && by.unit != null ? Aim(by) : C + fwd * (20f * S);
-            IEnumerator step = Over(1.4f, (k, dt) =>
-            {
-                // The mouth opens over the first 30%, then only trembles by ±0.06.
-                mouthK = k < 0.3f ? Mathf.Clamp01(k / 0.3f) : Mathf.Sin(k * 22f) * 0.06f;
-                Glyphs.Jitter(GardenPal.Twin, 0.24f * Mathf.Sin(k * 12f), 60f);
-                Laugh(by, at, k, dt);
-                ChargeAiming(at);
-                Charge(k);
-            });
+            // He roars up at the attacker, then the corona crackles from his mouth toward it.
+            var tower = new Tower { sg = this, by = by, at = at };
+            IEnumerator step = Over(1.4f, tower.Roar);
             while (step.MoveNext()) yield return null;
-            step = Over(0.5f, (k, dt) =>
-            {
-                mouthK = 1f - k;
-                Cast(k);
-                R.localPosition = Asympt.Spring(fwd, Vector3.down, k, 0.4f, 0.5f, 5.5f);
-                u.Freeze(0.25f * (1f - k));
-            });
+            step = Over(0.5f, tower.Act);
             while (step.MoveNext()) yield return null;
             mouthK = 0f;
             // Released before the fall so the head is free during it.
@@ -300,8 +262,8 @@ namespace FennoVio
                 Vector3 at = OnGround(foot + side2 * ((i % 2 == 0 ? -1f : 1f) * g * 1.1f) + face * ((i < 2 ? 0.5f : -0.5f) * g));
                 ring.Add(SpaceCrystal.Make(this, u, at, 7f * S, 1f, Flat(foot - at), 30f));
             }
-            Vector3 hold = Aim(t);
-            float cutT = 0f;
+            Vector3 hold = Aim(t), lift0 = hold;
+            float cutT = 0f, spinA = 0f;
             int cuts = 0;
             IEnumerator step = Over(win ? 2f : 1f, (k, dt) =>
             {
@@ -313,35 +275,32 @@ namespace FennoVio
                 {
                     cutT = 0.55f;
                     cuts++;
-                    Vector3 tip = ring[cuts - 1].transform.position;
-                    Vector3 dir = Flat(tip - hold).normalized;
+                    Vector3 tip = ring[cuts - 1] != null ? ring[cuts - 1].transform.position : foot;
+                    Vector3 dir = Flat(tip - hold);
                     // When the tip sits almost over hold, the flattened direction degenerates, so
                     // a fallback based on pos is used.
-                    if (dir.sqrMagnitude < 0.2f) dir = -pos.ToNormU();
-                    KaijuWorld.Hit(tip, 2.5f * S, 26f, -dir, Harm.Sharp, Blow.Slash);
-                    KaijuOps.Shard(tip + Vector3.up * S, dir + Vector3.up * 0.4f, Mathf.Max(g, 5f * S));
-                    KaijuOps.Shard(tip + Vector3.up * S, Quaternion.Euler(0f, 90f, 0f) * dir + Vector3.up * 0.4f, Mathf.Max(g, 5f * S));
+                    if ((tip - hold).sqrMagnitude < 0.04f) dir = Flat(hold - pos);
+                    KaijuWorld.Hit(tip, 2.5f * S, 26f, -dir, Harm.Blunt, Blow.Swipe);
+                    SpaceCrystal.Fragments(tip + Vector3.up * S, dir + Vector3.up * 0.4f, 0.3f * Mathf.Max(g, 5f * S), 6);
+                    SpaceCrystal.Fragments(tip + Vector3.up * S, Quaternion.Euler(0f, 90f, 0f) * dir + Vector3.up * 0.4f, 0.3f * Mathf.Max(g, 5f * S), 6);
                     Fx.Ring(hold, Fx.Rot(Vector3.up, dir), 0.6f * S, 8f * S, 0.3f, Color.white, true);
                 }
-                KaijuOps.Let(t, foot - pos);
-                KaijuOps.Levitate(t, rk * 4f * S);
-                t.unit.Spin(Vector3.up, 520f * k * dt, t.unit.transform.position);
-                t.unit.Posture(Mathf.Sin(rk * Mathf.PI * 2.5f) * 0.5f, (Vector3.up * (1f - rk) + Vector3.down * rk).normalized * 0.3f);
-                KaijuOps.Arm(t, hold - t.unit.transform.position);
+                // The seized foe is raised off its feet and turned while the cuts go in.
+                spinA += 520f * k * dt;
+                KaijuOps.Hold(t, lift0 + Vector3.up * (rk * 4f * S), spinA, Mathf.Sin(rk * Mathf.PI * 2.5f) * 30f);
                 KaijuOps.Taunt(t, u);
                 psyK = 0.55f;
-                face = Vector3.Slerp(face, (t.unit.transform.position - u.transform.position).Flat(), dt * 6f);
+                face = Vector3.Slerp(face, Flat(Aim(t) - pos), dt * 6f);
                 LaughPose(rk);
                 if (win)
                 {
                     // hold creeps toward the target, speeding up as rk grows.
-                    hold += (t.unit.transform.position - hold).normalized * (7f * S * dt * (1f + rk));
+                    hold += (Aim(t) - hold).normalized * (7f * S * dt * (1f + rk));
                     Glyphs.Line(pos + Vector3.up * (14f * S), hold, 0.45f * S, Pal.A(Color.white, 0.5f * k), 0.3f);
-                    KaijuOps.WitnessGrab(t, hold);
                     KaijuOps.Cry(t, hold, 0.7f);
                 }
                 else
-                    KaijuOps.Shift(t, Quaternion.Euler(0f, 540f * k, 0f) * ((t.unit.transform.position - u.transform.position).Flat().normalized * (10f * S * dt)));
+                    KaijuOps.Shift(t, Quaternion.Euler(0f, 540f * k, 0f) * (Flat(Aim(t) - pos) * (10f * S * dt)));
             });
             while (step.MoveNext()) yield return null;
             // The null check also covers crystals that Make may not have created.

@@ -15,28 +15,33 @@ namespace FennoVio {
       if (!Seize(t)) yield break;
       Vector3 start = Aim(t);
       // REACH - one hand to the wings.
-      yield return Over(1.3f, (k, e) => Read(Out(start, fwd, 13f * S, 6f + 13f * k) + up * (6f * S + girth * 0.4f)));
-      // GRAB - on both wings.
-      yield return Over(0.6f, (k, e) => Read(start + fwd * (13f * S + girth * 0.4f) +
-                                             up * (7f * S + girth * 0.3f * k)));
-      // THROW - out, up, and slammed.
+      yield return Over(1.3f, (k, e) => {
+        Reach(start + Vector3.up * (6f * S + girth * 0.4f), k, e);
+        KaijuOps.Hold(t, start, 0f, 0f);
+        TeleFx(start, girth * 1.4f, k);
+      });
+      // GRAB - on both wings; he is lifted a little.
+      yield return Over(0.6f, (k, e) => {
+        Reach(start + fwd * (13f * S + girth * 0.4f) + Vector3.up * (7f * S + girth * 0.3f * k), 1f, e);
+        KaijuOps.Hold(t, start + Vector3.up * (girth * 0.3f * k), 0f, -10f * k);
+      });
+      // THROW - out, up, and slammed, with the corona burning on him all the way.
       bool roared = false;
-      float zapT = 0f;
+      Vector3 drop = OnGround(start + fwd * (8f * S));
       yield return Over(1.8f, (k, e) => {
-        Vector3 aim = Aim(t);
-        Vector3 drop = OnGround(aim + fwd * (8f * S));
-        Read(Hand(KaijuOps.Parabola(start + up * 12f, drop + up * (.5f * S), 20f * S, k,
-                                    14f, 44f, 7f)));
-        if (!roared && k > 0.55f) { roared = true; calls.Play(KaijuCue.SgodScream, C, 2.6f, .95f); }
-        double bz = Graph.Beam(dna[0], dna[1], BeamDna.TIE2D);
-        Vector3 hg = LipG();
-        Vector3 hd = Flat(drop - hg, fwd);
-        BeamLab.Laser(hg, 54f * S, hd, 3f * S, 0.7f, (float)bz, .5f + bz * 1.5f, dna[0], dna[1], Vector3.zero, 0.5f);
+        // A high arc from over the grip to the landing spot, peaking 20*S above the line.
+        Vector3 a = start + Vector3.up * 12f, b = drop + Vector3.up * (.5f * S);
+        Vector3 at = Bez(a, (a + b) * 0.5f + Vector3.up * (20f * S), b, k);
+        KaijuOps.Hold(t, at, 360f * k, -40f * k);
+        Reach(at, 1f, e);
+        if (!roared && k > 0.55f) { roared = true; calls.Play(KaijuCue.SgodRoar, C, 2.6f, .95f); }
+        mouthK = 1f; jawWant = 0.8f;
+        CoronaArc(Mouth, at, UnityEngine.Random.insideUnitSphere * (3f * S), 0.35f * S, 0f, 1f);
       });
       ForceShare(t, .07f);
       Vector3 top = Aim(t);
       Vector3 g = OnGround(top + fwd * (8f * S));
-      yield return Over(0.25f, (k, e) => Read(Vector3.Lerp(top, g, MyTime.Ease(k)) + up * ((8f + 0.4f * k) * S)));
+      yield return Over(0.25f, (k, e) => KaijuOps.Hold(t, Vector3.Lerp(top, g, k * k) + Vector3.up * ((8f + 0.4f * k) * S), 0f, -40f));
       // SLAM on the landing point.
       Unseize(t, Vector3.down * 30, true);
       KaijuWorld.Hit(g, 2.6f * girth, 44f, Vector3.down, Harm.Blunt, Blow.Crush);
@@ -45,19 +50,22 @@ namespace FennoVio {
       ScreenFx.Hitstop(0.12f, 0.05f);
       ScreenFx.Shake(1.6f, .4f);
       float boltT = 0f;
+      int key = GetInstanceID() * LegR0 + 8;
+      // The corona beam on the fallen foe, bolts striking the ground round it.
       yield return Over(1.8f, (k, e) => {
-        Vector3 hg = LipG();
-        Vector3 hd = Flat(g - hg, fwd);
-        BeamLab.Laser(hg, 54f * S, hd, 3f * S, 0.7f, 1, 2, dna[0], dna[1], Vector3.zero, 0.5f);
+        TurnTo(g, 120f, e); headBusy = true; headLook = g;
+        Vector3 m = Mouth;
+        CoronaArc(m, g, UnityEngine.Random.insideUnitSphere * (1.2f * S), 0.4f * S, 0f, 1f);
+        KaijuWorld.Beam(BeamStyle.Electric, m, g, 0.9f * S, key);
         boltT += e;
         // Subtracting the period keeps the leftover time, so bolts stay on a steady 0.3 s beat
         // whatever the frame rate. At most one bolt fires per frame.
-        if (boltT >= 0.3f) { boltT -= 0.3f; Bolt(g, 1.4f, 2.4f * S * Titans.Smoke, 1.6f, 9f); }
+        if (boltT >= 0.3f) { boltT -= 0.3f; Discharge(g + UnityEngine.Random.insideUnitSphere * girth, 1.4f); }
         // Envelope for the mouth glow: it ramps up over the first 10% of k, holds at 1, then fades
         // over the last 15%. For example, k = 0.05 gives 0.5 and k = 0.925 gives 0.5. The Max
         // clamps any negative value to zero.
         float eb = (k < 0.1f) ? k / 0.1f : (k > 0.85f) ? (1f - k) / 0.15f : 1f;
-        mouthK = (0.12f + 2.4f * S * Titans.Smoke * 0.015f) * Mathf.Max(0f, eb);
+        mouthK = Mathf.Max(0f, eb);
       });
       // Cleared after the beam loop so the last frame's glow does not linger.
       mouthK = 0f;
@@ -71,46 +79,23 @@ namespace FennoVio {
       // How long he stays down.
       downT = lie + 2.2f;
       headBusy = false;
-      float a0 = alt;
-      Vector3 from = pos;
+      var fs = new FallScope { owner = this, a0 = alt, from = pos };
       // Knockback is half the altitude, held between 3S and 12S.
-      Vector3 to = pos + away * Mathf.Clamp(a0 * 0.5f, 3f * S, 12f * S);
+      fs.to = pos + away * Mathf.Clamp(fs.a0 * 0.5f, 3f * S, 12f * S);
       // Fall time grows with the square root of the height above standing. For example, with S = 1
       // and 20 above StandH it is sqrt(1) * 0.9 = 0.9 s, clamped to 0.3–1.1 s. The Max keeps the
       // root positive when he is already at or below standing height.
-      float falldur = Mathf.Clamp(Mathf.Sqrt(Mathf.Max(.1f, a0 - StandH) / (20f * S)) * 0.9f, .3f, 1.1f);
-      float side = Random.value < .5f ? -1f : 1f;
+      float falldur = Mathf.Clamp(Mathf.Sqrt(Mathf.Max(.1f, fs.a0 - StandH) / (20f * S)) * 0.9f, .3f, 1.1f);
+      fs.side = Random.value < .5f ? -1f : 1f;
       if (stance == Stance.Flight) stance = Stance.Levitate;
-      yield return Over(falldur, (k, e) => {
-        Vector3 dir = (to - from).normalized;
-        Vector3 ground = OnGround(Vector3.Lerp(from, to, k));
-        // Ease-out: at k = 0.5 he has already covered about 78% of the drop.
-        float fall = 1f - Mathf.Pow(1f - k, 2.2f);
-        float alt = Mathf.Lerp(a0, StandH, fall);
-        Vector3 b = ground + up * alt;
-        pos = b;
-        Face(-dir + side * right * 0.25f, 520f, e);
-        Vector3 u = up;
-        Read(b + right * (side * (1f - k) * 1.6f * S),
-             Quaternion.AngleAxis(Mathf.Lerp(-side * 8f, 0f, k), up) *
-             Quaternion.AngleAxis(side * 62f * (1f - k - 0.1f), right) *
-             Quaternion.AngleAxis(side * (1f - k) * 18f, dir) * u, C + right * (side * -(1f - k)));
-      });
+      yield return Over(falldur, fs.fallStep ?? (fs.fallStep = fs.Fall));
       stance = Stance.Ground;
       Vector3 g = OnGround(pos);
       Fx3D.DustBlast(g, 5f * S * Titans.Smoke);
       KaijuWorld.Hit(g, 4f * S, 30f, Vector3.down, Harm.Blunt, Blow.Crush);
       ScreenFx.Shake(1.4f, .4f);
-      yield return Over(lie, (k, e) => {
-        calls.TickIdle(e, C, 20f * S);
-        Vector3 u = up;
-        Read(pos + right * (side * 2.2f * S),
-             Quaternion.AngleAxis(2.5f * Mathf.Sin(k * 6f), right) * u, C + right * (side * -1f));
-      });
-      yield return Over(.9f, (k, e) => {
-        Read(pos + right * (side * 2.2f * S * (1f - k)),
-             up, C + right * (side * -1f));
-      });
+      yield return Over(lie, fs.lieStep ?? (fs.lieStep = fs.Lie));
+      yield return Over(.9f, fs.riseStep ?? (fs.riseStep = fs.Rise));
       // He stands back up looking like he never went down.
       poseOwn = false; poseOwnLegs = false; ResetFeet();
       downT = 0f;
@@ -121,10 +106,12 @@ namespace FennoVio {
       calls.Play(KaijuCue.SgodRoar, C, 3f, .8f);
       // FalseKing reads this time to halve its urge for 6.5 s.
       lastErupt = Time.time;
-      Vector3 c0 = Foot(t);
-      yield return Over(.5f, (k, e) => Read(pos + up * (2.4f * k * S), C - right * (4f * S * k)));
+      var raise = new CrystalRaiseScope { owner = this, c0 = Foot(t), made = new List<SpaceCrystal>() };
+      Vector3 c0 = raise.c0;
+      // Both hands drive down at the ground under the target.
+      yield return Over(.5f, raise.raiseStep ?? (raise.raiseStep = raise.Raise));
       SmallIn(c0, 12f * S, scratch, 12);
-      var made = new List<SpaceCrystal>();
+      var made = raise.made;
       for (int i = 0; i < scratch.Count; i++) {
         Vector3 g = OnGround(scratch[i].Center);
         // If the spot is crowded, no crystal is made and that target is not hurt either.
@@ -140,9 +127,9 @@ namespace FennoVio {
                                                                    1f, Vector3.zero, 0f));
       }
       ScreenFx.Shake(.7f, .3f);
-      yield return Over(.3f, (k, e) => Read(c0));
-      // After 1.4 s the crystals made here are thinned.
-      Vfx.After(1.4f, () => SpaceCrystal.Thin(made));
+      yield return Over(.3f, raise.releaseStep ?? (raise.releaseStep = raise.Release));
+      // After 1.4 s the crystals made here shatter.
+      Vfx.After(1.4f, raise.ShatterAll);
     }
 
     // EVENT HORIZON - the ultimate, a black hole opened at a fixed point.
@@ -150,7 +137,7 @@ namespace FennoVio {
       ultOn = true; ultUsed = true; cosmos = 0f;
       Ultimate.Ward(u, 14f);
       invulnUntil = Time.time + 2f;
-      ultCast = Ultimate.Begin(u, this, SgPal.Psy, SgPal.Magenta, "Event Horizon");
+      ultCast = Ultimate.Begin(u, this, SgPal.Psy, SgPal.Magenta, "Event Horizon", null);
       ultCast.role = this;
       staying = true;
       SetStance(Stance.Levitate);
@@ -159,7 +146,9 @@ namespace FennoVio {
       ScreenFx.Wash(SgPal.PsyDeep, 0.3f, 0.6f, 6f, 1.2f);
       Vector3 spin = Flat(at - pos);
       ultHole = BlackHole.Open(this, u, at, 5f * S, 115f * S, spin, S);
-      IEnumerator intro = Over(1.5f, (k, e) => Read(IdleLook()));
+      // He rises over the hole with his arms reaching to it as it opens.
+      var lev = new LevitateScope { owner = this, at = at };
+      IEnumerator intro = Over(1.5f, lev.ascendStep ?? (lev.ascendStep = lev.Ascend));
       // The intro is stepped by hand so a clash can cut it short on any frame.
       while (intro.MoveNext()) {
         if (ultCast.clash != null) break;
@@ -190,70 +179,44 @@ namespace FennoVio {
         jawWant = 0.2f + 0.8f * roarK;
         yield return null;
       }
-      yield return Over(1.2f, (k, e) => { jawWant -= 0.2f; Read(IdleLook()); });
+      yield return Over(1.2f, lev.fadeStep ?? (lev.fadeStep = lev.Fade));
       UltDone();
     }
 
     // FALL - he topples away and lies on his side.
     IEnumerator Fall(Vector3 away) {
       // He topples toward whichever side of him the push points.
-      float side = Vector3.Dot(away, right) >= 0f ? 1f : -1f;
-      float a0 = alt;
+      var fall = new Dying { sg = this, side = Vector3.Dot(away, right) >= 0f ? 1f : -1f, a0 = alt };
       stance = Stance.Ground;
-      yield return Over(1.1f, (k, e) => {
-        Read(OnGround(pos) + up * Mathf.Lerp(a0, StandH, k),
-             Quaternion.AngleAxis(side * 80f * k, fwd) * up, C);
-      });
+      yield return Over(1.1f, fall.Slam);
       Vector3 g = OnGround(pos + away * (3f * S));
       Fx3D.DustBlast(g, 6f * S * Titans.Smoke);
       KaijuWorld.Hit(g, 4.5f * S, 34f, Vector3.down, Harm.Blunt, Blow.Crush);
       ScreenFx.Shake(1.6f, .5f);
+      // He lies there as the light goes out of him.
       deathFade = 0f;
-      yield return Over(2.6f, (k, e) => {
-        Read(OnGround(pos) + up * StandH,
-             Quaternion.AngleAxis(side * 80f, fwd) * up, C);
-      });
-      yield return Over(1f, (k, e) => {
-        Read(OnGround(pos) + up * StandH,
-             Quaternion.AngleAxis(side * 80f, fwd) * up, C);
-      });
+      yield return Over(2.6f, fall.Cradle);
+      yield return Over(1f, fall.Lie);
     }
 
     // FALSE KING - a staged duel that ends in a blast at his chest and his fall.
     IEnumerator FalseKing(UnitRef g) {
       if (!KaijuOps.Bid(g)) { yield return Defiant(g); yield break; }
       Combat.TryCinematic(6f);
-      int keyA = GetInstanceID() * LegR0 + 12;
-      // Two distinct ring keys per instance, one for each voice.
-      int keyB = keyA + 1;
+      var heel = new Heel { g = g, sg = this, clash = 0.5f };
+      heel.keyA = GetInstanceID() * LegR0 + 12;
+      // Two distinct beam keys per instance, one for each beam.
+      heel.keyB = heel.keyA + 1;
       stance = Stance.Ground;
-      yield return Over(1f, (k, e) => {
-        Vector3 foot = Foot(g);
-        Read(IdleLook((foot - C).normalized * 0.1f + right * Mathf.Sin(k * 40f) * MyTime.RampUp(k, 3f, 0f)));
-      });
-      float clash = 0.5f;
-      yield return Over(3.2f, (k, e) => {
-        Vector3 foot = Foot(g);
-        Vector3 want = pos - foot;
-        // Urge is halved if Eruption was used within the last 6.5 s, which lowers both tone and
-        // ring volume.
-        float urge = Time.time - lastErupt < 6.5f ? 0.5f : 1f;
-        float rise = KaijuOps.Flute(KaijuOps.E(12f), 1.4f) * S;
-        float tone = rise * urge * (g.unit != null ? g.unit.gain : 1f);
-        Sfx.Ring(keyA, tone.Hz(), k * urge, flutter: 5.5f);
-        Sfx.Ring(keyB, tone.Hz(), k * urge, lurch: true);
-        Vector3 step = Flat(want, fwd) * (26f * S) * Time.deltaTime * k;
-        // Limits the per-frame step to 16S.
-        if (step.sqrMagnitude > (16f * S) * (16f * S)) step = step.normalized * 16f * S;
-        pos += step; pos = OnGround(pos); heading = Quaternion.LookRotation(-Flat(want, fwd), up);
-        mouthK = 0.7f * k;
-        Read(IdleLook(Vector3.zero), C + right * (Mathf.Sin(k * 50f) * 1.5f * S));
-      });
+      // He plants himself and faces the king's glare.
+      yield return Over(1f, heel.Root);
+      // The beams meet; the meeting point is driven back toward his own mouth.
+      yield return Over(3.2f, heel.Act);
       mouthK = 0f;
-      // The blast point is taken before the one-second pause, so it stays where his chest was when
+      // The blast point is taken before the last second, so it stays where his chest was when
       // the duel ended.
       Vector3 eyeA = C;
-      yield return Over(1f, (k, e) => Read(IdleLook()));
+      yield return Over(1f, heel.Wind);
       VfxKit.Explosion(eyeA, 5f * S, BlastKind.Atomic);
       Fx3D.Flash(eyeA, BePal.Ray, 100f * S, 8f, 0.8f);
       ScreenFx.Shake(2f, 0.6f);

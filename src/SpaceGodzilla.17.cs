@@ -20,12 +20,9 @@ namespace FennoVio
             // The roar and cooldown stamp above still apply when the field is already full.
             if (need <= 0) yield break;
             bool grounded = stance == Stance.Ground;
-            yield return Over(grounded ? 1f : 0.8f, (p, lat) =>
-            {
-                China(grounded ? p * 0.4f : p * 0.25f, grounded ? p * 1.5f : p);
-                ScreenFx.Shake(0.35f + p * 0.5f, 0.1f);
-                Shake = Mathf.Max(Shake, grounded ? 1f : 0.5f);
-            });
+            // Grounded, his hands plant on the ground and strike it; aloft they rise and open.
+            var plant = new PlantHands { owner = this, t = t, grounded = grounded, struck = false };
+            yield return Over(grounded ? 1f : 0.8f, plant.Raise);
 
             // Without a live target, crystals rise around a point 20*S ahead.
             Vector3 g = (t.unit != null ? Foot(t) : pos + fwd * 20f * S);
@@ -57,11 +54,11 @@ namespace FennoVio
                 // crystals can appear.
                 if (PickSpot(g, toT, i, out p))
                 {
-                    Spawn(p, UnityEngine.Random.Range(5.5f, 8.5f) * S);
+                    Spawn(p, UnityEngine.Random.Range(5.5f, 8.5f) * S, Vector3.zero, 0f);
                     yield return Wait(0.12f);
                 }
             }
-            yield return Over(0.35f, (p, lat) => { China(1f - p * 0.3f, 1f - p); });
+            yield return Over(0.35f, plant.Release);
         }
 
         private System.Collections.IEnumerator GravityTornado(UnitRef t)
@@ -69,54 +66,21 @@ namespace FennoVio
             calls.Play(KaijuCue.SgodTk, C, 1f);
             lastTornado = Time.time;
             Vector3 at = Foot(t);
-            yield return Over(0.6f, (p, lat) =>
-            {
-                node.localScale = Vector3.Slerp(node.localScale, new Vector3(s.x * 0.9f, s.y * 1.06f, s.z * 0.9f), 0.2f);
-                pendant += Vector3.down * 2f * S * p;
-                Vector3 c = Vector3.Lerp(C, at, 0.2f + p * 0.55f) + Vector3.up * 5f * S;
-                for (int i = 0; i < 20; i++)
-                {
-                    // 20 embers set 18 degrees apart close a full ring that turns at 14 rad/s. Its
-                    // radius grows from 3 to 18*S.
-                    float a = i * 18f * Mathf.Deg2Rad + Time.time * 14f;
-                    float rr = Mathf.Lerp(3f, 18f * S, p);
-                    Vector3 q = c + new Vector3(Mathf.Cos(a) * rr, 0.2f * S + Mathf.Sin(i)*0.8f, Mathf.Sin(a) * rr);
-                    Chunks.Emit(ChunkKind.Ember, q, Vector3.Lerp(q, c, 0.25f) * 3f, SgPal.Storm, Color.white, 0.08f * S, 0.1f, 0.3f, 0.5f, 0.08f, groundY);
-                }
-            });
+            // He grips the ground under the foe; rocks shake loose round it.
+            var quake = new QuakeGrip { owner = this, t = t, at = at };
+            yield return Over(0.6f, quake.Grip);
             // gripped is only set after Take succeeds, so this exit leaves it untouched.
             if (t.unit == null || t.Dead || !KaijuOps.Take(t))
             {
                 yield break;
             }
             gripped = t;
-            Vector3 c0 = OnGround(Foot(t));
-            float girth = KaijuOps.Girth(t);
-            float spin = 0f;
-            yield return Over(2.2f, (p, lat) =>
-            {
-                spin += (0.5f + p * 2.2f) * Time.deltaTime;
-                Vector3 ap = Foot(t);
-                Vector3 outp = ap + Flat(ap - c0) * 2.5f;
-                float rad = Mathf.Lerp(2.5f + girth, 11f * S, p);
-                // Height follows a sine arc: it peaks at 14*S at p=0.5 and returns to zero at p=1.
-                float height = Mathf.Sin(p * Mathf.PI) * 14f * S;
-                Vector3 o0 = c0 + new Vector3(Mathf.Cos(spin) * rad, height, Mathf.Sin(spin) * rad);
-                KaijuOps.Lift(t, o0, Vector3.zero);
-                Vector3 want = Vector3.Lerp(Aim(t), outp, p * 0.2f);
-                pendant = (want - (o0 + Vector3.down * girth)).normalized * (girth + 2.2f * S + 1.2f * S);
-                // ot limits storm embers to one per 0.09 s, and none fall in the first 10% of the
-                // spin.
-                ot -= Time.deltaTime;
-                if (ot <= 0f && p > 0.1f)
-                {
-                    ot = 0.09f;
-                    Vector3 o = o0 + Flat(o0 - c0).normalized * girth;
-                    Chunks.Emit(ChunkKind.Ember, o + UnityEngine.Random.insideUnitSphere * 0.3f, (o - Aim(t)).normalized * UnityEngine.Random.Range(7f, 16f) + Vector3.up * 5f, SgPal.Storm, SgPal.Crystal, 0.14f * S, 2f, 2.8f, 2f, 0.15f * S, groundY);
-                }
-                ScreenFx.Shake(0.35f + p * 1.4f, 0.04f);
-                Shake = Mathf.Max(Shake, p * 1.4f);
-            });
+            // The tornado: the foe is lifted and spun up on a rising column of debris.
+            var hunt = new Hunter { jso = this, t = t, c0 = OnGround(Foot(t)), girth = KaijuOps.Girth(t), spin = 0f };
+            quake.c0 = hunt.c0; quake.girth = hunt.girth;
+            Vector3 c0 = hunt.c0;
+            float girth = hunt.girth;
+            yield return Over(2.2f, hunt.Stage);
             // Every exit after a successful Take clears gripped.
             if (t.unit == null || t.Dead) { gripped = null; yield break; }
 
@@ -139,12 +103,9 @@ namespace FennoVio
                 // Kind 0 hurls into the nearest other giant. Kind 1 slams back down at c0. Kind 2
                 // throws 30*S further out from this body, raised by girth.
                 Vector3 dest = other != null ? Aim(other) : kind == 1 ? c0 : (OnGround(c0 + Flat(c0 - pos) * 30f * S) + Vector3.up * girth);
-                yield return Over(kind == 1 ? 0.25f : 0.5f, (p, lat) =>
-                {
-                    Vector3 q = Bez(from, (from + dest) * 0.5f + Vector3.up * (6f * S), dest, p);
-                    KaijuOps.Lift(t, q, Vector3.zero);
-                    pendant = Vector3.Lerp(from, q, 0.7f) + Vector3.down * girth;
-                });
+                var throwTo = new HuntMove { hunt = hunt, kind = kind, other = other, dest = dest, from = from };
+                yield return Over(kind == 1 ? 0.25f : 0.5f, throwTo.Travel);
+                dest = throwTo.dest;
                 gripped = null;
                 // gripped is cleared before release so nothing keeps steering the thrown foe.
                 KaijuOps.Let(t, (dest - from).normalized * 20f, true);
@@ -166,22 +127,17 @@ namespace FennoVio
                 gripped = null;
                 KaijuOps.Let(t, Vector3.down * 6f, false);
                 Fx.Ring(from, UnityEngine.Random.rotation, 1f * S, 14f * S, 0.35f, Pal.A(SgPal.Magenta, 0.7f), true);
-                Lose(0.05f * maxHp * Through(), from, t);
+                Lose(0.05f * maxHp * Through(true), from, t);
                 Glyphs.Line(from, C, 0.6f * S, Pal.A(SgPal.Magenta, 0.7f));
                 yield return Wait(0.5f);
                 if (t.unit != null && !t.Dead && !dying)
                 {
-                    Lose(0.05f * maxHp * Through(), Aim(t), t);
+                    Lose(0.05f * maxHp * Through(true), Aim(t), t);
                     Fx.Clash(C, Flat(C - Aim(t)), true);
                     StaggerBy(Flat(pos - Foot(t)));
                 }
             }
-            yield return Over(0.3f, (p, lat) =>
-            {
-                // The pendant offset shrinks to zero over the recovery.
-                pendant *= 1f - p;
-                China(1f - p * 0.3f, 1f - p);
-            });
+            yield return Over(0.3f, hunt.Wind);
         }
 
         private System.Collections.IEnumerator GripZap(UnitRef t)
@@ -190,8 +146,22 @@ namespace FennoVio
             int s = 1;
             float zapT = 0f;
             int zaps = 0;
+            float girth = KaijuOps.Girth(t);
+            // A zap: the current leaps from his hand into the held foe, a big one flaring wider.
+            void Zap(bool big)
+            {
+                if (t.unit == null) return;
+                Vector3 at = Aim(t) + UnityEngine.Random.insideUnitSphere * (girth * 0.5f);
+                CoronaArc(Hand(s), at, UnityEngine.Random.insideUnitSphere * (2f * S), (big ? 0.4f : 0.25f) * S, 0.1f, 1f);
+                Discharge(at, big ? 1.5f : 0.9f);
+                KaijuOps.Cry(t, at, big ? 1f : 0.6f);
+                if (big) ScreenFx.Shake(0.5f, 0.15f);
+            }
             yield return Over(1.6f, (p, lat) =>
             {
+                // He holds the foe in the one hand and pours the current into it.
+                if (t.unit != null) { KaijuOps.Hold(t, Aim(t), 6f * Mathf.Sin(p * 40f), 0f); armAim[s] = Aim(t); armW[s] = 1f; }
+                psyK = 1f; charge = p; mouthK = 0.5f * p;
                 zapT -= Time.deltaTime;
                 int target = Mathf.Clamp(Mathf.CeilToInt(3f * p), 1, 3);
                 if (zapT <= 0f)
@@ -200,14 +170,15 @@ namespace FennoVio
                     // branch therefore fires only on the first frame, while zapT starts at 0.
                     zapT = 3.6f - s * 0.3f;
                     zaps++;
-                    KaijuWorld.Zap(t, zaps >= 3 || UnityEngine.Random.value < 0.35f);
+                    Zap(zaps >= 3 || UnityEngine.Random.value < 0.35f);
                 }
                 else if (zaps >= target && UnityEngine.Random.value < Mathf.Lerp(0.1f, 0.6f, p) * Time.deltaTime)
                 {
                     zaps++;
-                    KaijuWorld.Zap(t, UnityEngine.Random.value < 0.35f);
+                    Zap(UnityEngine.Random.value < 0.35f);
                 }
             });
+            mouthK = 0f; armW[s] = 0f;
             EnergyShare(t, 0.045f);
             // d is not normalized, so the push grows with the foe's distance.
             Vector3 d = Flat(Foot(t) - pos);
@@ -220,21 +191,21 @@ namespace FennoVio
         {
             lastGhost = Time.time;
             // Works on a copy so crystals can be edited inside the loop.
-            List<SpaceCrystal> pick = new List<SpaceCrystal>(crystals);
-            Vector3 tf = Foot(t);
-            pick.Sort((a, b) => Hydra.Less(Before(a.Mid, tf), Before(b.Mid, tf)));
+            var ring = new CrystalRing { owner = this, t = t, tf = Foot(t), pick = new List<SpaceCrystal>(crystals) };
+            List<SpaceCrystal> pick = ring.pick;
+            Vector3 tf = ring.tf;
+            // Near crystals in front of him come first.
+            pick.Sort(ring.ByReach);
             int n = Mathf.Min(4, pick.Count);
+            ring.n = n;
             // With no crystals the cast ends, but the cooldown stamp is already set.
             if (n == 0) yield break;
             for (int i = 0; i < n; i++) { pick[i].Lift(); liftedCrystals.Add(pick[i]); crystals.Remove(pick[i]); }
             Vector3[] from = new Vector3[n];
             for (int i = 0; i < n; i++) from[i] = pick[i].Mid;
-            yield return Over(1.1f, (p, lat) =>
-            {
-                Pinch(p * 0.4f);
-                head += ((Aim(t) + Up * r * 0.8f - head) * Mathf.Min(1f, (0.02f + p * 0.05f) * Dt * 59f));
-                China(1f - p * 0.3f, 1f - p * 0.5f);
-            });
+            ring.from = from;
+            // The crystals are drawn up into a turning ring over his head.
+            yield return Over(1.1f, ring.Gather);
             // Lifted crystals are handed back if the target is gone.
             if (t.unit == null || t.Dead) { ReleaseLifted(); yield break; }
             bool won = Wins(t);
@@ -296,13 +267,13 @@ namespace FennoVio
                 }
                 else if (!won)
                 {
-                    Lose(0.08f * maxHp * Through(), Aim(t), t);
+                    Lose(0.08f * maxHp * Through(true), Aim(t), t);
                     for (int burst = 0; burst < 6; burst++)
                         Chunks.Emit(ChunkKind.Spark, Aim(t), (C - Aim(t)).normalized * 26f + UnityEngine.Random.insideUnitSphere * 6f, SgPal.Crystal, SgPal.Psy, 0.14f * S, 0.03f, 1f, 2f, 0.1f, groundY);
                     StaggerBy(Flat(pos - Foot(t)));
                 }
             }
-            yield return Over(0.3f, (p, lat) => { China(1f - p * 0.7f, 1f - p * 0.5f); });
+            yield return Over(0.3f, ring.Release);
         }
     }
 }

@@ -69,56 +69,11 @@ internal partial class SpaceGodzilla : MonoBehaviour, IKaiju, IBeamEvader, IClas
 
         // The outcome is fixed once, before the grapple. Only a win drives the push bursts.
         bool win = Wins(t);
-        // the grapple — pushes come in bursts with beats between
-        float push = 0f, crack = 0.4f;
-        IEnumerator step = Over(2.7f, (dur, p) => {
-            TurnTo(Foot(t), 120f, Time.deltaTime);
-            line = Flat(Foot(t) - pos);
-            grip = C + line * (2.8f * S)
-                 + Vector3.up * (0.4f * S);
-            Vector3 bitePt = (C + Aim(t)) * 0.5f;
-            // pounds it down near the end
-            if (p > 0.75f && p < 0.9f)
-            { if (crack > 0)
-              {
-                  // crack only drains inside this window. When won, each burst refills it to 2.5,
-                  // so the pounding lasts the whole window. Otherwise the starting 0.4 s is all it
-                  // gets.
-                  crack -= Time.deltaTime;
-                  t.unit.Call(KaijuCue.ZillaCrack, t.unit.transform.position, 1f, 1f);
-                  // This is dealt on every frame while crack is above zero, not once per window.
-                  Hydra.Hit(t, 0.05f * maxHp * Through(false), bitePt,
-                      line, false, dur, false, Faction.Kaiju, Harm.Claw, Blow.Rend);
-                  // down, heavier as it nears the slam
-                  float word = p < 0.8f ? 0.8f
-                      : 0.8f + (p - 0.8f) / 0.1f * 3.2f;
-                  KaijuOps.Let(t, Vector3.down * word, true);
-                  KaijuOps.Cry(t, Aim(t), 0.6f);
-              }
-            }
-            // THE PUSH — bursts with beats between
-            if (win && p < 0.7f) {
-                // The 2.7 s grapple is cut into seven bursts of about 0.39 s. At the start of each
-                // seventh, push drops back to zero and crack is refilled to 2.5. At 1.8 per
-                // second, push reaches only about 0.69 by the end of a burst.
-                float dt = Time.deltaTime, next = Mathf.Floor(p * 7f) / 7f;
-                if (p - next < dt) { push = 0; crack = 2.5f; }
-                if (push < 1f) {
-                    push += 1.8f * dt;
-                    float hit = push * 0.9f;
-                    // hit stays at or below 0.9, so this is 12 to about 24.6 per second, scaled by
-                    // frame time.
-                    Hydra.Hit(t, (12f + 14f * hit) * dt, bitePt,
-                        line, true, dur, false, Faction.Kaiju, Harm.Blunt, Blow.Throw);
-                    KaijuOps.Cry(t, bitePt, push.S());
-                    Vector3 shove = line * (0.3f * S)
-                        + Vector3.up * (0.15f * S);
-                    t.unit.transform.position += shove
-                        * (26f * S) * dt * hit;
-                }
-            }
-        });
+        // the grapple — hand to hand, the push swaying back and forth toward the winner
+        var grapple = new GrappleMove { t = t, owner = this, win = win, push = 0f, line = line, grip = grip, crack = 0.4f };
+        IEnumerator step = Over(2.7f, grapple.wrestleStep ?? (grapple.wrestleStep = grapple.Wrestle));
         while (step.MoveNext()) yield return null;
+        grip = grapple.grip;
 
         // the foe slipped out of the wrestle
         if (t.bio == null || !t.bio.Wrestled) {
@@ -128,27 +83,20 @@ internal partial class SpaceGodzilla : MonoBehaviour, IKaiju, IBeamEvader, IClas
         }
         if (win)
         {
-            // torn makes WrestleTorn fire at most once. If the timed step finished without passing
-            // 0.5, it is called after the step instead.
-            bool torn = false;
-            step = Over(0.6f, (dd, kp) => {
-                if (!torn && kp > 0.5f && t.bio != null)
-                {
-                    t.bio.WrestleTorn(grip, u);
-                    torn = true;
-                }
-            });
+            // He pulls and tears the grip apart. torn makes WrestleTorn fire at most once. If the
+            // timed step finished without passing 0.5, it is called after the step instead.
+            var tear = new TearMove { grapple = grapple, torn = false };
+            step = Over(0.6f, tear.tearStep ?? (tear.tearStep = tear.Tear));
             while (step.MoveNext()) yield return null;
-            if (!torn && t.bio != null)
+            if (!tear.torn && t.bio != null)
                 t.bio.WrestleTorn(grip, u);
             // The wrestle is ended only after the tear is reported.
             if (t.bio != null) t.bio.WrestleEnd();
             if (t.unit != null && !t.Dead)
                 ForceShare(t, 0.12f);
             EndLock();
-            step = Over(1.1f, (dd, kp) => {
-                KaijuStatus.Stunned(t, dd * 1.1f);
-            });
+            // and laughs over it
+            step = Over(1.1f, grapple.laughStep ?? (grapple.laughStep = grapple.Laugh));
             while (step.MoveNext()) yield return null;
             yield break;
         }
@@ -190,7 +138,9 @@ internal partial class SpaceGodzilla : MonoBehaviour, IKaiju, IBeamEvader, IClas
             held.Add(u);
         }
         if (held.Count == 0) yield break;
-        IEnumerator step = Over(0.6f, (dur, t) => { });
+        // His arms rise and the held ones glow with his power.
+        var slam = new TeleSlamScope { owner = this, held = held, home = home };
+        IEnumerator step = Over(0.6f, slam.liftStep ?? (slam.liftStep = slam.Lift));
         while (step.MoveNext()) yield return null;
 
         // CHECK again right before the lift — a foe that got away is dropped
@@ -206,15 +156,8 @@ internal partial class SpaceGodzilla : MonoBehaviour, IKaiju, IBeamEvader, IClas
         for (int i = 0; i < held.Count; i++) above += home[i];
         above /= held.Count;
         above += Vector3.up * (10f * S);
-        step = Over(1.4f, (dot, pr) =>
-        {
-            for (int i = 0; i < held.Count; i++)
-            {
-                var f = held[i];
-                if (f.unit == null || f.Dead) continue;
-                f.gripHold += Time.deltaTime * 2.2f;
-            }
-        });
+        // They hang in the air above where they stood, bobbing out of step.
+        step = Over(1.4f, slam.hoverStep ?? (slam.hoverStep = slam.Hover));
         while (step.MoveNext()) yield return null;
 
         // Each one must still be won; those that are not fight free and are dropped.
@@ -247,21 +190,9 @@ internal partial class SpaceGodzilla : MonoBehaviour, IKaiju, IBeamEvader, IClas
         // With a single foe, the meeting point is on the ground, 0.6 girth up, instead of at the
         // average of the foes.
         if (alone) meet = OnGround(from[0]) + Vector3.up * KaijuOps.Girth(held[0]) * 0.6f;
-        step = Over(0.28f, (dot, pr) =>
-        {
-            for (int i = 0; i < held.Count; i++)
-            {
-                var f = held[i];
-                if (f.unit == null || f.Dead) continue;
-                var fr = Vector3.Lerp(from[i], meet, pr.S());
-                Vector3 g = OnGround(fr);
-                // The wobble circle has radius 0.25·S·Scale. The phase is offset by index so the
-                // foes do not move in step.
-                f.unit.transform.position = g + new Vector3(
-                    Mathf.Sin(pr * 5f + i) * (0.25f * S) * f.Scale, 0f,
-                    Mathf.Cos(pr * 5f + i) * (0.25f * S) * f.Scale);
-            }
-        });
+        // Then they are hurled together at the meeting point.
+        slam.from = from; slam.meet = meet; slam.alone = alone;
+        step = Over(0.28f, slam.smashStep ?? (slam.smashStep = slam.Smash));
         while (step.MoveNext()) yield return null;
 
         // one impact for the whole moment
@@ -289,7 +220,7 @@ internal partial class SpaceGodzilla : MonoBehaviour, IKaiju, IBeamEvader, IClas
                 Vector3.down, Harm.Blunt, Blow.Crush);
             Fx.Blast(ground, 5f * KaijuOps.Girth(f), 22f);
         }
-        step = Over(0.4f, (d, t) => { });
+        step = Over(0.4f, slam.releaseStep ?? (slam.releaseStep = slam.Release));
         while (step.MoveNext()) yield return null;
     }
 
@@ -298,9 +229,11 @@ internal partial class SpaceGodzilla : MonoBehaviour, IKaiju, IBeamEvader, IClas
     // Throws the attacker off, staggers back and up, lands, then recovers.
     private IEnumerator Overwhelmed(UnitRef t, float girth)
     {
-        var toMe = Flat(pos - Foot(t));
-        var startT = Foot(t);
-        IEnumerator step = Over(0.22f, (d, p) => {});
+        var yank = new YankMove { t = t, owner = this, girth = girth };
+        yank.toMe = Flat(pos - Foot(t));
+        yank.startT = Foot(t);
+        // He drags the attacker in close first.
+        IEnumerator step = Over(0.22f, yank.pullStep ?? (yank.pullStep = yank.Pull));
         while (step.MoveNext()) yield return null;
         // If the attacker is gone after the wind-up, nothing is thrown.
         if (t.unit == null || t.Dead) yield break;
@@ -321,44 +254,12 @@ internal partial class SpaceGodzilla : MonoBehaviour, IKaiju, IBeamEvader, IClas
         // held.
         if (dying || dead) yield break;
 
-        // Hit backward and up.
-        var a0 = alt;
-        float side = Random.value < 0.5f ? -1f : 1f;
+        // Hit backward and up: he vaults back off it in a flip.
+        yank.away = away;
+        yank.a0 = alt;
+        yank.side = Random.value < 0.5f ? -1f : 1f;
         poseOwn = true;
-        step = Over(0.85f, (dd, pp) => {
-            crouch = Mathf.Lerp(crouch, 0.2f, pp.S() * 0.7f);
-            lean = Mathf.Lerp(lean, -4f, pp.S() * 0.8f);
-            // Height rises quadratically, reaching 16·S at the end of the phase.
-            alt = a0 + pp * pp * (16f * S);
-            psyMode = 0;
-            // The twist holds at ±4 until p = 0.55, then eases to ±2.2 at the end.
-            twist = side * 4f * (1f - Mathf.Max(0f, pp - 0.55f));
-            for (int i = 0; i < 2; i++) {
-                // arms pulled in from the line of attack
-                Vector3 frontL2 = pos + fwd * (stride * 0.6f * S);
-                armAim[i] = Vector3.Lerp(armAim[i],
-                    frontL2 + Vector3.up * (groundY + 2 * S),
-                    Mathf.Clamp01((pp - 0.12f) / 0.12f));
-                armW[i] = pp.S();
-                armDir[i] = away;
-            }
-            psyK = 1f - pp;
-            headLook = Aim(t);
-            // Plant back
-            if (liftLag != null)
-                for (int i = 0; i < 2; i++)
-                    liftLag[i] = Vector3.Lerp(liftLag[i],
-                        FootFor(i, pos) + Vector3.up * groundY,
-                        pp.S());
-            // Feet hit the ground — dust and a thud
-            if (pp > 0.5f && pp < 0.52f) {
-                Fx3D.DustBlast(OnGround(Pelvis),
-                    3.5f * S * Titans.Smoke);
-                KaijuWorld.Hit(OnGround(Pelvis), 5f * S,
-                    55f, Vector3.down, Harm.Blunt, Blow.Crush);
-                ScreenFx.Shake(1.4f * S, 0.5f);
-            }
-        });
+        step = Over(0.85f, yank.vaultStep ?? (yank.vaultStep = yank.Vault));
         while (step.MoveNext()) yield return null;
 
         // lands
@@ -367,55 +268,11 @@ internal partial class SpaceGodzilla : MonoBehaviour, IKaiju, IBeamEvader, IClas
         Fx3D.DustBlast(land, 3f * S * Titans.Smoke);
         KaijuWorld.Hit(land, 3f * S, 24f, Vector3.down, Harm.Blunt, Blow.Crush);
         ScreenFx.Shake(0.9f, 0.3f);
-        float furrow = 0f;
-
-        // 2 snap back
-        step = Over(0.7f, (dd, pp) => {
-            var pose = Curve.ZillaReorient;
-            float s = pose[pose.Length - 1].t;
-            for (int i = 0; i < 2; i++) {
-                // out, then a beat, then hauled back to centre
-                Vector3 scatter = Flat(fwd + right * side * 0.9f);
-                Vector3 plant = pos + scatter * (stride * 0.01f * S)
-                           + Vector3.up * groundY;
-                Vector3 until = FootAt(i, pos + fwd * (altLz * S)) + Vector3.up * groundY;
-                float u = pp / 0.25f;
-                // In the first quarter the feet ease out to the plant point. Over the remaining
-                // three quarters they move linearly to their stance spots.
-                liftLag[i] = pp < 0.25f
-                    ? Vector3.Lerp(liftLag[i], plant, Mathf.SmoothStep(0, 1, u))
-                    : Vector3.Lerp(plant, until, (pp - 0.25f) / 0.75f);
-            }
-            alt = Mathf.Lerp((a0 + pp * 16f * S), pose.Sample(4, pp), s.S());
-            crouch = Mathf.Lerp(crouch, pose[4].crouch, pp.S());
-            // twist follows the struck side and squares up as it clears
-            float inB = Mathf.Clamp01((pp - 0.55f) / 0.45f).S();
-            // This starts from the same twist formula the previous phase ended on, then blends to
-            // the pose twist after p = 0.55.
-            twist = Mathf.LerpAngle(side * 4f * (1f - Mathf.Max(0f, pp - 0.55f)),
-                pose[4].twist, inB);
-            lean = Mathf.Lerp(lean, pose[4].lean, pp.S());
-            // arms up and open, then settle back home
-            float spr = Mathf.Clamp01((pp - 0.2f) / 0.35f).S() * (1f - inB);
-            for (int i = 0; i < 2; i++) {
-                Vector3 toHome = Vector3.Lerp(armAim[i], Home[i], pp);
-                armAim[i] = toHome + Vector3.up * (1.5f * spr)
-                    * S + right * (Side(i) * spr * 1.6f * S);
-                armW[i] = pp.S();
-                armDir[i] = fwd;
-                if (pp > 0.3f) armMatchFor[i] = 0.12f;
-            }
-        });
+        // skids to a stop, ploughing ruts, then stands
+        yank.furrow = 0f;
+        step = Over(0.7f, yank.skidStep ?? (yank.skidStep = yank.Skid));
         while (step.MoveNext()) yield return null;
-
-        // 3 settle
-        step = Over(0.55f, (dd, pp) => {
-            // Taking the Max keeps furrow from ever decreasing, so arm weight only falls, from 1
-            // to 0.
-            furrow = Mathf.Max(furrow, pp.S());
-            for (int i = 0; i < 2; i++)
-                armW[i] = 1f - furrow;
-        });
+        step = Over(0.55f, yank.riseStep ?? (yank.riseStep = yank.Rise));
         while (step.MoveNext()) yield return null;
         poseOwn = false;
         ResetFeet();
@@ -434,7 +291,9 @@ internal partial class SpaceGodzilla : MonoBehaviour, IKaiju, IBeamEvader, IClas
         // wind-up depends on the kind of threat
         float raise = (threat != null && threat.beast != null)
             ? 1.5f : (threat != null && threat.hydra != null) ? 0.7f : 0.35f;
-        IEnumerator step = Over(raise, (d, p) => { });
+        // He turns to the threat with his hands up while the shield gathers.
+        var guard = new Roleplay { sg = this, threat = threat };
+        IEnumerator step = Over(raise, guard.Stage);
         while (step.MoveNext()) yield return null;
 
         ShieldOn();

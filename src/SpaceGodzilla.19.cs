@@ -11,7 +11,9 @@ namespace FennoVio {
         // the same target is not caged again within 25s
         if(lastPrisoned.TryGetValue(t.id,out float last)&&Time.time-last<25f){yield break;}
         Vector3 at=Foot(t);
-        yield return Over(0.6f,(f,_)=>{shOverride=true;stanceT=0;ReachArms(at,true,0.8f);});
+        // his hands reach down at the ground under the target as the cage is called up
+        var grip=new GroundGrip{owner=this,t=t,at=at};
+        yield return Over(0.6f,grip.Grip);
         // The target can die or be freed during the 0.6s reach; bailing here leaves its 25s timer
         // unset.
         if(t.unit==null||t.Dead||!Combat.Free(t)){yield break;}
@@ -64,14 +66,14 @@ namespace FennoVio {
             if(t.unit!=null){KaijuOps.Reel(t,Flat(pos-Foot(t)));
                 Lose(0.08f*maxHp*Through(false),Aim(t),t);
                 StaggerBy(Flat(pos-Foot(t)));}
-            yield return Over(0.3f,(_,_)=>{});yield break;
+            yield return Over(0.3f,grip.Release);yield break;
         }
         // The hold lasts 7s, anchored where the target stood once the cage sealed.
         prisoner=t;prisonAt=Time.time;prisonUntil=Time.time+7f;prisonAnchor=Foot(t);
         ForceShare(t,0.07f);
         KaijuOps.Reel(t,Vector3.zero);
         Fx.Star(Aim(t),6f*S,SgPal.Crystal,0.25f);
-        yield return Over(0.4f,(_,_)=>{});
+        yield return Over(0.4f,grip.Fade);
     }
 
         IEnumerator PsychicDomination(UnitRef t){
@@ -79,18 +81,18 @@ namespace FennoVio {
         lastSpecial=Time.time;
         if(stance==Stance.Flight){SetStance(Stance.Levitate);}
         // shoulders go HIGH and stay there while the gaze holds
-        Vector3 at=Aim(t);
-        yield return Over(0.6f,(f,_)=>{shOverride=true;stanceT=0;ReachArms(at+Vector3.up*(1+f)*S,true,0.8f);
-            YawHead(at-C,42f,0.4f);
-        });
+        // his hands reach out and close on the target from afar
+        var lift=new LiftScope{owner=this,t=t,at=Aim(t)};
+        yield return Over(0.6f,lift.seizeStep??(lift.seizeStep=lift.Seize));
         if(!Seize(t)){yield break;}
         // The contest is settled before the lift, so the lift plays out either way.
         bool broke=Wins(t);
         // Ground point and girth are taken once; the lift, blasts and throw all use them even if
         // the target moves.
         Vector3 g0=OnGround(Foot(t));float girth=KaijuOps.Girth(t);
-        yield return Over(0.8f,(f,_)=>{shOverride=true;ReachArms(at+Vector3.up*(2f+f)*S,true,0.9f);
-            KaijuOps.HoldFixed(t,g0+Vector3.up*girth*EngTech.Ease(f));});
+        lift.g0=g0;lift.girth=girth;
+        // he is raised off the ground into the air over where he stood
+        yield return Over(0.8f,lift.raiseStep??(lift.raiseStep=lift.Raise));
         if (!broke) {
             // lost the contest: the hold blows up in his face
             Vector3 atm = Aim(t);
@@ -104,49 +106,40 @@ namespace FennoVio {
             yield break;
         }
         // the seizure holds: two blasts slam down where he is held
+        var blast=new arf{lift=lift,top=g0+Vector3.up*(girth+10f*S)};
         for (int i = 0; i < 2; i++) {
-            Vector3 top = g0 + Vector3.up * (girth + 10f * S);
-            yield return Over(0.2f, (_, _) => Fx.Ring(top, Fx.Rot(Vector3.down, Vector3.right), 1.4f * S,
-                18f * S, 0.12f, BePal.Body, true, true));
+            yield return Over(0.2f, blast.dropStep ?? (blast.dropStep = blast.Drop));
             KaijuWorld.Hit(g0, 2.4f*girth, 40f, Vector3.down, Harm.Blunt, Blow.Crush);
             Fx.Blast(g0, 6f*girth, 24f);
             ScreenFx.Shake(1.4f, 0.35f);ScreenFx.Hitstop(0.08f,0.05f);
-            // The pause falls only between the two blasts, so the second runs straight into the
-            // throw.
-            if (i == 0) { yield return Over(0.45f, (f,_)=>{}); }
+            // The pause falls only between the two blasts: he is hauled back up for the second,
+            // which runs straight into the burn.
+            if (i == 0) { yield return Over(0.45f, blast.liftStep ?? (blast.liftStep = blast.Lift)); }
         }
-        // then he is thrown clear
-        Vector3 pt=g0+Vector3.up*girth*0.6f;
-        yield return Over(0.9f,(f,_)=>{shOverride=true;ReachArms(at+Vector3.up*5,true,0.8f);
-            // The speed aims at 6 above ground in 0.55s; with girth 4, pt is 2.4 up and the speed
-            // is about 6.5 upward.
-            KaijuOps.Launch(t,pt,(g0+Vector3.up*6-pt)/0.55f,1.6f,false);});
+        // then he is held down low and burned with the corona
+        lift.lie=g0+Vector3.up*girth*0.6f;
+        yield return Over(0.9f,lift.burnStep??(lift.burnStep=lift.Burn));
         mouthK=0;Unseize(t,Vector3.down*2,true);EnergyShare(t,0.15f);
     }
 
         IEnumerator ShoulderAgony(int s,Vector3 from){
-        Transform b=s==0?ShL:ShR;Vector3 away=Flat(C-from);
+        var loss=new ShoulderLossScope{owner=this,s=s,b=s==0?ShL:ShR,away=Flat(C-from)};
         downT=2.6f;
-        yield return Over(0.4f,(f,_)=>{shOverride=true;reachS=s;stanceT=0;
-            ReachArms(from+away*(1.2f+f*0.6f),false,0.9f,reachS==0?1:0);});
+        // he reels from the blow, clutches at the broken spike, then roars
+        yield return Over(0.4f,loss.flinchStep??(loss.flinchStep=loss.Flinch));
+        yield return Over(0.9f,loss.tendStep??(loss.tendStep=loss.Tend));
         // bloom of energy at the spike
-        yield return Over(0.9f,(f,_)=>{
-            if(f>0.5f&&f<0.6f){Fx.Star(from,7*S,new Color(0.3f,0.85f,1f),0.15f);}
-        });
-        yield return Over(1.2f,(f,_)=>{
-            // the shoulder drags back to rest, sparking
-            Vector3 lp=b.localPosition;EngTech.EaseTowards(ref lp,RealBase(s==0?ShL:ShR)+Vector3.back*0.3f,6);b.localPosition=lp;
-            Quaternion lr=b.localRotation;EngTech.EaseTowards(ref lr,Quaternion.identity,8);b.localRotation=lr;
-            if(f>0.08f&&f<0.11f){HardArc(b,0.25f,0.3f);}
-            if(f>0.12f&&f<0.15f){HurtHead(2.5f);}
-        });
+        Fx.Star(from,7*S,new Color(0.3f,0.85f,1f),0.15f);
+        yield return Over(1.2f,loss.roarStep??(loss.roarStep=loss.Roar));
     }
 
-        IEnumerator SpaceClaw(UnitRef t, bool grab=false){
+                IEnumerator SpaceClaw(UnitRef t, bool grab=false){
         calls.Play(KaijuCue.SgodGrunt,C,2.5f,0.7f);lastClaw=Time.time;if(grab){lastGrab=Time.time;}
-        bool giant = t.Giant;
+        var strike=new StrikeMove{t=t,owner=this,giant=t.Giant};
+        bool giant = strike.giant;
         // With S = 1 and girth 3, a giant is swung at from 10; anything else from 4.5.
         float reach=(giant?7f:4.5f)*S+(giant?KaijuOps.Girth(t):0);
+        strike.reach=reach;
         // close to reach first
         yield return Close(t,reach,2.5f);
         if(t.unit==null||t.Dead){yield break;}
@@ -158,27 +151,21 @@ namespace FennoVio {
             // The right arm goes first and the arms alternate; a hurt arm leaves the other, and if
             // both are hurt the left swings.
             int s=!armHurt[1]&&(armHurt[0]||(gi%2)==0)?1:0;
-            Vector3 sg=Side(s);
+            var swing=new aqe{strike=strike,s=s,sg=Side(s),landed=false};
             // If the target is gone, he swings at a point straight ahead at reach.
-            Vector3 at=t.unit!=null?Aim(t):C+fwd*reach;headBusy=true;
-            yield return Over(gi==0?0.42f:0.3f,(f,_)=>{
-            shOverride=true;ReachArms(at,s==0,0.8f,s==1?1:0);YawHead(at-C,54f,0.5f);
-            if(f>0.08f && f<0.13f){StaggerBy(sg * 0.35f);}});
-        bool landed=false;Vector3 from=Hand(s);
-        yield return Over(0.17f,(f,_)=>{
-            shOverride=true;reachS=s;ReachArms(t.unit!=null ? Aim(t) : from,true,1.4f,s==1?1:0);});
-        yield return Over(0.32f,(f,_)=>{
-            shOverride=true;reachS=s;ReachArms(from,true,1.5f,s==1?1:0);
-            // Take stops being called once one take succeeds in a swing.
-            if(!landed && KaijuOps.Take(t)) { landed=true;}});
+            swing.at=t.unit!=null?Aim(t):C+fwd*reach;headBusy=true;
+            yield return Over(gi==0?0.42f:0.3f,swing.windUpStep??(swing.windUpStep=swing.WindUp));
+            swing.from=Hand(s);
+            yield return Over(0.17f,swing.swingStep??(swing.swingStep=swing.Swing));
+            yield return Over(0.32f,swing.settleStep??(swing.settleStep=swing.Settle));
         }
         twist=0;
     }
 
-        IEnumerator SystemCollapse(UnitRef t){
+                IEnumerator SystemCollapse(UnitRef t){
         lastSpecial=Time.time;if(stance==Stance.Flight){SetStance(Stance.Levitate);}
         Vector3 at=Aim(t);
-        yield return Over(0.5f,(f,_)=>{shOverride=true;stanceT=0;ReachArms(at+Vector3.up*(1+f),true,0.8f);});
+        yield return Over(0.5f,(f,dt)=>{Reach(at+Vector3.up*(1+f),f,dt);});
         if(!Seize(t)){yield break;}
         bool broke=Wins(t);
         // the hold lifts him from above his centre
@@ -186,10 +173,10 @@ namespace FennoVio {
         float zapT=0;
         // A won contest holds the target for 2.2s; a lost one lets go after 1.2s.
         yield return Over(broke?2.2f:1.2f, (f,_)=>{
-            shOverride=true;ReachArms(p0+Vector3.up*(2f+f*4),true,1.2f);
-            KaijuOps.HoldFixed(t,p0+Vector3.up*(2+f*4));zapT-=Time.deltaTime;
+            Reach(p0+Vector3.up*(2f+f*4),1f,Time.deltaTime);
+            KaijuOps.Hold(t,p0+Vector3.up*(2+f*4),0f,0f);zapT-=Time.deltaTime;
             // A zap flash fires every 0.15s of the hold.
-            if(zapT<=0){ZapFlash(p0,.8f);zapT=.15f;}});
+            if(zapT<=0){Discharge(p0+Vector3.up*(2+f*4),.8f);zapT=.15f;}});
         if(!broke){
             Vector3 p=Aim(t);
             yield return Over(0.6f,(_,_)=>{});

@@ -17,7 +17,7 @@ namespace FennoVio
             Vector3 at = Aim(t);
             IEnumerator run = Over(0.35f, (p, e) =>
             {
-                t.col.Seek(0.2f);
+                TeleFx(at, KaijuOps.Girth(t) * 1.6f, 0.2f);
                 Fx.Ring(at, Fx.Rot((at - C).normalized, Vector3.up), 1f * S, p * 10f * S, 1 - p,
                     Pal.A(SgPal.Psy, 0.6f), true, true);
             });
@@ -41,18 +41,20 @@ namespace FennoVio
             Vector3 dir = Flat(start - pos);
             Vector3 side = Vector3.Cross(Vector3.up, dir) * (Random.value < 0.5f ? 1 : -1);
             Vector3 up0 = start + Vector3.up * (girth + 2f * S);
+            // Throw start height. With S = 1, TeleK = 1 and girth = 3, up0 is 5 above the foot and
+            // from is 10 above.
+            Vector3 from = up0 + Vector3.up * (5f * S * TeleK), to;
+            Vector3 aim0 = Aim(t);
+            // He lifts the held foe up off its feet to the throw start.
             run = Over(0.6f, (p, e) =>
             {
-                t.col.Seek(0.5f + 0.5f * e);
-                KaijuOps.Let(t, Vector3.up * (0.06f * e));
-                KaijuOps.Square(t);
+                TeleFx(Aim(t), girth * 1.6f, 0.5f + 0.5f * p);
+                KaijuOps.Hold(t, Vector3.Lerp(aim0, from, Fx.SS(0f, 1f, p)), 0f, 0f);
+                Tether(arm, Aim(t), 1f);
                 // gripped is reasserted every frame for as long as the foe is held.
                 gripped = t;
             });
             while (run.MoveNext()) yield return null;
-            // Throw start height. With S = 1, TeleK = 1 and girth = 3, up0 is 5 above the foot and
-            // from is 10 above.
-            Vector3 from = up0 + Vector3.up * (5f * S * TeleK), to;
             float rise;
             switch (kind)
             {
@@ -63,22 +65,21 @@ namespace FennoVio
             }
             run = Over(rise, (p, e) =>
             {
-                t.col.Seek(1 - p * 0.5f);
-                KaijuOps.Let(t, Vector3.Lerp(from, to, e) - Aim(t));
-                KaijuOps.Square(t);
+                TeleFx(Aim(t), girth * 1.6f, 1 - p * 0.5f);
+                KaijuOps.Hold(t, Vector3.Lerp(from, to, p), 0f, 0f);
                 gripped = t;
-                armSnap[arm] = e;
+                armSnap[arm] = p;
                 if (kind != 0 && girth > 4 * S && p > 0.5f)
-                    Fx.Ring(to, Fx.Rot(Vector3.up), 1f * S, (3f + p * 6f) * S, 0.3f, Pal.A(SgPal.Venom, 0.4f));
-                Fx.PlasmaBeam(C, Vector3.Lerp(Aim(t), from + Vector3.up * girth * 0.5f, e), 1.5f * S, 1.5f * S, 0.06f);
+                    Fx.Ring(to, Fx.Rot(Vector3.up), 1f * S, (3f + p * 6f) * S, 0.3f, Pal.A(SgPal.Magenta, 0.4f));
+                Glyphs.Line(C, Vector3.Lerp(Aim(t), from + Vector3.up * girth * 0.5f, p), 1.5f * S, Pal.A(SgPal.Psy, 0.5f), 0.06f, true);
                 if (p < 1 && Random.value < 0.5f)
-                    Fx.Mote(Foot(t) + Vector3.up * (girth * 0.4f), Vector3.up * (3f * S), SgPal.Psy,
-                        Random.Range(0.8f, 1.2f) * S, 0.25f);
+                    Chunks.Emit(ChunkKind.Spark, Foot(t) + Vector3.up * (girth * 0.4f), Vector3.up * (3f * S), SgPal.Psy, SgPal.Crystal,
+                        Random.Range(0.08f, 0.12f) * S, 0.02f, 0.25f, 0f, 0.2f, groundY);
             });
             while (run.MoveNext()) yield return null;
             if (kind == 0)
             {
-                run = Over(0.3f, (p, e) => { t.col.Seek(0.1f); KaijuOps.Let(t, Vector3.Lerp(to, from, e) - to); KaijuOps.Square(t); gripped = t; });
+                run = Over(0.3f, (p, e) => { KaijuOps.Hold(t, Vector3.Lerp(to, from, p), 0f, 0f); gripped = t; });
                 while (run.MoveNext()) yield return null;
                 // The grip is cleared before the release impulse, so the flung foe is no longer
                 // treated as held.
@@ -102,7 +103,7 @@ namespace FennoVio
             }
             ForceShare(t, 0.05f * TeleK);
             ScreenFx.Shake(0.9f, 0.3f);
-            run = Over(0.3f, (p, e) => t.col.Seek(0.15f));
+            run = Over(0.3f, (p, e) => { for (int i = 0; i < 2; i++) armSnap[i] = 1f - p; });
             while (run.MoveNext()) yield return null;
         }
 
@@ -122,15 +123,9 @@ namespace FennoVio
                 carryAt.Add(scratch[i].Center);
             }
             Vector3 over = Vector3.Lerp(C, c0, 0.5f) + Vector3.up * (8f * S);
-            IEnumerator run = Over(1f, (p, e) =>
-            {
-                for (int i = 0; i < carried.Count; i++)
-                    KaijuOps.Let(carried[i], Vector3.Lerp(carryAt[i], over, e) - carried[i].Center);
-                Fx.PlasmaBeam(C, over, 1.2f * S, 2f * S, 0.09f);
-                if (p < 1)
-                    Fx.Mote(over + Random.insideUnitSphere * 2f * S, Random.insideUnitSphere * 2f * S, SgPal.Psy,
-                        Random.Range(0.8f, 1.4f) * S, 0.25f);
-            });
+            // The small ones are lifted and circle over the space between him and them.
+            var orbit = new CarryOrbitScope { owner = this, c0 = c0, over = over };
+            IEnumerator run = Over(1f, orbit.orbitStep ?? (orbit.orbitStep = orbit.Orbit));
             while (run.MoveNext()) yield return null;
             // Fallback target is 12 S beyond the grab point, away from us. It is used when no foe
             // in range has company.
@@ -160,7 +155,7 @@ namespace FennoVio
             // Both lists are cleared together so their indices stay aligned for the next throw.
             carried.Clear(); carryAt.Clear();
             Fx.Ring(over, Random.rotation, 1f * S, 10f * S, 0.4f, Pal.A(SgPal.Psy, 0.6f), true, true);
-            run = Over(0.3f, (p, e) => Fx.PlasmaBeam(C, over, 1.2f * S, 2f * S, 0.09f));
+            run = Over(0.3f, orbit.releaseStep ?? (orbit.releaseStep = orbit.Release));
             while (run.MoveNext()) yield return null;
         }
 
@@ -171,8 +166,9 @@ namespace FennoVio
             // front.
             Vector3 c = ultHole != null ? ultHole.O : front;
             calls.Play(KaijuCue.SgodRoar, C, 0.1f, 1f);
-            IEnumerator run = Over(0.4f, (p, e) => Fx.Ring(c, Fx.Rot(Vector3.up), p * 8f * S, (8f + p * 7f) * S, 1 - p,
-                Pal.A(SgPal.Psy, 0.85f), true, true));
+            // He gathers the clash into his hold: the two casts' light pours into the point.
+            var grab = new UltCatchScope { owner = this, foe = foe, c = c, t = t };
+            IEnumerator run = Over(0.4f, grab.gatherStep ?? (grab.gatherStep = grab.Gather));
             while (run.MoveNext()) yield return null;
             if (t == null || t.unit == null || t.Dead)
             {
@@ -183,14 +179,9 @@ namespace FennoVio
             }
             Vector3 from = c;
             Sfx.Cue(KaijuCue.SgodTk, from, 1f);
-            run = Over(0.35f, (p, e) =>
-            {
-                t.col.Seek(0.4f);
-                // from equals c here, so for 0.35 s the foe's aim point is pulled onto c.
-                KaijuOps.Let(t, Vector3.Lerp(from, c, e) - Aim(t));
-                KaijuOps.Square(t);
-                Fx.PlasmaBeam(from, Aim(t), 1.5f * S, 1.5f * S, 0.07f);
-            });
+            // and hurls it at the foe.
+            grab.from = from;
+            run = Over(0.35f, grab.throwStep ?? (grab.throwStep = grab.Throw));
             while (run.MoveNext()) yield return null;
             c = Ultimate.Mid(t);
             Anime.ImpactFrames(c, SgPal.Magenta, 3, 0.08f);
@@ -231,18 +222,12 @@ namespace FennoVio
         {
             calls.Play(KaijuCue.SgodRoar, C, 1f, 1f);
             KaijuMusic.Moment(u, false);
-            IEnumerator run = Over(0.9f, (p, e) =>
-            {
-                t.col.Seek(0.6f + 0.4f * e);
-                Vector3 pin = Aim(t) - Vector3.up * KaijuOps.Girth(t) - Flat(Aim(t) - pos) * (5f * S);
-                KaijuOps.Let(t, pin - Aim(t));
-                Fx.Coil(Aim(t), pin, 2.2f * S, 6, 0.03f * S, 8f, Random.Range(0f, 10f));
-                armSnap[Random.value < 0.5f ? 0 : 1] = 1 - p * 0.4f;
-                Fx.Mote(pin + Random.insideUnitSphere * 3f * S, Vector3.up * (4f * S), SgPal.Psy, 1.4f * S, 0.3f);
-            });
+            // He squares up to the foe: a laugh first, then one hand reaching out to it.
+            var clash = new ClashMove { t = t, owner = this };
+            IEnumerator run = Over(0.9f, clash.squareUpStep ?? (clash.squareUpStep = clash.SquareUp));
             while (run.MoveNext())
             {
-                // The pin phase aborts before any grip is taken, so nothing needs releasing here.
+                // The square-up aborts before any grip is taken, so nothing needs releasing here.
                 if (t.unit == null || t.Dead) yield break;
                 yield return null;
             }
@@ -256,103 +241,25 @@ namespace FennoVio
 
             float girth = KaijuOps.Girth(t);
             Vector3 line = Flat(Foot(t) - pos);
-            float gap = Mathf.Clamp(Hydra.Flat(Foot(t), pos), 14f * S + girth, 30f * S + girth);
-            float height = Mathf.Max(Aim(t).y - groundY, girth);
-            Vector3 palm = C + line * (4.8f * S) + Vector3.up * (1.8f * S) + right * (-0.6f * S);
-            // Hand path for the 2.6 s hold, with k in seconds. It eases from 7 S behind the palm
-            // to the foe over the first 0.5 s, adds a 9 S lift that fades from k = 0.3 to k = 1.0,
-            // adds a wobble from k = 0.5 on, and adds a 2.5 S spike that is gone by about k = 0.2.
-            // At k = 0 this gives palm − 7 S·line + 11.5 S up.
-            System.Func<float, Vector3> Held = k =>
-                Vector3.Lerp(palm - line * (7f * S),
-                    Foot(t) - line * (girth + 2f * S) - line * (Mathf.Sin(k / 2.6f * 5.5f) * 0.55f * S) - line * (girth + 1.5f * S),
-                    Mathf.SmoothStep(0, 1, k / 0.5f))
-                - Vector3.up * (Mathf.Sin((k - 0.5f) / 2.4f * Mathf.PI * 4f) * Mathf.Clamp01((k - 0.5f) / 0.5f) * 1.1f * S)
-                + Vector3.up * (1 - Mathf.Clamp01((k - 0.3f) / 0.7f)) * 9f * S
-                + Vector3.up * ((float)System.Math.Exp(-120.0 * k * k) * 2.5f * S);
-            Vector3 d = Held(0) - line * (girth + 1.5f * S);
+            clash.girth = girth;
+            clash.line = line;
+            clash.gap = Mathf.Clamp(Hydra.Flat(Foot(t), pos), 14f * S + girth, 30f * S + girth);
+            clash.height = Mathf.Max(Aim(t).y - groundY, girth);
+            clash.palm = C + line * (4.8f * S) + Vector3.up * (1.8f * S) + right * (-0.6f * S);
+            // The foe is held out along the line, drawn nearer the more he pushes.
+            clash.Held = clash.HeldAt;
+            Vector3 palm = clash.palm;
+            Vector3 d = clash.Held(0f) - line * (girth + 1.5f * S);
             ImpactFrame(palm, d, line);
 
             KaijuOps.Cry(t, Aim(t), 0.9f);
             // The outcome is fixed once, before the struggle. The 2.6 s hold only animates toward
             // it.
             bool win = Wins(t);
-            float push = 0f, crack = 0.3f;
+            clash.win = win;
+            clash.push = 0f; clash.crack = 0.3f;
 
-            run = Over(2.6f, (p, e) =>
-            {
-                t.col.Seek(1 - p);
-                Vector3 want = Held(p);
-                KaijuOps.Turn((Foot(t) - want) * 0.5f + line * 3f);
-                KaijuOps.Yet();
-                KaijuOps.Let(t, want - Aim(t));
-                KaijuOps.Bind(t, Combat.Kind.Rigid);
-                gripped = t;
-                Vector3 tx;
-                if (Occult.Arcane(t, out tx))
-                {
-                    Vector3 lk = Aim(t), aim = tx + Vector3.up * (girth + 1f * S);
-                    Fx.Coil(lk, aim, Vector3.Distance(lk, aim) * 0.92f, 10, 0.018f * h.worldScale, 6f,
-                        Random.Range(0f, 10f));
-                }
-                Vector3 pin = Aim(t) - line * (girth - 1f * S);
-                if (!win)
-                {
-                    // On a loss the pin slides back toward us by up to 1.6 S times the foe's knock
-                    // factor.
-                    push = 1.6f * S * KnockK(t) * e;
-                    pin += line * push;
-                    if (e > 0.6f)
-                    {
-                        // crack maps e from 0.6..1 to 0..1. Before that it keeps its 0.3 start,
-                        // which the carapace bend uses.
-                        crack = (e - 0.6f) / 0.4f;
-                        Fx.PlasmaBeam(palm, pin - line * (2f * S), 1.6f * S, (2.4f + 1.5f * e) * S, 0.04f);
-                        Fx.Mote(palm + Random.insideUnitSphere * 0.4f * S, -line * (4f * S), SgPal.Psy,
-                            (1.8f + 1.6f * e) * S, 0.18f, 0.25f, 0.3f, 14f, 1.8f * S, 8f, 3, true);
-                        if (Random.value < 0.35f)
-                            Fx.Gel(pin, Vector3.up, 1.2f * e * girth, SgPal.Psy, Pal.Bright(SgPal.Blood, 0.55f),
-                                0.4f * girth, 1.2f * girth);
-                    }
-                    carapace.Bend(new Vector3(0.5f * crack, -crack, Hydra.Norm(Flat(Foot(t) - pos))));
-                }
-                Fx.Coil(palm + line * (0.4f * S), pin, 2.4f * S, 8, 0.04f * S, 8.8f, (float)System.Math.Exp(-1.4f * p) * 7f);
-                Fx.PlasmaBeam(palm, pin - line * (girth - 1.2f * S), 1.6f * S, 2.4f * S, 0.04f);
-                Fx.Ring(palm, Fx.Rot(line), 1f * S, 10f * S, 0.25f, Pal.A(SgPal.Psy, 0.5f), true, true);
-                if (!win)
-                {
-                    armSnap[0] = e;
-                    armCock = Mathf.Lerp(armCock, line.x * 0.2f, e);
-                }
-                float tightK;
-                if (e < 0.6f)
-                {
-                    tightK = Random.Range(0.3f, 0.7f) + 0.3f * Mathf.SmoothStep(0, 1, e / 0.6f);
-                    if (Random.value < 0.25f * (1 + TrueXp * 2f))
-                        Fx.Gel(pin, Vector3.up, 1.5f * e * girth, SgPal.Psy, Pal.Bright(SgPal.Blood, 0.55f),
-                            0.4f * girth, 1.2f * girth);
-                }
-                else
-                {
-                    // Past e = 0.6 the tightening ramps linearly in p: 1 at p = 0.7 and 5 at p =
-                    // 1.
-                    tightK = 1f + (p - 0.7f) / 0.3f * 4f;
-                    float lenAlong = (float)(System.Math.Exp(-36.0 * p) * ((double)t.col.T / 0.005f * 2 - 3.6));
-                    // Clamped at zero, so the slash beam below is drawn only while the
-                    // discriminant is positive.
-                    float disc = Mathf.Max(0, lenAlong * lenAlong - tightK * (1 + tightK) * girth * 0.363f * girth);
-                    Vector3 faceB = pin - t.col.V * 0.005f * tightK;
-                    Color body = Color.Lerp(SgPal.Psy, SgPal.Blood, Mathf.SmoothStep(0.6f, 1f, p));
-                    Color slash = Color.Lerp(SgPal.Magenta, SgPal.Acid, Mathf.SmoothStep(0.6f, 1f, p));
-                    Fx.PlasmaBeam(pin + Vector3.up * (girth * 0.2f), faceB + Vector3.up * (girth * 0.2f),
-                        1.8f * S, girth * 1.7f, 0.16f, body);
-                    if (disc > 0) Fx.PlasmaBeam(pin, faceB, 2.4f * S, girth * 1.8f * Mathf.Sqrt(disc),
-                        0.12f, slash);
-                }
-                if (p < 0.6f && Random.value < 0.6f)
-                    Fx.Mote(pin + Random.insideUnitSphere * (0.3f * e) * S, Vector3.up * (4f * e * S), SgPal.Psy,
-                        (1f + 1.5f * e) * S, 0.3f);
-            });
+            run = Over(2.6f, clash.struggleStep ?? (clash.struggleStep = clash.Struggle));
             // Break rather than yield break so the release and dome cleanup below still run when
             // the foe dies mid-hold.
             while (run.MoveNext())
@@ -375,15 +282,12 @@ namespace FennoVio
                 armSnap[0] = 1f;
                 calls.Play(KaijuCue.SgodRoar, C, 0.1f, 1f);
                 Sfx.Cue(KaijuCue.PowerBlast, Aim(t), 0.8f);
-                Vector3 from = Aim(t);
-                Vector3 to = OnGround(Foot(t) + line * (34f * S));
-                run = Over(0.9f, (p, e) =>
-                {
-                    t.col.Seek(1f);
-                    KaijuOps.Let(t, Vector3.Lerp(from, to, e) - Aim(t));
-                    Fx.PlasmaBeam(from + Vector3.up * girth, Vector3.Lerp(from, to, e) - Vector3.up * girth * 0.5f,
-                        2.8f * S, girth * 1.4f * (1 - p), 0.14f);
-                });
+                // He reels the foe in close, then throws it in a high spinning arc.
+                clash.start = Aim(t);
+                run = Over(0.3f, clash.reelStep ?? (clash.reelStep = clash.Reel));
+                while (run.MoveNext()) yield return null;
+                var toss = new TossMove { clash = clash, from = Aim(t), to = OnGround(Foot(t) + line * (34f * S)) };
+                run = Over(0.9f, toss.tossStep ?? (toss.tossStep = toss.Toss));
                 while (run.MoveNext()) yield return null;
                 gripped = null;
                 // Rechecked after the carry, because the foe can die in transit and must not be
@@ -397,11 +301,7 @@ namespace FennoVio
                 KaijuOps.Cry(t, Aim(t), 1f);
                 // The win pays 0.12 as force share, more than the 0.05 of a tele strike.
                 ForceShare(t, 0.12f);
-                run = Over(1.2f, (p, e) =>
-                {
-                    t.col.Seek(0.5f - 0.5f * e);
-                    KaijuOps.Let(t, Vector3.up * (6f * S * (1 - p)));
-                });
+                run = Over(1.2f, clash.laughStep ?? (clash.laughStep = clash.Laugh));
                 while (run.MoveNext()) yield return null;
             }
             else
@@ -411,10 +311,9 @@ namespace FennoVio
                 Vector3 start = Aim(t);
                 run = Over(0.25f, (p, e) =>
                 {
-                    t.col.Seek(1 - p);
                     // On a loss the foe is pushed back 5 S before release.
-                    KaijuOps.Let(t, Vector3.Lerp(start, start - line * (5f * S), e) - Aim(t));
-                    Fx.PlasmaBeam(palm, Aim(t), 2f * S, 1.2f * S, 0.05f);
+                    KaijuOps.Hold(t, Vector3.Lerp(start, start - line * (5f * S), p), 0f, 0f);
+                    Glyphs.Line(palm, Aim(t), 1.2f * S, Pal.A(SgPal.Psy, 0.5f), 0.05f, true);
                 });
                 while (run.MoveNext()) yield return null;
                 gripped = null;

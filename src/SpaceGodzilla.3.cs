@@ -558,7 +558,7 @@ namespace FennoVio
             if (!held) return;
             heldAt = Time.time;
             Place(at - Vector3.up * 1.1f * S);
-            if (stance == Stance.Roost) stance = Stance.Levitate;
+            if (stance == Stance.Ground) stance = Stance.Levitate;
             float roll = Mathf.Clamp(rollDeg, -120f, 120f);
             // Flip is inverted before clamping; roll allows ±120 degrees, flip ±80.
             float flip = Mathf.Clamp(-flipDeg, -80f, 80f);
@@ -676,7 +676,7 @@ namespace FennoVio
                 return true;
             }
             if (evading) return true;
-            if (!Fighting || downT > 0f || gone || held || inSky || stance == Stance.Roost) return false;
+            if (!Fighting || downT > 0f || gone || held || inSky || stance == Stance.Ground) return false;
             if (busy && (staying || carried.Count > 0)) return false;
             if (UnityEngine.Random.value > 0.3f) return false;
             // A beam warning from the last 8 s picks the striker; otherwise the current target is
@@ -700,6 +700,8 @@ namespace FennoVio
                 lastWasPhysical = physical;
                 lastKindSet = true;
             }
+            var nest = new Stack<IEnumerator>();
+            nest.Push(move);
             while (true)
             {
                 bool more;
@@ -709,7 +711,7 @@ namespace FennoVio
                 Combat.Actor = u;
                 try
                 {
-                    more = !dying && !dead && move.MoveNext();
+                    more = !dying && !dead && Step(nest);
                 }
                 catch (Exception e)
                 {
@@ -732,6 +734,21 @@ namespace FennoVio
                 // Added after EndMove set nextMoveAt, so physical moves rest 0.4 to 0.8 s longer.
                 if (physical) nextMoveAt += UnityEngine.Random.Range(0.4f, 0.8f);
             }
+        }
+
+        // Steps a move one frame. A routine the move yields (Over, Wait, another move) runs inside
+        // it, frame by frame, before the move goes on. False once the move has ended.
+        private static bool Step(Stack<IEnumerator> nest)
+        {
+            while (nest.Count > 0)
+            {
+                IEnumerator top = nest.Peek();
+                if (!top.MoveNext()) { nest.Pop(); continue; }
+                IEnumerator sub = top.Current as IEnumerator;
+                if (sub == null) return true;
+                nest.Push(sub);
+            }
+            return false;
         }
 
         private void EndMove()

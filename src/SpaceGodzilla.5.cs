@@ -263,7 +263,7 @@ namespace FennoVio
             // A floor jump of more than 30*S snaps groundY straight to the new height. Smaller
             // changes are eased in, faster while walking (rate 10) than otherwise (rate 3).
             groundY = Mathf.Abs(floor - groundY) > 30f * S ? floor
-                : Mathf.Lerp(groundY, floor, Damp(stance == Stance.Walk ? 10f : 3f, dt));
+                : Mathf.Lerp(groundY, floor, Damp(stance == Stance.Ground ? 10f : 3f, dt));
 
             // Body velocity / acceleration (body frame)
             Vector3 l = P3;
@@ -285,7 +285,7 @@ namespace FennoVio
             float time = Time.time;
 
             // Blends
-            levS.To(stance == Stance.Walk ? 0f : 1f, .9f, .85f, dt);
+            levS.To(stance == Stance.Ground ? 0f : 1f, .9f, .85f, dt);
             flyS.To((stance == Stance.Flight && FlightAllowed) ? 1f : 0f, .7f, .8f, dt);
             // ground is the hover share that is not flight.
             float lev = LevK, fly = FlyK, ground = lev * (1f - fly);
@@ -300,7 +300,7 @@ namespace FennoVio
 
             // Walk weight counts only in walk stance below half levitation, and reaches 1 at a
             // horizontal speed of 6*S.
-            walkK = Mathf.Lerp(walkK, stance == Stance.Walk && lev < 0.5f
+            walkK = Mathf.Lerp(walkK, stance == Stance.Ground && lev < 0.5f
                 ? Mathf.Clamp01(new Vector2(bodyVelocity.x, bodyVelocity.z).magnitude / (6f * S)) : 0f, Damp(4f, dt));
 
             breath += dt * (1.25f + 1.4f * fr + 1.2f * strain);
@@ -429,7 +429,7 @@ namespace FennoVio
             for (int i = 0; i < 2; i++) PoseArm(i, dt, lev, fly, fr);
 
             // ---- Legs (walk FK+planting; flight tucked) ----
-            if (stance == Stance.Walk && lev < .5f && !poseOwnLegs) StepFeet(dt, bodyRotation);
+            if (stance == Stance.Ground && lev < .5f && !poseOwnLegs) StepFeet(dt, bodyRotation);
             else gaitPhase += dt * 1.5f * walkK;
             legSwingL.To(Mathf.Clamp(-bodyAcceleration.z * 0.9f, -25f, 25f) + Mathf.Sin(time * 1.3f) * 6f, 1.1f, .3f, dt);
             legSwingR.To(Mathf.Clamp(-bodyAcceleration.z * 0.9f, -25f, 25f) + Mathf.Sin(time * 1.3f + 1.9f) * 6f, 1.05f, .3f, dt);

@@ -491,12 +491,14 @@ namespace FennoVio
         /// </summary>
         IEnumerator DeathRun(IEnumerator seq)
         {
+            var nest = new Stack<IEnumerator>();
+            nest.Push(seq);
             while (true)
             {
                 bool more;
                 UnitRef pushed = Combat.Actor;
                 Combat.Actor = u;
-                try { more = seq.MoveNext(); }
+                try { more = Step(nest); }
                 catch (Exception e)
                 {
                     Plugin.WarnOnce("sgdeath", "SpaceGodzilla error (death): " + e);

@@ -12,7 +12,7 @@ namespace FennoVio {
             if (!self) {
                 if (!Combat.May(u)) return false;
                 Interrupt();
-                StartCoroutine(Run(SkyHeldOn(), violent: false));
+                StartCoroutine(Run(SkyHeldOn(), physical: false));
                 Combat.Bind(u, Combat.Kind.Sky);
             }
             SetStance(Stance.Flight);
@@ -333,7 +333,7 @@ namespace FennoVio {
             // The first voice call comes 1.2 s into the lock, then every 1.6 s from WrestlePose.
             // The flags reset here so the impact and the shatter can play again.
             wrestleBraced = wrestleBroke = false; wrestleSkidT = 0f; wrestleTkT = 1.2f;
-            StartCoroutine(Run(Wrestled_(), violent: false));
+            StartCoroutine(Run(Wrestled_(), physical: false));
             Combat.Bind(u, Combat.Kind.Wrestle);
             return true;
         }
@@ -487,7 +487,7 @@ namespace FennoVio {
             wrestled = false;
             if (!Fighting) return;
             if (busy) Interrupt();
-            StartCoroutine(Run(WonLaugh(at), violent: false));
+            StartCoroutine(Run(WonLaugh(at), physical: false));
         }
 
         private IEnumerator WonLaugh(Vector3 at) {
@@ -499,11 +499,9 @@ namespace FennoVio {
             Sfx.Cue(KaijuCue.PowerBlast, at, 0.8f);
             ScreenFx.Shake(1.4f, 0.35f);
             calls.Play(KaijuCue.SgodRoar, C, 0.1f, 1f);
-            IEnumerator over = Over(1.4f, (f, c) => {
-                LaughPose(Fx.SS(0f, 0.35f, c));
-                charge = 0.2f + 0.8f * Fx.SS(0.3f, 0.7f, f);
-                eyeK = 1f - Fx.SS(0.6f, 0.9f, f);
-            });
+            // He laughs it off, one hand still flung out toward where the dome broke.
+            var shrug = new ShrugMove { owner = this, away = away };
+            IEnumerator over = Over(1.4f, shrug.laughStep ?? (shrug.laughStep = shrug.Laugh));
             while (over.MoveNext()) yield return null;
         }
 
@@ -523,9 +521,9 @@ namespace FennoVio {
         private IEnumerator Beckon(UnitRef t) {
             beckoning = true;
             calls.Play(KaijuCue.SgodRoar, C, 1f, 1f);
-            bool asked = false;
-            // asked is captured once, so it persists across every beat of the beckon.
-            IEnumerator over = Over(1.4f, (f, c) => BeckonBeat(t, f, c, ref asked));
+            // asked persists across every beat of the beckon, so the foe is provoked once.
+            var taunt = new TauntMove { owner = this, t = t, asked = false };
+            IEnumerator over = Over(1.4f, taunt.tauntStep ?? (taunt.tauntStep = taunt.Taunt));
             while (over.MoveNext()) yield return null;
             // WrestleBy also clears this flag if a wrestle cuts the beckon short.
             beckoning = false;

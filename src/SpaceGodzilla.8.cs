@@ -249,7 +249,7 @@ namespace FennoVio
             var c = Over(0.4f, (k, h) =>
             {
                 Vector3 seg = Vector3.Lerp(pos, to, k);
-                root.position = new Vector3(seg.x, groundY + LevH, seg.z);
+                Place(new Vector3(seg.x, groundY + LevH, seg.z));
             });
             while (c.MoveNext()) yield return null;
         }
@@ -263,7 +263,7 @@ namespace FennoVio
             var c = Over(0.5f, (k, h) =>
             {
                 Vector3 seg = Vector3.Lerp(pos, to, k);
-                root.position = new Vector3(seg.x, groundY + LevH, seg.z);
+                Place(new Vector3(seg.x, groundY + LevH, seg.z));
             });
             while (c.MoveNext()) yield return null;
             // The pause after the slip is part of the move, so the caller regains control only
@@ -411,31 +411,9 @@ namespace FennoVio
             calls.Play(KaijuCue.SgodRoar, C, 2f, 1f);
             if (stance != Stance.Ground && !CrystalsTied && UnityEngine.Random.value < 0.5f)
                 SetStance(Stance.Ground);
-            float slam = 0f;
-            var c = Over(1.8f, (k, h) =>
-            {
-                // bite down first, then ride him
-                if (jawWant < 2f)
-                    jawWant = Mathf.Min(2f, jawWant + h * 4f);
-                else
-                {
-                    slam += h * 4f;
-                    // lift eases in and out rather than jolting: rises over the first beat, falls away at the end
-                    tailLift = 5.5f * S * Fx.SS(0.05f, 0.38f, k) * Fx.SS(1f, 0.82f, k)
-                        * (0.6f + 0.4f * Mathf.Abs(Mathf.Sin(slam * 0.9f)));
-                }
-                drip = 2.2f;
-                // wounds pumping on his back and sides as he chews
-                if (UnityEngine.Random.value < h * 22f)
-                {
-                    int side = UnityEngine.Random.Range(0, 4);
-                    Vector3 at = side == 0 ? B(21) + up * (U * 0.4f) + fwd * UnityEngine.Random.Range(-3f, 3f) * S
-                        : B(UnityEngine.Random.Range(0, 2) == 0 ? 38 : 42)
-                          + Side(side == 3 ? 1 : -1) * U * 0.3f + up * (UnityEngine.Random.value * U * 0.8f);
-                    Wound(t, at, 0.45f + UnityEngine.Random.value * 0.25f,
-                        side == 0 ? Vector3.up : Side(side == 3 ? 1 : -1) * (UnityEngine.Random.insideUnitSphere + Vector3.up * 0.3f));
-                }
-            });
+            // A fit of rage: jaws snapping, arms flailing, the tail slamming the ground.
+            var fit = new RageFitScope { owner = this, t = t, slam = 0f };
+            var c = Over(1.8f, fit.Fit);
             while (c.MoveNext()) yield return null;
             // Lift and arms are zeroed after the move, because the lambda only ever raises them.
             tailLift = 0f;
@@ -478,8 +456,9 @@ namespace FennoVio
             Jolt(away, 1f);
             // downT above zero also blocks the ultimate, which requires downT <= 0.
             downT = 0.7f;
-            // Knockback decays by 1 − 1.5h each frame, leaving about e^-0.9 ≈ 41% after 0.6 s.
-            var c = Over(0.6f, (k, h) => { kb *= 1f - h * 1.5f; });
+            // The push back fades to nothing over the stagger.
+            var st = new StaggerScope { owner = this, away = away };
+            var c = Over(0.6f, st.Stagger);
             while (c.MoveNext()) yield return null;
         }
 

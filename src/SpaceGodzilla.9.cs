@@ -215,9 +215,9 @@ namespace FennoVio
         bool[]  shoulderGone = new bool[2];
         bool[]  armHurt = new bool[2];
         /// <summary>
-        /// Shrinks the body to 60% scale over 0.5 s before the hole implodes.
+        /// He strains against the rival's cast for 0.5 s before the hole implodes.
         /// </summary>
-        IEnumerator IClashRole.ClashLose(UltCast me, UltCast foe, Vector3 front) { var e = Over(0.5f, delegate (float q, float h) { body.localScale = Vector3.one * (1f - 0.4f * Fx.In(q)); }); while (e.MoveNext()) yield return null; if (ultHole != null) { ultHole.Implode(); ultHole = null; } for (int sh = 0; sh < 2; sh++) if (!shoulderGone[sh]) Fx.Star(ShoulderTip(sh), 6f * S, SgPal.Crystal, 0.2f); calls.Play(KaijuCue.SgodRoar, C, 0.1f, 0.8f); }
+        IEnumerator IClashRole.ClashLose(UltCast me, UltCast foe, Vector3 front) { var strain = new UltStrainScope { owner = this, foe = foe }; var e = Over(0.5f, strain.strainStep ?? (strain.strainStep = strain.Strain)); while (e.MoveNext()) yield return null; if (ultHole != null) { ultHole.Implode(); ultHole = null; } for (int sh = 0; sh < 2; sh++) if (!shoulderGone[sh]) Fx.Star(ShoulderTip(sh), 6f * S, SgPal.Crystal, 0.2f); calls.Play(KaijuCue.SgodRoar, C, 0.1f, 0.8f); }
 
         IEnumerator HorizonClashed(UltCast cast)
         {

@@ -133,6 +133,20 @@ namespace FennoVio
             if (busy) Interrupt();
             StartCoroutine(Run(ShockedMove(at, seconds, back), false, false));
         }
+        // dazed: the head sweeps side to side, looking for what hit him
+        System.Collections.IEnumerator ConfusedMove(float seconds)
+        {
+            var gaze = new ScanGaze { owner = this, y0 = yaw };
+            var e = Over(seconds, gaze.Gaze);
+            while (e.MoveNext()) yield return null;
+        }
+        // a flinch from a blast at `at`, driven back from it when `back` is set
+        System.Collections.IEnumerator ShockedMove(Vector3 at, float seconds, bool back)
+        {
+            var shock = new RecoilScope { sg = this, at = at, back = back };
+            var e = Over(seconds, shock.Flinch);
+            while (e.MoveNext()) yield return null;
+        }
         // shatters the given share of his crystals, newest first
         internal void DrainEnergy(float k)
         {
@@ -151,7 +165,7 @@ namespace FennoVio
         }
         internal bool DodgeFrom(UnitRef a)
         {
-            if (!Fighting || downT > 0f || busy || stance == Stance.Land || held || inSky || gone
+            if (!Fighting || downT > 0f || busy || stance == Stance.Ground || held || inSky || gone
                 || a == null || a.unit == null || !Combat.Free(u)) return false;
             StartCoroutine(Run(Weave(a), false, false));
             return true;
@@ -179,7 +193,7 @@ namespace FennoVio
         internal bool Fighting => inited && started && !dying && !dead;
         internal bool FloorDown => Fighting && downT > 0f;
         internal bool Aloft => Fighting && FlyK > 0.5f && alt > 12f * S;
-        internal bool Flying => Fighting && stance != Stance.Land;
+        internal bool Flying => Fighting && stance != Stance.Ground;
         internal Transform VisualRoot => root;
         internal UnitRef Unit => u; internal Vector3 Facing => fwd;
         public void Init(UnitRef unit)
@@ -499,7 +513,7 @@ namespace FennoVio
         {
             var toG = goal - P3; toG.y = 0f;
             var d = toG.magnitude;
-            if (stance == Stance.Land)
+            if (stance == Stance.Ground)
             {
                 if (face) TurnTo(goal, 75f, dt);
                 // The angle term gives full drive within 7° of the goal heading and none beyond

@@ -30,7 +30,7 @@ internal partial class Orga : MonoBehaviour, IKaiju, IBeamEvader, IClashRole, IC
                 // after ten calls about 57% of the gap is closed.
                 Vector3 b = Vector3.Lerp(a, want, 0.08f);
                 slab[i] = b;
-                Fx3D.Lift(b, Vector3.one * size[i], 0.1f * S, 0.04f * S);
+                Chunks.Emit(ChunkKind.Rock, b + UnityEngine.Random.insideUnitSphere * (0.04f * S), Vector3.zero, Vfx.Dust(a), new Color(0.27f, 0.24f, 0.22f), size[i], size[i], 0.1f);
             }
         });
         for (int i = 0; i < 6; i++) {
@@ -45,7 +45,7 @@ internal partial class Orga : MonoBehaviour, IKaiju, IBeamEvader, IClashRole, IC
             // He points the boulder with an arm and hurls it.
             armAim[idx % 2] = Shoulder(idx % 2) + (fwd * 4f + Vector3.up * 1f) * S;
             yield return Over(0.14f, (k, rise) => {
-                Fx3D.Lift(Vector3.Lerp(from, to, k), Vector3.one * size[idx], 0.1f * S, 0.04f * S);
+                Chunks.Emit(ChunkKind.Rock, Vector3.Lerp(from, to, k), Vector3.zero, Vfx.Dust(from), new Color(0.27f, 0.24f, 0.22f), size[idx], size[idx], 0.1f);
             });
             VfxKit.Impact(to, (to - from).normalized * 20f, 1.6f * S, GroundHit.Crash);
             Fx.Debris(to, 8, 10);
@@ -81,14 +81,14 @@ internal partial class Orga : MonoBehaviour, IKaiju, IBeamEvader, IClashRole, IC
         Sfx.Cue(KaijuCue.SgodTk, C, 1);
         // If the grab is refused, the target only takes a ring, a smaller share and a reel.
         if (Combat.May(t) && Take(t)) {
-            int girth = KaijuOps.Girth(t);
+            float girth = KaijuOps.Girth(t);
             Vector3 g0 = OnGround(Foot(t));
             KaijuOps.Cry(t, Aim(t), 0.8f);                // a held titan cries out
             IEnumerator lift = Over(1.1f, (k, r) => {      // and is squeezed up high
                 if (t.unit == null || t.Dead) return;
                 Vector3 w = armAim[arm];
-                Off(t).pos = Vector3.Lerp(w + Vector3.up * (1f + girth / 16f) * S, Aim(t), k.Pow(2f))
-                             + UnityEngine.Random.insideUnitSphere * 0.04f;
+                Hold(t, Vector3.Lerp(w + Vector3.up * (1f + girth / 16f) * S, Aim(t), Mathf.Pow(k, 2f))
+                             + UnityEngine.Random.insideUnitSphere * 0.04f, 0f);
             });
             while (lift.MoveNext()) {
                 if (t.unit == null || t.Dead) break;
@@ -101,8 +101,8 @@ internal partial class Orga : MonoBehaviour, IKaiju, IBeamEvader, IClashRole, IC
                 if (t.unit == null || t.Dead) return;
                 Vector3 w = armAim[arm];
                 // Both lerps use k, so at k = 1 the body is exactly on the ground point g0.
-                Off(t).pos = Vector3.Lerp(w + Vector3.up * (1f + girth / 16f) * S,
-                    Vector3.Lerp(top, g0, k.Pow(1.6f)), k);
+                Hold(t, Vector3.Lerp(w + Vector3.up * (1f + girth / 16f) * S,
+                    Vector3.Lerp(top, g0, Mathf.Pow(k, 1.6f)), k), 0f);
             });
             Let(t, Vector3.down * 10f, true);
             VfxKit.Impact(g0, Vector3.down * 30f, 3f * S, GroundHit.Crash);
@@ -157,21 +157,16 @@ internal partial class Orga : MonoBehaviour, IKaiju, IBeamEvader, IClashRole, IC
     }
 
     IEnumerator Tumble(Vector3 dir, float dist) {
-        float moved = 0f, fx = 0f;
-        yield return Over(1.1f, (k, r) => {               // thrown along the ground
-            // The sine eases out, and only the growth since the last call is added; at k = 0.5 the
-            // total moved is about 0.71·dist.
-            float now = dist * Mathf.Sin(k * Mathf.PI * 0.5f);
-            transform.position += dir * (now - moved);
-            moved = now;
-            fx += Time.deltaTime;
-            if (fx >= 0.15f) { fx = 0f; Fx3D.DustPuff(OnGround(transform.position), 1.5f * S * Titans.Smoke); }
-        });
+        // Thrown along the ground in a tumbling roll, then clawing in to stop.
+        var tm = new TumbleMove { owner = this, dir = dir, dist = dist };
+        tm.tumbleStep = tm.Tumble; tm.clawStep = tm.Claw;
+        yield return Over(1.1f, tm.tumbleStep);
         pitch = 0;
         int side = ArmOk(0) ? 0 : 1;                      // plants a palm to stand up with
         // Arm 0 plants the palm on the left side and arm 1 on the right.
         Vector3 g = OnGround(pos + fwd * 4f * S + right * ((side == 0 ? -2f : 2f) * S));
-        yield return Over(0.4f, (k, r) => armAim[side] = Vector3.Lerp(armAim[side], g, k));
+        tm.side = side; tm.g = g;
+        yield return Over(0.4f, tm.clawStep);
         Fx.GroundCrack(g, Vector3.up, 3f * S);
         Fx3D.Pebbles(g, -dir + Vector3.up, 10, 10f, 0.3f * S);
         ScreenFx.Shake(1f, 0.2f);
