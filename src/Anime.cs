@@ -117,7 +117,7 @@ namespace FennoVio
         // THE FLARE - the studio's most-used single shot. A centred 4-point star
         // with a drawn-out horizontal streak through it, shown at the exact
         // frame of the hit. In-place; no camera shake committed to it.
-        internal static void Flare(Vector3 p, Color col, float size, float life)
+        internal static void Flare(Vector3 p, Color col, float size, float life = 0f)
         {
             var cam = ScreenFx.Cam;
             // No camera, no flare, since it is built on the camera's axes to face the screen.

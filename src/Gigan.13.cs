@@ -133,7 +133,7 @@ internal partial class Gigan : MonoBehaviour, IKaiju, IBeamEvader, IClashRole {
         yield return Over(Dur(0.14f), delegate (float q, float h) {
             // Squaring q eases the jump in, so at q = 0.5 it is only a quarter of the way there.
             float a = q * q;
-            SetAir(Vector3.Lerp(pos, slam + Vector3.up * (13f * S) + right * (1f * S), a), true);
+            SetAir(Vector3.Lerp(pos, slam + Vector3.up * (13f * S) + right * (1f * S), a));
             visorK = Random.value < 0.5f ? 0.1f : 1f;
             for (int i = 0; i < 2; i++) {
                 float sg = i == 0 ? -1f : 1f;
@@ -157,7 +157,7 @@ internal partial class Gigan : MonoBehaviour, IKaiju, IBeamEvader, IClashRole {
                 float sg = i == 0 ? -1f : 1f;
                 armAim[i] = Shoulder(i) + (right * (sg * 3f) + Vector3.down * 3.5f + fwd * 0.6f) * S; armW[i] = 1f;
             }
-            if (Random.value < 0.4f) Fx.Spark(slam + Vector3.up, Random.onUnitSphere, Pal.A(Color.white, 0.5f));
+            if (Random.value < 0.4f) Fx3D.Sparks(slam + Vector3.up, Random.onUnitSphere, 2, 8f, Pal.A(Color.white, 0.5f), GiPal.CrimsonHot, 0.03f);
         });
     }
 
@@ -181,7 +181,7 @@ internal partial class Gigan : MonoBehaviour, IKaiju, IBeamEvader, IClashRole {
                 // If the unit is lost mid-latch, the cable end falls back to the monster's own
                 // position.
                 Vector3 to = o.unit != null ? o.Center : pos;
-                CableEnd(arm, to);
+                CableOn(arm, to, false);
                 Vector3 head = Mouth, aim;
                 Vector3 dir = CableTogethered(head, ref to);
                 aim = Quaternion.Slerp(Quaternion.LookRotation(headDir, Vector3.up), Quaternion.LookRotation(Flat(dir), Vector3.up), Fx.SS(0.15f, 0.95f, q)).eulerAngles;
@@ -213,7 +213,7 @@ internal partial class Gigan : MonoBehaviour, IKaiju, IBeamEvader, IClashRole {
                 UnitRef o = caught[i]; Vector3 to = o.unit != null ? o.Center : from[i];
                 float e = Fx.SS(0f, 1f, q);
                 Vector3 end = Vector3.Lerp(from[i], Mouth, e);
-                CableEnd(i % 2, end);
+                CableOn(i % 2, end, false);
                 if (o.unit != null) { Reeled(o, end); }
                 Vector3 head = Mouth; Vector3 dir = CableTogethered(head, ref end);
                 armAim[i % 2] = Bend(head + dir * (1.05f * pull[i % 2] * S), Vector3.Cross(Vector3.up, Flat(dir)), (i % 2 == 0 ? -1f : 1f) * stagger, Vector3.up, drag);
@@ -222,7 +222,7 @@ internal partial class Gigan : MonoBehaviour, IKaiju, IBeamEvader, IClashRole {
             if (Random.value < 0.2f + 0.3f * q) {
                 ScreenFx.Shake(0.3f + 0.5f * q, 0.1f);
             }
-            if (Random.value < 0.3f) Fx.Spark(Mouth, Random.insideUnitSphere, Pal.A(Color.white, 0.7f));
+            if (Random.value < 0.3f) Fx3D.Sparks(Mouth, Random.insideUnitSphere, 2, 8f, Pal.A(Color.white, 0.7f), GiPal.CrimsonHot, 0.03f);
         });
         CablesOff();
         float tick = 0f;
@@ -236,12 +236,11 @@ internal partial class Gigan : MonoBehaviour, IKaiju, IBeamEvader, IClashRole {
             // on a steady 0.35 rhythm of accumulated h.
             if (tick >= 0.35f) {
                 tick -= 0.35f;
-                jawPunch = 0.4f;
+                // The jaw snaps on each grind and a spray of sparks leaves the mouth.
+                jawS.v += 8f;
                 Vector3 m = Mouth;
                 Vector3 d = headDir + right * ((Random.value - 0.5f) * 0.25f);
-                Reticle.TrySpark(ref strikeSparks, m, d, new SparkOpts {
-                    count = 1, reach = 20f, palette = HydraFx.Phys
-                });
+                Fx3D.Sparks(m, d, 4, 20f, Color.white, GiPal.CrimsonHot, 0.04f);
             }
         });
         laughK = 0f;
@@ -260,6 +259,30 @@ internal partial class Gigan : MonoBehaviour, IKaiju, IBeamEvader, IClashRole {
         }
         buzzT = 0.6f; buzzOn = false;
         yield return Laugh(0.8f, C + fwd * (20f * S));
+    }
+
+    // How far each hand holds out along its cable, in S; how far apart the two hands stagger, in
+    // degrees; and how far a loaded cable sags the hand, in S.
+    readonly float[] pull = { 6f, 6f };
+    const float stagger = 18f, drag = 0.4f;
+
+    /// <summary>
+    /// The line from the mouth to a cable's end, kept within the cables' 40*S reach: an end
+    /// beyond it is drawn in. Gives the unit direction from `from`, or his facing when the end
+    /// sits on it.
+    /// </summary>
+    Vector3 CableTogethered(Vector3 from, ref Vector3 to) {
+        Vector3 d = to - from;
+        float len = d.magnitude;
+        if (len < 0.001f) return fwd;
+        if (len > 40f * S) { to = from + d * (40f * S / len); len = 40f * S; }
+        return d / len;
+    }
+
+    /// <summary>A hand point bent off its line: pushed sideways by deg of stagger and sagged
+    /// `sag` S along -up under the cable's load.</summary>
+    Vector3 Bend(Vector3 p, Vector3 side, float deg, Vector3 up, float sag) {
+        return p + side.normalized * (Mathf.Sin(deg * Mathf.Deg2Rad) * 2f * S) - up * (sag * S);
     }
 }
 }

@@ -33,7 +33,7 @@ namespace FennoVio
             bool wins = Wins(t);
             Vector3 line = Flat(Foot(t) - pos);
             float pull = 0f;
-            yield return Over(1.1f, (u, _) => { pull = 1.5f; t.Add(-line * (pull * S)); Deal(t, 30f * u); });
+            yield return Over(1.1f, (u, h) => { pull = 1.5f; KaijuOps.Shift(t, -line * (pull * S * h)); Deal(t, 30f * u); });
             if (t.unit == null || t.Dead) yield break;
             if (wins)
             {
@@ -41,18 +41,18 @@ namespace FennoVio
                 var held0 = Take(t); Vector3 start = Aim(t);
                 // Take is retried every frame until it succeeds. The arc lifts him to 2.8*S above
                 // his feet, and the damage grows with the eased progress.
-                yield return Over(0.5f, (_, e) => { if (!held0) held0 = Take(t); float k = Ease.Arc(e, 0, 0.1f, 0.4f, 1); var a = Vector3.Lerp(start, Foot(t) + Vector3.up * (2.8f * S), k); t.Go(a); t.MoveFx(Flat(a - start)); t.TarFoot(a + (Foot(t) - Aim(t))); Deal(t, 30f * Ease.In(k) * Time.deltaTime); });
+                yield return Over(0.5f, (e, _) => { if (!held0) held0 = Take(t); float k = Ease.Arc(e, 0, 0.1f, 0.4f, 1); var a = Vector3.Lerp(start, Foot(t) + Vector3.up * (2.8f * S), k); Hold(t, a, 0f); DragFx(t, Flat(a - start)); Deal(t, 30f * Ease.In(k) * Time.deltaTime); });
                 CablesOff(); float tick = 0f;
                 ScreenFx.Impact(SawFront, Element.Steel, 1f, true, GiPal.Crimson, 0.8f);
-                yield return Over(1.4f, (_, e) =>
+                yield return Over(1.4f, (e, _) =>
                 {
                     var a2 = Aim(t); Vector3 ahead = fwd; // the hold keeps up with where he's walking
-                    t.Go(Vector3.Lerp(a2, Foot(t) + Vector3.up * (2.8f * S) + ahead * (e * 7f * S), 0.35f)); t.MoveFx(Flat(ahead * e));
+                    Hold(t, Vector3.Lerp(a2, Foot(t) + Vector3.up * (2.8f * S) + ahead * (e * 7f * S), 0.35f), 0f); DragFx(t, Flat(ahead * e));
                     // The tick drains at 4.5 per second, rising to 30.5 by the end, and refills by
                     // 0.3 per hit. Hits go from about 15 a second toward one every frame, since
                     // only one can land per frame.
                     tick -= Time.deltaTime * (4.5f + e * 26f); Deal(t, 30f * 2.4f * Time.deltaTime);
-                    if (tick <= 0f) { tick += 0.3f; Hurt(t, Dmg(160f), Vector3.zero); Fx3D.Burst(Wristpos(0), Vector3.up, Color.white, 0.4f, 1); Fx3D.Burst(Wristpos(1), Vector3.up, Color.white, 0.4f, 1); }
+                    if (tick <= 0f) { tick += 0.3f; Hurt(t, Dmg(160f), Vector3.zero); Fx3D.Sparks(Wristpos(0), Vector3.up, 6, 10f, Color.white, GiPal.CrimsonHot, 0.04f); Fx3D.Sparks(Wristpos(1), Vector3.up, 6, 10f, Color.white, GiPal.CrimsonHot, 0.04f); }
                     // Recoil applies only during the first three quarters of the hold.
                     if (e < 0.75f) Kick(-fwd, RageK() * Time.deltaTime * 0.5f);
                 });
@@ -68,7 +68,7 @@ namespace FennoVio
                 // cut2 lies Girth+9*S past his feet, on the far side from us, and is passed to
                 // Thrown.
                 Vector3 cut2 = Foot(t) + line * (KaijuOps.Girth(t) + 9f * S), from = pos;
-                yield return Over(0.3f, (_, e) => { if (t.unit == null || t.Dead) t.CutAll(); });
+                yield return Over(0.3f, (_, e) => { if (t.unit == null || t.Dead) CablesOff(); });
                 if (t.beast && Bid(t))
                     KaijuOps.BidPose(t, from, true, Aim(t) + Vector3.up * (3f * S), 0.4f);
                 Fx.Ring(Aim(t) + Vector3.up * (2f * S), Fx.Rot(-line, Vector3.up), 0.6f * S, 9f * S, 0.35f, Pal.A(Color.white, 0.5f), true, true);
@@ -91,13 +91,13 @@ namespace FennoVio
                 int arm = k % 2; float sg = arm == 0 ? -1f : 1f;
                 // The cable's progress rises to its peak at mid-swing and returns, all within 0.12
                 // s.
-                CableOn(arm, o.Center + Vector3.up * 0.5f); yield return Over(0.12f, (e, _) => Cable(arm, WirePt(o.Center, Wristpos(arm), e > 0.5f ? 1 - e : e, (i, __) => Trigo.ArcVel(i, 11.5f * S, sg), FlightMood.Crumpled)));
-                if (o.unit != null && !o.Dead) { Hurt(o, Dmg(60f), Vector3.zero); Cut(o, o.Center, UnityEngine.Random.onUnitSphere, 0.4f); Reeled(o, o.Center); }
+                CableOn(arm, o.Center + Vector3.up * 0.5f, false); yield return Over(0.12f, (e, _) => CableOn(arm, Vector3.Lerp(Wristpos(arm), o.Center + Vector3.up * 0.5f, (e > 0.5f ? 1 - e : e) * 2f), false));
+                if (o.unit != null && !o.Dead) { Hurt(o, Dmg(60f), Vector3.zero); Cut(o, o.Center, UnityEngine.Random.onUnitSphere, 0.4f, UnityEngine.Random.value < 0.3f); Reeled(o, o.Center); }
             }
             float tt = 0f; var from = caught.ConvertAll(x => x.Center);
             // The sway clock speeds up from 0.3 to 6.3 per second, and the +i offset keeps the
             // victims out of step. 1-Exp(-16*dt) is frame-rate independent, about 0.23 at 60 fps.
-            yield return Over(0.55f, (_, t2) => { tt += (0.3f + t2 * 6f) * Time.deltaTime; for (int i = 0; i < caught.Count; i++) Tensed(caught[i], Vector3.Lerp(from[i], C + fwd * (6f * S) + Vector3.up * (2f * S) + Vector3.right * (Mathf.Sin(tt * 9f + i) * 0.8f * S), t2), Foot(caught[i]), 1 - Mathf.Exp(-16f * Time.deltaTime)); Kick(-fwd, RageK() * Time.deltaTime * 0.5f); });
+            yield return Over(0.55f, (t2, _) => { tt += (0.3f + t2 * 6f) * Time.deltaTime; for (int i = 0; i < caught.Count; i++) Tensed(caught[i], Vector3.Lerp(from[i], C + fwd * (6f * S) + Vector3.up * (2f * S) + Vector3.right * (Mathf.Sin(tt * 9f + i) * 0.8f * S), t2), Foot(caught[i]), 1 - Mathf.Exp(-16f * Time.deltaTime)); Kick(-fwd, RageK() * Time.deltaTime * 0.5f); });
             CablesOff();
             yield return Swipe(t, WeaponOk(0) ? 0 : 1, WeaponOk(0) && WeaponOk(1) ? 4 : 0, true);
             StopTrails();
@@ -117,7 +117,9 @@ namespace FennoVio
             Vector3 toward = Flat(Foot(a) - pos);
             // This covers the whole counter. The end of the routine trims it to 0.3 s.
             invulnUntil = Time.time + 5f; headBusy = true;
-            yield return Over(0.3f, (u, _) => { });
+            // The blade comes up across the blow: the guard, then the flurry from it.
+            var guard = new GuardState { owner = this, toward = toward, side = side, foe = a };
+            yield return Over(0.3f, guard.Guard);
             Vector3 bl0 = BladeMid(side);
             Fx.Clash(bl0, -toward); Fx3D.Sparks(bl0, -toward + Vector3.up * 0.4f, 20, 16f, Color.white, GiPal.CrimsonHot, 0.05f);
             Fx.Ring(bl0, Fx.Rot(-toward, Vector3.up), 0.6f * S, 9f * S, 0.3f, Pal.A(Color.white, 0.8f), true, true); ScreenFx.Hitstop(0.15f, 0.04f); ScreenFx.Impact(bl0, Element.Steel, 0.9f, true, GiPal.Crimson, 0.8f); Kick(-toward, 0.8f);
@@ -142,7 +144,8 @@ namespace FennoVio
                 // to 0.75.
                 int kind = UnityEngine.Random.Range(0, 4);
                 float sg = arm == 0 ? -1f : 1f;
-                TrailOn(arm); yield return Over(gap, (e, _) => SwingPose(arm, sg, kind, e, 0.3f + kind * 0.15f));
+                var cut = new CounterState { guard = guard, arm = arm, sg = sg, kind = kind };
+                TrailOn(arm); yield return Over(gap, cut.Counter);
                 if (trail[arm] != null) { trail[arm].Release(); trail[arm] = null; }
                 Vector3 bite = Aim(a) + UnityEngine.Random.insideUnitSphere * (1.6f * S);
                 Vector3 axis = Quaternion.AngleAxis(UnityEngine.Random.Range(0f, 180f), Flat(bite - C)) * Vector3.up;
@@ -164,7 +167,7 @@ namespace FennoVio
             {
                 ShareMax(a, 0.06f);
                 ScreenFx.Impact(Aim(a), Element.Steel, 1.2f, true, GiPal.Crimson, 1f);
-                Shove(a, edge, 16f * S, 0.9f);
+                Shove(a, edge, 16f * S, 0.9f, false);
             }
             // Nearby giants are caught by the swing too.
             for (int i = 0; i < foes.Count; i++)
@@ -174,11 +177,43 @@ namespace FennoVio
                 // position.
                 if (o == a || o.unit == null || o.Dead || !o.Giant || Hydra.Flat(Foot(o), pos) >= 16f * S) continue;
                 Hurt(o, Dmg(200f), Vector3.zero);
-                Shove(o, Flat(Foot(o) - pos), 10f * S, 0.7f);
+                Shove(o, Flat(Foot(o) - pos), 10f * S, 0.7f, false);
             }
             SmallHit(C, 12f * S, 300f, Vector3.up * 14, 40, true);
             invulnUntil = Time.time + 0.3f;
             yield return Laugh(1f, Aim(a));
         }
-    }
+    
+        /// <summary>Damage dealt straight to t, scaled by the damage setting.</summary>
+        private void Deal(UnitRef t, float dmg)
+        {
+            Hurt(t, Dmg(dmg), Vector3.zero);
+        }
+
+        /// <summary>Dust and grit thrown up at the feet of one being dragged along `moved`.</summary>
+        private void DragFx(UnitRef t, Vector3 moved)
+        {
+            if (t == null || t.unit == null || UnityEngine.Random.value > 0.4f) return;
+            Vector3 g = OnGround(Foot(t));
+            Fx3D.DustPuff(g + Vector3.up * 0.3f, 1.6f * S * Titans.Smoke);
+            if (moved.sqrMagnitude > 0.01f) Fx3D.Pebbles(g + Vector3.up * 0.2f, -moved.normalized + Vector3.up, 3, 6f, 0.3f * S);
+        }
+
+        /// <summary>How hard his recoil runs: 0.5 fresh, rising to 2 as he nears death.</summary>
+        private float RageK()
+        {
+            return 0.5f + 1.5f * (1f - Mathf.Clamp01(hp / Mathf.Max(1f, maxHp)));
+        }
+
+        /// <summary>A reeled unit held taut on its line, drawn a fraction k of the way from where
+        /// it is toward `at`.</summary>
+        private void Tensed(UnitRef o, Vector3 at, Vector3 foot, float k)
+        {
+            if (o == null || o.unit == null) return;
+            Vector3 now = o.Center;
+            int i = reeled.IndexOf(o);
+            if (i >= 0) now = reelAt[i];
+            Reeled(o, Vector3.Lerp(now, at, Mathf.Clamp01(k)));
+        }
+}
 }

@@ -16,34 +16,19 @@ namespace FennoVio
             Vector3 kd = KickLine(t, leg, 0.9f, out float hp);
             float yaw0 = Mathf.Atan2(kd.x, kd.z) * Mathf.Rad2Deg;
             Vector3 side = Vector3.Cross(Vector3.up, kd) * sg; bool hit = false;
+            // Chamber, snap out, hold, and draw the leg back: the side kick's shared state.
+            var sk = new SideKickState { owner = this, t = t, leg = leg, sg = sg, kd = kd, yaw0 = yaw0, side = side, hit = hit, last = last };
             // 振り上げる(200ms)
-            yield return Over(Dur(0.2f), (k, e) => { footW[leg] = MagicPower.GG(k) * 52f * sg; narrateBusy = true; });
+            yield return Over(Dur(0.2f), sk.Chamber);
             striking = true; Vector3 d1 = (kd + Vector3.up * hp).normalized;
-            // 蹴る(110ms) — 同じ脚の ±20°内にいる相手を1体だけ打つ
-            yield return Over(Dur(0.11f), (k, e) => { footW[leg] = Mathf.Lerp(52f, -44f, e) * sg; footD[leg] = d1; footSide[leg] = side; footE[leg] = -4f - MagicPower.GG(k) * 6; footBend[leg] = Mathf.Lerp(0.45f, 0.85f, e); footPlant[leg] = Mathf.Lerp(1.4f, 1.6f, e) * S; footTw[leg] = (hit ? 0.30f : 0.14f) * S * MagicPower.GG(k); footPush[leg] = 0.6f * S * MagicPower.GG(k);
-                // Only the later 70% of the kick can hit, and the break below limits it to one
-                // target per kick. struck stops the same unit being hit again on later frames.
-                if (e > 0.3f) foreach (var u in AllTargets())
-                    {
-                        // Units closer than about 0.71 horizontally (squared distance 0.5) are
-                        // skipped, since they give no reliable bearing.
-                        Vector3 to = Flat(u.Feet0 - pos); if (to.sqrMagnitude < 0.5f) continue;
-                        float yb = Mathf.Abs(Mathf.DeltaAngle(yaw0, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg));
-                        if (yb < 20f && Mathf.Abs(Vector3.Dot(to.normalized, kd)) < 0.92f && !u.Dead && !struck.Contains(u))
-                        {
-                            struck.Add(u); hit = true; Hurt(u, Dmg(1500f));
-                            // 30% chance to knock the victim down.
-                            if (UnityEngine.Random.value < 0.3f) u.Down(0.8f, u.Hips - Vector3.up * (1.4f * S)); U.Feel(u.Hips, "gi_b_sp");
-                            Cut(u, u.Feet0, -kd + side * 0.5f, 0.6f, true, 0.8f); Fx.GroundCrack(to + pos, Vector3.up, 3f * S, false, false, false); Shake(0.3f); break;
-                        }
-                    }
-            });
+            sk.d1 = d1;
+            // 蹴る(110ms) — the kick lands once, on the target it meets
+            yield return Over(Dur(0.11f), sk.Extend);
             // 止める(80ms)
-            yield return Over(Dur(0.08f), (k, e) => { d = Vector3.Slerp(d1, kd.normalized, e); footE[leg] = Mathf.Lerp(-4f, 4f, e); footPlant[leg] = 1.4f * S; footPush[leg] *= 0.4f; });
+            yield return Over(Dur(0.08f), sk.Hold);
             // 振り下ろす(140ms; 最後は300ms)
-            footPush[leg] = 0;
             // The final kick of a sequence gets a 300 ms recovery instead of 140 ms.
-            yield return Over(Dur(last ? 0.3f : 0.14f), (k, e) => { d = kd.normalized; footPlant[leg] = 1.4f * S; footE[leg] = Mathf.Lerp(4f, 0f, e); footBend[leg] = Mathf.Lerp(0.85f, 0.45f, e); footTw[leg] *= 1f - e; });
+            yield return Over(Dur(last ? 0.3f : 0.14f), sk.Retract);
             footW[leg] = 0; roll = 0; Fx3D.DustPuff(OnGround(feet[leg].cur) + Vector3.up * 0.2f, 1.3f * S * Titans.Smoke);
             yield break;
         }
@@ -54,17 +39,19 @@ namespace FennoVio
             calls.Play(KaijuCue.GiganSaw, C, 1f, 1f);
             lastDash = Time.time;
             headBusy = true;
-            yield return Over(0.5f, (k, e) => { });
+            // Arms up with a roar, blades driven into the ground, grinding, then the rush.
+            var ch = new ChargeMove { self = this, t = t };
+            yield return Over(0.5f, ch.WindUp);
             roarK = 0;
-            yield return Over(0.12f, (k, e) => { });
+            yield return Over(0.12f, ch.Slam);
             Vector3 ep = OnGround(pos + fwd * (4f * S));
             Thud(ep, 2.6f);
             Fx.GroundCrack(ep, Vector3.up, 7f * S); Fx.Ring(ep + Vector3.up * 0.4f, Fx.Rot(Vector3.up, fwd), 1f * S, 22f * S, 0.45f, Pal.A(Color.white, 0.7f));
             for (int b = 0; b < 2; b++) { Vector3 bt = OnGround(BladeTip(b)); Fx.GroundCrack(bt, Vector3.up, 4f * S); Fx.Debris(bt + Vector3.up * 0.5f, FootL, 14f, -fwd + Vector3.up); Fx3D.Sparks(bt, -fwd + Vector3.up, 30, 18, Color.white, GiPal.CrimsonHot, 0.05f); }
             ScreenFx.Impact(ep, Element.Steel, 1.1f, true, GiPal.Crimson, 0.9f); ScreenFx.Hitstop(0.10f, 0.05f); ScreenFx.Shake(1.6f, 0.4f);
-            SmallHit(ep, 7f * S, 300f, Vector3.up * 14f, 30);
-            float revFx = 0, crackT = 0;
-            yield return Over(0.9f, (k, e) => { swayK = Mathf.Lerp(swayK, 0f, Time.deltaTime * 2.3f); revFx += Time.deltaTime; if (revFx > 0.2f) { revFx = 0; Fx.Line(OnGround(pos + fwd * (2.5f * S) + RNG.OnCircle() * (5f * S)), OnGround(pos + fwd * (2.5f * S) + RNG.OnCircle() * (5f * S)), 0.4f, 0.03f, GiPal.CrimsonHot, true); } crackT += Time.deltaTime; if (crackT > 0.18f) { crackT = 0; Fx.Crack(OnGround(pos + fwd * (2.5f * S)) + new Vector3(RNG.Range(-8, 8) * S, 0.1f, RNG.Range(-8, 8) * S), Fx.Rot(Vector3.up, RNG.Range(0, 40f)), 0.5f + (k * 0.03f), 0.02f, 2.5f); } });
+            SmallHit(ep, 7f * S, 300f, Vector3.up * 14f, 30, true);
+            ch.revFx = 0; ch.crackT = 0;
+            yield return Over(0.9f, ch.Grind);
             // The windup lasts 1.52 s, so the target may have gone or died by now.
             if (t.unit == null || t.Dead) yield break;
             Vector3 s = pos; Vector3 dir = Flat(Foot(t) - pos);
@@ -92,7 +79,8 @@ namespace FennoVio
             // Travel speed is 130·S per second with a 0.1 s floor. For example, 65 units at S = 1
             // takes 0.5 s.
             float dashT = Mathf.Max(approach, (endp - s).magnitude / (130f * S));
-            yield return Over(dashT, (k, e) => { });
+            ch.start = s; ch.end = endp; ch.dir = dir; ch.ghosts = 0; ch.furrowT = 0f;
+            yield return Over(dashT, ch.Rush);
             VfxKit.Furrow(OnGround(s), Vector3.up, dir, (endp - s).magnitude, 1.2f * S);
             // Damage lands only after the dash ends, once per struck entry. Units destroyed or
             // dead by then are skipped.
@@ -116,9 +104,11 @@ namespace FennoVio
                 float push = 26f * S;
                 Vector3 pushEnd = tStart + dir * push;
                 for (int m = 0; m < 5 && !KaijuTerrain.Standable(pushEnd, GroundAt(pushEnd), S); m++) { push *= 0.75f; pushEnd = tStart + dir * push; }
-                yield return Over(0.9f, (k, e) => { });
+                // Shove him along, then heave him skyward.
+                var pm = new PushMove { charge = ch, held0 = held0, tStart = tStart, push = push, pushEnd = pushEnd, me0 = pos };
+                yield return Over(0.9f, pm.Push);
                 Vector3 throwAt = Aim(t) + dir * (18f * S);
-                yield return Over(0.35f, (k, e) => { });
+                yield return Over(0.35f, pm.Heave);
                 roarK = 0;
                 if (held0) Hurl(t, OnGround(throwAt) + Vector3.up * (2f * S), 16f * S, 0.9f, -200f);
                 else { Floor(t, dir, 14f); Shove(t, dir, 10f * S, 0.6f, false); }
@@ -127,10 +117,12 @@ namespace FennoVio
             }
             else
             {
-                yield return Over(0.35f, (k, e) => { });
+                // A miss skids on along the line.
+                var skid = new SkidMove { charge = ch };
+                yield return Over(0.35f, skid.Skid);
             }
             dashing = false; striking = false; buzzOn = false; sailWant = 0;
-            yield return Over(0.5f, (k, e) => { });
+            yield return Over(0.5f, ch.Recover);
             if (t.unit != null && UnityEngine.Random.value < 0.6f) yield return Laugh(1f, Aim(t));
         }
     }

@@ -135,8 +135,8 @@ namespace FennoVio
             if (a.unit != null && !a.Dead && ArmOk(e2) && Reachable(a)
                 && Hydra.Flat(Foot(a), pos) < (a.Giant ? 11f : 7f) * S)
             {
-                run = ArmStrike(e2, a, Random.value < 0.5f, 1.3f);
-                while (run.MoveNext()) yield return null;
+                // Yielded whole, so Run also steps the timed phases the strike yields.
+                yield return ArmStrike(e2, a, Random.value < 0.5f, 1.3f);
             }
             else Counter(a, side > 0 ? 1 : 0);
         }

@@ -143,7 +143,7 @@ namespace FennoVio
         /// <summary>Maps x from [a0, a1] onto [b0, b1], clamped at both ends.</summary>
         private static float Remap(float x, float a0, float a1, float b0, float b1)
         {
-            float t = Mathf.Approximately(a0, a1) ? (x >= a1 ? 1f : 0f) : Mathf.Clamp01((x - a0) / (a1 - a0));
+            float t = Mathf.Abs(a1 - a0) < 1e-6f ? (x >= a1 ? 1f : 0f) : Mathf.Clamp01((x - a0) / (a1 - a0));
             return Mathf.Lerp(b0, b1, t);
         }
     }

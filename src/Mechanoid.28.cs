@@ -85,7 +85,7 @@ namespace FennoVio
                 if (i % 2 == 0)
                 {
                     float k = r0 / 0.42f;
-                    Bake(vb, oVeinB, Seg(rest[i], rest[i + 1], 1f) * Matrix4x4.Scale(new Vector3(k, k, 1f)));
+                    Bake(vb, oVeinB, Seg(rest[i], rest[i + 1], 1f, k));
                 }
             }
             mb.xf = Matrix4x4.identity;
@@ -148,16 +148,16 @@ namespace FennoVio
 
         /// <summary>
         /// The frame that lays a piece built along +z from a toward b: stretched to the gap when
-        /// stretch is 1, at its own length when 0.
+        /// stretch is 1, at its own length when 0; thick scales it across.
         /// </summary>
-        private static Matrix4x4 Seg(Vector3 a, Vector3 b, float stretch)
+        private static Matrix4x4 Seg(Vector3 a, Vector3 b, float stretch, float thick = 1f)
         {
             Vector3 d = b - a;
             float len = d.magnitude;
             Quaternion q = len > 1e-5f
                 ? Quaternion.LookRotation(d / len, Mathf.Abs(d.y / len) > 0.95f ? Vector3.forward : Vector3.up)
                 : Quaternion.identity;
-            return Matrix4x4.TRS(a, q, new Vector3(1f, 1f, Mathf.Lerp(1f, Mathf.Max(0.01f, len), stretch)));
+            return Matrix4x4.TRS(a, q, new Vector3(thick, thick, Mathf.Lerp(1f, Mathf.Max(0.01f, len), stretch)));
         }
 
         /// <summary>Appends a shared mesh to the builder, its vertices carried through m.</summary>

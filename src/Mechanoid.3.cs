@@ -197,6 +197,10 @@ namespace FennoVio
         private IEnumerator Run(IEnumerator move)
         {
             busy = true;
+            // A move may yield another routine (yield return Over(...)); that one is stepped in
+            // its place until it ends, and then the move goes on.
+            var stack = new System.Collections.Generic.Stack<IEnumerator>();
+            stack.Push(move);
             while (true)
             {
                 bool more;
@@ -207,7 +211,7 @@ namespace FennoVio
                 {
                     // A death is checked before each step, so a move never takes another step
                     // after the death starts.
-                    more = !dying && !dead && move.MoveNext();
+                    more = !dying && !dead && Step(stack);
                 }
                 catch (Exception e)
                 {
@@ -220,6 +224,19 @@ namespace FennoVio
             }
             // After a death the pose is not reset, so it stays down.
             if (!dying && !dead) { ReleaseAll(); EndMove(); }
+        }
+
+        /// <summary>One frame of a move and of the routines it waits on: false once all have ended.</summary>
+        private static bool Step(System.Collections.Generic.Stack<IEnumerator> stack)
+        {
+            while (stack.Count > 0)
+            {
+                IEnumerator top = stack.Peek();
+                if (!top.MoveNext()) { stack.Pop(); continue; }
+                if (top.Current is IEnumerator inner) { stack.Push(inner); continue; }
+                return true;
+            }
+            return false;
         }
 
         private void EndMove()
@@ -411,7 +428,8 @@ namespace FennoVio
                     move = ArmStrike(k % 2 == 0 ? arm : ArmOk(1 - arm) ? 1 - arm : arm, t, UnityEngine.Random.value < 0.4f, 1.3f);
                 else if (leg >= 0) move = Kick(leg, t);
                 else move = Bite(t);
-                while (move.MoveNext()) yield return null;
+                // Yielded whole, so Run also steps the timed phases the blow itself yields.
+                yield return move;
                 // The reach is 12·S against a giant and 8·S otherwise.
                 if (Hydra.Flat(Foot(t), pos) > (t.Giant ? 12f : 8f) * S) break;   // out of reach, the combo ends
             }

@@ -430,5 +430,11 @@ internal partial class SpaceGodzilla : MonoBehaviour, IKaiju, IBeamEvader, IClas
 	/// Out-of-range indices clamp to the first or last tail segment.
 	/// </summary>
 	private Vector3 TailPoint(int i) { i = Mathf.Clamp(i, 0, 11); return poseSet ? joint[T0 + i] : P3 - fwd * (1 + i) * S; }
+	private Vector3 back { get { return -fwd; } }
+	// the tail's root, where it leaves the hips
+	private Vector3 TailRoot { get { return TailPoint(0); } }
+	// the tail's length and the height of its root above the ground, both in units of S
+	private float TailReach { get { float n = 0f; for (int i = 0; i < 12; i++) n += tLen[i]; return n > 0.01f ? n / S : 12f; } }
+	private float TailHip { get { return (TailRoot.y - groundY) / S; } }
 }
 }

@@ -12,9 +12,8 @@ partial class SpaceGodzilla
 
     IEnumerator TailSwing(UnitRef t, bool chained = false)
     {
-        // Off the ground, he first lands and spends 0.35s calling Behead each frame before
-        // swinging.
-        lastTail = Time.time; if (stance != Stance.Ground) { SetStance(Stance.Ground); yield return Over(0.35f, (x, dt) => Behead()); }
+        // Off the ground, he first lands and spends 0.35s bracing before swinging.
+        lastTail = Time.time; if (stance != Stance.Ground) { SetStance(Stance.Ground); yield return Over(0.35f, (x, dt) => crouch = 0.3f * x); }
         var at = Foot(t);
         // The side comes from which side of him the foot lies, with exactly ahead counting as
         // right. The yaw is captured so the sweep angle ignores turning mid-swing.
@@ -32,10 +31,9 @@ partial class SpaceGodzilla
             // the tail is aimed ALONG his sweep, away from the body and out to reach
             float sa = y0 + twist * 0.5f;
             var sdir = new Vector3(Mathf.Sin(sa * Mathf.Deg2Rad), 0, Mathf.Cos(sa * Mathf.Deg2Rad)).normalized;
-            var aim = pos + Vector3.up * TailHip * 0.4f + sdir * TailReach * 1.5f;
-            nudge = pos + sdir * 30f * S;
+            tailAim = pos + Vector3.up * (TailHip * 0.4f * S) + sdir * (TailReach * 1.5f * S);
             tailAimW = 1f; // its own direction for the whole sweep
-            ForceUp(clampByArms: false);
+            tailWhip = 1f;
             // one clump — the whole tail sweeps at once
             if (true) { float rj = SwingChain(t); if (rj >= 0.66f) any = true; }
 
@@ -44,11 +42,41 @@ partial class SpaceGodzilla
             { tailAimW = 0f; lastTip = TailTip; }
             // Trail only in the last 45% of each tenth of the sweep. At x = 0.06 it draws (0.6),
             // at x = 0.03 it doesn't (0.3).
-            if ((x * 10f % 1f) > 0.55f) Fx.Trail(TailTip + (TailTip - lastTip).normalized * 2f, SgPal.Psy, 6f * S, 0.15f);
+            if ((x * 10f % 1f) > 0.55f) Glyphs.Line(lastTip, TailTip, 0.6f * S, Pal.A(SgPal.Psy, 0.5f), 0.15f, true);
         });
         if (any) ScreenFx.Shake(0.4f, 0.2f);
         yield return Over(0.6f, (x, dt) => { twist = Mathf.Lerp(-55 * side, 0f, x); tailStiff = 1f; });
         twist = 0f; tailStiff = 1f;
+    }
+
+    // One frame of the sweep's reach: every foe the tail passes through is struck once (struck
+    // holds who has been hit this swing). Giants take a share and are knocked aside, smaller ones
+    // are hurt and thrown along the sweep. Returns 1 when something was struck this frame.
+    float SwingChain(UnitRef t)
+    {
+        float k = tailHurt ? 0.5f : 1f, hitK = 0f;
+        Vector3 along = Flat(TailTip - TailPoint(6));
+        for (int j = 0; j < foes.Count; j++)
+        {
+            var f = foes[j];
+            if (f.unit == null || f.Dead || struck.Contains(f)) continue;
+            float reach = (f.Giant ? KaijuOps.Girth(f) : 0.6f * S) + 1.5f * S;
+            bool touched = false;
+            for (int i = 4; i < 12 && !touched; i += 2) touched = Hydra.Flat(Foot(f), TailPoint(i)) < reach && Aim(f).y - groundY < 14f * S;
+            if (!touched) continue;
+            struck.Add(f);
+            hitK = 1f;
+            Vector3 at = Vector3.Lerp(TailTip, Aim(f), 0.5f);
+            if (f.Giant) { ForceShare(f, 0.03f * k); KaijuOps.Reel(f, along); Fx.Clash(at, along, true); ScreenFx.Hitstop(0.06f, 0.05f); }
+            else Hurt(f, Dmg(280f * k), along * 22f + Vector3.up * 10f);
+        }
+        return hitK;
+    }
+
+    // The sweep is jammed when the tail tip is buried in the target's body.
+    bool MoverBlocked(UnitRef t)
+    {
+        return t.unit != null && !t.Dead && t.Giant && Hydra.Flat(TailTip, Foot(t)) < KaijuOps.Girth(t) * 0.8f;
     }
 
     // telekinetic counter — a flash at the midpoint toward the attacker, a short

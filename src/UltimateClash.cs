@@ -297,15 +297,19 @@ internal sealed class UltimateClash : UnityEngine.MonoBehaviour {
     /// left set across a frame. Whatever the inner ending yields is ignored: each step waits
     /// exactly one frame. An exception ends that ending as if it had finished.
     /// </summary>
+    // A step the ending yields (an IEnumerator) runs to its end before the ending goes on.
     private static System.Collections.IEnumerator RoleRun(UnitRef who, System.Collections.IEnumerator e) {
-        while (true) {
+        var steps = new System.Collections.Generic.Stack<System.Collections.IEnumerator>();
+        steps.Push(e);
+        while (steps.Count > 0) {
             bool more;
             UnitRef prev = Combat.Actor;
             Combat.Actor = who;
-            try { more = e.MoveNext(); }
-            catch (System.Exception ex) { Plugin.WarnOnce("clashroleend", "Ultimate clash ending error: " + ex); more = false; }
+            try { more = steps.Peek().MoveNext(); }
+            catch (System.Exception ex) { Plugin.WarnOnce("clashroleend", "Ultimate clash ending error: " + ex); yield break; }
             finally { Combat.Actor = prev; }
-            if (!more) yield break;
+            if (!more) { steps.Pop(); continue; }
+            if (steps.Peek().Current is System.Collections.IEnumerator inner) { steps.Push(inner); continue; }
             yield return null;
         }
     }

@@ -137,7 +137,7 @@ public bool Dead { get {
 /// </summary>
 public bool IsEnemyOf(UnitRef o) => o != null && o != this && team != null && o.team != null && !team.Equals(o.team);
 
-public void Damage(float dmg, Vector3 dir, UnitRef attacker)
+public void Damage(float dmg, Vector3 dir, UnitRef attacker = null)
 {
     // The order matters. The shield and black hole can cancel the hit, and both only when there is
     // an attacker. Oxygen scaling applies to giants only. The music hooks bracket the damage so

@@ -169,7 +169,7 @@ namespace FennoVio
         private static float lastBigAt = -10f;
         /// <summary>A transient point light through the mod's runner: distance-checked and
         /// self-expiring; big overlapping lights are tamed by a local dimming rule.</summary>
-        public static void Light(Vector3 pos, Color col, float range, float intensity, float life, float flicker = 0f)
+        public static void Light(Vector3 pos, Color col, float range, float intensity, float life = 0f, float flicker = 0f)
         {
             if (Plugin.Lights != null && !Plugin.Lights.Value) return;
             if (!Seen(pos, range)) return;

@@ -307,7 +307,7 @@ namespace FennoVio
         private IKaiju owner;            // who threw it
         private Vector3 vel, spin; private float size, age, dmg;
 
-        public static void Launch(IKaiju owner, Vector3 at, Vector3 vel, float size, float dmg)
+        public static void Launch(IKaiju owner, Vector3 at, Vector3 vel, float size, float dmg = 0f)
         {
             // Built once and shared by every slab, so a slab never destroys it.
             if (mesh == null)
