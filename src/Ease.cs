@@ -37,6 +37,12 @@ namespace FennoVio
             return 1f + c3 * s * s * s + c1 * s * s;
         }
 
+        /// <summary>A bump: 0 at both ends and 1 in the middle, along a half sine.</summary>
+        internal static float Bump(float t)
+        {
+            return Mathf.Sin(Mathf.Clamp01(t) * Mathf.PI);
+        }
+
         /// <summary>A curve through four values along t, shaped like a cubic Bézier: it starts
         /// at a, is pulled toward b and c, and ends at d.</summary>
         internal static float Arc(float t, float a, float b, float c, float d)

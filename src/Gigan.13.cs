@@ -14,7 +14,11 @@ internal partial class Gigan : MonoBehaviour, IKaiju, IBeamEvader, IClashRole {
         calls.Play(KaijuCue.GiganRoar, C, 3f, 0.9f);
         lastCombo = Time.time;
         headBusy = true;
+        // Close in, chamber and drive a foot into the shin, then either the jumping kick to the
+        // face or both blades raised and hammered down: the combo's shared state.
+        var sk = new ShinKickMove { self = this, t = t };
         yield return Over(0.3f, delegate (float q, float h) {
+            sk.Approach(q, h);
             crouch = (0.4f * (1f - q));
             lean = Mathf.Lerp(10f, -4f, q);
             headTilt = 14f * q;
@@ -38,7 +42,9 @@ internal partial class Gigan : MonoBehaviour, IKaiju, IBeamEvader, IClashRole {
         // The sweep point is beside the target's foot on the chosen leg's side (0.4 girth), a
         // little behind it (0.3 girth) and 2.5·S up.
         Vector3 shin = OnGround(Foot(t) + right * (sg2 * KaijuOps.Girth(t) * 0.4f) - fwd * (KaijuOps.Girth(t) * 0.3f)) + Vector3.up * (2.5f * S);
+        sk.leg = leg; sk.sg = sg2; sk.shin = shin;
         yield return Over(Dur(0.2f), delegate (float q, float h) {
+            sk.Chamber(q, h);
             crouch = (0.95f); lean = (30f); visorK = (1f);
             for (int i = 0; i < 2; i++) {
                 float sg = i == 0 ? -1f : 1f;
@@ -48,6 +54,7 @@ internal partial class Gigan : MonoBehaviour, IKaiju, IBeamEvader, IClashRole {
             Glyphs.Line(shin + Vector3.up * 0.4f, Foot(t) + Vector3.up * 0.4f, 0.12f * S, Pal.A(Color.white, 0.9f));
         });
         yield return Over(Dur(0.12f), delegate (float q, float h) {
+            sk.Kick(q, h);
             pitch = (Mathf.Lerp(50f, 0f, Fx.SS(0f, 0.7f, q)));
             roll = 0f;
             crouch = 0.95f; lean = 30f;
@@ -64,8 +71,10 @@ internal partial class Gigan : MonoBehaviour, IKaiju, IBeamEvader, IClashRole {
         // Every exit after this point must call Unbid when bid is true: the early exit below, the
         // finisher before its hit, and the slam branch.
         bool bid = Bid(t);
+        sk.bid = bid;
         if (!bid) ReelThem(t, Flat(Foot(t) - pos));
         yield return Over(0.25f, delegate (float q, float h) {
+            sk.Retract(q, h);
             crouch = 0.95f; lean = 30f; visorK = 1f;
             for (int i = 0; i < 2; i++) {
                 float sg = i == 0 ? -1f : 1f;
@@ -80,7 +89,9 @@ internal partial class Gigan : MonoBehaviour, IKaiju, IBeamEvader, IClashRole {
             if (bid) face = Aim(t) + Vector3.up * (0.5f * KaijuOps.Girth(t));
             // The launch direction is measured from where the monster stood before the lunge.
             Vector3 start = pos;
+            var fk = new FaceKickMove { kick = sk, k = k, face = face };
             yield return Over(Dur(0.3f), delegate (float q, float h) {
+                fk.Leap(q, h);
                 crouch = (0.25f * (1f - q)); lean = Mathf.Lerp(6f, -16f, q); visorK = Mathf.Max(visorK, q);
                 headLook = HeadPos + Flat(face - HeadPos) * (10f * S) + Vector3.up * (8f * S * q);
                 for (int i = 0; i < 2; i++) {
@@ -99,6 +110,7 @@ internal partial class Gigan : MonoBehaviour, IKaiju, IBeamEvader, IClashRole {
             Share(t, 0.1f);
             Floor(t, Flat(Foot(t) - start), 8f);
             yield return Over(0.35f, delegate (float q, float h) {
+                fk.Land(q, h);
                 crouch = (1f - 0.7f * q);
                 for (int i = 0; i < 2; i++) {
                     armW[i] = (1f - q); armAim[i] = (OnGround(Shoulder(i) - fwd * (2f * S)) + Vector3.up * (0.6f * S));
@@ -114,6 +126,7 @@ internal partial class Gigan : MonoBehaviour, IKaiju, IBeamEvader, IClashRole {
         }
         if (bid) Unbid(t);
         yield return Over(0.6f, delegate (float q, float h) {
+            sk.Raise(q, h);
             // The exponent is -3.12q, so the shudder decays to about 4% of its strength by q = 1.
             float a = Mathf.Exp(-2.6f * q * 1.2f);
             crouch = (0.7f * a);
@@ -130,7 +143,9 @@ internal partial class Gigan : MonoBehaviour, IKaiju, IBeamEvader, IClashRole {
         if (t.unit != null) {
             Sidestep(t, Vector3.Cross(Vector3.up, fwd));
         }
+        sk.slam = slam;
         yield return Over(Dur(0.14f), delegate (float q, float h) {
+            sk.Hammer(q, h);
             // Squaring q eases the jump in, so at q = 0.5 it is only a quarter of the way there.
             float a = q * q;
             SetAir(Vector3.Lerp(pos, slam + Vector3.up * (13f * S) + right * (1f * S), a));
@@ -150,6 +165,7 @@ internal partial class Gigan : MonoBehaviour, IKaiju, IBeamEvader, IClashRole {
         // Only a living target gets a share.
         if (t.unit != null && !t.Dead) Share(t, 0.05f);
         yield return Over(0.6f, delegate (float q, float h) {
+            sk.Settle(q, h);
             armW[0] = 1f; armW[1] = 1f;
             crouch = (0.7f * (1f - q)); lean = 12f * (1f - q) + 10f * Mathf.Sin(q * 18f) * (1f - q);
             visorK = 1f;

@@ -10,7 +10,18 @@ namespace FennoVio
         private System.Collections.IEnumerator CableShredder(UnitRef t)
         {
             lastCable = Time.time; headBusy = true;
-            yield return Over(0.6f, (u, _) => { });
+            // The wrists come up and back, cable ports glowing, while he faces the target.
+            yield return Over(0.6f, (q, h) =>
+            {
+                if (t.unit != null) { TurnTo(Foot(t), 200f, h); headLook = Aim(t); }
+                for (int i = 0; i < 2; i++)
+                {
+                    armAim[i] = Shoulder(i) + (right * (i == 0 ? -2.8f : 2.8f) + Vector3.up * 1.6f - fwd * 1.2f) * S;
+                    armW[i] = Fx.SS(0f, 0.5f, q);
+                }
+                crouch = 0.3f * q;
+                if (UnityEngine.Random.value < 0.3f) Fx3D.Sparks(Wristpos(UnityEngine.Random.Range(0, 2)), fwd, 2, 6f, Color.white, GiPal.CrimsonHot, 0.03f);
+            });
             for (int i = 0; i < 2; i++)
             {
                 Fx.Star(Wristpos(i), 2f * S, Color.white, 0.08f);
@@ -24,7 +35,12 @@ namespace FennoVio
         // Reel him in; if he loses, lift and grind him overhead, otherwise get thrown off.
         private System.Collections.IEnumerator CableTitan(UnitRef t)
         {
-            yield return Over(0.25f, (u, _) => { });
+            // Both cables shoot out and bite into him.
+            yield return Over(0.25f, (q, h) =>
+            {
+                if (t.unit == null || t.Dead) return;
+                for (int i = 0; i < 2; i++) CableOn(i, Vector3.Lerp(Wristpos(i), Aim(t), q), false);
+            });
             if (t.unit == null || t.Dead) yield break;
             Fx3D.Sparks(Aim(t), Vector3.up, ArmR, 10f, Color.white, GiPal.CrimsonHot, 0.04f);
             Hurt(t, Dmg(80f), Vector3.zero);

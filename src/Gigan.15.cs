@@ -13,7 +13,8 @@ namespace FennoVio
             Vector3 a = start + Vector3.up * (6f * S), b = end + Vector3.up * (6f * S);
             // Sweeps a bright head segment from a to b over 0.18 s; the head spans k to k+0.2
             // capped at 1, narrowing from 7*S to 3.5*S as it fades.
-            IEnumerator step = Over(0.18f, delegate (float k, float lin) { Fx.Line(Vector3.Lerp(a, b, k), Vector3.Lerp(a, b, Mathf.Min(1f, k + 0.2f)), 7f * S * (1f - k * 0.5f), Pal.A(Color.white, 1f - k), 0.02f, true); });
+            var flash = new LineFlash { self = this, a = a, b = b };
+            IEnumerator step = Over(0.18f, delegate (float k, float lin) { flash.Draw(k, lin); Fx.Line(Vector3.Lerp(a, b, k), Vector3.Lerp(a, b, Mathf.Min(1f, k + 0.2f)), 7f * S * (1f - k * 0.5f), Pal.A(Color.white, 1f - k), 0.02f, true); });
             while (step.MoveNext()) yield return null;
             Fx.Line(a, b, 1.6f * S, Pal.A(GiPal.Crimson, 0.8f), 0.35f, true);
             Fx.Line(a, b, 0.5f * S, Pal.A(Color.white, 0.95f), 0.2f, true);
@@ -66,13 +67,24 @@ namespace FennoVio
             UnitRef main = prey[0];
             ScreenFx.Wash(new Color(0.01f, 0f, 0.02f), 0.5f, 0.6f, 9f, 1.2f);
             float flick = 0f;
-            IEnumerator step = Over(1.25f, delegate (float k, float lin) { });
+            // He crouches and the visor strobes, then flares with the roar: the charge a clash can
+            // cut short.
+            var rise = new VisorRoar { owner = this, main = main, flick = flick };
+            // His introduction: a letterboxed close-up on the visor through the charge, easing in
+            // as it builds and shuddering when the roar flares.
+            GiganShot shot = Combat.TryCinematic(1.25f)
+                ? GiganShot.Begin(1.25f, () => VisorPos + (poseSet ? headDir : fwd) * (10f * S) + Vector3.up * (1.5f * S), () => VisorPos, 35f, GiPal.Crimson)
+                : null;
+            if (shot != null) shot.Push(1f);
+            IEnumerator step = Over(1.25f, rise.Rise);
             while (step.MoveNext())
             {
+                if (shot != null && rise.flick > 0f) { shot.Jolt(1f); rise.flick = -1f; }
                 // Checked before yielding so a clash cuts the charge on the same frame.
                 if (ultCast.clash != null) break;
                 yield return null;
             }
+            if (shot != null) shot.End();
             // A clash during the charge hands the rest of the ultimate over to the clash.
             if (ultCast.clash != null)
             {
@@ -167,7 +179,9 @@ namespace FennoVio
             Fold(C, false);
             ScreenFx.Hitstop(0.14f, 0.18f);
             Vector3 hold = spot;
-            step = Over(0.2f, delegate (float k, float lin) { });
+            // Poised in the air facing the target, then the dive-cut through it.
+            var dive = new DiveCut { owner = this, hold = hold, to = to, t = t, tp = tp, above = above, gt = gt };
+            step = Over(0.2f, dive.Poise);
             while (step.MoveNext()) yield return null;
             if (t.unit == null || t.Dead) yield break;
             // Re-read because the target may have moved during the hover.
@@ -182,7 +196,8 @@ namespace FennoVio
             // Cleared per strafe so each pass can strike the same units again.
             ultStruck.Clear();
             Slash(0);
-            step = Fly(a, Vector3.Lerp(a, tp, 0.4f), Vector3.Lerp(a, tp, 0.8f), exit, 0.2f, t, true, delegate (float k, float lin) { });
+            dive.tp = tp; dive.launch = a; dive.cut = cut;
+            step = Fly(a, Vector3.Lerp(a, tp, 0.4f), Vector3.Lerp(a, tp, 0.8f), exit, 0.2f, t, true, dive.Strike);
             while (step.MoveNext()) yield return null;
             StopTrails();
             step = Brake(0.18f, t);
@@ -197,20 +212,24 @@ namespace FennoVio
             float yaw0 = Mathf.Atan2(kd.x, kd.z) * Mathf.Rad2Deg;
             bool hit = false;
             bool small = t.unit != null && !IsTitan(t);
-            IEnumerator step = Over(Dur(0.18f), delegate (float k, float lin) { });
+            // Chamber the knee, drive the foot out, and draw it back: the push kick's state.
+            var fk = new FrontKickState { owner = this, t = t, leg = leg, kd = kd, yaw0 = yaw0, small = small, hit = hit, last = last };
+            IEnumerator step = Over(Dur(0.18f), fk.Chamber);
             while (step.MoveNext()) yield return null;
             striking = true;
             // Small targets are stomped downward; others are kicked along the line raised by lift.
             Vector3 d1 = small ? (kd + Vector3.down * 0.9f).normalized : (kd + Vector3.up * lift).normalized;
-            step = Over(Dur(0.1f), delegate (float k, float lin) { });
+            fk.d1 = d1;
+            step = Over(Dur(0.1f), fk.Extend);
             while (step.MoveNext()) yield return null;
+            hit = fk.hit;
             if (hit && t.unit != null && t.Giant) Nudge(t, kd * (4f * S), 0.35f);
             if (small)
             {
                 Thud(footAim[leg], 1f);
                 SmallHit(OnGround(footAim[leg]), 4f * S, 200f, Vector3.up * 10f, 20, false);
             }
-            step = Over(Dur(last ? 0.3f : 0.14f), delegate (float k, float lin) { });
+            step = Over(Dur(last ? 0.3f : 0.14f), fk.Retract);
             while (step.MoveNext()) yield return null;
             // Releases the kicking leg once the recovery ends.
             footW[leg] = 0f;
@@ -225,7 +244,9 @@ namespace FennoVio
             // Unity's == treats a destroyed rigidbody as null, which the later checks on rb rely
             // on.
             Rigidbody rb = headPiece;
-            IEnumerator step = Over(0.4f, delegate (float k, float lin) { });
+            // He reaches for the head, casts cables to it, reels it home and shakes it on.
+            var re = new HeadReattach { owner = this, rb = rb };
+            IEnumerator step = Over(0.4f, re.Reach);
             while (step.MoveNext()) yield return null;
             if (rb == null) yield break;
             for (int i = 0; i < 4; i++)
@@ -245,7 +266,8 @@ namespace FennoVio
                 headCables.Add(lr);
             }
             Vector3 neck = joint[2] + world[2] * (restOff[3] * S);
-            step = Over(0.3f, delegate (float k, float lin) { });
+            re.neck = neck;
+            step = Over(0.3f, re.Tether);
             while (step.MoveNext()) yield return null;
             // The cables exist by now, so they are cleared before leaving.
             if (rb == null)
@@ -259,7 +281,8 @@ namespace FennoVio
             headBack = false;
             Vector3 from = rb.position;
             Quaternion fromR = rb.rotation;
-            step = Over(1.1f, delegate (float k, float lin) { });
+            re.from = from; re.fromR = fromR;
+            step = Over(1.1f, re.Restore);
             while (step.MoveNext()) yield return null;
             ClearCables();
             if (rb != null)
@@ -295,7 +318,7 @@ namespace FennoVio
             ScreenFx.Shake(0.6f, 0.2f);
             // Cleared before the 0.8 s settle; headTilt resets only after it.
             retrieving = false;
-            step = Over(0.8f, delegate (float k, float lin) { });
+            step = Over(0.8f, re.Shake);
             while (step.MoveNext()) yield return null;
             headTilt = 0f;
         }

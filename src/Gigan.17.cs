@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using HC;
 
 namespace FennoVio
 {
@@ -14,7 +13,9 @@ namespace FennoVio
             this.lastSpin = Time.time;
             this.headBusy = true;
             // Head height sweeps from +3*S down to -4*S across the 0.7 s wind-up.
-            IEnumerator run = Over(0.7f, (k, _) => { headLook = C + fwd * (3.5f * S) + new Vector3(0f, (3f - 7f * k) * S, 0f); });
+            // The stance spreads the blades wide before the spin.
+            var stance = new StanceMove { self = this, t = t };
+            IEnumerator run = Over(0.7f, (k, h) => { stance.Spread(k, h); headLook = C + fwd * (3.5f * S) + new Vector3(0f, (3f - 7f * k) * S, 0f); });
             while (run.MoveNext()) yield return null;
             // The target counts as the rival only if IsTitan accepts it. Otherwise the first
             // living giant within 16*S flat distance is used, and null means no rival was found.
@@ -114,16 +115,10 @@ namespace FennoVio
                 ScreenFx.Shake(1.4f, 0.3f);
                 bool bid = Bid(titan);
                 Vector3 from, to;
-                run = Over(0.6f, (k, _) =>
-                {
-                    armAim[arm] = mid + toT * (16f * S) + Vector3.up * (8f * S) + right * ((1f - k) * (arm == 1 ? -8f : 8f) * S);
-                    armAim[1 - arm] = Hips() + toT * (10f * S) - Vector3.up * (12f * S);
-                    armW[arm] = Fx.SS(0f, 0.2f, k) * (k < 0.3f ? 2f : 1f);
-                    armW[1 - arm] = armSnap[1 - arm] = 0.4f;
-                    to = Flat(Foot(titan) - pos);
-                    yaw = Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg - CookYaw() + (arm == 1 ? -90f : 90f);
-                    headLook = Foot(titan);
-                });
+                // The rival catches the blade arm; he is held, then steps in on it.
+                stance.titan = titan;
+                var grab = new ArmGrabMove { stance = stance, arm = arm, toT = toT, bid = bid };
+                run = Over(0.6f, grab.Grab);
                 while (run.MoveNext()) yield return null;
                 // Unbid runs only when Bid returned true.
                 if (bid) Unbid(titan);
@@ -131,14 +126,10 @@ namespace FennoVio
                 // The landing spot is on this fighter's side of the rival, 3*S beyond the rival's
                 // girth.
                 to = Foot(titan) - toT * (KaijuOps.Girth(titan) + 3f * S);
-                run = Over(0.25f, (k, _) =>
-                {
-                    // The (1 - k) factor brings the hop arc back to zero height at k = 1.
-                    pos = Vector3.Lerp(from, to, Fx.Ease(k)) + Vector3.up * (22f * S * Fx.Bump(k) * (1f - k));
-                    crouch = 0.5f * Fx.Bump(k);
-                });
+                grab.from = from; grab.to = to;
+                run = Over(0.25f, grab.Step);
                 while (run.MoveNext()) yield return null;
-                Smack(C, -toT, 2f);
+                Smack(C, -toT, 2f, null);
                 LoseShare(0.15f);
                 striking = false;
                 run = Down(-toT, 1.1f);
@@ -171,7 +162,7 @@ namespace FennoVio
             }
             striking = false;
             // Yaw keeps turning only during the second half of this 0.35 s.
-            run = Over(0.35f, (k, _) => { if (k > 0.5f) yaw += 350f * Time.deltaTime; });
+            run = Over(0.35f, (k, h) => { stance.Relax(k, h); if (k > 0.5f) yaw += 350f * Time.deltaTime; });
             while (run.MoveNext()) yield return null;
             run = Laugh(1.4f, titan != null && titan.unit != null ? Aim(titan) : C + fwd * (20f * S));
             while (run.MoveNext()) yield return null;
@@ -190,8 +181,8 @@ namespace FennoVio
             dir = dir.sqrMagnitude > 1e-4f ? dir.normalized : -fwd;
             IEnumerator run = Over(from0, (k, _) =>
             {
-                float f = Fx.Ease(k);
-                float g = Fx.Bump(k);
+                float f = Ease.InOut(k);
+                float g = Ease.Bump(k);
                 pos += Vector3.up * Mathf.Lerp(0f, -1.2f * S, Fx.SS(0.45f, 0.75f, k));
                 yaw += 320f * Time.deltaTime * (1f - k);
                 to = dir * (10f * S);
@@ -222,10 +213,10 @@ namespace FennoVio
             // takes 1 s and 45*S is clamped to 1.2 s.
             IEnumerator run = Over(Mathf.Clamp(from / (30f * S), 0.4f, 1.2f), (k, _) =>
             {
-                float f = Fx.Ease(k);
+                float f = Ease.InOut(k);
                 lift = Mathf.Lerp(from, 0f, f);
                 pitch = Mathf.Lerp(p0, 0f, f);
-                crouch = 0.45f * Fx.Bump(k);
+                crouch = 0.45f * Ease.Bump(k);
                 foreach (Transform n in lowerFeet) if (n != null) n.localRotation = Quaternion.Slerp(aClaw, Quaternion.identity, Fx.SS(0.1f, 0.7f, k)) * aClaw;
             });
             while (run.MoveNext()) yield return null;
@@ -242,51 +233,15 @@ namespace FennoVio
             Vector3 kd = KickLine(t, leg, 0.35f, out float tilt);
             float yaw0 = Mathf.Atan2(kd.x, kd.z) * Mathf.Rad2Deg;
             bool hit = false;
-            IEnumerator run = Over(Dur(0.22f), (k, _) =>
-            {
-                float f = Fx.Ease(k), g = Fx.Bump(k), nk = Fx.SS(0.5f, 0.75f, k);
-                // Once k reaches 0.7, the sg term is zero and the eased factor is 1. The turn is
-                // then exactly 360 degrees, so yaw ends back at yaw0.
-                yaw = yaw0 + (360f - sg * (1f - Fx.Ease(Fx.SS(0.5f, 0.7f, k)))) * Fx.Ease(Fx.SS(0f, 0.7f, k));
-                to = Vector3.Lerp(Flat(kd), Vector3.down, nk);
-                crouch = f * 0.55f * (1f - nk);
-                for (int h = 0; h < 2; h++)
-                {
-                    bool raised = h == leg;
-                    Vector3 ax = Vector3.Lerp(root.forward * sg, Flat(kd), raised ? nk : 0f);
-                    armAim[h] = Vector3.Lerp(raised ? UpperFoot(leg) : Hips(), Vector3.up * 5f * S, Mathf.Max(g, raised ? 1f - nk : 0f)) + Vector3.Cross(Vector3.up, ax) * (nk * (raised ? 22f : 10f) * elbowGrab[h] * S);
-                    armW[h] = !raised || nk < 0.7f ? Mathf.Max(g, nk) : 0f;
-                    armSnap[h] = !raised || nk < 0.7f ? 1f : 0f;
-                }
-                lo[leg] = UpperFoot(leg) + kd * ((4f + Fx.Bump(k) * (last ? 16f : 10f)) * S) + Vector3.up * (Fx.Bump(k) * 2f * S);
-                footW[leg] = Mathf.Max(0.4f, g);
-                pelvisYaw = nk * sg * -16f;
-                twist = nk * sg * 7f;
-                // The hit test repeats every frame while g > 0.6, stopping once something has been
-                // struck. Cut applies only on the last kick, once per unit.
-                if (g > 0.6f && !hit)
-                {
-                    Vector3 r = To(lo[leg]);
-                    // The foot position is used when it lies within 3*S of the body, and otherwise
-                    // a point beside the upper foot.
-                    Vector3 spot = r.magnitude < 3f * S ? lo[leg] : UpperFoot(leg) + Vector3.Cross(Vector3.up, kd) * (sg * 2.5f * S) + Vector3.up * (0.5f * S);
-                    SmallIn(spot, 5f * S, scratch);
-                    for (int i = 0; i < scratch.Count; i++)
-                    {
-                        UnitRef u = scratch[i];
-                        Hurt(u, Dmg(380f), kd * 24f + Vector3.up * 30f);
-                        if (last && !struck.Contains(u)) { struck.Add(u); Cut(u, u.Center, kd, 0.8f); }
-                    }
-                    if (scratch.Count > 0)
-                    {
-                        ScreenFx.Hitstop(0.06f, 0.1f);
-                        ScreenFx.Shake(0.3f, 0.06f);
-                        hit = true;
-                    }
-                    Fx.Ring(spot, Fx.Rot(Vector3.up, kd), 3f * S, 15f * S, 0.3f, Pal.A(GiPal.Dim, 0.5f));
-                    if (Random.value < 0.5f) Fx3D.DustPuff(spot + Vector3.up * 0.2f, UnityEngine.Random.onUnitSphere * (3f * S), 2f * S * Titans.Smoke, 0.5f);
-                }
-            });
+            // Turn the back, drive the heel out, hold, and come round: the back kick's state.
+            var bk = new BackKickState { owner = this, t = t, leg = leg, sg = sg, kd = kd, yaw0 = yaw0, hit = hit, last = last, d1 = (kd + Vector3.up * tilt).normalized };
+            IEnumerator run = Over(Dur(0.22f), bk.Turn);
+            while (run.MoveNext()) yield return null;
+            run = Over(Dur(0.11f), bk.Extend);
+            while (run.MoveNext()) yield return null;
+            run = Over(Dur(0.08f), bk.Hold);
+            while (run.MoveNext()) yield return null;
+            run = Over(Dur(last ? 0.3f : 0.14f), bk.Recover);
             while (run.MoveNext()) yield return null;
             striking = true;
             // Yaw snaps back to yaw0, which the full turn already reached.
@@ -304,21 +259,23 @@ namespace FennoVio
             // instead of beside the chosen foot.
             SmallIn(pos + fwd * (2f * S), 7f * S, scratch, 1);
             if (scratch.Count > 0) at = OnGround(scratch[0].Center);
-            IEnumerator run = Over(Dur(0.35f), (k, _) =>
-            {
-                lo[leg] = Vector3.Lerp(lo[leg], at + Vector3.up * (20f * S), Fx.Bump(k));
-                footW[leg] = Mathf.Max(0.3f, Fx.Bump(k));
-                crouch = Fx.Bump(k) * 0.4f;
-            });
+            // Raise the foot over the spot and bring it down.
+            var st = new StompState { owner = this, at = at, leg = leg };
+            IEnumerator run = Over(Dur(0.35f), st.Raise);
             while (run.MoveNext()) yield return null;
-            run = Over(0.08f, (k, _) => lo[leg] = Vector3.Lerp(lo[leg], at + Vector3.up * 2f, Fx.Ease(k)));
+            run = Over(0.08f, st.Stomp);
             while (run.MoveNext()) yield return null;
             Thud(at, 1.4f);
             // The stomp jolts the body's sag velocity downward.
             sagVel -= 1.2f * S;
             SmallHit(at, 5f * S, 320f, Vector3.up * 12f, 40, false);
-            run = Over(0.3f, (k, _) => { lo[leg] = at + Vector3.up * Mathf.Lerp(Fx.Bump(k) * 9f * S, 0f, Fx.Ease(k)); footW[leg] = Mathf.Lerp(1f, 0f, Fx.Ease(k)); });
+            run = Over(0.3f, st.Recover);
             while (run.MoveNext()) yield return null;
         }
-    }
+    
+        // Where the falling feet point, and the claw curl the toes take as he drops.
+        Vector3 to;
+        static readonly Quaternion aClaw = Quaternion.Euler(35f, 0f, 0f);
+        Transform[] lowerFeet => new[] { boneT[FootL], boneT[FootR] };
+}
 }

@@ -31,23 +31,9 @@ namespace FennoVio
             // Cleared before the flight so CutTo only collects units hit on this pass.
             ultStruck.Clear();
             int arm = chirality > 0 ? 0 : 1;
-            yield return Fly(pOff, launchP, flyby, intake, slash, t, false, (xx, yy) =>
-            {
-                // The hit runs once, on the first frame at or past the halfway point of the
-                // flight. The cut flag blocks repeats.
-                if (cut || xx < .5f) return;
-                cut = true;
-                CutTo(t, ultStruck, 999f, 1.8f);
-                ResolveGrasp(t);
-                // The arm used for the pass comes from the random side. If it differs from the arm
-                // currently shown, lefty flips and the swap runs as its own coroutine so the
-                // flight is not held up.
-                if (arm != (lefty ? 1 : 0))
-                {
-                    lefty = !lefty;
-                    StartCoroutine(Swap(arm == 0));
-                }
-            });
+            // One slash on the pass, with the arm on the side he swings out to.
+            var strike = new SlashStrike { owner = this, t = t, arm = arm, gt = pReach, dir = fwd, cut = cut };
+            yield return Fly(pOff, launchP, flyby, intake, slash, t, false, strike.Strike);
             StopTrails();
             yield return Brake(.18f, t);
         }
@@ -77,28 +63,11 @@ namespace FennoVio
                 // New pieces stay hidden while the old ones scatter.
                 foreach (var f in news) f.t.gameObject.SetActive(false);
                 assembling = true;
-                yield return Over(.4f, (xx, yy) =>
-                {
-                    float p = Curve.EO2(xx);
-                    foreach (var f in olds)
-                    {
-                        f.pos += f.dir * f.v * p * Dur(Time.deltaTime);
-                        // Scatter speed decays by 3*dt each frame, so pieces slow to a drift.
-                        f.v *= 1 - 3 * Dur(Time.deltaTime);
-                        f.t.localPosition = f.pos;
-                        f.t.localRotation = Quaternion.Euler(f.rot + f.spin * p * Dur(Time.deltaTime));
-                        f.t.localScale = Vector3.Lerp(Vector3.one, Vector3.one * .05f, p);
-                    }
-                });
-                yield return Over(.7f, (xx, yy) =>
-                {
-                    float p = Curve.EI2(xx);
-                    foreach (var f in news)
-                    {
-                        f.t.localPosition = Vector3.Lerp(f.pos, new Vector3(0, Wrist, 0), p);
-                        f.t.localScale = Vector3.one * Mathf.Lerp(.15f, 1, p);
-                    }
-                });
+                // The blades are presented, the old pieces fly out and gather at the wrists, the
+                // new ones fly out from there and lock home; then he grinds the new edges.
+                var bs = new BladeSwap { owner = this, olds = olds, news = news };
+                yield return Over(.4f, bs.Present);
+                yield return Over(.7f, bs.Scatter);
                 Gigan.KillFrags(olds);
                 // sawOut flips only after the old pieces are killed and before the new ones are
                 // shown.
@@ -109,54 +78,16 @@ namespace FennoVio
                     news[k].t.localScale = Vector3.one * .15f;
                     news[k].t.localPosition = new Vector3(0, Wrist, 0);
                 }
-                // A fragment locks once it is within 0.01 units and 1 degree of its rest pose.
-                // From then on it is mounted to its bone each frame instead of easing.
-                bool[] locked = new bool[news.Count];
-                yield return Over(.9f, (xx, yy) =>
-                {
-                    float p = Curve.EO2(xx);
-                    for (int k = 0; k < news.Count; k++)
-                    {
-                        var tt = news[k].t;
-                        if (tt == null) continue;
-                        if (!locked[k])
-                        {
-                            tt.localPosition = Vector3.Lerp(tt.localPosition, news[k].pos, 3 * Dur(Time.deltaTime));
-                            tt.localRotation = Quaternion.Slerp(tt.localRotation, Quaternion.Euler(news[k].rot),
-                                3 * Dur(Time.deltaTime));
-                            if ((tt.localPosition - news[k].pos).sqrMagnitude < 1e-4f &&
-                                Quaternion.Angle(tt.localRotation, Quaternion.Euler(news[k].rot)) < 1f) locked[k] = true;
-                        }
-                        if (locked[k])
-                        {
-                            Vector3 aim, swing;
-                            PartSpec[] specs;
-                            GetPose(out aim, out swing, out specs);
-                            MountOnBone(tt, specs[8 + k].bone, aim, swing);
-                        }
-                        tt.localScale = Vector3.Lerp(tt.localScale, Vector3.one, p);
-                    }
-                });
+                // Each new piece sparks once as it locks home.
+                var lk = new BladeSwapLock { swap = bs, locked = new bool[news.Count] };
+                yield return Over(.9f, lk.Assemble);
             }
             finally { Gigan.KillFrags(olds); Gigan.KillFrags(news); assembling = false; }
             // sawSince is only stamped when the saw comes out.
             if (toSaw) sawSince = Time.time;
             striking = true;
-            yield return Over(.5f, (xx, yy) =>
-            {
-                float yaw = starYaw + Time.time * GiTune.ExecutorSpin;
-                GetPose(out var aim, out _, out var specs);
-                var a0 = aim + Quaternion.Euler(0, yaw, 0) * new Vector3(0, .6f, 0);
-                // The two arms sit on opposite sides of the spin, 180 degrees apart.
-                var a1 = aim + Quaternion.Euler(0, yaw + 180, 0) * new Vector3(0, .6f, 0);
-                arms[8].transform.localPosition = Vector3.Lerp(arms[8].transform.localPosition, a0, 30 * Dur(Time.deltaTime));
-                arms[9].transform.localPosition = Vector3.Lerp(arms[9].transform.localPosition, a1, 30 * Dur(Time.deltaTime));
-                arms[8].transform.localRotation = Quaternion.Slerp(arms[8].transform.localRotation,
-                    Quaternion.Euler(aim + new Vector3(0, yaw, 0)), 30 * Dur(Time.deltaTime));
-                arms[9].transform.localRotation = Quaternion.Slerp(arms[9].transform.localRotation,
-                    Quaternion.Euler(aim + new Vector3(0, yaw + 180, 0)), 30 * Dur(Time.deltaTime));
-                MountFor(arms[8], specs[8]); MountFor(arms[9], specs[9]);
-            });
+            var grind = new BladeSwap { owner = this, olds = olds, news = news };
+            yield return Over(.5f, grind.Grind);
             striking = false;
             laughK = 0;
         }
@@ -191,99 +122,19 @@ namespace FennoVio
                 if (kind == 2) { h0 = 3; h1 = -2f; }
             }
             int off = 1 - side;
-            yield return Over(Dur(.24f), (x, y) =>
-            {
-                float e = Curve.EO2(x), a = Mathf.Lerp(a0, a1, e) * Mathf.Deg2Rad;
-                if (bodyLeft != null)
-                {
-                    bodyLeft.localRotation = bodyLeftRot *
-                        Quaternion.AngleAxis(Mathf.Lerp(0, GiTune.BodyLean, e), HardAxisL);
-                    bodyRight.localRotation = bodyRightRot;
-                }
-                SetHand(side, h1, side < forearm.Length ? forearm[side].position : BladeTip(side));
-                if (both) SetHand(off, h1, off < forearm.Length ? forearm[off].position : BladeTip(off));
-                foreach (var s in struck)
-                    if (!(t.kind == UnitRef.Kind.Kaiju && t.kaiju == null))
-                    {
-                        MorphHit(s);
-                        if (s.limb.Bleeds) s.limb.OpenTo(1);
-                    }
-            });
+            // Wind the blade back, swing it through, and let the arm come down: the swing's state.
+            var sw = new aai { gnw = this, t = t, side = side, off = off, both = both, kind = kind, last = last, sg = sg,
+                a0 = a0, a1 = a1, h0 = h0, h1 = h1, r0 = r0, r1 = r1, low = low, lowK = lowK };
+            yield return Over(Dur(.24f), sw.Windup);
             striking = true;
             parryUntil = Time.time + Dur(.4f);
             TrailOn(side);
             if (both) TrailOn(1 - side);
             Fx.Star(BladeTip(side), 2f * S, Color.white, .08f);
-            bool landed = false; float grind = 0;
-            float stepped = 0;
             // Strike time is .11 for kind 3 and .14 otherwise, times 1.6 with the saw out. For
             // example, kind 0 with the saw gives .224 before Dur.
-            yield return Over(Dur(kind == 3 ? .11f : .14f) * (sawOut ? 1.6f : 1), (x, y) =>
-            {
-                DriveArm(side, a0, a1, x, y, hardH0: h0, hardH1: h1);
-                if (both) DriveArm(off, a0, a1, x, y, -1, hardH0: h0, hardH1: h1);
-                for (int ii = 0; ii < struck.Count; ii++)
-                {
-                    var s = struck[ii];
-                    if (s.t.kind == UnitRef.Kind.Kaiju && s.t.kaiju == null) continue;
-                    MorphHit(s);
-                }
-                // The .002 slack lets a frame that lands just short of the cut point still count.
-                // These checks are not gated by landed, so they run on every frame past the
-                // threshold.
-                if (!low && x >= cutAt(1 - side) - .002f)
-                {
-                    landed = true;
-                    Fx3D.Sparks(BladeTip(side), Vector3.down, 4, 6, GiPal.Spark, GiPal.SparkCrimson, .04f);
-                    ScreenFx.Impact(WorldRig.Chest(t), Element.Steel, .55f, true, null, .55f);
-                }
-                if (!low && x >= cutAt(side) - .002f && struck.Count > 0)
-                {
-                    landed = true;
-                    CutTo(t, struck, h0, alt ? .5f : 1.15f);
-                    ResolveGrasp(t);
-                }
-                // Low targets are cut at height 999. The cut fires once the swing has landed or
-                // passes the off hand's cut point, and only if something was struck.
-                if (low && struck.Count > 0 && (landed || x >= cutAt(1 - side) - .002f))
-                {
-                    landed = true;
-                    CutTo(t, struck, 999f, alt ? .6f : 1.2f);
-                    ResolveGrasp(t);
-                }
-                if (low && limb != null)
-                {
-                    var stump = limb.pivot.position;
-                    if (!JointHalt.End(CutContact.Entry(ref grind, .72f), Hydra.Flat(GiPal.TipWorld[side] - t.Center, stump.Flat())))
-                    {
-                        Vector3 bn = GiPal.TipWorld[side] - t.Center, bf = GiPal.BackW[side] - t.Center;
-                        // The cut offset is half the tip-plus-back offset minus refSep, in the
-                        // limb's local space. It is clamped to .45*S so the cut stays near the
-                        // stump.
-                        Vector3 half3 = (Quaternion.Inverse(limb.baseRot) * (bn + bf - limb.refSep)) * .5f;
-                        half3 = Vector3.ClampMagnitude(half3, .45f * S);
-                        JointHalt.Cut(limb, half3,
-                            Matrix4x4.TRS(stump + limb.baseRot * half3, limb.baseRot, new Vector3(limb.axisL, limb.axisW, limb.axisT) * .85f));
-                    }
-                }
-            });
-            yield return Over(Dur(last ? .36f : .12f), (x, y) =>
-            {
-                var hold = new Quaternion(0.43893405f, -7.3885078e-09f, -5.3385268e-08f, 0.89848435f);
-                float morph = 1 - Curve.EO2(x);
-                // Hold stays at 0 for the first 60% of recovery, then eases in over the last 40%.
-                // At x=.8 it is EI2(.5).
-                float holdK = x < .6f ? 0 : Curve.EI2((x - .6f) / .4f);
-                PartSpec[] specs;
-                Pose(hold, Vector3.Lerp(BentHilt(side), HiltMount(side), holdK), Vector3.Lerp(BentTip(side), TipMount(side), holdK), morph, out specs);
-                if (both) Holster(off);
-                if (sawLa != null)
-                    sawLa.localScale = new Vector3(sg > 0 ? .05f : 0, 0, 0);
-                brace = Mathf.Lerp(brace, 0, 5 * Dur(Time.deltaTime));
-                // Heads are only remounted when the right side (side 0) swings.
-                if (side == 0 && (sawRa != null || sawLa != null || bladeRa != null || bladeLa != null))
-                    MountHeads(specs, side, bladeRa, bladeLa, sawRa, sawLa);
-            });
+            yield return Over(Dur(kind == 3 ? .11f : .14f) * (sawOut ? 1.6f : 1), sw.Swing);
+            yield return Over(Dur(last ? .36f : .12f), sw.Recover);
             if (last && !both && !sawOut)
                 Fx3D.Sparks(BladeTip(side), Vector3.down, 3, 4, GiPal.Blood, GiPal.BloodDark, .04f);
             // Two-handed swings keep their trails here.
@@ -303,11 +154,9 @@ namespace FennoVio
             Vector3 against = Flat(Foot(t) - pos);
             // The monster turns 120 degrees off the line to the target, toward the random side.
             float yaw0 = yaw, yawSide = Mathf.Atan2(against.x, against.z) * Mathf.Rad2Deg + chir * 120;
-            yield return Over(.4f, (x, y) =>
-            {
-                tailGripK = Mathf.Lerp(0, GiTune.TailClose, Curve.EO2(x));
-                yaw = Mathf.LerpAngle(yaw0, yawSide, Curve.EO2(x));
-            });
+            // The tail coils round a limb, tugs, then swings the foe over or is dragged in.
+            var grip = new TailGripMove { self = this, t = t, yaw0 = yaw0, yawSide = yawSide, side = chir };
+            yield return Over(.4f, grip.Coil);
             if (t.unit == null || t.Dead) { tailGripK = 0; yield break; }
 
             var limb = LimbOf(t, chir);
@@ -316,24 +165,8 @@ namespace FennoVio
 
             bool bid = Bid(t);
             bool won = Wins(t);
-            float pull = 0;
-            yield return Over(1.3f, (x, y) =>
-            {
-                float k = Curve.EO2(x);
-                tailGripK = Mathf.Lerp(GiTune.TailClose, GiTune.TailOpen, k);
-                yaw = Mathf.LerpAngle(yawSide, yawSide + chir * 30, k);
-                GrippedPole(t, k);
-                // Pull accumulates one TailPullIn per frame while it is not negative. With a bid,
-                // the pull hands over to Recall once it passes 2.1 steps (the third frame), and
-                // setting it to -1 stops any further pulling.
-                if (pull >= 0) { KaijuOps.PullIn(t, GiTune.TailPullIn, pos, Gigan.Flat(Gigan.Foot(t) - pos)); pull += GiTune.TailPullIn; }
-                if (bid && (pull < 0 || pull > GiTune.TailPullIn * 2.1f))
-                {
-                    Unbid(t);
-                    Recall(t, GiTune.TailRecallSpeed, TailTip, GiTune.TailRecallCarry, chir);
-                    pull = -1;
-                }
-            });
+            grip.bid = bid; grip.pull = 0f;
+            yield return Over(1.3f, grip.Tug);
             if (bid) Unbid(t);
             if (t.unit == null || t.Dead) { tailGripK = 0; yield break; }
 
@@ -344,40 +177,9 @@ namespace FennoVio
                 Vector3 c0 = Gigan.Aim(t), pivot = pos;
                 float yawA = yaw, r0 = Hydra.Flat(c0, pivot), a0 = Mathf.Atan2(c0.x - pivot.x, c0.z - pivot.z) * Mathf.Rad2Deg,
                       swing = -chir * 160;
-                Vector3 landAt = pivot;
-                yield return Over(.7f, (x, y) =>
-                {
-                    if (held0)
-                    {
-                        Vector3 rd = t.Center;
-                        // A NaN center is ignored and the last good point is kept.
-                        if (!float.IsNaN(rd.x)) c0 = rd;
-                        Vector3 aim = Gigan.Aim(t);
-                        if (aim != c0)
-                        {
-                            Vector3 d = Flat(aim - pivot);
-                            // The direction is only used past .1 so a near-zero vector is never
-                            // divided by.
-                            if (d.magnitude > 0.1f)
-                                c0 = new Vector3(pivot.x + d.x / d.magnitude * r0, c0.y, pivot.z + d.z / d.magnitude * r0);
-                        }
-                        r0 = Mathf.Lerp(r0, GiTune.YankArm, YankRise(x));
-                    }
-                    float m = Curve.EO2(x), a = Mathf.Atan2(c0.x - pivot.x, c0.z - pivot.z) * Mathf.Rad2Deg;
-                    yaw = Mathf.LerpAngle(yawA, a + swing, m);
-                    float c = Mathf.Cos(a * Mathf.Deg2Rad), s = Mathf.Sin(a * Mathf.Deg2Rad);
-                    if (held0)
-                    {
-                        Place(t, new Vector3(pivot.x + s * r0, c0.y, pivot.z + c * r0));
-                    }
-                    else
-                    {
-                        // Bosses use a different floor distance than other units.
-                        float r = t.kind == UnitRef.Kind.Boss ? GiTune.TailYankReach : GiTune.TailYankRoll;
-                        Floor(t, Gigan.Flat(Gigan.Foot(t) - pos), r);
-                    }
-                    tailGripK = Mathf.Lerp(GiTune.TailOpen, 0, x);
-                });
+                var over = new TailSwingMove { grip = grip, yawA = yawA, swing = swing, a0 = a0, pivot = pivot, r0 = r0, c0 = c0, held0 = held0, landAt = pivot };
+                yield return Over(.7f, over.Swing);
+                Vector3 landAt = over.landAt;
                 Vector3 ground = OnGround(landAt);
                 Thud(ground, 3.6f);
                 Fx3D.DustBlast(ground, 8 * S * Titans.Smoke);
@@ -388,8 +190,8 @@ namespace FennoVio
                     Let(t, Gigan.Flat(landAt - pivot) * 6, true);
                 else
                     Floor(t, Gigan.Flat(Gigan.Foot(t) - pos), 8f);
-                // The held unit sinks 50*S straight down over .4s.
-                yield return Over(.4f, (x, y) => { Place(t, t.Center + Vector3.down * (50 * S) * Curve.EI2(x)); });
+                // The tail lets go.
+                yield return Over(.4f, grip.Release);
                 tailGripK = 0;
                 yield return Laugh(.9f, ground);
                 yield break;
@@ -397,15 +199,9 @@ namespace FennoVio
 
             Vector3 dragTo = Gigan.Foot(t) - Gigan.Flat(Gigan.Foot(t) - pos) * (KaijuOps.Girth(t) + 4 * S);
             Vector3 from = pos;
-            yield return Over(.5f, (x, y) =>
-            {
-                float k = Curve.EO2(x);
-                tailGripK = Mathf.Lerp(GiTune.TailOpen, GiTune.LetGoClosed, k);
-                // The lift starts at the foot, with a raise of up to 200*S that shrinks to zero by
-                // the end. Facing is kept only for the first half.
-                Place(t, Vector3.Lerp(Gigan.Foot(t), Gigan.Aim(t) + Vector3.up * (1 - k) * 200 * S, k),
-                    keepFacing: k < .5f);
-            });
+            // The stronger one drags him in by the tail.
+            grip.from = from; grip.dragTo = dragTo;
+            yield return Over(.5f, grip.Drag);
             tailGripK = 0;
             // If the target is gone after the release, the monster is not thrown.
             if (t.unit == null || t.Dead) yield break;

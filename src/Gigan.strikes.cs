@@ -28,7 +28,7 @@ namespace FennoVio
             sailWant = 0f;
             run = Over(0.6f, delegate(float w, float e)
             {
-                mood = Mathf.MoveTowards(mood, 0.4f, 2f * Time.deltaTime);
+                laughK = Mathf.MoveTowards(laughK, 0.4f, 2f * Time.deltaTime);
             });
             while (run.MoveNext()) yield return null;
             if (Random.value < 0.5f && t.unit != null)
@@ -43,8 +43,8 @@ namespace FennoVio
             // The first dash winds up longer than the chained ones.
             IEnumerator run = Over(first ? 0.6f : 0.35f, delegate(float w, float e)
             {
-                turn(Flat(Foot(t) - pos), 160f * S, Time.deltaTime);
-                headWant = Aim(t) + Vector3.down * (10f * S);
+                TurnTo(Foot(t), 160f, Time.deltaTime);
+                headLook = Aim(t) + Vector3.down * (10f * S);
                 sailWant = 55f * Mathf.Deg2Rad;
             });
             while (run.MoveNext()) yield return null;
@@ -84,87 +84,17 @@ namespace FennoVio
             float travel = Mathf.Max(0.18f, len / (110f * S));
             float fly = 3.2f * S;
             int ghosts = 0;
-            run = Over(travel, delegate(float k, float e)
-            {
-                Vector3 p = Vector3.Lerp(start, end, k);
-                p.y = GroundAt(p) + fly;
-                pos = p;
-                body.localRotation = Quaternion.Euler(Mathf.Sin(e * Mathf.PI * 2f) * 2.6f, 0f, 0f);
-                femurR = 8f * Mathf.Deg2Rad;
-                tibiaR = 5f * Mathf.Deg2Rad;
-                femurL = 170f * Mathf.Deg2Rad;
-                tibiaL = 4f * Mathf.Deg2Rad;
-                TrailFrom(0, k, arc(e, 0), 1.72f);
-                TrailFrom(1, k, arc(e, 1), -1.72f);
-                if (ghosts < 10)
-                {
-                    // Ten smoke ghosts at each 10% of the path. At most one is spawned per frame,
-                    // and each is placed at its own due point, so late ones still line up on the
-                    // path.
-                    float due = (ghosts + 1) / 10f;
-                    if (k >= due)
-                    {
-                        Fx3D.Smoke(Vector3.Lerp(start, end, due) + Vector3.up * fly, 4.4f * S * Titans.Smoke, 0.9f, 0.30f,
-                            Vector3.up * (2.2f * S), 0.6f, 0.38f);
-                        ghosts++;
-                    }
-                }
-                arma += 250f * Mathf.Deg2Rad * Time.deltaTime;
-                armb = 8f * Mathf.Deg2Rad;
-                armc = 12f * Mathf.Deg2Rad;
-                foreach (UnitRef o in KaijuOps.Enemies(0))
-                {
-                    if (struck.Contains(o) || !o.Giant) continue;
-                    Vector3 af = Aim(o) - C;
-                    if (af.magnitude > 4f * S + KaijuOps.Girth(o) * 0.6f) continue;
-                    // Only a hard hit marks the foe as struck. A soft contact stays open to the
-                    // checks on later frames of the same dash.
-                    bool hard = wins || Flat(C, Foot(o)) > Hydra.Flat(Foot(o), Blade(1));
-                    if (hard) struck.Add(o);
-                    KaijuOps.StrikeFoe(o, Dmg(320f), fwd * (4f * S));
-                    // A lost clash pushes this body on and chips it, and skips the main damage.
-                    if (!wins)
-                    {
-                        pos += dir * (1.5f * S);
-                        Chip(22f);
-                        continue;
-                    }
-                    o.unit.Hurt(Dmg(1120f), Aim(o) - C);
-                    Chip(15f);
-                    if (!hard)
-                    {
-                        Bump(o, 320f, (Flat(Foot(o) - C) + Vector3.up * 0.34f).normalized * (118f * S));
-                        Fx.Ring(OnGround(Aim(o)), Vector3.up, 0.3f * S, 5.5f * S, 0.3f, Pal.A(GiPal.Crimson, 0.9f), true, false);
-                        Fx.Ring(OnGround(Aim(o)), Vector3.up, 0f, 3.2f * S, 0.26f, Pal.A(Color.white, 0.95f), true, false);
-                        Fx.Star(Aim(o), 4.5f * S, Pal.A(Color.white, 0.95f), 0.34f);
-                        VfxKit.Cloud(Aim(o), 1.8f * S, CloudStyle.Run, new Color(1f, 0.68f, 1f, 0.45f));
-                        Fellers.Blown(o, OnGround(C), f.THump);
-                        TackleVfx(o);
-                        Sfx.Play(Sfx.Impact, Aim(o), 0.7f, 1.4f);
-                    }
-                }
-            });
+            // Glide across in the flight pose, then touch down and skid: the leap's shared state.
+            var leap = new zx { gld = this, start = start, end = end, dir = dir, fly = fly, ghosts = ghosts, moved = 0f };
+            run = Over(travel, leap.Flight);
             while (run.MoveNext()) yield return null;
             // dashing ends with the travel, but striking stays on through the coast and the line
             // cuts.
             dashing = false;
             StopTrails();
             Fx.Line(start + Vector3.up * (6f * S), end + Vector3.up * (6f * S), 0.2f * S, Pal.A(Color.white, 0.9f), 0.35f, true);
-            float moved = 0f;
-            run = Over(0.4f, delegate(float w, float e)
-            {
-                Vector3 prev = pos;
-                pos += fwd * (200f * S * Time.deltaTime);
-                // q is the distance past the dash end as a fraction of 110 * S, clamped to 1. At
-                // 200 * S per second for 0.4 s the overrun is about 80 * S, so q rises to about
-                // 0.73 and the body lifts as it coasts.
-                float q = Mathf.Clamp01((pos - end).magnitude / (110f * S));
-                bool dug = KaijuTerrain.Dug(pos);
-                // Dug ground uses the stored groundY rather than sampling the terrain.
-                pos.y = (dug ? groundY : GroundAt(pos)) + (16f * S + KaijuTerrain.Lift(pos, S)) * q;
-                moved += Flat(pos - prev).magnitude;
-                turn(Flat(Foot(t) - pos), 60f * S, Time.deltaTime);
-            });
+            leap.moved = 0f;
+            run = Over(0.4f, leap.Landing);
             while (run.MoveNext()) yield return null;
             lift = 0f;
             pitch = 0f;
@@ -192,15 +122,20 @@ namespace FennoVio
             float speed = 11f * S;
             IEnumerator run = Over(0.55f, delegate(float w, float e)
             {
-                feel += Vector3.down * (Mathf.Max(0f, 30f - feel.y) * Time.deltaTime);
+                // He topples back while still carried along his facing, slowing at 32 * S per
+                // second but never below 2 * S. From 11 * S it reaches the floor after about
+                // 0.28 s.
                 pos += V2(fwd.x, fwd.z) * (speed * Time.deltaTime);
-                // Slows at 32 * S per second but never below 2 * S. From 11 * S it reaches the
-                // floor after about 0.28 s.
                 speed = Mathf.Max(2f * S, speed - 32f * S * Time.deltaTime);
-                // Caps how far feel can rise. The cap is 11 * S until w nears 0.57 (36 degrees
-                // over 1.1) and falls to zero at about w = 0.95.
-                float land = 11f * S * Mathf.Max(0f, 1f - (w - (36f * Mathf.Deg2Rad) / 1.1f) / 0.38f);
-                feel.y = Mathf.Min(feel.y, land);
+                float k = Fx.SS(0f, 1f, w);
+                pitch = -70f * k;
+                lean = -20f * k;
+                crouch = 0.4f * k;
+                for (int i = 0; i < 2; i++)
+                {
+                    armAim[i] = Shoulder(i) + (right * (i == 0 ? -3f : 3f) + Vector3.up * 2f) * S;
+                    armW[i] = 0.6f * k;
+                }
             });
             while (run.MoveNext()) yield return null;
             Thud(C - fwd * (3f * S), 3.4f);
@@ -213,10 +148,10 @@ namespace FennoVio
                 Vector3 p = pos;
                 p.y = (groundY = GroundAt(pos));
                 pos = p;
-                // Keeps 2% of bank per second whatever the frame rate.
-                bank *= Mathf.Pow(0.02f, Time.deltaTime);
+                // Keeps 2% of roll per second whatever the frame rate.
+                roll *= Mathf.Pow(0.02f, Time.deltaTime);
                 float prev = slide;
-                slide = 36f * Mathf.Deg2Rad * KaijuGlide.SmoothStep(e / 0.6f);
+                slide = 36f * Mathf.Deg2Rad * Mathf.SmoothStep(0f, 1f, w);
                 // Moves by the change in slide, so the total slide is 36 * S times the final
                 // angle: about 22.6 * S if it reaches 36 degrees.
                 pos += V2(fwd.x, fwd.z) * (36f * S * (slide - prev));
@@ -229,15 +164,13 @@ namespace FennoVio
                 Vector3 p = pos;
                 p.y = (groundY = GroundAt(pos));
                 pos = p;
-                float q = KaijuGlide.Bounce(e / 0.8f);
-                body.localRotation = Quaternion.Euler(Mathf.Lerp(36f, 1.4f, q), 0f, 0f);
-                bank *= Mathf.Pow(0.02f, Time.deltaTime);
-                femurR = Mathf.Max(0f, femurR - 9f * Mathf.Deg2Rad * Time.deltaTime);
-                femurL = Mathf.Max(0f, femurL - 9f * Mathf.Deg2Rad * Time.deltaTime);
-                tibiaR = 20f * Mathf.Deg2Rad * (1f - q * 0.5f);
-                tibiaL = 20f * Mathf.Deg2Rad * (1f - q * 0.5f);
-                arma *= Mathf.Pow(0.05f, Time.deltaTime);
-                federate(Time.deltaTime);
+                // He rocks up off his back, overshooting a little before he stands.
+                float q = Ease.OutB(w);
+                pitch = Mathf.LerpUnclamped(-70f, 0f, q);
+                lean = -20f * (1f - w);
+                crouch = 0.4f * (1f - w);
+                roll *= Mathf.Pow(0.02f, Time.deltaTime);
+                for (int i = 0; i < 2; i++) armW[i] = 0.6f * (1f - w);
             });
             while (run.MoveNext()) yield return null;
             Fx3D.DustPuff(OnGround(pos) + Vector3.up * 0.4f, 3f * S * Titans.Smoke);
@@ -254,124 +187,28 @@ namespace FennoVio
             Vector3 at = Aim(t);
             if (t.Giant) Titans.Warn(t, u, VisorPos);
             int key = GetInstanceID() * ShinR + 3;
-            IEnumerator run = Over(1.1f, delegate(float w, float e)
-            {
-                Vector3 a = Aim(t);
-                // Pulls the head back along the target-to-visor line, from 48 * S down to 24 * S.
-                headWant = a + (VisorPos - a).normalized * (Mathf.Lerp(48f, 24f, w) * S);
-                mood = Mathf.MoveTowards(mood, isEasy ? 0.3f : 1f, (isEasy ? 0.7f : 2.4f) * Time.deltaTime);
-                visorK = w * w;
-                if (Titans.Column(t))
-                {
-                    Vector3 axis = Flat(C - a);
-                    Vector3 fwdAt = Vector3.Lerp(axis, Mathf.Sign(Vector3.SignedAngle(axis, fwd, Vector3.up)) * Vector3.Cross(axis, Vector3.up), f.ColumnCut);
-                    Vector3 visorAt = Quaternion.AngleAxis(12f, Vector3.up) * (fwdAt.normalized * (2.35f * S)) + right * (0.034f * S) + Vector3.up * (0.618f * S);
-                    headWant = (visorAt - (headTr != null ? headTr.TransformPoint(head) : C)) * KaijuOps.Scl + headWant;
-                }
-            });
+            // The visor charges on the target, then the beam splits into eight spokes where it
+            // lands: the beam's shared state.
+            var beam = new aau { gqt = this, t = t, at = at, key = key, ends = new Vector3[8], boomAt = new float[8] };
+            IEnumerator run = Over(1.1f, beam.Charge);
             while (run.MoveNext()) yield return null;
             // A target lost during the charge cancels the beam before it fires.
             if (t.unit == null || t.Dead) yield break;
-            UnitRef evader = t.Giant ? Titans.Evader(t) : null;
+            IBeamEvader evader = t.Giant ? Titans.Evader(t) : null;
             // TurnBeam is only asked when there is no evader and the target has a levi. If it
             // returns false, the beam goes ahead as normal.
-            AioLeviAttack turner = evader == null && t.levi != null && t.levi.TurnBeam(u, VisorPos) ? t.levi : null;
+            Leviathan turner = evader == null && t.levi != null && t.levi.TurnBeam(u, VisorPos) ? t.levi : null;
             Fx.Star(VisorPos, 6f * S, GiPal.CrimsonHot, 0.14f);
             Fx3D.Flash(VisorPos, GiPal.Crimson, 30f * S, 6f, 0.15f);
             ScreenFx.Hitstop(0.06f, 0.05f);
-            bool split = false;
-            // struckAt is where the target was aimed at before the 1.1 s charge. Branches,
-            // lightning and the splash below are measured from that spot, not from where the
-            // target is now.
+            beam.evader = evader;
+            beam.turner = turner;
+            // struckAt is where the beam first lands; the spokes are measured from that spot,
+            // not from where the target is now.
             Vector3 struckAt = at;
-            Vector3[] ends = new Vector3[8];
-            float[] boomAt = new float[8];
-            run = Over(0.7f, delegate(float w, float e)
-            {
-                UnitRef c = Titans.Find(t);
-                if (turner != null)
-                {
-                    headWant = Aim(t);
-                    visorK = 1f - w * 0.4f;
-                    if (!split && turner.TurnedBack)
-                    {
-                        split = true;
-                        VfxKit.Explosion(C, 1.6f * S, BlastKind.Crimson, Vector3.zero);
-                        Fx3D.Flash(VisorPos, GiPal.CrimsonHot, 26f * S, 3.2f, 0.18f);
-                        Sfx.Cue(KaijuCue.GiganCharge, C, 0.7f, 1.2f, 0.1f);
-                        ScreenFx.Hitstop(0.06f, 0.06f);
-                        LoseShare(0.06f);
-                    }
-                    // A turned beam deals no branch damage at all. The split effect fires only
-                    // once, the first frame TurnedBack is seen.
-                    return;
-                }
-                if (c == null) return;
-                Vector3 a = Aim(t);
-                headWant = a;
-                visorK = 1f - w * 0.4f;
-                if (evader != null)
-                {
-                    // The evader takes the lightning only once per beam.
-                    if (!struck.Contains(evader))
-                    {
-                        ScreenFx.Hitstop(0.05f, 0.12f);
-                        Hydra.Lightning(new[] { struckAt, V3(c) + Vector3.up * (26f * S), VisorPos }, 7.2f * S, IF, C);
-                        KaijuOps.Flick(evader);
-                        Sfx.Provoked(evader.levi);
-                        ShareMax(evader, 0.07f);
-                        ReelThem(evader, Flat(Foot(evader) - pos));
-                        StartCoroutine(Smoking(evader, 5f));
-                        struck.Add(evader);
-                    }
-                }
-                else
-                {
-                    // The struck set is emptied every frame here, so it only keeps two branches
-                    // from hitting the same foe in one frame. The same foe can be hit again on a
-                    // later frame.
-                    struck.Clear();
-                    for (int j = 0; j < 8; j++)
-                    {
-                        // Branch j starts at w = 0.04 + 0.045 * j, so branch 7 waits until 0.355.
-                        // Later branches always start later, so the first one not yet due ends the
-                        // loop.
-                        float delay = 0.04f + j * 0.045f;
-                        if (w < delay) break;
-                        float boomK = Ask(Mathf.Min(1f, (w - delay) * 5f), 0.1f);
-                        // Branch slot is 0, 2, 3 or 6, plus one half, times 45 degrees: branches 0
-                        // and 5 fire at 22.5, branches 1 to 3 at 112.5, branch 4 at 157.5, and
-                        // branches 6 and 7 at 292.5, so several branches share a direction.
-                        float angle = (((j == 0 || j == 5) ? 0f : j < 4 ? 2f : j < 6 ? 3f : 6f) + 0.5f) * 2f * Mathf.PI / 8f;
-                        Vector3 far = V3(c) + Vector3.up * (1.2f * S) + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * ((8f + boomK * (60f * S)) + (GroundAt(C + (ends[j] - C) * boomK) - groundY));
-                        // boomAt works as a once-per-branch flag. ends[j] keeps the endpoint from
-                        // the branch's first frame, and the lines, blasts and smoke are drawn only
-                        // then.
-                        if (boomAt[j] == 0f)
-                        {
-                            boomAt[j] = 1f;
-                            ends[j] = far;
-                            Fx.Line(struckAt, far, 0.24f * S, GiPal.Crimson, 0.22f);
-                            Fx.Line(struckAt, far, 0.11f * S, GiPal.CrimsonHot, 0.22f, false);
-                            if (j % 2 == 0) VfxKit.Explosion(OnGround(Vector3.Lerp(struckAt, far, (j + 2f) / 8f)), 2f * S, BlastKind.Crimson, (far - struckAt).normalized);
-                            else Fx3D.DustBlast(OnGround(Vector3.Lerp(struckAt, far, (j + 2f) / 8f)), 2.4f * S * Titans.Smoke);
-                            Fx3D.SmokeTrail(struckAt, far + Vector3.up * (1f * S), 4f * S * Titans.Smoke, 10, 0.5f, Vector3.up * (3f * S), 1.2f, 0.7f);
-                        }
-                        foreach (UnitRef o in KaijuOps.Enemies(0))
-                        {
-                            if (struck.Contains(o) || !o.Giant || Hydra.Flat(Aim(o), struckAt, far) >= 4f * S + KaijuOps.Girth(o) * 0.4f) continue;
-                            struck.Add(o);
-                            KaijuOps.StrikeFoe(o, Dmg(300f), (Aim(o) - pos).normalized * (62f * S));
-                            Fx.Ring(OnGround(Aim(o)), Vector3.up, 0.25f * S, 5f * S, 0.3f, Pal.A(GiPal.Crimson, 0.9f), true, false);
-                            Fx.Ring(OnGround(Aim(o)), Vector3.up, 0f, 3f * S, 0.26f, Pal.A(Color.white, 0.95f), true, false);
-                            Fx3D.DustBlast(OnGround(Aim(o)), 3f * S * Titans.Smoke);
-                            Fellers.Blown(o, OnGround(C), f.THump);
-                        }
-                    }
-                    Titans.OnHit(t, G, u);
-                }
-            });
+            run = Over(0.7f, beam.Fire);
             while (run.MoveNext()) yield return null;
+            if (beam.split) struckAt = beam.struckAt;
             visorK = 0.3f;
             if (turner != null)
             {
@@ -416,25 +253,16 @@ namespace FennoVio
             Vector3 start = new Vector3(r.x, GroundAt(r) + 48f * S + Mathf.Max(0f, tp.y - GroundAt(tp)), r.z) + fwdV * (6f * S);
             Launch(r, Vector3.up);
             calls.Play(KaijuCue.GiganRoar, C, 0.1f);
-            IEnumerator run = Fly(r, r + Vector3.up * (10f * S), start - Vector3.up * (12f * S), start, 0.5f, t);
+            IEnumerator run = Fly(r, r + Vector3.up * (10f * S), start - Vector3.up * (12f * S), start, 0.5f, t, false, null);
             while (run.MoveNext()) yield return null;
             ScreenFx.EndFrenzy();
             ScreenFx.Hitstop(0.8f, 0.32f);
             ScreenFx.Wash(new Color(0.02f, 0f, 0.01f), 0.62f, 0.15f, 1.3f, 0.6f);
             ScreenFx.Frenzy(start, 1.1f);
             Vector3 hang = Root;
-            run = Over(0.95f, delegate(float w, float e)
-            {
-                Vector3 o = Vector3.Slerp(r - hang, V2(start.x, start.z) - V2(hang.x, hang.z), w);
-                // Height eases in with w cubed, so the rise is slow at first and fast at the end.
-                pos = new Vector3(hang.x + o.x, Mathf.Lerp(hang.y, start.y, Pow(w, 3f)), hang.z + o.z);
-                body.localRotation = Quaternion.Euler(Mathf.Lerp(-14f, 2.6f, w), 0f, 0f);
-                femurR = 32f * Mathf.Deg2Rad;
-                tibiaR = 26f * Mathf.Deg2Rad;
-                femurL = 190f * Mathf.Deg2Rad;
-                tibiaL = 20f * Mathf.Deg2Rad;
-                turn(Flat(t.unit != null ? Where(t) - start : r - hang), 600f * S * Titans.TurnRate, Time.deltaTime);
-            });
+            // Gathered high over the target, then the crescent dive through it: the dive's state.
+            var cd = new CrescentDive { owner = this, hang = hang, t = t, tp = tp };
+            run = Over(0.95f, cd.Gather);
             while (run.MoveNext()) yield return null;
             // A target lost in the hang is replaced from prey. If none is found, the dive is
             // skipped.
@@ -457,24 +285,13 @@ namespace FennoVio
             calls.Play(KaijuCue.GiganRoar, C, 0.1f);
             TrailOn(0);
             TrailOn(1);
-            bool swung = false;
             Vector3 cutFrom = cutBase - dive * (gt + 16f * S);
-            Vector3 cutTo = default(Vector3);
-            run = Fly(r, r + (tp - r) * 0.35f + Vector3.up * (4f * S), cutBase - dive * (gt * 1.5f), end, 0.4f, t, true, delegate(float k, float e)
-            {
-                // cutTo trails behind the path by 5 * size plus up to 22 * S, so the hit segment
-                // reaches well behind the body.
-                cutTo = Vector3.Lerp(V2(cutFrom.x, cutFrom.z), V2(end.x, end.z), k) - dive * (gt * 5f + 22f * S * k);
-                Crouch(0.5f);
-                foreach (UnitRef o in KaijuOps.Enemies(0))
-                {
-                    if (o.unit == null || !Flat(Aim(o) - C, dive) || !Hydra.Hit(Aim(o), cutFrom, cutTo, 5f * S + KaijuOps.Girth(o) * 0.4f)) continue;
-                    KaijuOps.StrikeFoe(o, Dmg(420f), SlamTo(o.Head - C, gt) * (55f * S));
-                }
-            });
+            cd.t = t; cd.tp = tp; cd.gt = gt; cd.dive = dive; cd.cutFrom = cutFrom; cd.swung = false;
+            run = Fly(r, r + (tp - r) * 0.35f + Vector3.up * (4f * S), cutBase - dive * (gt * 1.5f), end, 0.4f, t, true, cd.Release);
+            cutFrom = cd.cutFrom;
             while (run.MoveNext())
             {
-                if (swung)
+                if (cd.swung)
                 {
                     for (int i = 0; i < 2; i++)
                     {
@@ -493,17 +310,22 @@ namespace FennoVio
             Vector3 lineB = OnGround(end - dive * (6f * S));
             CutLine(lineA, lineB, 0.04f);
             Vector3 land = Root;
-            float moved = 0f;
+            cd.land = land; cd.lineA = lineA; cd.lineB = lineB; cd.moved = 0f;
             run = Over(0.45f, delegate(float w, float e)
             {
                 Vector3 prev = pos;
                 Vector3 o = Vector3.Lerp(land - hang, (end + Vector3.up * (14f * S)) - V2(hang.x, hang.z), Mathf.Min(1f, e * 4f));
                 // Height starts at 0.4 * land.y + 8 * S and settles to land.y at w = 1.
                 pos = new Vector3(hang.x + o.x, land.y * (0.4f + w * 0.6f) + 8f * S * (1f - w) * (1f - w), hang.z + o.z);
-                body.localRotation = Quaternion.Euler(2.6f * (1f - w), 0f, 0f);
-                femurR = femurL = hipSpread = 36f * Mathf.Deg2Rad * (1f - w);
-                tibiaR = tibiaL = 30f * Mathf.Deg2Rad * Ask(1f - w, 0.2f);
-                moved += Flat(pos - prev).magnitude;
+                // He comes out of the dive upright, the legs swinging under him to land.
+                pitch = 35f * (1f - w);
+                crouch = 0.9f * (1f - w);
+                for (int i = 0; i < 2; i++)
+                {
+                    footW[i] = 1f - w;
+                    footAim[i] = Hip(i) + (Vector3.down * 3f + fwd * 1.5f) * S;
+                }
+                cd.moved += Flat(pos - prev).magnitude;
             });
             while (run.MoveNext()) yield return null;
             VfxKit.Furrow(OnGround(pos - dive * (4f * S)), Vector3.up, dive, 9f * S, 1.6f * S);
@@ -511,10 +333,13 @@ namespace FennoVio
             ultAir = false;
             ResetFeet();
             ScreenFx.Wash(new Color(0f, 0f, 0f), 0.35f, 0.05f, 0.4f, 0.3f);
-            run = Over(0.5f, delegate(float w, float e) { calls.Crouch(0.5f); });
+            run = Over(0.5f, delegate(float w, float e) { crouch = 0.5f * (1f - w); });
             while (run.MoveNext()) yield return null;
             run = Eruption(lineA, lineB, prey, t);
             while (run.MoveNext()) yield return null;
         }
-    }
+    
+        /// <summary>The flat vector (x, 0, z).</summary>
+        private static Vector3 V2(float x, float z) => new Vector3(x, 0f, z);
+}
 }

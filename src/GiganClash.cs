@@ -32,44 +32,11 @@ namespace FennoVio
             float yaw0 = yaw;
             // Cleared before the sweep so that targets hit by an earlier sweep can be hit again.
             struck.Clear();
-            yield return Over(.25f, (f, e) =>
-            {
-                // Both wrists out, behind — the hip rack is where the vest's spine is.
-                for (int i = 0; i < 2; i++)
-                {
-                    float s = i == 0 ? -1f : 1f;
-                    // s mirrors the two arms, so one reaches -170° and the other +170°.
-                    armAim[i] = Arc(-170f * s, 1.6f, 3.4f, (3f * dirS + s) * Ease.InOut(f));
-                    armW[i] = 1;
-                    bladeRoll[i] = (i == 0 ? -1f : 1f) * Ease.OutB(f) * 38f; // and the faces turned in against him
-                }
-                crouch = 1.8f * Ease.OutB(f); lean = 4f; // he folds around it to keep it covered
-            });
-            yield return Over(.55f, (f, e) =>               // the sweep: everything at once past you
-            {
-                armTurn = Ease.OutB(f) * 230f * dirS;
-                yaw = yaw0 + Ease.OutB(f) * 270f * dirS;
-                crouch = 1.8f; lean = 10f;
-                for (int i = 0; i < 2; i++) armW[i] = 1;
-                lift = Ease.OutB(Mathf.Min(1, f * 3.2f)) * 2.5f * S; roll = Ease.OutB(f) * 7f;
-                // Baton out in front of it as it comes round.
-                bladeRoll[0] = Mathf.SmoothStep(38, 125, f); bladeRoll[1] = Mathf.SmoothStep(-38, 125, f);
-            });
-            yield return Over(.3f, (f, e) =>                // it carries him back round; the arms wind off
-            {
-                // 630 is 270 plus a full turn, so this phase starts on the heading the sweep ended
-                // on; the -360 term then winds that extra turn back off.
-                yaw = yaw0 + 630f * dirS - 360f * dirS * Ease.OutB(f);
-                armTurn = (1 - Ease.OutB(f)) * 230f * dirS;
-                crouch = Mathf.Lerp(1.8f, 0, f); lean = Mathf.Lerp(10f, 0, f); roll = Mathf.Lerp(roll, 0, f);
-                lift = Mathf.Lerp(2.5f * S, 0, f);
-                // From 1 the weight reaches 0 after 0.25s, inside this 0.3s phase; Max keeps it
-                // from going negative.
-                for (int i = 0; i < 2; i++) armW[i] = Mathf.Max(0, armW[i] - Time.deltaTime * 4);
-                bladeRoll[0] = Mathf.Lerp(125, -55, f); bladeRoll[1] = Mathf.Lerp(125, 55, f);
-                // Called on every frame past the halfway mark, not just once.
-                if (f > .5f) StopTrails();
-            });
+            // Coil, one full turn with the tail through everything small, and unwind.
+            var ts = new TailSweepState { owner = this, dirS = dirS, yaw0 = yaw0 };
+            yield return Over(.25f, ts.Coil);
+            yield return Over(.55f, ts.Sweep);
+            yield return Over(.3f, ts.Recover);
         }
 
         IEnumerator TeleportStrike(UnitRef t)
@@ -82,7 +49,8 @@ namespace FennoVio
             Vector3 pick = Aim(t);   // the wire he drags you down on — read before he moves
 
             // Port on the hook-head, held wide so the vision's forming on it.
-            yield return Over(.35f, (f, e) => { visorK = 1 - Ease.OutB(f); port = f; });
+            var pa = new PounceAim { owner = this, t = t };
+            yield return Over(.35f, (f, e) => { pa.WindUp(f, e); visorK = 1 - Ease.OutB(f); });
             // He is still shown here, so bailing out needs no restore.
             if (t.unit == null || t.Dead) yield break;
 
@@ -94,20 +62,20 @@ namespace FennoVio
             // hidden.
             if (t.unit == null || t.Dead) { Show(true); yield break; }
             // With no spot behind the target, he reappears where he vanished.
-            if (!BehindOf(t, out Vector3 behind)) { Show(true); Fold(C); yield break; }
+            if (!BehindOf(t, out Vector3 behind)) { Show(true); Fold(C, false); yield break; }
             // Only x and z move; groundY is re-read at the new spot.
             pos = new Vector3(behind.x, pos.y, behind.z); groundY = GroundAt(behind);
             // Terrain, nav and foot state all belong to the old position and are dropped.
             terrain.Reset(); nav.Reset(); ResetFeet();
             // Yaw is taken about Y with +z as forward, so he ends up facing the target's foot.
             Vector3 away = Flat(Foot(t) - pos); yaw = Mathf.Atan2(away.x, away.z) * Mathf.Rad2Deg;
-            Show(true); Fold(C);
+            Show(true); Fold(C, false);
 
             // The whip snaps out of the belt's blade slot as he lands and is already up.
             crouch = .8f; lean = 14f;
             for (int i = 0; i < 2; i++) { armAim[i] = Arc((i == 0 ? 1f : -1f) * 25f, 1.2f, 3.2f); armW[i] = 1; armSnap[i] = 1; bladeRoll[i] = (i == 0 ? -1f : 1f) * 55f; }
             visorK = 1; Fx.Star(VisorPos, 4f * S, GiPal.CrimsonHot, .3f); Fx3D.Flash(VisorPos, GiPal.Crimson, 16f * S, 5, .4f);
-            yield return Over(.22f, (f, e) => { visorK = 1; });
+            yield return Over(.22f, pa.Lunge);
             if (t.unit == null || t.Dead) yield break;
 
             // A horizontal vector perpendicular to away; the two cuts below lean to either side of
@@ -137,49 +105,28 @@ namespace FennoVio
         {
             float sg = leg == 0 ? -1f : 1f;
             struck.Clear();
-            Vector3 kd = KickLine(t, leg, 1.1f, out Vector3 up);
+            Vector3 kd = KickLine(t, leg, 1.1f, out float up);
             float yaw0 = Mathf.Atan2(kd.x, kd.z) * Mathf.Rad2Deg;
             bool hit = false;
-            yield return Over(Dur(.26f), (f, e) =>          // plant, and load the arm he winds with
-            {
-                // Plant, and wind the spin: chest, arms and torso all turn while the
-                // legs hold still.
-                crouch = 0.3f * Ease.Out(f);
-                float s0 = spinRate, s = Mathf.Lerp(s0, 0.95f * spinRate, f);
-                // Keeps kicks between 0.4 and 1.
-                kicks = 0.4f + 0.6f * Mathf.Abs(Mathf.Sin(s));
-                if (leg == 1) legTwist[0] = 25f * Ease.InOut(f);      // winds the loaded foot out
-                if (leg == 2) legTwist[1] = -25f * Ease.InOut(f);
-                yaw = yaw0 + 160f * sg * Ease.In(f);  // the body kept turning on the way across; the legs did not
-                draw = Mathf.Max(0f, draw - Time.deltaTime * 12f);    // the hook the chest came raised
-            });
+            // Crouch and wind, one full airborne turn with the leg out, and land.
+            var sp = new SpinKickState { owner = this, t = t, leg = leg, sg = sg, kd = kd, yaw0 = yaw0, up = up, hit = hit, last = last, hi = 3.6f * S };
+            yield return Over(Dur(.26f), sp.Crouch);          // plant, and load the arm he winds with
             Vector3 plant = OnGround(pos);
             Fx3D.DustPuff(plant + Vector3.up * .2f, 2.4f * S * Titans.Smoke);
             Fx.Ring(plant + Vector3.up * .3f, Fx.Rot(Vector3.up, kd), .5f * S, 6f * S, .3f, Pal.A(BePal.Dust, .6f));
             sagVel += 2.5f * S;
             striking = true;
-            // The blade laid flat out behind — the trail blaze is along that disc
-            // and the whole disc is his reach; held still it blanks a whole side.
-            float hi = 3.6f * S;
-            float rollV = Dur(.55f); float spun = 0;
-            yield return Over(rollV, (f, e) =>          // one full turn at full height, blade always flat
-            {
-                float s = Mathf.Lerp(.95f * spinRate, 2f * Mathf.PI + .35f, f) * spinRate;
-                dir = kd; pos = OnGround(pos) - Vector3.up * hi; groundY = pos.y;
-                yaw = yaw0 + 160f * sg + Ease.Out(f) * 360f * sg; // same height, still going
-                lift = hi; roll = 0; draw = Mathf.Max(0f, draw - Time.deltaTime * 12f);
-                // Keeps kicks between 0.3 and 1.
-                kicks = 0.3f + 0.7f * Mathf.Abs(Mathf.Sin(s));
-                spun = f;   // the torso and the head turn a beat after the blades
-            });
+            float rollV = Dur(.55f);
+            yield return Over(rollV, sp.Spin);          // one full turn at full height
             lift = 0; yaw = yaw0; roll = 0;
             for (int i = 0; i < 2; i++) footW[i] = 0;      // the legs go loose again
             // The foot weights are zeroed first, so the feet replant from the landing position.
             ResetFeet();                                    // replant off the new basis
             Thud(pos, 1.1f);
             sagVel -= 1.6f * S;
-            // Struck is cleared on every frame, so nothing is held over into the next kick.
-            yield return Over(Dur(last ? .35f : .15f), (f, e) => { struck.Clear(); });
+            yield return Over(Dur(last ? .35f : .15f), sp.Land);
+            // Struck is cleared, so nothing is held over into the next kick.
+            struck.Clear();
         }
 
         IEnumerator Vault(UnitRef t)
@@ -200,17 +147,19 @@ namespace FennoVio
             exit.y = Mathf.Max(GroundAt(exit) + 3f * S, bp.y - 2f * S); // never short: no wading through the middle of him
             Launch(o, Vector3.up);                          // his feet off the stone — launched up, read it then
             yield return Fly(o, o + Vector3.up * (peak * .5f) + fwd * (4f * S),
-                nar - fwd * (10f * S) + Vector3.down * (2f * S), nar, .42f, t, false);
+                nar - fwd * (10f * S) + Vector3.down * (2f * S), nar, .42f, t, false, null);
             Vector3 hang = Root;    // the crest — stopped dead, the sky behind him
-            // The body is empty: this only holds for 0.16s.
-            yield return Over(.16f, (f, e) => { });         // held a breath so the silhouette's readable
+            // Hung at the crest a breath, pitched over with the blades up; then the drop.
+            var aerial = new AerialSlash { owner = this, hang = hang, t = t, gt = gt };
+            yield return Over(.16f, aerial.Hover);         // held a breath so the silhouette's readable
             ScreenFx.Hitstop(.06f, .15f);
             Sfx.Play(Sfx.Dash, C, .9f, 1.3f);
             bool cut = false;
             // Hits from a previous vault would otherwise block this one.
             ultStruck.Clear();                    // a fresh vault — it can hit again
+            aerial.cut = cut;
             yield return Fly(hang, hang + Vector3.down * (peak * .4f) + fwd * (6f * S), // the drop: one unbroken line
-                bp - fwd * (gt * .4f) + Vector3.up * (gt * 1.2f), exit, .34f, t, true, (f, e) => cut = true); // just in front of the head: the blade's driven into the stone
+                bp - fwd * (gt * .4f) + Vector3.up * (gt * 1.2f), exit, .34f, t, true, aerial.Strike); // just in front of the head: the blade's driven into the stone
             StopTrails();
             Thud(Root, 1.2f);                               // the arrival
             yield return Brake(.2f, t);
@@ -230,7 +179,7 @@ namespace FennoVio
             // Hovers 12 to 18S above the ground at that point.
             nar.y = GroundAt(nar) + Random.Range(12f, 18f) * S;
             yield return Fly(o, o + Vector3.up * (8f * S) + sideV * (6f * S), nar - sideV * (12f * S) + Vector3.up * (2f * S), nar,
-                Mathf.Clamp((nar - o).magnitude / (110f * S), .3f, .7f), t, false);
+                Mathf.Clamp((nar - o).magnitude / (110f * S), .3f, .7f), t, false, null);
             Vector3 hang = Root;    // hovers off to the side
             Vector3 tgt = hang - sideV * (16f * S) + Vector3.up * (3f * S);
             // Instance IDs can be negative, and the product wraps on overflow in the default
@@ -238,10 +187,9 @@ namespace FennoVio
             int key = GetInstanceID() * ShinR + 9;           // this volley's id — only its own loose can nudge it
             // Passed by ref; each bolt's length is 12+6·shot S, so later rounds reach further.
             int shot = 0;                                   // rounds counted from the first — later ones can be nudged
-            yield return Fly(hang, hang - sideV * (5f * S), tgt + sideV * (5f * S), tgt, .62f, t, false,
-                (f, e) => Hydra.ApplyLoosing(ref shot, ref side, key,
-                    () => Poses.Bolt.Line(Spell.MiddleFingerTip(ChainMath.Mirror(this, 0)),
-                        Root - Vector3.up * (4f * S), (12f + 6f * shot) * S, Pal.A(GiPal.CrimsonHot, .9f), .25f)));
+            // The pass across him: four visor shots, each with its own key.
+            var volley = new StrafeVolley { owner = this, t = t, side = side, shot = shot, key = key };
+            yield return Fly(hang, hang - sideV * (5f * S), tgt + sideV * (5f * S), tgt, .62f, t, false, volley.Strafe);
             yield return Brake(.12f, t);        // held at the pose — read it
         }
 
@@ -260,17 +208,12 @@ namespace FennoVio
             ScreenFx.Hitstop(.1f, .05f);
             Ghost(.5f, Pal.A(GiPal.Crimson, .5f));
             headBusy = true;                                // the head keeps its place — the look, not the nod
-            float moved = 0; int ghosts = 0;
-            yield return Over(.32f, (f, e) =>               // the bolt: gone in under her — you tracked him, at full burn
-            {
-                pos += sideV * (1.7f * S * e); moved += 1.7f * S * e; groundY = GroundAt(pos);
-                claw = draw = Mathf.Lerp(claw, 0.8f, Time.deltaTime * 20f);   // arms up — and at her throat; the burn near the eyes
-                // Spawns one after-image per 1.2S travelled, each fainter as f rises.
-                if (moved > 1.2f * S * (ghosts + 1)) { ghosts++; Ghost(.35f, Pal.A(GiPal.Crimson, .5f * (1 - f))); }
-            });
+            // Ducks, leans or sidesteps out from under, then settles facing the threat.
+            var dodge = new DodgeState { owner = this, kind = kind, side = side, sideV = sideV, from = from, foe = t, moved = 0f, ghosts = 0 };
+            yield return Over(.32f, dodge.Dodge);               // the bolt: gone in under her — you tracked him, at full burn
             Fx.Line(from - Flat(from - C) * 5f * S, from + Flat(C - from) * 2f * S, .5f * S, Pal.A(Color.white, .4f), .25f);
             Fx3D.DustPuff(OnGround(pos) + Vector3.up * .3f, 2f * S * Titans.Smoke);
-            yield return Over(.35f, (f, e) => { });             // the beat you read: the head's somewhere over there
+            yield return Over(.35f, dodge.Settle);             // the beat you read: the head's somewhere over there
             // Swings back only if the target is alive, within 13S, and an arm is usable, and then
             // only 55% of the time.
             if (t.unit != null && !t.Dead && Hydra.Flat(Foot(t), pos) < 13f * S && (WeaponOk(0) || WeaponOk(1)) && Random.value < .55f)

@@ -80,7 +80,9 @@ namespace FennoVio
                 for (var run = Over(0.7f, (p, _) =>
                 {
                     headY = Mathf.Lerp(groundY, CruiseY(), Easing.OutCubic(p));
-                    MoveBy(fwd * (HopDist * S / (0.7f / 0.1f)), true);
+                    // The coast-out covers HopDist*S in all, however many frames it takes.
+                    float st = HopDist * S * Easing.OutCubic(p) - cutLen; cutLen += st;
+                    MoveBy(fwd * st, true);
                 }); run.MoveNext();) yield return null;
                 yield break;
             }
@@ -110,20 +112,61 @@ namespace FennoVio
                 if (!struck.Giant) Skid.Launch(struck, dir, 30f, 1.5f, Hydra.SizeOf(struck), Hydra.Weight(struck), true);
                 StartCoroutine(Driven(struck, dir, 34f * S, 1.8f, bid));
                 float back = 0f;
-                for (var run = Over(0.75f, (p, _) => { }); run.MoveNext();) yield return null;
+                // She caroms back off the impact, still spinning, and comes down behind it.
+                for (var run = Over(0.75f, (p, _) =>
+                {
+                    float st = 6f * S * Fx.Out(p) - back; back += st;
+                    MoveBy(-dir * st, false);
+                    air = 3f * S * Mathf.Sin(p * Mathf.PI);
+                    spin += 540f * (1f - p) * Time.deltaTime;
+                }); run.MoveNext();) yield return null;
                 for (var run = Uncurl(0.2f); run.MoveNext();) yield return null;
                 Thud(pos, 1.8f);
-                for (var run = Over(0.5f, (p, _) => { }); run.MoveNext();) yield return null;
+                // Reared over the driven titan, jaws wide.
+                for (var run = Over(0.5f, (p, _) =>
+                {
+                    float r = Fx.SS(0f, 0.3f, p) * (1f - Fx.SS(0.7f, 1f, p));
+                    rear = r;
+                    jawWant = 0.9f * r;
+                    headBusy = true;
+                    headLook = struck.unit != null ? Aim(struck) : midP + dir * (10f * S);
+                }); run.MoveNext();) yield return null;
+                headBusy = false;
                 yield break;
             }
 
             float grind = speed, fur = 0f;
-            for (var run = Over(0.55f, (p, _) => { }); run.MoveNext();) yield return null;
+            // The ball grinds against the titan, spinning in place until the spin is spent.
+            for (var run = Over(0.55f, (p, _) =>
+            {
+                float dt = Time.deltaTime;
+                grind = Mathf.MoveTowards(grind, 0f, 50f * S * dt);
+                spin += grind * dt / (BallR * S) * Mathf.Rad2Deg;
+                fur -= dt;
+                if (fur <= 0f)
+                {
+                    fur = 0.05f;
+                    Fx3D.Sparks(plant, -dir + Vector3.up, 5, 12f, Color.white, LePal.Keel, 0.05f);
+                    Fx3D.DustPuff(OnGround(pos) + Vector3.up * 0.3f, 2f * S);
+                }
+                if (bid) BidPose(struck, midP, false, midP, 0.3f);
+            }); run.MoveNext();) yield return null;
             if (!struck.Giant) Skid.Launch(struck, dir, 7f, 0.8f, Hydra.SizeOf(struck), Hydra.Weight(struck), false);
             Fx.Ring(plant, Fx.Rot(dir, Vector3.up), 1f * S, 12f * S, 0.3f, Pal.A(Color.white, 0.6f), true, true);
             float moved = 0f, trench = 0f;
             int bounces = 0;
-            for (var run = Over(0.95f, (p, _) => { }); run.MoveNext();) yield return null;
+            // Thrown back: she bounces away three times, ploughing a trench as she goes.
+            for (var run = Over(0.95f, (p, _) =>
+            {
+                float st = 14f * S * Fx.Out(p) - moved; moved += st;
+                MoveBy(-dir * st, false);
+                spin -= st / (BallR * S) * Mathf.Rad2Deg;
+                air = Mathf.Abs(Mathf.Sin(p * Mathf.PI * 3f)) * 2.5f * S * (1f - p);
+                // A bounce lands each time the arc comes back to the ground.
+                if ((int)(p * 3f) > bounces && bounces < 3) { bounces++; BallLand(-dir, 0.5f); }
+                trench += st;
+                if (trench > 2f * S) { trench = 0f; Fx.GroundCrack(OnGround(pos), Vector3.up, 2f * S, false); }
+            }); run.MoveNext();) yield return null;
             // Only the losing branch releases the bid here. On a win the bid goes to Driven.
             if (bid) Unbid(struck);
             for (var run = Uncurl(0.4f); run.MoveNext();) yield return null;
@@ -137,13 +180,22 @@ namespace FennoVio
             float sgn = Vector3.Dot(away, fwd) >= 0f ? 1f : -1f;
             float moved = 0f;
             int bounces = 0;
-            for (var run = Over(seconds, (p, _) => { }); run.MoveNext();) yield return null;
+            // Rolled out along away, two shrinking bounces on the way.
+            for (var run = Over(seconds, (p, _) =>
+            {
+                float st = dist * Fx.Out(p) - moved; moved += st;
+                MoveBy(away * st, false);
+                spin += sgn * st / (BallR * S) * Mathf.Rad2Deg;
+                air = Mathf.Abs(Mathf.Sin(p * Mathf.PI * 2f)) * 1.5f * S * (1f - p);
+                if ((int)(p * 2f) > bounces && bounces < 2) { bounces++; BallLand(away, 0.4f); }
+            }); run.MoveNext();) yield return null;
             air = 0f;
             float s0 = Mathf.Repeat(spin, 360f);
             // The spin settles to the nearest whole turn. For example, 270 goes to 360 and 90 goes
             // to 0.
             float s1 = s0 > 180f ? 360f : 0f;
-            for (var run = Over(0.4f, (p, _) => { }); run.MoveNext();) yield return null;
+            // The spin settles to the whole turn as she uncurls.
+            for (var run = Over(0.4f, (p, _) => { spin = Mathf.Lerp(s0, s1, Fx.Out(p)); ball = 1f - Fx.SS(0.3f, 1f, p); }); run.MoveNext();) yield return null;
             spin = 0f; ball = 0f; fly = 0f;
             sagFv -= 1.5f * S;
             sagRv -= 1.5f * S;
@@ -160,7 +212,14 @@ namespace FennoVio
                 nextUpright = Time.time + Mathf.Max(5f, Plugin.LeUprightCooldown.Value);
             }
             rear = 0f;
-            for (var run = Over(0.5f, (p, _) => { }); run.MoveNext();) yield return null;
+            // Crouched and coiled under the quarry, looking up at it.
+            for (var run = Over(0.5f, (p, _) =>
+            {
+                crouch = 0.8f * Fx.SS(0f, 1f, p);
+                pitchAdd = 10f * p;
+                jawWant = 0.5f * p;
+                if (t.unit != null) { TurnTo(Foot(t), 200f, Time.deltaTime); headLook = Aim(t); }
+            }); run.MoveNext();) yield return null;
             if (t.unit == null || t.Dead) yield break;
             headBusy = false;
 
@@ -182,7 +241,15 @@ namespace FennoVio
             // 0.4 s plus 0.012 s per unit of height over S, clamped to 0.45–0.8. A target 20*S up
             // gives 0.64 s.
             float rise = Mathf.Clamp(0.4f + 0.012f * (hang.y - groundY) / S, 0.45f, 0.8f);
-            for (var run = Over(rise, (p, _) => { }); run.MoveNext();) yield return null;
+            // The launch: the ball flies up from the ground to just under the quarry.
+            for (var run = Over(rise, (p, _) =>
+            {
+                Vector3 c = Vector3.Lerp(from, hang - way * sep, Fx.Out(p));
+                MoveBy(c - midP, false);
+                air = Mathf.Max(0f, c.y - groundY - BallR * S);
+                spin += 900f * Time.deltaTime;
+                if (t.unit != null && !t.Dead) hang = Aim(t);
+            }); run.MoveNext();) yield return null;
 
             bool held = Seize(t);
             Vector3 n = hang - midP;
@@ -198,14 +265,32 @@ namespace FennoVio
             // Titans take 0.05 here and 0.1 at the slam. Other targets take 0.3 and 0.5.
             Share(t, titan ? 0.05f : 0.3f);
             Vector3 hang0 = hang;
-            for (var run = Over(0.4f, (p, _) => { }); run.MoveNext();) yield return null;
+            // Caught at the top: the pair rise a little further, locked together.
+            for (var run = Over(0.4f, (p, _) =>
+            {
+                hang = hang0 + Vector3.up * (2f * S * Fx.Out(p));
+                if (held) Keep(t, hang, 180f * p);
+                Vector3 c = hang - way * sep;
+                MoveBy(c - midP, false);
+                air = Mathf.Max(0f, c.y - groundY - BallR * S);
+                spin += 720f * Time.deltaTime;
+            }); run.MoveNext();) yield return null;
 
             Vector3 hang1 = hang;
             float floorY = groundY + (t.hydra != null ? 2.2f * S : 0.5f * Hydra.SizeOf(t));
             // 0.3 s plus 0.014 s per unit of drop over S, capped at 0.7. A drop of 20*S gives 0.58
             // s.
             float fall = Mathf.Clamp(0.3f + 0.014f * (hang1.y - floorY) / S, AgFrontDrop, 0.7f);
-            for (var run = Over(fall, (p, _) => { }); run.MoveNext();) yield return null;
+            // The smash: down onto the floor, driving the quarry ahead of her.
+            for (var run = Over(fall, (p, _) =>
+            {
+                hang = new Vector3(hang1.x, Mathf.Lerp(hang1.y, floorY, p * p), hang1.z);
+                if (held) Keep(t, hang, 180f);
+                Vector3 c = hang + Vector3.up * sep;
+                MoveBy(c - midP, false);
+                air = Mathf.Max(0f, c.y - groundY - BallR * S);
+                spin += 1080f * Time.deltaTime;
+            }); run.MoveNext();) yield return null;
 
             Vector3 slam = OnGround(hang);
             Thud(slam, 3f);
@@ -214,11 +299,20 @@ namespace FennoVio
             // A held target is dropped. One that was not seized is floored instead.
             if (held) Drop(t, way * 3f, true);
             else Floor(t, way, 6f);
-            for (var run = Over(0.4f, (p, _) => { }); run.MoveNext();) yield return null;
+            // Bounced up off the smash.
+            for (var run = Over(0.4f, (p, _) => { air = Mathf.Max(air, sep * Mathf.Sin(p * Mathf.PI * 0.5f)); spin += 360f * (1f - p) * Time.deltaTime; }); run.MoveNext();) yield return null;
 
             Vector3 top = hang + Vector3.up * sep;
             Vector3 land = new Vector3(hang.x, groundY + BallR * S, hang.z) + way * (9f * S);
-            for (var run = Over(0.6f, (p, _) => { }); run.MoveNext();) yield return null;
+            Vector3 lift0 = midP;
+            // Over the top and down beyond the wreck.
+            for (var run = Over(0.6f, (p, _) =>
+            {
+                Vector3 c = p < 0.5f ? Vector3.Lerp(lift0, top, Fx.Out(p * 2f)) : Vector3.Lerp(top, land, Fx.SS(0f, 1f, (p - 0.5f) * 2f));
+                MoveBy(c - midP, false);
+                air = Mathf.Max(0f, c.y - groundY - BallR * S);
+                spin += 720f * Time.deltaTime;
+            }); run.MoveNext();) yield return null;
 
             spin = 0f; air = 0f; fly = 0f; ball = 0f;
             for (int k = 0; k < 4; k++) legs[k].set = false;
@@ -226,7 +320,9 @@ namespace FennoVio
             // Pushes the sag velocities downward so the body dips on landing.
             sagFv -= 2.5f * S;
             sagRv -= 2.5f * S;
-            for (var run = Over(0.4f, (p, _) => { }); run.MoveNext();) yield return null;
+            // Up out of the landing crouch.
+            for (var run = Over(0.4f, (p, _) => { crouch = 0.6f * (1f - p); pitchAdd = 0f; jawWant = 0.4f * (1f - p); }); run.MoveNext();) yield return null;
+            headBusy = false;
         }
     }
 }

@@ -95,7 +95,15 @@ namespace FennoVio
             var storm = new bq { bqm = this };
             cast.place = StormPlace;
             headBusy = true;
-            var e = Over(0.4f, (at, dt) => { });
+            // The wind-up: coiled low, spines raised, jaws parting.
+            var e = Over(0.4f, (at, dt) =>
+            {
+                crouch = 0.6f * at;
+                pitchAdd = -8f * at;
+                jawWant = 0.7f * at;
+                tailStiff = at;
+                headLook = Mouth() + fwd * (10f * S) + Vector3.up * (4f * S);
+            });
             while (e.MoveNext())
             {
                 // A clash can land on any wind-up frame. Breaking here hands the move to
@@ -127,7 +135,14 @@ namespace FennoVio
                 // moving outward at 60*S per second.
                 Vfx.After(Hydra.Flat(Foot(o), pos) / (60f * S), new ShoveHit { other = o, away = away, spin = storm }.Apply);
             }
-            e = Over(0.6f, (at, dt) => { });
+            // Reared up through the roar.
+            e = Over(0.6f, (at, dt) =>
+            {
+                rear = Fx.SS(0f, 0.4f, at);
+                crouch = 0.6f * (1f - at);
+                jawWant = 1f;
+                headLook = Mouth() + Vector3.up * (12f * S) + fwd * (4f * S);
+            });
             while (e.MoveNext())
             {
                 if (cast.clash != null) break;
@@ -139,7 +154,8 @@ namespace FennoVio
                 while (e.MoveNext()) yield return null;
                 yield break;
             }
-            e = Over(0.25f, (at, dt) => { });
+            // Down from the rear onto the front feet.
+            e = Over(0.25f, (at, dt) => { rear = 1f - Fx.SS(0f, 1f, at); crouch = 0.5f * at; jawWant = 1f - 0.5f * at; });
             while (e.MoveNext()) yield return null;
             // the front feet stamp
             for (var j = 0; j < 2; j++)
@@ -379,7 +395,8 @@ namespace FennoVio
             crouch = 0f;
             e = Tumble(tdir, 16f * S, 5f * S, 0.8f);
             while (e.MoveNext()) yield return null;
-            e = Over(0.8f, (at, dt) => { });
+            // Back up out of the tumble.
+            e = Over(0.8f, (at, dt) => { crouch = 0.6f * (1f - at); jawWant = 0.3f * (1f - at); pitchAdd = 0f; });
             while (e.MoveNext()) yield return null;
         }
 

@@ -389,12 +389,11 @@ namespace FennoVio
             fly = 1; ball = 0.5f; float moved = 0;
             IEnumerator e = Over(seconds, (q, h) =>                    // the curl, carried along the path
             {
-                float burst = Fx.SS(0.05f, 0.1f, h);
-                float sp = Mathf.Pow(Fx.Out(burst), 0.3f) / (0.12f / Time.deltaTime);
-                spin += 720f * sp * Time.deltaTime;
-                // D is 2.64·S per unit of dist.
-                float D = 0.22f * 12f * S * dist;
-                MoveBy(dir * (D * sp * Time.deltaTime), false);
+                // The carry eases out over the path, so the whole dist is covered however many
+                // frames it takes; the ball spins by the ground it rolls over.
+                float st = dist * Fx.Out(q) - moved; moved += st;
+                spin += st / (BallR * S) * Mathf.Rad2Deg;
+                MoveBy(dir * st, false);
                 air = Mathf.Lerp(air, height, 0.3f * 2.4f * Time.deltaTime);   // settle at the requested height
                 chestP = Vector3.Lerp(chestP, pos, 0.5f);
                 // The slerp factor is frame-rate independent: at 60 fps it is about 0.81 per

@@ -195,7 +195,21 @@ namespace FennoVio
             // The blast point is fixed before the barrage, while each missile re-aims at the
             // target's current position.
             var at = Aim(t);
-            w = Over(0.45f, delegate { });
+            // Braced and turned on the mark, the pods swinging onto it and kindling.
+            w = Over(0.45f, delegate (float k, float dt)
+            {
+                TurnTo(at, 240f, dt);
+                headBusy = true;
+                headLook = at;
+                crouch = 0.4f * k;
+                lean = 10f * k;
+                for (int i = 0; i < 2; i++)
+                {
+                    if (!this.PodsOk) break;
+                    podAim[i] = at - podT[i].position;
+                    podGlow[i] = k;
+                }
+            });
             while (w.MoveNext()) yield return null;
             float mis = 0f;
             int fired = 0;

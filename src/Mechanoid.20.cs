@@ -149,7 +149,11 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
     jet = 0;
     guardUntil = Time.time + hold;
     headBusy = true;
-    yield return Over(hold, (p, u) => {
+    yield return Over(hold, (p, h) => {
+      // Back kept to the attacker so the pack takes the blows (Behind), crouched, looking back
+      // over the shoulder.
+      if (a != null && a.unit != null) { TurnTo(pos + (pos - Foot(a)), 240f, h); headLook = Aim(a); }
+      crouch = 0.5f; lean = 18f;
     });              // let it read
     guardUntil = 0;
     headBusy = false;

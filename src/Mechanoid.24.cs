@@ -71,8 +71,8 @@ namespace FennoVio
                 yield break;
             }
 
-            // Over with an empty body acts only as a timed wait.
-            IEnumerator run = Over(0.25f, (k, dt) => { });
+            // The grip is taken: both sides locked, not yet straining.
+            IEnumerator run = Over(0.25f, (k, dt) => WrestleLock(t, line, 0f));
             while (run.MoveNext())
             {
                 yield return null;
@@ -93,7 +93,9 @@ namespace FennoVio
             // a chance to break first.
             bool win = Wins(t, 0f);
 
-            run = Over(2.6f, (k, dt) => { });
+            // The hold: both sides locked and straining, the shake growing; the rival's pose call
+            // keeps its wrestle alive through the hold.
+            run = Over(2.6f, (k, dt) => WrestleLock(t, line, Mathf.Sin(Time.time * 34f) * (0.4f + 0.6f * k)));
             while (run.MoveNext())
             {
                 yield return null;
@@ -108,7 +110,8 @@ namespace FennoVio
                 yield break;
             }
 
-            run = Over(0.4f, (k, dt) => { });
+            // The last heave before the result.
+            run = Over(0.4f, (k, dt) => WrestleLock(t, line, Mathf.Sin(Time.time * 34f)));
             while (run.MoveNext())
             {
                 yield return null;
@@ -148,7 +151,20 @@ namespace FennoVio
                 Struck(Aim(t), line, 2f);
                 Floor(t, line, 5f);
                 Sfx.MechSound(berserk ? MechCue.BerserkRoar : MechCue.Roar, mouthPos, 1f);
-                run = Over(1f, (k, dt) => { });
+                // Victory pose: rear back with the arms flung wide and the head raised.
+                run = Over(1f, (k, dt) =>
+                {
+                    float rear = Fx.SS(0f, 0.25f, k) * (1f - Fx.SS(0.8f, 1f, k));
+                    lean = Mathf.Lerp(30f, -10f, rear);
+                    crouch = UltBefore * (1f - rear);
+                    for (int i = 0; i < 2; i++)
+                    {
+                        armAim[i] = shoulderPos[i] + (right * ((i == 0 ? -1f : 1f) * 3.6f) - Vector3.up * UltBefore) * S;
+                        armW[i] = ArmOk(i) ? rear : 0f;
+                    }
+                    headLook = visor + Vector3.up * 8f + fwd * 6f;
+                    mouthOpen = rear;
+                });
                 while (run.MoveNext())
                 {
                     yield return null;

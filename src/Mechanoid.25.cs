@@ -18,7 +18,7 @@ namespace FennoVio
         private Vector3 fwd = Vector3.forward, right = Vector3.right, headDir = Vector3.forward;
 
         private readonly KaijuTerrain terrain = new KaijuTerrain();
-        private readonly KaijuNav nav = new KaijuNav(1.6f, 4.2f);
+        private readonly KaijuNav nav = new KaijuNav(1.9f, 10f);   // a body about 12 tall at S = 1, the chest 3.8 wide
         private readonly Sfx.Calls calls = new Sfx.Calls();
         private static readonly System.Random cueRandom = new System.Random();
 

@@ -112,6 +112,36 @@ namespace FennoVio
         }
 
         /// <summary>
+        /// Poses both sides of a wrestle we lead: our hands on a grip point between the chests,
+        /// the rival posed against it by its own means. shake is the strain, -1..1.
+        /// </summary>
+        private void WrestleLock(UnitRef t, Vector3 line, float shake)
+        {
+            if (t == null || t.unit == null) return;
+            Vector3 hold = chest + line * (2.6f * S) + Vector3.up * (0.4f * S);
+            for (int i = 0; i < 2; i++)
+            {
+                armAim[i] = hold + right * ((i == 0 ? -1.3f : 1.3f) * S) + Vector3.up * (shake * 0.2f * S);
+                armW[i] = ArmOk(i) ? 1f : 0f;
+            }
+            lean = 22f + shake * 2.5f;
+            crouch = 0.6f;
+            twist = shake * 4f;
+            roll = shake * 1.5f;
+            headBusy = true;
+            headLook = Aim(t) + Vector3.up * (2f * S);
+            mouthOpen = berserk ? 0.55f + 0.2f * Mathf.Abs(shake) : 0f;
+            if (Random.value < 0.15f)
+                Fx3D.Sparks(hold + Random.insideUnitSphere * S, Vector3.up, 3, 6f, Color.white, MePal.Hazard, 0.03f);
+            if (t.beast != null) t.beast.DirectPose(chest, true, hold, 0.6f, -shake * 3f);
+            else if (t.levi != null) t.levi.WrestlePose(chest, hold, shake);
+            else if (t.bio != null) t.bio.WrestlePose(chest, hold, shake);
+            else if (t.sgod != null) t.sgod.WrestlePose(chest, hold + line * (1.5f * S), shake);
+            else if (t.orga != null) t.orga.WrestlePose(chest, hold, shake);
+            else if (t.dest != null) t.dest.WrestlePose(chest, hold, shake);
+        }
+
+        /// <summary>
         /// Aims the head at a point and stretches the neck toward it. reach is in neck lengths of
         /// 2.6*S and never carries the mouth past the point; open sets the jaw, 1 for a full gape.
         /// </summary>

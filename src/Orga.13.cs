@@ -12,13 +12,38 @@ namespace FennoVio
             headBusy = true;
             Titans.Warn(t, u, Mouth);
             Color ice = new Color(0.7f, 0.9f, 1f);
-            IEnumerator run = Over(1.4f, (q, h) => { });
+            IEnumerator run = Over(1.4f, (q, h) =>
+            {
+                // Frost gathers in the mouth while the head follows the target.
+                if (t.unit != null && !t.Dead) { TurnTo(Foot(t), 90f, h); headLook = Aim(t); }
+                jawWant = 0.3f + 0.4f * q;
+                lean = -8f * Fx.SS(0f, 0.5f, q);
+                VfxKit.Charge(Mouth, headDir, q, 0.7f * S, BeamStyle.Frost, GetInstanceID() * 8 + 7);
+                if (Random.value < 0.3f) Fx3D.Sparks(Mouth, Random.onUnitSphere, 2, 5f, Color.white, ice, 0.04f);
+            });
             while (run.MoveNext()) yield return null;
             if (t.unit == null || t.Dead) yield break;
             var key = VfxBeam.NewKey();
             KaijuStatus.NoteBeam(u);
             bool done = false;
-            run = Over(1.1f, (q, h) => { });
+            run = Over(1.1f, (q, h) =>
+            {
+                // The freezing breath reaches the target at a fifth of the phase and stays on it;
+                // the first time it lands it locks the target in ice.
+                Vector3 aim = t.unit != null ? Aim(t) : Mouth + headDir * (30f * S);
+                float reach = Mathf.Clamp01(q / 0.2f);
+                VfxBeam.Draw(BeamStyle.Frost, Mouth, Vector3.Lerp(Mouth, aim, reach), 0.9f * S, key);
+                headLook = aim;
+                jawWant = 1f;
+                lean = -10f;
+                if (done || reach < 1f || t.unit == null || t.Dead) return;
+                done = true;
+                Fx3D.Flash(aim, ice, 30f * S, 5f, 0.3f);
+                Fx.Star(aim, 5f * S, Color.white, 0.15f);
+                if (t.Giant) { Share(t, 0.08f); KaijuAid.Paralyse(t, Flat(Foot(t) - pos), 3f); }
+                else Hurt(t, Dmg(600f), Vector3.up * 6f);
+                SmallHit(aim, 6f * S, 300f, Vector3.up * 6f, 30);
+            });
             while (run.MoveNext()) yield return null;
             run = Recover(0.7f);
             while (run.MoveNext()) yield return null;
@@ -102,12 +127,36 @@ namespace FennoVio
             headBusy = true;
             Color acid = new Color(0.74f, 0.95f, 0.18f);
             Color deep = new Color(0.36f, 0.55f, 0.06f);
-            IEnumerator run = Over(0.8f, (q, h) => { });
+            IEnumerator run = Over(0.8f, (q, h) =>
+            {
+                // He rears back, the acid welling in the open mouth.
+                if (t.unit != null && !t.Dead) { TurnTo(Foot(t), 120f, h); headLook = Aim(t) + Vector3.up * (4f * S * q); }
+                lean = -14f * q;
+                jawWant = 0.6f * q;
+                if (Random.value < 0.4f) Fx3D.Sparks(Mouth, Vector3.down + Random.insideUnitSphere * 0.5f, 2, 3f, acid, deep, 0.06f);
+            });
             while (run.MoveNext()) yield return null;
             if (t.unit == null || t.Dead) yield break;
             Sfx.Cue(KaijuCue.BioAcidRoar, Mouth, 0.7f);
             float tick = 0f;
-            run = Over(1.6f, (q, h) => { });
+            run = Over(1.6f, (q, h) =>
+            {
+                // A stream of acid on the target; every 0.1 s a gout lands and eats into what it
+                // hits.
+                Vector3 aim = t.unit != null ? Aim(t) : Mouth + headDir * (20f * S);
+                headLook = aim;
+                jawWant = 1f;
+                lean = Mathf.Lerp(-14f, 12f, Fx.SS(0f, 0.2f, q));
+                Vector3 dir = (aim - Mouth).normalized;
+                Chunks.Emit(ChunkKind.Drop, Mouth, dir * 30f + Random.insideUnitSphere * 4f, acid, deep, 0.3f * S, 0.1f * S, 0.8f, 18f, 0.2f, groundY);
+                tick -= h;
+                if (tick > 0f || t.unit == null || t.Dead) return;
+                tick = 0.1f;
+                Fx3D.Steam(aim, 2, 1.5f * S);
+                if (t.Giant) { Corrosion.Add(t, Corrosion.Torso, 2f); Hurt(t, Dmg(25f), Vector3.zero); }
+                else Hurt(t, Dmg(120f), dir * 6f);
+                SmallHit(OnGround(aim), 4f * S, 60f, Vector3.up * 3f, 12);
+            });
             while (run.MoveNext()) yield return null;
             // The target may vanish during the spray, so the sound falls back to the mouth.
             Sfx.Cue(KaijuCue.BioAcidImpact, t.unit != null ? Aim(t) : Mouth, 0.8f);

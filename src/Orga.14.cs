@@ -12,10 +12,12 @@ namespace FennoVio
         {
             var bid = Bid(t);
             var hand = HandPos(side);
+            // The held arm trembles in the foe's grip while she roars and backs off.
+            var tm = new TearMove { owner = this, t = t, side = side, bid = bid };
             Fx.Clash(hand, fwd, true); Fx.Ring(hand, Fx.Rot(fwd, Vector3.up), 1f * S, 18f * S, 0.4f, Pal.A(Color.white, 0.8f));
             Fx.Blast(hand, 10f * S, 8f); ScreenFx.Shake(1.6f, 0.3f); ScreenFx.Hitstop(0.12f, 0.05f);
             // Roar is held at zero every frame of the wait and again after it.
-            yield return Over(1.3f, (k, w) => { roarK = 0f; });
+            yield return Over(1.3f, (k, w) => { tm.Tear(k, w); roarK = 0f; });
             roarK = 0f;
             // Lands 34*S past the target on the side away from her, rotated up to 60° either way,
             // so the torn piece falls beyond the foe.
@@ -73,7 +75,8 @@ namespace FennoVio
             // A giant that does not win and is in reach goes to Swung, skipping the swing and the
             // recover below.
             if (gi && !lost && t.unit != null && Connects(t, 12f * S)) { yield return Swung(t, side); yield break; }   // she caught her
-            yield return Over(0.22f, (k, w) => { twist = -sg * 90f; lean = 60f - 30f * k; crouch = 0.5f; armAim[side] = Shoulder(side) + (right * (sg * 2.5f) - fwd * 4f) * S; armW[side] = 1f; fist[side] = 0f; });
+            var bh = new BackhandMove { owner = this, side = side, sg = sg, hit = hit };
+            yield return Over(0.22f, (k, w) => { twist = -sg * 90f; lean = 60f - 30f * k; crouch = 0.5f; armAim[side] = Shoulder(side) + (right * (sg * 2.5f) - fwd * 4f) * S; armW[side] = 1f; fist[side] = 0f; bh.Swipe(k, w); });
             // Checked again after the swing; a giant that stepped out of 12*S takes nothing.
             if (gi && t.unit != null && !t.Dead && Connects(t, 12f * S))
             {
@@ -148,18 +151,21 @@ namespace FennoVio
         {
             calls.Play(KaijuCue.OrgaRoar, C, 3f, 0.8f);
             var side = ArmOk(1) ? 1 : 0; var sg = side == 0 ? -1f : 1f;
-            yield return Over(0.55f, (k, w) => { twist = sg * 30f * k; armAim[side] = Shoulder(side) + (right * (sg * 2f) - fwd * 3f) * S; armW[side] = 1f; fist[side] = 1f; });
+            // Charge the fist, dash, drive through and uppercut: the punch's shared state.
+            var cp = new ChargePunchMove { owner = this, t = t, side = side, sg = sg };
+            yield return Over(0.55f, (k, w) => { cp.Charge(k, w); twist = sg * 30f * k; armAim[side] = Shoulder(side) + (right * (sg * 2f) - fwd * 3f) * S; armW[side] = 1f; fist[side] = 1f; });
             // Taken once, so punch, shove and throw all share this direction.
             var dir = Flat(Foot(t) - pos);
-            yield return Over(0.12f, (k, w) => { twist = sg * 30f * (1 - k); armAim[side] = Shoulder(side) + dir * (6f * S); armW[side] = 1f; fist[side] = 1f; });
+            cp.dir = dir;
+            yield return Over(0.12f, (k, w) => { cp.Dash(k, w); twist = sg * 30f * (1 - k); armAim[side] = Shoulder(side) + dir * (6f * S); armW[side] = 1f; fist[side] = 1f; });
             Share(t, 0.15f); Smack(Aim(t), dir, 2.6f);
             VfxKit.Explosion(Aim(t), 1.2f * S, BlastKind.Electric, dir * 10f);
             Fx3D.Flash(Aim(t), OrPal.Gold, 30f * S, 6f, 0.25f);
             Shove(t, dir, 26f * S, 1.3f, false);
-            yield return Over(1.2f, (k, w) => { headLook = Aim(t); });
+            yield return Over(1.2f, (k, w) => { cp.Drive(k, w); headLook = Aim(t); });
             // A target lost during the 1.2s wait ends the move with no throw and no recover.
             if (t.unit == null || t.Dead) yield break;
-            yield return Over(0.25f, (k, w) => { armAim[side] = Shoulder(side) + Vector3.up * (6f * S); armW[side] = 1f; fist[side] = 1f; });
+            yield return Over(0.25f, (k, w) => { cp.Uppercut(k, w); armAim[side] = Shoulder(side) + Vector3.up * (6f * S); armW[side] = 1f; fist[side] = 1f; });
             Smack(Aim(t), Vector3.up, 2.2f);
             // If the grab fails it is knocked down along the same line instead.
             if (Take(t)) Hurl(t, OnGround(Foot(t) + dir * (6f * S)), 16f * S, 1.2f, 540f);

@@ -77,6 +77,9 @@ internal partial class Orga : MonoBehaviour, IKaiju, IBeamEvader, IClashRole, IC
     private IEnumerator Fistful()
     {
         handful.Clear();
+        // Each grab closes on the crowd and rakes it into the hand; the hand is raised, then
+        // slammed from side to side: the fistful's shared state.
+        var sweep = new SweepScope { orga = this };
         for (int pass = 0; pass < 2; pass++)
         {
             // Pass 0 uses arm 0 unless it is unusable, and pass 1 uses arm 1 when it is usable.
@@ -85,14 +88,17 @@ internal partial class Orga : MonoBehaviour, IKaiju, IBeamEvader, IClashRole, IC
             // -1 for arm 0 and +1 for arm 1, so each hand lifts its catch to its own side.
             float sg = side == 0 ? -1f : 1f;
             Vector3 c = CrowdPoint(pos + fwd * (12f * S), 30f * S);
-            yield return Over(0.35f, (k, _) =>
+            var rake = new SweepRakeScope { sweep = sweep, c = c, sg = sg, side = side };
+            yield return Over(0.35f, (k, h) =>
             {
+                rake.Close(k, h);
                 armW[side] = 0.6f * (1f - k);
                 armAim[side] = Bezier(RestAim(side), c + Vector3.up * 6f + fwd * 10f, C + fwd * 9f + Vector3.up * 4f, c + Vector3.up * 2f, k);
             });
             handSide = side;
-            yield return Over(0.5f, (k, _) =>
+            yield return Over(0.5f, (k, h) =>
             {
+                rake.Rake(k, h);
                 armW[side] = 0.6f;
                 armAim[side] = Bezier(c + Vector3.up * 2f, c + Vector3.up * 2f,
                     pos + fwd * (6f * S) + Vector3.up * (3f * S) + right * (sg * 5f) * S, HandPos(side) + Vector3.up * 6f, k);
@@ -108,8 +114,9 @@ internal partial class Orga : MonoBehaviour, IKaiju, IBeamEvader, IClashRole, IC
         float dir = 1f;
         float prevYaw = 0f;
         Vector3 h0 = HandPos(hs);
-        yield return Over(0.45f, (k, _) => armAim[hs] = Bezier(HandPos(hs), h0 + Vector3.up * (6f * S),
-            h0 + Vector3.up * (14f * S) + fwd * (5f * S), h0 + Vector3.up * (12f * S), k));
+        sweep.hs = hs; sweep.h0 = h0; sweep.dir = dir;
+        yield return Over(0.45f, (k, h) => { armAim[hs] = Bezier(HandPos(hs), h0 + Vector3.up * (6f * S),
+            h0 + Vector3.up * (14f * S) + fwd * (5f * S), h0 + Vector3.up * (12f * S), k); sweep.Raise(k, h); });
         for (int t = 0; t < 5; t++)
         {
             // Declared inside the loop, so each swing's lambda keeps its own start and end yaw.
@@ -118,8 +125,11 @@ internal partial class Orga : MonoBehaviour, IKaiju, IBeamEvader, IClashRole, IC
             float to = dir * 108f;
             // t/4 runs 0..1 over the five slams, so swings speed up from 0.55 s to 0.3 s.
             float dur = Mathf.Lerp(0.55f, 0.3f, t / 4f);
-            yield return Over(dur, (k, _) =>
+            sweep.dir = dir;
+            var arc = new SweepArcScope { sweep = sweep, f0 = yaw, to = to };
+            yield return Over(dur, (k, h) =>
             {
+                arc.Arc(k, h);
                 float ay = Mathf.LerpAngle(yaw, to, k);
                 Vector3 d = Quaternion.Euler(0f, ay, 0f) * fwd;
                 armW[hs] = 0.85f;
@@ -281,9 +291,13 @@ internal partial class Orga : MonoBehaviour, IKaiju, IBeamEvader, IClashRole, IC
     /// </summary>
     private IEnumerator GodzillaBurst(UnitRef t, Vector3 dir)
     {
-        // Drop to a stop.
+        // Drop to a stop. The one in the gape is drawn deeper, pulses with the stolen ray and
+        // the body smoulders after: the burst's shared state.
+        var ab = new AbsorbScope { orga = this, t = t };
+        ab.drawStep = ab.Draw; ab.pulseStep = ab.Pulse; ab.smolderStep = ab.Smolder;
         yield return Over(0.7f, (k, dt) =>
         {
+            ab.drawStep(k, dt);
             pitch = Mathf.Lerp(22f, 0f, k);
             tailLift = Mathf.Lerp(45f, 0f, k);
             lean = Mathf.Lerp(-20f, 0f, k);
@@ -294,6 +308,7 @@ internal partial class Orga : MonoBehaviour, IKaiju, IBeamEvader, IClashRole, IC
         float pulse = 0f;
         yield return Over(1.6f, (k, dt) =>
         {
+            ab.pulseStep(k, dt);
             pulse = k * k;
             for (int i = 0; i < 2; i++)
                 armW[i] = 0.75f * k;
@@ -365,6 +380,7 @@ internal partial class Orga : MonoBehaviour, IKaiju, IBeamEvader, IClashRole, IC
         float smoke = 0f;
         yield return Over(3.5f, (k, dt) =>
         {
+            ab.smolderStep(k, dt);
             smoke += dt;
             // Dust puffs come every 0.2 s and shrink to nothing as k reaches 1.
             if (smoke < 0.2f)

@@ -269,8 +269,11 @@ namespace FennoVio
             float sg = side == 0 ? -1f : 1f;
             striking = true;
             headBusy = true;
+            // The wide haymaker: wound back, then swung through.
+            var hm = new HaymakerMove { owner = this, side = side, sg = sg, aimAt = Foot(t) };
             yield return Over(0.5f, (tw, k) =>
             {
+                hm.WindUp(tw, k);
                 roarK = Fx.SS(0.22f, 0.4f, tw);
                 eyeGlow = Mathf.Max(eyeGlow, 1f + Fx.SS(0.2f, 0.45f, tw));
                 lean = Mathf.Lerp(5f, 34f, tw);
@@ -284,8 +287,10 @@ namespace FennoVio
             Vector3 at = StrikeAt(t, 0f);
             sagVel -= 1.2f * S;
             armSnap[side] = 1f;
+            hm.aimAt = at;
             yield return Over(0.16f, (tw, k) =>
             {
+                hm.Swing(tw, k);
                 lean = Mathf.Lerp(34f, 52f, tw);
                 tuck = Mathf.Lerp(1f, 0.5f, tw);
                 tailStiff = Mathf.Lerp(0.65f, 0.15f, tw);
@@ -376,9 +381,9 @@ namespace FennoVio
                 // The victim may have been removed or killed during the charge.
                 if (v.unit != null && !v.Dead)
                 {
-                    bool got = false;
-                    yield return Seize(v, ok => got = ok);
-                    if (got)
+                    var outcome = new Outcome();
+                    yield return Seize(v, outcome.Set);
+                    if (outcome.got)
                     {
                         yield return Slams(v, 5);
                         //a victim still held after the slams gets the finisher

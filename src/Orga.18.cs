@@ -221,8 +221,11 @@ namespace FennoVio
             for (int side = 0; side < 2; side++)
             {
                 Vector3 pose = HandPos(side);
-                for (IEnumerator run = Over(0.3f, (ep, a) => SetArm(side, Vector3.Lerp(pose, followH,
-                    Mathf.Sin(ep * Mathf.PI * 0.5f)) + right * ((side == 0 ? -1f : 1f) * 2.4f * S) + fwd * (0.8f * S), 0f)); run.MoveNext();)
+                // Each hand in turn slaps at the one in the gape.
+                var rs = new RecoilSideScope { recoil = rc, side = side };
+                rs.step = (ep, a) => SetArm(rs.side, Vector3.Lerp(pose, followH,
+                    Mathf.Sin(ep * Mathf.PI * 0.5f)) + right * ((rs.side == 0 ? -1f : 1f) * 2.4f * S) + fwd * (0.8f * S), 0f);
+                for (IEnumerator run = Over(0.3f, rs.step); run.MoveNext();)
                     yield return null;
                 Smack(HandPos(side), side == 0 ? -right : right, 1.1f);
             }

@@ -532,6 +532,15 @@ namespace FennoVio {
       }
     }
 
+    /// <summary>
+    /// Where a close-up looks from: between the eyes on the skull, facing out along the head.
+    /// Before the first pose, the head point and his facing stand in.
+    /// </summary>
+    internal void EyeView(out Vector3 eye, out Vector3 outward) {
+      eye = poseSet ? joint[Skull] + world[Skull] * (((eyeC[0] + eyeC[1]) * 0.5f - restHead[Skull]) * S) : HeadPos;
+      outward = poseSet ? headDir : fwd;
+    }
+
     // ---------------- gape life ----------------
     void SetGape(float show, float open) {
       // Without a gape skin the gape never shows.

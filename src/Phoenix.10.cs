@@ -67,10 +67,33 @@ namespace FennoVio
                 Vector3 mark = Aim(t) + Vector3.up * (2.5f * S);
                 if (n == 2)
                     headBusy = true;
-                for (IEnumerator e = Over(0.16f, (k, dt) => { }); e.MoveNext();)
+                // Raise: the striking wing high over the mark, or the beak gaping for the last blow.
+                for (IEnumerator e = Over(0.16f, (k, dt) =>
+                {
+                    Perch(t, tt, dt, false);
+                    if (n < 2) { wingAim[ws] = mark + (Vector3.up * 6f - fwd * 2f + right * (sg * 5f)) * S; wingAimW[ws] = k; }
+                    else { headAim = C + bodyFwd * (1.2f * S) + bodyUp * (2.8f * S); headLook = mark; beakWant = 0.8f * k; }
+                }); e.MoveNext();)
                     yield return null;
                 Vector3 last = n < 2 ? wrist[ws] : BeakTip();
-                for (IEnumerator e = Over(0.1f, (k, dt) => { }); e.MoveNext();)
+                // Strike: the wing drives down onto the mark, or the beak lunges into it.
+                for (IEnumerator e = Over(0.1f, (k, dt) =>
+                {
+                    Perch(t, tt, dt, false);
+                    if (n < 2)
+                    {
+                        wingAim[ws] = Vector3.Lerp(wingAim[ws], mark, k);
+                        Streak(last, wrist[ws], 0.8f * S, Pal.A(Color.white, 0.7f));
+                        last = wrist[ws];
+                    }
+                    else
+                    {
+                        Vector3 gul = C + bodyFwd * (1.75f * S), d = mark - gul;
+                        headAim = gul + d.normalized * Mathf.Min(d.magnitude, 3.6f * S);
+                        headLook = mark + d;
+                        beakWant = 1f;
+                    }
+                }); e.MoveNext();)
                     yield return null;
                 Vector3 strikeAt = n < 2 ? wrist[ws] : BeakTip();
                 Fx.Clash(strikeAt, Vector3.down, true);
@@ -88,11 +111,25 @@ namespace FennoVio
                     beakWant = 0f;
                     headBusy = false;
                 }
-                for (IEnumerator e = Over(0.12f, (k, dt) => { }); e.MoveNext();)
+                for (IEnumerator e = Over(0.12f, (k, dt) => Perch(t, tt, dt, false)); e.MoveNext();)
                     yield return null;
             }
 
-            for (IEnumerator e = Over(0.65f, (k, dt) => { }); e.MoveNext();)
+            // Drawing in the fire over the prize before the blaze.
+            for (IEnumerator e = Over(0.65f, (k, dt) =>
+            {
+                Perch(t, tt, dt, false);
+                glow = k;
+                wingOpen = k;
+                Wings(62f * k);
+                tailSpread = k;
+                beakWant = 0.5f * k;
+                if (Random.value < 0.6f)
+                {
+                    Vector3 from = C + Random.onUnitSphere * (9f * S);
+                    Fx.Line(from, Vector3.Lerp(from, C, 0.5f), 0.14f * S, Pal.A(PhPal.Fire, 0.6f), 0.12f, true);
+                }
+            }); e.MoveNext();)
                 yield return null;
 
             Vector3 dir = Foot(t) - pos;
@@ -123,7 +160,15 @@ namespace FennoVio
             footW[0] = 0f;
             footW[1] = 0f;
             flapRate = 0f;
-            for (IEnumerator e = Over(0.6f, (k, dt) => { }); e.MoveNext();)
+            // A back-flip away off the floored prize, out to the side and up.
+            for (IEnumerator e = Over(0.6f, (k, dt) =>
+            {
+                SetCentre(Vector3.Lerp(f0, to, Fx.Out(k)) + Vector3.up * (4f * S * Mathf.Sin(k * Mathf.PI)));
+                flip = -360f * Fx.SS(0f, 1f, k);
+                Wings(Mathf.Lerp(60f, -40f, k));
+                glow = 1f - k;
+                beakWant = 0.5f * (1f - k);
+            }); e.MoveNext();)
                 yield return null;
             flip = 0f;
             Wings(0f);
@@ -140,7 +185,7 @@ namespace FennoVio
             away = away.sqrMagnitude > 0.0001f ? away.normalized : -fwd;
             // Adds a sideways lean of 0.6 to a random side so repeated hops don't follow one line.
             away = (away + right * (Random.value < 0.5f ? -0.6f : 0.6f)).normalized;
-            for (IEnumerator e = Over(0.1f, (k, dt) => { }); e.MoveNext();)
+            for (IEnumerator e = Over(0.1f, (q, h) => { crouch = 0.9f * q; wingOpen = 0.5f * q; Wings(45f * q); }); e.MoveNext();)
                 yield return null;
 
             Vector3 ground = OnGround(pos);
@@ -152,13 +197,24 @@ namespace FennoVio
             Flap(2.6f, 50f);
             flapPhase = Mathf.PI * 0.5f;
             float moved = 0f;
-            for (IEnumerator e = Over(0.5f, (k, dt) => { }); e.MoveNext();)
+            for (IEnumerator e = Over(0.5f, (q, h) => {
+                // The cumulative step makes the hop total 8*S however many frames the phase takes.
+                float st = 8f * S * q - moved; moved += st;
+                MoveBy(away * st);
+                // 4q(1-q) peaks at 1 when q is 0.5, so the hop tops out 3.2*S above standing
+                // height and lands back on it.
+                alt = StandH * S + 3.2f * S * 4f * q * (1f - q);
+                pitch = 32f + 10f * Mathf.Sin(q * Mathf.PI);
+                tailSpread = 1f;
+                TurnTo(Foot(a), 220f, h);
+                Rush(away, 4f);
+            }); e.MoveNext();)
                 yield return null;
 
             // Landing resets altitude to standing height.
             alt = StandH * S;
             Thud(pos, 0.4f);
-            for (IEnumerator e = Over(0.3f, (k, dt) => { }); e.MoveNext();)
+            for (IEnumerator e = Over(0.3f, (q, h) => { crouch = 0.6f * (1f - q); wingOpen = 1f - q; flapRate = 0f; TurnTo(Foot(a), 220f, h); }); e.MoveNext();)
                 yield return null;
         }
 
@@ -201,7 +257,16 @@ namespace FennoVio
             // The cooldown grows with charge: c = 1 gives 2.7 s.
             nextStrikeAt = Time.time + 0.9f + 1.8f * c;
             headBusy = true;
-            for (IEnumerator e = Over(0.2f + 0.2f * c, (k, dt) => { }); e.MoveNext();)
+            for (IEnumerator e = Over(0.2f + 0.2f * c, (q, h) => {
+                float u = Fx.SS(0f, 1f, q);
+                TurnTo(Foot(t), 200f, h);
+                headAim = C + bodyFwd * (1.4f * S) + Vector3.up * ((3.2f + 0.6f * c) * S);
+                headLook = Aim(t);
+                beakWant = (0.4f + 0.3f * c) * u;
+                pitch = 32f + 8f * c * u;
+                wingOpen = 0.2f * c * u;
+                Wings(20f * u);
+            }); e.MoveNext();)
                 yield return null;
 
             // Only charges of 1.25 or more get the flash and an extra 0.1 s telegraph.
@@ -213,7 +278,20 @@ namespace FennoVio
             }
 
             Vector3 start = BeakTip();
-            for (IEnumerator e = Over(0.11f, (k, dt) => { }); e.MoveNext();)
+            for (IEnumerator e = Over(0.11f, (q, h) => {
+                MoveBy(fwd * ((0.6f + 1.2f * c) * S * h / 0.11f));
+                pitch = Mathf.Lerp(32f + 8f * c, 10f, q);
+                crouch = 0.5f * c * q;
+                // Without a unit, the beak strikes at a point 4*S ahead.
+                Vector3 inCry = t.unit != null ? Aim(t) : C + fwd * (4f * S);
+                Vector3 gul = C + bodyFwd * (1.75f * S);
+                Vector3 under = inCry - gul;
+                // The head reaches toward the target but is clamped to 3.6*S from the gullet.
+                // headLook then continues past the target along the same line.
+                headAim = gul + under.normalized * Mathf.Min(under.magnitude, 3.6f * S);
+                headLook = inCry + under;
+                beakWant = 1f;
+            }); e.MoveNext();)
                 yield return null;
 
             beakWant = 0f;
@@ -223,7 +301,13 @@ namespace FennoVio
                 yield return null;
 
             headBusy = false;
-            for (IEnumerator e = Over(0.25f + 0.4f * c, (k, dt) => { }); e.MoveNext();)
+            for (IEnumerator e = Over(0.25f + 0.4f * c, (q, h) => {
+                float u = 1f - Fx.SS(0f, 1f, q);
+                pitch = Mathf.Lerp(32f, 10f, u);
+                crouch = 0.5f * c * u;
+                wingOpen = 0.2f * c * u;
+                Wings(20f * u);
+            }); e.MoveNext();)
                 yield return null;
         }
 
@@ -232,7 +316,14 @@ namespace FennoVio
             // which 0 rakes with the left foot, 1 with the right, and any other value with both.
             bool l = which != 1;
             bool r = which != 0;
-            for (IEnumerator e = Over(0.1f + 0.08f * c, (k, dt) => { }); e.MoveNext();)
+            for (IEnumerator e = Over(0.1f + 0.08f * c, (q, h) => {
+                Hover(station, h);
+                Vector3 reach = C + bodyFwd * (1.3f * S) - bodyUp * (0.5f * S);
+                if (l) { footAim[0] = reach - bodyRight * (0.7f * S); footW[0] = q; }
+                if (r) { footAim[1] = reach + bodyRight * (0.7f * S); footW[1] = q; }
+                Wings(45f * q);
+                pitch = 42f + 6f * c * q;
+            }); e.MoveNext();)
                 yield return null;
 
             // Without a unit, the strike lands 4*S ahead of the body.
@@ -242,12 +333,35 @@ namespace FennoVio
             Vector3 l1 = footPos[1];
             Vector3 s0 = footPos[0];
             Vector3 s1 = footPos[1];
-            for (IEnumerator e = Over(0.1f, (k, dt) => { }); e.MoveNext();)
+            for (IEnumerator e = Over(0.1f, (q, h) => {
+                // During the rake the body drifts up to 18% of the way toward the target, scaled
+                // by c.
+                Hover(Vector3.Lerp(station, at, 0.18f * c), h);
+                if (l)
+                {
+                    footAim[0] = Vector3.Lerp(s0, through - bodyRight * (0.6f * S), q);
+                    Claws(l0, footPos[0], 0.35f * S);
+                    l0 = footPos[0];
+                }
+                if (r)
+                {
+                    footAim[1] = Vector3.Lerp(s1, through + bodyRight * (0.6f * S), q);
+                    Claws(l1, footPos[1], 0.35f * S);
+                    l1 = footPos[1];
+                }
+                Wings(Mathf.Lerp(45f, -40f, q));
+                pitch = Mathf.Lerp(42f + 6f * c, 30f, q);
+            }); e.MoveNext();)
                 yield return null;
 
             // A two-foot rake hits for 240, a single foot for 150.
             TalonHit(at, t, which == 2 ? 240f : 150f, c);
-            for (IEnumerator e = Over(0.1f + 0.06f * c, (k, dt) => { }); e.MoveNext();)
+            for (IEnumerator e = Over(0.1f + 0.06f * c, (q, h) => {
+                Hover(station, h);
+                if (l) footW[0] = 1f - q;
+                if (r) footW[1] = 1f - q;
+                Wings(-40f * (1f - q));
+            }); e.MoveNext();)
                 yield return null;
         }
     }

@@ -198,7 +198,8 @@ namespace FennoVio
             KaijuMusic.Moment(dive ? u : t, false);
             if (dive) step = FallingStar(hy, end, yaw);
             else step = Thunderbolt(hy, end, yaw);
-            while (step.MoveNext()) yield return null;
+            // Yielded whole, so Run also steps the timed phases the finisher yields.
+            yield return step;
             // The early exits above return before reaching this line.
             inDuel = false;
         }
@@ -218,7 +219,7 @@ namespace FennoVio
             Fx.Star(eyeT[0].position, 2f * S, PhPal.FireCore, 0.18f); Fx.Star(eyeT[1].position, 2f * S, PhPal.FireCore, 0.18f);
             ScreenFx.Hitstop(0.16f, 0.04f);
             flapRate = 0f; wingOpen = 1f;
-            IEnumerator step = Over(0.12f, (a, e) => { });
+            IEnumerator step = Over(0.12f, (a, e) => { Wings(74f * a); pitch = 10f * a; tailSpread = a; });      // wings up
             while (step.MoveNext()) yield return null;
             Ghost(0.9f, Pal.A(Color.white, 0.6f));
             Fx.Star(C, 4f * S, Color.white, 0.12f);
@@ -227,21 +228,21 @@ namespace FennoVio
             SonicBoom(C, side, 1f);
             float moved = 0f;
             bool second = false;
-            step = Over(0.2f, (a, e) =>
+            step = Over(0.2f, (q, h) =>
             {
                 // Per-frame step. Over the 0.2 s burst this covers about 78S × 0.2 × smear.
                 float d = 78f * S * Time.deltaTime * smear;
-                Bolt(C - (side + up * (rise / L)) * (d * (1f - e)), C - (side + up * (rise / L)) * (d * (0.5f - e)), 0.32f * S, 0.06f);
+                Bolt(C - (side + up * (rise / L)) * (d * (1f - q)), C - (side + up * (rise / L)) * (d * (0.5f - q)), 0.32f * S, 0.06f);
                 // The flag makes the midpoint boom fire exactly once.
-                if (!second && e > 0.5f)
+                if (!second && q > 0.5f)
                 {
                     second = true;
                     Fx.Star(C, 3f * S, Color.white, 0.12f);
                     Fx3D.Flash(C, Color.white, 20f * S, 3f, 0.1f);
                     SonicBoom(C, new Vector3(-side.x, 0f, -side.z), 1f);
                 }
-                MoveRel(side * (d + 3f * S), new Vector3(side.x * sgn, rise / L, side.z * sgn));
-                moved = a * 70f;
+                MoveRel(side * d, new Vector3(side.x * sgn, rise / L, side.z * sgn));
+                moved = q * 70f;
             });
             while (step.MoveNext()) yield return null;
             Streak(start, C, 3.2f * S, Pal.A(Color.white, 0.75f));
@@ -249,7 +250,14 @@ namespace FennoVio
             Fx.Ring(C, Fx.Rot(side, Vector3.up), 1f * S, 10f * S, 0.3f, Pal.A(Color.white, 0.6f), true, true);
             Flap(1.6f, 46f);
             flapPhase = Mathf.PI * 1.5f;
-            step = Over(0.4f, (a, e) => { });
+            step = Over(0.4f, (a, e) =>      // coast out and turn back
+            {
+                Wings(-60f * (1f - a));
+                bank = 0f;
+                MoveBy(side * (3f * S * (1f - a) * e / 0.4f));
+                TurnTo(from, 220f, e);
+                tailSpread = 1f - 0.7f * a;
+            });
             while (step.MoveNext()) yield return null;
         }
 
@@ -282,11 +290,16 @@ namespace FennoVio
             {
                 // BEAK STRIKE
                 headBusy = true;
-                step = Over(0.16f + 0.1f * c, (a, e) => { });
+                step = Over(0.16f + 0.1f * c, (a, e) =>      // gape
+                {
+                    headAim = C + bodyFwd * (1.2f * S) + bodyUp * (2.6f * S);
+                    headLook = Aim(t);
+                    beakWant = 0.7f * a;
+                });
                 while (step.MoveNext()) yield return null;
                 var beakFrom = BeakTip();
                 // Beak extends with a slight ease-in, then is zeroed after the lunge.
-                step = Over(0.1f, (a, e) => beakWant = Mathf.Pow(e, 1.2f));
+                step = Over(0.1f, (a, e) => beakWant = Mathf.Pow(a, 1.2f));
                 while (step.MoveNext()) yield return null;
                 beakWant = 0f;
                 Streak(beakFrom, BeakTip(), 0.8f * S, Pal.A(Color.white, 0.7f));
@@ -308,7 +321,16 @@ namespace FennoVio
             // Release the foot weights and wings so the next move starts from neutral.
             footW[0] = 0f; footW[1] = 0f; Wings(0f);
             Flap(1.9f, 55f);
-            step = Over(0.9f, (a, e) => { });
+            step = Over(0.9f, (a, e) =>      // climb away
+            {
+                alt = alt + 9f * S * e;
+                airSpeed = Mathf.MoveTowards(airSpeed, 16f * S, 20f * S * e);
+                MoveBy(fwd * (airSpeed * e));
+                pitch = 22f * (1f - a);
+                tuck = a;
+                tailSpread = 1f - 0.7f * a;
+                tailLift = 0f;
+            });
             while (step.MoveNext()) yield return null;
         }
     }

@@ -85,45 +85,6 @@ namespace FennoVio
             });
         }
 
-        // JAW — chomp the player in the great beak.
-        private IEnumerator JawSnap(UnitRef t, float c)
-        {
-            yield return Over(0.3f, (q, h) =>      // wind back: beak wide
-            {
-                float u = Fx.SS(0f, 1f, q);
-                TurnTo(Foot(t), 200f, h);
-                headAim = C + bodyFwd * (1.4f * S) + Vector3.up * ((3.2f + 0.6f * c) * S);
-                headLook = Aim(t);
-                beakWant = (0.4f + 0.3f * c) * u;
-                pitch = 32f + 8f * c * u;
-                wingOpen = 0.2f * c * u;
-                Wings(20f * u);
-            });
-            yield return Over(0.11f, (q, h) =>      // STRIKE
-            {
-                MoveBy(fwd * ((0.6f + 1.2f * c) * S * h / 0.11f));
-                pitch = Mathf.Lerp(32f + 8f * c, 10f, q);
-                crouch = 0.5f * c * q;
-                // Without a unit, the beak strikes at a point 4*S ahead.
-                Vector3 inCry = t.unit != null ? Aim(t) : C + fwd * (4f * S);
-                Vector3 gul = C + bodyFwd * (1.75f * S);
-                Vector3 under = inCry - gul;
-                // The head reaches toward the target but is clamped to 3.6*S from the gullet.
-                // headLook then continues past the target along the same line.
-                headAim = gul + under.normalized * Mathf.Min(under.magnitude, 3.6f * S);
-                headLook = inCry + under;
-                beakWant = 1f;
-            });
-            yield return Over(0.24f, (q, h) =>      // snap shut, recover
-            {
-                float u = 1f - Fx.SS(0f, 1f, q);
-                pitch = Mathf.Lerp(32f, 10f, u);
-                crouch = 0.5f * c * u;
-                wingOpen = 0.2f * c * u;
-                Wings(20f * u);
-            });
-        }
-
         // STOMP — rear up on one leg with the wings thrown open, then stamp it down and settle.
         private IEnumerator FootStomp(UnitRef t, float c)
         {
@@ -261,53 +222,6 @@ namespace FennoVio
             });
         }
 
-        // RAKE — hovering, bring the talons forward and rake them down through the quarry.
-        private IEnumerator TalonRake(UnitRef t, float c, bool l, bool r)
-        {
-            Vector3 station = C;
-            Vector3 at = Aim(t);
-            Vector3 through = OnGround(at);
-            yield return Over(0.3f, (q, h) =>       // talons forward
-            {
-                Hover(station, h);
-                Vector3 reach = C + bodyFwd * (1.3f * S) - bodyUp * (0.5f * S);
-                if (l) { footAim[0] = reach - bodyRight * (0.7f * S); footW[0] = q; }
-                if (r) { footAim[1] = reach + bodyRight * (0.7f * S); footW[1] = q; }
-                Wings(45f * q);
-                pitch = 42f + 6f * c * q;
-            });
-            // The rake start points are taken after the talons have come forward.
-            Vector3 s0 = footPos[0], s1 = footPos[1];
-            Vector3 l0 = s0, l1 = s1;
-            yield return Over(0.18f, (q, h) =>      // the rake
-            {
-                // During the rake the body drifts up to 18% of the way toward the target, scaled
-                // by c.
-                Hover(Vector3.Lerp(station, at, 0.18f * c), h);
-                if (l)
-                {
-                    footAim[0] = Vector3.Lerp(s0, through - bodyRight * (0.6f * S), q);
-                    Claws(l0, footPos[0], 0.35f * S);
-                    l0 = footPos[0];
-                }
-                if (r)
-                {
-                    footAim[1] = Vector3.Lerp(s1, through + bodyRight * (0.6f * S), q);
-                    Claws(l1, footPos[1], 0.35f * S);
-                    l1 = footPos[1];
-                }
-                Wings(Mathf.Lerp(45f, -40f, q));
-                pitch = Mathf.Lerp(42f + 6f * c, 30f, q);
-            });
-            yield return Over(0.3f, (q, h) =>       // release
-            {
-                Hover(station, h);
-                if (l) footW[0] = 1f - q;
-                if (r) footW[1] = 1f - q;
-                Wings(-40f * (1f - q));
-            });
-        }
-
         // HOVER BITE — hang in the air beside the quarry, gape, lunge with the beak, then climb away.
         private IEnumerator HoverBite(UnitRef t, float c)
         {
@@ -367,77 +281,6 @@ namespace FennoVio
                 tailSpread = 1f - 0.7f * q;
                 tailLift = 0f;
             });
-        }
-
-        // ROLL OUT — crouch, hop a step away from the quarry, recover.
-        private IEnumerator RollOut(UnitRef t)
-        {
-            // Roll away horizontally from the target. If the target is missing, or within one unit
-            // horizontally, roll straight back along the facing instead.
-            Vector3 away = t.unit != null
-                ? ((C - Aim(t)) is var d && (d.x * d.x + d.z * d.z) > 1f ? new Vector3(d.x, 0f, d.z).normalized
-                                                                         : -fwd)
-                : -fwd;
-            float moved = 0f;
-            yield return Over(0.25f, (q, h) => { crouch = 0.9f * q; wingOpen = 0.5f * q; Wings(45f * q); });      // crouch
-            yield return Over(0.45f, (q, h) =>      // the evasive step
-            {
-                // The cumulative step makes the hop total 8*S however many frames the phase takes.
-                float st = 8f * S * q - moved; moved += st;
-                MoveBy(away * st);
-                // 4q(1-q) peaks at 1 when q is 0.5, so the hop tops out 3.2*S above standing
-                // height and lands back on it.
-                alt = StandH * S + 3.2f * S * 4f * q * (1f - q);
-                pitch = 32f + 10f * Mathf.Sin(q * Mathf.PI);
-                tailSpread = 1f;
-                TurnTo(Foot(t), 220f, h);
-                Rush(away, 4f);
-            });
-            yield return Over(0.35f, (q, h) => { crouch = 0.6f * (1f - q); wingOpen = 1f - q; flapRate = 0f; TurnTo(Foot(t), 220f, h); });      // recover
-        }
-
-        // FLIP — coil, a full flip that leaves a ring of fire on the ground, then settle.
-        private IEnumerator FlipRing(UnitRef t)
-        {
-            yield return Over(0.3f, (q, h) =>       // coil
-            {
-                float u = Fx.SS(0f, 1f, q);
-                TurnTo(Foot(t), 200f, h);
-                crouch = 1.2f * u;
-                pitch = Mathf.Lerp(32f, 12f, u);
-                wingOpen = u;
-                Wings(65f * u);
-                tailSpread = u;
-            });
-            // The flip adds a full turn of yaw from y0, so the body ends on its original heading.
-            float y0 = yaw;
-            Vector3 k = C;
-            // The flag starts the ring only once, at the top of the flip. It runs as its own
-            // coroutine and outlives this pose.
-            bool cut = false;
-            yield return Over(0.6f, (q, h) =>       // the flip
-            {
-                alt = StandH * S + 5.5f * S * Mathf.Sin(q * Mathf.PI);
-                flip = 360f * Fx.SS(0f, 1f, q);
-                yaw = y0 + 360f * Fx.SS(0.05f, 0.95f, q);
-                Wings(Mathf.Lerp(65f, -50f, Fx.SS(0f, 0.3f, q)) + 50f * Fx.SS(0.6f, 1f, q));
-                pitch = 12f;
-                tuck = 0f;
-                for (int i = 0; i < 2; i++) { footAim[i] = C - bodyUp * (3.6f * S) + bodyFwd * (1.2f * S) + bodyRight * ((i == 0 ? -0.8f : 0.8f) * S); footW[i] = Fx.SS(0.2f, 0.45f, q) * (1f - Fx.SS(0.8f, 1f, q)); }   // claws up onto the belly, then settle for the land
-                Vector3 pc = (footPos[0] + footPos[1]) * 0.5f;
-                // The fire trail links the claw midpoint from the previous frame to this one. k is
-                // updated every frame so the first drawn segment does not start at the body
-                // centre.
-                if (q > 0.3f && q < 0.85f) Fx.Line(k, pc, 1.4f * S, Pal.A(PhPal.Fire, 0.85f), 0.4f, true);
-                k = pc;
-                Rush(-bodyUp, 5f);
-                if (!cut && q >= 0.55f)
-                {
-                    cut = true;
-                    StartCoroutine(FireRing(OnGround(pos), t));
-                }
-            });
-            yield return Over(0.35f, (q, h) => { float u = 1f - Fx.SS(0f, 1f, q); crouch = 0.9f * u; wingOpen = u; Wings(50f * u); tailSpread = u; });      // settle
         }
 
         // BLAST — rear back drawing in the fire, then throw the wings forward in a blast.

@@ -69,7 +69,15 @@ namespace FennoVio
         {
             // Stamped at the start, so the flip cooldown counts from launch, not landing.
             lastFlip = Time.time;
-            for (IEnumerator run = Over(0.4f, (dt, f) => { }); run.MoveNext(); ) yield return null;
+            for (IEnumerator run = Over(0.4f, (q, h) => {
+                float u = Fx.SS(0f, 1f, q);
+                TurnTo(Foot(t), 200f, h);
+                crouch = 1.2f * u;
+                pitch = Mathf.Lerp(32f, 12f, u);
+                wingOpen = u;
+                Wings(65f * u);
+                tailSpread = u;
+            }); run.MoveNext(); ) yield return null;
             Vector3 g = OnGround(pos);
             Fx3D.DustBlast(g, 3f * S);
             Fx.Blast(g, 10f * S, 7f);
@@ -77,12 +85,32 @@ namespace FennoVio
             float y0 = yaw;
             bool cut = false;
             Vector3 lastFoot = (footPos[0] + footPos[1]) * 0.5f;
-            for (IEnumerator run = Over(0.62f, (dt, f) => { }); run.MoveNext(); ) yield return null;
+            for (IEnumerator run = Over(0.62f, (q, h) => {
+                alt = StandH * S + 5.5f * S * Mathf.Sin(q * Mathf.PI);
+                flip = 360f * Fx.SS(0f, 1f, q);
+                yaw = y0 + 360f * Fx.SS(0.05f, 0.95f, q);
+                Wings(Mathf.Lerp(65f, -50f, Fx.SS(0f, 0.3f, q)) + 50f * Fx.SS(0.6f, 1f, q));
+                pitch = 12f;
+                tuck = 0f;
+                for (int i = 0; i < 2; i++) { footAim[i] = C - bodyUp * (3.6f * S) + bodyFwd * (1.2f * S) + bodyRight * ((i == 0 ? -0.8f : 0.8f) * S); footW[i] = Fx.SS(0.2f, 0.45f, q) * (1f - Fx.SS(0.8f, 1f, q)); }   // claws up onto the belly, then settle for the land
+                Vector3 pc = (footPos[0] + footPos[1]) * 0.5f;
+                // The fire trail links the claw midpoint from the previous frame to this one. lastFoot is
+                // updated every frame so the first drawn segment does not start at the body
+                // centre.
+                if (q > 0.3f && q < 0.85f) Fx.Line(lastFoot, pc, 1.4f * S, Pal.A(PhPal.Fire, 0.85f), 0.4f, true);
+                lastFoot = pc;
+                Rush(-bodyUp, 5f);
+                if (!cut && q >= 0.55f)
+                {
+                    cut = true;
+                    StartCoroutine(FireRing(OnGround(pos), t));
+                }
+            }); run.MoveNext(); ) yield return null;
             // Undoes the flip pose: yaw back to its start and height back to standing.
             flip = 0f; yaw = y0; alt = StandH * S;
             footW[0] = 0f; footW[1] = 0f;
             Thud(pos, 1.2f);
-            for (IEnumerator run = Over(0.5f, (dt, f) => { }); run.MoveNext(); ) yield return null;
+            for (IEnumerator run = Over(0.5f, (q, h) => { float u = 1f - Fx.SS(0f, 1f, q); crouch = 0.9f * u; wingOpen = u; Wings(50f * u); tailSpread = u; }); run.MoveNext(); ) yield return null;
         }
 
         private IEnumerator GrappleLost(UnitRef t, bool bid, float tt)
@@ -92,14 +120,14 @@ namespace FennoVio
             int ws = Random.value < 0.5f ? 0 : 1; float sg = ws == 0 ? -1f : 1f;
             // Atan2(sg, 0) is ±90°, so yaw turns toward one fixed world side, not toward the
             // target.
-            for (IEnumerator run = Over(0.35f, (_, f) => { footW[0] = 1f - f; footW[1] = 1f - f; wingOpen = 0.6f + 0.3f * Fx.SS(0f, 1f, f); wingSweep = 30f * (1f - 0.6f * Fx.SS(0f, 1f, f)); bank = Mathf.MoveTowards(bank, ws == 0 ? -25f : 25f, 75f * Time.deltaTime); pos = OnGround(pos) + Vector3.up * StandH * S; alt = Mathf.MoveTowards(alt, 0f, 4f * Time.deltaTime); yaw = Mathf.MoveTowardsAngle(yaw, Mathf.Atan2(sg, 0f) * Mathf.Rad2Deg, 120f * Time.deltaTime); }); run.MoveNext(); ) yield return null;
+            for (IEnumerator run = Over(0.35f, (f, _) => { footW[0] = 1f - f; footW[1] = 1f - f; wingOpen = 0.6f + 0.3f * Fx.SS(0f, 1f, f); wingSweep = 30f * (1f - 0.6f * Fx.SS(0f, 1f, f)); bank = Mathf.MoveTowards(bank, ws == 0 ? -25f : 25f, 75f * Time.deltaTime); pos = OnGround(pos) + Vector3.up * StandH * S; alt = Mathf.MoveTowards(alt, 0f, 4f * Time.deltaTime); yaw = Mathf.MoveTowardsAngle(yaw, Mathf.Atan2(sg, 0f) * Mathf.Rad2Deg, 120f * Time.deltaTime); }); run.MoveNext(); ) yield return null;
             // Falls back to fwd when the target sits almost straight below (under about 0.01 units
             // flat).
             Vector3 over = Foot(t) - pos; over.y = 0f; over = over.sqrMagnitude > 1e-4f ? over.normalized : fwd;
             // The swing radius is never below 7·S.
             Vector3 pivot = Aim(t) + Vector3.up * (2f * S); Vector3 lastC = Centre; float rad = Mathf.Max(7f * S, (Centre - pivot).magnitude);
             footW[0] = 0f; footW[1] = 0f; flapRate = 0f; wingOpen = 0.6f;
-            for (IEnumerator run = Over(0.55f, (_, f) => {
+            for (IEnumerator run = Over(0.55f, (f, _) => {
                 // Swings 55° round the pivot over the arc, against the chosen side.
                 float a = Mathf.Atan2(over.x, over.z) * Mathf.Rad2Deg - 55f * sg * Fx.SS(0f, 1f, f), r = Mathf.Deg2Rad * a;
                 // The vertical share drops from 0.8 to 0.45 of rad, so the body sinks as it
@@ -140,7 +168,8 @@ namespace FennoVio
             Fx.Clash(g + Vector3.up * S, Vector3.down, true);
             ScreenFx.Hitstop(0.08f, 0.05f);
             Flap(2.2f, 45f);
-            for (IEnumerator run = Over(0.3f, (dt, f) => { }); run.MoveNext(); ) yield return null;
+            // Hunched over the catch, then rising off it.
+            for (IEnumerator run = Over(0.3f, (q, h) => { crouch = 0.6f * (1f - q); Wings(40f * q); pitch = Mathf.Lerp(10f, 28f, q); }); run.MoveNext(); ) yield return null;
             // Nothing caught, so take off again instead of shaking.
             if (clutch.Count == 0)
             {
@@ -150,7 +179,8 @@ namespace FennoVio
             footW[0] = 0f; footW[1] = 0f;
             Flap(2f, 55f);
             float a0 = alt;
-            for (IEnumerator run = Over(0.95f, (dt, f) => { }); run.MoveNext(); ) yield return null;
+            // Up with the clutch.
+            for (IEnumerator run = Over(0.95f, (q, h) => { alt = Mathf.Lerp(a0, a0 + 12f * S, Fx.SS(0f, 1f, q)); pitch = 24f * (1f - q); tailSpread = 1f - 0.5f * q; }); run.MoveNext(); ) yield return null;
             // At least 1. For example, 7 held gives 3.
             int per = Mathf.Max(1, Mathf.CeilToInt(clutch.Count / 3f));
             float heading = Random.Range(0f, 360f);
@@ -164,24 +194,55 @@ namespace FennoVio
                 float yawT = Mathf.Atan2(dirT.x, dirT.z) * Mathf.Rad2Deg;
                 float y0 = yaw;
                 flapRate = 0f;
-                for (IEnumerator run = Over(0.34f, (dt, f) => { }); run.MoveNext(); ) yield return null;
+                // Wind the shake: swing round toward the throw, banked, wings cocked.
+                for (IEnumerator run = Over(0.34f, (q, h) => { yaw = Mathf.LerpAngle(y0, yawT, Fx.SS(0f, 1f, q)); bank = 35f * Fx.SS(0f, 1f, q); Wings(50f * q); }); run.MoveNext(); ) yield return null;
                 Vector3 l0 = footPos[0], l1 = footPos[1];
                 bool let = false;
                 int count = per;
-                for (IEnumerator run = Over(0.2f, (dt, f) => { }); run.MoveNext(); ) yield return null;
+                // The shake: a lurch along the throw with the talons raking, letting go of per held
+                // foes halfway through.
+                for (IEnumerator run = Over(0.2f, (q, h) =>
+                {
+                    MoveBy(dirT * (6f * S * h / 0.2f));
+                    Wings(Mathf.Lerp(50f, -40f, q));
+                    Claws(l0, footPos[0], 0.3f * S); Claws(l1, footPos[1], 0.3f * S);
+                    l0 = footPos[0]; l1 = footPos[1];
+                    if (!let && q >= 0.5f)
+                    {
+                        let = true;
+                        for (int i = clutch.Count - 1; i >= 0 && count > 0; i--, count--)
+                        {
+                            UnitRef x = clutch[i];
+                            clutch.RemoveAt(i);
+                            if (x.unit == null) continue;
+                            Hydra.Fling(x, dirT * 22f + sideT * Random.Range(-6f, 6f) + Vector3.up * 9f);
+                            Hurt(x, 150f, Vector3.zero);
+                        }
+                    }
+                }); run.MoveNext(); ) yield return null;
                 Downdraft(1f);
-                for (IEnumerator run = Over(0.3f, (dt, f) => { }); run.MoveNext(); ) yield return null;
+                for (IEnumerator run = Over(0.3f, (q, h) => { bank = 35f * (1f - q); Wings(-40f * (1f - q)); }); run.MoveNext(); ) yield return null;
                 Flap(1.8f, 50f);
                 for (IEnumerator run = Wait(0.12f); run.MoveNext(); ) yield return null;
             }
             bank = 0f;
             Vector3 top0 = Centre;
             flapRate = 0f;
-            for (IEnumerator run = Over(0.32f, (dt, f) => { }); run.MoveNext(); ) yield return null;
+            // A last rise, folding for the dive.
+            for (IEnumerator run = Over(0.32f, (q, h) => { SetCentre(top0 + Vector3.up * (3f * S * Fx.Out(q))); pitch = Mathf.Lerp(0f, -50f, q); Wings(60f * q); tuck = q; }); run.MoveNext(); ) yield return null;
             Vector3 from = Centre;
             Vector3 down = OnGround(pos) + Vector3.up * (2.2f * S);
             Vector3 lastC = from;
-            for (IEnumerator run = Over(0.42f, (dt, f) => { }); run.MoveNext(); ) yield return null;
+            // The slam: straight down, accelerating, trailing fire.
+            for (IEnumerator run = Over(0.42f, (q, h) =>
+            {
+                Vector3 at = Vector3.Lerp(from, down, q * q);
+                SetCentre(at);
+                pitch = -60f;
+                Streak(lastC, at, 1f * S, Pal.A(PhPal.Fire, 0.7f));
+                lastC = at;
+                Rush(Vector3.down, 10f);
+            }); run.MoveNext(); ) yield return null;
             Vector3 hit = OnGround(pos);
             for (int i = 0; i < clutch.Count; i++)
             {
@@ -213,13 +274,22 @@ namespace FennoVio
             alt = StandH * S;
             wingOpen = 1f;
             footW[0] = 0f; footW[1] = 0f;
-            for (IEnumerator run = Over(0.12f, (dt, f) => { }); run.MoveNext(); ) yield return null;
+            // Crouched into the impact, then up out of it.
+            for (IEnumerator run = Over(0.12f, (q, h) => { crouch = 1f; pitch = 10f; tuck = 1f - q; Wings(-50f * (1f - q)); }); run.MoveNext(); ) yield return null;
             for (IEnumerator run = Wait(0.28f); run.MoveNext(); ) yield return null;
-            for (IEnumerator run = Over(0.45f, (dt, f) => { }); run.MoveNext(); ) yield return null;
+            for (IEnumerator run = Over(0.45f, (q, h) => { crouch = Mathf.Lerp(1f, 0f, Fx.SS(0f, 1f, q)); pitch = Mathf.Lerp(10f, 40f, q); }); run.MoveNext(); ) yield return null;
             headBusy = true; Cry();
-            for (IEnumerator run = Over(1.1f, (dt, f) => { }); run.MoveNext(); ) yield return null;
+            // The cry to the sky, wings thrown open.
+            for (IEnumerator run = Over(1.1f, (q, h) =>
+            {
+                headAim = C + bodyFwd * (1.4f * S) + Vector3.up * (3.4f * S);
+                headLook = C + fwd * (4f * S) + Vector3.up * (12f * S);
+                beakWant = 1f;
+                wingOpen = 1f;
+                Wings(55f * Mathf.Sin(q * Mathf.PI));
+            }); run.MoveNext(); ) yield return null;
             headBusy = false;
-            for (IEnumerator run = Over(0.5f, (dt, f) => { }); run.MoveNext(); ) yield return null;
+            for (IEnumerator run = Over(0.5f, (q, h) => { beakWant = 1f - q; pitch = Mathf.Lerp(40f, 32f, q); }); run.MoveNext(); ) yield return null;
         }
     }
 }

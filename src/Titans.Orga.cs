@@ -139,9 +139,10 @@ internal partial class Orga : MonoBehaviour, IKaiju, IBeamEvader, IClashRole, IC
         }
         if (t.bio == null && Liftable(t)) {
             yield return Charge(t, 2.5f);
-            bool got = false;
+            var verdict = new Verdict();
             // An iterator has no out parameter, so Seize reports success through the callback.
-            if (t.unit != null && !t.Dead) yield return Seize(t, v => got = v);
+            if (t.unit != null && !t.Dead) yield return Seize(t, verdict.Set);
+            bool got = verdict.got;
             // A successful grab ends here, so Pummel only runs when the seize path was skipped or
             // failed.
             if (got) {
