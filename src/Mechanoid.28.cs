@@ -69,11 +69,8 @@ namespace FennoVio
 
         private void BuildMutantTail()
         {
-            // The rest chain runs straight from the tail base to the tip, one point per tail node,
-            // so it matches the live tailPts it is driven by.
-            Vector3 a = KiryuRest.At("tailbase"), b = KiryuRest.At("tip");
-            Vector3[] rest = new Vector3[TailN];
-            for (int i = 0; i < TailN; i++) rest[i] = Vector3.Lerp(a, b, i / (TailN - 1f));
+            // The tail's fixed rest chain, one point per tail node.
+            Vector3[] rest = ApprovedRest.Tail;
             MB mb = new MB(), vb = new MB();
             for (int i = 0; i < TailN - 1; i++)
             {
@@ -90,7 +87,7 @@ namespace FennoVio
             }
             mb.xf = Matrix4x4.identity;
             // The club caps the tip, pointing on along the tail.
-            Bake(mb, oClubM, Seg(rest[TailN - 1], rest[TailN - 1] + (b - a).normalized, 0f));
+            Bake(mb, oClubM, Seg(rest[TailN - 1], rest[TailN - 1] + (rest[TailN - 1] - rest[TailN - 2]).normalized, 0f));
             mutantTail = Skinned("mutant_tail", mb, vb, PTail, rest);
         }
 

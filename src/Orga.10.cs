@@ -101,7 +101,9 @@ namespace FennoVio {
         private Color beamCol = Color.white;
         private float lastScythe = -100f, lastScales = -100f, lastErupt = -100f, lastSpew = -100f, lastZero = -100f;
 
+#if ORGA_SECOND_COPIES // Graft stands in Orga.5.cs; this copy stays out of the build.
         private sealed class Graft { public ModelSkin skin; public string[] names; public Vector3[] p; public Quaternion[] r; public Vector3[] sc; public bool shown; }
+#endif
         /// <summary>
         /// Bones owned by each of the 13 parts, in the same order as PartShare and the part arrays.
         /// Parts 0 and 1 own no bones. Part 12 is Tail2..Tail4.

@@ -553,6 +553,7 @@ namespace FennoVio
             }
         }
 
+#if ORGA_SECOND_COPIES // RecoilScope stands, fuller, in Orga.6.2.cs; this copy stays out of the build.
         private sealed class RecoilScope
         {
             public Orga orga;
@@ -576,6 +577,7 @@ namespace FennoVio
                     Fx3D.DustPuff(this.orga.OnGround(this.orga.limbs[UnityEngine.Random.Range(0, 2)].cur) + Vector3.up * 0.3f, 2f * this.orga.S * Titans.Smoke);
             }
         }
+#endif
 
         private sealed class WrestleScope
         {

@@ -51,9 +51,10 @@ namespace Host
             foreach (var u in Session.Units()) Console.WriteLine("placed: " + Session.Describe(u, mod));
             session.StartBattle();
             Console.WriteLine("battle started");
+            float start = session.Seconds;
             session.Run(seconds, t =>
             {
-                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "-- {0:0.0} s", t));
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "-- {0:0.0} s of battle", t - start));
                 foreach (var u in Session.Units()) Console.WriteLine("  " + Session.Describe(u, mod));
             }, 5f);
             var alive = Session.Units().Where(u => u.data != null && !u.data.Dead).GroupBy(u => u.Team)

@@ -26,6 +26,13 @@ namespace UnityEngine
         public static int Min(int a, int b) { return a < b ? a : b; }
         public static float Max(float a, float b) { return a > b ? a : b; }
         public static int Max(int a, int b) { return a > b ? a : b; }
+        public static float Max(params float[] values)
+        {
+            if (values.Length == 0) return 0f;
+            float m = values[0];
+            for (int i = 1; i < values.Length; i++) if (values[i] > m) m = values[i];
+            return m;
+        }
 
         // The engine documents the sign of zero as positive.
         public static float Sign(float f) { return f >= 0f ? 1f : -1f; }

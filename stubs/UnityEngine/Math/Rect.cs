@@ -13,6 +13,7 @@ namespace UnityEngine
         public float y { get { return m_YMin; } }
         public float width { get { return m_Width; } }
         public float height { get { return m_Height; } }
+        public Vector2 center { get { return new Vector2(m_XMin + m_Width * 0.5f, m_YMin + m_Height * 0.5f); } }
 
         /// <summary>True when point lies inside; the low edges count, the high edges do not.</summary>
         public bool Contains(Vector2 point)
