@@ -22,7 +22,10 @@ namespace BepInEx.Configuration
             Section = section; Key = key; DefaultValue = defaultValue; Description = description;
         }
 
-        internal string Serialize() => Convert.ToString(BoxedValue, CultureInfo.InvariantCulture);
+        internal string Serialize() => Text(BoxedValue);
+
+        // Booleans are written in lower case, numbers with the invariant culture.
+        internal static string Text(object value) => value is bool b ? (b ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
 
         internal void Parse(string text, Type type)
         {
@@ -92,7 +95,7 @@ namespace BepInEx.Configuration
                 {
                     if (e.Section != s) continue;
                     if (!string.IsNullOrEmpty(e.Description)) sb.Append("## ").Append(e.Description.Replace("\n", "\n## ")).Append('\n');
-                    sb.Append("# Default value: ").Append(Convert.ToString(e.DefaultValue, CultureInfo.InvariantCulture)).Append('\n');
+                    sb.Append("# Default value: ").Append(ConfigEntryBase.Text(e.DefaultValue)).Append('\n');
                     sb.Append(e.Key).Append(" = ").Append(e.Serialize()).Append("\n\n");
                 }
             }
