@@ -99,7 +99,8 @@ namespace Host
             var c = GUIRecord.Controls.FirstOrDefault(k => k.Text != null && k.Text.StartsWith(text, StringComparison.OrdinalIgnoreCase));
             if (c == null) return false;
             GUIRecord.QueueClick(c.Rect.center);
-            Run(Step);
+            // The click is taken in the next frame; the one after shows the controls as they are then.
+            Run(2 * Step);
             return true;
         }
     }
