@@ -255,8 +255,9 @@ namespace FennoVio
                 lastFoeDist = d;
 
                 // THE STARE-DOWN: the first time he and a hydra see each other, close-ups of both
-                // pairs of eyes, then both roar.
-                if (!staredDown && meet && target.hydra != null && d < 90f * S && Combat.CinemaFree)
+                // pairs of eyes, then both roar. The battle's opening showdown has its turn first.
+                if (!staredDown && meet && target.hydra != null && d < 90f * S && Combat.CinemaFree
+                    && (RoarCinema.Tried || !Plugin.Showdowns.Value))
                 {
                     staredDown = true;
                     Hydra hy = target.hydra;
@@ -374,7 +375,7 @@ namespace FennoVio
             for (int i = 0; i < foes.Count; i++)
             {
                 UnitRef gf = foes[i];
-                if (gf != null && gf.unit != null && !gf.Dead && Titan(gf))
+                if (gf != null && gf.unit != null && !gf.Dead && Titan(gf) && KaijuScore.Active(gf))
                 {
                     giantsSeen[gf] = Foot(gf);
                 }

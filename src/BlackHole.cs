@@ -56,6 +56,8 @@ namespace FennoVio
         private float strainVis, strainAt = -10f;
         private Color tint = SgPal.Psy;
         private readonly List<Held> held = new List<Held>();
+        // The titans it has taken; they are not gripped a second time.
+        private readonly List<UnitRef> taken = new List<UnitRef>();
         private List<UnitRef> near = new List<UnitRef>();
         private float scanT, smallT, spinA;
         private MeshRenderer horizon;
@@ -367,7 +369,7 @@ namespace FennoVio
                 for (int i = 0; i < near.Count; i++)
                 {
                     UnitRef t = near[i];
-                    if (!t.Giant || Find(t) != null) continue;
+                    if (!t.Giant || Find(t) != null || taken.Contains(t)) continue;
                     held.Add(new Held { t = t });
                     Gravity.Begin(t, this);
                 }
@@ -415,6 +417,7 @@ namespace FennoVio
 
         private void Take(UnitRef t)
         {
+            taken.Add(t);
             Anime.ImpactFrames(O, tint, 3, 0.08f);
             Anime.BurstLines(O, Color.white, 30f * S, 40, 0.3f);
             ScreenFx.Shake(1.6f, 0.5f);

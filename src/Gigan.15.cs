@@ -89,7 +89,7 @@ namespace FennoVio
             if (ultCast.clash != null)
             {
                 step = MassacreClashed(ultCast);
-                while (step.MoveNext()) yield return null;
+                while (step.MoveNext()) yield return step.Current;
                 yield break;
             }
             // Reached only when no clash happened; the clashed path leaves ultCast to
@@ -112,7 +112,7 @@ namespace FennoVio
                 // An airborne target gets the Vault instead of the Streak.
                 if (Airborne(q) && v == 0) v = 1;
                 step = v == 2 ? Phase(q) : v == 1 ? Vault(q) : v == 0 ? Streak(q) : Volley(q);
-                while (step.MoveNext()) yield return null;
+                while (step.MoveNext()) yield return step.Current;
             }
             // The finale goes to the first target while it is still standing, otherwise to a fresh pick.
             UnitRef fin = main.unit != null && !main.Dead ? main : PickPrey(prey, 0);
@@ -122,9 +122,9 @@ namespace FennoVio
                 while (step.MoveNext()) yield return null;
             }
             step = Alight(0.5f);
-            while (step.MoveNext()) yield return null;
+            while (step.MoveNext()) yield return step.Current;
             step = Afterglow(fin);
-            while (step.MoveNext()) yield return null;
+            while (step.MoveNext()) yield return step.Current;
             // Only the uncontested path reaches this.
             UltDone();
         }
@@ -201,7 +201,7 @@ namespace FennoVio
             while (step.MoveNext()) yield return null;
             StopTrails();
             step = Brake(0.18f, t);
-            while (step.MoveNext()) yield return null;
+            while (step.MoveNext()) yield return step.Current;
         }
 
         // A push kick with one leg: wind-up, strike, recovery.

@@ -133,7 +133,7 @@ namespace FennoVio
                 LoseShare(0.15f);
                 striking = false;
                 run = Down(-toT, 1.1f);
-                while (run.MoveNext()) yield return null;
+                while (run.MoveNext()) yield return run.Current;
                 yield break;
             }
             Fx.Ring(C, Fx.Rot(Vector3.up, fwd), 3f * S, 26f * S, 0.4f, Pal.A(Color.white, 0.8f), true, false);
@@ -199,7 +199,7 @@ namespace FennoVio
             roll = 0f;
             ResetFeet();
             run = Down(dir, 1.2f);
-            while (run.MoveNext()) yield return null;
+            while (run.MoveNext()) yield return run.Current;
         }
 
         IEnumerator SkyHeldOn()

@@ -346,7 +346,7 @@ namespace FennoVio
                 && Hydra.Flat(Foot(by), pos) < 60f * S && Reachable(by))
             {
                 if (TeleportReady && UnityEngine.Random.value < 0.5f)
-                    for (IEnumerator w = TeleportStrike(by); w.MoveNext();) yield return null;
+                    for (IEnumerator w = TeleportStrike(by); w.MoveNext();) yield return w.Current;
                 else
                     for (IEnumerator w = Laugh(0.8f, Aim(by)); w.MoveNext();) yield return null;
             }
@@ -408,6 +408,10 @@ namespace FennoVio
         private IEnumerator Run(IEnumerator move)
         {
             busy = true;
+            // A routine the move yields (Over, Wait, another move) is stepped in its place until it
+            // ends, and then the move goes on.
+            var nest = new Stack<IEnumerator>();
+            nest.Push(move);
             while (true)
             {
                 bool step;
@@ -416,7 +420,7 @@ namespace FennoVio
                 // Combat.Actor points at this unit only while one step of the move runs, and is
                 // restored even if the step throws. An exception ends the move like a normal
                 // finish.
-                try { step = !dying && !dead && move.MoveNext(); }
+                try { step = !dying && !dead && Step(nest); }
                 catch (Exception e) { Plugin.WarnOnce("gimove", "Gigan move error: " + e); step = false; }
                 finally { Combat.Actor = prev; }
                 if (!step) break;
@@ -429,6 +433,18 @@ namespace FennoVio
                 ReleaseAll();
                 EndMove();
             }
+        }
+        // One frame of a move and of the routines it waits on: false once all have ended.
+        private static bool Step(Stack<IEnumerator> nest)
+        {
+            while (nest.Count > 0)
+            {
+                IEnumerator top = nest.Peek();
+                if (!top.MoveNext()) { nest.Pop(); continue; }
+                if (top.Current is IEnumerator inner) { nest.Push(inner); continue; }
+                return true;
+            }
+            return false;
         }
         private void EndMove()
         {

@@ -661,7 +661,7 @@ namespace FennoVio
                 // The double swipe needs both blades; kind 1 stands in for it.
                 if (kind == 4 && (!WeaponOk(0) || !WeaponOk(1))) kind = 1;
                 e = Swipe(t, side, kind, k == n - 1);
-                while (e.MoveNext()) yield return null;
+                while (e.MoveNext()) yield return e.Current;
                 // the double swipe counts as two
                 if (kind == 4) k++;
             }
@@ -731,7 +731,7 @@ namespace FennoVio
                         e = PushKick(t, leg, k == n - 1);
                         break;
                 }
-                while (e.MoveNext()) yield return null;
+                while (e.MoveNext()) yield return e.Current;
                 leg = 1 - leg;
             }
             // Legs are handed back to the gait only after the whole combo.

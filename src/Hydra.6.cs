@@ -420,7 +420,7 @@ namespace FennoVio
             giantCheckH = now + 0.3f;
             // Remembers each living giant's last foot position so its fall can be placed after the
             // unit is gone.
-            for (int i = 0; i < foes.Count; i++) { var g = foes[i]; if (g != null && g.unit != null && !g.Dead && g.Giant) giantsSeenH[g] = Behemoth.Foot(g); }
+            for (int i = 0; i < foes.Count; i++) { var g = foes[i]; if (g != null && g.unit != null && !g.Dead && g.Giant && KaijuScore.Active(g)) giantsSeenH[g] = Behemoth.Foot(g); }
             // Fallen keys are collected first because a dictionary can't be changed while it is
             // being enumerated.
             fallenH.Clear();

@@ -108,7 +108,7 @@ namespace FennoVio
             if (t.beast != null && t.beast.RayFull)
             {
                 run = GodzillaBurst(t, dir);
-                while (run.MoveNext()) yield return null;
+                while (run.MoveNext()) yield return run.Current;
                 yield break;
             }
             if (win)
@@ -118,7 +118,7 @@ namespace FennoVio
             }
             else
                 run = Spat(t, dir);
-            while (run.MoveNext()) yield return null;
+            while (run.MoveNext()) yield return run.Current;
         }
 
         IEnumerator AcidSpew(UnitRef t)
@@ -181,7 +181,7 @@ namespace FennoVio
                 Smack(C, -line, 2f);
                 striking = false;
                 run = Down(-line, 1.4f);
-                while (run.MoveNext()) yield return null;
+                while (run.MoveNext()) yield return run.Current;
                 yield break;
             }
             var tear = new TearScope { orga = this, t = t, line = line };

@@ -663,13 +663,17 @@ namespace FennoVio
         {
             busy = true;
             moveSpeed = 0f;
+            // A routine the move yields (Over, Wait, another move) is stepped in its place until it
+            // ends, and then the move goes on.
+            var nest = new System.Collections.Generic.Stack<System.Collections.IEnumerator>();
+            nest.Push(move);
             while (true)
             {
                 bool go;
                 // The combat actor is set to him for each step and always restored, even if the
                 // step throws.
                 UnitRef prev = Combat.Actor; Combat.Actor = u;
-                try { go = !dying && !dead && move.MoveNext(); }
+                try { go = !dying && !dead && Step(nest); }
                 catch (System.Exception e)
                 { Plugin.WarnOnce("ormove", "Orga move error: " + e); go = false; }
                 finally { Combat.Actor = prev; }
@@ -678,6 +682,19 @@ namespace FennoVio
             }
             // Once dying, BeginDeath has already released everything, so this cleanup is skipped.
             if (!dying && !dead) { ReleaseAll(); EndMove(); }
+        }
+
+        // One frame of a move and of the routines it waits on: false once all have ended.
+        private static bool Step(System.Collections.Generic.Stack<System.Collections.IEnumerator> nest)
+        {
+            while (nest.Count > 0)
+            {
+                System.Collections.IEnumerator top = nest.Peek();
+                if (!top.MoveNext()) { nest.Pop(); continue; }
+                if (top.Current is System.Collections.IEnumerator inner) { nest.Push(inner); continue; }
+                return true;
+            }
+            return false;
         }
 
         private void EndMove()

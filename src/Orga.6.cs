@@ -149,7 +149,7 @@ namespace FennoVio
                     VfxKit.Explosion(C, 2f * S, BlastKind.Electric);
                     LoseShare(0.12f);
                     next = Down(-fwd, 1.2f);
-                    while (next.MoveNext()) yield return null;
+                    while (next.MoveNext()) yield return next.Current;
                     yield break;
                 }
             }

@@ -139,13 +139,13 @@ namespace FennoVio
                 // dies, and v must not be null.
                 IEnumerator e = Hammer(v, 0.8f + 0.2f * k, share);
                 while (e.MoveNext())
-                    yield return null;
+                    yield return e.Current;
             }
             if (v.unit != null && !v.Dead)
             {
                 IEnumerator e = Stomp(v);
                 while (e.MoveNext())
-                    yield return null;
+                    yield return e.Current;
             }
         }
 

@@ -15,6 +15,10 @@ namespace FennoVio
         /// True from Setup until Finish, so only one showdown runs at a time.
         /// </summary>
         public static bool Active { get { return active != null; } }
+        /// <summary>
+        /// True once this battle's showdown has had its try.
+        /// </summary>
+        internal static bool Tried { get { return done; } }
 
         static RoarCinema active;
         /// <summary>

@@ -54,8 +54,9 @@ namespace Landfall.TABS
 
         /// <summary>
         /// Builds the battle scene in placement: a flat ground (a 500 m box collider whose top is
-        /// y = 0), the main camera, the game state manager, and the placement UI with its faction
-        /// bar (spawned from the content, so call CreateContent first). Returns the state manager.
+        /// y = 0, and a 200 m terrain level with it in the middle), the main camera, the game state
+        /// manager, and the placement UI with its faction bar (spawned from the content, so call
+        /// CreateContent first). Returns the state manager.
         /// </summary>
         public static GameStateManager CreateScene()
         {
@@ -63,6 +64,17 @@ namespace Landfall.TABS
             var box = ground.AddComponent<BoxCollider>();
             box.size = new Vector3(500f, 1f, 500f);
             box.center = new Vector3(0f, -0.5f, 0f);
+
+            // A flat terrain over the middle of the field, level with the ground, for the map's craters to dig into.
+            var land = new GameObject("Terrain");
+            land.transform.position = new Vector3(-100f, -10f, -100f);
+            var data = new TerrainData { heightmapResolution = 129, size = new Vector3(200f, 20f, 200f) };
+            var level = new float[data.heightmapResolution, data.heightmapResolution];
+            for (int z = 0; z < level.GetLength(0); z++)
+                for (int x = 0; x < level.GetLength(1); x++) level[z, x] = 0.5f;
+            data.SetHeights(0, 0, level);
+            land.AddComponent<Terrain>().terrainData = data;
+            land.AddComponent<TerrainCollider>().terrainData = data;
 
             // A little village on the flanks of the field, for the map to lose.
             Building("Stone House", new Vector3(-30f, 0f, 0f), new Vector3(8f, 6f, 8f));

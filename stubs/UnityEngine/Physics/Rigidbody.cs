@@ -92,8 +92,8 @@ namespace UnityEngine
         // Mass-normalised kinetic energy under which a body may sleep.
         public float sleepThreshold { get; set; } = 0.005f;
 
-        // The fastest a body is pushed out of what it has sunk into.
-        public float maxDepenetrationVelocity { get; set; } = 1e32f;
+        // The fastest a body is pushed out of what it has sunk into (the engine's default, 10 m/s).
+        public float maxDepenetrationVelocity { get; set; } = 10f;
 
         public Vector3 position
         {
