@@ -310,7 +310,7 @@ namespace FennoVio
             // CRACKS in the ground radiating from where the power is drawn up.
             for (int i = 0; i < 14; i++)
                 Fx.GroundCrack(Fx.Ground(ground + Quaternion.Euler(0f, i * 25.7f, 0f)
-                        * Vector3.forward * Random.Range(6f, 22f) * sc + Vector3.up * 40f),
+                        * Vector3.forward * Random.Range(6f, 22f) * sc + Vector3.up * 40f, 80f, out _),
                     Vector3.up, Random.Range(3f, 6f) * sc, true, true, false);
 
             Fx3D.DustBlast(ground, 6f * sc * Titans.Smoke);

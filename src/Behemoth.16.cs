@@ -39,7 +39,7 @@ namespace FennoVio
             {
                 // If a clash starts during the charge, it is handed to PulseClashed and the pulse
                 // ends without detonating.
-                if (clash != null && clash.clash != null) { yield return PulseClashed(clash); yield break; }
+                if (clash != null && clash.clash != null) { var held = PulseClashed(clash); while (held.MoveNext()) yield return null; yield break; }
                 float dt = Time.deltaTime;
                 t += dt; float bl = t / 2.6f;
                 // He rears and holds the pose
@@ -164,11 +164,13 @@ namespace FennoVio
             Roar(1f);
             // The hold and everything after the detonation run as steps of one shared state.
             var cl = new ez { cgd = this, g0 = g0, aura = aura, s1 = S };
-            yield return UOver(1.1f, (q, h) =>
+            // Run steps a move without entering what it yields, so the steps below are stepped here.
+            IEnumerator hold = UOver(1.1f, (q, h) =>
             {
                 heat = Mathf.Lerp(0.05f, 1f, q); // the fire in him running to the top of the gauge
                 cl.cgg(q, h);
             });
+            while (hold.MoveNext()) yield return null;
             // Singularity. Collapse into white, detonate, ride it out.
             if (aura != null) aura.Release(0.15f);
             // This is the same throat socket used during the hold, so the blast comes from where
@@ -241,7 +243,8 @@ namespace FennoVio
                 Vfx.After(VfxDome.Reach(Mathf.Max(0f, Flat(Ultimate.Mid(o), c0) - (titan ? KaijuOps.Girth(o) : 0f)), 3f * S, d1, lifeP), hit.cgn);
             }
             // He rides it out: the pose eases back while the heat steams off him.
-            yield return UOver(2f, cl.cgl);
+            IEnumerator fade = UOver(2f, cl.cgl);
+            while (fade.MoveNext()) yield return null;
             EndPulse();
         }
     }

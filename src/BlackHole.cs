@@ -422,7 +422,12 @@ namespace FennoVio
             Anime.BurstLines(O, Color.white, 30f * S, 40, 0.3f);
             ScreenFx.Shake(1.6f, 0.5f);
             Sfx.Cue(KaijuCue.ClashExplosion, O, 0.9f);
-            if (Reentry.Eligible(t)) Reentry.Begin(t, this, O, by);
+            if (Reentry.Eligible(t))
+            {
+                // Taken up, so the return's holds keep it where it vanished and its release lets it go.
+                KaijuOps.Take(t);
+                Reentry.Begin(t, this, O, by);
+            }
             else Gravity.Consume(t, by);
         }
 

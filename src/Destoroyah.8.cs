@@ -364,7 +364,8 @@ namespace FennoVio
             // ---- mass absorption, stacked after the base pose --
             if (massK > 0.01f)
             {
-                Vector3 bulkC = rig.joint[bChest] * 0.5f + rig.joint[bPelvis] * 0.5f;
+                // A crawler has no chest bone; its fore stands for it, as in Chest.
+                Vector3 bulkC = rig.joint[bChest >= 0 ? bChest : bFore] * 0.5f + rig.joint[bPelvis] * 0.5f;
                 bulkC.y = Mathf.Lerp(bulkC.y, groundY + 1.2f * S * Girth01, massK * 0.6f);
                 // At massK 1, joints sit halfway to the bulk centre with a ±6% wobble.
                 float tuck = Mathf.Lerp(1f, 0.5f, massK);

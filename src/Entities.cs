@@ -185,8 +185,8 @@ namespace FennoVio
             var eye = cam.transform.position;
             var fwd = cam.transform.forward; fwd.y = 0f;
             fwd = fwd.sqrMagnitude > 1e-4f ? fwd.normalized : Vector3.forward;
-            Vector3 mid = Fx.Ground(eye + fwd * 40f + Vector3.up * 200f);
-            Vector3 hall = owner != null ? Fx.Ground(owner.position + Vector3.up * 200f) : mid;
+            Vector3 mid = Fx.Ground(eye + fwd * 40f + Vector3.up * 200f, 400f, out _);
+            Vector3 hall = owner != null ? Fx.Ground(owner.position + Vector3.up * 200f, 400f, out _) : mid;
             float ceiling = Mathf.Max(eye.y, mid.y) + 45f;
             float k = level;
             // The wind turns a full circle in about 90 s (2π / 0.07).
@@ -253,7 +253,7 @@ namespace FennoVio
                 for (int i = 0; i < heroHits; i++)
                 {
                     var at = Fx.Ground(eye + fwd * UnityEngine.Random.Range(3f, 35f)
-                        + new Vector3(UnityEngine.Random.Range(-18f, 18f), 60f, UnityEngine.Random.Range(-18f, 18f)));
+                        + new Vector3(UnityEngine.Random.Range(-18f, 18f), 60f, UnityEngine.Random.Range(-18f, 18f)), 120f, out _);
                     Chunks.Emit(ChunkKind.Drop, at + Vector3.up * 0.05f,
                         UnityEngine.Random.insideUnitSphere * 0.8f + Vector3.up * UnityEngine.Random.Range(1.2f, 2.4f),
                         new Color(0.85f, 0.88f, 0.95f, 0.7f), new Color(0.7f, 0.75f, 0.85f, 0.3f),
@@ -278,7 +278,7 @@ namespace FennoVio
                     if (UnityEngine.Random.value < dt * 10f)
                     {
                         var top = new Vector3(c.x + UnityEngine.Random.Range(-12f, 12f), ceiling - 6f, c.z + UnityEngine.Random.Range(-12f, 12f));
-                        var bot = Fx.Ground(top + Vector3.up * 10f);
+                        var bot = Fx.Ground(top + Vector3.up * 10f, 400f, out _);
                         Glyphs.Line(top, bot + wind * 6f, UnityEngine.Random.Range(3f, 7f),
                             Pal.A(new Color(0.45f, 0.47f, 0.52f), 0.12f * rainK), 0.6f, false);
                     }
@@ -287,14 +287,14 @@ namespace FennoVio
                 {
                     nextMist = Time.time + 0.25f;
                     Fx3D.Puff(Fx.Ground(eye + fwd * UnityEngine.Random.Range(10f, 60f)
-                            + new Vector3(UnityEngine.Random.Range(-40f, 40f), 60f, UnityEngine.Random.Range(-40f, 40f))) + Vector3.up * 1.5f,
+                            + new Vector3(UnityEngine.Random.Range(-40f, 40f), 60f, UnityEngine.Random.Range(-40f, 40f)), 120f, out _) + Vector3.up * 1.5f,
                         wind * 5f, 4f, 10f, 4f, new Color(0.6f, 0.62f, 0.68f, 0.18f * rainK), new Color(0.5f, 0.52f, 0.58f, 0f), false);
                 }
                 // Gusts: a burst of leaf litter and dust blown across a patch of ground.
                 if (Time.time > nextGust)
                 {
                     nextGust = Time.time + UnityEngine.Random.Range(1.5f, 4f);
-                    var g0 = Fx.Ground(eye + fwd * UnityEngine.Random.Range(8f, 40f) + new Vector3(UnityEngine.Random.Range(-25f, 25f), 60f, UnityEngine.Random.Range(-25f, 25f)));
+                    var g0 = Fx.Ground(eye + fwd * UnityEngine.Random.Range(8f, 40f) + new Vector3(UnityEngine.Random.Range(-25f, 25f), 60f, UnityEngine.Random.Range(-25f, 25f)), 120f, out _);
                     for (int i = 0; i < 20; i++)
                     {
                         var at = g0 + new Vector3(UnityEngine.Random.Range(-8f, 8f), UnityEngine.Random.Range(0.2f, 3f), UnityEngine.Random.Range(-8f, 8f));
@@ -319,7 +319,7 @@ namespace FennoVio
                 if (pick < 0.55f)
                 {
                     // cloud to ground: it comes DOWN, not from the side
-                    var g = Fx.Ground(mid + new Vector3(UnityEngine.Random.Range(-90f, 90f), 200f, UnityEngine.Random.Range(-90f, 90f)));
+                    var g = Fx.Ground(mid + new Vector3(UnityEngine.Random.Range(-90f, 90f), 200f, UnityEngine.Random.Range(-90f, 90f)), 400f, out _);
                     var top = new Vector3(g.x + UnityEngine.Random.Range(-20f, 20f), ceiling, g.z + UnityEngine.Random.Range(-20f, 20f));
                     // The integer Range excludes its upper bound, so this gives 2 to 4 strokes.
                     int forks = UnityEngine.Random.Range(2, 5);

@@ -174,8 +174,8 @@ internal sealed class KaijuStatus : MonoBehaviour
     {
         St s = Of(u, true);
         if (s == null) return;
-        s.resistUntil = Mathf.Max(s.resistUntil, Time.time + seconds);
         s.resistK = Mathf.Max(k, Time.time < s.resistUntil ? s.resistK : 0);
+        s.resistUntil = Mathf.Max(s.resistUntil, Time.time + seconds);
         s.auraUntil = Mathf.Max(s.auraUntil, Time.time + seconds);
     }
 

@@ -518,7 +518,8 @@ namespace FennoVio
             { float lost = lastHealth - u.Health; if (lost > 0.5f) TakeHit(lost, null); }
             // TakeHit may have begun her death.
             if (dying) return;
-            if (KaijuOps.StuckAtNothing(ref zeroFor, hp, maxHp, false, dt)) hp = 0f;
+            // Her final flight is her last stand: launched by a lethal blow it flies at 1 health to its end.
+            if (KaijuOps.StuckAtNothing(ref zeroFor, hp, maxHp, ultOn, dt)) hp = 0f;
             if (hp <= 0f) { BeginDeath(); return; }
             // Her hp is the real value and is written onto the host. The 0.5 tolerance avoids
             // rewriting it every frame.

@@ -500,13 +500,18 @@ namespace FennoVio
             {
                 if (!Combat.May(u)) return false;
                 Interrupt();
-                StartCoroutine(Run(SkyHeldOn()));
-                Combat.Bind(u, Combat.Kind.Sky);
             }
             // The takeoff call plays only when leaving the ground.
             if (!aloft) calls.Play(KaijuCue.Takeoff, C, 1.6f, 0.85f);
             aloft = true; inDuel = true;
             skyHeld = true; skyAt = Time.time;
+            // The hold starts once it is flagged: its first step runs at once and would otherwise
+            // find nothing held.
+            if (!self)
+            {
+                StartCoroutine(Run(SkyHeldOn()));
+                Combat.Bind(u, Combat.Kind.Sky);
+            }
             return true;
         }
 

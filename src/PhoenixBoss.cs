@@ -276,6 +276,7 @@ namespace FennoVio
                 body = body + d1 * step;
                 moved += step;
                 Steer(new Vector3(body.x, groundY + 2.2f * S, body.z), 26f * S, Time.deltaTime, -1f, true);
+                Keep(t, body, 0f);
                 if (t.unit != null && Hydra.Flat(body, p) > 2f * S) trench = moved;
             });
             while (run.MoveNext()) yield return null;
@@ -295,6 +296,7 @@ namespace FennoVio
             run = Over(0.8f, delegate (float k, float e)
             {
                 Steer(new Vector3(hang.x, groundY + 2.2f * S, hang.z), 6f * S, Time.deltaTime, -1f, true);
+                Keep(t, hang, 0f);
                 // The flag makes the second thud fire only once.
                 if (!second && k > 0.5f) { second = true; Thud(OnGround(hang), 2f); }
             });
@@ -315,6 +317,7 @@ namespace FennoVio
                 // hang height with a radius of 6S.
                 tPos = pivot + arm * (6f * S) + Vector3.down * (4.2f * S);
                 Steer(new Vector3(pivot.x, groundY + 2.2f * S, pivot.z), 8f * S, Time.deltaTime, -1f, true);
+                Keep(t, tPos, 0f);
                 if (t.unit != null) Fx.Line(lastT, tPos, 0.4f * S, Pal.A(Color.white, 0.4f), 0.15f, true);
                 lastT = tPos;
             });

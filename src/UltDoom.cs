@@ -214,7 +214,7 @@ namespace FennoVio
             // The throw always carries at least three girths, however short dist is.
             var landAt = bagFrom + dir * Mathf.Max(f.girth * 3f, dist * 0.8f);
             // Probes the ground from 60 above the landing point, so the arc ends on the surface.
-            f.to = Fx.Ground(landAt + Vector3.up * 60f);
+            f.to = Fx.Ground(landAt + Vector3.up * 60f, 120f, out _);
             f.turn = Random.value < .5f ? -1f : 1f;
             f.pitchK = Random.Range(.6f, 1f) * (Random.value < .5f ? -1f : 1f);
             f.held = true;
@@ -248,9 +248,9 @@ namespace FennoVio
             var pitch = pitchK * 35f * Mathf.Sin(q * Mathf.PI * 2f) * (1f - q);
             // Rebound every frame so the hold does not lapse mid-flight.
             Combat.Bind(t, Combat.Kind.Hold);
-            KaijuOps.Hold(t, at, twist, pitch);
-            // Where the body's middle should be this frame; the flex pivots around it.
+            // Where the body's middle should be this frame; it is held there and the flex pivots around it.
             desired = at - Vector3.up * (lift * (1f - Fx.SS(0.85f, 1f, q))) + mid0;
+            KaijuOps.Hold(t, desired, twist, pitch);
             if (flex != null) flex.Pivot(desired);
             trailT -= dt;
             // The trail is laid only mid-flight, every 0.05 s, trailing opposite the middle's

@@ -62,8 +62,9 @@ namespace Landfall.TABS
         {
             var ground = new GameObject("Ground");
             var box = ground.AddComponent<BoxCollider>();
-            box.size = new Vector3(500f, 1f, 500f);
-            box.center = new Vector3(0f, -0.5f, 0f);
+            // Thick, so a body pressed a little under the top is pushed back up, not out of the bottom.
+            box.size = new Vector3(500f, 20f, 500f);
+            box.center = new Vector3(0f, -10f, 0f);
 
             // A flat terrain over the middle of the field, level with the ground, for the map's craters to dig into.
             var land = new GameObject("Terrain");

@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Host;
+using Landfall.TABS;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace FennoVio.Tests
+{
+    // Jobs 13 and 14: Mothra and SpaceGodzilla, run from the start through the host session.
+    [Collection("game")]
+    public class MothraSpaceGodzillaTests
+    {
+        readonly GameFixture game;
+        public MothraSpaceGodzillaTests(GameFixture game) { this.game = game; }
+
+        static FieldInfo FieldOf(object o, string name) =>
+            o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+        static T Field<T>(object o, string name) => (T)FieldOf(o, name).GetValue(o);
+        static void SetField(object o, string name, object value) => FieldOf(o, name).SetValue(o, value);
+
+        // What the mod prints while act runs.
+        static string Logged(Action act)
+        {
+            var was = Console.Out;
+            var into = new StringWriter();
+            Console.SetOut(into);
+            try { act(); }
+            finally { Console.SetOut(was); }
+            return into.ToString();
+        }
+
+        // Runs the session in short steps until done holds, for at most seconds.
+        void RunUntil(Func<bool> done, float seconds)
+        {
+            for (float t = 0f; t < seconds && !done(); t += 0.25f) game.Session.Run(0.25f);
+        }
+
+        // The crystals he has grown and holds.
+        static List<SpaceCrystal> Crystals(SpaceGodzilla sg) => Field<List<SpaceCrystal>>(sg, "crystals");
+
+        // ---------------------------------------------------------------- Mothra
+
+        [Fact]
+        public void MothraIsBuiltOnHerModelFliesFightsSoldiersAndTakesTheirBlowsInHerOwnHealth()
+        {
+            List<Unit> units = null;
+            string log = Logged(() => units = game.Fight("TAE_Mothra", "Squire*6", 6f));
+            var host = units[0];
+            var moth = host.GetComponent<Mothra>();
+            Assert.NotNull(moth);
+            Assert.Contains("Mothra set up on", log);
+            Assert.DoesNotContain("could not be built", log);
+            Assert.NotNull(Field<ModelSkin>(moth, "skin"));
+            Assert.Equal(7, host.GetComponentsInChildren<HyBox>().Count(b => (object)b.owner == moth));
+            Assert.True(Field<Renderer>(moth, "barFill").enabled);
+            Assert.True(moth.Flying);
+            RunUntil(() => units.Skip(1).Any(s => s.data.health < s.data.maxHealth), 10f);
+            Assert.Contains(units.Skip(1), s => s.data.health < s.data.maxHealth);
+
+            // A soldier's blow goes into her own health, which the host then shows.
+            var soldier = units.Last();
+            float before = moth.Hp;
+            host.data.healthHandler.TakeDamage(200f, Vector3.forward, soldier);
+            Assert.InRange(moth.Hp, before - 200f, before - 100f);
+            game.Session.Run(0.1f);
+            Assert.InRange(host.data.health, moth.Hp - 0.02f * moth.MusicMaximum, moth.Hp + 0.02f * moth.MusicMaximum);
+
+            // A blow on a wing tears that wing in full and only 55% of it reaches her.
+            var wing = Field<Rigidbody[]>(moth, "boxRb")[3];
+            soldier.transform.position += wing.position - soldier.data.torso.worldCenterOfMass;
+            SetField(moth, "hitPartAt", -100f);
+            float wingBefore = Field<float[]>(moth, "wingHp")[0];
+            before = moth.Hp;
+            host.data.healthHandler.TakeDamage(300f, Vector3.forward, soldier);
+            Assert.Equal(wingBefore - 300f, Field<float[]>(moth, "wingHp")[0], 1);
+            Assert.Equal(before - 165f, moth.Hp, 1);
+            Assert.True(Field<int[]>(moth, "wingStage")[0] > 0);
+        }
+
+        [Fact]
+        public void UnderAFifthOfHerHealthHerFinalFlightStrikesTheFoesAndEndsHer()
+        {
+            // Ultimates unlock 13 s into the battle (its clock slows with the game's hit-stops).
+            var units = game.Fight("TAE_Mothra", "Squire", 12f);
+            RunUntil(() => Ultimate.Elapsed >= 13f, 10f);
+            var host = units[0];
+            var moth = host.GetComponent<Mothra>();
+            var foes = game.Session.Place(Team.Blue, "Squire*4", 0);
+            game.Session.Run(0.5f);
+            host.data.healthHandler.TakeDamage(2f * moth.MusicMaximum, Vector3.forward, foes[0]);
+            Assert.True(Field<bool>(moth, "ultOn"));
+            Assert.False(host.data.Dead);
+            // The charge, the plunge and the nova, then her end.
+            RunUntil(() => host.data.Dead, 10f);
+            Assert.True(host.data.Dead);
+            Assert.Contains(foes, f => f.data.health < f.data.maxHealth);
+        }
+
+        // ---------------------------------------------------------------- SpaceGodzilla
+
+        [Fact]
+        public void SpaceGodzillaIsBuiltOnHisModelGrowsCrystalsThatFeedHimFightsSoldiersAndTakesTheirBlows()
+        {
+            List<Unit> units = null;
+            string log = Logged(() => units = game.Fight("TAE_SpaceGodzilla", "Samurai*6", 4f));
+            var host = units[0];
+            var sg = host.GetComponent<SpaceGodzilla>();
+            Assert.NotNull(sg);
+            Assert.Contains("SpaceGodzilla set up on", log);
+            Assert.DoesNotContain("could not be built", log);
+            Assert.NotNull(Field<ModelSkin>(sg, "skin"));
+            Assert.Equal(9, host.GetComponentsInChildren<HyBox>().Count(b => (object)b.owner == sg));
+            Assert.True(Field<Renderer>(sg, "barFill").enabled);
+            RunUntil(() => Crystals(sg).Count > 0 && units.Skip(1).Any(s => s.data.health < s.data.maxHealth), 12f);
+            Assert.NotEmpty(Crystals(sg));
+            Assert.Contains(units.Skip(1), s => s.data.health < s.data.maxHealth);
+
+            // A blow through the game's damage goes into his own health, which the host then shows.
+            float before = sg.Hp;
+            host.data.healthHandler.TakeDamage(0.3f * sg.MusicMaximum, Vector3.forward, null);
+            Assert.True(sg.Hp < before);
+            game.Session.Run(0.1f);
+            Assert.InRange(host.data.health, sg.Hp - 0.02f * sg.MusicMaximum, sg.Hp + 0.02f * sg.MusicMaximum);
+
+            // With no one left to hurt him his crystals mend him, every three seconds.
+            foreach (var s in units.Skip(1)) Object.Destroy(s.gameObject);
+            game.Session.Run(0.2f);
+            before = sg.Hp;
+            game.Session.Run(3.5f);
+            Assert.True(sg.Hp > before);
+
+            // Worn down, a crystal breaks and is his no more.
+            var crystal = Crystals(sg)[0];
+            int had = Crystals(sg).Count;
+            crystal.Damage(crystal.hp * 0.5f, null, true);
+            Assert.False(crystal.broken);
+            crystal.Damage(crystal.hp + 1f, null, true);
+            Assert.True(crystal.broken);
+            Assert.Equal(had - 1, Crystals(sg).Count);
+        }
+
+        [Fact]
+        public void HisUltimateOpensTheBlackHoleThatTakesAGiant()
+        {
+            var units = game.Fight("TAE_SpaceGodzilla", "TAE_Leviathan", 1f);
+            var sg = units[0].GetComponent<SpaceGodzilla>();
+            var foe = units[1];
+            // Below half his health five crystals fill his cosmos.
+            units[0].data.healthHandler.TakeDamage(0.6f * sg.MusicMaximum, Vector3.forward, null);
+            RunUntil(() => BlackHole.Active != null, 45f);
+            Assert.NotNull(BlackHole.Active);
+            RunUntil(() => foe.data.Dead, 15f);
+            Assert.True(foe.data.Dead);
+        }
+    }
+}
