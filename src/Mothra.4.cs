@@ -564,14 +564,19 @@ namespace FennoVio
                 // Combat.May can refuse the take.
                 if (!Combat.May(u)) return false;
                 Interrupt();
-                StartCoroutine(Run(SkyHeldOn()));
-                Combat.Bind(u, Combat.Kind.Sky);
             }
             // The takeoff call plays only when she leaves the ground.
             if (grounded) { grounded = false; calls.Play(KaijuCue.Takeoff, C, 1.6f, 0.85f); }
             skyHeld = true;
             inSky = true;
             skyAt = Time.time;
+            // The hold starts once it is flagged: its first step runs at once and would otherwise
+            // find nothing held.
+            if (!self)
+            {
+                StartCoroutine(Run(SkyHeldOn()));
+                Combat.Bind(u, Combat.Kind.Sky);
+            }
             return true;
         }
 

@@ -12,11 +12,15 @@ namespace FennoVio {
             if (!self) {
                 if (!Combat.May(u)) return false;
                 Interrupt();
-                StartCoroutine(Run(SkyHeldOn(), physical: false));
-                Combat.Bind(u, Combat.Kind.Sky);
             }
             SetStance(Stance.Flight);
             skyHeld = true; inSky = true; skyAt = Time.time;
+            // The hold starts once it is flagged: its first step runs at once and would otherwise
+            // find nothing held.
+            if (!self) {
+                StartCoroutine(Run(SkyHeldOn(), physical: false));
+                Combat.Bind(u, Combat.Kind.Sky);
+            }
             return true;
         }
 

@@ -70,6 +70,20 @@ namespace FennoVio.Tests
         }
 
         [Fact]
+        public void OnHerLastLegsBlowsTakeBiollantesCoreAndThenHerWithHerHost()
+        {
+            var units = game.Fight("TAE_Biollante", "Squire", 0.5f);
+            var bio = units[0].GetComponent<Biollante>();
+            var me = Game.Lookup(units[0]);
+            for (int i = 0; i < 3 && bio.CoreIntact; i++) KaijuOps.Share(null, me, 1f);
+            Assert.False(bio.CoreIntact);
+            Assert.True(bio.Fighting);
+            KaijuOps.Share(null, me, 1f);
+            Assert.False(bio.Fighting);
+            Assert.True(RunUntil(() => units[0].data.Dead, 15f));
+        }
+
+        [Fact]
         public void BiollanteBelowHalfHealthRaisesHerBastionAgainstAKaiju()
         {
             // Not regrowing back over half while she waits for her moment.
@@ -115,6 +129,7 @@ namespace FennoVio.Tests
         public void DestoroyahBelowHalfHealthStrikesWithHisUltimate()
         {
             // Undivided, so that the Perfect Form is the one to strike, and not healing back over half.
+            bool divide = Plugin.DeDivide.Value;
             float regen = Plugin.DeRegen.Value;
             Plugin.DeDivide.Value = false;
             Plugin.DeRegen.Value = 0f;
@@ -129,7 +144,7 @@ namespace FennoVio.Tests
                 Assert.True(de.HiveOf.TotalHp < 0.5f * Plugin.DeHealth.Value);
                 Assert.True(RunUntil(() => de.HiveOf.ultUsed, 20f));
             }
-            finally { Plugin.DeDivide.Value = true; Plugin.DeRegen.Value = regen; }
+            finally { Plugin.DeDivide.Value = divide; Plugin.DeRegen.Value = regen; }
         }
 
         [Fact]
@@ -174,6 +189,7 @@ namespace FennoVio.Tests
         [Fact]
         public void WithoutDivisionAHardPressedDestoroyahDiesAndTakesHisHostAndHive()
         {
+            bool divide = Plugin.DeDivide.Value;
             Plugin.DeDivide.Value = false;
             try
             {
@@ -185,7 +201,7 @@ namespace FennoVio.Tests
                 Assert.True(RunUntil(() => units[0].data.Dead, 15f));
                 Assert.True(de.HiveOf.extinct);
             }
-            finally { Plugin.DeDivide.Value = true; }
+            finally { Plugin.DeDivide.Value = divide; }
         }
 
         [Fact]
@@ -194,9 +210,11 @@ namespace FennoVio.Tests
             var units = game.Fight("TAE_Destoroyah", "TAE_Behemoth", 0.5f);
             var de = Game.Lookup(units[0]);
             var foe = Game.Lookup(units[1]);
+            // A quarter of what lands in a limb spills into the torso.
+            float k = Plugin.DeDeterioration.Value;
             MicroOxygen.Add(foe, MicroOxygen.Legs, 80f);
-            Assert.Equal(80f, MicroOxygen.Meter(foe, MicroOxygen.Legs), 2);
-            Assert.Equal(20f, MicroOxygen.Meter(foe, MicroOxygen.Torso), 2);
+            Assert.Equal(80f * k, MicroOxygen.Meter(foe, MicroOxygen.Legs), 2);
+            Assert.Equal(20f * k, MicroOxygen.Meter(foe, MicroOxygen.Torso), 2);
             Assert.True(MicroOxygen.Taken(foe) > 1.1f);
             MicroOxygen.Add(de, MicroOxygen.Torso, 80f);
             Assert.Equal(0f, MicroOxygen.Meter(de, MicroOxygen.Torso));

@@ -70,7 +70,9 @@ namespace FennoVio.Tests
             Assert.Contains(units.Skip(1), u => u.data.health < u.data.maxHealth);
             // A soldier's blow goes through the patched TakeDamage into the giant's own health.
             float before = behemoth.MusicHealth, host = giant.data.health;
-            giant.data.healthHandler.TakeDamage(300f, Vector3.forward, units[1]);
+            // (From the farthest soldier: one close by may draw a counter-stomp that ignores the hit.)
+            var far = units.Skip(1).OrderByDescending(u => (u.data.mainRig.position - giant.data.mainRig.position).sqrMagnitude).First();
+            giant.data.healthHandler.TakeDamage(300f, Vector3.forward, far);
             Assert.InRange(behemoth.MusicHealth, before - 300f, before - 1f);
             Assert.Equal(host, giant.data.health);
         }

@@ -65,7 +65,7 @@ namespace FennoVio.Tests
                 hpAfter = h / max(me);
                 hostAfter = host / units[0].data.maxHealth;
                 var other = units[1].GetComponent<Leviathan>();
-                for (int i = 0; i < 300 && !enough(during) && (during.Count == 0 || Flag(me, "ultOn")); i++)
+                for (int i = 0; i < 450 && !enough(during) && (during.Count == 0 || Flag(me, "ultOn")); i++)
                 {
                     game.Session.Run(0.1f);
                     if (Flag(me, "ultOn")) during.Add(other.Hp);

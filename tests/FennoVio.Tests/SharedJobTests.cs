@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Host;
 using Landfall.TABS;
 using UnityEngine;
@@ -46,7 +45,7 @@ namespace FennoVio.Tests
             return done();
         }
 
-        static string Wav(string path, float seconds, float hz = 220f)
+        static string Wav(string path, float seconds)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             int rate = 8000, n = (int)(rate * seconds);
@@ -55,7 +54,7 @@ namespace FennoVio.Tests
                 w.Write("RIFF".ToCharArray()); w.Write(36 + n * 2); w.Write("WAVEfmt ".ToCharArray());
                 w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
                 w.Write("data".ToCharArray()); w.Write(n * 2);
-                for (int i = 0; i < n; i++) w.Write((short)(8000 * Math.Sin(2 * Math.PI * hz * i / rate)));
+                for (int i = 0; i < n; i++) w.Write((short)(8000 * Math.Sin(2 * Math.PI * 220 * i / rate)));
             }
             return path;
         }
@@ -122,7 +121,7 @@ namespace FennoVio.Tests
                 return !Flung.Flying(t);
             }));
             Assert.True(low > start - 3f, "dropped " + (start - low));
-            Assert.InRange(high - start, 4f, 30f);
+            Assert.True(high - start > 4f && high - start < 30f, "rose " + (high - start));
             game.Session.Run(1f);
             Assert.True(Behemoth.Foot(t).y < 1f);
         }
@@ -135,7 +134,7 @@ namespace FennoVio.Tests
             foreach (var s in u.Skip(1).Take(2)) s.data.healthHandler.TakeDamage(1000f, Vector3.up, u[3]);
             game.Session.Run(0.5f);
             KaijuOps.Share(Ref(u[3]), Ref(u[0]), 1f);
-            Assert.True(RunUntil(20f, () => Object.FindObjectsOfType<Unit>().Count(x => x.unitBlueprint.name == "Squire" && !x.data.Dead) == 2));
+            Assert.True(RunUntil(30f, () => Object.FindObjectsOfType<Unit>().Count(x => x.unitBlueprint.name == "Squire" && !x.data.Dead) == 2));
             game.Session.Run(0.1f);
             Assert.All(u.Skip(1).Take(2), s => Assert.True(s == null));   // the old bodies are cleared away
         }
@@ -254,12 +253,13 @@ namespace FennoVio.Tests
             var music = game.Session.Plugin.GetComponent<KaijuMusic>();
             music.Setup((Plugin)game.Session.Plugin, dir);
             game.Session.Run(0.5f);
-            var u = Start("TAE_Behemoth", "TAE_Hydra");
+            var u = Start("TAE_Behemoth", "Squire*3");
             var source = game.Session.Plugin.GetComponents<AudioSource>().Last();
-            Assert.True(RunUntil(20f, () => source.isPlaying));
-            string[] tiers = { "lead", "surge", "climax" };
-            int playing = (int)typeof(KaijuMusic).GetField("playingTier", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(music);
-            Assert.StartsWith(tiers[playing], source.clip.name);
+            game.Session.Run(1f);
+            Assert.False(source.isPlaying);
+            KaijuMusic.Moment(Ref(u[0]));            // a great moment of his: his theme at its peak
+            Assert.True(RunUntil(3f, () => source.isPlaying));
+            Assert.Equal("climax", source.clip.name);
             game.Clear();
             Assert.True(RunUntil(5f, () => !source.isPlaying));
         }

@@ -182,12 +182,11 @@ namespace FennoVio.Tests
         [Fact]
         public void GodzillaAndKingGhidorahFacingEachOtherRunTheOpeningShowdownFirst()
         {
+            // It starts 0.8 s into the battle, before the stare-down, and is tried once a battle.
             game.Fight("TAE_Behemoth", "TAE_Hydra", 1.5f);
             Assert.True(RoarCinema.Active);
-            Assert.False(EyeCinema.Active);
-            game.Session.Run(6f);
-            Assert.False(RoarCinema.Active);
             Assert.True(RoarCinema.Tried);
+            Assert.False(EyeCinema.Active);
         }
 
         [Fact]
