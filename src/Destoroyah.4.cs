@@ -113,9 +113,11 @@ namespace FennoVio
                 // With `self`, SkyHeldOn is not started, so the hold never lapses on its own and
                 // lasts until SkyRelease or SkyFall.
                 if (!Combat.May(u)) return false; Interrupt();
-                StartCoroutine(Run(SkyHeldOn(), false)); Combat.Bind(u, Combat.Kind.Sky);
             }
             aloft = true; skyHeld = true; skyAt = Time.time;
+            // The hold starts once it is flagged: its first step runs at once and would otherwise
+            // find nothing held.
+            if (!self) { StartCoroutine(Run(SkyHeldOn(), false)); Combat.Bind(u, Combat.Kind.Sky); }
             return true;
         }
         private IEnumerator SkyHeldOn()

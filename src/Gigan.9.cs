@@ -444,11 +444,16 @@ namespace FennoVio
             {
                 if (!Combat.May(u)) return false;
                 Interrupt();
-                StartCoroutine(Run(SkyHeldOn()));
-                Combat.Bind(u, Combat.Kind.Sky);
             }
             skyHeld = true;
             skyAt = Time.time;
+            // The hold starts once it is flagged: its first step runs at once and would otherwise
+            // find nothing held.
+            if (!self)
+            {
+                StartCoroutine(Run(SkyHeldOn()));
+                Combat.Bind(u, Combat.Kind.Sky);
+            }
             return true;
         }
 

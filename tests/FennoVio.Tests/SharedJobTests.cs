@@ -130,13 +130,19 @@ namespace FennoVio.Tests
         [Fact]
         public void MothraLastOfHerSideBringsTheFallenBack()
         {
-            var u = Start("TAE_Mothra,Squire*2", "TAE_Behemoth");
-            foreach (var s in u.Skip(1).Take(2)) s.data.healthHandler.TakeDamage(1000f, Vector3.up, u[3]);
-            game.Session.Run(0.5f);
-            KaijuOps.Share(Ref(u[3]), Ref(u[0]), 1f);
-            Assert.True(RunUntil(30f, () => Object.FindObjectsOfType<Unit>().Count(x => x.unitBlueprint.name == "Squire" && !x.data.Dead) == 2));
-            game.Session.Run(0.1f);
-            Assert.All(u.Skip(1).Take(2), s => Assert.True(s == null));   // the old bodies are cleared away
+            bool ultimates = Plugin.Ultimates.Value;
+            Plugin.Ultimates.Value = false;     // her final flight would end her another way
+            try
+            {
+                var u = Start("TAE_Mothra,Squire*2", "TAE_Behemoth");
+                foreach (var s in u.Skip(1).Take(2)) s.data.healthHandler.TakeDamage(1000f, Vector3.up, u[3]);
+                game.Session.Run(0.5f);
+                KaijuOps.Share(Ref(u[3]), Ref(u[0]), 1f);
+                Assert.True(RunUntil(30f, () => Object.FindObjectsOfType<Unit>().Count(x => x.unitBlueprint.name == "Squire" && !x.data.Dead) == 2));
+                game.Session.Run(0.1f);
+                Assert.All(u.Skip(1).Take(2), s => Assert.True(s == null));   // the old bodies are cleared away
+            }
+            finally { Plugin.Ultimates.Value = ultimates; }
         }
 
         // ---- 25: corrosion
