@@ -98,7 +98,7 @@ internal partial class Behemoth : MonoBehaviour, IKaiju
             for (int i = 0; i < count; i++)
             {
                 Vector3 dir = Quaternion.Euler(0f, Random.value * 360f, 0f) * Vector3.forward;
-                Vector3 ground = Fx.Ground(g0 + dir * r + (Vector3.up * 30f));
+                Vector3 ground = Fx.Ground(g0 + dir * r + (Vector3.up * 30f), 60f, out _);
                 Chunks.Emit(ChunkKind.Rock, ground + (Vector3.up * 0.5f), ((dir * Random.Range(10f, 24f)) + (Vector3.up * Random.Range(8f, 22f))) * s1 * 0.6f, Vfx.Dust(ground), new Color(0.22f, 0.2f, 0.19f), Random.Range(0.4f, 1.6f) * s1, GzHandDrop * s1, 2.8f, 16f, 0.2f, float.NaN);
                 if (Random.value < 0.5f)
                 {
@@ -140,11 +140,11 @@ internal partial class Behemoth : MonoBehaviour, IKaiju
                 // Thirty puffs spaced 12° apart with up to 8° jitter cover the full circle.
                 // Neighbours stay 4° to 20° apart.
                 Vector3 dir = Quaternion.Euler(0f, (i * 12) + Random.value * 8f, 0f) * Vector3.forward;
-                Fx3D.Puff(Fx.Ground(g0 + dir * cgd.DomeR * Random.Range(0.9f, 1.05f) + (Vector3.up * 30f)), (Vector3.up * (6f * s1)) + (dir * (3f * s1)), 5f * s1, 14f * s1, 3.5f, new Color(0.5f, 0.5f, 0.55f, 0.6f), new Color(0.25f, 0.25f, 0.28f, 0f), false);
+                Fx3D.Puff(Fx.Ground(g0 + dir * cgd.DomeR * Random.Range(0.9f, 1.05f) + (Vector3.up * 30f), 60f, out _), (Vector3.up * (6f * s1)) + (dir * (3f * s1)), 5f * s1, 14f * s1, 3.5f, new Color(0.5f, 0.5f, 0.55f, 0.6f), new Color(0.25f, 0.25f, 0.28f, 0f), false);
             }
             for (int j = 0; j < 18; j++)
             {
-                Fx3D.Puff(Fx.Ground(g0 + Random.insideUnitSphere * cgd.DomeR * 0.8f + (Vector3.up * 30f)), Vector3.up * (4f * s1), 1.5f * s1, 5f * s1, 2.5f, BePal.Ray, new Color(GzHandDrop, 0.32f, 0.38f), true);
+                Fx3D.Puff(Fx.Ground(g0 + Random.insideUnitSphere * cgd.DomeR * 0.8f + (Vector3.up * 30f), 60f, out _), Vector3.up * (4f * s1), 1.5f * s1, 5f * s1, 2.5f, BePal.Ray, new Color(GzHandDrop, 0.32f, 0.38f), true);
             }
         }
         internal void cgl(float q, float h)

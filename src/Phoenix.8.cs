@@ -127,7 +127,7 @@ namespace FennoVio
             {
                 // The point is projected onto the ground, so ash lands on terrain whatever the
                 // random offset.
-                Vector3 p = Fx.Ground(g + UnityEngine.Random.insideUnitSphere * (br * 0.35f) + Vector3.up * 20f);
+                Vector3 p = Fx.Ground(g + UnityEngine.Random.insideUnitSphere * (br * 0.35f) + Vector3.up * 20f, 40f, out _);
                 Fx3D.Puff(p, Vector3.up * (5f * s1), 1 * s1, 3 * s1, 0.8f, PhPal.Flame, new Color(0.25f, 0.1f, 0.05f), true);
                 Fx3D.Embers(p + Vector3.up * s1, 4, 1.5f * s1, false);
                 Fx3D.Puff(p + Vector3.up * (2 * s1), Vector3.up * (3 * s1), 1.5f * s1, 5 * s1, 2.2f, new Color(0.3f, 0.28f, 0.28f, 0.5f), new Color(0.15f, 0.15f, 0.15f, 0f), false);

@@ -380,7 +380,7 @@ namespace FennoVio {
         IEnumerator Streak() {
             // The ground point under the vanishing spot. The dive lands just beyond it and the
             // skid starts from there.
-            Vector3 g0 = Fx.Ground(O + Vector3.up * 80f);
+            Vector3 g0 = Fx.Ground(O + Vector3.up * 80f, 160f, out _);
             // The star appears on the side away from Space Godzilla, so the monster comes in from
             // behind where it stood. Without it the side is random, with world forward as the
             // fallback.
@@ -388,7 +388,7 @@ namespace FennoVio {
             away.y = 0f;
             away = away.sqrMagnitude > 0.001f ? away.normalized : Vector3.forward;
             var far = g0 + away * (520f * S) + Vector3.up * (380f * S);
-            var land = Fx.Ground(g0 + away * (6f * S) + Vector3.up * 80f);
+            var land = Fx.Ground(g0 + away * (6f * S) + Vector3.up * 80f, 160f, out _);
 
             var col = t.mothra != null ? new Color(1f, 0.85f, 0.45f) : new Color(1f, 0.25f, 0.3f);
             float girth = Mathf.Max(1f, KaijuOps.Girth(t));
@@ -470,7 +470,7 @@ namespace FennoVio {
             // It skids along the ground and comes to a stop.
             var flat = dir; flat.y = 0f; flat = flat.sqrMagnitude > 0.001f ? flat.normalized : away;
             Vector3 s0 = land;
-            var s1 = Fx.Ground(land + flat * (46f * S) + Vector3.up * 60f);
+            var s1 = Fx.Ground(land + flat * (46f * S) + Vector3.up * 60f, 120f, out _);
             tt = 0f;
             float fx = 0f;
             while (tt < 1.3f && There) {
@@ -479,7 +479,7 @@ namespace FennoVio {
                 // This eases out: the skid covers 75 % of its 46 S length in the first half, then
                 // slows to a stop.
                 float app = 1f - (1f - a) * (1f - a);
-                var pos = Fx.Ground(Vector3.Lerp(s0, s1, app) + Vector3.up * 40f);
+                var pos = Fx.Ground(Vector3.Lerp(s0, s1, app) + Vector3.up * 40f, 80f, out _);
                 KaijuOps.Hold(t, pos + Vector3.up * (girth * 0.7f), Mathf.Sin(tt * 30f) * 4f * (1f - a), 12f * (1f - a));
                 fx -= dt;
                 // Furrows, dust, sparks and ground hits are spawned every 0.06 s, and stop for the

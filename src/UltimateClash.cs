@@ -40,7 +40,7 @@ internal sealed class UltimateClash : UnityEngine.MonoBehaviour {
     /// </summary>
     private static float G(UltCast c) => UnityEngine.Mathf.Max(1f, KaijuOps.Girth(c.who));
     private static float Sc(UltCast c) => G(c) / 2.35f;
-    private static UnityEngine.Vector3 Ground(UnityEngine.Vector3 p) => Fx.Ground(p + UnityEngine.Vector3.up * 40f);
+    private static UnityEngine.Vector3 Ground(UnityEngine.Vector3 p) => Fx.Ground(p + UnityEngine.Vector3.up * 40f, 80f, out _);
     private static UnityEngine.Vector3 Foot(UltCast c) => Behemoth.Foot(c.who);
 
     private readonly ClashCrossfire crossfire = new ClashCrossfire();

@@ -26,6 +26,8 @@ namespace FennoVio.Tests
             ConfigFile = Path.Combine(dir, Plugin.Guid + ".cfg");
             // A name stored by an older version, which Awake renames.
             File.WriteAllText(ConfigFile, "[Hydra]\nName = Tatsumaki\n\n[Leviathan]\nName = My Anguirus\n");
+            // The same random draws every run, so a battle a test plays is the same each time.
+            UnityEngine.Random.InitState(1);
             var console = Console.Out;
             Console.SetOut(TextWriter.Synchronized(log));
             try

@@ -9,6 +9,9 @@ namespace UnityEngine
 
         const int Steps = 1 << 24;
 
+        /// <summary>Starts the sequence again from seed (the tests use it so that each run plays the same battles).</summary>
+        public static void InitState(int seed) { rng = new System.Random(seed); }
+
         /// <summary>A number in 0..1, both ends included.</summary>
         public static float value { get { return rng.Next(Steps + 1) / (float)Steps; } }
 
