@@ -27,21 +27,10 @@ namespace FennoVio.Tests
             try
             {
                 var units = game.Fight(red, blue, 1f);
-                Assert.True(RunUntil(() => Ultimate.On, 15f));
+                Assert.True(game.RunUntil(15f, () => Ultimate.On));
                 return units;
             }
             finally { Plugin.Showdowns.Value = showdowns; }
-        }
-
-        // Runs until the condition holds, at most the given seconds.
-        bool RunUntil(Func<bool> done, float seconds)
-        {
-            for (float t = 0f; t < seconds; t += 0.25f)
-            {
-                if (done()) return true;
-                game.Session.Run(0.25f);
-            }
-            return done();
         }
 
         [Fact]
@@ -80,7 +69,7 @@ namespace FennoVio.Tests
             Assert.True(bio.Fighting);
             KaijuOps.Share(null, me, 1f);
             Assert.False(bio.Fighting);
-            Assert.True(RunUntil(() => units[0].data.Dead, 15f));
+            Assert.True(game.RunUntil(15f, () => units[0].data.Dead));
         }
 
         [Fact]
@@ -94,10 +83,10 @@ namespace FennoVio.Tests
                 var units = FightUntilUltimatesOpen("TAE_Biollante", "TAE_Behemoth");
                 var bio = units[0].GetComponent<Biollante>();
                 // Deep under ground she takes nothing.
-                Assert.True(RunUntil(() => !bio.Buried, 10f));
+                Assert.True(game.RunUntil(10f, () => !bio.Buried));
                 KaijuOps.Share(null, Game.Lookup(units[0]), 0.8f);
                 Assert.True(bio.Hp < 0.5f * bio.MusicMaximum);
-                Assert.True(RunUntil(() => Bastion.Up, 15f));
+                Assert.True(game.RunUntil(15f, () => Bastion.Up));
             }
             finally { Plugin.BiRegen.Value = regen; }
         }
@@ -142,7 +131,7 @@ namespace FennoVio.Tests
                 KaijuOps.Share(null, me, 1f);
                 KaijuOps.Share(null, me, 0.1f);
                 Assert.True(de.HiveOf.TotalHp < 0.5f * Plugin.DeHealth.Value);
-                Assert.True(RunUntil(() => de.HiveOf.ultUsed, 20f));
+                Assert.True(game.RunUntil(20f, () => de.HiveOf.ultUsed));
             }
             finally { Plugin.DeDivide.Value = divide; Plugin.DeRegen.Value = regen; }
         }
@@ -163,7 +152,7 @@ namespace FennoVio.Tests
                 var me = Game.Lookup(units[0]);
                 // Blows until his emergency split starts (it takes him over at once).
                 for (int i = 0; i < 8 && !de.Busy; i++) KaijuOps.Share(null, me, 1f);
-                Assert.True(RunUntil(() => Organisms().Count > 1, 5f));
+                Assert.True(game.RunUntil(5f, () => Organisms().Count > 1));
                 var parts = Organisms();
                 Assert.All(parts, d => Assert.Same(hive, d.HiveOf));
                 Assert.All(parts, d => Assert.NotEqual(DeForm.Perfect, d.Form));
@@ -175,7 +164,7 @@ namespace FennoVio.Tests
                 Assert.Equal(DeForm.Crawl, crawler.Form);
                 Assert.Same(hive, crawler.HiveOf);
                 Assert.Equal(100f, crawler.Hp, 1);
-                Assert.True(RunUntil(() => hive.Living == 1 && hive.Core.Form == DeForm.Perfect, 25f));
+                Assert.True(game.RunUntil(25f, () => hive.Living == 1 && hive.Core.Form == DeForm.Perfect));
             }
             finally
             {
@@ -198,7 +187,7 @@ namespace FennoVio.Tests
                 var me = Game.Lookup(units[0]);
                 for (int i = 0; i < 20 && de.Living; i++) KaijuOps.Share(null, me, 1f);
                 Assert.Single(Object.FindObjectsOfType<Destoroyah>());
-                Assert.True(RunUntil(() => units[0].data.Dead, 15f));
+                Assert.True(game.RunUntil(15f, () => units[0].data.Dead));
                 Assert.True(de.HiveOf.extinct);
             }
             finally { Plugin.DeDivide.Value = divide; }

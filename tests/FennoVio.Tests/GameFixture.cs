@@ -52,6 +52,17 @@ namespace FennoVio.Tests
             return units;
         }
 
+        /// <summary>Runs the session in short steps until done holds, at most seconds; true when it did.</summary>
+        public bool RunUntil(float seconds, Func<bool> done)
+        {
+            for (float t = 0f; t < seconds; t += 0.1f)
+            {
+                if (done()) return true;
+                Session.Run(0.1f);
+            }
+            return done();
+        }
+
         public void Clear()
         {
             Session.State.EnterPlacementState();
@@ -60,6 +71,21 @@ namespace FennoVio.Tests
         }
 
         public static T Part<T>(Unit u) where T : Component => u.GetComponent<T>();
+
+        /// <summary>A member of the mod's by name, private ones too, through the mod's own lookups.</summary>
+        public static T Field<T>(object o, string name) => (T)Reflect.Get(o, name);
+        public static void SetField(object o, string name, object value) => Assert.True(Reflect.Set(o, value, name), name);
+
+        /// <summary>What the mod prints while act runs.</summary>
+        public static string Logged(Action act)
+        {
+            var was = Console.Out;
+            var into = new StringWriter();
+            Console.SetOut(into);
+            try { act(); }
+            finally { Console.SetOut(was); }
+            return into.ToString();
+        }
     }
 
     [CollectionDefinition("game")]

@@ -8,6 +8,8 @@ using Landfall.TABS;
 using UnityEngine;
 using Xunit;
 
+using static FennoVio.Tests.GameFixture;
+
 namespace FennoVio.Tests
 {
     // Jobs 8-10: Leviathan (Anguirus), Phoenix (Rodan), Mechanoid (Kiryu); and Rodan's holds in job 21, the sky duels.
@@ -18,30 +20,6 @@ namespace FennoVio.Tests
         public LeviathanPhoenixMechanoidTests(GameFixture game) { this.game = game; }
 
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-        static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, Any).GetValue(o);
-        static void SetField(object o, string name, object value) => o.GetType().GetField(name, Any).SetValue(o, value);
-
-        // What the mod prints while act runs.
-        static string Logged(Action act)
-        {
-            var was = Console.Out;
-            var into = new StringWriter();
-            Console.SetOut(into);
-            try { act(); }
-            finally { Console.SetOut(was); }
-            return into.ToString();
-        }
-
-        // Runs until done holds, at most seconds; true when it did.
-        bool RunUntil(float seconds, Func<bool> done)
-        {
-            for (float t = 0f; t < seconds; t += 0.1f)
-            {
-                if (done()) return true;
-                game.Session.Run(0.1f);
-            }
-            return done();
-        }
 
         // A soldier's blow lands in the kaiju's own health, and the host's health is set to follow it.
         void BlowLands(Unit giant, Unit soldier, Func<float> hp)
@@ -85,7 +63,7 @@ namespace FennoVio.Tests
                 SetField(l, "pos", us[1].GetComponent<Behemoth>().GroundPos + new Vector3(0f, 0.7f, -18f));
             });
             var levi = units[0].GetComponent<Leviathan>();
-            Assert.True(RunUntil(4f, () => Field<bool>(levi, "ultUsed")));
+            Assert.True(game.RunUntil(4f, () => Field<bool>(levi, "ultUsed")));
         }
 
         // ---------------------------------------------------------------- Rodan
@@ -104,8 +82,8 @@ namespace FennoVio.Tests
             Assert.NotNull(Field<ModelSkin>(rodan, "rodanSkin"));
             Assert.Equal(9, giant.GetComponentsInChildren<HyBox>().Count(b => (object)b.owner == rodan));
             Assert.True(Field<Renderer>(rodan, "barFill").enabled);
-            Assert.True(RunUntil(8f, () => rodan.Aloft));
-            Assert.True(RunUntil(12f, () => units.Skip(1).Any(s => s.data.health < s.data.maxHealth)));
+            Assert.True(game.RunUntil(8f, () => rodan.Aloft));
+            Assert.True(game.RunUntil(12f, () => units.Skip(1).Any(s => s.data.health < s.data.maxHealth)));
             BlowLands(giant, units[1], () => rodan.Hp);
         }
 
@@ -125,7 +103,7 @@ namespace FennoVio.Tests
             game.Session.Run(1.1f);
             Assert.True(Field<bool>(beast, "seized"));
             Assert.True(Hydra.Flat(beast.GroundPos, from) > 10f);
-            Assert.True(RunUntil(3f, () => !Field<bool>(beast, "seized")));
+            Assert.True(game.RunUntil(3f, () => !Field<bool>(beast, "seized")));
         }
 
         [Fact]
@@ -196,7 +174,7 @@ namespace FennoVio.Tests
                 BattleClock.Seconds = 25f;
                 SetField(us[0].GetComponent<Mechanoid>(), "hp", 4000f);
             });
-            Assert.True(RunUntil(8f, () => Field<bool>(units[0].GetComponent<Mechanoid>(), "ultUsed")));
+            Assert.True(game.RunUntil(8f, () => Field<bool>(units[0].GetComponent<Mechanoid>(), "ultUsed")));
         }
 
         [Fact]

@@ -9,6 +9,8 @@ using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
 
+using static FennoVio.Tests.GameFixture;
+
 namespace FennoVio.Tests
 {
     // Jobs 13 and 14: Mothra and SpaceGodzilla, run from the start through the host session.
@@ -17,28 +19,6 @@ namespace FennoVio.Tests
     {
         readonly GameFixture game;
         public MothraSpaceGodzillaTests(GameFixture game) { this.game = game; }
-
-        static FieldInfo FieldOf(object o, string name) =>
-            o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-        static T Field<T>(object o, string name) => (T)FieldOf(o, name).GetValue(o);
-        static void SetField(object o, string name, object value) => FieldOf(o, name).SetValue(o, value);
-
-        // What the mod prints while act runs.
-        static string Logged(Action act)
-        {
-            var was = Console.Out;
-            var into = new StringWriter();
-            Console.SetOut(into);
-            try { act(); }
-            finally { Console.SetOut(was); }
-            return into.ToString();
-        }
-
-        // Runs the session in short steps until done holds, for at most seconds.
-        void RunUntil(Func<bool> done, float seconds)
-        {
-            for (float t = 0f; t < seconds && !done(); t += 0.25f) game.Session.Run(0.25f);
-        }
 
         // The crystals he has grown and holds.
         static List<SpaceCrystal> Crystals(SpaceGodzilla sg) => Field<List<SpaceCrystal>>(sg, "crystals");
@@ -59,7 +39,7 @@ namespace FennoVio.Tests
             Assert.Equal(7, host.GetComponentsInChildren<HyBox>().Count(b => (object)b.owner == moth));
             Assert.True(Field<Renderer>(moth, "barFill").enabled);
             Assert.True(moth.Flying);
-            RunUntil(() => units.Skip(1).Any(s => s.data.health < s.data.maxHealth), 10f);
+            game.RunUntil(10f, () => units.Skip(1).Any(s => s.data.health < s.data.maxHealth));
             Assert.Contains(units.Skip(1), s => s.data.health < s.data.maxHealth);
 
             // A soldier's blow goes into her own health, which the host then shows.
@@ -87,7 +67,7 @@ namespace FennoVio.Tests
         {
             // Ultimates unlock 13 s into the battle (its clock slows with the game's hit-stops).
             var units = game.Fight("TAE_Mothra", "Squire", 12f);
-            RunUntil(() => Ultimate.Elapsed >= 13f, 10f);
+            game.RunUntil(10f, () => Ultimate.Elapsed >= 13f);
             var host = units[0];
             var moth = host.GetComponent<Mothra>();
             var foes = game.Session.Place(Team.Blue, "Squire*4", 0);
@@ -96,7 +76,7 @@ namespace FennoVio.Tests
             Assert.True(Field<bool>(moth, "ultOn"));
             Assert.False(host.data.Dead);
             // The charge, the plunge and the nova, then her end.
-            RunUntil(() => host.data.Dead, 10f);
+            game.RunUntil(10f, () => host.data.Dead);
             Assert.True(host.data.Dead);
             Assert.Contains(foes, f => f.data.health < f.data.maxHealth);
         }
@@ -116,7 +96,7 @@ namespace FennoVio.Tests
             Assert.NotNull(Field<ModelSkin>(sg, "skin"));
             Assert.Equal(9, host.GetComponentsInChildren<HyBox>().Count(b => (object)b.owner == sg));
             Assert.True(Field<Renderer>(sg, "barFill").enabled);
-            RunUntil(() => Crystals(sg).Count > 0 && units.Skip(1).Any(s => s.data.health < s.data.maxHealth), 12f);
+            game.RunUntil(12f, () => Crystals(sg).Count > 0 && units.Skip(1).Any(s => s.data.health < s.data.maxHealth));
             Assert.NotEmpty(Crystals(sg));
             Assert.Contains(units.Skip(1), s => s.data.health < s.data.maxHealth);
 
@@ -152,9 +132,9 @@ namespace FennoVio.Tests
             var foe = units[1];
             // Below half his health five crystals fill his cosmos.
             units[0].data.healthHandler.TakeDamage(0.6f * sg.MusicMaximum, Vector3.forward, null);
-            RunUntil(() => BlackHole.Active != null, 45f);
+            game.RunUntil(45f, () => BlackHole.Active != null);
             Assert.NotNull(BlackHole.Active);
-            RunUntil(() => foe.data.Dead, 15f);
+            game.RunUntil(15f, () => foe.data.Dead);
             Assert.True(foe.data.Dead);
         }
     }

@@ -7,6 +7,8 @@ using Landfall.TABS;
 using UnityEngine;
 using Xunit;
 
+using static FennoVio.Tests.GameFixture;
+
 namespace FennoVio.Tests
 {
     // Jobs 11 and 12: the kaiju Orga and Gigan, placed and fought through the host session.
@@ -18,17 +20,6 @@ namespace FennoVio.Tests
 
         static bool Flag(object o, string name) =>
             (bool)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
-
-        // The mod's log while a fight runs.
-        static string Logged(Action fight)
-        {
-            var was = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try { fight(); }
-            finally { Console.SetOut(was); }
-            return log.ToString();
-        }
 
         // Built at Init on its model with its hit-shapes, it goes at the soldiers and hurts them.
         void FightsSoldiers<T>(string kaiju, string soldiers, int boxes, string name) where T : Component

@@ -35,16 +35,6 @@ namespace FennoVio.Tests
             return units;
         }
 
-        bool RunUntil(float seconds, Func<bool> done)
-        {
-            for (float t = 0f; t < seconds; t += 0.1f)
-            {
-                if (done()) return true;
-                game.Session.Run(0.1f);
-            }
-            return done();
-        }
-
         static string Wav(string path, float seconds)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -65,7 +55,7 @@ namespace FennoVio.Tests
         {
             var u = Start("TAE_Leviathan", "TAE_Behemoth");
             UnitRef a = Ref(u[0]), g = Ref(u[1]);
-            Assert.True(RunUntil(15f, () => Combat.IsHeld(a) || Combat.IsHeld(g)));
+            Assert.True(game.RunUntil(15f, () => Combat.IsHeld(a) || Combat.IsHeld(g)));
         }
 
         [Fact]
@@ -114,7 +104,7 @@ namespace FennoVio.Tests
             Combat.Actor = null;
             Flung.Send(t, Vector3.forward, 40f, 14f, 1.4f);
             Assert.True(Flung.Flying(t));
-            Assert.True(RunUntil(3f, () =>
+            Assert.True(game.RunUntil(3f, () =>
             {
                 float y = Ultimate.Mid(t).y;
                 low = Math.Min(low, y); high = Math.Max(high, y);
@@ -138,7 +128,7 @@ namespace FennoVio.Tests
                 foreach (var s in u.Skip(1).Take(2)) s.data.healthHandler.TakeDamage(1000f, Vector3.up, u[3]);
                 game.Session.Run(0.5f);
                 KaijuOps.Share(Ref(u[3]), Ref(u[0]), 1f);
-                Assert.True(RunUntil(30f, () => Object.FindObjectsOfType<Unit>().Count(x => x.unitBlueprint.name == "Squire" && !x.data.Dead) == 2));
+                Assert.True(game.RunUntil(30f, () => Object.FindObjectsOfType<Unit>().Count(x => x.unitBlueprint.name == "Squire" && !x.data.Dead) == 2));
                 game.Session.Run(0.1f);
                 Assert.All(u.Skip(1).Take(2), s => Assert.True(s == null));   // the old bodies are cleared away
             }
@@ -151,7 +141,7 @@ namespace FennoVio.Tests
         {
             var u = Start("TAE_Biollante", "TAE_Behemoth");
             var g = Ref(u[1]);
-            Assert.True(RunUntil(25f, () => Enumerable.Range(0, Corrosion.Zones).Any(z => Corrosion.Meter(g, z) > 0f)));
+            Assert.True(game.RunUntil(25f, () => Enumerable.Range(0, Corrosion.Zones).Any(z => Corrosion.Meter(g, z) > 0f)));
         }
 
         [Fact]
@@ -166,7 +156,7 @@ namespace FennoVio.Tests
             Assert.Equal(before - 40f * Corrosion.Output(g), u[1].data.health, 2);
             Corrosion.Add(Ref(u[2]), Corrosion.Torso, 50f);     // soldiers are not corroded
             Assert.Equal(1f, Corrosion.Output(Ref(u[2])));
-            Assert.True(RunUntil(20f, () => !Corrosion.Any));
+            Assert.True(game.RunUntil(20f, () => !Corrosion.Any));
             Assert.Equal(1f, Corrosion.Output(g));
         }
 
@@ -219,7 +209,7 @@ namespace FennoVio.Tests
         {
             var u = Start("TAE_Hydra", "TAE_Leviathan");
             UnitRef h = Ref(u[0]), a = Ref(u[1]);
-            Assert.True(RunUntil(12f, () => Bleeding.Marks(h) + Bleeding.Marks(a) > 0));
+            Assert.True(game.RunUntil(12f, () => Bleeding.Marks(h) + Bleeding.Marks(a) > 0));
             Bleeding.Inflict(a, h, a.Center, Vector3.forward, 1f, 1f);
             Assert.Equal(1, Bleeding.Count(a));
             game.Session.Run(1.5f);
@@ -264,10 +254,10 @@ namespace FennoVio.Tests
             game.Session.Run(1f);
             Assert.False(source.isPlaying);
             KaijuMusic.Moment(Ref(u[0]));            // a great moment of his: his theme at its peak
-            Assert.True(RunUntil(3f, () => source.isPlaying));
+            Assert.True(game.RunUntil(3f, () => source.isPlaying));
             Assert.Equal("climax", source.clip.name);
             game.Clear();
-            Assert.True(RunUntil(5f, () => !source.isPlaying));
+            Assert.True(game.RunUntil(5f, () => !source.isPlaying));
         }
 
         // ---- 31: sound effects
@@ -282,7 +272,7 @@ namespace FennoVio.Tests
             {
                 var heard = new HashSet<string>();
                 var u = Start("TAE_Behemoth", "Squire*4");
-                RunUntil(8f, () =>
+                game.RunUntil(8f, () =>
                 {
                     foreach (var a in Object.FindObjectsOfType<AudioSource>())
                         if (a.isPlaying && a.clip != null) heard.Add(a.clip.name);
@@ -308,7 +298,7 @@ namespace FennoVio.Tests
                 var u = Start("TAE_Leviathan", "TAE_Behemoth");
                 var rest = cam.transform.rotation;
                 bool slowed = false, shaken = false;
-                RunUntil(10f, () =>
+                game.RunUntil(10f, () =>
                 {
                     slowed |= Time.timeScale < 0.1f;
                     shaken |= Quaternion.Angle(seen.At, rest) > 0.01f;
@@ -363,11 +353,11 @@ namespace FennoVio.Tests
             try
             {
                 int most = 0;
-                RunUntil(4f, () => { most = Math.Max(most, Lit()); return false; });
+                game.RunUntil(4f, () => { most = Math.Max(most, Lit()); return false; });
                 Assert.InRange(most, 1, Vfx.LightCap);
                 Plugin.Lights.Value = false;
                 game.Session.Run(1f);
-                RunUntil(3f, () => { Assert.Equal(0, Lit()); return false; });
+                game.RunUntil(3f, () => { Assert.Equal(0, Lit()); return false; });
             }
             finally { Plugin.Lights.Value = lights; }
         }
@@ -383,10 +373,10 @@ namespace FennoVio.Tests
             var h = Ref(u[0]);
             BattleClock.Seconds = 25f;       // below half health 25 s into a battle, his ultimate comes
             KaijuOps.Share(Ref(u[1]), h, 0.6f);
-            Assert.True(RunUntil(12f, () => Object.FindObjectOfType<StormSky>() != null));
-            Assert.True(RunUntil(4f, () => Sum(RenderSettings.ambientLight) < Sum(ambient) * 0.8f));
+            Assert.True(game.RunUntil(12f, () => Object.FindObjectOfType<StormSky>() != null));
+            Assert.True(game.RunUntil(4f, () => Sum(RenderSettings.ambientLight) < Sum(ambient) * 0.8f));
             KaijuOps.Share(Ref(u[1]), h, 1f);
-            Assert.True(RunUntil(15f, () => Object.FindObjectOfType<StormSky>() == null));
+            Assert.True(game.RunUntil(15f, () => Object.FindObjectOfType<StormSky>() == null));
             Assert.Equal(ambient, RenderSettings.ambientLight);
         }
 

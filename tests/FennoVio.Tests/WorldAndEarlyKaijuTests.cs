@@ -7,6 +7,8 @@ using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
 
+using static FennoVio.Tests.GameFixture;
+
 namespace FennoVio.Tests
 {
     // Jobs 6, 7 and 18-23: Hydra (King Ghidorah), Behemoth (Godzilla), ultimates and their clashes with the black hole,
@@ -16,22 +18,6 @@ namespace FennoVio.Tests
     {
         readonly GameFixture game;
         public WorldAndEarlyKaijuTests(GameFixture game) { this.game = game; }
-
-        static FieldInfo FieldOf(object o, string name) =>
-            o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-        static T Field<T>(object o, string name) => (T)FieldOf(o, name).GetValue(o);
-        static void SetField(object o, string name, object value) => FieldOf(o, name).SetValue(o, value);
-
-        // What the mod prints while act runs.
-        static string Logged(Action act)
-        {
-            var was = Console.Out;
-            var into = new StringWriter();
-            Console.SetOut(into);
-            try { act(); }
-            finally { Console.SetOut(was); }
-            return into.ToString();
-        }
 
         static float Health(Unit u) => u.data.health;
 
