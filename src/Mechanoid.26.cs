@@ -42,21 +42,8 @@ namespace FennoVio
         {
             if (!wrestled) return;
             wrestledAt = Time.time;
-            TurnTo(at, 220f, dt);
-            Vector3 d = at - pos;
-            d.y = 0f;
-            Vector3 dir = d.sqrMagnitude > 1e-4f ? d.normalized : fwd;
             // 12 × S units per second toward the wrestler.
-            MoveBy(dir * (12f * S * dt), false);
-            lean = 14f + 12f * near;
-            crouch = 0.3f + 0.3f * near;
-            for (int i = 0; i < 2; i++)
-            {
-                armAim[i] = chest + (fwd * (3.4f * near) + right * (i == 0 ? -1.7f : 1.7f) + Vector3.up * 0.6f) * S;
-                armW[i] = ArmOk(i) ? near : 0f;
-            }
-            headBusy = true;
-            headLook = at + Vector3.up * (6f * S);
+            DrawnToward(at, 12f * S, near, dt);
         }
 
         /// <summary>Locked with the wrestler: hands on its grip point, shaking with the strain.</summary>

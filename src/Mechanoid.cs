@@ -442,6 +442,12 @@ namespace FennoVio
             if (!grappled)
                 return;
             grappledAt = Time.time;
+            DrawnToward(at, speed, near, dt);
+        }
+
+        // Turned and moved toward a rival that closes in, arms reaching as near (0..1) grows.
+        private void DrawnToward(Vector3 at, float speed, float near, float dt)
+        {
             TurnTo(at, 220f, dt);
             Vector3 toward = at - pos;
             toward.y = 0f;
