@@ -68,7 +68,9 @@ namespace FennoVio.Tests
             Assert.NotNull(behemoth);
             Assert.True(Plugin.DamageHooked);
             Assert.Contains(units.Skip(1), u => u.data.health < u.data.maxHealth);
-            // A soldier's blow goes through the patched TakeDamage into the giant's own health.
+            // A soldier's blow goes through the patched TakeDamage into the giant's own health, once no move holds
+            // the giant invulnerable (a counter-stomp does for 0.5 s).
+            Assert.True(game.RunUntil(5f, () => Time.time >= GameFixture.Field<float>(behemoth, "invulnUntil")));
             float before = behemoth.MusicHealth, host = giant.data.health;
             // (From the farthest soldier: one close by may draw a counter-stomp that ignores the hit.)
             var far = units.Skip(1).OrderByDescending(u => (u.data.mainRig.position - giant.data.mainRig.position).sqrMagnitude).First();

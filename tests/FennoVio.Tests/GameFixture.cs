@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Host;
 using Landfall.TABS;
 using UnityEngine;
@@ -28,6 +29,7 @@ namespace FennoVio.Tests
             File.WriteAllText(ConfigFile, "[Hydra]\nName = Tatsumaki\n\n[Leviathan]\nName = My Anguirus\n");
             // The same random draws every run, so a battle a test plays is the same each time.
             UnityEngine.Random.InitState(1);
+            Engine.Rendering += SeedTheModsOwnGenerators;
             var console = Console.Out;
             Console.SetOut(TextWriter.Synchronized(log));
             try
@@ -36,6 +38,20 @@ namespace FennoVio.Tests
                 Session.Run(3f);
             }
             finally { Console.SetOut(console); }
+        }
+
+        // Some kaiju draw from System.Random generators of their own (an idle pose's phase, blinks), which the clock
+        // seeds; each new one is seeded in turn before the kaiju's first frame, so those draws too are the same every run.
+        readonly HashSet<Component> seeded = new HashSet<Component>();
+        int seeds;
+
+        void SeedTheModsOwnGenerators()
+        {
+            foreach (var u in Object.FindObjectsOfType<Unit>())
+                foreach (var c in u.GetComponents<MonoBehaviour>())
+                    if (c.GetType().Assembly == typeof(Plugin).Assembly && seeded.Add(c))
+                        foreach (var f in c.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                            if (f.FieldType == typeof(System.Random)) f.SetValue(c, new System.Random(++seeds));
         }
 
         public string Log { get { lock (log) return log.ToString(); } }
