@@ -1,11 +1,13 @@
 // Stand-in for the BepInEx loader's settings: a real .cfg file of [Section] and "Key = value" lines.
-// A value stored in the file wins at Bind; Save (and the first Bind of a key the file lacks) writes every bound entry
-// with its description.
+// A value stored in the file wins at Bind; one it cannot read keeps the default, with a warning. Save writes every
+// bound entry with its description and keeps the file's other keys as they were; it is called also whenever a bound
+// entry's value changes, and at Bind when the file lacks the key or holds it without its description.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using BepInEx.Logging;
 
 namespace BepInEx.Configuration
 {
@@ -37,12 +39,19 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
-        public T Value { get; set; }
+        T value;
+        internal ConfigFile Owner;
+
+        public T Value
+        {
+            get => value;
+            set { if (EqualityComparer<T>.Default.Equals(this.value, value)) return; this.value = value; Owner?.Save(); }
+        }
 
         public override object BoxedValue { get => Value; set => Value = (T)value; }
 
         internal ConfigEntry(string section, string key, T defaultValue, string description)
-            : base(section, key, defaultValue, description) { Value = defaultValue; }
+            : base(section, key, defaultValue, description) { value = defaultValue; }
     }
 
     public class ConfigFile
@@ -52,6 +61,8 @@ namespace BepInEx.Configuration
         readonly Dictionary<string, ConfigEntryBase> entries = new Dictionary<string, ConfigEntryBase>();
         readonly List<ConfigEntryBase> order = new List<ConfigEntryBase>();
         readonly Dictionary<string, string> stored = new Dictionary<string, string>();
+        bool bare; // the file was last written with keys not bound yet, so without their descriptions
+        static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
 
         public ConfigFile(string path)
         {
@@ -74,20 +85,28 @@ namespace BepInEx.Configuration
             if (entries.TryGetValue(id, out var known)) return (ConfigEntry<T>)known;
             var entry = new ConfigEntry<T>(section, key, defaultValue, description);
             entries[id] = entry; order.Add(entry);
-            if (stored.TryGetValue(id, out var text))
+            bool found = stored.TryGetValue(id, out var text);
+            if (found)
             {
                 try { entry.Parse(text, typeof(T)); }
-                catch (FormatException) { }
+                catch (Exception e)
+                {
+                    Log.LogWarning("Config value [" + section + "] " + key + " = " + text + " can't be read (" + e.Message
+                        + "); the default " + ConfigEntryBase.Text(defaultValue) + " is kept.");
+                }
             }
-            else Save();
+            if (!found || bare) Save();
+            entry.Owner = this;
             return entry;
         }
 
         public void Save()
         {
             var sb = new StringBuilder();
+            bare = false;
             var sections = new List<string>();
             foreach (var e in order) if (!sections.Contains(e.Section)) sections.Add(e.Section);
+            foreach (var id in stored.Keys) { var s = id.Substring(0, id.IndexOf('\n')); if (!sections.Contains(s)) sections.Add(s); }
             foreach (var s in sections)
             {
                 sb.Append('[').Append(s).Append("]\n\n");
@@ -98,6 +117,13 @@ namespace BepInEx.Configuration
                     sb.Append("# Default value: ").Append(ConfigEntryBase.Text(e.DefaultValue)).Append('\n');
                     sb.Append(e.Key).Append(" = ").Append(e.Serialize()).Append("\n\n");
                 }
+                // Keys the file holds that are not bound (yet) are written back as they were read.
+                foreach (var kv in stored)
+                    if (!entries.ContainsKey(kv.Key) && kv.Key.StartsWith(s + "\n"))
+                    {
+                        bare = true;
+                        sb.Append(kv.Key.Substring(s.Length + 1)).Append(" = ").Append(kv.Value).Append("\n\n");
+                    }
             }
             string dir = Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath));
             Directory.CreateDirectory(dir);

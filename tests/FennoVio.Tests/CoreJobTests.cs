@@ -60,6 +60,17 @@ namespace FennoVio.Tests
         }
 
         [Fact]
+        public void TakingTheKaijuTabOffTheBarIsSavedSoItStaysOffUntilPutBack()
+        {
+            var bar = Object.FindObjectOfType<PlacementFactionBar>();
+            var kaiju = (Faction)Game.kaijuFaction;
+            bar.UnregisterButton(bar.factionButtons.First(b => b.GetFaction() == kaiju));
+            Assert.Contains("KaijuTabRemoved = true", File.ReadAllText(game.ConfigFile));
+            bar.AddFactionShard(kaiju);
+            Assert.Contains("KaijuTabRemoved = false", File.ReadAllText(game.ConfigFile));
+        }
+
+        [Fact]
         public void APlacedKaijuGetsItsBehaviourAndTakesTheGamesHitsInItsOwnHealth()
         {
             var units = game.Fight("TAE_Behemoth", "Squire*4", 12f);
