@@ -1,7 +1,7 @@
 // Stand-in for the BepInEx loader's settings: a real .cfg file of [Section] and "Key = value" lines.
 // A value stored in the file wins at Bind; one it cannot read keeps the default, with a warning. Save writes every
-// bound entry with its description and keeps the file's other keys as they were; it is called also whenever a bound
-// entry's value changes, and at Bind when the file lacks the key or holds it without its description.
+// bound entry with its description and keeps the file's other keys as they were; it runs at each Bind and whenever a
+// bound entry's value changes.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -61,7 +61,6 @@ namespace BepInEx.Configuration
         readonly Dictionary<string, ConfigEntryBase> entries = new Dictionary<string, ConfigEntryBase>();
         readonly List<ConfigEntryBase> order = new List<ConfigEntryBase>();
         readonly Dictionary<string, string> stored = new Dictionary<string, string>();
-        bool bare; // the file was last written with keys not bound yet, so without their descriptions
         static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
 
         public ConfigFile(string path)
@@ -85,8 +84,7 @@ namespace BepInEx.Configuration
             if (entries.TryGetValue(id, out var known)) return (ConfigEntry<T>)known;
             var entry = new ConfigEntry<T>(section, key, defaultValue, description);
             entries[id] = entry; order.Add(entry);
-            bool found = stored.TryGetValue(id, out var text);
-            if (found)
+            if (stored.TryGetValue(id, out var text))
             {
                 try { entry.Parse(text, typeof(T)); }
                 catch (Exception e)
@@ -95,7 +93,7 @@ namespace BepInEx.Configuration
                         + "); the default " + ConfigEntryBase.Text(defaultValue) + " is kept.");
                 }
             }
-            if (!found || bare) Save();
+            Save();
             entry.Owner = this;
             return entry;
         }
@@ -103,7 +101,6 @@ namespace BepInEx.Configuration
         public void Save()
         {
             var sb = new StringBuilder();
-            bare = false;
             var sections = new List<string>();
             foreach (var e in order) if (!sections.Contains(e.Section)) sections.Add(e.Section);
             foreach (var id in stored.Keys) { var s = id.Substring(0, id.IndexOf('\n')); if (!sections.Contains(s)) sections.Add(s); }
@@ -120,10 +117,7 @@ namespace BepInEx.Configuration
                 // Keys the file holds that are not bound (yet) are written back as they were read.
                 foreach (var kv in stored)
                     if (!entries.ContainsKey(kv.Key) && kv.Key.StartsWith(s + "\n"))
-                    {
-                        bare = true;
                         sb.Append(kv.Key.Substring(s.Length + 1)).Append(" = ").Append(kv.Value).Append("\n\n");
-                    }
             }
             string dir = Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath));
             Directory.CreateDirectory(dir);
