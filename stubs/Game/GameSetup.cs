@@ -53,20 +53,26 @@ namespace Landfall.TABS
         }
 
         /// <summary>
-        /// Builds the battle scene in placement: a flat ground (a 500 m box collider whose top is
-        /// y = 0, and a 200 m terrain level with it in the middle), the main camera, the game state
-        /// manager, and the placement UI with its faction bar (spawned from the content, so call
-        /// CreateContent first). Returns the state manager.
+        /// Builds the battle scene in placement: a flat 500 m field with its ground at y = 0 (a 200 m
+        /// terrain in the middle, the ground there for the map's craters to dig, framed by four box
+        /// colliders), the main camera, the game state manager, and the placement UI with its
+        /// faction bar (spawned from the content, so call CreateContent first). Returns the state
+        /// manager.
         /// </summary>
         public static GameStateManager CreateScene()
         {
+            // The field round the terrain: two 500 x 150 m boxes beyond it in z, two 150 x 200 m beside it in x, their
+            // tops at y = 0. Thick, so a body pressed a little under the top is pushed back up, not out of the bottom.
             var ground = new GameObject("Ground");
-            var box = ground.AddComponent<BoxCollider>();
-            // Thick, so a body pressed a little under the top is pushed back up, not out of the bottom.
-            box.size = new Vector3(500f, 20f, 500f);
-            box.center = new Vector3(0f, -10f, 0f);
+            for (int i = 0; i < 4; i++)
+            {
+                var box = ground.AddComponent<BoxCollider>();
+                float side = i % 2 == 0 ? 175f : -175f;
+                box.size = i < 2 ? new Vector3(500f, 20f, 150f) : new Vector3(150f, 20f, 200f);
+                box.center = i < 2 ? new Vector3(0f, -10f, side) : new Vector3(side, -10f, 0f);
+            }
 
-            // A flat terrain over the middle of the field, level with the ground, for the map's craters to dig into.
+            // A flat terrain over the middle of the field, level with the ground round it, for the map's craters to dig into.
             var land = new GameObject("Terrain");
             land.transform.position = new Vector3(-100f, -10f, -100f);
             var data = new TerrainData { heightmapResolution = 129, size = new Vector3(200f, 20f, 200f) };

@@ -253,6 +253,12 @@ namespace FennoVio.Tests
             Assert.True(house.transform.position.y < at.y - 1f);
             Assert.NotSame(land, terrain.terrainData);
             Assert.True(Lowest(terrain.terrainData) < Lowest(land) - 0.1f);
+            // The footing meets the dug ground: the floor over the deepest cell lies as deep.
+            TerrainData dug = terrain.terrainData;
+            int n = dug.heightmapResolution, deepest = dug.GetHeights(0, 0, n, n).Cast<float>().Select((h, i) => (h, i)).Min().i;
+            Vector3 pit = terrain.GetPosition() + Vector3.Scale(dug.size, new Vector3(deepest % n / (n - 1f), 0f, deepest / n / (n - 1f))), floor, up;
+            Assert.True(KaijuTerrain.Floor(pit + Vector3.up * 20f, 30f, out floor, out up));
+            Assert.Equal(pit.y + Lowest(dug), floor.y, 2);
 
             game.Clear();
             Assert.True(house.enabled && wall.enabled);
