@@ -151,20 +151,7 @@ namespace FennoVio
                 Struck(Aim(t), line, 2f);
                 Floor(t, line, 5f);
                 Sfx.MechSound(berserk ? MechCue.BerserkRoar : MechCue.Roar, mouthPos, 1f);
-                // Victory pose: rear back with the arms flung wide and the head raised.
-                run = Over(1f, (k, dt) =>
-                {
-                    float rear = Fx.SS(0f, 0.25f, k) * (1f - Fx.SS(0.8f, 1f, k));
-                    lean = Mathf.Lerp(30f, -10f, rear);
-                    crouch = UltBefore * (1f - rear);
-                    for (int i = 0; i < 2; i++)
-                    {
-                        armAim[i] = shoulderPos[i] + (right * ((i == 0 ? -1f : 1f) * 3.6f) - Vector3.up * UltBefore) * S;
-                        armW[i] = ArmOk(i) ? rear : 0f;
-                    }
-                    headLook = visor + Vector3.up * 8f + fwd * 6f;
-                    mouthOpen = rear;
-                });
+                run = VictoryPose();
                 while (run.MoveNext())
                 {
                     yield return null;

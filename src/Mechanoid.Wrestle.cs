@@ -98,26 +98,28 @@ namespace FennoVio
             WrestleRelease(t);
             twist = 0f; roll = 0f;
             Sfx.MechSound(berserk ? MechCue.BerserkRoar : MechCue.Roar, mouthPos, 1f);
-            // Victory pose: rear back with the arms flung wide and the head raised.
-            var pose = Over(1f, (q, h) =>
-            {
-                var rear = Fx.SS(0f, 0.25f, q) * (1f - Fx.SS(0.8f, 1f, q));
-                lean = Mathf.Lerp(30f, -10f, rear);
-                crouch = UltBefore * (1f - rear);
-                for (int i = 0; i < 2; i++)
-                {
-                    armAim[i] = shoulderPos[i] + (right * ((i == 0 ? -1f : 1f) * 3.6f) - Vector3.up * UltBefore) * S;
-                    // Unusable arms get zero weight so they stay out of the pose.
-                    armW[i] = ArmOk(i) ? rear : 0f;
-                }
-                headLook = visor + Vector3.up * 8f + fwd * 6f;
-                mouthOpen = rear;
-            });
+            var pose = VictoryPose();
             while (pose.MoveNext()) yield return null;
             // Clears arm weights and headBusy only after the pose ends.
             armW[0] = armW[1] = 0f;
             headBusy = false;
         }
+
+        // Victory pose: rear back with the arms flung wide and the head raised.
+        private IEnumerator VictoryPose() => Over(1f, (q, h) =>
+        {
+            var rear = Fx.SS(0f, 0.25f, q) * (1f - Fx.SS(0.8f, 1f, q));
+            lean = Mathf.Lerp(30f, -10f, rear);
+            crouch = UltBefore * (1f - rear);
+            for (int i = 0; i < 2; i++)
+            {
+                armAim[i] = shoulderPos[i] + (right * ((i == 0 ? -1f : 1f) * 3.6f) - Vector3.up * UltBefore) * S;
+                // Unusable arms get zero weight so they stay out of the pose.
+                armW[i] = ArmOk(i) ? rear : 0f;
+            }
+            headLook = visor + Vector3.up * 8f + fwd * 6f;
+            mouthOpen = rear;
+        });
 
     }
 }
