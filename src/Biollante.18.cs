@@ -51,7 +51,7 @@ namespace FennoVio
             // losing, spears up its flanks and she is thrown off.
             var giR = KaijuOps.Girth(t);
             bool win = Wins(t);
-            var run = Flat(Foot(t) - pos);
+            var run = Flat(Foot(t) - from);
             if (!win)
             {
                 // LOSING: through the SIDES — a pair of spears up either flank.
