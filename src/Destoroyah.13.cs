@@ -120,7 +120,7 @@ namespace FennoVio
 
         private void ThrashFromBeam(Vector3 away, float side)
         {
-            float flyAlt = FlyAlt * groundY;
+            float flyAlt = FlyAlt;
             Theater("thrash_recoil", delegate (float q, float h)
             {
                 // Setting alt together with altWant moves the body directly. The q² curve makes
@@ -595,7 +595,7 @@ namespace FennoVio
         // line from the mouth to it.
         private void Yawn(UnitRef t, float length, bool victory)
         {
-            Vector3 spot = Mouth, hold = Aim(t);
+            Vector3 spot = Aim(t), hold = Aim(t);
             Vector3 c = Aim(t);
             // victory is read once when the move starts, so a change mid-move does not start or
             // stop the feed.
