@@ -20,13 +20,13 @@ namespace FennoVio
                 // Parts 2 and 3 are the wings for sides 0 and 1.
                 if (PartBroken(s == 0 ? 2 : 3))
                 {
-                    rig.boneK[bWing[s][2]] = 0.35f;
-                    rig.boneK[bWing[s][1]] = 0.8f;
+                    rig.boneK[bWing[s][2]] *= 0.35f;
+                    rig.boneK[bWing[s][1]] *= 0.8f;
                 }
                 else
                 {
-                    rig.boneK[bWing[s][2]] = 1f;
-                    rig.boneK[bWing[s][1]] = 1f;
+                    rig.boneK[bWing[s][2]] *= 1f;
+                    rig.boneK[bWing[s][1]] *= 1f;
                 }
             }
             for (int i = 0; i < PartN; i++)
@@ -412,8 +412,8 @@ namespace FennoVio
                     }
                 }
             }
-            // Runs after the shrink and wing-growth passes, and assigns wing bones 1 and 2
-            // directly, so on those bones its values replace any scale written above.
+            // Runs after the shrink and wing-growth passes, and multiplies wing bones 1 and 2,
+            // so on those bones its values stack on any scale written above.
             ApplyPartsBones();
             // Must come after every joint and scale edit of this frame.
             rig.Write(S);
