@@ -179,11 +179,12 @@ namespace FennoVio
             // A near-zero horizontal direction falls back to -fwd, which avoids normalizing a zero
             // vector.
             dir = dir.sqrMagnitude > 1e-4f ? dir.normalized : -fwd;
+            Vector3 start = pos;
             IEnumerator run = Over(from0, (k, _) =>
             {
                 float f = Ease.InOut(k);
                 float g = Ease.Bump(k);
-                pos += Vector3.up * Mathf.Lerp(0f, -1.2f * S, Fx.SS(0.45f, 0.75f, k));
+                pos.y = start.y + Mathf.Lerp(0f, -1.2f * S, Fx.SS(0.45f, 0.75f, k));
                 yaw += 320f * Time.deltaTime * (1f - k);
                 to = dir * (10f * S);
                 crouch = f * 0.4f;
@@ -237,13 +238,13 @@ namespace FennoVio
             var bk = new BackKickState { owner = this, t = t, leg = leg, sg = sg, kd = kd, yaw0 = yaw0, hit = hit, last = last, d1 = (kd + Vector3.up * tilt).normalized };
             IEnumerator run = Over(Dur(0.22f), bk.Turn);
             while (run.MoveNext()) yield return null;
+            striking = true;
             run = Over(Dur(0.11f), bk.Extend);
             while (run.MoveNext()) yield return null;
             run = Over(Dur(0.08f), bk.Hold);
             while (run.MoveNext()) yield return null;
             run = Over(Dur(last ? 0.3f : 0.14f), bk.Recover);
             while (run.MoveNext()) yield return null;
-            striking = true;
             // Yaw snaps back to yaw0, which the full turn already reached.
             yaw = yaw0;
             footW[leg] = 0f;
