@@ -535,6 +535,7 @@ namespace FennoVio
                 int inA = c0 + 1 + i, inB = c0 + 1 + (i + 1) % 12, ext = c0 + 13 + i;
                 mb.Tri(c0, inA, inB);
                 mb.Tri(inA, ext, inB);
+                mb.Tri(ext, c0 + 13 + (i + 1) % 12, inB);
             }
         }
 
