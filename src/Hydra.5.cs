@@ -218,7 +218,7 @@ namespace FennoVio {
             Vector3 across = Vector3.Cross(wrapUp, outward);
             // The second tail starts half a turn round from the first.
             float offset = side == 0 ? 0f : Mathf.PI;
-            Vector3 turn = wrapAt + (outward * Mathf.Cos(offset + 0.6f) + across * Mathf.Sin(offset + 0.6f) * sign) * wrapR + wrapUp * (-0.4f * wrapR);
+            Vector3 turn = wrapAt + (outward * Mathf.Cos(offset + 0.6f) + across * Mathf.Sin(offset + 0.6f)) * wrapR + wrapUp * (-0.4f * wrapR);
             Vector3 near = Vector3.Lerp(root, turn, 0.5f) + Vector3.down * (1.2f * S) + right * (sign * 0.8f * S);
             float tm = Time.time;
             for (int j = 1; j < TailN; j++) {
