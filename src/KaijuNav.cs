@@ -192,7 +192,7 @@ namespace FennoVio
             if (t < climbUntil)
                 return goal;
 
-            if (StuckFor > StuckClimb && t - climbSince > 5.7f)
+            if (StuckFor > StuckClimb && t - climbUntil > ClimbRest)
             {
                 climbSince = t;
                 climbUntil = t + ClimbFor;
