@@ -474,7 +474,7 @@ namespace FennoVio
                 // A voxel stays solid only where all three silhouettes cover it by at least half.
                 // Its density is then stored in 128..255, so a solid voxel never has a low d
                 // value.
-                float sv = Mathf.Min(silR[y + ny * z], Mathf.Min(silF[a + nx * z], silU[a + nx * y]));
+                float sv = Mathf.Min(silR[y + ny * z], Mathf.Min(silF[a + nx * y], silU[a + nx * z]));
                 if (sv < 0.5f) continue;
                 int i = x.I(a, y, z);
                 x.s[i] = 1;
