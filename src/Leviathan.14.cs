@@ -419,9 +419,9 @@ namespace FennoVio
             {
                 // across: head catches now, chest follows with drag
                 Vector3 toS = Foot(a) - pos;
-                // Cross with up drops the height and turns the direction 90° to the right. It is
-                // recomputed every frame as the target moves.
-                toS = Vector3.Cross(Vector3.up, toS.sqrMagnitude > 1e-4f ? toS : fwd).normalized;
+                // Cross with up drops the height and turns the direction 90°, then side picks which
+                // way. It is recomputed every frame as the target moves.
+                toS = Vector3.Cross(Vector3.up, toS.sqrMagnitude > 1e-4f ? toS : fwd).normalized * side;
                 headAim = Vector3.Lerp(headAim, Aim(a), 0.2f);
                 BodyDir(B.Mid, toS, 6f * p);
                 BodyDir(B.Fwd, toS, 15f * p);
