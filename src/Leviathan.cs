@@ -383,6 +383,7 @@ namespace FennoVio
             // The carrier refreshes carriedAt through CarryPose. If that stops for one second, the
             // carry ends by itself.
             while (carried && Fighting && Time.time - carriedAt < 1f) { limp = 1f; yield return null; }
+            if (carried) { terrain.Reset(); air = 0f; fly = 0f; }
             carried = false;
         }
 
