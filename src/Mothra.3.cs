@@ -681,7 +681,7 @@ namespace FennoVio
                 Color em = Color.Lerp(MoPal.Sky * 0.12f, MoPal.Gold * 1.8f, wg) * wingLife;
                 for (int k = 0; k < 4; k++)
                     for (int cc = 0; cc < 4; cc++)
-                        skin.TintGroup(200 + k * 16 + w * 4 + cc, ver, em);
+                        skin.TintGroup(200 + w * 16 + k * 4 + cc, ver, em);
                 if (w == 0)
                 {
                     for (int q = 0; q < 4; q++)
