@@ -294,8 +294,9 @@ namespace FennoVio
                 lean = Mathf.Lerp(34f, 52f, tw);
                 tuck = Mathf.Lerp(1f, 0.5f, tw);
                 tailStiff = Mathf.Lerp(0.65f, 0.15f, tw);
-                headLook = HeadPos + Flat(t.unit.transform.position - C)
-                    * (80f * S) + Vector3.up * (14f * S);
+                if (t.unit != null)
+                    headLook = HeadPos + Flat(t.unit.transform.position - C)
+                        * (80f * S) + Vector3.up * (14f * S);
                 // A giant is struck at its feet. Anything smaller gets the fist raised overhead.
                 armAim[side] = t.Giant
                     ? Foot(t) + Vector3.up * (2.5f * S) + right * (sg * 1.5f * S)
