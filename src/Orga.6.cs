@@ -469,7 +469,7 @@ namespace FennoVio
                 // Giants are measured to their surface by subtracting half their girth, so broad
                 // foes come into reach sooner.
                 float d = ((f.Giant ? Aim(f) : f.Center) - from).magnitude - (f.Giant ? 0.5f * KaijuOps.Girth(f) : 0f);
-                if (d > best) continue;
+                if (d > (f.Giant && !giant ? L * 0.95f : best)) continue;
                 // A giant within range always replaces a small pick. Once a giant is held, small
                 // foes are ignored and only a nearer giant can take over.
                 if (f.Giant && (!giant || d < best)) { pick = f; best = d; giant = true; continue; }
