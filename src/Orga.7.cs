@@ -66,7 +66,7 @@ namespace FennoVio
             // bestN starts at 0, so a spot must score at least 1 to win. If none does, the ground
             // under `near` is returned.
             Vector3 best = near; int bestN = 0;
-            for (int i = 0; i < foes.Count; i += 2)
+            for (int i = 0; i < foes.Count; i++)
             {
                 UnitRef o = foes[i];
                 if (o.unit == null || o.Dead) continue;
