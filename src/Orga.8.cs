@@ -16,7 +16,7 @@ namespace FennoVio
             var m = new Matrix4x4();
             // Fills column by column, so c[4] lands in row 0, column 1. c needs at least as many
             // values as the loop count.
-            for (int i = 0; i < FootR; i++) m[i % 4, i / 4] = c[i];
+            for (int i = 0; i < 16; i++) m[i % 4, i / 4] = c[i];
             return m;
         }
 
@@ -164,7 +164,7 @@ namespace FennoVio
                 {
                     // Returns without regrowing. The stump check runs again each tick while the
                     // limb stays gone.
-                    if (pc.state >= 3) return; // already being pulled back in
+                    if (pc.state == 3 || pc.state == 4) return; // already being pulled back in
                     Dissolve(pc); pieces.RemoveAt(i);
                 }
             }
