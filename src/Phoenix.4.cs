@@ -409,7 +409,7 @@ namespace FennoVio
 			IEnumerator e = Over(0.24f, (q, h) =>
 			{
 				Vector3 delta = side * (200f * (Mathf.Sin(Mathf.PI * (q - 0.5f)) + 0.5f)) - side * moved;
-				moved += delta.magnitude;
+				moved += Vector3.Dot(delta, side);
 				yaw += sgn * 280f * Mathf.Sin(Mathf.PI * (q - 0.5f)) * h;
 				alt = Mathf.MoveTowards(alt, 8f * S, 9f * S * h);
 				airSpeed = Mathf.MoveTowards(airSpeed, 13f * S, 14f * S * h);
