@@ -135,7 +135,6 @@ namespace FennoVio
             // without a visible snap; e.g. 1000 becomes 1080, and resetting to 0 afterwards shows
             // the same pose.
             float b1 = Mathf.Ceil(b0 / 360f) * 360f;
-            float sp = airSpeed;
             Flap(1.3f, 40f);
             IEnumerator e = Over(seconds, (p, dt) =>
             {
@@ -145,7 +144,7 @@ namespace FennoVio
                 bank *= w;
                 wingSweep = Mathf.MoveTowards(wingSweep, 0, 40f * dt);
                 glow = Mathf.MoveTowards(glow, 0, 2f * dt);
-                airSpeed = Mathf.MoveTowards(sp, 20f * S, 25f * S * p * dt);
+                airSpeed = Mathf.MoveTowards(airSpeed, 20f * S, 25f * S * p * dt);
                 alt += climb * (1 - p) * dt;
                 MoveBy(fwd * (airSpeed * dt));
             });
