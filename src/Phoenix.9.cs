@@ -136,7 +136,7 @@ namespace FennoVio
                 alt = Mathf.MoveTowards(alt, 0f, 4f * Time.deltaTime);
                 Vector3 c = Centre, v = (c - pivot).normalized;
                 yaw = Mathf.MoveTowardsAngle(yaw, Mathf.Atan2(sg, 0f) * Mathf.Rad2Deg, 120f * Time.deltaTime);
-                Vector3 tgtp = pivot + Quaternion.Euler(29f * sg * f, a, 0f) * over * rad; float off = Vector3.Angle(v, (tgtp - pivot).normalized);
+                Vector3 tgtp = pivot + Quaternion.Euler(29f * sg * f, a, 0f) * Vector3.forward * rad; float off = Vector3.Angle(v, (tgtp - pivot).normalized);
                 pitch = Mathf.MoveTowards(pitch, Mathf.Asin(Mathf.Clamp(-v.y, -0.8f, 0.8f)) * Mathf.Rad2Deg + off * sg, (off * 2f + 80f) * Time.deltaTime);
                 bank = Mathf.MoveTowardsAngle(bank, ws == 0 ? -25f : 25f, 75f * Time.deltaTime);
                 AltYield(alt);
