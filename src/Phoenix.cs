@@ -292,6 +292,12 @@ namespace FennoVio
                 limp = 1f; wingOpen = 0.5f; flapRate = 0f;
                 yield return null;
             }
+            if (carried)
+            {
+                terrain.Reset();
+                flip = 0f;
+                bank = 0f;
+            }
             carried = false;
         }
 
