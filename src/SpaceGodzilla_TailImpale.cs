@@ -56,7 +56,7 @@ partial class SpaceGodzilla
         yield return Over(0.5f, (k, dt) =>
         {
             KaijuOps.Reel(t, right);
-            tailCurveEnd = Vector3.Lerp(Vector3.Lerp(Foot(t), at, 0.4f) + Vector3.up * 0.3f + right * 0.3f, Vector3.down * 6f * S, k * 0.55f);
+            tailCurveEnd = Vector3.Lerp(Foot(t), at, 0.4f) + Vector3.up * 0.3f + right * 0.3f + Vector3.down * 6f * S * (k * 0.55f);
         });
         KaijuOps.Reel(t, right);
         // Both later blends start from this same captured point, so the tail doesn't drift.
