@@ -156,7 +156,7 @@ namespace FennoVio {
             }
             // If the hydra stops fighting during the charge, the grip is released before any beam
             // is fired.
-            if (!hy.Fighting) { gripped = null; yield break; }
+            if (!hy.Fighting) { gripped = null; RestoreTime(); yield break; }
             Fx.Star(Mouth(), 6f * S, BePal.RayCore, 0.14f);
             BeImpact(Mouth(), Element.Steel, 1.6f, true);
             ScreenFx.Hitstop(0.12f, 0.05f); Sfx.Play(Sfx.FireBurst, Mouth(), 1f, 0.45f);
