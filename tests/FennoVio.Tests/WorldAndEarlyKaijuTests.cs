@@ -121,6 +121,29 @@ namespace FennoVio.Tests
             Assert.True(giant.data.Dead);
         }
 
+        [Fact]
+        public void AFinisherCutShortByTheHydraFallingGivesTimeBackAtOnce()
+        {
+            bool showdowns = Plugin.Showdowns.Value;
+            Plugin.Showdowns.Value = false;
+            try
+            {
+                var units = game.Fight("TAE_Behemoth", "TAE_Hydra", 1f, us => SetField(us[0].GetComponent<Behemoth>(), "staredDown", true));
+                var beast = units[0].GetComponent<Behemoth>();
+                var hydra = units[1].GetComponent<Hydra>();
+                // The finisher takes a hydra down to its last head.
+                foreach (var h in Field<HyHead[]>(hydra, "heads").Take(2)) Reflect.Call(hydra, "Sever", h);
+                beast.StopAllCoroutines();
+                beast.StartCoroutine((System.Collections.IEnumerator)Reflect.Call(beast, "Run", Reflect.Call(beast, "Finisher", Game.Lookup(units[1]))));
+                // Seized and slowed, then the hydra falls during the charge.
+                Assert.True(game.RunUntil(5f, () => Field<float>(beast, "slowMine") > 0f));
+                Reflect.Call(hydra, "BeginDeath");
+                game.Session.Run(1f);
+                Assert.Equal(1f, Time.timeScale);
+            }
+            finally { Plugin.Showdowns.Value = showdowns; }
+        }
+
         // ---------------------------------------------------------------- ultimates, clashes, the black hole
 
         [Fact]
