@@ -45,7 +45,7 @@ namespace FennoVio
             // The length check keeps a short tail from having its pelvis-side bones scaled.
             if (form == DeForm.Perfect && PartBroken(6) && bTail.Length > 2)
             {
-                rig.boneK[bTail[bTail.Length - 1]] = 0.75f;
+                rig.boneK[bTail[bTail.Length - 1]] *= 0.75f;
             }
         }
 
