@@ -315,5 +315,21 @@ namespace FennoVio.Tests
             }
             finally { Object.Destroy(block); }
         }
+
+        [Fact]
+        public void ABodyThatClimbsAWallInVainFallsBackToDroppingDown()
+        {
+            game.Clear();
+            var nav = new KaijuNav(2f, 5f);
+            bool drop = false;
+            // Held still against the wall each frame, as a kaiju is: the climb holds it, and no climb lifts it.
+            game.Session.Run(40f, _ =>
+            {
+                nav.Steer(Vector3.zero, 0f, new Vector3(0f, 0f, 40f), 1f, 1f, 4f);
+                nav.ClimbNow(true);
+                drop |= nav.AllowDrop;
+            }, Host.Session.Step);
+            Assert.True(drop);
+        }
     }
 }
