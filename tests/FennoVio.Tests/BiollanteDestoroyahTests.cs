@@ -176,6 +176,21 @@ namespace FennoVio.Tests
         }
 
         [Fact]
+        public void AFlyerEmergingFromTheHiveGrowsItsWholeWingsWithItsBody()
+        {
+            var units = game.Fight("TAE_Destoroyah", "Squire", 0.5f);
+            var from = units[0].GetComponent<Destoroyah>();
+            Assert.True(HiveKeeper.Spawn(from, DeForm.Flying, 100f, 10f, from.Unit.Center, 0f, out var flyer));
+            game.Session.Run(0.1f);
+            var k = GameFixture.Field<DeRig>(flyer, "rig").boneK;
+            var wing = GameFixture.Field<int[][]>(flyer, "bWing")[0];
+            // Still small: every bone of the wing at the body's scale, the outer ones too.
+            Assert.True(k[wing[0]] < 0.9f);
+            Assert.Equal(k[wing[0]], k[wing[1]], 3);
+            Assert.Equal(k[wing[0]], k[wing[2]], 3);
+        }
+
+        [Fact]
         public void WithoutDivisionAHardPressedDestoroyahDiesAndTakesHisHostAndHive()
         {
             bool divide = Plugin.DeDivide.Value;
