@@ -66,6 +66,25 @@ namespace FennoVio.Tests
             Assert.True(game.RunUntil(4f, () => Field<bool>(levi, "ultUsed")));
         }
 
+        // Against a target ahead and to his right, the weave dashes him off to the left, away from it.
+        [Fact]
+        public void AnguirusWeavesAwayFromATargetAheadOnHisRight()
+        {
+            var units = game.Fight("TAE_Leviathan", "Squire", 0.5f);
+            var levi = units[0].GetComponent<Leviathan>();
+            Vector3 from = Field<Vector3>(levi, "pos"), to = units[1].transform.position - from;
+            float yaw = Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg - 45f;
+            Vector3 right = Quaternion.Euler(0f, yaw, 0f) * Vector3.right;
+            SetField(levi, "yaw", yaw);
+            SetField(levi, "fwd", Quaternion.Euler(0f, yaw, 0f) * Vector3.forward);
+            SetField(levi, "right", right);
+            var weave = (IEnumerator)typeof(Leviathan).GetMethod("Weave", Any).Invoke(levi, new object[] { Game.Lookup(units[1]) });
+            levi.StopAllCoroutines();
+            levi.StartCoroutine((IEnumerator)typeof(Leviathan).GetMethod("Run", Any).Invoke(levi, new object[] { weave }));
+            game.Session.Run(0.35f);
+            Assert.True(Vector3.Dot(Field<Vector3>(levi, "pos") - from, right) < -3f);
+        }
+
         // ---------------------------------------------------------------- Rodan
 
         [Fact]
