@@ -125,6 +125,25 @@ namespace FennoVio.Tests
         }
 
         [Fact]
+        public void HisTailImpaleSinksItsTipIntoTheFoeWhereverItStands()
+        {
+            var units = game.Fight("TAE_SpaceGodzilla", "TAE_Leviathan", 0.5f, us =>
+            {
+                SetField(us[0].GetComponent<SpaceGodzilla>(), "pos", new Vector3(60f, 0f, 50f));
+                SetField(us[1].GetComponent<Leviathan>(), "pos", new Vector3(60f, 0.7f, 60f));
+            });
+            var sg = units[0].GetComponent<SpaceGodzilla>();
+            var flags = BindingFlags.Instance | BindingFlags.NonPublic;
+            var impale = typeof(SpaceGodzilla).GetMethod("TailImpale", flags).Invoke(sg, new object[] { Game.Lookup(units[1]) });
+            sg.StopAllCoroutines();
+            sg.StartCoroutine((System.Collections.IEnumerator)typeof(SpaceGodzilla).GetMethod("Run", flags).Invoke(sg, new object[] { impale, false, false }));
+            // The last frame with the tail fully bent ends the hold in the foe.
+            Vector3 held = Vector3.zero;
+            game.Session.Run(2f, _ => { if (Field<float>(sg, "tailCurveW") >= 1f) held = Field<Vector3>(sg, "tailCurveEnd"); }, Session.Step);
+            Assert.InRange(Hydra.Flat(held, units[1].GetComponent<Leviathan>().GroundPos), 0f, 10f);
+        }
+
+        [Fact]
         public void HisUltimateOpensTheBlackHoleThatTakesAGiant()
         {
             var units = game.Fight("TAE_SpaceGodzilla", "TAE_Leviathan", 1f);
