@@ -126,6 +126,20 @@ namespace FennoVio.Tests
         }
 
         [Fact]
+        public void RodansAirWeaveGoesNoFartherThanItsSideOffset()
+        {
+            var units = game.Fight("TAE_Phoenix", "Squire", 0.5f, us => SetField(us[0].GetComponent<Phoenix>(), "groundStay", 1f));
+            var rodan = units[0].GetComponent<Phoenix>();
+            Assert.True(game.RunUntil(8f, () => rodan.Aloft));
+            Vector3 from = Field<Vector3>(rodan, "pos");
+            var weave = (IEnumerator)typeof(Phoenix).GetMethod("AirWeave", Any).Invoke(rodan, new object[] { Game.Lookup(units[1]) });
+            rodan.StopAllCoroutines();
+            rodan.StartCoroutine((IEnumerator)typeof(Phoenix).GetMethod("Run", Any).Invoke(rodan, new object[] { weave }));
+            game.Session.Run(0.5f);
+            Assert.InRange(Hydra.Flat(Field<Vector3>(rodan, "pos"), from), 0f, 310f);
+        }
+
+        [Fact]
         public void RodanHeldForASkyDuelIsBusyUntilTheHoldLapsesASecondAfterTheLastPose()
         {
             var units = game.Fight("TAE_Phoenix", "Squire", 0.5f);
