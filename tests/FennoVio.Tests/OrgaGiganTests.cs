@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -104,5 +105,23 @@ namespace FennoVio.Tests
             game.Session.Run(1f);
             Assert.False(orga.FloorDown);
         }
+
+        // A punch whose target is removed during the wind-up still swings through to its end.
+        [Fact]
+        public void OrgasPunchEndsWhenItsTargetIsRemovedDuringTheWindUp()
+        {
+            var units = game.Fight("TAE_Orga", "Squire*1", 1f);
+            var orga = units[0].GetComponent<Orga>();
+            Invoke(orga, "Interrupt");
+            SetField(orga, "nextStrikeAt", -1f);
+            orga.StartCoroutine((IEnumerator)Invoke(orga, "Run", Invoke(orga, "Punch", Game.Lookup(units[1]))));
+            game.Session.Run(0.2f);
+            UnityEngine.Object.Destroy(units[1].gameObject);
+            game.Session.Run(1.3f);
+            Assert.True(Field<float>(orga, "nextStrikeAt") > 0f);
+        }
+
+        static object Invoke(object o, string name, params object[] args) =>
+            o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
     }
 }
