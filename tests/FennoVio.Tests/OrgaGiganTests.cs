@@ -121,6 +121,22 @@ namespace FennoVio.Tests
             Assert.True(Field<float>(orga, "nextStrikeAt") > 0f);
         }
 
+        // A limb whose piece was left to lie while he was drained grows back from the stump.
+        [Fact]
+        public void OrgasLimbRegrowsPastAPieceLeftToLie()
+        {
+            var units = game.Fight("TAE_Orga", "Squire*1", 1f);
+            var orga = units[0].GetComponent<Orga>();
+            var piece = Activator.CreateInstance(typeof(Orga).GetNestedType("Piece", BindingFlags.NonPublic));
+            SetField(piece, "part", 4);
+            SetField(piece, "state", 5);
+            SetField(piece, "t", new GameObject("piece").transform);
+            ((IList)Field<object>(orga, "pieces")).Add(piece);
+            Field<bool[]>(orga, "partGone")[4] = true;
+            Invoke(orga, "RegrowFromStump", 4);
+            Assert.False(Field<bool[]>(orga, "partGone")[4]);
+        }
+
         static object Invoke(object o, string name, params object[] args) =>
             o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
     }
