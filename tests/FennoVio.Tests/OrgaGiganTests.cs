@@ -137,6 +137,20 @@ namespace FennoVio.Tests
             Assert.False(Field<bool[]>(orga, "partGone")[4]);
         }
 
+        // The airstrike's crowd point looks at every foe, so one soldier in the band is found wherever he stands in the list.
+        [Fact]
+        public void OrgasCrowdPointFindsTheSecondFoe()
+        {
+            var units = game.Fight("TAE_Orga", "Squire*2", 1f);
+            var orga = units[0].GetComponent<Orga>();
+            var foes = Field<List<UnitRef>>(orga, "foes");
+            Vector3 at = Field<Vector3>(orga, "pos");
+            foes[0].unit.transform.position += at + Vector3.right * 500f - foes[0].Center;
+            foes[1].unit.transform.position += at + Vector3.right * (20f * orga.Scale) - foes[1].Center;
+            var c = (Vector3)Invoke(orga, "CrowdPoint", at, 30f * orga.Scale);
+            Assert.InRange(Hydra.Flat(c, foes[1].Center), 0f, 1f);
+        }
+
         static object Invoke(object o, string name, params object[] args) =>
             o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
     }
