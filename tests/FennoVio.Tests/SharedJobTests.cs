@@ -412,6 +412,21 @@ namespace FennoVio.Tests
 
         static int Chunk() => Mathf.RoundToInt(Chunks.Fill * Vfx.ChunkCap);
 
+        [Fact]
+        public void AGlowIsAWholeDiscWithNoNotchesAtItsRim()
+        {
+            var at = Camera.main.transform.position + Camera.main.transform.forward * 20f + new Vector3(0.123f, 0.456f, 0.789f);
+            Glyphs.Glow(at, 3f, 3f, Color.white, 1f, false);
+            game.Session.Run(0.02f);
+            var mb = GameFixture.Field<MB>(Glyphs.Runner, "alp");
+            int c0 = mb.v.IndexOf(at), tris = 0;
+            Assert.True(c0 >= 0);
+            // Its centre, 12 inner and 12 rim vertices make 12 fan, 12 inner-to-rim and 12 rim-to-rim triangles.
+            for (int i = 0; i < mb.t.Count; i++)
+                if (mb.t[i] >= c0 && mb.t[i] <= c0 + 24) tris++;
+            Assert.Equal(36 * 3, tris);
+        }
+
         // ---- 36: models
         [Fact]
         public void KaijuWearTheirModelsAndMoveThem()
