@@ -6,49 +6,49 @@ namespace FennoVio
 {
     internal partial class Biollante : MonoBehaviour, IKaiju, IClashRole
     {
-        private sealed partial class wh
+        private sealed partial class CarouselRun
         {
             internal void Reach(float q, float h)
             {
                 if (!Alive(t)) return;
                 float k = Fx.SS(0f, 1f, q);
-                for (int i = 0; i < fqt.crew.Count; i++)
+                for (int i = 0; i < bio.crew.Count; i++)
                 {
-                    var v = fqt.crew[i];
+                    var v = bio.crew[i];
                     if (v.severed) continue;
-                    Vector3 wrap = fqt.WrapPoint(t, i, fqt.crew.Count, i * 1.5f);
+                    Vector3 wrap = bio.WrapPoint(t, i, bio.crew.Count, i * 1.5f);
                     // Each vine eases from its start point to its wrap slot. The slots are spread
                     // by index, so the count must match the crew.
-                    fqt.VineTo(v, Vector3.Lerp(from[i], wrap, k), wrap - v.headAt, 1f, 3.5f);
+                    bio.VineTo(v, Vector3.Lerp(from[i], wrap, k), wrap - v.headAt, 1f, 3.5f);
                     v.bend = Vector3.zero;
                 }
-                fqt.headBusy = true;
-                fqt.headAim = Aim(t);
-                fqt.headLift = 0.2f;
-                fqt.headReach = 0.3f;
-                fqt.jawWant = 0.8f;
+                bio.headBusy = true;
+                bio.headAim = Aim(t);
+                bio.headLift = 0.2f;
+                bio.headReach = 0.3f;
+                bio.jawWant = 0.8f;
             }
 
             internal void Squeeze(float q, float h)
             {
-                if (!fqt.Restrain(t)) return;
-                fqt.CrewWrap(t, 1f, Fx.SS(0f, 1f, q), h);
+                if (!bio.Restrain(t)) return;
+                bio.CrewWrap(t, 1f, Fx.SS(0f, 1f, q), h);
                 if (held) KaijuOps.Hold(t, anchor, 20f * Mathf.Sin(Time.time * 11f), 0f);
-                fqt.headBusy = true;
-                fqt.headAim = anchor;
-                fqt.jawWant = 0.6f;
-                fqt.coreWant = 1.1f;
+                bio.headBusy = true;
+                bio.headAim = anchor;
+                bio.jawWant = 0.6f;
+                bio.coreWant = 1.1f;
                 // About 14 sparks per second. A severed vine picked at random gives none.
                 if (UnityEngine.Random.value < h * 14f)
                 {
-                    var v = fqt.crew[UnityEngine.Random.Range(0, fqt.crew.Count)];
+                    var v = bio.crew[UnityEngine.Random.Range(0, bio.crew.Count)];
                     if (!v.severed) Fx3D.Sparks(v.headAt, Vector3.up, 2, 6f, BiPal.Tooth, BiPal.Crimson, 0.05f);
                 }
             }
 
             internal void Struggle(float q, float h)
             {
-                if (!fqt.Restrain(t)) return;
+                if (!bio.Restrain(t)) return;
                 float now = Time.time;
                 // Pull is a tug-of-war value. The sine swings three half-cycles and fades by up to
                 // 30%, and the win bias grows as q². At q=1 the sine is 0, so pull ends at +0.9
@@ -56,29 +56,29 @@ namespace FennoVio
                 float pull = Mathf.Sin(q * Mathf.PI * 3f) * (1f - 0.3f * q) + (win ? 1f : -1f) * 0.9f * q * q;
                 // Positive pull moves the prey back against line, and negative pull moves it
                 // toward the monster.
-                Vector3 at = anchor - line * (pull * 3f * fqt.S);
-                fqt.CrewWrap(t, 1f, 0.75f + 0.25f * Mathf.Abs(Mathf.Sin(now * 9f)), h);
+                Vector3 at = anchor - line * (pull * 3f * bio.S);
+                bio.CrewWrap(t, 1f, 0.75f + 0.25f * Mathf.Abs(Mathf.Sin(now * 9f)), h);
                 if (held)
                     KaijuOps.Hold(t, at, 26f * Mathf.Sin(now * 8f) + 8f * Mathf.Sin(now * 21f), 10f * pull);
                 else
-                    KaijuOps.Shift(t, -line * (pull * 2f * fqt.S * h));
+                    KaijuOps.Shift(t, -line * (pull * 2f * bio.S * h));
                 // Only a losing pull drags the monster itself toward the prey. The height is kept
                 // so the drag never lifts or sinks it.
                 if (pull < 0f)
                 {
-                    Vector3 dragged = fqt.pos + line * (-pull * 2.5f * fqt.S * h);
-                    fqt.pos = new Vector3(dragged.x, fqt.pos.y, dragged.z);
+                    Vector3 dragged = bio.pos + line * (-pull * 2.5f * bio.S * h);
+                    bio.pos = new Vector3(dragged.x, bio.pos.y, dragged.z);
                 }
-                fqt.headBusy = true;
-                fqt.headAim = at + Vector3.up * (2f * fqt.S);
-                fqt.headReach = 0.3f + 0.2f * pull;
-                fqt.headLift = 0.2f;
-                fqt.jawWant = 0.6f + 0.4f * Mathf.Abs(Mathf.Sin(now * 13f));
-                fqt.coreWant = 1.2f;
+                bio.headBusy = true;
+                bio.headAim = at + Vector3.up * (2f * bio.S);
+                bio.headReach = 0.3f + 0.2f * pull;
+                bio.headLift = 0.2f;
+                bio.jawWant = 0.6f + 0.4f * Mathf.Abs(Mathf.Sin(now * 13f));
+                bio.coreWant = 1.2f;
                 // The body tilts against the pull, damped toward the target.
-                fqt.tiltX = Mathf.Lerp(fqt.tiltX, -9f * pull, Damp(6f, h));
-                fqt.contract = 0.5f + 0.3f * Mathf.Abs(pull);
-                fqt.Jolt(line * Mathf.Sin(now * 7f), 0.03f);
+                bio.tiltX = Mathf.Lerp(bio.tiltX, -9f * pull, Damp(6f, h));
+                bio.contract = 0.5f + 0.3f * Mathf.Abs(pull);
+                bio.Jolt(line * Mathf.Sin(now * 7f), 0.03f);
                 // The crack timer fires every 0.35 s. It also picks one random vine, which may be
                 // severed and then shows nothing.
                 crack -= h;
@@ -87,58 +87,58 @@ namespace FennoVio
                     crack = 0.35f;
                     // A winning pull cracks the ground under the prey. Otherwise the crack appears
                     // a girth in front of the base, where the monster is being dragged.
-                    Vector3 g = fqt.OnGround(pull > 0f ? at : fqt.GroundPos + line * (BiGirth * fqt.S));
-                    Fx.GroundCrack(g, Vector3.up, 3f * fqt.S, false, false, false);
-                    Fx3D.DustPuff(g + Vector3.up * 0.3f, 2f * fqt.S * Titans.Smoke);
+                    Vector3 g = bio.OnGround(pull > 0f ? at : bio.GroundPos + line * (BiGirth * bio.S));
+                    Fx.GroundCrack(g, Vector3.up, 3f * bio.S, false, false, false);
+                    Fx3D.DustPuff(g + Vector3.up * 0.3f, 2f * bio.S * Titans.Smoke);
                     ScreenFx.Shake(0.5f, 0.12f);
-                    if (pull < 0f) fqt.TearRoots(1);
-                    var v = fqt.crew[UnityEngine.Random.Range(0, fqt.crew.Count)];
+                    if (pull < 0f) bio.TearRoots(1);
+                    var v = bio.crew[UnityEngine.Random.Range(0, bio.crew.Count)];
                     if (!v.severed)
                     {
                         v.flash = 0.8f;
-                        fqt.SapBurst(v.p[6], Vector3.up, 2);
+                        bio.SapBurst(v.p[6], Vector3.up, 2);
                         Fx3D.Sparks(v.headAt, Vector3.up, 3, 7f, BiPal.Tooth, BiPal.Crimson, 0.05f);
                     }
                 }
                 // Chance per frame is h times rate, so about 1.2 cries and 0.9 roars per second at
                 // small h.
                 if (UnityEngine.Random.value < h * 1.2f) KaijuOps.Cry(t, at, 0.7f);
-                if (UnityEngine.Random.value < h * 0.9f) fqt.calls.Play(KaijuCue.BioRoar, fqt.C, 1.2f, 0.6f);
+                if (UnityEngine.Random.value < h * 0.9f) bio.calls.Play(KaijuCue.BioRoar, bio.C, 1.2f, 0.6f);
             }
 
             internal void Lift(float q, float h)
             {
-                fqt.CrewWrap(t, 1f, 1f, h);
-                if (held) KaijuOps.Hold(t, anchor + Vector3.up * (1.5f * fqt.S * q), 45f * Mathf.Sin(q * 18f), 0f);
-                fqt.Jolt(-line, 0.05f);
+                bio.CrewWrap(t, 1f, 1f, h);
+                if (held) KaijuOps.Hold(t, anchor + Vector3.up * (1.5f * bio.S * q), 45f * Mathf.Sin(q * 18f), 0f);
+                bio.Jolt(-line, 0.05f);
             }
 
             internal void Roar(float q, float h)
             {
                 // The 1.1 factor lets the roar pose fall back to 0 at q of about 0.91 and rest
                 // there.
-                fqt.RoarPose(Mathf.Sin(Mathf.Clamp01(q * 1.1f) * Mathf.PI), true);
-                fqt.tiltX = Mathf.Lerp(fqt.tiltX, 12f * Mathf.Sin(q * Mathf.PI), Damp(5f, h));
+                bio.RoarPose(Mathf.Sin(Mathf.Clamp01(q * 1.1f) * Mathf.PI), true);
+                bio.tiltX = Mathf.Lerp(bio.tiltX, 12f * Mathf.Sin(q * Mathf.PI), Damp(5f, h));
             }
 
             internal Vector3 RingPoint(float ang, float height)
             {
                 // Ring points sit on the base ground height at radius from the trunk.
-                return new Vector3(fqt.pos.x, fqt.groundY, fqt.pos.z)
+                return new Vector3(bio.pos.x, bio.groundY, bio.pos.z)
                     + Quaternion.Euler(0f, ang, 0f) * Vector3.forward * radius
                     + Vector3.up * height;
             }
 
             internal void WrapVines(Vector3 p, float stiff)
             {
-                for (int i = 0; i < fqt.crew.Count; i++)
+                for (int i = 0; i < bio.crew.Count; i++)
                 {
-                    var v = fqt.crew[i];
+                    var v = bio.crew[i];
                     if (v.severed) continue;
                     v.bend = Vector3.zero;
                     // The vines circle the prey 90 degrees apart, spinning at 200 degrees per
                     // second at 0.7 girth.
-                    fqt.VineTo(v, p + Quaternion.Euler(0f, i * 90f + Time.time * 200f, 0f) * Vector3.forward * (girth * 0.7f), p - v.headAt, 0.1f, stiff);
+                    bio.VineTo(v, p + Quaternion.Euler(0f, i * 90f + Time.time * 200f, 0f) * Vector3.forward * (girth * 0.7f), p - v.headAt, 0.1f, stiff);
                 }
             }
 
@@ -147,15 +147,15 @@ namespace FennoVio
                 float k = Fx.SS(0f, 1f, q);
                 // The prey moves only 60% of the way to the ring point while it rises by girth
                 // plus up to 20*S.
-                Vector3 at = Vector3.Lerp(start, ring(ang0, 0f), k * 0.6f) + Vector3.up * (girth + 20f * fqt.S * k);
+                Vector3 at = Vector3.Lerp(start, ring(ang0, 0f), k * 0.6f) + Vector3.up * (girth + 20f * bio.S * k);
                 KaijuOps.Hold(t, at, 14f * Mathf.Sin(q * 12f), -30f * k);
                 vinesOn(at, 3f);
-                fqt.headBusy = true;
-                fqt.headAim = at;
-                fqt.headLift = 0.7f * k;
-                fqt.headReach = 0f;
-                fqt.jawWant = 0.7f;
-                fqt.tiltX = Mathf.Lerp(fqt.tiltX, 10f * k, Damp(5f, h));
+                bio.headBusy = true;
+                bio.headAim = at;
+                bio.headLift = 0.7f * k;
+                bio.headReach = 0f;
+                bio.jawWant = 0.7f;
+                bio.tiltX = Mathf.Lerp(bio.tiltX, 10f * k, Damp(5f, h));
             }
 
             internal void Slam(float q, float h)
@@ -164,10 +164,10 @@ namespace FennoVio
                 Vector3 at = Vector3.Lerp(top, ring(ang0, girth * 0.6f), q * q);
                 KaijuOps.Hold(t, at, 0f, Mathf.Lerp(-30f, 40f, q));
                 vinesOn(at, 4f);
-                fqt.headAim = at;
-                fqt.headLift = Mathf.Lerp(0.7f, -0.2f, q);
-                fqt.jawWant = 1f;
-                fqt.tiltX = Mathf.Lerp(fqt.tiltX, -12f, Damp(12f, h));
+                bio.headAim = at;
+                bio.headLift = Mathf.Lerp(0.7f, -0.2f, q);
+                bio.jawWant = 1f;
+                bio.tiltX = Mathf.Lerp(bio.tiltX, -12f, Damp(12f, h));
             }
 
             internal void Spin(float q, float h)
@@ -178,33 +178,33 @@ namespace FennoVio
                 float ang = ang0 + turned;
                 // Yaw turns at most 500 degrees per second, so the body can trail the prey's angle
                 // in the fast middle of the spin.
-                fqt.yaw = Mathf.MoveTowardsAngle(fqt.yaw, ang, 500f * h);
+                bio.yaw = Mathf.MoveTowardsAngle(bio.yaw, ang, 500f * h);
                 Vector3 at = ring(ang, 0f);
                 // The prey rides half a girth above the terrain under the ring point, not the base
                 // ground height.
-                at.y = fqt.GroundAt(at) + girth * 0.5f;
+                at.y = bio.GroundAt(at) + girth * 0.5f;
                 KaijuOps.Hold(t, at, turned, 35f);
                 vinesOn(at, 4f);
-                fqt.headBusy = true;
-                fqt.headAim = at + Vector3.up * (2f * fqt.S);
-                fqt.headLift = 0.1f;
-                fqt.headReach = 0.2f;
-                fqt.jawWant = 0.9f;
-                fqt.coreWant = 1.3f;
-                fqt.tiltX = Mathf.Lerp(fqt.tiltX, -6f, Damp(4f, h));
-                fqt.tiltZ = Mathf.Lerp(fqt.tiltZ, -8f, Damp(4f, h));
+                bio.headBusy = true;
+                bio.headAim = at + Vector3.up * (2f * bio.S);
+                bio.headLift = 0.1f;
+                bio.headReach = 0.2f;
+                bio.jawWant = 0.9f;
+                bio.coreWant = 1.3f;
+                bio.tiltX = Mathf.Lerp(bio.tiltX, -6f, Damp(4f, h));
+                bio.tiltZ = Mathf.Lerp(bio.tiltZ, -8f, Damp(4f, h));
                 Vector3 side = Quaternion.Euler(0f, ang + 90f, 0f) * Vector3.forward;
                 // Ground hits fire every 0.08 s or more, not every frame. The remainder past 0.08
                 // is dropped.
                 hitT += h;
                 if (hitT < 0.08f) return;
                 hitT = 0f;
-                Vector3 g = fqt.OnGround(at);
-                VfxKit.Furrow(g, Vector3.up, side, 8f * fqt.S, 2.4f * fqt.S);
-                Fx3D.DustPuff(g, 2.4f * fqt.S * Titans.Smoke);
-                Fx3D.Pebbles(g, Vector3.up + side, 6, 14f, 0.9f * fqt.S);
+                Vector3 g = bio.OnGround(at);
+                VfxKit.Furrow(g, Vector3.up, side, 8f * bio.S, 2.4f * bio.S);
+                Fx3D.DustPuff(g, 2.4f * bio.S * Titans.Smoke);
+                Fx3D.Pebbles(g, Vector3.up + side, 6, 14f, 0.9f * bio.S);
                 KaijuWorld.Hit(g, 1.6f * girth, 26f, side, Harm.Blunt, Blow.Swipe);
-                fqt.HitSmall(g, girth + 3f * fqt.S, 300f, side * 16f + Vector3.up * 10f, 12);
+                bio.HitSmall(g, girth + 3f * bio.S, 300f, side * 16f + Vector3.up * 10f, 12);
                 ScreenFx.Shake(0.6f, 0.12f);
                 // The total share this spin deals is capped at 0.05, at most 0.0015 per hit. That
                 // takes 34 hits, and the last one pays only the 0.0005 remainder, so the cap is
@@ -213,23 +213,23 @@ namespace FennoVio
                 {
                     float share = Mathf.Min(0.05f - dealt, 0.0015f);
                     dealt += share;
-                    fqt.ForceShare(t, share);
+                    bio.ForceShare(t, share);
                 }
             }
 
             internal void Toss(float q, float h)
             {
-                fqt.FlingStep(f, h);
-                fqt.headBusy = true;
-                fqt.headAim = f.to;
-                fqt.jawWant = 1f - q;
-                fqt.coreWant = 0.6f;
-                fqt.tiltZ = Mathf.Lerp(fqt.tiltZ, 0f, Damp(4f, h));
+                bio.FlingStep(f, h);
+                bio.headBusy = true;
+                bio.headAim = f.to;
+                bio.jawWant = 1f - q;
+                bio.coreWant = 0.6f;
+                bio.tiltZ = Mathf.Lerp(bio.tiltZ, 0f, Damp(4f, h));
             }
 
             internal void Bellow(float q, float h)
             {
-                fqt.RoarPose(Mathf.Sin(q * Mathf.PI), false);
+                bio.RoarPose(Mathf.Sin(q * Mathf.PI), false);
             }
         }
 
@@ -747,9 +747,9 @@ namespace FennoVio
 
         // The thorned carousel's shared state: its owner, the prey and the line to it, where
         // each vine set out from, the grip, the contest, the ring it is swung on and the fling.
-        private sealed partial class wh
+        private sealed partial class CarouselRun
         {
-            public Biollante fqt;
+            public Biollante bio;
             public UnitRef t;
             public Vector3 line;
             public Vector3[] from;

@@ -16,7 +16,7 @@ namespace FennoVio
             // grabbed yet, so no release is needed.
             if (!Alive(t) || Muster(false, 0f, 4) < 3) { yield break; }
             // Every step of the carousel runs from one shared state; the charge in is its own.
-            var cl = new wh { fqt = this, t = t, girth = KaijuOps.Girth(t), line = Flat(Foot(t) - pos) };
+            var cl = new CarouselRun { bio = this, t = t, girth = KaijuOps.Girth(t), line = Flat(Foot(t) - pos) };
             var charge = new Charge { kaiju = this, t = t, line = cl.line };
             KaijuMusic.Moment(u, false);
             calls.Play(KaijuCue.BioRoar, C, 1f, 1f);
