@@ -718,7 +718,7 @@ namespace FennoVio
             }
         }
 
-        private sealed partial class wx
+        private sealed partial class BeamIntoRun
         {
             public UnitRef t;
             public Func<Vector3> face;
@@ -726,8 +726,8 @@ namespace FennoVio
             public BeamStyle style;
             public float width;
             public int key;
-            public Biollante ftv;
-            public Action<float, float> ftw;
+            public Biollante bio;
+            public Action<float, float> pour;
 
             // One frame of the foe's beam pouring into her: drawn from its face onto the point
             // onto gives, jolting her and bursting sap where it lands.
@@ -739,9 +739,9 @@ namespace FennoVio
                 Vector3 from = face != null ? face() : Aim(t) + Vector3.up * (3f * KaijuOps.ScaleOf(t));
                 Vector3 to = onto();
                 KaijuWorld.Beam(style, from, to, width, key);
-                ftv.Jolt(Flat(to - from), 0.05f);
+                bio.Jolt(Flat(to - from), 0.05f);
                 // Burst chance rises with h and becomes certain once h reaches 1/12.
-                if (UnityEngine.Random.value < h * 12f) ftv.SapBurst(to, from - to, 3);
+                if (UnityEngine.Random.value < h * 12f) bio.SapBurst(to, from - to, 3);
             }
         }
 

@@ -8,12 +8,12 @@ namespace FennoVio
     {
         private IEnumerator BeamInto(UnitRef t, BeamStyle style, float seconds, System.Func<Vector3> onto, float width)
         {
-            var beam = new wx { t = t, style = style, onto = onto, width = width, ftv = this };
+            var beam = new BeamIntoRun { t = t, style = style, onto = onto, width = width, bio = this };
             beam.face = KaijuOps.Face(t, C);
             beam.key = VfxBeam.NewKey();
             KaijuStatus.NoteBeam(t);
-            beam.ftw = beam.Pour;
-            IEnumerator run = Over(seconds, beam.ftw);
+            beam.pour = beam.Pour;
+            IEnumerator run = Over(seconds, beam.pour);
             while (run.MoveNext())
             {
                 // A dead target ends the beam here, which skips the closing explosion and shake.
