@@ -7,9 +7,9 @@ namespace FennoVio
     internal partial class Destoroyah : MonoBehaviour, IKaiju, IGiant, IClashRole, IClashSwatter
     {
         // lift-off: drift along the launch vector while climbing, banked and nose-down
-        private sealed partial class aip
+        private sealed partial class ReboundDrift
         {
-            public Destoroyah iib;
+            public Destoroyah body;
             public Vector3 v0;
             public float a0;
             public float strength;
@@ -21,17 +21,17 @@ namespace FennoVio
                 // ease, so they fade together while wingBeat (1 - ease) takes over. With strength
                 // 1 the pitch starts from -20 times ease.
                 float ease = 1f - Fx.SS(0f, 1f, q);
-                iib.pos = iib.pos + v0 * (ease * h);
+                body.pos = body.pos + v0 * (ease * h);
                 // The climb target runs from a0 up to a0 + 5 * S * strength, and all of that rise
                 // is reached by q = 0.6. alt then chases altWant through Damp instead of jumping
                 // to it.
-                iib.altWant = Mathf.Lerp(a0, a0 + 5f * iib.S * strength, Fx.SS(0f, 0.6f, q));
-                iib.alt = Mathf.Lerp(iib.alt, iib.altWant, Damp(6f, h));
-                iib.bankAdd = roll * ease;
-                iib.pitchAdd = -20f * strength * ease;
-                iib.wingSpread = 1f;
-                iib.wingThrash = 0.8f * ease;
-                iib.wingBeat = 1f - ease;
+                body.altWant = Mathf.Lerp(a0, a0 + 5f * body.S * strength, Fx.SS(0f, 0.6f, q));
+                body.alt = Mathf.Lerp(body.alt, body.altWant, Damp(6f, h));
+                body.bankAdd = roll * ease;
+                body.pitchAdd = -20f * strength * ease;
+                body.wingSpread = 1f;
+                body.wingThrash = 0.8f * ease;
+                body.wingBeat = 1f - ease;
             }
         }
 

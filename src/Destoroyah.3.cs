@@ -235,7 +235,7 @@ namespace FennoVio
             Recoil(dir + Vector3.up * 0.5f, 0.6f + 0.4f * strength);
             float a0 = alt;
             Vector3 v0 = dir * (16f * S * strength);
-            var drift = new aip { iib = this, v0 = v0, a0 = a0, strength = strength, roll = roll };
+            var drift = new ReboundDrift { body = this, v0 = v0, a0 = a0, strength = strength, roll = roll };
             IEnumerator e = Over(0.55f, drift.Drive);
             while (e.MoveNext()) yield return null;
             // These offsets are zeroed explicitly so no bank, pitch or thrash outlives the
