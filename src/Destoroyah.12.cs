@@ -667,7 +667,7 @@ namespace FennoVio
         }
 
         // claw flurry: wind-up, lunge, pummel the held foe, finish
-        private sealed partial class ajb
+        private sealed partial class FlurryMove
         {
             public Vector3 c;
             public UnitRef t;

@@ -21,7 +21,7 @@ namespace FennoVio
             // and for the retreat.
             int s = ClawUp(1) ? 1 : 0;
             float sg = Side(s);
-            var flurry = new ajb { c = Aim(t), t = t, body = this, s = s, sg = sg, fs = s };
+            var flurry = new FlurryMove { c = Aim(t), t = t, body = this, s = s, sg = sg, fs = s };
             float girth = KaijuOps.Girth(t);
             flurry.girth = girth;
             Roar(Chest, 1f, true);
