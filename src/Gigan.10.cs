@@ -5,9 +5,9 @@ namespace FennoVio
     internal partial class Gigan : MonoBehaviour, IKaiju, IBeamEvader, IClashRole
     {
         // Leap: glide across in a flight pose, then touch down and skid.
-        private sealed partial class zx
+        private sealed partial class LeapMove
         {
-            public Gigan gld;
+            public Gigan self;
             public Vector3 start;
             public Vector3 end;
             public Vector3 dir;
@@ -17,34 +17,34 @@ namespace FennoVio
 
             internal void Flight(float q, float h)
             {
-                // Only x and z follow the path. Height stays with gld.pos.y.
+                // Only x and z follow the path. Height stays with self.pos.y.
                 Vector3 p = Vector3.Lerp(start, end, q);
-                gld.pos = new Vector3(p.x, gld.pos.y, p.z);
+                self.pos = new Vector3(p.x, self.pos.y, p.z);
                 // The flight pose ramps up over the first quarter of q (q * 4 reaches 1 at q =
                 // 0.25) and then holds at fly.
-                gld.FlyPose(dir, fly * Mathf.Sin(Mathf.Min(1f, q * 4f) * Mathf.PI * 0.5f));
+                self.FlyPose(dir, fly * Mathf.Sin(Mathf.Min(1f, q * 4f) * Mathf.PI * 0.5f));
                 // One ghost each time q passes another twelfth, at most one per call, so a long
                 // frame delays the rest. If q reaches 1, twelve are made. Colours alternate with
                 // the ghost count's parity.
                 if (q * 12f > ghosts)
                 {
                     ghosts++;
-                    gld.Ghost(0.35f, Pal.A(ghosts % 2 == 0 ? GiPal.Crimson : Color.white, 0.5f));
+                    self.Ghost(0.35f, Pal.A(ghosts % 2 == 0 ? GiPal.Crimson : Color.white, 0.5f));
                 }
                 for (int i = 0; i < 4; i++)
                 {
-                    Vector3 o = gld.C + Random.insideUnitSphere * (4f * gld.S);
-                    Fx.Line(o, o - dir * Random.Range(8f, 22f) * gld.S, Random.Range(0.06f, 0.18f) * gld.S, Pal.A(Color.white, 0.6f), 0.15f, true);
+                    Vector3 o = self.C + Random.insideUnitSphere * (4f * self.S);
+                    Fx.Line(o, o - dir * Random.Range(8f, 22f) * self.S, Random.Range(0.06f, 0.18f) * self.S, Pal.A(Color.white, 0.6f), 0.15f, true);
                 }
                 if (Random.value < 0.5f)
-                    Fx3D.DustPuff(gld.OnGround(gld.pos) + Vector3.up * 0.3f, 1.4f * gld.S * Titans.Smoke);
+                    Fx3D.DustPuff(self.OnGround(self.pos) + Vector3.up * 0.3f, 1.4f * self.S * Titans.Smoke);
                 // Units near the lower body are added to struck once each. Duplicates are skipped
                 // so later checks see each unit only once.
-                gld.SmallIn(gld.C - Vector3.up * (2f * gld.S), 6f * gld.S, gld.scratch, 30);
-                for (int i = 0; i < gld.scratch.Count; i++)
+                self.SmallIn(self.C - Vector3.up * (2f * self.S), 6f * self.S, self.scratch, 30);
+                for (int i = 0; i < self.scratch.Count; i++)
                 {
-                    if (!gld.struck.Contains(gld.scratch[i]))
-                        gld.struck.Add(gld.scratch[i]);
+                    if (!self.struck.Contains(self.scratch[i]))
+                        self.struck.Add(self.scratch[i]);
                 }
             }
 
@@ -55,23 +55,23 @@ namespace FennoVio
                 // and the distance already moved, so the total slide follows that curve at any
                 // frame rate. With S = 1, if Fx.Out gives 0.5 and then 0.8, the steps are 3.5 and
                 // then 2.1. moved must be zero when the landing begins.
-                float step = 7f * gld.S * Fx.Out(q) - moved;
+                float step = 7f * self.S * Fx.Out(q) - moved;
                 moved += step;
-                gld.MoveBy(dir * step, false);
+                self.MoveBy(dir * step, false);
                 // Lift and foot weight fall with k, so the body settles onto its feet as the pitch
                 // comes down from 80 to -8.
-                gld.lift = fly * (1f - k);
-                gld.pitch = Mathf.Lerp(80f, -8f, k);
+                self.lift = fly * (1f - k);
+                self.pitch = Mathf.Lerp(80f, -8f, k);
                 for (int i = 0; i < 2; i++)
-                    gld.footW[i] = 1f - k;
+                    self.footW[i] = 1f - k;
                 for (int i = 0; i < 2; i++)
-                    gld.footAim[i] = gld.Hip(i) + gld.bodyQ * Vector3.down * (4f * gld.S);
-                gld.headPitchMin = -45f;
-                gld.crouch = 0.9f * k;
-                gld.lean = -6f;
-                gld.sailWant = 1f - k;
+                    self.footAim[i] = self.Hip(i) + self.bodyQ * Vector3.down * (4f * self.S);
+                self.headPitchMin = -45f;
+                self.crouch = 0.9f * k;
+                self.lean = -6f;
+                self.sailWant = 1f - k;
                 if (Random.value < 0.7f)
-                    Fx3D.DustPuff(gld.OnGround(gld.pos) + Vector3.up * 0.3f, 1.8f * gld.S * Titans.Smoke);
+                    Fx3D.DustPuff(self.OnGround(self.pos) + Vector3.up * 0.3f, 1.8f * self.S * Titans.Smoke);
             }
         }
 

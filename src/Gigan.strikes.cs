@@ -85,7 +85,7 @@ namespace FennoVio
             float fly = 3.2f * S;
             int ghosts = 0;
             // Glide across in the flight pose, then touch down and skid: the leap's shared state.
-            var leap = new zx { gld = this, start = start, end = end, dir = dir, fly = fly, ghosts = ghosts, moved = 0f };
+            var leap = new LeapMove { self = this, start = start, end = end, dir = dir, fly = fly, ghosts = ghosts, moved = 0f };
             run = Over(travel, leap.Flight);
             while (run.MoveNext()) yield return null;
             // dashing ends with the travel, but striking stays on through the coast and the line
