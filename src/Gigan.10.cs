@@ -687,10 +687,10 @@ namespace FennoVio
             }
         }
 
-        private sealed partial class aai
+        private sealed partial class SwipeState
         {
             public UnitRef t;
-            public Gigan gnw;
+            public Gigan owner;
             public bool both;
             public float sg;
             public int kind;

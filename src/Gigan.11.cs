@@ -4,62 +4,62 @@ namespace FennoVio
 {
     internal partial class Gigan : MonoBehaviour, IKaiju, IBeamEvader, IClashRole
     {
-        private sealed partial class aai
+        private sealed partial class SwipeState
         {
             internal void Windup(float q, float h)
             {
                 if (t.unit != null)
-                    gnw.TurnTo(Gigan.Foot(t), 400f, h);
+                    owner.TurnTo(Gigan.Foot(t), 400f, h);
                 float ease = Fx.SS(0f, 0.75f, q);
-                gnw.twist = (both ? 0f : sg * 30f) * ease;
+                owner.twist = (both ? 0f : sg * 30f) * ease;
                 // Kind 3 leans back, to -4, instead of forward. lowK adds up to 10 more lean for
                 // low strikes.
-                gnw.lean = Mathf.Lerp(4f, kind == 3 ? -4f : 2f, ease) + 10f * lowK * ease;
-                gnw.crouch = 0.25f + 0.2f * ease + 0.3f * lowK * ease;
+                owner.lean = Mathf.Lerp(4f, kind == 3 ? -4f : 2f, ease) + 10f * lowK * ease;
+                owner.crouch = 0.25f + 0.2f * ease + 0.3f * lowK * ease;
                 if (t.unit != null)
-                    gnw.headLook = Gigan.Aim(t);
+                    owner.headLook = Gigan.Aim(t);
                 if (!both)
                 {
                     // In a one-blade swing the other arm is held forward as a guard at 65% weight.
-                    gnw.armAim[off] = gnw.Shoulder(off) + (gnw.fwd * 1.8f + Vector3.up * 0.3f + gnw.right * (off == 0 ? 0.4f : -0.4f)) * gnw.S;
-                    gnw.armW[off] = 0.65f * ease;
-                    gnw.bladeRoll[off] = (off == 0 ? -1f : 1f) * 40f;
+                    owner.armAim[off] = owner.Shoulder(off) + (owner.fwd * 1.8f + Vector3.up * 0.3f + owner.right * (off == 0 ? 0.4f : -0.4f)) * owner.S;
+                    owner.armW[off] = 0.65f * ease;
+                    owner.bladeRoll[off] = (off == 0 ? -1f : 1f) * 40f;
                 }
                 if (both)
                 {
                     for (int arm = 0; arm < 2; arm++)
                     {
-                        gnw.armAim[arm] = gnw.Arc((arm == 0 ? 1f : -1f) * 30f, 1.6f, 3.4f);
-                        gnw.armW[arm] = ease;
-                        gnw.armSnap[arm] = 1f;
-                        gnw.bladeRoll[arm] = (arm == 0 ? -1f : 1f) * 50f;
+                        owner.armAim[arm] = owner.Arc((arm == 0 ? 1f : -1f) * 30f, 1.6f, 3.4f);
+                        owner.armW[arm] = ease;
+                        owner.armSnap[arm] = 1f;
+                        owner.bladeRoll[arm] = (arm == 0 ? -1f : 1f) * 50f;
                     }
                 }
                 else
                 {
-                    gnw.armAim[side] = gnw.Arc(a0 + sg * 20f, h0 + (kind == 1 ? 1f : 0f) + 1.5f * lowK, r0);
-                    gnw.armW[side] = ease;
-                    gnw.armSnap[side] = 1f;
-                    gnw.bladeRoll[side] = kind == 3 ? 90f : kind == 2 ? -sg * 30f : sg * 25f;
+                    owner.armAim[side] = owner.Arc(a0 + sg * 20f, h0 + (kind == 1 ? 1f : 0f) + 1.5f * lowK, r0);
+                    owner.armW[side] = ease;
+                    owner.armSnap[side] = 1f;
+                    owner.bladeRoll[side] = kind == 3 ? 90f : kind == 2 ? -sg * 30f : sg * 25f;
                 }
             }
 
             internal void Swing(float q, float h)
             {
                 float ease = Fx.Out(q);
-                gnw.twist = both ? 0f : Mathf.Lerp(sg * 30f, -sg * 36f, ease);
-                gnw.lean = Mathf.Lerp(2f, 12f, ease) + Mathf.Lerp(10f, 34f, ease) * lowK;
-                gnw.crouch = 0.45f + 0.45f * lowK * ease;
+                owner.twist = both ? 0f : Mathf.Lerp(sg * 30f, -sg * 36f, ease);
+                owner.lean = Mathf.Lerp(2f, 12f, ease) + Mathf.Lerp(10f, 34f, ease) * lowK;
+                owner.crouch = 0.45f + 0.45f * lowK * ease;
                 // Low strikes track the target's low point plus 0.3, never going below -8. Other
                 // strikes end at h1.
-                float height = low && t.unit != null ? Mathf.Max(gnw.Low(t) + 0.3f, -8f) : h1;
+                float height = low && t.unit != null ? Mathf.Max(owner.Low(t) + 0.3f, -8f) : h1;
                 // Forward travel is tracked as a running total, so each call moves only the
                 // difference between the eased target and what was already stepped. The total
                 // comes to 1.4 * S by ease 1, whatever the frame count. With S = 10: at ease 0.5
                 // the target is 7; if 5 was already stepped, this frame moves 2.
-                float step = 1.4f * gnw.S * ease - stepped;
+                float step = 1.4f * owner.S * ease - stepped;
                 stepped += step;
-                gnw.MoveBy(gnw.fwd * step, false);
+                owner.MoveBy(owner.fwd * step, false);
                 if (both)
                 {
                     for (int arm = 0; arm < 2; arm++)
@@ -67,18 +67,18 @@ namespace FennoVio
                         float mirror = arm == 0 ? -1f : 1f;
                         // The arms are mirrored: arm 0 negates the eased angle, so both blades
                         // sweep inward toward each other.
-                        gnw.armAim[arm] = gnw.Arc(mirror * Mathf.Lerp(-a0, a1, ease), Mathf.Lerp(h0, height, ease), Mathf.Lerp(r0, r1, ease));
-                        gnw.armW[arm] = 1f;
-                        gnw.armSnap[arm] = 1f;
+                        owner.armAim[arm] = owner.Arc(mirror * Mathf.Lerp(-a0, a1, ease), Mathf.Lerp(h0, height, ease), Mathf.Lerp(r0, r1, ease));
+                        owner.armW[arm] = 1f;
+                        owner.armSnap[arm] = 1f;
                     }
                 }
                 else
                 {
                     // The radius eases along a quarter sine, so the blade reaches out faster early
                     // in the swing than the angle and height move.
-                    gnw.armAim[side] = gnw.Arc(Mathf.Lerp(a0, a1, ease), Mathf.Lerp(h0, height, ease), Mathf.Lerp(r0, r1, Mathf.Sin(ease * Mathf.PI * 0.5f)));
-                    gnw.armW[side] = 1f;
-                    gnw.armSnap[side] = 1f;
+                    owner.armAim[side] = owner.Arc(Mathf.Lerp(a0, a1, ease), Mathf.Lerp(h0, height, ease), Mathf.Lerp(r0, r1, Mathf.Sin(ease * Mathf.PI * 0.5f)));
+                    owner.armW[side] = 1f;
+                    owner.armSnap[side] = 1f;
                 }
                 if (t.unit == null)
                     return;
@@ -89,18 +89,18 @@ namespace FennoVio
                     if (!landed && q > 0.45f)
                     {
                         // Kind 3 reaches 10; other kinds reach 8.5.
-                        if (gnw.Connects(t, kind == 3 ? 10f : 8.5f))
+                        if (owner.Connects(t, kind == 3 ? 10f : 8.5f))
                         {
                             landed = true;
-                            Vector3 hitAt = Vector3.Lerp(gnw.BladeTip(side), Gigan.Aim(t), 0.5f);
-                            Vector3 sweep = gnw.Arc(a1, h1, 5f) - gnw.Arc(a0, h0, 5f);
+                            Vector3 hitAt = Vector3.Lerp(owner.BladeTip(side), Gigan.Aim(t), 0.5f);
+                            Vector3 sweep = owner.Arc(a1, h1, 5f) - owner.Arc(a0, h0, 5f);
                             // Base damage is 160, or 120 with the saw out, since grinding adds
                             // more afterwards. Two-blade swings deal 1.6 times as much.
-                            gnw.Hurt(t, gnw.Dmg(gnw.sawOut ? 120f : 160f) * (both ? 1.6f : 1f), Vector3.zero);
-                            gnw.Cut(t, hitAt, sweep, both ? 1.5f : 1f, true, both ? 1.3f : 1f);
+                            owner.Hurt(t, owner.Dmg(owner.sawOut ? 120f : 160f) * (both ? 1.6f : 1f), Vector3.zero);
+                            owner.Cut(t, hitAt, sweep, both ? 1.5f : 1f, true, both ? 1.3f : 1f);
                             if (both)
-                                gnw.Cut(t, hitAt + Vector3.up * (1.5f * gnw.S), Vector3.Reflect(sweep, Vector3.up), 1.2f, true, 1f);
-                            KaijuOps.Shift(t, gnw.fwd * (1.2f * gnw.S));
+                                owner.Cut(t, hitAt + Vector3.up * (1.5f * owner.S), Vector3.Reflect(sweep, Vector3.up), 1.2f, true, 1f);
+                            KaijuOps.Shift(t, owner.fwd * (1.2f * owner.S));
                             ScreenFx.Impact(hitAt, Element.Steel, 0.6f, false, GiPal.Crimson, 0.6f);
                         }
                     }
@@ -108,17 +108,17 @@ namespace FennoVio
                     // Each tick adds 12 base damage, sparks and shake. The timer is reset, not
                     // topped up, so leftover time is dropped and ticks never come faster than once
                     // per call.
-                    if (gnw.sawOut && landed)
+                    if (owner.sawOut && landed)
                     {
                         grind -= h;
                         if (grind <= 0f)
                         {
                             grind = 0.05f;
-                            Vector3 tip = gnw.BladeTip(side);
+                            Vector3 tip = owner.BladeTip(side);
                             Fx3D.Sparks(tip, Random.onUnitSphere + Vector3.up, 6, 14f, Color.white, GiPal.CrimsonHot, 0.04f);
                             if (KaijuOps.Bleeds(t) && Random.value < 0.5f)
-                                Chunks.Emit(ChunkKind.Blood, tip, Random.onUnitSphere * 6f + Vector3.up * 3f, Bleeding.Hue(Bleeding.BloodOf(t), GiPal.Blood), Bleeding.Hue(Bleeding.BloodOf(t), GiPal.BloodDark), 0.14f * gnw.S, 0.04f, 0.8f, 18f, 0.4f, gnw.groundY);
-                            gnw.Hurt(t, gnw.Dmg(12f), Vector3.zero);
+                                Chunks.Emit(ChunkKind.Blood, tip, Random.onUnitSphere * 6f + Vector3.up * 3f, Bleeding.Hue(Bleeding.BloodOf(t), GiPal.Blood), Bleeding.Hue(Bleeding.BloodOf(t), GiPal.BloodDark), 0.14f * owner.S, 0.04f, 0.8f, 18f, 0.4f, owner.groundY);
+                            owner.Hurt(t, owner.Dmg(12f), Vector3.zero);
                             ScreenFx.Shake(0.3f, 0.05f);
                         }
                     }
@@ -130,19 +130,19 @@ namespace FennoVio
                     for (int pass = 0; pass < (both ? 2 : 1); pass++)
                     {
                         int arm = both ? pass : side;
-                        gnw.SmallIn(Vector3.Lerp(gnw.BladeMid(arm), gnw.BladeTip(arm), 0.5f), 3.6f * gnw.S, gnw.scratch, 24);
-                        for (int i = 0; i < gnw.scratch.Count; i++)
+                        owner.SmallIn(Vector3.Lerp(owner.BladeMid(arm), owner.BladeTip(arm), 0.5f), 3.6f * owner.S, owner.scratch, 24);
+                        for (int i = 0; i < owner.scratch.Count; i++)
                         {
-                            UnitRef unit = gnw.scratch[i];
-                            if (!gnw.struck.Contains(unit))
+                            UnitRef unit = owner.scratch[i];
+                            if (!owner.struck.Contains(unit))
                             {
-                                gnw.struck.Add(unit);
+                                owner.struck.Add(unit);
                                 // Arc endpoints at height 0 and radius 5 give the horizontal
                                 // direction of the swing. The blow throws units along it, plus
                                 // forward and up.
-                                Vector3 dir = Gigan.Flat(gnw.Arc(a1, 0f, 5f) - gnw.Arc(a0, 0f, 5f));
-                                gnw.Hurt(unit, gnw.Dmg(220f), dir * 16f + gnw.fwd * 10f + Vector3.up * 8f);
-                                gnw.Cut(unit, unit.Center, dir, 0.5f, Random.value < 0.3f, 0.5f);
+                                Vector3 dir = Gigan.Flat(owner.Arc(a1, 0f, 5f) - owner.Arc(a0, 0f, 5f));
+                                owner.Hurt(unit, owner.Dmg(220f), dir * 16f + owner.fwd * 10f + Vector3.up * 8f);
+                                owner.Cut(unit, unit.Center, dir, 0.5f, Random.value < 0.3f, 0.5f);
                             }
                         }
                     }
@@ -157,17 +157,17 @@ namespace FennoVio
                 if (both)
                 {
                     for (int arm = 0; arm < 2; arm++)
-                        gnw.armW[arm] = weight;
+                        owner.armW[arm] = weight;
                 }
                 else
                 {
-                    gnw.armW[side] = weight;
+                    owner.armW[side] = weight;
                 }
                 if (last && !both)
-                    gnw.bladeRoll[side] = Mathf.Lerp(0f, sg * 150f, Fx.SS(0.1f, 0.7f, q));
-                gnw.twist = gnw.twist * 0.9f;
-                gnw.lean = Mathf.Lerp(12f + 30f * lowK, 4f, q);
-                gnw.crouch = Mathf.Lerp(0.45f + 0.45f * lowK, 0.2f, q);
+                    owner.bladeRoll[side] = Mathf.Lerp(0f, sg * 150f, Fx.SS(0.1f, 0.7f, q));
+                owner.twist = owner.twist * 0.9f;
+                owner.lean = Mathf.Lerp(12f + 30f * lowK, 4f, q);
+                owner.crouch = Mathf.Lerp(0.45f + 0.45f * lowK, 0.2f, q);
             }
         }
 

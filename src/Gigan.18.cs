@@ -123,7 +123,7 @@ namespace FennoVio
             }
             int off = 1 - side;
             // Wind the blade back, swing it through, and let the arm come down: the swing's state.
-            var sw = new aai { gnw = this, t = t, side = side, off = off, both = both, kind = kind, last = last, sg = sg,
+            var sw = new SwipeState { owner = this, t = t, side = side, off = off, both = both, kind = kind, last = last, sg = sg,
                 a0 = a0, a1 = a1, h0 = h0, h1 = h1, r0 = r0, r1 = r1, low = low, lowK = lowK };
             yield return Over(Dur(.24f), sw.Windup);
             striking = true;
