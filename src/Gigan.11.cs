@@ -685,11 +685,11 @@ namespace FennoVio
             }
         }
 
-        private sealed partial class aau
+        private sealed partial class EyeBlastBeam
         {
             public Vector3 at;
             public UnitRef t;
-            public Gigan gqt;
+            public Gigan owner;
             public int key;
             public IBeamEvader evader;
             public Leviathan turner;

@@ -5,36 +5,36 @@ namespace FennoVio
 {
     internal partial class Gigan : MonoBehaviour, IKaiju, IBeamEvader, IClashRole
     {
-        private sealed partial class aau
+        private sealed partial class EyeBlastBeam
         {
             internal void Charge(float q, float h)
             {
                 // The last aim point is kept when the target is gone, so the charge keeps facing
                 // where it was.
                 at = t.unit != null ? Gigan.Aim(t) : at;
-                gqt.TurnTo(at, 140f, h);
-                gqt.headLook = at;
-                gqt.lean = 4f;
-                gqt.crouch = 0.25f;
-                gqt.visorK = q;
-                gqt.headTilt = 0f;
+                owner.TurnTo(at, 140f, h);
+                owner.headLook = at;
+                owner.lean = 4f;
+                owner.crouch = 0.25f;
+                owner.visorK = q;
+                owner.headTilt = 0f;
                 for (int side = 0; side < 2; side++)
                 {
-                    gqt.armAim[side] = gqt.Shoulder(side) + (gqt.right * (side == 0 ? -2.6f : 2.6f) - Vector3.up * 2f + gqt.fwd * 0.5f) * gqt.S;
-                    gqt.armW[side] = 0.5f;
+                    owner.armAim[side] = owner.Shoulder(side) + (owner.right * (side == 0 ? -2.6f : 2.6f) - Vector3.up * 2f + owner.fwd * 0.5f) * owner.S;
+                    owner.armW[side] = 0.5f;
                 }
-                VfxKit.Charge(gqt.VisorPos, gqt.headDir, q, 0.6f * gqt.S, BeamStyle.Crimson, key);
+                VfxKit.Charge(owner.VisorPos, owner.headDir, q, 0.6f * owner.S, BeamStyle.Crimson, key);
                 // On about 35% of frames, a spark streaks from up to 5 * S away toward the visor.
                 if (Random.value < 0.35f)
                 {
-                    Vector3 spark = gqt.VisorPos + Random.onUnitSphere * (5f * gqt.S);
-                    Fx.Line(spark, Vector3.Lerp(spark, gqt.VisorPos, 0.7f), 0.08f * gqt.S, Pal.A(GiPal.CrimsonHot, 0.7f), 0.12f, true);
+                    Vector3 spark = owner.VisorPos + Random.onUnitSphere * (5f * owner.S);
+                    Fx.Line(spark, Vector3.Lerp(spark, owner.VisorPos, 0.7f), 0.08f * owner.S, Pal.A(GiPal.CrimsonHot, 0.7f), 0.12f, true);
                 }
             }
 
             internal void Fire(float q, float h)
             {
-                Vector3 origin = gqt.VisorPos;
+                Vector3 origin = owner.VisorPos;
                 Vector3 aim = t.unit != null ? Gigan.Aim(t) : at;
                 if (evader != null)
                 {
@@ -45,7 +45,7 @@ namespace FennoVio
                 // shield point wins as the aim.
                 if (turner != null)
                 {
-                    turner.TurnBeam(gqt.u, origin);
+                    turner.TurnBeam(owner.u, origin);
                     aim = turner.ShieldPoint;
                 }
                 // The main beam's tip reaches the aim point at q = 0.12 and stays there. Before
@@ -55,32 +55,32 @@ namespace FennoVio
                 // The beam is drawn with key + 1. Charge uses key, and the eight spokes use key +
                 // 2 to key + 9, so each draw slot keeps its own id. The width shrinks as q rises,
                 // to 60% at q = 1.
-                VfxBeam.Draw(BeamStyle.Crimson, origin, tip, 0.55f * gqt.S * (1f - 0.4f * q), key + 1);
-                gqt.headLook = aim;
-                gqt.visorK = 1f;
+                VfxBeam.Draw(BeamStyle.Crimson, origin, tip, 0.55f * owner.S * (1f - 0.4f * q), key + 1);
+                owner.headLook = aim;
+                owner.visorK = 1f;
                 ScreenFx.Shake(0.4f, 0.05f);
                 if (turner != null && reach >= 1f)
-                    turner.Turned(GiPal.Crimson, GiPal.CrimsonHot, 0.6f * gqt.S, 0f);
+                    turner.Turned(GiPal.Crimson, GiPal.CrimsonHot, 0.6f * owner.S, 0f);
                 // This block runs once, on the first frame the tip lands. struckAt freezes the
                 // impact point, so the spokes stay put even if the target moves.
                 if (!split && reach >= 1f)
                 {
                     split = true;
                     struckAt = aim;
-                    Fx.Star(aim, 6f * gqt.S, GiPal.CrimsonHot, 0.14f);
-                    Fx3D.Flash(aim, GiPal.Crimson, 40f * gqt.S, 6f, 0.2f);
+                    Fx.Star(aim, 6f * owner.S, GiPal.CrimsonHot, 0.14f);
+                    Fx3D.Flash(aim, GiPal.Crimson, 40f * owner.S, 6f, 0.2f);
                     Vector3 back = (origin - aim).normalized;
-                    float spread = t.Giant ? KaijuOps.Girth(t) * 2.2f : 8f * gqt.S;
+                    float spread = t.Giant ? KaijuOps.Girth(t) * 2.2f : 8f * owner.S;
                     for (int i = 0; i < 8; i++)
                     {
                         Vector3 spoke = Quaternion.AngleAxis(i * 45f + Random.Range(-15f, 15f), back) * Vector3.Cross(back, Vector3.up).normalized;
                         // Subtracting back pushes each end past the impact point, away from the
                         // visor. Each spoke ends 0.6 to 1.2 times spread from the impact point.
-                        Vector3 end = aim + spoke * (spread * Random.Range(0.6f, 1.2f)) - back * Random.Range(1f, 6f) * gqt.S;
+                        Vector3 end = aim + spoke * (spread * Random.Range(0.6f, 1.2f)) - back * Random.Range(1f, 6f) * owner.S;
                         // Ground is sampled from 5 units above the end. An end that falls below
                         // the terrain is snapped onto it.
                         if (end.y < Fx.Ground(end + Vector3.up * 5f).y)
-                            end = gqt.OnGround(end);
+                            end = owner.OnGround(end);
                         ends[i] = end;
                         // Spoke i is due when grow reaches 0.12 + i * 0.035. So spoke 0 finishes
                         // at about q = 0.29 and spoke 7 at about q = 0.64.
@@ -96,16 +96,16 @@ namespace FennoVio
                     {
                         if (boomAt[i] < 0f) continue;
                         float k = Mathf.Clamp01(grow / boomAt[i]);
-                        VfxBeam.Draw(BeamStyle.Crimson, struckAt, Vector3.Lerp(struckAt, ends[i], k), 0.22f * gqt.S, key + 2 + i);
+                        VfxBeam.Draw(BeamStyle.Crimson, struckAt, Vector3.Lerp(struckAt, ends[i], k), 0.22f * owner.S, key + 2 + i);
                         if (k >= 1f)
                         {
                             // A negative boomAt marks a spoke that has already exploded. It is
                             // skipped from then on, so each spoke explodes and hits exactly once.
                             boomAt[i] = -1f;
-                            VfxKit.Explosion(ends[i], 1.2f * gqt.S, BlastKind.Crimson, Vector3.zero);
-                            Fx.Blast(ends[i], 6f * gqt.S, 10f);
+                            VfxKit.Explosion(ends[i], 1.2f * owner.S, BlastKind.Crimson, Vector3.zero);
+                            Fx.Blast(ends[i], 6f * owner.S, 10f);
                             ScreenFx.Shake(0.8f, 0.15f);
-                            gqt.SmallHit(ends[i], 5f * gqt.S, 260f, Vector3.up * 14f, 30, false);
+                            owner.SmallHit(ends[i], 5f * owner.S, 260f, Vector3.up * 14f, 30, false);
                         }
                     }
                 }

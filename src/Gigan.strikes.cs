@@ -189,7 +189,7 @@ namespace FennoVio
             int key = GetInstanceID() * ShinR + 3;
             // The visor charges on the target, then the beam splits into eight spokes where it
             // lands: the beam's shared state.
-            var beam = new aau { gqt = this, t = t, at = at, key = key, ends = new Vector3[8], boomAt = new float[8] };
+            var beam = new EyeBlastBeam { owner = this, t = t, at = at, key = key, ends = new Vector3[8], boomAt = new float[8] };
             IEnumerator run = Over(1.1f, beam.Charge);
             while (run.MoveNext()) yield return null;
             // A target lost during the charge cancels the beam before it fires.
