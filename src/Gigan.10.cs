@@ -259,7 +259,7 @@ namespace FennoVio
             public bool held0;
             public float push;
             public Vector3 me0;
-            public float gr;
+            public float grindT;
             public ChargeMove charge;
 
             internal void Push(float q, float h)
@@ -287,10 +287,10 @@ namespace FennoVio
                     self.armW[i] = 1f;
                     self.armSnap[i] = 1f;
                 }
-                gr -= h;
-                if (gr <= 0f)
+                grindT -= h;
+                if (grindT <= 0f)
                 {
-                    gr = 0.05f;
+                    grindT = 0.05f;
                     Vector3 mid = (self.BladeTip(0) + self.BladeTip(1)) * 0.5f;
                     Fx3D.Sparks(mid, Random.onUnitSphere + Vector3.up, 8, 16f, Color.white, GiPal.CrimsonHot, 0.04f);
                     if (KaijuOps.Bleeds(charge.t) && Random.value < 0.5f)
