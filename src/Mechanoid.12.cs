@@ -5,48 +5,48 @@ namespace FennoVio
     internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRole
     {
         /// <summary>Throwing what it carries in its mouth: wind up to one side, whip across, settle.</summary>
-        private sealed partial class kj
+        private sealed partial class MouthThrow
         {
             // The throw's own state: its owner, the side it winds up to, and the way the mouthful
             // is thrown.
-            internal Mechanoid dnz;
+            internal Mechanoid owner;
             internal float sd;
             internal Vector3 throwDir;
 
             internal void WindUp(float q, float h)
             {
-                dnz.quad = 1f - q;
-                dnz.mouthOpen = UltBefore;
-                dnz.headReach = 0.4f;
-                dnz.lean = -10f * q;
-                dnz.headLook = dnz.mouthPos + (-dnz.right * sd * 0.8f - dnz.fwd * UltBefore + Vector3.up * 0.4f) * 10f;
-                dnz.twist = -sd * 25f * q;
+                owner.quad = 1f - q;
+                owner.mouthOpen = UltBefore;
+                owner.headReach = 0.4f;
+                owner.lean = -10f * q;
+                owner.headLook = owner.mouthPos + (-owner.right * sd * 0.8f - owner.fwd * UltBefore + Vector3.up * 0.4f) * 10f;
+                owner.twist = -sd * 25f * q;
                 // carryAt needs at least carry.Count entries. Held items jitter within UltBefore*S
                 // of the mouth.
-                for (int i = 0; i < dnz.carry.Count; i++)
-                    dnz.carryAt[i] = dnz.mouthPos + Random.insideUnitSphere * (UltBefore * dnz.S);
+                for (int i = 0; i < owner.carry.Count; i++)
+                    owner.carryAt[i] = owner.mouthPos + Random.insideUnitSphere * (UltBefore * owner.S);
             }
 
             internal void Fling(float q, float h)
             {
-                dnz.headLook = dnz.mouthPos + (Vector3.Slerp(-dnz.right * sd, dnz.right * sd, q) + Vector3.up * 0.2f) * 10f;
-                dnz.headReach = 1f;
+                owner.headLook = owner.mouthPos + (Vector3.Slerp(-owner.right * sd, owner.right * sd, q) + Vector3.up * 0.2f) * 10f;
+                owner.headReach = 1f;
                 // Runs from WindUp's final twist to the twist Recover starts from.
-                dnz.twist = Mathf.Lerp(-sd * 25f, sd * 35f, q);
-                for (int i = 0; i < dnz.carry.Count; i++)
-                    dnz.carryAt[i] = dnz.mouthPos;
+                owner.twist = Mathf.Lerp(-sd * 25f, sd * 35f, q);
+                for (int i = 0; i < owner.carry.Count; i++)
+                    owner.carryAt[i] = owner.mouthPos;
                 // The streak trails behind the mouth, opposite throwDir.
-                Fx.Line(dnz.mouthPos, dnz.mouthPos - throwDir * (4f * dnz.S), 0.6f * dnz.S,
+                Fx.Line(owner.mouthPos, owner.mouthPos - throwDir * (4f * owner.S), 0.6f * owner.S,
                     Pal.A(Color.white, 0.5f), 0.15f, true);
             }
 
             internal void Recover(float q, float h)
             {
                 float rest = 1f - q;
-                dnz.twist = sd * 35f * rest;
-                dnz.lean = -10f * rest;
-                dnz.mouthOpen = rest;
-                dnz.headReach = rest;
+                owner.twist = sd * 35f * rest;
+                owner.lean = -10f * rest;
+                owner.mouthOpen = rest;
+                owner.headReach = rest;
             }
         }
 

@@ -110,7 +110,7 @@ namespace FennoVio {
             }
             var throwSide = UnityEngine.Random.value < 0.5f ? -1f : 1f;
             // Sideways plus 0.4 forward normalizes to about 22 degrees forward of the side.
-            var fling = new kj { dnz = this, sd = throwSide, throwDir = (right * throwSide + fwd * 0.4f).normalized };
+            var fling = new MouthThrow { owner = this, sd = throwSide, throwDir = (right * throwSide + fwd * 0.4f).normalized };
             run = Over(0.4f, fling.WindUp);
             while (run.MoveNext()) yield return null;
             var throwDir = fling.throwDir;
