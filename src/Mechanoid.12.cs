@@ -653,7 +653,7 @@ namespace FennoVio
         }
 
         /// <summary>Spin with a tail sweep, grab the prey and hurl it up and over.</summary>
-        private sealed partial class ku
+        private sealed partial class RageRushMove
         {
             public Mechanoid owner;
             public UnitRef t;
@@ -663,9 +663,6 @@ namespace FennoVio
             public Vector3 grip;
             public int arm;
             public Vector3 c0;
-
-            /// <summary>The owner, as the spin's recovery and its inner scopes call it.</summary>
-            internal Mechanoid dre => owner;
 
             internal void Stand(float q, float h)
             {

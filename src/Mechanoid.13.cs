@@ -6,15 +6,15 @@ namespace FennoVio
 {
     internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRole
     {
-        private sealed partial class ku
+        private sealed partial class RageRushMove
         {
             internal void RecoverArm(float Q, float T)
             {
                 // Everything fades linearly from full at Q = 0 to nothing at Q = 1.
                 float L = 1f - Q;
-                dre.crouch = 1f * L;
-                dre.lean = 25f * L;
-                dre.armW[arm] = L;
+                owner.crouch = 1f * L;
+                owner.lean = 25f * L;
+                owner.armW[arm] = L;
             }
         }
 
@@ -22,43 +22,43 @@ namespace FennoVio
         {
             public float moved;
             public Vector3 away;
-            public ku outer;
+            public RageRushMove outer;
 
             internal void HopBack(float Q, float T)
             {
                 // This is refreshed every frame, so invulnerability lasts until 0.2 s after the
                 // hop's last frame.
-                outer.dre.invulnUntil = Time.time + 0.2f;
+                outer.owner.invulnUntil = Time.time + 0.2f;
                 // Cumulative target minus what has already been applied. The body ends up at
                 // 9*S*Fx.Out(Q) from the start whatever the frame rate. moved must be 0 when the
                 // hop begins.
-                float EW = 9f * outer.dre.S * Fx.Out(Q) - moved;
+                float EW = 9f * outer.owner.S * Fx.Out(Q) - moved;
                 moved += EW;
-                outer.dre.MoveBy(away * EW, false);
+                outer.owner.MoveBy(away * EW, false);
                 // The sine arc is 0 at both ends and peaks at 3.5*S when Q = 0.5, so the hop lifts
                 // off and lands on the ground.
-                outer.dre.air = 3.5f * outer.dre.S * Mathf.Sin(Q * Mathf.PI);
-                outer.dre.quad = Q;
-                outer.dre.lean = -10f + 25f * Q;
-                outer.dre.TurnTo(Foot(outer.t), 600f, T);
-                outer.dre.headLook = Aim(outer.t);
-                if (Random.value < 0.5f) outer.dre.Ghost(0.25f, Pal.A(MePal.Rage, UltBefore));
+                outer.owner.air = 3.5f * outer.owner.S * Mathf.Sin(Q * Mathf.PI);
+                outer.owner.quad = Q;
+                outer.owner.lean = -10f + 25f * Q;
+                outer.owner.TurnTo(Foot(outer.t), 600f, T);
+                outer.owner.headLook = Aim(outer.t);
+                if (Random.value < 0.5f) outer.owner.Ghost(0.25f, Pal.A(MePal.Rage, UltBefore));
             }
 
             internal void Scramble(float Q, float T)
             {
                 // The scramble covers 4*S in total, and moved must start at 0.
-                float EW = 4f * outer.dre.S * Fx.Out(Q) - moved;
+                float EW = 4f * outer.owner.S * Fx.Out(Q) - moved;
                 moved += EW;
-                outer.dre.MoveBy(away * EW, false);
-                outer.dre.quad = 1f;
-                outer.dre.crouch = 0.6f;
-                outer.dre.headLook = Aim(outer.t);
-                outer.dre.TurnTo(Foot(outer.t), 600f, T);
+                outer.owner.MoveBy(away * EW, false);
+                outer.owner.quad = 1f;
+                outer.owner.crouch = 0.6f;
+                outer.owner.headLook = Aim(outer.t);
+                outer.owner.TurnTo(Foot(outer.t), 600f, T);
                 if (Random.value < 0.6f)
                 {
                     // Both hands hammering down.
-                    for (int h = 0; h < 2; h++) Fx3D.DustPuff(outer.dre.OnGround(outer.dre.handPos[h]) + Vector3.up * UltBefore, 1.5f * outer.dre.S);
+                    for (int h = 0; h < 2; h++) Fx3D.DustPuff(outer.owner.OnGround(outer.owner.handPos[h]) + Vector3.up * UltBefore, 1.5f * outer.owner.S);
                 }
             }
         }
@@ -68,56 +68,56 @@ namespace FennoVio
             public Vector3 from;
             public Vector3 g;
             public int leg;
-            public ku outer;
+            public RageRushMove outer;
 
             internal void Pounce(float Q, float T)
             {
                 // This moves by the difference from the current position to an absolute lerp
                 // point. Drift from other moves cannot carry over, and the pounce ends 1.5*S short
                 // of g along dir.
-                outer.dre.MoveBy(Vector3.Lerp(from, g - outer.dir * (1.5f * outer.dre.S), Fx.SS(0f, 1f, Q)) - outer.dre.pos, false);
-                outer.dre.air = 7f * outer.dre.S * Mathf.Sin(Q * Mathf.PI);
-                outer.dre.quad = 1f - Q;
-                outer.dre.lean = Mathf.Lerp(10f, -18f, Q);
+                outer.owner.MoveBy(Vector3.Lerp(from, g - outer.dir * (1.5f * outer.owner.S), Fx.SS(0f, 1f, Q)) - outer.owner.pos, false);
+                outer.owner.air = 7f * outer.owner.S * Mathf.Sin(Q * Mathf.PI);
+                outer.owner.quad = 1f - Q;
+                outer.owner.lean = Mathf.Lerp(10f, -18f, Q);
                 // A negative leg means no foot is posed during the pounce.
                 if (leg >= 0)
                 {
-                    outer.dre.footAim[leg] = outer.dre.hips + (outer.dre.fwd * 1.5f + Vector3.up * (1.5f - 3.5f * Q)) * outer.dre.S;
-                    outer.dre.footW[leg] = Q;
+                    outer.owner.footAim[leg] = outer.owner.hips + (outer.owner.fwd * 1.5f + Vector3.up * (1.5f - 3.5f * Q)) * outer.owner.S;
+                    outer.owner.footW[leg] = Q;
                 }
-                if (Random.value < 0.4f) outer.dre.Ghost(0.25f, Pal.A(MePal.Rage, UltBefore));
+                if (Random.value < 0.4f) outer.owner.Ghost(0.25f, Pal.A(MePal.Rage, UltBefore));
             }
 
             internal void Land(float Q, float T)
             {
-                outer.dre.lean = -18f * (1f - Q);
-                if (leg >= 0) outer.dre.footW[leg] = 1f - Q;
-                outer.dre.crouch = 0.8f * (1f - Q);
+                outer.owner.lean = -18f * (1f - Q);
+                if (leg >= 0) outer.owner.footW[leg] = 1f - Q;
+                outer.owner.crouch = 0.8f * (1f - Q);
             }
         }
 
         private sealed class ChargeScope
         {
             public float moved;
-            public ku outer;
+            public RageRushMove outer;
 
             internal void Charge(float Q, float T)
             {
                 // This uses the same carried-distance scheme as the hop. The charge covers 11*S in
                 // total along dir, and moved must start at 0.
-                float EW = 11f * outer.dre.S * Fx.Out(Q) - moved;
+                float EW = 11f * outer.owner.S * Fx.Out(Q) - moved;
                 moved += EW;
-                outer.dre.MoveBy(outer.dir * EW, false);
-                outer.dre.quad = 1f;
-                outer.dre.crouch = 0.7f;
-                outer.dre.TurnTo(Foot(outer.t), 360f, T);
-                outer.dre.headLook = Aim(outer.t);
+                outer.owner.MoveBy(outer.dir * EW, false);
+                outer.owner.quad = 1f;
+                outer.owner.crouch = 0.7f;
+                outer.owner.TurnTo(Foot(outer.t), 360f, T);
+                outer.owner.headLook = Aim(outer.t);
                 if (Random.value < 0.7f)
                 {
-                    for (int h = 0; h < 2; h++) Fx3D.DustPuff(outer.dre.OnGround(outer.dre.handPos[h]) + Vector3.up * UltBefore, 1.6f * outer.dre.S);
-                    Fx.Line(outer.dre.OnGround(outer.dre.pos) + Vector3.up * 0.2f,
-                        outer.dre.OnGround(outer.dre.pos) - outer.dir * (2.5f * outer.dre.S) + Vector3.up * 0.2f,
-                        0.6f * outer.dre.S, new Color(0.45f, 0.4f, 0.34f, 0.5f), 0.8f, false);
+                    for (int h = 0; h < 2; h++) Fx3D.DustPuff(outer.owner.OnGround(outer.owner.handPos[h]) + Vector3.up * UltBefore, 1.6f * outer.owner.S);
+                    Fx.Line(outer.owner.OnGround(outer.owner.pos) + Vector3.up * 0.2f,
+                        outer.owner.OnGround(outer.owner.pos) - outer.dir * (2.5f * outer.owner.S) + Vector3.up * 0.2f,
+                        0.6f * outer.owner.S, new Color(0.45f, 0.4f, 0.34f, 0.5f), 0.8f, false);
                 }
             }
         }

@@ -107,7 +107,7 @@ namespace FennoVio
             lastRush = Time.time;
             // Every exit below clears headBusy; any new yield break must do the same.
             headBusy = true;
-            var rush = new ku { owner = this, t = t };
+            var rush = new RageRushMove { owner = this, t = t };
             if (dodge)
             {
                 Vector3 away = pos - Foot(t);
