@@ -32,9 +32,9 @@ namespace FennoVio
                 // Cumulative target minus what has already been applied. The body ends up at
                 // 9*S*Fx.Out(Q) from the start whatever the frame rate. moved must be 0 when the
                 // hop begins.
-                float EW = 9f * outer.owner.S * Fx.Out(Q) - moved;
-                moved += EW;
-                outer.owner.MoveBy(away * EW, false);
+                float step = 9f * outer.owner.S * Fx.Out(Q) - moved;
+                moved += step;
+                outer.owner.MoveBy(away * step, false);
                 // The sine arc is 0 at both ends and peaks at 3.5*S when Q = 0.5, so the hop lifts
                 // off and lands on the ground.
                 outer.owner.air = 3.5f * outer.owner.S * Mathf.Sin(Q * Mathf.PI);
@@ -48,9 +48,9 @@ namespace FennoVio
             internal void Scramble(float Q, float T)
             {
                 // The scramble covers 4*S in total, and moved must start at 0.
-                float EW = 4f * outer.owner.S * Fx.Out(Q) - moved;
-                moved += EW;
-                outer.owner.MoveBy(away * EW, false);
+                float step = 4f * outer.owner.S * Fx.Out(Q) - moved;
+                moved += step;
+                outer.owner.MoveBy(away * step, false);
                 outer.owner.quad = 1f;
                 outer.owner.crouch = 0.6f;
                 outer.owner.headLook = Aim(outer.t);
@@ -105,9 +105,9 @@ namespace FennoVio
             {
                 // This uses the same carried-distance scheme as the hop. The charge covers 11*S in
                 // total along dir, and moved must start at 0.
-                float EW = 11f * outer.owner.S * Fx.Out(Q) - moved;
-                moved += EW;
-                outer.owner.MoveBy(outer.dir * EW, false);
+                float step = 11f * outer.owner.S * Fx.Out(Q) - moved;
+                moved += step;
+                outer.owner.MoveBy(outer.dir * step, false);
                 outer.owner.quad = 1f;
                 outer.owner.crouch = 0.7f;
                 outer.owner.TurnTo(Foot(outer.t), 360f, T);
@@ -172,14 +172,14 @@ namespace FennoVio
                     if (f.unit == null || f.Dead) continue;
                     // Giants use a fixed radius. Other units widen the hit radius with their size.
                     float R = f.Giant ? 3.2f * mech.S : 1.9f * mech.S + UltBefore * Hydra.SizeOf(f);
-                    float EW = 0f;
+                    float damage = 0f;
                     // Hits stack. A non-titan caught by the mouth beam and both gun beams takes 65
                     // + 55 + 55 = 175 per tick.
-                    if (m && SegDist(Aim(f), mech.mouthPos, at) < R) EW += IsTitan(f) ? 75f : 65f;
+                    if (m && SegDist(Aim(f), mech.mouthPos, at) < R) damage += IsTitan(f) ? 75f : 65f;
                     if (g) for (int arm = 0; arm < 2; arm++)
-                            if (SegDist(Aim(f), mech.muzzle[arm], at) < R) EW += 55f;
+                            if (SegDist(Aim(f), mech.muzzle[arm], at) < R) damage += 55f;
                     // Titans take no knockback. Other units are pushed up.
-                    if (EW > 0f) mech.Hurt(f, EW, IsTitan(f) ? Vector3.zero : Vector3.up * 5f);
+                    if (damage > 0f) mech.Hurt(f, damage, IsTitan(f) ? Vector3.zero : Vector3.up * 5f);
                 }
             }
 
