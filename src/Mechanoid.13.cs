@@ -530,9 +530,9 @@ namespace FennoVio
             }
         }
 
-        private sealed partial class lg
+        private sealed partial class WireSweep
         {
-            public Mechanoid dtq;
+            public Mechanoid owner;
             public Vector3 toward;
             public UnitRef t;
             public bool bid;
@@ -560,65 +560,65 @@ namespace FennoVio
                 float W = Mathf.Sin(Q * Mathf.PI * 5f);
                 // The body moves by W, so it steps back along -toward on the half-cycles where W
                 // is negative.
-                dtq.MoveBy(toward * (1.6f * dtq.S * W * T), false);
+                owner.MoveBy(toward * (1.6f * owner.S * W * T), false);
                 // The target is only dragged on the half-cycles where W is negative, and it moves
                 // the same way as the body.
-                dtq.BidMove(t, -toward * (1.3f * dtq.S * Mathf.Max(0f, -W) * T));
-                dtq.crouch = 0.9f;
-                dtq.lean = -10f - 4f * W;
-                if (bid) dtq.BidPose(t, Foot(t) + toward * 10f, true, Aim(t) - toward * (3f * dtq.S), 0.6f);
+                owner.BidMove(t, -toward * (1.3f * owner.S * Mathf.Max(0f, -W) * T));
+                owner.crouch = 0.9f;
+                owner.lean = -10f - 4f * W;
+                if (bid) owner.BidPose(t, Foot(t) + toward * 10f, true, Aim(t) - toward * (3f * owner.S), 0.6f);
                 // These loops always run over 8 wires, so ends, offs and ks must each hold at
                 // least 8 entries.
                 for (int i = 0; i < 8; i++)
                 {
                     ends[i] = Aim(t) + offs[i];
-                    dtq.Wire(dtq.WireFrom(ks[i]), ends[i] + Random.insideUnitSphere * (0.15f * dtq.S), false);
-                    if (Random.value < 0.15f) Fx3D.Sparks(dtq.WireFrom(ks[i]), toward, 2, 6f, Color.white, MePal.Hazard, 0.04f);
+                    owner.Wire(owner.WireFrom(ks[i]), ends[i] + Random.insideUnitSphere * (0.15f * owner.S), false);
+                    if (Random.value < 0.15f) Fx3D.Sparks(owner.WireFrom(ks[i]), toward, 2, 6f, Color.white, MePal.Hazard, 0.04f);
                 }
                 for (int h = 0; h < 2; h++)
                 {
-                    dtq.armAim[h] = dtq.shoulderPos[h] + toward * ((3.2f + 0.8f * W) * dtq.S);
-                    dtq.armW[h] = 1f;
+                    owner.armAim[h] = owner.shoulderPos[h] + toward * ((3.2f + 0.8f * W) * owner.S);
+                    owner.armW[h] = 1f;
                 }
             }
 
             internal void Shock(float Q, float T)
             {
-                dtq.crouch = 0.6f;
-                dtq.lean = -6f;
-                if (bid) dtq.BidPose(t, dtq.pos, false, Aim(t) + Random.insideUnitSphere * (2f * dtq.S), 0.4f + UltBefore * Mathf.Sin(Q * 40f));
+                owner.crouch = 0.6f;
+                owner.lean = -6f;
+                if (bid) owner.BidPose(t, owner.pos, false, Aim(t) + Random.insideUnitSphere * (2f * owner.S), 0.4f + UltBefore * Mathf.Sin(Q * 40f));
                 for (int i = 0; i < 8; i++)
                 {
                     ends[i] = Aim(t) + offs[i];
-                    dtq.Wire(dtq.WireFrom(ks[i]), ends[i], true);
+                    owner.Wire(owner.WireFrom(ks[i]), ends[i], true);
                     if (Random.value < 0.2f) Fx3D.Sparks(ends[i], Vector3.up, 3, 8f, MePal.BeamCore, MePal.Beam, 0.04f);
                 }
-                Fx3D.Flash(Aim(t), MePal.Beam, 20f * dtq.S, 3f, 0.06f);
+                Fx3D.Flash(Aim(t), MePal.Beam, 20f * owner.S, 3f, 0.06f);
                 if (Random.value < 0.5f)
-                    Zap(Aim(t) + Random.insideUnitSphere * (2f * dtq.S), dtq.OnGround(Foot(t) + Random.insideUnitSphere * (5f * dtq.S)), 0.15f * dtq.S, 0.06f, MePal.Beam);
+                    Zap(Aim(t) + Random.insideUnitSphere * (2f * owner.S), owner.OnGround(Foot(t) + Random.insideUnitSphere * (5f * owner.S)), 0.15f * owner.S, 0.06f, MePal.Beam);
                 tick += T;
                 // Share is applied once per 0.1 s tick, carrying the remainder, so its rate does
                 // not depend on frame rate.
                 if (tick < 0.1f) return;
                 tick -= 0.1f;
-                dtq.Share(t, 0.007f);
+                owner.Share(t, 0.007f);
             }
 
             internal void Heave(float Q, float T)
             {
-                dtq.crouch = 1f;
-                dtq.lean = -22f * Fx.SS(0f, 1f, Q);
-                dtq.MoveBy(-toward * (1.2f * dtq.S * T), false);
+                owner.crouch = 1f;
+                owner.lean = -22f * Fx.SS(0f, 1f, Q);
+                owner.MoveBy(-toward * (1.2f * owner.S * T), false);
                 // The target is pulled at 1.5*S per second and the body backs off at 1.2*S per
                 // second, so the target is pulled 0.3*S per second faster than the body moves.
-                dtq.BidMove(t, -toward * (1.5f * dtq.S * T));
-                for (int i = 0; i < 8; i++) dtq.Wire(dtq.WireFrom(ks[i]), Aim(t) + offs[i], true);
+                owner.BidMove(t, -toward * (1.5f * owner.S * T));
+                for (int i = 0; i < 8; i++) owner.Wire(owner.WireFrom(ks[i]), Aim(t) + offs[i], true);
                 for (int h = 0; h < 2; h++)
                 {
-                    dtq.armAim[h] = dtq.shoulderPos[h] + (-toward * GrowTime - Vector3.up * GrowTime) * dtq.S;
-                    dtq.armW[h] = 1f;
+                    owner.armAim[h] = owner.shoulderPos[h] + (-toward * GrowTime - Vector3.up * GrowTime) * owner.S;
+                    owner.armW[h] = 1f;
                 }
-                if (Random.value < 0.6f) Fx3D.DustPuff(dtq.OnGround(dtq.pos) + Vector3.up * UltBefore, 2.2f * dtq.S);
+                if (Random.value < 0.6f) Fx3D.DustPuff(owner.OnGround(owner.pos) + Vector3.up * UltBefore, 2.2f * owner.S);
             }
         }
     }

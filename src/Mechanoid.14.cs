@@ -7,7 +7,7 @@ namespace FennoVio
     internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRole
     {
         // eight wires hooked into the target, swung round the body and, when held, set down at the landing point
-        private sealed partial class lg
+        private sealed partial class WireSweep
         {
             internal void Sweep(float q, float h)
             {
@@ -22,76 +22,76 @@ namespace FennoVio
                 {
                     // The height is a base of 2S plus an arc of 13S·sin(swing·π), scaled by 0.9
                     // from the midpoint on. At swing 0.25 that is 2S + 9.19S = 11.19S.
-                    at = dtq.pos + Quaternion.Euler(0f, angle, 0f) * Vector3.forward * radius
-                        + Vector3.up * (2f * dtq.S + 13f * dtq.S * Mathf.Sin(swing * Mathf.PI) * (swing < 0.5f ? 1f : 0.9f));
+                    at = owner.pos + Quaternion.Euler(0f, angle, 0f) * Vector3.forward * radius
+                        + Vector3.up * (2f * owner.S + 13f * owner.S * Mathf.Sin(swing * Mathf.PI) * (swing < 0.5f ? 1f : 0.9f));
                     // At the end of the swing the arc is dropped so the held target ends exactly
                     // on land.
                     if (swing >= 1f) at = land;
                     // The strength grows with the swing, from 0 at the start to 260 at the end.
-                    dtq.Keep(t, at, 260f * swing);
+                    owner.Keep(t, at, 260f * swing);
                 }
                 else
                 {
-                    Vector3 goal = dtq.pos + Quaternion.Euler(0f, angle, 0f) * Vector3.forward * radius;
+                    Vector3 goal = owner.pos + Quaternion.Euler(0f, angle, 0f) * Vector3.forward * radius;
                     // BidMove takes an offset, so the move is the goal minus the target's current
                     // foot.
-                    dtq.BidMove(t, goal - Foot(t));
+                    owner.BidMove(t, goal - Foot(t));
                     at = Aim(t);
                 }
-                dtq.yaw = Mathf.LerpAngle(y0, y0 + span * 0.85f, Fx.SS(0f, 1f, q));
-                dtq.twist = sd * 30f * Mathf.Sin(q * Mathf.PI);
-                dtq.lean = Mathf.Lerp(-22f, 18f, swing);
-                dtq.crouch = Mathf.Lerp(1f, 0.5f, swing);
+                owner.yaw = Mathf.LerpAngle(y0, y0 + span * 0.85f, Fx.SS(0f, 1f, q));
+                owner.twist = sd * 30f * Mathf.Sin(q * Mathf.PI);
+                owner.lean = Mathf.Lerp(-22f, 18f, swing);
+                owner.crouch = Mathf.Lerp(1f, 0.5f, swing);
                 for (int w = 0; w < 8; w++)
-                    dtq.Wire(dtq.WireFrom(ks[w]), at + offs[w], true);
+                    owner.Wire(owner.WireFrom(ks[w]), at + offs[w], true);
                 for (int side = 0; side < 2; side++)
                 {
-                    Vector3 toHold = at - dtq.shoulderPos[side];
+                    Vector3 toHold = at - owner.shoulderPos[side];
                     // This falls back to fwd when the hold point sits on the shoulder, where
                     // normalizing a near-zero vector would give no usable direction.
-                    Vector3 reach = toHold.sqrMagnitude > 0.0001f ? toHold.normalized : dtq.fwd;
-                    dtq.armAim[side] = dtq.shoulderPos[side] + reach * (4f * dtq.S) + Vector3.up * (1.5f * dtq.S * swing);
-                    dtq.armW[side] = 1f;
+                    Vector3 reach = toHold.sqrMagnitude > 0.0001f ? toHold.normalized : owner.fwd;
+                    owner.armAim[side] = owner.shoulderPos[side] + reach * (4f * owner.S) + Vector3.up * (1.5f * owner.S * swing);
+                    owner.armW[side] = 1f;
                 }
                 // the dragged target ploughs a trench early in the swing
                 trench += (at - lastAt).magnitude;
                 lastAt = at;
                 // One crack every 2.2S of travel, only in the first quarter of the swing.
                 // Resetting to 0 spaces the next crack.
-                if (swing < 0.25f && trench > 2.2f * dtq.S)
+                if (swing < 0.25f && trench > 2.2f * owner.S)
                 {
                     trench = 0f;
-                    Vector3 ground = dtq.OnGround(at);
-                    Fx.GroundCrack(ground, Vector3.up, 3f * dtq.S, false, false, false);
-                    Fx3D.DustPuff(ground + Vector3.up * 0.4f, 2.6f * dtq.S);
+                    Vector3 ground = owner.OnGround(at);
+                    Fx.GroundCrack(ground, Vector3.up, 3f * owner.S, false, false, false);
+                    Fx3D.DustPuff(ground + Vector3.up * 0.4f, 2.6f * owner.S);
                 }
                 // Speed streaks appear only once the swing has begun, on about 40% of frames.
                 if (swing > 0.2f && Random.value < 0.4f)
-                    Fx.Line(at, at - (at - dtq.pos).normalized * (5f * dtq.S), 0.6f * dtq.S, Pal.A(Color.white, 0.35f), 0.15f, true);
+                    Fx.Line(at, at - (at - owner.pos).normalized * (5f * owner.S), 0.6f * owner.S, Pal.A(Color.white, 0.35f), 0.15f, true);
                 if (Random.value < UltBefore)
-                    Fx3D.DustPuff(dtq.OnGround(dtq.pos) + Vector3.up * UltBefore, 2f * dtq.S);
+                    Fx3D.DustPuff(owner.OnGround(owner.pos) + Vector3.up * UltBefore, 2f * owner.S);
             }
 
             internal void Recoil(float q, float h)
             {
                 // The push fades linearly to zero by the end of the phase, and h keeps the
                 // distance independent of frame rate.
-                dtq.MoveBy(dir * (7f * dtq.S * h * (1f - q)), false);
-                dtq.lean = 18f + 8f * Mathf.Sin(q * Mathf.PI);
+                owner.MoveBy(dir * (7f * owner.S * h * (1f - q)), false);
+                owner.lean = 18f + 8f * Mathf.Sin(q * Mathf.PI);
                 for (int w = 0; w < 8; w++)
-                    dtq.Wire(dtq.WireFrom(ks[w]), Vector3.Lerp(g + Vector3.up * dtq.S, dtq.WireFrom(ks[w]), q * 0.5f), false);
+                    owner.Wire(owner.WireFrom(ks[w]), Vector3.Lerp(g + Vector3.up * owner.S, owner.WireFrom(ks[w]), q * 0.5f), false);
             }
 
             internal void Retract(float q, float h)
             {
                 // At q = 1 each wire end sits on its origin, so the wire has zero length.
                 for (int w = 0; w < 8; w++)
-                    dtq.Wire(dtq.WireFrom(ks[w]), Vector3.Lerp(g + Vector3.up * dtq.S, dtq.WireFrom(ks[w]), q), false);
-                dtq.twist = 0f;
-                dtq.crouch = 0.6f * (1f - q);
-                dtq.lean = 26f * (1f - q);
-                dtq.armW[0] = 1f - q;
-                dtq.armW[1] = 1f - q;
+                    owner.Wire(owner.WireFrom(ks[w]), Vector3.Lerp(g + Vector3.up * owner.S, owner.WireFrom(ks[w]), q), false);
+                owner.twist = 0f;
+                owner.crouch = 0.6f * (1f - q);
+                owner.lean = 26f * (1f - q);
+                owner.armW[0] = 1f - q;
+                owner.armW[1] = 1f - q;
             }
         }
 
@@ -101,20 +101,20 @@ namespace FennoVio
         private sealed class WireBackstep
         {
             public float moved;
-            public lg sweep;
+            public WireSweep sweep;
 
             internal void StepBack(float q, float h)
             {
                 // The target is a cumulative distance. Subtracting what has already moved makes
                 // the total land on 4.5S · Fx.Out(1) whatever the frame rate. If the target is 2S
                 // and 1.5S is done, this frame moves 0.5S.
-                float step = 4.5f * sweep.dtq.S * Fx.Out(q) - moved;
+                float step = 4.5f * sweep.owner.S * Fx.Out(q) - moved;
                 moved += step;
-                sweep.dtq.MoveBy(-sweep.toward * step, false);
-                sweep.dtq.lean = -16f * (1f - q);
-                sweep.dtq.crouch = 0.9f * (1f - q);
-                sweep.dtq.armW[0] = 1f - q;
-                sweep.dtq.armW[1] = 1f - q;
+                sweep.owner.MoveBy(-sweep.toward * step, false);
+                sweep.owner.lean = -16f * (1f - q);
+                sweep.owner.crouch = 0.9f * (1f - q);
+                sweep.owner.armW[0] = 1f - q;
+                sweep.owner.armW[1] = 1f - q;
             }
         }
 

@@ -152,7 +152,7 @@ namespace FennoVio
             Vector3 toward = Foot(t) - pos; toward.y = 0f;
             // A foe directly above or below gives no flat direction, so forward is used.
             toward = toward.sqrMagnitude > 0.0001f ? toward.normalized : fwd;
-            var net = new lg { dtq = this, t = t, bid = bid, toward = toward, ks = ks, ends = ends, offs = offs };
+            var net = new WireSweep { owner = this, t = t, bid = bid, toward = toward, ks = ks, ends = ends, offs = offs };
             IEnumerator run;
             if (!gone)
             {
