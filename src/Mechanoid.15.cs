@@ -6,11 +6,11 @@ namespace FennoVio
     internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRole
     {
         // Sliding a planted foot back along the push direction.
-        private sealed partial class ma
+        private sealed partial class OrbitKickSkid
         {
             // The skid's own state: how far it has slid, and the kick it slides back from.
             public float moved;
-            public OrbitKick dxm;
+            public OrbitKick kick;
 
             internal void Skid(float q, float h)
             {
@@ -18,14 +18,14 @@ namespace FennoVio
                 // minus what has already been moved, so the whole slide depends only on the final
                 // q, not on how many frames ran. With S = 1 and Fx.Out giving 0.5 then 0.75, the
                 // steps are 3.5 then 1.75. moved must be zero when the step starts.
-                float step = 7f * dxm.owner.S * Fx.Out(q) - moved;
+                float step = 7f * kick.owner.S * Fx.Out(q) - moved;
                 moved += step;
-                dxm.owner.MoveBy(-dxm.dir * step, false);
-                dxm.owner.crouch = 1f;
+                kick.owner.MoveBy(-kick.dir * step, false);
+                kick.owner.crouch = 1f;
                 // The planted foot's weight fades to zero as the skid ends.
-                dxm.owner.footW[dxm.leg] = 1f - q;
+                kick.owner.footW[kick.leg] = 1f - q;
                 if (UnityEngine.Random.value < 0.6f)
-                    Fx3D.Sparks(dxm.owner.OnGround(dxm.owner.pos) + Vector3.up * 0.2f, dxm.dir + Vector3.up, 4, 10f,
+                    Fx3D.Sparks(kick.owner.OnGround(kick.owner.pos) + Vector3.up * 0.2f, kick.dir + Vector3.up, 4, 10f,
                         Color.white, MePal.Hazard, 0.05f);
             }
         }

@@ -180,7 +180,7 @@ namespace FennoVio
             {
                 // A lost exchange skids the planted foot back along the push.
                 this.glide = true;
-                w = Over(0.6f, new ma { dxm = kick }.Skid);
+                w = Over(0.6f, new OrbitKickSkid { kick = kick }.Skid);
                 while (w.MoveNext()) yield return null;
                 this.glide = false;
             }
