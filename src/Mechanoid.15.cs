@@ -608,50 +608,50 @@ namespace FennoVio
         }
 
         // The awakening: shudders first, then a roar to the sky.
-        private sealed partial class mp
+        private sealed partial class AwakeningMove
         {
-            public Mechanoid eaf;
+            public Mechanoid self;
             public float rt;
 
             internal void Shudder(float q, float h)
             {
                 // Crouch and lean reach 0.7 and 16 once q passes UltBefore, and RoarUp starts from
                 // those same values.
-                eaf.crouch = 0.7f * Fx.SS(0f, UltBefore, q);
-                eaf.lean = 16f * Fx.SS(0f, UltBefore, q);
+                self.crouch = 0.7f * Fx.SS(0f, UltBefore, q);
+                self.lean = 16f * Fx.SS(0f, UltBefore, q);
                 if (UnityEngine.Random.value < 0.35f)
                 {
                     // Spasm offsets are redrawn only on about 35% of calls.
-                    eaf.spasmRoll = UnityEngine.Random.Range(-7f, 7f);
-                    eaf.spasmYaw = UnityEngine.Random.Range(-9f, 9f);
-                    eaf.spasmHead = UnityEngine.Random.insideUnitSphere * 0.35f;
+                    self.spasmRoll = UnityEngine.Random.Range(-7f, 7f);
+                    self.spasmYaw = UnityEngine.Random.Range(-9f, 9f);
+                    self.spasmHead = UnityEngine.Random.insideUnitSphere * 0.35f;
                 }
                 if (UnityEngine.Random.value < UltBefore)
-                    Fx3D.Sparks(eaf.chest + UnityEngine.Random.insideUnitSphere * (2.5f * eaf.S), Vector3.up, 4, 7f,
+                    Fx3D.Sparks(self.chest + UnityEngine.Random.insideUnitSphere * (2.5f * self.S), Vector3.up, 4, 7f,
                         Color.white, MePal.Rage, 0.04f);
                 // appWant is raised only after the first quarter of the step; appEyeWant is raised
                 // from the start.
                 if (q > 0.25f)
-                    eaf.appWant = 1f;
-                eaf.appEyeWant = 1f;
-                eaf.headBusy = true;
-                eaf.headLook = eaf.visor + eaf.fwd * 10f - Vector3.up * 3f;
+                    self.appWant = 1f;
+                self.appEyeWant = 1f;
+                self.headBusy = true;
+                self.headLook = self.visor + self.fwd * 10f - Vector3.up * 3f;
             }
 
             internal void RoarUp(float q, float h)
             {
                 float a = Fx.SS(0f, 1f, q);
-                eaf.lean = Mathf.Lerp(16f, -22f, a);
-                eaf.crouch = 0.7f + UltBefore * a;
-                eaf.headLook = eaf.visor + Vector3.up * 20f + eaf.fwd * 4f;
-                eaf.mouthOpen = a;
-                eaf.appRoar = a;
-                eaf.appJawWant = a;
+                self.lean = Mathf.Lerp(16f, -22f, a);
+                self.crouch = 0.7f + UltBefore * a;
+                self.headLook = self.visor + Vector3.up * 20f + self.fwd * 4f;
+                self.mouthOpen = a;
+                self.appRoar = a;
+                self.appJawWant = a;
                 for (int b = 0; b < 2; b++)
                 {
-                    eaf.armAim[b] = eaf.shoulderPos[b] + (eaf.right * ((b == 0 ? -1f : 1f) * 3.2f)
-                        - Vector3.up * 1.2f - eaf.fwd * 0.8f) * eaf.S;
-                    eaf.armW[b] = a;
+                    self.armAim[b] = self.shoulderPos[b] + (self.right * ((b == 0 ? -1f : 1f) * 3.2f)
+                        - Vector3.up * 1.2f - self.fwd * 0.8f) * self.S;
+                    self.armW[b] = a;
                 }
             }
         }

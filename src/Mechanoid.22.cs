@@ -217,7 +217,7 @@ namespace FennoVio
             Say("What's going on?!", 2);
             Sfx.MechSound(MechCue.Rage, chest);
             // The awakening: it shudders as the ghost's eyes light.
-            var wake = new mp { eaf = this };
+            var wake = new AwakeningMove { self = this };
             yield return Over(1.1f, (t, d) =>
             {
                 wake.Shudder(t, d);
