@@ -5,9 +5,9 @@ namespace FennoVio
 {
     internal partial class Orga : MonoBehaviour, IKaiju, IBeamEvader, IClashRole, IClashSwatter
     {
-        private sealed partial class awq
+        private sealed partial class CannonScope
         {
-            public Orga lfq;
+            public Orga orga;
             public UnitRef t;
             public Vector3 at;
             public IBeamEvader evader;
@@ -17,42 +17,42 @@ namespace FennoVio
             public void Charge(float q, float h)
             {
                 at = Orga.Aim(this.t);
-                this.lfq.TurnTo(at, 90f, h);
+                this.orga.TurnTo(at, 90f, h);
                 // The twist reaches its full value by 40% of the charge and then holds.
-                this.lfq.twist = -18f * Fx.SS(0f, 0.4f, q);
-                this.lfq.lean = 4f;
-                this.lfq.crouch = 0.3f;
-                this.lfq.headLook = at;
-                this.lfq.jawWant = 0.3f * q;
+                this.orga.twist = -18f * Fx.SS(0f, 0.4f, q);
+                this.orga.lean = 4f;
+                this.orga.crouch = 0.3f;
+                this.orga.headLook = at;
+                this.orga.jawWant = 0.3f * q;
                 // The id offsets (+1 here, +2 for the beam) keep the charge and beam effects of
                 // one instance apart from each other.
-                VfxKit.Charge(lfq.CannonPos, this.lfq.CannonDir, q, 0.9f * this.lfq.S, BeamStyle.Electric, this.lfq.GetInstanceID() * 8 + 1);
-                if (UnityEngine.Random.value < 0.4f) Fx3D.Sparks(this.lfq.CannonPos, UnityEngine.Random.onUnitSphere, 3, 9f, OrPal.GoldHot, OrPal.Gold, 0.05f);
+                VfxKit.Charge(orga.CannonPos, this.orga.CannonDir, q, 0.9f * this.orga.S, BeamStyle.Electric, this.orga.GetInstanceID() * 8 + 1);
+                if (UnityEngine.Random.value < 0.4f) Fx3D.Sparks(this.orga.CannonPos, UnityEngine.Random.onUnitSphere, 3, 9f, OrPal.GoldHot, OrPal.Gold, 0.05f);
             }
 
             public void Fire(float q, float h)
             {
-                Vector3 from = lfq.CannonPos;
+                Vector3 from = orga.CannonPos;
                 Vector3 aim = at;
                 if (this.evader != null) { this.evader.BeamOn(from, OrPal.Gold); aim = this.evader.Decoy; }
                 // A turner overrides the evader's decoy because it is checked second. With a
                 // turner, the detonation goes to TurnedTo with no unit, and a beam sent back costs
                 // a 0.12 share.
-                if (this.turner != null) { this.turner.TurnBeam(this.lfq.u, from); aim = this.turner.ShieldPoint; }
+                if (this.turner != null) { this.turner.TurnBeam(this.orga.u, from); aim = this.turner.ShieldPoint; }
                 // The beam tip reaches the aim point at 18% of the phase. For example, at q = 0.09
                 // the tip is halfway from the cannon to the aim.
                 float strike = Mathf.Clamp01(q / 0.18f);
                 Vector3 tip = Vector3.Lerp(from, aim, strike);
                 // The beam narrows to half its width by the end of the phase.
-                this.lfq.cannonBeam.Set(from, tip, 1.3f * this.lfq.S * (1f - 0.5f * q));
-                VfxBeam.Draw(BeamStyle.Electric, from, tip, 1.1f * this.lfq.S, this.lfq.GetInstanceID() * 8 + 2);
-                this.lfq.headLook = aim;
-                this.lfq.jawWant = 1f;
-                this.lfq.lean = -10f;
+                this.orga.cannonBeam.Set(from, tip, 1.3f * this.orga.S * (1f - 0.5f * q));
+                VfxBeam.Draw(BeamStyle.Electric, from, tip, 1.1f * this.orga.S, this.orga.GetInstanceID() * 8 + 2);
+                this.orga.headLook = aim;
+                this.orga.jawWant = 1f;
+                this.orga.lean = -10f;
                 // The recoil is 2S per unit of h, against the facing direction.
-                this.lfq.MoveBy(-this.lfq.fwd * (2f * this.lfq.S * h), false);
+                this.orga.MoveBy(-this.orga.fwd * (2f * this.orga.S * h), false);
                 ScreenFx.Shake(0.8f, 0.1f);
-                if (this.turner != null && strike >= 1f) this.turner.Turned(OrPal.Gold, OrPal.GoldHot, 1.2f * this.lfq.S, 0f);
+                if (this.turner != null && strike >= 1f) this.turner.Turned(OrPal.Gold, OrPal.GoldHot, 1.2f * this.orga.S, 0f);
                 // The burst flag makes sure the detonation happens only once, on the first call
                 // where the beam reaches full length.
                 if (!this.burst && strike >= 1f)
@@ -60,10 +60,10 @@ namespace FennoVio
                     this.burst = true;
                     if (this.turner != null)
                     {
-                        this.lfq.Detonate(this.turner.TurnedTo, null);
-                        if (this.turner.TurnedBack) this.lfq.LoseShare(0.12f);
+                        this.orga.Detonate(this.turner.TurnedTo, null);
+                        if (this.turner.TurnedBack) this.orga.LoseShare(0.12f);
                     }
-                    else this.lfq.Detonate(aim, this.evader != null ? null : this.t);
+                    else this.orga.Detonate(aim, this.evader != null ? null : this.t);
                 }
             }
         }

@@ -133,7 +133,7 @@ namespace FennoVio
             }
             Titans.Warn(t, u, CannonPos);
             // The charge tracks the target; the shot then runs from the cannon to it.
-            var shot = new awq { lfq = this, t = t, at = Aim(t) };
+            var shot = new CannonScope { orga = this, t = t, at = Aim(t) };
             for (IEnumerator run = Over(1.5f, shot.Charge); run.MoveNext();)
                 yield return null;
             for (int i = 0; i < 3; i++)
