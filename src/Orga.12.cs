@@ -557,12 +557,12 @@ namespace FennoVio
         private sealed class RecoilScope
         {
             public Orga orga;
-            public Vector3 ax;
+            public Vector3 dir;
 
             public void Recoil(float q, float h)
             {
                 // The backward push fades linearly from 14S per unit of h down to zero at the end.
-                this.orga.MoveBy(-this.ax * (14f * this.orga.S * (1f - q) * h), true);
+                this.orga.MoveBy(-this.dir * (14f * this.orga.S * (1f - q) * h), true);
                 // The body snaps back within the first 40% of the recoil.
                 this.orga.lean = Mathf.Lerp(20f, -30f, Fx.SS(0f, 0.4f, q));
                 this.orga.crouch = Mathf.Lerp(0.4f, 0.9f, q);
