@@ -12,9 +12,9 @@ namespace FennoVio
         /// </summary>
         IEnumerator SilkEntangle(UnitRef t)
         {
-            Mothra.ael wrap = new Mothra.ael();
+            Mothra.WrapScope wrap = new Mothra.WrapScope();
             wrap.t = t;
-            wrap.hkk = this;
+            wrap.moth = this;
             calls.Play(KaijuCue.MothraSilk, C, 0.3f, 1f);
             lastEntangle = Time.time;
             headBusy = true;
@@ -82,7 +82,7 @@ namespace FennoVio
             wrap.baseH = Mothra.Aim(wrap.t).y - Mothra.Foot(wrap.t).y;
             wrap.coats = new List<object>();
             KaijuAid.Hinder(wrap.t, time + 0.5f);
-            IEnumerator step = Over(time, wrap.hkl ?? (wrap.hkl = wrap.hkn));
+            IEnumerator step = Over(time, wrap.orbitStep ?? (wrap.orbitStep = wrap.Orbit));
             while (step.MoveNext())
             {
                 yield return null;
@@ -108,7 +108,7 @@ namespace FennoVio
                 System.Func<Vector3> at;
                 Silk.Part p = Silk.Pick(pin.hkq.t, out at);
                 Silk.Bind(u, pin.hkq.t, 5.5f, false, p, at);
-                Silk.Bind(u, pin.hkq.t, 5.5f, true, Silk.Part.Legs, new System.Func<Vector3>(pin.hkq.hko));
+                Silk.Bind(u, pin.hkq.t, 5.5f, true, Silk.Part.Legs, new System.Func<Vector3>(pin.hkq.LegsPoint));
                 pin.away = Mothra.Flat(pos - Mothra.Foot(pin.hkq.t));
                 // The hold point is 5 S beyond the orbit radius and 2 S above the target's base
                 // height.
@@ -202,7 +202,7 @@ namespace FennoVio
             wrap.near = Mothra.Aim(wrap.t) - toward * (wrap.g + 2.5f * S);
             wrapOff.Clear();
             wrapOff.Add(-toward * (wrap.g * 0.8f) + Vector3.up * wrap.baseH);
-            step = Over(0.3f, wrap.hkm ?? (wrap.hkm = wrap.hkp));
+            step = Over(0.3f, wrap.lungeStep ?? (wrap.lungeStep = wrap.Lunge));
             while (step.MoveNext())
             {
                 yield return null;

@@ -5,15 +5,15 @@ namespace FennoVio
 {
     internal partial class Mothra : MonoBehaviour, IKaiju, IBeamEvader
     {
-        private sealed partial class ael
+        private sealed partial class WrapScope
         {
-            public Mothra hkk; public UnitRef t;
+            public Mothra moth; public UnitRef t;
             public float g, sc, R, ang, dirS, turns, laid, baseH;
             public List<object> coats;
             public bool bid; public Vector3 from2, near;
-            public System.Action<float, float> hkl, hkm;
+            public System.Action<float, float> orbitStep, lungeStep;
 
-            internal void hkn(float q, float h)
+            internal void Orbit(float q, float h)
             {
                 // Stops the orbit as soon as the target is gone. ang does not advance.
                 if (t.unit == null) { return; }
@@ -24,65 +24,65 @@ namespace FennoVio
                 float fh = baseH + Mathf.Sin(q * Mathf.PI * 2.2f) * 3.4f * sc;
                 Vector3 d = Quaternion.Euler(0f, ang, 0f) * Vector3.forward;
                 Vector3 p = f + d * R + Vector3.up * fh;
-                hkk.Place(p);
+                moth.Place(p);
                 // Adding 90 degrees in the direction of travel makes the body face along the orbit
                 // tangent rather than at the target.
-                hkk.yaw = ang + dirS * 90f;
-                hkk.poseOwn = true;
-                hkk.pitchAdd = 10f;
-                hkk.bankAdd = dirS * 48f;
-                hkk.flapRate = 3f;
-                hkk.flapAmp = 40f;
-                hkk.headLook = Mothra.Aim(t);
-                hkk.jawWant = 1f;
+                moth.yaw = ang + dirS * 90f;
+                moth.poseOwn = true;
+                moth.pitchAdd = 10f;
+                moth.bankAdd = dirS * 48f;
+                moth.flapRate = 3f;
+                moth.flapAmp = 40f;
+                moth.headLook = Mothra.Aim(t);
+                moth.jawWant = 1f;
                 laid += h;
                 // laid is reset to zero rather than reduced by 0.07, so any overshoot is dropped
                 // and points are spaced at least 0.07 s apart.
                 if (laid > 0.07f)
                 {
                     laid = 0f;
-                    hkk.wrapOff.Add(d * (g * 0.95f) + Vector3.up * (fh - 0.5f * sc));
+                    moth.wrapOff.Add(d * (g * 0.95f) + Vector3.up * (fh - 0.5f * sc));
                     // The count % 9 == 4 check fires on the 4th, 13th, 22nd and 31st wrap points,
                     // and never more than 4 coats exist. A null result from Coat leaves no entry.
-                    if (hkk.wrapOff.Count % 9 == 4 && coats.Count < 4)
+                    if (moth.wrapOff.Count % 9 == 4 && coats.Count < 4)
                     {
                         object iv = Bleeding.Coat(t, f + d * (g * 0.9f) + Vector3.up * fh,
                             3.2f * sc, MoPal.Silk, MoPal.SilkShade, 9f);
                         if (iv != null) { coats.Add(iv); }
                     }
                 }
-                if (Random.value < 0.4f) { Fx.Star(hkk.Mouth, 0.6f * hkk.S, Color.white, 0.06f); }
+                if (Random.value < 0.4f) { Fx.Star(moth.Mouth, 0.6f * moth.S, Color.white, 0.06f); }
                 KaijuOps.Shift(t, Random.insideUnitSphere * (0.25f * sc));
             }
 
-            internal Vector3 hko()
+            internal Vector3 LegsPoint()
             {
                 return Mothra.Foot(t) + Vector3.up * (2.2f * KaijuOps.ScaleOf(t));
             }
 
-            internal void hkp(float q, float h)
+            internal void Lunge(float q, float h)
             {
                 // q * q starts slowly and accelerates into near.
                 float kd = q * q;
-                hkk.Place(Vector3.Lerp(from2, near, kd));
-                hkk.poseOwn = true;
-                hkk.pitchAdd = -30f * q;
-                hkk.bankAdd = 70f * Mathf.Sin(q * 9f);
-                hkk.flapRate = 5f;
-                hkk.flapAmp = 26f;
-                if (bid) { KaijuOps.BidPose(t, hkk.T3, true, hkk.T3, 0.3f); }
+                moth.Place(Vector3.Lerp(from2, near, kd));
+                moth.poseOwn = true;
+                moth.pitchAdd = -30f * q;
+                moth.bankAdd = 70f * Mathf.Sin(q * 9f);
+                moth.flapRate = 5f;
+                moth.flapAmp = 26f;
+                if (bid) { KaijuOps.BidPose(t, moth.T3, true, moth.T3, 0.3f); }
             }
         }
 
         private sealed class aem
         {
-            public Vector3 hold, away; public Mothra.ael hkq;
+            public Vector3 hold, away; public Mothra.WrapScope hkq;
             public System.Action<float, float> hkr;
 
             internal void hks(float q, float h)
             {
-                hkq.hkk.FlyTo(hold, 30f * hkq.hkk.S, h, false);
-                hkq.hkk.TurnTo(Mothra.Foot(hkq.t), 500f, h);
+                hkq.moth.FlyTo(hold, 30f * hkq.moth.S, h, false);
+                hkq.moth.TurnTo(Mothra.Foot(hkq.t), 500f, h);
             }
         }
 
@@ -96,15 +96,15 @@ namespace FennoVio
                 // kx is sin(q·π): 0 at both ends and 1 at the midpoint, so the dart returns
                 // exactly to from. The push on the target peaks at 2.2·sc per second.
                 float kx = Mathf.Sin(q * Mathf.PI);
-                hkt.hkq.hkk.Place(from + hkt.away * (3.2f * hkt.hkq.hkk.S * kx) + Vector3.up * (1f * hkt.hkq.hkk.S * kx));
-                hkt.hkq.hkk.poseOwn = true;
-                hkt.hkq.hkk.pitchAdd = 34f + 26f * kx; hkt.hkq.hkk.bankAdd = 0f;
-                hkt.hkq.hkk.flapRate = 3.4f; hkt.hkq.hkk.flapAmp = 58f;
+                hkt.hkq.moth.Place(from + hkt.away * (3.2f * hkt.hkq.moth.S * kx) + Vector3.up * (1f * hkt.hkq.moth.S * kx));
+                hkt.hkq.moth.poseOwn = true;
+                hkt.hkq.moth.pitchAdd = 34f + 26f * kx; hkt.hkq.moth.bankAdd = 0f;
+                hkt.hkq.moth.flapRate = 3.4f; hkt.hkq.moth.flapAmp = 58f;
                 for (int j = 0; j < 2; j++)
                 {
-                    hkt.hkq.hkk.legAim[j] = hkt.hkq.hkk.Mouth + hkt.hkq.hkk.fwd * (1.4f * hkt.hkq.hkk.S)
-                        + Vector3.down * (0.6f * hkt.hkq.hkk.S);
-                    hkt.hkq.hkk.legDir[j] = hkt.hkq.hkk.fwd; hkt.hkq.hkk.legW[j] = 1f;
+                    hkt.hkq.moth.legAim[j] = hkt.hkq.moth.Mouth + hkt.hkq.moth.fwd * (1.4f * hkt.hkq.moth.S)
+                        + Vector3.down * (0.6f * hkt.hkq.moth.S);
+                    hkt.hkq.moth.legDir[j] = hkt.hkq.moth.fwd; hkt.hkq.moth.legW[j] = 1f;
                 }
                 if (hkt.hkq.t.unit != null) { KaijuOps.Shift(hkt.hkq.t, hkt.away * (2.2f * hkt.hkq.sc * h * kx)); }
             }
