@@ -103,18 +103,18 @@ namespace FennoVio
             // On a win the target is tied at two points, pinned, struck twice and floored.
             if (wins)
             {
-                Mothra.aem pin = new Mothra.aem();
-                pin.hkq = wrap;
+                Mothra.PinScope pin = new Mothra.PinScope();
+                pin.wrap = wrap;
                 System.Func<Vector3> at;
-                Silk.Part p = Silk.Pick(pin.hkq.t, out at);
-                Silk.Bind(u, pin.hkq.t, 5.5f, false, p, at);
-                Silk.Bind(u, pin.hkq.t, 5.5f, true, Silk.Part.Legs, new System.Func<Vector3>(pin.hkq.LegsPoint));
-                pin.away = Mothra.Flat(pos - Mothra.Foot(pin.hkq.t));
+                Silk.Part p = Silk.Pick(pin.wrap.t, out at);
+                Silk.Bind(u, pin.wrap.t, 5.5f, false, p, at);
+                Silk.Bind(u, pin.wrap.t, 5.5f, true, Silk.Part.Legs, new System.Func<Vector3>(pin.wrap.LegsPoint));
+                pin.away = Mothra.Flat(pos - Mothra.Foot(pin.wrap.t));
                 // The hold point is 5 S beyond the orbit radius and 2 S above the target's base
                 // height.
-                pin.hold = Mothra.Foot(pin.hkq.t) + pin.away * (pin.hkq.R + 5.0f * S) +
-                           Vector3.up * (pin.hkq.baseH + 2.0f * S);
-                step = Over(0.35f, pin.hkr ?? (pin.hkr = pin.hks));
+                pin.hold = Mothra.Foot(pin.wrap.t) + pin.away * (pin.wrap.R + 5.0f * S) +
+                           Vector3.up * (pin.wrap.baseH + 2.0f * S);
+                step = Over(0.35f, pin.holdStep ?? (pin.holdStep = pin.Hold));
                 while (step.MoveNext())
                 {
                     yield return null;
@@ -132,28 +132,28 @@ namespace FennoVio
                         yield return null;
                     }
 
-                    if (beat.hkt.hkq.t.unit == null || beat.hkt.hkq.t.Dead)
+                    if (beat.hkt.wrap.t.unit == null || beat.hkt.wrap.t.Dead)
                     {
                         break;
                     }
 
-                    Fx.Ring(Mothra.Aim(beat.hkt.hkq.t), Fx.Rot(beat.hkt.away, Vector3.up), 0.5f * S, 7.0f * S,
+                    Fx.Ring(Mothra.Aim(beat.hkt.wrap.t), Fx.Rot(beat.hkt.away, Vector3.up), 0.5f * S, 7.0f * S,
                             0.25f, Pal.A(Color.white, 0.6f), true, true);
                     ScreenFx.Shake(0.5f, 0.15f);
                 }
 
                 frontFree = false;
                 poseOwn = false;
-                if (pin.hkq.t.unit != null && !pin.hkq.t.Dead)
+                if (pin.wrap.t.unit != null && !pin.wrap.t.Dead)
                 {
                     KaijuMusic.Moment(u, false);
-                    ShareMax(pin.hkq.t, 0.05f);
-                    KaijuOps.Floor(pin.hkq.t, pin.away, 5.0f);
-                    KaijuAid.Hinder(pin.hkq.t, 5.0f);
+                    ShareMax(pin.wrap.t, 0.05f);
+                    KaijuOps.Floor(pin.wrap.t, pin.away, 5.0f);
+                    KaijuAid.Hinder(pin.wrap.t, 5.0f);
                     // KeepWrap gets its own copy of wrapOff because the next entangle clears that
                     // list. wrapLine is nulled so this Mothra drops its reference to the thread it
                     // handed over.
-                    Silk.Host.StartCoroutine(Mothra.KeepWrap(wrapLine, pin.hkq.t,
+                    Silk.Host.StartCoroutine(Mothra.KeepWrap(wrapLine, pin.wrap.t,
                                                              new List<Vector3>(wrapOff), 5.0f));
                     wrapLine = null;
                 }

@@ -74,21 +74,21 @@ namespace FennoVio
             }
         }
 
-        private sealed class aem
+        private sealed class PinScope
         {
-            public Vector3 hold, away; public Mothra.WrapScope hkq;
-            public System.Action<float, float> hkr;
+            public Vector3 hold, away; public Mothra.WrapScope wrap;
+            public System.Action<float, float> holdStep;
 
-            internal void hks(float q, float h)
+            internal void Hold(float q, float h)
             {
-                hkq.moth.FlyTo(hold, 30f * hkq.moth.S, h, false);
-                hkq.moth.TurnTo(Mothra.Foot(hkq.t), 500f, h);
+                wrap.moth.FlyTo(hold, 30f * wrap.moth.S, h, false);
+                wrap.moth.TurnTo(Mothra.Foot(wrap.t), 500f, h);
             }
         }
 
         private sealed class aen
         {
-            public Vector3 from; public Mothra.aem hkt;
+            public Vector3 from; public Mothra.PinScope hkt;
             public System.Action<float, float> hku;
 
             internal void hkv(float q, float h)
@@ -96,17 +96,17 @@ namespace FennoVio
                 // kx is sin(q·π): 0 at both ends and 1 at the midpoint, so the dart returns
                 // exactly to from. The push on the target peaks at 2.2·sc per second.
                 float kx = Mathf.Sin(q * Mathf.PI);
-                hkt.hkq.moth.Place(from + hkt.away * (3.2f * hkt.hkq.moth.S * kx) + Vector3.up * (1f * hkt.hkq.moth.S * kx));
-                hkt.hkq.moth.poseOwn = true;
-                hkt.hkq.moth.pitchAdd = 34f + 26f * kx; hkt.hkq.moth.bankAdd = 0f;
-                hkt.hkq.moth.flapRate = 3.4f; hkt.hkq.moth.flapAmp = 58f;
+                hkt.wrap.moth.Place(from + hkt.away * (3.2f * hkt.wrap.moth.S * kx) + Vector3.up * (1f * hkt.wrap.moth.S * kx));
+                hkt.wrap.moth.poseOwn = true;
+                hkt.wrap.moth.pitchAdd = 34f + 26f * kx; hkt.wrap.moth.bankAdd = 0f;
+                hkt.wrap.moth.flapRate = 3.4f; hkt.wrap.moth.flapAmp = 58f;
                 for (int j = 0; j < 2; j++)
                 {
-                    hkt.hkq.moth.legAim[j] = hkt.hkq.moth.Mouth + hkt.hkq.moth.fwd * (1.4f * hkt.hkq.moth.S)
-                        + Vector3.down * (0.6f * hkt.hkq.moth.S);
-                    hkt.hkq.moth.legDir[j] = hkt.hkq.moth.fwd; hkt.hkq.moth.legW[j] = 1f;
+                    hkt.wrap.moth.legAim[j] = hkt.wrap.moth.Mouth + hkt.wrap.moth.fwd * (1.4f * hkt.wrap.moth.S)
+                        + Vector3.down * (0.6f * hkt.wrap.moth.S);
+                    hkt.wrap.moth.legDir[j] = hkt.wrap.moth.fwd; hkt.wrap.moth.legW[j] = 1f;
                 }
-                if (hkt.hkq.t.unit != null) { KaijuOps.Shift(hkt.hkq.t, hkt.away * (2.2f * hkt.hkq.sc * h * kx)); }
+                if (hkt.wrap.t.unit != null) { KaijuOps.Shift(hkt.wrap.t, hkt.away * (2.2f * hkt.wrap.sc * h * kx)); }
             }
         }
 
