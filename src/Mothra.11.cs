@@ -123,21 +123,21 @@ namespace FennoVio
                 frontFree = true;
                 for (int index = 0; index < 2; index++)
                 {
-                    Mothra.aen beat = new Mothra.aen();
-                    beat.hkt = pin;
+                    Mothra.PinBeatScope beat = new Mothra.PinBeatScope();
+                    beat.pin = pin;
                     beat.from = T3;
-                    step = Over(0.32f, beat.hku ?? (beat.hku = beat.hkv));
+                    step = Over(0.32f, beat.beatStep ?? (beat.beatStep = beat.Beat));
                     while (step.MoveNext())
                     {
                         yield return null;
                     }
 
-                    if (beat.hkt.wrap.t.unit == null || beat.hkt.wrap.t.Dead)
+                    if (beat.pin.wrap.t.unit == null || beat.pin.wrap.t.Dead)
                     {
                         break;
                     }
 
-                    Fx.Ring(Mothra.Aim(beat.hkt.wrap.t), Fx.Rot(beat.hkt.away, Vector3.up), 0.5f * S, 7.0f * S,
+                    Fx.Ring(Mothra.Aim(beat.pin.wrap.t), Fx.Rot(beat.pin.away, Vector3.up), 0.5f * S, 7.0f * S,
                             0.25f, Pal.A(Color.white, 0.6f), true, true);
                     ScreenFx.Shake(0.5f, 0.15f);
                 }

@@ -86,27 +86,27 @@ namespace FennoVio
             }
         }
 
-        private sealed class aen
+        private sealed class PinBeatScope
         {
-            public Vector3 from; public Mothra.PinScope hkt;
-            public System.Action<float, float> hku;
+            public Vector3 from; public Mothra.PinScope pin;
+            public System.Action<float, float> beatStep;
 
-            internal void hkv(float q, float h)
+            internal void Beat(float q, float h)
             {
                 // kx is sin(q·π): 0 at both ends and 1 at the midpoint, so the dart returns
                 // exactly to from. The push on the target peaks at 2.2·sc per second.
                 float kx = Mathf.Sin(q * Mathf.PI);
-                hkt.wrap.moth.Place(from + hkt.away * (3.2f * hkt.wrap.moth.S * kx) + Vector3.up * (1f * hkt.wrap.moth.S * kx));
-                hkt.wrap.moth.poseOwn = true;
-                hkt.wrap.moth.pitchAdd = 34f + 26f * kx; hkt.wrap.moth.bankAdd = 0f;
-                hkt.wrap.moth.flapRate = 3.4f; hkt.wrap.moth.flapAmp = 58f;
+                pin.wrap.moth.Place(from + pin.away * (3.2f * pin.wrap.moth.S * kx) + Vector3.up * (1f * pin.wrap.moth.S * kx));
+                pin.wrap.moth.poseOwn = true;
+                pin.wrap.moth.pitchAdd = 34f + 26f * kx; pin.wrap.moth.bankAdd = 0f;
+                pin.wrap.moth.flapRate = 3.4f; pin.wrap.moth.flapAmp = 58f;
                 for (int j = 0; j < 2; j++)
                 {
-                    hkt.wrap.moth.legAim[j] = hkt.wrap.moth.Mouth + hkt.wrap.moth.fwd * (1.4f * hkt.wrap.moth.S)
-                        + Vector3.down * (0.6f * hkt.wrap.moth.S);
-                    hkt.wrap.moth.legDir[j] = hkt.wrap.moth.fwd; hkt.wrap.moth.legW[j] = 1f;
+                    pin.wrap.moth.legAim[j] = pin.wrap.moth.Mouth + pin.wrap.moth.fwd * (1.4f * pin.wrap.moth.S)
+                        + Vector3.down * (0.6f * pin.wrap.moth.S);
+                    pin.wrap.moth.legDir[j] = pin.wrap.moth.fwd; pin.wrap.moth.legW[j] = 1f;
                 }
-                if (hkt.wrap.t.unit != null) { KaijuOps.Shift(hkt.wrap.t, hkt.away * (2.2f * hkt.wrap.sc * h * kx)); }
+                if (pin.wrap.t.unit != null) { KaijuOps.Shift(pin.wrap.t, pin.away * (2.2f * pin.wrap.sc * h * kx)); }
             }
         }
 
