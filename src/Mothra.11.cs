@@ -238,8 +238,8 @@ namespace FennoVio
         /// </summary>
         IEnumerator SilkNet(UnitRef t)
         {
-            Mothra.aeo net = new Mothra.aeo();
-            net.hkw = this;
+            Mothra.NetScope net = new Mothra.NetScope();
+            net.moth = this;
             calls.Play(KaijuCue.MothraSilk, C, 0.3f, 1f);
             Vector3 center = t.Center;
             net.line = Mothra.Flat(center - pos);
@@ -266,7 +266,7 @@ namespace FennoVio
             // Speed is fixed at 26 S per second, so a cut-short approach lengthens the pass. For
             // example, 39 S at S = 1 takes 1.5 s.
             IEnumerator step = Over((net.end - net.p0).magnitude / (26.0f * S),
-                                    net.hkx ?? (net.hkx = net.hkz));
+                                    net.passStep ?? (net.passStep = net.Pass));
             while (step.MoveNext())
             {
                 yield return null;
@@ -274,7 +274,7 @@ namespace FennoVio
 
             jawWant = 0.0f;
             net.exit = T3 + net.line * (10.0f * S) + Vector3.up * (3.0f * S);
-            step = Over(0.4f, net.hky ?? (net.hky = net.hla));
+            step = Over(0.4f, net.leaveStep ?? (net.leaveStep = net.Leave));
             while (step.MoveNext())
             {
                 yield return null;

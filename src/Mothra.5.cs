@@ -110,36 +110,36 @@ namespace FennoVio
             }
         }
 
-        private sealed class aeo
+        private sealed class NetScope
         {
-            public Mothra hkw; public Vector3 p0, end, line; public float dropT;
+            public Mothra moth; public Vector3 p0, end, line; public float dropT;
             public UnitRef prev; public Vector3 exit;
-            public System.Action<float, float> hkx, hky;
+            public System.Action<float, float> passStep, leaveStep;
 
-            internal void hkz(float q, float h)
+            internal void Pass(float q, float h)
             {
-                hkw.Place(Vector3.Lerp(p0, end, q));
-                hkw.yaw = Mathf.Atan2(line.x, line.z) * Mathf.Rad2Deg;
-                hkw.abdCurl = 16f;
-                hkw.jawWant = 1f;
+                moth.Place(Vector3.Lerp(p0, end, q));
+                moth.yaw = Mathf.Atan2(line.x, line.z) * Mathf.Rad2Deg;
+                moth.abdCurl = 16f;
+                moth.jawWant = 1f;
                 dropT -= h;
                 // At most 18 units are ever tagged. Each tick runs only once dropT has counted
                 // down by 0.07 s.
-                if (dropT > 0f || hkw.struck.Count >= 18) { return; }
+                if (dropT > 0f || moth.struck.Count >= 18) { return; }
                 dropT = 0.07f;
-                hkw.SmallIn(hkw.OnGround(hkw.T3), 9f * hkw.S, hkw.scratch, 40);
-                for (int j = 0; j < hkw.scratch.Count; j++)
+                moth.SmallIn(moth.OnGround(moth.T3), 9f * moth.S, moth.scratch, 40);
+                for (int j = 0; j < moth.scratch.Count; j++)
                 {
-                    UnitRef r = hkw.scratch[j];
-                    if (hkw.struck.Contains(r)) { continue; }
-                    hkw.struck.Add(r);
-                    SilkThread th = Silk.NewThread(0.05f * hkw.S, 8);
+                    UnitRef r = moth.scratch[j];
+                    if (moth.struck.Contains(r)) { continue; }
+                    moth.struck.Add(r);
+                    SilkThread th = Silk.NewThread(0.05f * moth.S, 8);
                     // k / 7 makes point 0 land exactly on the mouth and point 7 exactly on the
                     // unit centre.
-                    for (int k = 0; k < 8; k++) { th.SetPosition(k, Vector3.Lerp(hkw.Mouth, r.Center, k / 7f)); }
+                    for (int k = 0; k < 8; k++) { th.SetPosition(k, Vector3.Lerp(moth.Mouth, r.Center, k / 7f)); }
                     Silk.Drop(th);
-                    Fx.Star(r.Center, 1f * hkw.S, Color.white, 0.08f);
-                    Silk.Tangle(hkw.u, r, 6f);
+                    Fx.Star(r.Center, 1f * moth.S, Color.white, 0.08f);
+                    Silk.Tangle(moth.u, r, 6f);
                     if (prev != null && prev.unit != null) { Silk.Link(r, prev, 6f); }
                     // Only the first unit not already tagged is threaded per tick, so one new unit
                     // is added every 0.07 s at most. prev chains each new unit to the one before
@@ -148,9 +148,9 @@ namespace FennoVio
                 }
             }
 
-            internal void hla(float q, float h)
+            internal void Leave(float q, float h)
             {
-                hkw.FlyTo(exit, 30f * hkw.S, h, true);
+                moth.FlyTo(exit, 30f * moth.S, h, true);
             }
         }
 
