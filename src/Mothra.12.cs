@@ -15,8 +15,8 @@ namespace FennoVio
             calls.Play(KaijuCue.MothraRoar, C, 3f, 0.8f);
             lastSting = Time.time;
             headBusy = true;
-            Mothra.aep st = new Mothra.aep();
-            st.hlb = this;
+            Mothra.StingScope st = new Mothra.StingScope();
+            st.moth = this;
             st.t = t;
             st.g = KaijuOps.Girth(t); st.sc = KaijuOps.ScaleOf(t);
             float g = st.g, s = st.sc;
@@ -101,16 +101,16 @@ namespace FennoVio
             if (bid) bidden = t; else KaijuAid.Hinder(t, 2.6f);
             // The perch beside him on her side, and the grip that holds her to it (bidden, or
             // shaking him in place).
-            st.perch = st.hlh;
-            st.cling = st.hli;
+            st.perch = st.PerchPoint;
+            st.cling = st.Cling;
             // Her start point is latched so the approach blends from where she was toward a perch
             // that moves with the target.
             st.lat = T3;
-            run = Over(Crit, st.hlc ?? (st.hlc = st.hlj));
+            run = Over(Crit, st.approachStep ?? (st.approachStep = st.Approach));
             while (run.MoveNext()) yield return null;
             Fx3D.Sparks(C, inward, 8, 8f, Color.white, MoPal.Gold, 0.04f);
             // She clings on, the abdomen curling under and the sting sliding out.
-            run = Over(0.6f, st.hld ?? (st.hld = st.hlk));
+            run = Over(0.6f, st.curlStep ?? (st.curlStep = st.Curl));
             while (run.MoveNext()) yield return null;
             if (t.unit == null || t.Dead)
             {
@@ -118,7 +118,7 @@ namespace FennoVio
                 frontFree = false;
                 yield break;
             }
-            run = Over(0.09f, st.hle ?? (st.hle = st.hll));
+            run = Over(0.09f, st.stabStep ?? (st.stabStep = st.Stab));
             while (run.MoveNext()) yield return null;
             // The wound lands where she is holding him, on his arm.
             st.wound = Aim(t) - Vector3.up * (1.6f * s) + inward * (g * 0.7f);
@@ -130,7 +130,7 @@ namespace FennoVio
             ScreenFx.Hitstop(Crit, 0.03f);
             ScreenFx.Impact(wound, Element.Still, 1.3f, true, MoPal.Gold, 1f);
             // The venom runs from the wound through him.
-            run = Over(0.5f, st.hlf ?? (st.hlf = st.hlm));
+            run = Over(0.5f, st.venomStep ?? (st.venomStep = st.Venom));
             while (run.MoveNext()) yield return null;
             if (bid) { KaijuOps.Unbid(t); bidden = null; }
             frontFree = false;
@@ -149,7 +149,7 @@ namespace FennoVio
             }
             // She lets go and flies out 15S and up 4S, folding the sting away.
             st.exit = T3 + inward * (15f * S) + Vector3.up * (4f * S);
-            run = Over(0.6f, st.hlg ?? (st.hlg = st.hln));
+            run = Over(0.6f, st.leaveStep ?? (st.leaveStep = st.Leave));
             while (run.MoveNext()) yield return null;
         }
 

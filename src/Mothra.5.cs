@@ -154,117 +154,117 @@ namespace FennoVio
             }
         }
 
-        private sealed class aep
+        private sealed class StingScope
         {
-            public Mothra hlb; public UnitRef t;
+            public Mothra moth; public UnitRef t;
             public float g, sc; public Vector3 lat;
             public System.Func<Vector3> perch;
             public bool bid;
             public System.Action<float> cling;
             public Vector3 wound, exit;
-            public System.Action<float, float> hlc, hld, hle, hlf, hlg;
+            public System.Action<float, float> approachStep, curlStep, stabStep, venomStep, leaveStep;
 
-            internal Vector3 hlh()
+            internal Vector3 PerchPoint()
             {
                 // The point sits beside the target on Mothra's side, g + 0.9·S out from the aim
                 // point and 0.8·sc up.
-                return Mothra.Aim(t) + Mothra.Flat(hlb.pos - Mothra.Foot(t)) * (g + 0.9f * hlb.S) + Vector3.up * (0.8f * sc);
+                return Mothra.Aim(t) + Mothra.Flat(moth.pos - Mothra.Foot(t)) * (g + 0.9f * moth.S) + Vector3.up * (0.8f * sc);
             }
 
-            internal void hli(float k)
+            internal void Cling(float k)
             {
                 Vector3 c = Mothra.Aim(t);
-                Vector3 k2 = Mothra.Flat(Mothra.Foot(t) - hlb.pos);
+                Vector3 k2 = Mothra.Flat(Mothra.Foot(t) - moth.pos);
                 Vector3 lt = Vector3.Cross(Vector3.up, k2);
                 // k scales the jitter and the bank wobble. With k = 0 the hold is steady.
-                hlb.Place(perch() + Random.insideUnitSphere * (0.12f * hlb.S * k));
-                hlb.yaw = Mathf.Atan2(k2.x, k2.z) * Mathf.Rad2Deg; hlb.poseOwn = true;
-                hlb.pitchAdd = 72f; hlb.bankAdd = 6f * Mathf.Sin(Time.time * 17f) * k;
-                hlb.flapRate = 3.6f; hlb.flapAmp = 30f; hlb.flapMid = 16f;
-                hlb.frontFree = true;
+                moth.Place(perch() + Random.insideUnitSphere * (0.12f * moth.S * k));
+                moth.yaw = Mathf.Atan2(k2.x, k2.z) * Mathf.Rad2Deg; moth.poseOwn = true;
+                moth.pitchAdd = 72f; moth.bankAdd = 6f * Mathf.Sin(Time.time * 17f) * k;
+                moth.flapRate = 3.6f; moth.flapAmp = 30f; moth.flapMid = 16f;
+                moth.frontFree = true;
                 for (int j = 0; j < 6; j++)
                 {
                     float sd = j % 2 == 0 ? -1f : 1f;
                     // j / 2 is integer division, so the three leg pairs sit at heights 1.6, 0.1
                     // and -1.4 times sc. Even and odd legs go on opposite sides.
-                    hlb.legAim[j] = c - k2 * (g * 0.9f) + lt * (sd * g * 0.75f) + Vector3.up * ((1.6f - 1.5f * (j / 2)) * sc);
-                    hlb.legDir[j] = k2; hlb.legW[j] = 1f;
+                    moth.legAim[j] = c - k2 * (g * 0.9f) + lt * (sd * g * 0.75f) + Vector3.up * ((1.6f - 1.5f * (j / 2)) * sc);
+                    moth.legDir[j] = k2; moth.legW[j] = 1f;
                 }
-                hlb.headLook = c + Vector3.up * (3f * sc);
-                if (bid) { KaijuOps.BidPose(t, hlb.T3, true, hlb.T3 + Random.insideUnitSphere * hlb.S, Crit); }
+                moth.headLook = c + Vector3.up * (3f * sc);
+                if (bid) { KaijuOps.BidPose(t, moth.T3, true, moth.T3 + Random.insideUnitSphere * moth.S, Crit); }
                 else { KaijuOps.Shift(t, Random.insideUnitSphere * (0.5f * sc * k)); }
             }
 
-            internal void hlj(float q, float h)
+            internal void Approach(float q, float h)
             {
                 // perch() is evaluated every frame, so the end point follows a moving target.
                 // cling(0) keeps the grip pose without shaking during the approach.
                 Vector3 q2 = Vector3.Lerp(lat, perch(), q);
                 cling(0f);
-                hlb.Place(q2);
+                moth.Place(q2);
             }
 
-            internal void hlk(float q, float h)
+            internal void Curl(float q, float h)
             {
                 cling(1f);
-                hlb.abdCurl = 30f * Fx.SS(0f, 0.6f, q);
-                hlb.stingK = Fx.SS(0.35f, 0.9f, q);
-                hlb.bodyGlow = 0.4f * q;
-                if (q > 0.5f && Random.value < 0.3f) { Fx.Star(hlb.StingTip, 0.9f * hlb.S, MoPal.GoldHot, 0.08f); }
+                moth.abdCurl = 30f * Fx.SS(0f, 0.6f, q);
+                moth.stingK = Fx.SS(0.35f, 0.9f, q);
+                moth.bodyGlow = 0.4f * q;
+                if (q > 0.5f && Random.value < 0.3f) { Fx.Star(moth.StingTip, 0.9f * moth.S, MoPal.GoldHot, 0.08f); }
             }
 
-            internal void hll(float q, float h)
+            internal void Stab(float q, float h)
             {
                 cling(0.3f);
-                hlb.abdCurl = Mathf.Lerp(30f, 43f, q);
-                hlb.stingK = 1f;
+                moth.abdCurl = Mathf.Lerp(30f, 43f, q);
+                moth.stingK = 1f;
             }
 
-            internal void hlm(float q, float h)
+            internal void Venom(float q, float h)
             {
                 cling(0.5f);
-                hlb.abdCurl = 43f;
-                hlb.stingK = 1f;
-                hlb.bodyGlow = 1f - q;
+                moth.abdCurl = 43f;
+                moth.stingK = 1f;
+                moth.bodyGlow = 1f - q;
                 // Pose values above are still applied when the target is gone. Only the effects
                 // are skipped.
                 if (t.unit == null) { return; }
                 Vector3 c = Mothra.Aim(t) + Random.insideUnitSphere * (g * 0.8f);
-                Fx.Line(wound, Vector3.Lerp(wound, c, q), 0.3f * hlb.S,
+                Fx.Line(wound, Vector3.Lerp(wound, c, q), 0.3f * moth.S,
                     Pal.A(MoPal.GoldHot, 0.8f), 0.12f, true);
                 if (Random.value < 0.5f)
                 {
-                    Glyphs.Bolt(wound, Mothra.Aim(t) + Random.onUnitSphere * (g * 1.1f), 0.12f * hlb.S,
+                    Glyphs.Bolt(wound, Mothra.Aim(t) + Random.onUnitSphere * (g * 1.1f), 0.12f * moth.S,
                         MoPal.Gold, Color.white, 0.6f, 1, 0.1f, 0);
                 }
                 Fx.Ring(Mothra.Aim(t), Fx.Rot(Vector3.up, Vector3.forward), g * q, g * (1.2f + q),
                     Crit, Pal.A(MoPal.Gold, 0.4f * (1f - q)), true, true);
             }
 
-            internal void hln(float q, float h)
+            internal void Leave(float q, float h)
             {
-                hlb.FlyTo(exit, 40f * hlb.S, h, false);
-                // Unwinds the curl from the 43 held in hlm down to zero as the legs release.
-                hlb.abdCurl = 43f * (1f - q);
-                hlb.stingK = 1f - Fx.SS(0f, 0.5f, q);
-                for (int j = 0; j < 6; j++) { hlb.legW[j] = 1f - q; }
-                if (t.unit != null) { hlb.headLook = Mothra.Aim(t); }
+                moth.FlyTo(exit, 40f * moth.S, h, false);
+                // Unwinds the curl from the 43 held in Venom down to zero as the legs release.
+                moth.abdCurl = 43f * (1f - q);
+                moth.stingK = 1f - Fx.SS(0f, 0.5f, q);
+                for (int j = 0; j < 6; j++) { moth.legW[j] = 1f - q; }
+                if (t.unit != null) { moth.headLook = Mothra.Aim(t); }
             }
         }
 
         private sealed class aeq
         {
             public Vector3 from, grip, slam; public bool bid0;
-            public Mothra.aep hlo;
+            public Mothra.StingScope hlo;
             public System.Action<float, float> hlp, hlq;
 
             internal void hlr(float q, float h)
             {
-                hlo.hlb.Place(Vector3.Lerp(from, grip, q));
-                hlo.hlb.poseOwn = true;
-                hlo.hlb.pitchAdd = 40f; hlo.hlb.bankAdd = 20f * Mathf.Sin(q * 30f);
-                hlo.hlb.flapRate = 5f; hlo.hlb.flapAmp = 24f;
-                if (bid0) { KaijuOps.BidPose(hlo.t, hlo.hlb.T3, true, hlo.hlb.T3, Crit); }
+                hlo.moth.Place(Vector3.Lerp(from, grip, q));
+                hlo.moth.poseOwn = true;
+                hlo.moth.pitchAdd = 40f; hlo.moth.bankAdd = 20f * Mathf.Sin(q * 30f);
+                hlo.moth.flapRate = 5f; hlo.moth.flapAmp = 24f;
+                if (bid0) { KaijuOps.BidPose(hlo.t, hlo.moth.T3, true, hlo.moth.T3, Crit); }
             }
 
             internal void hls(float q, float h)
@@ -272,11 +272,11 @@ namespace FennoVio
                 float kx = q * q;
                 // The sine term arcs the path up by up to 3·S at the midpoint while q * q speeds
                 // up the drop.
-                hlo.hlb.Place(Vector3.Lerp(grip, slam, kx) + Vector3.up * (Mathf.Sin(q * Mathf.PI) * 3f * hlo.hlb.S));
-                hlo.hlb.poseOwn = true;
-                hlo.hlb.pitchAdd = Mathf.Lerp(40f, -40f, q);
-                hlo.hlb.bankAdd = 140f * q;
-                if (bid0) { KaijuOps.BidPose(hlo.t, hlo.hlb.T3, true, hlo.hlb.T3, Crit + 0.7f * q); }
+                hlo.moth.Place(Vector3.Lerp(grip, slam, kx) + Vector3.up * (Mathf.Sin(q * Mathf.PI) * 3f * hlo.moth.S));
+                hlo.moth.poseOwn = true;
+                hlo.moth.pitchAdd = Mathf.Lerp(40f, -40f, q);
+                hlo.moth.bankAdd = 140f * q;
+                if (bid0) { KaijuOps.BidPose(hlo.t, hlo.moth.T3, true, hlo.moth.T3, Crit + 0.7f * q); }
             }
         }
 
