@@ -60,8 +60,8 @@ namespace FennoVio
             {
                 // The bid is undone before she goes down, so the target is never left bidden while
                 // she lies on the ground.
-                Mothra.aeq thrown = new Mothra.aeq();
-                thrown.hlo = st;
+                Mothra.SlamScope thrown = new Mothra.SlamScope();
+                thrown.sting = st;
                 thrown.bid0 = KaijuOps.Bid(t);
                 if (thrown.bid0) bidden = t;
                 thrown.from = T3;
@@ -69,10 +69,10 @@ namespace FennoVio
                 thrown.slam = OnGround(Foot(t) + inward * (g + 6f * S)) + Vector3.up * StandH;
                 staying = true;
                 // In to the grip, then swung over and down into the ground.
-                run = Over(0.25f, thrown.hlp ?? (thrown.hlp = thrown.hlr));
+                run = Over(0.25f, thrown.gripStep ?? (thrown.gripStep = thrown.Grip));
                 while (run.MoveNext()) yield return null;
                 Fx.Ring(C, Fx.Rot(inward, Vector3.up), 0.5f * S, 6f * S, 0.25f, Pal.A(Color.white, 0.7f), true, true);
-                run = Over(0.3f, thrown.hlq ?? (thrown.hlq = thrown.hls));
+                run = Over(0.3f, thrown.slamStep ?? (thrown.slamStep = thrown.Slam));
                 while (run.MoveNext()) yield return null;
                 bool bid0 = thrown.bid0;
                 if (bid0) { KaijuOps.Unbid(t); bidden = null; }

@@ -252,31 +252,31 @@ namespace FennoVio
             }
         }
 
-        private sealed class aeq
+        private sealed class SlamScope
         {
             public Vector3 from, grip, slam; public bool bid0;
-            public Mothra.StingScope hlo;
-            public System.Action<float, float> hlp, hlq;
+            public Mothra.StingScope sting;
+            public System.Action<float, float> gripStep, slamStep;
 
-            internal void hlr(float q, float h)
+            internal void Grip(float q, float h)
             {
-                hlo.moth.Place(Vector3.Lerp(from, grip, q));
-                hlo.moth.poseOwn = true;
-                hlo.moth.pitchAdd = 40f; hlo.moth.bankAdd = 20f * Mathf.Sin(q * 30f);
-                hlo.moth.flapRate = 5f; hlo.moth.flapAmp = 24f;
-                if (bid0) { KaijuOps.BidPose(hlo.t, hlo.moth.T3, true, hlo.moth.T3, Crit); }
+                sting.moth.Place(Vector3.Lerp(from, grip, q));
+                sting.moth.poseOwn = true;
+                sting.moth.pitchAdd = 40f; sting.moth.bankAdd = 20f * Mathf.Sin(q * 30f);
+                sting.moth.flapRate = 5f; sting.moth.flapAmp = 24f;
+                if (bid0) { KaijuOps.BidPose(sting.t, sting.moth.T3, true, sting.moth.T3, Crit); }
             }
 
-            internal void hls(float q, float h)
+            internal void Slam(float q, float h)
             {
                 float kx = q * q;
                 // The sine term arcs the path up by up to 3·S at the midpoint while q * q speeds
                 // up the drop.
-                hlo.moth.Place(Vector3.Lerp(grip, slam, kx) + Vector3.up * (Mathf.Sin(q * Mathf.PI) * 3f * hlo.moth.S));
-                hlo.moth.poseOwn = true;
-                hlo.moth.pitchAdd = Mathf.Lerp(40f, -40f, q);
-                hlo.moth.bankAdd = 140f * q;
-                if (bid0) { KaijuOps.BidPose(hlo.t, hlo.moth.T3, true, hlo.moth.T3, Crit + 0.7f * q); }
+                sting.moth.Place(Vector3.Lerp(grip, slam, kx) + Vector3.up * (Mathf.Sin(q * Mathf.PI) * 3f * sting.moth.S));
+                sting.moth.poseOwn = true;
+                sting.moth.pitchAdd = Mathf.Lerp(40f, -40f, q);
+                sting.moth.bankAdd = 140f * q;
+                if (bid0) { KaijuOps.BidPose(sting.t, sting.moth.T3, true, sting.moth.T3, Crit + 0.7f * q); }
             }
         }
 
