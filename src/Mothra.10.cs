@@ -11,8 +11,8 @@ namespace FennoVio
         // the sting lands at his chest before he is let go and she takes off again.
         private IEnumerator RodanEnding(UnitRef t)
         {
-            Mothra.aer rd = new Mothra.aer();
-            rd.hlt = this;
+            Mothra.RodanEndingScope rd = new Mothra.RodanEndingScope();
+            rd.moth = this;
             rd.ph = t.phoenix;
             // Nothing is set before this check, so a refused hold leaves her flags and
             // invulnerability as they were.
@@ -31,7 +31,7 @@ namespace FennoVio
 
             // ① RISE — together round the meeting point and up, clashing as they climb
             rd.clashT = 0.7f;
-            yield return Over(2.6f, rd.hlu ?? (rd.hlu = rd.hmb));
+            yield return Over(2.6f, rd.riseStep ?? (rd.riseStep = rd.Rise));
             // If he dropped out during the rise, hand back the pose and movement flags and stop
             // here.
             if (!rd.ph.Fighting) { poseOwn = false; frontFree = false; staying = false; yield break; }
@@ -41,7 +41,7 @@ namespace FennoVio
             // Horizontal direction from her to him; he is thrown 13*S along it and 3*S upward.
             rd.apart = Flat(rd.pr0 - rd.pm0);
             rd.prAway = rd.pr0 + rd.apart * (13f * S) + Vector3.up * (3f * S);
-            yield return Over(0.5f, rd.hlv ?? (rd.hlv = rd.hmc));
+            yield return Over(0.5f, rd.impactStep ?? (rd.impactStep = rd.Impact));
             Vector3 prAway = rd.prAway, apart = rd.apart;
             // The boom and rings face back along -apart, toward her.
             VfxKit.SonicBoom(prAway, -apart, 1.6f, rd.ps, midG);
@@ -55,7 +55,7 @@ namespace FennoVio
             Jolt(-apart, 2f);
             // She lands 12*S behind where she started, lifted to 0.7 of her standing height.
             rd.lie = OnGround(rd.pm0 - apart * (12f * S)) + Vector3.up * (StandH * 0.7f);
-            yield return Over(0.7f, rd.hlw ?? (rd.hlw = rd.hmd));
+            yield return Over(0.7f, rd.fallStep ?? (rd.fallStep = rd.Fall));
             {
                 Vector3 impactP = OnGround(pos);
                 Fx3D.DustBlast(impactP, 6f * S * Titans.Smoke);
@@ -74,12 +74,12 @@ namespace FennoVio
             // lying reads curl and sting on every call, so raising them during the sting changes
             // the held pose.
             rd.dodge = 0f; rd.dodgeWant = 0f; rd.sting = 0f; rd.curl = 0f;
-            rd.lying = rd.hme;
+            rd.lying = rd.Lie;
             // He stands 2.5*S behind the lying spot, at a height that follows his scale, not hers.
             rd.over = OnGround(rd.lie - rd.headWay * 2.5f * S); rd.standH = 3.3f * rd.ps;
             rd.yawR = Mathf.Atan2(rd.headWay.x, rd.headWay.z) * Mathf.Rad2Deg;
             rd.from0 = prAway;
-            yield return Over(0.9f, rd.hlx ?? (rd.hlx = rd.hmg));
+            yield return Over(0.9f, rd.descendStep ?? (rd.descendStep = rd.Descend));
             Fx3D.DustBlast(rd.over, 4f * rd.ps * Titans.Smoke);
             ScreenFx.Shake(1f, 0.3f);
 
@@ -114,17 +114,17 @@ namespace FennoVio
             Fx.Line(StingTip, chestR, 0.4f * S, Pal.A(MoPal.GoldHot, 0.9f), 0.5f, true);
             ScreenFx.Shake(1.4f, 0.35f);
             ShareMax(t, 0.15f);
-            yield return Over(1.1f, rd.hly ?? (rd.hly = rd.hmh));
+            yield return Over(1.1f, rd.stingStep ?? (rd.stingStep = rd.Sting));
 
             // ⑧ HOIST — the sting draws out and he is lifted off her
-            yield return Over(0.3f, rd.hlz ?? (rd.hlz = rd.hmi));
+            yield return Over(0.3f, rd.hoistStep ?? (rd.hoistStep = rd.Hoist));
 
             // ⑨ RELEASE — a white ring at his chest, he is let go, then she rolls up and takes off
             Fx.Ring(chestR, Fx.Rot(-rd.headWay, Vector3.up), 0.5f * S, 10f * S, 0.3f, Pal.A(Color.white, 0.8f), true, true);
             ScreenFx.Shake(1.2f, 0.3f);
             // He is released pushed along -headWay at 15.
             rd.ph.StageEnd(-rd.headWay, 15f);
-            yield return Over(0.9f, rd.hma ?? (rd.hma = rd.hmj));
+            yield return Over(0.9f, rd.rollUpStep ?? (rd.rollUpStep = rd.RollUp));
             calls.Play(KaijuCue.Takeoff, C, 1.2f, 0.85f);
 
             poseOwn = false; frontFree = false; staying = false;

@@ -280,40 +280,40 @@ namespace FennoVio
             }
         }
 
-        private sealed class aer
+        private sealed class RodanEndingScope
         {
-            public Mothra hlt; public float ang; public Vector3 mid, m0, r0;
+            public Mothra moth; public float ang; public Vector3 mid, m0, r0;
             public float clashT; public Phoenix ph; public Vector3 pr0, prAway, apart;
             public float yawM; public float curl, sting; public System.Action lying;
             public Vector3 pm0, lie; public float dodge, dodgeWant; public Vector3 headWay, from0, over;
             public float standH, yawR, ps; public Vector3 chestR;
-            public System.Action<float, float> hlu, hlv, hlw, hlx, hly, hlz, hma;
+            public System.Action<float, float> riseStep, impactStep, fallStep, descendStep, stingStep, hoistStep, rollUpStep;
 
-            internal void hmb(float q, float h)
+            internal void Rise(float q, float h)
             {
                 // kd blends both flyers from their start points onto the shared orbit over the
                 // first 35% of the phase. The rival is placed 180 degrees opposite.
                 float kd = Fx.SS(0f, 0.35f, q);
                 // The angular speed rises from 140 to 300 degrees per second across the phase.
                 ang += Mathf.Lerp(140f, 300f, q) * h;
-                float e6 = Mathf.Lerp(12f, 5f, q) * hlt.S, e7 = Mathf.Lerp(8f, 26f, Fx.SS(0f, 0.6f, q)) * hlt.S;
+                float e6 = Mathf.Lerp(12f, 5f, q) * moth.S, e7 = Mathf.Lerp(8f, 26f, Fx.SS(0f, 0.6f, q)) * moth.S;
                 Vector3 m9 = Vector3.Lerp(m0, Mothra.SkyOn(mid, ang, e6, e7), kd);
                 Vector3 m10 = Vector3.Lerp(r0, Mothra.SkyOn(mid, ang + 180f, e6, e7), kd);
-                hlt.Place(m9);
-                hlt.yaw = ang + 180f; hlt.poseOwn = true; hlt.pitchAdd = 26f;
-                hlt.bankAdd = 20f * Mathf.Sin(q * 20f);
-                hlt.flapRate = 3f; hlt.flapAmp = 50f;
-                hlt.headLook = m10;
-                hlt.frontFree = true;
+                moth.Place(m9);
+                moth.yaw = ang + 180f; moth.poseOwn = true; moth.pitchAdd = 26f;
+                moth.bankAdd = 20f * Mathf.Sin(q * 20f);
+                moth.flapRate = 3f; moth.flapAmp = 50f;
+                moth.headLook = m10;
+                moth.frontFree = true;
                 // m11 is 1 - clashT / 0.12 clamped, so the forelegs stay near the body and only
                 // reach toward the midpoint in the last 0.12 s before a clash. For example, clashT
                 // = 0.06 gives 0.5, and clashT ≤ 0 gives 1.
                 float m11 = Mathf.Clamp01(1f - clashT / 0.12f);
                 for (int j = 0; j < 2; j++)
                 {
-                    hlt.legAim[j] = Vector3.Lerp(hlt.joint[0] + hlt.bodyQ * (new Vector3(j == 0 ? -1.8f : 1.8f, 1.2f, 1.5f) * hlt.S),
+                    moth.legAim[j] = Vector3.Lerp(moth.joint[0] + moth.bodyQ * (new Vector3(j == 0 ? -1.8f : 1.8f, 1.2f, 1.5f) * moth.S),
                         Vector3.Lerp(m9, m10, 0.5f), m11);
-                    hlt.legW[j] = 1f; hlt.legSnap[j] = m11;
+                    moth.legW[j] = 1f; moth.legSnap[j] = m11;
                 }
                 ph.SkyPose(m10, ang, 20f * Mathf.Sin(q * 20f + 1f), 14f, 0.3f, 1f, m11, m9);
                 clashT -= h;
@@ -321,121 +321,121 @@ namespace FennoVio
                 // then, m11 stays at 1 until the first clash resets it to 0.4.
                 if (clashT <= 0f && q > 0.3f)
                 {   clashT = 0.4f;
-                    Vector3 m12 = (m9 + m10) * 0.5f + Random.insideUnitSphere * hlt.S;
+                    Vector3 m12 = (m9 + m10) * 0.5f + Random.insideUnitSphere * moth.S;
                     Fx.Clash(m12, (m10 - m9).normalized, false);
                     Fx3D.Sparks(m12, Random.onUnitSphere, 10, 12f, Color.white, MoPal.Gold, 0.05f);
-                    Fx.Star(m12, 3f * hlt.S, Color.white, 0.1f);
+                    Fx.Star(m12, 3f * moth.S, Color.white, 0.1f);
                     ScreenFx.Shake(0.5f, 0.15f); ScreenFx.Hitstop(0.04f, 0.06f);
                 }
             }
 
-            internal void hmc(float q, float h)
+            internal void Impact(float q, float h)
             {
                 Vector3 sp = Vector3.Lerp(pr0, prAway, Fx.Out(q));
                 ph.SkyPose(sp, Mathf.Atan2(-apart.x, -apart.z) * Mathf.Rad2Deg, 0f,
                     30f * q, Crit, 0.3f, 0f, pm0);
-                hlt.FlyTo(pm0, 4f * hlt.S, h, false);
-                hlt.TurnTo(sp, 400f, h);
-                hlt.headLook = sp;
+                moth.FlyTo(pm0, 4f * moth.S, h, false);
+                moth.TurnTo(sp, 400f, h);
+                moth.headLook = sp;
             }
 
-            internal void hmd(float q, float h)
+            internal void Fall(float q, float h)
             {
                 // q * q eases into the dive. The sine term lifts the path by up to 2·S at the
                 // midpoint. The bank reaches 178 degrees by 80% of the phase.
-                hlt.Place(Vector3.Lerp(pm0, lie, q * q) + Vector3.up * (Mathf.Sin(q * Mathf.PI) * 2f * hlt.S));
-                hlt.poseOwn = true; hlt.pitchAdd = Mathf.Lerp(26f, -8f, q);
-                hlt.bankAdd = Mathf.Lerp(0f, 178f, Fx.SS(0f, 0.8f, q));
-                hlt.wingHold = q; hlt.wingHoldAng = 10f; hlt.flapRate = 0f;
+                moth.Place(Vector3.Lerp(pm0, lie, q * q) + Vector3.up * (Mathf.Sin(q * Mathf.PI) * 2f * moth.S));
+                moth.poseOwn = true; moth.pitchAdd = Mathf.Lerp(26f, -8f, q);
+                moth.bankAdd = Mathf.Lerp(0f, 178f, Fx.SS(0f, 0.8f, q));
+                moth.wingHold = q; moth.wingHoldAng = 10f; moth.flapRate = 0f;
                 ph.SkyPose(prAway, Mathf.Atan2(-apart.x, -apart.z) * Mathf.Rad2Deg, 0f, 10f, Crit, 0.4f,
-                    0f, hlt.T3);
+                    0f, moth.T3);
             }
 
-            internal void hme()
+            internal void Lie()
             {
                 // Runs without q or h and uses Time.deltaTime directly. dodge eases toward
                 // dodgeWant, and the sideways offset is perpendicular to headWay.
                 dodge = Mathf.Lerp(dodge, dodgeWant, Mothra.Damp(16f, Time.deltaTime));
-                Vector3 m21 = lie + Vector3.Cross(Vector3.up, headWay) * (dodge * 2.2f * hlt.S);
-                hlt.Place(m21);
-                hlt.yaw = yawM + dodge * 16f;
-                // The 178 degree bank matches where hmd ends, so the hand-over from the dive has
+                Vector3 m21 = lie + Vector3.Cross(Vector3.up, headWay) * (dodge * 2.2f * moth.S);
+                moth.Place(m21);
+                moth.yaw = yawM + dodge * 16f;
+                // The 178 degree bank matches where Fall ends, so the hand-over from the dive has
                 // no jump.
-                hlt.poseOwn = true; hlt.pitchAdd = -8f; hlt.bankAdd = 178f + dodge * 22f;
-                hlt.wingHold = 1f; hlt.wingHoldAng = -30f + 2f * Mathf.Sin(Time.time * 4f);
-                hlt.flapRate = 0f;
-                hlt.abdCurl = curl; hlt.stingK = sting;
+                moth.poseOwn = true; moth.pitchAdd = -8f; moth.bankAdd = 178f + dodge * 22f;
+                moth.wingHold = 1f; moth.wingHoldAng = -30f + 2f * Mathf.Sin(Time.time * 4f);
+                moth.flapRate = 0f;
+                moth.abdCurl = curl; moth.stingK = sting;
                 for (int j = 0; j < 6; j++)
-                {   hlt.legW[j] = 0.5f;
-                    hlt.legAim[j] = hlt.ClawTip(j) + Vector3.up * (Crit * hlt.S * Mathf.Sin(Time.time * 7f + j));
+                {   moth.legW[j] = 0.5f;
+                    moth.legAim[j] = moth.ClawTip(j) + Vector3.up * (Crit * moth.S * Mathf.Sin(Time.time * 7f + j));
                 }
-                hlt.headBusy = true;
-                hlt.headLook = ph.BeakPoint;
+                moth.headBusy = true;
+                moth.headLook = ph.BeakPoint;
             }
 
-            internal Vector3 hmf()
+            internal Vector3 HeadPoint()
             {
-                return hlt.HeadPos;
+                return moth.HeadPos;
             }
 
-            internal void hmg(float q, float h)
+            internal void Descend(float q, float h)
             {
                 lying();
                 float kd = Fx.SS(0f, 1f, q);
                 Vector3 m22 = Vector3.Lerp(from0, over + Vector3.up * standH, kd)
-                    + Vector3.up * (Mathf.Sin(q * Mathf.PI) * 4f * hlt.S);
+                    + Vector3.up * (Mathf.Sin(q * Mathf.PI) * 4f * moth.S);
                 ph.SkyPose(m22, yawR, 0f, Mathf.Lerp(10f, 0f, kd), Mathf.Lerp(0.3f, 0f, kd), 1f - kd, 0f,
-                    hmf());
+                    HeadPoint());
             }
 
-            internal void hmh(float q, float h)
+            internal void Sting(float q, float h)
             {
                 lying();
                 // lying() reads curl and sting, so these values take effect from the next call.
                 sting = 1f; curl = 52f;
-                hlt.bodyGlow = 1f - q;
+                moth.bodyGlow = 1f - q;
                 Vector3 jd = Random.insideUnitSphere * (0.06f * ps);
                 ph.SkyPose(over + Vector3.up * (standH * 0.8f) + jd, yawR, 0f, -22f, 0f, 0f, 1f,
-                    over + headWay * (6f * hlt.S) + Vector3.up * (5f * ps));
+                    over + headWay * (6f * moth.S) + Vector3.up * (5f * ps));
                 if (Random.value < 0.3f)
                 {
-                    Glyphs.Bolt(chestR, chestR + Random.onUnitSphere * (3f * ps), 0.1f * hlt.S,
+                    Glyphs.Bolt(chestR, chestR + Random.onUnitSphere * (3f * ps), 0.1f * moth.S,
                         MoPal.Gold, Color.white, 0.6f, 1, 0.08f, 0);
                 }
             }
 
-            internal void hmi(float q, float h)
+            internal void Hoist(float q, float h)
             {
                 lying();
                 sting = 1f - q; curl = Mathf.Lerp(52f, 10f, q);
                 for (int j = 0; j < 6; j++)
                 {
-                    hlt.legW[j] = 1f; hlt.legAim[j] = chestR + Random.insideUnitSphere * (0.6f * hlt.S);
-                    hlt.legSnap[j] = 1f;
+                    moth.legW[j] = 1f; moth.legAim[j] = chestR + Random.insideUnitSphere * (0.6f * moth.S);
+                    moth.legSnap[j] = 1f;
                 }
-                ph.SkyPose(over + Vector3.up * (standH * 0.8f) - headWay * (2f * hlt.S * q) + Vector3.up * (2f * hlt.S * q),
+                ph.SkyPose(over + Vector3.up * (standH * 0.8f) - headWay * (2f * moth.S * q) + Vector3.up * (2f * moth.S * q),
                     yawR, 0f, -22f + 50f * q, 0f, 0f, 1f, over + Vector3.up * (20f * ps));
             }
 
-            internal void hmj(float q, float h)
+            internal void RollUp(float q, float h)
             {
                 float kd = Fx.SS(0f, 1f, q);
-                hlt.poseOwn = true;
-                hlt.pitchAdd = Mathf.Lerp(-8f, 20f, kd);
-                hlt.bankAdd = 178f * (1f - kd);
+                moth.poseOwn = true;
+                moth.pitchAdd = Mathf.Lerp(-8f, 20f, kd);
+                moth.bankAdd = 178f * (1f - kd);
                 // Rises from 70% of standing height to hover height while rolling back upright
                 // from 178 degrees.
-                hlt.alt = Mathf.Lerp(hlt.StandH * 0.7f, hlt.HoverH, kd);
-                hlt.wingHold = 1f - kd; hlt.wingHoldAng = Mathf.Lerp(-30f, 30f, kd);
-                hlt.flapRate = 2.4f; hlt.flapAmp = 56f;
-                for (int j = 0; j < 6; j++) { hlt.legW[j] = 0.5f * (1f - kd); }
+                moth.alt = Mathf.Lerp(moth.StandH * 0.7f, moth.HoverH, kd);
+                moth.wingHold = 1f - kd; moth.wingHoldAng = Mathf.Lerp(-30f, 30f, kd);
+                moth.flapRate = 2.4f; moth.flapAmp = 56f;
+                for (int j = 0; j < 6; j++) { moth.legW[j] = 0.5f * (1f - kd); }
             }
         }
 
         private sealed class aes
         {
             public bool last; public Vector3 target0; public bool landed;
-            public Mothra.aer hmk;
+            public Mothra.RodanEndingScope hmk;
             public System.Action<float, float> hml, hmm, hmn;
 
             internal void hmo(float q, float h)
@@ -445,7 +445,7 @@ namespace FennoVio
                 // last gives a larger wind-up and a fuller pose weight than the earlier strikes.
                 hmk.ph.SkyPose(hmk.over + Vector3.up * hmk.standH, hmk.yawR, 0f,
                     (last ? 22f : 14f) * kd, 0f, 0f, last ? kd : 0.4f * kd,
-                    hmk.over + hmk.headWay * (2f * hmk.hlt.S) + Vector3.up * ((last ? 14f : 10f) * hmk.ps));
+                    hmk.over + hmk.headWay * (2f * hmk.moth.S) + Vector3.up * ((last ? 14f : 10f) * hmk.ps));
                 if (last) { hmk.curl = 30f * kd; }
             }
 
@@ -454,7 +454,7 @@ namespace FennoVio
                 hmk.lying();
                 hmk.ph.SkyPose(hmk.over + Vector3.up * (hmk.standH * (1f - 0.25f * q)), hmk.yawR, 0f,
                     Mathf.Lerp(last ? 22f : 14f, -34f, Fx.Out(q)), 0f, 0f, 1f,
-                    Vector3.Lerp(hmk.over + Vector3.up * (10f * hmk.ps), last ? hmk.hlt.C : target0, q));
+                    Vector3.Lerp(hmk.over + Vector3.up * (10f * hmk.ps), last ? hmk.moth.C : target0, q));
                 // (q - 0.45) / 0.55 maps q from 0.45..1 onto 0..1, so the curl continues from the
                 // 30 that hmo leaves and finishes at 52.
                 if (last && q > 0.45f) { hmk.sting = 1f; hmk.curl = Mathf.Lerp(30f, 52f, (q - 0.45f) / 0.55f); }
@@ -463,12 +463,12 @@ namespace FennoVio
                 if (!landed && q > 0.9f && !last)
                 {
                     landed = true;
-                    Vector3 m23 = hmk.hlt.OnGround(target0);
-                    Fx3D.DustBlast(m23, 2.6f * hmk.hlt.S * Titans.Smoke);
-                    Fx.GroundCrack(m23, Vector3.up, 2.4f * hmk.hlt.S, false, false, false);
+                    Vector3 m23 = hmk.moth.OnGround(target0);
+                    Fx3D.DustBlast(m23, 2.6f * hmk.moth.S * Titans.Smoke);
+                    Fx.GroundCrack(m23, Vector3.up, 2.4f * hmk.moth.S, false, false, false);
                     Fx.Debris(m23 + Vector3.up * 0.4f, 6, 8f);
                     ScreenFx.Shake(0.9f, Crit);
-                    hmk.hlt.Ghost(0.3f, Pal.A(Color.white, 0.3f));
+                    hmk.moth.Ghost(0.3f, Pal.A(Color.white, 0.3f));
                 }
             }
 
