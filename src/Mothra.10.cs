@@ -88,20 +88,20 @@ namespace FennoVio
             for (int i = 0; i < 3; i++)
             {
                 if (!rd.ph.Fighting) { break; }
-                Mothra.aes bt = new Mothra.aes();
-                bt.hmk = rd;
+                Mothra.RodanBeatScope bt = new Mothra.RodanBeatScope();
+                bt.ending = rd;
                 bt.last = i == 2;
                 bt.landed = false;
                 // Each strike is aimed at the ground where she lies now.
                 bt.target0 = OnGround(rd.lie + Vector3.Cross(Vector3.up, rd.headWay) * (rd.dodge * 2.2f * S));
-                yield return Over(bt.last ? 0.75f : 0.45f, bt.hml ?? (bt.hml = bt.hmo));
+                yield return Over(bt.last ? 0.75f : 0.45f, bt.windUpStep ?? (bt.windUpStep = bt.WindUp));
                 // side is +1 on the first beat and -1 after it; only the first two beats set it,
                 // so the dodges go one way, then the other.
                 if (!bt.last) { rd.dodgeWant = i == 0 ? 1f : -1f; }
-                yield return Over(bt.last ? Crit : 0.14f, bt.hmm ?? (bt.hmm = bt.hmp));
+                yield return Over(bt.last ? Crit : 0.14f, bt.strikeStep ?? (bt.strikeStep = bt.Strike));
                 // The last beat goes straight to the sting.
                 if (bt.last) { break; }
-                yield return Over(0.25f, bt.hmn ?? (bt.hmn = bt.hmq));
+                yield return Over(0.25f, bt.followStep ?? (bt.followStep = bt.FollowThrough));
             }
 
             // ⑦ THE STING — from her back, up into his chest

@@ -432,50 +432,50 @@ namespace FennoVio
             }
         }
 
-        private sealed class aes
+        private sealed class RodanBeatScope
         {
             public bool last; public Vector3 target0; public bool landed;
-            public Mothra.RodanEndingScope hmk;
-            public System.Action<float, float> hml, hmm, hmn;
+            public Mothra.RodanEndingScope ending;
+            public System.Action<float, float> windUpStep, strikeStep, followStep;
 
-            internal void hmo(float q, float h)
+            internal void WindUp(float q, float h)
             {
-                hmk.lying();
+                ending.lying();
                 float kd = Fx.SS(0f, 1f, q);
                 // last gives a larger wind-up and a fuller pose weight than the earlier strikes.
-                hmk.ph.SkyPose(hmk.over + Vector3.up * hmk.standH, hmk.yawR, 0f,
+                ending.ph.SkyPose(ending.over + Vector3.up * ending.standH, ending.yawR, 0f,
                     (last ? 22f : 14f) * kd, 0f, 0f, last ? kd : 0.4f * kd,
-                    hmk.over + hmk.headWay * (2f * hmk.moth.S) + Vector3.up * ((last ? 14f : 10f) * hmk.ps));
-                if (last) { hmk.curl = 30f * kd; }
+                    ending.over + ending.headWay * (2f * ending.moth.S) + Vector3.up * ((last ? 14f : 10f) * ending.ps));
+                if (last) { ending.curl = 30f * kd; }
             }
 
-            internal void hmp(float q, float h)
+            internal void Strike(float q, float h)
             {
-                hmk.lying();
-                hmk.ph.SkyPose(hmk.over + Vector3.up * (hmk.standH * (1f - 0.25f * q)), hmk.yawR, 0f,
+                ending.lying();
+                ending.ph.SkyPose(ending.over + Vector3.up * (ending.standH * (1f - 0.25f * q)), ending.yawR, 0f,
                     Mathf.Lerp(last ? 22f : 14f, -34f, Fx.Out(q)), 0f, 0f, 1f,
-                    Vector3.Lerp(hmk.over + Vector3.up * (10f * hmk.ps), last ? hmk.moth.C : target0, q));
+                    Vector3.Lerp(ending.over + Vector3.up * (10f * ending.ps), last ? ending.moth.C : target0, q));
                 // (q - 0.45) / 0.55 maps q from 0.45..1 onto 0..1, so the curl continues from the
-                // 30 that hmo leaves and finishes at 52.
-                if (last && q > 0.45f) { hmk.sting = 1f; hmk.curl = Mathf.Lerp(30f, 52f, (q - 0.45f) / 0.55f); }
+                // 30 that WindUp leaves and finishes at 52.
+                if (last && q > 0.45f) { ending.sting = 1f; ending.curl = Mathf.Lerp(30f, 52f, (q - 0.45f) / 0.55f); }
                 // landed makes the ground impact fire only once per strike. The last strike aims
                 // at the body instead, so it skips the impact.
                 if (!landed && q > 0.9f && !last)
                 {
                     landed = true;
-                    Vector3 m23 = hmk.moth.OnGround(target0);
-                    Fx3D.DustBlast(m23, 2.6f * hmk.moth.S * Titans.Smoke);
-                    Fx.GroundCrack(m23, Vector3.up, 2.4f * hmk.moth.S, false, false, false);
+                    Vector3 m23 = ending.moth.OnGround(target0);
+                    Fx3D.DustBlast(m23, 2.6f * ending.moth.S * Titans.Smoke);
+                    Fx.GroundCrack(m23, Vector3.up, 2.4f * ending.moth.S, false, false, false);
                     Fx.Debris(m23 + Vector3.up * 0.4f, 6, 8f);
                     ScreenFx.Shake(0.9f, Crit);
-                    hmk.moth.Ghost(0.3f, Pal.A(Color.white, 0.3f));
+                    ending.moth.Ghost(0.3f, Pal.A(Color.white, 0.3f));
                 }
             }
 
-            internal void hmq(float q, float h)
+            internal void FollowThrough(float q, float h)
             {
-                hmk.lying();
-                hmk.ph.SkyPose(hmk.over + Vector3.up * hmk.standH * 0.75f, hmk.yawR, 0f, -34f, 0f, 0f,
+                ending.lying();
+                ending.ph.SkyPose(ending.over + Vector3.up * ending.standH * 0.75f, ending.yawR, 0f, -34f, 0f, 0f,
                     0.3f, target0);
             }
         }
