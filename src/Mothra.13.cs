@@ -13,8 +13,8 @@ namespace FennoVio
         {
             calls.Play(KaijuCue.MothraRoar, C, 3f, 1f);
             lastTempest = Time.time; headBusy = true;
-            Mothra.aet st = new Mothra.aet();
-            st.hmr = this;
+            Mothra.TempestScope st = new Mothra.TempestScope();
+            st.moth = this;
             st.eye = t.Giant ? Foot(t) : t.Center; st.eye.y = GroundAt(st.eye);
             st.station = st.eye + Vector3.up * (17f * S);
             float tp = 0f;
@@ -32,7 +32,7 @@ namespace FennoVio
             st.total = st.win ? 3.6f : 2.4f; st.caught = new List<UnitRef>();
             float R = st.R; Vector3 eye = st.eye; List<UnitRef> caught = st.caught;
             // The storm itself: the column, its bolts, and the small units it lifts.
-            yield return Over(st.total, st.hms ?? (st.hms = st.Storm));
+            yield return Over(st.total, st.stormStep ?? (st.stormStep = st.Storm));
             if (st.bid && titan != null) { KaijuOps.Unbid(titan); bidden = null; }
             if (!st.win && titan != null && titan.unit != null && !titan.Dead)
             {
@@ -49,8 +49,8 @@ namespace FennoVio
             }
             if (titan != null) KaijuMusic.Moment(u, false);
             // The wings rise with the storm's light, then sweep down into the burst.
-            yield return Over(0.35f, st.hmt ?? (st.hmt = st.Raise));
-            yield return Over(0.12f, st.hmu ?? (st.hmu = st.Sweep));
+            yield return Over(0.35f, st.raiseStep ?? (st.raiseStep = st.Raise));
+            yield return Over(0.12f, st.sweepStep ?? (st.sweepStep = st.Sweep));
             Fx.Ring(eye + Vector3.up * S, Fx.Rot(Vector3.up, Vector3.forward), 2f * S, R * 2.2f, 0.6f, Pal.A(Color.white, 0.7f), true, true);
             Fx.Ring(eye + Vector3.up * 4f * S, Fx.Rot(Vector3.up, Vector3.forward), 2f * S, R * 1.8f, 0.5f, Pal.A(MoPal.Gold, 0.5f), true, true);
             Fx3D.DustBlast(eye, 9f * S * Titans.Smoke); Fx.Blast(eye, R * 1.4f, 16f); VfxKit.Downwash(eye, 1.4f, S);
@@ -69,7 +69,7 @@ namespace FennoVio
                 Vector3 away = Flat(Foot(titan) - eye + Quaternion.Euler(0f, st.swirl, 0f) * Vector3.forward * (4f * S));
                 ShareMax(titan, 0.15f); Shove(titan, away, 18f * S, 1.1f, true);
             }
-            yield return Over(0.6f, st.hmv ?? (st.hmv = st.Settle));
+            yield return Over(0.6f, st.settleStep ?? (st.settleStep = st.Settle));
             poseOwn = false; staying = false;
         }
 

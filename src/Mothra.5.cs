@@ -480,15 +480,15 @@ namespace FennoVio
             }
         }
 
-        private sealed partial class aet
+        private sealed partial class TempestScope
         {
             public float total;
-            public Mothra hmr; public Vector3 station, eye; public float swirl, spinS, fxT, R;
+            public Mothra moth; public Vector3 station, eye; public float swirl, spinS, fxT, R;
             public float boltT;
             public UnitRef titan; public float liftT;
             public List<UnitRef> caught;
             public bool bid, win;
-            public System.Action<float, float> hms, hmt, hmu, hmv;
+            public System.Action<float, float> stormStep, raiseStep, sweepStep, settleStep;
         }
     }
 }

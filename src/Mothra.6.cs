@@ -9,7 +9,7 @@ namespace FennoVio
     internal partial class Mothra : MonoBehaviour, IKaiju, IBeamEvader
     {
         // the storm: a spinning column of dust and sparks that throws bolts and lifts small units
-        private sealed partial class aet
+        private sealed partial class TempestScope
         {
             /// <summary>
             /// Runs every frame while the storm is up. q is the storm's progress from 0 to 1, and
@@ -19,25 +19,25 @@ namespace FennoVio
             {
                 float time = q * total;
                 float power = Fx.SS(0f, 0.7f, q);
-                hmr.FlyTo(station, 6f * hmr.S, dt, false);
-                hmr.poseOwn = true;
-                hmr.pitchAdd = 46f;
-                hmr.bankAdd = 0f;
-                hmr.flapRate = Mathf.Lerp(1.3f, 3.3f, power);
-                hmr.flapAmp = Mathf.Lerp(48f, 72f, power);
-                hmr.flapMid = -4f;
-                hmr.bodyGlow = 0.6f * power;
-                hmr.eyeK = power;
+                moth.FlyTo(station, 6f * moth.S, dt, false);
+                moth.poseOwn = true;
+                moth.pitchAdd = 46f;
+                moth.bankAdd = 0f;
+                moth.flapRate = Mathf.Lerp(1.3f, 3.3f, power);
+                moth.flapAmp = Mathf.Lerp(48f, 72f, power);
+                moth.flapMid = -4f;
+                moth.bodyGlow = 0.6f * power;
+                moth.eyeK = power;
                 for (int w = 0; w < 4; w++)
-                    hmr.wingGlow[w] = power;
-                hmr.headLook = eye;
+                    moth.wingGlow[w] = power;
+                moth.headLook = eye;
                 // The spin rate runs from 120 deg/s at power 0 to 380 deg/s at power 1, scaled by
                 // spinS.
                 swirl += (120f + 260f * power) * dt * spinS;
-                if (hmr.downBeat)
+                if (moth.downBeat)
                 {
                     ScreenFx.Shake(0.3f + 0.7f * power, 0.15f);
-                    VfxKit.Downwash(eye, 0.5f + 0.5f * power, hmr.S);
+                    VfxKit.Downwash(eye, 0.5f + 0.5f * power, moth.S);
                 }
 
                 // Only one batch spawns per frame. At low frame rates there is no catch-up, so
@@ -54,27 +54,27 @@ namespace FennoVio
                         Vector3 along = new Vector3(Mathf.Cos(ang), 0f, -Mathf.Sin(ang));
                         // The height scales with power, so at power 0 every burst sits at eye
                         // level.
-                        float height = Random.Range(0.5f, 13f) * hmr.S * power;
+                        float height = Random.Range(0.5f, 13f) * moth.S * power;
                         Vector3 at = eye + outward * rad + Vector3.up * height;
                         // The tangential speed scales by 0.5 + 0.5 * rad/R. Since rad is 0.25R to
                         // R, that is 0.625 to 1, so outer sparks move faster.
-                        Vector3 vel = along * ((18f + 20f * power) * hmr.S * (0.5f + 0.5f * rad / R))
-                                      - outward * (4f * hmr.S) + Vector3.up * (5f * hmr.S);
+                        Vector3 vel = along * ((18f + 20f * power) * moth.S * (0.5f + 0.5f * rad / R))
+                                      - outward * (4f * moth.S) + Vector3.up * (5f * moth.S);
                         // Only the first of each three gets a dust puff, and at 61 only the second
                         // throws a rock, and only once power passes 0.4.
                         if (i == 0)
-                            Fx3D.Puff(at, vel * 0.5f, 1.6f * hmr.S, 5f * hmr.S, 1f,
+                            Fx3D.Puff(at, vel * 0.5f, 1.6f * moth.S, 5f * moth.S, 1f,
                                 Pal.A(BePal.Dust, 0.35f * power * Titans.Smoke), Pal.A(BePal.DustDark, 0f), false);
-                        Fx.Line(at, at + along * (Random.Range(4f, 9f) * hmr.S) - outward * hmr.S,
-                            Random.Range(0.06f, Crit) * hmr.S, Pal.A(Color.white, 0.4f * power), 0.25f, true);
-                        Chunks.Emit(ChunkKind.Spark, at, vel, MoPal.Any(), MoPal.Gold, 0.13f * hmr.S, 0.03f, 1.4f, 0.5f, Crit, eye.y);
+                        Fx.Line(at, at + along * (Random.Range(4f, 9f) * moth.S) - outward * moth.S,
+                            Random.Range(0.06f, Crit) * moth.S, Pal.A(Color.white, 0.4f * power), 0.25f, true);
+                        Chunks.Emit(ChunkKind.Spark, at, vel, MoPal.Any(), MoPal.Gold, 0.13f * moth.S, 0.03f, 1.4f, 0.5f, Crit, eye.y);
                         if (i == 1 && power > 0.4f)
-                            Chunks.Emit(ChunkKind.Rock, eye + outward * rad + Vector3.up * hmr.S,
-                                vel * 0.8f + Vector3.up * (8f * hmr.S), BePal.Dust, BePal.DustDark,
-                                0.3f * hmr.S, 0.25f * hmr.S, 1.6f, 14f, 0.1f, eye.y);
+                            Chunks.Emit(ChunkKind.Rock, eye + outward * rad + Vector3.up * moth.S,
+                                vel * 0.8f + Vector3.up * (8f * moth.S), BePal.Dust, BePal.DustDark,
+                                0.3f * moth.S, 0.25f * moth.S, 1.6f, 14f, 0.1f, eye.y);
                     }
                     if (Random.value < 0.25f * power)
-                        Fx.Ring(eye + Vector3.up * (Random.Range(1f, 9f) * hmr.S), Fx.Rot(Vector3.up, Vector3.forward),
+                        Fx.Ring(eye + Vector3.up * (Random.Range(1f, 9f) * moth.S), Fx.Rot(Vector3.up, Vector3.forward),
                             R * 0.5f, R * 1.1f, 0.5f, Pal.A(Color.white, 0.18f * power), true, true);
                 }
 
@@ -83,9 +83,9 @@ namespace FennoVio
                 {
                     // Bolts come every 0.1 to 0.24 s, and only 40% of them look for a target.
                     boltT = Random.Range(0.1f, 0.24f);
-                    Vector3 start = eye + Random.insideUnitSphere * R + Vector3.up * (7f * hmr.S);
-                    Vector3 end = start + Random.insideUnitSphere * (9f * hmr.S);
-                    Glyphs.Bolt(start, end, 0.12f * hmr.S, MoPal.Gold, Color.white, 0.8f, 1, 0.1f, 0);
+                    Vector3 start = eye + Random.insideUnitSphere * R + Vector3.up * (7f * moth.S);
+                    Vector3 end = start + Random.insideUnitSphere * (9f * moth.S);
+                    Glyphs.Bolt(start, end, 0.12f * moth.S, MoPal.Gold, Color.white, 0.8f, 1, 0.1f, 0);
                     if (Random.value < 0.4f)
                     {
                         UnitRef struck = null;
@@ -97,22 +97,22 @@ namespace FennoVio
                         }
                         else
                         {
-                            hmr.SmallIn(eye, R, hmr.scratch, 30);
-                            if (hmr.scratch.Count > 0)
-                                struck = hmr.scratch[Random.Range(0, hmr.scratch.Count)];
+                            moth.SmallIn(eye, R, moth.scratch, 30);
+                            if (moth.scratch.Count > 0)
+                                struck = moth.scratch[Random.Range(0, moth.scratch.Count)];
                         }
                         if (struck != null)
                         {
                             Vector3 hitAt = struck.Giant
                                 ? Mothra.Aim(struck) + Vector3.up * (2f * KaijuOps.ScaleOf(struck))
                                 : struck.Center;
-                            Glyphs.Bolt(hmr.C + Random.insideUnitSphere * (5f * hmr.S), hitAt, 0.3f * hmr.S,
+                            Glyphs.Bolt(moth.C + Random.insideUnitSphere * (5f * moth.S), hitAt, 0.3f * moth.S,
                                 MoPal.Gold, Color.white, 0.9f, 2, 0.14f, 0);
-                            Fx.Star(hitAt, 3f * hmr.S, MoPal.GoldHot, 0.12f);
-                            Vfx.Light(hitAt, MoPal.Gold, 20f * hmr.S, 4f, 0.12f, 0f);
+                            Fx.Star(hitAt, 3f * moth.S, MoPal.GoldHot, 0.12f);
+                            Vfx.Light(hitAt, MoPal.Gold, 20f * moth.S, 4f, 0.12f, 0f);
                             // Giants take a base of 60 and small units 190, both passed through
-                            // hmr.Dmg.
-                            hmr.Hurt(struck, hmr.Dmg(struck.Giant ? 60f : 190f), Vector3.zero);
+                            // moth.Dmg.
+                            moth.Hurt(struck, moth.Dmg(struck.Giant ? 60f : 190f), Vector3.zero);
                         }
                     }
                 }
@@ -121,12 +121,12 @@ namespace FennoVio
                 if (liftT <= 0f && power > 0.3f)
                 {
                     liftT = 0.12f;
-                    // This refills hmr.scratch, the same buffer the bolt pick at 87 filled, so the
+                    // This refills moth.scratch, the same buffer the bolt pick at 87 filled, so the
                     // bolt has to finish with its target before this pass runs.
-                    hmr.SmallIn(eye + Vector3.up * (4f * hmr.S), R, hmr.scratch, 60);
-                    for (int i = 0; i < hmr.scratch.Count; i++)
+                    moth.SmallIn(eye + Vector3.up * (4f * moth.S), R, moth.scratch, 60);
+                    for (int i = 0; i < moth.scratch.Count; i++)
                     {
-                        UnitRef unit = hmr.scratch[i];
+                        UnitRef unit = moth.scratch[i];
                         // The check keeps each unit in caught only once, however many lift passes
                         // it is seen in.
                         if (!caught.Contains(unit))
@@ -141,15 +141,15 @@ namespace FennoVio
                         // 49 it gives exactly along at 50, so lifted units circle the same way the
                         // sparks do.
                         Vector3 tangent = new Vector3(dir.z, 0f, -dir.x);
-                        float ceiling = 6f * hmr.S;
+                        float ceiling = 6f * moth.S;
                         // Units below the ceiling rise at 9 and those above sink at 1, so lifted
-                        // units bob around 6 times hmr.S above the eye.
+                        // units bob around 6 times moth.S above the eye.
                         float rise = unit.Center.y - eye.y < ceiling ? 9f : -1f;
-                        // The radial term holds units near a ring of radius 8 times hmr.S. With
-                        // hmr.S of 1, a unit 2 out gets (8 - 2) times 0.8 = 4.8 outward, and one
+                        // The radial term holds units near a ring of radius 8 times moth.S. With
+                        // moth.S of 1, a unit 2 out gets (8 - 2) times 0.8 = 4.8 outward, and one
                         // 20 out gets -9.6, clamped to -6 inward.
                         Hydra.Fling(unit, tangent * (15f + 9f * power)
-                                          + dir * Mathf.Clamp((8f * hmr.S - dist) * 0.8f, -6f, 6f)
+                                          + dir * Mathf.Clamp((8f * moth.S - dist) * 0.8f, -6f, 6f)
                                           + Vector3.up * rise);
                     }
                 }
@@ -162,47 +162,47 @@ namespace FennoVio
                     {
                         bid = KaijuOps.Bid(titan);
                         if (bid)
-                            hmr.bidden = titan;
+                            moth.bidden = titan;
                     }
                     // Half the swirl angle, so the bidden titan circles at half the storm's spin,
                     // while Shift at 142 uses the full swirl.
                     Vector3 spin = Quaternion.Euler(0f, swirl * 0.5f, 0f) * Vector3.forward;
                     if (bid)
                         KaijuOps.BidPose(titan, Mothra.Foot(titan) + spin * 10f, true,
-                            Mothra.Aim(titan) + Vector3.up * (4f * KaijuOps.ScaleOf(titan)) + spin * (2f * hmr.S),
+                            Mothra.Aim(titan) + Vector3.up * (4f * KaijuOps.ScaleOf(titan)) + spin * (2f * moth.S),
                             win ? 0.5f + 0.3f * Mathf.Sin(time * 9f) : 1f);
                     if (win)
-                        KaijuOps.Shift(titan, Quaternion.Euler(0f, swirl, 0f) * Vector3.forward * (1.6f * hmr.S * dt * power));
+                        KaijuOps.Shift(titan, Quaternion.Euler(0f, swirl, 0f) * Vector3.forward * (1.6f * moth.S * dt * power));
                 }
             }
 
             internal void Raise(float q, float dt)
             {
-                hmr.poseOwn = true;
-                hmr.pitchAdd = 46f;
-                hmr.wingHold = q;
-                hmr.wingHoldAng = 42f;
-                hmr.bodyGlow = 1f;
+                moth.poseOwn = true;
+                moth.pitchAdd = 46f;
+                moth.wingHold = q;
+                moth.wingHoldAng = 42f;
+                moth.bodyGlow = 1f;
             }
 
             internal void Sweep(float q, float dt)
             {
-                hmr.poseOwn = true;
-                hmr.pitchAdd = 46f;
-                hmr.wingHold = 1f;
+                moth.poseOwn = true;
+                moth.pitchAdd = 46f;
+                moth.wingHold = 1f;
                 // This starts at 42, the angle Raise holds, so the wings sweep on from there
                 // without a jump.
-                hmr.wingHoldAng = Mathf.Lerp(42f, -80f, Fx.Out(q));
+                moth.wingHoldAng = Mathf.Lerp(42f, -80f, Fx.Out(q));
             }
 
             internal void Settle(float q, float dt)
             {
-                hmr.poseOwn = true;
-                hmr.pitchAdd = 46f - 12f * q;
-                hmr.wingHold = 1f - q;
-                hmr.bodyGlow = 1f - q;
+                moth.poseOwn = true;
+                moth.pitchAdd = 46f - 12f * q;
+                moth.wingHold = 1f - q;
+                moth.bodyGlow = 1f - q;
                 for (int w = 0; w < 4; w++)
-                    hmr.wingGlow[w] = 1f - q;
+                    moth.wingGlow[w] = 1f - q;
             }
         }
 
