@@ -719,7 +719,7 @@ namespace FennoVio
             public HopScope scope;
         }
 
-        private sealed partial class aff
+        private sealed partial class HopCut
         {
             public Vector3 from;
             public Vector3 spot;

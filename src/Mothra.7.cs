@@ -140,7 +140,7 @@ namespace FennoVio
                 Mothra.HopRound round = new Mothra.HopRound();
                 round.scope = hs;
                 round.k = k;
-                Mothra.aff hop = new Mothra.aff();
+                Mothra.HopCut hop = new Mothra.HopCut();
                 hop.round = round;
                 // Adding 1 to 3 modulo 4 never lands on the same section again. For example, 2 + 3
                 // gives 1.
