@@ -283,12 +283,12 @@ namespace FennoVio
 
         IEnumerator SilkShot(UnitRef t)
         {
-            Mothra.afk shot = new Mothra.afk();
+            Mothra.SilkShotScope shot = new Mothra.SilkShotScope();
             shot.t = t;
-            shot.hqa = this;
+            shot.moth = this;
             lastSilk = Time.time;
             headBusy = true;
-            IEnumerator step = Over(0.4f, shot.hqb ?? (shot.hqb = shot.hqd));
+            IEnumerator step = Over(0.4f, shot.rearStep ?? (shot.rearStep = shot.Rear));
             while (step.MoveNext())
             {
                 yield return null;
@@ -302,8 +302,8 @@ namespace FennoVio
 
             Jolt(-fwd, 0.5f);
             Fx.Star(Mouth, 2f * S, Color.white, 0.1f);
-            Silk.Spit(u, new System.Func<Vector3>(shot.hqe), shot.t, S);
-            step = Over(0.3f, shot.hqc ?? (shot.hqc = shot.hqf));
+            Silk.Spit(u, new System.Func<Vector3>(shot.MouthPoint), shot.t, S);
+            step = Over(0.3f, shot.followStep ?? (shot.followStep = shot.FollowThrough));
             while (step.MoveNext())
             {
                 yield return null;

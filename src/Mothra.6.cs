@@ -760,38 +760,38 @@ namespace FennoVio
         }
 
         // the silk shot: she rears back with the jaws opening, spits, and follows through
-        private sealed class afk
+        private sealed class SilkShotScope
         {
-            public Mothra hqa; public UnitRef t;
-            public System.Action<float, float> hqb, hqc;
+            public Mothra moth; public UnitRef t;
+            public System.Action<float, float> rearStep, followStep;
 
-            internal void hqd(float q, float h)
+            internal void Rear(float q, float h)
             {
-                hqa.FlyTo(hqa.T3, 4f * hqa.S, h, false);
+                moth.FlyTo(moth.T3, 4f * moth.S, h, false);
                 if (t.unit != null)
                 {
-                    hqa.TurnTo(Mothra.Foot(t), 400f, h);
-                    hqa.headLook = Mothra.Aim(t);
+                    moth.TurnTo(Mothra.Foot(t), 400f, h);
+                    moth.headLook = Mothra.Aim(t);
                 }
-                hqa.poseOwn = true;
-                hqa.pitchAdd = 18f * q;
-                hqa.bankAdd = 0f;
-                hqa.jawWant = q;
+                moth.poseOwn = true;
+                moth.pitchAdd = 18f * q;
+                moth.bankAdd = 0f;
+                moth.jawWant = q;
             }
 
             // The strand leaves from her mouth wherever she is while it flies.
-            internal Vector3 hqe()
+            internal Vector3 MouthPoint()
             {
-                return hqa.Mouth;
+                return moth.Mouth;
             }
 
-            internal void hqf(float q, float h)
+            internal void FollowThrough(float q, float h)
             {
-                hqa.FlyTo(hqa.T3, 4f * hqa.S, h, false);
-                if (t.unit != null) hqa.headLook = Mothra.Aim(t);
-                hqa.poseOwn = true;
-                hqa.pitchAdd = 18f * (1f - q);
-                hqa.jawWant = 1f - q;
+                moth.FlyTo(moth.T3, 4f * moth.S, h, false);
+                if (t.unit != null) moth.headLook = Mothra.Aim(t);
+                moth.poseOwn = true;
+                moth.pitchAdd = 18f * (1f - q);
+                moth.jawWant = 1f - q;
             }
         }
 
