@@ -315,8 +315,8 @@ namespace FennoVio
         /// </summary>
         IEnumerator SlipBeam(UnitRef by)
         {
-            Mothra.afj slip = new Mothra.afj();
-            slip.hpx = this;
+            Mothra.SlipScope slip = new Mothra.SlipScope();
+            slip.moth = this;
             evading = true;
             invulnUntil = Time.time + 0.5f;
             Vector3 source = by != null && by.unit != null
@@ -326,7 +326,7 @@ namespace FennoVio
             Vector3 a = Vector3.Cross(Vector3.up, vector3) * (Random.value < 0.5f ? -1f : 1f);
             slip.to = T3 + a * (20f * S) + Vector3.up * (6f * S);
             Ghost(0.4f, Pal.A(MoPal.Gold, 0.5f));
-            IEnumerator step = Over(0.4f, slip.hpy ?? (slip.hpy = slip.hpz));
+            IEnumerator step = Over(0.4f, slip.slipStep ?? (slip.slipStep = slip.Slip));
             while (step.MoveNext())
             {
                 yield return null;

@@ -796,17 +796,17 @@ namespace FennoVio
         }
 
         // the slip out of a beam's line: a fast rolling sidestep to the dodge point
-        private sealed class afj
+        private sealed class SlipScope
         {
-            public Mothra hpx; public Vector3 to;
-            public System.Action<float, float> hpy;
+            public Mothra moth; public Vector3 to;
+            public System.Action<float, float> slipStep;
 
-            internal void hpz(float q, float h)
+            internal void Slip(float q, float h)
             {
-                hpx.FlyTo(to, 60f * hpx.S, h, false);
-                hpx.flapRate = 3.4f;
-                hpx.flapAmp = 56f;
-                hpx.spin = 40f * Mathf.Sin(q * Mathf.PI);
+                moth.FlyTo(to, 60f * moth.S, h, false);
+                moth.flapRate = 3.4f;
+                moth.flapAmp = 56f;
+                moth.spin = 40f * Mathf.Sin(q * Mathf.PI);
             }
         }
     }
