@@ -7,9 +7,9 @@ namespace FennoVio
     internal partial class SpaceGodzilla : MonoBehaviour, IKaiju, IBeamEvader, IClashRole
     {
         // ---- carried foe: arcs it to its landing point, then breaks the spears ---
-        private sealed partial class apu
+        private sealed partial class GauntletCarryMove
         {
-            public SpaceGodzilla jur; public UnitRef t;
+            public SpaceGodzilla owner; public UnitRef t;
             public Vector3 from, land, line; public float girth, spin;
             public System.Collections.Generic.List<SpaceCrystal> spears;
 
@@ -21,14 +21,14 @@ namespace FennoVio
                 // Fx.Out eases the travel toward the landing point raised by girth. The sine adds
                 // an arc peaking at 9S when q=0.5, and it is zero at both ends, so the flight
                 // lands exactly on target.
-                Vector3 at = Vector3.Lerp(from, land + Vector3.up * girth, Fx.Out(q)) + Vector3.up * (Mathf.Sin(q * Mathf.PI) * 9f * jur.S);
+                Vector3 at = Vector3.Lerp(from, land + Vector3.up * girth, Fx.Out(q)) + Vector3.up * (Mathf.Sin(q * Mathf.PI) * 9f * owner.S);
                 KaijuOps.Hold(t, at, spin * 220f * q, -70f * q);
-                jur.roarK = 1f - 0.4f * q;
+                owner.roarK = 1f - 0.4f * q;
                 // The jaw follows the roar, closing from 1 to 0.6 over the flight.
-                jur.jawWant = jur.roarK;
+                owner.jawWant = owner.roarK;
                 // The per-frame chance scales with frame time, giving about 25 sparks per second.
                 if (Random.value < h * 25f)
-                    Chunks.Emit(ChunkKind.Spark, at + Random.insideUnitSphere * girth, -line * (6f * jur.S), SgPal.Psy, SgPal.Magenta, 0.12f * jur.S, 0.03f * jur.S, 0.6f, 0f, 1f, float.NaN);
+                    Chunks.Emit(ChunkKind.Spark, at + Random.insideUnitSphere * girth, -line * (6f * owner.S), SgPal.Psy, SgPal.Magenta, 0.12f * owner.S, 0.03f * owner.S, 0.6f, 0f, 1f, float.NaN);
             }
 
             internal void ShatterSpears()

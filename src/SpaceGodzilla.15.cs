@@ -40,7 +40,7 @@ namespace FennoVio
             gripped = t;
             KaijuOps.Cry(t, Aim(t));
             // The throw: he hurls the foe in a spinning arc to land 22*S beyond where it stood.
-            var carry = new apu { jur = this, t = t, girth = girth, line = line };
+            var carry = new GauntletCarryMove { owner = this, t = t, girth = girth, line = line };
             carry.from = Aim(t);
             carry.land = OnGround(Foot(t) + line * (22f * S));
             carry.spin = UnityEngine.Random.value < 0.5f ? -1f : 1f;
