@@ -613,7 +613,7 @@ namespace FennoVio
         }
 
         // ---- strike wind-up: twist, raise the striking arm, crackle at the hand ---
-        private sealed partial class aqe
+        private sealed partial class SwingMove
         {
             public Vector3 at;
             public float sg;

@@ -151,7 +151,7 @@ namespace FennoVio {
             // The right arm goes first and the arms alternate; a hurt arm leaves the other, and if
             // both are hurt the left swings.
             int s=!armHurt[1]&&(armHurt[0]||(gi%2)==0)?1:0;
-            var swing=new aqe{strike=strike,s=s,sg=Side(s),landed=false};
+            var swing=new SwingMove{strike=strike,s=s,sg=Side(s),landed=false};
             // If the target is gone, he swings at a point straight ahead at reach.
             swing.at=t.unit!=null?Aim(t):C+fwd*reach;headBusy=true;
             yield return Over(gi==0?0.42f:0.3f,swing.windUpStep??(swing.windUpStep=swing.WindUp));
