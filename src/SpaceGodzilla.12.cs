@@ -5,9 +5,9 @@ namespace FennoVio
 {
     internal partial class SpaceGodzilla : MonoBehaviour, IKaiju, IBeamEvader, IClashRole
     {
-        private sealed partial class aqq
+        private sealed partial class CollisionScope
         {
-            public SpaceGodzilla jzz; public UnitRef t;
+            public SpaceGodzilla owner; public UnitRef t;
             public Vector3 at, dir;
 
             /// <summary>
@@ -16,11 +16,11 @@ namespace FennoVio
             /// ring closes from 14*S at q=0 down to 2*S at q=1. Stars are drawn only from shoulders
             /// that are still there.
             /// </summary>
-            internal void ChargeTick(float q, float h) { at = Aim(t); jzz.vel = Vector3.MoveTowards(jzz.vel, Vector3.zero, 40f * jzz.S * h); jzz.pos = jzz.pos + jzz.vel * h; jzz.TurnTo(at, 160f, h); jzz.poseOwn = true; jzz.pitchAdd = Mathf.Lerp(60f, 15f, Fx.SS(0f, 1f, q)) + Mathf.Sin(q * 40f) * 1.5f * q; jzz.bankAdd = 0f; jzz.tailLift = 60f * q; jzz.headBusy = true; jzz.headLook = at; jzz.psyK = q; jzz.charge = q; jzz.eyeK = q; jzz.jawWant = 0.4f * q; for (int a = 0; a < 2; a++) { jzz.armAim[a] = jzz.C + jzz.right * (Side(a) * 2.6f * jzz.S) - jzz.fwd * (2f * jzz.S); jzz.armW[a] = q; } if (Random.value < 0.6f) { Vector3 d = jzz.C + Random.onUnitSphere * (12f * jzz.S); Glyphs.Line(d, Vector3.Lerp(d, jzz.C, 0.5f), 0.12f * jzz.S, Pal.A(Random.value < 0.5f ? Color.white : SgPal.Psy, 0.6f), 0.12f, true); } if (Random.value < 0.25f) { Fx.Ring(jzz.C, Fx.Rot((at - jzz.C).normalized, Vector3.up), 12f * jzz.S * (1f - q) + 2f * jzz.S, 13f * jzz.S * (1f - q) + 3f * jzz.S, 0.12f, Pal.A(SgPal.Psy, 0.5f), true, true); } for (int c = 0; c < 2; c++) { if (!jzz.shoulderGone[c] && Random.value < 0.3f) { Fx.Star(jzz.ShoulderTip(c), 2f * jzz.S * q, Color.white, 0.08f); } } ScreenFx.Shake(0.15f * q, 0.1f); }
+            internal void ChargeTick(float q, float h) { at = Aim(t); owner.vel = Vector3.MoveTowards(owner.vel, Vector3.zero, 40f * owner.S * h); owner.pos = owner.pos + owner.vel * h; owner.TurnTo(at, 160f, h); owner.poseOwn = true; owner.pitchAdd = Mathf.Lerp(60f, 15f, Fx.SS(0f, 1f, q)) + Mathf.Sin(q * 40f) * 1.5f * q; owner.bankAdd = 0f; owner.tailLift = 60f * q; owner.headBusy = true; owner.headLook = at; owner.psyK = q; owner.charge = q; owner.eyeK = q; owner.jawWant = 0.4f * q; for (int a = 0; a < 2; a++) { owner.armAim[a] = owner.C + owner.right * (Side(a) * 2.6f * owner.S) - owner.fwd * (2f * owner.S); owner.armW[a] = q; } if (Random.value < 0.6f) { Vector3 d = owner.C + Random.onUnitSphere * (12f * owner.S); Glyphs.Line(d, Vector3.Lerp(d, owner.C, 0.5f), 0.12f * owner.S, Pal.A(Random.value < 0.5f ? Color.white : SgPal.Psy, 0.6f), 0.12f, true); } if (Random.value < 0.25f) { Fx.Ring(owner.C, Fx.Rot((at - owner.C).normalized, Vector3.up), 12f * owner.S * (1f - q) + 2f * owner.S, 13f * owner.S * (1f - q) + 3f * owner.S, 0.12f, Pal.A(SgPal.Psy, 0.5f), true, true); } for (int c = 0; c < 2; c++) { if (!owner.shoulderGone[c] && Random.value < 0.3f) { Fx.Star(owner.ShoulderTip(c), 2f * owner.S * q, Color.white, 0.08f); } } ScreenFx.Shake(0.15f * q, 0.1f); }
             /// <summary>
             /// The back step is flattened to the ground plane and scales with S.
             /// </summary>
-            internal void RecoilTick(float q, float h) { jzz.pos = jzz.pos - Flat(dir) * (10f * jzz.S * h); jzz.pitchAdd = 10f; }
+            internal void RecoilTick(float q, float h) { owner.pos = owner.pos - Flat(dir) * (10f * owner.S * h); owner.pitchAdd = 10f; }
         }
 
         /// <summary>

@@ -26,7 +26,7 @@ namespace FennoVio
             if (t.unit == null || t.Dead) yield break;
 
             // The charge builds: he brakes to a hover, nose up, power gathering on the target.
-            var cq = new aqq { jzz = this, t = t, at = at };
+            var cq = new CollisionScope { owner = this, t = t, at = at };
             yield return Over(1.5f, cq.ChargeTick);
 
             Vector3 dir = (Aim(t) - C).normalized;
