@@ -296,7 +296,7 @@ namespace FennoVio
             internal void Burn(float q, float h) { KaijuOps.Hold(t, lie, 0f, 25f); owner.TurnTo(lie, 120f, h); owner.headLook = lie; owner.mouthK = 1f; owner.jawWant = 0.8f; owner.eyeK = 1f; for (int a = 0; a < 3; a++) { owner.CoronaArc(owner.Mouth, lie + Random.insideUnitSphere * girth, Random.insideUnitSphere * (2f * owner.S), 0.34f * owner.S, 0f, 1f); } if (Random.value < 0.3f) { Fx3D.Flash(lie, SgPal.Corona, 20f * owner.S, 3f, 0.1f); } }
         }
 
-        private sealed partial class arf
+        private sealed partial class CollapseBlastScope
         {
             public Vector3 top;
             public LiftScope lift;

@@ -106,7 +106,7 @@ namespace FennoVio {
             yield break;
         }
         // the seizure holds: two blasts slam down where he is held
-        var blast=new arf{lift=lift,top=g0+Vector3.up*(girth+10f*S)};
+        var blast=new CollapseBlastScope{lift=lift,top=g0+Vector3.up*(girth+10f*S)};
         for (int i = 0; i < 2; i++) {
             yield return Over(0.2f, blast.dropStep ?? (blast.dropStep = blast.Drop));
             KaijuWorld.Hit(g0, 2.4f*girth, 40f, Vector3.down, Harm.Blunt, Blow.Crush);
