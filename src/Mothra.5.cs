@@ -46,9 +46,9 @@ namespace FennoVio
                     // and never more than 4 coats exist. A null result from Coat leaves no entry.
                     if (moth.wrapOff.Count % 9 == 4 && coats.Count < 4)
                     {
-                        object iv = Bleeding.Coat(t, f + d * (g * 0.9f) + Vector3.up * fh,
+                        object coat = Bleeding.Coat(t, f + d * (g * 0.9f) + Vector3.up * fh,
                             3.2f * sc, MoPal.Silk, MoPal.SilkShade, 9f);
-                        if (iv != null) { coats.Add(iv); }
+                        if (coat != null) { coats.Add(coat); }
                     }
                 }
                 if (Random.value < 0.4f) { Fx.Star(moth.Mouth, 0.6f * moth.S, Color.white, 0.06f); }
@@ -63,8 +63,8 @@ namespace FennoVio
             internal void Lunge(float q, float h)
             {
                 // q * q starts slowly and accelerates into near.
-                float kd = q * q;
-                moth.Place(Vector3.Lerp(from2, near, kd));
+                float ease = q * q;
+                moth.Place(Vector3.Lerp(from2, near, ease));
                 moth.poseOwn = true;
                 moth.pitchAdd = -30f * q;
                 moth.bankAdd = 70f * Mathf.Sin(q * 9f);
@@ -93,12 +93,12 @@ namespace FennoVio
 
             internal void Beat(float q, float h)
             {
-                // kx is sin(q·π): 0 at both ends and 1 at the midpoint, so the dart returns
+                // arc is sin(q·π): 0 at both ends and 1 at the midpoint, so the dart returns
                 // exactly to from. The push on the target peaks at 2.2·sc per second.
-                float kx = Mathf.Sin(q * Mathf.PI);
-                pin.wrap.moth.Place(from + pin.away * (3.2f * pin.wrap.moth.S * kx) + Vector3.up * (1f * pin.wrap.moth.S * kx));
+                float arc = Mathf.Sin(q * Mathf.PI);
+                pin.wrap.moth.Place(from + pin.away * (3.2f * pin.wrap.moth.S * arc) + Vector3.up * (1f * pin.wrap.moth.S * arc));
                 pin.wrap.moth.poseOwn = true;
-                pin.wrap.moth.pitchAdd = 34f + 26f * kx; pin.wrap.moth.bankAdd = 0f;
+                pin.wrap.moth.pitchAdd = 34f + 26f * arc; pin.wrap.moth.bankAdd = 0f;
                 pin.wrap.moth.flapRate = 3.4f; pin.wrap.moth.flapAmp = 58f;
                 for (int j = 0; j < 2; j++)
                 {
@@ -106,7 +106,7 @@ namespace FennoVio
                         + Vector3.down * (0.6f * pin.wrap.moth.S);
                     pin.wrap.moth.legDir[j] = pin.wrap.moth.fwd; pin.wrap.moth.legW[j] = 1f;
                 }
-                if (pin.wrap.t.unit != null) { KaijuOps.Shift(pin.wrap.t, pin.away * (2.2f * pin.wrap.sc * h * kx)); }
+                if (pin.wrap.t.unit != null) { KaijuOps.Shift(pin.wrap.t, pin.away * (2.2f * pin.wrap.sc * h * arc)); }
             }
         }
 
@@ -174,21 +174,21 @@ namespace FennoVio
             internal void Cling(float k)
             {
                 Vector3 c = Mothra.Aim(t);
-                Vector3 k2 = Mothra.Flat(Mothra.Foot(t) - moth.pos);
-                Vector3 lt = Vector3.Cross(Vector3.up, k2);
+                Vector3 toward = Mothra.Flat(Mothra.Foot(t) - moth.pos);
+                Vector3 across = Vector3.Cross(Vector3.up, toward);
                 // k scales the jitter and the bank wobble. With k = 0 the hold is steady.
                 moth.Place(perch() + Random.insideUnitSphere * (0.12f * moth.S * k));
-                moth.yaw = Mathf.Atan2(k2.x, k2.z) * Mathf.Rad2Deg; moth.poseOwn = true;
+                moth.yaw = Mathf.Atan2(toward.x, toward.z) * Mathf.Rad2Deg; moth.poseOwn = true;
                 moth.pitchAdd = 72f; moth.bankAdd = 6f * Mathf.Sin(Time.time * 17f) * k;
                 moth.flapRate = 3.6f; moth.flapAmp = 30f; moth.flapMid = 16f;
                 moth.frontFree = true;
                 for (int j = 0; j < 6; j++)
                 {
-                    float sd = j % 2 == 0 ? -1f : 1f;
+                    float sign = j % 2 == 0 ? -1f : 1f;
                     // j / 2 is integer division, so the three leg pairs sit at heights 1.6, 0.1
                     // and -1.4 times sc. Even and odd legs go on opposite sides.
-                    moth.legAim[j] = c - k2 * (g * 0.9f) + lt * (sd * g * 0.75f) + Vector3.up * ((1.6f - 1.5f * (j / 2)) * sc);
-                    moth.legDir[j] = k2; moth.legW[j] = 1f;
+                    moth.legAim[j] = c - toward * (g * 0.9f) + across * (sign * g * 0.75f) + Vector3.up * ((1.6f - 1.5f * (j / 2)) * sc);
+                    moth.legDir[j] = toward; moth.legW[j] = 1f;
                 }
                 moth.headLook = c + Vector3.up * (3f * sc);
                 if (bid) { KaijuOps.BidPose(t, moth.T3, true, moth.T3 + Random.insideUnitSphere * moth.S, Crit); }
@@ -199,9 +199,9 @@ namespace FennoVio
             {
                 // perch() is evaluated every frame, so the end point follows a moving target.
                 // cling(0) keeps the grip pose without shaking during the approach.
-                Vector3 q2 = Vector3.Lerp(lat, perch(), q);
+                Vector3 at = Vector3.Lerp(lat, perch(), q);
                 cling(0f);
-                moth.Place(q2);
+                moth.Place(at);
             }
 
             internal void Curl(float q, float h)
@@ -269,10 +269,10 @@ namespace FennoVio
 
             internal void Slam(float q, float h)
             {
-                float kx = q * q;
+                float drop = q * q;
                 // The sine term arcs the path up by up to 3·S at the midpoint while q * q speeds
                 // up the drop.
-                sting.moth.Place(Vector3.Lerp(grip, slam, kx) + Vector3.up * (Mathf.Sin(q * Mathf.PI) * 3f * sting.moth.S));
+                sting.moth.Place(Vector3.Lerp(grip, slam, drop) + Vector3.up * (Mathf.Sin(q * Mathf.PI) * 3f * sting.moth.S));
                 sting.moth.poseOwn = true;
                 sting.moth.pitchAdd = Mathf.Lerp(40f, -40f, q);
                 sting.moth.bankAdd = 140f * q;
@@ -291,40 +291,40 @@ namespace FennoVio
 
             internal void Rise(float q, float h)
             {
-                // kd blends both flyers from their start points onto the shared orbit over the
+                // blend carries both flyers from their start points onto the shared orbit over the
                 // first 35% of the phase. The rival is placed 180 degrees opposite.
-                float kd = Fx.SS(0f, 0.35f, q);
+                float blend = Fx.SS(0f, 0.35f, q);
                 // The angular speed rises from 140 to 300 degrees per second across the phase.
                 ang += Mathf.Lerp(140f, 300f, q) * h;
-                float e6 = Mathf.Lerp(12f, 5f, q) * moth.S, e7 = Mathf.Lerp(8f, 26f, Fx.SS(0f, 0.6f, q)) * moth.S;
-                Vector3 m9 = Vector3.Lerp(m0, Mothra.SkyOn(mid, ang, e6, e7), kd);
-                Vector3 m10 = Vector3.Lerp(r0, Mothra.SkyOn(mid, ang + 180f, e6, e7), kd);
-                moth.Place(m9);
+                float radius = Mathf.Lerp(12f, 5f, q) * moth.S, height = Mathf.Lerp(8f, 26f, Fx.SS(0f, 0.6f, q)) * moth.S;
+                Vector3 mothAt = Vector3.Lerp(m0, Mothra.SkyOn(mid, ang, radius, height), blend);
+                Vector3 rivalAt = Vector3.Lerp(r0, Mothra.SkyOn(mid, ang + 180f, radius, height), blend);
+                moth.Place(mothAt);
                 moth.yaw = ang + 180f; moth.poseOwn = true; moth.pitchAdd = 26f;
                 moth.bankAdd = 20f * Mathf.Sin(q * 20f);
                 moth.flapRate = 3f; moth.flapAmp = 50f;
-                moth.headLook = m10;
+                moth.headLook = rivalAt;
                 moth.frontFree = true;
-                // m11 is 1 - clashT / 0.12 clamped, so the forelegs stay near the body and only
+                // reach is 1 - clashT / 0.12 clamped, so the forelegs stay near the body and only
                 // reach toward the midpoint in the last 0.12 s before a clash. For example, clashT
                 // = 0.06 gives 0.5, and clashT ≤ 0 gives 1.
-                float m11 = Mathf.Clamp01(1f - clashT / 0.12f);
+                float reach = Mathf.Clamp01(1f - clashT / 0.12f);
                 for (int j = 0; j < 2; j++)
                 {
                     moth.legAim[j] = Vector3.Lerp(moth.joint[0] + moth.bodyQ * (new Vector3(j == 0 ? -1.8f : 1.8f, 1.2f, 1.5f) * moth.S),
-                        Vector3.Lerp(m9, m10, 0.5f), m11);
-                    moth.legW[j] = 1f; moth.legSnap[j] = m11;
+                        Vector3.Lerp(mothAt, rivalAt, 0.5f), reach);
+                    moth.legW[j] = 1f; moth.legSnap[j] = reach;
                 }
-                ph.SkyPose(m10, ang, 20f * Mathf.Sin(q * 20f + 1f), 14f, 0.3f, 1f, m11, m9);
+                ph.SkyPose(rivalAt, ang, 20f * Mathf.Sin(q * 20f + 1f), 14f, 0.3f, 1f, reach, mothAt);
                 clashT -= h;
                 // No clash fires before q passes 0.3. If clashT has already dropped to zero by
-                // then, m11 stays at 1 until the first clash resets it to 0.4.
+                // then, reach stays at 1 until the first clash resets it to 0.4.
                 if (clashT <= 0f && q > 0.3f)
                 {   clashT = 0.4f;
-                    Vector3 m12 = (m9 + m10) * 0.5f + Random.insideUnitSphere * moth.S;
-                    Fx.Clash(m12, (m10 - m9).normalized, false);
-                    Fx3D.Sparks(m12, Random.onUnitSphere, 10, 12f, Color.white, MoPal.Gold, 0.05f);
-                    Fx.Star(m12, 3f * moth.S, Color.white, 0.1f);
+                    Vector3 clashAt = (mothAt + rivalAt) * 0.5f + Random.insideUnitSphere * moth.S;
+                    Fx.Clash(clashAt, (rivalAt - mothAt).normalized, false);
+                    Fx3D.Sparks(clashAt, Random.onUnitSphere, 10, 12f, Color.white, MoPal.Gold, 0.05f);
+                    Fx.Star(clashAt, 3f * moth.S, Color.white, 0.1f);
                     ScreenFx.Shake(0.5f, 0.15f); ScreenFx.Hitstop(0.04f, 0.06f);
                 }
             }
@@ -356,8 +356,8 @@ namespace FennoVio
                 // Runs without q or h and uses Time.deltaTime directly. dodge eases toward
                 // dodgeWant, and the sideways offset is perpendicular to headWay.
                 dodge = Mathf.Lerp(dodge, dodgeWant, Mothra.Damp(16f, Time.deltaTime));
-                Vector3 m21 = lie + Vector3.Cross(Vector3.up, headWay) * (dodge * 2.2f * moth.S);
-                moth.Place(m21);
+                Vector3 at = lie + Vector3.Cross(Vector3.up, headWay) * (dodge * 2.2f * moth.S);
+                moth.Place(at);
                 moth.yaw = yawM + dodge * 16f;
                 // The 178 degree bank matches where Fall ends, so the hand-over from the dive has
                 // no jump.
@@ -381,10 +381,10 @@ namespace FennoVio
             internal void Descend(float q, float h)
             {
                 lying();
-                float kd = Fx.SS(0f, 1f, q);
-                Vector3 m22 = Vector3.Lerp(from0, over + Vector3.up * standH, kd)
+                float ease = Fx.SS(0f, 1f, q);
+                Vector3 at = Vector3.Lerp(from0, over + Vector3.up * standH, ease)
                     + Vector3.up * (Mathf.Sin(q * Mathf.PI) * 4f * moth.S);
-                ph.SkyPose(m22, yawR, 0f, Mathf.Lerp(10f, 0f, kd), Mathf.Lerp(0.3f, 0f, kd), 1f - kd, 0f,
+                ph.SkyPose(at, yawR, 0f, Mathf.Lerp(10f, 0f, ease), Mathf.Lerp(0.3f, 0f, ease), 1f - ease, 0f,
                     HeadPoint());
             }
 
@@ -394,8 +394,8 @@ namespace FennoVio
                 // lying() reads curl and sting, so these values take effect from the next call.
                 sting = 1f; curl = 52f;
                 moth.bodyGlow = 1f - q;
-                Vector3 jd = Random.insideUnitSphere * (0.06f * ps);
-                ph.SkyPose(over + Vector3.up * (standH * 0.8f) + jd, yawR, 0f, -22f, 0f, 0f, 1f,
+                Vector3 jitter = Random.insideUnitSphere * (0.06f * ps);
+                ph.SkyPose(over + Vector3.up * (standH * 0.8f) + jitter, yawR, 0f, -22f, 0f, 0f, 1f,
                     over + headWay * (6f * moth.S) + Vector3.up * (5f * ps));
                 if (Random.value < 0.3f)
                 {
@@ -419,16 +419,16 @@ namespace FennoVio
 
             internal void RollUp(float q, float h)
             {
-                float kd = Fx.SS(0f, 1f, q);
+                float ease = Fx.SS(0f, 1f, q);
                 moth.poseOwn = true;
-                moth.pitchAdd = Mathf.Lerp(-8f, 20f, kd);
-                moth.bankAdd = 178f * (1f - kd);
+                moth.pitchAdd = Mathf.Lerp(-8f, 20f, ease);
+                moth.bankAdd = 178f * (1f - ease);
                 // Rises from 70% of standing height to hover height while rolling back upright
                 // from 178 degrees.
-                moth.alt = Mathf.Lerp(moth.StandH * 0.7f, moth.HoverH, kd);
-                moth.wingHold = 1f - kd; moth.wingHoldAng = Mathf.Lerp(-30f, 30f, kd);
+                moth.alt = Mathf.Lerp(moth.StandH * 0.7f, moth.HoverH, ease);
+                moth.wingHold = 1f - ease; moth.wingHoldAng = Mathf.Lerp(-30f, 30f, ease);
                 moth.flapRate = 2.4f; moth.flapAmp = 56f;
-                for (int j = 0; j < 6; j++) { moth.legW[j] = 0.5f * (1f - kd); }
+                for (int j = 0; j < 6; j++) { moth.legW[j] = 0.5f * (1f - ease); }
             }
         }
 
@@ -441,12 +441,12 @@ namespace FennoVio
             internal void WindUp(float q, float h)
             {
                 ending.lying();
-                float kd = Fx.SS(0f, 1f, q);
+                float ease = Fx.SS(0f, 1f, q);
                 // last gives a larger wind-up and a fuller pose weight than the earlier strikes.
                 ending.ph.SkyPose(ending.over + Vector3.up * ending.standH, ending.yawR, 0f,
-                    (last ? 22f : 14f) * kd, 0f, 0f, last ? kd : 0.4f * kd,
+                    (last ? 22f : 14f) * ease, 0f, 0f, last ? ease : 0.4f * ease,
                     ending.over + ending.headWay * (2f * ending.moth.S) + Vector3.up * ((last ? 14f : 10f) * ending.ps));
-                if (last) { ending.curl = 30f * kd; }
+                if (last) { ending.curl = 30f * ease; }
             }
 
             internal void Strike(float q, float h)
@@ -463,10 +463,10 @@ namespace FennoVio
                 if (!landed && q > 0.9f && !last)
                 {
                     landed = true;
-                    Vector3 m23 = ending.moth.OnGround(target0);
-                    Fx3D.DustBlast(m23, 2.6f * ending.moth.S * Titans.Smoke);
-                    Fx.GroundCrack(m23, Vector3.up, 2.4f * ending.moth.S, false, false, false);
-                    Fx.Debris(m23 + Vector3.up * 0.4f, 6, 8f);
+                    Vector3 ground = ending.moth.OnGround(target0);
+                    Fx3D.DustBlast(ground, 2.6f * ending.moth.S * Titans.Smoke);
+                    Fx.GroundCrack(ground, Vector3.up, 2.4f * ending.moth.S, false, false, false);
+                    Fx.Debris(ground + Vector3.up * 0.4f, 6, 8f);
                     ScreenFx.Shake(0.9f, Crit);
                     ending.moth.Ghost(0.3f, Pal.A(Color.white, 0.3f));
                 }
