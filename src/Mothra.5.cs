@@ -13,13 +13,13 @@ namespace FennoVio
             public bool bid; public Vector3 from2, near;
             public System.Action<float, float> orbitStep, lungeStep;
 
-            internal void Orbit(float q, float h)
+            internal void Orbit(float q, float dt)
             {
                 // Stops the orbit as soon as the target is gone. ang does not advance.
                 if (t.unit == null) { return; }
-                // One full sweep takes 2.6 s per turn. For example, turns = 2 and h = 0.02 advance
+                // One full sweep takes 2.6 s per turn. For example, turns = 2 and dt = 0.02 advance
                 // ang by about 5.5 degrees.
-                ang += dirS * turns * 360f / 2.6f * h;
+                ang += dirS * turns * 360f / 2.6f * dt;
                 Vector3 f = Mothra.Foot(t);
                 float fh = baseH + Mathf.Sin(q * Mathf.PI * 2.2f) * 3.4f * sc;
                 Vector3 d = Quaternion.Euler(0f, ang, 0f) * Vector3.forward;
@@ -35,7 +35,7 @@ namespace FennoVio
                 moth.flapAmp = 40f;
                 moth.headLook = Mothra.Aim(t);
                 moth.jawWant = 1f;
-                laid += h;
+                laid += dt;
                 // laid is reset to zero rather than reduced by 0.07, so any overshoot is dropped
                 // and points are spaced at least 0.07 s apart.
                 if (laid > 0.07f)
@@ -60,7 +60,7 @@ namespace FennoVio
                 return Mothra.Foot(t) + Vector3.up * (2.2f * KaijuOps.ScaleOf(t));
             }
 
-            internal void Lunge(float q, float h)
+            internal void Lunge(float q, float dt)
             {
                 // q * q starts slowly and accelerates into near.
                 float ease = q * q;
@@ -79,10 +79,10 @@ namespace FennoVio
             public Vector3 hold, away; public Mothra.WrapScope wrap;
             public System.Action<float, float> holdStep;
 
-            internal void Hold(float q, float h)
+            internal void Hold(float q, float dt)
             {
-                wrap.moth.FlyTo(hold, 30f * wrap.moth.S, h, false);
-                wrap.moth.TurnTo(Mothra.Foot(wrap.t), 500f, h);
+                wrap.moth.FlyTo(hold, 30f * wrap.moth.S, dt, false);
+                wrap.moth.TurnTo(Mothra.Foot(wrap.t), 500f, dt);
             }
         }
 
@@ -91,7 +91,7 @@ namespace FennoVio
             public Vector3 from; public Mothra.PinScope pin;
             public System.Action<float, float> beatStep;
 
-            internal void Beat(float q, float h)
+            internal void Beat(float q, float dt)
             {
                 // arc is sin(q·π): 0 at both ends and 1 at the midpoint, so the dart returns
                 // exactly to from. The push on the target peaks at 2.2·sc per second.
@@ -106,7 +106,7 @@ namespace FennoVio
                         + Vector3.down * (0.6f * pin.wrap.moth.S);
                     pin.wrap.moth.legDir[j] = pin.wrap.moth.fwd; pin.wrap.moth.legW[j] = 1f;
                 }
-                if (pin.wrap.t.unit != null) { KaijuOps.Shift(pin.wrap.t, pin.away * (2.2f * pin.wrap.sc * h * arc)); }
+                if (pin.wrap.t.unit != null) { KaijuOps.Shift(pin.wrap.t, pin.away * (2.2f * pin.wrap.sc * dt * arc)); }
             }
         }
 
@@ -116,13 +116,13 @@ namespace FennoVio
             public UnitRef prev; public Vector3 exit;
             public System.Action<float, float> passStep, leaveStep;
 
-            internal void Pass(float q, float h)
+            internal void Pass(float q, float dt)
             {
                 moth.Place(Vector3.Lerp(p0, end, q));
                 moth.yaw = Mathf.Atan2(line.x, line.z) * Mathf.Rad2Deg;
                 moth.abdCurl = 16f;
                 moth.jawWant = 1f;
-                dropT -= h;
+                dropT -= dt;
                 // At most 18 units are ever tagged. Each tick runs only once dropT has counted
                 // down by 0.07 s.
                 if (dropT > 0f || moth.struck.Count >= 18) { return; }
@@ -148,9 +148,9 @@ namespace FennoVio
                 }
             }
 
-            internal void Leave(float q, float h)
+            internal void Leave(float q, float dt)
             {
-                moth.FlyTo(exit, 30f * moth.S, h, true);
+                moth.FlyTo(exit, 30f * moth.S, dt, true);
             }
         }
 
@@ -195,7 +195,7 @@ namespace FennoVio
                 else { KaijuOps.Shift(t, Random.insideUnitSphere * (0.5f * sc * k)); }
             }
 
-            internal void Approach(float q, float h)
+            internal void Approach(float q, float dt)
             {
                 // perch() is evaluated every frame, so the end point follows a moving target.
                 // cling(0) keeps the grip pose without shaking during the approach.
@@ -204,7 +204,7 @@ namespace FennoVio
                 moth.Place(at);
             }
 
-            internal void Curl(float q, float h)
+            internal void Curl(float q, float dt)
             {
                 cling(1f);
                 moth.abdCurl = 30f * Fx.SS(0f, 0.6f, q);
@@ -213,14 +213,14 @@ namespace FennoVio
                 if (q > 0.5f && Random.value < 0.3f) { Fx.Star(moth.StingTip, 0.9f * moth.S, MoPal.GoldHot, 0.08f); }
             }
 
-            internal void Stab(float q, float h)
+            internal void Stab(float q, float dt)
             {
                 cling(0.3f);
                 moth.abdCurl = Mathf.Lerp(30f, 43f, q);
                 moth.stingK = 1f;
             }
 
-            internal void Venom(float q, float h)
+            internal void Venom(float q, float dt)
             {
                 cling(0.5f);
                 moth.abdCurl = 43f;
@@ -241,9 +241,9 @@ namespace FennoVio
                     Crit, Pal.A(MoPal.Gold, 0.4f * (1f - q)), true, true);
             }
 
-            internal void Leave(float q, float h)
+            internal void Leave(float q, float dt)
             {
-                moth.FlyTo(exit, 40f * moth.S, h, false);
+                moth.FlyTo(exit, 40f * moth.S, dt, false);
                 // Unwinds the curl from the 43 held in Venom down to zero as the legs release.
                 moth.abdCurl = 43f * (1f - q);
                 moth.stingK = 1f - Fx.SS(0f, 0.5f, q);
@@ -258,7 +258,7 @@ namespace FennoVio
             public Mothra.StingScope sting;
             public System.Action<float, float> gripStep, slamStep;
 
-            internal void Grip(float q, float h)
+            internal void Grip(float q, float dt)
             {
                 sting.moth.Place(Vector3.Lerp(from, grip, q));
                 sting.moth.poseOwn = true;
@@ -267,7 +267,7 @@ namespace FennoVio
                 if (bid0) { KaijuOps.BidPose(sting.t, sting.moth.T3, true, sting.moth.T3, Crit); }
             }
 
-            internal void Slam(float q, float h)
+            internal void Slam(float q, float dt)
             {
                 float drop = q * q;
                 // The sine term arcs the path up by up to 3·S at the midpoint while q * q speeds
@@ -289,13 +289,13 @@ namespace FennoVio
             public float standH, yawR, ps; public Vector3 chestR;
             public System.Action<float, float> riseStep, impactStep, fallStep, descendStep, stingStep, hoistStep, rollUpStep;
 
-            internal void Rise(float q, float h)
+            internal void Rise(float q, float dt)
             {
                 // blend carries both flyers from their start points onto the shared orbit over the
                 // first 35% of the phase. The rival is placed 180 degrees opposite.
                 float blend = Fx.SS(0f, 0.35f, q);
                 // The angular speed rises from 140 to 300 degrees per second across the phase.
-                ang += Mathf.Lerp(140f, 300f, q) * h;
+                ang += Mathf.Lerp(140f, 300f, q) * dt;
                 float radius = Mathf.Lerp(12f, 5f, q) * moth.S, height = Mathf.Lerp(8f, 26f, Fx.SS(0f, 0.6f, q)) * moth.S;
                 Vector3 mothAt = Vector3.Lerp(m0, Mothra.SkyOn(mid, ang, radius, height), blend);
                 Vector3 rivalAt = Vector3.Lerp(r0, Mothra.SkyOn(mid, ang + 180f, radius, height), blend);
@@ -316,7 +316,7 @@ namespace FennoVio
                     moth.legW[j] = 1f; moth.legSnap[j] = reach;
                 }
                 ph.SkyPose(rivalAt, ang, 20f * Mathf.Sin(q * 20f + 1f), 14f, 0.3f, 1f, reach, mothAt);
-                clashT -= h;
+                clashT -= dt;
                 // No clash fires before q passes 0.3. If clashT has already dropped to zero by
                 // then, reach stays at 1 until the first clash resets it to 0.4.
                 if (clashT <= 0f && q > 0.3f)
@@ -329,17 +329,17 @@ namespace FennoVio
                 }
             }
 
-            internal void Impact(float q, float h)
+            internal void Impact(float q, float dt)
             {
                 Vector3 sp = Vector3.Lerp(pr0, prAway, Fx.Out(q));
                 ph.SkyPose(sp, Mathf.Atan2(-apart.x, -apart.z) * Mathf.Rad2Deg, 0f,
                     30f * q, Crit, 0.3f, 0f, pm0);
-                moth.FlyTo(pm0, 4f * moth.S, h, false);
-                moth.TurnTo(sp, 400f, h);
+                moth.FlyTo(pm0, 4f * moth.S, dt, false);
+                moth.TurnTo(sp, 400f, dt);
                 moth.headLook = sp;
             }
 
-            internal void Fall(float q, float h)
+            internal void Fall(float q, float dt)
             {
                 // q * q eases into the dive. The sine term lifts the path by up to 2·S at the
                 // midpoint. The bank reaches 178 degrees by 80% of the phase.
@@ -353,7 +353,7 @@ namespace FennoVio
 
             internal void Lie()
             {
-                // Runs without q or h and uses Time.deltaTime directly. dodge eases toward
+                // Runs without q or dt and uses Time.deltaTime directly. dodge eases toward
                 // dodgeWant, and the sideways offset is perpendicular to headWay.
                 dodge = Mathf.Lerp(dodge, dodgeWant, Mothra.Damp(16f, Time.deltaTime));
                 Vector3 at = lie + Vector3.Cross(Vector3.up, headWay) * (dodge * 2.2f * moth.S);
@@ -378,7 +378,7 @@ namespace FennoVio
                 return moth.HeadPos;
             }
 
-            internal void Descend(float q, float h)
+            internal void Descend(float q, float dt)
             {
                 lying();
                 float ease = Fx.SS(0f, 1f, q);
@@ -388,7 +388,7 @@ namespace FennoVio
                     HeadPoint());
             }
 
-            internal void Sting(float q, float h)
+            internal void Sting(float q, float dt)
             {
                 lying();
                 // lying() reads curl and sting, so these values take effect from the next call.
@@ -404,7 +404,7 @@ namespace FennoVio
                 }
             }
 
-            internal void Hoist(float q, float h)
+            internal void Hoist(float q, float dt)
             {
                 lying();
                 sting = 1f - q; curl = Mathf.Lerp(52f, 10f, q);
@@ -417,7 +417,7 @@ namespace FennoVio
                     yawR, 0f, -22f + 50f * q, 0f, 0f, 1f, over + Vector3.up * (20f * ps));
             }
 
-            internal void RollUp(float q, float h)
+            internal void RollUp(float q, float dt)
             {
                 float ease = Fx.SS(0f, 1f, q);
                 moth.poseOwn = true;
@@ -438,7 +438,7 @@ namespace FennoVio
             public Mothra.RodanEndingScope ending;
             public System.Action<float, float> windUpStep, strikeStep, followStep;
 
-            internal void WindUp(float q, float h)
+            internal void WindUp(float q, float dt)
             {
                 ending.lying();
                 float ease = Fx.SS(0f, 1f, q);
@@ -449,7 +449,7 @@ namespace FennoVio
                 if (last) { ending.curl = 30f * ease; }
             }
 
-            internal void Strike(float q, float h)
+            internal void Strike(float q, float dt)
             {
                 ending.lying();
                 ending.ph.SkyPose(ending.over + Vector3.up * (ending.standH * (1f - 0.25f * q)), ending.yawR, 0f,
@@ -472,7 +472,7 @@ namespace FennoVio
                 }
             }
 
-            internal void FollowThrough(float q, float h)
+            internal void FollowThrough(float q, float dt)
             {
                 ending.lying();
                 ending.ph.SkyPose(ending.over + Vector3.up * ending.standH * 0.75f, ending.yawR, 0f, -34f, 0f, 0f,

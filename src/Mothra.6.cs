@@ -765,12 +765,12 @@ namespace FennoVio
             public Mothra moth; public UnitRef t;
             public System.Action<float, float> rearStep, followStep;
 
-            internal void Rear(float q, float h)
+            internal void Rear(float q, float dt)
             {
-                moth.FlyTo(moth.T3, 4f * moth.S, h, false);
+                moth.FlyTo(moth.T3, 4f * moth.S, dt, false);
                 if (t.unit != null)
                 {
-                    moth.TurnTo(Mothra.Foot(t), 400f, h);
+                    moth.TurnTo(Mothra.Foot(t), 400f, dt);
                     moth.headLook = Mothra.Aim(t);
                 }
                 moth.poseOwn = true;
@@ -785,9 +785,9 @@ namespace FennoVio
                 return moth.Mouth;
             }
 
-            internal void FollowThrough(float q, float h)
+            internal void FollowThrough(float q, float dt)
             {
-                moth.FlyTo(moth.T3, 4f * moth.S, h, false);
+                moth.FlyTo(moth.T3, 4f * moth.S, dt, false);
                 if (t.unit != null) moth.headLook = Mothra.Aim(t);
                 moth.poseOwn = true;
                 moth.pitchAdd = 18f * (1f - q);
@@ -801,9 +801,9 @@ namespace FennoVio
             public Mothra moth; public Vector3 to;
             public System.Action<float, float> slipStep;
 
-            internal void Slip(float q, float h)
+            internal void Slip(float q, float dt)
             {
-                moth.FlyTo(to, 60f * moth.S, h, false);
+                moth.FlyTo(to, 60f * moth.S, dt, false);
                 moth.flapRate = 3.4f;
                 moth.flapAmp = 56f;
                 moth.spin = 40f * Mathf.Sin(q * Mathf.PI);
