@@ -202,7 +202,7 @@ namespace FennoVio
             wrap.near = Mothra.Aim(wrap.t) - toward * (wrap.g + 2.5f * S);
             wrapOff.Clear();
             wrapOff.Add(-toward * (wrap.g * 0.8f) + Vector3.up * wrap.baseH);
-            step = Over(0.3f, wrap.lungeStep ?? (wrap.lungeStep = wrap.Lunge));
+            step = Over(0.3f, wrap.closeInStep ?? (wrap.closeInStep = wrap.CloseIn));
             while (step.MoveNext())
             {
                 yield return null;

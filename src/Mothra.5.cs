@@ -11,7 +11,7 @@ namespace FennoVio
             public float g, sc, R, ang, dirS, turns, laid, baseH;
             public List<object> coats;
             public bool bid; public Vector3 from2, near;
-            public System.Action<float, float> orbitStep, lungeStep;
+            public System.Action<float, float> orbitStep, closeInStep;
 
             internal void Orbit(float q, float dt)
             {
@@ -60,7 +60,7 @@ namespace FennoVio
                 return Mothra.Foot(t) + Vector3.up * (2.2f * KaijuOps.ScaleOf(t));
             }
 
-            internal void Lunge(float q, float dt)
+            internal void CloseIn(float q, float dt)
             {
                 // q * q starts slowly and accelerates into near.
                 float ease = q * q;
