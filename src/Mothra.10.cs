@@ -114,7 +114,7 @@ namespace FennoVio
             Fx.Line(StingTip, chestR, 0.4f * S, Pal.A(MoPal.GoldHot, 0.9f), 0.5f, true);
             ScreenFx.Shake(1.4f, 0.35f);
             ShareMax(t, 0.15f);
-            yield return Over(1.1f, rd.stingStep ?? (rd.stingStep = rd.Sting));
+            yield return Over(1.1f, rd.chestStingStep ?? (rd.chestStingStep = rd.ChestSting));
 
             // ⑧ HOIST — the sting draws out and he is lifted off her
             yield return Over(0.3f, rd.hoistStep ?? (rd.hoistStep = rd.Hoist));

@@ -287,7 +287,7 @@ namespace FennoVio
             public float yawM; public float curl, sting; public System.Action lying;
             public Vector3 pm0, lie; public float dodge, dodgeWant; public Vector3 headWay, from0, over;
             public float standH, yawR, ps; public Vector3 chestR;
-            public System.Action<float, float> riseStep, impactStep, fallStep, descendStep, stingStep, hoistStep, rollUpStep;
+            public System.Action<float, float> riseStep, impactStep, fallStep, descendStep, chestStingStep, hoistStep, rollUpStep;
 
             internal void Rise(float q, float dt)
             {
@@ -388,7 +388,7 @@ namespace FennoVio
                     HeadPoint());
             }
 
-            internal void Sting(float q, float dt)
+            internal void ChestSting(float q, float dt)
             {
                 lying();
                 // lying() reads curl and sting, so these values take effect from the next call.
