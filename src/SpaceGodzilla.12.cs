@@ -70,7 +70,7 @@ namespace FennoVio
             /// and q=5/6. The tail lifts on two lobes of sin(4πq). The roar ramps in over 0.55–0.7
             /// and out over 0.9–1.
             /// </summary>
-            internal void Fit(float q, float h) { if (t.unit != null) { owner.TurnTo(Foot(t), 100f, h); owner.headBusy = true; owner.headLook = Aim(t) + Vector3.up * (Mathf.Sin(q * 30f) * 2f * owner.S); } float a = Mathf.Max(0f, Mathf.Sin(q * 3.1415927f * 3f)); owner.jawWant = 0.3f + 0.7f * a; owner.roarK = q > 0.55f ? Fx.SS(0.55f, 0.7f, q) * (1f - Fx.SS(0.9f, 1f, q)) : 0f; owner.crouch = 0.35f + 0.15f * Mathf.Sin(q * 20f); owner.lean = 8f; owner.tailWhip = 1f; owner.tailLift = 40f * Mathf.Max(0f, Mathf.Sin(q * 3.1415927f * 4f)); for (int b = 0; b < 2; b++) { owner.armRaise[b] = 0.25f * Mathf.Max(0f, Mathf.Sin(q * 25f + b * 2f)); } owner.psyK = 0.5f + 0.5f * Mathf.PerlinNoise(q * 30f, 0f); slam -= h; if (slam <= 0f && q < 0.8f) { slam = 0.45f; Vector3 e = owner.OnGround(owner.TailPoint(7)); Fx.Blast(e, 4f * owner.S, 14f); Fx3D.DustPuff(e + Vector3.up * 0.3f, 2f * owner.S * Titans.Smoke); ScreenFx.Shake(0.3f, 0.12f); } if (q > 0.6f && Random.value < 0.2f) { Fx.Ring(owner.HeadPos, Fx.Rot(owner.fwd, Vector3.up), 1f * owner.S, 10f * owner.S, 0.4f, Pal.A(SgPal.Magenta, 0.35f), true, true); } }
+            internal void Fit(float q, float h) { if (t.unit != null) { owner.TurnTo(Foot(t), 100f, h); owner.headBusy = true; owner.headLook = Aim(t) + Vector3.up * (Mathf.Sin(q * 30f) * 2f * owner.S); } float a = Mathf.Max(0f, Mathf.Sin(q * Mathf.PI * 3f)); owner.jawWant = 0.3f + 0.7f * a; owner.roarK = q > 0.55f ? Fx.SS(0.55f, 0.7f, q) * (1f - Fx.SS(0.9f, 1f, q)) : 0f; owner.crouch = 0.35f + 0.15f * Mathf.Sin(q * 20f); owner.lean = 8f; owner.tailWhip = 1f; owner.tailLift = 40f * Mathf.Max(0f, Mathf.Sin(q * Mathf.PI * 4f)); for (int b = 0; b < 2; b++) { owner.armRaise[b] = 0.25f * Mathf.Max(0f, Mathf.Sin(q * 25f + b * 2f)); } owner.psyK = 0.5f + 0.5f * Mathf.PerlinNoise(q * 30f, 0f); slam -= h; if (slam <= 0f && q < 0.8f) { slam = 0.45f; Vector3 e = owner.OnGround(owner.TailPoint(7)); Fx.Blast(e, 4f * owner.S, 14f); Fx3D.DustPuff(e + Vector3.up * 0.3f, 2f * owner.S * Titans.Smoke); ScreenFx.Shake(0.3f, 0.12f); } if (q > 0.6f && Random.value < 0.2f) { Fx.Ring(owner.HeadPos, Fx.Rot(owner.fwd, Vector3.up), 1f * owner.S, 10f * owner.S, 0.4f, Pal.A(SgPal.Magenta, 0.35f), true, true); } }
         }
 
         private sealed class CoronaSweepScope
@@ -106,7 +106,7 @@ namespace FennoVio
             /// The 1-exp(-4h) blend keeps the follow speed independent of frame rate; at h=1/60 it
             /// closes about 6.4% of the gap.
             /// </summary>
-            internal void Orbit(float q, float h) { owner.TurnTo(c0, 120f, h); owner.headBusy = true; owner.headLook = over; owner.psyK = 1f; for (int a = 0; a < 2; a++) { owner.armAim[a] = owner.C + (over - owner.C).normalized * (5f * owner.S) + owner.right * (Side(a) * 1.5f * owner.S); owner.armW[a] = q; } for (int c = 0; c < owner.carried.Count; c++) { float d = c * 3.1415927f * 2f / owner.carried.Count + Time.time * 2f; Vector3 e = over + new Vector3(Mathf.Cos(d), 0.3f * Mathf.Sin(d * 2f), Mathf.Sin(d)) * (3f * owner.S); owner.carryAt[c] = Vector3.Lerp(owner.carryAt[c], e, 1f - Mathf.Exp(-4f * h)); if (Random.value < 0.15f) { owner.TeleFx(owner.carryAt[c], 1.2f * owner.S, 0.6f); } } }
+            internal void Orbit(float q, float h) { owner.TurnTo(c0, 120f, h); owner.headBusy = true; owner.headLook = over; owner.psyK = 1f; for (int a = 0; a < 2; a++) { owner.armAim[a] = owner.C + (over - owner.C).normalized * (5f * owner.S) + owner.right * (Side(a) * 1.5f * owner.S); owner.armW[a] = q; } for (int c = 0; c < owner.carried.Count; c++) { float d = c * Mathf.PI * 2f / owner.carried.Count + Time.time * 2f; Vector3 e = over + new Vector3(Mathf.Cos(d), 0.3f * Mathf.Sin(d * 2f), Mathf.Sin(d)) * (3f * owner.S); owner.carryAt[c] = Vector3.Lerp(owner.carryAt[c], e, 1f - Mathf.Exp(-4f * h)); if (Random.value < 0.15f) { owner.TeleFx(owner.carryAt[c], 1.2f * owner.S, 0.6f); } } }
             internal void Release(float q, float h) { for (int a = 0; a < 2; a++) { owner.armW[a] = 1f - q; } owner.psyK = 1f - q; }
         }
 
@@ -163,7 +163,7 @@ namespace FennoVio
             /// it take the share and a floor or a reel, depending on over. HitSmall and the effects
             /// fire even when nothing is hit.
             /// </summary>
-            internal void Strike(float q, float h) { Vector3 a = over ? at - Vector3.up * (2f * swing.owner.S) : at - swing.owner.right * (Side(swing.s) * 3f * swing.owner.S); swing.owner.armAim[swing.s] = Vector3.Lerp(a0, a, q) + swing.owner.fwd * (Mathf.Sin(q * 3.1415927f) * 3f * swing.owner.S); swing.owner.armSnap[swing.s] = 1f; swing.owner.lean = Mathf.Lerp(-8f, 14f, q); if (!landed && q > 0.6f && swing.owner.club != null) { landed = true; Vector3 b = swing.owner.club.position + swing.owner.club.up * (5f * swing.owner.S); if (swing.t.unit != null && swing.t.Giant) { if ((Aim(swing.t) - b).magnitude < KaijuOps.Girth(swing.t) + 6f * swing.owner.S) { swing.owner.ForceShare(swing.t, 0.035f); if (over) { KaijuOps.Floor(swing.t, Flat(Foot(swing.t) - swing.owner.pos), 10f); } else { KaijuOps.Reel(swing.t, Flat(Foot(swing.t) - swing.owner.pos)); } ScreenFx.Hitstop(0.08f, 0.05f); } } swing.owner.HitSmall(b, 5f * swing.owner.S, 300f, Flat(b - swing.owner.pos) * 16f + Vector3.up * 8f, 24); Fx.Blast(b, 5f * swing.owner.S, 22f); Fx.Star(b, 4f * swing.owner.S, SgPal.Crystal, 0.15f); ScreenFx.Shake(0.9f, 0.25f); } }
+            internal void Strike(float q, float h) { Vector3 a = over ? at - Vector3.up * (2f * swing.owner.S) : at - swing.owner.right * (Side(swing.s) * 3f * swing.owner.S); swing.owner.armAim[swing.s] = Vector3.Lerp(a0, a, q) + swing.owner.fwd * (Mathf.Sin(q * Mathf.PI) * 3f * swing.owner.S); swing.owner.armSnap[swing.s] = 1f; swing.owner.lean = Mathf.Lerp(-8f, 14f, q); if (!landed && q > 0.6f && swing.owner.club != null) { landed = true; Vector3 b = swing.owner.club.position + swing.owner.club.up * (5f * swing.owner.S); if (swing.t.unit != null && swing.t.Giant) { if ((Aim(swing.t) - b).magnitude < KaijuOps.Girth(swing.t) + 6f * swing.owner.S) { swing.owner.ForceShare(swing.t, 0.035f); if (over) { KaijuOps.Floor(swing.t, Flat(Foot(swing.t) - swing.owner.pos), 10f); } else { KaijuOps.Reel(swing.t, Flat(Foot(swing.t) - swing.owner.pos)); } ScreenFx.Hitstop(0.08f, 0.05f); } } swing.owner.HitSmall(b, 5f * swing.owner.S, 300f, Flat(b - swing.owner.pos) * 16f + Vector3.up * 8f, 24); Fx.Blast(b, 5f * swing.owner.S, 22f); Fx.Star(b, 4f * swing.owner.S, SgPal.Crystal, 0.15f); ScreenFx.Shake(0.9f, 0.25f); } }
         }
 
         private sealed class ShoulderLossScope
@@ -179,7 +179,7 @@ namespace FennoVio
             /// The push fades linearly to zero, so a step of D seconds moves the body 2*S*D in
             /// total. Pitch and bank peak at q=0.5 and return to zero at q=1.
             /// </summary>
-            internal void Flinch(float q, float h) { Vector3 a = away * (4f * owner.S * h * (1f - q)); owner.pos = owner.pos + a; owner.poseOwn = true; owner.pitchAdd = -22f * Mathf.Sin(q * 3.1415927f); owner.bankAdd = Side(s) * 20f * Mathf.Sin(q * 3.1415927f); owner.jawWant = 1f; owner.tailWhip = 1f; }
+            internal void Flinch(float q, float h) { Vector3 a = away * (4f * owner.S * h * (1f - q)); owner.pos = owner.pos + a; owner.poseOwn = true; owner.pitchAdd = -22f * Mathf.Sin(q * Mathf.PI); owner.bankAdd = Side(s) * 20f * Mathf.Sin(q * Mathf.PI); owner.jawWant = 1f; owner.tailWhip = 1f; }
             /// <summary>
             /// This hands back the pose ownership that Flinch took. The head and arm s turn toward
             /// wound joint b.
@@ -201,7 +201,7 @@ namespace FennoVio
             /// This gives the same 2*S*D total drift as the flinch. Body pitch is owned only when
             /// stance is nonzero; otherwise the pitch offset is cleared.
             /// </summary>
-            internal void Stagger(float q, float h) { owner.pos = owner.pos + away * (4f * owner.S * h * (1f - q)); owner.poseOwn = owner.stance != 0; owner.pitchAdd = owner.stance != 0 ? -14f * Mathf.Sin(q * 3.1415927f) : 0f; owner.lean = -12f * Mathf.Sin(q * 3.1415927f); owner.jawWant = 0.6f * Mathf.Sin(q * 3.1415927f); }
+            internal void Stagger(float q, float h) { owner.pos = owner.pos + away * (4f * owner.S * h * (1f - q)); owner.poseOwn = owner.stance != 0; owner.pitchAdd = owner.stance != 0 ? -14f * Mathf.Sin(q * Mathf.PI) : 0f; owner.lean = -12f * Mathf.Sin(q * Mathf.PI); owner.jawWant = 0.6f * Mathf.Sin(q * Mathf.PI); }
         }
 
         private sealed class FallScope
@@ -241,7 +241,7 @@ namespace FennoVio
             /// closes over 0.95–1.
             /// </summary>
             internal void Ascend(float q, float h) { owner.TurnTo(at, 90f, h); owner.altWant = owner.LevH + 10f * owner.S * Fx.SS(0f, 1f, q); owner.Reach(at, q, h); owner.roarK = Fx.SS(0.7f, 0.9f, q) * (1f - Fx.SS(0.95f, 1f, q)); owner.jawWant = 0.2f + 0.7f * owner.roarK; }
-            internal void Fade(float q, float h) { owner.psyK = 1f - q; owner.charge = 1f - q; owner.eyeK = 1f - q; owner.crouch = 0.4f * Mathf.Sin(q * 3.1415927f); for (int a = 0; a < 2; a++) { owner.armW[a] = 1f - q; } }
+            internal void Fade(float q, float h) { owner.psyK = 1f - q; owner.charge = 1f - q; owner.eyeK = 1f - q; owner.crouch = 0.4f * Mathf.Sin(q * Mathf.PI); for (int a = 0; a < 2; a++) { owner.armW[a] = 1f - q; } }
         }
 
         private sealed class UltCatchScope
@@ -307,11 +307,11 @@ namespace FennoVio
             /// A blast gathers at the top of the hold and drives him down onto the ground, faster
             /// toward the end (q*q).
             /// </summary>
-            internal void Drop(float q, float h) { SpaceGodzilla o = lift.owner; Vector3 a = Vector3.Lerp(top, lift.g0 + Vector3.up * lift.girth, q * q); KaijuOps.Hold(lift.t, a, 0f, 20f * q); Fx.Ring(top, Fx.Rot(Vector3.down, Vector3.right), 1.4f * o.S, 18f * o.S * (1f - q) + 2f * o.S, 0.12f, Pal.A(SgPal.Psy, 0.6f), true, true); o.Tether(0, a, 1f); o.Tether(1, a, 1f); o.psyK = 1f; }
+            internal void Drop(float q, float h) { SpaceGodzilla owner = lift.owner; Vector3 a = Vector3.Lerp(top, lift.g0 + Vector3.up * lift.girth, q * q); KaijuOps.Hold(lift.t, a, 0f, 20f * q); Fx.Ring(top, Fx.Rot(Vector3.down, Vector3.right), 1.4f * owner.S, 18f * owner.S * (1f - q) + 2f * owner.S, 0.12f, Pal.A(SgPal.Psy, 0.6f), true, true); owner.Tether(0, a, 1f); owner.Tether(1, a, 1f); owner.psyK = 1f; }
             /// <summary>
             /// He is hauled back up to the top of the hold for the next blast.
             /// </summary>
-            internal void Lift(float q, float h) { SpaceGodzilla o = lift.owner; Vector3 a = Vector3.Lerp(lift.g0 + Vector3.up * lift.girth, top, Fx.SS(0f, 1f, q)); KaijuOps.Hold(lift.t, a, 6f * Mathf.Sin(q * 12f), 0f); o.TeleFx(a, lift.girth * 1.8f, 1f); o.Tether(0, a, 1f); o.Tether(1, a, 1f); }
+            internal void Lift(float q, float h) { SpaceGodzilla owner = lift.owner; Vector3 a = Vector3.Lerp(lift.g0 + Vector3.up * lift.girth, top, Fx.SS(0f, 1f, q)); KaijuOps.Hold(lift.t, a, 6f * Mathf.Sin(q * 12f), 0f); owner.TeleFx(a, lift.girth * 1.8f, 1f); owner.Tether(0, a, 1f); owner.Tether(1, a, 1f); }
         }
     }
 }
