@@ -273,7 +273,7 @@ namespace FennoVio
             /// <summary>
             /// spasmPitch keeps taking random steps and is not reset here.
             /// </summary>
-            internal void Strain(float q, float h) { if (owner.ultHole != null) { owner.ultHole.Strain(1f, foe.col); owner.ultHole.MoveTo(owner.ultHole.O + Random.insideUnitSphere * (1.2f * owner.S)); } owner.spasmPitch += Random.Range(-6f, 6f); for (int a = 0; a < 2; a++) { if (!owner.shoulderGone[a] && Random.value < 0.5f) { Fx3D.Sparks(owner.ShoulderTip(a), Random.onUnitSphere, ArmR0, 12f, Color.white, SgPal.Magenta, 0.05f); } } ScreenFx.Shake(0.8f, 0.1f); }
+            internal void Strain(float q, float h) { if (owner.ultHole != null) { owner.ultHole.Strain(1f, foe.col); owner.ultHole.MoveTo(owner.ultHole.O + Random.insideUnitSphere * (1.2f * owner.S)); } owner.spasmPitch += Random.Range(-6f, 6f); for (int a = 0; a < 2; a++) { if (!owner.shoulderGone[a] && Random.value < 0.5f) { Fx3D.Sparks(owner.ShoulderTip(a), Random.onUnitSphere, 10, 12f, Color.white, SgPal.Magenta, 0.05f); } } ScreenFx.Shake(0.8f, 0.1f); }
         }
 
         private sealed class LiftScope
