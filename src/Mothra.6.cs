@@ -60,7 +60,7 @@ namespace FennoVio
                         // R, that is 0.625 to 1, so outer sparks move faster.
                         Vector3 vel = along * ((18f + 20f * power) * moth.S * (0.5f + 0.5f * rad / R))
                                       - outward * (4f * moth.S) + Vector3.up * (5f * moth.S);
-                        // Only the first of each three gets a dust puff, and at 61 only the second
+                        // Only the first of each three gets a dust puff, and only the second
                         // throws a rock, and only once power passes 0.4.
                         if (i == 0)
                             Fx3D.Puff(at, vel * 0.5f, 1.6f * moth.S, 5f * moth.S, 1f,
@@ -121,7 +121,7 @@ namespace FennoVio
                 if (liftT <= 0f && power > 0.3f)
                 {
                     liftT = 0.12f;
-                    // This refills moth.scratch, the same buffer the bolt pick at 87 filled, so the
+                    // This refills moth.scratch, the same buffer the bolt pick above filled, so the
                     // bolt has to finish with its target before this pass runs.
                     moth.SmallIn(eye + Vector3.up * (4f * moth.S), R, moth.scratch, 60);
                     for (int i = 0; i < moth.scratch.Count; i++)
@@ -137,8 +137,8 @@ namespace FennoVio
                         // A unit at the axis, within 0.1, has no usable heading, so it takes
                         // forward rather than dividing by a near-zero length.
                         Vector3 dir = dist > 0.1f ? offset / dist : Vector3.forward;
-                        // This is dir turned a quarter turn about up. For dir equal to outward at
-                        // 49 it gives exactly along at 50, so lifted units circle the same way the
+                        // This is dir turned a quarter turn about up. For dir equal to outward
+                        // above it gives exactly along, so lifted units circle the same way the
                         // sparks do.
                         Vector3 tangent = new Vector3(dir.z, 0f, -dir.x);
                         float ceiling = 6f * moth.S;
@@ -165,7 +165,7 @@ namespace FennoVio
                             moth.bidden = titan;
                     }
                     // Half the swirl angle, so the bidden titan circles at half the storm's spin,
-                    // while Shift at 142 uses the full swirl.
+                    // while the Shift below uses the full swirl.
                     Vector3 spin = Quaternion.Euler(0f, swirl * 0.5f, 0f) * Vector3.forward;
                     if (bid)
                         KaijuOps.BidPose(titan, Mothra.Foot(titan) + spin * 10f, true,
