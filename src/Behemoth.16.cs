@@ -163,12 +163,12 @@ namespace FennoVio
             ScreenFx.Wash(new Color(0.01f, 0.03f, 0.10f), 0.42f, 0.01f, 1.1f, 0.35f);
             Roar(1f);
             // The hold and everything after the detonation run as steps of one shared state.
-            var cl = new ez { cgd = this, g0 = g0, aura = aura, s1 = S };
+            var cl = new PulseState { owner = this, g0 = g0, aura = aura, s1 = S };
             // Run steps a move without entering what it yields, so the steps below are stepped here.
             IEnumerator hold = UOver(1.1f, (q, h) =>
             {
                 heat = Mathf.Lerp(0.05f, 1f, q); // the fire in him running to the top of the gauge
-                cl.cgg(q, h);
+                cl.Hold(q, h);
             });
             while (hold.MoveNext()) yield return null;
             // Singularity. Collapse into white, detonate, ride it out.
@@ -211,10 +211,10 @@ namespace FennoVio
             var dome = VfxDome.Spawn(g0b, 3f * S, d1, lifeP, 0.55f, 0.9f, BePal.Ray, BePal.RayCore, 1f, 1.2f, 0.82f, false);
             VfxDome.Spawn(g0b, 3f * S, d1 * 0.55f, lifeP * 0.6f, 0.35f, 0.6f, BePal.RayCore, Color.white, 0.8f, 0f, 0.9f, false);
             // a shaken camera only just finds its feet when the wall goes by
-            Vfx.After(0.12f, cl.cgh);
+            Vfx.After(0.12f, cl.ShockDome);
             // With no dome there is no edge callback, so the ring breaks nothing as it spreads.
-            if (dome != null) dome.edge = cl.cgi;
-            Vfx.After(lifeP * 0.5f, cl.cgj);
+            if (dome != null) dome.edge = cl.DomeEdge;
+            Vfx.After(lifeP * 0.5f, cl.Condensation);
             KaijuWorld.Hit(g0b, PulseR * 0.35f, 220f, Vector3.down, Harm.Fire, Blow.Crush);
             KaijuWorld.Scar(g0b, DomeR * 0.7f, true);
             Fx3D.DustBlast(g0b, 10f * S * Titans.Smoke);
@@ -225,7 +225,7 @@ namespace FennoVio
             // After 0.4 s heat drops to 0.35.
             Vfx.After(0.4f, () => { heat = 0.35f; }); // the fire goes out when it does
             // When the dome's life ends, dust rises along its rim.
-            Vfx.After(lifeP, cl.cgk);
+            Vfx.After(lifeP, cl.RimDust);
             // "at first just getting up": outside the pulse when it was thrown,
             // then pushed clear of the dome's edge. Actual damage rides the ring.
             var hits = Ultimate.Around(u, c0, PulseR);
@@ -239,11 +239,11 @@ namespace FennoVio
                 // Each target is hit as the dome reaches it. Titans are measured to their near
                 // side by subtracting girth, so the wall strikes when it touches them, not their
                 // centre.
-                var hit = new fa { o = o, titan = titan, away = away, cgm = cl };
-                Vfx.After(VfxDome.Reach(Mathf.Max(0f, Flat(Ultimate.Mid(o), c0) - (titan ? KaijuOps.Girth(o) : 0f)), 3f * S, d1, lifeP), hit.cgn);
+                var hit = new PulseHit { o = o, titan = titan, away = away, pulse = cl };
+                Vfx.After(VfxDome.Reach(Mathf.Max(0f, Flat(Ultimate.Mid(o), c0) - (titan ? KaijuOps.Girth(o) : 0f)), 3f * S, d1, lifeP), hit.Apply);
             }
             // He rides it out: the pose eases back while the heat steams off him.
-            IEnumerator fade = UOver(2f, cl.cgl);
+            IEnumerator fade = UOver(2f, cl.RideOut);
             while (fade.MoveNext()) yield return null;
             EndPulse();
         }
