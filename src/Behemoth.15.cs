@@ -68,7 +68,7 @@ internal partial class Behemoth : MonoBehaviour, IKaiju
             if (aura != null)
             {
                 // The radius wobbles by ±0.6*S at 30 rad/s, about 4.8 cycles per second.
-                aura.Hold(g0, (10f + 4f * q) * owner.S + Mathf.Sin(Time.time * 30f) * 0.6f * owner.S, 0.85f + GzHandDrop * q);
+                aura.Hold(g0, (10f + 4f * q) * owner.S + Mathf.Sin(Time.time * 30f) * 0.6f * owner.S, 0.85f + 0.3f * q);
             }
             // A chance of h*6 gives roughly six flares per second at small h. It becomes certain
             // once h reaches 1/6.
@@ -87,7 +87,7 @@ internal partial class Behemoth : MonoBehaviour, IKaiju
         }
         internal void ShockDome()
         {
-            VfxDome.Spawn(g0, d1 * GzHandDrop, d1 * 1.75f, 1.4f, 0f, 0.7f, new Color(0.6f, 0.8f, 1f), Color.white, 0.25f, 0f, 0.6f, false);
+            VfxDome.Spawn(g0, d1 * 0.3f, d1 * 1.75f, 1.4f, 0f, 0.7f, new Color(0.6f, 0.8f, 1f), Color.white, 0.25f, 0f, 0.6f, false);
         }
         internal void DomeEdge(float r, float rPrev)
         {
@@ -99,7 +99,7 @@ internal partial class Behemoth : MonoBehaviour, IKaiju
             {
                 Vector3 dir = Quaternion.Euler(0f, Random.value * 360f, 0f) * Vector3.forward;
                 Vector3 ground = Fx.Ground(g0 + dir * r + (Vector3.up * 30f), 60f, out _);
-                Chunks.Emit(ChunkKind.Rock, ground + (Vector3.up * 0.5f), ((dir * Random.Range(10f, 24f)) + (Vector3.up * Random.Range(8f, 22f))) * s1 * 0.6f, Vfx.Dust(ground), new Color(0.22f, 0.2f, 0.19f), Random.Range(0.4f, 1.6f) * s1, GzHandDrop * s1, 2.8f, 16f, 0.2f, float.NaN);
+                Chunks.Emit(ChunkKind.Rock, ground + (Vector3.up * 0.5f), ((dir * Random.Range(10f, 24f)) + (Vector3.up * Random.Range(8f, 22f))) * s1 * 0.6f, Vfx.Dust(ground), new Color(0.22f, 0.2f, 0.19f), Random.Range(0.4f, 1.6f) * s1, 0.3f * s1, 2.8f, 16f, 0.2f, float.NaN);
                 if (Random.value < 0.5f)
                 {
                     Fx3D.Puff(ground, ((dir * 9f) + (Vector3.up * 5f)) * s1, 3f * s1, 9f * s1, 2.2f, Vfx.Dust(ground), new Color(0.45f, 0.42f, 0.4f, 0f), false);
@@ -108,7 +108,7 @@ internal partial class Behemoth : MonoBehaviour, IKaiju
                 {
                     Fx.GroundCrack(ground, Vector3.up, Random.Range(3f, 6f) * s1, true, false, true);
                 }
-                if (Random.value < GzHandDrop)
+                if (Random.value < 0.3f)
                 {
                     Fx3D.AtomicEmbers(ground + (Vector3.up * s1), 3, 2f * s1);
                 }
@@ -144,7 +144,7 @@ internal partial class Behemoth : MonoBehaviour, IKaiju
             }
             for (int j = 0; j < 18; j++)
             {
-                Fx3D.Puff(Fx.Ground(g0 + Random.insideUnitSphere * owner.DomeR * 0.8f + (Vector3.up * 30f), 60f, out _), Vector3.up * (4f * s1), 1.5f * s1, 5f * s1, 2.5f, BePal.Ray, new Color(GzHandDrop, 0.32f, 0.38f), true);
+                Fx3D.Puff(Fx.Ground(g0 + Random.insideUnitSphere * owner.DomeR * 0.8f + (Vector3.up * 30f), 60f, out _), Vector3.up * (4f * s1), 1.5f * s1, 5f * s1, 2.5f, BePal.Ray, new Color(0.3f, 0.32f, 0.38f), true);
             }
         }
         internal void RideOut(float q, float h)
@@ -207,7 +207,7 @@ internal partial class Behemoth : MonoBehaviour, IKaiju
                 if (titan)
                 {
                     Vector3 c = Ultimate.Mid(o) - (away * KaijuOps.Girth(o));
-                    Glyphs.Ring(c, Fx.Rot(away, Vector3.up), 1f * pulse.owner.S, 9f * pulse.owner.S, GzHandDrop, Pal.A(BePal.RayCore, 0.8f), additive: true, 0.85f, 0f, 0);
+                    Glyphs.Ring(c, Fx.Rot(away, Vector3.up), 1f * pulse.owner.S, 9f * pulse.owner.S, 0.3f, Pal.A(BePal.RayCore, 0.8f), additive: true, 0.85f, 0f, 0);
                     Fx3D.AtomicEmbers(c, 16, 3f * pulse.owner.S);
                     for (int i = 0; i < 4; i++)
                     {
