@@ -6,14 +6,14 @@ using UnityEngine;
 namespace FennoVio;
 internal partial class Hydra : MonoBehaviour, IKaiju
 {
-    private sealed partial class hx
+    private sealed partial class SawSteps
     {
-        internal void cxy(float q, float h)
+        internal void GrindStep(float q, float h)
         {
-            g.OfferHold(cxt.u);
+            g.OfferHold(owner.u);
             // A titan is held just beyond its girth. Smaller victims are held at a fixed 0.7*S and
             // scattered around that point.
-            Vector3 hold = g.BuzzsawFront + g.Forward * (titan ? KaijuOps.Girth(v) + 0.3f * cxt.S : 0.7f * cxt.S);
+            Vector3 hold = g.BuzzsawFront + g.Forward * (titan ? KaijuOps.Girth(v) + 0.3f * owner.S : 0.7f * owner.S);
             if (titan)
             {
                 KaijuOps.Hold(v, hold, 6f * Mathf.Sin(Time.time * 34f), -20f);
@@ -22,21 +22,21 @@ internal partial class Hydra : MonoBehaviour, IKaiju
             {
                 for (int i = 0; i < small.Count; i++)
                 {
-                    Carry(small[i], hold + UnityEngine.Random.insideUnitSphere * (0.5f * cxt.S));
+                    Carry(small[i], hold + UnityEngine.Random.insideUnitSphere * (0.5f * owner.S));
                 }
             }
-            cxt.pitchAdd = -20f;
+            owner.pitchAdd = -20f;
             // Fires at most once per frame, about every 0.06 s. That is roughly 16 spark bursts a
             // second, with 60 damage each to every live small victim.
             tick = tick - h;
             if (tick <= 0f)
             {
                 tick = 0.06f;
-                Vector3 a = g.BuzzsawFront + g.Forward * (0.6f * cxt.S) + UnityEngine.Random.insideUnitSphere * (0.6f * cxt.S);
+                Vector3 a = g.BuzzsawFront + g.Forward * (0.6f * owner.S) + UnityEngine.Random.insideUnitSphere * (0.6f * owner.S);
                 Fx3D.Sparks(a, UnityEngine.Random.onUnitSphere + Vector3.up, 8, 16f, Color.white, GiPal.CrimsonHot, 0.05f);
                 if (KaijuOps.Bleeds(v) && UnityEngine.Random.value < 0.5f)
                 {
-                    Chunks.Emit(ChunkKind.Blood, a, g.Forward * 6f + UnityEngine.Random.insideUnitSphere * 6f + Vector3.up * 5f, Bleeding.Hue(Bleeding.BloodOf(v), GiPal.Blood), Bleeding.Hue(Bleeding.BloodOf(v), GiPal.BloodDark), 0.26f * cxt.S, 0.06f, 0.9f, 18f, 0.5f, cxt.groundY);
+                    Chunks.Emit(ChunkKind.Blood, a, g.Forward * 6f + UnityEngine.Random.insideUnitSphere * 6f + Vector3.up * 5f, Bleeding.Hue(Bleeding.BloodOf(v), GiPal.Blood), Bleeding.Hue(Bleeding.BloodOf(v), GiPal.BloodDark), 0.26f * owner.S, 0.06f, 0.9f, 18f, 0.5f, owner.groundY);
                 }
                 ScreenFx.Shake(0.5f, 0.06f);
                 if (!titan)
@@ -46,36 +46,36 @@ internal partial class Hydra : MonoBehaviour, IKaiju
                         // Victims may die or lose their unit while held; those are skipped.
                         if (small[j].unit != null && !small[j].Dead)
                         {
-                            small[j].Damage(60f, Vector3.down, cxt.u);
+                            small[j].Damage(60f, Vector3.down, owner.u);
                         }
                     }
                 }
             }
         }
-        internal void cxz(float q, float h)
+        internal void FlingStep(float q, float h)
         {
-            cxt.flapBoost = 1f;
-            cxt.MoveToward(cxt.pos + away * (20f * cxt.S), 16f * cxt.S, 0.1f, h, 0f);
+            owner.flapBoost = 1f;
+            owner.MoveToward(owner.pos + away * (20f * owner.S), 16f * owner.S, 0.1f, h, 0f);
             // Pitch sweeps from -20 to 360 degrees, a full loop and more, while flinging.
-            cxt.pitchAdd = Mathf.Lerp(-20f, 360f, Fx.SS(0f, 1f, q));
+            owner.pitchAdd = Mathf.Lerp(-20f, 360f, Fx.SS(0f, 1f, q));
             for (int i = 0; i < 3; i++)
             {
-                HyHead v = cxt.heads[i];
+                HyHead v = owner.heads[i];
                 if (v.alive && !v.solo && v.beamT < 0f)
                 {
                     v.busy = true;
-                    v.look = v.basePos + away * (10f * cxt.S) + Vector3.up * (6f * cxt.S);
+                    v.look = v.basePos + away * (10f * owner.S) + Vector3.up * (6f * owner.S);
                     v.jawWant = 0.8f;
                 }
             }
-            Vector3 v2 = cxt.OnGround(cxt.pos) + Vector3.up * (cxt.alt - 0.6f * cxt.S);
+            Vector3 v2 = owner.OnGround(owner.pos) + Vector3.up * (owner.alt - 0.6f * owner.S);
             // A negative value means the victim is still carried. Past q 0.55 the progress and
             // position of release are recorded once, and carrying stops.
             if (released < 0f)
             {
                 if (titan)
                 {
-                    KaijuOps.Hold(v, v2, 0f, cxt.pitch);
+                    KaijuOps.Hold(v, v2, 0f, owner.pitch);
                 }
                 else
                 {
@@ -94,10 +94,10 @@ internal partial class Hydra : MonoBehaviour, IKaiju
     }
     // The saw slam's grind and fling steps. Their state is the slam's own SawCarry, read here
     // under these names, so the carry, the grind and the fling share one record.
-    private sealed partial class hx
+    private sealed partial class SawSteps
     {
         public SawCarry sc;
-        Hydra cxt => sc.owner;
+        Hydra owner => sc.owner;
         Gigan g => sc.gigan;
         bool titan => sc.titan;
         UnitRef v => sc.victim;
@@ -107,9 +107,9 @@ internal partial class Hydra : MonoBehaviour, IKaiju
         Vector3 away => sc.away;
         Vector3 relAt { get => sc.relAt; set => sc.relAt = value; }
     }
-    private sealed class ig
+    private sealed class SiphonState
     {
-        internal void cyn()
+        internal void FindBites()
         {
             Vector3 v = KaijuHull.Centre(t);
             for (int i = 0; i < 3; i++)
@@ -128,61 +128,61 @@ internal partial class Hydra : MonoBehaviour, IKaiju
                 biteN[i] = v2;
             }
         }
-        internal void cyo(float q, float h)
+        internal void Latch(float q, float h)
         {
             if (!corpse)
             {
                 KaijuOps.Hold(t, body, 6f * Mathf.Sin(Time.time * 9f), 80f);
             }
             // Stands 1.5*S behind P horizontally and keeps its own height.
-            cyk.pos = new Vector3(P.x, cyk.pos.y, P.z) - bodyFwd * (1.5f * cyk.S);
-            cyk.CanStand(cyk.pos);
-            cyk.crouch = 0.9f;
-            cyk.talon = 1f;
-            cyk.wingAct = 0.6f;
-            cyk.wingSweep = 0.2f;
+            owner.pos = new Vector3(P.x, owner.pos.y, P.z) - bodyFwd * (1.5f * owner.S);
+            owner.CanStand(owner.pos);
+            owner.crouch = 0.9f;
+            owner.talon = 1f;
+            owner.wingAct = 0.6f;
+            owner.wingSweep = 0.2f;
             findBites();
             for (int i = 0; i < 3; i++)
             {
-                HyHead v = cyk.heads[i];
+                HyHead v = owner.heads[i];
                 if (v.alive && !v.solo)
                 {
                     // Heads start swung 120 degrees off their slot, the middle one and the sides
                     // in opposite senses, and close in as q rises.
                     float num = (float)(i - 1) * 70f + (1f - q) * 120f * ((i == 1) ? 1f : (-1f));
-                    Vector3 v2 = body + Quaternion.AngleAxis(num, Vector3.up) * bodyFwd * (girth * 0.9f + 1.2f * cyk.S) + Vector3.up * ((1.2f + 1.5f * (1f - q)) * cyk.S);
+                    Vector3 v2 = body + Quaternion.AngleAxis(num, Vector3.up) * bodyFwd * (girth * 0.9f + 1.2f * owner.S) + Vector3.up * ((1.2f + 1.5f * (1f - q)) * owner.S);
                     v.busy = true;
-                    v.aim = Vector3.Lerp(v2, bite[i] + biteN[i] * (1.6f * cyk.S), Fx.SS(0.3f, 1f, q));
+                    v.aim = Vector3.Lerp(v2, bite[i] + biteN[i] * (1.6f * owner.S), Fx.SS(0.3f, 1f, q));
                     v.look = bite[i];
                     v.jawWant = 1f;
                     v.latch = t;
                     // Latches only after a quarter of the phase. From q 0.5 the latch point slides
                     // from 1.2*S out onto the surface.
                     v.latchOn = q > 0.25f;
-                    v.latchAt = Vector3.Lerp(bite[i] + biteN[i] * (1.2f * cyk.S), bite[i], Fx.SS(0.5f, 1f, q));
+                    v.latchAt = Vector3.Lerp(bite[i] + biteN[i] * (1.2f * owner.S), bite[i], Fx.SS(0.5f, 1f, q));
                     v.latchN = biteN[i];
                 }
             }
         }
-        internal void cyp(float q, float h)
+        internal void Release(float q, float h)
         {
-            cyk.crouch = 0.9f * (1f - q);
+            owner.crouch = 0.9f * (1f - q);
             for (int i = 0; i < 3; i++)
             {
-                HyHead v = cyk.heads[i];
+                HyHead v = owner.heads[i];
                 if (v.alive && !v.solo)
                 {
                     v.busy = true;
-                    v.aim = v.basePos + Vector3.up * (5f * cyk.S * q) + cyk.fwd * (2f * cyk.S) + cyk.right * ((float)(i - 1) * 2.4f * cyk.S);
-                    v.look = v.aim + cyk.fwd * (6f * cyk.S) + Vector3.up * (3f * cyk.S);
+                    v.aim = v.basePos + Vector3.up * (5f * owner.S * q) + owner.fwd * (2f * owner.S) + owner.right * ((float)(i - 1) * 2.4f * owner.S);
+                    v.look = v.aim + owner.fwd * (6f * owner.S) + Vector3.up * (3f * owner.S);
                     v.jawWant = q;
                 }
             }
             // The glow fades to 40% of siphoned at q = 1.
-            cyk.BodyGlow(cyk.siphoned * (1f - 0.6f * q), 1.5f);
+            owner.BodyGlow(owner.siphoned * (1f - 0.6f * q), 1.5f);
             for (int j = 0; j < 3; j++)
             {
-                cyk.NeckGlow(j, cyk.siphoned * (1f - 0.6f * q), 1f);
+                owner.NeckGlow(j, owner.siphoned * (1f - 0.6f * q), 1f);
             }
         }
         public UnitRef t;
@@ -192,7 +192,7 @@ internal partial class Hydra : MonoBehaviour, IKaiju
         public Vector3[] biteN;
         public bool corpse;
         public Vector3 body;
-        public Hydra cyk;
+        public Hydra owner;
         public Vector3 P;
         public Action findBites;
     }

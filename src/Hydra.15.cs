@@ -108,10 +108,10 @@ namespace FennoVio
             Vector3 from = titan ? Behemoth.Aim(v) : v.Center;
             grabbed.Clear();
             // The carry to the saw, the grind and the fling share one record; the grind and the
-            // fling are its hx steps.
+            // fling are its SawSteps.
             var sc = new SawCarry { gigan = g, owner = this, from = from, gfw = gfw, titan = titan, victim = v, small = small };
-            var cl = new hx { sc = sc };
-            sc.phaseA = sc.CarryStep; sc.phaseB = cl.cxy; sc.phaseC = cl.cxz;
+            var cl = new SawSteps { sc = sc };
+            sc.phaseA = sc.CarryStep; sc.phaseB = cl.GrindStep; sc.phaseC = cl.FlingStep;
             IEnumerator run = Over(0.35f, delegate (float p, float q)
             {
                 sc.phaseA(p, q);
@@ -228,15 +228,15 @@ namespace FennoVio
             Vector3[] biteN = new Vector3[3];
             // The bites, the latch and the release run as steps of one shared state. Bite points are
             // found on the target's hull.
-            var cl = new ig { t = t, bodyFwd = bodyFwd, girth = girth, bite = bite, biteN = biteN, corpse = corpse, body = body, cyk = this, P = P };
-            System.Action findBites = cl.findBites = cl.cyn;
+            var cl = new SiphonState { t = t, bodyFwd = bodyFwd, girth = girth, bite = bite, biteN = biteN, corpse = corpse, body = body, owner = this, P = P };
+            System.Action findBites = cl.findBites = cl.FindBites;
             findBites();
             Roar(0.9f);
             if (!corpse) KaijuOps.Cry(t, body, 1f);
             IEnumerator run = HOver(0.85f, delegate (float p, float q)
             {
                 if (Lost(t, corpse)) return;
-                cl.cyo(p, q);
+                cl.Latch(p, q);
             });
             while (run.MoveNext())
             {
@@ -340,7 +340,7 @@ namespace FennoVio
             for (int i = 0; i < 3; i++) heads[i].latchOn = false;
             if (t.unit != null && !corpse) KaijuOps.Let(t, Vector3.zero, true);
             Roar(1f);
-            run = HOver(0.8f, cl.cyp);
+            run = HOver(0.8f, cl.Release);
             while (run.MoveNext()) yield return null;
             EndSiphon(mode);
         }
