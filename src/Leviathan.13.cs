@@ -92,7 +92,7 @@ namespace FennoVio
             ultUsed = true;
             predator = false;
             var cast = Ultimate.Begin(u, this, SpineCol, Color.white, "Spine Storm", StormClashPose);
-            var storm = new bq { bqm = this };
+            var storm = new StormState { owner = this };
             cast.place = StormPlace;
             headBusy = true;
             // The wind-up: coiled low, spines raised, jaws parting.

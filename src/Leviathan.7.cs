@@ -6,73 +6,73 @@ namespace FennoVio {
 
 internal partial class Leviathan : MonoBehaviour, IKaiju, IBeamEvader {
 
-  private sealed partial class bq {
+  private sealed partial class StormState {
     // The spine storm's own state: its owner, the spin side, the stone ring's angle, the drift
     // of the spin-out and its furrow timer, and the ids its volleys have already struck.
-    internal Leviathan bqm;
+    internal Leviathan owner;
     internal float sd, orbit, furrowT;
     internal Vector3 drift;
     internal readonly HashSet<int> struck = new HashSet<int>();
     internal void SpinUp(float q, float h) {
-      bqm.crouch = 0.7f + 0.25f * q;
-      bqm.pitchAdd = -8f - 4f * q;
-      bqm.tailW = q;
-      bqm.tailStiff = 0.7f * q;
-      bqm.tailDir = (-bqm.fwd * 0.2f + Vector3.up * 1.4f).normalized;
-      bqm.roll = sd * 8f * q;
-      bqm.yaw -= sd * 25f * h;
+      owner.crouch = 0.7f + 0.25f * q;
+      owner.pitchAdd = -8f - 4f * q;
+      owner.tailW = q;
+      owner.tailStiff = 0.7f * q;
+      owner.tailDir = (-owner.fwd * 0.2f + Vector3.up * 1.4f).normalized;
+      owner.roll = sd * 8f * q;
+      owner.yaw -= sd * 25f * h;
       orbit += h * 220f;
-      bqm.StoneRing(orbit, (6f + 1f * q) * bqm.S, q, sd, h);
+      owner.StoneRing(orbit, (6f + 1f * q) * owner.S, q, sd, h);
     }
     internal void SpinOut(float q, float h) {
       // Quadratic decay of the spin-out: ease is 1 at q=0, 0.25 at q=0.5 and 0 at q=1, so yaw
       // speed, drift, roll and orbit all die away together.
       float ease = (1f - q) * (1f - q);
-      bqm.yaw += sd * 1500f * ease * h;
-      Vector3 next = bqm.pos + drift * (9f * bqm.S * ease * h);
+      owner.yaw += sd * 1500f * ease * h;
+      Vector3 next = owner.pos + drift * (9f * owner.S * ease * h);
       // The drift step is taken only where CanStand accepts it. Height is kept from the current
       // pos, so drifting never changes y.
-      if (bqm.CanStand(next)) bqm.pos = new Vector3(next.x, bqm.pos.y, next.z);
-      bqm.crouch = Mathf.Lerp(0.95f, 0.5f, q);
-      bqm.pitchAdd = -12f * (1f - q);
-      bqm.roll = sd * 16f * ease;
-      bqm.tailW = 1f - q;
-      bqm.tailStiff = 0.6f * (1f - q);
+      if (owner.CanStand(next)) owner.pos = new Vector3(next.x, owner.pos.y, next.z);
+      owner.crouch = Mathf.Lerp(0.95f, 0.5f, q);
+      owner.pitchAdd = -12f * (1f - q);
+      owner.roll = sd * 16f * ease;
+      owner.tailW = 1f - q;
+      owner.tailStiff = 0.6f * (1f - q);
       orbit += h * 400f * ease;
       // The ring weight 1 - q/0.6 falls from 1 to 0 at q=0.6. The guard stops it from going
       // negative.
-      if (q < 0.6f) bqm.StoneRing(orbit, 7f * bqm.S, 1f - q / 0.6f, sd, h);
+      if (q < 0.6f) owner.StoneRing(orbit, 7f * owner.S, 1f - q / 0.6f, sd, h);
       furrowT -= h;
       // A furrow is laid every 0.12 s, and none after q reaches 0.8.
       if (furrowT <= 0f && q < 0.8f) {
         furrowT = 0.12f;
-        Vector3 ground = bqm.OnGround(bqm.pos);
-        VfxKit.Furrow(ground, Vector3.up, drift, 3f * bqm.S, 1.2f * bqm.S);
-        Fx3D.DustPuff(ground + Vector3.up * 0.3f, 2.5f * bqm.S);
-        Fx3D.Pebbles(ground + Vector3.up * 0.2f, drift + Vector3.up, 4, 6f, bqm.S);
+        Vector3 ground = owner.OnGround(owner.pos);
+        VfxKit.Furrow(ground, Vector3.up, drift, 3f * owner.S, 1.2f * owner.S);
+        Fx3D.DustPuff(ground + Vector3.up * 0.3f, 2.5f * owner.S);
+        Fx3D.Pebbles(ground + Vector3.up * 0.2f, drift + Vector3.up, 4, 6f, owner.S);
       }
     }
     internal void SpinEnd(float q, float h) {
-      bqm.crouch = 0.5f * (1f - q);
-      bqm.jawWant = Mathf.Sin(q * Mathf.PI);
-      bqm.headAim = bqm.Mouth() + bqm.fwd * (6f * bqm.S) + Vector3.up * (2f * bqm.S);
+      owner.crouch = 0.5f * (1f - q);
+      owner.jawWant = Mathf.Sin(q * Mathf.PI);
+      owner.headAim = owner.Mouth() + owner.fwd * (6f * owner.S) + Vector3.up * (2f * owner.S);
     }
   }
 
   private sealed class ShoveHit {
     public UnitRef other;
     public Vector3 away;
-    public bq spin;
+    public StormState spin;
     internal void Apply() {
       if (other.unit == null || other.Dead) return;
       // Giants are reeled and shifted without taking damage. Only non-giants get Hurt.
       if (other.Giant) {
         KaijuOps.Reel(other, away);
-        KaijuOps.Shift(other, away * (6f * spin.bqm.S));
-        Fx3D.DustPuff(spin.bqm.OnGround(Foot(other)) + Vector3.up * 0.4f, 3f * spin.bqm.S);
+        KaijuOps.Shift(other, away * (6f * spin.owner.S));
+        Fx3D.DustPuff(spin.owner.OnGround(Foot(other)) + Vector3.up * 0.4f, 3f * spin.owner.S);
         return;
       }
-      spin.bqm.Hurt(other, 300f, away * 24f + Vector3.up * 8f);
+      spin.owner.Hurt(other, 300f, away * 24f + Vector3.up * 8f);
     }
   }
 
@@ -80,17 +80,17 @@ internal partial class Leviathan : MonoBehaviour, IKaiju, IBeamEvader {
     public UnitRef other;
     public Vector3 away;
     public int rank;
-    public bq spin;
+    public StormState spin;
     internal void Apply() {
       if (other.unit == null || other.Dead) return;
       KaijuOps.Reel(other, away);
       // The shift grows with rank: rank 0 moves 2.5*S and rank 2 moves 4.9*S.
-      KaijuOps.Shift(other, away * ((2.5f + 1.2f * rank) * spin.bqm.S));
+      KaijuOps.Shift(other, away * ((2.5f + 1.2f * rank) * spin.owner.S));
       Vector3 hitP = Ultimate.Mid(other) - away * (KaijuOps.Girth(other) * 0.8f);
-      Fx.Star(hitP, 2.5f * spin.bqm.S, Color.white, 0.08f);
+      Fx.Star(hitP, 2.5f * spin.owner.S, Color.white, 0.08f);
       Fx3D.Sparks(hitP, -away, 10, 10f, Color.white, SpineCol, 0.05f);
       if (KaijuOps.Bleeds(other)) Fx3D.Drops(hitP, -away + Vector3.up, 6, 6f, 0.09f);
-      Fx3D.DustPuff(spin.bqm.OnGround(Foot(other)) + Vector3.up * 0.4f, 2.5f * spin.bqm.S);
+      Fx3D.DustPuff(spin.owner.OnGround(Foot(other)) + Vector3.up * 0.4f, 2.5f * spin.owner.S);
       // The cry always plays on the first strike against an id, and on repeats only 40% of the
       // time.
       if (!spin.struck.Contains(other.id) || Random.value < 0.4f) KaijuOps.Cry(other, Aim(other), 0.8f);
