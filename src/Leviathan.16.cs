@@ -9,9 +9,9 @@ namespace FennoVio
         /// body is thrown back in the wind-up, the ground point both forepaws come down on and
         /// where the paws were when the slam began.
         /// </summary>
-        private sealed class ae
+        private sealed class ArmSlamState
         {
-            public Leviathan bjz;
+            public Leviathan owner;
             public UnitRef t;
             public float c;
             public float back;
@@ -19,9 +19,9 @@ namespace FennoVio
             public Vector3 l0, l1;
 
             // Wind-up: up on the hind legs, both forepaws raised high and the body thrown back.
-            internal void bke(float q, float h)
+            internal void WindUp(float q, float h)
             {
-                Leviathan o = bjz;
+                Leviathan o = owner;
                 float k = Fx.SS(0f, 1f, q);
                 o.TurnTo(Foot(t), 240f, h);
                 o.rear = Mathf.Max(o.rear, k);
@@ -39,9 +39,9 @@ namespace FennoVio
             }
 
             // The slam: both paws driven down onto g while the body pitches forward onto them.
-            internal void bkf(float q, float h)
+            internal void SlamDown(float q, float h)
             {
-                Leviathan o = bjz;
+                Leviathan o = owner;
                 float k = q * q;
                 for (int s = 0; s < 2; s++)
                 {
@@ -57,9 +57,9 @@ namespace FennoVio
             }
 
             // The follow-through: the paws stay planted and the head dips at the cracked ground.
-            internal void bkg(float q, float h)
+            internal void FollowThrough(float q, float h)
             {
-                Leviathan o = bjz;
+                Leviathan o = owner;
                 for (int s = 0; s < 2; s++)
                 {
                     o.armAim[s] = g + o.right * ((s == 0 ? -1f : 1f) * 0.9f * o.S) + Vector3.up * (0.3f * o.S);
@@ -71,9 +71,9 @@ namespace FennoVio
             }
 
             // Recovery: the paws let go and the body settles back onto its hind legs.
-            internal void bkh(float q, float h)
+            internal void Recover(float q, float h)
             {
-                Leviathan o = bjz;
+                Leviathan o = owner;
                 float k = Fx.SS(0f, 1f, q);
                 o.armW[0] = o.armW[1] = 1f - k;
                 o.pitchAdd = Mathf.Lerp(-back * 1.4f, 0f, k);

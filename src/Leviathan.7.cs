@@ -401,15 +401,15 @@ internal partial class Leviathan : MonoBehaviour, IKaiju, IBeamEvader {
   }
 
   IEnumerator ArmSlam(UnitRef t, float c) {
-    ae slam = new ae();
-    slam.bjz = this;
+    ArmSlamState slam = new ArmSlamState();
+    slam.owner = this;
     slam.t = t;
     slam.c = c;
     nextClawAt = Time.time + 1.4f + BallR * slam.c;
     // The charge is applied with a curve: c=1 gives 1 and c=2 gives about 2.46.
     float power = Mathf.Pow(slam.c, 1.3f);
     slam.back = 10f + 5f * slam.c;
-    IEnumerator step = Over(0.36f + 0.26f * slam.c, slam.bke);
+    IEnumerator step = Over(0.36f + 0.26f * slam.c, slam.WindUp);
     while (step.MoveNext()) yield return null;
     // Charges of 1.25 and above add a hand flash and a 0.12 s pause, and later a hitstop.
     if (slam.c >= 1.25f) {
@@ -425,7 +425,7 @@ internal partial class Leviathan : MonoBehaviour, IKaiju, IBeamEvader {
     slam.g = OnGround(pos + Vector3.ClampMagnitude(slam.g, 7.5f * S));
     slam.l0 = handPos[0];
     slam.l1 = handPos[1];
-    step = Over(0.24f, slam.bkf);
+    step = Over(0.24f, slam.SlamDown);
     while (step.MoveNext()) yield return null;
     Thud(slam.g, 1f + slam.c);
     Fx3D.Pebbles(slam.g + Vector3.up * 0.2f, Vector3.up, 12, 9f, S);
@@ -438,10 +438,10 @@ internal partial class Leviathan : MonoBehaviour, IKaiju, IBeamEvader {
         Hurt(slam.t, (IsTitan(slam.t) ? 340f : 260f) * power, IsTitan(slam.t) ? Vector3.zero : Vector3.up * 10f);
     }
     headBusy = true;
-    step = Over(0.22f + 0.12f * slam.c, slam.bkg);
+    step = Over(0.22f + 0.12f * slam.c, slam.FollowThrough);
     while (step.MoveNext()) yield return null;
     headBusy = false;
-    step = Over(0.4f + 0.5f * slam.c, slam.bkh);
+    step = Over(0.4f + 0.5f * slam.c, slam.Recover);
     while (step.MoveNext()) yield return null;
   }
 }
