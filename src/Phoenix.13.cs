@@ -18,7 +18,7 @@ namespace FennoVio
         {
             ultUsed = true;
             UltCast cc = null;
-            var dive = new ro { eyd = this, t = t };
+            var dive = new DiveScope { self = this, t = t };
             if (aloft)
             {
                 // Already overhead: come down to standing height first.

@@ -8,12 +8,12 @@ namespace FennoVio
 {
     internal partial class Phoenix : MonoBehaviour, IKaiju, IBeamEvader
     {
-        private sealed partial class ro
+        private sealed partial class DiveScope
         {
             // The volcanic dive's own state: its owner and target, the dive's mark, start, bend
             // and last centre, the cone timer and trail, and, from the impact on, the ground
             // point, the scale, the blast radius and the wave's speed.
-            internal Phoenix eyd;
+            internal Phoenix self;
             internal UnitRef t;
             internal Vector3 aim, d0, bend, lastC, g;
             internal float cones, s1, br, waveV;
@@ -27,21 +27,21 @@ namespace FennoVio
                 // Quadratic Bézier from d0 through bend to a point 2*S above the aim, driven by u
                 // = q² so the dive starts slow and accelerates. At q = 0.5, u = 0.25 and the
                 // weights are 0.5625, 0.375 and 0.0625, which always sum to 1.
-                Vector3 p = v * v * d0 + 2 * v * u * bend + u * u * (aim + Vector3.up * (2 * eyd.S));
-                eyd.SetCentre(p);
+                Vector3 p = v * v * d0 + 2 * v * u * bend + u * u * (aim + Vector3.up * (2 * self.S));
+                self.SetCentre(p);
                 // Heading comes from this frame's movement. Below about 1e-3 of travel, as when
                 // lastC still equals p, it falls back to straight down.
                 Vector3 tv = p - lastC; Vector3 fwd = tv.sqrMagnitude > 1e-6f ? tv.normalized : Vector3.down;
                 // Yaw only updates when there is real horizontal motion. In a near-vertical fall
                 // Atan2 of two near-zero values would spin the bird.
-                if (new Vector2(fwd.x, fwd.z).sqrMagnitude > 1e-4f) eyd.yaw = Mathf.Atan2(fwd.x, fwd.z) * Mathf.Rad2Deg;
+                if (new Vector2(fwd.x, fwd.z).sqrMagnitude > 1e-4f) self.yaw = Mathf.Atan2(fwd.x, fwd.z) * Mathf.Rad2Deg;
                 // The clamp keeps Asin out of NaN when rounding leaves fwd.y slightly beyond ±1.
-                eyd.pitch = Mathf.Asin(Mathf.Clamp(fwd.y, -1f, 1f)) * Mathf.Rad2Deg;
-                eyd.tuck = 1; eyd.wingOpen = 0.05f; eyd.Wings(-30); eyd.glow = 1; eyd.beakWant = 1;
-                eyd.BodyFire(1f + 0.3f * q, 2f);
-                Vector3 tip = eyd.BeakTip();
-                Glyphs.Line(tip + fwd * (0.6f * eyd.S), eyd.C - fwd * (3 * eyd.S), (1.6f + 0.6f * q) * eyd.S, Pal.A(Magma, 0.35f), 0, true);
-                Glyphs.Line(tip + fwd * (0.3f * eyd.S), tip - fwd * (1.5f * eyd.S), 0.8f * eyd.S, Pal.A(WhiteHot, 0.75f), 0, true);
+                self.pitch = Mathf.Asin(Mathf.Clamp(fwd.y, -1f, 1f)) * Mathf.Rad2Deg;
+                self.tuck = 1; self.wingOpen = 0.05f; self.Wings(-30); self.glow = 1; self.beakWant = 1;
+                self.BodyFire(1f + 0.3f * q, 2f);
+                Vector3 tip = self.BeakTip();
+                Glyphs.Line(tip + fwd * (0.6f * self.S), self.C - fwd * (3 * self.S), (1.6f + 0.6f * q) * self.S, Pal.A(Magma, 0.35f), 0, true);
+                Glyphs.Line(tip + fwd * (0.3f * self.S), tip - fwd * (1.5f * self.S), 0.8f * self.S, Pal.A(WhiteHot, 0.75f), 0, true);
                 cones -= h;
                 if (cones <= 0)
                 {
@@ -49,26 +49,26 @@ namespace FennoVio
                     // s at q = 0.5. The timer is reset, not accumulated, so any overshoot is
                     // dropped.
                     cones = Mathf.Lerp(0.22f, 0.08f, q);
-                    Glyphs.Cone(tip + fwd * (0.5f * eyd.S), -fwd, (3.5f + 2f * q) * eyd.S, (2f + 1.5f * q) * eyd.S, Pal.A(Color.white, 0.4f + 0.2f * q), 0.18f, false);
+                    Glyphs.Cone(tip + fwd * (0.5f * self.S), -fwd, (3.5f + 2f * q) * self.S, (2f + 1.5f * q) * self.S, Pal.A(Color.white, 0.4f + 0.2f * q), 0.18f, false);
                     // Condensation rings appear only past q = 0.4, on about half of the cone
                     // emissions.
-                    if (q > 0.4f && UnityEngine.Random.value < 0.5f) VfxKit.CondensationRing(eyd.C - fwd * (2 * eyd.S), fwd, 2 * eyd.S, (6f + 6f * q) * eyd.S);
+                    if (q > 0.4f && UnityEngine.Random.value < 0.5f) VfxKit.CondensationRing(self.C - fwd * (2 * self.S), fwd, 2 * self.S, (6f + 6f * q) * self.S);
                 }
                 // Shifting from the tail backwards keeps each point from overwriting the next one
                 // before it moves. trailP must hold at least 20 entries; index 0 is newest.
                 for (int i = 19; i > 0; i--) trailP[i] = trailP[i - 1];
-                trailP[0] = eyd.C - fwd * (2.5f * eyd.S);
+                trailP[0] = self.C - fwd * (2.5f * self.S);
                 var seg = Glyphs.RibbonBegin();
                 // Width and alpha taper linearly to 1/20 of full at the oldest point, so the
                 // ribbon never collapses to zero width.
-                for (int i = 0; i < 20; i++) Glyphs.RibbonPoint(trailP[i], (1.4f + 0.8f * q) * eyd.S * (1f - i / 20f), 1f - i / 20f);
+                for (int i = 0; i < 20; i++) Glyphs.RibbonPoint(trailP[i], (1.4f + 0.8f * q) * self.S * (1f - i / 20f), 1f - i / 20f);
                 Glyphs.RibbonEnd(seg, Pal.A(PhPal.Flame, 0.85f), 0, true, 0.2f);
-                for (int i = 0; i < 2; i++) Glyphs.Line(eyd.wingTip[i], eyd.wingTip[i] - fwd * (6 * eyd.S), 0.25f * eyd.S, Pal.A(PhPal.Gold, 0.7f), 0.12f, true);
-                if (UnityEngine.Random.value < 0.6f) Fx3D.Puff(trailP[19], Vector3.up * (2 * eyd.S), 1.2f * eyd.S, 4f * eyd.S, 1.6f, new Color(0.45f, 0.3f, 0.25f, 0.5f), new Color(0.22f, 0.21f, 0.22f, 0f), false);
-                if (UnityEngine.Random.value < 0.5f) Fx3D.Embers(eyd.C - fwd * (3 * eyd.S), 2, eyd.S, false);
+                for (int i = 0; i < 2; i++) Glyphs.Line(self.wingTip[i], self.wingTip[i] - fwd * (6 * self.S), 0.25f * self.S, Pal.A(PhPal.Gold, 0.7f), 0.12f, true);
+                if (UnityEngine.Random.value < 0.6f) Fx3D.Puff(trailP[19], Vector3.up * (2 * self.S), 1.2f * self.S, 4f * self.S, 1.6f, new Color(0.45f, 0.3f, 0.25f, 0.5f), new Color(0.22f, 0.21f, 0.22f, 0f), false);
+                if (UnityEngine.Random.value < 0.5f) Fx3D.Embers(self.C - fwd * (3 * self.S), 2, self.S, false);
                 // lastC must be updated last, because the next frame's heading is p minus this
                 // value.
-                eyd.Rush(-fwd, 14); lastC = p;
+                self.Rush(-fwd, 14); lastC = p;
             }
             internal void Impact()
             {
@@ -82,7 +82,7 @@ namespace FennoVio
                 }
                 // Cracks step 36 degrees apart around g, so indices past 9 land on the same
                 // bearings as earlier ones.
-                for (int i = 0; i < PrimN; i++) Fx.GroundCrack(eyd.OnGround(g + Quaternion.Euler(0f, i * 36f, 0f) * Vector3.forward * (6f * s1)), Vector3.up, UnityEngine.Random.Range(3f, 5f) * s1, true, false, false);
+                for (int i = 0; i < PrimN; i++) Fx.GroundCrack(self.OnGround(g + Quaternion.Euler(0f, i * 36f, 0f) * Vector3.forward * (6f * s1)), Vector3.up, UnityEngine.Random.Range(3f, 5f) * s1, true, false, false);
                 Fx3D.DustBlast(g, 8f * s1 * Titans.Smoke);
                 KaijuWorld.Scar(g, br * 0.4f, true);
             }
@@ -136,22 +136,22 @@ namespace FennoVio
             {
                 // The crouch only starts releasing at q = 0.2 and is fully released by q = 1.
                 float a = Fx.SS(0.2f, 1f, q);
-                eyd.crouch = 1 - a;
-                eyd.pitch = Mathf.Lerp(10f, 40f, a);
+                self.crouch = 1 - a;
+                self.pitch = Mathf.Lerp(10f, 40f, a);
                 // The wings open to 1 by q = 0.5, then close by half from q = 0.6, ending at 0.5.
-                eyd.wingOpen = Mathf.Lerp(0.2f, 1f, Fx.SS(0f, 0.5f, q)) - 0.5f * Fx.SS(0.6f, 1f, q);
+                self.wingOpen = Mathf.Lerp(0.2f, 1f, Fx.SS(0f, 0.5f, q)) - 0.5f * Fx.SS(0.6f, 1f, q);
                 // The wing angle rises to 75 by mid-launch, then is scaled to 0 by the end.
-                eyd.Wings(Mathf.Lerp(10f, 75f, Fx.SS(0f, 0.5f, q)) * (1f - Fx.SS(0.6f, 1f, q)));
-                eyd.glow = 1 - 0.5f * a;
-                eyd.BodyFire(1f - 0.7f * q, 3f);
+                self.Wings(Mathf.Lerp(10f, 75f, Fx.SS(0f, 0.5f, q)) * (1f - Fx.SS(0.6f, 1f, q)));
+                self.glow = 1 - 0.5f * a;
+                self.BodyFire(1f - 0.7f * q, 3f);
                 // This is a band in q rather than a single value, since q advances in frame steps.
                 // Every frame that lands inside the band calls Play.
-                if (q > 0.25f && q < 0.3f) eyd.calls.Play(KaijuCue.RodanRoar, eyd.C, 0.4f, 0.9f);
-                if (UnityEngine.Random.value < 0.5f) Fx3D.Embers(eyd.C + UnityEngine.Random.insideUnitSphere * (2 * eyd.S), 2, eyd.S, false);
+                if (q > 0.25f && q < 0.3f) self.calls.Play(KaijuCue.RodanRoar, self.C, 0.4f, 0.9f);
+                if (UnityEngine.Random.value < 0.5f) Fx3D.Embers(self.C + UnityEngine.Random.insideUnitSphere * (2 * self.S), 2, self.S, false);
                 // Haze chunks are emitted only when Vfx.Rich is set.
                 if (Vfx.Rich && UnityEngine.Random.value < 0.3f)
-                    Chunks.EmitX(ChunkKind.Haze, eyd.C + UnityEngine.Random.insideUnitSphere * (3 * eyd.S), Vector3.up * (3 * eyd.S), new Color(1f, 1f, 1f, 0.06f), Color.white,
-                        2 * eyd.S, 4 * eyd.S, 1f, 0f, 0.5f, float.NaN, 0f, 0);
+                    Chunks.EmitX(ChunkKind.Haze, self.C + UnityEngine.Random.insideUnitSphere * (3 * self.S), Vector3.up * (3 * self.S), new Color(1f, 1f, 1f, 0.06f), Color.white,
+                        2 * self.S, 4 * self.S, 1f, 0f, 0.5f, float.NaN, 0f, 0);
             }
         }
         /// <summary>
@@ -162,36 +162,36 @@ namespace FennoVio
         {
             public Vector3 from;
             public Vector3 to;
-            public ro scope;
+            public DiveScope scope;
             public Action<float, float> fall;
             internal void Fall(float q, float h)
             {
-                scope.eyd.SetCentre(Vector3.Lerp(from, to, q * q));
-                scope.eyd.pitch = -60f * (1 - q);
-                scope.eyd.Wings(40);
-                scope.eyd.Rush(Vector3.down, 8);
+                scope.self.SetCentre(Vector3.Lerp(from, to, q * q));
+                scope.self.pitch = -60f * (1 - q);
+                scope.self.Wings(40);
+                scope.self.Rush(Vector3.down, 8);
             }
         }
         private sealed class HitScope
         {
             public UnitRef o;
             public Vector3 away;
-            public ro scope;
+            public DiveScope scope;
             internal void Hit()
             {
                 // A target that is gone or dead is skipped entirely.
                 if (o.unit == null || o.Dead) return;
                 if (o.Giant)
                 {
-                    Ultimate.Strike(scope.eyd, scope.eyd.u, o, 0f, Vector3.zero);
-                    Afire.On(scope.eyd.u, o, 5f, BlastKind.Fire, 0.08f, 0f);
+                    Ultimate.Strike(scope.self, scope.self.u, o, 0f, Vector3.zero);
+                    Afire.On(scope.self.u, o, 5f, BlastKind.Fire, 0.08f, 0f);
                     // The fling is only sent if the target survived the strike and the burn.
                     if (!o.Dead) Flung.Send(o, away, 40f * scope.s1, 16f * scope.s1, 1.2f);
                 }
                 else
                 {
-                    Ultimate.Strike(scope.eyd, scope.eyd.u, o, 4000f, Ultimate.Throw(scope.g, o, 40f, 26f));
-                    Afire.On(scope.eyd.u, o, 5f, BlastKind.Fire, 0f, 40f);
+                    Ultimate.Strike(scope.self, scope.self.u, o, 4000f, Ultimate.Throw(scope.g, o, 40f, 26f));
+                    Afire.On(scope.self.u, o, 5f, BlastKind.Fire, 0f, 40f);
                 }
             }
         }
