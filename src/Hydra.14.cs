@@ -116,7 +116,7 @@ internal partial class Hydra : MonoBehaviour, IKaiju
             {
                 // Side heads splay ±68 degrees and bite low on the flank. The middle head bites
                 // steeply upward.
-                Vector3 v2 = (Quaternion.AngleAxis((float)(i - 1) * 68f, Vector3.up) * bodyFwd * ((i == 1) ? 0.35f : 0.75f) + Vector3.up * ((i == 1) ? 0.95f : 0.55f)).normalized;
+                Vector3 v2 = (Quaternion.AngleAxis((i - 1) * 68f, Vector3.up) * bodyFwd * ((i == 1) ? 0.35f : 0.75f) + Vector3.up * ((i == 1) ? 0.95f : 0.55f)).normalized;
                 Vector3 v3 = v + Vector3.up * (girth * 0.25f);
                 if (!KaijuHull.Along(t, v3, v2, out Vector3 v4))
                 {
@@ -149,7 +149,7 @@ internal partial class Hydra : MonoBehaviour, IKaiju
                 {
                     // Heads start swung 120 degrees off their slot, the middle one and the sides
                     // in opposite senses, and close in as q rises.
-                    float num = (float)(i - 1) * 70f + (1f - q) * 120f * ((i == 1) ? 1f : (-1f));
+                    float num = (i - 1) * 70f + (1f - q) * 120f * ((i == 1) ? 1f : (-1f));
                     Vector3 v2 = body + Quaternion.AngleAxis(num, Vector3.up) * bodyFwd * (girth * 0.9f + 1.2f * owner.S) + Vector3.up * ((1.2f + 1.5f * (1f - q)) * owner.S);
                     v.busy = true;
                     v.aim = Vector3.Lerp(v2, bite[i] + biteN[i] * (1.6f * owner.S), Fx.SS(0.3f, 1f, q));
@@ -173,7 +173,7 @@ internal partial class Hydra : MonoBehaviour, IKaiju
                 if (v.alive && !v.solo)
                 {
                     v.busy = true;
-                    v.aim = v.basePos + Vector3.up * (5f * owner.S * q) + owner.fwd * (2f * owner.S) + owner.right * ((float)(i - 1) * 2.4f * owner.S);
+                    v.aim = v.basePos + Vector3.up * (5f * owner.S * q) + owner.fwd * (2f * owner.S) + owner.right * ((i - 1) * 2.4f * owner.S);
                     v.look = v.aim + owner.fwd * (6f * owner.S) + Vector3.up * (3f * owner.S);
                     v.jawWant = q;
                 }
@@ -295,7 +295,7 @@ internal partial class Hydra : MonoBehaviour, IKaiju
                 }
                 v6.busy = true;
                 v6.look = g.HeadPoint;
-                v6.aim = v6.basePos + (g.HeadPoint - v6.basePos).normalized * ((2f + 2f * value) * S) + right * ((float)(i - 1) * 1.6f * S);
+                v6.aim = v6.basePos + (g.HeadPoint - v6.basePos).normalized * ((2f + 2f * value) * S) + right * ((i - 1) * 1.6f * S);
                 v6.jawWant = value;
             }
             yield return null;
@@ -362,11 +362,11 @@ internal partial class Hydra : MonoBehaviour, IKaiju
                     v8.jawWant = 1f;
                     continue;
                 }
-                Vector3 v9 = g.BodyCenter + Vector3.up * (1.8f * gs) + right * ((float)(j - 1) * 1.6f * gs);
+                Vector3 v9 = g.BodyCenter + Vector3.up * (1.8f * gs) + right * ((j - 1) * 1.6f * gs);
                 // Each side head has its own phase, offset by 0.4, with a period of 1/2.2 ≈ 0.45
                 // s. Early in the cycle the head lunges closer (0.85) with its jaw shut; then it
                 // pulls back open.
-                float num5 = Mathf.Repeat(t * 2.2f + (float)j * 0.4f, 1f);
+                float num5 = Mathf.Repeat(t * 2.2f + j * 0.4f, 1f);
                 v8.aim = Vector3.Lerp(v8.basePos, v9, (num5 < 0.35f) ? 0.85f : 0.55f);
                 v8.look = v9;
                 v8.jawWant = ((num5 < 0.3f) ? 0f : 1f);
@@ -432,7 +432,7 @@ internal partial class Hydra : MonoBehaviour, IKaiju
                 }
                 else
                 {
-                    v10.aim = v10.basePos + right * ((float)(k - 1) * 2.2f * S) + Vector3.down * (1.5f * S);
+                    v10.aim = v10.basePos + right * ((k - 1) * 2.2f * S) + Vector3.down * (1.5f * S);
                     v10.look = g.HeadPoint;
                     v10.jawWant = 0.4f;
                 }
@@ -492,9 +492,9 @@ internal partial class Hydra : MonoBehaviour, IKaiju
                     v12.busy = true;
                     Vector3 v13 = v11 - v12.basePos;
                     Vector3 normalized = v13.normalized;
-                    v12.aim = v12.basePos + normalized * (3.2f * S) + right * ((float)(l - 1) * 1.8f * S);
+                    v12.aim = v12.basePos + normalized * (3.2f * S) + right * ((l - 1) * 1.8f * S);
                     v12.look = v11;
-                    v12.jawWant = 0.25f + 0.15f * Mathf.Sin(t * 4f + (float)l);
+                    v12.jawWant = 0.25f + 0.15f * Mathf.Sin(t * 4f + l);
                 }
             }
             // Watches for at least 0.6 s, and leaves as soon as the foe is no longer falling. Six
@@ -514,7 +514,7 @@ internal partial class Hydra : MonoBehaviour, IKaiju
                 if (v14.alive && !v14.solo && v14.beamT < 0f)
                 {
                     Vector3 v15 = g.BodyCenter;
-                    v14.aim = v14.basePos + (v15 - v14.basePos).normalized * (2.6f * S) + Vector3.up * ((1.2f + Mathf.Sin(q * 20f + (float)n) * 0.3f) * S) + right * ((float)(n - 1) * 2.2f * S);
+                    v14.aim = v14.basePos + (v15 - v14.basePos).normalized * (2.6f * S) + Vector3.up * ((1.2f + Mathf.Sin(q * 20f + n) * 0.3f) * S) + right * ((n - 1) * 2.2f * S);
                     v14.look = v15;
                     v14.jawWant = 1f;
                 }
