@@ -60,34 +60,34 @@ internal partial class Hydra : MonoBehaviour, IKaiju
             owner.pitchAdd = Mathf.Lerp(-20f, 360f, Fx.SS(0f, 1f, q));
             for (int i = 0; i < 3; i++)
             {
-                HyHead v = owner.heads[i];
-                if (v.alive && !v.solo && v.beamT < 0f)
+                HyHead head = owner.heads[i];
+                if (head.alive && !head.solo && head.beamT < 0f)
                 {
-                    v.busy = true;
-                    v.look = v.basePos + away * (10f * owner.S) + Vector3.up * (6f * owner.S);
-                    v.jawWant = 0.8f;
+                    head.busy = true;
+                    head.look = head.basePos + away * (10f * owner.S) + Vector3.up * (6f * owner.S);
+                    head.jawWant = 0.8f;
                 }
             }
-            Vector3 v2 = owner.OnGround(owner.pos) + Vector3.up * (owner.alt - 0.6f * owner.S);
+            Vector3 carry = owner.OnGround(owner.pos) + Vector3.up * (owner.alt - 0.6f * owner.S);
             // A negative value means the victim is still carried. Past q 0.55 the progress and
             // position of release are recorded once, and carrying stops.
             if (released < 0f)
             {
                 if (titan)
                 {
-                    KaijuOps.Hold(v, v2, 0f, owner.pitch);
+                    KaijuOps.Hold(v, carry, 0f, owner.pitch);
                 }
                 else
                 {
                     for (int j = 0; j < small.Count; j++)
                     {
-                        Carry(small[j], v2);
+                        Carry(small[j], carry);
                     }
                 }
                 if (q > 0.55f)
                 {
                     released = q;
-                    relAt = v2;
+                    relAt = carry;
                 }
             }
         }
@@ -111,21 +111,21 @@ internal partial class Hydra : MonoBehaviour, IKaiju
     {
         internal void FindBites()
         {
-            Vector3 v = KaijuHull.Centre(t);
+            Vector3 centre = KaijuHull.Centre(t);
             for (int i = 0; i < 3; i++)
             {
                 // Side heads splay ±68 degrees and bite low on the flank. The middle head bites
                 // steeply upward.
-                Vector3 v2 = (Quaternion.AngleAxis((i - 1) * 68f, Vector3.up) * bodyFwd * ((i == 1) ? 0.35f : 0.75f) + Vector3.up * ((i == 1) ? 0.95f : 0.55f)).normalized;
-                Vector3 v3 = v + Vector3.up * (girth * 0.25f);
-                if (!KaijuHull.Along(t, v3, v2, out Vector3 v4))
+                Vector3 dir = (Quaternion.AngleAxis((i - 1) * 68f, Vector3.up) * bodyFwd * ((i == 1) ? 0.35f : 0.75f) + Vector3.up * ((i == 1) ? 0.95f : 0.55f)).normalized;
+                Vector3 from = centre + Vector3.up * (girth * 0.25f);
+                if (!KaijuHull.Along(t, from, dir, out Vector3 hit))
                 {
                     // When the hull probe finds nothing, the bite sits 0.85 girth out from the
                     // raised centre.
-                    v4 = v3 + v2 * (girth * 0.85f);
+                    hit = from + dir * (girth * 0.85f);
                 }
-                bite[i] = v4;
-                biteN[i] = v2;
+                bite[i] = hit;
+                biteN[i] = dir;
             }
         }
         internal void Latch(float q, float h)
@@ -144,23 +144,23 @@ internal partial class Hydra : MonoBehaviour, IKaiju
             findBites();
             for (int i = 0; i < 3; i++)
             {
-                HyHead v = owner.heads[i];
-                if (v.alive && !v.solo)
+                HyHead head = owner.heads[i];
+                if (head.alive && !head.solo)
                 {
                     // Heads start swung 120 degrees off their slot, the middle one and the sides
                     // in opposite senses, and close in as q rises.
-                    float num = (i - 1) * 70f + (1f - q) * 120f * ((i == 1) ? 1f : (-1f));
-                    Vector3 v2 = body + Quaternion.AngleAxis(num, Vector3.up) * bodyFwd * (girth * 0.9f + 1.2f * owner.S) + Vector3.up * ((1.2f + 1.5f * (1f - q)) * owner.S);
-                    v.busy = true;
-                    v.aim = Vector3.Lerp(v2, bite[i] + biteN[i] * (1.6f * owner.S), Fx.SS(0.3f, 1f, q));
-                    v.look = bite[i];
-                    v.jawWant = 1f;
-                    v.latch = t;
+                    float ang = (i - 1) * 70f + (1f - q) * 120f * ((i == 1) ? 1f : (-1f));
+                    Vector3 start = body + Quaternion.AngleAxis(ang, Vector3.up) * bodyFwd * (girth * 0.9f + 1.2f * owner.S) + Vector3.up * ((1.2f + 1.5f * (1f - q)) * owner.S);
+                    head.busy = true;
+                    head.aim = Vector3.Lerp(start, bite[i] + biteN[i] * (1.6f * owner.S), Fx.SS(0.3f, 1f, q));
+                    head.look = bite[i];
+                    head.jawWant = 1f;
+                    head.latch = t;
                     // Latches only after a quarter of the phase. From q 0.5 the latch point slides
                     // from 1.2*S out onto the surface.
-                    v.latchOn = q > 0.25f;
-                    v.latchAt = Vector3.Lerp(bite[i] + biteN[i] * (1.2f * owner.S), bite[i], Fx.SS(0.5f, 1f, q));
-                    v.latchN = biteN[i];
+                    head.latchOn = q > 0.25f;
+                    head.latchAt = Vector3.Lerp(bite[i] + biteN[i] * (1.2f * owner.S), bite[i], Fx.SS(0.5f, 1f, q));
+                    head.latchN = biteN[i];
                 }
             }
         }
@@ -169,13 +169,13 @@ internal partial class Hydra : MonoBehaviour, IKaiju
             owner.crouch = 0.9f * (1f - q);
             for (int i = 0; i < 3; i++)
             {
-                HyHead v = owner.heads[i];
-                if (v.alive && !v.solo)
+                HyHead head = owner.heads[i];
+                if (head.alive && !head.solo)
                 {
-                    v.busy = true;
-                    v.aim = v.basePos + Vector3.up * (5f * owner.S * q) + owner.fwd * (2f * owner.S) + owner.right * ((i - 1) * 2.4f * owner.S);
-                    v.look = v.aim + owner.fwd * (6f * owner.S) + Vector3.up * (3f * owner.S);
-                    v.jawWant = q;
+                    head.busy = true;
+                    head.aim = head.basePos + Vector3.up * (5f * owner.S * q) + owner.fwd * (2f * owner.S) + owner.right * ((i - 1) * 2.4f * owner.S);
+                    head.look = head.aim + owner.fwd * (6f * owner.S) + Vector3.up * (3f * owner.S);
+                    head.jawWant = q;
                 }
             }
             // The glow fades to 40% of siphoned at q = 1.
@@ -219,30 +219,30 @@ internal partial class Hydra : MonoBehaviour, IKaiju
                 altWant = 9f * S;
                 yield break;
             }
-            Vector3 v = g.BodyCenter;
-            Vector3 vector = pos - v;
-            vector.y = 0f;
+            Vector3 foe = g.BodyCenter;
+            Vector3 back = pos - foe;
+            back.y = 0f;
             // Falls back to the reverse of the current facing when directly above the foe, so a
             // zero vector is never normalised.
-            vector = ((vector.sqrMagnitude > 0.001f) ? vector.normalized : (-fwd));
-            altWant = v.y - groundY + 7f * gs;
-            FlyTo(v + vector * (20f * S), 18f * S, dt);
-            Turn(v, dt);
+            back = ((back.sqrMagnitude > 0.001f) ? back.normalized : (-fwd));
+            altWant = foe.y - groundY + 7f * gs;
+            FlyTo(foe + back * (20f * S), 18f * S, dt);
+            Turn(foe, dt);
             for (int h = 0; h < 3; h++)
             {
-                HyHead v2 = heads[h];
-                if (!v2.alive || v2.solo || v2.beamT >= 0f)
+                HyHead head = heads[h];
+                if (!head.alive || head.solo || head.beamT >= 0f)
                 {
                     continue;
                 }
-                v2.busy = true;
-                v2.look = g.HeadPoint;
-                v2.aim = v2.basePos + (g.HeadPoint - v2.basePos).normalized * (2.5f * S) + Vector3.up * S;
-                v2.jawWant = 0.3f;
+                head.busy = true;
+                head.look = g.HeadPoint;
+                head.aim = head.basePos + (g.HeadPoint - head.basePos).normalized * (2.5f * S) + Vector3.up * S;
+                head.jawWant = 0.3f;
             }
             // Leaves the approach early only after 1.2 s, once within 26*S horizontally and more
             // than 4*gs above the foe's body. Otherwise it dives anyway when 3.2 s run out.
-            if (t > 1.2f && Flat(pos, v) < 26f * S && alt > v.y - groundY + 4f * gs)
+            if (t > 1.2f && Flat(pos, foe) < 26f * S && alt > foe.y - groundY + 4f * gs)
             {
                 break;
             }
@@ -267,19 +267,19 @@ internal partial class Hydra : MonoBehaviour, IKaiju
             // Smoothstep blended half-and-half with an ease-in square, so the dive speeds up late.
             // At value 0.5 the ease is (0.5+0.25)/2 = 0.375.
             a = Mathf.Lerp(a, value * value, 0.5f);
-            Vector3 v3 = g.BodyCenter;
-            Vector3 vector2 = dest - v3;
-            vector2.y = 0f;
-            vector2 = ((vector2.sqrMagnitude > 0.001f) ? vector2.normalized : (-fwd));
-            Vector3 v4 = v3 + vector2 * (2.2f * gs) + Vector3.up * (2.6f * gs);
+            Vector3 foe = g.BodyCenter;
+            Vector3 back = dest - foe;
+            back.y = 0f;
+            back = ((back.sqrMagnitude > 0.001f) ? back.normalized : (-fwd));
+            Vector3 perch = foe + back * (2.2f * gs) + Vector3.up * (2.6f * gs);
             // sin(value*pi)*(1-value) is zero at both ends and arcs up mid-dive. At value 0.5 it
             // adds 0.5*2.5*S = 1.25*S.
-            Vector3 v5 = Vector3.Lerp(dest, v4, a) + Vector3.up * (Mathf.Sin(value * Mathf.PI) * 2.5f * S * (1f - value));
-            pos = new Vector3(v5.x, pos.y, v5.z);
+            Vector3 at = Vector3.Lerp(dest, perch, a) + Vector3.up * (Mathf.Sin(value * Mathf.PI) * 2.5f * S * (1f - value));
+            pos = new Vector3(at.x, pos.y, at.z);
             // Keeps at least 1*S of altitude, even when the point above the foe sits low.
-            alt = Mathf.Max(1f * S, v5.y - groundY);
+            alt = Mathf.Max(1f * S, at.y - groundY);
             altWant = alt;
-            Turn(v3, dt2 * 3f);
+            Turn(foe, dt2 * 3f);
             talon = Mathf.Clamp01(value * 1.6f);
             pitchAdd = Mathf.Lerp(0f, -26f, value);
             wingAct = 1f;
@@ -288,15 +288,15 @@ internal partial class Hydra : MonoBehaviour, IKaiju
             flapRate = 2f;
             for (int i = 0; i < 3; i++)
             {
-                HyHead v6 = heads[i];
-                if (!v6.alive || v6.solo || v6.beamT >= 0f)
+                HyHead head = heads[i];
+                if (!head.alive || head.solo || head.beamT >= 0f)
                 {
                     continue;
                 }
-                v6.busy = true;
-                v6.look = g.HeadPoint;
-                v6.aim = v6.basePos + (g.HeadPoint - v6.basePos).normalized * ((2f + 2f * value) * S) + right * ((i - 1) * 1.6f * S);
-                v6.jawWant = value;
+                head.busy = true;
+                head.look = g.HeadPoint;
+                head.aim = head.basePos + (g.HeadPoint - head.basePos).normalized * ((2f + 2f * value) * S) + right * ((i - 1) * 1.6f * S);
+                head.jawWant = value;
             }
             yield return null;
         }
@@ -309,14 +309,14 @@ internal partial class Hydra : MonoBehaviour, IKaiju
             altWant = 12f * S;
             yield break;
         }
-        Vector3 v7 = g.BodyCenter + Vector3.up * (1.6f * gs);
-        Sfx.Play(Sfx.Thump, v7, 1f, 0.55f);
-        Sfx.Play(Sfx.Crunch, v7, 1f, 0.7f);
+        Vector3 grip = g.BodyCenter + Vector3.up * (1.6f * gs);
+        Sfx.Play(Sfx.Thump, grip, 1f, 0.55f);
+        Sfx.Play(Sfx.Crunch, grip, 1f, 0.7f);
         ScreenFx.Hitstop(0.12f, 0.04f);
         ScreenFx.Shake(1.4f, 0.4f);
-        ScreenFx.Impact(v7, Element.Steel, 1.2f, true, HyPal.BoltCore, 1f);
-        Fx3D.Sparks(v7, Vector3.up, BoxN, 9f, HyPal.Bone, HyPal.BoneDark, 0.06f);
-        Fx3D.DustBlast(OnGround(v7), 2.8f * gs);
+        ScreenFx.Impact(grip, Element.Steel, 1.2f, true, HyPal.BoltCore, 1f);
+        Fx3D.Sparks(grip, Vector3.up, BoxN, 9f, HyPal.Bone, HyPal.BoneDark, 0.06f);
+        Fx3D.DustBlast(OnGround(grip), 2.8f * gs);
         KaijuOps.ShareOfMax(u, lead, 0.03f);
         Vector3 face = pos - g.BodyCenter;
         face.y = 0f;
@@ -349,27 +349,27 @@ internal partial class Hydra : MonoBehaviour, IKaiju
             flapRate = 10f;
             for (int j = 0; j < 3; j++)
             {
-                HyHead v8 = heads[j];
-                if (!v8.alive || v8.solo || v8.beamT >= 0f)
+                HyHead head = heads[j];
+                if (!head.alive || head.solo || head.beamT >= 0f)
                 {
                     continue;
                 }
-                v8.busy = true;
+                head.busy = true;
                 if (j == 1)
                 {
-                    v8.aim = Vector3.Lerp(v8.basePos, g.HeadPoint, 0.6f) + Vector3.up * S;
-                    v8.look = g.HeadPoint;
-                    v8.jawWant = 1f;
+                    head.aim = Vector3.Lerp(head.basePos, g.HeadPoint, 0.6f) + Vector3.up * S;
+                    head.look = g.HeadPoint;
+                    head.jawWant = 1f;
                     continue;
                 }
-                Vector3 v9 = g.BodyCenter + Vector3.up * (1.8f * gs) + right * ((j - 1) * 1.6f * gs);
+                Vector3 flank = g.BodyCenter + Vector3.up * (1.8f * gs) + right * ((j - 1) * 1.6f * gs);
                 // Each side head has its own phase, offset by 0.4, with a period of 1/2.2 ≈ 0.45
                 // s. Early in the cycle the head lunges closer (0.85) with its jaw shut; then it
                 // pulls back open.
-                float num5 = Mathf.Repeat(t * 2.2f + j * 0.4f, 1f);
-                v8.aim = Vector3.Lerp(v8.basePos, v9, (num5 < 0.35f) ? 0.85f : 0.55f);
-                v8.look = v9;
-                v8.jawWant = ((num5 < 0.3f) ? 0f : 1f);
+                float phase = Mathf.Repeat(t * 2.2f + j * 0.4f, 1f);
+                head.aim = Vector3.Lerp(head.basePos, flank, (phase < 0.35f) ? 0.85f : 0.55f);
+                head.look = flank;
+                head.jawWant = ((phase < 0.3f) ? 0f : 1f);
             }
             yield return null;
         }
@@ -418,23 +418,23 @@ internal partial class Hydra : MonoBehaviour, IKaiju
             }
             for (int k = 0; k < 3; k++)
             {
-                HyHead v10 = heads[k];
-                if (!v10.alive || v10.solo || v10.beamT >= 0f)
+                HyHead head = heads[k];
+                if (!head.alive || head.solo || head.beamT >= 0f)
                 {
                     continue;
                 }
-                v10.busy = true;
+                head.busy = true;
                 if (k == 1)
                 {
-                    v10.aim = v10.basePos + Vector3.up * (5f * S) + fwd * (1.5f * S);
-                    v10.look = v10.aim + Vector3.up * 10f + fwd * 4f;
-                    v10.jawWant = 0.6f;
+                    head.aim = head.basePos + Vector3.up * (5f * S) + fwd * (1.5f * S);
+                    head.look = head.aim + Vector3.up * 10f + fwd * 4f;
+                    head.jawWant = 0.6f;
                 }
                 else
                 {
-                    v10.aim = v10.basePos + right * ((k - 1) * 2.2f * S) + Vector3.down * (1.5f * S);
-                    v10.look = g.HeadPoint;
-                    v10.jawWant = 0.4f;
+                    head.aim = head.basePos + right * ((k - 1) * 2.2f * S) + Vector3.down * (1.5f * S);
+                    head.look = g.HeadPoint;
+                    head.jawWant = 0.4f;
                 }
             }
             yield return null;
@@ -482,19 +482,18 @@ internal partial class Hydra : MonoBehaviour, IKaiju
             flapRate = 6f;
             // Once the foe neither fights nor has a unit, the heads look at the ground below
             // instead.
-            Vector3 v11 = (g.Fighting || lead.unit != null) ? g.BodyCenter : OnGround(pos);
-            Turn(v11, dt5);
+            Vector3 focus = (g.Fighting || lead.unit != null) ? g.BodyCenter : OnGround(pos);
+            Turn(focus, dt5);
             for (int l = 0; l < 3; l++)
             {
-                HyHead v12 = heads[l];
-                if (v12.alive && !v12.solo && v12.beamT < 0f)
+                HyHead head = heads[l];
+                if (head.alive && !head.solo && head.beamT < 0f)
                 {
-                    v12.busy = true;
-                    Vector3 v13 = v11 - v12.basePos;
-                    Vector3 normalized = v13.normalized;
-                    v12.aim = v12.basePos + normalized * (3.2f * S) + right * ((l - 1) * 1.8f * S);
-                    v12.look = v11;
-                    v12.jawWant = 0.25f + 0.15f * Mathf.Sin(t * 4f + l);
+                    head.busy = true;
+                    Vector3 toward = (focus - head.basePos).normalized;
+                    head.aim = head.basePos + toward * (3.2f * S) + right * ((l - 1) * 1.8f * S);
+                    head.look = focus;
+                    head.jawWant = 0.25f + 0.15f * Mathf.Sin(t * 4f + l);
                 }
             }
             // Watches for at least 0.6 s, and leaves as soon as the foe is no longer falling. Six
@@ -510,13 +509,13 @@ internal partial class Hydra : MonoBehaviour, IKaiju
         {
             for (int n = 0; n < 3; n++)
             {
-                HyHead v14 = heads[n];
-                if (v14.alive && !v14.solo && v14.beamT < 0f)
+                HyHead head = heads[n];
+                if (head.alive && !head.solo && head.beamT < 0f)
                 {
-                    Vector3 v15 = g.BodyCenter;
-                    v14.aim = v14.basePos + (v15 - v14.basePos).normalized * (2.6f * S) + Vector3.up * ((1.2f + Mathf.Sin(q * 20f + n) * 0.3f) * S) + right * ((n - 1) * 2.2f * S);
-                    v14.look = v15;
-                    v14.jawWant = 1f;
+                    Vector3 foe = g.BodyCenter;
+                    head.aim = head.basePos + (foe - head.basePos).normalized * (2.6f * S) + Vector3.up * ((1.2f + Mathf.Sin(q * 20f + n) * 0.3f) * S) + right * ((n - 1) * 2.2f * S);
+                    head.look = foe;
+                    head.jawWant = 1f;
                 }
             }
             pitchAdd = -20f;
