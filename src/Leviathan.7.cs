@@ -205,7 +205,7 @@ internal partial class Leviathan : MonoBehaviour, IKaiju, IBeamEvader {
         // owner's sag kick is also applied only for positive delta.
         Vector3 spot = owner.OnGround(delta > 0f ? owner.pos : b.GroundPos);
         Fx.GroundCrack(spot, Vector3.up, 3.2f * owner.S, false, false, false);
-        Fx3D.DustPuff(spot + Vector3.up * 0.3f, BallR * owner.S);
+        Fx3D.DustPuff(spot + Vector3.up * 0.3f, 2.6f * owner.S);
         Fx.Blast(spot, 6f * owner.S, 5f);
         ScreenFx.Shake(0.6f, 0.15f);
         if (delta > 0f) owner.sagRv -= 1.5f * owner.S;
@@ -261,7 +261,7 @@ internal partial class Leviathan : MonoBehaviour, IKaiju, IBeamEvader {
         stompT = 0.42f;
         Vector3 spot = owner.OnGround(delta > 0f ? owner.pos : Foot(t));
         Fx.GroundCrack(spot, Vector3.up, 3.2f * owner.S, false, false, false);
-        Fx3D.DustPuff(spot + Vector3.up * 0.3f, BallR * owner.S);
+        Fx3D.DustPuff(spot + Vector3.up * 0.3f, 2.6f * owner.S);
         Fx.Blast(spot, 6f * owner.S, 5f);
         ScreenFx.Shake(0.6f, 0.15f);
         if (delta > 0f) owner.sagRv -= 1.5f * owner.S;
@@ -405,7 +405,7 @@ internal partial class Leviathan : MonoBehaviour, IKaiju, IBeamEvader {
     slam.owner = this;
     slam.t = t;
     slam.c = c;
-    nextClawAt = Time.time + 1.4f + BallR * slam.c;
+    nextClawAt = Time.time + 1.4f + 2.6f * slam.c;
     // The charge is applied with a curve: c=1 gives 1 and c=2 gives about 2.46.
     float power = Mathf.Pow(slam.c, 1.3f);
     slam.back = 10f + 5f * slam.c;
@@ -431,7 +431,7 @@ internal partial class Leviathan : MonoBehaviour, IKaiju, IBeamEvader {
     Fx3D.Pebbles(slam.g + Vector3.up * 0.2f, Vector3.up, 12, 9f, S);
     if (slam.c >= 1.25f) ScreenFx.Hitstop(0.08f, 0.05f);
     sagFv -= 3.2f * S;
-    Smash(slam.g, (BallR + 1.2f * slam.c) * S, 240f * power, Vector3.up * 10f, true, slam.t);
+    Smash(slam.g, (2.6f + 1.2f * slam.c) * S, 240f * power, Vector3.up * 10f, true, slam.t);
     if (slam.t.unit != null && !slam.t.Dead) {
       // Direct damage reaches 6*S for giants and 3.2*S otherwise. Titans take no knockback.
       if (Hydra.Flat(Foot(slam.t), slam.g) < (slam.t.Giant ? 6f : 3.2f) * S)
