@@ -80,9 +80,8 @@ namespace FennoVio
                     Chunks.Emit(ChunkKind.Rock, g + Vector3.up + d * (2f * s1), (d * UnityEngine.Random.Range(6f, 16f) + Vector3.up * UnityEngine.Random.Range(18f, 34f)) * s1 * 0.6f,
                         Vfx.Dust(g), new Color(0.2f, 0.13f, 0.1f), UnityEngine.Random.Range(0.6f, 1.8f) * s1, 0.3f * s1, 3f, 16f, 0.2f, float.NaN);
                 }
-                // Cracks step 36 degrees apart around g, so indices past 9 land on the same
-                // bearings as earlier ones.
-                for (int i = 0; i < PrimN; i++) Fx.GroundCrack(self.OnGround(g + Quaternion.Euler(0f, i * 36f, 0f) * Vector3.forward * (6f * s1)), Vector3.up, UnityEngine.Random.Range(3f, 5f) * s1, true, false, false);
+                // Ten cracks step 36 degrees apart, once round g.
+                for (int i = 0; i < 10; i++) Fx.GroundCrack(self.OnGround(g + Quaternion.Euler(0f, i * 36f, 0f) * Vector3.forward * (6f * s1)), Vector3.up, UnityEngine.Random.Range(3f, 5f) * s1, true, false, false);
                 Fx3D.DustBlast(g, 8f * s1 * Titans.Smoke);
                 KaijuWorld.Scar(g, br * 0.4f, true);
             }
@@ -91,7 +90,7 @@ namespace FennoVio
                 VfxKit.Explosion(g + Vector3.up * (2 * s1), 10f * s1, BlastKind.Fire);
                 Glyphs.Ring(g + Vector3.up * (0.6f * s1), Fx.Rot(Vector3.up, Vector3.forward), 4f * s1, br * 1.3f, br / waveV, Pal.A(PhPal.Pale, 0.8f), true, 0.86f, 0.15f, 1);
                 Glyphs.Ring(g + Vector3.up * (1.5f * s1), Fx.Rot(Vector3.up, Vector3.forward), 4f * s1, br * 1.2f, br / waveV * 1.2f, Pal.A(PhPal.Flame, 0.6f), true, 0.7f, 0.25f, 1);
-                VfxKit.Skirt(g, 5 * s1, 34 * s1, Vfx.Dust(g), Vfx.N(44f, g, PrimN), Vector3.zero, 0f);
+                VfxKit.Skirt(g, 5 * s1, 34 * s1, Vfx.Dust(g), Vfx.N(44f, g, 10), Vector3.zero, 0f);
                 VfxKit.CondensationRing(g + Vector3.up * (10 * s1), Vector3.up, 8 * s1, br * 1.6f);
                 Fx.Blast(g, br, 70f); ScreenFx.Shake(1.2f, 0.4f);
             }
