@@ -315,7 +315,7 @@ internal partial class Hydra : MonoBehaviour, IKaiju
         ScreenFx.Hitstop(0.12f, 0.04f);
         ScreenFx.Shake(1.4f, 0.4f);
         ScreenFx.Impact(grip, Element.Steel, 1.2f, true, HyPal.BoltCore, 1f);
-        Fx3D.Sparks(grip, Vector3.up, BoxN, 9f, HyPal.Bone, HyPal.BoneDark, 0.06f);
+        Fx3D.Sparks(grip, Vector3.up, 14, 9f, HyPal.Bone, HyPal.BoneDark, 0.06f);
         Fx3D.DustBlast(OnGround(grip), 2.8f * gs);
         KaijuOps.ShareOfMax(u, lead, 0.03f);
         Vector3 face = pos - g.BodyCenter;
@@ -384,9 +384,8 @@ internal partial class Hydra : MonoBehaviour, IKaiju
         // Held until the gloat ends. No path after this point exits early, so it is always cleared
         // below.
         beamsLocked = true;
-        // Climbs to at least 60*S. More siphon holds raise the top only once climb + SiphonHolds*S
-        // exceeds that.
-        float climbEnd = Mathf.Max(60f * S, climb + SiphonHolds * S);
+        // Climbs to at least 60*S, or 45*S above the grip height when that is higher.
+        float climbEnd = Mathf.Max(60f * S, climb + 45f * S);
         float cut = alt;
         t = 0f;
         while (t < 3.6f)
