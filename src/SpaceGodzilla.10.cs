@@ -7,7 +7,7 @@ namespace FennoVio
     {
         private sealed partial class Hunter
         {
-            public SpaceGodzilla jso; public UnitRef t;
+            public SpaceGodzilla sg; public UnitRef t;
             public Vector3 c0; public float girth, spin;
 
             internal void Stage(float q, float h)
@@ -15,17 +15,17 @@ namespace FennoVio
                 // The spin rate ramps from 200 to 720 degrees per second across the stage.
                 spin += h * Mathf.Lerp(200f, 720f, q);
                 // The rise finishes by q = 0.5 and then holds at 11 * S * TeleK.
-                var up = Fx.SS(0f, 0.5f, q) * 11f * jso.S * jso.TeleK;
+                var up = Fx.SS(0f, 0.5f, q) * 11f * sg.S * sg.TeleK;
                 var dest = c0 + Vector3.up * (girth + up)
-                    + new Vector3(Mathf.Sin(spin * Mathf.Deg2Rad), 0f, Mathf.Cos(spin * Mathf.Deg2Rad)) * (1.5f * jso.S * q);
+                    + new Vector3(Mathf.Sin(spin * Mathf.Deg2Rad), 0f, Mathf.Cos(spin * Mathf.Deg2Rad)) * (1.5f * sg.S * q);
                 // The body yaws at a quarter of the orbit angle.
                 KaijuOps.Hold(t, dest, spin * 0.25f, 0f);
-                jso.psyK = 1f; jso.charge = 0.7f;
+                sg.psyK = 1f; sg.charge = 0.7f;
                 for (int i = 0; i < 2; i++)
                 {
-                    jso.armAim[i] = jso.C + (dest - jso.C).normalized * (5f * jso.S) + jso.right * (Side(i) * 2f * jso.S)
-                        + Vector3.up * (Mathf.Sin(spin * 0.05f + i * 3f) * jso.S);
-                    jso.armW[i] = 1f;
+                    sg.armAim[i] = sg.C + (dest - sg.C).normalized * (5f * sg.S) + sg.right * (Side(i) * 2f * sg.S)
+                        + Vector3.up * (Mathf.Sin(spin * 0.05f + i * 3f) * sg.S);
+                    sg.armW[i] = 1f;
                 }
                 if (Random.value < 0.5f) Fx.Ring(c0 + Vector3.up * Random.Range(0f, up + girth * 2f),
                     Fx.Rot(Vector3.up, Vector3.forward), girth, girth * 2.6f, 0.3f, Pal.A(SgPal.Psy, 0.25f), true, true);
@@ -37,16 +37,16 @@ namespace FennoVio
                     // The velocity is tangent to the ring, so rocks swirl around c0 while lifting.
                     Chunks.Emit(ChunkKind.Rock, c0 + v * (girth * 2f) + Vector3.up * Random.Range(0f, up + girth),
                         Vector3.Cross(Vector3.up, v) * 18f + Vector3.up * 6f, Vfx.Dust(c0), Pal.Ink,
-                        0.3f * jso.S, 0.15f * jso.S, 1.6f, 1f, 0.2f, jso.groundY);
+                        0.3f * sg.S, 0.15f * sg.S, 1.6f, 1f, 0.2f, sg.groundY);
                 }
-                if (Random.value < 0.15f) Fx3D.DustPuff(c0 + Random.insideUnitSphere * (girth * 2f), 2f * jso.S * Titans.Smoke);
+                if (Random.value < 0.15f) Fx3D.DustPuff(c0 + Random.insideUnitSphere * (girth * 2f), 2f * sg.S * Titans.Smoke);
                 ScreenFx.Shake(0.2f, 0.1f);
             }
 
             /// <summary>
             /// This eases the arms and glow out linearly, from Stage's full values to 0.
             /// </summary>
-            internal void Wind(float q, float h) { for (int i = 0; i < 2; i++) jso.armW[i] = 1f - q; jso.psyK = 1f - q; }
+            internal void Wind(float q, float h) { for (int i = 0; i < 2; i++) sg.armW[i] = 1f - q; sg.psyK = 1f - q; }
         }
 
         private sealed class HuntMove
@@ -63,10 +63,10 @@ namespace FennoVio
                 // fixed dest.
                 if (kind == 0 && other.unit != null) dest = Aim(other);
                 // Kind 2 arcs upward, peaking at 8 * S when q = 0.5.
-                var at = Vector3.Lerp(from, dest, q) + Vector3.up * (kind == 2 ? Mathf.Sin(q * Mathf.PI) * 8f * hunt.jso.S : 0f);
+                var at = Vector3.Lerp(from, dest, q) + Vector3.up * (kind == 2 ? Mathf.Sin(q * Mathf.PI) * 8f * hunt.sg.S : 0f);
                 // The body makes one full turn over the whole trip.
                 KaijuOps.Hold(hunt.t, at, 360f * q, 0f);
-                hunt.jso.TeleFx(at, hunt.girth * 1.2f, 1f);
+                hunt.sg.TeleFx(at, hunt.girth * 1.2f, 1f);
             }
         }
 

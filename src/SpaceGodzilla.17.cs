@@ -76,7 +76,7 @@ namespace FennoVio
             }
             gripped = t;
             // The tornado: the foe is lifted and spun up on a rising column of debris.
-            var hunt = new Hunter { jso = this, t = t, c0 = OnGround(Foot(t)), girth = KaijuOps.Girth(t), spin = 0f };
+            var hunt = new Hunter { sg = this, t = t, c0 = OnGround(Foot(t)), girth = KaijuOps.Girth(t), spin = 0f };
             quake.c0 = hunt.c0; quake.girth = hunt.girth;
             Vector3 c0 = hunt.c0;
             float girth = hunt.girth;
