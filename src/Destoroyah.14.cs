@@ -4,52 +4,52 @@ using UnityEngine;
 namespace FennoVio {
     internal partial class Destoroyah : MonoBehaviour, IKaiju, IGiant, IClashRole, IClashSwatter {
         sealed partial class ClingHold {
-            public Destoroyah isg;
+            public Destoroyah self;
             public UnitRef t;
             public float a, girth, total;
             public Vector3 from, hold0, f0, off;
             public bool lead, thrown;
             internal void Leap(float q, float h) {
-                Vector3 isf = Ultimate.Mid(t) + Quaternion.Euler(0, a, 0) * Vector3.forward * (girth * 0.85f);
-                Vector3 isi = Vector3.Lerp(from, isf, q) + Vector3.up * (Mathf.Sin(q * Mathf.PI) * 3f * isg.S);
-                isg.Place(isi);
-                isg.TurnTo(Aim(t), 400, h);
+                Vector3 onBall = Ultimate.Mid(t) + Quaternion.Euler(0, a, 0) * Vector3.forward * (girth * 0.85f);
+                Vector3 p = Vector3.Lerp(from, onBall, q) + Vector3.up * (Mathf.Sin(q * Mathf.PI) * 3f * self.S);
+                self.Place(p);
+                self.TurnTo(Aim(t), 400, h);
                 // Only the lead clinger pins the target.
                 if (lead) KaijuOps.Hold(t, hold0 + Vector3.up * (girth * 0.6f), 0, 0);
-                isg.poseOwnLegs = true;
+                self.poseOwnLegs = true;
             }
 
             internal void Hold(float q, float h) {
                 if (thrown) return;
                 Vector3 cen = Ultimate.Mid(t);
                 Vector3 fromBall = cen + Quaternion.Euler(0, a, 0) * Vector3.forward * (girth * 0.85f);
-                isg.Place(fromBall + UnityEngine.Random.insideUnitSphere * (0.15f * isg.S));     //fused, barely moving
-                isg.TurnTo(cen, 400, h);
-                isg.scyAim[0] = isg.scyAim[1] = cen; isg.scyW[0] = isg.scyW[1] = 1;
-                isg.poseOwnLegs = true;
-                isg.poseOwn = true;
-                isg.pitchAdd = 25;                      //nose down
-                isg.jawWant = 0.5f + 0.5f * Mathf.Sin(Time.time * 12 + a);      //the bite that holds, over and over
+                self.Place(fromBall + UnityEngine.Random.insideUnitSphere * (0.15f * self.S));     //fused, barely moving
+                self.TurnTo(cen, 400, h);
+                self.scyAim[0] = self.scyAim[1] = cen; self.scyW[0] = self.scyW[1] = 1;
+                self.poseOwnLegs = true;
+                self.poseOwn = true;
+                self.pitchAdd = 25;                      //nose down
+                self.jawWant = 0.5f + 0.5f * Mathf.Sin(Time.time * 12 + a);      //the bite that holds, over and over
                 // The lead's hold point jitters, shaking the pinned target while it is gripped.
-                if (lead) KaijuOps.Hold(t, hold0 + Vector3.up * (girth * 0.6f) + UnityEngine.Random.insideUnitSphere * (growFromBud * isg.S), Mathf.Sin(Time.time * 9) * 6, 0);
-                if (isg.hive.rallyWin && isg.hive.rallyBudget > 0) {
+                if (lead) KaijuOps.Hold(t, hold0 + Vector3.up * (girth * 0.6f) + UnityEngine.Random.insideUnitSphere * (growFromBud * self.S), Mathf.Sin(Time.time * 9) * 6, 0);
+                if (self.hive.rallyWin && self.hive.rallyBudget > 0) {
                     // Each clinger's share falls with the rally count, so the whole rally drains
                     // at a steady rate. With total = 4 and 3 rallied, each gives 0.15 × 1.3 / 4 /
                     // 3 ≈ 0.016 per second. Min stops the budget going below zero, and Max(1, …)
                     // guards an empty rally. total must not be zero.
-                    float give = Mathf.Min(isg.hive.rallyBudget, 0.15f * h / total / Mathf.Max(1, isg.hive.rallied.Count) * 1.3f);
-                    isg.hive.rallyBudget -= give;
-                    isg.Share(t, give);
+                    float give = Mathf.Min(self.hive.rallyBudget, 0.15f * h / total / Mathf.Max(1, self.hive.rallied.Count) * 1.3f);
+                    self.hive.rallyBudget -= give;
+                    self.Share(t, give);
                     // About three bleeds a second while draining.
-                    if (UnityEngine.Random.value < h * 3) Bleeding.Inflict(t, isg.u, fromBall, UnityEngine.Random.onUnitSphere, 0.5f, 5);
+                    if (UnityEngine.Random.value < h * 3) Bleeding.Inflict(t, self.u, fromBall, UnityEngine.Random.onUnitSphere, 0.5f, 5);
                 }
-                else if (!isg.hive.rallyWin && q > 0.6f) thrown = true;
+                else if (!self.hive.rallyWin && q > 0.6f) thrown = true;
             }
 
             internal void Drop(float q, float h) {
-                Vector3 p = Vector3.Lerp(f0, isg.OnGround(off) + Vector3.up * isg.RestAlt, q);
-                p.y += Mathf.Sin(q * Mathf.PI) * 2f * isg.S;
-                isg.Place(p);
+                Vector3 p = Vector3.Lerp(f0, self.OnGround(off) + Vector3.up * self.RestAlt, q);
+                p.y += Mathf.Sin(q * Mathf.PI) * 2f * self.S;
+                self.Place(p);
             }
         }
         sealed class RunThrough {

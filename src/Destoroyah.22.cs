@@ -13,7 +13,7 @@ namespace FennoVio
             float a = Random.Range(0f, 360f);
             Vector3 hold0 = Foot(t);
             Vector3 from = P3;
-            var cl = new ClingHold { isg = this, t = t, a = a, girth = girth, from = from, lead = lead, hold0 = hold0 };
+            var cl = new ClingHold { self = this, t = t, a = a, girth = girth, from = from, lead = lead, hold0 = hold0 };
             IEnumerator run = Over(0.5f, cl.Leap);
             while (run.MoveNext()) yield return null;
             float total = 3f;
