@@ -9,7 +9,7 @@ using Object = UnityEngine.Object;
 
 namespace FennoVio.Tests
 {
-    // Jobs 15, 16 and 26: Biollante, Destoroyah, Micro-Oxygen and the hive, through the host session.
+    // Biollante, Destoroyah, Micro-Oxygen and the hive, through the host session.
     [Collection("game")]
     public class BiollanteDestoroyahTests
     {

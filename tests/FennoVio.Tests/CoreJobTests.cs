@@ -7,7 +7,7 @@ using Xunit;
 
 namespace FennoVio.Tests
 {
-    // Jobs 1-5: load and settings, registration, the kaiju tab's buttons, tracking and attaching, damage routing.
+    // Load and settings, registration, the kaiju tab's buttons, tracking and attaching, damage routing.
     [Collection("game")]
     public class CoreJobTests
     {

@@ -12,7 +12,7 @@ using static FennoVio.Tests.GameFixture;
 
 namespace FennoVio.Tests
 {
-    // Jobs 8-10: Leviathan (Anguirus), Phoenix (Rodan), Mechanoid (Kiryu); and Rodan's holds in job 21, the sky duels.
+    // Leviathan (Anguirus), Phoenix (Rodan), Mechanoid (Kiryu); and Rodan's holds in the sky duels.
     [Collection("game")]
     public class LeviathanPhoenixMechanoidTests
     {

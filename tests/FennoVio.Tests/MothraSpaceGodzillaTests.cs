@@ -13,7 +13,7 @@ using static FennoVio.Tests.GameFixture;
 
 namespace FennoVio.Tests
 {
-    // Jobs 13 and 14: Mothra and SpaceGodzilla, run from the start through the host session.
+    // Mothra and SpaceGodzilla, run from the start through the host session.
     [Collection("game")]
     public class MothraSpaceGodzillaTests
     {

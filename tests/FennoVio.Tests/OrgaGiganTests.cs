@@ -12,7 +12,7 @@ using static FennoVio.Tests.GameFixture;
 
 namespace FennoVio.Tests
 {
-    // Jobs 11 and 12: the kaiju Orga and Gigan, placed and fought through the host session.
+    // The kaiju Orga and Gigan, placed and fought through the host session.
     [Collection("game")]
     public class OrgaGiganTests
     {

@@ -10,7 +10,7 @@ using Object = UnityEngine.Object;
 
 namespace FennoVio.Tests
 {
-    // Jobs 17 and 24-36: kaiju against kaiju, revival, corrosion, status effects, wounds, bars, soundtrack,
+    // Kaiju against kaiju, revival, corrosion, status effects, wounds, bars, soundtrack,
     // sound effects, screen effects, look, storm sky, effects and their budget, models.
     [Collection("game")]
     public class SharedJobTests

@@ -11,7 +11,7 @@ using static FennoVio.Tests.GameFixture;
 
 namespace FennoVio.Tests
 {
-    // Jobs 6, 7 and 18-23: Hydra (King Ghidorah), Behemoth (Godzilla), ultimates and their clashes with the black hole,
+    // Hydra (King Ghidorah), Behemoth (Godzilla), ultimates and their clashes with the black hole,
     // the opening showdown, close-ups, sky duels, map destruction and craters, footing and routes.
     [Collection("game")]
     public class WorldAndEarlyKaijuTests
