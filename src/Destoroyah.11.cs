@@ -213,14 +213,14 @@ namespace FennoVio
             {
                 // Raises the grip by 35% of girth and pulls it back toward the body by 2·S, eased
                 // over the phase.
-                var zeb = Vector3.Lerp(this.c0, this.c0 + Vector3.up * (this.girth * 0.35f) -
+                var grip = Vector3.Lerp(this.c0, this.c0 + Vector3.up * (this.girth * 0.35f) -
                     Destoroyah.Flat(this.c0 - this.owner.pos) * (2f * this.owner.S), Fx.SS(0f, 1f, q));
-                this.owner.GripDrive(zeb, 0f, -10f * q, 0.8f);
+                this.owner.GripDrive(grip, 0f, -10f * q, 0.8f);
                 this.owner.lean = -6f * q;
                 this.owner.crouch = 0.35f * q;
                 this.owner.tailLift = 60f;
                 this.owner.headBusy = true;
-                this.owner.headLook = zeb;
+                this.owner.headLook = grip;
             }
 
             internal void Spike(float q, float h)
