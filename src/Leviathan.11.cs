@@ -23,12 +23,12 @@ internal partial class Leviathan {
             sagRv -= 1.5f * S;
             // Lunge reach is the flat gap minus the bite range, clamped to 0..7*S. With S = 1, a
             // gap of 10 to a normal foe gives 5.5, and a gap of 20 gives 7.
-            float srt = Mathf.Min(Mathf.Max(0f, Hydra.Flat(Foot(t), pos) - (t.Giant ? 6f : 4.5f) * S), 7 * S);
+            float reach = Mathf.Min(Mathf.Max(0f, Hydra.Flat(Foot(t), pos) - (t.Giant ? 6f : 4.5f) * S), 7 * S);
             // The mouth position is captured before the lunge so the streak spans start to end.
             Vector3 gape = headPos;
             yield return Over(0.16f, (u, k) => {
                     gul = Mathf.Sin(u * Mathf.PI);
-                    Send(MouthUp * (srt * k)); });
+                    Send(MouthUp * (reach * k)); });
             Streak(gape, headPos, 1.4f * S);          // the jaws whip a wet afterimage lengthwise
             jawWant = 0f; jaw = 0.15f;                // jaws snap shut
             Fx.Star(Mouth(), BallR * S, Color.white, 0.1f);
