@@ -339,9 +339,9 @@ namespace FennoVio
             // bodyFwd at the minimum reach.
             if (relD > 1.8230399f * S) rel *= (1.8230399f * S) / relD;
             else if (relD < 0.65831995f * S) rel = (relD > 1e-4f ? rel / relD : bodyFwd) * (0.65831995f * S);
-            float nbk = Vector3.Dot(rel, bodyFwd);
+            float ahead = Vector3.Dot(rel, bodyFwd);
             // The forward component is kept at 0.2*S or more.
-            if (nbk < 0.2f * S) rel += bodyFwd * (0.2f * S - nbk);       // head never drawn back behind the neck root
+            if (ahead < 0.2f * S) rel += bodyFwd * (0.2f * S - ahead);       // head never drawn back behind the neck root
             headTgt = rootP + rel;
             // Snaps on the first posed frame, otherwise eases toward the target.
             headPos = poseSet ? Vector3.Lerp(headPos, headTgt, k16) : headTgt;
