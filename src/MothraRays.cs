@@ -128,10 +128,10 @@ namespace FennoVio
             groundAt = new Vector3(c.x, groundY, c.z);
 
             Vector3 camRight = Vector3.right;
-            Camera pocv = ScreenFx.Cam;
-            if (pocv != null)
+            Camera cam = ScreenFx.Cam;
+            if (cam != null)
             {
-                camRight = pocv.transform.right;
+                camRight = cam.transform.right;
                 camRight.y = 0f;
                 // Flattened to the ground plane; a right vector near vertical (rolled camera)
                 // falls back to world right.
@@ -144,7 +144,7 @@ namespace FennoVio
                 Vector3 d = UnityEngine.Random.onUnitSphere;
                 // Reflecting about the forward axis negates the forward component, so a direction
                 // pointing back at the camera ends up pointing away.
-                if (pocv != null && Vector3.Dot(d, pocv.transform.forward) < -0.5f) d = Vector3.Reflect(d, pocv.transform.forward); // never in the camera face
+                if (cam != null && Vector3.Dot(d, cam.transform.forward) < -0.5f) d = Vector3.Reflect(d, cam.transform.forward); // never in the camera face
                 billows.Add(new Billow
                 {
                     p = c + d * (UnityEngine.Random.Range(7f, 13f) * S),
@@ -217,7 +217,6 @@ namespace FennoVio
 
             // 4) One soft global flash, weaker with distance and when the centre
             //    is behind the camera.
-            Camera cam = pocv;
             if (cam != null)
             {
                 Vector3 toC = c - cam.transform.position;
