@@ -94,16 +94,16 @@ namespace FennoVio
                 this.move.owner.headLook = this.move.owner.P3 + this.move.owner.Right * (this.move.len * 2f) +
                     Vector3.up * (2f * this.move.owner.S);
                 this.move.owner.tailSwing = 80f;
-                var kie = this.move.owner.HornTip + this.move.owner.HornDir * this.move.len;
+                var tip = this.move.owner.HornTip + this.move.owner.HornDir * this.move.len;
                 this.move.owner.DrawSlicer(this.move.len, 1f);
-                this.move.owner.SlashTrail(this.move.prevTip, kie, 1f);
-                this.move.prevTip = kie;
+                this.move.owner.SlashTrail(this.move.prevTip, tip, 1f);
+                this.move.prevTip = tip;
                 if (this.move.took)
                 {
                     KaijuOps.Hold(this.move.t, this.move.holdAt, 0f, 0f);
                 }
 
-                this.move.owner.HitSmall(kie, 4f * this.move.owner.S, 900f, (kie - this.move.owner.pos).normalized * 14f,
+                this.move.owner.HitSmall(tip, 4f * this.move.owner.S, 900f, (tip - this.move.owner.pos).normalized * 14f,
                     PartN);
                 // Accumulates elapsed time, not degrees.
                 this.hitAngle += h;
@@ -111,7 +111,7 @@ namespace FennoVio
                 if (!this.move.landed && q > 0.4f)
                 {
                     this.move.landed = true;
-                    this.move.owner.SlicerLands(this.move.t, kie, this.move.win);
+                    this.move.owner.SlicerLands(this.move.t, tip, this.move.win);
                 }
             }
         }
@@ -233,11 +233,11 @@ namespace FennoVio
                 // of radius R behind the body (y0 + 180°), and the body turns with 35% of the arc.
                 float num2 = this.swing * 200f * Fx.SS(0.1f, 0.9f, q);
                 var vec = Quaternion.Euler(0f, this.y0 + 180f + num2, 0f) * Vector3.forward;
-                var kie = new Vector3(this.owner.pos.x, this.owner.groundY, this.owner.pos.z) + vec * this.R +
+                var tip = new Vector3(this.owner.pos.x, this.owner.groundY, this.owner.pos.z) + vec * this.R +
                     Vector3.up * (this.girth * 0.6f + num);
-                this.owner.GripDrive(kie, this.swing * 25f * Mathf.Sin(q * 3.14159274f),
+                this.owner.GripDrive(tip, this.swing * 25f * Mathf.Sin(q * 3.14159274f),
                     30f * Mathf.Sin(q * 3.14159274f * 2f), 0.6f);
-                this.lastWant = kie;
+                this.lastWant = tip;
                 this.owner.tailLift = 60f * (1f - q);
                 this.owner.yaw = this.y0 + num2 * 0.35f;
                 this.owner.twist = -this.swing * 18f * Mathf.Sin(q * 3.14159274f);
