@@ -441,13 +441,13 @@ namespace FennoVio
             try { BuildBoxes(); }
             catch (Exception x) { Plugin.Log.LogError("The hydra's hit-shapes could not be built (weapons will pass through him): " + x); }
 
-            Component huu = u.health;
-            if (huu != null)
+            Component health = u.health;
+            if (health != null)
             {
                 // Keyed by the health component's instance ID so the damage hook can find this
                 // hydra. The hook is set on the component's type.
-                ByHealth[huu.GetInstanceID()] = this;
-                Plugin.HookDamage(huu.GetType());
+                ByHealth[health.GetInstanceID()] = this;
+                Plugin.HookDamage(health.GetType());
             }
 
             Vector3 c = u.Center;
@@ -465,10 +465,10 @@ namespace FennoVio
 
         private void OnDestroy()
         {
-            Component huu = u != null ? u.health : null;
+            Component health = u != null ? u.health : null;
             // The entry is removed so the table never maps a dead health component to a destroyed
             // hydra.
-            if (huu != null) ByHealth.Remove(huu.GetInstanceID());
+            if (health != null) ByHealth.Remove(health.GetInstanceID());
             RestoreTime();
             if (root != null) UnityEngine.Object.Destroy(root.gameObject);
             if (boxRoot != null) UnityEngine.Object.Destroy(boxRoot.gameObject);
