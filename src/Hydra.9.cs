@@ -214,15 +214,15 @@ namespace FennoVio
             Roar(0.8f);
             float zap = 0f;
             bool bitSound = false;
-            for (float tko = 0f; tko < 1.4f && t.unit != null && !t.Dead; )
+            for (float elapsed = 0f; elapsed < 1.4f && t.unit != null && !t.Dead; )
             {
-                float dt = Time.deltaTime; tko += dt;
+                float dt = Time.deltaTime; elapsed += dt;
                 KaijuOps.Hold(t, body, 14f * Mathf.Sin(Time.time * 24f), 80f);
                 alt = 1.3f * S + lie; altWant = alt; talon = 1f;
                 pitchAdd = -6f; flapBoost = 0.3f;
                 // Jaws stay open with heads 3*S higher for the first 0.3 s, then close. The bite
                 // cue plays once on the first closed frame.
-                bool closed = tko > 0.3f;
+                bool closed = elapsed > 0.3f;
                 // all three necks in
                 for (int i = 0; i < 3; i++)
                 {
