@@ -391,10 +391,10 @@ namespace FennoVio
             {
                 var rl = roots[i];
                 var axis = Quaternion.Euler(0f, yaw + rl.ang, 0f) * Vector3.forward;
-                float sok = Vector3.Dot(axis, right);
+                float onRight = Vector3.Dot(axis, right);
                 // Positive for roots on the outside of a turn, clamped to -0.5..1. A turnRate of
-                // 60 with sok = -1 gives 1.
-                float soutward = Mathf.Clamp(-turnRate * sok / 60f, -0.5f, 1f);
+                // 60 with onRight = -1 gives 1.
+                float soutward = Mathf.Clamp(-turnRate * onRight / 60f, -0.5f, 1f);
                 // roots on the outside of a turn reach further to steady it
                 float reach = 5.8f + 2.2f * rootedK + 1.6f * Mathf.Max(0f, soutward);
                 // The landing is pushed ahead along the travel, by up to 3.5 * S once speed
