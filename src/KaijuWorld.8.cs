@@ -16,16 +16,16 @@ namespace FennoVio
         private static float Overlap(Bounds a, Bounds b)
         {
             Vector3 min = Vector3.Max(a.min, b.min);
-            Vector3 vector = Vector3.Min(a.max, b.max) - min;
+            Vector3 span = Vector3.Min(a.max, b.max) - min;
             // A gap wider than 0.3 on any axis counts as no contact at all.
-            if (vector.x < -0.3f || vector.y < -0.3f || vector.z < -0.3f)
+            if (span.x < -0.3f || span.y < -0.3f || span.z < -0.3f)
             {
                 return 0f;
             }
-            float num = ((Mathf.Max(0f, vector.x) + 0.3f) * (Mathf.Max(0f, vector.y) + 0.3f) * (Mathf.Max(0f, vector.z) + 0.3f));
-            float num2 = ((a.size.x + 0.3f) * (a.size.y + 0.3f) * (a.size.z + 0.3f));
-            float num3 = ((b.size.x + 0.3f) * (b.size.y + 0.3f) * (b.size.z + 0.3f));
-            return num / Mathf.Max(0.0001f, Mathf.Min(num2, num3));
+            float shared = ((Mathf.Max(0f, span.x) + 0.3f) * (Mathf.Max(0f, span.y) + 0.3f) * (Mathf.Max(0f, span.z) + 0.3f));
+            float volA = ((a.size.x + 0.3f) * (a.size.y + 0.3f) * (a.size.z + 0.3f));
+            float volB = ((b.size.x + 0.3f) * (b.size.y + 0.3f) * (b.size.z + 0.3f));
+            return shared / Mathf.Max(0.0001f, Mathf.Min(volA, volB));
         }
 
         /// <summary>
@@ -39,27 +39,27 @@ namespace FennoVio
 
         private void Insert(KaijuWorld.Prop p)
         {
-            int num = Mathf.FloorToInt(p.b.min.x / 16f);
-            int num2 = Mathf.FloorToInt(p.b.max.x / 16f);
-            int num3 = Mathf.FloorToInt(p.b.min.z / 16f);
-            int num4 = Mathf.FloorToInt(p.b.max.z / 16f);
+            int x0 = Mathf.FloorToInt(p.b.min.x / 16f);
+            int x1 = Mathf.FloorToInt(p.b.max.x / 16f);
+            int z0 = Mathf.FloorToInt(p.b.min.z / 16f);
+            int z1 = Mathf.FloorToInt(p.b.max.z / 16f);
             // A prop covering more than 64 cells goes to the huge list, which every grid query
             // scans, rather than into each cell.
-            if ((num2 - num + 1) * (num4 - num3 + 1) > 64)
+            if ((x1 - x0 + 1) * (z1 - z0 + 1) > 64)
             {
                 huge.Add(p);
                 return;
             }
-            for (int i = num; i <= num2; i++)
+            for (int i = x0; i <= x1; i++)
             {
-                for (int j = num3; j <= num4; j++)
+                for (int j = z0; j <= z1; j++)
                 {
-                    long num5 = Key(i, j);
+                    long key = Key(i, j);
                     List<KaijuWorld.Prop> list;
-                    if (!grid.TryGetValue(num5, out list))
+                    if (!grid.TryGetValue(key, out list))
                     {
                         list = new List<KaijuWorld.Prop>(4);
-                        grid[num5] = list;
+                        grid[key] = list;
                     }
                     list.Add(p);
                 }
@@ -71,13 +71,13 @@ namespace FennoVio
             // A new stamp lets Take skip a prop listed in several cells, so each prop enters the
             // result at most once per query.
             stampNow++;
-            int num = Mathf.FloorToInt(q.min.x / 16f);
-            int num2 = Mathf.FloorToInt(q.max.x / 16f);
-            int num3 = Mathf.FloorToInt(q.min.z / 16f);
-            int num4 = Mathf.FloorToInt(q.max.z / 16f);
+            int x0 = Mathf.FloorToInt(q.min.x / 16f);
+            int x1 = Mathf.FloorToInt(q.max.x / 16f);
+            int z0 = Mathf.FloorToInt(q.min.z / 16f);
+            int z1 = Mathf.FloorToInt(q.max.z / 16f);
             // A query spanning more than 400 cells of 16 units walks the whole prop list instead
             // of the grid.
-            if ((num2 - num + 1) * (num4 - num3 + 1) > 400)
+            if ((x1 - x0 + 1) * (z1 - z0 + 1) > 400)
             {
                 for (int i = 0; i < props.Count; i++)
                 {
@@ -85,9 +85,9 @@ namespace FennoVio
                 }
                 return;
             }
-            for (int j = num; j <= num2; j++)
+            for (int j = x0; j <= x1; j++)
             {
-                for (int k = num3; k <= num4; k++)
+                for (int k = z0; k <= z1; k++)
                 {
                     List<KaijuWorld.Prop> list;
                     if (grid.TryGetValue(Key(j, k), out list))
