@@ -39,10 +39,10 @@ namespace FennoVio
 
         private void Insert(KaijuWorld.Prop p)
         {
-            int x0 = Mathf.FloorToInt(p.b.min.x / 16f);
-            int x1 = Mathf.FloorToInt(p.b.max.x / 16f);
-            int z0 = Mathf.FloorToInt(p.b.min.z / 16f);
-            int z1 = Mathf.FloorToInt(p.b.max.z / 16f);
+            int x0 = Mathf.FloorToInt(p.b.min.x / Cell);
+            int x1 = Mathf.FloorToInt(p.b.max.x / Cell);
+            int z0 = Mathf.FloorToInt(p.b.min.z / Cell);
+            int z1 = Mathf.FloorToInt(p.b.max.z / Cell);
             // A prop covering more than 64 cells goes to the huge list, which every grid query
             // scans, rather than into each cell.
             if ((x1 - x0 + 1) * (z1 - z0 + 1) > 64)
@@ -71,10 +71,10 @@ namespace FennoVio
             // A new stamp lets Take skip a prop listed in several cells, so each prop enters the
             // result at most once per query.
             stampNow++;
-            int x0 = Mathf.FloorToInt(q.min.x / 16f);
-            int x1 = Mathf.FloorToInt(q.max.x / 16f);
-            int z0 = Mathf.FloorToInt(q.min.z / 16f);
-            int z1 = Mathf.FloorToInt(q.max.z / 16f);
+            int x0 = Mathf.FloorToInt(q.min.x / Cell);
+            int x1 = Mathf.FloorToInt(q.max.x / Cell);
+            int z0 = Mathf.FloorToInt(q.min.z / Cell);
+            int z1 = Mathf.FloorToInt(q.max.z / Cell);
             // A query spanning more than 400 cells of 16 units walks the whole prop list instead
             // of the grid.
             if ((x1 - x0 + 1) * (z1 - z0 + 1) > 400)
