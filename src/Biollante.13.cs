@@ -261,7 +261,7 @@ namespace FennoVio
                     {
                         // Each vine's cross swings the crew on by its own shift, by volley and
                         // vine, e.g. second volley of vine 2 is 1.3 + 0.8 = 2.1.
-                        float shift = (float)sh * 1.3f + (float)j * 0.4f;
+                        float shift = sh * 1.3f + j * 0.4f;
                         var strike = new CrossStrike { shift = shift, vine = v, aim = aim };
                         run = this.Over(0.3f, strike.Strike);
                         while (run.MoveNext())
