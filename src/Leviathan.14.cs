@@ -434,7 +434,7 @@ namespace FennoVio
                 SkimTail(0f, 0f, -sideV); // the tail straightens out along the seabed, out of the way
                 bodyStretchZ = Mathf.Min(moved, 6f * S);
                 // One afterimage as k passes 0.5 and each further 0.1, at most one per frame.
-                if (k > (float)ghosts / 10f + 0.5f)
+                if (k > ghosts / 10f + 0.5f)
                 {
                     Ghost(0.4f);
                     ghosts++;
