@@ -573,7 +573,7 @@ namespace FennoVio
 			get
 			{
 				// A missing config entry counts as enabled. Ultimates unlock 13 s into the battle.
-				return (Plugin.Ultimates == null || Plugin.Ultimates.Value) && Ultimate.Elapsed >= 13f;
+				return (Plugin.Ultimates == null || Plugin.Ultimates.Value) && Ultimate.Elapsed >= OpenAfter;
 			}
 		}
 
@@ -608,7 +608,7 @@ namespace FennoVio
 		internal static bool Forced(float hp, float maxHp, bool used)
 		{
 			// Same as Gate but only after 25 s.
-			return Ultimate.On && !used && Ultimate.Elapsed >= 25f && maxHp > 0f && hp > 0f && hp < 0.5f * maxHp;
+			return Ultimate.On && !used && Ultimate.Elapsed >= ForceAfter && maxHp > 0f && hp > 0f && hp < HpGate * maxHp;
 		}
 
 		internal static void Ward(UnitRef u, float seconds)
@@ -639,7 +639,7 @@ namespace FennoVio
 
 		internal static bool Gate(float hp, float maxHp, bool used)
 		{
-			return Ultimate.On && !used && maxHp > 0f && hp > 0f && hp < 0.5f * maxHp;
+			return Ultimate.On && !used && maxHp > 0f && hp > 0f && hp < HpGate * maxHp;
 		}
 
 		internal static void Strike(IKaiju owner, UnitRef by, UnitRef t, float unitDmg, Vector3 push)
@@ -827,7 +827,7 @@ namespace FennoVio
 				cast.open = false;
 				return cast;
 			}
-			UltCast rival = Ultimate.Rival(who, 420f);
+			UltCast rival = Ultimate.Rival(who, AnswerRange);
 			if (rival != null)
 			{
 				UltimateClash.Start(rival, cast);
@@ -837,7 +837,7 @@ namespace FennoVio
 
 		internal static bool Answer(UnitRef me, float hp, float maxHp, bool used)
 		{
-			return Ultimate.On && !used && me != null && maxHp > 0f && hp > 0f && hp < 0.95f * maxHp && Ultimate.Rival(me, 420f) != null && Combat.Free(me);
+			return Ultimate.On && !used && me != null && maxHp > 0f && hp > 0f && hp < AnswerBelow * maxHp && Ultimate.Rival(me, AnswerRange) != null && Combat.Free(me);
 		}
 
 		internal static void End(UltCast c)
@@ -899,7 +899,7 @@ namespace FennoVio
 		{
 			// Uses the same rival test as Answer, but with the given range and no Combat.Free
 			// check.
-			return Ultimate.Gate(hp, maxHp, used) || (Ultimate.On && !used && maxHp > 0f && hp > 0f && hp < 0.95f * maxHp && Ultimate.Rival(me, range) != null);
+			return Ultimate.Gate(hp, maxHp, used) || (Ultimate.On && !used && maxHp > 0f && hp > 0f && hp < AnswerBelow * maxHp && Ultimate.Rival(me, range) != null);
 		}
 
 		internal static void Tell(UnitRef me, Color col, float size)
