@@ -35,8 +35,8 @@ namespace FennoVio {
     /// A set, so adding the same id twice keeps a single entry.
     /// </summary>
     private readonly HashSet<int> met = new();
-    private readonly Rigidbody[] boxRb = new Rigidbody[12];
-    private readonly SphereCollider[] boxCol = new SphereCollider[12];
+    private readonly Rigidbody[] boxRb = new Rigidbody[BoxN];
+    private readonly SphereCollider[] boxCol = new SphereCollider[BoxN];
     /// <summary>
     /// Empty array rather than null, so a loop over it runs zero times before colliders are
     /// gathered.

@@ -367,7 +367,7 @@ namespace FennoVio
             // meets.
             int layer = u.main != null ? u.main.gameObject.layer : u.go.layer;
             Vector3 c = u.Center;
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < BoxN; i++)
             {
                 var go = new GameObject("part" + i) { layer = layer };
                 go.transform.SetParent(boxRoot, false);
@@ -403,7 +403,7 @@ namespace FennoVio
                 }
             ownCols = cols.ToArray();
             // Live boxes only.
-            for (int i = 0; i < 12; i++) IgnoreFor(i);
+            for (int i = 0; i < BoxN; i++) IgnoreFor(i);
         }
 
         private void IgnoreFor(int i)
@@ -426,7 +426,7 @@ namespace FennoVio
             // Something is held when a unit is gripped or the mouth holds anything. Head, neck and
             // hand spheres then switch off.
             bool holding = gripped != null || mouthful.Count > 0;
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < BoxN; i++)
             {
                 if (boxRb[i] == null) continue;
                 Vector3 at;
