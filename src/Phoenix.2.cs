@@ -11,7 +11,7 @@ namespace FennoVio
             if (boxRoot == null || !poseSet) return;
             // There are nine boxes: 0 head, 1 body, 2 tail, 3 to 6 wings, 7 farther behind the
             // body, and 8 between the feet.
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < BoxN; i++)
             {
                 if (boxRb[i] == null) continue;
                 Vector3 where;

@@ -613,8 +613,8 @@ namespace FennoVio
         /// Preallocated capacities keep lists from growing during play.
         /// </summary>
         readonly List<UnitRef> foes = new List<UnitRef>(64), clutch = new List<UnitRef>(12);
-        readonly Rigidbody[] boxRb = new Rigidbody[9];
-        readonly SphereCollider[] boxCol = new SphereCollider[9];
+        readonly Rigidbody[] boxRb = new Rigidbody[BoxN];
+        readonly SphereCollider[] boxCol = new SphereCollider[BoxN];
         float lastSkyDuel = -100f;
         readonly PhFeathers[] wingMesh = new PhFeathers[2];
         readonly Transform[] armT = new Transform[6];

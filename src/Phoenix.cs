@@ -676,7 +676,7 @@ namespace FennoVio
                 }
             }
             // The host's own colliders must not collide with our body shapes.
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < BoxN; i++)
             {
                 SphereCollider bc = boxCol[i];
                 // Only shapes and colliders that are enabled and active right now get a pair
@@ -720,7 +720,7 @@ namespace FennoVio
             // The shapes take the host's body layer so weapons hit them as they would the host.
             int layer = u.main != null ? u.main.gameObject.layer : u.go.layer;
             Vector3 start = u.Center;
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < BoxN; i++)
             {
                 GameObject b = new GameObject("part" + i);
                 b.layer = layer;
