@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Writes the blank placeholder models the mod reads from embedded resources (issue 8).
+"""Writes the blank placeholder models the mod reads from embedded resources.
 
 Kept out of the build. Run:  python3 tools/make_models.py [out-dir]
 (default out-dir: src/Models beside this folder). Output is byte-for-byte reproducible (gzip mtime 0).
