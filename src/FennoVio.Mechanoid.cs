@@ -28,7 +28,7 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
 		{
 			var f = foes[i];
 			if (!f.unit || f.Dead || IsTitan(f)) continue;
-			var range = 3.6f * S + UltBefore * Hydra.SizeOf(f);
+			var range = 3.6f * S + 0.3f * Hydra.SizeOf(f);
 			// A unit is skipped only when it is out of range of both hands. The range grows with
 			// the unit's size.
 			if ((f.Center - handPos[0]).magnitude > range && (f.Center - handPos[1]).magnitude > range) continue;
@@ -37,7 +37,7 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
 		}
 		if (carry.Count == 0)
 		{
-			run = Over(UltBefore, whirl.LetGo);
+			run = Over(0.3f, whirl.LetGo);
 			while (run.MoveNext()) yield return null;
 			yield break;
 		}
@@ -65,8 +65,8 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
 		}
 		// Cleared so the next throw starts with empty hands.
 		carry.Clear();
-		Fx.Ring(chest, Fx.Rot(Vector3.up, Vector3.forward), 2f * S, 14f * S, UltBefore, Pal.A(Color.white, 0.6f), true, true);
-		ScreenFx.Shake(0.9f, UltBefore);
+		Fx.Ring(chest, Fx.Rot(Vector3.up, Vector3.forward), 2f * S, 14f * S, 0.3f, Pal.A(Color.white, 0.6f), true, true);
+		ScreenFx.Shake(0.9f, 0.3f);
 		run = Over(0.6f, whirl.Descend);
 		while (run.MoveNext()) yield return null;
 		air = 0f;
@@ -84,7 +84,7 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
 		// short.
 		nextStrikeAt = Time.time + 1.5f * tempo;
 		var stomp = new StompStep { owner = this, t = t, leg = leg, sg = sg };
-		run = Over(UltBefore * tempo, stomp.Raise);
+		run = Over(0.3f * tempo, stomp.Raise);
 		while (run.MoveNext()) yield return null;
 		var g = Foot(t) - pos;
 		g.y = 0f;
@@ -190,7 +190,7 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
 			yield break;
 		}
 		LoseShare(0.18f);
-		run = Wait(UltBefore);
+		run = Wait(0.3f);
 		while (run.MoveNext()) yield return null;
 		// clashing is cleared before the knockdown starts, unlike the win path.
 		clashing = false;
@@ -210,7 +210,7 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
 		if (m || g)
 		{
 			Fx.Ring(chestFront, Fx.Rot(fwd, Vector3.up), 1f * S, 9f * S, 0.25f, Pal.A(MePal.BeamCore, 0.7f), true, true);
-			ScreenFx.Shake(0.8f + UltBefore * n, 0.4f);
+			ScreenFx.Shake(0.8f + 0.3f * n, 0.4f);
 		}
 		if (g) Sfx.MechSound(MechCue.Cannon, (muzzle[0] + muzzle[1]) * 0.5f, 1f);
 		run = Over(1.2f, storm.Fire);
@@ -220,7 +220,7 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
 		Blast(at, 1.5f + 0.7f * n, MePal.Beam);
 		for (var i = 0; i < n; i++)
 		{
-			Fx.Ring(at, Fx.Rot(Vector3.up, Vector3.forward), S * (1f + i), S * (7f + 4f * i), UltBefore + 0.1f * i, Pal.A(MePal.Beam, 0.7f - 0.15f * i), true, true);
+			Fx.Ring(at, Fx.Rot(Vector3.up, Vector3.forward), S * (1f + i), S * (7f + 4f * i), 0.3f + 0.1f * i, Pal.A(MePal.Beam, 0.7f - 0.15f * i), true, true);
 		}
 		var g2 = OnGround(at);
 		// Cracks and debris appear only when the impact point is within 4*S of the ground.

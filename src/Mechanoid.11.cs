@@ -174,7 +174,7 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
         if (IsTitan(t))
         {
             Thud(Foot(t), 2.2f);
-            Fx.Ring(OnGround(Foot(t)) + Vector3.up * UltBefore, Fx.Rot(Vector3.up, Vector3.forward),
+            Fx.Ring(OnGround(Foot(t)) + Vector3.up * 0.3f, Fx.Rot(Vector3.up, Vector3.forward),
                 1f * S, 10f * S, 0.35f, Pal.A(BePal.Dust, 0.6f), false, false);
         }
         // The first matching kind wins. A unit with none falls through to a generic skid.
@@ -401,7 +401,7 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
         Fx3D.DustBlast(at, 4f * S);
         Fx.Debris(at, 20, 12f);
         Fx.Blast(at, 11f * S, 12f);
-        Fx.Ring(at + Vector3.up * UltBefore, Fx.Rot(Vector3.up, Vector3.forward), 1f * S, 11f * S, 0.35f,
+        Fx.Ring(at + Vector3.up * 0.3f, Fx.Rot(Vector3.up, Vector3.forward), 1f * S, 11f * S, 0.35f,
             Pal.A(Color.white, 0.6f), true, true);
         for (int i = 0; i < 6; i++)
             HyRock.Launch(this, at + Vector3.up * 0.5f,
@@ -436,7 +436,7 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
         Fx.Star(at, 2.4f * scale * S, Color.white, 0.12f);
         Fx3D.Sparks(at, Vector3.up, TailN, 13f, Color.white, col, 0.06f);
         Fx.Blast(at, 6f * scale * S, 6f * scale);
-        ScreenFx.Shake(0.5f * scale, UltBefore);
+        ScreenFx.Shake(0.5f * scale, 0.3f);
     }
 
     // a jagged electric arc from a to b
@@ -500,7 +500,7 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
             bool titanT = IsTitan(o);
             Vector3 d = (titanT ? Aim(o) : o.Center) - at;
             // Reach grows with the target's size, by half its size for titans.
-            float r = radius + (titanT ? 0.5f : UltBefore) * Hydra.SizeOf(o);
+            float r = radius + (titanT ? 0.5f : 0.3f) * Hydra.SizeOf(o);
             if (new Vector2(d.x, d.z).magnitude > r) continue;
             // Vertical allowance is radius plus 4*S, with 6*S more for giants.
             if (Mathf.Abs(d.y) > radius + 4f * S + (o.Giant ? 6f * S : 0f)) continue;

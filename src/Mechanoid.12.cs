@@ -16,15 +16,15 @@ namespace FennoVio
             internal void WindUp(float q, float h)
             {
                 owner.quad = 1f - q;
-                owner.mouthOpen = UltBefore;
+                owner.mouthOpen = 0.3f;
                 owner.headReach = 0.4f;
                 owner.lean = -10f * q;
-                owner.headLook = owner.mouthPos + (-owner.right * sd * 0.8f - owner.fwd * UltBefore + Vector3.up * 0.4f) * 10f;
+                owner.headLook = owner.mouthPos + (-owner.right * sd * 0.8f - owner.fwd * 0.3f + Vector3.up * 0.4f) * 10f;
                 owner.twist = -sd * 25f * q;
-                // carryAt needs at least carry.Count entries. Held items jitter within UltBefore*S
+                // carryAt needs at least carry.Count entries. Held items jitter within 0.3*S
                 // of the mouth.
                 for (int i = 0; i < owner.carry.Count; i++)
-                    owner.carryAt[i] = owner.mouthPos + Random.insideUnitSphere * (UltBefore * owner.S);
+                    owner.carryAt[i] = owner.mouthPos + Random.insideUnitSphere * (0.3f * owner.S);
             }
 
             internal void Fling(float q, float h)
@@ -199,7 +199,7 @@ namespace FennoVio
                 owner.MoveBy(to - owner.pos, false);
                 // Height is zero at takeoff and landing, and peaks at 7*S mid-leap.
                 owner.air = 7f * owner.S * Mathf.Sin(q * Mathf.PI);
-                owner.quad = 1f - Fx.SS(0f, UltBefore, q);
+                owner.quad = 1f - Fx.SS(0f, 0.3f, q);
                 owner.lean = Mathf.Lerp(-10f, 30f, q);
                 owner.TurnTo(hitAt, 300f, h);
                 owner.armAim[arm] = owner.shoulderPos[arm]
@@ -210,7 +210,7 @@ namespace FennoVio
                     Zap(owner.handPos[arm] + Random.onUnitSphere * (2f * owner.S),
                         owner.handPos[arm], 0.12f * owner.S, 0.06f, MePal.Rage);
                 Fx.Star(owner.handPos[arm], (1f + 2f * q) * owner.S, MePal.RageHot, 0.06f);
-                if (Random.value < 0.4f) owner.Ghost(UltBefore, Pal.A(MePal.Rage, UltBefore));
+                if (Random.value < 0.4f) owner.Ghost(0.3f, Pal.A(MePal.Rage, 0.3f));
             }
 
             internal void Slam(float q, float h)
@@ -238,8 +238,8 @@ namespace FennoVio
                 // The prey is pinned only while held, 1.2*S above g. Lift lowers it to 0.8*S.
                 if (held)
                     owner.Keep(t, g + Vector3.up * (1.2f * owner.S), 90f);
-                // The hand presses up to UltBefore*S below hitAt, with 0.1*S of jitter.
-                owner.armAim[arm] = hitAt - Vector3.up * (UltBefore * owner.S * q)
+                // The hand presses up to 0.3*S below hitAt, with 0.1*S of jitter.
+                owner.armAim[arm] = hitAt - Vector3.up * (0.3f * owner.S * q)
                     + Random.insideUnitSphere * (0.1f * owner.S);
                 owner.armW[arm] = 1f;
                 owner.lean = 40f;
@@ -261,9 +261,9 @@ namespace FennoVio
                 crater += 1.2f * owner.S;
                 // The ring spans from 0.6 of the crater radius to its full radius.
                 Fx.Ring(g + Vector3.up * 0.2f, Fx.Rot(Vector3.up, Vector3.forward), crater * 0.6f, crater,
-                    UltBefore, Pal.A(MePal.Rage, 0.5f), true, true);
+                    0.3f, Pal.A(MePal.Rage, 0.5f), true, true);
                 Fx.GroundCrack(g, Vector3.up, crater, true, false, false);
-                Fx3D.DustPuff(g + Random.insideUnitSphere * crater * 0.6f + Vector3.up * UltBefore, 2.5f * owner.S);
+                Fx3D.DustPuff(g + Random.insideUnitSphere * crater * 0.6f + Vector3.up * 0.3f, 2.5f * owner.S);
                 ScreenFx.Shake(0.6f + 0.6f * q, 0.15f);
                 owner.Share(t, 0.008f);
             }
@@ -342,7 +342,7 @@ namespace FennoVio
                 if (Random.value < 0.7f)
                 {
                     for (int b = 0; b < 2; b++)
-                        Fx3D.DustPuff(owner.OnGround(owner.handPos[b]) + Vector3.up * UltBefore, 1.6f * owner.S);
+                        Fx3D.DustPuff(owner.OnGround(owner.handPos[b]) + Vector3.up * 0.3f, 1.6f * owner.S);
                     Fx.Line(owner.OnGround(owner.pos) + Vector3.up * 0.2f,
                         owner.OnGround(owner.pos) - dir * (2.5f * owner.S) + Vector3.up * 0.2f,
                         0.6f * owner.S, new Color(0.45f, 0.4f, 0.34f, 0.5f), 0.8f, false);
@@ -406,7 +406,7 @@ namespace FennoVio
                 // before the first Rake frame, or the first segment starts from a stale point.
                 Fx.Line(last, owner.handPos[side], 1f * owner.S, Pal.A(MePal.RageHot, 0.7f), 0.2f, true);
                 last = owner.handPos[side];
-                if (Random.value < 0.4f) owner.Ghost(0.25f, Pal.A(MePal.Rage, UltBefore));
+                if (Random.value < 0.4f) owner.Ghost(0.25f, Pal.A(MePal.Rage, 0.3f));
             }
 
             internal void Recover(float q, float h)
@@ -488,7 +488,7 @@ namespace FennoVio
                 // The sine makes three half-swings that shrink as q grows. sin(3π) is zero at q =
                 // 1, so swing ends at +0.9 on a win and -0.9 otherwise, before the clamp to [-1,
                 // 1].
-                float swing = Mathf.Sin(q * Mathf.PI * 3f) * (1f - UltBefore * q) + (win ? 0.9f : -0.9f) * q * q;
+                float swing = Mathf.Sin(q * Mathf.PI * 3f) * (1f - 0.3f * q) + (win ? 0.9f : -0.9f) * q * q;
                 // Exponential smoothing with factor 1 - e^(-10h) keeps the follow rate independent
                 // of frame rate. At h = 1/60 about 15% of the gap to swing closes each frame.
                 press = Mathf.Lerp(press, Mathf.Clamp(swing, -1f, 1f), 1f - Mathf.Exp(-10f * h));
@@ -499,7 +499,7 @@ namespace FennoVio
                 float shudder = Mathf.Sin(Time.time * 32f);
                 if (held)
                     owner.Keep(t, owner.OnGround(c)
-                        + Vector3.up * ((GrowTime + GrowTime * lift - UltBefore * drive) * owner.S)
+                        + Vector3.up * ((GrowTime + GrowTime * lift - 0.3f * drive) * owner.S)
                         + sideV * (shudder * 0.15f * owner.S), 90f - 22f * lift);
                 else if (Random.value < h * 2f)
                     owner.Floor(t, heading, 0.5f);
@@ -561,7 +561,7 @@ namespace FennoVio
                     beat = 0.22f;
                     Fx3D.Sparks(Aim(t) + Random.insideUnitSphere * (0.8f * owner.S), Vector3.up, 6, 9f,
                         Color.white, MePal.Rage, 0.05f);
-                    if (drive > UltBefore)
+                    if (drive > 0.3f)
                         Fx.GroundCrack(owner.OnGround(c + Random.insideUnitSphere * (2f * owner.S)), Vector3.up,
                             2.2f * owner.S, false, false, false);
                 }
@@ -587,18 +587,18 @@ namespace FennoVio
 
             internal void Roar(float q, float h)
             {
-                owner.quad = 1f - Fx.SS(0f, UltBefore, q);
+                owner.quad = 1f - Fx.SS(0f, 0.3f, q);
                 owner.lean = -15f * Fx.SS(0.2f, 0.4f, q);
                 for (int i = 0; i < 2; i++)
                 {
                     owner.armAim[i] = owner.shoulderPos[i]
-                        + (owner.right * ((i == 0 ? -1f : 1f) * 3.8f) - Vector3.up * 0.4f - owner.fwd * UltBefore) * owner.S;
+                        + (owner.right * ((i == 0 ? -1f : 1f) * 3.8f) - Vector3.up * 0.4f - owner.fwd * 0.3f) * owner.S;
                     owner.armW[i] = Fx.SS(0.2f, 0.4f, q);
                 }
-                // The head switches from the target to the sky once q passes UltBefore.
-                owner.headLook = q < UltBefore ? Aim(t) : owner.visor + Vector3.up * 8f + owner.fwd * 6f;
+                // The head switches from the target to the sky once q passes 0.3.
+                owner.headLook = q < 0.3f ? Aim(t) : owner.visor + Vector3.up * 8f + owner.fwd * 6f;
                 owner.mouthOpen = Fx.SS(0.25f, 0.4f, q);
-                if (q > 0.35f && Random.value < UltBefore)
+                if (q > 0.35f && Random.value < 0.3f)
                     Fx.Ring(owner.mouthPos, Fx.Rot(owner.headDir, Vector3.up), 1f * owner.S, 9f * owner.S, 0.25f,
                         Pal.A(MePal.Rage, 0.45f), true, true);
                 if (q > 0.35f)
@@ -647,7 +647,7 @@ namespace FennoVio
                 if (Random.value < 0.7f)
                 {
                     for (int b = 0; b < 2; b++)
-                        Fx3D.DustPuff(owner.OnGround(owner.handPos[b]) + Vector3.up * UltBefore, 1.6f * owner.S);
+                        Fx3D.DustPuff(owner.OnGround(owner.handPos[b]) + Vector3.up * 0.3f, 1.6f * owner.S);
                 }
             }
         }

@@ -42,7 +42,7 @@ namespace FennoVio
                 outer.owner.lean = -10f + 25f * Q;
                 outer.owner.TurnTo(Foot(outer.t), 600f, T);
                 outer.owner.headLook = Aim(outer.t);
-                if (Random.value < 0.5f) outer.owner.Ghost(0.25f, Pal.A(MePal.Rage, UltBefore));
+                if (Random.value < 0.5f) outer.owner.Ghost(0.25f, Pal.A(MePal.Rage, 0.3f));
             }
 
             internal void Scramble(float Q, float T)
@@ -58,7 +58,7 @@ namespace FennoVio
                 if (Random.value < 0.6f)
                 {
                     // Both hands hammering down.
-                    for (int h = 0; h < 2; h++) Fx3D.DustPuff(outer.owner.OnGround(outer.owner.handPos[h]) + Vector3.up * UltBefore, 1.5f * outer.owner.S);
+                    for (int h = 0; h < 2; h++) Fx3D.DustPuff(outer.owner.OnGround(outer.owner.handPos[h]) + Vector3.up * 0.3f, 1.5f * outer.owner.S);
                 }
             }
         }
@@ -85,7 +85,7 @@ namespace FennoVio
                     outer.owner.footAim[leg] = outer.owner.hips + (outer.owner.fwd * 1.5f + Vector3.up * (1.5f - 3.5f * Q)) * outer.owner.S;
                     outer.owner.footW[leg] = Q;
                 }
-                if (Random.value < 0.4f) outer.owner.Ghost(0.25f, Pal.A(MePal.Rage, UltBefore));
+                if (Random.value < 0.4f) outer.owner.Ghost(0.25f, Pal.A(MePal.Rage, 0.3f));
             }
 
             internal void Land(float Q, float T)
@@ -114,7 +114,7 @@ namespace FennoVio
                 outer.owner.headLook = Aim(outer.t);
                 if (Random.value < 0.7f)
                 {
-                    for (int h = 0; h < 2; h++) Fx3D.DustPuff(outer.owner.OnGround(outer.owner.handPos[h]) + Vector3.up * UltBefore, 1.6f * outer.owner.S);
+                    for (int h = 0; h < 2; h++) Fx3D.DustPuff(outer.owner.OnGround(outer.owner.handPos[h]) + Vector3.up * 0.3f, 1.6f * outer.owner.S);
                     Fx.Line(outer.owner.OnGround(outer.owner.pos) + Vector3.up * 0.2f,
                         outer.owner.OnGround(outer.owner.pos) - outer.dir * (2.5f * outer.owner.S) + Vector3.up * 0.2f,
                         0.6f * outer.owner.S, new Color(0.45f, 0.4f, 0.34f, 0.5f), 0.8f, false);
@@ -171,7 +171,7 @@ namespace FennoVio
                     UnitRef f = mech.foes[i];
                     if (f.unit == null || f.Dead) continue;
                     // Giants use a fixed radius. Other units widen the hit radius with their size.
-                    float R = f.Giant ? 3.2f * mech.S : 1.9f * mech.S + UltBefore * Hydra.SizeOf(f);
+                    float R = f.Giant ? 3.2f * mech.S : 1.9f * mech.S + 0.3f * Hydra.SizeOf(f);
                     float damage = 0f;
                     // Hits stack. A non-titan caught by the mouth beam and both gun beams takes 65
                     // + 55 + 55 = 175 per tick.
@@ -322,7 +322,7 @@ namespace FennoVio
                     Vector3 C = Vector3.Lerp(mech.hips, mech.visor, Random.value) + Random.insideUnitSphere * (2f * mech.S);
                     Fx.Line(C, C + Random.onUnitSphere * (0.5f * mech.S), 0.1f * mech.S, Pal.A(MePal.FrostCore, 0.8f), 0.6f, true);
                 }
-                if (Random.value < 0.4f) Fx3D.Steam(mech.OnGround(mech.pos + Random.insideUnitSphere * (4f * mech.S)) + Vector3.up * UltBefore, 2, 2.4f * mech.S);
+                if (Random.value < 0.4f) Fx3D.Steam(mech.OnGround(mech.pos + Random.insideUnitSphere * (4f * mech.S)) + Vector3.up * 0.3f, 2, 2.4f * mech.S);
                 ring += T * 6f;
                 // ring grows at 6 per second, so a ground ring appears about every 1/6 s.
                 // Resetting to 0 drops the overshoot.
@@ -333,7 +333,7 @@ namespace FennoVio
                         (2f + 5f * Q) * mech.S, (3f + 6f * Q) * mech.S, 0.5f, Pal.A(MePal.FrostCore, 0.35f), true, true);
                     Fx.GroundCrack(mech.OnGround(mech.pos + Random.insideUnitSphere * (5f * mech.S * Q)), Vector3.up, 1.6f * mech.S, false, false, false);
                 }
-                if (Random.value < UltBefore) Fx.Ring(P, Fx.Rot(mech.fwd, Vector3.up), (6f - 5f * Q) * mech.S, 0.6f * mech.S, 0.18f, Pal.A(MePal.Frost, 0.6f), true, true);
+                if (Random.value < 0.3f) Fx.Ring(P, Fx.Rot(mech.fwd, Vector3.up), (6f - 5f * Q) * mech.S, 0.6f * mech.S, 0.18f, Pal.A(MePal.Frost, 0.6f), true, true);
             }
 
             internal void Recoil(float Q, float T)
@@ -353,7 +353,7 @@ namespace FennoVio
                 mech.crouch = 1.1f * L;
                 mech.armW[0] = L;
                 mech.armW[1] = L;
-                if (Random.value < UltBefore) Fx3D.Steam(mech.chestFront, 1, GrowTime * mech.S);
+                if (Random.value < 0.3f) Fx3D.Steam(mech.chestFront, 1, GrowTime * mech.S);
             }
         }
 
@@ -454,8 +454,8 @@ namespace FennoVio
                     mech.armAim[h] = pull;
                     mech.armW[h] = 1f;
                 }
-                if (Random.value < UltBefore)
-                    Fx3D.DustPuff(mech.OnGround(mech.pos + mech.right * (Random.Range(-1.5f, 1.5f) * mech.S)) + Vector3.up * UltBefore, 1.8f * mech.S);
+                if (Random.value < 0.3f)
+                    Fx3D.DustPuff(mech.OnGround(mech.pos + mech.right * (Random.Range(-1.5f, 1.5f) * mech.S)) + Vector3.up * 0.3f, 1.8f * mech.S);
             }
 
             internal void Slam(float Q, float T)
@@ -488,7 +488,7 @@ namespace FennoVio
                         Fx3D.DustBlast(at, 1.8f * mech.S);
                         Fx.GroundCrack(at, Vector3.up, 3f * mech.S, false, false, false);
                         Fx.Debris(at, 6, 7f);
-                        Fx.Ring(at + Vector3.up * UltBefore, Fx.Rot(Vector3.up, Vector3.forward),
+                        Fx.Ring(at + Vector3.up * 0.3f, Fx.Rot(Vector3.up, Vector3.forward),
                             0.5f * mech.S, 5f * mech.S, 0.25f, Pal.A(Color.white, 0.5f), true, true);
                         ScreenFx.Shake(0.7f, 0.12f);
                         if (q.unit != null)
@@ -586,7 +586,7 @@ namespace FennoVio
             {
                 owner.crouch = 0.6f;
                 owner.lean = -6f;
-                if (bid) owner.BidPose(t, owner.pos, false, Aim(t) + Random.insideUnitSphere * (2f * owner.S), 0.4f + UltBefore * Mathf.Sin(Q * 40f));
+                if (bid) owner.BidPose(t, owner.pos, false, Aim(t) + Random.insideUnitSphere * (2f * owner.S), 0.4f + 0.3f * Mathf.Sin(Q * 40f));
                 for (int i = 0; i < 8; i++)
                 {
                     ends[i] = Aim(t) + offs[i];
@@ -618,7 +618,7 @@ namespace FennoVio
                     owner.armAim[h] = owner.shoulderPos[h] + (-toward * GrowTime - Vector3.up * GrowTime) * owner.S;
                     owner.armW[h] = 1f;
                 }
-                if (Random.value < 0.6f) Fx3D.DustPuff(owner.OnGround(owner.pos) + Vector3.up * UltBefore, 2.2f * owner.S);
+                if (Random.value < 0.6f) Fx3D.DustPuff(owner.OnGround(owner.pos) + Vector3.up * 0.3f, 2.2f * owner.S);
             }
         }
     }

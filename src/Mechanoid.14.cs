@@ -12,10 +12,10 @@ namespace FennoVio
             internal void Sweep(float q, float h)
             {
                 float lift = Mathf.Clamp01(q / 0.38f);
-                float swing = Mathf.Clamp01((q - UltBefore) / 0.7f);
+                float swing = Mathf.Clamp01((q - 0.3f) / 0.7f);
                 // The weights 0.18 and 0.82 add to 1, so the angle reaches b0 + span only once
                 // both lift and swing are full. Lift is full at q = 0.38; swing starts at q =
-                // UltBefore and runs over 0.7 of q.
+                // 0.3 and runs over 0.7 of q.
                 float angle = b0 + span * (0.18f * Fx.SS(0f, 1f, lift) + 0.82f * Fx.SS(0f, 1f, swing));
                 float radius = Mathf.Lerp(r0, rL, swing);
                 if (held)
@@ -68,8 +68,8 @@ namespace FennoVio
                 // Speed streaks appear only once the swing has begun, on about 40% of frames.
                 if (swing > 0.2f && Random.value < 0.4f)
                     Fx.Line(at, at - (at - owner.pos).normalized * (5f * owner.S), 0.6f * owner.S, Pal.A(Color.white, 0.35f), 0.15f, true);
-                if (Random.value < UltBefore)
-                    Fx3D.DustPuff(owner.OnGround(owner.pos) + Vector3.up * UltBefore, 2f * owner.S);
+                if (Random.value < 0.3f)
+                    Fx3D.DustPuff(owner.OnGround(owner.pos) + Vector3.up * 0.3f, 2f * owner.S);
             }
 
             internal void Recoil(float q, float h)
@@ -391,7 +391,7 @@ namespace FennoVio
                 owner.twist = sd * 42f * q;
                 owner.jet = q;
                 if (Random.value < 0.4f)
-                    Fx.Ring(owner.OnGround(owner.pos) + Vector3.up * UltBefore, Fx.Rot(Vector3.up, Vector3.forward), (6f - 4f * q) * owner.S, 1.5f * owner.S, 0.15f, Pal.A(MePal.Jet, 0.4f), true, true);
+                    Fx.Ring(owner.OnGround(owner.pos) + Vector3.up * 0.3f, Fx.Rot(Vector3.up, Vector3.forward), (6f - 4f * q) * owner.S, 1.5f * owner.S, 0.15f, Pal.A(MePal.Jet, 0.4f), true, true);
             }
 
             internal void Hop(float q, float h)
@@ -446,7 +446,7 @@ namespace FennoVio
                 if (Random.value < 0.6f)
                     Fx3D.Sparks(owner.OnGround(owner.pos) + Vector3.up * 0.2f, -away + Vector3.up, 4, 10f, Color.white, MePal.Hazard, 0.05f);
                 if (Random.value < 0.4f)
-                    Fx3D.DustPuff(owner.OnGround(owner.pos) + Vector3.up * UltBefore, 2.2f * owner.S);
+                    Fx3D.DustPuff(owner.OnGround(owner.pos) + Vector3.up * 0.3f, 2.2f * owner.S);
             }
         }
 
@@ -507,7 +507,7 @@ namespace FennoVio
                 l0 = owner.handPos[0];
                 l1 = owner.handPos[1];
                 if (Random.value < 0.25f)
-                    Fx.Ring(owner.OnGround(owner.pos) + Vector3.up * 0.4f, Fx.Rot(Vector3.up, Vector3.forward), 3f * owner.S, 9f * owner.S, 0.2f, Pal.A(Color.white, 0.25f + UltBefore * q), true, true);
+                    Fx.Ring(owner.OnGround(owner.pos) + Vector3.up * 0.4f, Fx.Rot(Vector3.up, Vector3.forward), 3f * owner.S, 9f * owner.S, 0.2f, Pal.A(Color.white, 0.25f + 0.3f * q), true, true);
             }
 
             internal void Descend(float q, float h)
@@ -553,7 +553,7 @@ namespace FennoVio
                 // The hold strength ramps from 0 to 30 over the lift.
                 owner.Keep(t, hold - Vector3.up * (1f * owner.S), 30f * q);
                 owner.Rush(Vector3.up, 9f);
-                if (Random.value < UltBefore)
+                if (Random.value < 0.3f)
                     Fx.Line(hold, hold - Vector3.up * (8f * owner.S), 0.6f * owner.S, Pal.A(Color.white, 0.4f), 0.15f, true);
             }
 
@@ -562,7 +562,7 @@ namespace FennoVio
                 // Height falls from 32.5S to 2.5S, which is where Flip starts its own height.
                 owner.air = 30f * owner.S * (1f - q * q) + 2.5f * owner.S;
                 owner.yaw += 1500f * h;
-                owner.lean = 40f * Fx.SS(0f, UltBefore, q);
+                owner.lean = 40f * Fx.SS(0f, 0.3f, q);
                 owner.jet = 1f;
                 // The hold strength ramps from 90 to 490 as the dive speeds up.
                 owner.Keep(t, owner.hips + owner.fwd * (1.5f * owner.S) - Vector3.up * (3.2f * owner.S), 90f + 400f * q);
@@ -643,7 +643,7 @@ namespace FennoVio
                 owner.armAim[arm] = Vector3.Lerp(owner.armAim[arm], midway, q);
                 owner.lean = 9f * q;
                 owner.twist = sg * 32f * (1f - q);
-                if (bid) owner.BidPose(t, owner.pos, true, owner.handPos[arm], UltBefore);
+                if (bid) owner.BidPose(t, owner.pos, true, owner.handPos[arm], 0.3f);
             }
 
             internal void Circle(float q, float h)
@@ -702,7 +702,7 @@ namespace FennoVio
                 met = true;
                 owner.Struck(contact, Vector3.up, 3f);
                 for (int i = 0; i < 2; i++)
-                    Fx.Ring(contact, Fx.Rot(Vector3.up, Vector3.forward), (1f + i) * owner.S, (10f + 5f * i) * owner.S, UltBefore + 0.1f * i, Pal.A(Color.white, 0.7f - 0.2f * i), true, true);
+                    Fx.Ring(contact, Fx.Rot(Vector3.up, Vector3.forward), (1f + i) * owner.S, (10f + 5f * i) * owner.S, 0.3f + 0.1f * i, Pal.A(Color.white, 0.7f - 0.2f * i), true, true);
                 Fx3D.Flash(contact, Color.white, 30f * owner.S, 5f, 0.15f);
                 ScreenFx.Hitstop(0.14f, 0.05f);
                 owner.Share(t, 0.04f);

@@ -116,15 +116,15 @@ namespace FennoVio
                 if (UnityEngine.Random.value < 0.5f)
                     Fx3D.Sparks(self.tailPts[UnityEngine.Random.Range(3, TailN)], Vector3.up, 2, 6f,
                         Color.white, MePal.Hazard, 0.04f);
-                if (UnityEngine.Random.value < UltBefore)
-                    Fx3D.DustPuff(self.OnGround(self.pos) + Vector3.up * UltBefore, 2f * self.S);
+                if (UnityEngine.Random.value < 0.3f)
+                    Fx3D.DustPuff(self.OnGround(self.pos) + Vector3.up * 0.3f, 2f * self.S);
                 // Drag marks appear only when losing and near the deepest part of the drag, with a
                 // below -0.5.
                 if (!win && a < -0.5f && UnityEngine.Random.value < 0.5f)
                     Fx.Line(self.OnGround(self.pos) + Vector3.up * 0.2f,
                         self.OnGround(self.pos) - away * (2f * self.S) + Vector3.up * 0.2f, 0.5f * self.S,
                         new Color(0.45f, 0.4f, 0.34f, 0.5f), 0.7f, false);
-                if (UnityEngine.Random.value < UltBefore)
+                if (UnityEngine.Random.value < 0.3f)
                     Fx.Line(self.chest, mid, 0.06f * self.S, Pal.A(Color.white, 0.4f), 0.05f, true);
             }
 
@@ -153,13 +153,13 @@ namespace FennoVio
                 if (arm >= 0)
                 {
                     self.armAim[arm] = self.shoulderPos[arm]
-                        + (-self.fwd * 1.7f + Vector3.up * UltBefore + self.right * (sg * 0.9f)) * self.S;
+                        + (-self.fwd * 1.7f + Vector3.up * 0.3f + self.right * (sg * 0.9f)) * self.S;
                     self.armW[arm] = q;
                 }
                 if (bid)
                     self.BidPose(t, self.pos, false, Aim(t), 0.8f);
                 if (UnityEngine.Random.value < 0.5f)
-                    Fx3D.DustPuff(self.OnGround(Foot(t)) + Vector3.up * UltBefore, 2.4f * self.S);
+                    Fx3D.DustPuff(self.OnGround(Foot(t)) + Vector3.up * 0.3f, 2.4f * self.S);
             }
 
             internal void Swing(float q, float h)
@@ -208,7 +208,7 @@ namespace FennoVio
                 if (bid)
                     self.BidPose(t, self.pos, false, Aim(t), 0.9f);
                 Vector3 streak = Aim(t) + UnityEngine.Random.insideUnitSphere * (2f * self.S);
-                Fx.Line(streak, streak + away * (6f * self.S), UltBefore * self.S, Pal.A(Color.white, 0.5f), 0.1f, true);
+                Fx.Line(streak, streak + away * (6f * self.S), 0.3f * self.S, Pal.A(Color.white, 0.5f), 0.1f, true);
             }
 
             internal void SpinUp(float q, float h)
@@ -307,7 +307,7 @@ namespace FennoVio
                     Fx.SS(0f, 1f, q));
                 self.tailAim = self.curlC;
                 for (int i = 0; i < self.carry.Count; i++)
-                    self.carryAt[i] = self.curlC + Vector3.up * (UltBefore * i * self.S);
+                    self.carryAt[i] = self.curlC + Vector3.up * (0.3f * i * self.S);
                 if (arm < 0) return;
                 self.armAim[arm] = self.shoulderPos[arm] + (Vector3.up * 3.6f + self.fwd * 0.6f) * self.S;
                 self.armW[arm] = q;
@@ -466,7 +466,7 @@ namespace FennoVio
                 self.armAim[fist] = Vector3.Lerp(hand1, face - Vector3.up * (1.2f * self.S), a);
                 self.twist = Mathf.Lerp(fs * 45f, -fs * 35f, a);
                 self.lean = Mathf.Lerp(4f, 58f, a);
-                Fx.Line(lastHand, self.handPos[fist], GrowTime * self.S, Pal.A(MePal.RageHot, 0.8f), UltBefore, true);
+                Fx.Line(lastHand, self.handPos[fist], GrowTime * self.S, Pal.A(MePal.RageHot, 0.8f), 0.3f, true);
                 lastHand = self.handPos[fist];
             }
 
@@ -476,7 +476,7 @@ namespace FennoVio
                 self.Straddle(self.SeatCrouch(t) + 0.2f * (1f - q));
                 self.lean = 34f + 7f * Mathf.Sin(q * Mathf.PI * 3f);
                 self.twist = -fs * 30f * (1f - q);
-                self.mouthOpen = 0.55f + UltBefore * Mathf.Sin(q * Mathf.PI * 3f);
+                self.mouthOpen = 0.55f + 0.3f * Mathf.Sin(q * Mathf.PI * 3f);
                 self.headLook = face;
             }
 
@@ -486,7 +486,7 @@ namespace FennoVio
                 self.MoveBy(-headWay * (5f * self.S * h), true);
                 self.crouch = 1.6f * a;
                 self.lean = 40f * a;
-                self.twist = -fs * 30f * a * UltBefore;
+                self.twist = -fs * 30f * a * 0.3f;
                 self.armW[0] = a;
                 self.armW[1] = a;
                 self.footW[0] = a;
@@ -529,7 +529,7 @@ namespace FennoVio
                 m.roll = -sg * 8f * a;
                 m.lean = Mathf.Lerp(44f, 26f, a);
                 m.headLook = sp;
-                m.mouthOpen = UltBefore + 0.4f * a;
+                m.mouthOpen = 0.3f + 0.4f * a;
             }
 
             internal void Rake(float q, float h)
@@ -593,8 +593,8 @@ namespace FennoVio
                 float step = 1.5f * self.S * Fx.Out(q) - moved;
                 moved += step;
                 self.MoveBy(-self.fwd * step, false);
-                // Lean holds at 72 until q passes UltBefore, then eases to zero.
-                self.lean = 72f * (1f - Fx.SS(UltBefore, 1f, q));
+                // Lean holds at 72 until q passes 0.3, then eases to zero.
+                self.lean = 72f * (1f - Fx.SS(0.3f, 1f, q));
                 // Crouch bulges by 0.4 mid-push and is back to 0.7 at q = 1, where Rise starts.
                 self.crouch = 0.7f + 0.4f * Mathf.Sin(q * Mathf.PI);
                 self.armW[0] = 1f - q;
@@ -615,10 +615,10 @@ namespace FennoVio
 
             internal void Shudder(float q, float h)
             {
-                // Crouch and lean reach 0.7 and 16 once q passes UltBefore, and RoarUp starts from
+                // Crouch and lean reach 0.7 and 16 once q passes 0.3, and RoarUp starts from
                 // those same values.
-                self.crouch = 0.7f * Fx.SS(0f, UltBefore, q);
-                self.lean = 16f * Fx.SS(0f, UltBefore, q);
+                self.crouch = 0.7f * Fx.SS(0f, 0.3f, q);
+                self.lean = 16f * Fx.SS(0f, 0.3f, q);
                 if (UnityEngine.Random.value < 0.35f)
                 {
                     // Spasm offsets are redrawn only on about 35% of calls.
@@ -626,7 +626,7 @@ namespace FennoVio
                     self.spasmYaw = UnityEngine.Random.Range(-9f, 9f);
                     self.spasmHead = UnityEngine.Random.insideUnitSphere * 0.35f;
                 }
-                if (UnityEngine.Random.value < UltBefore)
+                if (UnityEngine.Random.value < 0.3f)
                     Fx3D.Sparks(self.chest + UnityEngine.Random.insideUnitSphere * (2.5f * self.S), Vector3.up, 4, 7f,
                         Color.white, MePal.Rage, 0.04f);
                 // appWant is raised only after the first quarter of the step; appEyeWant is raised
@@ -642,7 +642,7 @@ namespace FennoVio
             {
                 float a = Fx.SS(0f, 1f, q);
                 self.lean = Mathf.Lerp(16f, -22f, a);
-                self.crouch = 0.7f + UltBefore * a;
+                self.crouch = 0.7f + 0.3f * a;
                 self.headLook = self.visor + Vector3.up * 20f + self.fwd * 4f;
                 self.mouthOpen = a;
                 self.appRoar = a;

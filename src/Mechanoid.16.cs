@@ -30,7 +30,7 @@ namespace FennoVio
             yield return Over(strike.swing, strike.Strike);
             sagVel -= 1.2f * S;   // the arm swings down
             jet = 0f;
-            yield return Over(UltBefore * tm, strike.Recover);
+            yield return Over(0.3f * tm, strike.Recover);
             boosted = false;
         }
 
@@ -56,7 +56,7 @@ namespace FennoVio
             lastBCharge = Time.time;
             bool gt = IsTitan(t);
             var pounce = new Pounce { owner = this, t = t };
-            yield return Over(UltBefore, pounce.Crouch);
+            yield return Over(0.3f, pounce.Crouch);
             yield return QuadRush(t, (t.Giant ? 13f : 10f) * S, 2.6f, 28f * S);
             // The target can die or lose its unit during the rush, and Foot(t) is needed next.
             if (t.unit == null || t.Dead) yield break;
@@ -177,7 +177,7 @@ namespace FennoVio
             Vector3 away = Foot(t) - pos;
             away.y = 0f; away = away.sqrMagnitude > 1e-4f ? away.normalized : fwd;
             retreat.away = away;
-            Leap(t, away * (4f * S), UltBefore);
+            Leap(t, away * (4f * S), 0.3f);
             yield return Swipe(t, 0, false);
             MoveBy(away * (2f * S), false); yield return Swipe(t, 1, true); Share(t, 0.02f);
             Shove(t, away, 8f * S, 0.5f, false, true);

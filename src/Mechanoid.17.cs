@@ -50,7 +50,7 @@ namespace FennoVio
                 }
                 headBusy = true; headLook = Aim(t);
                 mouthOpen = k;
-                if (UnityEngine.Random.value < 0.5f) Ghost(UltBefore, Pal.A(MePal.Rage, UltBefore));
+                if (UnityEngine.Random.value < 0.5f) Ghost(0.3f, Pal.A(MePal.Rage, 0.3f));
                 Rush(fwd, 8f);
                 // Contact is set as soon as u passes 0.5. The loop ends without contact only when
                 // the target is lost.
@@ -74,7 +74,7 @@ namespace FennoVio
             Vector3 sideV = Vector3.Cross(Vector3.up, dir);
             // The dive starts from the air at contact and comes down onto the target.
             var tackle = new Tackle { owner = this, t = t, a0 = air, held = held, win = win, c = c, sideV = sideV, dir = dir };
-            yield return Over(UltBefore, tackle.Dive);
+            yield return Over(0.3f, tackle.Dive);
             air = 0f;
             // A held target rides along, so c stays at contact. A floored one has moved, so its
             // new foot is taken.
@@ -130,7 +130,7 @@ namespace FennoVio
             LoseShare(0.06f);
             Sfx.MechSound(MechCue.BerserkRoar, mouthPos, 1f);
             yield return Over(1.3f, tackle.Roar);
-            yield return Over(UltBefore, tackle.Recover);
+            yield return Over(0.3f, tackle.Recover);
             headBusy = false;
         }
 
@@ -284,7 +284,7 @@ namespace FennoVio
                 yield break;
             }
             LoseShare(0.18f);
-            yield return Wait(UltBefore);
+            yield return Wait(0.3f);
             clashing = false;
             yield return Down(-dirR, GrowTime, false);
         }

@@ -108,7 +108,7 @@ namespace FennoVio
                         if (UnityEngine.Random.value < 0.2f)
                             Zap(this.spineTip[i3], this.spineTip[i3] + UnityEngine.Random.onUnitSphere * (2f * S), 0.1f * S, 0.05f, MePal.Rage);
                     }
-                    Fx3D.DustPuff(this.OnGround(this.pos + right * (UnityEngine.Random.Range(-2f, 2f) * S)) + Vector3.up * UltBefore, 2f * S);
+                    Fx3D.DustPuff(this.OnGround(this.pos + right * (UnityEngine.Random.Range(-2f, 2f) * S)) + Vector3.up * 0.3f, 2f * S);
                 }
                 // The direct shot detonates as soon as the beam reaches full length; a dodge or
                 // decoy waits for 80% of life.
@@ -126,7 +126,7 @@ namespace FennoVio
             }
             this.blastBeam.Off();
             SpinesOff();
-            for (int i = 0; i < 5; i++) Fx3D.Puff(this.mouthPos + UnityEngine.Random.insideUnitSphere * (0.5f * S), this.headDir * 3f + Vector3.up * 2f, 0.6f * S, 2.4f * S, UnityEngine.Random.Range(0.8f, GrowTime), new Color(0.6f, 0.4f, 0.38f, 0.6f), new Color(UltBefore, 0.25f, 0.25f, 0), false);
+            for (int i = 0; i < 5; i++) Fx3D.Puff(this.mouthPos + UnityEngine.Random.insideUnitSphere * (0.5f * S), this.headDir * 3f + Vector3.up * 2f, 0.6f * S, 2.4f * S, UnityEngine.Random.Range(0.8f, GrowTime), new Color(0.6f, 0.4f, 0.38f, 0.6f), new Color(0.3f, 0.25f, 0.25f, 0), false);
             w = Over(0.6f, charge.Release);
             while (w.MoveNext()) yield return null;
             this.headBusy = false;
@@ -171,7 +171,7 @@ namespace FennoVio
             Vector3 dir = Foot(t) - this.pos;
             dir.y = 0f;
             kick.dir = dir.sqrMagnitude > 0.0001f ? dir.normalized : this.fwd;
-            w = Over(UltBefore, kick.Kick);
+            w = Over(0.3f, kick.Kick);
             while (w.MoveNext()) yield return null;
             // The yaw saved before the kick is restored so the feint leaves the facing unchanged.
             this.yaw = kick.y0;

@@ -36,7 +36,7 @@ namespace FennoVio {
                 Fx.Ring(mo + dir * (i * 2.5f * S), Fx.Rot(dir, Vector3.up), (1f + i) * S,
                     (10f + 6f * i) * S, 0.28f + 0.1f * i, Pal.A(i % 2 == 0 ? MePal.FrostCore : MePal.Frost, 0.85f - 0.15f * i), true, true);
             }
-            Fx.Ring(OnGround(pos) + Vector3.up * UltBefore, Fx.Rot(Vector3.up, Vector3.forward), 1f * S, 16f * S, 0.4f, Pal.A(Color.white, 0.6f), true, true);
+            Fx.Ring(OnGround(pos) + Vector3.up * 0.3f, Fx.Rot(Vector3.up, Vector3.forward), 1f * S, 16f * S, 0.4f, Pal.A(Color.white, 0.6f), true, true);
             for (var i = 0; i < 10; i++) {
                 Fx3D.Puff(mo + UnityEngine.Random.insideUnitSphere * (2f * S),
                     dir * UnityEngine.Random.Range(18f, 30f) + UnityEngine.Random.insideUnitSphere * 6f,
@@ -64,7 +64,7 @@ namespace FennoVio {
             var aim = SmallKnot(Foot(t), 14f * S);
             var el = 0f;
             var regrab = 0f;
-            IEnumerator run = Over(UltBefore, (k, ik) => {
+            IEnumerator run = Over(0.3f, (k, ik) => {
                 mouthOpen = Mathf.MoveTowards(mouthOpen, 1f, k * 4f);
                 headReach = Mathf.MoveTowards(headReach, 0.7f, k);
             });
@@ -86,7 +86,7 @@ namespace FennoVio {
                 for (var i = 0; i < foes.Count && carry.Count < 6; i++) {
                     var f = foes[i];
                     if (f.unit == null || f.Dead || IsTitan(f) || carry.Contains(f)) continue;
-                    if ((f.Center - mw).magnitude > 2.6f * S + UltBefore * Hydra.SizeOf(f)) continue;
+                    if ((f.Center - mw).magnitude > 2.6f * S + 0.3f * Hydra.SizeOf(f)) continue;
                     carry.Add(f);
                     Hurt(f, 90f, Vector3.zero);
                     Fx.Star(mw, 1.2f * S, Color.white, 0.08f);
@@ -95,7 +95,7 @@ namespace FennoVio {
                 // needs at least 6 entries.
                 for (var i = 0; i < carry.Count; i++)
                     carryAt[i] = mw + Quaternion.Euler(0f, i * 60f, 0f) * Vector3.forward * (0.4f * S);
-                if (UnityEngine.Random.value < 0.4f) Fx3D.DustPuff(OnGround(mw) + Vector3.up * UltBefore, 1.6f * S);
+                if (UnityEngine.Random.value < 0.4f) Fx3D.DustPuff(OnGround(mw) + Vector3.up * 0.3f, 1.6f * S);
                 // Reaching the aim point only ends the lunge after 1.2 s, so the bite always
                 // sweeps at least that long.
                 if (Hydra.Flat(aim, pos) < 1.5f * S && el > 1.2f) break;
@@ -169,10 +169,10 @@ namespace FennoVio {
             var offs = new Vector3[8];
             var radAt = new float[8];
             for (var i = 0; i < n; i++)
-                offs[i] = titan ? UnityEngine.Random.insideUnitSphere * (UltBefore * Hydra.SizeOf(t)) : Vector3.zero;
+                offs[i] = titan ? UnityEngine.Random.insideUnitSphere * (0.3f * Hydra.SizeOf(t)) : Vector3.zero;
             var harvest = new HarvestScope { mech = this, t = t, marks = marks, titan = titan, offs = offs, ends = ends, ks = ks, n = n };
             // The arms reach out, and the wires fly from their slots to the marks.
-            IEnumerator run = Over(UltBefore, harvest.Reach);
+            IEnumerator run = Over(0.3f, harvest.Reach);
             while (run.MoveNext()) yield return null;
             Sfx.MechSound(MechCue.CableLaunch, WireFrom(ks[0]), 1f);
             run = Over(0.16f, harvest.Cast);
@@ -232,7 +232,7 @@ namespace FennoVio {
             carry.Clear();
             weave = 0f;
             sagVel -= 2.4f * S;
-            run = Over(UltBefore, harvest.Release);
+            run = Over(0.3f, harvest.Release);
             while (run.MoveNext()) yield return null;
             run = Over(0.35f, harvest.Settle);
             while (run.MoveNext()) yield return null;
@@ -246,7 +246,7 @@ namespace FennoVio {
                 var f = foes[i];
                 if (f.unit == null || f.Dead || IsTitan(f)) continue;
                 var dim = f.Center - curlC;
-                if (dim.magnitude > 3f * S + UltBefore * Hydra.SizeOf(f)) continue;
+                if (dim.magnitude > 3f * S + 0.3f * Hydra.SizeOf(f)) continue;
                 carry.Add(f);
             }
             // Arm 1 is preferred, then arm 0. With neither, the hand-follow step is skipped.

@@ -113,7 +113,7 @@ namespace FennoVio
                 return;
             }
             Transform t = cam.transform;
-            float w = 4.4f * S, h = UltBefore * S;
+            float w = 4.4f * S, h = 0.3f * S;
             float e = hp / maxHp;
             Vector3 o = new Vector3(pos.x, groundY, pos.z) + Vector3.up * (12f * S + airNow);   // above the body at its current height
             // The backing is 5% wider than the bars and 3.6 bar-heights tall, centred just below
@@ -455,7 +455,7 @@ namespace FennoVio
         private void Roam(float dt)
         {
             lean = berserk ? 22f : (raging ? 12f : 0f);
-            crouch = berserk ? 0.5f : (raging ? UltBefore : 0f);
+            crouch = berserk ? 0.5f : (raging ? 0.3f : 0f);
             quad = berserk && curSpeed > 11f * S ? 1f : 0f;
             if (target == null || target.unit == null) { curSpeed = Mathf.MoveTowards(curSpeed, 0f, 10f * S * dt); return; }
             Vector3 f = Foot(target); Vector3 to = f - pos; to.y = 0f;
@@ -467,8 +467,8 @@ namespace FennoVio
             // Gait by legs lost. None gives 1; one gives 0.5 with a crutch arm; two with an arm
             // give 0.55, plus 0.25 with jets. With two lost and no arm it is 0.08 without jets.
             float flight = ll == 0 ? 1f
-                          : ll == 1 ? (CrutchArm >= 0 ? 0.5f : UltBefore)
-                          : !AnyArm ? (JetsOk ? UltBefore : 0.08f) : 0.55f + (JetsOk ? 0.25f : 0f);
+                          : ll == 1 ? (CrutchArm >= 0 ? 0.5f : 0.3f)
+                          : !AnyArm ? (JetsOk ? 0.3f : 0.08f) : 0.55f + (JetsOk ? 0.25f : 0f);
             // He follows a route only when grounded and beyond engage range.
             bool route = dist > engage && air <= S;
             Vector3 step = to;
@@ -487,7 +487,7 @@ namespace FennoVio
             // Ranged, he backs off inside 45% of engage range; against a giant that is 0.45·22·S =
             // 9.9·S.
             if (!close && dist < engage * 0.45f) { want = -2.6f * S * flight; }   // ranged: back off when too close
-            if (route && step.magnitude > 0.5f && Vector3.Dot(fwd, step.normalized) < UltBefore) { want = Mathf.Min(want, 1.6f * S); nav.Turning(dt); }   // slow down while turning onto the route
+            if (route && step.magnitude > 0.5f && Vector3.Dot(fwd, step.normalized) < 0.3f) { want = Mathf.Min(want, 1.6f * S); nav.Turning(dt); }   // slow down while turning onto the route
             // He speeds up at 7·S/s (11 when berserk) and slows at 12·S/s whenever the wanted
             // speed is smaller in magnitude.
             curSpeed = Mathf.MoveTowards(curSpeed, want, (Mathf.Abs(want) > Mathf.Abs(curSpeed) ? (berserk ? 11f : 7f) : 12f) * S * dt);
@@ -585,13 +585,13 @@ namespace FennoVio
         private void GuardTake(float dmg)
         {
             Vector3 c = PartPos(0);
-            AddRage(dmg * UltBefore / Mathf.Max(1f, maxHp) * 100f);
+            AddRage(dmg * 0.3f / Mathf.Max(1f, maxHp) * 100f);
             // The pack takes the full blow, and the body only a scaled share. HitPart can kill
             // him, hence the check after it.
             HitPart(0, dmg);
             if (dying || dead) { return; }
-            hp -= dmg * UltBefore; hurtT = 0.15f;
-            NoteDamage(dmg * UltBefore);
+            hp -= dmg * 0.3f; hurtT = 0.15f;
+            NoteDamage(dmg * 0.3f);
             Fx3D.Sparks(c, -fwd + Vector3.up, 10, 11f, Color.white, MePal.Hazard, 0.05f);
             Fx.Clash(c, -fwd, dmg > 0.01f * maxHp);
             // The kick is dmg/400 clamped to 0.05–0.6 of S. 100 damage gives 0.25·S; 20 damage

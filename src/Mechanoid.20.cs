@@ -44,12 +44,12 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
     packT0 = Time.time;
     packLast = packFrom;
     Blast(packFrom, 1.6f, MePal.Jet);
-    Fx.Ring(packFrom, Fx.Rot(fwd, Vector3.up), 1f * S, 9f * S, UltBefore, Pal.A(Color.white, 0.6f), true, true);
+    Fx.Ring(packFrom, Fx.Rot(fwd, Vector3.up), 1f * S, 9f * S, 0.3f, Pal.A(Color.white, 0.6f), true, true);
     sagVel -= 3 * S;
-    ScreenFx.Shake(1f, UltBefore);
+    ScreenFx.Shake(1f, 0.3f);
     brace.moved = 0f;
     yield return Over(0.5f, brace.Push);           // unburden + drop
-    yield return Over(UltBefore, brace.Rise); // rises
+    yield return Over(0.3f, brace.Rise); // rises
   }
 
   // Mount flurry: pin the target, pound it, then a finisher.
@@ -158,7 +158,7 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
     guardUntil = 0;
     headBusy = false;
     // p*16 reaches the cap of 8 halfway through and then holds there.
-    yield return Over(UltBefore, (p, u) => jet = Mathf.Clamp(p * 16, 0, 8)); // back up
+    yield return Over(0.3f, (p, u) => jet = Mathf.Clamp(p * 16, 0, 8)); // back up
   }
 
   IEnumerator Parry(UnitRef a) {

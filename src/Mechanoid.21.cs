@@ -36,7 +36,7 @@ namespace FennoVio
             Vector3 ign = OnGround(pos);
             Fx3D.DustBlast(ign, 4f * S);
             for (int k = 0; k < 3; k++) Fx.Ring(chest, Fx.Rot(dir, Vector3.up), (1f + k) * S, (8f + 4f * k) * S, 0.2f + 0.08f * k, Pal.A(Color.white, 0.7f - 0.2f * k), true, true);
-            Fx.Blast(ign, 12f * S, 9f); ScreenFx.Shake(1f, UltBefore);
+            Fx.Blast(ign, 12f * S, 9f); ScreenFx.Shake(1f, 0.3f);
             while (gone < goal && !struck)
             {
                 // Speed is 58*S per second scaled by frame time, so the distance covered does not
@@ -49,7 +49,7 @@ namespace FennoVio
                 if (trail <= 0f) { trail = 0.045f; Ghost(0.22f, Pal.A(MePal.Jet, 0.35f)); }
                 Rush(dir, 11f); Rush(dir, 11f);
                 for (int k = 0; k < 2; k++) Fx.Line(nozzle[k], nozzle[k] - dir * (9f * S), 0.7f * S, Pal.A(MePal.Jet, 0.6f), 0.08f, true);
-                if (spark > 2f * S) { spark = 0f; Vector3 g0 = OnGround(pos); Fx3D.Sparks(g0 + Vector3.up * 0.2f, -dir + Vector3.up, 8, 13f, Color.white, MePal.Hazard, 0.05f); Fx3D.DustPuff(g0 + Vector3.up * UltBefore, 2.4f * S); Fx.GroundCrack(g0, Vector3.up, 2f * S, false, false, false); }
+                if (spark > 2f * S) { spark = 0f; Vector3 g0 = OnGround(pos); Fx3D.Sparks(g0 + Vector3.up * 0.2f, -dir + Vector3.up, 8, 13f, Color.white, MePal.Hazard, 0.05f); Fx3D.DustPuff(g0 + Vector3.up * 0.3f, 2.4f * S); Fx.GroundCrack(g0, Vector3.up, 2f * S, false, false, false); }
                 // close to the titan: decide once whether the rush gets through
                 if (giant && !engaged && t.unit != null && Hydra.Flat(Foot(t), pos) < 15f * S)
                 {
@@ -75,7 +75,7 @@ namespace FennoVio
                     }
                     // The hit radius grows with body size, so larger small foes are clipped from
                     // farther away.
-                    if (Hydra.Flat(o.Center, pos) > 3.2f * S + UltBefore * Hydra.SizeOf(o)) continue;
+                    if (Hydra.Flat(o.Center, pos) > 3.2f * S + 0.3f * Hydra.SizeOf(o)) continue;
                     // The id is recorded before the damage, so a body stays hit once even if it
                     // lingers in range on later frames.
                     hit.Add(o.id); Hurt(o, 300f, dir * 30f + Vector3.up * 14f + perp * UnityEngine.Random.Range(-6f, 6f));
@@ -84,7 +84,7 @@ namespace FennoVio
                 }
                 yield return null;
             }
-            jet = UltBefore;
+            jet = 0.3f;
             if (struck)
             { // LEAP-STRIKE on the titan
                 Vector3 spot = Vector3.Lerp(chest, Aim(t), 0.5f);
@@ -132,7 +132,7 @@ namespace FennoVio
             GraspPick(t);
             // The curl radius depends on the victim. A giant gets a fixed 0.95*S, other titans
             // scale with their size, and small victims scale with size plus a 0.4 margin.
-            curlR = titan ? (t.Giant ? 0.95f * S : 0.25f * Hydra.SizeOf(t) + UltBefore) : UltBefore * Hydra.SizeOf(t) + 0.4f;
+            curlR = titan ? (t.Giant ? 0.95f * S : 0.25f * Hydra.SizeOf(t) + 0.3f) : 0.3f * Hydra.SizeOf(t) + 0.4f;
             curlW = 0f; tipOpen = 0f; headBusy = true;
             var grab = new TailGrabMove { self = this, t = t };
             step = Over(0.38f, grab.WindUp);
@@ -143,10 +143,10 @@ namespace FennoVio
             curlC = LimbOf(t);                          // lock the grasp on the limb, and hold it
             tailAim = curlC;
             Fx.Star(curlC, 3f * S, Color.white, 0.12f);
-            Fx.Ring(curlC, Fx.Rot((curlC - chest).normalized, Vector3.up), UltBefore * S, 4f * S, 0.18f, Pal.A(Color.white, 0.8f), true, true);
+            Fx.Ring(curlC, Fx.Rot((curlC - chest).normalized, Vector3.up), 0.3f * S, 4f * S, 0.18f, Pal.A(Color.white, 0.8f), true, true);
             Fx3D.Sparks(curlC, Vector3.up, TailN, 11f, Color.white, MePal.Hazard, 0.05f);
             ScreenFx.Shake(0.6f, 0.15f);
-            step = Over(UltBefore, grab.Wrap);
+            step = Over(0.3f, grab.Wrap);
             while (step.MoveNext()) yield return null;
             curlW = 1f; tipOpen = 0f;
             // Only the head is released. The claw weight set just above still holds.
@@ -180,9 +180,9 @@ namespace FennoVio
                 if (bid) Unbid(t);
                 Vector3 G = OnGround(pos); Thud(G, 3.5f);
                 SlamFx(G, away);
-                Fx.Ring(G + Vector3.up * UltBefore, Fx.Rot(Vector3.up, Vector3.forward), 1f * S, 13f * S, 0.35f, Pal.A(Color.white, 0.6f), true, true);
+                Fx.Ring(G + Vector3.up * 0.3f, Fx.Rot(Vector3.up, Vector3.forward), 1f * S, 13f * S, 0.35f, Pal.A(Color.white, 0.6f), true, true);
                 ScreenFx.Hitstop(0.1f, 0.05f);
-                step = Over(UltBefore, grab.Hop);
+                step = Over(0.3f, grab.Hop);
                 while (step.MoveNext()) yield return null;
                 air = 0f; Fx3D.DustBlast(OnGround(pos), 2.6f * S); LoseShare(0.15f);
                 step = Down(away, 2.2f, true);
@@ -200,7 +200,7 @@ namespace FennoVio
             step = Over(0.12f, grab.Swing);
             while (step.MoveNext()) yield return null;
             Struck(Vector3.Lerp(chest, Aim(t), 0.6f), away, 2.5f);
-            Fx.Ring(Aim(t), Fx.Rot(away, Vector3.up), 1f * S, 10f * S, UltBefore, Pal.A(Color.white, 0.7f), true, true);
+            Fx.Ring(Aim(t), Fx.Rot(away, Vector3.up), 1f * S, 10f * S, 0.3f, Pal.A(Color.white, 0.7f), true, true);
             Share(t, 0.1f);
             // the fist keeps moving on through until the body's own weight stops it
             grab.moved = 0f;
@@ -210,7 +210,7 @@ namespace FennoVio
             step = Over(0.4f, grab.Reel);
             while (step.MoveNext()) yield return null;
             curlW = 0f;
-            step = Over(UltBefore, grab.SpinUp);
+            step = Over(0.3f, grab.SpinUp);
             while (step.MoveNext()) yield return null;
             // Aim 3.5*S past the body along the push line, so the tail drives through rather than
             // stopping at the surface.

@@ -145,7 +145,7 @@ namespace FennoVio
                 air = 0f;
                 // Pins the foot exactly on g once the eased move ends.
                 if (leg >= 0) footAim[leg] = g;
-                Fx.Ring(g + Vector3.up * UltBefore, Fx.Rot(Vector3.up, Vector3.forward), 1f * S, 13f * S, 0.35f, Pal.A(MePal.Rage, 0.6f), true);
+                Fx.Ring(g + Vector3.up * 0.3f, Fx.Rot(Vector3.up, Vector3.forward), 1f * S, 13f * S, 0.35f, Pal.A(MePal.Rage, 0.6f), true);
                 ClawQuake(g, dir, 0.9f);
                 Smash(g, 12f * S, 380f * Savage, Vector3.up * 15f + dir * 4f, true, null);
                 yield return Over(0.4f, pounce.Land);
@@ -157,10 +157,10 @@ namespace FennoVio
             if (!Wins(t, 0f))
             {
                 Vector3 side = Vector3.Cross(Vector3.up, dir) * (UnityEngine.Random.value < 0.5f ? -1f : 1f);
-                Leap(t, side * (7f * S), UltBefore);
+                Leap(t, side * (7f * S), 0.3f);
                 // It charges on past, then rises off all fours facing back.
                 yield return Over(0.7f, new ChargeScope { outer = rush }.Charge);
-                yield return Over(UltBefore, rush.Stand);
+                yield return Over(0.3f, rush.Stand);
                 headBusy = false;
                 yield break;
             }

@@ -124,10 +124,10 @@ namespace FennoVio
             // one.
             Fx.Line(ch, chest, 1.8f * S, Pal.A(Color.white, 0.6f), 0.25f, true);
             Fx3D.DustBlast(OnGround(pos), 2.2f * S);
-            Fx.Ring(OnGround(pos) + Vector3.up * UltBefore, Fx.Rot(Vector3.up, Vector3.forward),
+            Fx.Ring(OnGround(pos) + Vector3.up * 0.3f, Fx.Rot(Vector3.up, Vector3.forward),
                     1f * S, 7f * S, 0.25f, Pal.A(Color.white, 0.4f));
             sagVel -= 2.4f * S; ScreenFx.Shake(0.5f, 0.15f); jet = 0f;
-            run = Over(UltBefore, (k, e) => twist = side * 20f * (1f - k));
+            run = Over(0.3f, (k, e) => twist = side * 20f * (1f - k));
             while (run.MoveNext()) yield return null;
             int e2 = side > 0 ? 1 : 0;
             // If neither arm is usable, the ArmOk check below fails and the counter is used.
@@ -162,7 +162,7 @@ namespace FennoVio
                     net.Heave(k, e);
                     for (int i = 0; i < 8; i++)
                     {
-                        Vector3 tap = WireFrom(ks[i]), fr = Vector3.Lerp(tap, ends[i], Random.Range(UltBefore, 0.7f));
+                        Vector3 tap = WireFrom(ks[i]), fr = Vector3.Lerp(tap, ends[i], Random.Range(0.3f, 0.7f));
                         Fx.Star(fr, 1.5f * S, Color.white, 0.1f);
                         Fx3D.Sparks(fr, Vector3.up, 6, 9f, Color.white, MePal.Hazard);
                     }
@@ -170,7 +170,7 @@ namespace FennoVio
                 while (run.MoveNext()) yield return null;
                 for (int i = 0; i < 8; i++)                                 // the cables snap
                 {
-                    Vector3 tap = WireFrom(ks[i]), fr = Vector3.Lerp(tap, ends[i], Random.Range(UltBefore, 0.7f));
+                    Vector3 tap = WireFrom(ks[i]), fr = Vector3.Lerp(tap, ends[i], Random.Range(0.3f, 0.7f));
                     Fx.Star(fr, 1.5f * S, Color.white, 0.1f);
                     Fx3D.Sparks(fr, Vector3.up, 6, 9f, Color.white, MePal.Hazard);
                     Fx.Line(tap, fr + Vector3.up * (2f * S) + Random.insideUnitSphere * (2f * S), 0.1f * S,

@@ -50,7 +50,7 @@ namespace FennoVio
                 MoveBy(line * (Mathf.Min(13f, 6f + 9f * elapsed) * S * dt), false);
                 quad = berserk ? 1f - Fx.SS(0.55f, 0.9f, close) : 0f;
                 lean = 14f + 12f * close;
-                crouch = UltBefore + UltBefore * close;
+                crouch = 0.3f + 0.3f * close;
                 for (int h = 0; h < 2; h++)
                 {
                     float side = h == 0 ? -1f : 1f;

@@ -102,10 +102,10 @@ namespace FennoVio
             float want = Mathf.Clamp01(frac) * hp;
             // On its last legs health goes straight to zero here, with no damage noted and no rage
             // added.
-            if (KaijuOps.OnLastLegs(hp, maxHp)) { hp = 0f; hurtT = UltBefore; return; }
+            if (KaijuOps.OnLastLegs(hp, maxHp)) { hp = 0f; hurtT = 0.3f; return; }
             // The floor of 1 means a share taken here never kills on its own.
             hp = Mathf.Max(1f, hp - want);
-            hurtT = UltBefore;
+            hurtT = 0.3f;
             NoteDamage(want);
             AddRage(want / Mathf.Max(1f, maxHp) * 100f);
             // Range with ints excludes 8, so this picks 0 to 7. Part 6 never takes a share, and a
@@ -516,7 +516,7 @@ namespace FennoVio
             for (int i = 0; i < 16; i++)
             {
                 Vector3 dr = UnityEngine.Random.onUnitSphere;
-                Fx.Line(c, c + dr * UnityEngine.Random.Range(9f, 20f) * S, UltBefore * S, MePal.RageHot, 0.16f, true);
+                Fx.Line(c, c + dr * UnityEngine.Random.Range(9f, 20f) * S, 0.3f * S, MePal.RageHot, 0.16f, true);
                 if (i % 2 == 0) Zap(c, c + dr * UnityEngine.Random.Range(8f, 16f) * S, 0.25f * S, 0.25f, MePal.Rage);
             }
             Fx3D.Sparks(c, Vector3.up, 34, 24f, new Color(1f, .7f, .6f), MePal.Rage, 0.08f);

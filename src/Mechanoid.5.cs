@@ -106,7 +106,7 @@ namespace FennoVio
             }
             else if (bulk)
             {
-                hipY = 1.0f * S + sag * UltBefore;
+                hipY = 1.0f * S + sag * 0.3f;
                 fallD = 70f;
                 // remaining hand plants to push, when he has them
                 for (int i = 0; i < 2; i++) if (!gone[2 + i] && paws[i].stepT >= 0f)
@@ -118,7 +118,7 @@ namespace FennoVio
             float hipGround = groundY + Mathf.Lerp(hipY, 1.1f * S, downNow) + airNow;
             hips = new Vector3(pos.x, hipGround, pos.z) + right * (swayNow * 0.35f * S * (1 - downNow) + weaveNow) - fwd * (downNow * 1.5f * S);
 
-            float pitch = (bulk ? fallD + lean * UltBefore : leanNow) + spasmPitch;
+            float pitch = (bulk ? fallD + lean * 0.3f : leanNow) + spasmPitch;
             // The order is yaw, then pitch, then roll. Going down drives the pitch toward -82°.
             Quaternion bodyRot = Quaternion.Euler(0, yaw + spasmYaw * 0.4f, 0) * Quaternion.Euler(Mathf.Lerp(pitch, -82, downNow) + flip, 0, 0)
                 * Quaternion.Euler(0, 0, -(rollNow + swayNow * 3f + listD + spasmRoll));
@@ -225,10 +225,10 @@ namespace FennoVio
                 if (paws[i].set && (i == ca || lastLeg || quadNow > 0.4f) && downNow < 0.5f && airNow < 0.4f * S)
                 {
                     Vector3 paw = paws[i].cur + Vector3.up * (0.25f * S);
-                    float crutch = i == ca || lastLeg ? 1f : Mathf.Clamp01((quadNow - UltBefore) / 0.4f);
+                    float crutch = i == ca || lastLeg ? 1f : Mathf.Clamp01((quadNow - 0.3f) / 0.4f);
                     // The crutch yields as the grip weight rises, so the weapon lock wins.
                     hand = Vector3.Lerp(hand, paw, crutch * (1f - armWNow[i]));
-                    elbow = Hydra.Elbow(shoulder, ref hand, UpperL * S, ForeL * S, -fwd2 * 0.4f + pSide * (side * 0.8f) + up * UltBefore);
+                    elbow = Hydra.Elbow(shoulder, ref hand, UpperL * S, ForeL * S, -fwd2 * 0.4f + pSide * (side * 0.8f) + up * 0.3f);
                 }
                 // weapon-grip lock: held-forward blends to the arm aim — IK blended in pose space
                 if (armWNow[i] > 0.01f)
@@ -303,7 +303,7 @@ namespace FennoVio
             headMid = headJ + headRot * (KiryuRest.HeadMid * S);
             // At full open the jaw drops 41.25°.
             jawT.localRotation = Quaternion.Euler(mouthNow * 41.25f, 0f, 0f);
-            mouthPos = headJ + headRot * (KiryuRest.Mouth * S + Quaternion.Euler(mouthNow * 24f, 0f, 0f) * new Vector3(0f, 0f, UltBefore * S));
+            mouthPos = headJ + headRot * (KiryuRest.Mouth * S + Quaternion.Euler(mouthNow * 24f, 0f, 0f) * new Vector3(0f, 0f, 0.3f * S));
             for (int i = 0; i < 2; i++) Tint(eyeRend[i], eyeOn[i] ? eyeCol : new Color(0.08f, 0.08f, 0.09f));
             Tint(throatRend, Color.Lerp(new Color(0.12f, 0.1f, 0.14f), MePal.MouthCore * 2.5f, throatNow));
         }
@@ -326,9 +326,9 @@ namespace FennoVio
                 float side = i == 0 ? -1f : 1f;
                 Vector3 hubJ = torsoT.position + chestQ * ((KiryuRest.At(i == 0 ? "Lpod" : "Rpod") - KiryuRest.At("torso")) * S);
                 Vector3 dir = podAim[i].sqrMagnitude > 1e-4f ? podAim[i].normalized : fwd2;
-                if (downNow > 0.5f) dir = (fwd2 + up2 * UltBefore).normalized;
+                if (downNow > 0.5f) dir = (fwd2 + up2 * 0.3f).normalized;
                 if (gone[0])
-                    dir = (fwd2 * (i == 0 ? 0.9f : 0.5f) - up2 * (i == 0 ? 0.5f : 0.9f) + chestQ * Vector3.right * (side * UltBefore)).normalized;
+                    dir = (fwd2 * (i == 0 ? 0.9f : 0.5f) - up2 * (i == 0 ? 0.5f : 0.9f) + chestQ * Vector3.right * (side * 0.3f)).normalized;
                 else if (Vector3.Dot(dir, fwd2) < -0.3f)   // never past ~110° back
                     dir = Vector3.RotateTowards(fwd2, dir, 1.92f, 0f);
                 // swing tween: turning at a fixed rate
@@ -374,9 +374,9 @@ namespace FennoVio
                     + pSide * ((Mathf.Sin(t0 * 1.3f - t * 2.4f) * 0.7f - swayNow * 0.8f) * t * S);
                 if (downNow > 0.5f)                            // belly-down: the tail drops toward the ground
                     rest = baseJ + back * (tipSp * i)
-                        + Vector3.down * Mathf.Min(baseJ.y - groundY - UltBefore * S, tipSp * i);
+                        + Vector3.down * Mathf.Min(baseJ.y - groundY - 0.3f * S, tipSp * i);
                 tailRest[i] = rest;
-                tailRad[i] = (organic ? Mathf.Lerp(0.72f, 0.28f, t) : Mathf.Lerp(UltBefore, 0.17f, t)) * S;
+                tailRad[i] = (organic ? Mathf.Lerp(0.72f, 0.28f, t) : Mathf.Lerp(0.3f, 0.17f, t)) * S;
             }
             // curl composes on the tail goals
             Vector3 radT = baseJ - curlCS; radT.y = 0; radT = radT.sqrMagnitude > 1e-4f ? radT.normalized : back;
@@ -387,7 +387,7 @@ namespace FennoVio
             Vector3 P2 = aim + ad * (2.5f * S) + Vector3.up * (2f * S);
             // While curling, the Bezier reaches the aim by node 8, and later nodes clamp to the
             // aim before the ring takes them. Otherwise the curve spreads over all 13 links.
-            int fromI = curlWNow > UltBefore ? 8 : 13;
+            int fromI = curlWNow > 0.3f ? 8 : 13;
             for (int i = 0; i < TailN; i++)
             {
                 Vector3 g = Hydra.Bez(baseJ, P1, P2, aim, Mathf.Clamp01((float)i / fromI));
@@ -430,7 +430,7 @@ namespace FennoVio
                 tailPrev[i] = q;
                 // The pull stiffness runs from 60 at the base to 7 at the tip, which lets the
                 // drill lag and whip.
-                float pull = Mathf.Lerp(60f, 7f, t) * (downNow > 0.5f ? UltBefore : 1f);
+                float pull = Mathf.Lerp(60f, 7f, t) * (downNow > 0.5f ? 0.3f : 1f);
                 Vector3 accel = Vector3.down * grav * (0.45f + 0.55f * t) + (tailRest[i] - q) * pull;
                 Vector3 next = q + vel + accel * (stepDt * stepDt);
                 if (tailWNow > 0.01f) next = Vector3.Lerp(next, tailGoal[i], tailWNow * (1 - Mathf.Exp(-30f * stepDt)));
@@ -520,7 +520,7 @@ namespace FennoVio
                 {
                     Vector3 floor = OnGround(pos - fwd * (1.5f * S));
                     // Dust only rises when the nozzle is within 7*S of the floor.
-                    if ((nozzle[0] - floor).y < 7f * S) Fx3D.DustPuff(floor + Vector3.up * UltBefore, (1.5f + 1.5f * jetNow) * S);
+                    if ((nozzle[0] - floor).y < 7f * S) Fx3D.DustPuff(floor + Vector3.up * 0.3f, (1.5f + 1.5f * jetNow) * S);
                 }
             }
         }

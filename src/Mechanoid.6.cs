@@ -14,7 +14,7 @@ namespace FennoVio
             cineAt = Time.unscaledTime; cineLook = look;
             // Time.deltaTime is scaled and drops to zero when time is stopped for the cutscene;
             // the unscaled term keeps the turn moving then.
-            TurnTo(look, 200f, Mathf.Max(Time.deltaTime, Time.unscaledDeltaTime * UltBefore));
+            TurnTo(look, 200f, Mathf.Max(Time.deltaTime, Time.unscaledDeltaTime * 0.3f));
             headBusy = true;
             // The hold before the roar: arms lowered, leaning in and crouched
             // toward the camera. Once the roar starts, CinemaTick takes over.
@@ -86,13 +86,13 @@ namespace FennoVio
                 armW[a] = ArmOk(a) ? lead : 0f;
             }
             cineFxT -= dt;
-            // Bursts come at most every 0.11 s, and only while lead is at least UltBefore.
-            if (cineFxT > 0f || lead < UltBefore) return;
+            // Bursts come at most every 0.11 s, and only while lead is at least 0.3.
+            if (cineFxT > 0f || lead < 0.3f) return;
             cineFxT = 0.11f;
             Color col = CinemaColor;
             Fx.Ring(mouthPos, Fx.Rot(headDir, Vector3.up), 0.5f * S, 11f * S, 0.35f, Pal.A(col, 0.6f), true, true);
-            Fx.Ring(mouthPos + headDir * (2f * S), Fx.Rot(headDir, Vector3.up), 0.5f * S, 7f * S, UltBefore, Pal.A(Color.white, 0.5f), true, true);
-            Fx.Ring(OnGround(pos) + Vector3.up * UltBefore, Fx.Rot(Vector3.up, Vector3.forward), 1f * S, 18f * S, 0.45f, Pal.A(col, 0.35f), true, true);
+            Fx.Ring(mouthPos + headDir * (2f * S), Fx.Rot(headDir, Vector3.up), 0.5f * S, 7f * S, 0.3f, Pal.A(Color.white, 0.5f), true, true);
+            Fx.Ring(OnGround(pos) + Vector3.up * 0.3f, Fx.Rot(Vector3.up, Vector3.forward), 1f * S, 18f * S, 0.45f, Pal.A(col, 0.35f), true, true);
             for (int i = 0; i < 3; i++)
                 Zap(chest + UnityEngine.Random.onUnitSphere * (2f * S), chest + UnityEngine.Random.onUnitSphere * (6f * S), 0.12f * S, 0.08f, col);
             Fx3D.Sparks(chest, Vector3.up, 10, 14f, Color.white, col, 0.05f);
@@ -112,7 +112,7 @@ namespace FennoVio
             crouch = 0.6f * k;
             lean   = 5f * k;
             if (m) { headBusy = true; headLook = at; mouthOpen = k; throatGlow = k;
-                headReach = UltBefore * k; }
+                headReach = 0.3f * k; }
             for (int s = 0; s < 2; s++)
             {
                 if (a && MechArm(s))
@@ -145,7 +145,7 @@ namespace FennoVio
                     0.1f * S, 0.06f, MePal.Mouth);
                 if (UnityEngine.Random.value < 0.5f)
                     Fx.Ring(mouthPos, Fx.Rot(headDir, Vector3.up), (2.5f - 1.8f * k) * S,
-                        UltBefore * S, 0.12f, Pal.A(MePal.MouthCore, 0.8f), true, true);
+                        0.3f * S, 0.12f, Pal.A(MePal.MouthCore, 0.8f), true, true);
             }
             for (int s = 0; s < 2; s++)
             {
@@ -432,8 +432,8 @@ namespace FennoVio
                 if (UnityEngine.Random.value < 0.5f)
                     Fx.Star(at + UnityEngine.Random.insideUnitSphere * sz, 0.4f * sz, MePal.FrostCore, 0.12f);
                 // Cold vapour slipping off the frozen unit.
-                if (UnityEngine.Random.value < UltBefore)
-                    Fx3D.Steam(at - Vector3.up * (UltBefore * sz), 1, 0.8f * sz);
+                if (UnityEngine.Random.value < 0.3f)
+                    Fx3D.Steam(at - Vector3.up * (0.3f * sz), 1, 0.8f * sz);
             }
         }
 
@@ -498,7 +498,7 @@ namespace FennoVio
         // Blades snap out from the bracers and light up.
         private IEnumerator BladesOut()
         {
-            IEnumerator step = Over(UltBefore, (q, h) =>
+            IEnumerator step = Over(0.3f, (q, h) =>
             {
                 for (int s = 0; s < 2; s++)
                 {
@@ -612,7 +612,7 @@ namespace FennoVio
                 // With frac 0.08 this gives hitstop 0.088, shake 1.32, a sag of 1.12*S and pitch
                 // 6.2. Below 0.02 there is no feedback at all.
                 ScreenFx.Hitstop(Mathf.Min(0.14f, 0.04f + frac * 0.6f), 0.05f);
-                ScreenFx.Shake(Mathf.Min(2.5f, 0.6f + frac * 9f), UltBefore);
+                ScreenFx.Shake(Mathf.Min(2.5f, 0.6f + frac * 9f), 0.3f);
                 sagVel -= Mathf.Min(2.5f, frac * 14f) * S;
                 spasmPitch -= Mathf.Min(10f, 3f + frac * 40f);
             }

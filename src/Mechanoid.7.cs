@@ -116,7 +116,7 @@ namespace FennoVio
             Sfx.MechSound(MechCue.Cannon,muzzle[i],1f);
             gun[i]=Gun.Firing;recoil[i]=1f;
             Fx3D.Flash(muzzle[i],MePal.Beam,40f*S,6f,0.25f);
-            Fx.Ring(muzzle[i],Fx.Rot(podDir[i],Vector3.up),0.5f*S,8f*S,UltBefore,
+            Fx.Ring(muzzle[i],Fx.Rot(podDir[i],Vector3.up),0.5f*S,8f*S,0.3f,
                 Pal.A(MePal.BeamCore,0.8f),true,true);
             ScreenFx.Shake(1.2f,0.4f);
             float tick=0f,ringT=0f,scorchT=0f;tt=0f;
@@ -178,7 +178,7 @@ namespace FennoVio
                         if(f.unit==null||f.Dead)continue;
                         if(hold&&f==t)continue;
                         if(SegDist(Aim(f),m,end)>(f.Giant?3.2f*S
-                            :1.9f*S+UltBefore*Hydra.SizeOf(f)))continue;
+                            :1.9f*S+0.3f*Hydra.SizeOf(f)))continue;
                         if(IsTitan(f))Hurt(f,85f,Vector3.zero);
                         else Hurt(f,75f,dir*5f+Vector3.up*5f);
                     }
@@ -294,7 +294,7 @@ namespace FennoVio
                 if(f.unit==null||f.Dead)continue;
                 if(IsTitan(f))continue;
                 Vector3 dlt=f.Center-o;
-                if(dlt.magnitude>3.2f*S+UltBefore*Hydra.SizeOf(f))continue;
+                if(dlt.magnitude>3.2f*S+0.3f*Hydra.SizeOf(f))continue;
                 dlt.y=0f;Hurt(f,m.dmg,
                     (dlt.sqrMagnitude>1e-4f?dlt.normalized:Vector3.up)*8f+Vector3.up*8f);
             }
@@ -307,13 +307,13 @@ float Tempo{get{return boosted?0.55f:1f;}}
             jet=JetsOk?1f:0f; Rush(fwd,7f);
 bool hyper=raging||berserk;
             if(Random.value<(hyper?0.45f:0.25f))
-                Ghost(hyper?UltBefore:0.18f,
-                    Pal.A(hyper?MePal.Rage:MePal.Jet,UltBefore));
+                Ghost(hyper?0.3f:0.18f,
+                    Pal.A(hyper?MePal.Rage:MePal.Jet,0.3f));
         }
         int PickArm(UnitRef t){
             // A target on the robot's right, or straight ahead, picks arm 1.
             int si=(Vector3.Dot(Foot(t)-pos,right)>=0f)?1:0;
-            if(Random.value<UltBefore)si=1-si;
+            if(Random.value<0.3f)si=1-si;
             if(!ArmOk(si)){if(!ArmOk(1-si))return -1;return 1-si;}
             return si;
         }
@@ -324,14 +324,14 @@ bool hyper=raging||berserk;
         }
         IEnumerator BasicStrike(UnitRef t,int near){
             bool titan=IsTitan(t);
-            boosted=JetsOk&&Random.value<UltBefore;
+            boosted=JetsOk&&Random.value<0.3f;
             float r=Random.value;
             // Legs are used only while both legs work.
             int arm=PickArm(t);int leg=(LegOk(0)&&LegOk(1))?PickLeg():-1;
             if(TailOk&&near>=3&&Time.time-lastSwing>5f&&r<0.6f)
                 return TailSwing(t);
             else if(!titan&&leg>=0&&r<0.35f) return Stomp(leg,t);
-            else if(leg>=0&&r<(titan?UltBefore:0.5f)) return Kick(leg,t);
+            else if(leg>=0&&r<(titan?0.3f:0.5f)) return Kick(leg,t);
             else if(arm>=0) return ArmStrike(arm,t,Random.value<0.5f,1f);
             else if(leg>=0) return Kick(leg,t);
             else if(TailOk) return TailSwing(t);
@@ -358,7 +358,7 @@ bool hyper=raging||berserk;
                 Vector3 cp=Aim(f);
                 // Titans are hit only as the main target, with a fixed 5*S reach and no knockback.
                 // They also take 1.5% of max health extra.
-                if(SegDist(cp,nock,tip)>(titan?5f*S:(hot?2.6f:2f)*S+UltBefore*Hydra.SizeOf(f)))continue;
+                if(SegDist(cp,nock,tip)>(titan?5f*S:(hot?2.6f:2f)*S+0.3f*Hydra.SizeOf(f)))continue;
                 caught=true;
                 Vector3 vel=titan?Vector3.zero
                     :(punch? fwd*15f+Vector3.up*6f
@@ -385,7 +385,7 @@ bool hyper=raging||berserk;
                 bool titan=IsTitan(f);
                 if(titan&&f!=main)continue;
                 Vector3 cp=Aim(f);
-                if((cp-at).magnitude>(titan?5.5f*S:radius*S+UltBefore*Hydra.SizeOf(f)))continue;
+                if((cp-at).magnitude>(titan?5.5f*S:radius*S+0.3f*Hydra.SizeOf(f)))continue;
                 // The impact sound plays once, however many foes are hit.
                 if(!any)ImpactSound(at);
                 any=true;
@@ -470,7 +470,7 @@ bool hyper=raging||berserk;
             if(t.sgod!=null)return t.sgod.Scale;
             if(t.bio!=null)return t.bio.Scale;
             // Used when no titan component is present; never below 0.5.
-            return Mathf.Max(0.5f,Hydra.SizeOf(t)*UltBefore);
+            return Mathf.Max(0.5f,Hydra.SizeOf(t)*0.3f);
         }
         void Pin(UnitRef t,bool held,Vector3 chestAt,Vector3 headWay,float writhe){
             // Acts only while holding the current prey.

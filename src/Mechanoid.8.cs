@@ -54,11 +54,11 @@ namespace FennoVio
             VfxKit.Strike(at, Vector3.down, (1.2f + 0.6f * f) * S, MePal.Rage);
             Fx3D.Sparks(at, Vector3.up + UnityEngine.Random.insideUnitSphere * 0.5f, 8 + k, 12f, Color.white, MePal.Rage, 0.05f);
             Fx3D.Flash(at, MePal.Rage, (6f + 6f * f) * S, 2.5f, 0.06f);
-            Fx.Ring(g + Vector3.up * UltBefore, Fx.Rot(Vector3.up, Vector3.forward), 2f * S, (6f + 0.7f * k) * S, UltBefore, Pal.A((k > 6) ? MePal.Rage : BePal.Dust, 0.55f), k > 6, true);
+            Fx.Ring(g + Vector3.up * 0.3f, Fx.Rot(Vector3.up, Vector3.forward), 2f * S, (6f + 0.7f * k) * S, 0.3f, Pal.A((k > 6) ? MePal.Rage : BePal.Dust, 0.55f), k > 6, true);
             Fx.GroundCrack(g, Vector3.up, (3f + 0.4f * k) * S, k > 6);
             for (int i = 0; i < 3; i++) {
                 float a = UnityEngine.Random.value * Mathf.PI * 2f;
-                Fx3D.DustPuff(OnGround(g + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * 3.2f * S) + Vector3.up * UltBefore, (1.8f + 0.15f * k) * S);
+                Fx3D.DustPuff(OnGround(g + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * 3.2f * S) + Vector3.up * 0.3f, (1.8f + 0.15f * k) * S);
             }
             if (k > 5 && UnityEngine.Random.value < 0.6f) {
                 Fx.Debris(g, 6 + k, 9f);
@@ -128,11 +128,11 @@ namespace FennoVio
             oShinM = Behemoth.BLimb(0.5f, 0.32f, BePal.Plate, BePal.HideDark, BePal.BellyDark);
             oMetaM = Behemoth.BLimb(0.36f, 0.26f, BePal.Plate, BePal.HideDark, BePal.BellyDark);
             oUpperM = Behemoth.BLimb(0.55f, 0.38f, BePal.Plate, BePal.Hide, BePal.BellyDark);
-            oForeM = Behemoth.BLimb(0.42f, UltBefore, BePal.Plate, BePal.HideDark, BePal.BellyDark);
+            oForeM = Behemoth.BLimb(0.42f, 0.3f, BePal.Plate, BePal.HideDark, BePal.BellyDark);
             oPawM = Behemoth.PawMesh(false);
             oHandM = Behemoth.PawMesh(true);
             oVeinA = VeinMesh(0.6f, 0.4f, 7);
-            oVeinB = VeinMesh(0.42f, UltBefore, 13);
+            oVeinB = VeinMesh(0.42f, 0.3f, 13);
             oQuillM = Behemoth.QuillMesh();
             oHeadM = Behemoth.HeadMesh();
             oJawM = Behemoth.JawMesh();
@@ -408,7 +408,7 @@ namespace FennoVio
                     Tint(veins[i], vein);
                 }
             }
-            Color skin = Color.Lerp(new Color(0.82f, 0.95f, 1f) * (0.85f + UltBefore * flicker), new Color(1.5f, 0.55f, 0.5f), pulse * 0.55f);
+            Color skin = Color.Lerp(new Color(0.82f, 0.95f, 1f) * (0.85f + 0.3f * flicker), new Color(1.5f, 0.55f, 0.5f), pulse * 0.55f);
             for (int i = 0; i < 8; i++) {
                 // Only fully grown parts take the skin tint. Growing parts keep the growth tint
                 // set above.
@@ -427,11 +427,11 @@ namespace FennoVio
                     // the first frame.
                     if (eyeTrail[e] != Vector3.zero) {
                         if ((cur - eyeTrail[e]).sqrMagnitude > 0.0001f) {
-                            Fx.Line(eyeTrail[e], cur, 0.35f * S, Pal.A(MePal.Rage, 0.85f), UltBefore, true);
+                            Fx.Line(eyeTrail[e], cur, 0.35f * S, Pal.A(MePal.Rage, 0.85f), 0.3f, true);
                         }
                     }
                     eyeTrail[e] = cur;
-                    if (UnityEngine.Random.value < UltBefore) {
+                    if (UnityEngine.Random.value < 0.3f) {
                         Fx3D.Puff(cur, -headDir * 2f + Vector3.up, 0.15f * S, 0.6f * S, 0.35f, new Color(1f, 0.25f, 0.1f, 0.9f), new Color(0.5f, 0.02f, 0.02f, 0f), true);
                     }
                 }
@@ -453,7 +453,7 @@ namespace FennoVio
                 Vector3 start, end;
                 GrowSpan(i, 1f, out start, out end);
                 Vector3 at = Vector3.Lerp(start, end, UnityEngine.Random.value) + UnityEngine.Random.insideUnitSphere * (0.5f * S);
-                Fx3D.Puff(at, Vector3.up * (2.5f + 2f * UnityEngine.Random.value) - fwd * 1.2f + UnityEngine.Random.insideUnitSphere, 0.35f * S, 1.5f * S, 0.9f, Pal.A(MePal.Ghost, UltBefore), Pal.A(MePal.GhostDeep, 0f), true);
+                Fx3D.Puff(at, Vector3.up * (2.5f + 2f * UnityEngine.Random.value) - fwd * 1.2f + UnityEngine.Random.insideUnitSphere, 0.35f * S, 1.5f * S, 0.9f, Pal.A(MePal.Ghost, 0.3f), Pal.A(MePal.GhostDeep, 0f), true);
                 if (UnityEngine.Random.value < 0.08f && target != null && target.unit != null) {
                     Vector3 dir = (Behemoth.Aim(target) - at).normalized;
                     Fx.Line(at, at + dir * (UnityEngine.Random.Range(2f, 4f) * S) + UnityEngine.Random.insideUnitSphere * S, 0.14f * S, Pal.A(MePal.Rage, 0.45f), 0.18f, true);
@@ -476,17 +476,17 @@ namespace FennoVio
                 span = Vector3.up * 0.1f;
             }
             for (int i = 0; i < 3; i++) {
-                Vector3 knot = Vector3.Lerp(start, end, UnityEngine.Random.Range(UltBefore, 0.7f)) + UnityEngine.Random.insideUnitSphere * (0.9f * S);
+                Vector3 knot = Vector3.Lerp(start, end, UnityEngine.Random.Range(0.3f, 0.7f)) + UnityEngine.Random.insideUnitSphere * (0.9f * S);
                 Color c = i == 0 ? new Color(0.95f, 0.98f, 1f, 0.95f) : Pal.A(MePal.Ghost, 0.8f);
                 Fx.Line(start, knot, (i == 0 ? 0.16f : 0.22f) * S, c, 0.12f, i != 0);
                 Fx.Line(knot, end + UnityEngine.Random.insideUnitSphere * (0.4f * S), (i == 0 ? 0.12f : 0.18f) * S, c, 0.12f, i != 0);
             }
             Fx.Line(start, end, 0.12f * S, Pal.A(MePal.Rage, 0.7f), 0.06f, true);
             if (UnityEngine.Random.value < 0.5f) {
-                Fx3D.Puff(end, UnityEngine.Random.onUnitSphere * 2f + Vector3.up * 2f, UltBefore * S, 1.6f * S, 0.7f, Pal.A(MePal.Ghost, 0.5f), Pal.A(MePal.GhostDeep, 0f), true);
+                Fx3D.Puff(end, UnityEngine.Random.onUnitSphere * 2f + Vector3.up * 2f, 0.3f * S, 1.6f * S, 0.7f, Pal.A(MePal.Ghost, 0.5f), Pal.A(MePal.GhostDeep, 0f), true);
             }
             if (UnityEngine.Random.value < 0.4f) {
-                Fx3D.Sparks(end, span.normalized, 3, 5f, new Color(1f, UltBefore, 0.25f), MePal.Crimson, 0.035f);
+                Fx3D.Sparks(end, span.normalized, 3, 5f, new Color(1f, 0.3f, 0.25f), MePal.Crimson, 0.035f);
             }
             Fx3D.Flash(end, MePal.Rage, 6f * S, 1.5f, 0.05f);
         }
@@ -586,10 +586,10 @@ namespace FennoVio
         /// <summary>Which part a hit lands on: the recent part, a random one, or the one nearest the attacker.</summary>
         private int PickPart(UnitRef attacker) {
             int part;
-            // A hit lands on the recent part for UltBefore seconds after lastPartT.
-            if (lastPart >= 0 && Time.time - lastPartT < UltBefore) {
+            // A hit lands on the recent part for 0.3 seconds after lastPartT.
+            if (lastPart >= 0 && Time.time - lastPartT < 0.3f) {
                 part = lastPart;
-            } else if (attacker == null || attacker.unit == null || !poseSet || UnityEngine.Random.value < UltBefore) {
+            } else if (attacker == null || attacker.unit == null || !poseSet || UnityEngine.Random.value < 0.3f) {
                 // Picks a part from 0 to 7; the upper bound is exclusive.
                 part = UnityEngine.Random.Range(0, 8);
             } else {
@@ -654,8 +654,8 @@ namespace FennoVio
                     lo = Mathf.Min(lo, tailPts[i].y);
                 }
                 // The tail tube drops by the lowest tail point's height above ground, less
-                // UltBefore*S, so it settles lying flat. It never rises.
-                d.restY = t.position.y - Mathf.Max(0f, lo - groundY - UltBefore * S);
+                // 0.3*S, so it settles lying flat. It never rises.
+                d.restY = t.position.y - Mathf.Max(0f, lo - groundY - 0.3f * S);
                 d.v = new Vector3(0f, -2f, 0f);
             }
             debris.Add(d);
@@ -711,7 +711,7 @@ namespace FennoVio
                 gone[p] = true;
                 partHp[p] = 0f;
                 sagVel -= 1.5f * S;
-                hurtT = UltBefore;
+                hurtT = 0.3f;
                 if (p == 4 || p == 5) {
                     legs[p - 4].stepT = -1f;
                 }
@@ -730,7 +730,7 @@ namespace FennoVio
             Fx3D.Sparks(at, away, 20, 12f, Color.white, MePal.Hazard, 0.06f);
             Fx3D.Steam(at, 4, 2f * S);
             sagVel -= 1.5f * S;
-            hurtT = UltBefore;
+            hurtT = 0.3f;
             // Part 0 is not shed here; its break only cuts the guns and the jet.
             if (p == 0) {
                 GunsOff();

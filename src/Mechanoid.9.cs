@@ -27,7 +27,7 @@ namespace FennoVio
                     Vector3 p = d.t.position;
                     d.t.position = new Vector3(p.x, d.restY, p.z);
                     d.rest = true;
-                    Fx3D.DustPuff(new Vector3(p.x, groundY + UltBefore, p.z), 1.6f * S);
+                    Fx3D.DustPuff(new Vector3(p.x, groundY + 0.3f, p.z), 1.6f * S);
                     Fx3D.Sparks(d.t.position, Vector3.up, 5, 6f, Color.white, MePal.Hazard, 0.04f);
                 }
             }
@@ -291,7 +291,7 @@ namespace FennoVio
             string full = dying ? "[" + sayText + "]" : sayText.ToUpperInvariant();
             string shown = dying ? full : full.Substring(0, Mathf.Min(full.Length, sayShown));
             bool typing = !dying && sayShown < full.Length;
-            if (!dying) { if (typing || Mathf.Repeat(Time.unscaledTime, 0.6f) < UltBefore) shown += "_"; }
+            if (!dying) { if (typing || Mathf.Repeat(Time.unscaledTime, 0.6f) < 0.3f) shown += "_"; }
 
             // The width is measured on the full line plus the cursor, so the box does not grow
             // while the text types out.
@@ -308,11 +308,11 @@ namespace FennoVio
             // bumped sideways.
             Color stroke = sayMood == 1
                 ? new Color(1f, 0.16f, 0.1f)
-                : sayMood >= 2 ? new Color(1f, UltBefore, 0.2f) : new Color(0.95f, 0.22f, 0.18f);
+                : sayMood >= 2 ? new Color(1f, 0.3f, 0.2f) : new Color(0.95f, 0.22f, 0.18f);
             if (sayMood == 2 && Mathf.Repeat(Time.unscaledTime, 0.16f) < 0.05f) stroke.a = 0.55f;
             if (dying)
             {
-                stroke = Mathf.Repeat(Time.unscaledTime, UltBefore) < 0.17f
+                stroke = Mathf.Repeat(Time.unscaledTime, 0.3f) < 0.17f
                     ? new Color(1f, 0.12f, 0.08f) : new Color(1f, 0.12f, 0.08f, 0.08f);
                 // The dead line jitters by a couple of pixels each frame.
                 x += UnityEngine.Random.Range(-2f, 2f);
@@ -322,7 +322,7 @@ namespace FennoVio
             Texture2D tex = Texture2D.whiteTexture;
             GUI.color = new Color(0.07f, 0.01f, 0.01f, 0.62f * a);
             GUI.DrawTexture(new Rect(x, y, wpx, h), tex);
-            GUI.color = new Color(stroke.r, stroke.g, stroke.b, 0.75f * a * (dying ? Mathf.Max(UltBefore, stroke.a) : 1f));
+            GUI.color = new Color(stroke.r, stroke.g, stroke.b, 0.75f * a * (dying ? Mathf.Max(0.3f, stroke.a) : 1f));
             GUI.DrawTexture(new Rect(x, y, wpx, 1.5f), tex);
             GUI.DrawTexture(new Rect(x, y + h - 1.5f, wpx, 1.5f), tex);
             GUI.DrawTexture(new Rect(x, y, 1.5f, h), tex);
@@ -502,7 +502,7 @@ namespace FennoVio
                 Vector3 dir = Quaternion.Euler(0f, i * 25.7f + UnityEngine.Random.Range(-8f, 8f), 0f) * Vector3.forward;
                 Fx.GroundCrack(OnGround(g + dir * (UnityEngine.Random.Range(4f, 14f) * S)), Vector3.up, UnityEngine.Random.Range(2f, 3.5f) * S, false, false, false);
                 Fx3D.Puff(g + dir * 3f * S + Vector3.up * S, dir * 22f + Vector3.up * 3f, 2f * S, 7f * S * Titans.Smoke,
-                    1.2f, new Color(0.62f, 0.55f, 0.45f, 0.7f), new Color(UltBefore, 0.27f, 0.24f, 0f), false);
+                    1.2f, new Color(0.62f, 0.55f, 0.45f, 0.7f), new Color(0.3f, 0.27f, 0.24f, 0f), false);
             }
             ScreenFx.Shake(3f, 0.9f);
             ScreenFx.Hitstop(0.14f, 0.05f);
@@ -609,7 +609,7 @@ namespace FennoVio
                 armW[1] = 1f - q;
             });
             while (e.MoveNext()) yield return null;
-            e = Over(UltBefore, (q, _) =>
+            e = Over(0.3f, (q, _) =>
             {
                 headLook = visor + Vector3.up * 20f + fwd * 3f;
                 mouthOpen = q;
@@ -627,7 +627,7 @@ namespace FennoVio
                     armAim[s] = shoulderPos[s] + (right * ((s == 0 ? -1f : 1f) * 3.4f) - Vector3.up * 1f - fwd * 0.6f) * S;
                     armW[s] = 1f;
                 }
-                if (UnityEngine.Random.value < UltBefore)
+                if (UnityEngine.Random.value < 0.3f)
                     Fx.Ring(mouthPos, Fx.Rot(headDir, Vector3.up), 1f * S, 9f * S, 0.25f, Pal.A(MePal.Rage, 0.5f), true, true);
                 ScreenFx.Shake(0.8f, 0.12f);
             });
@@ -665,7 +665,7 @@ namespace FennoVio
             Blast(at, 2.2f, MePal.Rage);
             for (int i = 0; i < 4; i++)
                 Fx3D.Fireball(at + UnityEngine.Random.insideUnitSphere * (2f * S), 1.6f * S, false);
-            Fx.Ring(at, Fx.Rot(aft, Vector3.up), 1f * S, 10f * S, UltBefore, Pal.A(Color.white, 0.6f), true, true);
+            Fx.Ring(at, Fx.Rot(aft, Vector3.up), 1f * S, 10f * S, 0.3f, Pal.A(Color.white, 0.6f), true, true);
             ScreenFx.Shake(1.6f, 0.4f);
             ScreenFx.Hitstop(0.08f, 0.05f);
             sagVel -= 2.5f * S;
@@ -719,7 +719,7 @@ namespace FennoVio
                 spasmRoll = UnityEngine.Random.Range(-6f, 6f);
                 spasmYaw = UnityEngine.Random.Range(-8f, 8f);
                 spasmHead = UnityEngine.Random.insideUnitSphere * 0.25f;
-                if (UnityEngine.Random.value < UltBefore) spasmPitch = UnityEngine.Random.Range(-5f, 5f);
+                if (UnityEngine.Random.value < 0.3f) spasmPitch = UnityEngine.Random.Range(-5f, 5f);
             }
         }
 

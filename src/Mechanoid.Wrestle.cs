@@ -33,7 +33,7 @@ namespace FennoVio
                         armW[i] = 1f;
                     }
                     lean = Mathf.Lerp(26f, -8f, pull) + 10f * spread;
-                    crouch = 0.7f - UltBefore * spread;
+                    crouch = 0.7f - 0.3f * spread;
                     mouthOpen = berserk ? pull : 0f;
                     // Fires the tear once, at the halfway point; the early return skips the grip
                     // pose that frame, and later frames skip it too.
@@ -110,10 +110,10 @@ namespace FennoVio
         {
             var rear = Fx.SS(0f, 0.25f, q) * (1f - Fx.SS(0.8f, 1f, q));
             lean = Mathf.Lerp(30f, -10f, rear);
-            crouch = UltBefore * (1f - rear);
+            crouch = 0.3f * (1f - rear);
             for (int i = 0; i < 2; i++)
             {
-                armAim[i] = shoulderPos[i] + (right * ((i == 0 ? -1f : 1f) * 3.6f) - Vector3.up * UltBefore) * S;
+                armAim[i] = shoulderPos[i] + (right * ((i == 0 ? -1f : 1f) * 3.6f) - Vector3.up * 0.3f) * S;
                 // Unusable arms get zero weight so they stay out of the pose.
                 armW[i] = ArmOk(i) ? rear : 0f;
             }
