@@ -415,7 +415,7 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
     private void Struck(Vector3 at, Vector3 dir, float k)
     {
         Fx.Clash(at, dir);
-        VfxKit.Strike(at, dir, (GrowTime + 0.45f * k) * S, MePal.Hazard);
+        VfxKit.Strike(at, dir, (1.4f + 0.45f * k) * S, MePal.Hazard);
         Fx3D.Sparks(at, dir + Vector3.up, 12 + (int)(3f * k), 15f, Color.white,
                    MePal.Hazard, 0.06f);
         for (int i = 0; i < 2; i++)

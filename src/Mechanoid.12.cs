@@ -130,7 +130,7 @@ namespace FennoVio
                 owner.mouthOpen = 1f;
                 owner.crouch = 0.9f;
                 owner.lean = 4f;
-                owner.MoveBy(-owner.fwd * (GrowTime * owner.S * h), false);
+                owner.MoveBy(-owner.fwd * (1.4f * owner.S * h), false);
                 fxT -= h;
                 // fxT throttles the burst to one per 0.04 s, whatever the frame rate.
                 if (fxT > 0f) return;
@@ -453,7 +453,7 @@ namespace FennoVio
                 ploughed += step;
                 c += heading * step;
                 if (held)
-                    owner.Keep(t, owner.OnGround(c) + Vector3.up * (GrowTime * owner.S), 90f);
+                    owner.Keep(t, owner.OnGround(c) + Vector3.up * (1.4f * owner.S), 90f);
                 else
                 {
                     owner.BidMove(t, heading * step);
@@ -499,7 +499,7 @@ namespace FennoVio
                 float shudder = Mathf.Sin(Time.time * 32f);
                 if (held)
                     owner.Keep(t, owner.OnGround(c)
-                        + Vector3.up * ((GrowTime + GrowTime * lift - 0.3f * drive) * owner.S)
+                        + Vector3.up * ((1.4f + 1.4f * lift - 0.3f * drive) * owner.S)
                         + sideV * (shudder * 0.15f * owner.S), 90f - 22f * lift);
                 else if (Random.value < h * 2f)
                     owner.Floor(t, heading, 0.5f);
@@ -515,7 +515,7 @@ namespace FennoVio
                 for (int i = 0; i < 2; i++)
                 {
                     float s = i == 0 ? -1f : 1f;
-                    Vector3 low = Aim(t) + sideV * (s * GrowTime * owner.S)
+                    Vector3 low = Aim(t) + sideV * (s * 1.4f * owner.S)
                         - Vector3.up * ((0.4f + 0.6f * drive) * owner.S);
                     Vector3 high = Aim(t) + sideV * (s * 1.8f * owner.S) + Vector3.up * (0.6f * owner.S)
                         + Random.insideUnitSphere * (0.5f * owner.S * lift);

@@ -287,7 +287,7 @@ namespace FennoVio
                 mech.headLook = Aim(t) + Vector3.up * (4f * mech.S);
                 for (int h = 0; h < 2; h++)
                 {
-                    mech.armAim[h] = mech.shoulderPos[h] + (mech.right * ((h == 0 ? -1f : 1f) * 3f) - Vector3.up * GrowTime - mech.fwd * 1.6f) * mech.S;
+                    mech.armAim[h] = mech.shoulderPos[h] + (mech.right * ((h == 0 ? -1f : 1f) * 3f) - Vector3.up * 1.4f - mech.fwd * 1.6f) * mech.S;
                     mech.armW[h] = u;
                 }
             }
@@ -353,7 +353,7 @@ namespace FennoVio
                 mech.crouch = 1.1f * L;
                 mech.armW[0] = L;
                 mech.armW[1] = L;
-                if (Random.value < 0.3f) Fx3D.Steam(mech.chestFront, 1, GrowTime * mech.S);
+                if (Random.value < 0.3f) Fx3D.Steam(mech.chestFront, 1, 1.4f * mech.S);
             }
         }
 
@@ -615,7 +615,7 @@ namespace FennoVio
                 for (int i = 0; i < 8; i++) owner.Wire(owner.WireFrom(ks[i]), Aim(t) + offs[i], true);
                 for (int h = 0; h < 2; h++)
                 {
-                    owner.armAim[h] = owner.shoulderPos[h] + (-toward * GrowTime - Vector3.up * GrowTime) * owner.S;
+                    owner.armAim[h] = owner.shoulderPos[h] + (-toward * 1.4f - Vector3.up * 1.4f) * owner.S;
                     owner.armW[h] = 1f;
                 }
                 if (Random.value < 0.6f) Fx3D.DustPuff(owner.OnGround(owner.pos) + Vector3.up * 0.3f, 2.2f * owner.S);

@@ -187,7 +187,7 @@ namespace FennoVio
                 // The arm never reaches more than 4.2S from the shoulder.
                 Vector3 aim = owner.shoulderPos[side] + Vector3.ClampMagnitude(target - owner.shoulderPos[side], 4.2f * owner.S);
                 if (!punch)
-                    aim += (-owner.right * (sg * 2f) - Vector3.up * GrowTime) * (owner.S * k);
+                    aim += (-owner.right * (sg * 2f) - Vector3.up * 1.4f) * (owner.S * k);
                 owner.armAim[side] = aim;
                 owner.armW[side] = 1f;
                 owner.twist = Mathf.Lerp(sg * 32f, -sg * 36f, k);

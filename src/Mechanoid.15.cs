@@ -466,7 +466,7 @@ namespace FennoVio
                 self.armAim[fist] = Vector3.Lerp(hand1, face - Vector3.up * (1.2f * self.S), a);
                 self.twist = Mathf.Lerp(fs * 45f, -fs * 35f, a);
                 self.lean = Mathf.Lerp(4f, 58f, a);
-                Fx.Line(lastHand, self.handPos[fist], GrowTime * self.S, Pal.A(MePal.RageHot, 0.8f), 0.3f, true);
+                Fx.Line(lastHand, self.handPos[fist], 1.4f * self.S, Pal.A(MePal.RageHot, 0.8f), 0.3f, true);
                 lastHand = self.handPos[fist];
             }
 
@@ -558,7 +558,7 @@ namespace FennoVio
                 Mechanoid m = mt.self;
                 m.Ride(mt.t, mt.held, mt.pinAt, mt.headWay, -sg * 4f, h);
                 // The hand lifts off the strike point by an offset that grows with Fx.Out(q).
-                m.armAim[side] = sp + (Vector3.up * GrowTime - m.fwd * 0.4f) * (m.S * Fx.Out(q));
+                m.armAim[side] = sp + (Vector3.up * 1.4f - m.fwd * 0.4f) * (m.S * Fx.Out(q));
                 m.lean = Mathf.Lerp(52f, 44f, q);
                 m.twist = Mathf.Lerp(-sg * 24f, -sg * 10f, q);
             }

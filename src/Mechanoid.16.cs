@@ -105,7 +105,7 @@ namespace FennoVio
                 if (!held) Floor(t, dir, 2f);
                 // A HELD titan is dragged through the growing crater every frame.
                 pounce.held = held; pounce.g = g; pounce.ct = 0f; pounce.crater = 4f * S;
-                yield return Over(GrowTime, pounce.Pin);
+                yield return Over(1.4f, pounce.Pin);
                 Sfx.MechSound(MechCue.BerserkRoar, mouthPos, 1f);
                 yield return Over(0.35f, pounce.Roar);
                 yield return Over(0.12f, pounce.Lift);
@@ -120,7 +120,7 @@ namespace FennoVio
                         Vector3 next = OnGround(g + Quaternion.Euler(0f, UnityEngine.Random.Range(-20f, 20f), 0f) * d0 * (step * UnityEngine.Random.Range(3f, 4.5f) * S)) + Vector3.up * 0.15f;
                         // Each segment thins as it runs: 0.43 * S at step 1 down to 0.15 * S at
                         // step 5.
-                        Fx.Line(end, next, (0.5f - 0.07f * step) * S, Pal.A(MePal.RageHot, 0.95f), GrowTime, true);
+                        Fx.Line(end, next, (0.5f - 0.07f * step) * S, Pal.A(MePal.RageHot, 0.95f), 1.4f, true);
                         end = next;
                     }
                     Fx.GroundCrack(end, Vector3.up, 2.5f * S, true, false, false);

@@ -286,7 +286,7 @@ namespace FennoVio
             LoseShare(0.18f);
             yield return Wait(0.3f);
             clashing = false;
-            yield return Down(-dirR, GrowTime, false);
+            yield return Down(-dirR, 1.4f, false);
         }
     }
 }

@@ -45,7 +45,7 @@ namespace FennoVio
             if (this.blastBeam == null) this.blastBeam = new BeBeam(this.root, Pal.A(MePal.Crimson, 0.6f),
                 Pal.A(MePal.Rage, 0.85f), new Color(1f, 0.85f, 0.8f)) { style = BeamStyle.Crimson };
             Fx.Star(m0, 7f * this.S, MePal.RageHot, 0.14f);
-            Blast(m0, GrowTime, MePal.Rage);
+            Blast(m0, 1.4f, MePal.Rage);
             ScreenFx.Hitstop(0.08f, 0.05f);
             bool fired = false;
             float zap = 0f;
@@ -126,7 +126,7 @@ namespace FennoVio
             }
             this.blastBeam.Off();
             SpinesOff();
-            for (int i = 0; i < 5; i++) Fx3D.Puff(this.mouthPos + UnityEngine.Random.insideUnitSphere * (0.5f * S), this.headDir * 3f + Vector3.up * 2f, 0.6f * S, 2.4f * S, UnityEngine.Random.Range(0.8f, GrowTime), new Color(0.6f, 0.4f, 0.38f, 0.6f), new Color(0.3f, 0.25f, 0.25f, 0), false);
+            for (int i = 0; i < 5; i++) Fx3D.Puff(this.mouthPos + UnityEngine.Random.insideUnitSphere * (0.5f * S), this.headDir * 3f + Vector3.up * 2f, 0.6f * S, 2.4f * S, UnityEngine.Random.Range(0.8f, 1.4f), new Color(0.6f, 0.4f, 0.38f, 0.6f), new Color(0.3f, 0.25f, 0.25f, 0), false);
             w = Over(0.6f, charge.Release);
             while (w.MoveNext()) yield return null;
             this.headBusy = false;
@@ -289,7 +289,7 @@ namespace FennoVio
             Fx.GroundCrack(s, Vector3.up, 6f * this.S, false, false, false);
             Fx.Debris(s, 12, 9f);
             Fx.Blast(s, 10f * this.S, 9f);
-            ScreenFx.Shake(GrowTime, 0.5f);
+            ScreenFx.Shake(1.4f, 0.5f);
             w = Over(lie, delegate
             {
                 MoveBy(away * (1.1f * this.S * Time.deltaTime), true);

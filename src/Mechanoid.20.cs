@@ -8,7 +8,7 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
   IEnumerator Kick(int leg, UnitRef t) {
     // Low window: sweep lead-leg into ducking crowd.
     float s = leg == 0 ? -1f : 1f, T = Tempo;
-    nextStrikeAt = Time.time + GrowTime * T; // locomotion resumes after the sweep lands
+    nextStrikeAt = Time.time + 1.4f * T; // locomotion resumes after the sweep lands
     var kick = new LegKick { owner = this, t = t, sg = s, leg = leg };
     // Draw the leg back, then drive it through the target.
     yield return Over(0.22f * T, kick.WindUp);

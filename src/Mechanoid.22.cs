@@ -251,7 +251,7 @@ namespace FennoVio
             RegularRoar(mouthPos);
             RoarBlast(34f * S);
             // Then the roar to the sky.
-            yield return Over(GrowTime, wake.RoarUp);
+            yield return Over(1.4f, wake.RoarUp);
             appWant = 0;
             appJawWant = 0;
             appRoar = 0;

@@ -86,7 +86,7 @@ namespace FennoVio
             run = Over(0.6f, drop.Flip);                             // flips clear
             while (run.MoveNext()) yield return null;
             flip = 0f; air = 0f; jet = 0f;
-            Thud(pos, GrowTime);
+            Thud(pos, 1.4f);
             run = Over(0.35f, drop.Settle);         // up
             while (run.MoveNext()) yield return null;
         }
@@ -157,7 +157,7 @@ namespace FennoVio
             if (!gone)
             {
                 // glitch-bloom along the straining wires
-                run = Over(GrowTime, (k, e) =>
+                run = Over(1.4f, (k, e) =>
                 {
                     net.Heave(k, e);
                     for (int i = 0; i < 8; i++)

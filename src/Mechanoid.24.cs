@@ -167,7 +167,7 @@ namespace FennoVio
             {
                 t.dest.WrestleWon(chest);
             }
-            run = Down(-line, GrowTime, false);
+            run = Down(-line, 1.4f, false);
             while (run.MoveNext())
             {
                 yield return null;

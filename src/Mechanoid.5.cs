@@ -8,7 +8,7 @@ namespace FennoVio
 
         void UpdatePose(float dt)
         {
-            terrain.Resolve(ref pos, ref groundY, ref air, S, GrowTime, 8.5f, dt);
+            terrain.Resolve(ref pos, ref groundY, ref air, S, 1.4f, 8.5f, dt);
             if (root == null) return;
             // Exponential smoothing factors stay the same per second whatever the frame rate. For
             // example kSpr is about 0.095 at 60 fps and 0.18 at 30 fps.

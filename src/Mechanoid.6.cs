@@ -200,7 +200,7 @@ namespace FennoVio
             helixT += Time.deltaTime * 14f;
             // The segment count follows beam length, clamped so a short beam still gets 6 segments
             // and a long one at most 40.
-            int steps = Mathf.Clamp((int)(dl / (GrowTime * S)), 6, 40);
+            int steps = Mathf.Clamp((int)(dl / (1.4f * S)), 6, 40);
             Vector3 last = from;
             for (int i = 1; i <= steps; i++)
             {

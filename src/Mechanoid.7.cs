@@ -152,7 +152,7 @@ namespace FennoVio
                     for(int k=0;k<3;k++){
                         float ph=Mathf.Repeat(tt*1.6f+k/3f,1f);
                         Fx.Ring(m+dir*(len*ph),Fx.Rot(dir,Vector3.up),
-                            GrowTime*S,3.2f*S,0.1f,Pal.A(MePal.Beam,0.5f),true,true);
+                            1.4f*S,3.2f*S,0.1f,Pal.A(MePal.Beam,0.5f),true,true);
                     }
                     Fx3D.Flash(end,MePal.Beam,22f*S,4f,0.08f);
                     Fx3D.Sparks(end,-dir+Vector3.up,8,13f,
@@ -173,7 +173,7 @@ namespace FennoVio
                 // Damage lands on fixed 0.1s ticks, about 12 over the beam. Subtracting keeps the
                 // leftover time, so uneven frames don't drop ticks.
                 if(tick>=0.1f){tick-=0.1f;
-                    if(hold)t.levi.Turned(MePal.Beam,MePal.BeamCore,GrowTime*S,85f);
+                    if(hold)t.levi.Turned(MePal.Beam,MePal.BeamCore,1.4f*S,85f);
                     for(int k=0;k<foes.Count;k++){UnitRef f=foes[k];
                         if(f.unit==null||f.Dead)continue;
                         if(hold&&f==t)continue;
@@ -182,7 +182,7 @@ namespace FennoVio
                         if(IsTitan(f))Hurt(f,85f,Vector3.zero);
                         else Hurt(f,75f,dir*5f+Vector3.up*5f);
                     }
-                } else if(hold) t.levi.Turned(MePal.Beam,MePal.BeamCore,GrowTime*S,0f);
+                } else if(hold) t.levi.Turned(MePal.Beam,MePal.BeamCore,1.4f*S,0f);
                 yield return null;
             }
             podGlow[i]=0f;gun[i]=Gun.Idle;gunCo[i]=null;

@@ -295,7 +295,7 @@ namespace FennoVio
 
             // The width is measured on the full line plus the cursor, so the box does not grow
             // while the text types out.
-            float wpx = sayStyle.CalcSize(new GUIContent(full + "_")).x + fs * GrowTime;
+            float wpx = sayStyle.CalcSize(new GUIContent(full + "_")).x + fs * 1.4f;
             float h = fs * 2f;
             float x = sp.x - wpx * 0.5f;
             // GUI y runs down from the top, while screen-point y runs up from the bottom.

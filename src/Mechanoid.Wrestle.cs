@@ -13,7 +13,7 @@ namespace FennoVio
                 WrestleRelease(t);
                 if (t.bio != null) t.bio.WrestleWon(-line); else if (t.sgod != null) t.sgod.WrestleWon(chest);
                 armW[0] = armW[1] = 0f; twist = 0f; roll = 0f; ScreenFx.Hitstop(0.1f, 0.05f); LoseShare(0.12f); Struck(chest, -line, 2f); headBusy = false;
-                var fall = Down(-line, GrowTime, false);
+                var fall = Down(-line, 1.4f, false);
                 while (fall.MoveNext()) yield return null;
                 yield break;
             }
@@ -29,7 +29,7 @@ namespace FennoVio
                     {
                         if (!ArmOk(i)) continue;
                         var sideT = i == 0 ? -1f : 1f;
-                        armAim[i] = grip - line * (GrowTime * S * pull) + right * (sideT * (1.2f + 3.6f * spread) * S) + Vector3.up * (GrowTime * spread * S);
+                        armAim[i] = grip - line * (1.4f * S * pull) + right * (sideT * (1.2f + 3.6f * spread) * S) + Vector3.up * (1.4f * spread * S);
                         armW[i] = 1f;
                     }
                     lean = Mathf.Lerp(26f, -8f, pull) + 10f * spread;
