@@ -32,7 +32,7 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
         ultHeat = 1f;
 
         if (PodsOk)
-            for (int p = 0; p < TailN; p++)
+            for (int p = 0; p < 14; p++)
             {
                 // Shells alternate between the two hatches.
                 int side = p % 2;
@@ -434,7 +434,7 @@ internal partial class Mechanoid : MonoBehaviour, IKaiju, IBeamEvader, IClashRol
         Fx3D.Fireball(at, scale * S, false);
         Fx3D.Flash(at, col, 14f * scale * S, 4f, 0.2f);
         Fx.Star(at, 2.4f * scale * S, Color.white, 0.12f);
-        Fx3D.Sparks(at, Vector3.up, TailN, 13f, Color.white, col, 0.06f);
+        Fx3D.Sparks(at, Vector3.up, 14, 13f, Color.white, col, 0.06f);
         Fx.Blast(at, 6f * scale * S, 6f * scale);
         ScreenFx.Shake(0.5f * scale, 0.3f);
     }

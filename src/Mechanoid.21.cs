@@ -144,7 +144,7 @@ namespace FennoVio
             tailAim = curlC;
             Fx.Star(curlC, 3f * S, Color.white, 0.12f);
             Fx.Ring(curlC, Fx.Rot((curlC - chest).normalized, Vector3.up), 0.3f * S, 4f * S, 0.18f, Pal.A(Color.white, 0.8f), true, true);
-            Fx3D.Sparks(curlC, Vector3.up, TailN, 11f, Color.white, MePal.Hazard, 0.05f);
+            Fx3D.Sparks(curlC, Vector3.up, 14, 11f, Color.white, MePal.Hazard, 0.05f);
             ScreenFx.Shake(0.6f, 0.15f);
             step = Over(0.3f, grab.Wrap);
             while (step.MoveNext()) yield return null;

@@ -496,7 +496,7 @@ namespace FennoVio
             Fx.Ring(mouthPos, Fx.Rot(headDir, Vector3.up), 1f * S, 16f * S, 0.35f, Pal.A(Color.white, 0.8f), true, true);
             Fx3D.DustBlast(g, 6f * S);
             Fx.Debris(g, 30, 15f);
-            for (int i = 0; i < TailN; i++)
+            for (int i = 0; i < 14; i++)
             {
                 // Each step turns 25.7 degrees, plus or minus 8 degrees of jitter.
                 Vector3 dir = Quaternion.Euler(0f, i * 25.7f + UnityEngine.Random.Range(-8f, 8f), 0f) * Vector3.forward;
@@ -699,7 +699,7 @@ namespace FennoVio
                         // First sprout of the segment: sparks, crimson steam,
                         // a flash and a shove of sag.
                         Vector3 at = torsoT.position + torsoT.rotation * new Vector3(0f, Mathf.Lerp(0.5f, 3.3f, i / 7f) * S, -1f * S);
-                        Fx3D.Sparks(at, torsoT.rotation * Vector3.back + Vector3.up, TailN, 12f, Color.white, MePal.Rage, 0.05f);
+                        Fx3D.Sparks(at, torsoT.rotation * Vector3.back + Vector3.up, 14, 12f, Color.white, MePal.Rage, 0.05f);
                         for (int k = 0; k < 3; k++)
                             Fx3D.Puff(at, torsoT.rotation * Vector3.back * 6f + UnityEngine.Random.insideUnitSphere * 3f, 0.4f * S, 1.8f * S,
                                 0.7f, new Color(0.55f, 0.05f, 0.05f, 0.8f), new Color(0.2f, 0.02f, 0.02f, 0f), false);
