@@ -283,7 +283,7 @@ namespace FennoVio
                 sayStyle.wordWrap = false;
                 sayStyle.richText = false;
             }
-            int fs = Mathf.Clamp(Screen.height / 52, BoxN, 24);
+            int fs = Mathf.Clamp(Screen.height / 52, 11, 24);
             sayStyle.fontSize = fs;
 
             bool dying = sayMood == 3;
