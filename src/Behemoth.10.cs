@@ -23,7 +23,7 @@ namespace FennoVio {
       // A three-box burst is one meat hit, not one per box. Keep the foot/leg
       // that was struck instead of landing a separate arm wound for each copy.
       if (lastBox >= 0 && Time.time - lastBoxT < .35f) pick = BoxPart(lastBox);
-      else if (attacker == null || attacker.unit == null || Random.value < GzHandDrop) pick = Random.Range(0, 9);
+      else if (attacker == null || attacker.unit == null || Random.value < 0.3f) pick = Random.Range(0, 9);
       else {
         // If every part is lost, pick stays 5 and falls through to the fallback below.
         var from = Aim(attacker); float best = float.MaxValue; pick = 5;
@@ -111,7 +111,7 @@ namespace FennoVio {
       try { ShedPart(p, away); } catch (System.Exception e) { Plugin.WarnOnce("beshed", "A behemoth part could not be shed: " + e.Message); }
       VfxKit.Explosion(pp, .9f * S, BlastKind.Atomic, away);
       Fx3D.Steam(pp, 6, 1.4f * S);
-      Vfx.Light(pp, BePal.RayDeep, 16f * S, 4f, .6f, GzHandDrop);
+      Vfx.Light(pp, BePal.RayDeep, 16f * S, 4f, .6f, 0.3f);
       ScreenFx.Hitstop(.08f, .05f);
       calls.Play(KaijuCue.GodzillaPain, headPos, 1f, 1f);
       // the body sags (harder for a leg) and the head is thrown away from the blow
@@ -175,7 +175,7 @@ namespace FennoVio {
             var s = new GameObject("slab");
             s.AddComponent<MeshFilter>().sharedMesh = slabMesh;
             KaijuLighting.Bind(s.AddComponent<MeshRenderer>(), slabMesh);
-            s.transform.position = pp + axis * (GzHandDrop * S) + Random.insideUnitSphere * (.5f * S);
+            s.transform.position = pp + axis * (0.3f * S) + Random.insideUnitSphere * (.5f * S);
             s.transform.rotation = Random.rotation; s.transform.localScale = Vector3.one * (Random.Range(.6f, 1f) * S);
             s.transform.SetParent(root, true);
           }
@@ -209,9 +209,9 @@ namespace FennoVio {
       rGrowing[p] = true; rGrow[p] = .02f; rDur[p] = Mathf.Max(.4f, seconds);
       var pp = RPartPos(p);
       calls.Play(KaijuCue.Regrow, pp, .85f, .85f);
-      Glyphs.Glow(pp, S, 5f * S, Pal.A(BePal.Ray, .8f), GzHandDrop, true);
+      Glyphs.Glow(pp, S, 5f * S, Pal.A(BePal.Ray, .8f), 0.3f, true);
       Glyphs.Ring(pp, Fx.Face(pp, Vector3.up), .5f * S, 5f * S, .4f, Pal.A(BePal.RayDeep, .7f), true, .85f, .12f);
-      Fx3D.Steam(pp, 8, 1.6f * S); Vfx.Light(pp, BePal.Ray, 14f * S, 3f, .5f, GzHandDrop);
+      Fx3D.Steam(pp, 8, 1.6f * S); Vfx.Light(pp, BePal.Ray, 14f * S, 3f, .5f, 0.3f);
       sagVel -= .8f * S; heat = Mathf.Max(heat, .85f);
     }
     void FinishGrow(int p) {
@@ -224,7 +224,7 @@ namespace FennoVio {
       var pp = RPartPos(p);
       Glyphs.Glow(pp, S, 6f * S, Pal.A(BePal.RayCore, .7f), .25f, true);
       Fx3D.Steam(pp, 10, 2f * S);
-      Chunks.EmitX(ChunkKind.Dome, pp, Vector3.zero, Pal.A(BePal.Ray, .6f), Color.white, .5f * S, 4f * S, GzHandDrop);
+      Chunks.EmitX(ChunkKind.Dome, pp, Vector3.zero, Pal.A(BePal.Ray, .6f), Color.white, .5f * S, 4f * S, 0.3f);
       // spite: a limb or the tail coming back sets off a spite burst for 6 seconds
       if (p <= 4) {
         spiteUntil = Time.time + 6f;
@@ -240,7 +240,7 @@ namespace FennoVio {
       Roar(1f);
       eyeNarrow = 1f;                                // a slit
       var g = OnGround(pos);
-      Glyphs.Ring(g + Vector3.up * GzHandDrop, Fx.Rot(Vector3.up, Vector3.forward), 2f * S, 14f * S, .5f, Pal.A(BePal.Ray, .6f), true, .88f, .08f);
+      Glyphs.Ring(g + Vector3.up * 0.3f, Fx.Rot(Vector3.up, Vector3.forward), 2f * S, 14f * S, .5f, Pal.A(BePal.Ray, .6f), true, .88f, .08f);
       VfxKit.Skirt(g, 2.5f * S, 10f, Vfx.Dust(g), Vfx.N(16f, g, 4));   // a small visible shockwave
       Vfx.Shake(g, .9f, .35f);
       for (int i = 0; i < foes.Count; i++) {
@@ -392,7 +392,7 @@ namespace FennoVio {
       int ls = 2 + side;                      // regen part id of this leg
       // Clearing the gait makes the leg plant a fresh step once it is whole.
       L.set = false; L.stepT = -1f;                 // the limb gait restarts fresh
-      Vector3 down = (Vector3.down * .85f + fwd * GzHandDrop + right * (sd * .15f)).normalized;
+      Vector3 down = (Vector3.down * .85f + fwd * 0.3f + right * (sd * .15f)).normalized;
       Renderer r1 = legSeg[side * 3 + 1].GetComponent<Renderer>(), r2 = legSeg[side * 3 + 2].GetComponent<Renderer>();
       // At .02 or below the leg is only a thigh stump. The shin and foot are hidden and parked at
       // its end.
@@ -426,7 +426,7 @@ namespace FennoVio {
     void ArmStump(int side, Vector3 sh, float g) {
       float sdn = side == 0 ? -1f : 1f;
       int ls = side;                          // regen part id of this arm
-      Vector3 down = (Vector3.down * .8f + fwd * .35f + bRight * (sdn * GzHandDrop)).normalized;  // hangs down, a little forward and out
+      Vector3 down = (Vector3.down * .8f + fwd * .35f + bRight * (sdn * 0.3f)).normalized;  // hangs down, a little forward and out
       Renderer r1 = armSeg[side * 3 + 1].GetComponent<Renderer>(), r2 = armSeg[side * 3 + 2].GetComponent<Renderer>();
       if (g <= .02f) {
         Vector3 wrist = sh + down * (1.1f * S);

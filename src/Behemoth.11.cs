@@ -256,7 +256,7 @@ namespace FennoVio
                     Glyphs.RibbonPoint(a + f * (len * u), radius * flutter * (0.55f + 0.45f * Mathf.Min(1f, u * 8f)), 1f);
                 }
                 Glyphs.RibbonEnd(bi, ribbonI == 1 ? Pal.A(SpOrange, .9f) : ribbonI == 0 ? Pal.A(SpRed, .45f) : SpWhite,
-                                 0f, true, ribbonI == 0 ? GzHandDrop : 0f);
+                                 0f, true, ribbonI == 0 ? 0.3f : 0f);
             }
             // four tongues wrapping: angular frequency chosen so turns-per-length stay constant as the
             // beam grows, they thin toward the mouth and stream toward the target

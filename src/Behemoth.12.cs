@@ -12,7 +12,7 @@ namespace FennoVio
             int index = kind * 4 + variant;
             if (stainShapes[index] != null) return stainShapes[index];
             var m = new MB();
-            Color blood = Bleeding.Hue(kind, new Color(GzHandDrop, 0.012f, 0.025f, 0.92f));
+            Color blood = Bleeding.Hue(kind, new Color(0.3f, 0.012f, 0.025f, 0.92f));
             int N = 6, K = 15;
             // Ring 0 is the main blot, radius 1 at the centre. Later rings are small satellite
             // droplets placed on an oval around it, each with radius 0.08..0.155.
@@ -89,7 +89,7 @@ namespace FennoVio
             if (c.r <= 0f && c.g <= 0f && c.b <= 0f) return 0;
             if (c.b > c.r) return 1;
             if (c.g > 0.6f * c.r) return 2;
-            if (c.g > GzHandDrop * c.r) return 3;
+            if (c.g > 0.3f * c.r) return 3;
             return 0;
         }
         private static void DryMark(FxObj mark, float t)
@@ -268,7 +268,7 @@ namespace FennoVio
             int amount = fresh ? 2 + Mathf.RoundToInt(6f * gush) : 1;
             for (int i = 0; i < amount; i++)
             {
-                float outward = fresh ? Mathf.Lerp(1.1f, 8.5f, gush) * (1f - 0.58f * i / amount) : GzHandDrop;
+                float outward = fresh ? Mathf.Lerp(1.1f, 8.5f, gush) * (1f - 0.58f * i / amount) : 0.3f;
                 var velocity = port * 0.65f + S * (normal * outward + Random.insideUnitSphere * (fresh ? 0.65f : 0.12f) + Vector3.down * 0.42f);
                 EmitBloodDrop(point + normal * (S * 0.03f * i), velocity, S * Random.Range(0.045f, 0.105f), groundY);
             }
@@ -318,9 +318,9 @@ namespace FennoVio
                     {
                         Vector3 claw = OnGround(armAim[q]);
                         VfxKit.Furrow(claw, Vector3.up, pull, 2f * S, 0.6f * S);
-                        if (Random.value < 0.5f) Fx3D.Pebbles(claw + Vector3.up * GzHandDrop, -pull + Vector3.up, 3, 7f, S * 0.7f);
+                        if (Random.value < 0.5f) Fx3D.Pebbles(claw + Vector3.up * 0.3f, -pull + Vector3.up, 3, 7f, S * 0.7f);
                     }
-                    Fx3D.DustPuff(OnGround(pos) + Vector3.up * GzHandDrop, 1.8f * S * Titans.Smoke);
+                    Fx3D.DustPuff(OnGround(pos) + Vector3.up * 0.3f, 1.8f * S * Titans.Smoke);
                     if (Random.value < 0.08f) Sfx.Cue(KaijuCue.GodzillaRoar, chest, 0.6f);
                 }
                 yield return null;
@@ -493,7 +493,7 @@ namespace FennoVio
             hp = KaijuOps.OnLastLegs(hp, maxHp) ? 0f : Mathf.Max(1f, hp * (1f - frac * 0.8f));
             // Part damage is at least 60% of the share. For example, with maxHp 1000, hp 500 and
             // frac 0.25, hp drops to 400 but part damage is 150.
-            hurtT = GzHandDrop; PartDamage(Mathf.Max(before - hp, frac * maxHp * 0.6f), null);
+            hurtT = 0.3f; PartDamage(Mathf.Max(before - hp, frac * maxHp * 0.6f), null);
             calls.Play(KaijuCue.GodzillaPain, headPos, 1f, 1f);
         }
         internal void Thrash() { headVel += Random.insideUnitSphere * (5f * S); sagVel -= 0.4f * S; }
@@ -530,7 +530,7 @@ namespace FennoVio
             {
                 Vector3 body = hy.BodyCenter;
                 Fx.Clash(body, away, true);
-                Fx.Ring(body, Fx.Rot(away, Vector3.up), 1f * S, 8f * S, GzHandDrop, Pal.A(Color.white, 0.7f), true, true);
+                Fx.Ring(body, Fx.Rot(away, Vector3.up), 1f * S, 8f * S, 0.3f, Pal.A(Color.white, 0.7f), true, true);
                 BeImpact(body, Element.Steel, 1.4f, true);
                 ScreenFx.Hitstop(0.08f, 0.05f); ScreenFx.Shake(1.2f, 0.4f);
                 Sfx.Play(Sfx.Thump, body, 1f, 0.45f);
@@ -569,7 +569,7 @@ namespace FennoVio
                 {
                     burst = true;
                     Fx.Star(tp, 8f * S, Color.white, 0.14f);
-                    Fx3D.Fireball(tp, 3f * S, false); Fx3D.Flash(tp, BePal.RayCore, 40f * S, 6f, GzHandDrop);
+                    Fx3D.Fireball(tp, 3f * S, false); Fx3D.Flash(tp, BePal.RayCore, 40f * S, 6f, 0.3f);
                     Fx.Ring(tp, Fx.Rot(away, Vector3.up), 1f * S, 9f * S, 0.35f, Pal.A(BePal.Ray, 0.8f), true, true);
                     Fx3D.Sparks(tp, away, 18, 16f, BePal.RayCore, BePal.Ray, 0.07f);
                     ScreenFx.Shake(1.3f, 0.4f);

@@ -30,7 +30,7 @@ namespace FennoVio
                 Fx.GroundCrack(p, Vector3.up, 3.2f * S, false, false, false);
                 Fx.Debris(p, 6, 7f);
                 Fx.Blast(p, 6f * S, 9f);
-                Fx.Ring(p + Vector3.up * GzHandDrop, Fx.Rot(Vector3.up, Vector3.forward), 0.8f * S, 6f * S, 0.25f, Pal.A(Color.white, 0.35f), true, true);
+                Fx.Ring(p + Vector3.up * 0.3f, Fx.Rot(Vector3.up, Vector3.forward), 0.8f * S, 6f * S, 0.25f, Pal.A(Color.white, 0.35f), true, true);
                 Sfx.Play(Sfx.Thump, p, 1f, 0.32f);
                 ScreenFx.Shake(1f, 0.22f);
                 return;
@@ -39,7 +39,7 @@ namespace FennoVio
             sagVel -= (heavstep ? 2.3f : 1.7f) * S;
             headVel += Vector3.down * ((heavstep ? 3.5f : 2.2f) * S);
             stompK = heavstep ? 0.7f : 0.45f;
-            Fx3D.DustPuff(p + Vector3.up * GzHandDrop, (heavstep ? 2.6f : 1.9f) * S);
+            Fx3D.DustPuff(p + Vector3.up * 0.3f, (heavstep ? 2.6f : 1.9f) * S);
             Fx3D.Pebbles(p + Vector3.up * 0.1f, Vector3.up, heavstep ? 6 : 3, heavstep ? 7f : 5f, S);
             Fx.Blast(p, (heavstep ? 4.5f : 3.4f) * S, heavstep ? 7f : 4f);
             // Heavy steps always crack the ground. Lighter steps crack it 45% of the time.
@@ -50,7 +50,7 @@ namespace FennoVio
             if (UnityEngine.Random.value < 0.35f)
             {
                 Fx.Ring(p + Vector3.up * 0.2f, Fx.Rot(Vector3.up, Vector3.forward),
-                    0.5f * S, 4f * S, GzHandDrop, Pal.A(BePal.Dust, 0.45f), false, false);
+                    0.5f * S, 4f * S, 0.3f, Pal.A(BePal.Dust, 0.45f), false, false);
             }
             Sfx.Play(Sfx.Thump, p, heavstep ? 0.9f : 0.7f, heavstep ? 0.38f : 0.45f);
             ScreenFx.Shake(heavstep ? 0.55f : 0.35f, 0.14f);
@@ -126,9 +126,9 @@ namespace FennoVio
             surge = Mathf.MoveTowards(surge, 0f, 2.2f * dt);
             swayNow = Mathf.Lerp(swayNow, lift, 1f - Mathf.Exp(-(7f + 3f * heavyNow) * dt));
             riseNow = Mathf.Lerp(riseNow, gait, 1f - Mathf.Exp(-10f * dt));
-            float bob = Mathf.Sin(t * 0.9f) * 0.08f * S + riseNow * (GzHandDrop + 0.6f * heavyNow) * S;
+            float bob = Mathf.Sin(t * 0.9f) * 0.08f * S + riseNow * (0.3f + 0.6f * heavyNow) * S;
             hips = new Vector3(pos.x, groundY + alt + hipH + bob + (alt < S ? sag : 0f), pos.z)
-                   - fwd * ((1f * wB + GzHandDrop * wQ) * S)
+                   - fwd * ((1f * wB + 0.3f * wQ) * S)
                    + right * (swayNow * (0.55f * wB + 0.25f * wQ + 1.1f * heavyNow) * S);
             // Stomps tip the body nose-down briefly. stompK falls at 2.5 per second, so a full
             // stomp of 1 fades in 0.4 s.
@@ -177,7 +177,7 @@ namespace FennoVio
                 if (standing)
                 {
                     rest = hip - Vector3.up * (3.6874862f * S) + fwd * (0.4f * S)
-                           + right * (side * GzHandDrop * S);
+                           + right * (side * 0.3f * S);
                     f.set = true;
                     f.planted = OnGround(rest);
                     f.cur = rest;
@@ -326,7 +326,7 @@ namespace FennoVio
             }
             else
             {
-                tgt = neck + Vector3.up * ((GzHeadUp * wB + GzHandDrop * wQ) * S)
+                tgt = neck + Vector3.up * ((GzHeadUp * wB + 0.3f * wQ) * S)
                       + face * ((GzHeadFwd * wB + 1.9f * wQ) * S)
                       + new Vector3(Mathf.Sin(t * 0.6f), Mathf.Sin(t * 0.8f) * 0.4f, Mathf.Cos(t * 0.5f))
                       * (0.25f * S)
@@ -426,7 +426,7 @@ namespace FennoVio
             {
                 eyeR[q].SetPropertyBlock(mpb);
                 eyeT[q].localScale = new Vector3(1f,
-                    Mathf.Lerp(1f, 0.5f, eyeNarrow) * (1f + 0.5f * eyeGlow), 1f + GzHandDrop * eyeGlow);
+                    Mathf.Lerp(1f, 0.5f, eyeNarrow) * (1f + 0.5f * eyeGlow), 1f + 0.3f * eyeGlow);
                 // Pupils are hidden once the glow reaches 0.5. Renderer state is written only when
                 // it changes.
                 bool watchful = eyeGlow < 0.5f;
@@ -498,7 +498,7 @@ namespace FennoVio
             Vector3 clubPos = tailPts[13];
             Vector3 clubFwd = clubPos - tailPts[12];
             clubT.position = clubPos + (clubFwd.sqrMagnitude > 1e-6f
-                ? clubFwd.normalized : -fwd) * (GzHandDrop * S);
+                ? clubFwd.normalized : -fwd) * (0.3f * S);
             if (clubFwd.sqrMagnitude > 1e-6f)
             {
                 clubT.rotation = Quaternion.LookRotation(
@@ -563,7 +563,7 @@ namespace FennoVio
                 sideAx = sideAx.sqrMagnitude > 1e-6f ? sideAx.normalized : fwd;
                 spineT[q].position = baseP - lean * (0.12f * S);
                 spineT[q].rotation = Quaternion.LookRotation(sideAx, lean);
-                spineT[q].localScale = new Vector3(S * (1f + GzHandDrop * k), hgt, S * (1f + GzHandDrop * k));
+                spineT[q].localScale = new Vector3(S * (1f + 0.3f * k), hgt, S * (1f + 0.3f * k));
                 spineTip[q] = baseP + lean * hgt;
                 mpb.SetColor(Mats.ColorId, Color.Lerp(BePal.Quill, Color.Lerp(BePal.RayCore, SpWhite, spiralHue), k));
                 spineR[q].SetPropertyBlock(mpb);
@@ -624,7 +624,7 @@ namespace FennoVio
                 return;
             }
             nextBeImpact = Time.unscaledTime + 8f;
-            ScreenFx.Impact(at, element, Mathf.Min(0.55f, power * GzHandDrop), false,
+            ScreenFx.Impact(at, element, Mathf.Min(0.55f, power * 0.3f), false,
                 BePal.Ray, 0.25f);
         }
         private bool CanGrapple(UnitRef t)

@@ -120,10 +120,10 @@ namespace FennoVio
                         mouthful.Add(f); Hurt(f, 60f, Vector3.zero);
                         if (Random.value < 0.4f) BiteAudio(m);
                     }
-                    if (Random.value < 0.5f) Fx3D.DustPuff(OnGround(m) + Vector3.up * GzHandDrop, 1.6f * S);
+                    if (Random.value < 0.5f) Fx3D.DustPuff(OnGround(m) + Vector3.up * 0.3f, 1.6f * S);
                     yield return null;
                 }
-                jawWant = GzHandDrop;
+                jawWant = 0.3f;
                 // Nothing caught: a 0.5 s pause and no spin.
                 if (mouthful.Count == 0) { headBusy = false; IEnumerator wt = Wait(0.5f); while (wt.MoveNext()) yield return null; yield break; }
             }
@@ -173,7 +173,7 @@ namespace FennoVio
                     Vector3 m = OnGround(Mouth());
                     // the cut is where his mouth is, and trenches only in the first half of the spin
                     if (titan && p < 0.5f) Trench(m, fw);
-                    Fx3D.DustPuff(m + Vector3.up * GzHandDrop, 2f * S);
+                    Fx3D.DustPuff(m + Vector3.up * 0.3f, 2f * S);
                     Fx.Line(Mouth(), Mouth() - sd * (sign * 5f * S), 0.7f * S, Pal.A(Color.white, 0.35f), 0.15f);
                     ScreenFx.Shake(0.4f + 0.4f * p, 0.1f);
                 }
@@ -198,7 +198,7 @@ namespace FennoVio
                 yield return null;
             }
             jawWant = 1f;                                                  // jaw opens on the release
-            ScreenFx.Shake(1.2f, GzHandDrop); sagVel -= 1.4f * S;
+            ScreenFx.Shake(1.2f, 0.3f); sagVel -= 1.4f * S;
             if (lifted)
             {
                 // 12% of max health plus 380. A 5000-health foe takes 980.
@@ -316,7 +316,7 @@ namespace FennoVio
                     else if (now >= nextBiteAt) a = Snap(target);
                 }
             }
-            if (a == null) { nextMoveAt = now + GzHandDrop; return; }
+            if (a == null) { nextMoveAt = now + 0.3f; return; }
             // attacking is set before the coroutine starts.
             attacking = true; StartCoroutine(Run(a));
         }
@@ -450,7 +450,7 @@ namespace FennoVio
                     Hurt(f, dmg, d * 15f + Vector3.Cross(Vector3.up, d) * (sign * 10f) + Vector3.up * 12f);
                     Crater.Track(f, FoeSize(f));
                     Fx.Star(ch, 1.7f * S, Color.white, 0.1f);
-                    Fx3D.DustPuff(OnGround(ch) + Vector3.up * GzHandDrop, 1.5f * S);
+                    Fx3D.DustPuff(OnGround(ch) + Vector3.up * 0.3f, 1.5f * S);
                     // Thump and shake at most every 0.06 s, however many foes are hit in a frame.
                     if (Time.time - lastThud > 0.06f)
                     {
@@ -484,7 +484,7 @@ namespace FennoVio
                     { Vector3 gp = OnGround(feet[i].cur); Fx.GroundCrack(gp, Vector3.up, 1.5f * S, false, false, false);
                       Fx3D.Pebbles(gp + Vector3.up * 0.1f, -away, 3, 6f, S); }
                 }
-                if (Random.value < 0.6f) Fx3D.DustPuff(OnGround(pos - away * (1.2f * S) + right * (Random.Range(-1.5f, 1.5f) * S)) + Vector3.up * GzHandDrop, 1.8f * S);
+                if (Random.value < 0.6f) Fx3D.DustPuff(OnGround(pos - away * (1.2f * S) + right * (Random.Range(-1.5f, 1.5f) * S)) + Vector3.up * 0.3f, 1.8f * S);
                 yield return null;
             }
         }

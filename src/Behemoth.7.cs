@@ -29,12 +29,12 @@ namespace FennoVio
                 eyeNarrow = k;
                 if (rake > 0.9f && Random.value < 0.5f)
                 {
-                    Fx3D.DustPuff(OnGround(armAim[1]) + Vector3.up * GzHandDrop, 1.6f * S);
+                    Fx3D.DustPuff(OnGround(armAim[1]) + Vector3.up * 0.3f, 1.6f * S);
                     Fx3D.Pebbles(OnGround(armAim[1]) + Vector3.up * 0.2f, -fwd + Vector3.up, 3, 6f, S);
                 }
                 if (Random.value < 0.4f)
                     Fx3D.DustPuff(OnGround(pos - fwd * (1.5f * S) + right * (Random.Range(-2f, 2f) * S))
-                        + Vector3.up * GzHandDrop, 1.6f * S);
+                        + Vector3.up * 0.3f, 1.6f * S);
                 yield return null;
             }
 
@@ -58,7 +58,7 @@ namespace FennoVio
                 Vector3 to = Foot(t) - pos; to.y = 0;
                 // Stop distance is 4.2S plus 4.5S for a titan, otherwise a share of the foe's
                 // size, so large foes are met at their edge.
-                float stop = 4.2f * S + (Titan(t) ? 4.5f * S : GzHandDrop * FoeSize(t));
+                float stop = 4.2f * S + (Titan(t) ? 4.5f * S : 0.3f * FoeSize(t));
                 float d = to.magnitude - stop;
                 // Leaves before moving, so the body never steps inside the stop distance and
                 // collides with the target.
@@ -75,13 +75,13 @@ namespace FennoVio
                 stride = fw * (2.1f * S);
                 curSpeed = speed;
                 pitchAdd = -14f - 8f * surge + 6f * riseNow;
-                crouch = 0.4f + GzHandDrop * surge;
+                crouch = 0.4f + 0.3f * surge;
                 roll = -swayNow * 9f;
                 tailLift = -0.25f + 0.35f * riseNow;
                 // run is 0 while 16S or more remain and rises toward 1 at the stop distance. It
                 // blends the arms from pumping to reaching and opens the jaw.
                 float run = Fx.SS(0, 1, 1f - d / (16f * S));
-                jawWant = Mathf.Lerp(0.45f + GzHandDrop * surge, 1f, run);
+                jawWant = Mathf.Lerp(0.45f + 0.3f * surge, 1f, run);
                 // Arm pump quickens with speed: at 17S it advances 2.4 + 4.25 = 6.65 radians per
                 // second.
                 pump += dt * (2.4f + speed / S * 0.25f);
@@ -90,7 +90,7 @@ namespace FennoVio
                     float sd = i == 0 ? -1f : 1f;
                     float ph = Mathf.Sin(pump + (i == 0 ? 0f : Mathf.PI));
                     Vector3 low = Shoulder(i) + fw * (ph * 1.6f * S) - Vector3.up * ((1.7f - 0.5f * ph) * S) + right * (sd * 0.7f * S);
-                    Vector3 high = Shoulder(i) + fw * (3.9f * S) + right * (sd * 1.4f * S) + Vector3.up * (GzHandDrop * S);
+                    Vector3 high = Shoulder(i) + fw * (3.9f * S) + right * (sd * 1.4f * S) + Vector3.up * (0.3f * S);
                     armAim[i] = Vector3.Lerp(low, high, run);
                     armW[i] = Mathf.Lerp(0.75f, 1f, run);
                 }
@@ -110,11 +110,11 @@ namespace FennoVio
                     }
                     for (int i = 0; i < 2; i++)
                         Fx.Line(EyePoint(i), EyePoint(i) - fw * (3.5f * S), 0.09f * S, Pal.A(BePal.Eye, 0.8f), 0.16f, true);
-                    Fx3D.DustPuff(OnGround(pos - fw * (2f * S) + right * (Random.Range(-2f, 2f) * S)) + Vector3.up * GzHandDrop, 2.4f * S);
-                    if (run > GzHandDrop)
+                    Fx3D.DustPuff(OnGround(pos - fw * (2f * S) + right * (Random.Range(-2f, 2f) * S)) + Vector3.up * 0.3f, 2.4f * S);
+                    if (run > 0.3f)
                         for (int i = 0; i < 2; i++)
                             Fx.Line(handPos[i], handPos[i] - fw * (3f * S), 0.25f * S, Pal.A(Color.white, 0.4f), 0.1f, true);
-                    if (Random.value < GzHandDrop) Fx.Ring(chest + fw * (3f * S), Fx.Rot(fw, Vector3.up), 1f * S, 5f * S, 0.2f, Pal.A(Color.white, 0.35f), true, true);
+                    if (Random.value < 0.3f) Fx.Ring(chest + fw * (3f * S), Fx.Rot(fw, Vector3.up), 1f * S, 5f * S, 0.2f, Pal.A(Color.white, 0.35f), true, true);
                     ScreenFx.Shake(0.35f, 0.1f);
                 }
                 Vector3 cen = pos + fw * (2.5f * S);
@@ -325,7 +325,7 @@ namespace FennoVio
                 pitchAdd = -20f * k;
                 Face(targ, 900f, dt);
                 if (Random.value < 0.6f)
-                    Fx3D.DustPuff(OnGround(pos) + Vector3.up * GzHandDrop, 2f * S);
+                    Fx3D.DustPuff(OnGround(pos) + Vector3.up * 0.3f, 2f * S);
                 yield return null;
             }
             // the hurl
@@ -425,7 +425,7 @@ namespace FennoVio
                 if (puff <= 0f)
                 {
                     puff = 0.04f;
-                    Fx3D.DustPuff(OnGround(tailPts[TlN - 1]) + Vector3.up * GzHandDrop, 1.8f * S);
+                    Fx3D.DustPuff(OnGround(tailPts[TlN - 1]) + Vector3.up * 0.3f, 1.8f * S);
                     Fx.Blast(tailPts[TlN - 2], 3.5f * S, 10f);
                 }
                 yield return null;
@@ -458,7 +458,7 @@ namespace FennoVio
             Vector3 snout = headPos + headDir * (1.3f * S);
             Fx.Clash(snout, -away, true);
             Fx.Ring(snout, Fx.Rot(-away, Vector3.up), 0.5f * S, 5f * S, 0.25f, Pal.A(Color.white, 0.7f), true, true);
-            ScreenFx.Shake(0.5f + full / maxHp * 6f, GzHandDrop);
+            ScreenFx.Shake(0.5f + full / maxHp * 6f, 0.3f);
             float t = 0;
             float moved = 0;
             float cut = 0f;
@@ -470,7 +470,7 @@ namespace FennoVio
                 float k = Mathf.Clamp01(t / 0.12f);
                 Face(pos - away * 10f, 300f, dt);
                 Vector3 axis = headPos + headDir * (1.2f * S) - Vector3.up * (0.2f * S);
-                armAim[0] = axis - right * (0.5f * S) + Vector3.up * (GzHandDrop * S);
+                armAim[0] = axis - right * (0.5f * S) + Vector3.up * (0.3f * S);
                 armAim[1] = axis + right * (0.5f * S);
                 armW[0] = k; armW[1] = k;
                 crouch = 0.5f * k;
@@ -502,7 +502,7 @@ namespace FennoVio
                         Fx3D.Pebbles(pf + Vector3.up * 0.1f, -away, 3, 6f, S);
                     }
                 }
-                if (Random.value < 0.7f) Fx3D.DustPuff(OnGround(pos - away * (1.2f * S) + right * (Random.Range(-1.5f, 1.5f) * S)) + Vector3.up * GzHandDrop, 1.8f * S);
+                if (Random.value < 0.7f) Fx3D.DustPuff(OnGround(pos - away * (1.2f * S) + right * (Random.Range(-1.5f, 1.5f) * S)) + Vector3.up * 0.3f, 1.8f * S);
                 yield return null;
             }
             // Cleared before every branch so the head is free for the fall, the tail or the swipe.
@@ -573,7 +573,7 @@ namespace FennoVio
             step = Swipe(1, t, 200f, 1.5f);
             while (step.MoveNext()) yield return null;
             eyeNarrow = 0;
-            step = Wait(GzHandDrop);
+            step = Wait(0.3f);
             while (step.MoveNext()) yield return null;
         }
 
@@ -606,7 +606,7 @@ namespace FennoVio
                 headAim = BiteReach(at);
                 headLook = at + (at - NeckBase);
                 pitchAdd = -16f;
-                crouch = GzHandDrop;
+                crouch = 0.3f;
                 yield return null;
             }
             jawWant = 0;
@@ -646,7 +646,7 @@ namespace FennoVio
                 yield break;
             }
             // holding it: slam it overhead or haul it
-            jawWant = GzHandDrop;
+            jawWant = 0.3f;
             if (Random.value < 0.45f)
             {
                 IEnumerator follow = Overhead(t);
@@ -684,7 +684,7 @@ namespace FennoVio
                 float k = Fx.Out(lt / 0.5f);
                 hi = NeckBase + Vector3.up * (4.2f * S) - fwd * (0.5f * S);
                 p = Vector3.Lerp(from, hi, k);
-                headAim = Vector3.Lerp(BiteReach(from), NeckBase + Vector3.up * (2.6f * S) - fwd * (GzHandDrop * S), k);
+                headAim = Vector3.Lerp(BiteReach(from), NeckBase + Vector3.up * (2.6f * S) - fwd * (0.3f * S), k);
                 headLook = headAim + Vector3.up * 5f + fwd;
                 pitchAdd = 14f * k;
                 Keep(Mouth(), 30f * k);

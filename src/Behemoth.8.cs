@@ -36,7 +36,7 @@ namespace FennoVio
                 {
                     cut = 0f;
                     Trench(OnGround(m), f);
-                    Fx3D.DustPuff(OnGround(m) + Vector3.up * GzHandDrop, 2.2f * S);
+                    Fx3D.DustPuff(OnGround(m) + Vector3.up * 0.3f, 2.2f * S);
                     ScreenFx.Shake(0.35f, 0.12f);
                 }
                 yield return null;
@@ -120,7 +120,7 @@ namespace FennoVio
             dd.y = 0f;
             // Closes the gap to 4.2*S (8*S for titans) plus 0.2*S, capped by commitment. At 10*S
             // away with no cap, a normal foe gives a 6*S lunge.
-            float lunge = Mathf.Min(Mathf.Max(0f, dd.magnitude - (Titan(t) ? 8f : 4.2f) * S) + 0.2f * S, (GzHandDrop + 1.5f * c) * S);
+            float lunge = Mathf.Min(Mathf.Max(0f, dd.magnitude - (Titan(t) ? 8f : 4.2f) * S) + 0.2f * S, (0.3f + 1.5f * c) * S);
             float sw = 0.09f + 0.05f * c;
             // Avoids normalizing a near-zero vector when the target is on top of us.
             Vector3 dirL = dd.sqrMagnitude > 0.0001f ? dd.normalized : fwd;
@@ -154,7 +154,7 @@ namespace FennoVio
                 tailLift = 0f;
                 for (int j = -1; j <= 1; j++)
                     Fx.Line(prev + Vector3.up * (j * 0.35f * S), cur + Vector3.up * (j * 0.35f * S),
-                        (0.08f + 0.12f * c) * S, heavy ? Pal.A(BePal.RayCore, 0.9f) : Pal.A(Color.white, 0.45f + GzHandDrop * c), 0.1f + 0.06f * c, true);
+                        (0.08f + 0.12f * c) * S, heavy ? Pal.A(BePal.RayCore, 0.9f) : Pal.A(Color.white, 0.45f + 0.3f * c), 0.1f + 0.06f * c, true);
                 prev = cur;
                 // The hit lands once, on the first frame past the halfway point of the swing.
                 if (!struck && p >= 0.5f)
@@ -168,7 +168,7 @@ namespace FennoVio
             if (c >= 1f)
             {
                 Vector3 g = OnGround(pos + right * (sg * 1.3f * S));
-                Fx3D.DustPuff(g + Vector3.up * GzHandDrop, (1f + c) * S);
+                Fx3D.DustPuff(g + Vector3.up * 0.3f, (1f + c) * S);
                 if (heavy)
                 {
                     Fx.GroundCrack(g, Vector3.up, 2.2f * S, false, false, false);
@@ -284,11 +284,11 @@ namespace FennoVio
             dd.y = 0f;
             // As with the claw, the gap is closed to 4.5*S (8*S for titans), capped at (0.5 +
             // 1.8c)*S.
-            float lunge = Mathf.Min(Mathf.Max(0f, dd.magnitude - (Titan(t) ? 8f : 4.5f) * S) + GzHandDrop * S, (0.5f + 1.8f * c) * S);
+            float lunge = Mathf.Min(Mathf.Max(0f, dd.magnitude - (Titan(t) ? 8f : 4.5f) * S) + 0.3f * S, (0.5f + 1.8f * c) * S);
             float go = 0.1f + 0.04f * c;
             Vector3 dirL = dd.sqrMagnitude > 0.0001f ? dd.normalized : fwd;
             Vector3 at = Aim(t);
-            Sfx.Play(Sfx.Whoosh, headPos, 0.5f + GzHandDrop * c, 1f - GzHandDrop * c);
+            Sfx.Play(Sfx.Whoosh, headPos, 0.5f + 0.3f * c, 1f - 0.3f * c);
             tt = 0f;
             while (tt < go)
             {
@@ -299,7 +299,7 @@ namespace FennoVio
                 headAim = BiteReach(at);
                 headLook = at + (at - NeckBase);
                 pitchAdd = Mathf.Lerp(3f + 6f * c, -(8f + 10f * c), p);
-                crouch = (GzHandDrop + GzHandDrop * c) * p;
+                crouch = (0.3f + 0.3f * c) * p;
                 if (heavy)
                     Fx.Line(headPos, headPos - headDir * (3f * S), 0.5f * S, Pal.A(Color.white, 0.4f), 0.1f, true);
                 yield return null;
@@ -315,7 +315,7 @@ namespace FennoVio
                 Hurt(t, 200f * Mathf.Pow(c, 1.3f) + 0.03f * c * t.MaxHealth, dirL * (8f * c) + Vector3.up * (4f * c));
                 Fx.Star(mo, (1.4f + 1.2f * c) * S, Color.white, 0.1f);
                 Fx3D.Sparks(mo, Vector3.up, (int)(6 + 8f * c), 9f, BePal.Horn, BePal.Mouth, 0.06f);
-                ScreenFx.Shake(GzHandDrop + 0.5f * c, 0.2f);
+                ScreenFx.Shake(0.3f + 0.5f * c, 0.2f);
                 if (heavy)
                 {
                     ScreenFx.Hitstop(0.07f, 0.05f);
@@ -337,7 +337,7 @@ namespace FennoVio
                 else headAim = Vector3.Lerp(NeckBase + Vector3.up * (1.45f * S) + fwd * (1.2f * S), BiteReach(at), p);
                 headLook = at;
                 pitchAdd = -(8f + 10f * c) * p;
-                crouch = (GzHandDrop + GzHandDrop * c) * p;
+                crouch = (0.3f + 0.3f * c) * p;
                 armW[0] = 0.7f * p;
                 armW[1] = 0.7f * p;
                 yield return null;
@@ -481,7 +481,7 @@ namespace FennoVio
                 if ((Mouth() - t.Center).magnitude < 1.3f * S) { got = true; break; }
                 yield return null;
             }
-            jawWant = got ? GzHandDrop : 0f;
+            jawWant = got ? 0.3f : 0f;
             if (got)
             {
                 // The target stays in mouthful only for the shake below and is cleared before the
@@ -512,7 +512,7 @@ namespace FennoVio
                 }
             }
             headBusy = false;
-            IEnumerator e = Wait(0.15f + GzHandDrop * c);
+            IEnumerator e = Wait(0.15f + 0.3f * c);
             while (e.MoveNext()) yield return null;
         }
 
@@ -545,7 +545,7 @@ namespace FennoVio
             alt = 0f;
             altWant = 0f;
             altRate = 2f;
-            Fx3D.DustPuff(OnGround(pos) + Vector3.up * GzHandDrop, 2f * S);
+            Fx3D.DustPuff(OnGround(pos) + Vector3.up * 0.3f, 2f * S);
             // The attacker may have died during the hop, so the stomp then lands just ahead.
             Vector3 at = attacker.unit != null ? Foot(attacker) : pos + fwd * (3f * S);
             // The foot on the attacker's side stomps: right when the attacker is at or right of

@@ -25,7 +25,7 @@ internal partial class Behemoth : MonoBehaviour, IKaiju
             // The coil turns yaw against sign, the opposite way to the coming spin.
             tailLift = 1.6f * a; crouch = 0.7f * a; yaw = y0 - sign * 45f * a;
             twist = sign * 18f * a; pitchAdd = 10f * a; roll = sign * 6f * a;
-            if (Random.value < 0.25f) Fx3D.DustPuff(OnGround(feet[Random.Range(0, 2)].cur) + Vector3.up * GzHandDrop, 1.4f * S);
+            if (Random.value < 0.25f) Fx3D.DustPuff(OnGround(feet[Random.Range(0, 2)].cur) + Vector3.up * 0.3f, 1.4f * S);
             yield return null;
         }
         // A held frame, then the tail slams down.
@@ -85,7 +85,7 @@ internal partial class Behemoth : MonoBehaviour, IKaiju
                 rockT = 0.06f;
                 Vector3 at = OnGround(tailPts[12]) + Vector3.up * 0.4f;
                 Vector3 d = at - pos; d.y = 0f; d = d.sqrMagnitude > 0.0001f ? d.normalized : -fwd;
-                float s = Random.Range(GzHandDrop, 1.1f);
+                float s = Random.Range(0.3f, 1.1f);
                 HyRock.Launch(this, at, d * Random.Range(9f, 17f) + Vector3.up * Random.Range(5f, 11f), s * S, 50f + 90f * s);
                 Fx3D.DustPuff(at, 2.2f * S); Fx.Blast(at, 4f * S, 12f); Fx.GroundCrack(OnGround(at), Vector3.up, 1.6f * S);
             }
@@ -100,7 +100,7 @@ internal partial class Behemoth : MonoBehaviour, IKaiju
             // The sine bumps the crouch up mid-recoil, and (1 - a²) brings it to 0 at the end.
             crouch = Mathf.Lerp(0.65f, 0.9f, Mathf.Sin(a * Mathf.PI)) * (1f - a * a);
             roll = -sign * 13f * (1f - a) + sign * 6f * Mathf.Sin(a * Mathf.PI); twist = -sign * 12f * (1f - a); pitchAdd = 6f * (1f - a);
-            if (Random.value < 0.4f) Fx3D.DustPuff(OnGround(feet[Random.Range(0, 2)].cur) + Vector3.up * GzHandDrop, 1.8f * S);
+            if (Random.value < 0.4f) Fx3D.DustPuff(OnGround(feet[Random.Range(0, 2)].cur) + Vector3.up * 0.3f, 1.8f * S);
             yield return null;
         }
         // Pose only: the yaw is whatever the swing left, wrapped back into range.
@@ -149,7 +149,7 @@ internal partial class Behemoth : MonoBehaviour, IKaiju
                 if ((f.Center - m).magnitude > 1.6f * S) continue;
                 mouthful.Add(f); BiteAudio(m);
             }
-            if (Random.value < 0.4f) Fx3D.DustPuff(OnGround(m) + Vector3.up * GzHandDrop, 1.4f * S);
+            if (Random.value < 0.4f) Fx3D.DustPuff(OnGround(m) + Vector3.up * 0.3f, 1.4f * S);
             yield return null;
         }
         stride = Vector3.zero; jawWant = 0.35f; quad = false;
@@ -347,7 +347,7 @@ internal partial class Behemoth : MonoBehaviour, IKaiju
             if (Random.value < 0.4f)
             {
                 Vector3 g = OnGround(pos + Random.onUnitSphere * (12f * S));
-                Fx.Line(g + Vector3.up * GzHandDrop, Vector3.Lerp(g, OnGround(pos), 0.4f) + Vector3.up * GzHandDrop, 0.3f * S, Pal.A(BePal.Dust, 0.5f), 0.2f, false);
+                Fx.Line(g + Vector3.up * 0.3f, Vector3.Lerp(g, OnGround(pos), 0.4f) + Vector3.up * 0.3f, 0.3f * S, Pal.A(BePal.Dust, 0.5f), 0.2f, false);
             }
             yield return null;
         }
@@ -459,7 +459,7 @@ internal partial class Behemoth : MonoBehaviour, IKaiju
                 Fx.Ring(Vector3.Lerp(from, end, Random.value), rot, 0.5f * S, 2.4f * S, 0.12f, Pal.A(BePal.RayCore, 0.7f), true, true);
                 Fx3D.Sparks(from, dir, 5, 14f, BePal.RayCore, BePal.Ray, 0.05f);
                 Fx3D.Flash(from, BePal.Ray, 22f * S, 5f, 0.08f);
-                Fx3D.DustPuff(OnGround(pos + right * (Random.Range(-2f, 2f) * S)) + Vector3.up * GzHandDrop, 2f * S);
+                Fx3D.DustPuff(OnGround(pos + right * (Random.Range(-2f, 2f) * S)) + Vector3.up * 0.3f, 2f * S);
             }
             // A dodged or decoyed beam detonates at 80% of the hold, 1.2 s of 1.5 s. A plain or
             // turned beam detonates the frame its reach hits 1, about 0.12 s after firing.

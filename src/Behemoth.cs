@@ -540,7 +540,7 @@ namespace FennoVio
             }
             Transform ct = cam.transform;
             float w = 4.2f * S;
-            float h = GzHandDrop * S;
+            float h = 0.3f * S;
             Vector3 at = headPos + Vector3.up * (2.6f * S);
             // The backing is a little wider and taller and sits lower, framing the fill and the
             // bars beneath it.

@@ -30,7 +30,7 @@ namespace FennoVio
                 for (int i = 0; i < 3; i++)
                 {
                     Vector3 d = Random.onUnitSphere;
-                    Glyphs.Line(c + d * (sz * 3f), c + d * sz, GzHandDrop * S,
+                    Glyphs.Line(c + d * (sz * 3f), c + d * sz, 0.3f * S,
                         Pal.A(SpGold, 0.8f), 0.1f, true);
                 }
                 // This gives about 20 bolts per second. Once frames last 0.05 s or more, a bolt is
@@ -38,7 +38,7 @@ namespace FennoVio
                 if (Random.value < dt * 20f)
                 {
                     Glyphs.Bolt(c, c + Random.onUnitSphere * (sz * 2.5f),
-                        GzHandDrop * S, Pal.A(SpRed, 0.9f), SpWhite, 1.6f * S, 2, 0.1f);
+                        0.3f * S, Pal.A(SpRed, 0.9f), SpWhite, 1.6f * S, 2, 0.1f);
                 }
                 ScreenFx.Shake(1.2f + k, 0.1f);
                 yield return null;
@@ -63,12 +63,12 @@ namespace FennoVio
             }
             for (int i = 0; i < 4; i++)
             {
-                Vector3 rc = gp + Vector3.up * (0.4f + i * GzHandDrop);
+                Vector3 rc = gp + Vector3.up * (0.4f + i * 0.3f);
                 Quaternion up = Fx.Rot(Vector3.up, Vector3.forward);
                 float a0 = 3f * S;
                 // Ring radii run from 1.5R down to 0.9R, which is 69*S to about 41*S.
                 float r1 = R * (1.5f - i * 0.2f);
-                float life = 1.2f + i * GzHandDrop;
+                float life = 1.2f + i * 0.3f;
                 Color rcol = i == 0 ? SpWhite : (i == 1 ? SpGold : SpOrange);
                 Fx.Ring(rc, up, a0, r1, life,
                     Pal.A(rcol, 0.7f), true, i == 0);
@@ -77,7 +77,7 @@ namespace FennoVio
             {
                 Vector3 d = Random.onUnitSphere;
                 Fx.Line(c, c + d * (Random.Range(20f, 46f) * S), 0.5f * S,
-                    i % 2 == 0 ? SpGold : SpRed, GzHandDrop, true);
+                    i % 2 == 0 ? SpGold : SpRed, 0.3f, true);
             }
             Fx3D.Sparks(c, Vector3.up, 60, 40f, SpWhite, SpOrange, 0.1f);
             Fx3D.Embers(c, 60, 16f * S, true);
@@ -89,7 +89,7 @@ namespace FennoVio
             for (int i = 0; i < 16; i++)
             {
                 // Sixteen rocks spaced 22.5 degrees apart, each nudged by a small random angle.
-                float an = i * Mathf.PI / 8f + Random.value * GzHandDrop;
+                float an = i * Mathf.PI / 8f + Random.value * 0.3f;
                 Vector3 o = new Vector3(Mathf.Cos(an), 0f, Mathf.Sin(an));
                 HyRock.Launch(this, gp + o * (3f * S) + Vector3.up,
                     o * Random.Range(14f, 30f) + Vector3.up
@@ -153,13 +153,13 @@ namespace FennoVio
                         c + Vector3.up * (fy * Random.value)
                             + Random.insideUnitSphere * (4f * S),
                         Vector3.up * 10f, 5f * S, 12f * S, 2.2f,
-                        t < 1.4f ? SpOrange : new Color(0.4f, GzHandDrop, 0.26f),
+                        t < 1.4f ? SpOrange : new Color(0.4f, 0.3f, 0.26f),
                         new Color(0.12f, 0.1f, 0.1f), t < 1.4f);
                     Fx3D.Puff(
                         c + Vector3.up * fy + new Vector3(
                             spoke.x, 0.1f, spoke.z) * (5f * S),
                         spoke * 12f + Vector3.up * 2f, 5f * S, 14f * S, 2.4f,
-                        t < 1.6f ? SpRed : new Color(0.36f, GzHandDrop, 0.28f),
+                        t < 1.6f ? SpRed : new Color(0.36f, 0.3f, 0.28f),
                         new Color(0.1f, 0.09f, 0.09f), t < 1.6f);
                 }
                 Fx3D.Fireball(c + new Vector3(Mathf.Cos(azi), 0f,
@@ -305,9 +305,9 @@ namespace FennoVio
                     float k = Mathf.Clamp01((40f * S - d) / (20f * S));
                     temperPace = Mathf.Lerp(1f, 0.72f, k);
                     heavyGait = 0.6f * k;
-                    crouch = Mathf.MoveTowards(crouch, GzHandDrop * k, dt);
+                    crouch = Mathf.MoveTowards(crouch, 0.3f * k, dt);
                     pitchAdd = Mathf.MoveTowards(pitchAdd, 6f * k, dt * 10f);
-                    eyeNarrow = k > GzHandDrop ? 1f : 0f;
+                    eyeNarrow = k > 0.3f ? 1f : 0f;
                     jawWant = 0.06f;
                     return;
                 }
@@ -369,9 +369,9 @@ namespace FennoVio
         // drops out close by becomes a pending victory roar.
         private void WatchTheFallen(float now)
         {
-            // The scan is throttled to one pass per GzHandDrop seconds.
+            // The scan is throttled to one pass per 0.3 seconds.
             if (now < giantCheckT) { return; }
-            giantCheckT = now + GzHandDrop;
+            giantCheckT = now + 0.3f;
             for (int i = 0; i < foes.Count; i++)
             {
                 UnitRef gf = foes[i];
@@ -436,14 +436,14 @@ namespace FennoVio
                     shook = true;
                     Roar(1.3f);
                     ScreenFx.Shake(0.9f, 1.2f);
-                    Fx.Ring(pos + Vector3.up * GzHandDrop,
+                    Fx.Ring(pos + Vector3.up * 0.3f,
                         Fx.Rot(Vector3.up, fwd), 2f * S, 18f * S, 1.2f,
                         Pal.A(BePal.Dust, 0.45f * Titans.Smoke), false, true);
                     for (int i = 0; i < 8; i++)
                     {
                         Fx3D.DustPuff(OnGround(pos
                             + Quaternion.Euler(0f, i * 45f, 0f)
-                            * Vector3.forward * (5f * S)) + Vector3.up * GzHandDrop,
+                            * Vector3.forward * (5f * S)) + Vector3.up * 0.3f,
                             2f * S * Titans.Smoke);
                     }
                     KaijuMusic.Moment(u, false);
@@ -452,7 +452,7 @@ namespace FennoVio
                 {
                     Fx.Ring(Mouth(), Fx.Rot(headDir, Vector3.up),
                         0.5f * S, 5f * S, 0.4f,
-                        Pal.A(Color.white, GzHandDrop), true, true);
+                        Pal.A(Color.white, 0.3f), true, true);
                 }
                 yield return null;
             }
@@ -498,7 +498,7 @@ namespace FennoVio
                     shook = true;
                     Roar(1.5f);
                     ScreenFx.Shake(1.1f, 1.6f);
-                    Fx.Ring(pos + Vector3.up * GzHandDrop,
+                    Fx.Ring(pos + Vector3.up * 0.3f,
                         Fx.Rot(Vector3.up, fwd), 2f * S, 24f * S, 1.4f,
                         Pal.A(BePal.Dust, 0.5f * Titans.Smoke), false, true);
                     KaijuMusic.Moment(u, false);
@@ -573,7 +573,7 @@ namespace FennoVio
             // damage over 6% of max, or a 75% roll, so repeated calls will usually say yes. Ten or
             // more small foes also qualify.
             if (border >= 2) { return true; }
-            if (border == 1 && (hp < GzHandDrop * maxHp || recent > 0.06f * maxHp
+            if (border == 1 && (hp < 0.3f * maxHp || recent > 0.06f * maxHp
                 || UnityEngine.Random.value < 0.75f)) { return true; }
             if (crowd >= 10) { return true; }
             return false;
@@ -684,7 +684,7 @@ namespace FennoVio
         private void Thud(float k)
         {
             Vector3 g = OnGround(pos);
-            Fx3D.DustPuff(g + Vector3.up * GzHandDrop,
+            Fx3D.DustPuff(g + Vector3.up * 0.3f,
                 3f * S * k);
             Fx.GroundCrack(g, Vector3.up, 3.5f * S * k, false, false, false);
             ScreenFx.Shake(0.5f * k, 0.2f);
@@ -766,9 +766,9 @@ namespace FennoVio
         {
             pulseOn = false;
             steadyUntil = 0f;
-            // This only shortens the invulnerability left to at most GzHandDrop from now. It never
+            // This only shortens the invulnerability left to at most 0.3 s from now. It never
             // extends it.
-            invulnUntil = Mathf.Min(invulnUntil, Time.time + GzHandDrop);
+            invulnUntil = Mathf.Min(invulnUntil, Time.time + 0.3f);
             Combat.Unsteadfast(u);
             Ultimate.Unward(u);
             headBusy = false;

@@ -21,8 +21,8 @@ namespace FennoVio {
             // Ground rings flare out from the point of impact.
             var facing = Fx.Rot(Vector3.up, Vector3.forward);
             for (int i = 0; i < 3; i++) Fx.Ring(
-                g + Vector3.up * (GzHandDrop + 0.2f * i), facing, 2f * S, R * (1f - 0.15f * i),
-                1.5f + GzHandDrop * i, Pal.A(i == 1 ? Pal.FlameOrange : i == 0 ? Color.white : BePal.Dust, 0.6f),
+                g + Vector3.up * (0.3f + 0.2f * i), facing, 2f * S, R * (1f - 0.15f * i),
+                1.5f + 0.3f * i, Pal.A(i == 1 ? Pal.FlameOrange : i == 0 ? Color.white : BePal.Dust, 0.6f),
                 i < 2, i == 0);
             while (t < 2.6f) {
                 float d = Time.deltaTime; t += d;
@@ -42,15 +42,15 @@ namespace FennoVio {
                         Fx3D.Puff(p - dir * (3f * S) + Vector3.up * (2f * S), dir * 5f + Vector3.up * 6f, 3f * S, 9f * S, 1.8f, BePal.Dust, BePal.DustDark);
                         if (k == 0) Fx3D.Fireball(p + Vector3.up * S, 2f * S);
                     }
-                    ScreenFx.Shake(1.2f * (1f - t / 1.7f) + GzHandDrop, 0.15f);
+                    ScreenFx.Shake(1.2f * (1f - t / 1.7f) + 0.3f, 0.15f);
                 }
                 colT -= d;
                 if (colT <= 0f) {
                     // The column climbs at 20*S per second and caps at 34*S, reached at t = 1.7s.
                     colT = 0.06f; float alt = Mathf.Min(34f * S, t * 20f * S);
-                    Fx3D.Puff(c + Vector3.up * alt * UnityEngine.Random.value + UnityEngine.Random.insideUnitSphere * (2.5f * S), Vector3.up * 7f, 4f * S, 9f * S, 2f, t < 1f ? Pal.FlameOrange : new Color(0.4f, 0.34f, GzHandDrop), new Color(0.12f, 0.1f, 0.1f), t < 1f);
+                    Fx3D.Puff(c + Vector3.up * alt * UnityEngine.Random.value + UnityEngine.Random.insideUnitSphere * (2.5f * S), Vector3.up * 7f, 4f * S, 9f * S, 2f, t < 1f ? Pal.FlameOrange : new Color(0.4f, 0.34f, 0.3f), new Color(0.12f, 0.1f, 0.1f), t < 1f);
                     float ph2 = UnityEngine.Random.value * Mathf.PI * 2f; var dir2 = new Vector3(Mathf.Cos(ph2), 0.1f, Mathf.Sin(ph2));
-                    Fx3D.Puff(c + Vector3.up * alt + dir2 * (3f * S), dir2 * 9f + Vector3.up * 2f, 4f * S, 11f * S, 2.2f, t < 1.2f ? Pal.FlameRed : new Color(0.36f, GzHandDrop, 0.28f), new Color(0.1f, 0.09f, 0.09f), t < 1.2f);
+                    Fx3D.Puff(c + Vector3.up * alt + dir2 * (3f * S), dir2 * 9f + Vector3.up * 2f, 4f * S, 11f * S, 2.2f, t < 1.2f ? Pal.FlameRed : new Color(0.36f, 0.3f, 0.28f), new Color(0.1f, 0.09f, 0.09f), t < 1.2f);
                     if (UnityEngine.Random.value < 0.5f) Fx3D.Embers(g + UnityEngine.Random.insideUnitSphere * (rr * 0.6f) + Vector3.up * (4f * S), 4, 3f * S);
                 }
                 for (int qi = 0; qi < foes.Count; qi++) {
@@ -118,7 +118,7 @@ namespace FennoVio {
                 pos = new Vector3(np.x, pos.y, np.z); stride = f * (1.4f * S); curSpeed = speed;
                 pitchAdd = -10f;
                 armAim[0] = Shoulder(0) + f * (3.2f * S) + Vector3.up * (0.6f * S); armAim[1] = Shoulder(1) + f * (3.2f * S) + Vector3.up * (0.6f * S); armW[0] = 1f; armW[1] = 1f;
-                if (UnityEngine.Random.value < 0.5f) Fx3D.DustPuff(OnGround(pos - f * (2f * S)) + Vector3.up * GzHandDrop, 2.2f * S);
+                if (UnityEngine.Random.value < 0.5f) Fx3D.DustPuff(OnGround(pos - f * (2f * S)) + Vector3.up * 0.3f, 2.2f * S);
                 yield return null;
             }
             stride = Vector3.zero;
@@ -151,7 +151,7 @@ namespace FennoVio {
                 int want = Mathf.Min(12, (int)(kFire * 1.25f * 12) + 1);
                 while (lit < want) { LightQuill(lit++); }
                 if (kFire > 0.85f) eyeWant = 1f;
-                if (UnityEngine.Random.value < GzHandDrop) Fx.Ring(Mouth(), Fx.Face(Mouth(), Vector3.up), (3f - 2f * kFire) * S, 0.2f * S, 0.12f, Pal.A(BePal.Ray, 0.8f), true, true);
+                if (UnityEngine.Random.value < 0.3f) Fx.Ring(Mouth(), Fx.Face(Mouth(), Vector3.up), (3f - 2f * kFire) * S, 0.2f * S, 0.12f, Pal.A(BePal.Ray, 0.8f), true, true);
                 yield return null;
             }
             // If the hydra stops fighting during the charge, the grip is released before any beam
@@ -426,7 +426,7 @@ namespace FennoVio {
             var mb = new MB();
             var c = new Color(1f, 0.55f, 0.15f);
             // The edge alpha is zero so the additive glow fades out toward the rim.
-            var e = new Color(1f, GzHandDrop, 0.05f, 0f);
+            var e = new Color(1f, 0.3f, 0.05f, 0f);
             int C = mb.V(new Vector3(0f, 0f, -0.2f), c);
             for (int i = 0; i < TlN; i++) {
                 float a = i * Mathf.PI * 2f / 14f;
@@ -440,7 +440,7 @@ namespace FennoVio {
             // A chunky flat-shaded heavy plate: thick relative to its size, blunt corners, a tilted
             // outer face and a darker back.
             Vector3[] k = { new Vector3(-0.6f, -0.2f, -0.5f), new Vector3(0.6f, -0.25f, -0.55f), new Vector3(0.65f, -0.2f, 0.5f), new Vector3(-0.55f, -0.2f, 0.6f),
-                new Vector3(-0.5f, 0.25f, -0.45f), new Vector3(0.55f, GzHandDrop, -0.5f), new Vector3(0.6f, 0.2f, 0.45f), new Vector3(-0.5f, 0.28f, 0.55f) };
+                new Vector3(-0.5f, 0.25f, -0.45f), new Vector3(0.55f, 0.3f, -0.5f), new Vector3(0.6f, 0.2f, 0.45f), new Vector3(-0.5f, 0.28f, 0.55f) };
             mb.Begin();
             mb.QuadF(k[4], k[5], k[6], k[7], BePal.Plate, BePal.PlateLight);          // outer face (raised to catch light)
             mb.QuadF(k[3], k[2], k[1], k[0], new Color(0.55f, 0.1f, 0.07f), new Color(0.4f, 0.06f, 0.05f)); // inner face
