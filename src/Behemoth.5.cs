@@ -332,7 +332,7 @@ namespace FennoVio
             for (int i = 0; i < 3; i++) Fx.Ring(at, Fx.Rot(dir, Vector3.up), (1f + i) * S, (9f + 4f * i) * S, 0.3f + 0.1f * i, Pal.A(i == 1 ? BePal.Dust : Color.white, 0.7f - 0.15f * i), i != 1, true);
             Fx3D.Sparks(at, dir + Vector3.up, 18, 14f, Color.white, BePal.PlateLight, 0.06f);
             Fx3D.DustBlast(OnGround(at), 3.5f * S);
-            Fx.Debris(OnGround(at), TlN, 12f);
+            Fx.Debris(OnGround(at), 14, 12f);
             sagVel -= 1.6f * S;
         }
 

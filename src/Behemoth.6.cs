@@ -85,7 +85,7 @@ namespace FennoVio
                 { headBusy = false; IEnumerator wt = Wait(0.45f); while (wt.MoveNext()) yield return null; yield break; }
                 BiteAudio(Mouth());                   // a clap at impact
                 Fx.Star(Mouth(), 2.6f * S, Color.white, 0.1f);
-                Fx3D.Sparks(Mouth(), Vector3.up, TlN, 9f, BePal.Horn, BePal.Mouth);
+                Fx3D.Sparks(Mouth(), Vector3.up, 14, 9f, BePal.Horn, BePal.Mouth);
                 ScreenFx.Shake(0.9f, 0.2f); ScreenFx.Hitstop(0.06f, 0.05f);
                 Hurt(t, 200f + 0.035f * t.MaxHealth, Vector3.zero);
                 lifted = Take(t);

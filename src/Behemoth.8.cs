@@ -240,7 +240,7 @@ namespace FennoVio
             // hit.
             if (!heavy) return;
             Fx.Ring(at, Fx.Rot(outward, Vector3.up), 0.5f * S, 6f * S, 0.25f, Pal.A(Color.white, 0.7f), true, true);
-            Fx3D.Sparks(at, outward, TlN, 12f, BePal.RayCore, BePal.Ray, 0.06f);
+            Fx3D.Sparks(at, outward, 14, 12f, BePal.RayCore, BePal.Ray, 0.06f);
             if (any) ScreenFx.Hitstop(0.06f, 0.05f);
         }
         IEnumerator Claw(UnitRef t)

@@ -494,7 +494,7 @@ internal partial class Behemoth : MonoBehaviour, IKaiju
             Fx.Ring(c, Random.rotation, 1f * S, (9f + 4f * i) * S * k, 0.4f + 0.1f * i,
                     Pal.A(i % 2 == 0 ? Pal.FlameYellow : Pal.FlameOrange, 0.85f), true, i > 0);
         }
-        for (int i = 0; i < TlN; i++)
+        for (int i = 0; i < 14; i++)
         {
             Vector3 rv = Random.onUnitSphere;
             Fx.Line(c, c + rv * (Random.Range(8f, 18f) * S * k), 0.3f * S, Pal.FlameYellow, 0.16f);

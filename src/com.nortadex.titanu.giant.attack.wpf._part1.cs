@@ -428,11 +428,11 @@ namespace FennoVio {
             // The edge alpha is zero so the additive glow fades out toward the rim.
             var e = new Color(1f, 0.3f, 0.05f, 0f);
             int C = mb.V(new Vector3(0f, 0f, -0.2f), c);
-            for (int i = 0; i < TlN; i++) {
+            for (int i = 0; i < 14; i++) {
                 float a = i * Mathf.PI * 2f / 14f;
                 mb.V(new Vector3(Mathf.Cos(a) * 0.7f, Mathf.Sin(a) * 0.7f, -0.05f), e);
             }
-            for (int i = 0; i < TlN; i++) mb.Tri(C, C + 1 + i, C + 1 + (i + 1) % TlN);
+            for (int i = 0; i < 14; i++) mb.Tri(C, C + 1 + i, C + 1 + (i + 1) % 14);
             return mb.ToMesh("tae_be_woundglow");
         }
         private static Mesh SlabMesh() {
