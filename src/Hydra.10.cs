@@ -199,7 +199,7 @@ namespace FennoVio
                 Fx.Star(imp, 5f * S, PaleGold, 0.15f);
                 Fx.GroundCrack(imp, Vector3.up, 4f * S, true, true, false);
                 Fx3D.DustPuff(imp + Vector3.up * 0.3f, 3f * S);
-                Fx3D.Sparks(imp, Vector3.up, BoxN, 12f, PaleGold, Amber, 0.06f);
+                Fx3D.Sparks(imp, Vector3.up, 14, 12f, PaleGold, Amber, 0.06f);
                 KaijuWorld.Hit(imp, 3f * S, 40f, Vector3.down, Harm.Fire, Blow.Crush);
                 KaijuWorld.Scar(imp, 3f * S, true);
             }

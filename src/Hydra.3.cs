@@ -418,13 +418,13 @@ namespace FennoVio
             Mesh headSkin = HeadMesh(false), headBone = HeadMesh(true), jaw = JawMesh(), gash = GashMesh();
             for (int i = 0; i < 3; i++)
             {
-                neckTube[i] = new Tube("tae_hy_neck", NeckN, BoxN, true,
-                    (r, s) => TubeColor(r, s, BoxN), root, true, true);
+                neckTube[i] = new Tube("tae_hy_neck", NeckN, 14, true,
+                    (r, s) => TubeColor(r, s, 14), root, true, true);
                 headT[i] = Part("head", headSkin, root);
                 jawT[i] = Part("jaw", jaw, headT[i]);
                 jawT[i].localPosition = new Vector3(0, -0.1f, 0.18f);
                 BuildEyes(i);
-                sinewTube[i] = new Tube("tae_hy_sinew", NeckN, 8, false, (r, s) => r >= BoxN
+                sinewTube[i] = new Tube("tae_hy_sinew", NeckN, 8, false, (r, s) => r >= 14
                     ? (r % 2 == 0 ? HyPal.Bone : HyPal.BoneDark)
                     : (r % 4 == 3 && s % 2 == 0 ? HyPal.Bone : s % 2 == 0 ? HyPal.Sinew : HyPal.SinewDark), root, false, true);
                 sinewTube[i].rend.enabled = false;
@@ -434,9 +434,9 @@ namespace FennoVio
                 for (int s = 0; s < 3; s++) { gashT[i * 3 + s] = Part("gash", gash, root); gashT[i * 3 + s].gameObject.SetActive(false); }
             }
             BuildWound();
-            tailTube = new Tube("tae_hy_tail", TailN, BoxN, true, (r, s) => TubeColor(r, s, BoxN), root, true, true);
+            tailTube = new Tube("tae_hy_tail", TailN, 14, true, (r, s) => TubeColor(r, s, 14), root, true, true);
             finT = Part("fin", TailFinMesh(), root);
-            secondTail = new Tube("ghidorah_second_tail", TailN, BoxN, true, (r, side) => TubeColor(r, side, BoxN), root, true, true);
+            secondTail = new Tube("ghidorah_second_tail", TailN, 14, true, (r, side) => TubeColor(r, side, 14), root, true, true);
             secondTailTip = Part("second_tail_spikes", TailFinMesh(), root);
             Mesh leg = LimbMesh(0.7f, 0.39f, HyPal.ScaleDark, HyPal.BellyDark), sho = LimbMesh(0.36f, 0.22f, HyPal.ScaleDark, HyPal.BellyDark);
             Mesh fo = FootMesh(), boneMesh = LimbMesh(0.2f, 0.09f, HyPal.ScaleDark, HyPal.Scale);

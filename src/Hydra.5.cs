@@ -204,7 +204,7 @@ namespace FennoVio {
                 Array.Copy(displayTail, gTail[side], TailN); gTailSet = true;
                 (side == 0 ? tailTube : secondTail).Set(displayTail, displayTailRadius, dorsal, 0.55f);
                 Transform tip = side == 0 ? finT : secondTailTip;
-                tip.position = displayTail[TailN - 1]; Vector3 heading = displayTail[TailN - 1] - displayTail[BoxN];
+                tip.position = displayTail[TailN - 1]; Vector3 heading = displayTail[TailN - 1] - displayTail[14];
                 if (heading.sqrMagnitude > 1e-6f) tip.rotation = Quaternion.LookRotation(heading.normalized, Vector3.up);
                 tip.localScale = Vector3.one * (0.8f * S);
             }

@@ -235,8 +235,8 @@ namespace FennoVio {
                 }
                 boltT -= dt;
                 // The first bolt comes at 0.3 s and then one every 0.14 s, so about 16 fit in 2.4
-                // s. BoxN caps the count only if it is smaller than that.
-                if (boltT <= 0f && bolts < BoxN) { boltT = 0.14f; bolts++; SkyBolt(); }
+                // s. The count is capped at 14.
+                if (boltT <= 0f && bolts < 14) { boltT = 0.14f; bolts++; SkyBolt(); }
                 yield return null;
             }
             // …and ends, the wings folding as the note fades.
