@@ -597,7 +597,7 @@ namespace FennoVio
                 return;
             }
             if (free && known && now - lastDeflect > 3f && UnityEngine.Random.value < 0.3f
-                && Flat(attacker.Center, pos) < SiphonHolds * S)
+                && Flat(attacker.Center, pos) < 45f * S)
             {
                 HyHead charged = ChargedHead();
                 if (charged != null)

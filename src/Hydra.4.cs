@@ -67,7 +67,7 @@ namespace FennoVio
             float pitchTgt = wB * 38f + wQ * 6f + wF * 14f + pitchAdd;
             // input jumps (dive entry, coil drop) snap exponentially;
             // small changes get the spring feel
-            if (Mathf.Abs(pitchTgt - pitch) > SiphonHolds) { pitch = Mathf.Lerp(pitch, pitchTgt, sk); pitchVel = 0f; }
+            if (Mathf.Abs(pitchTgt - pitch) > 45f) { pitch = Mathf.Lerp(pitch, pitchTgt, sk); pitchVel = 0f; }
             else { pitchVel += ((pitchTgt - pitch) * 52f - pitchVel * 9.5f) * df; pitch += pitchVel * df; }
             hipH = Mathf.Lerp(hipH, (wB * 3.5f + wQ * 2.3f + wF * 3f - crouch) * S, sk);
             flapPhase += dt * flapRate;

@@ -400,7 +400,7 @@ namespace FennoVio
                 // Still in the fly stance but touching the ground means it plummets instead.
                 if (grounded) c = Plummet();
                 else if (now - stanceSince > 16f) c = Land();
-                else if (now - lastDive > 11f && lights >= 3 && dFocus < SiphonHolds * S) c = Dive();
+                else if (now - lastDive > 11f && lights >= 3 && dFocus < 45f * S) c = Dive();
                 else if (now - lastSawSlam > 30f && UnityEngine.Random.value < 0.5f && SawAlly() != null)
                     c = SawSlam(SawAlly());
                 else if (now - lastDrop > 12f && dFocus < 50f * S) c = SkyDrop();

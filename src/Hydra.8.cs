@@ -568,9 +568,9 @@ namespace FennoVio
             UnitRef light = null;
             UnitRef anvil = null;
             // Heavy targets (≥ 3 S) and light ones are tracked separately, each the nearest within
-            // SiphonHolds × S.
-            float lightD = SiphonHolds * S;
-            float anvilD = SiphonHolds * S;
+            // 45 × S.
+            float lightD = 45f * S;
+            float anvilD = 45f * S;
             for (int i = 0; i < foes.Count; i++)
             {
                 UnitRef u = foes[i];

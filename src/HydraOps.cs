@@ -152,7 +152,7 @@ namespace FennoVio {
                 aim = pos + new Vector3(o.x, 0f, o.y);
             }
             Vector3 g = Fx.Ground(new Vector3(aim.x, groundY + 12f * S, aim.z), 60f * S, out Vector3 nrm);
-            Vector3 cloud = g + Vector3.up * (SiphonHolds * S) + new Vector3(UnityEngine.Random.Range(-6f, 6f), 0f, UnityEngine.Random.Range(-6f, 6f)) * S;
+            Vector3 cloud = g + Vector3.up * (45f * S) + new Vector3(UnityEngine.Random.Range(-6f, 6f), 0f, UnityEngine.Random.Range(-6f, 6f)) * S;
             Fork(cloud, g, 0.4f * S);
             Fork(cloud, g, 0.16f * S);
             Zap(g + Vector3.up * 0.4f, 2.2f * S);
