@@ -712,7 +712,7 @@ namespace FennoVio
                           Vector3.up * 2f + UnityEngine.Random.insideUnitSphere * 2f,
                           0.8f * S, 2.4f * S, UnityEngine.Random.Range(0.6f, 1.1f),
                           new Color(0.25f, 0.2f, 0.3f), new Color(0.08f, 0.07f, 0.1f), false);
-            Fx3D.Sparks(at, Vector3.up, NeckN, 10f, HyPal.BoltCore, HyPal.Bolt, 0.06f);
+            Fx3D.Sparks(at, Vector3.up, 20, 10f, HyPal.BoltCore, HyPal.Bolt, 0.06f);
             ScreenFx.Impact(at, Element.Steel, 1.1f, true, default(Color?), 1f);
             Roar(0.9f);
             if (charged)

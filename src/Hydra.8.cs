@@ -240,7 +240,7 @@ namespace FennoVio
             for (int i = 0; i < dropped.Count; i++)
                 Hurt(dropped[i], 380f + 0.15f * dropped[i].MaxHealth, Vector3.down * 25f + Random.insideUnitSphere * 6f);
             Fx3D.DustBlast(c, 3.2f * S); Fx.GroundCrack(c, hit, 7f * S, false, false, false);
-            Fx.Debris(c, NeckN, 12f); Fx.Blast(c, 9f * S, 12f);
+            Fx.Debris(c, 20, 12f); Fx.Blast(c, 9f * S, 12f);
             for (int i = 0; i < 6; i++)
                 Fx3D.Puff(c + Random.insideUnitSphere * (2f * S) + Vector3.up * S,
                     Vector3.up * 3f + Random.insideUnitSphere * 2f, 1.5f * S, 4f * S, Random.Range(0.8f, 1.4f),
