@@ -231,7 +231,7 @@ namespace FennoVio
                 new[] { 0.45f, 0.9f, 1.12f, 1.45f, 1.6f, 1.3f, 0.7f, 0.33f, 0.06f },
                 new[] { 0.4f, 0.8f, 0.95f, 1.05f, 1.15f, 1.0f, 0.6f, 0.29f, 0.05f },
                 new[] { 0.4f, 0.8f, 1.0f, 1.15f, 1.2f, 0.95f, 0.55f, 0.25f, 0.05f },
-                HyPal.ScaleDark, HyPal.Scale, HyPal.Belly, TailN);
+                HyPal.ScaleDark, HyPal.Scale, HyPal.Belly, 16);
             for (int i = 0; i < 11; i++)
             {
                 // Spikes run from z = 0.05 to 3.65. Their height peaks at the middle spike, i = 5,

@@ -186,7 +186,7 @@ namespace FennoVio {
             float R = 24f * S;
             Vector3 g0 = OnGround(pos);
             Fx3D.DustBlast(g0, 4f * S);
-            Fx.Debris(g0, TailN, 12f);
+            Fx.Debris(g0, 16, 12f);
             HashSet<int> struck = new HashSet<int>();
             float ringT = 0f, windT = 0f, boltT = 0.3f;
             int bolts = 0;
