@@ -72,7 +72,7 @@ namespace FennoVio {
                     if (!h.alive) { stiff = 60f; damp = 14f; }
                     h.vel += ((tgt - h.pos) * stiff - h.vel * damp) * physicsDt;
                     h.pos += h.vel * physicsDt;
-                    if (h.alive && !sheathed) Neck.Keep(ref h.pos, ref h.vel, basePos, (bAxis * 0.8f + dorsal * 0.6f).normalized, maxR * 0.3f, maxR * 0.98f, GShutHi);
+                    if (h.alive && !sheathed) Neck.Keep(ref h.pos, ref h.vel, basePos, (bAxis * 0.8f + dorsal * 0.6f).normalized, maxR * 0.3f, maxR * 0.98f, 104f);
                     // Zeroing downward velocity keeps it from building up while the head rests on
                     // the floor.
                     if (h.pos.y < groundY + 0.45f * S) { h.pos.y = groundY + 0.45f * S; if (h.vel.y < 0f) h.vel.y = 0f; }
