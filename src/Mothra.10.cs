@@ -64,7 +64,7 @@ namespace FennoVio
                 {
                     Chunks.Emit(ChunkKind.Spark, C + UnityEngine.Random.insideUnitSphere * 4f * S,
                         UnityEngine.Random.insideUnitSphere * 5f + Vector3.up * 4f,
-                        MoPal.Any(), MoPal.GoldDeep, 0.14f * S, 0.03f, 1.6f, 3f, Crit, groundY);
+                        MoPal.Any(), MoPal.GoldDeep, 0.14f * S, 0.03f, 1.6f, 3f, 0.2f, groundY);
                 }
                 ScreenFx.Shake(1.6f, 0.4f);
             }
@@ -98,7 +98,7 @@ namespace FennoVio
                 // side is +1 on the first beat and -1 after it; only the first two beats set it,
                 // so the dodges go one way, then the other.
                 if (!bt.last) { rd.dodgeWant = i == 0 ? 1f : -1f; }
-                yield return Over(bt.last ? Crit : 0.14f, bt.strikeStep ?? (bt.strikeStep = bt.Strike));
+                yield return Over(bt.last ? 0.2f : 0.14f, bt.strikeStep ?? (bt.strikeStep = bt.Strike));
                 // The last beat goes straight to the sting.
                 if (bt.last) { break; }
                 yield return Over(0.25f, bt.followStep ?? (bt.followStep = bt.FollowThrough));
@@ -143,9 +143,9 @@ namespace FennoVio
             gift.moth = this;
             gift.above = gift.AbovePoint;
             float ws = 0f;
-            // The climb ends after 5 s, when the god is gone, when WingK drops to Crit or below,
+            // The climb ends after 5 s, when the god is gone, when WingK drops to 0.2 or below,
             // or when she is within 3*S of the point above.
-            while (ws < 5f && god.unit != null && !god.Dead && WingK > Crit)
+            while (ws < 5f && god.unit != null && !god.Dead && WingK > 0.2f)
             {
                 ws += Time.deltaTime;
                 headLook = Aim(god); flapRate = 1.5f; flapAmp = 40;

@@ -43,7 +43,7 @@ namespace FennoVio
                 // An early break needs her to have caught the flight point and to be within about
                 // 7S of the aim point, where near drops below 0.05.
                 if (FlyTo(tgt, 56f * S, k, true) < 2.2f * S && near < 0.05f) break;
-                if (UnityEngine.Random.value < 0.3f) Ghost(Crit, Pal.A(MoPal.Sky, 0.3f));
+                if (UnityEngine.Random.value < 0.3f) Ghost(0.2f, Pal.A(MoPal.Sky, 0.3f));
                 yield return null;
             }
             bankAdd = 0f;
@@ -106,7 +106,7 @@ namespace FennoVio
             // Her start point is latched so the approach blends from where she was toward a perch
             // that moves with the target.
             st.lat = T3;
-            run = Over(Crit, st.approachStep ?? (st.approachStep = st.Approach));
+            run = Over(0.2f, st.approachStep ?? (st.approachStep = st.Approach));
             while (run.MoveNext()) yield return null;
             Fx3D.Sparks(C, inward, 8, 8f, Color.white, MoPal.Gold, 0.04f);
             // She clings on, the abdomen curling under and the sting sliding out.
@@ -127,7 +127,7 @@ namespace FennoVio
             Fx.Star(wound, 5f * S, MoPal.GoldHot, 0.18f);
             Fx3D.Flash(wound, MoPal.Gold, 40f * S, 6f, 0.3f);
             Fx.Ring(wound, Fx.Rot(-inward, Vector3.up), 0.4f * S, 9f * S, 0.35f, Pal.A(MoPal.Gold, 0.85f), true, true);
-            ScreenFx.Hitstop(Crit, 0.03f);
+            ScreenFx.Hitstop(0.2f, 0.03f);
             ScreenFx.Impact(wound, Element.Still, 1.3f, true, MoPal.Gold, 1f);
             // The venom runs from the wound through him.
             run = Over(0.5f, st.venomStep ?? (st.venomStep = st.Venom));

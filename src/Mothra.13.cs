@@ -37,7 +37,7 @@ namespace FennoVio
             if (!st.win && titan != null && titan.unit != null && !titan.Dead)
             {
                 Vector3 cc = Aim(titan) + Vector3.up * (3f * KaijuOps.ScaleOf(titan)); Color tc = titan.beast != null ? new Color(0.5f, 0.8f, 1f) : titan.gigan != null ? GiPal.Crimson : titan.hydra != null ? new Color(1f, 0.9f, 0.4f) : Color.white;
-                Fx.Line(cc, C, 1.4f * S, Pal.A(tc, 0.8f), 0.3f, true); Fx.Line(cc, C, 0.4f * S, Pal.A(Color.white, 0.95f), Crit, true); Fx.Clash(C, (C - cc).normalized, true);
+                Fx.Line(cc, C, 1.4f * S, Pal.A(tc, 0.8f), 0.3f, true); Fx.Line(cc, C, 0.4f * S, Pal.A(Color.white, 0.95f), 0.2f, true); Fx.Clash(C, (C - cc).normalized, true);
                 Fx.Ring(C, Fx.Rot(Vector3.up, Vector3.forward), 1f * S, 26f * S, 0.5f, Pal.A(Color.white, 0.6f), true, true); Fx3D.Flash(C, tc, 50f * S, 6f, 0.25f); ScreenFx.Hitstop(0.14f, 0.04f); ScreenFx.Impact(C, Element.Steel, 1.2f, true, null, 0.9f);
                 LoseShare(0.08f);
                 for (int i = 0; i < caught.Count; i++) if (caught[i].unit != null) Hydra.Fling(caught[i], Flat(caught[i].Center - eye) * 10f + Vector3.up * 2f);
@@ -83,7 +83,7 @@ namespace FennoVio
             // Spin peaks mid-dodge and is 0 at both ends.
             yield return Over(0.32f, (q, dt) => { FlyTo(Vector3.Lerp(from, to, q), 60f * S, dt, false); spin = side * Mathf.Sin(q * Mathf.PI); });
             spin = 0f;
-            yield return Over(Crit, (q, dt) => { FlyTo(to, 52f * S, dt, false); if (t.unit != null) TurnTo(Foot(t), 500f, dt); });
+            yield return Over(0.2f, (q, dt) => { FlyTo(to, 52f * S, dt, false); if (t.unit != null) TurnTo(Foot(t), 500f, dt); });
         }
 
         private IEnumerator WingGust(UnitRef t)

@@ -94,9 +94,9 @@ namespace FennoVio
                 }
             }
 
-            // When nothing is chosen, she tries again after Crit seconds.
+            // When nothing is chosen, she tries again after 0.2 seconds.
             if (cmd != null) StartCoroutine(Run(cmd));
-            else nextMoveAt = t + Crit;
+            else nextMoveAt = t + 0.2f;
         }
 
         public float OnIncomingDamage(float damage, object[] args)
@@ -170,7 +170,7 @@ namespace FennoVio
             }
 
             hp -= dmg * eff;
-            hurtT = Crit;
+            hurtT = 0.2f;
             recent += dmg;
             lastHurtAt = t;
             // Jolt strength reaches 1 at 3% of maxHp, e.g. a 1.5% hit jolts at 0.5.
@@ -491,7 +491,7 @@ namespace FennoVio
             Settle();
             StopTrails();
             ThreadsOff();
-            nextMoveAt = Time.time + UnityEngine.Random.Range(Crit, 0.5f);
+            nextMoveAt = Time.time + UnityEngine.Random.Range(0.2f, 0.5f);
         }
 
         private void Interrupt()

@@ -191,7 +191,7 @@ namespace FennoVio
                     moth.legDir[j] = toward; moth.legW[j] = 1f;
                 }
                 moth.headLook = c + Vector3.up * (3f * sc);
-                if (bid) { KaijuOps.BidPose(t, moth.T3, true, moth.T3 + Random.insideUnitSphere * moth.S, Crit); }
+                if (bid) { KaijuOps.BidPose(t, moth.T3, true, moth.T3 + Random.insideUnitSphere * moth.S, 0.2f); }
                 else { KaijuOps.Shift(t, Random.insideUnitSphere * (0.5f * sc * k)); }
             }
 
@@ -238,7 +238,7 @@ namespace FennoVio
                         MoPal.Gold, Color.white, 0.6f, 1, 0.1f, 0);
                 }
                 Fx.Ring(Mothra.Aim(t), Fx.Rot(Vector3.up, Vector3.forward), g * q, g * (1.2f + q),
-                    Crit, Pal.A(MoPal.Gold, 0.4f * (1f - q)), true, true);
+                    0.2f, Pal.A(MoPal.Gold, 0.4f * (1f - q)), true, true);
             }
 
             internal void Leave(float q, float dt)
@@ -264,7 +264,7 @@ namespace FennoVio
                 sting.moth.poseOwn = true;
                 sting.moth.pitchAdd = 40f; sting.moth.bankAdd = 20f * Mathf.Sin(q * 30f);
                 sting.moth.flapRate = 5f; sting.moth.flapAmp = 24f;
-                if (bid0) { KaijuOps.BidPose(sting.t, sting.moth.T3, true, sting.moth.T3, Crit); }
+                if (bid0) { KaijuOps.BidPose(sting.t, sting.moth.T3, true, sting.moth.T3, 0.2f); }
             }
 
             internal void Slam(float q, float dt)
@@ -276,7 +276,7 @@ namespace FennoVio
                 sting.moth.poseOwn = true;
                 sting.moth.pitchAdd = Mathf.Lerp(40f, -40f, q);
                 sting.moth.bankAdd = 140f * q;
-                if (bid0) { KaijuOps.BidPose(sting.t, sting.moth.T3, true, sting.moth.T3, Crit + 0.7f * q); }
+                if (bid0) { KaijuOps.BidPose(sting.t, sting.moth.T3, true, sting.moth.T3, 0.2f + 0.7f * q); }
             }
         }
 
@@ -333,7 +333,7 @@ namespace FennoVio
             {
                 Vector3 sp = Vector3.Lerp(pr0, prAway, Fx.Out(q));
                 ph.SkyPose(sp, Mathf.Atan2(-apart.x, -apart.z) * Mathf.Rad2Deg, 0f,
-                    30f * q, Crit, 0.3f, 0f, pm0);
+                    30f * q, 0.2f, 0.3f, 0f, pm0);
                 moth.FlyTo(pm0, 4f * moth.S, dt, false);
                 moth.TurnTo(sp, 400f, dt);
                 moth.headLook = sp;
@@ -347,7 +347,7 @@ namespace FennoVio
                 moth.poseOwn = true; moth.pitchAdd = Mathf.Lerp(26f, -8f, q);
                 moth.bankAdd = Mathf.Lerp(0f, 178f, Fx.SS(0f, 0.8f, q));
                 moth.wingHold = q; moth.wingHoldAng = 10f; moth.flapRate = 0f;
-                ph.SkyPose(prAway, Mathf.Atan2(-apart.x, -apart.z) * Mathf.Rad2Deg, 0f, 10f, Crit, 0.4f,
+                ph.SkyPose(prAway, Mathf.Atan2(-apart.x, -apart.z) * Mathf.Rad2Deg, 0f, 10f, 0.2f, 0.4f,
                     0f, moth.T3);
             }
 
@@ -367,7 +367,7 @@ namespace FennoVio
                 moth.abdCurl = curl; moth.stingK = sting;
                 for (int j = 0; j < 6; j++)
                 {   moth.legW[j] = 0.5f;
-                    moth.legAim[j] = moth.ClawTip(j) + Vector3.up * (Crit * moth.S * Mathf.Sin(Time.time * 7f + j));
+                    moth.legAim[j] = moth.ClawTip(j) + Vector3.up * (0.2f * moth.S * Mathf.Sin(Time.time * 7f + j));
                 }
                 moth.headBusy = true;
                 moth.headLook = ph.BeakPoint;
@@ -467,7 +467,7 @@ namespace FennoVio
                     Fx3D.DustBlast(ground, 2.6f * ending.moth.S * Titans.Smoke);
                     Fx.GroundCrack(ground, Vector3.up, 2.4f * ending.moth.S, false, false, false);
                     Fx.Debris(ground + Vector3.up * 0.4f, 6, 8f);
-                    ScreenFx.Shake(0.9f, Crit);
+                    ScreenFx.Shake(0.9f, 0.2f);
                     ending.moth.Ghost(0.3f, Pal.A(Color.white, 0.3f));
                 }
             }

@@ -66,8 +66,8 @@ namespace FennoVio
                             Fx3D.Puff(at, vel * 0.5f, 1.6f * moth.S, 5f * moth.S, 1f,
                                 Pal.A(BePal.Dust, 0.35f * power * Titans.Smoke), Pal.A(BePal.DustDark, 0f), false);
                         Fx.Line(at, at + along * (Random.Range(4f, 9f) * moth.S) - outward * moth.S,
-                            Random.Range(0.06f, Crit) * moth.S, Pal.A(Color.white, 0.4f * power), 0.25f, true);
-                        Chunks.Emit(ChunkKind.Spark, at, vel, MoPal.Any(), MoPal.Gold, 0.13f * moth.S, 0.03f, 1.4f, 0.5f, Crit, eye.y);
+                            Random.Range(0.06f, 0.2f) * moth.S, Pal.A(Color.white, 0.4f * power), 0.25f, true);
+                        Chunks.Emit(ChunkKind.Spark, at, vel, MoPal.Any(), MoPal.Gold, 0.13f * moth.S, 0.03f, 1.4f, 0.5f, 0.2f, eye.y);
                         if (i == 1 && power > 0.4f)
                             Chunks.Emit(ChunkKind.Rock, eye + outward * rad + Vector3.up * moth.S,
                                 vel * 0.8f + Vector3.up * (8f * moth.S), BePal.Dust, BePal.DustDark,
@@ -252,7 +252,7 @@ namespace FennoVio
                     float size = self ? moth.S : KaijuOps.ScaleOf(o);
                     for (int i = 0; i < 2; i++)
                     {
-                        Vector3 start = moth.WingPoint(Random.Range(0, 4), Random.Range(Crit, 1f));
+                        Vector3 start = moth.WingPoint(Random.Range(0, 4), Random.Range(0.2f, 1f));
                         // The speed is set so a spark covers the gap to the target in about 1.3 s,
                         // the same as the lifetime given to Emit.
                         Vector3 vel = (at + Random.insideUnitSphere * (2.4f * size) - start) / 1.3f;
@@ -325,7 +325,7 @@ namespace FennoVio
                     moth.Shed(2, 0f, Vector3.zero);
                 // Glide, Fade and Dim all cap the shared motes list at 48.
                 if (motes.Count < 48 && Random.value < dt * 20f)
-                    motes.Add(moth.WingPoint(Random.Range(0, 4), Random.Range(Crit, 1f))
+                    motes.Add(moth.WingPoint(Random.Range(0, 4), Random.Range(0.2f, 1f))
                               + Vector3.up * (Random.Range(2f, 7f) * moth.S));
             }
 
@@ -419,7 +419,7 @@ namespace FennoVio
                 moth.flapRate = 0f;
                 moth.wingHold = 1f;
                 moth.wingHoldAng = -16f;
-                moth.wingLife = 1f - Fx.SS(Crit, 1f, q);
+                moth.wingLife = 1f - Fx.SS(0.2f, 1f, q);
                 moth.bodyGlow = 1f - q;
                 moth.eyeK = 1f - q;
                 for (int w = 0; w < 4; w++)
@@ -443,14 +443,14 @@ namespace FennoVio
                     float flight = Random.Range(0.9f, 1.4f);
                     Chunks.Emit(ChunkKind.Spark, start, (end - start) / flight + Random.insideUnitSphere * moth.S,
                         Random.value < 0.7f ? MoPal.Gold : MoPal.GoldHot, MoPal.GoldDeep,
-                        Crit * moth.S, 0.06f * moth.S, flight, 0f, 0f, moth.groundY - 50f);
+                        0.2f * moth.S, 0.06f * moth.S, flight, 0f, 0f, moth.groundY - 50f);
                 }
                 if (Random.value < 0.25f)
-                    Fx.Line(moth.WingPoint(Random.Range(0, 4), Random.Range(Crit, 1f)),
+                    Fx.Line(moth.WingPoint(Random.Range(0, 4), Random.Range(0.2f, 1f)),
                         target + Random.insideUnitSphere * moth.S, 0.12f * moth.S,
                         Pal.A(MoPal.GoldHot, 0.35f), 0.3f, true);
-                if (Random.value < Crit)
-                    Fx.Star(target + Random.insideUnitSphere * (3f * moth.S), 1.6f * moth.S, MoPal.GoldHot, Crit);
+                if (Random.value < 0.2f)
+                    Fx.Star(target + Random.insideUnitSphere * (3f * moth.S), 1.6f * moth.S, MoPal.GoldHot, 0.2f);
             }
         }
 
@@ -482,7 +482,7 @@ namespace FennoVio
                 moth.headLook = moth.HeadPos + Vector3.up * (10f * moth.S);
                 moth.jawWant = ease;
                 if (Random.value < dt * 40f)
-                    moth.Shed(2, Crit, Vector3.zero);
+                    moth.Shed(2, 0.2f, Vector3.zero);
             }
 
             internal void Revive(float q, float dt)
@@ -551,7 +551,7 @@ namespace FennoVio
                 moth.wingHoldAng = 2f;
                 moth.wingLife = 1f - q;
                 if (Random.value < dt * 40f)
-                    moth.Shed(1, Crit, Vector3.zero);
+                    moth.Shed(1, 0.2f, Vector3.zero);
                 if (motes.Count < 48 && Random.value < dt * 30f)
                     motes.Add(moth.C + Random.insideUnitSphere * (5f * moth.S) + Vector3.up * (4f * moth.S));
             }
@@ -584,7 +584,7 @@ namespace FennoVio
                         // Kind 1 holds the leg close in front. The other kinds raise it higher and
                         // wider, wider still when both legs strike.
                         Vector3 rest = kind == 1
-                            ? new Vector3(sign * 1f, Crit, 0.6f)
+                            ? new Vector3(sign * 1f, 0.2f, 0.6f)
                             : new Vector3(sign * (both ? 2.6f : 1.9f), 1.5f, 1.2f);
                         moth.legAim[leg] = moth.joint[0] + moth.bodyQ * (rest * moth.S);
                         moth.legDir[leg] = moth.bodyQ * (kind == 1 ? Vector3.forward : new Vector3(-sign * 0.3f, 0.9f, 0.4f));

@@ -157,7 +157,7 @@ namespace FennoVio
                 hop.from = T3;
                 Ghost(0.3f, Pal.A(MoPal.Sky, 0.4f));
                 // a leap, not a teleport: she lifts, shifts, and drops onto the cut
-                yield return Over(Crit, hop.hopStep ?? (hop.hopStep = hop.Hop));
+                yield return Over(0.2f, hop.hopStep ?? (hop.hopStep = hop.Hop));
                 bankAdd = 0f;
                 if (t.unit == null || t.Dead) break;
                 // singles alternate with paired; the final hit always uses both limbs
@@ -212,7 +212,7 @@ namespace FennoVio
             Fx.Ring(land + Vector3.up * 0.3f, Fx.Rot(Vector3.up, Vector3.forward), 1f * S, 14f * S, 0.5f, Pal.A(BePal.Dust, 0.6f), false, true);
             for (int i = 0; i < 18; i++)
                 Chunks.Emit(ChunkKind.Spark, C + UnityEngine.Random.insideUnitSphere * (4f * S),
-                    UnityEngine.Random.insideUnitSphere * 5f + Vector3.up * 4f, MoPal.Any(), MoPal.GoldDeep, 0.14f * S, 0.03f, 1.6f, 3f, Crit, groundY);
+                    UnityEngine.Random.insideUnitSphere * 5f + Vector3.up * 4f, MoPal.Any(), MoPal.GoldDeep, 0.14f * S, 0.03f, 1.6f, 3f, 0.2f, groundY);
             ScreenFx.Shake(1.4f, 0.4f);
             sinkVel -= 3f * S;
             // she comes to a stop: the torso flops onto its side, as if winded

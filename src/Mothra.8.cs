@@ -102,7 +102,7 @@ namespace FennoVio
                     // The beam is sapped only in the inner 18*S of the 30*S reach.
                     if (d < 18f * S) KaijuAid.SapBeam(u);
                     KaijuOps.Reel(u, heave);
-                    Fx.Star(aim + Vector3.up * (3f * KaijuOps.ScaleOf(u)), 5f * S, Color.white, Crit);
+                    Fx.Star(aim + Vector3.up * (3f * KaijuOps.ScaleOf(u)), 5f * S, Color.white, 0.2f);
                 }
                 else
                 {
@@ -225,7 +225,7 @@ namespace FennoVio
             heal.rain = 0f;
             heal.machine = !self && KaijuAid.Machine(o);
             Bleeding.Stop(o);
-            if (heal.machine) KaijuStatus.Resist(o, 12f, Crit);
+            if (heal.machine) KaijuStatus.Resist(o, 12f, 0.2f);
             // the gentle golden rain falls where they stand — Mothra magic, not Titan welding
             yield return Over(heal.dur, heal.healStep ?? (heal.healStep = heal.Heal));
             poseOwn = false;

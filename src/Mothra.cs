@@ -172,7 +172,7 @@ namespace FennoVio
         private const float MoFwLift = 34.4f, MoHwLift = 18.8f, MoFwLen = 20.023f, MoHwLen = 5.852f, MoStingLen = 1.117f;
         private bool ultUsed = false, ultOn = false, ultDust = false;
         /// <summary>
-        /// Used as the foe-cache refresh period in seconds.
+        /// The share of her health at or under which the ultimate starts.
         /// </summary>
         private const float Crit = 0.2f;
 
@@ -308,7 +308,7 @@ namespace FennoVio
         private void RefreshFoes()
         {
             if (Time.time < cacheT) return;
-            cacheT = Time.time + Crit;
+            cacheT = Time.time + 0.2f;
             foes.Clear(); friends.Clear();
             var all = Game.Units;
             float best = float.MaxValue; UnitRef bt = null;

@@ -220,7 +220,7 @@ namespace FennoVio
         private static void Bless(UnitRef from, UnitRef o, float share, float S, bool godzilla)
         {
             if (o == null || o.unit == null || o.Dead) return;
-            KaijuAid.Mend(o, Crit * share);
+            KaijuAid.Mend(o, 0.2f * share);
             KaijuStatus.Resist(o, 15f, 0.25f * share);
             KaijuStatus.Empower(o, 15f, 0.3f * share);
             Bleeding.Stop(o);
