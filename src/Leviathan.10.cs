@@ -32,7 +32,7 @@ namespace FennoVio
             Fx.Star(handPos[1], 1.4f * S, Color.white, 0.12f);
             yield return Wait(0.12f);
             var poses = new[] { new Vector3(-0.6f, -1.4f, 1.6f), new Vector3(1.2f, 2.2f, 1.2f), new Vector3(1.2f, 3.2f, 0.6f) };
-            var prep = new[] { new Vector3(BallR, 2.4f, 1.6f), new Vector3(-2.4f, -1.6f, 1.8f), new Vector3(0.9f, -2.2f, 2.4f) };
+            var prep = new[] { new Vector3(2.6f, 2.4f, 1.6f), new Vector3(-2.4f, -1.6f, 1.8f), new Vector3(0.9f, -2.2f, 2.4f) };
             var dir = new[] { 1, 0, 1 };
             var twists = new[] { 26f, -26f, 12f };
             for (var s = 0; s < 3; s++)
@@ -438,7 +438,7 @@ namespace FennoVio
             if (!titan)
             {
                 var at = OnGround(Mouth());
-                Thud(at, BallR);
+                Thud(at, 2.6f);
                 ScreenFx.Hitstop(0.08f, 0.05f);
                 for (var i = 0; i < mouthful.Count; i++)
                 {

@@ -31,7 +31,7 @@ internal partial class Leviathan {
                     Send(MouthUp * (reach * k)); });
             Streak(gape, headPos, 1.4f * S);          // the jaws whip a wet afterimage lengthwise
             jawWant = 0f; jaw = 0.15f;                // jaws snap shut
-            Fx.Star(Mouth(), BallR * S, Color.white, 0.1f);
+            Fx.Star(Mouth(), 2.6f * S, Color.white, 0.1f);
             ScreenFx.Shake(0.8f, 0.25f);
             // Only a titan that is reachable and whose aim point lies within 7 (giant) or 4.5
             // times S of the mouth is grappled. Any other titan falls through to the small-victim

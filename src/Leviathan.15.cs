@@ -28,10 +28,10 @@ private IEnumerator WrestleAnswer(UnitRef t)
             headBusy = true;
             float spent = 0f;
             Vector3 line = fwd;
-            // The approach stops on the first of three limits: BallR seconds spent, the answer no
+            // The approach stops on the first of three limits: 2.6 seconds spent, the answer no
             // longer held, or within 1.5*S of the meet distance. Running out of time still goes on
             // to the clash from wherever it stands.
-            while (spent < BallR && AnswerHeld(t) && Hydra.Flat(Foot(t), pos) > meet + 1.5f*S)
+            while (spent < 2.6f && AnswerHeld(t) && Hydra.Flat(Foot(t), pos) > meet + 1.5f*S)
             {
                 float dt = Time.deltaTime;
                 spent += dt;
@@ -79,7 +79,7 @@ private IEnumerator WrestleAnswer(UnitRef t)
             wrestle.win = win;
             wrestle.push = 0f;
             wrestle.stompT = 0.4f;
-            step = Over(BallR, wrestle.Struggle);
+            step = Over(2.6f, wrestle.Struggle);
             while (step.MoveNext()) yield return null;
             wrestle.way = win ? 1f : -1f;
             step = Over(0.4f, wrestle.Shove);

@@ -464,7 +464,7 @@ namespace FennoVio
                     minSpan = Mathf.Min(minSpan, k);
                 }
             }
-            float gallop = (running ? 1.5f : .9f) * S, triple = BallR * S;
+            float gallop = (running ? 1.5f : .9f) * S, triple = 2.6f * S;
             if (biped)
             {
                 // minSpan is the least progress among legs still swinging, starting at 1. A new

@@ -204,7 +204,7 @@ namespace FennoVio
             IEnumerator e = Over(0.32f, (q, h) => { crouch = 0.8f * q; pitchAdd = -8f * q; jawWant = 0.3f * q; });   // coils to spring
             while (e.MoveNext()) yield return null;
             for (int i = 0; i < 2; i++)                       // the forepaws leave the ground behind, two crack lines
-            { Fx.GroundCrack(legs[i].planted, Vector3.up, 2.8f * S, false); Fx3D.DustPuff(legs[i].planted + Vector3.up * 0.3f, BallR * S); Fx3D.Pebbles(legs[i].planted + Vector3.up * 0.1f, Vector3.up, 6, 7f, S); }
+            { Fx.GroundCrack(legs[i].planted, Vector3.up, 2.8f * S, false); Fx3D.DustPuff(legs[i].planted + Vector3.up * 0.3f, 2.6f * S); Fx3D.Pebbles(legs[i].planted + Vector3.up * 0.1f, Vector3.up, 6, 7f, S); }
             Fx.Blast(OnGround(chestP), 6f * S, 7f);
             ScreenFx.Shake(0.5f, 0.2f);
             calls.Play(KaijuCue.AnguirusRoar, Mouth(), 3f, 0.75f);
@@ -430,7 +430,7 @@ namespace FennoVio
             Fx.Ring(o + Vector3.up * 0.3f, Fx.Rot(Vector3.up, Vector3.forward), 0.8f * S, (10f + 4f * sp) * S, 0.4f, Pal.A(Color.white, 0.25f), true, true); // its expanding ground wake
             Fx3D.Pebbles(o + Vector3.up * 0.2f, (dir + Vector3.up).normalized, 10, 11f, S);
             for (int s = -1; s <= 1; s += 2)                                              // the flanks kick dust as the sides swing in
-            { Fx3D.DustPuff(o + side * (s * 2.2f * S) + Vector3.up * 0.4f, BallR * S); HyRock.Launch(this, o + side * (s * 1.8f * S) + Vector3.up * 0.4f, side * (s * UnityEngine.Random.Range(4f, 8f)) + dir * 5 + Vector3.up * UnityEngine.Random.Range(6f, 10f), UnityEngine.Random.Range(0.35f, 0.8f) * S, 0); }
+            { Fx3D.DustPuff(o + side * (s * 2.2f * S) + Vector3.up * 0.4f, 2.6f * S); HyRock.Launch(this, o + side * (s * 1.8f * S) + Vector3.up * 0.4f, side * (s * UnityEngine.Random.Range(4f, 8f)) + dir * 5 + Vector3.up * UnityEngine.Random.Range(6f, 10f), UnityEngine.Random.Range(0.35f, 0.8f) * S, 0); }
             Fx.Blast(o, 7f * S, 6f);
             ScreenFx.Shake(0.45f + 0.35f * sp, 0.16f);
         }

@@ -31,7 +31,7 @@ namespace FennoVio
                     Furrow(OnGround(Foot(t)), dir);
                 }
 
-                if (Random.value < 0.6f) Fx3D.DustPuff(OnGround(Foot(t) - dir * (2f * S)) + Vector3.up * 0.3f, BallR * S);
+                if (Random.value < 0.6f) Fx3D.DustPuff(OnGround(Foot(t) - dir * (2f * S)) + Vector3.up * 0.3f, 2.6f * S);
                 yield return null;
             }
 

@@ -131,7 +131,7 @@ namespace FennoVio
                     if (!CanStand(pos + next * (12f * S))) bYaw += 180f;
                     Vector3 c2 = OnGround(pos);
                     Fx.Ring(c2 + Vector3.up * .4f, Fx.Rot(Vector3.up, Vector3.forward), 1f * S, 7f * S, .2f, Pal.A(Color.white, .5f));
-                    Fx.GroundCrack(c2, Vector3.up, 3.5f * S, false); Fx3D.Pebbles(c2 + Vector3.up * .2f, (bDir + Vector3.up).normalized, 10, 12f, S); for (int k = 1; k <= 3; k++) Fx3D.DustPuff(c2 + bDir * (k * 1.6f * S) + Vector3.up * .4f, BallR * S);
+                    Fx.GroundCrack(c2, Vector3.up, 3.5f * S, false); Fx3D.Pebbles(c2 + Vector3.up * .2f, (bDir + Vector3.up).normalized, 10, 12f, S); for (int k = 1; k <= 3; k++) Fx3D.DustPuff(c2 + bDir * (k * 1.6f * S) + Vector3.up * .4f, 2.6f * S);
                     Arc(midP, 4f * S, yaw, Mathf.DeltaAngle(yaw, bYaw) * 0.6f, 0.2f * S);      // swerve arc
                 }
                 yaw = Mathf.MoveTowardsAngle(yaw, bYaw, 900f * d);
@@ -151,7 +151,7 @@ namespace FennoVio
                     // Burn effects fire at most ten times a second.
                     nextFx = .1f;
                     Vector3 at = OnGround(decoy);
-                    Fx.GroundCrack(at, Vector3.up, BallR * S, true);
+                    Fx.GroundCrack(at, Vector3.up, 2.6f * S, true);
                     Fx3D.Sparks(at + Vector3.up * .5f, (pos - at).normalized + Vector3.up, 8, 13f, Color.white, beamCol, .05f);
                     Fx3D.Flash(at + Vector3.up * S, beamCol, 16f * S, 3f, .12f);
                     Fx.Line(at + Vector3.up * (.6f * S), midP, .15f * S, Pal.A(beamCol, .5f), .08f, true);

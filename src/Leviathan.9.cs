@@ -61,7 +61,7 @@ namespace FennoVio
                 wrestle.win = win;
                 wrestle.push = 0f;
                 wrestle.stompT = 0.4f;
-                yield return Over(BallR, wrestle.Struggle);
+                yield return Over(2.6f, wrestle.Struggle);
                 // The winner keeps advancing along gunLine; the loser slides back along it.
                 wrestle.way = win ? 1f : -1f;
                 yield return Over(0.4f, wrestle.Shove);
