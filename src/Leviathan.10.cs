@@ -16,7 +16,7 @@ namespace FennoVio
             // The && short-circuits, so Bid runs only against a titan this beast is losing to.
             // Unbid later runs only if Bid returned true.
             var bid = titan && !win && Bid(t);
-            yield return Over(AgFrontDrop, (pr, _) =>
+            yield return Over(0.35f, (pr, _) =>
             {
                 var a = Anim01(pr, 0.22f, 0.78f);
                 crouch = 0.12f * a;
@@ -122,7 +122,7 @@ namespace FennoVio
                 var side = Random.value < 0.5f ? -1f : 1f;
                 jawWant = 0.6f;
                 headBusy = false;
-                yield return Over(AgFrontDrop, (pr, _) =>
+                yield return Over(0.35f, (pr, _) =>
                 {
                     var k = Anim01(pr, 0.08f, 0.35f);
                     rear = Mathf.Lerp(1f, 0.4f, k);
@@ -174,7 +174,7 @@ namespace FennoVio
                     // prey stays within 3*S horizontally.
                     if (d.sqrMagnitude < 9f * S * S)
                     {
-                        ReactApplyRoot(t, AgFrontDrop * a * Time.deltaTime * S);
+                        ReactApplyRoot(t, 0.35f * a * Time.deltaTime * S);
                     }
                 });
                 Bellow(1f);
@@ -188,7 +188,7 @@ namespace FennoVio
                     d.y = 0f;
                     if (d.sqrMagnitude < 9f * S * S)
                     {
-                        ReactApplyRoot(t, AgFrontDrop);
+                        ReactApplyRoot(t, 0.35f);
                     }
                 });
             }
@@ -212,7 +212,7 @@ namespace FennoVio
             away = away.sqrMagnitude > 1e-4f ? away.normalized : -fwd;
             // Adds a random sideways slant before renormalizing, so hops don't always go straight
             // back.
-            away = (away + right * (Random.value < 0.5f ? -0.35f : AgFrontDrop)).normalized;
+            away = (away + right * (Random.value < 0.5f ? -0.35f : 0.35f)).normalized;
             yield return Over(0.09f, (pr, _) =>
             {
                 var k = Mathf.Sin(pr * 1.05f);
@@ -303,7 +303,7 @@ namespace FennoVio
                 Fx.Rot(Vector3.up, Vector3.forward),
                 2f * S,
                 11f * S,
-                AgFrontDrop,
+                0.35f,
                 Pal.A(Color.white, 0.5f));
             jawWant = 0.2f;
             fly = 1f;
@@ -445,14 +445,14 @@ namespace FennoVio
                     if (mouthful[i].unit)
                     {
                         // Each swallowed unit takes a fraction of its max health plus a flat 150.
-                        Hurt(mouthful[i], AgFrontDrop * mouthful[i].MaxHealth + 150f, Vector3.zero);
+                        Hurt(mouthful[i], 0.35f * mouthful[i].MaxHealth + 150f, Vector3.zero);
                     }
                 }
                 Spit(fwd * 8f + Vector3.up * 6f, 5f, true);
                 Smash(at, 5f * S, 260f, Vector3.up * 10f, true, null);
                 // Captures the current spin so it can ease to zero from there.
                 var n0 = spin;
-                yield return Over(AgFrontDrop, (pr, _) =>
+                yield return Over(0.35f, (pr, _) =>
                 {
                     var k = (1f - pr) * (1f - pr);
                     spin = Mathf.Lerp(n0, 0f, pr * pr);

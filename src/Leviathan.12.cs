@@ -107,7 +107,7 @@ namespace FennoVio
 
             if (wins)
             {
-                Fx.Line(plant, plant + dir * (40f * S), 1.2f * S, Pal.A(Color.white, 0.5f), AgFrontDrop, true);
+                Fx.Line(plant, plant + dir * (40f * S), 1.2f * S, Pal.A(Color.white, 0.5f), 0.35f, true);
                 // Giants are not launched but are still driven.
                 if (!struck.Giant) Skid.Launch(struck, dir, 30f, 1.5f, Hydra.SizeOf(struck), Hydra.Weight(struck), true);
                 StartCoroutine(Driven(struck, dir, 34f * S, 1.8f, bid));
@@ -235,8 +235,8 @@ namespace FennoVio
             float sep = t.hydra != null ? 5f * S : 2.4f * S + 0.4f * Hydra.SizeOf(t);
             Vector3 from = new Vector3(pos.x, groundY + BallR * S, pos.z);
             Thud(pos, 2f);
-            Fx.Ring(OnGround(pos) + Vector3.up * 0.4f, Fx.Rot(Vector3.up, Vector3.forward), 2f * S, 12f * S, AgFrontDrop, Pal.A(Color.white, 0.5f), true, true);
-            fly = 1f; ball = AgFrontDrop; crouch = 0f; pitchAdd = 0f;
+            Fx.Ring(OnGround(pos) + Vector3.up * 0.4f, Fx.Rot(Vector3.up, Vector3.forward), 2f * S, 12f * S, 0.35f, Pal.A(Color.white, 0.5f), true, true);
+            fly = 1f; ball = 0.35f; crouch = 0f; pitchAdd = 0f;
             tailW = 0f; tailStiff = 0f; jawWant = 0f;
             // 0.4 s plus 0.012 s per unit of height over S, clamped to 0.45–0.8. A target 20*S up
             // gives 0.64 s.
@@ -280,7 +280,7 @@ namespace FennoVio
             float floorY = groundY + (t.hydra != null ? 2.2f * S : 0.5f * Hydra.SizeOf(t));
             // 0.3 s plus 0.014 s per unit of drop over S, capped at 0.7. A drop of 20*S gives 0.58
             // s.
-            float fall = Mathf.Clamp(0.3f + 0.014f * (hang1.y - floorY) / S, AgFrontDrop, 0.7f);
+            float fall = Mathf.Clamp(0.3f + 0.014f * (hang1.y - floorY) / S, 0.35f, 0.7f);
             // The smash: down onto the floor, driving the quarry ahead of her.
             for (var run = Over(fall, (p, _) =>
             {

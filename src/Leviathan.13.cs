@@ -37,7 +37,7 @@ namespace FennoVio
             shield.from = from;
             Fx.Clash(from, (ShieldPoint - from).normalized, true);
             Fx.Star(from, 4f * S, Color.white, 0.12f);
-            ScreenFx.Shake(1.5f, AgFrontDrop);
+            ScreenFx.Shake(1.5f, 0.35f);
             ScreenFx.Hitstop(0.1f, 0.05f);
             // The short-circuit means Seize is never called on a missing or dead unit.
             var seized = t.unit != null && !t.Dead && Seize(t);

@@ -86,7 +86,7 @@ namespace FennoVio
                     float a = Fx.SS(90f, 140f, spin);
                     for (int i = 3; i < TailN; i += 2)
                         Glyphs.Glow(tailPts[i], 0.2f * S, (0.9f + 0.6f * i / 20f) * S,
-                            Pal.A(Color.white, AgFrontDrop * a));
+                            Pal.A(Color.white, 0.35f * a));
                     Glyphs.Glow(TailTip(), 0.4f * S, 2.6f * S, Pal.A(Color.white, 0.6f * a));
                 }
 

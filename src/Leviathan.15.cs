@@ -69,7 +69,7 @@ private IEnumerator WrestleAnswer(UnitRef t)
             Fx.Clash(clp, line, true);
             Sfx.GrappleMeet(clp, u, t);
             Fx.Ring(clp, Fx.Rot(line, Vector3.up), 1f*S, 16f*S,
-                AgFrontDrop, Pal.A(Color.white, 0.7f));
+                0.35f, Pal.A(Color.white, 0.7f));
             Thud(clp, 2.5f);
             ScreenFx.Hitstop(0.14f, 0.05f);
 

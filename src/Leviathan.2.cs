@@ -67,10 +67,10 @@ namespace FennoVio {
             Vector3 top = Vector3.Lerp(midP, chestP, rearNow) + Vector3.up * (3.4f * S);
             PutBar(barBg, c, top, barW * 1.05f, barH * 1.5f, 1f, Pal.A(Pal.Ink, 0.65f));
             PutBar(barFill, c, top, barW, barH, frac, hurtT > 0f ? Color.white : Color.Lerp(
-                new Color(0.95f, 0.2f, 0.15f), new Color(AgFrontDrop, 0.9f, 0.4f), frac));
+                new Color(0.95f, 0.2f, 0.15f), new Color(0.35f, 0.9f, 0.4f), frac));
             // The poise bar shows while reared as predator, or while poise is not full.
             if (predator || poise < 0.99f) {
-                PutBar(barPoise, c, top + c.up * (barH * 1.3f), barW, barH * AgFrontDrop, poise, Pal.A(Color.white, 0.9f));
+                PutBar(barPoise, c, top + c.up * (barH * 1.3f), barW, barH * 0.35f, poise, Pal.A(Color.white, 0.9f));
             } else barPoise.enabled = false;
             UltBar.Show(ref ultBar, root, u, c, top - c.up * (barH * 1.1f), barW, barH * 0.4f,
                 Ultimate.HpNear(hp, maxHp), UltGate, ultUsed);
@@ -597,7 +597,7 @@ namespace FennoVio {
             downT = 0f;
             rear = predator ? 1f : 0f;
             LetGoAll();
-            nextMoveAt = Time.time + UnityEngine.Random.Range(AgFrontDrop, 0.8f);
+            nextMoveAt = Time.time + UnityEngine.Random.Range(0.35f, 0.8f);
         }
 
         IEnumerator Wait(float seconds) {
@@ -668,7 +668,7 @@ namespace FennoVio {
                     Fx.Ring(at, Fx.Rot(-away, Vector3.up), 0.5f * S, 6f * S, 0.25f,
                         Pal.A(Color.white, 0.7f), true, true);
                     Fx3D.Sparks(at, -away + Vector3.up, 16, 12f, Color.white, LePal.Keel, 0.06f);
-                    ScreenFx.Shake(0.5f + full / maxHp * 7f, AgFrontDrop);
+                    ScreenFx.Shake(0.5f + full / maxHp * 7f, 0.35f);
                     if (over) ScreenFx.Hitstop(0.08f, 0.05f);
                 }
                 if (t > ring) {
@@ -680,7 +680,7 @@ namespace FennoVio {
                     MoveBy(away * step, true);
                     cut += step;
                     // A new furrow is cut every 1.8 S of skid.
-                    if (cut > 1.8f * S) { cut = 0f; Furrow(OnGround(pos - away * 1.5f * S), away); ScreenFx.Shake(AgFrontDrop, 0.1f); }
+                    if (cut > 1.8f * S) { cut = 0f; Furrow(OnGround(pos - away * 1.5f * S), away); ScreenFx.Shake(0.35f, 0.1f); }
                     if (UnityEngine.Random.value < 0.7f) Fx3D.DustPuff(OnGround(pos + UnityEngine.Random.insideUnitSphere * 4f * S) + Vector3.up * 0.3f, 2f * S);
                 }
                 yield return null;

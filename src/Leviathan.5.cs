@@ -169,14 +169,14 @@ namespace FennoVio
             // Tangent to the ring, its sign following sd, so rocks are flung along the spin.
             var v = Vector3.Cross(Vector3.up, o) * sd;
             Chunks.Emit(ChunkKind.Rock, at, (v * Random.Range(8f, 14f) + Vector3.up * 1.5f) * S * 0.6f, Vfx.Dust(at),
-                new Color(0.3f, 0.28f, 0.26f), Random.Range(0.15f, AgFrontDrop) * S, 0.1f * S, 0.8f, 6f, 0.5f, float.NaN);
+                new Color(0.3f, 0.28f, 0.26f), Random.Range(0.15f, 0.35f) * S, 0.1f * S, 0.8f, 6f, 0.5f, float.NaN);
             if (Random.value < 0.5f) Fx3D.DustPuff(at, 1.2f * S);
         }
 
         private void StormClashPose(Vector3 front, float strain)
         {
             TurnTo(front, 200f, Time.deltaTime);
-            rear = AgFrontDrop;
+            rear = 0.35f;
             crouch = 0.5f + 0.4f * strain;
             jawWant = 0.7f + 0.3f * strain;
             headAim = front;
@@ -219,7 +219,7 @@ namespace FennoVio
                 if (Random.value < dt * (10f + 30f * k))
                     Glyphs.Ring(midP, Fx.Rot((Vector3.up + Random.insideUnitSphere * 0.4f).normalized, Vector3.forward),
                         4f * S, (6f + 2f * k) * S, 0.18f,
-                        Pal.A(Random.value < 0.5f ? StormAura : SpineCol, AgFrontDrop + 0.3f * k), true, 0.9f, 0.1f, 0);
+                        Pal.A(Random.value < 0.5f ? StormAura : SpineCol, 0.35f + 0.3f * k), true, 0.9f, 0.1f, 0);
                 if (Random.value < dt * 20f * k)
                     Fx3D.Sparks(midP + Random.insideUnitSphere * (4f * S), Random.onUnitSphere, 4, 12f, Color.white,
                         StormAura, 0.05f);
@@ -561,7 +561,7 @@ namespace FennoVio
             // Evading needs a source farther than 24 * S and 24 s since the last evade, plus
             // either deflection on cooldown or a random roll.
             if (Hydra.Flat(from, pos) > 24f * S && now - lastEvade > 24f &&
-                (!turnRdy || Random.value < AgFrontDrop))
+                (!turnRdy || Random.value < 0.35f))
             {
                 lastEvade = now;
                 evading = true;
@@ -594,7 +594,7 @@ namespace FennoVio
         {
             if (!armed || !Fighting) return false;
             turnFrom = from;
-            turnUntil = Time.time + AgFrontDrop;
+            turnUntil = Time.time + 0.35f;
             deflecting = true;
             return true;
         }
@@ -615,7 +615,7 @@ namespace FennoVio
                 Fx3D.Sparks(s, bodyUp, 14, 15f, core, col, 0.05f);
                 Fx3D.Flash(s, col, 22f * S, 4f, 0.1f);
                 Fx.Ring(s, qr, 0.3f * S, 4.5f * S, 0.22f, Pal.A(col, 0.75f), true, true);
-                Fx.Ring(s - bodyUp * (0.3f * S), qr, 1f * S, 6.5f * S, 0.4f, Pal.A(core, AgFrontDrop), true, true);
+                Fx.Ring(s - bodyUp * (0.3f * S), qr, 1f * S, 6.5f * S, 0.4f, Pal.A(core, 0.35f), true, true);
                 // wave steps 0, 1, 2 at 16 Hz; the spikes lit are band 2 and then 2 - wave and 2 +
                 // wave across the five bands.
                 var wave = (int)(Time.time * 16f) % 3;

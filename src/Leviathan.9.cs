@@ -53,7 +53,7 @@ namespace FennoVio
                 Vector3 where = (chestP + follower.BodyCenter) * 0.5f;
                 Fx.Clash(where, gunLine, true);
                 Sfx.GrappleMeet(where, u, t);
-                Fx.Ring(where, Fx.Rot(gunLine, Vector3.up), 1f * S, 16f * S, AgFrontDrop, Pal.A(Color.white, 0.7f), true, true);
+                Fx.Ring(where, Fx.Rot(gunLine, Vector3.up), 1f * S, 16f * S, 0.35f, Pal.A(Color.white, 0.7f), true, true);
                 Thud(where, 2.5f);
                 ScreenFx.Hitstop(0.14f, 0.05f);
                 // The outcome is decided once here; every later phase branches on this value.
@@ -141,7 +141,7 @@ namespace FennoVio
                 twist = Mathf.Lerp((20f + 20f * c) * sg, (-30f - 22f * c) * sg, e);
                 pitchAdd = Mathf.Lerp(7f + 6f * c, -dip, e);
                 rear = Mathf.Lerp(1f, low, e);
-                crouch = Mathf.Lerp(-0.3f * c, AgFrontDrop * c, e);
+                crouch = Mathf.Lerp(-0.3f * c, 0.35f * c, e);
                 weave = Mathf.Lerp(sg * 0.7f, -sg * 1f, e) * S;
                 jawWant = 0.6f;
                 MoveBy(fwd * (drag * dt / t0), false);
@@ -159,7 +159,7 @@ namespace FennoVio
             {
                 rear = Mathf.Lerp(low, 1f, 1f - Fx.Out(1f - (z - 0.6f) / 0.4f));
                 pitchAdd = Mathf.Lerp(-dip, 2f, z);
-                crouch = Mathf.Lerp(AgFrontDrop * c, 0f, z);
+                crouch = Mathf.Lerp(0.35f * c, 0f, z);
                 weave = Mathf.Lerp(-sg * 1f, sg * 0.2f, z) * S;
                 twist = Mathf.Lerp((-30f - 22f * c) * sg, 10f * sg, z);
                 armW[side] = 1f - z;
