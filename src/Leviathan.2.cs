@@ -657,7 +657,7 @@ namespace FennoVio {
                 float go = Mathf.Clamp01(t / 0.18f);
                 yaw = Mathf.MoveTowardsAngle(yaw, yawWant, 300f * dt);
                 tuck = go;
-                crouch = LegB * go;
+                crouch = 2.1f * go;
                 roll = -side * 26f * go;
                 tailCurl = side * 0.9f * go;
                 jawWant = 0f;
@@ -698,7 +698,7 @@ namespace FennoVio {
                 t += Time.deltaTime;
                 float s = 1f - Fx.SS(0f, 1f, t / 0.6f);
                 tuck = s;
-                crouch = LegB * s;
+                crouch = 2.1f * s;
                 roll = -side * 26f * s;
                 tailCurl = side * 0.9f * s;
                 yield return null;

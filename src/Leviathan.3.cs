@@ -138,7 +138,7 @@ namespace FennoVio
                     Vector3 oU = Dome(u0 + th, v0 - inR, keel), iU = Dome(u0 + th, v0 + inR, keel);
                     Vector3 iL = Dome(u0 - th, v0 + inR, keel), oL = Dome(u0 - th, v0 - inR, keel);
                     // the plates rise most at the middle latitude of each whorl
-                    float dv = (b == 2 ? 0.8f : (b == 1 || b == 3 ? 0.56f : 0.38f)) * (0.82f + 0.18f * Mathf.Sin(il * LegB + b * 1.3f));
+                    float dv = (b == 2 ? 0.8f : (b == 1 || b == 3 ? 0.56f : 0.38f)) * (0.82f + 0.18f * Mathf.Sin(il * 2.1f + b * 1.3f));
                     Vector3 cU = Dome(u0 - th * 0.7f, v0 * 1.04f, keel + dv);
                     // Plate colours alternate in a checkerboard.
                     Color pl = (il + b) % 2 == 0 ? LePal.Plate : LePal.PlateDark;

@@ -103,7 +103,7 @@ internal partial class Leviathan : MonoBehaviour, IKaiju, IBeamEvader {
     public float side;
     internal void Rise(float q, float h) {
       owner.tuck = 1f - q;
-      owner.crouch = LegB * (1f - q);
+      owner.crouch = 2.1f * (1f - q);
       owner.roll = -side * 30f * (1f - q);
       owner.tailCurl = side * 0.9f * (1f - q);
     }

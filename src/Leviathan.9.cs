@@ -192,7 +192,7 @@ namespace FennoVio
                 // toward it.
                 yaw = Mathf.MoveTowardsAngle(yaw, Mathf.Atan2(fl.x, fl.z) * Mathf.Rad2Deg + side * 90f, 260f * dt);
                 tuck = 1f;
-                crouch = LegB;
+                crouch = 2.1f;
                 roll = -side * 30f;
                 tailCurl = side * 0.9f;
                 if (turnUntil > 0f)
