@@ -259,7 +259,7 @@ namespace FennoVio
             Fx.Clash(hit, n, true);
             for (int j = 0; j < 2; j++)
                 Fx.Ring(hit, Fx.Rot(n, way), (0.6f + j) * S, (7f + 5f * j) * S, 0.25f + 0.1f * j, Pal.A(Color.white, 0.7f - 0.2f * j), true, true);
-            Fx3D.Sparks(hit, n, TailN, 14f, Color.white, LePal.Keel, 0.07f);
+            Fx3D.Sparks(hit, n, 20, 14f, Color.white, LePal.Keel, 0.07f);
             ScreenFx.Shake(1.4f, 0.4f);
             ScreenFx.Hitstop(0.12f, 0.05f);
             // Titans take 0.05 here and 0.1 at the slam. Other targets take 0.3 and 0.5.

@@ -54,7 +54,7 @@ namespace FennoVio
             while (e.MoveNext()) yield return null;
             var sp = ShieldPoint;
             Fx.Star(sp + bodyUp * S, 4f * S, Color.white, 0.12f);
-            Fx3D.Sparks(sp, bodyUp, TailN, 12f, Color.white, LePal.Keel, 0.06f);
+            Fx3D.Sparks(sp, bodyUp, 20, 12f, Color.white, LePal.Keel, 0.06f);
             ScreenFx.Shake(1.6f, 0.4f);
             ScreenFx.Hitstop(0.12f, 0.05f);
             Share(t, 0.12f);
