@@ -333,7 +333,7 @@ namespace FennoVio
                 }
 
                 // anyone the sweep reaches is hit once
-                Vector3 @out = tailPts[BoxN] - pos;
+                Vector3 @out = tailPts[13] - pos;
                 @out.y = 0f;
                 for (int i = 0; i < foes.Count; i++)
                 {

@@ -358,7 +358,7 @@ namespace FennoVio
             // Joints 3, 6, 9 and so on; the crack shrinks 0.1·S per index, 3.9·S at joint 3.
             for (int i = 3; i < TailN; i += 3)
             { Vector3 c = OnGround(tailPts[i]); Fx.GroundCrack(c, Vector3.up, (4.2f - 0.1f * i) * S, false); Fx3D.DustPuff(c + Vector3.up * 0.4f, 3f * S); Fx3D.Pebbles(c + Vector3.up * 0.2f, Vector3.up, 5, 9f, S); }
-            SlamFx(OnGround(tailPts[BoxN]), dir);
+            SlamFx(OnGround(tailPts[13]), dir);
         }
 
         void Parried(int side, UnitRef t)   // the strike was met head-on
