@@ -471,7 +471,7 @@ namespace FennoVio
                 Thud(n1, 3f);
                 SlamFx(n1, fwd);
                 ScreenFx.Hitstop(0.12f, 0.05f);
-                Share(t, EyeR);
+                Share(t, 0.13f);
                 Drop(t, fwd, true);
                 // Captures the current spin so it can ease to zero from there.
                 var drop = spin;

@@ -303,7 +303,7 @@ namespace FennoVio
                 mb.xf = Matrix4x4.TRS(new Vector3(0, 0.02f, 0), Quaternion.Euler(0f, toes[i], 0f), new Vector3(1f, 1f, i == 1 || i == 2 ? 1f : 0.86f));
                 Hydra.Loft(mb, new float[] { 0f, 0.5f, 0.95f }, new float[] { 0.19f, 0.16f, 0.10f }, new float[] { 0.26f, 0.18f, 0.11f }, new float[] { 0.02f, 0.02f, 0.02f },
                     LePal.Hide, LePal.HideDark, LePal.BellyDark, 6);
-                Hydra.Loft(mb, new float[] { .9f, 1.6f }, new float[] { .09f, .01f }, new float[] { EyeR, .02f }, new float[] { .02f, 0 }, LePal.Claw, LePal.Claw, LePal.Claw, 5);
+                Hydra.Loft(mb, new float[] { .9f, 1.6f }, new float[] { .09f, .01f }, new float[] { 0.13f, .02f }, new float[] { .02f, 0 }, LePal.Claw, LePal.Claw, LePal.Claw, 5);
             }
             mb.xf = Matrix4x4.identity;
             Hydra.Loft(mb, new float[] { -.3f, .3f }, new float[] { .3f, .34f }, new float[] { .44f, .38f }, new float[] { .02f, .02f }, LePal.Hide, LePal.HideDark, LePal.BellyDark, 6);
