@@ -52,8 +52,8 @@ namespace FennoVio
             Fx.Ring(grip.it, Fx.Rot(n, Vector3.up), 2f * S, 16f * S, 0.4f, Pal.A(Color.white, 0.5f), true, true);
             flapRate = 0f;
             yield return Over(0.4f, grip.Pin);
-            Fx3D.Sparks(wrist[0], Vector3.up, PrimN, 9f, Color.white, PhPal.Fire, 0.05f);
-            Fx3D.Sparks(wrist[1], Vector3.up, PrimN, 9f, Color.white, PhPal.Fire, 0.05f);
+            Fx3D.Sparks(wrist[0], Vector3.up, 10, 9f, Color.white, PhPal.Fire, 0.05f);
+            Fx3D.Sparks(wrist[1], Vector3.up, 10, 9f, Color.white, PhPal.Fire, 0.05f);
             ScreenFx.Shake(0.8f, 0.2f);
             grip.mouth = hy.NeckPoint(1, 1f);
             yield return Over(1.1f, grip.Charge);
@@ -77,7 +77,7 @@ namespace FennoVio
             Fx3D.Flash(ground, HyPal.Bolt, 70f * S, 9f, 0.4f);
             Fx.Star(ground + Vector3.up * (2f * S), 12f * S, HyPal.BoltCore, 0.3f);
             for (int i = 0; i < 3; i++) Fx.Ring(ground + Vector3.up * 0.5f, Fx.Rot(Vector3.up, Vector3.forward), (2f + i) * S, (24f + 8f * i) * S, 0.5f + 0.15f * i, Pal.A(i == 1 ? HyPal.BoltCore : HyPal.Bolt, 0.8f - 0.2f * i), true, i > 0);
-            for (int i = 0; i < PrimN; i++)
+            for (int i = 0; i < 10; i++)
             {
                 Vector3 sp = OnGround(ground + Quaternion.Euler(0, i * 36f + Random.Range(-10f, 10f), 0) * Vector3.forward * (Random.Range(8f, 18f) * S));
                 Bolt(ground + Vector3.up * S, sp + Vector3.up * 0.5f, 0.5f * S, 0.4f);

@@ -211,7 +211,7 @@ namespace FennoVio
 			Fx.Clash(at, dir, true);
 			VfxKit.Strike(at, dir, (1.3f + 0.4f * k) * S, PhPal.Fire);
 			Fx3D.Sparks(at, dir + Vector3.up, 14, 12f, Color.white, PhPal.Fire, 0.06f);
-			Fx3D.Embers(at, PrimN, 2f * S, false);
+			Fx3D.Embers(at, 10, 2f * S, false);
 			ScreenFx.Shake(0.8f + 0.5f * k, 0.3f);
 			ScreenFx.Hitstop(0.08f, 0.05f);
 			hurtT = 0.3f;

@@ -316,7 +316,7 @@ namespace FennoVio
                 {
                     Vector3 gp = OnGround(p);
                     HeatScar(gp, 6f * S);
-                    Fx.Debris(gp, PrimN, 12);
+                    Fx.Debris(gp, 10, 12);
                     Fx3D.DustBlast(gp, 4 * S);
                     for (int j = 0; j < 2; j++)
                         HyRock.Launch(this, gp + Vector3.up * 0.5f,
@@ -468,7 +468,7 @@ namespace FennoVio
                 while (t0 < 0.18f) { t0 += Time.deltaTime; yield return null; }
                 Fx.Ring(g + Vector3.up * 0.5f, Fx.Rot(Vector3.up, Vector3.forward), 3 * S, (16f + 5f * k) * S,
                     0.4f, Pal.A(PhPal.Fire, 0.6f - 0.2f * k), true, false);
-                for (int j = 0; j < PrimN; j++)
+                for (int j = 0; j < 10; j++)
                 {
                     Vector3 to = OnGround(g + Quaternion.Euler(0, j * 36f + k * 18f, 0) * Vector3.forward * ((9f + 4f * k) * S));
                     Fx3D.Embers(to + Vector3.up * 0.5f, 4, 1.5f * S, false);

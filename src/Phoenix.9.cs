@@ -152,8 +152,8 @@ namespace FennoVio
         {
             Vector3 g = OnGround(pos);
             Vector3 feet = (footPos[0] + footPos[1]) * 0.5f;
-            // Stops adding once PrimN foes are held.
-            for (int i = 0; i < foes.Count && clutch.Count < PrimN; i++)
+            // Stops adding once 10 foes are held.
+            for (int i = 0; i < foes.Count && clutch.Count < 10; i++)
             {
                 UnitRef foe = foes[i];
                 // Skips empty refs, dead foes and titans.
