@@ -83,7 +83,7 @@ namespace FennoVio
             Vector3 at = Alive(t) ? Aim(t) : C + fwd * (8f * S);
             Vector3 hit = C + Flat(at - C) * (4.4728003f * S) + Vector3.up * (4f * S);
             VfxKit.Strike(hit, Flat(C - at), 2.4f * S, tint);
-            SapBurst(hit, Flat(at - C), SpearMax);
+            SapBurst(hit, Flat(at - C), 10);
             ScreenFx.Shake(1.1f, 0.3f);
             ScreenFx.Hitstop(0.08f, 0.05f);
             calls.Play(KaijuCue.Smack, hit, 0.5f, 0.9f);

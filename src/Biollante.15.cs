@@ -91,7 +91,7 @@ internal partial class Biollante : MonoBehaviour, IKaiju, IClashRole {
     Vector3 hit = Aim(t);
     if (KaijuAid.Machine(t)) {
       Fx.SteelHit(hit, HeadDir);
-      Fx3D.Sparks(hit, Vector3.up, SpearMax, 10f, Color.white, new Color(1f, 0.7f, 0.2f), 0.05f);
+      Fx3D.Sparks(hit, Vector3.up, 10, 10f, Color.white, new Color(1f, 0.7f, 0.2f), 0.05f);
     } else {
       VfxKit.Strike(hit, HeadDir, 2.2f * S, BiPal.Tooth);
     }

@@ -91,7 +91,7 @@ namespace FennoVio
             }
 
             // spear the small foes on her ground
-            for (int q = 0; q < SpearMax; q++)
+            for (int q = 0; q < 10; q++)
             {
                 UnitRef p = RandomFoeIn(g0, R);
                 // A null or giant draw still uses up an attempt, and the same foe can be drawn
@@ -100,7 +100,7 @@ namespace FennoVio
                 Vector3 at = OnGround(p.Center);
                 SpearUp(at, (Vector3.up + UnityEngine.Random.insideUnitSphere
                     * 0.3f).normalized, 6 * S, 0.4f);
-                HitSmall(at, 4 * S, 340, Vector3.up * 15f, SpearMax);
+                HitSmall(at, 4 * S, 340, Vector3.up * 15f, 10);
                 // Puddles form on attempts 0, 3, 6 and so on.
                 if (q % 3 == 0) Puddle(at, 3.5f * S, 5);
             }

@@ -32,10 +32,10 @@ namespace FennoVio
             if (!t.Giant)
             {
                 // Thorns punched up out of the earth all around her.
-                for (int gi = 0; gi < SpearMax; gi++)
+                for (int gi = 0; gi < 10; gi++)
                 {
                     // Each ground thorn lands at a random point within 9*S of the target, one
-                    // every 0.07 s, SpearMax in all.
+                    // every 0.07 s, 10 in all.
                     var d = UnityEngine.Random.insideUnitCircle * (9f * S);
                     var gp = OnGround(at + new Vector3(d.x, 0f, d.y));
                     SpearUp(gp, (Vector3.up + UnityEngine.Random.insideUnitSphere * 0.35f).normalized,

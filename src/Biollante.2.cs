@@ -389,7 +389,7 @@ namespace FennoVio
             if (jawGone) return;
             jawGone = true;
             jawRegen = 0f;
-            SapBurst(Mouth, Flat(Mouth - from) + Vector3.down, SpearMax);
+            SapBurst(Mouth, Flat(Mouth - from) + Vector3.down, 10);
             Jolt(Flat(C - from), 0.8f);
             ScreenFx.Shake(0.6f, 0.25f);
         }

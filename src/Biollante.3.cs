@@ -607,9 +607,9 @@ namespace FennoVio
                 // carry the vine's up vector along its segments to get the head's roll
                 Vector3 carry = Vector3.up;
                 Vector3[] p = BiVine[v];
-                segRest[v] = new float[SpearMax];
+                segRest[v] = new float[10];
                 float len = 0f;
-                for (int i = 0; i < SpearMax; i++)
+                for (int i = 0; i < 10; i++)
                 {
                     Vector3 fwd = (p[i + 1] - p[i]).normalized;
                     carry = Carry(carry, fwd);

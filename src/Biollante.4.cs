@@ -44,7 +44,7 @@ namespace FennoVio
                 : (d > 0.001f ? dd / d : dir);
             // Spreading the tip offset by f^1.3 leaves the base at rest and moves the tip by the
             // full offset. At f = 0.5 a point moves about 0.41 of it.
-            Vector3 drop = tip - VineRest(k, SpearMax);
+            Vector3 drop = tip - VineRest(k, 10);
             float t = Time.time;
 
             // a cross-direction for the thrash, kept across the frame so the
@@ -124,7 +124,7 @@ namespace FennoVio
 
             // The IK solves toward the eased tip point, keeping the base fixed and the segment
             // lengths in seg.
-            Fabrik(v.p, b, seg, S, v.p[SpearMax]);
+            Fabrik(v.p, b, seg, S, v.p[10]);
 
             // back up from the body
             Vector3 bu = RootPos;
@@ -157,10 +157,10 @@ namespace FennoVio
             ToLength(v.p, seg, S);
 
             // A severed vine shows 3 links, growing with regrow. At regrow 0.5 that is 3 + 4 = 7
-            // links, capped at SpearMax.
+            // links, capped at 10.
             int visLinks = v.severed
-                ? Mathf.Clamp(3 + Mathf.FloorToInt(v.regrow * 8f), 3, SpearMax)
-                : SpearMax;
+                ? Mathf.Clamp(3 + Mathf.FloorToInt(v.regrow * 8f), 3, 10)
+                : 10;
             Vector3 out1 = Vector3.up;
             float girth = (1f + 0.25f * v.flash) * S;
             string pre = "V" + k + "_";
@@ -168,7 +168,7 @@ namespace FennoVio
             // Hidden links are not disabled. They collapse onto the last visible point at
             // near-zero scale.
             Vector3 hidden = v.p[visLinks];
-            for (int i = 0; i < SpearMax; i++)
+            for (int i = 0; i < 10; i++)
             {
                 if (i < visLinks)
                 {
@@ -194,7 +194,7 @@ namespace FennoVio
             }
 
             // the mouth up front, swung toward its mark and eased over
-            Vector3 fwdN = (v.p[SpearMax] - v.p[9]).normalized;
+            Vector3 fwdN = (v.p[10] - v.p[9]).normalized;
             float head = Vector3.Angle(fwdN, mouth);
             // The head may turn at most 80° from the last link. At 120° the slerp goes 80/120 =
             // 2/3 of the way toward the mark.
@@ -215,7 +215,7 @@ namespace FennoVio
             float puff = 0.12f * v.acid + v.swell;
             headSc.x *= 1f + puff;
             headSc.y *= 1f + 0.8f * puff;
-            Vector3 headAt = v.severed ? hidden : v.p[SpearMax];
+            Vector3 headAt = v.severed ? hidden : v.p[10];
             skin.Pose(pre + "10", headAt, headRot, headSc);
             v.headRot = headRot;
             v.headAt = headAt;
@@ -467,7 +467,7 @@ namespace FennoVio
             victim.claimed = false;
             VfxKit.Strike(at, Flat(at - from) + Vector3.up * 0.3f,
                 2.2f * S, BiPal.Sap);
-            Fx3D.Sparks(at, Vector3.up, SpearMax, 9f, BiPal.Tooth,
+            Fx3D.Sparks(at, Vector3.up, 10, 9f, BiPal.Tooth,
                 BiPal.Crimson, 0.06f);
             SeverVine(victim, from);
             calls.Play(KaijuCue.Smack, at, 0.05f, 1f);

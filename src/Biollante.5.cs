@@ -524,7 +524,7 @@ namespace FennoVio
                     wheads[i].limb.Show(false);
                 }
             }
-            for (int i = 0; i <= SpearMax; i++)
+            for (int i = 0; i <= 10; i++)
             {
                 float at = -1f + 0.2f * i;
                 VfxKit.Furrow(WallAt(at, 0f, 0f), Vector3.up, Vector3.Cross(Vector3.up, WallOut(at)), 4f * S, 1.4f * S);

@@ -633,7 +633,7 @@ namespace FennoVio
 
         private Vector3 VineHome(Vine v)
         {
-            return VineRest(v.k, SpearMax);
+            return VineRest(v.k, 10);
         }
 
         /// <summary>Where a vine takes hold: a small unit's centre, or a point on a

@@ -181,7 +181,7 @@ namespace FennoVio {
                     Hurt(prey, Dmg(450f), Vector3.down * 6f);
                     VfxKit.Impact(slamAt, Vector3.down * 14f, 0.8f * S, GroundHit.Drop);
                     Fx.GroundCrack(slamAt, Vector3.up, 2.5f * S, false, false, false);
-                    HitSmall(slamAt, 3f * S, 160f, Vector3.up * 8f, SpearMax);
+                    HitSmall(slamAt, 3f * S, 160f, Vector3.up * 8f, 10);
                     calls.Play(KaijuCue.Stomp, slamAt, 0.4f, 0.5f);
                     v.prey = null;
                 }
@@ -454,9 +454,9 @@ namespace FennoVio {
         }
 
         private void Puddle(Vector3 at, float r, float seconds) {
-            // Pools are capped at SpearMax. Pools are appended in order, so index 0 is always the
+            // Pools are capped at 10. Pools are appended in order, so index 0 is always the
             // oldest and is the one dropped.
-            if (pools.Count >= SpearMax) {
+            if (pools.Count >= 10) {
                 pools.RemoveAt(0);
             }
             AcidPool pool = new AcidPool();
@@ -572,8 +572,8 @@ namespace FennoVio {
                 return;
             }
             headHp -= headMax * frac;
-            // SpearMax doubles as the number of sap drops here.
-            SapBurst(headPos, Flat(headPos - from) + Vector3.up, SpearMax);
+            // 10 sap drops here.
+            SapBurst(headPos, Flat(headPos - from) + Vector3.up, 10);
             if (headHp <= 0f) {
                 BreakHead(from);
             }

@@ -110,7 +110,7 @@ internal partial class Biollante
 					SpearUp(spearAt, (Vector3.up - dir * 0.4f).normalized, (3f + 3f * pace) * S, 0.12f, true);
 				}
 				KaijuWorld.Hit(ground, (2.5f + 1.5f * pace) * S, 14f, Vector3.up, Harm.Blunt, Blow.Press);
-				HitSmall(ground, 4f * S, 90f, Vector3.up * (10f + 8f * pace), SpearMax);
+				HitSmall(ground, 4f * S, 90f, Vector3.up * (10f + 8f * pace), 10);
 			}
 			ScreenFx.Shake(0.25f + 0.45f * pace, 0.1f);
 			yield return null;

@@ -560,9 +560,9 @@ namespace FennoVio
             var seg = segRest[1];
             var prev = Vector3.up;
             var skin = l.skin;
-            // The chain has SpearMax bones over points 0..SpearMax. Each bone's z is scaled by its
+            // The chain has 10 bones over points 0..10. Each bone's z is scaled by its
             // span over the rest length seg[i], floored at 0.02.
-            for (int i = 0; i < SpearMax; i++)
+            for (int i = 0; i < 10; i++)
             {
                 var d = l.p[i + 1] - l.p[i];
                 float dl = d.magnitude;
@@ -591,7 +591,7 @@ namespace FennoVio
             var seg = segRest[1];
             var prev = Vector3.up;
             var skin = l.skin;
-            for (int i = 0; i < SpearMax; i++)
+            for (int i = 0; i < 10; i++)
             {
                 var d = l.p[i + 1] - l.p[i];
                 float dl = d.magnitude;
@@ -601,15 +601,15 @@ namespace FennoVio
                     new Vector3(thick * S, thick * S, Mathf.Max(0.02f, dl / seg[i])));
             }
             // with no facing given, the head looks along the stem's last bone
-            if (md.sqrMagnitude < 1e-6f) md = l.p[SpearMax] - l.p[9];
+            if (md.sqrMagnitude < 1e-6f) md = l.p[10] - l.p[9];
             md.Normalize();
             // The head's up is carried on from the stem, so the head does not roll against it.
             var hq = Quaternion.LookRotation(md, Carry(prev, md)) * headRoll[1];
             var hs = Vector3.one * (headSize * S);
-            skin.Pose("W_10", l.p[SpearMax], hq, hs);
+            skin.Pose("W_10", l.p[10], hq, hs);
             // The jaw is derived from the head's full transform, so it follows the head's
             // position, turn and size.
-            var jm = Matrix4x4.TRS(l.p[SpearMax], hq, hs) * limbJawRel;
+            var jm = Matrix4x4.TRS(l.p[10], hq, hs) * limbJawRel;
             var jawBone = skin.Bone("W_jaw");
             jawBone.position = jm.GetColumn(3);
             // A fully open jaw adds no turn; a shut one turns back by 0.92 of BiVineGape[1]
