@@ -396,7 +396,7 @@ namespace FennoVio
                 Vector3 mIn = kaiju.Mouth + kaiju.HeadDir * (girth * 0.55f);
                 // A held victim is carried at the mouth with spin and tilt. A loose one is only
                 // shoved sideways with the shake.
-                if (held) KaijuOps.Hold(t, mIn, GlobG * Mathf.Sin(now * 9f) + 10f * Mathf.Sin(now * 23f), -12f * lead);
+                if (held) KaijuOps.Hold(t, mIn, 24f * Mathf.Sin(now * 9f) + 10f * Mathf.Sin(now * 23f), -12f * lead);
                 else KaijuOps.Shift(t, kaiju.right * (shake * 2f * kaiju.S * h));
                 // A negative lead means the victim is winning, so the body is dragged back along
                 // line by up to 3·S·|lead| per step, keeping its height.

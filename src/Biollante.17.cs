@@ -119,7 +119,7 @@ namespace FennoVio
                 // instead of being carried.
                 if (!held)
                 {
-                    KaijuOps.Floor(t, dir, GlobG);
+                    KaijuOps.Floor(t, dir, 24f);
                     ShoveAway(t, dir, 40f * S, 0.8f);
                 }
                 for (var run = Over(1.3f, maul.Fling); run.MoveNext();)
@@ -130,7 +130,7 @@ namespace FennoVio
                 if (!Alive(t)) yield break;
                 Vector3 scar = Foot(t);
                 VfxKit.Impact(scar, Vector3.down * 30f, 3f * S, GroundHit.Crash);
-                Fx.Blast(scar, 8f * S, GlobG);
+                Fx.Blast(scar, 8f * S, 24f);
                 ScreenFx.Hitstop(0.12f, 0.05f);
                 ScreenFx.Shake(1.8f, 0.5f);
                 calls.Play(KaijuCue.Stomp, scar, 0.1f, 1f);

@@ -147,7 +147,7 @@ namespace FennoVio
             int n = tendrilsLeft;
             var done = new bool[3];
             // The tendrils coil back, then lash out one after another within their reach.
-            var lash = new LashRun { t = t, bio = this, n = n, done = done, reach = GlobG * S };
+            var lash = new LashRun { t = t, bio = this, n = n, done = done, reach = 24f * S };
             yield return Over(0.3f, lash.Coil);
             // The lash lengthens with the count; three tendrils give 0.25 + 0.27 = 0.52 s.
             yield return Over(0.25f + 0.09f * n, lash.Lash);

@@ -162,7 +162,7 @@ namespace FennoVio
                      && (f < 0.6f || titansNear >= 2 || UnityEngine.Random.value < 0.25f))
                 turn = PlanetaryOvergrowth();
             // Specials against giants.
-            else if (giant && canHead && !jawGone && gap < GlobG * S && now - lastClamp > Cd(GlobG)
+            else if (giant && canHead && !jawGone && gap < 24f * S && now - lastClamp > Cd(24f)
                      && Combat.Free(foe) && UnityEngine.Random.value < 0.45f)
                 turn = RoseMaw(foe);
             else if (giant && VinesWhole >= 3 && gap < 26f * S && now - lastCarousel > Cd(28f)

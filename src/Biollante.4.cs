@@ -96,9 +96,9 @@ namespace FennoVio
                 }
                 else
                 {
-                    // Grip runs from GlobG at the base to 7 at the tip, scaled by stiff, so a
+                    // Grip runs from 24 at the base to 7 at the tip, scaled by stiff, so a
                     // stiffer vine follows its target faster.
-                    float grip = v.stiff * Mathf.Lerp(GlobG, 7f, f);
+                    float grip = v.stiff * Mathf.Lerp(24f, 7f, f);
                     v.p[i] = Vector3.Lerp(v.p[i], want, Damp(grip, dt));
                 }
             }

@@ -352,8 +352,8 @@ namespace FennoVio
             if (now > h.until || !Alive(h.prey)) { HeadIn(h, dt); return; }
             float gap = Hydra.Flat(h.prey.Giant ? Foot(h.prey) : h.prey.Center, h.tip) - (h.prey.Giant ? KaijuOps.Girth(h.prey) : 0f);
             // A strike starts only after the head has been out 0.5 s and the prey's edge is within
-            // GlobG·S of the tip.
-            if (h.strikeT < 0f && h.t > 0.5f && gap < GlobG * S) h.strikeT = 0f;
+            // 24·S of the tip.
+            if (h.strikeT < 0f && h.t > 0.5f && gap < 24f * S) h.strikeT = 0f;
             if (h.strikeT >= 0f)
             {
                 h.strikeT += dt;
@@ -373,8 +373,8 @@ namespace FennoVio
                     h.strikeT = -1f; h.t = 0;
                 }
             }
-            // The tip chases at rate GlobG during the lunge and at 6 otherwise.
-            h.tip = Vector3.Lerp(h.tip, want, Damp(h.strikeT >= .3f ? GlobG : 6f, dt));
+            // The tip chases at rate 24 during the lunge and at 6 otherwise.
+            h.tip = Vector3.Lerp(h.tip, want, Damp(h.strikeT >= .3f ? 24f : 6f, dt));
             h.md = Vector3.Slerp(h.md, dir.normalized, Damp(10, dt));
             h.gape = Mathf.Lerp(h.gape, gape, Damp(12, dt));
             PoseHead(h, w, 1f);

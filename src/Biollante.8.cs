@@ -244,7 +244,7 @@ namespace FennoVio {
             if (slam || sweep) {
                 Vector3 ground = OnGround(mid);
                 if (slam) {
-                    KaijuWorld.Hit(ground, 2.4f * S, GlobG, Vector3.down, Harm.Blunt, Blow.Crush);
+                    KaijuWorld.Hit(ground, 2.4f * S, 24f, Vector3.down, Harm.Blunt, Blow.Crush);
                     VfxKit.Impact(ground, Vector3.down * 18f, 1.1f * S, GroundHit.Stomp);
                     Fx.GroundCrack(ground, Vector3.up, 3.5f * S, false, false, false);
                     Fx3D.Pebbles(ground, Vector3.up, 6, 10f, 0.8f * S);

@@ -566,7 +566,7 @@ namespace FennoVio
                     Fx3D.Flash(me.CorePos, BiPal.Amber, 30f * me.S, 2.5f, 0.4f);
                     me.calls.Play(KaijuCue.Regrow, me.C, 1.2f, 0.5f);
                 }
-                if (UnityEngine.Random.value < h * GlobG)
+                if (UnityEngine.Random.value < h * 24f)
                 {
                     Vector3 spot = me.C + UnityEngine.Random.insideUnitSphere * (6.591f * me.S);
                     Chunks.Emit(ChunkKind.Ember, spot, Vector3.up * UnityEngine.Random.Range(2f, 5f), BiPal.Spore, BiPal.Amber, 0.16f * me.S, 0.03f, 1.6f, -1.5f, 0.4f, float.NaN);

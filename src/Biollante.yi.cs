@@ -138,13 +138,13 @@ internal partial class Biollante
 		float duration = Mathf.Clamp(0.75f + reach / (60f * S), 0.95f, 1.35f);
 		Vector3 takeoff = OnGround(launch);
 		Fx3D.DustBlast(takeoff, 4.5f * S * Titans.Smoke);
-		VfxKit.Impact(takeoff, Vector3.up * GlobG, 2.6f * S, GroundHit.Crash);
+		VfxKit.Impact(takeoff, Vector3.up * 24f, 2.6f * S, GroundHit.Crash);
 		Fx.GroundCrack(takeoff, Vector3.up, 13.591f * S, false, false, false);
 		Fx.Blast(takeoff, 12f * S, 26f);
 		KaijuWorld.Hit(takeoff, 6f * S, 40f, Vector3.up, Harm.Blunt, Blow.Blast);
 		for (int i = 0; i < 22; i++)
 		{
-			Chunks.Emit(ChunkKind.Rock, takeoff + Random.insideUnitSphere * (BiGirth * S), (Vector3.up * 1.4f + Random.insideUnitSphere) * Random.Range(10f, 22f), Vfx.Dust(takeoff), BiPal.BarkDark, Random.Range(0.5f, 1.1f) * S, 0.3f * S, 2.2f, GlobG, 0.05f, groundY);
+			Chunks.Emit(ChunkKind.Rock, takeoff + Random.insideUnitSphere * (BiGirth * S), (Vector3.up * 1.4f + Random.insideUnitSphere) * Random.Range(10f, 22f), Vfx.Dust(takeoff), BiPal.BarkDark, Random.Range(0.5f, 1.1f) * S, 0.3f * S, 2.2f, 24f, 0.05f, groundY);
 		}
 		HitSmall(takeoff, 10f * S, 260f, Vector3.up * 20f, 30);
 		ScreenFx.Shake(1.5f, 0.45f);
@@ -234,7 +234,7 @@ internal partial class Biollante
 		KaijuWorld.Hit(land, 8f * S, 52f, Vector3.down, Harm.Blunt, Blow.Crush);
 		for (int i = 0; i < 18; i++)
 		{
-			Chunks.Emit(ChunkKind.Rock, land + Random.insideUnitSphere * (7.591f * S), (Vector3.up + Random.insideUnitSphere) * Random.Range(8f, 18f), Vfx.Dust(land), BiPal.BarkDark, Random.Range(0.4f, 1f) * S, 0.25f * S, 2f, GlobG, 0.05f, groundY);
+			Chunks.Emit(ChunkKind.Rock, land + Random.insideUnitSphere * (7.591f * S), (Vector3.up + Random.insideUnitSphere) * Random.Range(8f, 18f), Vfx.Dust(land), BiPal.BarkDark, Random.Range(0.4f, 1f) * S, 0.25f * S, 2f, 24f, 0.05f, groundY);
 		}
 		calls.Play(KaijuCue.Stomp, land, 0.2f, 1f);
 		calls.Play(KaijuCue.Smack, land, 0.2f, 0.9f);

@@ -261,7 +261,7 @@ namespace FennoVio
             // most of it, and lifting the head pulls both back.
             float wantTP = Mathf.Clamp(0.22f * wp, -10f, 14f) + 16f * reachNow - 13f * liftNow + 3f * going + 1.2f * wk + 14f * contract;
             float wantTY = 0.22f * wyaw + wz * 0.4f;
-            float wantNP = Mathf.Clamp(0.30f * wp, -14f, 18f) + 18f * reachNow - GlobG * liftNow + 1.5f * wk + 8f * contract;
+            float wantNP = Mathf.Clamp(0.30f * wp, -14f, 18f) + 18f * reachNow - 24f * liftNow + 1.5f * wk + 8f * contract;
             float wantNY = 0.33f * wyaw + wz;
 
             // The neck is a damped spring: stiffer and quicker while the head
@@ -516,8 +516,8 @@ namespace FennoVio
 
                 if (!busy && !dying && !dead && Fighting) TendrilOwn(td, i, dt);
                 else if (td.ownT >= 0f) { td.ownT = -1f; td.prey = null; }
-                // The reach rises at rate GlobG and falls at rate 6.
-                td.wNow = Mathf.Lerp(td.wNow, td.w, Damp(td.w > td.wNow ? GlobG : 6f, dt));
+                // The reach rises at rate 24 and falls at rate 6.
+                td.wNow = Mathf.Lerp(td.wNow, td.w, Damp(td.w > td.wNow ? 24f : 6f, dt));
 
                 var axis = Quaternion.Euler(0f, yaw + td.ang, 0f) * Vector3.forward;
                 var side = Vector3.Cross(Vector3.up, axis);

@@ -169,7 +169,7 @@ namespace FennoVio
             Vector3 land;
             land = Foot(t);
             VfxKit.Impact(land, Vector3.down * 30f, 3f * S, GroundHit.Crash);
-            Fx.Blast(land, 8f * S, GlobG); ScreenFx.Hitstop(0.12f, 0.05f); ScreenFx.Shake(1.8f, 0.5f); calls.Play(KaijuCue.Stomp, land, 0.1f, 1f);
+            Fx.Blast(land, 8f * S, 24f); ScreenFx.Hitstop(0.12f, 0.05f); ScreenFx.Shake(1.8f, 0.5f); calls.Play(KaijuCue.Stomp, land, 0.1f, 1f);
             KaijuOps.Cry(t, land, 1f);
             ForceShare(t, 0.05f);
             calls.Play(KaijuCue.BioRoar, C, 0.1f, 1f);
