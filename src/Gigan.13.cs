@@ -179,13 +179,13 @@ internal partial class Gigan : MonoBehaviour, IKaiju, IBeamEvader, IClashRole {
 
     IEnumerator CableGrind(UnitRef t) {
         calls.Play(KaijuCue.GiganSaw, C, 1f, 1f);
-        SmallIn(Foot(t), 14f * S, scratch, ArmR);
+        SmallIn(Foot(t), 14f * S, scratch, 10);
         // The hits are copied out of scratch so the caught list stays fixed across the yields that
         // follow.
         List<UnitRef> caught = new List<UnitRef>(scratch);
-        // The main target is added only while there is room under ArmR, so a crowded area can
+        // The main target is added only while there is room under 10, so a crowded area can
         // leave it out of the grind.
-        if (!caught.Contains(t) && caught.Count < ArmR) { caught.Add(t); }
+        if (!caught.Contains(t) && caught.Count < 10) { caught.Add(t); }
         buzzOn = true;
         for (int i = 0; i < caught.Count; i++) {
             UnitRef o = caught[i];

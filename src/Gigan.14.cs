@@ -42,7 +42,7 @@ namespace FennoVio
                 for (int i = 0; i < 2; i++) CableOn(i, Vector3.Lerp(Wristpos(i), Aim(t), q), false);
             });
             if (t.unit == null || t.Dead) yield break;
-            Fx3D.Sparks(Aim(t), Vector3.up, ArmR, 10f, Color.white, GiPal.CrimsonHot, 0.04f);
+            Fx3D.Sparks(Aim(t), Vector3.up, 10, 10f, Color.white, GiPal.CrimsonHot, 0.04f);
             Hurt(t, Dmg(80f), Vector3.zero);
             // Wins is decided once, before the 1.1 s pull, so the branch taken is fixed before the
             // pull plays.

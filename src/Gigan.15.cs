@@ -18,7 +18,7 @@ namespace FennoVio
             while (step.MoveNext()) yield return null;
             Fx.Line(a, b, 1.6f * S, Pal.A(GiPal.Crimson, 0.8f), 0.35f, true);
             Fx.Line(a, b, 0.5f * S, Pal.A(Color.white, 0.95f), 0.2f, true);
-            for (int i = 0; i < ArmR; i++)
+            for (int i = 0; i < 10; i++)
             {
                 Vector3 p = Vector3.Lerp(a, b, UnityEngine.Random.value);
                 Fx.Star(p, UnityEngine.Random.Range(2f, 4f) * S, i % 2 == 0 ? Color.white : GiPal.CrimsonHot, 0.12f);
@@ -254,7 +254,7 @@ namespace FennoVio
                 GameObject go = new GameObject("TAE_GiganWire");
                 LineRenderer lr = go.AddComponent<LineRenderer>();
                 lr.useWorldSpace = true;
-                lr.positionCount = ArmR;
+                lr.positionCount = 10;
                 lr.sharedMaterial = Mats.Solid;
                 lr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 // Cables alternate between two colours.
@@ -275,7 +275,7 @@ namespace FennoVio
                 ClearCables();
                 yield break;
             }
-            Fx3D.Sparks(rb.worldCenterOfMass, Vector3.up, ArmR, 10f, Color.white, new Color(0.5f, 0.8f, 1f), 0.04f);
+            Fx3D.Sparks(rb.worldCenterOfMass, Vector3.up, 10, 10f, Color.white, new Color(0.5f, 0.8f, 1f), 0.04f);
             // Kinematic so physics does not fight the pull back to the neck.
             rb.isKinematic = true;
             headBack = false;

@@ -397,7 +397,7 @@ namespace FennoVio
                     Vector3 v = (tailP[i] - tailPrev[i]) / Mathf.Max(0.0001f, h);
                     float speed = v.magnitude;
                     if (speed < 6f * S) continue;
-                    SmallIn(tailP[i], TailRad(i) + 0.6f * S, tailHits, ArmR);
+                    SmallIn(tailP[i], TailRad(i) + 0.6f * S, tailHits, 10);
                     for (int k = 0; k < tailHits.Count; k++)
                         tailHits[k].Push((v / speed * Mathf.Min(speed * 0.7f, 22f) + Vector3.up * 4f) * Hydra.Weight(tailHits[k]));
                 }
