@@ -165,8 +165,8 @@ namespace FennoVio
                 if (trail[arm] != null) { trail[arm].Release(); trail[arm] = null; }
                 Vector3 bite = Aim(a) + UnityEngine.Random.insideUnitSphere * (1.6f * S);
                 Vector3 axis = Quaternion.AngleAxis(UnityEngine.Random.Range(0f, 180f), Flat(bite - C)) * Vector3.up;
-                // At most three hits carry the slash flag, chosen from steps 3, 7 and ForearmR.
-                bool slash = moved < 3 && (i == 3 || i == 7 || i == ForearmR);
+                // At most three hits carry the slash flag, chosen from steps 3, 7 and 11.
+                bool slash = moved < 3 && (i == 3 || i == 7 || i == 11);
                 if (slash) moved++; Hurt(a, Dmg(40f), Vector3.zero);
                 Cut(a, bite, axis, kind == 3 ? 0.9f : 1.2f, slash, 1.2f);
                 ScreenFx.Hitstop(0.03f, 0.05f); if (i % 4 == 0) ScreenFx.Impact(bite, Element.Steel, 0.7f, false, GiPal.Crimson, 0.7f);
