@@ -497,7 +497,7 @@ namespace FennoVio
                     // The random factor of 1 or 0 gives dust on about one sample in five, scaled
                     // by the Titans.Smoke setting.
                     Fx3D.DustPuff(owner.OnGround(point) + Vector3.up * 0.3f, 1f * owner.S * Titans.Smoke * (Random.value < 0.2f ? 1f : 0f));
-                    owner.SmallIn(point, 2.6f * owner.S, owner.scratch, ThighL);
+                    owner.SmallIn(point, 2.6f * owner.S, owner.scratch, 12);
                     for (int i = 0; i < owner.scratch.Count; i++)
                     {
                         if (!owner.struck.Contains(owner.scratch[i]))

@@ -140,7 +140,7 @@ namespace FennoVio
             while (run.MoveNext()) yield return null;
             Thud(C - fwd * (3f * S), 3.4f);
             Fx3D.DustBlast(OnGround(C), 6f * S * Titans.Smoke);
-            Fx3D.Sparks(C, Vector3.up, ThighL, 10, Color.white, GiPal.CrimsonHot, 0.05f);
+            Fx3D.Sparks(C, Vector3.up, 12, 10, Color.white, GiPal.CrimsonHot, 0.05f);
             ScreenFx.Shake(2f, 0.5f);
             float slide = 0f;
             run = Over(0.6f, delegate(float w, float e)
