@@ -143,7 +143,7 @@ namespace FennoVio
             KaijuOps.Shift(a, toward * (1.5f * S));
             yield return Roar(0.8f, Aim(a));
             if (a.unit == null || a.Dead) yield break;
-            int footL = FootL;
+            int footL = 14;
             float gap = 0.11f; int moved = 0;
             for (int i = 0; i < footL && a.unit != null && !a.Dead; i++)
             {

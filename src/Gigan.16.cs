@@ -47,7 +47,7 @@ namespace FennoVio
             Vector3 ep = OnGround(pos + fwd * (4f * S));
             Thud(ep, 2.6f);
             Fx.GroundCrack(ep, Vector3.up, 7f * S); Fx.Ring(ep + Vector3.up * 0.4f, Fx.Rot(Vector3.up, fwd), 1f * S, 22f * S, 0.45f, Pal.A(Color.white, 0.7f));
-            for (int b = 0; b < 2; b++) { Vector3 bt = OnGround(BladeTip(b)); Fx.GroundCrack(bt, Vector3.up, 4f * S); Fx.Debris(bt + Vector3.up * 0.5f, FootL, 14f, -fwd + Vector3.up); Fx3D.Sparks(bt, -fwd + Vector3.up, 30, 18, Color.white, GiPal.CrimsonHot, 0.05f); }
+            for (int b = 0; b < 2; b++) { Vector3 bt = OnGround(BladeTip(b)); Fx.GroundCrack(bt, Vector3.up, 4f * S); Fx.Debris(bt + Vector3.up * 0.5f, 14, 14f, -fwd + Vector3.up); Fx3D.Sparks(bt, -fwd + Vector3.up, 30, 18, Color.white, GiPal.CrimsonHot, 0.05f); }
             ScreenFx.Impact(ep, Element.Steel, 1.1f, true, GiPal.Crimson, 0.9f); ScreenFx.Hitstop(0.10f, 0.05f); ScreenFx.Shake(1.6f, 0.4f);
             SmallHit(ep, 7f * S, 300f, Vector3.up * 14f, 30, true);
             ch.revFx = 0; ch.crackT = 0;

@@ -679,7 +679,7 @@ namespace FennoVio
             Thud(feet, 3.6f);
             Fx3D.DustBlast(feet, 7f * S * Titans.Smoke);
             Fx.Debris(feet + Vector3.up, 12, 12f);
-            Fx3D.Sparks(C, Vector3.up, FootL, 12f, Color.white, GiPal.CrimsonHot, 0.05f);
+            Fx3D.Sparks(C, Vector3.up, 14, 12f, Color.white, GiPal.CrimsonHot, 0.05f);
             ScreenFx.Impact(feet, Element.Steel, 1f, true, null, 0.8f);
             ScreenFx.Shake(2.2f, 0.5f);
             if (dir.sqrMagnitude > 0f) Kick(dir, 1f);

@@ -528,7 +528,7 @@ namespace FennoVio
                 Vector3 cut = Vector3.Cross(toThem, Vector3.up).normalized;
                 Fx.Line(front - cut * (6f * S) - Vector3.up * (3f * S), front + cut * (6f * S) + Vector3.up * (3f * S), 0.5f * S, Pal.A(Color.white, 0.95f), 0.15f, true);
                 Fx.Line(front - cut * (8f * S) - Vector3.up * (4f * S), front + cut * (8f * S) + Vector3.up * (4f * S), 1.3f * S, Pal.A(GiPal.Crimson, 0.7f), 0.22f, true);
-                Fx3D.Sparks(front, -toThem + Vector3.up * 0.3f, FootL, 18f, Color.white, GiPal.CrimsonHot, 0.05f);
+                Fx3D.Sparks(front, -toThem + Vector3.up * 0.3f, 14, 18f, Color.white, GiPal.CrimsonHot, 0.05f);
                 Fx3D.Sparks(front, toThem, 10, 14f, Color.white, foe.col, 0.05f);
                 Anime.Flare(front, Color.Lerp(GiPal.Crimson, foe.col, 0.5f), 4f * S, 0.12f);
                 Sfx.Cue(KaijuCue.SwordClang, front, 0.6f);

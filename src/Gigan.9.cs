@@ -201,7 +201,7 @@ namespace FennoVio
             Vector3 g = OnGround(to);
             Thud(g, 3.2f);
             Fx3D.DustBlast(g, 7f * S * Titans.Smoke);
-            Fx.Debris(g + Vector3.up, FootL, 14f);
+            Fx.Debris(g + Vector3.up, 14, 14f);
             if (t.unit == null) yield break;
             KaijuOps.Let(t, dir, true);
         }
