@@ -157,7 +157,7 @@ internal partial class Gigan : MonoBehaviour, IKaiju, IBeamEvader, IClashRole {
         });
         Thud(slam, 3f);
         Fx.GroundCrack(slam, Vector3.up, 7f * S, false, false, false);
-        Fx.Debris(slam + Vector3.up, ShinR, 14f);
+        Fx.Debris(slam + Vector3.up, 16, 14f);
         Fx3D.Sparks(slam, Vector3.up, 20, 14f, Color.white, GiPal.CrimsonHot, 0.05f);
         Fx.Ring(slam + Vector3.up * 0.4f, Fx.Rot(Vector3.up, Vector3.forward), 1f * S, 18f * S, 0.4f, Pal.A(Color.white, 0.7f), true, true);
         ScreenFx.Shake(1.6f, 0.4f);

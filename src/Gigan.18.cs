@@ -183,7 +183,7 @@ namespace FennoVio
                 Vector3 ground = OnGround(landAt);
                 Thud(ground, 3.6f);
                 Fx3D.DustBlast(ground, 8 * S * Titans.Smoke);
-                Fx.Debris(ground + Vector3.up, ShinR, 14);
+                Fx.Debris(ground + Vector3.up, 16, 14);
                 ScreenFx.Impact(ground, Element.Steel, 1.2f, true, null, .8f);
                 Share(t, .15f);
                 if (held0)

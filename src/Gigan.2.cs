@@ -595,7 +595,7 @@ namespace FennoVio
                 AnimationCurve w = new AnimationCurve();
                 // Width keys alternate thick and thin every 1/16 for a segmented look. The key at
                 // 0.999 widens the tip.
-                for (int k = 0; k <= ShinR; k++) w.AddKey(k / 16f, k % 2 == 0 ? 0.32f : 0.10f);
+                for (int k = 0; k <= 16; k++) w.AddKey(k / 16f, k % 2 == 0 ? 0.32f : 0.10f);
                 w.AddKey(0.999f, 0.6f);
                 c.lr.widthCurve = w;
             }

@@ -31,7 +31,7 @@ internal partial class Gigan : MonoBehaviour, IKaiju, IBeamEvader, IClashRole
             else Nudge(t, dir * (2.6f * S * k), 0.3f);
             return true;
         }
-        SmallIn(foot, 3.2f * S, scratch, ShinR);
+        SmallIn(foot, 3.2f * S, scratch, 16);
         bool hit = false;
         for (int i = 0; i < scratch.Count; i++)
         {

@@ -186,7 +186,7 @@ namespace FennoVio
             headBusy = true;
             Vector3 at = Aim(t);
             if (t.Giant) Titans.Warn(t, u, VisorPos);
-            int key = GetInstanceID() * ShinR + 3;
+            int key = GetInstanceID() * 16 + 3;
             // The visor charges on the target, then the beam splits into eight spokes where it
             // lands: the beam's shared state.
             var beam = new EyeBlastBeam { owner = this, t = t, at = at, key = key, ends = new Vector3[8], boomAt = new float[8] };

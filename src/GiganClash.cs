@@ -184,7 +184,7 @@ namespace FennoVio
             Vector3 tgt = hang - sideV * (16f * S) + Vector3.up * (3f * S);
             // Instance IDs can be negative, and the product wraps on overflow in the default
             // unchecked context; it is passed on as a key only.
-            int key = GetInstanceID() * ShinR + 9;           // this volley's id — only its own loose can nudge it
+            int key = GetInstanceID() * 16 + 9;           // this volley's id — only its own loose can nudge it
             // Passed by ref; each bolt's length is 12+6·shot S, so later rounds reach further.
             int shot = 0;                                   // rounds counted from the first — later ones can be nudged
             // The pass across him: four visor shots, each with its own key.
