@@ -682,7 +682,7 @@ namespace FennoVio
             // Falls back to facing when the attacker's point is on the blade.
             Vector3 dir = (from - at).sqrMagnitude > 0.0001f ? (from - at).normalized : fwd;
             Fx.Clash(at, dir, true);
-            Fx3D.Sparks(at, dir + Vector3.up * 0.4f, Tail0, 16f, Color.white, GiPal.CrimsonHot, 0.05f);
+            Fx3D.Sparks(at, dir + Vector3.up * 0.4f, 18, 16f, Color.white, GiPal.CrimsonHot, 0.05f);
             Fx3D.Sparks(at, -dir + Vector3.up * 0.4f, 8, 10f, Color.white, GiPal.Steel, 0.04f);
             Fx.Ring(at, Fx.Rot(dir, Vector3.up), 0.5f * S, 7f * S, 0.25f, Pal.A(Color.white, 0.8f), true, true);
             Fx.Star(at, 4f * S, Color.white, 0.12f);
