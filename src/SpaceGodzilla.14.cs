@@ -130,7 +130,7 @@ namespace FennoVio {
         Fx.Ring(ball + Vector3.up * (0.4f + k * 1.5f * S), Fx.Rot(Vector3.up, Vector3.forward), 2f * S,
                 (16f + 9f * k) * S, 0.5f + 0.1f * k, Pal.A(k % 2 == 0 ? SgPal.Psy : Color.white, 0.65f));
       for (int i = 0; i < 6; i++)
-        SpaceCrystal.Fragments(hit + UnityEngine.Random.insideUnitSphere * shell, UnityEngine.Random.onUnitSphere + Vector3.up, 3f * S, ArmR0);
+        SpaceCrystal.Fragments(hit + UnityEngine.Random.insideUnitSphere * shell, UnityEngine.Random.onUnitSphere + Vector3.up, 3f * S, 10);
       KaijuWorld.Hit(ball, 9f * S, 90f, Vector3.down, Harm.Blunt, Blow.Crush);
       // The ball and grip are cleared before the target is let go and floored.
       ClearBall();

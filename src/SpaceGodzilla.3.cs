@@ -809,9 +809,9 @@ namespace FennoVio
 
         private bool PickSpot(Vector3 tf, Vector3 toT, int i, out Vector3 at)
         {
-            // Tries up to ArmR0 spots, cycling sectors: front ±25°, right and left 50 to 100°,
+            // Tries up to 10 spots, cycling sectors: front ±25°, right and left 50 to 100°,
             // behind 140 to 220°.
-            for (int a = 0; a < ArmR0; a++)
+            for (int a = 0; a < 10; a++)
             {
                 float ang;
                 float r;

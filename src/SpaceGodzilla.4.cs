@@ -180,7 +180,7 @@ internal partial class SpaceGodzilla : MonoBehaviour, IKaiju, IBeamEvader, IClas
 						0.16f * S, 0.02f, 0.9f, shattered ? 8f : -1f, 0.3f, groundY);
 				}
 				if (shattered) {
-					SpaceCrystal.Fragments(c + fwd * ShieldRad, fwd, 2f * S, ArmR0);
+					SpaceCrystal.Fragments(c + fwd * ShieldRad, fwd, 2f * S, 10);
 					Fx.Star(c, 12f * S, Color.white, 0.25f); ScreenFx.Shake(0.7f, 0.2f);
 				} else {
 					// the collapse: a single fading ring

@@ -91,7 +91,7 @@ namespace FennoVio {
             }
             Fx.Ring(C, Fx.Rot(line, Vector3.up), 1f * S, 14f * S, 0.25f, Pal.A(Color.white, 0.8f), true, true);
             Fx3D.DustBlast(ground, 6f * S * Titans.Smoke);
-            for (int i = 0; i < ArmR0; i++) {
+            for (int i = 0; i < 10; i++) {
                 // Throws are spaced 36 degrees apart, each with up to 20 degrees of jitter.
                 Vector3 dir = Quaternion.Euler(0f, i * 36f + UnityEngine.Random.value * 20f, 0f) * Vector3.forward;
                 Vector3 at = OnGround(ground + dir * (6f * S));
@@ -452,7 +452,7 @@ namespace FennoVio {
                 DomeOff(true);
                 Fx.Ring(them + Vector3.up * (2f * S), UnityEngine.Random.rotation, 1f * S, 14f * S, 0.4f,
                     Pal.A(Color.white, 0.85f), true, true);
-                SpaceCrystal.Fragments(them + toThem * (-3f * S), -toThem, 1.4f * S, ArmR0);
+                SpaceCrystal.Fragments(them + toThem * (-3f * S), -toThem, 1.4f * S, 10);
                 Fx3D.Flash(them, Color.white, 40f * S, 5f, 0.3f);
                 ScreenFx.Shake(1.2f, 0.3f);
                 calls.Play(KaijuCue.SgodGrunt, C, 0.1f, 1f);

@@ -250,13 +250,13 @@ namespace FennoVio
         IEnumerator Special(UnitRef t, float d)
         {
             // Returns null for no special. Out of range counts as 60·S. The type checks run in
-            // order, so the first matching field decides. Gigan foes also need fewer than ArmR0
+            // order, so the first matching field decides. Gigan foes also need fewer than 10
             // crystals and an expired genesis lock.
             if (t == null || !t.Giant || d > 60f * S) return null;
             if (t.beast != null) return PsychicDomination(t);
             if (t.hydra != null) return CelestialCollision(t);
             if (t.mech != null) return SystemCollapse(t);
-            if (t.gigan != null && crystals.Count < ArmR0 && Time.time > genesisLockUntil) return Dissection(t);
+            if (t.gigan != null && crystals.Count < 10 && Time.time > genesisLockUntil) return Dissection(t);
             if (t.mothra != null) return CrystalShots(t);
             return null;
         }

@@ -45,14 +45,14 @@ partial class SpaceGodzilla
         ScreenFx.Hitstop(0.1f, 0.04f);
         ScreenFx.Shake(0.6f, 0.25f);
         Fx.Star(impact, 4f * S, Color.white, 0.15f);
-        Fx.Ring(impact, Fx.Rot((impact - tp[ArmR0]).normalized, Vector3.up), 0.4f * S, 6f * S, 0.25f, Pal.A(SgPal.Psy, 0.7f), true, true);
+        Fx.Ring(impact, Fx.Rot((impact - tp[10]).normalized, Vector3.up), 0.4f * S, 6f * S, 0.25f, Pal.A(SgPal.Psy, 0.7f), true, true);
         if (machine)
         {
             Fx3D.Sparks(impact, -fwd + Vector3.up, 22, 14f, Color.white, SgPal.CoronaHot, 0.06f);
             Discharge(impact, 1.2f); KaijuAid.Hinder(t, 2.5f);
             KaijuAid.SapBeam(t);
         }
-        else if (KaijuOps.Bleeds(t)) Fx3D.Drops(impact, -fwd, ArmR0, 8f, 0.1f);
+        else if (KaijuOps.Bleeds(t)) Fx3D.Drops(impact, -fwd, 10, 8f, 0.1f);
         yield return Over(0.5f, (k, dt) =>
         {
             KaijuOps.Reel(t, right);
