@@ -152,7 +152,7 @@ namespace FennoVio
             // The run: he sweeps from the fly-in point across the target, raining corona bolts
             // from his shoulders and mouth onto the ground along the line.
             var sweep = new CoronaSweepScope { owner = this, t = t, a = a, b = b, boltT = 0f, share = 0f };
-            sweep.key = GetInstanceID() * LegR0 + 6;
+            sweep.key = GetInstanceID() * 16 + 6;
             yield return Over(1.6f, sweep.sweepStep ?? (sweep.sweepStep = sweep.Sweep));
             float share = sweep.share;
             mouthK = 0f;

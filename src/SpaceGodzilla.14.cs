@@ -35,7 +35,7 @@ namespace FennoVio {
       bool win = UnityEngine.Random.value < Mathf.Clamp(sc / (sc + sg), 0.25f, 0.75f);
       if (be != null) be.ClashFire();
       bc.win = win;
-      bc.wob = UnityEngine.Random.value * 10f; bc.fxT = 0f; bc.crackT = 0f; bc.keyA = GetInstanceID() * LegR0 + 13;
+      bc.wob = UnityEngine.Random.value * 10f; bc.fxT = 0f; bc.crackT = 0f; bc.keyA = GetInstanceID() * 16 + 13;
       bc.theirCol = be != null ? BePal.Ray : HyPal.Bolt;
       bc.meet = Vector3.Lerp(Mouth, Aim(t), 0.5f);
       // The struggle: the beams meet and the meeting point drifts, then locks toward the loser.

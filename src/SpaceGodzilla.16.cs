@@ -50,7 +50,7 @@ namespace FennoVio {
       ScreenFx.Hitstop(0.12f, 0.05f);
       ScreenFx.Shake(1.6f, .4f);
       float boltT = 0f;
-      int key = GetInstanceID() * LegR0 + 8;
+      int key = GetInstanceID() * 16 + 8;
       // The corona beam on the fallen foe, bolts striking the ground round it.
       yield return Over(1.8f, (k, e) => {
         TurnTo(g, 120f, e); headBusy = true; headLook = g;
@@ -204,7 +204,7 @@ namespace FennoVio {
       if (!KaijuOps.Bid(g)) { yield return Defiant(g); yield break; }
       Combat.TryCinematic(6f);
       var heel = new Heel { g = g, sg = this, clash = 0.5f };
-      heel.keyA = GetInstanceID() * LegR0 + 12;
+      heel.keyA = GetInstanceID() * 16 + 12;
       // Two distinct beam keys per instance, one for each beam.
       heel.keyB = heel.keyA + 1;
       stance = Stance.Ground;

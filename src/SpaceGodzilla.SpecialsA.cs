@@ -166,7 +166,7 @@ namespace FennoVio
             var ev = Titans.Evader(t);
             cast.ev = ev;
             // The offset differs from CoronaBeam's (+5), so each attack uses its own key.
-            cast.key = GetInstanceID() * LegR0 + 7;
+            cast.key = GetInstanceID() * 16 + 7;
             cast.sndT = 0.6f;
             // The beam: mouth, shoulders and every helper crystal arc into the target together.
             for (var r = Over(2.2f, (k, dt) =>
@@ -201,7 +201,7 @@ namespace FennoVio
             // The corona beam: his mouth alone, no crystals joining it.
             var cast = new Caster { sg = this, t = t, helpers = new System.Collections.Generic.List<SpaceCrystal>() };
             cast.at = Aim(t);
-            cast.key = GetInstanceID() * LegR0 + 5;
+            cast.key = GetInstanceID() * 16 + 5;
             cast.sndT = 0.7f;
             for (var r = Over(0.75f, cast.Windup); r.MoveNext();) yield return null;
             if (t.unit == null || t.Dead) yield break;
