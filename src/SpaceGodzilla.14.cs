@@ -140,7 +140,7 @@ namespace FennoVio {
         KaijuOps.Cry(t, Aim(t)); ForceShare(t, 0.12f);
       }
       // scratch is a shared buffer, so it is filled and used at once.
-      SmallIn(ball, 18f * S, scratch, ShR);
+      SmallIn(ball, 18f * S, scratch, 32);
       for (int i = 0; i < scratch.Count; i++) Hurt(scratch[i], Dmg(420f), Flat(scratch[i].Center - ball) * 24f + Vector3.up * 18f);
       yield return Over(0.5f, pb.recoverStep ?? (pb.recoverStep = pb.Recover));
       yield return Over(1.2f, pb.laughStep ?? (pb.laughStep = pb.Laugh));

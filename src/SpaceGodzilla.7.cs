@@ -99,7 +99,7 @@ namespace FennoVio {
                     Vfx.Dust(at), SgPal.PsyDeep, UnityEngine.Random.Range(0.4f, 0.9f) * S, 0.2f * S, 1.6f, 16f, 0.5f);
             }
             // scratch is refilled here with units within 22*S of the chest.
-            SmallIn(C, 22f * S, scratch, ShR);
+            SmallIn(C, 22f * S, scratch, 32);
             for (int i = 0; i < scratch.Count; i++) {
                 Vector3 from = Flat(scratch[i].Center - pos);
                 // Each unit takes Dmg(180), knocked flat away from him and upward.
