@@ -676,7 +676,7 @@ namespace FennoVio
             {
                 float a = Fx.Out(q);
                 owner.twist = Mathf.Lerp(sg * 40f, -sg * 34f, a);
-                owner.lean = Mathf.Lerp(-10f, RegrowAfter, a);
+                owner.lean = Mathf.Lerp(-10f, 28f, a);
                 owner.armAim[side] = Vector3.Lerp(owner.Shoulder(side) - owner.fwd * (3.5f * owner.S) + Vector3.up * (2.5f * owner.S), owner.C + owner.fwd * (8f * owner.S) + Vector3.up * (1f * owner.S), a);
                 owner.MoveBy(owner.fwd * (6f * owner.S * h), false);
             }

@@ -83,7 +83,7 @@ namespace FennoVio
                 var dir = Flat(Quaternion.AngleAxis(-sg * 50f, Vector3.up) * fwd); Share(t, 0.1f); Smack(Aim(t), dir, 2.6f);
                 Fx.Ring(Aim(t), Fx.Rot(dir, Vector3.up), 1f * S, 22f * S, 0.4f, Pal.A(Color.white, 0.8f)); Fx.Blast(Aim(t), 12f * S, 12f);
                 RodanBurst(t, HandPos(side));
-                Shove(t, dir, RegrowAfter * S, 1.2f, true);
+                Shove(t, dir, 28f * S, 1.2f, true);
             }
             yield return Recover(0.7f);
         }
