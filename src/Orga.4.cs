@@ -451,19 +451,19 @@ namespace FennoVio {
         }
         haloMesh = hm.ToMesh("tae_or_eyehalo");
         var lm = new MB();
-        // Lid is a hemisphere from pole to equator, 7 rows of FootR+1 vertices; the seam column is
+        // Lid is a hemisphere from pole to equator, 7 rows of 16+1 vertices; the seam column is
         // duplicated so the ring closes.
         for (int r = 0; r <= 6; r++) {
           float ph = r / 6f * Mathf.PI * 0.5f;
-          for (int c = 0; c <= FootR; c++) {
-            float th = c / (float)FootR * Mathf.PI * 2f;
+          for (int c = 0; c <= 16; c++) {
+            float th = c / (float)16 * Mathf.PI * 2f;
             Color cc = Color.Lerp(OrPal.HideDark, OrPal.Hide, r / 6f);
             lm.V(new Vector3(Mathf.Sin(ph) * Mathf.Cos(th), Mathf.Cos(ph), Mathf.Sin(ph) * Mathf.Sin(th)), cc);
           }
         }
         for (int r = 0; r < 6; r++)
-          for (int c = 0; c < FootR; c++) {
-            int a = r * (FootR + 1) + c, b = a + 1, d = a + FootR + 1, e = d + 1;
+          for (int c = 0; c < 16; c++) {
+            int a = r * (16 + 1) + c, b = a + 1, d = a + 16 + 1, e = d + 1;
             lm.Quad(a, b, e, d);
           }
         lidMesh = lm.ToMesh("tae_or_lid");

@@ -834,7 +834,7 @@ namespace FennoVio
 
         private void Spent()
         {
-            Fx3D.Steam(this.C, FootR, 3f * this.S);
+            Fx3D.Steam(this.C, 16, 3f * this.S);
             Fx3D.Flash(this.C, OrPal.FleshDark, 30f * this.S, 3f, 0.4f);
             this.Gouge(this.C, Vector3.up, 2f);
             this.Kick(-this.fwd, 1.5f);
