@@ -122,7 +122,7 @@ internal partial class Orga : MonoBehaviour, IKaiju, IBeamEvader, IClashRole, IC
         Fx3D.Flash(C, DnaColor(i), 40f * S, 6f, 0.5f);
         Fx.Star(C, 10f * S, Color.white, 0.2f);
         Fx.Ring(C, Fx.Rot(UnityEngine.Vector3.up, fwd), 1f * S, 16f * S, 0.5f, Pal.A(DnaColor(i), 0.8f), true, false);
-        Fx3D.Steam(C, ThighR, 3f * S);
+        Fx3D.Steam(C, 14, 3f * S);
         Chunks.Emit(ChunkKind.Blood, C + UnityEngine.Vector3.up * (2f * S), UnityEngine.Vector3.up * 6f, OrPal.Flesh, OrPal.Tissue, 0.3f * S, 0.05f, 1f, 18f, 0.5f, groundY);
         ScreenFx.Shake(1.2f, 0.4f);
         if (i == 1) neckLen = 1.35f;            // the long neck

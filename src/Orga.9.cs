@@ -322,7 +322,7 @@ namespace FennoVio
             this.Thud(land, 3.2f);
             Fx3D.DustBlast(land, 7f * this.S * Titans.Smoke);
             Fx.GroundCrack(land, Vector3.up, 8f * this.S, false, false, false);
-            Fx.Debris(land + Vector3.up, ThighR, 14f);
+            Fx.Debris(land + Vector3.up, 14, 14f);
             if (t.unit == null)
             {
                 yield break;
