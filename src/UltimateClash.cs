@@ -155,7 +155,7 @@ internal sealed class UltimateClash : UnityEngine.MonoBehaviour {
             float step = (ga + gb) * 1.15f;
             // Example: girths 3 and 5 give step 9.2; push 0.5 moves the front 0.5·9.2·0.6 = 2.76
             // along the axis toward b.
-            front = meet + axis * (push * step * Climax);
+            front = meet + axis * (push * step * 0.6f);
             UnityEngine.Vector3 nearA = front - axis * (ga * 1.25f), nearB = front + axis * (gb * 1.25f);
             posA = Approach(posA, nearA, dt, grow);
             posB = Approach(posB, nearB, dt, grow);
@@ -335,8 +335,8 @@ internal sealed class UltimateClash : UnityEngine.MonoBehaviour {
         dir.y = 0f;
         if (dir.sqrMagnitude < 0.0001f) return;
         dir.Normalize();
-        // Example: Climax 0.6 × k 0.5 × Sc 2 moves the fighter 0.6 units per 0.25 s tick.
-        KaijuOps.Shift(c.who, dir * (Climax * k * Sc(c)));
+        // Example: 0.6 × k 0.5 × Sc 2 moves the fighter 0.6 units per 0.25 s tick.
+        KaijuOps.Shift(c.who, dir * (0.6f * k * Sc(c)));
         UnityEngine.Vector3 g = Ground(Foot(c));
         // the gait leaving a furrow and a cloud behind it, so the ground visibly changes
         VfxKit.Furrow(g, UnityEngine.Vector3.up, dir, G(c) * 0.8f, G(c) * 0.5f);
@@ -379,7 +379,7 @@ internal sealed class UltimateClash : UnityEngine.MonoBehaviour {
                         float rr = sc * (1.4f + 0.5f * k);
                         // rp and rr are declared inside the loop, so each delayed ring keeps its
                         // own position and radius.
-                        Vfx.After(k * 0.035f, () => { Glyphs.Ring(rp, Fx.Rot(d, UnityEngine.Vector3.up), rr * Climax, rr, 0.18f, Pal.A(hot, Climax), true, 0.85f, 0.1f, 0); });
+                        Vfx.After(k * 0.035f, () => { Glyphs.Ring(rp, Fx.Rot(d, UnityEngine.Vector3.up), rr * 0.6f, rr, 0.18f, Pal.A(hot, 0.6f), true, 0.85f, 0.1f, 0); });
                     }
                 }
                 // A chance of dt·8 per frame gives about 8 flares per second.
@@ -404,7 +404,7 @@ internal sealed class UltimateClash : UnityEngine.MonoBehaviour {
                 // The ring is at least two girths wide.
                 float ring = UnityEngine.Mathf.Max(sc * 2f, r / 0.82f);
                 Glyphs.Ring(g0 + UnityEngine.Vector3.up * 0.4f, Fx.Rot(UnityEngine.Vector3.up, UnityEngine.Vector3.forward), sc, ring * 1.05f, 0.35f, Pal.A(BePal.RayCore, 0.55f), true, 0.9f, 0.1f, 1);
-                VfxKit.Skirt(g0, ring * Climax, ring, Vfx.Dust(g0), Vfx.N(12f, g0, 4), UnityEngine.Vector3.zero, 0f);
+                VfxKit.Skirt(g0, ring * 0.6f, ring, Vfx.Dust(g0), Vfx.N(12f, g0, 4), UnityEngine.Vector3.zero, 0f);
                 ScreenFx.Shake(0.3f, 0.12f);
             }
         } else if (w == Who.Ghidorah) {
@@ -415,7 +415,7 @@ internal sealed class UltimateClash : UnityEngine.MonoBehaviour {
                 Anime.Bolt(o, tgt, 0.14f * sc, Pal.A(UnityEngine.Random.value < 0.7f ? c.col : new UnityEngine.Color(1f, 0.55f, 0.12f), 1f), c.core, 1f * sc, 2, 0.1f);
             }
         } else {
-            if (UnityEngine.Random.value < dt * 20f) Glyphs.Line(c.At, UnityEngine.Vector3.Lerp(c.At, fr, grow), sc * 0.4f, Pal.A(c.col, Climax), 0.06f);
+            if (UnityEngine.Random.value < dt * 20f) Glyphs.Line(c.At, UnityEngine.Vector3.Lerp(c.At, fr, grow), sc * 0.4f, Pal.A(c.col, 0.6f), 0.06f);
         }
     }
 
@@ -450,7 +450,7 @@ internal sealed class UltimateClash : UnityEngine.MonoBehaviour {
             UnityEngine.Vector3 cp = Ground(g + dn * UnityEngine.Random.Range(-half, half) + axis * UnityEngine.Random.Range(-2f, 2f));
             Fx.GroundCrack(cp, UnityEngine.Vector3.up, sc * UnityEngine.Random.Range(1.5f, 3f), true, false, false);
             Chunks.Emit(ChunkKind.Rock, cp + UnityEngine.Vector3.up * 0.5f, UnityEngine.Vector3.up * UnityEngine.Random.Range(6f, 14f) + UnityEngine.Random.insideUnitSphere * 4f,
-                Vfx.Dust(cp), new UnityEngine.Color(0.30f, 0.28f, 0.26f), UnityEngine.Random.Range(Climax, 1.8f), 0.4f, 2.5f, 16f, 0.4f, float.NaN);
+                Vfx.Dust(cp), new UnityEngine.Color(0.30f, 0.28f, 0.26f), UnityEngine.Random.Range(0.6f, 1.8f), 0.4f, 2.5f, 16f, 0.4f, float.NaN);
             // About 30% of cracks also damage the world around them.
             if (UnityEngine.Random.value < 0.3f) KaijuWorld.Hit(cp, sc * 1.2f, 50f, UnityEngine.Vector3.down, Harm.Fire, Blow.Crush);
         }
@@ -461,7 +461,7 @@ internal sealed class UltimateClash : UnityEngine.MonoBehaviour {
     private void Contact(UnityEngine.Vector3 c, UnityEngine.Vector3 ax, UnityEngine.Color ca, UnityEngine.Color cb, float g, float touch, float dt) {
         // burst runs from 0.6 to 1.0 with |push|. Example: push 0.5 gives favoursA 0.75 and burst
         // 0.8.
-        float burst = Climax + 0.4f * UnityEngine.Mathf.Abs(push), favoursA = 0.5f + 0.5f * push, favoursB = 1f - favoursA;
+        float burst = 0.6f + 0.4f * UnityEngine.Mathf.Abs(push), favoursA = 0.5f + 0.5f * push, favoursB = 1f - favoursA;
         int n = UnityEngine.Mathf.RoundToInt(dt * 120f * touch + UnityEngine.Random.value);
         UnityEngine.Vector3 side = UnityEngine.Vector3.Cross(ax, UnityEngine.Vector3.up);
         // A vertical axis has no cross product with up, so right is used instead.
@@ -474,7 +474,7 @@ internal sealed class UltimateClash : UnityEngine.MonoBehaviour {
             float along = toA ? -1f : 1f;
             UnityEngine.Color col = toA ? ca : cb;
             // the favoured side's energy flies further
-            float speed = g * UnityEngine.Random.Range(1f, 2.1f) * (toA ? 0.7f + Climax * favoursA : 0.7f + Climax * favoursB);
+            float speed = g * UnityEngine.Random.Range(1f, 2.1f) * (toA ? 0.7f + 0.6f * favoursA : 0.7f + 0.6f * favoursB);
             UnityEngine.Vector3 at = c + ax * (along * g * UnityEngine.Random.Range(1.2f, 3f)) + (side * UnityEngine.Random.Range(-1f, 1f) + twin * UnityEngine.Random.Range(-1f, 1f)) * g * 0.5f;
             Particles.Emit(true, at, -ax * along * g * UnityEngine.Random.Range(6f, 10f), UnityEngine.Color.Lerp(col, UnityEngine.Color.white, 0.35f), col, speed, speed * 0.4f, UnityEngine.Random.Range(0.16f, 0.28f), 0f, 3f, 0.8f);
             UnityEngine.Vector3 swirl = side * UnityEngine.Mathf.Cos(i * 2.4f + UnityEngine.Time.time * 7f) + twin * UnityEngine.Mathf.Sin(i * 2.4f + UnityEngine.Time.time * 7f), flung = swirl.normalized;
@@ -520,7 +520,7 @@ internal sealed class UltimateClash : UnityEngine.MonoBehaviour {
         flash -= dt;
         // Every 0.25 s the screen tints in the leading side's colour; a tie counts for a.
         if (flash <= 0f) { flash = 0.25f; ScreenFx.Wash(push >= 0f ? a.col : b.col, 0.05f + 0.06f * UnityEngine.Mathf.Abs(push), 0.03f, 0.05f, 0.18f); }
-        ScreenFx.Shake(0.2f + 0.5f * grow * (Climax + 0.4f * UnityEngine.Mathf.Abs(push)), 0.1f);
+        ScreenFx.Shake(0.2f + 0.5f * grow * (0.6f + 0.4f * UnityEngine.Mathf.Abs(push)), 0.1f);
         frenzyT -= dt;
         if (frenzyT <= 0f && grow > 0.5f) { frenzyT = 0.4f; ScreenFx.Frenzy(front, 0.8f); }
         rumbleT -= dt;
@@ -632,7 +632,7 @@ internal sealed class UltimateClash : UnityEngine.MonoBehaviour {
             } else {
                 for (int k = 0; k < 14; k++)
                     Anime.Bolt(Ultimate.Mid(win.who) + UnityEngine.Random.insideUnitSphere * G(win) * 1.5f, co + UnityEngine.Random.insideUnitSphere * G(lose),
-                        Climax * Sc(win), Pal.A(win.col, 1f), win.core, 2.5f * Sc(win), 3, 0.35f);
+                        0.6f * Sc(win), Pal.A(win.col, 1f), win.core, 2.5f * Sc(win), 3, 0.35f);
                 Burst(ww, co, Ground(co), Sc(win), win);
             }
             Ultimate.Strike(win.kaiju, win.who, lose.who, 3000f, UnityEngine.Vector3.zero);
@@ -664,7 +664,7 @@ internal sealed class UltimateClash : UnityEngine.MonoBehaviour {
             // The winner then backs off to 2 loser girths and holds there for 0.25 s.
             UnityEngine.Vector3 hold = co - (co - wp).normalized * G(lose) * 2f;
             t = 0f;
-            while (t < 0.25f) { win.place(hold, (co - hold).normalized, Climax); yield return null; t += UnityEngine.Time.deltaTime; }
+            while (t < 0.25f) { win.place(hold, (co - hold).normalized, 0.6f); yield return null; t += UnityEngine.Time.deltaTime; }
             UnitRef lw = lose.who; UnityEngine.Vector3 dir = co - wp; dir.y = 0f; dir = dir.sqrMagnitude > 0.0001f ? dir.normalized : away;
             fling = () => { if (lw != null && lw.unit != null && !lw.Dead) Flung.Send(lw, dir, 60f, 18f, 1.5f); };
         }
@@ -713,7 +713,7 @@ internal sealed class UltimateClash : UnityEngine.MonoBehaviour {
                 GroundShock(g, 48f * sc, BePal.Ray, sc);
                 if (atGround) VfxKit.Explosion(at, 18f * sc, BlastKind.Atomic);
                 Fx3D.Flash(at, BePal.Ray, 260f * sc, 12f, 1.2f);
-                Glyphs.Line(at, at + UnityEngine.Vector3.up * (120f * sc), sc * 5f, Pal.A(BePal.Ray, Climax), 0.8f);
+                Glyphs.Line(at, at + UnityEngine.Vector3.up * (120f * sc), sc * 5f, Pal.A(BePal.Ray, 0.6f), 0.8f);
                 if (atGround) KaijuWorld.Scar(g, 30f * sc, true);
                 break;
             }
@@ -722,7 +722,7 @@ internal sealed class UltimateClash : UnityEngine.MonoBehaviour {
                 Fx3D.Flash(at, PhPal.Flame, 220f * sc, 10f, 1.2f);
                 if (atGround) {
                     VfxKit.Explosion(g + UnityEngine.Vector3.up * (2f * sc), 14f * sc, BlastKind.Fire);
-                    for (int k = 0; k < 14; k++) Fx3D.Puff(g + UnityEngine.Vector3.up * (k * 4.5f * sc), UnityEngine.Vector3.up * ((9f + k) * sc), (3.5f + 0.3f * k) * sc, (8f + Climax * k) * sc, 1.8f + 0.1f * k, k < 5 ? PhPal.Pale : PhPal.Flame, new UnityEngine.Color(0.22f, 0.18f, 0.16f), k < 9);
+                    for (int k = 0; k < 14; k++) Fx3D.Puff(g + UnityEngine.Vector3.up * (k * 4.5f * sc), UnityEngine.Vector3.up * ((9f + k) * sc), (3.5f + 0.3f * k) * sc, (8f + 0.6f * k) * sc, 1.8f + 0.1f * k, k < 5 ? PhPal.Pale : PhPal.Flame, new UnityEngine.Color(0.22f, 0.18f, 0.16f), k < 9);
                     KaijuWorld.Scar(g, 16f * sc, true);
                 } else for (int k = 0; k < 50; k++) {
                     UnityEngine.Vector3 o = UnityEngine.Random.onUnitSphere; // the body burst entirely, not only at the feet
@@ -738,7 +738,7 @@ internal sealed class UltimateClash : UnityEngine.MonoBehaviour {
                 Anime.Divine(at, g, sc, MoPal.Gold, MoPal.GoldHot);
                 break;
             case Who.Ghidorah:
-                ScreenFx.Wash(c.col, Climax, 0.01f, 0.2f, 1f);
+                ScreenFx.Wash(c.col, 0.6f, 0.01f, 0.2f, 1f);
                 Fx3D.Flash(at, c.col, 240f * sc, 12f, 1f);
                 for (int k = 0; k < 24; k++) {
                     UnityEngine.Vector3 o = UnityEngine.Random.onUnitSphere, at2 = o.y < 0.2f ? Ground(at + o * (40f * sc)) : at + o * (UnityEngine.Random.Range(20f, 45f) * sc);
