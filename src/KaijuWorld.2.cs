@@ -27,9 +27,9 @@ sealed partial class KaijuWorld : MonoBehaviour
     // pieces settle into rubble; a 25s cap ends the rest.
     void TickPieces(float dt)
     {
-        // The debris cap is never below FramePieceMax. A missing config entry falls back to 120
+        // The debris cap is never below 10. A missing config entry falls back to 120
         // debris and 400 rubble.
-        int max = Plugin.WdDebris != null ? Mathf.Clamp(Plugin.WdDebris.Value, FramePieceMax, 2000) : 120;
+        int max = Plugin.WdDebris != null ? Mathf.Clamp(Plugin.WdDebris.Value, 10, 2000) : 120;
         int rmax = Plugin.WdRubble != null ? Mathf.Clamp(Plugin.WdRubble.Value, 0, 5000) : 400;
         // The list is walked backwards so that RemoveAt does not skip the next piece.
         for (int i = flying.Count - 1; i >= 0; i--)
@@ -641,8 +641,8 @@ sealed partial class KaijuWorld : MonoBehaviour
             return;
         }
         // There is one puff per 1.5 units of fallen length, scaled by LOD and kept between 2 and
-        // FramePieceMax; for example length 9 at full LOD gives 6.
-        int n = Mathf.Clamp(Mathf.RoundToInt(m.len / 1.5f * lod), 2, FramePieceMax);
+        // 10; for example length 9 at full LOD gives 6.
+        int n = Mathf.Clamp(Mathf.RoundToInt(m.len / 1.5f * lod), 2, 10);
         float r = Mathf.Clamp(m.len * 0.08f, 0.5f, 2f);
         for (int i = 0; i < n; i++)
         {

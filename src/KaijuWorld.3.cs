@@ -102,9 +102,9 @@ namespace FennoVio
                 // A tree lying right on the stroke falls along the push, or in a random flat
                 // direction if there is no push.
                 if (d.sqrMagnitude < 0.0001f) d = dir.sqrMagnitude > 0.0001f ? dir : Flat(UnityEngine.Random.insideUnitSphere);
-                // done counts every pick, including those over the cap. Trees past FramePieceMax
+                // done counts every pick, including those over the cap. Trees past 10
                 // are still left out of keep, so they leave the terrain without falling.
-                if (done++ < FramePieceMax) FellOne(td, trees[t], wp, d, harm);
+                if (done++ < 10) FellOne(td, trees[t], wp, d, harm);
                 else if (Vfx.Lod(wp) > 0f) Fx3D.DustPuff(wp + Vector3.up, 1f);
             }
             // Written once, after all picks are handled. This removes every picked tree together,

@@ -548,7 +548,7 @@ namespace FennoVio
                 x.connDirty = true;
                 x.connT = Time.time + (blow == Blow.Beam ? 0.22f : 0.12f);
             }
-            RebuildDirty(x, FramePieceMax);
+            RebuildDirty(x, 10);
         }
 
 

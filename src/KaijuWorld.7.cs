@@ -274,7 +274,7 @@ namespace FennoVio
 
             if (Vfx.Lod(wpos) > 0f)
             {
-                int p = Mathf.Clamp(comp.Count / 300, 2, FramePieceMax);
+                int p = Mathf.Clamp(comp.Count / 300, 2, 10);
                 for (int t = 0; t < p; t++)
                 {
                     int s = comp[UnityEngine.Random.Range(0, comp.Count)];

@@ -261,9 +261,9 @@ namespace FennoVio
 			int ncells = pc.cells.Length;
 			// 600 cells give 2 seeds, and 2000 or more give 8.
 			List<int>[] parts = Voronoi(x, pc.cells, Mathf.Clamp(ncells / 250, 2, 8));
-			// The floor is FramePieceMax cells, or 0.06 world volume, whichever is more. At v =
+			// The floor is 10 cells, or 0.06 world volume, whichever is more. At v =
 			// 0.25 that gives 10. At v = 0.1 it gives 60.
-			int minCells = Mathf.Max(FramePieceMax, Mathf.RoundToInt(0.06f / (x.v * x.v * x.v)));
+			int minCells = Mathf.Max(10, Mathf.RoundToInt(0.06f / (x.v * x.v * x.v)));
 			List<int> small = new List<int>();
 			for (int i = 0; i < parts.Length; i++)
 			{
@@ -345,7 +345,7 @@ namespace FennoVio
 		// Largest first, so the budget goes to the masonry a player sees, rather than to whichever blob the
 		// iteration happened to reach first.
 		comps.Sort((p, q) => q.Count.CompareTo(p.Count));
-		int minCells = Mathf.Max(FramePieceMax, Mathf.RoundToInt(0.06f / (x.v * x.v * x.v)));
+		int minCells = Mathf.Max(10, Mathf.RoundToInt(0.06f / (x.v * x.v * x.v)));
 		for (int ci = 0; ci < comps.Count; ci++)
 		{
 			List<int> comp = comps[ci];
