@@ -270,7 +270,7 @@ namespace FennoVio
                 if (thermal && Vfx.Lod(pos) > 0f)
                 {
                     // Embers come up out of the hot ground.
-                    int ems = Mathf.Clamp(Mathf.RoundToInt(radius * 3f), 3, CS);
+                    int ems = Mathf.Clamp(Mathf.RoundToInt(radius * 3f), 3, 16);
                     for (int i = 0; i < ems; i++)
                     {
                         var off = UnityEngine.Random.insideUnitCircle * radius * 0.6f;

@@ -285,7 +285,7 @@ namespace FennoVio
                         Dust(x.o + x.q * new Vector3((i + 0.5f) * x.v, (j + 0.5f) * x.v, (k + 0.5f) * x.v),
                              Mathf.Clamp(x.v * comp.Count * 0.002f, 0.5f, 3f), x);
                 }
-                Gravel(x, comp, wpos, Vector3.zero, 1.5f, Mathf.Clamp(comp.Count / 120, 3, CS));
+                Gravel(x, comp, wpos, Vector3.zero, 1.5f, Mathf.Clamp(comp.Count / 120, 3, 16));
             }
             // Only parts over 400 cells shake the screen, scaled by volume. 1000 cells at v = 0.5
             // give 0.25.

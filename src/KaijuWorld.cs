@@ -35,8 +35,8 @@ namespace FennoVio
 			float rv = c.relativeVelocity.magnitude;
 			Vector3 hitAt = c.contactCount > 0 ? c.GetContact(0).point : pc.rb.worldCenterOfMass;
 			// Only big pieces chain, once per 0.35 s, into a shown building, and only while fewer
-			// than CS impacts are pending.
-			if (pc.big && rv > 4f && c.collider != null && Time.time > pc.chainT && impacts.Count < CS
+			// than 16 impacts are pending.
+			if (pc.big && rv > 4f && c.collider != null && Time.time > pc.chainT && impacts.Count < 16
 				&& colVox.TryGetValue(c.collider.GetInstanceID(), out Vox hitVox) && hitVox.shown)
 			{
 				pc.chainT = Time.time + 0.35f;
