@@ -435,9 +435,9 @@ namespace FennoVio
             d.a.y += drop; d.b.y += drop;
             if (!g.ready)
             {
-                // While a ground is still being prepared, digs are queued up to GC. Any beyond
+                // While a ground is still being prepared, digs are queued up to 48. Any beyond
                 // that are dropped.
-                if (g.waiting.Count < GC) g.waiting.Add(d);
+                if (g.waiting.Count < 48) g.waiting.Add(d);
                 if (groundPrep == null) StartGround(g);
                 return;
             }
