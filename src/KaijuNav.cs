@@ -133,7 +133,7 @@ namespace FennoVio
         /// <summary>
         /// Cell side is 1.5 × halfWidth × s, never below 1. halfWidth 2 at s 1 gives 3.
         /// </summary>
-        float Cell(float s) => Mathf.Max(1f, TurnHoldMax * halfWidth * s);
+        float Cell(float s) => Mathf.Max(1f, 1.5f * halfWidth * s);
 
         // Whether a cell has passed a corner: its tangent plane, measured along the
         // NEXT segment.
@@ -250,7 +250,7 @@ namespace FennoVio
                 // after 1.5 s stuck.
                 bool stale = Flat(goal, planGoal) > Mathf.Max(8f * s, 0.35f * dist)
                     || t - planAt > 4f
-                    || StuckFor > TurnHoldMax && t - planAt > TurnHoldMax;
+                    || StuckFor > 1.5f && t - planAt > 1.5f;
                 if (!stale)
                 {
                     // A cell is reached once we are within it OR past it around its corner.
@@ -546,7 +546,7 @@ namespace FennoVio
 
                     // Each step's length gets an extra cost of 1.5 per unit of rise, or 0.3 per
                     // unit of fall.
-                    float move = (diag ? 1.4142f : 1f) * c + (dy > 0f ? TurnHoldMax * dy : 0.3f * -dy);
+                    float move = (diag ? 1.4142f : 1f) * c + (dy > 0f ? 1.5f * dy : 0.3f * -dy);
                     float ng = cur.g + move;
                     if (ng >= nd.g)
                         continue;
@@ -565,7 +565,7 @@ namespace FennoVio
             bool whole = best.x == gx && best.z == gz;
             // A partial route counts only if its end is at least 1.5 cells (octile) nearer the
             // goal than the start.
-            if (!whole && bestH > Octile(gx, gz) - TurnHoldMax)
+            if (!whole && bestH > Octile(gx, gz) - 1.5f)
                 return false;
 
             // Collinear cells are dropped at build time.
