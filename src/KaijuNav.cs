@@ -322,7 +322,7 @@ namespace FennoVio
         /// Allowed rise is 0.85 s plus 1.3 per unit of horizontal run. Allowed fall is 2.2 s, or
         /// practically unlimited while dropping.
         /// </summary>
-        float Up(float s, float run) => 0.85f * s + StuckClimb * run;
+        float Up(float s, float run) => 0.85f * s + 1.3f * run;
         static float Down(float s, bool drop) => drop ? 100000f : ClimbFor * s;
 
         /// <summary>
