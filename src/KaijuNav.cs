@@ -323,7 +323,7 @@ namespace FennoVio
         /// practically unlimited while dropping.
         /// </summary>
         float Up(float s, float run) => 0.85f * s + 1.3f * run;
-        static float Down(float s, bool drop) => drop ? 100000f : ClimbFor * s;
+        static float Down(float s, bool drop) => drop ? 100000f : 2.2f * s;
 
         /// <summary>
         /// Follows the ground from a toward b in at most 40 samples. Each sample needs ground, a
