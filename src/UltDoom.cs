@@ -475,7 +475,7 @@ namespace FennoVio
                 nextAt[t] = now + Gap;
                 // No mark from a striker with a gigan, nor past the open limit.
                 if (temper.gigan == null && Bleeding.Marks(t) < MaxOpen)
-                    Bleeding.Mark(t, temper, Mathf.Clamp(sum / max / 0.04f, Gap, 1.5f));
+                    Bleeding.Mark(t, temper, Mathf.Clamp(sum / max / 0.04f, 0.6f, 1.5f));
             }
         }
 
