@@ -106,9 +106,9 @@ namespace FennoVio
             if (!UltWanted) return;
             Ultimate.Tell(u, DePal.Violet, 5f * S);
             // ultLookAt is pushed forward before the remaining checks, so a refused attempt waits
-            // growFromBud seconds before it is checked again.
+            // 0.3 seconds before it is checked again.
             if (Time.time < ultLookAt || downT > 0f || held) return;
-            ultLookAt = Time.time + growFromBud;
+            ultLookAt = Time.time + 0.3f;
             // A free rival within 420 lets the strike go even while busy. Without one, he needs to
             // be idle and have something Worth() striking.
             if (!(Ultimate.Rival(u, 420f) != null && Combat.Free(u)))
@@ -146,7 +146,7 @@ namespace FennoVio
             if (!Alive(main)) return;
             Vector3 M = Ultimate.Mid(main);
             float G = KaijuOps.Girth(main);
-            int beat = (int)((q - growFromBud) / 0.15f);
+            int beat = (int)((q - 0.3f) / 0.15f);
             int n = 0;
             for (int i = 0; i < mans.Count; i++)
             {
@@ -169,9 +169,9 @@ namespace FennoVio
                 {
                     if (m.mode == MMode.Hold || m.mode == MMode.Run)
                     {
-                        if (q > growFromBud && q < 0.92f)
+                        if (q > 0.3f && q < 0.92f)
                         {
-                            Vector3 maw = M + Flat(m.p - M) * (G * 0.5f) + Vector3.up * (G * growFromBud);
+                            Vector3 maw = M + Flat(m.p - M) * (G * 0.5f) + Vector3.up * (G * 0.3f);
                             ManLeap(m, maw, 0.45f);
                             leapt++;
                         }
@@ -196,7 +196,7 @@ namespace FennoVio
                     Vector3 bite = M + side * (side0 * G * 0.6f) + Vector3.up * (G * 0.5f);
                     Vector3 back = M - side * (side0 * 30f * S) + Vector3.up * (18f * S) + dir0 * (6f * S);
                     ManPath(m, m.p + side * (side0 * 6f * S), bite + side * (side0 * 10f * S), back,
-                            0.9f, growFromBud, null, default(Vector3));
+                            0.9f, 0.3f, null, default(Vector3));
                     m.b2 = bite;
                 }
                 passed++;
@@ -218,7 +218,7 @@ namespace FennoVio
             ultBudget[o.id] = got + k;
             Ultimate.Wound(this, u, o, k * Mathf.Max(0f, Plugin.DeTitanDamage.Value),
                            0f, Vector3.zero, flash && UnityEngine.Random.value < 0.15f);
-            if (UnityEngine.Random.value < growFromBud) Oxy(o, 0, 20f);
+            if (UnityEngine.Random.value < 0.3f) Oxy(o, 0, 20f);
         }
 
         /// <summary>Vaporises the small units in range and throws whatever
@@ -270,9 +270,9 @@ namespace FennoVio
                 Vector3 p = c + new Vector3(Mathf.Cos(yaw) * rr,
                     UnityEngine.Random.Range(-3f, 10f) * S, Mathf.Sin(yaw) * rr);
                 Chunks.Emit(ChunkKind.Smoke, p,
-                    new Vector3(-Mathf.Sin(yaw), growFromBud, Mathf.Cos(yaw)) * (8f * S),
-                    new Color(0.55f, 0.07f, 0.1f, 0.4f * k), new Color(growFromBud, 0.03f, 0.06f, 0f),
-                    2.5f * S, 6f * S, 1.6f, -0.2f, growFromBud);
+                    new Vector3(-Mathf.Sin(yaw), 0.3f, Mathf.Cos(yaw)) * (8f * S),
+                    new Color(0.55f, 0.07f, 0.1f, 0.4f * k), new Color(0.3f, 0.03f, 0.06f, 0f),
+                    2.5f * S, 6f * S, 1.6f, -0.2f, 0.3f);
             }
             // This gives about 10 * k bolts a second. 40% of them strike the ground near the start
             // point and the rest return to the chest.
@@ -301,7 +301,7 @@ namespace FennoVio
             Vector3 baseP = HornTip;
             Vector3 dir = HornDir;
             Vector3 tip = baseP + dir * len;
-            Glyphs.Line(HornBase, tip, 4f * S, Pal.A(DePal.Sheath, growFromBud * k), additive: true);
+            Glyphs.Line(HornBase, tip, 4f * S, Pal.A(DePal.Sheath, 0.3f * k), additive: true);
             Glyphs.Line(baseP, tip, 1.8f * S, Pal.A(DePal.Blade, 0.85f * k), additive: true);
             Glyphs.Line(baseP, tip - dir * (1f * S), 0.7f * S, Pal.A(DePal.BladeHot, k), additive: true);
             if (PerF(0.6f)) Fx.Star(tip, 5f * S * k, DePal.BladeHot, 0.06f);
@@ -310,7 +310,7 @@ namespace FennoVio
                     UnityEngine.Random.insideUnitSphere * 6f, DePal.BladeHot, DePal.Sheath,
                     0.25f * S, 0.05f, 0.5f, 3f, 0.4f, groundY);
             Vfx.KeyLight(GetInstanceID() * 8 + 6, Vector3.Lerp(baseP, tip, 0.5f), DePal.Blade,
-                60f * S, 4f * k, growFromBud);
+                60f * S, 4f * k, 0.3f);
         }
 
         // ---- clash role ---------------------------------------------------
@@ -329,9 +329,9 @@ namespace FennoVio
             headBusy = true; headLook = front;
             mouthK = 1f; jawWant = 1f; charge = 1f;
             wingBeat = 0.8f; wingSpread = 1f;
-            // Tension has a floor of growFromBud and rises by 0.7 per unit that push goes
+            // Tension has a floor of 0.3 and rises by 0.7 per unit that push goes
             // negative, clamped to 1.
-            float tense = Mathf.Clamp01(growFromBud + 0.7f * Mathf.Max(0f, -push));
+            float tense = Mathf.Clamp01(0.3f + 0.7f * Mathf.Max(0f, -push));
             // The jitter is scaled by dt * 60, capped at 1, so each frame's nudge is one 60 fps
             // frame's worth or less.
             spasmPitch += UnityEngine.Random.Range(-2f, 2f) * tense * Mathf.Min(1f, dt * 60f);
@@ -344,7 +344,7 @@ namespace FennoVio
             ChestBloom(Mathf.Clamp01(grow * 2f));
             // The chest ray starts at grow 0.15 and reaches full strength at 0.65.
             if (grow > 0.15f) ChestRay(front, Mathf.Clamp01((grow - 0.15f) * 2f));
-            if (grow > growFromBud) DrawOxy(Mouth, front, 1.4f * S, grow, beamKey);
+            if (grow > 0.3f) DrawOxy(Mouth, front, 1.4f * S, grow, beamKey);
             UnitRef F = foe.who;
             // Foe-specific effects and the front glow only appear from grow 0.45 on, and only with
             // a known foe.
@@ -370,7 +370,7 @@ namespace FennoVio
         void IClashSwatter.Swat(Vector3 at)
         {
             if (form != DeForm.Perfect) return;
-            deSwatAt = at; deSwatT = growFromBud;
+            deSwatAt = at; deSwatT = 0.3f;
             // The claw on the side the swat comes from is picked, or the other claw if that one is
             // down. If both are down, DeSwatPose draws nothing.
             deSwatSide = Vector3.Dot(at - pos, Right) < 0f ? 0 : 1;
@@ -384,7 +384,7 @@ namespace FennoVio
             if (!ClawUp(deSwatSide)) return;
             // k rises from 0 to 1 and back to 0 over the swat time, so the claw reaches out and
             // returns.
-            float k = Mathf.Sin(Mathf.Clamp01(1f - deSwatT / growFromBud) * Mathf.PI);
+            float k = Mathf.Sin(Mathf.Clamp01(1f - deSwatT / 0.3f) * Mathf.PI);
             armAim[deSwatSide] = Vector3.Lerp(Chest + Fwd * (4f * S), deSwatAt, k);
             armW[deSwatSide] = 1f;
             armSnap[deSwatSide] = 1f;
@@ -409,9 +409,9 @@ namespace FennoVio
             bool winged = titan != null && (titan.phoenix != null || titan.mothra != null);
             clashManT -= dt;
             if (grow < 0.4f || clashManT > 0f) return;
-            // The launch interval shrinks from 0.9 s at grow 0.4 to growFromBud at grow 1. Each
+            // The launch interval shrinks from 0.9 s at grow 0.4 to 0.3 at grow 1. Each
             // break below launches only one part per interval.
-            clashManT = Mathf.Lerp(0.9f, growFromBud, Mathf.Clamp01((grow - 0.4f) / 0.6f));
+            clashManT = Mathf.Lerp(0.9f, 0.3f, Mathf.Clamp01((grow - 0.4f) / 0.6f));
             for (int i = 0; i < mans.Count; i++)
             {
                 Man m = mans[i];
@@ -622,7 +622,7 @@ namespace FennoVio
         {
             TurnTo(at, 200f, dt);
             lean = 18f + 14f * near;          // leaning back AGAINST the approach
-            crouch = growFromBud + growFromBud * near;     // sinking into his feet
+            crouch = 0.3f + 0.3f * near;     // sinking into his feet
             wingSpread = 0.6f + 0.4f * near;
             wingRaise = 30f * near;
             wingBeat = 0.2f;
@@ -708,7 +708,7 @@ namespace FennoVio
             {
                 Vector3 foot = OnGround(pos + Right * ((UnityEngine.Random.value < 0.5f ? -1.8f : 1.8f) * S));
                 VfxKit.Furrow(foot, Vector3.up, Flat(delta), 3f * S, 1.4f * S);
-                Fx3D.DustPuff(foot + Vector3.up * growFromBud, 1.8f * S * Titans.Smoke);
+                Fx3D.DustPuff(foot + Vector3.up * 0.3f, 1.8f * S * Titans.Smoke);
             }
         }
 

@@ -227,7 +227,7 @@ namespace FennoVio
             {
                 // Lift of the tail tip: it rises early, then drops by 80% between 0.45 and 0.6.
                 // That drop lines up with the ground-hit window below.
-                float num = Fx.SS(0f, growFromBud, q) * (this.girth + 6f * this.owner.S) *
+                float num = Fx.SS(0f, 0.3f, q) * (this.girth + 6f * this.owner.S) *
                     (1f - Fx.SS(0.45f, 0.6f, q) * 0.8f);
                 // The swing arc grows to 200°·swing between 0.1 and 0.9. The tip runs on a circle
                 // of radius R behind the body (y0 + 180°), and the body turns with 35% of the arc.
@@ -320,8 +320,8 @@ namespace FennoVio
                     var vec2 = this.toss.owner.OnGround(this.toss.owner.gripC);
                     Fx3D.DustPuff(vec2, 2.2f * this.toss.owner.S);
                     Chunks.Emit(ChunkKind.Rock, vec2, Vector3.up * 6f + Random.insideUnitSphere * 3f,
-                        Vfx.Dust(vec2), Pal.Ink, growFromBud * this.toss.owner.S,
-                        0.15f * this.toss.owner.S, 1.4f, 14f, growFromBud, this.toss.owner.groundY);
+                        Vfx.Dust(vec2), Pal.Ink, 0.3f * this.toss.owner.S,
+                        0.15f * this.toss.owner.S, 1.4f, 14f, 0.3f, this.toss.owner.groundY);
                 }
 
                 // Random.value < h·3 gives roughly three events per second at small frame times.
@@ -382,7 +382,7 @@ namespace FennoVio
                 {
                     this.owner.armAim[i] = Destoroyah.Aim(this.t) +
                         this.owner.Right * (Destoroyah.Side(i) * this.girth * 0.6f) +
-                        Vector3.up * (this.girth * growFromBud);
+                        Vector3.up * (this.girth * 0.3f);
                     this.owner.armW[i] = q;
                     this.owner.armSnap[i] = 1f;
                 }
@@ -407,13 +407,13 @@ namespace FennoVio
                 // forward. The body is placed above it, with a small bob from the same sine as the
                 // pitch.
                 var vec = new Vector3(this.g0.x, this.owner.groundY + num2, this.g0.z) +
-                    this.owner.Fwd * (4f * this.owner.S * Fx.SS(growFromBud, 1f, q));
+                    this.owner.Fwd * (4f * this.owner.S * Fx.SS(0.3f, 1f, q));
                 this.owner.GripDrive(vec, Mathf.Sin(q * 14f) * 6f, 0f, 0.4f);
                 this.owner.Place(vec + Vector3.up * (this.girth * 0.7f + this.owner.RestAlt * 0.35f +
                     num3 * 0.6f * this.owner.S));
                 this.owner.wingBeat = 1f;
                 this.owner.wingSpread = 1f;
-                this.owner.wingThrash = growFromBud * (1f - q);
+                this.owner.wingThrash = 0.3f * (1f - q);
                 this.owner.poseOwn = true;
                 this.owner.pitchAdd = 30f + 8f * num3;
                 this.owner.headBusy = true;
@@ -543,10 +543,10 @@ namespace FennoVio
                 this.owner.headBusy = true;
                 this.owner.headLook = this.c + Vector3.up * (4f * this.owner.S * q);
                 this.owner.OxyCharge(this.c, q);
-                this.owner.roarK = growFromBud * q;
+                this.owner.roarK = 0.3f * q;
                 this.owner.wingSpread = 1f;
                 this.owner.wingRaise = 30f * q;
-                this.owner.crouch = growFromBud * q;
+                this.owner.crouch = 0.3f * q;
                 if (Destoroyah.Per(q * 0.8f, h))
                 {
                     Glyphs.Bolt(this.owner.Chest + Random.onUnitSphere * (5f * this.owner.S), this.owner.Mouth,
@@ -808,7 +808,7 @@ namespace FennoVio
                 // If the end has moved since the path was set up, the control points shift by part
                 // of that move (b2 by 0.8 of it). The curve bends toward the new end without
                 // jumping.
-                Vector3 vector3 = Destoroyah.Bez(this.a, this.b1 + vector2 * growFromBud,
+                Vector3 vector3 = Destoroyah.Bez(this.a, this.b1 + vector2 * 0.3f,
                     this.b2 + vector2 * 0.8f, vector, num);
                 // Velocity and acceleration are finite differences between frames. The floor on h
                 // keeps a zero-length frame from dividing by zero.

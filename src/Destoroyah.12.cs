@@ -68,7 +68,7 @@ namespace FennoVio
                 // the step lasts. At 26 rad/s the sine runs about 4.1 cycles a second, and Abs
                 // gives about 8.3 jaw peaks a second.
                 float wave = Mathf.Sin(Time.time * 26f);
-                body.jawWant = 0.35f + growFromBud * Mathf.Abs(wave);
+                body.jawWant = 0.35f + 0.3f * Mathf.Abs(wave);
                 // roarK swings between 0.1 and 0.3, and lean between -7.5 and -2.5.
                 body.roarK = 0.2f + 0.1f * wave;
                 body.lean = -5f + 2.5f * wave;
@@ -355,7 +355,7 @@ namespace FennoVio
                 body.TailWindPose(side, q);
                 body.headBusy = true;
                 body.headLook = c;
-                body.jawWant = growFromBud * q;
+                body.jawWant = 0.3f * q;
             }
 
             internal void Sweep(float q, float h)
@@ -371,14 +371,14 @@ namespace FennoVio
             internal void Struggle(float q, float h)
             {
                 // sin(3πq) gives one and a half back-and-forth swings and is 0 at q = 1. When
-                // winning, the swing grows from 0.6 to 1.0. Otherwise it shrinks by growFromBud *
+                // winning, the swing grows from 0.6 to 1.0. Otherwise it shrinks by 0.3 *
                 // q.
-                float pull = Mathf.Sin(q * Mathf.PI * 3f) * (win ? 0.6f + 0.4f * q : 1f - growFromBud * q);
+                float pull = Mathf.Sin(q * Mathf.PI * 3f) * (win ? 0.6f + 0.4f * q : 1f - 0.3f * q);
                 // The body moves against dir while the grip moves with it, so the two pull against
                 // each other. Because pull ends at 0, both are back at me0 and hold0 when Yank
                 // begins.
                 body.pos = me0 - dir * (pull * 1.6f * body.S);
-                body.GripDrive(hold0 + dir * (pull * 2f * body.S) + Vector3.up * (growFromBud * body.S * Mathf.Abs(pull)), pull * 18f, -10f, 1f);
+                body.GripDrive(hold0 + dir * (pull * 2f * body.S) + Vector3.up * (0.3f * body.S * Mathf.Abs(pull)), pull * 18f, -10f, 1f);
                 // Resistance is halved when win is set.
                 body.gripResist = win ? 0.5f : 1f;
                 body.headBusy = true;
@@ -508,12 +508,12 @@ namespace FennoVio
 
             internal void Hold(float q, float h)
             {
-                body.GripDrive(hold + Random.insideUnitSphere * (growFromBud * body.S), Mathf.Sin(Time.time * 9f) * 15f, 0f, 1f);
+                body.GripDrive(hold + Random.insideUnitSphere * (0.3f * body.S), Mathf.Sin(Time.time * 9f) * 15f, 0f, 1f);
                 body.gripResist = win ? 0.5f : 1f;
                 body.headBusy = true;
                 body.headLook = body.GripContact + Vector3.up * (3f * body.S);
                 float wave = Mathf.Sin(Time.time * 24f);
-                body.jawWant = 0.4f + growFromBud * Mathf.Abs(wave);
+                body.jawWant = 0.4f + 0.3f * Mathf.Abs(wave);
                 body.roarK = 0.15f;
                 body.eyeK = 1f;
                 body.wingSpread = 0.9f;
@@ -537,9 +537,9 @@ namespace FennoVio
                 body.gripJolt = 1f;
                 for (int i = 0; i < 2; i++)
                 {
-                    // The arms straddle hold and spread by girth * growFromBud plus as much as 3 *
+                    // The arms straddle hold and spread by girth * 0.3 plus as much as 3 *
                     // S.
-                    body.armAim[i] = hold + body.Right * (Side(i) * (girth * growFromBud + 3f * body.S * q));
+                    body.armAim[i] = hold + body.Right * (Side(i) * (girth * 0.3f + 3f * body.S * q));
                     body.armW[i] = 1f;
                 }
                 body.headBusy = true;
@@ -582,7 +582,7 @@ namespace FennoVio
                 body.GripDrive(Vector3.Lerp(body.gripC, over, Fx.SS(0f, 1f, q)), 0f, -30f * q, 1f);
                 for (int i = 0; i < 2; i++)
                 {
-                    body.armAim[i] = body.gripC + body.Right * (Side(i) * girth * growFromBud);
+                    body.armAim[i] = body.gripC + body.Right * (Side(i) * girth * 0.3f);
                     body.armW[i] = 1f;
                 }
                 body.lean = -16f * q;
@@ -626,7 +626,7 @@ namespace FennoVio
                     Fx.Blast(ground, 4f * body.S, 10f);
                     KaijuWorld.Hit(ground, 4f * body.S, 60f, Vector3.down, Harm.Blunt, Blow.Crush);
                 }
-                if (Per(growFromBud * (1f - q), h))
+                if (Per(0.3f * (1f - q), h))
                 {
                     ScreenFx.ShakeAt(body.gripC, 0.5f, 0.1f);
                 }
@@ -689,14 +689,14 @@ namespace FennoVio
             {
                 c = Aim(t);
                 body.TurnTo(c, 100f, h);
-                body.MoveTo(Foot(t), body.WalkSpeed * growFromBud, h, true);
+                body.MoveTo(Foot(t), body.WalkSpeed * 0.3f, h, true);
                 float k = Fx.SS(0f, 0.8f, q);
                 body.armAim[s] = body.Chest + body.Right * (sg * 3f * body.S) - body.Fwd * (5f * body.S) + Vector3.up * (2.5f * body.S);
                 body.armDir[s] = -body.Fwd;
                 body.armW[s] = k;
                 body.twist = sg * 26f * k;
                 body.lean = -8f * k;
-                body.crouch = growFromBud * k;
+                body.crouch = 0.3f * k;
                 // roarK peaks at 0.8 at q = 0.5 and is 0 at both ends. The jaw mirrors it.
                 body.roarK = 0.8f * Mathf.Sin(q * Mathf.PI);
                 body.jawWant = body.roarK;
@@ -710,12 +710,12 @@ namespace FennoVio
             internal void Lunge(float q, float h)
             {
                 body.pos = Vector3.Lerp(start, new Vector3(stop.x, start.y, stop.z), Fx.Out(q));
-                body.armAim[s] = Vector3.Lerp(body.Chest - body.Fwd * (5f * body.S), Alive(t) ? Aim(t) : c, Fx.SS(growFromBud, 1f, q));
+                body.armAim[s] = Vector3.Lerp(body.Chest - body.Fwd * (5f * body.S), Alive(t) ? Aim(t) : c, Fx.SS(0.3f, 1f, q));
                 body.armW[s] = 1f;
                 body.armSnap[s] = 1f;
                 body.twist = Mathf.Lerp(sg * 26f, -sg * 20f, q);
                 body.lean = 20f * q;
-                body.crouch = growFromBud * (1f - q);
+                body.crouch = 0.3f * (1f - q);
                 Vector3 claw = body.Claw(s);
                 Glyphs.Line(prev, claw, 1.4f * body.S, Pal.A(DePal.Crimson, 0.5f), 0.15f, true);
                 prev = claw;
@@ -739,7 +739,7 @@ namespace FennoVio
                     // arm reaches only half the time. At 14 rad/s that is about 2.2 strikes a
                     // second per arm.
                     float reach = Mathf.Max(0f, Mathf.Sin(phase + i * Mathf.PI));
-                    body.armAim[i] = Vector3.Lerp(body.Chest + body.Right * (Side(i) * 2.5f * body.S) - body.Fwd * (1f * body.S), vc + body.Right * (Side(i) * girth * growFromBud) + Random.insideUnitSphere * (0.5f * body.S), reach);
+                    body.armAim[i] = Vector3.Lerp(body.Chest + body.Right * (Side(i) * 2.5f * body.S) - body.Fwd * (1f * body.S), vc + body.Right * (Side(i) * girth * 0.3f) + Random.insideUnitSphere * (0.5f * body.S), reach);
                     body.armDir[i] = body.Fwd;
                     body.armW[i] = 1f;
                     body.armSnap[i] = 1f;

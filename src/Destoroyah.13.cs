@@ -81,7 +81,7 @@ namespace FennoVio
                 // This gives roughly 4 blasts a second.
                 if (Random.value < h * 4f) Fx.Blast(grip, 2.5f * S, 6f);
                 // The beam's push drives the body back.
-                pos -= Flat(end - pos) * (growFromBud * S * h);
+                pos -= Flat(end - pos) * (0.3f * S * h);
             }, delegate (float q, float h) { mouthK = 1f - q; jawWant = 0.5f * (1f - q); });
         }
 
@@ -150,7 +150,7 @@ namespace FennoVio
                 // eases them back.
                 bankAdd = side * (form == DeForm.Perfect ? 70f : 50f) * (1f - Fx.SS(0.6f, 1f, q));
                 altWant = Mathf.Lerp(flyAlt, RestAlt, Fx.SS(0.6f, 1f, q));
-                jawWant = growFromBud;
+                jawWant = 0.3f;
                 tailWhip = 0.6f;
             });
         }
@@ -203,7 +203,7 @@ namespace FennoVio
                 // The arm weight fades to zero by 40% of the roar.
                 armW[s] = Mathf.Max(0f, 1f - q * 2.5f);
                 float w = Mathf.Sin(Time.time * 26f);
-                jawWant = 0.35f + growFromBud * Mathf.Abs(w);
+                jawWant = 0.35f + 0.3f * Mathf.Abs(w);
                 roarK = 0.25f + 0.1f * w;
                 lean = -6f + 2.5f * w;
                 crouch = 0.05f + 0.04f * Mathf.Abs(w);
@@ -407,8 +407,8 @@ namespace FennoVio
                 if (Airborne) MoveTo(P3, FlySpeed * 0.2f, h, true);
             }, delegate (float q, float h)
             {
-                // Aim wanders within girth × growFromBud of the target.
-                c = Alive(t) ? Aim(t) + Random.insideUnitSphere * (KaijuOps.Girth(t) * growFromBud) : c;
+                // Aim wanders within girth × 0.3 of the target.
+                c = Alive(t) ? Aim(t) + Random.insideUnitSphere * (KaijuOps.Girth(t) * 0.3f) : c;
                 TurnTo(c, 200f, h);
                 headBusy = true;
                 headLook = c;
@@ -620,7 +620,7 @@ namespace FennoVio
                 Glyphs.Line(src, tip, 0.25f * S, Pal.A(DePal.Black, 0.9f), 0f, false);
                 Glyphs.Line(src, tip, 0.1f * S, Pal.A(DePal.Magenta, 0.7f), 0f, true);
                 if (Per(0.5f, h))
-                    Glyphs.Bolt(tip, tip + Random.onUnitSphere * (1.2f * S), 0.05f * S, Pal.A(DePal.Violet, 0.9f), DePal.Core, growFromBud * S, 0, 0.05f, 0);
+                    Glyphs.Bolt(tip, tip + Random.onUnitSphere * (1.2f * S), 0.05f * S, Pal.A(DePal.Violet, 0.9f), DePal.Core, 0.3f * S, 0, 0.05f, 0);
                 if (win && given < 1f)
                 {
                     // given rises by h / length each frame, so the feed stops after about length

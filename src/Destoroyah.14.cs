@@ -31,7 +31,7 @@ namespace FennoVio {
                 self.pitchAdd = 25;                      //nose down
                 self.jawWant = 0.5f + 0.5f * Mathf.Sin(Time.time * 12 + a);      //the bite that holds, over and over
                 // The lead's hold point jitters, shaking the pinned target while it is gripped.
-                if (lead) KaijuOps.Hold(t, hold0 + Vector3.up * (girth * 0.6f) + UnityEngine.Random.insideUnitSphere * (growFromBud * self.S), Mathf.Sin(Time.time * 9) * 6, 0);
+                if (lead) KaijuOps.Hold(t, hold0 + Vector3.up * (girth * 0.6f) + UnityEngine.Random.insideUnitSphere * (0.3f * self.S), Mathf.Sin(Time.time * 9) * 6, 0);
                 if (self.hive.rallyWin && self.hive.rallyBudget > 0) {
                     // Each clinger's share falls with the rally count, so the whole rally drains
                     // at a steady rate. With total = 4 and 3 rallied, each gives 0.15 × 1.3 / 4 /
@@ -111,7 +111,7 @@ namespace FennoVio {
 
             internal void Arc(float q, float h) {
                 Vector3 c = Vector3.Lerp(a, b, q) + Vector3.up * (Mathf.Sin(q * Mathf.PI) * 3f * self.S);
-                Glyphs.Glow(c, 0.05f * self.S, 0.5f * self.S, Pal.A(DePal.Magenta, 0.8f)); Chunks.Emit(ChunkKind.Spark, c, UnityEngine.Random.insideUnitSphere, DePal.Violet, DePal.VioletDeep, 0.12f * self.S, 0.03f, growFromBud, 0, 0.5f, self.groundY);
+                Glyphs.Glow(c, 0.05f * self.S, 0.5f * self.S, Pal.A(DePal.Magenta, 0.8f)); Chunks.Emit(ChunkKind.Spark, c, UnityEngine.Random.insideUnitSphere, DePal.Violet, DePal.VioletDeep, 0.12f * self.S, 0.03f, 0.3f, 0, 0.5f, self.groundY);
             }
         }
         sealed class Leap {
@@ -283,7 +283,7 @@ namespace FennoVio {
                 self.wingSpread = 1;
                 self.roarK = 0;
                 self.Storm(1, h);
-                self.ChestBloom(growFromBud);
+                self.ChestBloom(0.3f);
                 if (UnityEngine.Random.value < h * 4) VfxKit.Downwash(self.GroundPos, 0.9f, 3f * self.S);
             }
 
@@ -303,7 +303,7 @@ namespace FennoVio {
                 self.roarK = 0.5f * q; self.jawWant = 0.5f + 0.4f * q;
                 self.eyeK = 1;
                 self.charge = 1;
-                self.ChestBloom(growFromBud + 0.7f * Fx.SS(0.15f, 1f, q));
+                self.ChestBloom(0.3f + 0.7f * Fx.SS(0.15f, 1f, q));
                 self.OxyCharge(c, q);
                 self.Storm(1, h);
                 if (Per(0.08f, h)) Fx.Ring(self.FlowerAt, Fx.Rot(self.FlowerDir, Vector3.up), (8 - 6 * q) * self.S, 0.5f * self.S, 0.25f, Pal.A(DePal.Magenta, 0.5f));
@@ -376,7 +376,7 @@ namespace FennoVio {
             internal void Gather(float q, float h) {
                 self.eyeK = 1;
                 self.charge = 1;
-                self.jawWant = growFromBud + 0.5f * q;
+                self.jawWant = 0.3f + 0.5f * q;
                 self.roarK = Fx.SS(0.5f, 1, q);
                 self.TurnTo(fc, 160, h);
                 self.headBusy = true; self.headLook = fc;
@@ -445,7 +445,7 @@ namespace FennoVio {
             }
 
             internal void Settle(float q, float h) {
-                self.crouch = 0.5f * (1 - q * 0.5f); self.wingSpread = growFromBud; self.jawWant = 0.4f;
+                self.crouch = 0.5f * (1 - q * 0.5f); self.wingSpread = 0.3f; self.jawWant = 0.4f;
                 self.eyeK = 1 - q;
                 self.charge = 1 - q;
                 if (UnityEngine.Random.value < h * 6) self.DivisionMist(self.GroundPos, 1 - q);

@@ -44,7 +44,7 @@ namespace FennoVio
             {
                 KaijuOps.Hold(t, lie, 0f, 70f);
                 // The glow's outer radius grows from girth at q=0 to 3*girth at q=1.
-                Glyphs.Glow(Destoroyah.Aim(t), girth * 0.5f, girth * (1f + 2f * q), Pal.A(BePal.Ray, growFromBud + 0.5f * q), 0f, true);
+                Glyphs.Glow(Destoroyah.Aim(t), girth * 0.5f, girth * (1f + 2f * q), Pal.A(BePal.Ray, 0.3f + 0.5f * q), 0f, true);
                 for (int arm = 0; arm < 2; arm++)
                 {
                     self.armW[arm] = 1f;
@@ -63,7 +63,7 @@ namespace FennoVio
 
             internal void Beam(float q, float h)
             {
-                KaijuOps.Hold(t, lie + UnityEngine.Random.insideUnitSphere * (growFromBud * self.S), 6f * Mathf.Sin(Time.time * 25f), 70f);
+                KaijuOps.Hold(t, lie + UnityEngine.Random.insideUnitSphere * (0.3f * self.S), 6f * Mathf.Sin(Time.time * 25f), 70f);
                 self.headBusy = true;
                 self.headLook = lie;
                 self.mouthK = 1f;
@@ -157,7 +157,7 @@ namespace FennoVio
                 // Neck keeps its previous value when the target is dead, so the tail and head
                 // still have a point to aim at.
                 neck = Destoroyah.Alive(t) ? Destoroyah.Aim(t) + Vector3.up * (3f * KaijuOps.ScaleOf(t)) : neck;
-                self.tailLift = -100f * Fx.SS(growFromBud, 0.8f, q);
+                self.tailLift = -100f * Fx.SS(0.3f, 0.8f, q);
                 self.tailAim = neck;
                 self.tailAimW = Fx.SS(0.4f, 1f, q);
                 self.headBusy = true;
@@ -220,7 +220,7 @@ namespace FennoVio
                 Vector3 from = Destoroyah.Aim(t) + Vector3.up * girth * 0.5f;
                 for (int i = 0; i < 3; i++)
                 {
-                    Chunks.Emit(ChunkKind.Drop, from, (self.HeadPos - from).normalized * UnityEngine.Random.Range(18f, 26f) + UnityEngine.Random.insideUnitSphere * 2f, BiPal.Acid, BiPal.AcidDeep, growFromBud * self.S, 0.1f * self.S, 0.6f, 6f, 0.2f, self.groundY);
+                    Chunks.Emit(ChunkKind.Drop, from, (self.HeadPos - from).normalized * UnityEngine.Random.Range(18f, 26f) + UnityEngine.Random.insideUnitSphere * 2f, BiPal.Acid, BiPal.AcidDeep, 0.3f * self.S, 0.1f * self.S, 0.6f, 6f, 0.2f, self.groundY);
                 }
                 self.jawWant = 0.6f;
                 self.lean = -15f;
@@ -258,7 +258,7 @@ namespace FennoVio
                 // About 10 blood chunks per second at small h.
                 if (UnityEngine.Random.value < h * 10f)
                 {
-                    Chunks.Emit(ChunkKind.Blood, maw, UnityEngine.Random.insideUnitSphere * 6f + Vector3.up * 3f, BiPal.Sap, BiPal.Acid, growFromBud * self.S, 0.1f * self.S, 1.2f, 9f, growFromBud, self.groundY);
+                    Chunks.Emit(ChunkKind.Blood, maw, UnityEngine.Random.insideUnitSphere * 6f + Vector3.up * 3f, BiPal.Sap, BiPal.Acid, 0.3f * self.S, 0.1f * self.S, 1.2f, 9f, 0.3f, self.groundY);
                 }
             }
         }
@@ -347,7 +347,7 @@ namespace FennoVio
                     self.Share(t, share);
                     if (UnityEngine.Random.value < h * 3f)
                     {
-                        Chunks.Emit(ChunkKind.Blood, Destoroyah.Aim(t) + UnityEngine.Random.insideUnitSphere * girth, UnityEngine.Random.insideUnitSphere * 4f, BiPal.Sap, BiPal.SapDark, 0.2f * self.S, 0.08f * self.S, 1f, 9f, growFromBud, self.groundY);
+                        Chunks.Emit(ChunkKind.Blood, Destoroyah.Aim(t) + UnityEngine.Random.insideUnitSphere * girth, UnityEngine.Random.insideUnitSphere * 4f, BiPal.Sap, BiPal.SapDark, 0.2f * self.S, 0.08f * self.S, 1f, 9f, 0.3f, self.groundY);
                     }
                 }
                 else if (!self.hive.rallyWin && !hurt && q > 0.45f)
@@ -382,8 +382,8 @@ namespace FennoVio
                 self.poseOwnLegs = true;
                 self.bankAdd = 10f * Mathf.Sin(q * 20f);
                 self.wingThrash = 1f;
-                Fx.Ring(self.Chest, UnityEngine.Random.rotation, self.GirthM, self.GirthM * 2.5f, growFromBud, Pal.A(SgPal.Psy, 0.4f), true, true);
-                Glyphs.Line(sg.BodyCenter, self.Chest, 0.2f * self.S, Pal.A(SgPal.Psy, growFromBud), 0f, true);
+                Fx.Ring(self.Chest, UnityEngine.Random.rotation, self.GirthM, self.GirthM * 2.5f, 0.3f, Pal.A(SgPal.Psy, 0.4f), true, true);
+                Glyphs.Line(sg.BodyCenter, self.Chest, 0.2f * self.S, Pal.A(SgPal.Psy, 0.3f), 0f, true);
             }
 
             internal void Settle(float q, float h)
@@ -512,7 +512,7 @@ namespace FennoVio
             internal void Glow(float q, float h)
             {
                 Destoroyah self = beam.self;
-                Glyphs.Glow(chest, growFromBud * self.S, (1f + 4f * q) * self.S, Pal.A(frost, 0.4f + 0.5f * q), 0f, true);
+                Glyphs.Glow(chest, 0.3f * self.S, (1f + 4f * q) * self.S, Pal.A(frost, 0.4f + 0.5f * q), 0f, true);
                 self.jawWant = 0.5f;
                 self.lean = -10f * q;
                 self.headBusy = true;
@@ -579,13 +579,13 @@ namespace FennoVio
             {
                 // Drags the target horizontally from hold toward the chest, by a fraction of girth
                 // that grows with q.
-                KaijuOps.Hold(t, hold + Destoroyah.Flat(self.Chest - hold) * (girth * growFromBud * q), 0f, -10f);
+                KaijuOps.Hold(t, hold + Destoroyah.Flat(self.Chest - hold) * (girth * 0.3f * q), 0f, -10f);
                 self.jawWant = 0.8f;
                 self.wingThrash = 1f;
                 self.lean = -12f;
                 if (UnityEngine.Random.value < h * 10f)
                 {
-                    Chunks.Emit(ChunkKind.Spark, self.Chest + UnityEngine.Random.insideUnitSphere * self.GirthM, (hold - self.Chest).normalized * 8f, DePal.Crimson, DePal.Violet, 0.15f * self.S, 0.03f, 0.5f, 0f, growFromBud, self.groundY);
+                    Chunks.Emit(ChunkKind.Spark, self.Chest + UnityEngine.Random.insideUnitSphere * self.GirthM, (hold - self.Chest).normalized * 8f, DePal.Crimson, DePal.Violet, 0.15f * self.S, 0.03f, 0.5f, 0f, 0.3f, self.groundY);
                 }
             }
 
@@ -647,7 +647,7 @@ namespace FennoVio
             {
                 for (int i = 0; i < 4; i++)
                 {
-                    Chunks.Emit(ChunkKind.Spark, self.Chest + UnityEngine.Random.insideUnitSphere * self.GirthM * 2f, UnityEngine.Random.insideUnitSphere * 2f, MoPal.GoldHot, MoPal.Gold, 0.12f * self.S, 0.04f, 1.2f, growFromBud, 0.6f, self.groundY);
+                    Chunks.Emit(ChunkKind.Spark, self.Chest + UnityEngine.Random.insideUnitSphere * self.GirthM * 2f, UnityEngine.Random.insideUnitSphere * 2f, MoPal.GoldHot, MoPal.Gold, 0.12f * self.S, 0.04f, 1.2f, 0.3f, 0.6f, self.groundY);
                 }
                 self.wingThrash = 1f - q;
                 self.jawWant = 0.5f;
@@ -717,7 +717,7 @@ namespace FennoVio
                 // damped as q grows, plus a drift toward the winner reaching ±2*S at q=1. Push
                 // holds the previous frame's offset, so each step is the frame's change. Both
                 // bodies move by the same step and keep their spacing without drift.
-                float offset = Mathf.Sin(q * Mathf.PI * 3f) * 2.4f * self.S * (1f - growFromBud * q) + (win ? 1f : -1f) * 2f * self.S * q * q;
+                float offset = Mathf.Sin(q * Mathf.PI * 3f) * 2.4f * self.S * (1f - 0.3f * q) + (win ? 1f : -1f) * 2f * self.S * q * q;
                 float step = offset - push;
                 push = offset;
                 self.pos = self.pos + line * step;
@@ -732,7 +732,7 @@ namespace FennoVio
                     // positive, the target's foot otherwise.
                     Vector3 ground = self.OnGround(step > 0f ? self.pos : Destoroyah.Foot(t));
                     Fx.GroundCrack(ground, Vector3.up, 3.4f * self.S, false, false, false);
-                    Fx3D.DustPuff(ground + Vector3.up * growFromBud, 2.8f * self.S * Titans.Smoke);
+                    Fx3D.DustPuff(ground + Vector3.up * 0.3f, 2.8f * self.S * Titans.Smoke);
                     if (Sfx.IsMetal(t) && UnityEngine.Random.value < 0.4f)
                     {
                         Sfx.Cue(KaijuCue.MetalClash, (self.Chest + Destoroyah.Aim(t)) * 0.5f, 0.6f);

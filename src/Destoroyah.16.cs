@@ -48,7 +48,7 @@ namespace FennoVio
                 if (Alive(t))
                 {
                     Fx3D.DustBlast(Foot(t), 4f * S * Titans.Smoke);
-                    ScreenFx.ShakeAt(Chest, 1f, growFromBud);
+                    ScreenFx.ShakeAt(Chest, 1f, 0.3f);
                 }
             }
             else
@@ -130,7 +130,7 @@ namespace FennoVio
             {
                 aloft = true;
                 ResetFeet();
-                calls.Play(KaijuCue.Takeoff, Chest, growFromBud);
+                calls.Play(KaijuCue.Takeoff, Chest, 0.3f);
                 VfxKit.Downwash(GroundPos, 1f, 3f * S);
                 Fx3D.DustBlast(GroundPos, 4f * S * Titans.Smoke);
             }
@@ -175,7 +175,7 @@ namespace FennoVio
             chestRaySoundAt = Time.time;
             Fx3D.Flash(FlowerAt, DePal.Magenta, 140f * S, 10f, 0.6f);
             Anime.ImpactFrames(FlowerAt, DePal.Magenta, 2, 0.07f);
-            Anime.BurstLines(FlowerAt, DePal.Core, 40f * S, 36, growFromBud);
+            Anime.BurstLines(FlowerAt, DePal.Core, 40f * S, 36, 0.3f);
             ScreenFx.ShakeAt(Chest, 1.6f, 0.5f);
             rip.sweepSide = Random.value < 0.5f ? 1 : -1;
             rip.side = side;
@@ -218,7 +218,7 @@ namespace FennoVio
                 Vector3 m0 = Alive(v) ? Ultimate.Mid(v) : fc;
                 // The landing offset scales with the victim's girth, so escorts spread wider and
                 // higher on larger foes.
-                Vector3 mv = Flat(p.p - m0) * (KaijuOps.Girth(v) * 0.5f) + Vector3.up * (KaijuOps.Girth(v) * growFromBud);
+                Vector3 mv = Flat(p.p - m0) * (KaijuOps.Girth(v) * 0.5f) + Vector3.up * (KaijuOps.Girth(v) * 0.3f);
                 if (p.flyer) ManPath(p, p.p + Vector3.up * (3f * S), m0 + mv + Vector3.up * (10f * S), m0 + mv, land, 1.8f, v, mv);
                 else ManLeap(p, m0 + mv, land);
             }

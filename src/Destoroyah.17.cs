@@ -172,11 +172,11 @@ namespace FennoVio
             truce.wob = UnityEngine.Random.value * 10f;
             truce.D = annihilation ? 4.2f : 3.6f;
             truce.theirCol = be != null ? BePal.Ray : hy != null ? HyPal.Bolt : SgPal.Corona;
-            ScreenFx.Wash(DePal.VioletDeep, 0.2f, growFromBud, truce.D, 0.5f);
+            ScreenFx.Wash(DePal.VioletDeep, 0.2f, 0.3f, truce.D, 0.5f);
             for (var run = Over(truce.D, truce.Clash); run.MoveNext();) yield return null;
             mouthK = 0f;
             var away = Flat(Foot(t) - pos);
-            if (win) Fx.Star(be != null ? be.ClashMouth : Aim(t), 10f * S, DePal.Core, growFromBud);
+            if (win) Fx.Star(be != null ? be.ClashMouth : Aim(t), 10f * S, DePal.Core, 0.3f);
             VfxKit.Explosion(win ? Aim(t) : Chest, 3f * S, BlastKind.Atomic);
             ScreenFx.ShakeAt(Chest, 1.8f, 0.5f);
             if (win && Alive(t))                                                   // the fire is deep in their body
@@ -217,7 +217,7 @@ namespace FennoVio
             }
             // Small units near the mouth are struck whether or not the bite landed.
             HitSmall(m, 3f * S, 300f, Fwd * 4f, 6);
-            for (var run = Over(growFromBud, (k, _) => mouthK = 1f - k); run.MoveNext();) yield return null;
+            for (var run = Over(0.3f, (k, _) => mouthK = 1f - k); run.MoveNext();) yield return null;
         }
     }
 }

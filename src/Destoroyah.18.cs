@@ -143,7 +143,7 @@ namespace FennoVio
             Anime.ColOf(t, out Color col, out Color core);
             Vector3 c0 = Aim(t);
             bool beam = t.beast != null || t.hydra != null || t.sgod != null || t.mech != null || t.orga != null || t.gigan != null;
-            for (var sub = Over(growFromBud, (p, dt) =>
+            for (var sub = Over(0.3f, (p, dt) =>
             {
                 TurnTo(c0, 600f, dt);
                 poseOwn = true;
@@ -153,7 +153,7 @@ namespace FennoVio
                 jawWant = 0.5f + 0.5f * Mathf.Sin(p * 12f * Mathf.PI);
             }); sub.MoveNext();) yield return null;
             Anime.Hit(Chest, GirthM, col, core);
-            ScreenFx.ShakeAt(Chest, 1f, growFromBud);
+            ScreenFx.ShakeAt(Chest, 1f, 0.3f);
             ScreenFx.Hitstop(0.08f, 0.05f);
             VfxKit.Explosion(Chest, 2f * S * Girth01, BlastKind.Crimson);
             LoseContest(frac, c0, t);

@@ -30,7 +30,7 @@ internal partial class Destoroyah : MonoBehaviour, IKaiju, IGiant, IClashRole, I
             RunPose(Aim(t), lockT, dt);
             DwRun(t, cd, lockT, dt);
             if (Random.value < dt * 3f)
-                Fx3D.DustPuff(OnGround(pos - Fwd * (2f * S)) + Vector3.up * growFromBud, 2f * S * Titans.Smoke);
+                Fx3D.DustPuff(OnGround(pos - Fwd * (2f * S)) + Vector3.up * 0.3f, 2f * S * Titans.Smoke);
             yield return null;
         }
         // Each early exit releases the target and clears headBusy, so the head isn't left locked.
@@ -42,7 +42,7 @@ internal partial class Destoroyah : MonoBehaviour, IKaiju, IGiant, IClashRole, I
         Fx.Clash(mid, line, true);
         Sfx.GrappleMeet(mid, u, t);
         Anime.BurstLines(mid, DePal.Magenta, DpGape * S, 18, 0.2f);
-        Fx3D.DustPuff(OnGround(pos) + Vector3.up * growFromBud, 3f * S * Titans.Smoke);
+        Fx3D.DustPuff(OnGround(pos) + Vector3.up * 0.3f, 3f * S * Titans.Smoke);
         ScreenFx.Hitstop(0.14f, 0.05f);
         ScreenFx.ShakeAt(Chest, 1.2f, 0.35f);
         Roar(Chest, 1f, true);
@@ -200,10 +200,10 @@ internal partial class Destoroyah : MonoBehaviour, IKaiju, IGiant, IClashRole, I
 
         Vector3 groundHere = GroundPos;
         Fx3D.Flash(Chest, DePal.Crimson, 25f * S, 3f, 0.25f);
-        ScreenFx.ShakeAt(Chest, 0.7f, growFromBud);
+        ScreenFx.ShakeAt(Chest, 0.7f, 0.3f);
         Sfx.Cue(KaijuCue.Explosion, groundHere, 0.35f);
         Pain(Chest, 0.8f);
-        float fly = emergency ? growFromBud : 0.4f;
+        float fly = emergency ? 0.3f : 0.4f;
         var home = new Vector3[n];
         for (int i = 1; i < n; i++)
         {
@@ -218,7 +218,7 @@ internal partial class Destoroyah : MonoBehaviour, IKaiju, IGiant, IClashRole, I
             Vector3 away = (target - m.p).normalized;
             for (int s = 0; s < 6; s++)
                 Chunks.Emit(ChunkKind.Blood, m.p, away * Random.Range(4f, 9f) + Random.insideUnitSphere * 3f + Vector3.up * 2f,
-                    s % 3 == 0 ? DePal.Ichor : DePal.Crimson, DePal.Black, 0.28f * S, 0.1f * S, 1.2f, 9f, growFromBud, groundY);
+                    s % 3 == 0 ? DePal.Ichor : DePal.Crimson, DePal.Black, 0.28f * S, 0.1f * S, 1.2f, 9f, 0.3f, groundY);
         }
         step = Over(fly, (p, _) =>
         {
@@ -261,7 +261,7 @@ internal partial class Destoroyah : MonoBehaviour, IKaiju, IGiant, IClashRole, I
                 child.invulnUntil = UnityEngine.Time.time + 1f;
                 child.growFrom = growFromBud; child.growDur = 0.8f; child.emergeT = 0f;
             }
-            Fx3D.DustPuff(settlePos + Vector3.up * growFromBud, 1.2f * S * Titans.Smoke);
+            Fx3D.DustPuff(settlePos + Vector3.up * 0.3f, 1.2f * S * Titans.Smoke);
         }
 
         float hpLeft = hp0 * (1f - frac), eLeft = e0 * (1f - frac);

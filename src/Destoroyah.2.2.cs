@@ -10,7 +10,7 @@ namespace FennoVio
             // The one charge level drives the mouth, the charge and the eyes together, and the jaw
             // opens with it.
             mouthK = q; charge = q; eyeK = q;
-            jawWant = growFromBud + 0.5f * q;
+            jawWant = 0.3f + 0.5f * q;
             Vector3 mth = Mouth;
             // Held at 0.5 or more, so a small body still gets visible effects.
             float gs = Mathf.Max(0.5f, Girth01);
@@ -24,7 +24,7 @@ namespace FennoVio
                     Pal.A(UnityEngine.Random.value < 0.5f ? DePal.Magenta : DePal.Violet, 0.6f * q), 0.08f, true);
             }
             Glyphs.Glow(mth, 0.1f * S, (0.8f + 3f * q) * S * gs, Pal.A(DePal.Magenta, 0.4f + 0.5f * q), 0f, true);
-            Glyphs.Glow(mth, 0.1f * S, (growFromBud + 1.2f * q) * S * gs, Pal.A(DePal.Core, growFromBud + 0.6f * q), 0f, true);
+            Glyphs.Glow(mth, 0.1f * S, (0.3f + 1.2f * q) * S * gs, Pal.A(DePal.Core, 0.3f + 0.6f * q), 0f, true);
             // No sparks at q = 0, and half the calls make one at full charge.
             if (UnityEngine.Random.value < q * 0.5f)
                 Chunks.Emit(ChunkKind.Spark, mth + UnityEngine.Random.onUnitSphere * (2f * S * gs),
@@ -36,7 +36,7 @@ namespace FennoVio
                 // Small stones leaping off around the feet.
                 Vector3 gp = OnGround(pos + UnityEngine.Random.insideUnitSphere * GirthM * 2f);
                 Chunks.Emit(ChunkKind.Rock, gp, (mth - gp).normalized * 6f, Vfx.Dust(gp), Pal.Ink,
-                    0.2f * S, 0.1f * S, 1f, 2f, growFromBud, groundY);
+                    0.2f * S, 0.1f * S, 1f, 2f, 0.3f, groundY);
             }
         }
         /// <summary>The burst itself.</summary>
@@ -48,9 +48,9 @@ namespace FennoVio
             Fx3D.Flash(mouth, DePal.Magenta, 50f * S * gs, 6f, 0.25f);
             Anime.BurstLines(mouth, DePal.Magenta, 14f * S * gs, 22, 0.18f);
             Glyphs.Star(mouth, 6f * S * gs, Pal.A(DePal.Core, 0.9f), 0.12f);
-            Fx.Ring(mouth, Fx.Rot(d, Vector3.up), 1f * S, 10f * S * gs, growFromBud, Pal.A(DePal.Violet, 0.6f));
+            Fx.Ring(mouth, Fx.Rot(d, Vector3.up), 1f * S, 10f * S * gs, 0.3f, Pal.A(DePal.Violet, 0.6f));
             Sfx.Cue(KaijuCue.PowerBlast, mouth, 0.7f);
-            ScreenFx.ShakeAt(mouth, 1f * gs, growFromBud);
+            ScreenFx.ShakeAt(mouth, 1f * gs, 0.3f);
             // Pushes back against the direction of the shot.
             Recoil(-d, 0.6f);
             // The shot kicks up dust around its feet.

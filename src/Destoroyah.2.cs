@@ -33,7 +33,7 @@ namespace FennoVio
             // A nonzero downT makes Knock and StaggerBy refuse during the freeze. EndMove zeroes
             // it again.
             downT = seconds;
-            IEnumerator e = Over(seconds, delegate(float q, float h) { poseOwn = true; crouch = growFromBud; jawWant = 0.1f; });
+            IEnumerator e = Over(seconds, delegate(float q, float h) { poseOwn = true; crouch = 0.3f; jawWant = 0.1f; });
             while (e.MoveNext()) yield return null;
         }
         internal void LoseShare(float frac)
@@ -69,7 +69,7 @@ namespace FennoVio
                 if (TryEmergency(who)) return;
                 hp = 0; BeginDeath(who);
             }
-            else { hp = Mathf.Max(1f, hp - amount); hurtT = growFromBud; }
+            else { hp = Mathf.Max(1f, hp - amount); hurtT = 0.3f; }
         }
         // a knockdown away from the blow (the final form stays down longer)
         internal void Knock(Vector3 away)
@@ -94,7 +94,7 @@ namespace FennoVio
         /// <summary>
         /// The hold lapses 1 s after the last CarryPose, so the carrier must call it every frame.
         /// </summary>
-        private IEnumerator HeldOn() { while (held && Fighting && Time.time - heldAt < 1.0f) { poseOwn = true; jawWant = 0.6f + growFromBud * Mathf.Sin(Time.time * 7f); tailWhip = 1f; wingThrash = 1f; yield return null; } held = false; wingThrash = 0f; }
+        private IEnumerator HeldOn() { while (held && Fighting && Time.time - heldAt < 1.0f) { poseOwn = true; jawWant = 0.6f + 0.3f * Mathf.Sin(Time.time * 7f); tailWhip = 1f; wingThrash = 1f; yield return null; } held = false; wingThrash = 0f; }
         internal void CarryPose(Vector3 at, float rollDeg, float flipDeg)
         {
             if (!held) return;
@@ -388,7 +388,7 @@ namespace FennoVio
             tempo = 1f;
             // This tail runs only when the move ends by itself. The physical pause is added after
             // EndMove, which has already set nextMoveAt.
-            if (!dying && !dead && !gone) { ReleaseAll(); EndMove(); if (physical) nextMoveAt += Random.Range(growFromBud, 0.7f) * (Exploiting ? 0.5f : 1f); }
+            if (!dying && !dead && !gone) { ReleaseAll(); EndMove(); if (physical) nextMoveAt += Random.Range(0.3f, 0.7f) * (Exploiting ? 0.5f : 1f); }
         }
         private void EndMove()
         {
@@ -452,7 +452,7 @@ namespace FennoVio
             Glyphs.Line(HornBase, outer, 1.6f * S * jit, Pal.A(DePal.Sheath, 0.4f * k));
             // blade body + the hot core toward the tip
             Glyphs.Line(tip - d * (0.6f * S), outer, 0.95f * S, Pal.A(DePal.Blade, 0.95f * k));
-            Glyphs.Line(tip - d * (0.6f * S), outer - d * (growFromBud * S), 0.45f * S, Pal.A(DePal.BladeHot, k));
+            Glyphs.Line(tip - d * (0.6f * S), outer - d * (0.3f * S), 0.45f * S, Pal.A(DePal.BladeHot, k));
             Glyphs.Line(tip, outer - d * (0.6f * S), 0.16f * S, Pal.A(Color.white, k));
             for (int i = 0; i < 3; i++)
             {
@@ -472,7 +472,7 @@ namespace FennoVio
             Vector3 low = OnGround(outer);
             // Ground embers fire only while the blade end is within 2.5*S of the terrain.
             if (outer.y - low.y < 2.5f * S && PerF(0.5f * k)) { Fx.Blast(low, 1.6f * S, 6f); Fx3D.DustPuff(low, 1f * S * Titans.Smoke); }
-            Vfx.KeyLight(GetInstanceID() * 8 + 3, Vector3.Lerp(tip, outer, 0.5f), DePal.Blade, 45f * S, 4.5f * k, growFromBud);
+            Vfx.KeyLight(GetInstanceID() * 8 + 3, Vector3.Lerp(tip, outer, 0.5f), DePal.Blade, 45f * S, 4.5f * k, 0.3f);
         }
 
         // a moving slice of the edge: lingering lines between the previous and current tip
@@ -480,7 +480,7 @@ namespace FennoVio
         {
             Vector3 hilt = HornTip;
             // the edge lingers at the stroked positions as held lines
-            Glyphs.Line(prevTip, tip, 3.2f * S, Pal.A(DePal.Sheath, growFromBud * k), 0.32f);
+            Glyphs.Line(prevTip, tip, 3.2f * S, Pal.A(DePal.Sheath, 0.3f * k), 0.32f);
             Glyphs.Line(prevTip, tip, 1.9f * S, Pal.A(DePal.Blade, 0.55f * k), 0.24f);
             Glyphs.Line(prevTip, tip, 0.7f * S, Pal.A(DePal.BladeHot, 0.95f * k), 0.16f);
             Glyphs.Line(hilt, Vector3.Lerp(prevTip, tip, 0.5f), 1.4f * S, Pal.A(DePal.Sheath, 0.22f * k), 0.14f);
@@ -510,7 +510,7 @@ namespace FennoVio
                 Glyphs.Line(l, at, 1.6f * S, Pal.A(DePal.Blade, 0.8f * (1f - p)), 0.05f);
                 Glyphs.Line(at, r, 1.6f * S, Pal.A(DePal.Blade, 0.8f * (1f - p)), 0.05f);
                 Glyphs.Line(l, r, 0.5f * S, Pal.A(DePal.BladeHot, 0.9f * (1f - p)), 0.05f);
-                Glyphs.Glow(at, 0.1f * S, halfW, Pal.A(DePal.Sheath, growFromBud * (1f - p)));
+                Glyphs.Glow(at, 0.1f * S, halfW, Pal.A(DePal.Sheath, 0.3f * (1f - p)));
                 // near the ground: a furrow, a blast and a world hit every few metres
                 Vector3 feetWave = OnGround(at);
                 if (at.y - feetWave.y < 4f * S)
@@ -540,7 +540,7 @@ namespace FennoVio
             Vector3 tip = HornTip;
             Fx3D.Flash(tip, DePal.Blade, 40f * S, 5f, 0.25f);
             Anime.BurstLines(tip, DePal.BladeHot, 16f * S, 24, 0.22f);
-            Fx.Ring(tip, Fx.Rot(HornDir, Vector3.up), 0.5f * S, 9f * S, growFromBud, Pal.A(DePal.Blade, 0.6f), true, true);
+            Fx.Ring(tip, Fx.Rot(HornDir, Vector3.up), 0.5f * S, 9f * S, 0.3f, Pal.A(DePal.Blade, 0.6f), true, true);
             Glyphs.Star(tip, 6f * S, Pal.A(DePal.BladeHot, 0.9f), 0.12f);
             ScreenFx.ShakeAt(tip, 0.6f, 0.2f);
             Sfx.Cue(KaijuCue.DesBladeDeploy, tip, 1f);
@@ -576,7 +576,7 @@ namespace FennoVio
                 Vector3 incLo = at - HornDir * (KaijuOps.Girth(t) * 1.6f) + Random.onUnitSphere * S;
                 Vector3 incHi = at + HornDir * (KaijuOps.Girth(t) * 1.6f);
                 Glyphs.Line(incLo, incHi, 2.4f * S, Pal.A(DePal.Blade, 0.7f), 0.35f);          // the edge
-                Glyphs.Line(incLo, incHi, 0.6f * S, Pal.A(Color.white, 1f), growFromBud);      // the core
+                Glyphs.Line(incLo, incHi, 0.6f * S, Pal.A(Color.white, 1f), 0.3f);      // the core
                 VfxKit.Explosion(at, 3f * S, BlastKind.Electric);
                 for (int i = 0; i < 18; i++) Chunks.Emit(ChunkKind.Blood, at, Random.insideUnitSphere * 9f + Vector3.up * 3f, new Color(0.6f, 0.05f, 0.05f), DePal.Blood, 0.25f * S, 0.1f * S, 1.6f, 10f, 0.2f, groundY);
                 Sfx.Cue(KaijuCue.SwordClang, at, 1f);

@@ -142,7 +142,7 @@ internal partial class Destoroyah : MonoBehaviour, IKaiju, IGiant, IClashRole, I
 		GripEnd(throwDir * (8 * S) + Vector3.up * (4 * S), false, 0.9f);
 		Share(t, 0.17f);
 		Flung.Send(t, throwDir, 40 * S, 10 * S, 1.2f); Recoil(-throwDir, 0.5f); tailWhip = 1;
-		ScreenFx.ShakeAt(Chest, 1, growFromBud);
+		ScreenFx.ShakeAt(Chest, 1, 0.3f);
 		for (var sub = Over(0.55f, toss.Recover); sub.MoveNext();) yield return null;
 	}
 

@@ -45,13 +45,13 @@ namespace FennoVio
             {
                 // Perpendicular to the dash, with the side picked 50/50.
                 Vector3 away = Vector3.Cross(Vector3.up, dir) * (UnityEngine.Random.value < 0.5f ? 1f : -1f);
-                Shove.Send(t, away, girth + 6f * S, growFromBud);
+                Shove.Send(t, away, girth + 6f * S, 0.3f);
                 Sfx.Play(Sfx.Whoosh, Claw(s), 1f, 0.8f);
                 // He pulls back out of the dash, turning off to the swinging arm's side.
                 Vector3 p0 = pos;
                 run = Over(1.1f, (k, L) => { pos = Vector3.Lerp(p0, p0 - dir * (6f * S), Easing.OutCubic(k)); TurnTo(pos + Quaternion.Euler(0f, sg * 90f, 0f) * dir, 280f, L); });
                 while (run.MoveNext()) yield return null;
-                calls.Play(KaijuCue.DesGrowl, Chest, growFromBud, 0.7f); yield break;
+                calls.Play(KaijuCue.DesGrowl, Chest, 0.3f, 0.7f); yield break;
             }
             // A target that isn't free or can't be taken gets a light hit and a reel instead of
             // the grip.
@@ -160,7 +160,7 @@ namespace FennoVio
                 run = Over(0.22f, sweep.Sweep);
                 while (run.MoveNext()) yield return null;
                 Chunks.Emit(ChunkKind.Blood, HornTip + HornDir * (8f * S), UnityEngine.Random.insideUnitSphere * 6f,
-                    BiPal.Sap, BiPal.SapDark, 0.4f * S, 0.15f * S, 1.6f, 10f, growFromBud, groundY);
+                    BiPal.Sap, BiPal.SapDark, 0.4f * S, 0.15f * S, 1.6f, 10f, 0.3f, groundY);
                 Sfx.Cue(KaijuCue.DesBladeCut, HornTip, 0.9f);
             }
             if (!wins) {

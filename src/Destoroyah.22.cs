@@ -129,7 +129,7 @@ namespace FennoVio
             // Cleared after the cling loop on every path that reaches here.
             clingOn = t;
             cc.from = P3;
-            run = Over(growFromBud, cc.Jump);
+            run = Over(0.3f, cc.Jump);
             while (run.MoveNext()) yield return null;
             float total = 3f;
             cc.total = total;
@@ -143,7 +143,7 @@ namespace FennoVio
             // A shake-off by death alone costs nothing.
             if (cc.shaken && hive != null && !hive.rallyWin)
             {
-                if (lead) ScreenFx.ShakeAt(Chest, 0.8f, growFromBud);
+                if (lead) ScreenFx.ShakeAt(Chest, 0.8f, 0.3f);
                 LoseContest(0.1f / Mathf.Max(1, hive.rallied.Count), Ultimate.Mid(t), t);
             }
             cc.drop = P3;
@@ -305,8 +305,8 @@ namespace FennoVio
             }
             for (int i = 0; i < PartN; i++)
                 Chunks.Emit(ChunkKind.Blood, Chest + Right * (side * GirthM * 1.2f), Random.insideUnitSphere * 4f + Vector3.up * 2f,
-                    i % 3 == 0 ? DePal.Ichor : DePal.Crimson, DePal.Black, 0.18f * S * Girth01, 0.07f * S, 1.2f, 8f, growFromBud, groundY);
-            Recoil(-Right * side, growFromBud);
+                    i % 3 == 0 ? DePal.Ichor : DePal.Crimson, DePal.Black, 0.18f * S * Girth01, 0.07f * S, 1.2f, 8f, 0.3f, groundY);
+            Recoil(-Right * side, 0.3f);
             pos = pos - Right * (side * GirthM * 0.6f);
             Roar(Chest, 0.6f, false);
             staying = false;

@@ -50,7 +50,7 @@ namespace FennoVio
                 // The snare carries them down into the ground in front of her.
                 Vector3 slam = OnGround(pos + Fwd * (14f * S)) + Vector3.up * (girth * 0.4f);
                 snare.slam = slam;
-                run = Over(growFromBud, snare.Slam);
+                run = Over(0.3f, snare.Slam);
                 while (run.MoveNext()) yield return null;
                 GripEnd(Vector3.down * 10f, true, 0.8f);
                 Recoil(Vector3.up, 0.5f);
@@ -123,7 +123,7 @@ namespace FennoVio
             if (!win)
             {
                 KaijuOps.Cry(t, Aim(t), 1.2f);
-                run = Over(growFromBud, clamp.Yank);
+                run = Over(0.3f, clamp.Yank);
                 while (run.MoveNext()) yield return null;
                 Vector3 hurt = PincerTip;
                 VfxKit.Explosion(hurt, 2f * S, BlastKind.Crimson);
@@ -211,7 +211,7 @@ namespace FennoVio
             // then the same for any hold, for example 0.07 * BreathK in the perfect form.
             float share = (form == DeForm.Perfect ? 0.07f : 0.045f) * BreathK / hold;
             BeamCommit(t, share, hold, width);
-            run = Staged(hold, growFromBud);
+            run = Staged(hold, 0.3f);
             while (run.MoveNext()) yield return null;
         }
 

@@ -168,11 +168,11 @@ namespace FennoVio
             invulnUntil = Time.time + 1.5f; growFrom = 0.35f; growDur = 1.6f * hurry;
             emergeT = 0f; massK = 0.8f;             // whole again: low, then rising on its legs
             for (int i = 0; i < 12; i++) Chunks.Emit(ChunkKind.Blood, c + UnityEngine.Random.insideUnitSphere * 4f * S + Vector3.up * (1f * S), (c - (c + UnityEngine.Random.insideUnitSphere * 4f * S)) * 1.5f + Vector3.up * 3f,
-                i % 3 == 0 ? DePal.Ichor : DePal.Crimson, DePal.Black, growFromBud * S, 0.12f * S, 1f, 9f, growFromBud, groundY);
+                i % 3 == 0 ? DePal.Ichor : DePal.Crimson, DePal.Black, 0.3f * S, 0.12f * S, 1f, 9f, 0.3f, groundY);
             alt = altWant = DpHipY * S * 0.35f;
             for (var sub = Over(2.2f * hurry, (g, e) => { }); sub.MoveNext();) yield return null;
             Roar(HeadPos, 1f, true);
-            Fx3D.Flash(HeadPos, DePal.EyeGlow, 25f * S, 3f, growFromBud);
+            Fx3D.Flash(HeadPos, DePal.EyeGlow, 25f * S, 3f, 0.3f);
             ScreenFx.ShakeAt(Chest, 0.8f, 0.35f);
             wingsGrow = 1f; massK = 0f; ResetFeet(); staying = false; hive.rallyUntil = 0f;
             Plugin.Log.LogInfo("Destoroyah recombined: Perfect Form " + Mathf.RoundToInt(this.hp) + "/" + Mathf.RoundToInt(this.maxHp) + " (" + mass + " biomass).");
@@ -186,7 +186,7 @@ namespace FennoVio
             int s = !ClawUp(0) || (ClawUp(1) && UnityEngine.Random.value >= 0.5f) ? 1 : 0;  // a broken claw leaves the other to strike
             bool both = UnityEngine.Random.value < 0.35f && ClawUp(0) && ClawUp(1);        // sometimes both intact blades come down at once
             TwinDrive(t, s, both);
-            for (var sub = Staged(growFromBud, 0.16f, 0.25f); sub.MoveNext();) yield return null;
+            for (var sub = Staged(0.3f, 0.16f, 0.25f); sub.MoveNext();) yield return null;
         }
         #endregion
 

@@ -84,7 +84,7 @@ namespace FennoVio
             Fx.Blast(spot, 8f * S, 14f);
             KaijuWorld.Hit(spot, 4f * S, 60f, Vector3.down, Harm.Blunt, Blow.Press);
             HitSmall(spot, 5f * S, 900f, Vector3.up * 6f, 16);
-            Chunks.Emit(ChunkKind.Blood, spot + Vector3.up * growFromBud, Vector3.up * 3f,
+            Chunks.Emit(ChunkKind.Blood, spot + Vector3.up * 0.3f, Vector3.up * 3f,
                 DePal.Blood, DePal.Crimson, 0.2f * S, 0.08f * S, 1f, 9f, 0.2f, groundY);
             ScreenFx.ShakeAt(spot, 0.7f, 0.2f);
 
@@ -102,8 +102,8 @@ namespace FennoVio
                 HitSmall(spot, 3f * S, 300f, Vector3.up * 3f, 8);
             }
 
-            calls.Play(KaijuCue.DesGrowl, Chest, growFromBud, 0.8f);
-            step = Over(growFromBud, delegate (float k, float dt)
+            calls.Play(KaijuCue.DesGrowl, Chest, 0.3f, 0.8f);
+            step = Over(0.3f, delegate (float k, float dt)
             {
                 feet[side].cur = Vector3.Lerp(spot, from, Easing.OutCubic(k));
             });
@@ -136,7 +136,7 @@ namespace FennoVio
         private IEnumerator Spit(UnitRef t)
         {
             Use("spit" + GetInstanceID());
-            var step = Over(growFromBud, delegate (float k, float dt)
+            var step = Over(0.3f, delegate (float k, float dt)
             {
                 headBusy = true;
                 headLook = Mouth + Vector3.up * (8f * S);
@@ -166,8 +166,8 @@ namespace FennoVio
                 yield return null;
             }
 
-            Fx3D.Puff(b, Vector3.up, growFromBud * S, 1.4f * S, 0.8f,
-                new Color(0.7f, growFromBud, 1f, 0.5f), new Color(0.4f, 0.1f, 0.6f, 0f), true);
+            Fx3D.Puff(b, Vector3.up, 0.3f * S, 1.4f * S, 0.8f,
+                new Color(0.7f, 0.3f, 1f, 0.5f), new Color(0.4f, 0.1f, 0.6f, 0f), true);
             // The landing point was fixed at launch, so the spit misses a target whose aim point
             // is now farther from it than its girth (giants) or 1 unit, plus 2*S.
             if (Alive(kin) && (Aim(kin) - b).magnitude < (kin.Giant ? KaijuOps.Girth(kin) : 1f) + 2f * S)

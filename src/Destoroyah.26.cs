@@ -26,7 +26,7 @@ namespace FennoVio
             if (t.unit == null || (t.Center - PincerTip).magnitude > 6f * S)
                 { tailAimW = 0f; yield break; }
             Sfx.Cue(KaijuCue.Smack, PincerTip, 0.6f);
-            calls.Play(KaijuCue.DesGrowl, Chest, growFromBud, 0.7f);
+            calls.Play(KaijuCue.DesGrowl, Chest, 0.3f, 0.7f);
             // From here the held foe rides the pincer.
             grab.carry = grab.Carry;
             for (int i = 0; i < 3; i++)
@@ -51,7 +51,7 @@ namespace FennoVio
                             Vector3.up * 4, DePal.Blood, DePal.Crimson,
                             0.15f * S, 0.05f * S, 0.8f, 9, 0.2f, groundY);
                 HitSmall(lp, 3f * S, 250, Vector3.up * 6, 8);
-                ScreenFx.ShakeAt(lp, growFromBud, 0.1f);
+                ScreenFx.ShakeAt(lp, 0.3f, 0.1f);
             }
             // THROW: the lifted foe away
             Vector3 throwDir = Flat(-Right * side) + Fwd * 0.6f; throwDir = throwDir.normalized;
@@ -86,7 +86,7 @@ namespace FennoVio
                 m.goal = OnGround(m.p);
             }
             Recoil((Chest - front).normalized, 1f);
-            ScreenFx.ShakeAt(Chest, 0.9f, growFromBud);
+            ScreenFx.ShakeAt(Chest, 0.9f, 0.3f);
             // The chest ray gutters out as he staggers back from the front.
             var back = new StaggerBack { self = this, front = front };
             for (var run = Over(0.5f, back.Stagger); run.MoveNext();) yield return null;

@@ -50,7 +50,7 @@ namespace FennoVio
                 var sweep = new SlicerSwing { side = Vector3.Cross(Vector3.up, cut.toT), move = cut };
                 for (var sub = Over(0.45f, sweep.Extend); sub.MoveNext();) yield return null;
                 Sfx.Cue(KaijuCue.DesBladeCut, HornTip, 1f);
-                for (var sub = Over(growFromBud, sweep.Swing); sub.MoveNext();) yield return null;
+                for (var sub = Over(0.3f, sweep.Swing); sub.MoveNext();) yield return null;
             }
             else if (arc == 2)
             {   // OVERHEAD — rearing up, then the line chopped down through the target
@@ -74,7 +74,7 @@ namespace FennoVio
                 var lunge = new SlicerLunge { start = pos, end = cut.g0 + cut.toT * (girth * 0.5f), l0 = cut.len, move = cut };
                 for (var sub = Over(0.4f, cut.Coil); sub.MoveNext();) yield return null;
                 Sfx.Cue(KaijuCue.DesBladeCut, HornTip, 1f);
-                for (var sub = Over(growFromBud, lunge.Lunge); sub.MoveNext();) yield return null;
+                for (var sub = Over(0.3f, lunge.Lunge); sub.MoveNext();) yield return null;
             }
             // The target is released before any counter, so it is never held during Countered.
             if (cut.took)
@@ -100,7 +100,7 @@ namespace FennoVio
             for (var sub = Over(0.4f, slash.Draw); sub.MoveNext();) yield return null;
             slash.prev = HornTip + HornDir * slash.len;
             for (var sub = Over(0.25f, slash.Slash); sub.MoveNext();) yield return null;
-            for (var sub = Over(growFromBud, slash.Sheathe); sub.MoveNext();) yield return null;
+            for (var sub = Over(0.3f, slash.Sheathe); sub.MoveNext();) yield return null;
         }
 
         // ---------- Prehensile Bladed Wing Snap: a wing SNAPS SHUT like a straitjacket —

@@ -32,7 +32,7 @@ namespace FennoVio
             // The dash stops short of the foot by girth plus 5S; with girth 10 and S 1 that leaves
             // 15 units.
             grapple.stop = Foot(t) - dir * (girth + 5f * S);
-            run = Over(growFromBud, grapple.Lunge);
+            run = Over(0.3f, grapple.Lunge);
             while (run.MoveNext()) yield return null;
             // The grab allows 5S more slack than the stop distance. It aborts if the target is
             // gone, has moved away, is not free, or cannot be taken.
@@ -59,7 +59,7 @@ namespace FennoVio
             if (!GripOn) { noShove = false; yield break; }
             if (win)
             {
-                calls.Play(KaijuCue.DesPowerRoar, Chest, growFromBud, 1f);
+                calls.Play(KaijuCue.DesPowerRoar, Chest, 0.3f, 1f);
                 aloft = true;
                 ResetFeet();
                 VfxKit.Downwash(GroundPos, 1f, 3f * S);
@@ -103,7 +103,7 @@ namespace FennoVio
                 Sfx.Play(Sfx.Whoosh, gripC, 1f, 0.6f);
                 // The grip is ended before the fling, so the target is no longer held when it is
                 // launched.
-                GripEnd(throwDir * (10f * S), false, growFromBud);
+                GripEnd(throwDir * (10f * S), false, 0.3f);
                 Share(t, 0.08f);
                 if (Alive(t)) Flung.Send(t, throwDir, 55f * S, 14f * S, 1.4f);
                 noShove = false;
@@ -140,7 +140,7 @@ namespace FennoVio
             var awayDir = Flat(Aim(t) - pos);
             Sfx.Cue(KaijuCue.DesBladeDeploy, HornTip, 1f);
             var breakOut = new WrestleBreakMove { self = this, t = t };
-            var run = Over(growFromBud, breakOut.Break);
+            var run = Over(0.3f, breakOut.Break);
             while (run.MoveNext()) yield return null;
             Sfx.Cue(KaijuCue.DesBladeCut, HornTip, 1f);
             breakOut.prevTip = HornTip + HornDir * (10f * S);

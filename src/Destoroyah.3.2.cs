@@ -45,7 +45,7 @@ namespace FennoVio
                     if (InAir(o))
                     {
                         // A flier that stays in the line long enough is brought down, once as its contact time crosses the mark.
-                        if (too > growFromBud && too - h <= growFromBud)
+                        if (too > 0.3f && too - h <= 0.3f)
                         {
                             KaijuOps.Floor(o, flatDir, 16f);
                             KaijuOps.Cry(o, Aim(o), 1f);

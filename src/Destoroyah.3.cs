@@ -104,7 +104,7 @@ namespace FennoVio
                 if (Per(0.5f, h))
                     Chunks.Emit(ChunkKind.Blood, Chest + Random.insideUnitSphere * GirthM,
                         Random.insideUnitSphere * 2f, DePal.Blood, DePal.Ichor,
-                        0.2f * S, 0.08f * S, 1f, 6f, growFromBud, groundY);
+                        0.2f * S, 0.08f * S, 1f, 6f, 0.3f, groundY);
                 if (Per(0.5f, h))
                     Glyphs.Bolt(Chest + Random.insideUnitSphere * GirthM,
                         Chest + Random.insideUnitSphere * GirthM * 1.4f,
@@ -260,7 +260,7 @@ namespace FennoVio
             Vector3 e0 = tg0 + Quaternion.Euler(0f, side * 70f, 0f) * dir * dist
                        + Vector3.up * (FlyAlt + 4f * S);
             Vector3 s0 = op + Fwd * (dist * 0.35f) + Vector3.up * (3f * S);
-            Vector3 x0 = e0 - Quaternion.Euler(0f, side * 70f, 0f) * dir * (dist * growFromBud);
+            Vector3 x0 = e0 - Quaternion.Euler(0f, side * 70f, 0f) * dir * (dist * 0.3f);
             IEnumerator e = FlyPath(s0, x0, e0, seconds, -0.6f, null);
             while (e.MoveNext()) yield return null;
             altWant = FlyAlt;
@@ -281,7 +281,7 @@ namespace FennoVio
 
         // The bloom's centre, set forward of the chest along the flower direction.
         private Vector3 FlowerAt => Chest + FlowerDir * (GirthM * 0.8f)
-            + Vector3.up * (growFromBud * S);
+            + Vector3.up * (0.3f * S);
 
         /// <summary>The flower blooming from the chest: six crimson and blood-red petals with
         /// magenta core lines, opening with <c>k</c>. Only the perfect form has it; a fresh
@@ -395,7 +395,7 @@ namespace FennoVio
                         // and the strands are offset by 120°.
                         float ph = (s * dist / (5f * S) * 6.283f - Time.time * 11f)
                             * (strand == 1 ? -1f : 1f) + strand * 2.094f;
-                        float rad = width * (1.2f + growFromBud * Mathf.Sin(s * 14f + Time.time * 7f));
+                        float rad = width * (1.2f + 0.3f * Mathf.Sin(s * 14f + Time.time * 7f));
                         Vector3 p = from + axis * s + (rt0 * Mathf.Cos(ph) + up0 * Mathf.Sin(ph)) * rad;
                         Glyphs.Line(prev, p, width * 0.14f, Pal.A(
                             strand == 0 ? DePal.Magenta : strand == 1 ? DePal.Violet : DePal.Crimson,
@@ -440,7 +440,7 @@ namespace FennoVio
                 // Rock chunks kicked up where the beam meets the ground.
                 Chunks.Emit(ChunkKind.Rock, ground + Vector3.up * 0.4f,
                     Vector3.up * 14f + Random.insideUnitSphere * 8f,
-                    Vfx.Dust(ground), Pal.Ink, 0.5f * S, 0.2f * S, 1.8f, 16f, growFromBud, groundY);
+                    Vfx.Dust(ground), Pal.Ink, 0.5f * S, 0.2f * S, 1.8f, 16f, 0.3f, groundY);
             }
             // Violet glow and star at the source.
             Glyphs.Glow(from, 0.1f * S, width * 3.5f, Pal.A(DePal.Violet, 0.7f * k),

@@ -80,7 +80,7 @@ namespace FennoVio
                 // Random on each hit, so the same box wears either part.
                 if (box == 0) return UnityEngine.Random.value < 0.35f ? 0 : 1;       // horn, or the head
                 if (box == 1) return 9;
-                if (box == 2) return UnityEngine.Random.value < growFromBud ? 8 : 9; // legs, or the body
+                if (box == 2) return UnityEngine.Random.value < 0.3f ? 8 : 9; // legs, or the body
                 if (box == 3) return 2;
                 if (box == 4) return 3;
                 if (box == 5) return 4;
@@ -128,7 +128,7 @@ namespace FennoVio
             if (dmg > 0.05f * maxHp)
             {
                 int q = UnityEngine.Random.Range(0, PartN);
-                if (HasPart(q) && !PartBroken(q)) WearPart(q, dmg * growFromBud, from);
+                if (HasPart(q) && !PartBroken(q)) WearPart(q, dmg * 0.3f, from);
             }
         }
 
@@ -163,7 +163,7 @@ namespace FennoVio
                     DePal.Ichor, DePal.IchorDark, 0.18f * S * Girth01, 0.06f * S, 1.6f, 10f, 0.2f, groundY);
             for (int k = 0; k < 4; k++)
                 Chunks.Emit(ChunkKind.Rock, at, (up + UnityEngine.Random.insideUnitSphere) * UnityEngine.Random.Range(4f, 8f) * S * Girth01,
-                    DePal.Blood, DePal.Black, 0.25f * S * Girth01, 0.12f * S, 2f, 14f, growFromBud, groundY);
+                    DePal.Blood, DePal.Black, 0.25f * S * Girth01, 0.12f * S, 2f, 14f, 0.3f, groundY);
             Glyphs.Bolt(at, at + up * (2f * S * Girth01) + UnityEngine.Random.insideUnitSphere * S, 0.08f * S, Pal.A(DePal.Violet, 0.9f), DePal.Core, 0.4f * S, 1, 0.15f);
             Fx3D.Flash(at, DePal.Violet, 10f * S * Girth01, 3f, 0.15f);
             Sfx.Cue(KaijuCue.Smack, at, 0.5f);
@@ -181,7 +181,7 @@ namespace FennoVio
                     DePal.Ichor, DePal.IchorDark, 0.22f * S * Girth01, 0.08f * S, 2f, 10f, 0.2f, groundY);
             for (int k = 0; k < 9; k++)
                 Chunks.Emit(ChunkKind.Rock, at, (up + UnityEngine.Random.insideUnitSphere) * UnityEngine.Random.Range(6f, 12f) * S * Girth01,
-                    k % 3 == 0 && p == 0 ? DePal.Blade : DePal.Crimson, DePal.Black, sz * 0.25f, sz * 0.1f, 2.4f, 14f, growFromBud, groundY);
+                    k % 3 == 0 && p == 0 ? DePal.Blade : DePal.Crimson, DePal.Black, sz * 0.25f, sz * 0.1f, 2.4f, 14f, 0.3f, groundY);
             for (int i = 0; i < 3; i++)
                 Glyphs.Bolt(at, at + UnityEngine.Random.onUnitSphere * (UnityEngine.Random.Range(2f, 4f) * S * Girth01),
                     0.1f * S, Pal.A(DePal.Magenta, 0.9f), DePal.Core, 0.5f * S, 1, 0.2f);
@@ -257,7 +257,7 @@ namespace FennoVio
             regrowFx[p] = 1f;
             Vector3 at = PartPoint(p);
             for (int i = 0; i < 12; i++)
-                Chunks.Emit(ChunkKind.Blood, at, UnityEngine.Random.insideUnitSphere * 4f * S * Girth01, DePal.Blood, DePal.Ichor, 0.16f * S * Girth01, 0.05f * S, 1.2f, 8f, growFromBud, groundY);
+                Chunks.Emit(ChunkKind.Blood, at, UnityEngine.Random.insideUnitSphere * 4f * S * Girth01, DePal.Blood, DePal.Ichor, 0.16f * S * Girth01, 0.05f * S, 1.2f, 8f, 0.3f, groundY);
             Glyphs.Glow(at, 0.5f * S, 3f * S * Girth01, Pal.A(DePal.Violet, 0.5f), 0.4f, true);
             calls.Play(KaijuCue.Regrow, at, 1f, 0.7f);
         }

@@ -39,10 +39,10 @@ namespace FennoVio
                 headLook = cineLook;
                 vel = Vector3.MoveTowards(vel, Vector3.zero, 10f * S * dt);
                 if (cineRoar < 0f) { wingSpread = 0.5f + 0.4f * cineSnarl; wingRaise = 10f * cineSnarl; lean = 10f * cineSnarl;
-                    crouch = 0.2f * cineSnarl; jawWant = 0.2f * cineSnarl; eyeK = 0.5f + 0.5f * cineSnarl; hornK = growFromBud * cineSnarl; }
+                    crouch = 0.2f * cineSnarl; jawWant = 0.2f * cineSnarl; eyeK = 0.5f + 0.5f * cineSnarl; hornK = 0.3f * cineSnarl; }
                 else
                 {
-                    cineRoar += dt; float a = Fx.SS(0f, growFromBud, cineRoar);
+                    cineRoar += dt; float a = Fx.SS(0f, 0.3f, cineRoar);
                     roarK = a; jawWant = a; wingSpread = 1f; wingRaise = 40f * a; lean = -14f * a; eyeK = 1f; hornK = a; charge = a;
                     // At 60 fps this is about a one-in-three chance per frame, about 20 bolts a
                     // second.
@@ -84,7 +84,7 @@ namespace FennoVio
                 Pal.A(UnityEngine.Random.value < 0.5f ? DePal.Violet : DePal.Crimson, 0.5f), true, true);
             Glyphs.Bolt(Mouth, Mouth + UnityEngine.Random.onUnitSphere * (6f * S),
                         0.12f * S, Pal.A(DePal.Magenta, 0.9f), DePal.Core, 0.8f * S, 1, 0.12f, 0);
-            Fx3D.DustPuff(GroundPos + UnityEngine.Random.insideUnitSphere * 6f * S + Vector3.up * growFromBud,
+            Fx3D.DustPuff(GroundPos + UnityEngine.Random.insideUnitSphere * 6f * S + Vector3.up * 0.3f,
                           2.4f * S * Titans.Smoke);
             if (HornUp) Fx.Star(HornTip, 2.5f * S, DePal.BladeHot, 0.12f);
         }
@@ -152,7 +152,7 @@ namespace FennoVio
                 armW[i] = strike; armSnap[i] = strike;
             }
             if (strike > 0.6f) { tailAim = strikeAt; tailAimW = strike * 0.7f; hornK = strike; }
-            if (strike > 0.8f && PerF(growFromBud))
+            if (strike > 0.8f && PerF(0.3f))
                 Glyphs.Bolt(Mouth, strikeAt + UnityEngine.Random.insideUnitSphere * (2f * S),
                             0.1f * S, Pal.A(DePal.Magenta, 0.8f), DePal.Core, 0.6f * S, 1, 0.1f, 0);
         }
@@ -225,7 +225,7 @@ namespace FennoVio
             float roll = UnityEngine.Random.value;
             // Hurt split: more than 12% of maxHp lost recently, the last hit within 1.5 s, and a
             // 20% roll.
-            if(health<growFromBud&&recent>0.12f*maxHp&&Time.time-lastHurtAt<1.5f&&roll<0.2f)
+            if(health<0.3f&&recent>0.12f*maxHp&&Time.time-lastHurtAt<1.5f&&roll<0.2f)
                 return Plan(sp, UnityEngine.Random.value<0.5f ? "crawl" : "agg");
             // Swarm split: no titans within 90*S, at least 40 small foes nearby, and a 4% roll.
             // HiveTick makes that roll twice a second.
@@ -262,7 +262,7 @@ namespace FennoVio
             // After 40 s apart the hive always merges.
             if(since > 40f) return true;
             if(cover == 0) return UnityEngine.Random.value < 0.6f;
-            return since > 15f && bio > 0.25f && UnityEngine.Random.value < growFromBud;
+            return since > 15f && bio > 0.25f && UnityEngine.Random.value < 0.3f;
         }
         /// <summary>
         /// Cooldown is 35% of the setting, at least 8 s: a setting of 60 gives 21 s.
@@ -285,7 +285,7 @@ namespace FennoVio
                     float t = j / 5f;
                     // The sag is sin(t·π): zero at both ends and largest mid-span. For d=10 and
                     // k=0.5 it is 1.2 at the middle.
-                    Vector3 np = Vector3.Lerp(a + phase * 0.5f,b + phase * growFromBud,t) + Vector3.down * (Mathf.Sin(t * Mathf.PI) * d * 0.12f * (0.5f + k)) + phase * Mathf.Sin(t * Mathf.PI) * 0.5f;
+                    Vector3 np = Vector3.Lerp(a + phase * 0.5f,b + phase * 0.3f,t) + Vector3.down * (Mathf.Sin(t * Mathf.PI) * d * 0.12f * (0.5f + k)) + phase * Mathf.Sin(t * Mathf.PI) * 0.5f;
                     // Strands thin toward mid-span, down to 0.6 of their width at t=0.5.
                     float strand = Mathf.Lerp(0.05f, 0.35f, k) * S * Mathf.Max(0.4f, Girth01) * (1f - 0.4f * Mathf.Sin(t * Mathf.PI));
                     Glyphs.Line(localFrom,np,strand,s==0 ? new Color(0.35f,0.04f,0.07f,0.95f) : new Color(0.5f,0.07f,0.1f,0.85f),0f,false);
@@ -341,7 +341,7 @@ namespace FennoVio
             float hold=until+4f;
             while(core != null && core.Fighting && !gone && Time.time < hold && (absorbing || core.staying))
             {
-                float dt=Time.deltaTime; jawWant = growFromBud + growFromBud * Mathf.Sin(Time.time * 9f + id01);
+                float dt=Time.deltaTime; jawWant = 0.3f + 0.3f * Mathf.Sin(Time.time * 9f + id01);
                 if(absorbing && absorbInto == core)   // the core's absorb loop gathers us in
                 {
                     Vector3 into = core.GroundPos + Vector3.up * 1.5f * S * core.Girth01;
@@ -351,7 +351,7 @@ namespace FennoVio
                     massK = Mathf.MoveTowards(massK, 1f, dt * 2f);
                     // absorbK reaches 1 over the core's absorbSpan, and never faster than 0.5 s.
                     absorbPivot = into; absorbK = Mathf.MoveTowards(absorbK, 1f, dt / Mathf.Max(0.5f, core.absorbSpan));
-                    if(PerF(growFromBud)) Chunks.Emit(ChunkKind.Blood,Chest,(into-Chest).normalized*6f,DePal.Crimson,DePal.Black,.2f*S*Girth01,.08f*S,.5f,0f,growFromBud,groundY);
+                    if(PerF(0.3f)) Chunks.Emit(ChunkKind.Blood,Chest,(into-Chest).normalized*6f,DePal.Crimson,DePal.Black,.2f*S*Girth01,.08f*S,.5f,0f,0.3f,groundY);
                 }
                 yield return null;
             }
@@ -396,8 +396,8 @@ namespace FennoVio
                 {
                     crouch = 0.35f + 0.1f * Mathf.Sin(Time.time * 5f); jawWant = 0.4f; charge = q;
                     Recoil(UnityEngine.Random.onUnitSphere, 0.03f * Mathf.Min(1f,dt*60f));
-                    if(Per(0.5f,dt)) Chunks.Emit(ChunkKind.Blood,Chest+UnityEngine.Random.insideUnitSphere*GirthM,UnityEngine.Random.insideUnitSphere*2f,DePal.Blood,DePal.Ichor,.25f*S*Girth01,.1f*S,1f,6f,growFromBud,groundY);
-                    if(Per(growFromBud,dt)) Glyphs.Glow(Chest,0.5f*S,3f*S*Girth01,Pal.A(DePal.Violet,growFromBud),0.2f,true);
+                    if(Per(0.5f,dt)) Chunks.Emit(ChunkKind.Blood,Chest+UnityEngine.Random.insideUnitSphere*GirthM,UnityEngine.Random.insideUnitSphere*2f,DePal.Blood,DePal.Ichor,.25f*S*Girth01,.1f*S,1f,6f,0.3f,groundY);
+                    if(Per(0.3f,dt)) Glyphs.Glow(Chest,0.5f*S,3f*S*Girth01,Pal.A(DePal.Violet,0.3f),0.2f,true);
                 });
                 while(roar.MoveNext()) { if(regrowBroken) break; yield return null; }
             }
@@ -481,11 +481,11 @@ namespace FennoVio
             gripC = gripLastC = Aim(t);
             gripVel = Vector3.zero;
             gripRoll = gripFlip = gripRollWant = gripFlipWant = 0f;
-            gripStruggleT = UnityEngine.Random.Range(growFromBud, 0.6f);
+            gripStruggleT = UnityEngine.Random.Range(0.3f, 0.6f);
             gripJolt = 0f;
             gripDrivenAt = Time.time;
             Vector3 at = GripContact;
-            Chunks.Emit(ChunkKind.Blood,at,UnityEngine.Random.insideUnitSphere*3f,DePal.Crimson,DePal.Black,.2f*S,.08f*S,.7f,9f,growFromBud,groundY);
+            Chunks.Emit(ChunkKind.Blood,at,UnityEngine.Random.insideUnitSphere*3f,DePal.Crimson,DePal.Black,.2f*S,.08f*S,.7f,9f,0.3f,groundY);
             Fx3D.Sparks(at,Vector3.up,6,7f*S,DePal.BladeHot,DePal.Sheath,.08f*S);
             if(by == GripBy.Pincer) tailWhip = Mathf.Max(tailWhip, 0.4f);
             AimAppendage();
@@ -564,7 +564,7 @@ namespace FennoVio
                 tailAim = at; tailAimW = 1f; tailPin = at; tailPinW = 1f;
                 return;
             case GripBy.Claws:
-                for(int i = 0; i < 2; i++) { armAim[i] = at + Right * (Side(i) * gripGirth * growFromBud); armW[i] = 1f; }
+                for(int i = 0; i < 2; i++) { armAim[i] = at + Right * (Side(i) * gripGirth * 0.3f); armW[i] = 1f; }
                 return;
             case GripBy.Legs:
                 legAim = at; legReach = 1f;

@@ -71,7 +71,7 @@ namespace FennoVio
                         for (int k = 0; k < 6; k++)
                             Chunks.Emit(ChunkKind.Rock, g + Vector3.up * 0.5f,
                                 Vector3.up * UnityEngine.Random.Range(12f, 24f) + UnityEngine.Random.insideUnitSphere * 10f,
-                                Vfx.Dust(g), Pal.Ink, UnityEngine.Random.Range(growFromBud, 0.9f) * S, 0.2f, 2.4f, 16f, growFromBud);
+                                Vfx.Dust(g), Pal.Ink, UnityEngine.Random.Range(0.3f, 0.9f) * S, 0.2f, 2.4f, 16f, 0.3f);
                         KaijuWorld.Hit(g, sz * 1.4f, 90f, Vector3.down, Harm.Blunt, Blow.Crush);
                         KaijuWorld.Scar(g, sz, false);
                     }
@@ -81,7 +81,7 @@ namespace FennoVio
                     if (last)
                     {
                         Fx3D.Flash(at, DePal.Magenta, 90f * S, 8f, 0.5f);
-                        Anime.BurstLines(at, DePal.Magenta, sz * 7f, 30, growFromBud);
+                        Anime.BurstLines(at, DePal.Magenta, sz * 7f, 30, 0.3f);
                         ScreenFx.ShakeAt(at, 2f, 0.6f);
                         Fx.Ring(g + Vector3.up * 0.4f, Fx.Rot(Vector3.up, Vector3.forward), sz, sz * 6f, 0.6f, Pal.A(DePal.Violet, 0.5f));
                     }

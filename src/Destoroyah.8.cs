@@ -37,7 +37,7 @@ namespace FennoVio
                 }
                 // Decays 0.8 per second, so 1 reaches 0 in 1.25 s.
                 regrowFx[i] = Mathf.Max(0f, regrowFx[i] - Time.deltaTime * 0.8f);
-                if (i == 0 && PerF(growFromBud)) // the crest is growing back
+                if (i == 0 && PerF(0.3f)) // the crest is growing back
                 {
                     Fx.Star(HornTip, 1.5f * S, DePal.Blade, 0.1f);
                 }
@@ -159,8 +159,8 @@ namespace FennoVio
         private void Place(Vector3 at)
         {
             pos = new Vector3(at.x, pos.y, at.z);
-            // Altitude never goes below RestAlt scaled by growFromBud.
-            alt = Mathf.Max(RestAlt * growFromBud, at.y - groundY);
+            // Altitude never goes below RestAlt scaled by 0.3.
+            alt = Mathf.Max(RestAlt * 0.3f, at.y - groundY);
             altWant = alt;
             vel = Vector3.zero;
         }
@@ -267,7 +267,7 @@ namespace FennoVio
             if (Airborne)
             {
                 weight += new Vector3(Mathf.Sin(Time.time * 0.7f) * 0.4f,
-                    Mathf.Sin(flapPhase) * 0.5f, Mathf.Cos(Time.time * 0.5f) * growFromBud) * (S * Girth01);
+                    Mathf.Sin(flapPhase) * 0.5f, Mathf.Cos(Time.time * 0.5f) * 0.3f) * (S * Girth01);
             }
             offS.To(weight, 1.4f, 0.5f, dt);
 
@@ -324,9 +324,9 @@ namespace FennoVio
 
             // gt stays at 1 once emergeT is negative, which is how emergence ends.
             float gt = emergeT < 0f ? 1f : Fx.SS(0f, growDur, emergeT);
-            // After growDur + growFromBud the emergence ends, and growDur and growFrom go back to
+            // After growDur + 0.3 the emergence ends, and growDur and growFrom go back to
             // 0.7 and 0.25 for the next spawn.
-            if (emergeT > growDur + growFromBud)
+            if (emergeT > growDur + 0.3f)
             {
                 emergeT = -1f;
                 growDur = 0.7f;
@@ -486,7 +486,7 @@ namespace FennoVio
             float yawErr = Mathf.Clamp(Mathf.Atan2(ld.x, ld.z) * Mathf.Rad2Deg, -100f, 100f);
             // The torso carries at most ±26 degrees of the look yaw. The head and neck cover the
             // rest.
-            torsoYawS.To(Mathf.Clamp(yawErr * growFromBud, -26f, 26f), 1.4f, 0.7f, dt);
+            torsoYawS.To(Mathf.Clamp(yawErr * 0.3f, -26f, 26f), 1.4f, 0.7f, dt);
 
             float shift = Mathf.Sin(gaitPhase) * 6f * walkK;
 
@@ -604,7 +604,7 @@ namespace FennoVio
 
             // reach/grip intent blends the hand from its natural offset to the aim
             // point; snaps are driven faster.
-            armWS[s].To(Mathf.Clamp01(armW[s]) * (stub ? growFromBud : 1f), 4.5f, 0.78f, dt);
+            armWS[s].To(Mathf.Clamp01(armW[s]) * (stub ? 0.3f : 1f), 4.5f, 0.78f, dt);
             float w = Mathf.Clamp01(armWS[s].x);
             Vector3 sh = rig.joint[c[0]];
             float armL = (rig.restOff[c[1]].magnitude + rig.restOff[c[2]].magnitude) * S;
@@ -709,7 +709,7 @@ namespace FennoVio
                     * Quaternion.Euler(0f, 0f, sd * (-20f * fold + uPh + (stub ? -25f : 0f)));
                 rig.Chain(c[1], S);
                 // the wing tip lags the stroke and folds back with the wing
-                rig.local[c[2]] = Quaternion.Euler(40f * fold + (flying ? 0f : fPh * growFromBud), 0f,
+                rig.local[c[2]] = Quaternion.Euler(40f * fold + (flying ? 0f : fPh * 0.3f), 0f,
                     sd * (5f * fold + (flying ? fPh : 0f) + (stub ? 30f : 0f)));
                 rig.Chain(c[2], S);
 

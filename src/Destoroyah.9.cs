@@ -386,7 +386,7 @@ namespace FennoVio {
                             tailThudAt = Time.time + 0.25f;
                             var hit = new Vector3(tp[i].x, tGround[i], tp[i].z);
                             Fx.Blast(hit, (1.2f + 0.08f * vy / S) * S, 6f);
-                            Fx3D.DustPuff(hit + Vector3.up * growFromBud, 1.2f * S * Titans.Smoke);
+                            Fx3D.DustPuff(hit + Vector3.up * 0.3f, 1.2f * S * Titans.Smoke);
                         }
                         tp[i].y = gy;
                         // friction: the previous position is pulled along, and it can't fall below the ground
@@ -434,7 +434,7 @@ namespace FennoVio {
                 if (r < 0.65f && PincerUp) return FlyPincer(t);
                 return Flyby(t);
             }
-            if (CountIn(Foot(t), 14f * S) >= 5 && Ready("abduct", 14f) && UnityEngine.Random.value < growFromBud)
+            if (CountIn(Foot(t), 14f * S) >= 5 && Ready("abduct", 14f) && UnityEngine.Random.value < 0.3f)
                 return Abduction(t);
             if (Ready("beam", 4f) && HasEnergy(20f) && UnityEngine.Random.value < 0.6f) return OxySweep(t);
             physicalPick = true;
@@ -508,7 +508,7 @@ namespace FennoVio {
             if (hive != null && hive.Count(DeForm.Aggregate) >= 2 && CountIn(Foot(t), 16f * S) >= 8 && Ready("overrun", 24f)) return Overrun(t, true);
             if (d < 4f * S) { physicalPick = true; return ScytheStab(t); }
             if (d < 16f * S) { if (Ready("lunge" + GetInstanceID(), 4f)) { physicalPick = true; return Lunge(t); } }
-            if (d < 12f * S && HasEnergy(15f) && UnityEngine.Random.value < growFromBud) return Spray(t);
+            if (d < 12f * S && HasEnergy(15f) && UnityEngine.Random.value < 0.3f) return Spray(t);
             physicalPick = true;
             return Approach(t, 3f * S);
         }
@@ -555,7 +555,7 @@ namespace FennoVio {
             }
             physicalPick = true;
             if (d < 2.5f * S) return UnityEngine.Random.value < 0.6f ? (IEnumerator)CrawlBite(t) : LegAssault(t);
-            if (d < 10f * S && Ready("spit" + GetInstanceID(), 3f) && UnityEngine.Random.value < growFromBud) return Spit(t);
+            if (d < 10f * S && Ready("spit" + GetInstanceID(), 3f) && UnityEngine.Random.value < 0.3f) return Spit(t);
             return Approach(t, 2f * S);
         }
     }

@@ -29,7 +29,7 @@ internal partial class Destoroyah
         if (!Fighting) return;
         // This one direction feeds both the strike effect and the knock.
         Vector3 hitOn = Flat(Chest - from);
-        VfxKit.Strike(Chest, hitOn + Vector3.up * growFromBud, 3f * S, DePal.Crimson); ScreenFx.ShakeAt(Chest, 1.4f, 0.40f);
+        VfxKit.Strike(Chest, hitOn + Vector3.up * 0.3f, 3f * S, DePal.Crimson); ScreenFx.ShakeAt(Chest, 1.4f, 0.40f);
         // On a grapple hit, the fixed Pain amount and LoseShare fraction apply before the dying
         // check, so they land even on a dying body.
         Pain(Chest, 1f); LoseShare(0.12f);
@@ -425,7 +425,7 @@ internal partial class Destoroyah
             owner.wingRaise = 30f * lift;
             owner.headBusy = true;
             owner.headLook = Vector3.Lerp(owner.OnGround(c), c + Vector3.up * (10f * owner.S), lift);
-            owner.crouch = growFromBud * rise * (1f - lift);
+            owner.crouch = 0.3f * rise * (1f - lift);
             owner.lean = 10f * rise * (1f - lift) - 14f * lift;
             owner.roarK = 0.7f * lift;
             owner.jawWant = 0.2f + 0.6f * lift;

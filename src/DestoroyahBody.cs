@@ -109,7 +109,7 @@ namespace FennoVio
             var ct = cam.transform;
             // the bars are sized to the form's own proportions
             float width = (form == DeForm.Perfect ? 5f : form == DeForm.Flying ? 3.6f : form == DeForm.Aggregate ? 2.2f : 1.3f) * S;
-            float height = Mathf.Max(0.12f, growFromBud * S * Mathf.Sqrt(Girth01));
+            float height = Mathf.Max(0.12f, 0.3f * S * Mathf.Sqrt(Girth01));
             // Dividing by at least 1 guards against a zero maxHp.
             float frac = hp / Mathf.Max(1f, maxHp);
             Vector3 head = HeadPos + Vector3.up * ((form == DeForm.Perfect ? 4.2f : form == DeForm.Crawl ? 1.2f : 2.4f) * S);
@@ -122,7 +122,7 @@ namespace FennoVio
             // the hive's biomass shows on its core body once the hive is more
             // than a whole perfect form
             if (hive != null && hive.Core == this && (form != DeForm.Perfect || hive.lost > 0.01f || hive.Living > 1))
-                PutBar(barHive, ct, head - ct.up * (height * 1.6f), width, height * growFromBud, hive.Alive / 42f, Pal.A(DePal.Crimson, 0.95f));
+                PutBar(barHive, ct, head - ct.up * (height * 1.6f), width, height * 0.3f, hive.Alive / 42f, Pal.A(DePal.Crimson, 0.95f));
             else
                 barHive.enabled = false;
             if (hive != null && form == DeForm.Perfect)
@@ -360,9 +360,9 @@ namespace FennoVio
                     Tint(511, 3, kt, DePal.Violet * ((0.08f + 0.9f * mo + 0.25f * chargeS_.x) * (1f - cool)));
             }
             // This is the missing share of health, not Bio. Cinders only show once it times 1.2
-            // exceeds growFromBud, and they flicker between 60% and 100% at 3 rad/s.
+            // exceeds 0.3, and they flicker between 60% and 100% at 3 rad/s.
             float bio = 1f - hp / Mathf.Max(1f, maxHp);
-            var cinder = Color.Lerp(Color.black, DePal.VioletDeep * 0.35f, Mathf.Clamp01(bio * 1.2f - growFromBud) * (0.6f + 0.4f * Mathf.Sin(Time.time * 3f)));
+            var cinder = Color.Lerp(Color.black, DePal.VioletDeep * 0.35f, Mathf.Clamp01(bio * 1.2f - 0.3f) * (0.6f + 0.4f * Mathf.Sin(Time.time * 3f)));
             Tint(cores, 4, kt, cinder * (1f - cool));
             if (form == DeForm.Perfect)
                 Tint(503, 5, kt, cinder * (1f - cool));
@@ -390,9 +390,9 @@ namespace FennoVio
                 return;
             float pow = Mathf.Clamp01(0.2f + 0.8f * chargeS_.x + 0.6f * mouthS_.x);
             float g01 = Girth01;
-            // The mote timer drains faster as girth grows. Below growFromBud it drains at a slow
+            // The mote timer drains faster as girth grows. Below 0.3 it drains at a slow
             // fixed 0.15.
-            moteT -= dt * (g01 < growFromBud ? 0.15f : 0.4f + g01);
+            moteT -= dt * (g01 < 0.3f ? 0.15f : 0.4f + g01);
             // One mote is emitted per 0.06 s of drained timer, so a long frame emits several in a
             // row.
             while (moteT <= 0f)
@@ -402,7 +402,7 @@ namespace FennoVio
                 Chunks.Emit(ChunkKind.Spark, o, Random.insideUnitSphere * 0.5f + Vector3.up * 0.6f,
                     Random.value < 0.6f ? DePal.Violet : DePal.Magenta, DePal.VioletDeep, 0.07f * S * Mathf.Max(0.4f, g01), 0.01f, Random.Range(1f, 2f), -0.15f, 0.9f, groundY);
             }
-            if (form == DeForm.Perfect && pow > growFromBud)
+            if (form == DeForm.Perfect && pow > 0.3f)
                 Glyphs.Glow(ce, 1.2f * S, (4f + 3f * pow) * S, Pal.A(DePal.Violet, 0.04f + 0.08f * pow), 0f, true);
 
             float bio = 1f - hp / Mathf.Max(1f, maxHp);
@@ -420,7 +420,7 @@ namespace FennoVio
                             DePal.Ichor, DePal.IchorDark, 0.12f * S * Mathf.Max(0.5f, g01), 0.05f * S, 1.4f, 9f, 0.2f, groundY);
                     else
                         Glyphs.Bolt(p, p + Random.onUnitSphere * (Random.Range(0.6f, 1.6f) * S * g01),
-                            0.05f * S, Pal.A(DePal.Violet, 0.8f), DePal.Core, growFromBud * S * g01, 0, 0.08f, 0);
+                            0.05f * S, Pal.A(DePal.Violet, 0.8f), DePal.Core, 0.3f * S * g01, 0, 0.08f, 0);
                 }
             }
 
@@ -431,7 +431,7 @@ namespace FennoVio
                 if (glintT <= 0f)
                 {
                     glintT = Random.Range(0.04f, 0.1f);
-                    Fx.Star(Vector3.Lerp(HornBase, HornTip, Random.Range(growFromBud, 1f)), (0.6f + 1.2f * hornS_.x) * S, DePal.BladeHot, 0.1f);
+                    Fx.Star(Vector3.Lerp(HornBase, HornTip, Random.Range(0.3f, 1f)), (0.6f + 1.2f * hornS_.x) * S, DePal.BladeHot, 0.1f);
                 }
             }
         }
@@ -493,8 +493,8 @@ namespace FennoVio
             KaijuWorld.Hit(g, r * 1.3f, 120f, Vector3.down, Harm.Blunt, Blow.Crush);
             KaijuWorld.Scar(g, r, false);
             for (int i = 0; i < 12; i++)
-                Chunks.Emit(ChunkKind.Rock, g + Vector3.up * 0.5f, Vector3.up * Random.Range(10f, DpGape) + Random.insideUnitSphere * 10f, Vfx.Dust(g), Pal.Ink, Random.Range(growFromBud, 1f) * S, 0.2f, 2.2f, 16f, growFromBud);
-            Fx.Ring(g + Vector3.up * growFromBud, Fx.Rot(Vector3.up, Vector3.forward), r * 0.5f, r * 3f, 0.4f, Pal.A(Vfx.Dust(g), 0.6f), false, true);
+                Chunks.Emit(ChunkKind.Rock, g + Vector3.up * 0.5f, Vector3.up * Random.Range(10f, DpGape) + Random.insideUnitSphere * 10f, Vfx.Dust(g), Pal.Ink, Random.Range(0.3f, 1f) * S, 0.2f, 2.2f, 16f, 0.3f);
+            Fx.Ring(g + Vector3.up * 0.3f, Fx.Rot(Vector3.up, Vector3.forward), r * 0.5f, r * 3f, 0.4f, Pal.A(Vfx.Dust(g), 0.6f), false, true);
             Sfx.GroundHit(g, 1f);
             HitSmall(g, r * 1.2f, 500f, Vector3.up * 10f);
         }
@@ -550,7 +550,7 @@ namespace FennoVio
                 else
                     Flung.Send(t, d.normalized, 38f * S, 20f * S, 1.4f);
                 Anime.Hit(p, KaijuOps.Girth(t), DePal.Crimson, DePal.Core);
-                Fx3D.Flash(p, DePal.Magenta, 40f * S, 6f, growFromBud);
+                Fx3D.Flash(p, DePal.Magenta, 40f * S, 6f, 0.3f);
                 // The impact effects play at the last foe struck, or at the fist when nobody was
                 // hit.
                 at = p;
@@ -654,8 +654,8 @@ namespace FennoVio
         {
             var pos0 = Chest;
             float girth = GirthM;
-            Fx3D.Puff(pos0, Vector3.up * 2f, girth * 0.8f, girth * 3f * k, 1.8f, new Color(0.55f, 0.07f, 0.1f, 0.6f), new Color(growFromBud, 0.03f, 0.06f, 0f), false);
-            Fx3D.Puff(pos0, Vector3.up * 3f, girth * 0.5f, girth * 2f * k, 1.4f, new Color(0.6f, growFromBud, 0.9f, 0.4f), new Color(growFromBud, 0.1f, 0.5f, 0f), true);
+            Fx3D.Puff(pos0, Vector3.up * 2f, girth * 0.8f, girth * 3f * k, 1.8f, new Color(0.55f, 0.07f, 0.1f, 0.6f), new Color(0.3f, 0.03f, 0.06f, 0f), false);
+            Fx3D.Puff(pos0, Vector3.up * 3f, girth * 0.5f, girth * 2f * k, 1.4f, new Color(0.6f, 0.3f, 0.9f, 0.4f), new Color(0.3f, 0.1f, 0.5f, 0f), true);
             for (int i = 0; i < 16; i++)
                 Chunks.Emit(ChunkKind.Spark, pos0 + Random.insideUnitSphere * girth,
                     Vector3.up * Random.Range(1f, 4f) + Random.insideUnitSphere, DePal.Oxy(), DePal.Crimson, 0.08f * S * Mathf.Max(0.4f, Girth01), 0.01f, Random.Range(0.8f, 1.8f), -0.5f, 0.6f, groundY);
@@ -685,17 +685,17 @@ namespace FennoVio
                 yield return null;
             var p = Chest;
             float girth = GirthM;
-            Fx3D.Flash(p, new Color(0.7f, 0.9f, 1f), 30f * S * Girth01, 5f, growFromBud);
+            Fx3D.Flash(p, new Color(0.7f, 0.9f, 1f), 30f * S * Girth01, 5f, 0.3f);
             // At Girth01 of 1 this throws 50 chunks, and one in three of them is crimson.
             for (int i = 0; i < (int)(20f + 30f * Girth01); i++)
                 Chunks.Emit(ChunkKind.Rock, p + Random.insideUnitSphere * girth,
                     Random.insideUnitSphere * 10f * Mathf.Max(0.4f, Girth01) + Vector3.up * 4f,
                     i % 3 == 0 ? DePal.Crimson : new Color(0.75f, 0.9f, 1f), new Color(0.5f, 0.7f, 0.9f),
-                    0.35f * S * Mathf.Max(0.4f, Girth01), 0.15f * S, 2.5f, 14f, growFromBud, groundY);
+                    0.35f * S * Mathf.Max(0.4f, Girth01), 0.15f * S, 2.5f, 14f, 0.3f, groundY);
             Fx3D.Puff(p, Vector3.up, girth, girth * 3f, 1.2f, new Color(0.85f, 0.95f, 1f, 0.6f), new Color(0.7f, 0.85f, 1f, 0f), false);
             Sfx.Cue(KaijuCue.SwordClang, p, 0.9f);
             Sfx.Cue(KaijuCue.Explosion, p, 0.4f * Girth01 + 0.2f);
-            ScreenFx.ShakeAt(Chest, 0.8f * Girth01 + 0.2f, growFromBud);
+            ScreenFx.ShakeAt(Chest, 0.8f * Girth01 + 0.2f, 0.3f);
             if (root != null)
                 root.gameObject.SetActive(false);
             // The half second after hiding lets the debris fly before DeathRun marks the body
