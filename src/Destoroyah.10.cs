@@ -266,7 +266,7 @@ namespace FennoVio
                 // Smoke is emitted at most once per 0.05 s, whatever the frame rate.
                 stormT = 0.05f;
                 float yaw = Time.time * 2f + UnityEngine.Random.value * 6.28f;
-                float rr = UnityEngine.Random.Range(8f, DpGape) * S;
+                float rr = UnityEngine.Random.Range(8f, 22f) * S;
                 Vector3 p = c + new Vector3(Mathf.Cos(yaw) * rr,
                     UnityEngine.Random.Range(-3f, 10f) * S, Mathf.Sin(yaw) * rr);
                 Chunks.Emit(ChunkKind.Smoke, p,

@@ -495,7 +495,7 @@ namespace FennoVio
                 body.pos = Vector3.Lerp(start, new Vector3(stop.x, start.y, stop.z), Fx.Out(q));
                 body.wingRaise = Mathf.Lerp(45f, -50f, Fx.Out(q));
                 body.crouch = 0.35f * (1f - q);
-                body.lean = DpGape;
+                body.lean = 22f;
                 // The arm leaves its drawn-back pose only after q = 0.4.
                 body.armAim[s] = Vector3.Lerp(body.Chest + body.Right * (sg * 3.5f * body.S) - body.Fwd * (3f * body.S), Aim(t), Fx.SS(0.4f, 1f, q));
                 body.armW[s] = 1f;

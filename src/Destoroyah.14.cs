@@ -268,7 +268,7 @@ namespace FennoVio {
                             // The +90 and -90 cancel. Ground men fan out at 60° steps from the
                             // facing: yaw, yaw + 60, yaw + 120.
                             float dy = self.yaw + 90 + ix * 60 - 90;
-                            self.ManRun(m, self.OnGround(self.pos + Quaternion.Euler(0, dy, 0) * Vector3.forward * (16 * self.S)), DpGape * self.S);
+                            self.ManRun(m, self.OnGround(self.pos + Quaternion.Euler(0, dy, 0) * Vector3.forward * (16 * self.S)), 22f * self.S);
                             ix++;
                         }
                     }

@@ -479,7 +479,7 @@ namespace FennoVio
 
             internal void Beam(float q, float h)
             {
-                KaijuOps.Hold(t, hold, 3f * Mathf.Sin(Time.time * DpGape), 0f);
+                KaijuOps.Hold(t, hold, 3f * Mathf.Sin(Time.time * 22f), 0f);
                 self.headBusy = true;
                 self.headLook = hold;
                 self.mouthK = 1f;

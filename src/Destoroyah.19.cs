@@ -41,7 +41,7 @@ internal partial class Destoroyah : MonoBehaviour, IKaiju, IGiant, IClashRole, I
         Vector3 mid = (Chest + Aim(t)) * 0.5f;
         Fx.Clash(mid, line, true);
         Sfx.GrappleMeet(mid, u, t);
-        Anime.BurstLines(mid, DePal.Magenta, DpGape * S, 18, 0.2f);
+        Anime.BurstLines(mid, DePal.Magenta, 22f * S, 18, 0.2f);
         Fx3D.DustPuff(OnGround(pos) + Vector3.up * 0.3f, 3f * S * Titans.Smoke);
         ScreenFx.Hitstop(0.14f, 0.05f);
         ScreenFx.ShakeAt(Chest, 1.2f, 0.35f);

@@ -188,9 +188,9 @@ namespace FennoVio
         {
             IEnumerator run;
             Use("beam");
-            // Nothing happens if the cost cannot be paid. Carnage form pays DpGape; the other
+            // Nothing happens if the cost cannot be paid. Carnage form pays 22; the other
             // forms pay 30.
-            if (!Spend(form == DeForm.Perfect ? DpGape : 30f)) yield break;
+            if (!Spend(form == DeForm.Perfect ? 22f : 30f)) yield break;
             calls.Play(KaijuCue.DesBeamCharge, Chest, 1f, 0.9f);
             Titans.Warn(t, u, Mouth);
             Vector3 c = Aim(t);

@@ -189,7 +189,7 @@ namespace FennoVio
             }
             for (var sub = Rebound(-Vector3.Cross(Vector3.up, dir) * flank - dir * 2,
                                  0.7f); sub.MoveNext();) yield return null;
-            for (var sub = Recover(t, DpGape * S, 0.8f); sub.MoveNext();) yield return null;
+            for (var sub = Recover(t, 22f * S, 0.8f); sub.MoveNext();) yield return null;
         }
 
         System.Collections.IEnumerator Uppercut(UnitRef t)

@@ -32,9 +32,9 @@ namespace FennoVio
             cut.g0 = Foot(t);
             float girth = giant ? KaijuOps.Girth(t) : 1f;
             cut.holdAt = Aim(t);
-            // len is clamped to [8*S, DpGape*S]. For example, with S=1, a distance of 3 and a
+            // len is clamped to [8*S, 22*S]. For example, with S=1, a distance of 3 and a
             // girth of 2 give 4.2, which is raised to 8.
-            cut.len = Mathf.Clamp((cut.holdAt - HornTip).magnitude + girth * 0.6f, 8f * S, DpGape * S);
+            cut.len = Mathf.Clamp((cut.holdAt - HornTip).magnitude + girth * 0.6f, 8f * S, 22f * S);
             cut.toT = Flat(cut.holdAt - pos);
             // prevTip starts at full extension, so the first stroke trails from there.
             cut.prevTip = cut.prevTipW = HornTip + HornDir * cut.len;
@@ -60,7 +60,7 @@ namespace FennoVio
             }
             else if (arc == 3)
             {   // PINWHEEL — the blade lashes out level and he spins two full turns with it
-                // Here len can exceed the DpGape clamp so the level spin still reaches the target.
+                // Here len can exceed the 22*S clamp so the level spin still reaches the target.
                 cut.len = Mathf.Max(cut.len, (cut.holdAt - pos).magnitude);
                 var spin = new SlicerSpin { y0 = yaw, move = cut };
                 for (var sub = Over(0.25f, cut.Extend); sub.MoveNext();) yield return null;
@@ -94,7 +94,7 @@ namespace FennoVio
             var slash = new SlicerSlashMove
             {
                 self = this, c = c, t = t, frac = frac,
-                len = Mathf.Clamp((c - HornTip).magnitude + KaijuOps.Girth(t) * 0.6f, 8f * S, DpGape * S),
+                len = Mathf.Clamp((c - HornTip).magnitude + KaijuOps.Girth(t) * 0.6f, 8f * S, 22f * S),
                 side = Vector3.Cross(Vector3.up, Flat(c - pos))
             };
             for (var sub = Over(0.4f, slash.Draw); sub.MoveNext();) yield return null;
@@ -115,7 +115,7 @@ namespace FennoVio
             for (var sub = Over(0.22f, (e, _) => WingSpread(t, 0.52f - Easing.OutCubic(e) * 0.82f)); sub.MoveNext();) yield return null;  // then SNAPS
             Vector3 blow = OnGround(pos + Fwd * (8f * S));
             Fx3D.DustBlast(blow, 3f * S * Titans.Smoke);
-            VfxKit.Skirt(blow, 14f * S, DpGape * S, Vfx.Dust(blow), 24, Fwd, 0.8f);
+            VfxKit.Skirt(blow, 14f * S, 22f * S, Vfx.Dust(blow), 24, Fwd, 0.8f);
             ScreenFx.ShakeAt(Chest, 0.6f, 0.25f);
             // A giant is caught within 24*S plus its girth on the flat. For example, with S=1 and
             // a girth of 6, the range is 30.
@@ -126,9 +126,9 @@ namespace FennoVio
             }
             // Small units are gathered around the same point, 8*S ahead, that the dust blast used.
             SmallIn(pos + Fwd * (8f * S), 16f * S, scratch, 40);
-            // Knockback is the flat direction away from the body scaled by DpGape, plus a fixed 10
+            // Knockback is the flat direction away from the body scaled by 22, plus a fixed 10
             // upward that is not scaled by S.
-            for (int i = 0; i < scratch.Count; i++) Hurt(scratch[i], Dmg(120f), Flat(scratch[i].Center - pos) * DpGape + Vector3.up * 10f);
+            for (int i = 0; i < scratch.Count; i++) Hurt(scratch[i], Dmg(120f), Flat(scratch[i].Center - pos) * 22f + Vector3.up * 10f);
             for (var sub = Over(0.4f, (e, _) => WingSpread(t, Mathf.Lerp(-0.3f, 0f, e))); sub.MoveNext();) yield return null;
         }
 

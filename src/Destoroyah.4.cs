@@ -72,7 +72,7 @@ namespace FennoVio
             Roar(Chest, 1f, true); if (!cineHeld) return;
             cineAt = Time.unscaledTime; cineRoar = 0f;
             Jolt(-Fwd, 0.5f); Fx3D.Flash(Chest, DePal.Crimson, 40f * S, 4f, 0.4f);
-            Fx.Ring(HeadPos, Fx.Rot(Fwd, Vector3.up), 1f * S, DpGape * S, 0.6f, Pal.A(DePal.Crimson, 0.5f), true, true);
+            Fx.Ring(HeadPos, Fx.Rot(Fwd, Vector3.up), 1f * S, 22f * S, 0.6f, Pal.A(DePal.Crimson, 0.5f), true, true);
         }
         internal void CinemaRelease()
         {

@@ -443,7 +443,7 @@ namespace FennoVio
         {
             get
             {
-                return (form == DeForm.Flying ? 30f : DpGape)
+                return (form == DeForm.Flying ? 30f : 22f)
                     * S * (WingsCrippled ? 0.55f : 1f) * (Chilled ? 0.7f : 1f);
             }
         }

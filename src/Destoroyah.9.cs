@@ -358,7 +358,7 @@ namespace FennoVio {
                     tpPrev[i] = tp[i];
                     // Sag is 40% of full at the root and 100% at the tip. It drops to 20% at full
                     // flight.
-                    tp[i] += vel + Vector3.down * (DpGape * S * dtT * dtT * (0.4f + 0.6f * u) * (1f - 0.8f * fly));
+                    tp[i] += vel + Vector3.down * (22f * S * dtT * dtT * (0.4f + 0.6f * u) * (1f - 0.8f * fly));
                     // stiffness falls toward the tip
                     float tk = Mathf.Lerp(16f, 2f, u * u) * stiff;
                     // 1 - exp(-tk*dtT) pulls toward the posed target at a rate independent of the
@@ -489,7 +489,7 @@ namespace FennoVio {
                     return Restraint(t);
                 if (hive != null && hive.Living >= 3 && Ready("bombard", 32f) && HasEnergy(25f) && UnityEngine.Random.value < 0.25f) return Bombardment(t, true);
                 if (d < girth * 1.4f && Ready("jaw", 18f) && Combat.Free(t) && UnityEngine.Random.value < 0.35f) return JawInjection(t);
-                if (d > girth * 1.4f && d < DpGape * S) {
+                if (d > girth * 1.4f && d < 22f * S) {
                     // The instance id in the key keeps this cooldown apart from the keys of other
                     // members.
                     if (Ready("lunge" + GetInstanceID(), 6f) && UnityEngine.Random.value < 0.5f) { physicalPick = true; return Lunge(t); }

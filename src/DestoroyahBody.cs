@@ -493,7 +493,7 @@ namespace FennoVio
             KaijuWorld.Hit(g, r * 1.3f, 120f, Vector3.down, Harm.Blunt, Blow.Crush);
             KaijuWorld.Scar(g, r, false);
             for (int i = 0; i < 12; i++)
-                Chunks.Emit(ChunkKind.Rock, g + Vector3.up * 0.5f, Vector3.up * Random.Range(10f, DpGape) + Random.insideUnitSphere * 10f, Vfx.Dust(g), Pal.Ink, Random.Range(0.3f, 1f) * S, 0.2f, 2.2f, 16f, 0.3f);
+                Chunks.Emit(ChunkKind.Rock, g + Vector3.up * 0.5f, Vector3.up * Random.Range(10f, 22f) + Random.insideUnitSphere * 10f, Vfx.Dust(g), Pal.Ink, Random.Range(0.3f, 1f) * S, 0.2f, 2.2f, 16f, 0.3f);
             Fx.Ring(g + Vector3.up * 0.3f, Fx.Rot(Vector3.up, Vector3.forward), r * 0.5f, r * 3f, 0.4f, Pal.A(Vfx.Dust(g), 0.6f), false, true);
             Sfx.GroundHit(g, 1f);
             HitSmall(g, r * 1.2f, 500f, Vector3.up * 10f);
