@@ -449,8 +449,8 @@ namespace FennoVio
             if (m.mode == MMode.Gone) yield break;
             BurstMan(m, (front - Chest).normalized * 10f * S);
             Fx3D.Sparks(front, (Chest - front).normalized, 8, 10f * S, DePal.Oxy(), DePal.VioletDeep, 0.15f * S);
-            // A replacement emerges only while the ultimate runs and the count is under PartN.
-            if (ultOn && mans.Count < PartN)
+            // A replacement emerges only while the ultimate runs and the count is under 10.
+            if (ultOn && mans.Count < 10)
             {
                 Man next = MakeMan(false, mans.Count);
                 if (next != null)

@@ -104,7 +104,7 @@ namespace FennoVio
                 }
 
                 this.move.owner.HitSmall(tip, 4f * this.move.owner.S, 900f, (tip - this.move.owner.pos).normalized * 14f,
-                    PartN);
+                    10);
                 // Accumulates elapsed time, not degrees.
                 this.hitAngle += h;
                 // landed latches, so SlicerLands runs once per move, on the first frame past 0.4.

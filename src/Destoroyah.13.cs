@@ -254,7 +254,7 @@ namespace FennoVio
                     Recoil(-dir, 0.35f); spasmRoll += side * 20f;
                 }
                 // Small units near the leg are hit on every frame of the first half of the swing.
-                if (q < 0.5f) HitSmall(OnGround(P3), 5f * S, 250f, dir * 10f + Vector3.up * 6f, PartN);
+                if (q < 0.5f) HitSmall(OnGround(P3), 5f * S, 250f, dir * 10f + Vector3.up * 6f, 10);
             }));
         }
 

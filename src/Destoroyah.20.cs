@@ -110,7 +110,7 @@ internal partial class Destoroyah : MonoBehaviour, IKaiju, IGiant, IClashRole, I
 			for (var sub = Over(0.75f, shake.Shake); sub.MoveNext();) yield return null;
 			Vector3 k0 = Flat(Aim(t) - PincerTip);
 			GripEnd(k0 * (4 * S), false, 0.5f); Recoil(-k0, 0.8f); tailWhip = 1;
-			Fx3D.Sparks(PincerTip, -k0, PartN, 9 * S, DePal.BladeHot, DePal.Sheath, 0.1f * S);
+			Fx3D.Sparks(PincerTip, -k0, 10, 9 * S, DePal.BladeHot, DePal.Sheath, 0.1f * S);
 			for (var sub = Countered(t, 0.12f); sub.MoveNext();) yield return null;
 			yield break;
 		}

@@ -303,7 +303,7 @@ namespace FennoVio
                 twin.growDur = 0.6f;
                 twin.emergeT = 0f;
             }
-            for (int i = 0; i < PartN; i++)
+            for (int i = 0; i < 10; i++)
                 Chunks.Emit(ChunkKind.Blood, Chest + Right * (side * GirthM * 1.2f), Random.insideUnitSphere * 4f + Vector3.up * 2f,
                     i % 3 == 0 ? DePal.Ichor : DePal.Crimson, DePal.Black, 0.18f * S * Girth01, 0.07f * S, 1.2f, 8f, 0.3f, groundY);
             Recoil(-Right * side, 0.3f);

@@ -183,7 +183,7 @@ namespace FennoVio
                 {
                     palmHitFx = now + 0.07f;
                     Vector3 pAt = PalmAt;
-                    Fx3D.Sparks(pAt, (from - pAt).normalized, PartN, 12f, Color.white, DePal.Magenta, 0.05f);
+                    Fx3D.Sparks(pAt, (from - pAt).normalized, 10, 12f, Color.white, DePal.Magenta, 0.05f);
                     Glyphs.Star(pAt, 2.2f * S, Pal.A(DePal.Core, 0.8f), 0.08f);
                     Fx.Ring(pAt, Fx.Rot((from - pAt).normalized, Vector3.up), 0.6f * S, 4f * S, 0.18f,
                         Pal.A(DePal.Violet, 0.6f));

@@ -158,7 +158,7 @@ namespace FennoVio
             try { partCoat[p] = Bleeding.Coat(u, at, sz * 1.4f, new Color(DePal.Tissue.r, DePal.Tissue.g, DePal.Tissue.b, 0.9f),
                 new Color(0.25f, 0.06f, 0.18f, 0.75f), 60f); }
             catch (Exception) { }
-            for (int i = 0; i < PartN; i++)
+            for (int i = 0; i < 10; i++)
                 Chunks.Emit(ChunkKind.Blood, at, (up + UnityEngine.Random.insideUnitSphere * 0.6f) * UnityEngine.Random.Range(3f, 7f) * S * Girth01,
                     DePal.Ichor, DePal.IchorDark, 0.18f * S * Girth01, 0.06f * S, 1.6f, 10f, 0.2f, groundY);
             for (int k = 0; k < 4; k++)
