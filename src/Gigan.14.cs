@@ -143,9 +143,9 @@ namespace FennoVio
             KaijuOps.Shift(a, toward * (1.5f * S));
             yield return Roar(0.8f, Aim(a));
             if (a.unit == null || a.Dead) yield break;
-            int footL = 14;
+            int steps = 14;
             float gap = 0.11f; int moved = 0;
-            for (int i = 0; i < footL && a.unit != null && !a.Dead; i++)
+            for (int i = 0; i < steps && a.unit != null && !a.Dead; i++)
             {
                 // The sign alternates each step, so the landing spots swing 10 to 80 degrees to
                 // either side of the line.
