@@ -125,7 +125,7 @@ M_ARM = [(1.209501, 9.353885, -0.235833), (2.09727, 7.563737, -0.248248), (2.632
 M_LEG = [(1.422344, 5.226687, -0.132805), (1.564619, 3.434689, 0.214405), (1.769564, 0.853095, -0.334413),
          (1.769564, 0.0, -0.334413), (1.769564, 0.0, 1.165587)]
 M_EYE, M_MOUTH, M_HINGE = (0.651374, 0.161684, 1.897716), (0, 0.105392, 2.740877), (0, -0.215458, 0.700305)
-# Biollante.9.cs: the rest chain of each of her four vines, trunk, neck, head, jaw, head facing.
+# Biollante.MoveSteps.cs: the rest chain of each of her four vines, trunk, neck, head, jaw, head facing.
 BI_VINE = [
     [(3.0076, 3.7359, 1.5232), (5.1687, 3.7359, 3.7275), (7.3298, 3.7359, 5.9318), (9.5586, 3.808, 8.0637), (11.996, 4.128, 9.9266), (14.5202, 4.9636, 11.4665), (16.4229, 6.7339, 13.0907), (17.3879, 9.2452, 14.5661), (17.6824, 12.1352, 15.5953), (17.6899, 14.6562, 17.3466), (17.0547, 16.2486, 19.8474)],
     [(-3.5244, 2.798, 1.2808), (-5.6735, 2.798, 3.4729), (-7.8226, 2.798, 5.6649), (-10.0474, 2.8789, 7.7756), (-12.4792, 3.2076, 9.6158), (-14.9829, 4.0703, 11.1395), (-16.8468, 5.857, 12.7593), (-17.7845, 8.3694, 14.2156), (-18.0702, 11.2438, 15.2399), (-18.0718, 13.7426, 16.9935), (-17.4333, 15.3141, 19.4859)],
@@ -169,7 +169,7 @@ def godzilla():
 
 
 def ghidorah():
-    # Hydra.cs / Hydra.13.cs. Model space is the torso's own frame (x right, y dorsal, z body axis):
+    # Hydra.cs / Hydra.BeastPounce.cs. Model space is the torso's own frame (x right, y dorsal, z body axis):
     # GNeckBase/GTailBase are given body-local. Column 2 of the Thigh, Shin, Arm0 and Arm1 rests
     # carries the bone length (the primitive rig's 2.2, 2.2, 2.6, 3.0).
     m = Model("Ghidorah")
@@ -253,7 +253,7 @@ def rodan():
 
 
 def mothra():
-    # Mothra.2.cs MakeNames/MakeParents: bones run along their own y (restAxis = rest up).
+    # Mothra.ThinkDamage.cs MakeNames/MakeParents: bones run along their own y (restAxis = rest up).
     # Leg tips TipRest (left side; right mirrored), wing spans MoFwLen/MoHwLen.
     m = Model("Mothra")
     Y = 'y'
@@ -288,7 +288,7 @@ GIGAN_PARENT = [-1, 0, 1, 2, 3, 1, 1, 1, 1, 8, 1, 10, 0, 12, 13, 0, 15, 16, 0, 1
 
 
 def gigan(name):
-    # Gigan.3.cs: bones run along their own y (restAxis = rest up); Pelvis' rest head is its height
+    # Gigan.ModelPose.cs: bones run along their own y (restAxis = rest up); Pelvis' rest head is its height
     # over the ground; the legs are consecutive thigh, shin, foot; GiAnkle 1.018.
     m = Model(name)
     P = {
@@ -314,7 +314,7 @@ def gigan(name):
 
 
 def space_godzilla():
-    # SpaceGodzilla.4.cs MakeNames/MakeParents: bones run along their own z (restAxis = forward);
+    # SpaceGodzilla.CrystalShield.cs MakeNames/MakeParents: bones run along their own z (restAxis = forward);
     # Crown's tip is read SgCrownLen along its axis.
     m = Model("SpaceGodzilla")
     spine = [(0, 4.4, 0), (0, 5.4, 0.1), (0, 6.6, 0.2), (0, 8.0, 0.4), (0, 8.8, 0.8)]
@@ -342,7 +342,7 @@ ORGA_NAMES = ["Pelvis", "Thorax", "Neck", "Skull", "Mandible", "ArmL", "ForearmL
 
 
 def orga(name):
-    # Orga.10.cs BoneName/Parent; bones run along their own y (restAxis = rest up); Pelvis' rest
+    # Orga.Fields.cs BoneName/Parent; bones run along their own y (restAxis = rest up); Pelvis' rest
     # head is its height over the ground; the eye fallback (+-1.52, 10.56, 6.01) sits by the skull.
     m = Model(name)
     P = {"Pelvis": (0, 5.0, 0), "Thorax": (0, 7.0, 1.0), "Neck": (0, 9.2, 2.8), "Skull": (0, 10.3, 4.2),
@@ -365,7 +365,7 @@ def orga(name):
 
 
 def orga_plates():
-    # Orga.5.cs: the plate graft, Dorsal00 (back, fallback (0, 1.2, -9.3)) to Dorsal11 (front,
+    # Orga.DnaMutations.cs: the plate graft, Dorsal00 (back, fallback (0, 1.2, -9.3)) to Dorsal11 (front,
     # fallback (0, 10.8, 0.6)); LightPlate drives twelve plate slots.
     m = Model("OrgaPlates")
     back, front = (0, 1.2, -9.3), (0, 10.8, 0.6)
@@ -377,12 +377,12 @@ def orga_plates():
 
 
 def orga_shell():
-    # Orga.5.cs: the shell graft is posed bone by bone along a path, but no caller names a bone.
+    # Orga.DnaMutations.cs: the shell graft is posed bone by bone along a path, but no caller names a bone.
     return Model("OrgaShell")
 
 
 def orga_wings():
-    # Orga.5.cs PoseRodanWings: LeftWing0/RightWing0 are read (fallbacks (-+1, 9, 0)); the names
+    # Orga.DnaMutations.cs PoseRodanWings: LeftWing0/RightWing0 are read (fallbacks (-+1, 9, 0)); the names
     # hold "Wing" and start "Left" for the left side, as on Rodan.
     m = Model("OrgaWings")
     for side, s in (("Left", -1), ("Right", 1)):
@@ -415,7 +415,7 @@ def biollante():
 
 
 def biollante_vine():
-    # Biollante_1_anatomy.cs LayGrowth: W_0..W_9 stem, W_10 head, W_jaw. The stem is stretched
+    # Biollante.Anatomy.cs LayGrowth: W_0..W_9 stem, W_10 head, W_jaw. The stem is stretched
     # against segRest[1], the lengths of BiVine[1], so it is laid on that vine.
     m = Model("BiollanteVine")
     vine_chain(m, "W_", BI_VINE[1])
@@ -423,14 +423,14 @@ def biollante_vine():
 
 
 def biollante_tendril():
-    # Biollante_1_anatomy.cs LayLimb and Orga.6.cs: T_0..T_10 (T_10 the tip, kept relative to T_9);
+    # Biollante.Anatomy.cs LayLimb and Orga.BraceVines.cs: T_0..T_10 (T_10 the tip, kept relative to T_9);
     # Orga reads the rest spans T_i..T_i+1.
     m = Model("BiollanteTendril")
     m.chain(names("T_", 11), BI_VINE[1])
     return m
 
 
-# DestoroyahBody.2.cs: the bone and parent lists of each form (DeRig takes every listed name).
+# Destoroyah.Wrestle.cs: the bone and parent lists of each form (DeRig takes every listed name).
 DE_FORMS = {
     "DestoroyahPerfect": (
         ["Pelvis", "Spine", "Chest", "Neck", "Head", "Jaw", "ArmL0", "ArmL1", "HandL", "WingL0", "WingL1", "WingL2", "ArmR0", "ArmR1", "HandR", "WingR0", "WingR1", "WingR2", "HindL0", "HindL1", "HindR0", "HindR1", "T0", "T1", "T2", "T3", "T4", "T5", "T6", "T7", "ThighL", "ShinL", "FootL", "ThighR", "ShinR", "FootR"],

@@ -553,7 +553,7 @@ namespace FennoVio
             }
         }
 
-#if ORGA_SECOND_COPIES // RecoilScope stands, fuller, in Orga.6.2.cs; this copy stays out of the build.
+#if ORGA_SECOND_COPIES // RecoilScope stands, fuller, in Orga.RecoilPhases.cs; this copy stays out of the build.
         private sealed class RecoilScope
         {
             public Orga orga;

@@ -101,7 +101,7 @@ namespace FennoVio {
         private Color beamCol = Color.white;
         private float lastScythe = -100f, lastScales = -100f, lastErupt = -100f, lastSpew = -100f, lastZero = -100f;
 
-#if ORGA_SECOND_COPIES // Graft stands in Orga.5.cs; this copy stays out of the build.
+#if ORGA_SECOND_COPIES // Graft stands in Orga.DnaMutations.cs; this copy stays out of the build.
         private sealed class Graft { public ModelSkin skin; public string[] names; public Vector3[] p; public Quaternion[] r; public Vector3[] sc; public bool shown; }
 #endif
         /// <summary>
