@@ -144,7 +144,7 @@ namespace FennoVio
             }
             // The damage radius is 0.42 of the blast radius, kept within 0.5..40; a blast radius
             // of 10 gives 4.2.
-            float num = Mathf.Clamp(radius * 0.42f, 0.5f, 40f);
+            float R = Mathf.Clamp(radius * 0.42f, 0.5f, 40f);
             busy = true;
             try
             {
@@ -157,8 +157,8 @@ namespace FennoVio
                         kaijuWorld.recent.RemoveAt(i);
                     }
                 }
-                Vector3 vector = at;
-                bool flag = false;
+                Vector3 from = at;
+                bool paired = false;
                 // A strong blast landing between 0.5R and 5R from a recent one, within 2R
                 // vertically, is treated as a swipe along the segment from that earlier point.
                 // With R = 4.2 that means 2.1 to 21 units apart.
@@ -167,11 +167,11 @@ namespace FennoVio
                     for (int j = kaijuWorld.recent.Count - 1; j >= 0; j--)
                     {
                         KaijuWorld.Recent recent = kaijuWorld.recent[j];
-                        float num2 = Vector3.Distance(recent.at, at);
-                        if (num2 > 0.5f * num && num2 < 5f * num && Mathf.Abs(recent.at.y - at.y) < 2f * num)
+                        float dist = Vector3.Distance(recent.at, at);
+                        if (dist > 0.5f * R && dist < 5f * R && Mathf.Abs(recent.at.y - at.y) < 2f * R)
                         {
-                            vector = recent.at;
-                            flag = true;
+                            from = recent.at;
+                            paired = true;
                             break;
                         }
                     }
@@ -182,17 +182,17 @@ namespace FennoVio
                 {
                     at = at,
                     time = time,
-                    R = num
+                    R = R
                 });
-                if (flag)
+                if (paired)
                 {
-                    kaijuWorld.DoHit(vector, at, num, force, KaijuWorld.Flat(at - vector), Harm.Blunt, Blow.Swipe);
+                    kaijuWorld.DoHit(from, at, R, force, KaijuWorld.Flat(at - from), Harm.Blunt, Blow.Swipe);
                 }
                 else
                 {
                     // Weak blasts below force 9 use the Beam blow, which sends terrain damage down
                     // the trench path instead of the crater path.
-                    kaijuWorld.DoHit(at, at, num, force, Vector3.zero, Harm.Blunt, (force < 9f) ? Blow.Beam : Blow.Crush);
+                    kaijuWorld.DoHit(at, at, R, force, Vector3.zero, Harm.Blunt, (force < 9f) ? Blow.Beam : Blow.Crush);
                 }
             }
             catch (Exception e)
@@ -272,23 +272,23 @@ namespace FennoVio
             busy = true;
             try
             {
-                float num;
+                float next;
                 // Each beam key is applied at most once per 0.08 s, about 12 times a second. This
                 // early return still clears busy in the finally block.
-                if (kaijuWorld.beamNext.TryGetValue(key, out num) && Time.time < num)
+                if (kaijuWorld.beamNext.TryGetValue(key, out next) && Time.time < next)
                 {
                     return;
                 }
                 kaijuWorld.beamNext[key] = Time.time + 0.08f;
-                float num2 = Mathf.Clamp(width * 0.6f, 0.4f, 12f);
-                kaijuWorld.DoHit(a, b, num2, 8f, (b - a).normalized, (style == BeamStyle.Frost) ? Harm.Ice : Harm.Fire, Blow.Beam);
-                Vector3 vector;
-                Vector3 vector2;
+                float R = Mathf.Clamp(width * 0.6f, 0.4f, 12f);
+                kaijuWorld.DoHit(a, b, R, 8f, (b - a).normalized, (style == BeamStyle.Frost) ? Harm.Ice : Harm.Fire, Blow.Beam);
+                Vector3 ground;
+                Vector3 normal;
                 // One beam tick in four leaves a burn patch, and only when a floor lies within
-                // num2*2+2 below a point num2+1 above the beam end.
-                if (style != BeamStyle.Frost && UnityEngine.Random.value < 0.25f && KaijuTerrain.Floor(b + Vector3.up * (num2 + 1f), num2 * 2f + 2f, out vector, out vector2))
+                // R*2+2 below a point R+1 above the beam end.
+                if (style != BeamStyle.Frost && UnityEngine.Random.value < 0.25f && KaijuTerrain.Floor(b + Vector3.up * (R + 1f), R * 2f + 2f, out ground, out normal))
                 {
-                    kaijuWorld.AddBurn(vector + Vector3.up * 0.1f, Mathf.Clamp(num2 * 0.8f, 0.5f, 3f), UnityEngine.Random.Range(4f, 8f), null);
+                    kaijuWorld.AddBurn(ground + Vector3.up * 0.1f, Mathf.Clamp(R * 0.8f, 0.5f, 3f), UnityEngine.Random.Range(4f, 8f), null);
                 }
             }
             catch (Exception e)
@@ -432,7 +432,7 @@ namespace FennoVio
             // A fresh hit stamp makes a structure with many props take one Strike per hit, not one
             // per prop.
             hitStampNow++;
-            Vector3 vector = KaijuWorld.Flat(dir);
+            Vector3 blowDir = KaijuWorld.Flat(dir);
             for (int i = 0; i < near.Count; i++)
             {
                 KaijuWorld.Prop prop = near[i];
@@ -440,39 +440,39 @@ namespace FennoVio
                 {
                     continue;
                 }
-                Vector3 vector2 = KaijuWorld.Closest(a, b, prop.b.center);
-                float num = Mathf.Sqrt(prop.b.SqrDistance(vector2));
-                Vector3 vector3 = KaijuWorld.Flat(prop.b.center - vector2);
-                if (vector3.sqrMagnitude < 0.0001f)
+                Vector3 nearest = KaijuWorld.Closest(a, b, prop.b.center);
+                float dist = Mathf.Sqrt(prop.b.SqrDistance(nearest));
+                Vector3 push = KaijuWorld.Flat(prop.b.center - nearest);
+                if (push.sqrMagnitude < 0.0001f)
                 {
                     // When the prop centre lies on the hit line, the push falls back to the blow
                     // direction, or to a random horizontal one.
-                    vector3 = ((vector.sqrMagnitude > 0.0001f) ? vector : KaijuWorld.Flat(UnityEngine.Random.insideUnitSphere));
+                    push = ((blowDir.sqrMagnitude > 0.0001f) ? blowDir : KaijuWorld.Flat(UnityEngine.Random.insideUnitSphere));
                 }
                 if (prop.tree && (prop.st == null || prop.st.vox == null || !prop.st.vox.shown))
                 {
-                    if (!(num < R * 1.5f))
+                    if (!(dist < R * 1.5f))
                     {
                         continue;
                     }
                     // Swipes and beams topple trees along the blow, and everything else pushes
                     // them outward. With power 8 the topple strength is 0.72.
-                    Vector3 vector4 = (blow == Blow.Swipe || blow == Blow.Beam) ? vector : vector3;
-                    Vector3 vector5 = ((vector4.sqrMagnitude > 0.0001f) ? vector4 : vector3);
-                    Topple(prop, vector5, harm == Harm.Fire && num < R, 0.4f + 0.04f * power);
+                    Vector3 lean = (blow == Blow.Swipe || blow == Blow.Beam) ? blowDir : push;
+                    Vector3 fall = ((lean.sqrMagnitude > 0.0001f) ? lean : push);
+                    Topple(prop, fall, harm == Harm.Fire && dist < R, 0.4f + 0.04f * power);
                 }
-                else if (num <= R)
+                else if (dist <= R)
                 {
                     if (prop.st == null)
                     {
-                        Pop(prop, vector2, vector3, power, harm);
+                        Pop(prop, nearest, push, power, harm);
                     }
                     else if (prop.st.hitStamp != hitStampNow)
                     {
                         prop.st.hitStamp = hitStampNow;
                         // Blasts pass a zero direction so the structure breaks radially, and Crush
                         // blows are scaled to 0.65.
-                        Strike(prop.st, a, b, R, power, ((blow == Blow.Blast) ? Vector3.zero : ((vector.sqrMagnitude > 0.0001f) ? dir : vector3)), harm, blow, (blow == Blow.Crush) ? 0.65f : 1f);
+                        Strike(prop.st, a, b, R, power, ((blow == Blow.Blast) ? Vector3.zero : ((blowDir.sqrMagnitude > 0.0001f) ? dir : push)), harm, blow, (blow == Blow.Crush) ? 0.65f : 1f);
                     }
                 }
             }
@@ -487,38 +487,38 @@ namespace FennoVio
             }
             if (blow == Blow.Beam)
             {
-                TerrainLine(a, b, R, vector, harm);
-                Trench(a, b, R, vector);
+                TerrainLine(a, b, R, blowDir, harm);
+                Trench(a, b, R, blowDir);
                 return;
             }
             // Footsteps (Press) leave a footprint and no crater.
-            TerrainHit(b, R, power, vector, harm, blow);
+            TerrainHit(b, R, power, blowDir, harm, blow);
             if (blow == Blow.Press)
             {
                 Footprint(b, R, power);
                 return;
             }
-            Crater(b, R, power, vector, blow);
+            Crater(b, R, power, blowDir, blow);
         }
 
         private void DoRam(KaijuWorld.Solid s, RaycastHit h, Vector3 basePoint, Vector3 delta, float dt, float radius, float height)
         {
-            Vector3 vector = KaijuWorld.Flat(delta);
+            Vector3 dir = KaijuWorld.Flat(delta);
             float magnitude = new Vector2(delta.x, delta.z).magnitude;
-            float num = ((dt > 1E-05f) ? (magnitude / dt) : 0f);
+            float speed = ((dt > 1E-05f) ? (magnitude / dt) : 0f);
             // Direction falls back from movement, to the reverse of the hit normal, to world
             // forward, so it is never zero.
-            if (vector.sqrMagnitude < 0.0001f)
+            if (dir.sqrMagnitude < 0.0001f)
             {
-                vector = KaijuWorld.Flat(-h.normal);
+                dir = KaijuWorld.Flat(-h.normal);
             }
-            if (vector.sqrMagnitude < 0.0001f)
+            if (dir.sqrMagnitude < 0.0001f)
             {
-                vector = Vector3.forward;
+                dir = Vector3.forward;
             }
             // The strike segment starts 0.3 radius above the base, is pushed 0.4 radius into the
             // obstacle, and rises by the body height.
-            Vector3 a = new Vector3(h.point.x, basePoint.y + radius * 0.3f, h.point.z) + vector * (radius * 0.4f);
+            Vector3 a = new Vector3(h.point.x, basePoint.y + radius * 0.3f, h.point.z) + dir * (radius * 0.4f);
             Vector3 b = a + Vector3.up * height;
             hitStampNow++;
             // Iterates over a snapshot, so changes to s.props made by Strike or Pop cannot disturb
@@ -533,39 +533,39 @@ namespace FennoVio
                 }
                 if (prop.tree && (prop.st == null || prop.st.vox == null || !prop.st.vox.shown))
                 {
-                    Topple(prop, vector, false, 0.5f + 0.05f * num);
+                    Topple(prop, dir, false, 0.5f + 0.05f * speed);
                 }
                 else if (prop.st == null)
                 {
-                    Pop(prop, h.point, vector, 3f + num, Harm.Blunt);
+                    Pop(prop, h.point, dir, 3f + speed, Harm.Blunt);
                 }
                 else if (prop.st.hitStamp != hitStampNow)
                 {
                     prop.st.hitStamp = hitStampNow;
-                    Strike(prop.st, a, b, radius * 1.35f, 4f + num, vector, Harm.Blunt, Blow.Crush, 1f);
+                    Strike(prop.st, a, b, radius * 1.35f, 4f + speed, dir, Harm.Blunt, Blow.Crush, 1f);
                 }
             }
-            RamFx(h.point, vector, num, height);
+            RamFx(h.point, dir, speed, height);
         }
 
         private void DoRamVox(KaijuWorld.Vox x, RaycastHit h, Vector3 basePoint, Vector3 delta, float dt, float radius, float height)
         {
-            Vector3 vector = KaijuWorld.Flat(delta);
+            Vector3 dir = KaijuWorld.Flat(delta);
             float magnitude = new Vector2(delta.x, delta.z).magnitude;
-            float num = ((dt > 1E-05f) ? (magnitude / dt) : 0f);
-            if (vector.sqrMagnitude < 0.0001f)
+            float speed = ((dt > 1E-05f) ? (magnitude / dt) : 0f);
+            if (dir.sqrMagnitude < 0.0001f)
             {
-                vector = KaijuWorld.Flat(-h.normal);
+                dir = KaijuWorld.Flat(-h.normal);
             }
-            if (vector.sqrMagnitude < 0.0001f)
+            if (dir.sqrMagnitude < 0.0001f)
             {
-                vector = Vector3.forward;
+                dir = Vector3.forward;
             }
             // Reaches 0.5 radius into voxels, against 0.4 for solids in DoRam.
-            Vector3 vector2 = new Vector3(h.point.x, basePoint.y + radius * 0.3f, h.point.z) + vector * (radius * 0.5f);
-            Vector3 b = vector2 + Vector3.up * height;
-            Damage(x, vector2, b, radius * 1.35f, 4f + num, vector, Harm.Blunt, Blow.Crush, 1f);
-            RamFx(h.point, vector, num, height);
+            Vector3 a = new Vector3(h.point.x, basePoint.y + radius * 0.3f, h.point.z) + dir * (radius * 0.5f);
+            Vector3 b = a + Vector3.up * height;
+            Damage(x, a, b, radius * 1.35f, 4f + speed, dir, Harm.Blunt, Blow.Crush, 1f);
+            RamFx(h.point, dir, speed, height);
         }
 
         private void Body(UnitRef u, Vector3 c, Vector3 f, float g, Vector3 vel, Vector3 last)
@@ -593,46 +593,46 @@ namespace FennoVio
                 };
                 tracks[u] = bodyTrack;
             }
-            float num = c.y - f.y;
+            float height = c.y - f.y;
             // Standing height decays 0.5% per call toward the current height but never drops below
             // half the girth.
             bodyTrack.standH = Mathf.Max(new float[]
             {
-                num,
+                height,
                 bodyTrack.standH * 0.995f,
                 0.5f * g
             });
             // The body counts as lying on the ground when it is below 55% of standing height and
             // under 1.6 girths above the foot.
-            bool flag = num < 0.55f * bodyTrack.standH && num < 1.6f * g;
-            float magnitude = new Vector2(vel.x, vel.z).magnitude;
+            bool lying = height < 0.55f * bodyTrack.standH && height < 1.6f * g;
+            float speed = new Vector2(vel.x, vel.z).magnitude;
             // prev is zero when the unit had no earlier position, so no gouge is drawn from the
             // origin.
-            if (flag && magnitude > 2.5f && last != Vector3.zero)
+            if (lying && speed > 2.5f && last != Vector3.zero)
             {
                 Vector3 a = new Vector3(last.x, f.y, last.z);
                 Vector3 b = new Vector3(c.x, f.y, c.z);
                 // Gouge depth is 0.025*speed*girth within 0.1..0.35 girth; girth 4 at speed 10
                 // gives depth 1.0.
-                Gouge(a, b, 0.75f * g, Mathf.Clamp(0.025f * magnitude * g, 0.1f, 0.35f * g), KaijuWorld.Flat(vel));
+                Gouge(a, b, 0.75f * g, Mathf.Clamp(0.025f * speed * g, 0.1f, 0.35f * g), KaijuWorld.Flat(vel));
             }
             // A landing needs the previous call to have been airborne, falling faster than 11, and
             // now nearly stopped near the ground. airborne and vy are updated only after this
             // check.
-            if (bodyTrack.airborne && vel.y > -3f && num < 1.4f * bodyTrack.standH && bodyTrack.vy < -11f)
+            if (bodyTrack.airborne && vel.y > -3f && height < 1.4f * bodyTrack.standH && bodyTrack.vy < -11f)
             {
                 // Crater power is the fall speed clamped to 12..24, and shake is 0.03 of it
                 // clamped to 0.2..0.8.
                 Crater(new Vector3(c.x, f.y, c.z), 1.8f * g, Mathf.Clamp(-bodyTrack.vy, 12f, 24f), KaijuWorld.Flat(vel), Blow.Crush);
                 Vector3 at;
-                Vector3 vector;
-                if (KaijuTerrain.Floor(c, num + 3f * g, out at, out vector))
+                Vector3 normal;
+                if (KaijuTerrain.Floor(c, height + 3f * g, out at, out normal))
                 {
                     DustRing(at, 2.2f * g, Vfx.Dust(at), 12);
                 }
                 ShakeAt(c, Mathf.Clamp(-bodyTrack.vy * 0.03f, 0.2f, 0.8f));
             }
-            bodyTrack.airborne = vel.y < -6f && num > 1.4f * bodyTrack.standH;
+            bodyTrack.airborne = vel.y < -6f && height > 1.4f * bodyTrack.standH;
             bodyTrack.vy = vel.y;
         }
 
@@ -644,7 +644,7 @@ namespace FennoVio
             {
                 return;
             }
-            float num = this.crushT;
+            float elapsed = this.crushT;
             this.crushT = 0f;
             if (this.lastAt.Count > 64)
             {
@@ -657,20 +657,20 @@ namespace FennoVio
                 UnitRef unitRef = units[i];
                 if (unitRef != null && unitRef.unit != null && unitRef.go != null && unitRef.Giant)
                 {
-                    Vector3 vector = Behemoth.Aim(unitRef);
-                    Vector3 vector2 = Behemoth.Foot(unitRef);
-                    this.giants.Add(vector);
-                    float num2 = KaijuOps.Girth(unitRef);
+                    Vector3 aim = Behemoth.Aim(unitRef);
+                    Vector3 foot = Behemoth.Foot(unitRef);
+                    this.giants.Add(aim);
+                    float girth = KaijuOps.Girth(unitRef);
                     Vector3 prev;
-                    Vector3 vector3 = (this.lastAt.TryGetValue(unitRef, out prev) ? ((vector - prev) / Mathf.Max(num, 0.001f)) : Vector3.zero);
-                    this.lastAt[unitRef] = vector;
+                    Vector3 vel = (this.lastAt.TryGetValue(unitRef, out prev) ? ((aim - prev) / Mathf.Max(elapsed, 0.001f)) : Vector3.zero);
+                    this.lastAt[unitRef] = aim;
                     // A jump faster than 60 units/s (3600 squared) is treated as a teleport and
                     // counts as no movement.
-                    if (vector3.sqrMagnitude > 3600f)
+                    if (vel.sqrMagnitude > 3600f)
                     {
-                        vector3 = Vector3.zero;
+                        vel = Vector3.zero;
                     }
-                    this.Body(unitRef, vector, vector2, num2, vector3, prev);
+                    this.Body(unitRef, aim, foot, girth, vel, prev);
                     KaijuWorld.BodyTrack bodyTrack;
                     // Body may already have created this track; this covers the case where terrain
                     // effects are off and Body returned early.
@@ -678,27 +678,27 @@ namespace FennoVio
                     {
                         bodyTrack = new KaijuWorld.BodyTrack
                         {
-                            carveAt = vector + Vector3.up * 1000f
+                            carveAt = aim + Vector3.up * 1000f
                         };
                         this.tracks[unitRef] = bodyTrack;
                     }
                     // Carves again after moving 0.3 girth (0.09 g² squared) or after 0.6 s.
-                    if ((vector - bodyTrack.carveAt).sqrMagnitude > 0.09f * num2 * num2 || Time.time - bodyTrack.carveT > 0.6f)
+                    if ((aim - bodyTrack.carveAt).sqrMagnitude > 0.09f * girth * girth || Time.time - bodyTrack.carveT > 0.6f)
                     {
-                        bodyTrack.carveAt = vector;
+                        bodyTrack.carveAt = aim;
                         bodyTrack.carveT = Time.time;
-                        float num3 = 0.8f * num2;
+                        float radius = 0.8f * girth;
                         // The capsule runs from 0.6 girth above the lower of foot and aim to 0.9
                         // girth above aim, never inverted, with radius 0.8 girth.
-                        Vector3 vector4 = new Vector3(vector.x, Mathf.Min(vector2.y, vector.y) + 0.6f * num2, vector.z);
-                        Vector3 vector5 = vector + Vector3.up * (0.9f * num2);
-                        if (vector5.y < vector4.y)
+                        Vector3 bottom = new Vector3(aim.x, Mathf.Min(foot.y, aim.y) + 0.6f * girth, aim.z);
+                        Vector3 top = aim + Vector3.up * (0.9f * girth);
+                        if (top.y < bottom.y)
                         {
-                            vector5 = vector4;
+                            top = bottom;
                         }
-                        Bounds bounds = new Bounds(vector4, Vector3.zero);
-                        bounds.Encapsulate(vector5);
-                        bounds.Expand(2f * num3);
+                        Bounds bounds = new Bounds(bottom, Vector3.zero);
+                        bounds.Encapsulate(top);
+                        bounds.Expand(2f * radius);
                         this.near.Clear();
                         this.Query(bounds, this.near);
                         this.hitStampNow++;
@@ -707,12 +707,12 @@ namespace FennoVio
                             KaijuWorld.Prop prop = this.near[j];
                             if (!prop.gone)
                             {
-                                Vector3 p = KaijuWorld.Closest(vector4, vector5, prop.b.center);
+                                Vector3 p = KaijuWorld.Closest(bottom, top, prop.b.center);
                                 // Props whose top lies more than 0.2 radius below the capsule are
                                 // skipped unless they are no larger than the radius.
-                                if (prop.b.SqrDistance(p) <= num3 * num3 && (prop.b.max.y >= vector4.y - 0.2f * num3 || prop.size <= num3))
+                                if (prop.b.SqrDistance(p) <= radius * radius && (prop.b.max.y >= bottom.y - 0.2f * radius || prop.size <= radius))
                                 {
-                                    this.Touch(prop, vector4, vector5, num3, vector3);
+                                    this.Touch(prop, bottom, top, radius, vel);
                                 }
                             }
                         }
@@ -723,22 +723,22 @@ namespace FennoVio
 
         private void Touch(KaijuWorld.Prop p, Vector3 a, Vector3 b, float radius, Vector3 vel)
         {
-            float magnitude = vel.magnitude;
+            float speed = vel.magnitude;
             // Below 0.3 units/s the push goes outward from the capsule base instead of along the
             // motion.
-            Vector3 vector = ((magnitude > 0.3f) ? KaijuWorld.Flat(vel) : KaijuWorld.Flat(p.b.center - a));
-            if (vector.sqrMagnitude < 0.0001f)
+            Vector3 push = ((speed > 0.3f) ? KaijuWorld.Flat(vel) : KaijuWorld.Flat(p.b.center - a));
+            if (push.sqrMagnitude < 0.0001f)
             {
-                vector = KaijuWorld.Flat(UnityEngine.Random.insideUnitSphere);
+                push = KaijuWorld.Flat(UnityEngine.Random.insideUnitSphere);
             }
             if (p.tree && (p.st == null || p.st.vox == null || !p.st.vox.shown))
             {
-                Topple(p, vector, false, 0.3f + 0.06f * magnitude);
+                Topple(p, push, false, 0.3f + 0.06f * speed);
                 return;
             }
             if (p.st == null)
             {
-                Pop(p, a, vector, 2.5f + 0.8f * magnitude, Harm.Blunt);
+                Pop(p, a, push, 2.5f + 0.8f * speed, Harm.Blunt);
                 return;
             }
             // Besides the per-sweep hit stamp, each prop can be struck by touch at most once per
@@ -749,7 +749,7 @@ namespace FennoVio
             }
             p.st.hitStamp = hitStampNow;
             p.touchT = Time.time + 0.15f;
-            Strike(p.st, a, b, radius, 2.5f + magnitude, vector, Harm.Blunt, Blow.Crush, 1f);
+            Strike(p.st, a, b, radius, 2.5f + speed, push, Harm.Blunt, Blow.Crush, 1f);
         }
 
         private void Restore()
@@ -802,9 +802,9 @@ namespace FennoVio
                     UnityEngine.Object.Destroy(madeAssets[n]);
                 }
             }
-            for (int num = 0; num < swaps.Count; num++)
+            for (int i = 0; i < swaps.Count; i++)
             {
-                KaijuWorld.Swap swap = swaps[num];
+                KaijuWorld.Swap swap = swaps[i];
                 // Terrain and its collider get the original data back before the clone is
                 // destroyed.
                 if (swap.t != null)
@@ -968,13 +968,13 @@ namespace FennoVio
         /// </summary>
         private static Vector3 Closest(Vector3 a, Vector3 b, Vector3 p)
         {
-            Vector3 vector = b - a;
-            float sqrMagnitude = vector.sqrMagnitude;
+            Vector3 ab = b - a;
+            float sqrMagnitude = ab.sqrMagnitude;
             if (sqrMagnitude < 1E-08f)
             {
                 return a;
             }
-            return a + vector * Mathf.Clamp01(Vector3.Dot(p - a, vector) / sqrMagnitude);
+            return a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / sqrMagnitude);
         }
 
         private static float SegDist(Vector3 p, Vector3 a, Vector3 b)
