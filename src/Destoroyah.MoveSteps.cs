@@ -227,19 +227,19 @@ namespace FennoVio
             {
                 // Lift of the tail tip: it rises early, then drops by 80% between 0.45 and 0.6.
                 // That drop lines up with the ground-hit window below.
-                float num = Fx.SS(0f, 0.3f, q) * (this.girth + 6f * this.owner.S) *
+                float lift = Fx.SS(0f, 0.3f, q) * (this.girth + 6f * this.owner.S) *
                     (1f - Fx.SS(0.45f, 0.6f, q) * 0.8f);
                 // The swing arc grows to 200°·swing between 0.1 and 0.9. The tip runs on a circle
                 // of radius R behind the body (y0 + 180°), and the body turns with 35% of the arc.
-                float num2 = this.swing * 200f * Fx.SS(0.1f, 0.9f, q);
-                var vec = Quaternion.Euler(0f, this.y0 + 180f + num2, 0f) * Vector3.forward;
+                float arc = this.swing * 200f * Fx.SS(0.1f, 0.9f, q);
+                var vec = Quaternion.Euler(0f, this.y0 + 180f + arc, 0f) * Vector3.forward;
                 var tip = new Vector3(this.owner.pos.x, this.owner.groundY, this.owner.pos.z) + vec * this.R +
-                    Vector3.up * (this.girth * 0.6f + num);
+                    Vector3.up * (this.girth * 0.6f + lift);
                 this.owner.GripDrive(tip, this.swing * 25f * Mathf.Sin(q * 3.14159274f),
                     30f * Mathf.Sin(q * 3.14159274f * 2f), 0.6f);
                 this.lastWant = tip;
                 this.owner.tailLift = 60f * (1f - q);
-                this.owner.yaw = this.y0 + num2 * 0.35f;
+                this.owner.yaw = this.y0 + arc * 0.35f;
                 this.owner.twist = -this.swing * 18f * Mathf.Sin(q * 3.14159274f);
                 this.owner.lean = 10f + 6f * Mathf.Sin(q * 3.14159274f);
                 this.owner.crouch = 0.25f + 0.15f * Fx.SS(0.4f, 0.6f, q);
@@ -281,9 +281,9 @@ namespace FennoVio
             {
                 // A shake of about four cycles over the phase (26 rad). Its amplitude grows from
                 // 0.4 to 1.4.
-                float num = Mathf.Sin(q * 26f) * (0.4f + q);
-                this.toss.owner.GripDrive(this.c1 + this.toss.owner.Right * (num * this.toss.girth * 0.5f) +
-                    Vector3.up * (this.toss.girth * 0.15f * Mathf.Abs(num)), 12f * num, 0f, 0.5f);
+                float shake = Mathf.Sin(q * 26f) * (0.4f + q);
+                this.toss.owner.GripDrive(this.c1 + this.toss.owner.Right * (shake * this.toss.girth * 0.5f) +
+                    Vector3.up * (this.toss.girth * 0.15f * Mathf.Abs(shake)), 12f * shake, 0f, 0.5f);
                 this.toss.owner.tailWhip = 0.6f + 0.4f * q;
                 this.toss.owner.lean = -8f * q;
                 this.toss.owner.crouch = 0.25f;
@@ -304,8 +304,8 @@ namespace FennoVio
             {
                 // Two-stage drag covering 14·S in all: 45% by q = 0.4, a hold until 0.55, then the
                 // remaining 55%.
-                float num = Fx.SS(0f, 0.4f, q) * 0.45f + Fx.SS(0.55f, 1f, q) * 0.55f;
-                var vec = this.start + this.side * (14f * this.toss.owner.S * num) +
+                float drag = Fx.SS(0f, 0.4f, q) * 0.45f + Fx.SS(0.55f, 1f, q) * 0.55f;
+                var vec = this.start + this.side * (14f * this.toss.owner.S * drag) +
                     Vector3.up * (this.toss.girth * 0.5f);
                 // Only the x part of side sets the roll sign and size.
                 this.toss.owner.GripDrive(vec, this.side.x * 10f * Mathf.Sin(q * 6f), 0f, 0.9f);
@@ -400,22 +400,22 @@ namespace FennoVio
 
                 // A sine dip in the first 18% of the phase lowers the grip by up to half the girth
                 // (deepest at q = 0.09) before the climb. After that the term is about zero.
-                float num = Mathf.Sin(Mathf.Clamp01(q / 0.18f) * 3.14159274f) * this.girth * 0.5f;
-                float num2 = Mathf.Lerp(this.girth * 0.6f, this.top, Fx.SS(0.12f, 1f, q)) - num;
-                float num3 = Mathf.Sin(q * 30f);
+                float dip = Mathf.Sin(Mathf.Clamp01(q / 0.18f) * 3.14159274f) * this.girth * 0.5f;
+                float climb = Mathf.Lerp(this.girth * 0.6f, this.top, Fx.SS(0.12f, 1f, q)) - dip;
+                float bob = Mathf.Sin(q * 30f);
                 // The grip point stays over g0 on the ground plane and is only lifted and pushed
                 // forward. The body is placed above it, with a small bob from the same sine as the
                 // pitch.
-                var vec = new Vector3(this.g0.x, this.owner.groundY + num2, this.g0.z) +
+                var vec = new Vector3(this.g0.x, this.owner.groundY + climb, this.g0.z) +
                     this.owner.Fwd * (4f * this.owner.S * Fx.SS(0.3f, 1f, q));
                 this.owner.GripDrive(vec, Mathf.Sin(q * 14f) * 6f, 0f, 0.4f);
                 this.owner.Place(vec + Vector3.up * (this.girth * 0.7f + this.owner.RestAlt * 0.35f +
-                    num3 * 0.6f * this.owner.S));
+                    bob * 0.6f * this.owner.S));
                 this.owner.wingBeat = 1f;
                 this.owner.wingSpread = 1f;
                 this.owner.wingThrash = 0.3f * (1f - q);
                 this.owner.poseOwn = true;
-                this.owner.pitchAdd = 30f + 8f * num3;
+                this.owner.pitchAdd = 30f + 8f * bob;
                 this.owner.headBusy = true;
                 this.owner.headLook = this.owner.gripC + this.owner.Fwd * (6f * this.owner.S);
                 if (Random.value < h * 3f)
@@ -496,29 +496,29 @@ namespace FennoVio
             {
                 // With the target dead, the beam falls to the ground below the body so it still
                 // has somewhere to point.
-                Vector3 vector = Destoroyah.Alive(this.t) ? Destoroyah.Aim(this.t) :
+                Vector3 aim = Destoroyah.Alive(this.t) ? Destoroyah.Aim(this.t) :
                     this.owner.OnGround(this.owner.pos);
                 this.owner.headBusy = true;
-                this.owner.headLook = vector;
+                this.owner.headLook = aim;
                 this.owner.mouthK = 1f;
                 this.owner.jawWant = 0.9f;
                 this.owner.wingBeat = 0.8f;
                 KaijuStatus.NoteBeam(this.owner.u);
-                this.owner.DrawOxy(this.owner.Mouth, vector, 0.9f * this.owner.S, 1f, this.owner.beamKey);
-                this.owner.BeamForce(this.owner.Mouth, vector, 0.9f * this.owner.S, h, null);
+                this.owner.DrawOxy(this.owner.Mouth, aim, 0.9f * this.owner.S, 1f, this.owner.beamKey);
+                this.owner.BeamForce(this.owner.Mouth, aim, 0.9f * this.owner.S, h, null);
                 // Hands over frac in total at a rate spread over 1.2 s. The check runs before
                 // adding, so the last frame can pass frac by up to one frame's share.
-                float num = this.frac * h / 1.2f;
+                float share = this.frac * h / 1.2f;
                 if (Destoroyah.Alive(this.t) && this.given < this.frac)
                 {
-                    this.owner.Share(this.t, num);
-                    this.given += num;
+                    this.owner.Share(this.t, share);
+                    this.given += share;
                     this.owner.Oxy(this.t, 0, 30f * h);
                 }
 
                 if (Random.value < h * 6f)
                 {
-                    Fx.Blast(this.owner.OnGround(vector), 3f * this.owner.S, 8f);
+                    Fx.Blast(this.owner.OnGround(aim), 3f * this.owner.S, 8f);
                 }
             }
         }
@@ -597,31 +597,31 @@ namespace FennoVio
                         continue;
                     }
 
-                    float num = Destoroyah.DistToSeg(Destoroyah.Aim(uw), vec3, vec2);
+                    float segDist = Destoroyah.DistToSeg(Destoroyah.Aim(uw), vec3, vec2);
                     if (uw.Giant)
                     {
-                        if (num > KaijuOps.Girth(uw) + 2f * this.owner.S)
+                        if (segDist > KaijuOps.Girth(uw) + 2f * this.owner.S)
                         {
                             continue;
                         }
 
-                        float num2;
+                        float spent;
                         // A foe with no budget entry reads as 0. Each giant can receive at most
                         // 0.2·BreathK over this whole sweep.
-                        this.budget.TryGetValue(uw.id, out num2);
+                        this.budget.TryGetValue(uw.id, out spent);
                         // Per-frame amount is the smaller of what remains and a rate that would
                         // use the full budget in 0.7 s of contact. The budget is spent only while
                         // the beam touches the giant.
-                        float num3 = Mathf.Min(0.2f * this.owner.BreathK - num2,
+                        float amount = Mathf.Min(0.2f * this.owner.BreathK - spent,
                             0.2f * this.owner.BreathK * h / 0.7f);
-                        if (num3 > 0f)
+                        if (amount > 0f)
                         {
-                            this.budget[uw.id] = num2 + num3;
-                            this.owner.Share(uw, num3);
+                            this.budget[uw.id] = spent + amount;
+                            this.owner.Share(uw, amount);
                             this.owner.Oxy(uw, Destoroyah.ZoneNear(uw, vec2), 45f * h);
                         }
                     }
-                    else if (num < 3f * this.owner.S)
+                    else if (segDist < 3f * this.owner.S)
                     {
                         this.owner.Vaporise(uw, 2000f);
                     }
@@ -701,15 +701,15 @@ namespace FennoVio
                 this.owner.wingRaise = 20f * q;
                 for (int i = 0; i < 2; i++)
                 {
-                    float num = Random.value;
+                    float roll = Random.value;
                     // Random index into tp. The clamp keeps it in range; with an empty tp the emit
                     // below is skipped.
-                    int num2 = Mathf.Clamp((int)((1f - num) * (this.owner.tp.Length - 1)), 0,
+                    int idx = Mathf.Clamp((int)((1f - roll) * (this.owner.tp.Length - 1)), 0,
                         this.owner.tp.Length - 1);
                     if (this.owner.tp.Length > 0)
                     {
-                        Chunks.Emit(ChunkKind.Spark, this.owner.tp[num2],
-                            (this.owner.Chest - this.owner.tp[num2]).normalized * 6f,
+                        Chunks.Emit(ChunkKind.Spark, this.owner.tp[idx],
+                            (this.owner.Chest - this.owner.tp[idx]).normalized * 6f,
                             Destoroyah.Per(0.5f, h) ? DePal.Violet : Color.white, DePal.Magenta,
                             0.15f * this.owner.S, 0.03f, 0.4f, 0f, 0.2f, this.owner.groundY);
                     }
@@ -727,11 +727,11 @@ namespace FennoVio
                     // drained grows by h/length, so a full drain takes length seconds. Over that
                     // time the target receives 0.1 in shares and energy rises by 35% of maxEnergy,
                     // never past maxEnergy.
-                    float num3 = h / this.length;
-                    this.drained += num3;
-                    this.owner.Share(this.t, 0.1f * num3);
+                    float step = h / this.length;
+                    this.drained += step;
+                    this.owner.Share(this.t, 0.1f * step);
                     this.owner.energy = Mathf.Min(this.owner.maxEnergy,
-                        this.owner.energy + this.owner.maxEnergy * 0.35f * num3);
+                        this.owner.energy + this.owner.maxEnergy * 0.35f * step);
                 }
             }
 
@@ -798,53 +798,53 @@ namespace FennoVio
             /// </summary>
             internal void Fly(float q, float h)
             {
-                Vector3 vector = this.endAt != null ? this.endAt() : this.end;
-                Vector3 vector2 = vector - this.end;
+                Vector3 endNow = this.endAt != null ? this.endAt() : this.end;
+                Vector3 moved = endNow - this.end;
                 // Easing from accel. Positive accel starts slow and zero accel is linear. Negative
                 // accel ends slow. With accel = 1 and q = 0.5 the progress is 0.25; with accel =
                 // -1 it is 1 - 0.5² = 0.75.
-                float num = (this.accel > 0f) ? Mathf.Pow(q, 1f + this.accel) :
+                float progress = (this.accel > 0f) ? Mathf.Pow(q, 1f + this.accel) :
                     ((this.accel < 0f) ? (1f - Mathf.Pow(1f - q, 1f - this.accel)) : q);
                 // If the end has moved since the path was set up, the control points shift by part
                 // of that move (b2 by 0.8 of it). The curve bends toward the new end without
                 // jumping.
-                Vector3 vector3 = Destoroyah.Bez(this.a, this.b1 + vector2 * 0.3f,
-                    this.b2 + vector2 * 0.8f, vector, num);
+                Vector3 p = Destoroyah.Bez(this.a, this.b1 + moved * 0.3f,
+                    this.b2 + moved * 0.8f, endNow, progress);
                 // Velocity and acceleration are finite differences between frames. The floor on h
                 // keeps a zero-length frame from dividing by zero.
-                Vector3 vector4 = (vector3 - this.last) / Mathf.Max(h, 0.0001f);
+                Vector3 vel = (p - this.last) / Mathf.Max(h, 0.0001f);
                 // On the first frame lastV holds no earlier velocity, so acceleration is taken as
                 // zero to avoid a bank spike.
-                Vector3 lhs = this.first ? Vector3.zero : (vector4 - this.lastV) / Mathf.Max(h, 0.0001f);
+                Vector3 acc = this.first ? Vector3.zero : (vel - this.lastV) / Mathf.Max(h, 0.0001f);
                 this.first = false;
-                this.last = vector3;
-                this.lastV = vector4;
-                this.owner.Place(vector3);
-                Vector3 vector5 = new Vector3(vector4.x, 0f, vector4.z);
+                this.last = p;
+                this.lastV = vel;
+                this.owner.Place(p);
+                Vector3 flatVel = new Vector3(vel.x, 0f, vel.z);
                 // Turns only when horizontal speed exceeds S per second, so the heading does not
                 // jitter while the path is nearly still.
-                if (vector5.sqrMagnitude > 1f * this.owner.S * this.owner.S)
+                if (flatVel.sqrMagnitude > 1f * this.owner.S * this.owner.S)
                 {
-                    this.owner.TurnTo(this.owner.P3 + vector5, 360f, h);
+                    this.owner.TurnTo(this.owner.P3 + flatVel, 360f, h);
                 }
 
-                float num2 = Vector3.Dot(lhs, this.owner.Right);
+                float lateral = Vector3.Dot(acc, this.owner.Right);
                 // Banks against sideways acceleration. The target is -a/(3S)·6 degrees, clamped to
                 // ±45, so a lateral acceleration of 15·S gives -30°. The value is damped toward
                 // that target, not set.
                 this.owner.bankAdd = Mathf.Lerp(this.owner.bankAdd,
-                    Mathf.Clamp(-num2 / (3f * this.owner.S) * 6f, -45f, 45f), Destoroyah.Damp(6f, h));
-                float magnitude = vector4.magnitude;
+                    Mathf.Clamp(-lateral / (3f * this.owner.S) * 6f, -45f, 45f), Destoroyah.Damp(6f, h));
+                float magnitude = vel.magnitude;
                 // Vertical share of speed. The floor of 1 keeps very slow motion from reading as a
                 // steep climb or dive.
-                float num3 = vector4.y / Mathf.Max(1f, magnitude);
+                float vert = vel.y / Mathf.Max(1f, magnitude);
                 if (this.tuck)
                 {
                     // Wings fold only while descending more steeply than -0.2 of the speed, and
                     // fold further as progress rises.
-                    this.owner.wingSpread = ((num3 < -0.2f) ? Mathf.Lerp(1f, 0.35f, Fx.SS(0.2f, 0.8f, num)) : 1f);
-                    this.owner.wingBeat = ((num3 < -0.2f) ? 0.1f : 1f);
-                    this.owner.wingRaise = ((num3 < -0.2f) ? (25f * num) : 0f);
+                    this.owner.wingSpread = ((vert < -0.2f) ? Mathf.Lerp(1f, 0.35f, Fx.SS(0.2f, 0.8f, progress)) : 1f);
+                    this.owner.wingBeat = ((vert < -0.2f) ? 0.1f : 1f);
+                    this.owner.wingRaise = ((vert < -0.2f) ? (25f * progress) : 0f);
                 }
 
                 // Wingtip streaks appear only above 1.6 times flying speed.
@@ -852,7 +852,7 @@ namespace FennoVio
                     Destoroyah.Per(0.35f, h))
                 {
                     Chunks.Emit(ChunkKind.Streak,
-                        this.owner.WingTip((Random.value < 0.5f) ? 0 : 1), -vector4 * 0.15f,
+                        this.owner.WingTip((Random.value < 0.5f) ? 0 : 1), -vel * 0.15f,
                         new Color(1f, 1f, 1f, 0.22f),
                         new Color(1f, 1f, 1f, 0f), 0.35f * this.owner.S * Mathf.Max(0.5f, this.owner.Girth01),
                         0.2f * this.owner.S, 0.25f, 0f, 1f, float.NaN);
