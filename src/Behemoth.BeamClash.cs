@@ -254,13 +254,13 @@ namespace FennoVio {
                 float dt = Time.deltaTime; tt += dt;
                 var k = Mathf.Clamp01(tt / 3.4f);
                 var o = Mouth(); var tg = hy.BodyCenter + Vector3.up * (3f * hy.Scale);
-                var num = Fx.SS(0.72f, 1f, k);
+                var settle = Fx.SS(0.72f, 1f, k);
                 // perlin swing that damps to zero near the end as the winner resolves
-                float sw = (Mathf.PerlinNoise(wob, tt * 1.7f) - 0.5f) * 0.6f * (1f - num);
+                float sw = (Mathf.PerlinNoise(wob, tt * 1.7f) - 0.5f) * 0.6f * (1f - settle);
                 // tp2 is the meeting point's fraction along the mouth-to-target line. The Perlin
                 // swing is at most ±0.3 around 0.5. The point then ends at 0.97, by the hydra, on
                 // a win, or 0.03, by this giant's own mouth, on a loss.
-                float tp2 = Mathf.Clamp(Mathf.Lerp(0.5f + sw, win ? 0.97f : 0.03f, num), 0.03f, 0.97f);
+                float tp2 = Mathf.Clamp(Mathf.Lerp(0.5f + sw, win ? 0.97f : 0.03f, settle), 0.03f, 0.97f);
                 Vector3 imp = Vector3.Lerp(o, tg, tp2); Vector3 nrm = (tg - o).normalized;
                 beam.Set(o, imp, 1f * S); hy.ClashBeams(imp, 0.55f);
                 hy.DirectHeads(imp, 1f, false);
