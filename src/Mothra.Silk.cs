@@ -176,8 +176,8 @@ namespace FennoVio
                     Pal.A(Color.white, 0.7f), true, true);
             for (int i = 0; i < 24; i++)
             {
-                Vector3 vector3 = Random.onUnitSphere;
-                Fx.Line(center + vector3 * wrap.g, center + vector3 * (wrap.g + Random.Range(2f, 6f) * S),
+                Vector3 dir = Random.onUnitSphere;
+                Fx.Line(center + dir * wrap.g, center + dir * (wrap.g + Random.Range(2f, 6f) * S),
                         0.08f * S, Pal.A(MoPal.Silk, 0.9f), Random.Range(0.3f, 0.6f), false);
             }
 
@@ -322,8 +322,8 @@ namespace FennoVio
             Vector3 source = by != null && by.unit != null
                                  ? Mothra.Foot(by)
                                  : pos + fwd * (20.0f * S);
-            Vector3 vector3 = Mothra.Flat(pos - source);
-            Vector3 a = Vector3.Cross(Vector3.up, vector3) * (Random.value < 0.5f ? -1f : 1f);
+            Vector3 away = Mothra.Flat(pos - source);
+            Vector3 a = Vector3.Cross(Vector3.up, away) * (Random.value < 0.5f ? -1f : 1f);
             slip.to = T3 + a * (20f * S) + Vector3.up * (6f * S);
             Ghost(0.4f, Pal.A(MoPal.Gold, 0.5f));
             IEnumerator step = Over(0.4f, slip.slipStep ?? (slip.slipStep = slip.Slip));
