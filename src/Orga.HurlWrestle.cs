@@ -688,13 +688,13 @@ namespace FennoVio
                 t.sgod.WrestlePose(this.C, p + a * (1.5f * this.S), shake);
                 return;
             }
-            Vector3 vector = Aim(t);
+            Vector3 aim = Aim(t);
             // Every other kind is gripped at the midpoint between Orga's center and the target,
             // raised 0.4 * S.
-            Vector3 vector2 = (this.C + vector) * 0.5f + Vector3.up * (0.4f * this.S);
+            Vector3 grip = (this.C + aim) * 0.5f + Vector3.up * (0.4f * this.S);
             for (int i = 0; i < 2; i++)
             {
-                this.armAim[i] = vector2 + this.right * ((((i == 0) ? -1.6f : 1.6f) * this.S)) + Vector3.up * (shake * 0.15f * this.S);
+                this.armAim[i] = grip + this.right * ((((i == 0) ? -1.6f : 1.6f) * this.S)) + Vector3.up * (shake * 0.15f * this.S);
                 this.armW[i] = 1f;
                 this.fist[i] = 0.2f;
             }
@@ -703,26 +703,26 @@ namespace FennoVio
             this.twist = shake * 4f;
             this.roll = shake * 2f;
             this.headBusy = true;
-            this.headLook = vector + Vector3.up * (2f * this.S) + this.right * (2f * this.S);
+            this.headLook = aim + Vector3.up * (2f * this.S) + this.right * (2f * this.S);
             this.jawWant = 0.5f + 0.3f * Mathf.Abs(shake);
             if (t.beast != null)
             {
-                t.beast.DirectPose(this.pos, true, vector2, 0.6f, -shake * 3f);
+                t.beast.DirectPose(this.pos, true, grip, 0.6f, -shake * 3f);
                 return;
             }
             if (t.levi != null)
             {
-                t.levi.WrestlePose(this.C, vector2, shake);
+                t.levi.WrestlePose(this.C, grip, shake);
                 return;
             }
             if (t.mech != null)
             {
-                t.mech.GrapplePose(this.C, vector2, shake);
+                t.mech.GrapplePose(this.C, grip, shake);
                 return;
             }
             if (t.dest != null)
             {
-                t.dest.WrestlePose(this.C, vector2, shake);
+                t.dest.WrestlePose(this.C, grip, shake);
             }
         }
         private IEnumerator Roar(float seconds, Vector3 at)
