@@ -89,8 +89,8 @@ internal sealed class UltBar
             return;
         }
         Anime.ColOf(who, out var col, out var second);
-        bool flag = !Ultimate.On;
-        if (flag)
+        bool locked = !Ultimate.On;
+        if (locked)
         {
             // While locked, the bar shows grey progress over 13 units of Elapsed and can never be
             // ready; Elapsed 6.5 gives frac 0.5.
@@ -101,15 +101,15 @@ internal sealed class UltBar
         frac = (ready ? 1f : Mathf.Clamp01(frac));
         Put(track, cam, centre, width * 1.04f, height * 1.7f, 1f, new Color(0.05f, 0.04f, 0.07f, 0.7f));
         // Pulses between 0 and 1, driving both the ready fill blend and the halo brightness.
-        float num = (ready ? (0.5f + 0.5f * Mathf.Sin(Time.time * 9f)) : 0f);
-        Color color = (flag ? Pal.A(col, 0.7f) : (ready ? (Color.Lerp(col, second, 0.4f + 0.4f * num) * 1.6f) : (col * (0.7f + 0.5f * frac))));
-        color.a = 1f;
-        Put(fill, cam, centre, width, height, frac, color);
+        float pulse = (ready ? (0.5f + 0.5f * Mathf.Sin(Time.time * 9f)) : 0f);
+        Color fillCol = (locked ? Pal.A(col, 0.7f) : (ready ? (Color.Lerp(col, second, 0.4f + 0.4f * pulse) * 1.6f) : (col * (0.7f + 0.5f * frac))));
+        fillCol.a = 1f;
+        Put(fill, cam, centre, width, height, frac, fillCol);
         if (ready)
         {
-            Color color2 = col * (0.35f + 0.35f * num);
-            color2.a = 1f;
-            Put(halo, cam, centre, width * 1.12f, height * 3.2f, 1f, color2);
+            Color haloCol = col * (0.35f + 0.35f * pulse);
+            haloCol.a = 1f;
+            Put(halo, cam, centre, width * 1.12f, height * 3.2f, 1f, haloCol);
         }
         else
         {
