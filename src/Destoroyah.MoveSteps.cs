@@ -834,10 +834,10 @@ namespace FennoVio
                 // that target, not set.
                 this.owner.bankAdd = Mathf.Lerp(this.owner.bankAdd,
                     Mathf.Clamp(-lateral / (3f * this.owner.S) * 6f, -45f, 45f), Destoroyah.Damp(6f, h));
-                float magnitude = vel.magnitude;
+                float speed = vel.magnitude;
                 // Vertical share of speed. The floor of 1 keeps very slow motion from reading as a
                 // steep climb or dive.
-                float vert = vel.y / Mathf.Max(1f, magnitude);
+                float vert = vel.y / Mathf.Max(1f, speed);
                 if (this.tuck)
                 {
                     // Wings fold only while descending more steeply than -0.2 of the speed, and
@@ -848,7 +848,7 @@ namespace FennoVio
                 }
 
                 // Wingtip streaks appear only above 1.6 times flying speed.
-                if (magnitude > this.owner.FlySpeed * 1.6f &&
+                if (speed > this.owner.FlySpeed * 1.6f &&
                     Destoroyah.Per(0.35f, h))
                 {
                     Chunks.Emit(ChunkKind.Streak,
