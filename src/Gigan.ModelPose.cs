@@ -698,15 +698,15 @@ namespace FennoVio
             UnityEngine.Vector3 nearest = baseP + spine * t;
             UnityEngine.Vector3 away = p - nearest;
             float reach = (1.9f + pad) * S;
-            float magnitude = away.magnitude;
-            if (magnitude >= reach)
+            float dist = away.magnitude;
+            if (dist >= reach)
             {
                 return;
             }
             // A point inside is pushed out radially to the capsule surface; one on the axis itself
             // goes along the chest's forward. With pad 0.1 and S 1, a point 1.5 from the axis ends
             // up 2 away.
-            p = nearest + ((magnitude > 0.001f) ? (away / magnitude) : (world[1] * UnityEngine.Vector3.forward)) * reach;
+            p = nearest + ((dist > 0.001f) ? (away / dist) : (world[1] * UnityEngine.Vector3.forward)) * reach;
         }
     }
 }
