@@ -19,7 +19,7 @@ internal sealed class UltBar
 
     private UltBar(Transform parent)
     {
-        if ((Object)(object)quad == (Object)null)
+        if (quad == null)
         {
             quad = new Mesh
             {
@@ -60,7 +60,7 @@ internal sealed class UltBar
     /// </summary>
     internal static void Show(ref UltBar bar, Transform root, UnitRef who, Transform cam, Vector3 centre, float width, float height, float frac, bool ready, bool used)
     {
-        if (!((Object)(object)root == (Object)null))
+        if (root != null)
         {
             if (bar == null)
             {
@@ -83,7 +83,7 @@ internal sealed class UltBar
     private void Draw(UnitRef who, Transform cam, Vector3 centre, float width, float height, float frac, bool ready, bool used)
     {
         // A used move, a missing camera or the feature switched off hides all three parts.
-        if (used || (Object)(object)cam == (Object)null || !Ultimate.Enabled)
+        if (used || cam == null || !Ultimate.Enabled)
         {
             Hide(this);
             return;
@@ -120,7 +120,7 @@ internal sealed class UltBar
     private void Put(Renderer r, Transform cam, Vector3 centre, float width, float height, float frac, Color col)
     {
         frac = Mathf.Clamp01(frac);
-        Transform transform = ((Component)r).transform;
+        Transform transform = r.transform;
         // Shifts the quad so its left edge stays fixed as it shrinks. Width 2 and frac 0.25 give
         // scale 0.5, with the centre moved 0.75 left along cam.right. The quad is also nudged
         // toward the camera by 2% of height.
