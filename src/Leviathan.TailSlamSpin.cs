@@ -151,7 +151,7 @@ namespace FennoVio
                     Vector3 land = OnGround(TailTip()); // where the tip comes down
                     TailFall(lead);
 
-                    // Integer division: with TailN = 21 this smashes at points 6, 13 and 20.
+                    // Integer division: with TailN = 20 this smashes at points 5, 12 and 19.
                     for (int i = 1; i <= 3; i++)
                         Smash(OnGround(tailPts[TailN * i / 3 - 1]), 4.2f * S, 400f, Vector3.up * 15f, true, t);
 
