@@ -789,7 +789,7 @@ namespace FennoVio
                 // The actor is set only around each step. Between frames other units act under
                 // their own actor.
                 Combat.Actor = u;     // every sweep she makes is hers
-                try { go = !dying && !dead && Step(stack); }
+                try { go = !dying && !dead && Combat.Step(stack); }
                 catch (Exception e)
                 {
                     // A throwing move ends like a finished one and still goes through ReleaseAll
@@ -805,19 +805,6 @@ namespace FennoVio
             if (dying || dead) yield break;
             ReleaseAll();
             EndMove();
-        }
-
-        // One frame of a move and of the routines it waits on: false once all have ended.
-        private static bool Step(Stack<IEnumerator> stack)
-        {
-            while (stack.Count > 0)
-            {
-                IEnumerator top = stack.Peek();
-                if (!top.MoveNext()) { stack.Pop(); continue; }
-                if (top.Current is IEnumerator inner) { stack.Push(inner); continue; }
-                return true;
-            }
-            return false;
         }
 
         private void ReleaseAll()

@@ -361,7 +361,7 @@ namespace FennoVio
                 Combat.Actor = u;
                 try
                 {
-                    more = Step(stack);
+                    more = Combat.Step(stack);
                 }
                 catch (System.Exception e)
                 {

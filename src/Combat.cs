@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -10,6 +11,20 @@ namespace FennoVio
     {
         // Who is acting right now.
         internal static UnitRef Actor;
+
+        // One frame of a kaiju's move and of the routines it waits on (Over, Wait, another move),
+        // each stepped in its place until it ends: false once all have ended.
+        internal static bool Step(Stack<IEnumerator> nest)
+        {
+            while (nest.Count > 0)
+            {
+                IEnumerator top = nest.Peek();
+                if (!top.MoveNext()) { nest.Pop(); continue; }
+                if (top.Current is IEnumerator inner) { nest.Push(inner); continue; }
+                return true;
+            }
+            return false;
+        }
 
         // How a hold was taken.
         internal enum Kind { Direct, Seize, Hold, Sky, Wrestle, Cinema }

@@ -420,7 +420,7 @@ namespace FennoVio
                 // Combat.Actor points at this unit only while one step of the move runs, and is
                 // restored even if the step throws. An exception ends the move like a normal
                 // finish.
-                try { step = !dying && !dead && Step(nest); }
+                try { step = !dying && !dead && Combat.Step(nest); }
                 catch (Exception e) { Plugin.WarnOnce("gimove", "Gigan move error: " + e); step = false; }
                 finally { Combat.Actor = prev; }
                 if (!step) break;
@@ -433,18 +433,6 @@ namespace FennoVio
                 ReleaseAll();
                 EndMove();
             }
-        }
-        // One frame of a move and of the routines it waits on: false once all have ended.
-        private static bool Step(Stack<IEnumerator> nest)
-        {
-            while (nest.Count > 0)
-            {
-                IEnumerator top = nest.Peek();
-                if (!top.MoveNext()) { nest.Pop(); continue; }
-                if (top.Current is IEnumerator inner) { nest.Push(inner); continue; }
-                return true;
-            }
-            return false;
         }
         private void EndMove()
         {

@@ -543,7 +543,7 @@ namespace FennoVio {
                 Combat.Actor = u;
                 // Combat.Actor is this unit only while the move steps, and it is restored even
                 // when the step throws. A throw ends the move.
-                try { stepped = !dying && !dead && Step(stack); }
+                try { stepped = !dying && !dead && Combat.Step(stack); }
                 catch (Exception e) { Plugin.WarnOnce("lemove", "Leviathan move error: " + e); stepped = false; }
                 finally { Combat.Actor = saved; }
                 if (!stepped) break;
@@ -552,17 +552,6 @@ namespace FennoVio {
             // After death, BeginDeath has already run EndMove and keeps busy set, so it is not
             // undone here.
             if (!dying && !dead) EndMove();
-        }
-
-        // One frame of a move and of the routines it waits on: false once all have ended.
-        static bool Step(Stack<IEnumerator> stack) {
-            while (stack.Count > 0) {
-                IEnumerator top = stack.Peek();
-                if (!top.MoveNext()) { stack.Pop(); continue; }
-                if (top.Current is IEnumerator inner) { stack.Push(inner); continue; }
-                return true;
-            }
-            return false;
         }
 
         // The only place a finishing move hands back control.

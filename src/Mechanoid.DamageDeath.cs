@@ -211,7 +211,7 @@ namespace FennoVio
                 {
                     // A death is checked before each step, so a move never takes another step
                     // after the death starts.
-                    more = !dying && !dead && Step(stack);
+                    more = !dying && !dead && Combat.Step(stack);
                 }
                 catch (Exception e)
                 {
@@ -224,19 +224,6 @@ namespace FennoVio
             }
             // After a death the pose is not reset, so it stays down.
             if (!dying && !dead) { ReleaseAll(); EndMove(); }
-        }
-
-        /// <summary>One frame of a move and of the routines it waits on: false once all have ended.</summary>
-        private static bool Step(System.Collections.Generic.Stack<IEnumerator> stack)
-        {
-            while (stack.Count > 0)
-            {
-                IEnumerator top = stack.Peek();
-                if (!top.MoveNext()) { stack.Pop(); continue; }
-                if (top.Current is IEnumerator inner) { stack.Push(inner); continue; }
-                return true;
-            }
-            return false;
         }
 
         private void EndMove()

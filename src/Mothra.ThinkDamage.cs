@@ -454,7 +454,7 @@ namespace FennoVio
                 // afterwards even when the step throws.
                 Combat.Actor = u;
                 // A move that throws is logged once and then ended like a finished one.
-                try { more = !dying && !dead && Step(nest); }
+                try { more = !dying && !dead && Combat.Step(nest); }
                 catch (Exception e) { Plugin.WarnOnce("momove", "Mothra move error: " + e); more = false; }
                 finally { Combat.Actor = prev; }
                 if (!more) break;
@@ -462,21 +462,6 @@ namespace FennoVio
             }
             // Cleanup is skipped once she is dying or dead.
             if (!dying && !dead) { ReleaseAll(); EndMove(); }
-        }
-
-        // Steps a move one frame. A routine the move yields (Over, Wait, another move) runs inside
-        // it, frame by frame, before the move goes on. False once the move has ended.
-        private static bool Step(Stack<IEnumerator> nest)
-        {
-            while (nest.Count > 0)
-            {
-                IEnumerator top = nest.Peek();
-                if (!top.MoveNext()) { nest.Pop(); continue; }
-                IEnumerator sub = top.Current as IEnumerator;
-                if (sub == null) return true;
-                nest.Push(sub);
-            }
-            return false;
         }
 
         private void EndMove()

@@ -160,7 +160,7 @@ namespace FennoVio
             while (true)
             {
                 bool go;
-                try { go = Step(nest); }
+                try { go = Combat.Step(nest); }
                 catch (Exception e) { Plugin.WarnOnce("modeath", "Mothra error (death): " + e); go = false; }   // the true death must always be claimed
                 if (!go) break;
                 yield return null;

@@ -673,7 +673,7 @@ namespace FennoVio
                 // The combat actor is set to him for each step and always restored, even if the
                 // step throws.
                 UnitRef prev = Combat.Actor; Combat.Actor = u;
-                try { go = !dying && !dead && Step(nest); }
+                try { go = !dying && !dead && Combat.Step(nest); }
                 catch (System.Exception e)
                 { Plugin.WarnOnce("ormove", "Orga move error: " + e); go = false; }
                 finally { Combat.Actor = prev; }
@@ -682,19 +682,6 @@ namespace FennoVio
             }
             // Once dying, BeginDeath has already released everything, so this cleanup is skipped.
             if (!dying && !dead) { ReleaseAll(); EndMove(); }
-        }
-
-        // One frame of a move and of the routines it waits on: false once all have ended.
-        private static bool Step(System.Collections.Generic.Stack<System.Collections.IEnumerator> nest)
-        {
-            while (nest.Count > 0)
-            {
-                System.Collections.IEnumerator top = nest.Peek();
-                if (!top.MoveNext()) { nest.Pop(); continue; }
-                if (top.Current is System.Collections.IEnumerator inner) { nest.Push(inner); continue; }
-                return true;
-            }
-            return false;
         }
 
         private void EndMove()

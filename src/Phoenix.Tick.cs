@@ -722,7 +722,7 @@ namespace FennoVio
                 Combat.Actor = u;
                 // Combat.Actor is this unit only while the move steps. It is restored in finally
                 // even if the step throws, and a throwing move simply ends.
-                try { more = !dying && !dead && Step(stack); }
+                try { more = !dying && !dead && Combat.Step(stack); }
                 catch (Exception e) { Plugin.WarnOnce("phmove", "Phoenix move error: " + e); more = false; }
                 finally { Combat.Actor = prev; }
                 if (!more) break;
@@ -735,19 +735,6 @@ namespace FennoVio
                 ReleaseAll();
                 EndMove();
             }
-        }
-
-        // One frame of a move and of the routines it waits on: false once all have ended.
-        private static bool Step(System.Collections.Generic.Stack<System.Collections.IEnumerator> stack)
-        {
-            while (stack.Count > 0)
-            {
-                System.Collections.IEnumerator top = stack.Peek();
-                if (!top.MoveNext()) { stack.Pop(); continue; }
-                if (top.Current is System.Collections.IEnumerator inner) { stack.Push(inner); continue; }
-                return true;
-            }
-            return false;
         }
 
         // Back to a flying pose when a move ends aloft; otherwise standing.

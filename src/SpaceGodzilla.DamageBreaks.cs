@@ -711,7 +711,7 @@ namespace FennoVio
                 Combat.Actor = u;
                 try
                 {
-                    more = !dying && !dead && Step(nest);
+                    more = !dying && !dead && Combat.Step(nest);
                 }
                 catch (Exception e)
                 {
@@ -734,21 +734,6 @@ namespace FennoVio
                 // Added after EndMove set nextMoveAt, so physical moves rest 0.4 to 0.8 s longer.
                 if (physical) nextMoveAt += UnityEngine.Random.Range(0.4f, 0.8f);
             }
-        }
-
-        // Steps a move one frame. A routine the move yields (Over, Wait, another move) runs inside
-        // it, frame by frame, before the move goes on. False once the move has ended.
-        private static bool Step(Stack<IEnumerator> nest)
-        {
-            while (nest.Count > 0)
-            {
-                IEnumerator top = nest.Peek();
-                if (!top.MoveNext()) { nest.Pop(); continue; }
-                IEnumerator sub = top.Current as IEnumerator;
-                if (sub == null) return true;
-                nest.Push(sub);
-            }
-            return false;
         }
 
         private void EndMove()

@@ -498,7 +498,7 @@ namespace FennoVio
                 bool more;
                 UnitRef pushed = Combat.Actor;
                 Combat.Actor = u;
-                try { more = Step(nest); }
+                try { more = Combat.Step(nest); }
                 catch (Exception e)
                 {
                     Plugin.WarnOnce("sgdeath", "SpaceGodzilla error (death): " + e);
