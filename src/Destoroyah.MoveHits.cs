@@ -67,9 +67,9 @@ namespace FennoVio
                             lastBeamShove = Time.time;
                             beamShoveOn = o.id;
                         }
-                        // A grounded giant reels once as its contact time crosses the mark.
-                        if (too > 0.6f && too - h <= 0.6f && o.bio == null) KaijuOps.Reel(o, flatDir);
                     }
+                    // A grounded giant reels once as its contact time crosses the mark.
+                    if (too > 0.6f && too - h <= 0.6f && o.bio == null) KaijuOps.Reel(o, flatDir);
                 }
                 else
                 {

@@ -227,5 +227,26 @@ namespace FennoVio.Tests
             game.Session.Run(0.1f);
             Assert.Equal(0f, MicroOxygen.Meter(foe, MicroOxygen.Legs));
         }
+
+        [Fact]
+        public void DestoroyahsBeamHeldOnAGroundedKaijuMakesItReel()
+        {
+            // Without the opening showdown, which holds the kaiju in its poses.
+            bool showdowns = Plugin.Showdowns.Value;
+            Plugin.Showdowns.Value = false;
+            try
+            {
+                var units = game.Fight("TAE_Destoroyah", "TAE_Behemoth", 0.5f);
+                var de = units[0].GetComponent<Destoroyah>();
+                var foe = Game.Lookup(units[1]);
+                GameFixture.SetField(de, "target", foe);
+                float from = Time.time;
+                // The beam on his target every frame, as his beam calls it, past 0.6 s of contact.
+                game.Session.Run(0.8f, _ => Reflect.Call(de, "BeamForce", GameFixture.Field<Vector3>(de, "Mouth"),
+                    Behemoth.Aim(foe), 1.5f, Time.deltaTime, null), Host.Session.Step);
+                Assert.True(GameFixture.Field<float>(units[1].GetComponent<Behemoth>(), "lastStagger") >= from);
+            }
+            finally { Plugin.Showdowns.Value = showdowns; }
+        }
     }
 }
