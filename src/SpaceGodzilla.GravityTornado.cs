@@ -172,7 +172,7 @@ namespace FennoVio
                     zaps++;
                     Zap(zaps >= 3 || UnityEngine.Random.value < 0.35f);
                 }
-                else if (zaps >= target && UnityEngine.Random.value < Mathf.Lerp(0.1f, 0.6f, p) * Time.deltaTime)
+                else if (zaps < target && UnityEngine.Random.value < Mathf.Lerp(0.1f, 0.6f, p) * Time.deltaTime)
                 {
                     zaps++;
                     Zap(UnityEngine.Random.value < 0.35f);

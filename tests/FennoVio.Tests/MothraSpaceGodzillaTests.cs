@@ -125,6 +125,45 @@ namespace FennoVio.Tests
         }
 
         [Fact]
+        public void HisGripZapsCatchUpToTheHoldButNeverRunAheadOfIt()
+        {
+            var units = game.Fight("TAE_SpaceGodzilla", "TAE_Leviathan", 0.5f, us =>
+            {
+                SetField(us[0].GetComponent<SpaceGodzilla>(), "pos", new Vector3(60f, 0f, 50f));
+                SetField(us[1].GetComponent<Leviathan>(), "pos", new Vector3(60f, 0.7f, 60f));
+            });
+            var sg = units[0].GetComponent<SpaceGodzilla>();
+            var foe = Game.Lookup(units[1]);
+            var flags = BindingFlags.Instance | BindingFlags.NonPublic;
+            Assert.True(KaijuOps.Take(foe));
+            // Each zap's arc ends in a 0.1 s glow of his tip colour, 0.02 s old after the frame that made it.
+            var gs = Field<Array>(Glyphs.Runner, "gs");
+            int NewZaps() => Enumerable.Range(0, Field<int>(Glyphs.Runner, "count")).Select(i => gs.GetValue(i)).Count(g => Field<object>(g, "kind").ToString() == "Glow"
+                && Field<float>(g, "life") == 0.1f && Field<Color>(g, "col") == Pal.A(SgPal.Tip, 0.7f) && Field<float>(g, "age") < 0.03f);
+            int ahead = 0, most = 0;
+            for (int grip = 0; grip < 50; grip++)
+            {
+                var zap = typeof(SpaceGodzilla).GetMethod("GripZap", flags).Invoke(sg, new object[] { foe });
+                sg.StopAllCoroutines();
+                sg.StartCoroutine((System.Collections.IEnumerator)typeof(SpaceGodzilla).GetMethod("Run", flags).Invoke(sg, new object[] { zap, false, false }));
+                // After frame k the 1.6 s hold has stepped k + 1 times; the zaps may reach, never pass, Clamp(CeilToInt(3p), 1, 3).
+                int zaps = 0, k = 0;
+                bool over = false;
+                game.Session.Run(1.5f, _ =>
+                {
+                    zaps += NewZaps();
+                    k++;
+                    over |= zaps > Mathf.Clamp(Mathf.CeilToInt(3f * (k + 1) * Session.Step / 1.6f), 1, 3);
+                }, Session.Step);
+                if (over) ahead++;
+                most = Math.Max(most, zaps);
+            }
+            sg.StopAllCoroutines();
+            Assert.Equal(0, ahead);
+            Assert.True(most >= 2);
+        }
+
+        [Fact]
         public void HisTailImpaleSinksItsTipIntoTheFoeWhereverItStands()
         {
             var units = game.Fight("TAE_SpaceGodzilla", "TAE_Leviathan", 0.5f, us =>
