@@ -37,12 +37,13 @@ partial class SpaceGodzilla
             // one clump — the whole tail sweeps at once
             if (true) { float rj = SwingChain(t); if (rj >= 0.66f) any = true; }
 
-            // if the sweep is jammed at a creature, release the aim
-            if ((any || MoverBlocked(t) || lastTip != TailTip) && x < 0.7f)
-            { tailAimW = 0f; lastTip = TailTip; }
+            // if the sweep is jammed at a creature (or the tip did not move), release the aim
+            if ((any || MoverBlocked(t) || lastTip == TailTip) && x < 0.7f)
+                tailAimW = 0f;
             // Trail only in the last 45% of each tenth of the sweep. At x = 0.06 it draws (0.6),
-            // at x = 0.03 it doesn't (0.3).
+            // at x = 0.03 it doesn't (0.3). It joins last frame's tip to this one.
             if ((x * 10f % 1f) > 0.55f) Glyphs.Line(lastTip, TailTip, 0.6f * S, Pal.A(SgPal.Psy, 0.5f), 0.15f, true);
+            lastTip = TailTip;
         });
         if (any) ScreenFx.Shake(0.4f, 0.2f);
         yield return Over(0.6f, (x, dt) => { twist = Mathf.Lerp(-55 * side, 0f, x); tailStiff = 1f; });

@@ -183,6 +183,27 @@ namespace FennoVio.Tests
         }
 
         [Fact]
+        public void HisTailSwingHoldsItsOwnAimThroughASweepThatMeetsNothing()
+        {
+            var units = game.Fight("TAE_SpaceGodzilla", "TAE_Leviathan", 0.5f, us =>
+            {
+                SetField(us[0].GetComponent<SpaceGodzilla>(), "pos", new Vector3(60f, 0f, 50f));
+                SetField(us[1].GetComponent<Leviathan>(), "pos", new Vector3(60f, 0.7f, 200f));
+            });
+            var sg = units[0].GetComponent<SpaceGodzilla>();
+            var flags = BindingFlags.Instance | BindingFlags.NonPublic;
+            var swing = typeof(SpaceGodzilla).GetMethod("TailSwing", flags).Invoke(sg, new object[] { Game.Lookup(units[1]), false });
+            sg.StopAllCoroutines();
+            sg.StartCoroutine((System.Collections.IEnumerator)typeof(SpaceGodzilla).GetMethod("Run", flags).Invoke(sg, new object[] { swing, false, false }));
+            // The sweep sets tailWhip, which stays up until the move ends. On the sweep's first frame
+            // the tip has not moved yet; from then on nothing jams it, so the aim is held.
+            var aims = new List<float>();
+            game.Session.Run(2f, _ => { if (Field<bool>(sg, "busy") && Field<float>(sg, "tailWhip") >= 1f) aims.Add(Field<float>(sg, "tailAimW")); }, Session.Step);
+            Assert.True(aims.Count > 20);
+            Assert.All(aims.Skip(1), a => Assert.Equal(1f, a));
+        }
+
+        [Fact]
         public void HisUltimateOpensTheBlackHoleThatTakesAGiant()
         {
             var units = game.Fight("TAE_SpaceGodzilla", "TAE_Leviathan", 1f);
