@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Host;
 using Landfall.TABS;
 using UnityEngine;
@@ -22,6 +21,21 @@ namespace FennoVio.Tests
 
         // The crystals he has grown and holds.
         static List<SpaceCrystal> Crystals(SpaceGodzilla sg) => Field<List<SpaceCrystal>>(sg, "crystals");
+
+        // SpaceGodzilla at (60, 0, 50) and an Anguirus at (60, 0.7, z), half a second into their fight.
+        List<Unit> FaceAnguirus(float z) => game.Fight("TAE_SpaceGodzilla", "TAE_Leviathan", 0.5f, us =>
+        {
+            SetField(us[0].GetComponent<SpaceGodzilla>(), "pos", new Vector3(60f, 0f, 50f));
+            SetField(us[1].GetComponent<Leviathan>(), "pos", new Vector3(60f, 0.7f, z));
+        });
+
+        // One of his moves, started through his own Run in place of whatever he was doing.
+        static void StartMove(SpaceGodzilla sg, string move, params object[] args)
+        {
+            object routine = Reflect.Call(sg, move, args);
+            sg.StopAllCoroutines();
+            sg.StartCoroutine((System.Collections.IEnumerator)Reflect.Call(sg, "Run", routine, false, false));
+        }
 
         // ---------------------------------------------------------------- Mothra
 
@@ -127,14 +141,9 @@ namespace FennoVio.Tests
         [Fact]
         public void HisGripZapsCatchUpToTheHoldButNeverRunAheadOfIt()
         {
-            var units = game.Fight("TAE_SpaceGodzilla", "TAE_Leviathan", 0.5f, us =>
-            {
-                SetField(us[0].GetComponent<SpaceGodzilla>(), "pos", new Vector3(60f, 0f, 50f));
-                SetField(us[1].GetComponent<Leviathan>(), "pos", new Vector3(60f, 0.7f, 60f));
-            });
+            var units = FaceAnguirus(60f);
             var sg = units[0].GetComponent<SpaceGodzilla>();
             var foe = Game.Lookup(units[1]);
-            var flags = BindingFlags.Instance | BindingFlags.NonPublic;
             Assert.True(KaijuOps.Take(foe));
             // Each zap's arc ends in a 0.1 s glow of his tip colour, 0.02 s old after the frame that made it.
             var gs = Field<Array>(Glyphs.Runner, "gs");
@@ -143,9 +152,7 @@ namespace FennoVio.Tests
             int ahead = 0, most = 0;
             for (int grip = 0; grip < 50; grip++)
             {
-                var zap = typeof(SpaceGodzilla).GetMethod("GripZap", flags).Invoke(sg, new object[] { foe });
-                sg.StopAllCoroutines();
-                sg.StartCoroutine((System.Collections.IEnumerator)typeof(SpaceGodzilla).GetMethod("Run", flags).Invoke(sg, new object[] { zap, false, false }));
+                StartMove(sg, "GripZap", foe);
                 // After frame k the 1.6 s hold has stepped k + 1 times; the zaps may reach, never pass, Clamp(CeilToInt(3p), 1, 3).
                 int zaps = 0, k = 0;
                 bool over = false;
@@ -166,16 +173,9 @@ namespace FennoVio.Tests
         [Fact]
         public void HisTailImpaleSinksItsTipIntoTheFoeWhereverItStands()
         {
-            var units = game.Fight("TAE_SpaceGodzilla", "TAE_Leviathan", 0.5f, us =>
-            {
-                SetField(us[0].GetComponent<SpaceGodzilla>(), "pos", new Vector3(60f, 0f, 50f));
-                SetField(us[1].GetComponent<Leviathan>(), "pos", new Vector3(60f, 0.7f, 60f));
-            });
+            var units = FaceAnguirus(60f);
             var sg = units[0].GetComponent<SpaceGodzilla>();
-            var flags = BindingFlags.Instance | BindingFlags.NonPublic;
-            var impale = typeof(SpaceGodzilla).GetMethod("TailImpale", flags).Invoke(sg, new object[] { Game.Lookup(units[1]) });
-            sg.StopAllCoroutines();
-            sg.StartCoroutine((System.Collections.IEnumerator)typeof(SpaceGodzilla).GetMethod("Run", flags).Invoke(sg, new object[] { impale, false, false }));
+            StartMove(sg, "TailImpale", Game.Lookup(units[1]));
             // The last frame with the tail fully bent ends the hold in the foe.
             Vector3 held = Vector3.zero;
             game.Session.Run(2f, _ => { if (Field<float>(sg, "tailCurveW") >= 1f) held = Field<Vector3>(sg, "tailCurveEnd"); }, Session.Step);
@@ -185,16 +185,9 @@ namespace FennoVio.Tests
         [Fact]
         public void HisTailSwingHoldsItsOwnAimThroughASweepThatMeetsNothing()
         {
-            var units = game.Fight("TAE_SpaceGodzilla", "TAE_Leviathan", 0.5f, us =>
-            {
-                SetField(us[0].GetComponent<SpaceGodzilla>(), "pos", new Vector3(60f, 0f, 50f));
-                SetField(us[1].GetComponent<Leviathan>(), "pos", new Vector3(60f, 0.7f, 200f));
-            });
+            var units = FaceAnguirus(200f);
             var sg = units[0].GetComponent<SpaceGodzilla>();
-            var flags = BindingFlags.Instance | BindingFlags.NonPublic;
-            var swing = typeof(SpaceGodzilla).GetMethod("TailSwing", flags).Invoke(sg, new object[] { Game.Lookup(units[1]), false });
-            sg.StopAllCoroutines();
-            sg.StartCoroutine((System.Collections.IEnumerator)typeof(SpaceGodzilla).GetMethod("Run", flags).Invoke(sg, new object[] { swing, false, false }));
+            StartMove(sg, "TailSwing", Game.Lookup(units[1]), false);
             // The sweep sets tailWhip, which stays up until the move ends. On the sweep's first frame
             // the tip has not moved yet; from then on nothing jams it, so the aim is held.
             var aims = new List<float>();
